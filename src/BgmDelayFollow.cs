@@ -1,0 +1,738 @@
+using System;
+
+namespace PribeZa;
+
+/// <summary>
+/// The per-build recipe the broadcast names — what one message's speed/key + VC are, keyed by that message's own
+/// <c>BuildRev</c> on the receiver like the SEG byte, so concurrent streams each name their own (a slowed build's VC holds
+/// while an ordinary build's changes). <see cref="BgmFollowBuildHistory"/> names the current build and applies it to the
+/// (possibly later) segment's sound.
+/// </summary>
+/// <remarks>
+/// Receiver-local and exact. <see cref="Wsola"/> is true when the key is shifted or the speed is not
+/// within 1e-9 of 1.0. <see cref="SegStart"/> identifies the originating segment.
+/// </remarks>
+internal readonly record struct BgmFollowBuildSpec(BgmFollowBuildKind Kind, uint SegStart, byte Rev,
+    double Speed, int Key, BgmFollowVcRecipe Vc,
+    long ChainStart, int Lap, byte Input = 1)
+{
+    /// <summary>The engine predicate — the single partitioning key.</summary>
+    public bool Wsola => Key != 0 || !(Math.Abs(Speed - 1.0) < 1e-9);
+
+    /// <summary>
+    /// Plain specs drop provenance from equality and labels, because any non-WSOLA, non-VC build
+    /// yields the same sound.
+    /// </summary>
+    public bool IsPlain => Kind == BgmFollowBuildKind.Plain;
+
+    /// <summary>
+    /// Content equality excluding <see cref="Rev"/> — the completion/idempotence match
+    /// compares <i>content</i>, never provenance. Exact field equality, no tolerance.
+    /// </summary>
+    public bool SameContent(in BgmFollowBuildSpec o)
+        => Kind == o.Kind && Speed == o.Speed && Key == o.Key && Vc == o.Vc &&
+           (IsPlain || (ChainStart == o.ChainStart && Lap == o.Lap && SegStart == o.SegStart && Input == o.Input));
+
+    /// <summary>Label for a completed sound — content fields only, no <c>BuildRev</c>.</summary>
+    public string MatchLabel() => IsPlain ? "plain" : DescribeBuild(Speed, Key, Vc);
+
+    /// <summary>Diagnostic label naming the seam the replayed frames assume.</summary>
+    public string Describe()
+        => Kind switch
+        {
+            BgmFollowBuildKind.Plain => "plain",
+            BgmFollowBuildKind.Segment => DescribeBuild(Speed, Key, Vc) + " from "
+                + ChainStart.ToString(System.Globalization.CultureInfo.InvariantCulture)
+                + (Lap > 0 ? " lap " + Lap.ToString(System.Globalization.CultureInfo.InvariantCulture) : "")
+                + (Input == 2 ? " (fresh-stream)" : ""),
+            _ => "none",
+        };
+
+    /// <summary>The build label alone — every speed/key/VC diagnostic names the build this way.</summary>
+    public static string DescribeBuild(double speed, int key, in BgmFollowVcRecipe vc)
+        => "s" + speed.ToString("R", System.Globalization.CultureInfo.InvariantCulture)
+            + " k" + key.ToString(System.Globalization.CultureInfo.InvariantCulture)
+            + (vc.Active
+                ? " vc" + vc.Amount.ToString("R", System.Globalization.CultureInfo.InvariantCulture) + "/"
+                    + vc.Fundamental.ToString("R", System.Globalization.CultureInfo.InvariantCulture) + "/"
+                    + vc.Core.ToString("R", System.Globalization.CultureInfo.InvariantCulture) + "/"
+                    + vc.Presence.ToString("R", System.Globalization.CultureInfo.InvariantCulture) + "/"
+                    + vc.Side.ToString("R", System.Globalization.CultureInfo.InvariantCulture)
+                : "");
+}
+
+/// <summary>
+/// The per-build recipe store the broadcast names into, keyed by that build's <c>BuildRev</c>
+/// (<c>segNibble&lt;&lt;4 | vcNibble</c>) — the receiver keys the receipt with the SAME nibbles
+/// (<see cref="BgmStateProtocol.SegNibble"/>, <see cref="BgmStateProtocol.VcNibble"/>), so the
+/// round trip is nibble-stable. The segment recipe and the VC recipe are recorded separately,
+/// so a delayed continuation naming an old VC nibble still reconstructs its applied VC.
+/// </summary>
+internal sealed class BgmFollowBuildHistory
+{
+    private readonly BgmFollowSegRecipe[] seg = new BgmFollowSegRecipe[BgmStateProtocol.SegModulo];
+    private readonly bool[] segKnown = new bool[BgmStateProtocol.SegModulo];
+    private readonly BgmFollowVcRecipe[] vc = new BgmFollowVcRecipe[BgmStateProtocol.VcModulo];
+    private readonly bool[] vcKnown = new bool[BgmStateProtocol.VcModulo];
+
+    /// <summary>Newest note — diagnostics: the build a held segment replay has waited on.</summary>
+    public uint? LastBuildRev { get; private set; }
+
+    /// <summary>Diagnostics: builds remembered so far.</summary>
+    public long Notes { get; private set; }
+
+    /// <summary>
+    /// Remembers a state message's own build recipe, keyed by its <c>BuildRev</c> — but only
+    /// when that message actually NAMES a recipe for its build: <c>Speed</c> with
+    /// <b>non-null</b> <c>KeySemitones</c> for the segment recipe, and a VC recipe only when
+    /// all five VC fields are non-null. A frame carrying only <c>BuildRev</c> does NOT
+    /// cache default values over a previously known recipe. The keys are the message's OWN
+    /// nibbles — the receiver matches by identity, not position.
+    /// </summary>
+    public void Note(BgmStateMessage m)
+    {
+        // A message without BuildRev leaves the history and counters unchanged, so legacy frames
+        // never overwrite a recipe.
+        if (m.BuildRev is not { } rev) return;
+        LastBuildRev = rev;
+        Notes++;
+        if (m.Speed is { } speed && m.KeySemitones is { } key)
+        {
+            int segNibble = BgmStateProtocol.SegNibble(rev);
+            // rev >> 4 keeps every bit above the VC nibble, not just the segment nibble.
+            // BuildInput defaults to 0 when absent, and TryMake treats 0 as inexact for WSOLA
+            // builds.
+            seg[segNibble] = new BgmFollowSegRecipe(rev >> 4, speed, key,
+                m.BuildChainStart ?? 0L, m.BuildLap ?? 0, m.BuildInput ?? 0);
+            segKnown[segNibble] = true;
+        }
+        if (m.VcAmount is { } amount && m.VcFundamental is { } fundamental
+            && m.VcCore is { } core && m.VcPresence is { } presence && m.VcSide is { } side)
+        {
+            int nibble = BgmStateProtocol.VcNibble(rev);
+            // An amount of 0 or less stores None instead of a zeroed recipe. vcKnown is still set,
+            // so an explicit "VC off" resolves instead of reading as unknown.
+            vc[nibble] = amount > 0f
+                ? new BgmFollowVcRecipe(amount, fundamental, core, presence, side)
+                : BgmFollowVcRecipe.None;
+            vcKnown[nibble] = true;
+        }
+    }
+
+    /// <summary>
+    /// Resolves a segment's build by its own recorded <c>BuildRev</c> into a replay spec bound
+    /// to THIS segment's start. <b>Refuses</b> — returning <c>false</c> with
+    /// <paramref name="reason"/>, never a plain fallback — for a nibble this receiver never
+    /// recorded (<c>build-unknown</c>), and otherwise as <see cref="TryMake"/> decides.
+    /// </summary>
+    public bool TryResolve(uint segStart, byte rev, int songChannels,
+        out BgmFollowBuildSpec spec, out string reason, out bool unsupported)
+    {
+        spec = default;
+        unsupported = false;
+        // This split mirrors the store layout: the high nibble selects the segment recipe and the
+        // low nibble the VC recipe. Both must be known, or the build is refused rather than
+        // defaulted.
+        int segNibble = rev >> 4 & 0xF;
+        int vcNibble = rev & 0xF;
+        // Both halves are checked because they are recorded independently. A message that names
+        // only VC leaves the segment slot untouched, and the reverse also holds.
+        if (!segKnown[segNibble] || !vcKnown[vcNibble])
+        {
+            reason = "build-unknown"; return false;
+        }
+        return TryMake(seg[segNibble], vc[vcNibble], segStart, rev, songChannels,
+            out spec, out reason, out unsupported);
+    }
+
+    /// <summary>
+    /// The non-held (discontinuity-path) sibling of <see cref="TryResolve"/>: names the build a
+    /// message carries itself and runs the SAME validity check. A message without
+    /// <c>BuildRev</c> returns false with <c>"legacy-sender"</c>; a message missing any recipe
+    /// field returns false with <c>"build-unknown"</c> and <paramref name="unsupported"/> false;
+    /// otherwise <see cref="TryMake"/> decides.
+    /// </summary>
+    public static bool TryCurrent(BgmStateMessage m, int songChannels,
+        out BgmFollowBuildSpec spec, out string reason, out bool unsupported)
+    {
+        spec = default;
+        unsupported = false;
+        if (m.BuildRev is not { } rev) { reason = "legacy-sender"; return false; }
+        if (m.Speed is not { } speed || m.KeySemitones is not { } key
+            || m.VcAmount is not { } amount || m.VcFundamental is not { } fundamental
+            || m.VcCore is not { } core || m.VcPresence is not { } presence
+            || m.VcSide is not { } side)
+        {
+            reason = "build-unknown"; return false;
+        }
+        var seg = new BgmFollowSegRecipe(rev >> 4, speed, key,
+            m.BuildChainStart ?? 0L, m.BuildLap ?? 0, m.BuildInput ?? 0);
+        var vc = amount > 0f ? new BgmFollowVcRecipe(amount, fundamental, core, presence, side)
+            : BgmFollowVcRecipe.None;
+        // A missing SegStart is treated as 0. ClampU32 keeps negative or oversized stamps within
+        // uint before they are compared with the origin.
+        uint segStart = BgmStampFormat.ClampU32(m.SegStart ?? 0L);
+        // Only the low 8 bits of BuildRev travel in the spec's Rev byte.
+        return TryMake(seg, vc, segStart, (byte)(rev & 0xFF), songChannels,
+            out spec, out reason, out unsupported);
+    }
+
+    /// <summary>
+    /// The shared recipe → spec binding: VC applies only to a stereo song; a recipe the
+    /// engine would not WSOLA-treat (<c>!Wsola</c>) is plain, or a segment spec when VC is
+    /// active; a WSOLA recipe whose origin is not this segment start is refused
+    /// (<c>"segment-mismatch"</c>); a resumed-stream input (<c>Input == 2</c>) not exactly
+    /// one entry from chain 0 is refused as <c>"source-inexact"</c> with
+    /// <paramref name="unsupported"/> true; the rest is an exact WSOLA spec bound to the
+    /// segment's own provenance. <c>Input</c> rides the spec so two identical recipes from
+    /// different inputs name different content keys.
+    /// </summary>
+    private static bool TryMake(in BgmFollowSegRecipe s, in BgmFollowVcRecipe v, uint segStart,
+        byte rev, int songChannels, out BgmFollowBuildSpec spec, out string reason, out bool unsupported)
+    {
+        spec = default;
+        unsupported = false;
+        // A mono song never carries VC, even when the recipe names one, so a mono receiver
+        // resolves to a plain or non-VC spec.
+        var vc = songChannels >= 2 ? v : BgmFollowVcRecipe.None;
+        if (!s.Wsola)
+        {
+            if (!vc.Active)
+            {
+                // A plain spec normalises speed to 1.0, key to 0 and chain/lap to 0. SameContent
+                // ignores those fields for Plain, so every non-WSOLA, non-VC build compares equal.
+                spec = new BgmFollowBuildSpec(BgmFollowBuildKind.Plain, segStart, rev, 1.0, 0,
+                    BgmFollowVcRecipe.None, 0, 0);
+                reason = ""; return true;
+            }
+            // A non-WSOLA build with active VC still needs a Segment spec, because VC changes the
+            // sound. It is anchored at this segment's own start, so it never fails the origin
+            // check.
+            spec = new BgmFollowBuildSpec(BgmFollowBuildKind.Segment, segStart, rev, s.Speed, s.Key, vc, segStart, 0);
+            reason = ""; return true;
+        }
+        // Only a first lap (Lap 0) has an origin taken from ChainStart, clamped to uint. Any later
+        // lap has origin 0, so it binds only to a segment starting at 0.
+        uint origin = (uint)(s.Lap == 0 ? BgmStampFormat.ClampU32(s.ChainStart) : 0);
+        if (segStart != origin)
+        {
+            reason = "segment-mismatch"; return false;
+        }
+        // Input 1 is always exact. Input 2 (a resumed stream) counts as exact only for lap 0 from
+        // chain start 0. Any other input value is treated as inexact.
+        bool exactResumed = s.Input == 1
+            || (s.Input == 2 && s.Lap == 0 && s.ChainStart == 0);
+        if (!exactResumed)
+        {
+            reason = "source-inexact"; unsupported = true; return false;
+        }
+        spec = new BgmFollowBuildSpec(BgmFollowBuildKind.Segment, segStart, rev, s.Speed, s.Key, vc,
+            s.ChainStart, s.Lap, s.Input);
+        reason = ""; return true;
+    }
+}
+
+/// <summary>
+/// State-surface hysteresis: keep the "following" cue for a short hold after the engine
+/// stops folding the relayed stream, so a one-poll dip never flashes the state.
+/// A genuine "stopped following" stays on screen, then clears on its own.
+/// </summary>
+internal struct BgmFollowCardNotice
+{
+    /// <summary>How long the cue outlives the first poll the engine stops folding the stream.</summary>
+    public const int HideHoldMs = 1500;
+
+    private long falseSince;
+
+    /// <summary>Diagnostics: whether the state cue is on screen at all.</summary>
+    public bool Shown { get; private set; }
+
+    /// <summary>
+    /// The "following" state: the stage is following, add-back is configured, the monitor
+    /// state is in the playing range, the monitor is voice-only, and the local path is none
+    /// or a managed broadcast.
+    /// </summary>
+    public static bool IsPlayingLocal(BgmFollowStage stage, in BgmFollowObservation o)
+    {
+        // `AddBackConfigured` is required: with the setting off the observation gives no verdict.
+        bool ready = stage is BgmFollowStage.On or BgmFollowStage.Resyncing or BgmFollowStage.FollowingKey
+            && o.AddBackConfigured
+            && o.MonitorState is >= 1 and <= 2;
+        // `is A or B` binds only to LocalPath, so this reads as ready && voice-only && (path is
+        // None or ManagedBroadcast).
+        return ready && o.MonitorVoiceOnly && o.LocalPath is BgmFollowLocalPath.None
+            or BgmFollowLocalPath.ManagedBroadcast;
+    }
+
+    /// <summary>Returns whether the cue should be drawn this poll.</summary>
+    public bool Update(bool playing, long now)
+    {
+        if (playing)
+        {
+            Shown = true;
+            falseSince = 0;
+            return true;
+        }
+
+        if (!Shown) return false;
+        // now may legitimately be 0, so it is bumped to 1. This keeps the "not yet started"
+        // sentinel distinguishable from a real start time.
+        if (falseSince == 0) falseSince = now == 0 ? 1 : now; // 0 is the "unset" sentinel
+        // For example, with a start at t=10000 the cue still shows at 11499 and clears at 11500.
+        // Another false poll after that returns false straight from the !Shown check.
+        if (now - falseSince >= HideHoldMs)
+        {
+            Shown = false;
+            falseSince = 0;
+        }
+        return Shown;
+    }
+
+    public readonly long FalseForMs(long now)
+    {
+        // Reports 0 while the cue is hidden or when no false poll has been seen since the last
+        // true.
+        if (!Shown || falseSince == 0) return 0;
+        return now - falseSince;
+    }
+}
+
+/// <summary>
+/// The pure standard-int-stereo upmix/fold maps between the song's PCM and the running
+/// program's channel count, given an explicit <c>(songChannels, programChannels)</c> pair.
+/// Also records which program channel receives the song's left/right when observed by a
+/// one-frame impulse, so the send can route by the program channel indices 0/1.
+/// </summary>
+internal readonly struct BgmFollowChannelPlan
+{
+    public BgmFollowChannelPlan(int songChannels, int programChannels, int sendChannels,
+        BgmFollowPcmKind kind, float m0, float m1, float m2, float m3)
+    {
+        SongChannels = songChannels;
+        ProgramChannels = programChannels;
+        SendChannels = sendChannels;
+        PcmKind = kind;
+        M0 = m0;
+        M1 = m1;
+        M2 = m2;
+        M3 = m3;
+    }
+
+    public int SongChannels { get; }
+    public int ProgramChannels { get; }
+    public int SendChannels { get; }
+    public BgmFollowPcmKind PcmKind { get; }
+
+    /// <summary>M[0,0]: song L routed to sender return 0.</summary>
+    public float M0 { get; }
+    /// <summary>M[0,1]: song R routed to sender return 0.</summary>
+    public float M1 { get; }
+    /// <summary>M[1,0]: song L routed to sender return 1.</summary>
+    public float M2 { get; }
+    /// <summary>M[1,1]: song R routed to sender return 1.</summary>
+    public float M3 { get; }
+
+    /// <summary>False when the observed impulse routing is not a supported pattern.</summary>
+    public bool IsValid => PcmKind != BgmFollowPcmKind.None;
+
+    /// <summary>PCM channels on the singing render: 1 mono, 2 stereo-preserved, 1 downmix.</summary>
+    public int PcmChannels => PcmKind == BgmFollowPcmKind.Stereo ? 2 : 1;
+
+    public void CopyMatrix(Span<float> dst)
+    {
+        dst[0] = M0;
+        dst[1] = M1;
+        dst[2] = M2;
+        dst[3] = M3;
+    }
+
+    public bool SameAs(in BgmFollowChannelPlan o)
+        => SongChannels == o.SongChannels && ProgramChannels == o.ProgramChannels
+           && SendChannels == o.SendChannels && PcmKind == o.PcmKind
+           && M0 == o.M0 && M1 == o.M1 && M2 == o.M2 && M3 == o.M3;
+}
+
+internal static class BgmFollowChannelMap
+{
+    public const int MaxSongChannels = 2;
+    public const int MaxChannels = 64;
+
+    /// <summary>
+    /// Builds the per-program-channel routing maps from one-frame impulses: which program
+    /// channels carry the song's L and R, the fold-down kind, and the scalar matrix M[k,c]
+    /// from the send weights and ring weights for returns 0/1.
+    /// Reason-coded: song-channels / program-channels / send-channels / layout.
+    /// </summary>
+    public static bool TryBuild(int songChannels, int programChannels, int sendChannels,
+        out BgmFollowChannelPlan plan, out string reason)
+    {
+        plan = default;
+        if (songChannels is < 1 or > MaxSongChannels) { reason = "song-channels"; return false; }
+        if (programChannels is < 1 or > MaxChannels) { reason = "program-channels"; return false; }
+        if (sendChannels is < 1 or > MaxChannels) { reason = "send-channels"; return false; }
+
+        int s = songChannels;
+        int p = programChannels;
+        int q = sendChannels;
+        // The rows are laid out as [programChannel*2 + songChannel] with a fixed stride of 2, even
+        // for a mono song. The second slot stays 0 from Clear, which Classify and PcmChannelOf
+        // rely on.
+        Span<float> rows = stackalloc float[MaxChannels * MaxSongChannels];
+        rows.Clear();
+        float[] frame = new float[s];
+        for (int probe = 0; probe < p; probe++)
+        for (int ch = 0; ch < s; ch++)
+        {
+            Array.Clear(frame);
+            frame[ch] = 1f;
+            // Each probe feeds a unit impulse on one song channel and records what program channel
+            // `probe` receives. The result is the converter's own map, so the plan follows it
+            // exactly.
+            rows[probe * 2 + ch] = NativeBgmProgramConverter.Map(frame, 0, s, p, probe);
+        }
+
+        var kind = Classify(rows, s, p);
+        if (kind == BgmFollowPcmKind.None) { reason = "layout"; return false; }
+
+        float m0 = 0f, m1 = 0f, m2 = 0f, m3 = 0f;
+        for (int c = 0; c < p; c++)
+        {
+            // Program channels that receive neither song channel are skipped. Every other channel
+            // adds its ring/send weight to the L or R column.
+            int channel = PcmChannelOf(kind, rows, c);
+            if (channel < 0) continue;
+            for (int k = 0; k < 2; k++)
+            {
+                float v = 0f;
+                for (int u = 0; u < q; u++)
+                    v += RingWeight(q, k, u) * SendWeight(p, q, u, c);
+                if (k == 0)
+                {
+                    if (channel == 0) m0 += v; else m1 += v;
+                }
+                else if (channel == 0) m2 += v;
+                else m3 += v;
+            }
+        }
+
+        plan = new BgmFollowChannelPlan(s, p, q, kind, m0, m1, m2, m3);
+        reason = "";
+        return true;
+    }
+
+    /// <summary>S[u,o]: identity when the counts match, 1 for a mono program, otherwise
+    /// 1/count for the program channels with o mod q == u; else 0.</summary>
+    public static float SendWeight(int programChannels, int sendChannels, int u, int o)
+    {
+        if (u < 0 || u >= sendChannels || o < 0 || o >= programChannels) return 0f;
+        if (programChannels == sendChannels)
+            return u == o ? 1f : 0f;
+        if (programChannels == 1)
+            return 1f;
+        if (o % sendChannels != u) return 0f;
+        int count = 0;
+        // count is the number of program channels that share send u modulo q. For example, with
+        // p=6, q=4: send 0 gets channels 0 and 4, so each weighs 1/2, while send 2 gets only
+        // channel 2, so it weighs 1.
+        for (int channel = u; channel < programChannels; channel += sendChannels) count++;
+        return count > 0 ? 1f / count : 0f;
+    }
+
+    /// <summary>The ring matrix R[k,u]: send 0 → return 0, send 1 → return 1;
+    /// a single send feeds both returns.</summary>
+    public static float RingWeight(int sendChannels, int k, int u)
+    {
+        if (k is < 0 or > 1 || u < 0 || u >= sendChannels) return 0f;
+        // A single send feeds both returns at weight 1.
+        if (sendChannels < 2) return 1f;
+        return u == k ? 1f : 0f;
+    }
+
+    /// <summary>PCM fold coefficient for row j and song channel c.</summary>
+    public static float PcmRowWeight(BgmFollowPcmKind kind, int j, int c)
+        => kind switch
+        {
+            BgmFollowPcmKind.Mono => j == 0 && c == 0 ? 1f : 0f,
+            BgmFollowPcmKind.Downmix => j == 0 && (c == 0 || c == 1) ? 0.5f : 0f,
+            BgmFollowPcmKind.Stereo => j == c && (c == 0 || c == 1) ? 1f : 0f,
+            _ => 0f,
+        };
+
+    /// <summary>Folds the song's PCM into <paramref name="dst"/> as 16-bit samples: mono,
+    /// downmix to one channel, or stereo preserved.</summary>
+    public static void Fold(float[] source, int srcOffset, int frames, int songChannels,
+        BgmFollowPcmKind kind, Span<short> dst)
+    {
+        switch (kind)
+        {
+            case BgmFollowPcmKind.Mono:
+                // dst must hold frames samples for Mono and Downmix, and frames*2 for Stereo. The
+                // source stride is always songChannels.
+                for (int frame = 0; frame < frames; frame++)
+                    dst[frame] = ToInt16(NativeBgmProgramConverter.MainSample(
+                        source, srcOffset + frame * songChannels, 1, 1, 0));
+                return;
+            case BgmFollowPcmKind.Stereo:
+                for (int frame = 0; frame < frames; frame++)
+                {
+                    int off = srcOffset + frame * songChannels;
+                    dst[frame * 2] = ToInt16(NativeBgmProgramConverter.MainSample(source, off, 2, 2, 0));
+                    dst[frame * 2 + 1] = ToInt16(NativeBgmProgramConverter.MainSample(source, off, 2, 2, 1));
+                }
+                return;
+            case BgmFollowPcmKind.Downmix:
+                for (int frame = 0; frame < frames; frame++)
+                    dst[frame] = ToInt16(NativeBgmProgramConverter.MainSample(
+                        source, srcOffset + frame * songChannels, 2, 1, 0));
+                return;
+            default:
+                // None and any unknown kind throw, so callers must check IsValid before folding.
+                throw new ArgumentOutOfRangeException(nameof(kind));
+        }
+    }
+
+    public static short ToInt16(float v)
+    {
+        // NaN maps to silence. Values outside the range saturate after rounding, so 32767.6
+        // becomes 32767 and not a wrapped negative value.
+        if (float.IsNaN(v)) return 0;
+        float r = MathF.Round(v);
+        if (r > 32767f) return 32767;
+        if (r < -32768f) return -32768;
+        return (short)r;
+    }
+
+    /// <summary>Classify the song's matrix rows across the exact program map.</summary>
+    private static BgmFollowPcmKind Classify(ReadOnlySpan<float> rows, int s, int p)
+    {
+        bool perfect1 = false;
+        bool perfect2 = false;
+        bool split = false;
+        bool uniform = false;
+        bool bad = false;
+        for (int c = 0; c < p; c++)
+        {
+            float a = rows[c * 2];
+            float b = s >= 2 ? rows[c * 2 + 1] : 0f;
+            // Silent program channels do not affect the verdict. Any non-silent channel with a
+            // gain other than 1, or a 0.5/0.5 pair, marks the layout unsupported.
+            if (a == 0f && b == 0f) continue;
+            if (s == 1 && a == 1f) perfect1 = true;
+            else if (s == 2 && a == 0.5f && b == 0.5f) perfect2 = true;
+            else if (s == 2 && a == 1f && b == 0f) split = true;
+            else if (s == 2 && a == 0f && b == 1f) uniform = true;
+            else bad = true;
+        }
+        if (bad) return BgmFollowPcmKind.None;
+        if (s == 1) return perfect1 ? BgmFollowPcmKind.Mono : BgmFollowPcmKind.None;
+        // Downmix requires every non-silent channel to be an even 0.5/0.5 mix, with no pure L or R
+        // channel alongside.
+        if (perfect2 && !split && !uniform) return BgmFollowPcmKind.Downmix;
+        // Stereo requires at least one pure-L and at least one pure-R channel and no mixed
+        // channel. A layout that carries only L, or only R, is rejected.
+        if (!perfect2 && split && uniform) return BgmFollowPcmKind.Stereo;
+        return BgmFollowPcmKind.None;
+    }
+
+    private static int PcmChannelOf(BgmFollowPcmKind kind, ReadOnlySpan<float> rows, int c)
+    {
+        float l = rows[c * 2];
+        float r = rows[c * 2 + 1];
+        if (l == 0f && r == 0f) return -1;
+        // In a Downmix plan every carrying channel maps to column 0, even though both a and b are
+        // nonzero.
+        return kind == BgmFollowPcmKind.Stereo && r != 0f ? 1 : 0;
+    }
+}
+
+/// <summary>
+/// The sender-side publish conditions as ONE value: whether the receiver asked
+/// to accept a relayed BGM, whether THIS sender's transport could honour it, the
+/// fixed-priority reason when it cannot, and the content identity + provenance revision a
+/// positive state message carries. <c>SenderBlocker</c> is the whole-host verdict.
+/// </summary>
+internal readonly struct BgmFollowSenderConditions
+{
+    public BgmFollowSenderConditions(bool acceptFollow, bool nativeUdpSend,
+        BgmFollowReason pathBlock, byte[] soundId, uint rev)
+    {
+        AcceptFollow = acceptFollow;
+        NativeUdpSend = nativeUdpSend;
+        PathBlock = pathBlock;
+        SoundId = soundId;
+        Rev = rev;
+    }
+
+    /// <summary>
+    /// False when the Music Assist setting is off (<c>SettingOff</c>).
+    /// </summary>
+    public readonly bool AcceptFollow;
+    public readonly bool NativeUdpSend;
+
+    /// <summary>0 when the host model can publish broadcasts; else the fixed-priority reason.</summary>
+    public readonly BgmFollowReason PathBlock;
+
+    /// <summary>The identity the leading id byte encodes; a positive message carries exactly these bytes.</summary>
+    public readonly byte[] SoundId;
+
+    /// <summary>One sounding file's build ordinal; a positive message carries exactly this revision.</summary>
+    public readonly uint Rev;
+
+    /// <summary>
+    /// The whole-host wire block: <c>SettingOff</c> when the setting is off, else
+    /// <c>SenderUnavailable</c> when the host model cannot publish broadcasts, else
+    /// <see cref="PathBlock"/>.
+    /// </summary>
+    public BgmFollowReason SenderBlocker
+    {
+        get
+        {
+            // The order is fixed: the setting being off outranks transport unavailability, which
+            // outranks the path reason.
+            if (!AcceptFollow) return BgmFollowReason.SettingOff;
+            if (!NativeUdpSend) return BgmFollowReason.SenderUnavailable;
+            return PathBlock;
+        }
+    }
+}
+
+/// <summary>
+/// Release hysteresis for the release-worthy sender transport conditions: a reason only
+/// passes once the same reason has persisted for <see cref="HoldMs"/>; a change of reason
+/// restarts the window and <c>None</c> clears it.
+/// </summary>
+internal struct BgmFollowPathBlockHold
+{
+    public const long HoldMs = 1000;
+
+    private BgmFollowReason pending;
+    private long sinceMs;
+    private bool passed;
+
+    /// <summary>The reason still being held; <c>None</c> once it has passed the hold.</summary>
+    public readonly BgmFollowReason Pending => passed ? BgmFollowReason.None : pending;
+
+    /// <summary>
+    /// Returns the raw reason once the same reason has persisted HoldMs; restarts the window
+    /// when the reason changes. <c>None</c> clears the window.
+    /// </summary>
+    public BgmFollowReason Filter(BgmFollowReason raw, long nowMs)
+    {
+        if (raw == BgmFollowReason.None)
+        {
+            // Clearing both fields means a later non-None reason always starts a fresh window.
+            pending = BgmFollowReason.None;
+            passed = false;
+            return BgmFollowReason.None;
+        }
+        // The window restarts only when the reason changes. Repeating the same reason keeps the
+        // original start time, so it passes after HoldMs in total.
+        if (raw != pending)
+        {
+            pending = raw;
+            sinceMs = nowMs;
+        }
+        // For example, with a start at 5000 the reason is withheld at 5999 and passed at 6000 and
+        // at every later poll while it persists.
+        passed = nowMs - sinceMs >= HoldMs;
+        return passed ? raw : BgmFollowReason.None;
+    }
+}
+
+/// <summary>
+/// The host verdict the pure decider produces for one request. <see cref="Disposition"/>
+/// is what the caller acts on (start, continue, stop, or just send the reply); <see cref="Reply"/>
+/// is always set, and it is what a duplicate is answered with, byte-for-byte, so a lost
+/// reply is answerable without re-deciding.
+/// </summary>
+internal readonly struct BgmFollowRequestOutcome
+{
+    public BgmFollowRequestOutcome(BgmFollowRequestDisposition disposition, BgmFollowReplyMessage reply)
+    {
+        Disposition = disposition;
+        Reply = reply;
+    }
+
+    public readonly BgmFollowRequestDisposition Disposition;
+    public readonly BgmFollowReplyMessage Reply;
+}
+
+/// <summary>
+/// One receiver's negotiation state with the sender — how the host remembers that a
+/// peer has been told the room is following, and what that promise is still good for.
+/// </summary>
+internal sealed class BgmFollowGrant<TPeer> where TPeer : class
+{
+    public readonly string Key;
+    public readonly TPeer Peer;
+    public readonly long FirstAt;
+    public BgmFollowGrantState State;
+    public long ExpiresAt;
+    public byte[]? SoundId;
+    public uint SongTag;
+    public long VoiceOnlySince;
+    public bool HasRequestId;
+    public uint LastRequestId;
+    public long LastRequestAt;
+    public byte LastKind;
+    public uint LastRev;
+    public BgmFollowReason LastReason;
+    public long LastReasonAt;
+    public byte LastUnableReason;
+    public BgmFollowReplyMessage? LastReply;
+    public long LastReplyAt;
+    public byte[]? ReadyBuilds;
+    public long ReadyAt;
+    public long Received, Starts, Continues, Stops, Unables, Grants, Extensions, Declines,
+        Expirations, Revocations, Duplicates, Stale, ReadyUpdates, ReadyMalformed;
+    public string Name = "";
+
+    /// <summary>
+    /// FirstAt is fixed at creation. Every other field starts at its default until a request
+    /// updates it.
+    /// </summary>
+    public BgmFollowGrant(string key, TPeer peer, long now)
+    {
+        Key = key;
+        Peer = peer;
+        FirstAt = now;
+    }
+}
+
+/// <summary>
+/// What one receiver is owed, as the table reports it — a copy for diagnostics.
+/// </summary>
+internal sealed class BgmFollowGrantInfo
+{
+    public object? Peer;
+    public string Key = "";
+    public string Name = "";
+    public BgmFollowGrantState State;
+
+    public long RemainingMs;
+
+    /// <summary>-1 when voice-only is not continuously held.</summary>
+    public long VoiceOnlyForMs;
+
+    public BgmFollowReason LastReason;
+
+    /// <summary>-1 when never, or none on record.</summary>
+    public long LastReasonAgoMs = -1;
+
+    public bool HasRequest;
+    public uint LastRequestId;
+    public long LastRequestAgoMs = -1;
+    public byte LastKind;
+    public uint LastRev;
+    public byte LastUnableReason;
+    public byte LastReplyResult;
+    public byte LastReplyReason;
+    public byte[]? SoundId;
+
+    /// <summary>Receiver-built ids from the ready report; null = unknown or stale.</summary>
+    public byte[]? ReadyBuilds;
+
+    public long ReadyAgoMs = -1;
+    public long Received, Starts, Continues, Stops, Unables, Grants, Extensions, Declines,
+        Expirations, Revocations, Duplicates, Stale, ReadyUpdates, ReadyMalformed;
+}

@@ -1,0 +1,185 @@
+using System;
+using System.Numerics;
+using System.Threading;
+using Microsoft.Graphics.Canvas;
+using Microsoft.UI.Composition;
+using Microsoft.UI.Xaml.Controls;
+
+namespace PribeZa {
+
+    /// <summary>
+    /// TPeer is limited to reference types, so peers are passed by reference and a peer argument
+    /// can be null.
+    /// </summary>
+    internal interface IBgmFollowPeerProbe<TPeer> where TPeer : class {
+        bool IsPresent(TPeer peer);
+        bool SupportsFollow(TPeer peer);
+        void PublishLease(TPeer peer, long untilTick, uint songTag, byte[] readyBuilds);
+    }
+
+    internal interface IBgmFollowSegmentTarget {
+        /// <summary>
+        /// Offsets, capacities and counts here are in frames. Interleaved data holds one short per
+        /// channel for each frame, so 480 stereo frames take 960 shorts. Every call reports its
+        /// result through the int it returns.
+        /// </summary>
+        int CreateStreaming(int channels, int sampleRate, long capacityFrames, out uint id);
+        int Write(uint id, long frameOffset, ReadOnlySpan<short> interleaved, int frames);
+        int Publish(uint id, long frames);
+        int Commit(uint id, long totalFrames);
+        int Release(uint id);
+    }
+
+    internal interface IBgmFollowTapSource {
+        int Select(int peerIndex);
+        int Read(Span<float> dest);
+    }
+
+    internal interface IBgmWorkerWrap {
+        bool TryWrap();
+    }
+
+    public interface ICaptureSink {
+        AudioMixer SendMixer { get; }
+        /// <summary>
+        /// Capture counters are ushort, so they can only hold 0 to 65535.
+        /// </summary>
+        ushort NextCaptureCounter();
+        ushort CurrentCaptureCounter { get; }
+        void AdoptCaptureCounter(ushort counter);
+        void DispatchCaptured(AudioPacket packet);
+    }
+
+    public interface ILinkWitnessSource {
+        bool TryGetWitness(string reporter, string target, out int silentMs, out long receivedAtTick);
+    }
+
+    public interface IMonitorNativeReturnHost {
+        bool IsCancelled { get; }
+        /// <summary>
+        /// Each check that returns false gives its cause in reason, which the caller can show or
+        /// log.
+        /// </summary>
+        bool IsSafeMoment(out string reason);
+        bool CanTryNative(out string reason);
+        MonitorNativeReturnAttempt TryReturn(out string error);
+        void OnWaiting(MonitorNativeReturnProgress progress);
+        /// <summary>
+        /// Waiting and elapsed time come from the host, so a host can supply its own clock and its
+        /// own way of waiting.
+        /// </summary>
+        void Sleep(int ms);
+        long ElapsedMs { get; }
+    }
+
+    public interface IMonitorRecoveryHost {
+        bool IsCancelled { get; }
+        bool CanTryNative(out string reason);
+        bool TryNative(out string error);
+        bool TryManaged(out string error);
+        void OnRetrying(MonitorRecoveryProgress progress);
+        void Sleep(int ms);
+        long ElapsedMs { get; }
+    }
+
+    public interface INetFlowPipe : IDisposable {
+        Visual Visual { get; }
+        bool Active { get; }
+        /// <summary>
+        /// latest is passed by readonly reference, so the struct is not copied. recent is a span
+        /// and can be empty.
+        /// </summary>
+        void Update(in NetFlowPipe.Second latest, ReadOnlySpan<NetFlowPipe.Second> recent, bool outage, bool calmWhenHealthy);
+    }
+
+    internal interface IPcmTempCipher : IDisposable {
+        IPcmTempXor Open();
+    }
+
+    internal interface IPcmTempXor : IDisposable {
+        void Xor(long pos, Span<byte> data);
+    }
+
+    internal interface IPerWindowPin {
+        string PinToolTip(bool pinned);
+    }
+
+    internal interface IRtmpKeyProtector {
+        /// <summary>
+        /// Unprotect must return exactly the bytes that were given to Protect. Bytes stored through
+        /// Protect can only be read back through this pair.
+        /// </summary>
+        byte[] Protect(byte[] plain);
+        byte[] Unprotect(byte[] protectedBytes);
+    }
+
+    internal interface ISharedAudioKeyProtector {
+        byte[] Protect(byte[] plain);
+        byte[] Unprotect(byte[] protectedBytes);
+    }
+
+    public interface ISongTransferAudioSource {
+        bool ReceiveTimeAtSocket { get; }
+        void ReadTx(out SongTransferTxSample tx);
+        int ReadPeerVoice(Span<SongTransferPeerVoice> dst, out long nowMs);
+        bool ReadLocalReception(out SongTransferReception rx);
+    }
+
+    public interface ISongTransferLink {
+        SongTransferSendResult TrySend(SongTransferPeer peer, ReadOnlySpan<byte> datagram);
+    }
+
+    public interface ISongTransferPart : IDisposable {
+        bool Resumed { get; }
+        bool TryWrite(long plainOffset, Span<byte> data);
+        SongTransferVerifyResult FinishAndVerify(CancellationToken ct);
+    }
+
+    public interface ISongTransferPartStore {
+        SongTransferBeginStatus BeginPart(in SongTransferPartInfo info, out ISongTransferPart part, out string detail);
+        bool CanResume(in SongTransferPartInfo info);
+        void Discard(in SongId256 audioId);
+    }
+
+    internal interface ITitleBarPinProvider {
+        Button CreateTitleBarPin(double barHeight);
+    }
+
+    internal interface IVmcSink {
+        void OnBone(int bone, Vector3 position, Quaternion rotation);
+        void OnBlend(ReadOnlySpan<byte> name, float value);
+        void OnBlendApply();
+        void OnOk(int loaded);
+    }
+
+    internal interface IWorldBrowserFrames {
+        void Refresh(CanvasDevice device, WorldSceneModel model, int outputWidth, long nowMs);
+        /// <summary>
+        /// This follows the Try pattern. When it returns false, bitmap holds no usable frame.
+        /// </summary>
+        bool TryGetFrame(CanvasDevice device, WorldBrowserItemState item, out CanvasBitmap bitmap);
+    }
+
+    internal interface IWorldLocomotionEnvironment {
+        double GroundLift(double x, double z);
+        WorldLocomotionSweep Sweep(WorldPoint from, WorldPoint to, double radius, double stepUp);
+        WorldRect ClampAvatar(WorldRect rect);
+    }
+
+    internal interface IWorldStackedObject {
+        int ZOrder { get; set; }
+        bool IsVisible { get; }
+        bool IsLocked { get; set; }
+        string GroupId { get; set; }
+        double Rotation { get; set; }
+        WorldFlip Flip { get; set; }
+    }
+
+    internal interface IYouTubeNameStyle {
+        YouTubeChatLayout Layout { get; set; }
+        bool ShowIcons { get; set; }
+        bool ShowNames { get; set; }
+        int NameScale { get; set; }
+        WorldColor NameColor { get; set; }
+    }
+}

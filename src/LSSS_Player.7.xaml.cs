@@ -1,0 +1,7 @@
+using Microsoft.UI.Xaml;
+
+namespace PribeZa;
+
+public sealed partial class LSSS_Player : Window
+{
+}

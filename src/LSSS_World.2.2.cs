@@ -1,0 +1,64 @@
+using System.Buffers;
+using System.Buffers.Binary;
+using System.Diagnostics.CodeAnalysis;
+using System.IO.Compression;
+using NAudio.Wave;
+using Vortice.Mathematics;
+using WinRT.Interop;
+using MessagePack;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Encodings.Web;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Threading.Channels;
+using System.Xml.Serialization;
+using PribeZa.Interop;
+
+using Microsoft.UI.Xaml.Controls;
+
+namespace PribeZa
+{
+	sealed partial class LSSS_World
+	{
+		bool displaySizeReloadRunning;
+		int reportedClipboardReadFailures;
+
+		Task ReloadDisplayResolutionWallsAsync()
+		{
+			// Only one reload runs at a time; a request during a run is dropped, not queued.
+			if (displaySizeReloadRunning) return Task.CompletedTask;
+			// Only image-type loading walls are reloaded, and walls sharing an asset key load it
+			// once.
+			var keys = System.Linq.Enumerable.Where(scene.Items.SelectMany(WorldItemEntries), item => item.item is WorldLoadingWallItemState { Content.Type: WorldLoadingWallContentType.Image })
+				.Select(item => assets.Key(item.content.AddressHash)).Distinct().ToArray();
+			return ReloadDisplayResolutionWallsAsync(keys);
+		}
+
+		async Task ReloadDisplayResolutionWallsAsync(string[] keys)
+		{
+			displaySizeReloadRunning = true;
+			try
+			{
+				foreach (var key in keys)
+				{
+					// Closing the window stops the loop between keys; the finally block still
+					// clears the running flag.
+					if (closed) return;
+					await assets.ReloadAtDisplaySizeAsync(key, lifetime.Token);
+				}
+				SceneCanvas?.Invalidate();
+			}
+			catch (OperationCanceledException) { }
+			catch (Exception ex)
+			{
+				// Only the first failure is recorded, so repeated reloads do not flood the log.
+				if (reportedReloadFailures++ == 0) RecordWorldException("表示の大きさに合わせた読み直し", ex);
+			}
+			finally { displaySizeReloadRunning = false; }
+		}
+	}
+}
