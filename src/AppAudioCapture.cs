@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using PribeZa.NativeBridge;
-using PribeZa.Settings;
 using static PribeZa.NativeBridge.NativeAudioCoreInterop;
 
 namespace PribeZa;

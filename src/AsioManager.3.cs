@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Diagnostics;
 using NAudio.Wave;
-using PribeZa.AppSettings;
 using PribeZa.NativeBridge;
 
 namespace PribeZa

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using PribeZa.Diagnostics;
-using PribeZa.Transfer;
 
 namespace PribeZa;
 

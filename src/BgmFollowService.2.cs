@@ -1,9 +1,7 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Windows.Input;
-using PribeZa.Networking;
 using PribeZa.NativeBridge;
-using PribeZa.ViewModels;
 
 namespace PribeZa;
 

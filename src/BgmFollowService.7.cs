@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using PribeZa;
-using PribeZa.LocalAudio;
 using PribeZa.NativeBridge;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;

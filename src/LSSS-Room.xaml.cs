@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using PribeZa.Mcp;
-using PribeZa.Net;
-using PribeZa.Session;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

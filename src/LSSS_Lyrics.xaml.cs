@@ -1,8 +1,4 @@
 using System;
-using PribeZa.App.ViewModels;
-using PribeZa.Core;
-using PribeZa.Infrastructure;
-using PribeZa.Infrastructure.WorldMv;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;

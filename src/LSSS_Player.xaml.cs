@@ -1,5 +1,4 @@
 using DuettoCore;
-using PribeZa.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;

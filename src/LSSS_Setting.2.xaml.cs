@@ -1,6 +1,4 @@
-using PribeZa.Infrastructure.UI;
 using PribeZa.NativeBridge;
-using PribeZa.UI.Pages;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.Text;
 using Microsoft.Graphics.Canvas.UI.Xaml;

@@ -1,4 +1,3 @@
-using PribeZa.SleepWake;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;

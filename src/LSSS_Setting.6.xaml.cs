@@ -10,20 +10,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using WinRT.Interop;
-using PribeZa.Api;
-using PribeZa.Plc;
-using PribeZa.Video;
-using PribeZa.Util.Logging;
-using PribeZa.Util.Json;
 using PribeZa.Mcp;
-using PribeZa.Structs;
-using PribeZa.Util.Streaming.Broadcast;
-using PribeZa.Util.Wslay;
-using PribeZa.ViewModels;
-using PribeZa.Models;
-using PribeZa.Strage;
-using PribeZa.Util.Spirit;
-using PribeZa.Useful;
 
 namespace PribeZa
 {

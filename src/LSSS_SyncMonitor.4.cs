@@ -2,7 +2,6 @@ global using NAudio.Wave;
 using System;
 using M5StickROOM;
 using System.Security.Cryptography;
-using PribeZa.Protocol;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices.WindowsRuntime;

@@ -16,7 +16,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
 using System.Xml.Serialization;
-using PribeZa.Interop;
 
 using Microsoft.UI.Xaml.Controls;
 

@@ -1,5 +1,4 @@
 using PribeZa;
-using PribeZa.Native;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.Brushes;
 using Microsoft.Graphics.Canvas.Geometry;

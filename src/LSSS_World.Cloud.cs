@@ -12,8 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using System.Text.Json;
-using PribeZa.Qdts;
-using PribeZa.SfxPad;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;

@@ -1,4 +1,3 @@
-using PribeZa.Net;
 using PribeZa.NativeBridge;
 
 namespace PribeZa;

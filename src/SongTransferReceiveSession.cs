@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
-using PribeZa.Audio;
 
 namespace PribeZa;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using PribeZa.CanvasArt;
 using Microsoft.Graphics.Canvas;
 using Windows.Foundation;
 using Windows.UI;

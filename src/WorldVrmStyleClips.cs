@@ -1,5 +1,4 @@
 using System.Numerics;
-using PribeZa.GameEngine.Math;
 
 namespace PribeZa;
 

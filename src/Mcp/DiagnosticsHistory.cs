@@ -1,8 +1,5 @@
 using System.Text.Json.Serialization;
 using System.Threading;
-using PribeZa.AudioEngine;
-using PribeZa.AudioEngine.Asio;
-using PribeZa.Net;
 
 namespace PribeZa.Mcp;
 

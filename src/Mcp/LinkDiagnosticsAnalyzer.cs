@@ -1,5 +1,3 @@
-using PribeZa.Audio;
-using PribeZa.Services.Diag;
 
 namespace PribeZa.Mcp;
 

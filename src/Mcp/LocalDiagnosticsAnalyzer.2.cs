@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
-using PribeZa.Services;
 using Microsoft.UI.Xaml;
 using PribeZa.Mcp;
 

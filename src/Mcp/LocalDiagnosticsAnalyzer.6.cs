@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using PribeZa.Networking;
-using PribeZa.ViewModels;
 
 namespace PribeZa.Mcp;
 

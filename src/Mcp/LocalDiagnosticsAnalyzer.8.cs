@@ -1,4 +1,3 @@
-using PribeZa.Audio;
 using PribeZa.VstBridge;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,5 @@
-using PribeZa.Models;
 using PribeZa.NativeBridge;
-using PribeZa.Network;
-using PribeZa.Network.LinkOutage;
 using PribeZa.PluginHost;
-using PribeZa.Services;
 using PribeZa.VstBridge;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using PribeZa.LSSS_Rooms;
 using PribeZa.NativeBridge;
 using MessagePack;
 using Microsoft.UI.Xaml.Controls;

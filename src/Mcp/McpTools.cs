@@ -15,9 +15,6 @@ using Windows.Foundation;
 using System.Security.Cryptography;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
-using PribeZa.AudioProcessing;
-using PribeZa.Diagnostics;
-using PribeZa.Net;
 using PribeZa.NativeBridge;
 
 namespace PribeZa.Mcp;

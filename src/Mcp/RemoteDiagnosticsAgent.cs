@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using PribeZa.Logs;
 
 /*
  * 멤버 로컬 진단 원격 조회 [역할: MCP/원격진단 계층]

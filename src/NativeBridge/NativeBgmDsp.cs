@@ -1,4 +1,3 @@
-using PribeZa.Audio;
 
 namespace PribeZa.NativeBridge;
 

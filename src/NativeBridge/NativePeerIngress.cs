@@ -1,4 +1,3 @@
-using PribeZa.Services;
 
 namespace PribeZa.NativeBridge;
 
