@@ -89,6 +89,32 @@ internal static class NativeBgmDsp
         public double BufferedSourceFrames
             => NativeAudioCoreInterop.ss_bgm_speed_pitch_buffered_source_frames(h);
 
+        public bool IsBypass => NativeAudioCoreInterop.ss_bgm_speed_pitch_is_bypass(h) != 0;
+
+        /// <summary>
+        /// Reads processed floats; when the core asks for input, up to one scratch buffer of source
+        /// is pulled and pushed. Returns short when the source ends.
+        /// </summary>
+        public unsafe int Read(NAudio.Wave.ISampleProvider source, float[] buffer, int offset, int count)
+        {
+            int done = 0;
+            while (done < count)
+            {
+                int produced, need;
+                fixed (float* d = &buffer[offset])
+                    NativeAudioCoreInterop.ss_bgm_speed_pitch_read(h, d + done, count - done, out produced, out need);
+                done += produced;
+                if (done >= count) break;
+                int want = Math.Clamp(need > 0 ? need : pull.Length, channels, pull.Length);
+                want -= want % channels;
+                int got = source.Read(pull, 0, want);
+                if (got <= 0) break;
+                fixed (float* p = pull)
+                    NativeAudioCoreInterop.ss_bgm_speed_pitch_push_input(h, p, got);
+            }
+            return done;
+        }
+
         public void Dispose() => h.Dispose();
     }
 
