@@ -61,16 +61,7 @@ public enum AudioHelpSymptom
     BroadcastSilent = 3,
 }
 
-/// <summary>
-/// Monitor and Broadcast have the same numbers as in AudioRoleId, but Others (2) has no counterpart
-/// there. Casting it across gives an unnamed role.
-/// </summary>
-public enum AudioOutputTarget
-{
-    Monitor = 0,
-    Broadcast = 1,
-    Others = 2,
-}
+// AudioOutputTarget (Monitor 0, Broadcast 1, Others 2) is declared in AudioOutputRoute.cs.
 
 /// <summary>
 /// The values are 1 and then 120 to 135, with 129 and 130 not named. There is no member for 0, so a

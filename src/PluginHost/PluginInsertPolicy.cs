@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 using PribeZa.NativeBridge;
-using SyncueSong;
+
 
 namespace PribeZa.PluginHost;
 

@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Runtime.InteropServices;
 using PribeZa.NativeBridge;
-using SyncueSong;
+
 
 namespace PribeZa.PluginHost;
 

@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using MessagePack;
 
-using Logger = SyncueSong.Debug.AppLog;
+using Logger = PribeZa.AppLog;
 using static PribeZa.VstBridge.VstBridgeProtocol;
 
 namespace PribeZa.VstBridge;

@@ -1,4 +1,3 @@
-using Duetto.Core.Audio;
 using PribeZa.VoiceChanger;
 using System.Diagnostics;
 
