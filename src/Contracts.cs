@@ -35,51 +35,8 @@ namespace PribeZa {
         int Read(Span<float> dest);
     }
 
-    internal interface IBgmWorkerWrap {
-        bool TryWrap();
-    }
-
-    public interface ICaptureSink {
-        AudioMixer SendMixer { get; }
-        /// <summary>
-        /// Capture counters are ushort, so they can only hold 0 to 65535.
-        /// </summary>
-        ushort NextCaptureCounter();
-        ushort CurrentCaptureCounter { get; }
-        void AdoptCaptureCounter(ushort counter);
-        void DispatchCaptured(AudioPacket packet);
-    }
-
     public interface ILinkWitnessSource {
         bool TryGetWitness(string reporter, string target, out int silentMs, out long receivedAtTick);
-    }
-
-    public interface IMonitorNativeReturnHost {
-        bool IsCancelled { get; }
-        /// <summary>
-        /// Each check that returns false gives its cause in reason, which the caller can show or
-        /// log.
-        /// </summary>
-        bool IsSafeMoment(out string reason);
-        bool CanTryNative(out string reason);
-        MonitorNativeReturnAttempt TryReturn(out string error);
-        void OnWaiting(MonitorNativeReturnProgress progress);
-        /// <summary>
-        /// Waiting and elapsed time come from the host, so a host can supply its own clock and its
-        /// own way of waiting.
-        /// </summary>
-        void Sleep(int ms);
-        long ElapsedMs { get; }
-    }
-
-    public interface IMonitorRecoveryHost {
-        bool IsCancelled { get; }
-        bool CanTryNative(out string reason);
-        bool TryNative(out string error);
-        bool TryManaged(out string error);
-        void OnRetrying(MonitorRecoveryProgress progress);
-        void Sleep(int ms);
-        long ElapsedMs { get; }
     }
 
     public interface INetFlowPipe : IDisposable {
@@ -90,14 +47,6 @@ namespace PribeZa {
         /// and can be empty.
         /// </summary>
         void Update(in NetFlowPipe.Second latest, ReadOnlySpan<NetFlowPipe.Second> recent, bool outage, bool calmWhenHealthy);
-    }
-
-    internal interface IPcmTempCipher : IDisposable {
-        IPcmTempXor Open();
-    }
-
-    internal interface IPcmTempXor : IDisposable {
-        void Xor(long pos, Span<byte> data);
     }
 
     internal interface IPerWindowPin {
