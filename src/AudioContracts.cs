@@ -6,17 +6,6 @@ internal interface IBgmWorkerWrap {
     bool TryWrap();
 }
 
-public interface ICaptureSink {
-    AudioMixer SendMixer { get; }
-    /// <summary>
-    /// Capture counters are ushort, so they can only hold 0 to 65535.
-    /// </summary>
-    ushort NextCaptureCounter();
-    ushort CurrentCaptureCounter { get; }
-    void AdoptCaptureCounter(ushort counter);
-    void DispatchCaptured(AudioPacket packet);
-}
-
 public interface IMonitorNativeReturnHost {
     bool IsCancelled { get; }
     /// <summary>
