@@ -602,7 +602,7 @@ internal static class Telemetry
         s.uiSetting.interfaceDetailLevel.ToString(System.Globalization.CultureInfo.InvariantCulture),
         s.uiSetting.appTheme ?? "",
         AudioEngine.BroadcastBackendKindOf(s.broadcastAudioSetting.backend) == AudioBackendKind.Rtmp
-            ? RtmpDestinationPolicy.NormalizeService(s.broadcastAudioSetting.rtmp?.service) : "",
+            ? RtmpDestinationPolicy.NormalizeService(s.broadcastAudioSetting.Rtmp?.service) : "",
         BufferAutoPolicy.ClampExtraMs(s.sessionSetting.bufferAutoExtraMs).ToString(System.Globalization.CultureInfo.InvariantCulture),
         s.asioSetting.asioDeviceName ?? "",
         s.monitorAudioSetting.wasapi.captureDeviceId ?? "",
