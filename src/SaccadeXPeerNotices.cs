@@ -160,7 +160,7 @@ public const int ReturnWindowMs = 600_000;
  long arriveAt = 0;
  if (lastArrival is { } a && now - a.At <= ReturnedShowMs)
  {
- arrive = new PeerNoticeState(PeerNoticeKind.PeerRejoined,
+ arrive = new PeerNoticeState(PeerNoticeKind.Returned,
  a.Name + " さんが戻ってきました",
  "約 " + LinkOutagePolicy.Seconds(a.AwayMs) + " 秒いませんでした。",
  PeerNoticeTone.Success,
@@ -179,7 +179,7 @@ public const int ReturnWindowMs = 600_000;
  string hint = e.Verdict == LinkOutageVerdict.PeerUnknown
  ? "その後も、もう一方の音が入っているかを見ていきます。"
  : LinkOutageText.DescribePeerTip(e.Peer, e.Verdict, e.LostWitnesses, true) + "。";
- arrive = new PeerNoticeState(PeerNoticeKind.PeerReturned,
+ arrive = new PeerNoticeState(PeerNoticeKind.Recovered,
  e.Peer + " さんの音が戻りました",
  "約 " + LinkOutagePolicy.Seconds(e.DurationMs) + " 秒届いていませんでした。" + hint,
  PeerNoticeTone.Success,
@@ -226,10 +226,10 @@ public const int ReturnWindowMs = 600_000;
  && o.Verdict is LinkOutageVerdict.PeerLine or LinkOutageVerdict.PeerSide;
  if (oldenough)
  detail += "長く続くときは、" + o.Name + " さんに回線 (LAN ケーブル・ルーター) を確かめてもらってください。";
- return new PeerNoticeState(PeerNoticeKind.PeerOutage,
+ return new PeerNoticeState(PeerNoticeKind.Outage,
  o.Name + " さんの" + what + "が届いていません (" + sec + " 秒)",
  detail,
- PeerNoticeTone.Attention,
+ PeerNoticeTone.Warning,
  "o:" + o.Name + ":" + o.SinceTick);
 }
 
@@ -239,16 +239,16 @@ public const int ReturnWindowMs = 600_000;
  if (d.SilentMs >= LeftSilentMs)
  {
  return new PeerNoticeState(
- PeerNoticeKind.PeerLeftAndSilent,
+ PeerNoticeKind.LeftAfterSilence,
  d.Name + " さんが部屋から外れました",
  LinkOutagePolicy.Seconds(d.SilentMs) + " 秒届かないまま、"
  + "部屋から外れました。" + d.Name + " さんの回線か PC で止まっていたようです。"
  + "戻ってくれば、また自動で聞こえます。",
- PeerNoticeTone.Attention,
+ PeerNoticeTone.Warning,
  "l:" + d.Serial);
 }
 return new PeerNoticeState(
- PeerNoticeKind.PeerLeft,
+ PeerNoticeKind.Left,
  d.Name + " さんが部屋から抜けました",
  "アプリを閉じたか、退室したようです。戻ってくれば、また自動で聞こえます。",
  PeerNoticeTone.Informational,
