@@ -1,6 +1,976 @@
+using System;
+using System.Buffers;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
 namespace PribeZa;
-public partial class RabbitHoleClient
+
+/// <summary>
+/// The session between members: one UDP socket that talks to the lobby (join / leave / member
+/// list / keepalive / diagnostics relay) and straight to every member's published address.
+///
+/// Every datagram starts with one channel byte: <see cref="ChannelServer"/> is UTF-8 text to and
+/// from the lobby (fields split by tab, records by newline), <see cref="ChannelPlayer"/> carries
+/// the program's own member packets ('a' audio, 'v', 'w', 'm' ...) unchanged, and
+/// <see cref="ChannelEcho"/> is the echo ping between members.
+/// </summary>
+public sealed partial class RabbitHoleClient
 {
-    public RabbitHoleClient(string a, int p, int l, string v6, bool f) { }
-    public struct PacketSource { }
+    public const byte ChannelServer = 0x01;
+    public const byte ChannelPlayer = 0x02;
+    public const byte ChannelEcho = 0x03;
+
+    /// <summary>Keepalive period toward the lobby, and the join retry period.</summary>
+    public const int KeepAliveMs = 1000;
+
+    /// <summary>With no word from the lobby for this long inside a room, the session is lost.</summary>
+    public const int ServerSilenceDisconnectMs = 10000;
+
+    /// <summary>Datagrams waiting to be sent or dispatched beyond this are dropped (and counted).</summary>
+    public const int MaxQueueDepth = 1024;
+
+    private const int MaxDatagram = 65507;
+
+    /// <summary>Source of a received datagram in the words ConnectionInfo compares with.</summary>
+    public readonly struct PacketSource
+    {
+        public readonly bool IsV4;
+        public readonly uint V4;
+        public readonly ulong V6Hi;
+        public readonly ulong V6Lo;
+        public readonly int Port;
+
+        public PacketSource(bool isV4, uint v4, ulong v6Hi, ulong v6Lo, int port)
+        {
+            IsV4 = isV4;
+            V4 = v4;
+            V6Hi = v6Hi;
+            V6Lo = v6Lo;
+            Port = port;
+        }
+
+        public static PacketSource From(IPEndPoint ep)
+        {
+            if (TryGetIPv4AddressValue(ep.Address, out uint v4))
+                return new PacketSource(true, v4, 0, 0, ep.Port);
+            TryGetIPv6Words(ep.Address, out ulong hi, out ulong lo);
+            return new PacketSource(false, 0, hi, lo, ep.Port);
+        }
+    }
+
+    private readonly string lobbyAddress;
+    private readonly int lobbyPort;
+    private readonly string lobbyAddressV6;
+    private readonly Socket socket;
+    private readonly IPEndPoint lobbyEndPoint;
+    private readonly object gate = new();
+    private readonly List<ConnectionInfo> connections = new();
+    private ConnectionInfo[] snapshot = Array.Empty<ConnectionInfo>();
+    private readonly BlockingCollection<SendItem> sendQueue = new(new ConcurrentQueue<SendItem>());
+    private readonly BlockingCollection<(ConnectionInfo Conn, byte[] Data, int Length)> recvQueue = new(new ConcurrentQueue<(ConnectionInfo, byte[], int)>());
+    private readonly ManualResetEventSlim leaveConfirmed = new(true);
+    private readonly CancellationTokenSource stop = new();
+    private Task listenTask;
+    private Timer timer;
+    private string roomName = "";
+    private string userName = "";
+    private bool joining;
+    private bool connected;
+    private long lastServerTick;
+    private long lastAudioTxTick;
+
+    private int sendDropCount;
+    private long lastSendDropUnixMs;
+    private int recvDropCount;
+    private long lastRecvDropUnixMs;
+    private int recvUnknownPeerDropCount;
+    private long lastRecvUnknownPeerDropUnixMs;
+    private int recvServerBinaryDropCount;
+    private long lastRecvServerBinaryDropUnixMs;
+    private int lastAllSendTargetCount;
+    private long lastAllSendElapsedUs;
+
+    private readonly struct SendItem
+    {
+        public readonly ConnectionInfo Target;
+        public readonly byte[] Data;
+        public readonly int Length;
+        public readonly Action<byte[]> Return;
+
+        public SendItem(ConnectionInfo target, byte[] data, int length, Action<byte[]> ret)
+        {
+            Target = target;
+            Data = data;
+            Length = length;
+            Return = ret;
+        }
+    }
+
+    public RabbitHoleClient(string lobbyAddress, int port, int localPort, string lobbyAddressV6, bool forceIPv4)
+    {
+        this.lobbyAddress = lobbyAddress ?? "";
+        lobbyPort = port;
+        this.lobbyAddressV6 = lobbyAddressV6 ?? "";
+        ForceIPv4Setting = forceIPv4;
+        if (!forceIPv4 && Socket.OSSupportsIPv6)
+        {
+            socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp) { DualMode = true };
+            socket.Bind(new IPEndPoint(IPAddress.IPv6Any, localPort));
+        }
+        else
+        {
+            socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            socket.Bind(new IPEndPoint(IPAddress.Any, localPort));
+        }
+        IsDualModeSocket = socket.AddressFamily == AddressFamily.InterNetworkV6;
+        ConnectionInfo.SendViaDualModeSocket = IsDualModeSocket;
+        BoundLocalPort = ((IPEndPoint)socket.LocalEndPoint).Port;
+        LocalIPv4Address = DetectLocalIPv4();
+        HasLocalIPv6 = !forceIPv4 && DetectHasIPv6();
+        lobbyEndPoint = ResolveLobby();
+        new Thread(SendLoop) { IsBackground = true, Name = "RabbitHole.Send" }.Start();
+        new Thread(DispatchLoop) { IsBackground = true, Name = "RabbitHole.Dispatch" }.Start();
+    }
+
+    // ---- settings and state read by the callers ----
+
+    public bool ForceIPv4Setting { get; }
+    public bool IsDualModeSocket { get; }
+    public int BoundLocalPort { get; }
+    public string LocalIPv4Address { get; }
+    public bool HasLocalIPv6 { get; }
+    public string CurrentRoomNameForTransfer => Volatile.Read(ref roomName);
+    public bool IsConnected => Volatile.Read(ref connected);
+
+    /// <summary>Audio went out within the last second.</summary>
+    public bool IsAudioTxActive => Environment.TickCount64 - Volatile.Read(ref lastAudioTxTick) < 1000;
+
+    /// <summary>Received audio is dispatched here in managed code: there is no native receiver.</summary>
+    public bool IsNativeRecvActive => false;
+
+    public LinkOutageMonitor LinkOutage { get; } = new();
+    public ILinkWitnessSource LinkWitnesses { get; set; }
+
+    public Action OnConnected;
+    public Action OnDisconnected;
+    public Action OnMembersUpdate;
+    public Action OnNativePeerIndexChanged;
+    public Action<ConnectionInfo> OnReceivePlayerJoin;
+    public Action<ConnectionInfo> OnReceivePlayerLeave;
+    public Action<ConnectionInfo, ReadOnlyMemory<byte>> OnReceivePlayerBinary;
+    public event Action<DiagnosticsRelayMessage> OnReceiveDiagnosticsRelay;
+
+    public int SendQueueDepth => sendQueue.Count;
+    public int RecvQueueDepth => recvQueue.Count;
+    public int SendDropCount => Volatile.Read(ref sendDropCount);
+    public int RecvDropCount => Volatile.Read(ref recvDropCount);
+    public int RecvUnknownPeerDropCount => Volatile.Read(ref recvUnknownPeerDropCount);
+    public int RecvServerBinaryDropCount => Volatile.Read(ref recvServerBinaryDropCount);
+    public long? LastSendDropAgeMs => AgeMs(ref lastSendDropUnixMs);
+    public long? LastRecvDropAgeMs => AgeMs(ref lastRecvDropUnixMs);
+    public long? LastRecvUnknownPeerDropAgeMs => AgeMs(ref lastRecvUnknownPeerDropUnixMs);
+    public long? LastRecvServerBinaryDropAgeMs => AgeMs(ref lastRecvServerBinaryDropUnixMs);
+
+    /// <summary>Pause between the copies of one send to all members (none: sent back to back).</summary>
+    public int AllSendPacingUsValue => 0;
+    public int LastAllSendTargetCount => Volatile.Read(ref lastAllSendTargetCount);
+    public long LastAllSendElapsedUs => Volatile.Read(ref lastAllSendElapsedUs);
+
+    // ---- members ----
+
+    public ConnectionInfo[] GetConnections() => Volatile.Read(ref snapshot);
+
+    public ConnectionInfo[] GetConnectionSnapshot() => Volatile.Read(ref snapshot);
+
+    public ConnectionInfo GetMyConnection()
+    {
+        foreach (var c in Volatile.Read(ref snapshot))
+            if (c.IsMe) return c;
+        return null;
+    }
+
+    public ConnectionInfo GetConnectionByName(string name)
+    {
+        if (string.IsNullOrEmpty(name)) return null;
+        foreach (var c in Volatile.Read(ref snapshot))
+            if (string.Equals(c.UserName, name, StringComparison.Ordinal)) return c;
+        return null;
+    }
+
+    /// <summary>A member's index among the other members, in member order (the engine's peer slot).</summary>
+    public bool TryGetNativePeerIndex(string name, out int index)
+    {
+        index = -1;
+        int i = 0;
+        foreach (var c in Volatile.Read(ref snapshot))
+        {
+            if (c.IsMe) continue;
+            if (string.Equals(c.UserName, name, StringComparison.Ordinal)) { index = i; return true; }
+            i++;
+        }
+        return false;
+    }
+
+    /// <summary>The key the engine knows a peer by: its member name (a user id is mapped to it).</summary>
+    public bool TryGetNativePeerKey(string peer, out string key)
+    {
+        foreach (var c in Volatile.Read(ref snapshot))
+        {
+            if (c.IsMe) continue;
+            if (string.Equals(c.UserName, peer, StringComparison.Ordinal)
+                || (c.UserId.Length > 0 && string.Equals(c.UserId, peer, StringComparison.Ordinal)))
+            {
+                key = c.UserName;
+                return true;
+            }
+        }
+        key = null;
+        return false;
+    }
+
+    public IEnumerable<string> GetNativePeerKeys()
+    {
+        var keys = new List<string>();
+        foreach (var c in Volatile.Read(ref snapshot))
+            if (!c.IsMe) keys.Add(c.UserName);
+        return keys;
+    }
+
+    // ---- lobby ----
+
+    /// <summary>Receives until <see cref="Shutdown"/>; started once, by the login page.</summary>
+    public Task Listen()
+    {
+        lock (gate)
+        {
+            if (listenTask != null) return listenTask;
+            timer = new Timer(_ => OnTimer(), null, KeepAliveMs, KeepAliveMs);
+            listenTask = Task.Factory.StartNew(ReceiveLoop, TaskCreationOptions.LongRunning);
+            return listenTask;
+        }
+    }
+
+    public void JoinRoom(string room, string user)
+    {
+        Volatile.Write(ref roomName, room ?? "");
+        Volatile.Write(ref userName, user ?? "");
+        LinkOutage.Reset();
+        joining = true;
+        SendJoin();
+    }
+
+    public void LeaveRoom()
+    {
+        string room = Volatile.Read(ref roomName);
+        if (room.Length == 0) return;
+        leaveConfirmed.Reset();
+        SendServer($"L\t{room}\t{Volatile.Read(ref userName)}");
+        joining = false;
+        Volatile.Write(ref connected, false);
+        ReplaceMembers(Array.Empty<MemberRecord>(), announce: true);
+        Volatile.Write(ref roomName, "");
+        LinkOutage.Reset();
+    }
+
+    /// <summary>Waits for the lobby to confirm the last leave; true when confirmed (or nothing was left).</summary>
+    public bool WaitLeaveConfirmed(int timeoutMs) => leaveConfirmed.Wait(timeoutMs);
+
+    public void SendDiagnosticsRelay(string room, string myName, string targetName, string requestId, string kind, string payload)
+        => SendServer(string.Join('\t', "D", room, myName, targetName, requestId, kind, Escape(payload)));
+
+    /// <summary>Stops the loops and closes the socket; the caller already holds the next client.</summary>
+    public void Shutdown()
+    {
+        if (stop.IsCancellationRequested) return;
+        if (Volatile.Read(ref roomName).Length > 0) LeaveRoom();
+        stop.Cancel();
+        timer?.Dispose();
+        sendQueue.CompleteAdding();
+        recvQueue.CompleteAdding();
+        socket.Close();
+    }
+
+    private void SendJoin()
+        => SendServer($"J\t{Volatile.Read(ref roomName)}\t{Volatile.Read(ref userName)}\t{LocalIPv4Address}\t{BoundLocalPort}");
+
+    private void SendServer(string text)
+    {
+        if (lobbyEndPoint == null || stop.IsCancellationRequested) return;
+        byte[] body = Encoding.UTF8.GetBytes(text);
+        byte[] datagram = new byte[body.Length + 1];
+        datagram[0] = ChannelServer;
+        body.CopyTo(datagram, 1);
+        try { socket.CountedSendTo(datagram, 0, datagram.Length, SocketFlags.None, MapForSocket(lobbyEndPoint)); }
+        catch (SocketException e) { AppLog.Warn("RabbitHole", "サーバーへ送れませんでした: " + e.SocketErrorCode); }
+        catch (ObjectDisposedException) { }
+    }
+
+    private void OnTimer()
+    {
+        long now = Environment.TickCount64;
+        string room = Volatile.Read(ref roomName);
+        if (room.Length == 0) return;
+        if (joining && !connected) SendJoin();
+        else SendServer($"K\t{room}\t{Volatile.Read(ref userName)}");
+        if (connected && now - Volatile.Read(ref lastServerTick) > ServerSilenceDisconnectMs)
+        {
+            AppLog.Warn("RabbitHole", "サーバーからの応答が途絶えました");
+            Volatile.Write(ref connected, false);
+            joining = false;
+            OnDisconnected?.Invoke();
+            return;
+        }
+        TickLinkOutage(now);
+    }
+
+    private void TickLinkOutage(long now)
+    {
+        var me = GetMyConnection();
+        var conns = Volatile.Read(ref snapshot);
+        var inputs = new LinkOutageMonitor.PeerInput[conns.Length];
+        int n = 0;
+        foreach (var c in conns)
+        {
+            if (c.IsMe) continue;
+            inputs[n++] = new LinkOutageMonitor.PeerInput(c.UserName, c.LastRecvAnyTick, c.LastRecvAnyTick != 0,
+                LanConnectionPolicy.SamePublicAddress(me?.Address, c.Address));
+        }
+        LinkOutage.Tick(inputs.AsSpan(0, n), now, 0, 0, LinkWitnesses, Volatile.Read(ref lastServerTick));
+    }
+
+    // ---- receive ----
+
+    private void ReceiveLoop()
+    {
+        byte[] buffer = new byte[MaxDatagram];
+        EndPoint any = IsDualModeSocket ? new IPEndPoint(IPAddress.IPv6Any, 0) : new IPEndPoint(IPAddress.Any, 0);
+        while (!stop.IsCancellationRequested)
+        {
+            EndPoint from = any;
+            int length;
+            try { length = socket.ReceiveFrom(buffer, ref from); }
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset || e.SocketErrorCode == SocketError.MessageSize) { continue; }
+            catch (SocketException) { if (stop.IsCancellationRequested) break; continue; }
+            catch (ObjectDisposedException) { break; }
+            if (length < 1) continue;
+            var ep = Normalize((IPEndPoint)from);
+            try { OnDatagram(ep, buffer, length); }
+            catch (Exception e) { AppLog.Warn("RabbitHole", "受信の処理に失敗しました: " + e.Message); }
+        }
+    }
+
+    private void OnDatagram(IPEndPoint from, byte[] buffer, int length)
+    {
+        long now = Environment.TickCount64;
+        bool fromServer = lobbyEndPoint != null && from.Port == lobbyEndPoint.Port && from.Address.Equals(Normalize(lobbyEndPoint).Address);
+        if (fromServer)
+        {
+            Volatile.Write(ref lastServerTick, now);
+            if (buffer[0] == ChannelServer)
+                OnServerText(Encoding.UTF8.GetString(buffer, 1, length - 1));
+            else
+                NoteDrop(ref recvServerBinaryDropCount, ref lastRecvServerBinaryDropUnixMs);
+            return;
+        }
+        var ps = PacketSource.From(from);
+        ConnectionInfo conn = null;
+        int match = ConnectionInfo.MatchNone;
+        foreach (var c in Volatile.Read(ref snapshot))
+        {
+            if (c.IsMe) continue;
+            match = c.MatchSource(in ps);
+            if (match != ConnectionInfo.MatchNone) { conn = c; break; }
+        }
+        if (conn == null)
+        {
+            NoteDrop(ref recvUnknownPeerDropCount, ref lastRecvUnknownPeerDropUnixMs);
+            return;
+        }
+        conn.NoteReceive(match, ps.IsV4, now);
+        conn.Update();
+        if (conn.Relay == ConnectionInfo.RelayPhase.Binding && match == ConnectionInfo.MatchRelay)
+            conn.ActivateRelay(now);
+        switch (buffer[0])
+        {
+            case ChannelPlayer:
+                if (recvQueue.Count >= MaxQueueDepth)
+                {
+                    NoteDrop(ref recvDropCount, ref lastRecvDropUnixMs);
+                    return;
+                }
+                byte[] copy = new byte[length - 1];
+                Buffer.BlockCopy(buffer, 1, copy, 0, copy.Length);
+                recvQueue.Add((conn, copy, copy.Length));
+                break;
+            case ChannelEcho:
+                OnEcho(conn, buffer, length);
+                break;
+        }
+    }
+
+    private void DispatchLoop()
+    {
+        try
+        {
+            foreach (var (conn, data, length) in recvQueue.GetConsumingEnumerable())
+            {
+                try { OnReceivePlayerBinary?.Invoke(conn, new ReadOnlyMemory<byte>(data, 0, length)); }
+                catch (Exception e) { AppLog.Warn("RabbitHole", "受信パケットの処理に失敗しました: " + e.Message); }
+            }
+        }
+        catch (ObjectDisposedException) { }
+    }
+
+    private readonly record struct MemberRecord(string Name, string Address, int Port, string LocalAddress,
+        int LocalPort, int Index, string UserId, string AddressV6, int PortV6, PeerNatMapping Nat);
+
+    /// <summary>
+    /// Lobby text: "M\troom\n" then one member a line (name, address, port, local address, local
+    /// port, index); "l\troom" confirms a leave; "D\t..." is a diagnostics relay; "E\tmessage" an error.
+    /// </summary>
+    private void OnServerText(string text)
+    {
+        string[] lines = text.Split('\n');
+        string[] head = lines[0].Split('\t');
+        switch (head[0])
+        {
+            case "M":
+                if (head.Length < 2 || head[1] != Volatile.Read(ref roomName)) return;
+                var members = new List<MemberRecord>();
+                for (int i = 1; i < lines.Length; i++)
+                {
+                    string[] f = lines[i].Split('\t');
+                    if (f.Length < 6) continue;
+                    members.Add(new MemberRecord(f[0], f[1], ParseInt(f[2]), f[3], ParseInt(f[4]), ParseInt(f[5]),
+                        "", "", 0, PeerNatMapping.Unknown));
+                }
+                ApplyMembers(members.ToArray());
+                break;
+            case "l":
+                leaveConfirmed.Set();
+                break;
+            case "D":
+                if (head.Length < 7) return;
+                OnReceiveDiagnosticsRelay?.Invoke(new DiagnosticsRelayMessage
+                {
+                    RoomName = head[1],
+                    Source = head[2],
+                    Target = head[3],
+                    RequestId = head[4],
+                    Kind = head[5],
+                    Payload = Unescape(head[6]),
+                });
+                break;
+            case "E":
+                AppLog.Warn("RabbitHole", "サーバー: " + (head.Length > 1 ? head[1] : ""));
+                break;
+        }
+    }
+
+    private void ApplyMembers(MemberRecord[] members)
+    {
+        string me = Volatile.Read(ref userName);
+        bool hasMe = Array.Exists(members, m => m.Name == me);
+        if (!hasMe) return;
+        bool first = !connected;
+        ReplaceMembers(members, announce: !first);
+        if (first)
+        {
+            joining = false;
+            Volatile.Write(ref connected, true);
+            OnConnected?.Invoke();
+        }
+    }
+
+    /// <summary>
+    /// Keeps the ConnectionInfo of a member that stays (its counters and route state go on), adds
+    /// the new ones and drops those gone. Join and leave are announced except on the first list.
+    /// </summary>
+    private void ReplaceMembers(MemberRecord[] members, bool announce)
+    {
+        var joined = new List<ConnectionInfo>();
+        var left = new List<ConnectionInfo>();
+        string room = Volatile.Read(ref roomName);
+        string me = Volatile.Read(ref userName);
+        lock (gate)
+        {
+            var keep = new List<ConnectionInfo>();
+            foreach (var m in members)
+            {
+                var c = connections.Find(x => x.UserName == m.Name);
+                if (c == null)
+                {
+                    c = new ConnectionInfo(room, m.Name);
+                    if (m.Name != me) joined.Add(c);
+                }
+                c.IsMe = m.Name == me;
+                c.Address = m.Address ?? "";
+                c.Port = m.Port;
+                c.LocalAddress = m.LocalAddress ?? "";
+                c.LocalPort = m.LocalPort;
+                c.AddressV6 = m.AddressV6 ?? "";
+                c.PortV6 = m.PortV6;
+                c.MemberIndex = m.Index;
+                c.NatV4 = m.Nat;
+                if (m.UserId.Length > 0) c.UserId = m.UserId;
+                c.RefreshEndPoints();
+                keep.Add(c);
+            }
+            foreach (var c in connections)
+                if (!keep.Contains(c) && !c.IsMe) left.Add(c);
+            connections.Clear();
+            connections.AddRange(keep);
+            var self = connections.Find(x => x.IsMe);
+            foreach (var c in connections)
+                if (!c.IsMe) c.LocalEndPointTrusted = self != null && LanConnectionPolicy.SamePublicAddress(self.Address, c.Address);
+            Volatile.Write(ref snapshot, connections.ToArray());
+        }
+        if (announce)
+        {
+            foreach (var c in joined) OnReceivePlayerJoin?.Invoke(c);
+            foreach (var c in left) OnReceivePlayerLeave?.Invoke(c);
+        }
+        if (joined.Count > 0 || left.Count > 0) OnNativePeerIndexChanged?.Invoke();
+        OnMembersUpdate?.Invoke();
+    }
+
+    // ---- send ----
+
+    public void EnqueueSendBinary(ConnectionInfo conn, byte[] data)
+        => Enqueue(new SendItem(conn, data, data.Length, null));
+
+    /// <summary>The rented array goes back to the shared pool once sent.</summary>
+    public void EnqueueSendBinaryPooled(ConnectionInfo conn, byte[] rented, int length)
+        => Enqueue(new SendItem(conn, rented, length, static b => ArrayPool<byte>.Shared.Return(b)));
+
+    /// <summary>The buffer is handed back through <paramref name="returnAction"/> once sent (or dropped).</summary>
+    public void EnqueueSendBinaryReusable(ConnectionInfo conn, byte[] data, int length, Action<byte[]> returnAction)
+        => Enqueue(new SendItem(conn, data, length, returnAction));
+
+    private void Enqueue(in SendItem item)
+    {
+        if (sendQueue.IsAddingCompleted || sendQueue.Count >= MaxQueueDepth)
+        {
+            NoteDrop(ref sendDropCount, ref lastSendDropUnixMs);
+            item.Return?.Invoke(item.Data);
+            return;
+        }
+        try { sendQueue.Add(item); }
+        catch (InvalidOperationException) { item.Return?.Invoke(item.Data); }
+    }
+
+    private void SendLoop()
+    {
+        byte[] datagram = new byte[MaxDatagram];
+        try
+        {
+            foreach (var item in sendQueue.GetConsumingEnumerable())
+            {
+                try
+                {
+                    int length = Math.Min(item.Length, MaxDatagram - 1);
+                    datagram[0] = ChannelPlayer;
+                    Buffer.BlockCopy(item.Data, 0, datagram, 1, length);
+                    var span = new ReadOnlySpan<byte>(datagram, 0, length + 1);
+                    if (ReferenceEquals(item.Target, ConnectionInfo.ALL))
+                    {
+                        long start = Stopwatch.GetTimestamp();
+                        int targets = 0;
+                        foreach (var c in Volatile.Read(ref snapshot))
+                        {
+                            if (c.IsMe) continue;
+                            SendTo(c, span);
+                            targets++;
+                        }
+                        Volatile.Write(ref lastAllSendTargetCount, targets);
+                        Volatile.Write(ref lastAllSendElapsedUs, (long)Stopwatch.GetElapsedTime(start).TotalMicroseconds);
+                        if (targets > 0 && length > 0 && item.Data[0] == (byte)'a')
+                            Volatile.Write(ref lastAudioTxTick, Environment.TickCount64);
+                    }
+                    else if (item.Target != null)
+                    {
+                        SendTo(item.Target, span);
+                    }
+                }
+                finally
+                {
+                    item.Return?.Invoke(item.Data);
+                }
+            }
+        }
+        catch (ObjectDisposedException) { }
+    }
+
+    /// <summary>
+    /// An active relay carries everything; otherwise IPv4 goes where the v4 plan points (LAN,
+    /// public or observed, with the secondary copy while the plan asks for it), and a member
+    /// with only IPv6 is sent to over IPv6.
+    /// </summary>
+    private void SendTo(ConnectionInfo c, ReadOnlySpan<byte> datagram)
+    {
+        long now = Environment.TickCount64;
+        var relay = c.RelaySendAddress;
+        if (relay != null)
+        {
+            TrySend(c, datagram, relay, false, now);
+            return;
+        }
+        var plan = c.DecideV4Plan(now);
+        var primary = V4Address(c, plan.Primary);
+        if (primary != null)
+        {
+            TrySend(c, datagram, primary, false, now);
+            var secondary = V4Address(c, plan.Secondary);
+            if (secondary != null && (plan.SecondaryEveryPacket || c.ShouldSendAlt(now)))
+                TrySend(c, datagram, secondary, false, now);
+            return;
+        }
+        var v6 = IsDualModeSocket ? c.V6SendAddress : null;
+        if (v6 != null) TrySend(c, datagram, v6, true, now);
+    }
+
+    private static SocketAddress V4Address(ConnectionInfo c, V4Target target) => target switch
+    {
+        V4Target.Local => c.LocalSocketAddress,
+        V4Target.Public => c.RemoteSocketAddress,
+        V4Target.Observed => c.ObservedSocketAddress,
+        _ => null,
+    };
+
+    private void TrySend(ConnectionInfo c, ReadOnlySpan<byte> datagram, SocketAddress to, bool v6, long now)
+    {
+        try { socket.CountedSendTo(datagram, SocketFlags.None, to); }
+        catch (SocketException e)
+        {
+            int count = c.NoteSendFailure(v6, e, now);
+            if (ShouldLogRepeated(ref count, out _))
+                AppLog.Warn("RabbitHole", $"{c.UserName} へ送れませんでした ({e.SocketErrorCode}, {count} 回目)");
+        }
+        catch (ObjectDisposedException) { }
+    }
+
+    // ---- echo ping ----
+
+    /// <summary>
+    /// Sends one echo ping ('q' + send time in Stopwatch ticks) to a member or to all; the member
+    /// answers 'r' with the same time, and the round trip lands in <see cref="ConnectionInfo.PingTime"/>.
+    /// </summary>
+    public Task SendPlayerEchoPing(ConnectionInfo target)
+    {
+        byte[] ping = new byte[10];
+        ping[0] = ChannelEcho;
+        ping[1] = (byte)'q';
+        BitConverter.TryWriteBytes(ping.AsSpan(2), Stopwatch.GetTimestamp());
+        foreach (var c in Volatile.Read(ref snapshot))
+        {
+            if (c.IsMe) continue;
+            if (!ReferenceEquals(target, ConnectionInfo.ALL) && !ReferenceEquals(target, c)) continue;
+            SendTo(c, ping);
+        }
+        return Task.CompletedTask;
+    }
+
+    private void OnEcho(ConnectionInfo conn, byte[] buffer, int length)
+    {
+        if (length < 10) return;
+        if (buffer[1] == (byte)'q')
+        {
+            byte[] reply = new byte[10];
+            Buffer.BlockCopy(buffer, 0, reply, 0, 10);
+            reply[1] = (byte)'r';
+            SendTo(conn, reply);
+        }
+        else if (buffer[1] == (byte)'r')
+        {
+            long sent = BitConverter.ToInt64(buffer, 2);
+            conn.PingTime = Stopwatch.GetElapsedTime(sent).TotalMilliseconds;
+            conn.PingUpdatedAtTick = Environment.TickCount64;
+        }
+    }
+
+    // ---- relay (allocated by the cloud lobby) ----
+
+    /// <summary>The lobby offers relays for members a direct path cannot reach.</summary>
+    public bool ServerRelayEnabled { get; set; }
+    public Func<string, string, Task> RelayRequestSink { get; set; }
+    public Func<string, Task> RelayReleaseSink { get; set; }
+
+    /// <summary>Binds the member to its relay: the bind goes out now, and the first datagram back from the relay makes it active.</summary>
+    public void ApplyRelayAllocation(string peer, string relayId, string v4, string v6, int port, string token)
+    {
+        var c = FindByUser(peer);
+        if (c == null) return;
+        string host = IsDualModeSocket && !string.IsNullOrEmpty(v6) && HasLocalIPv6 ? v6 : v4;
+        if (!IPAddress.TryParse(host ?? "", out var ip) || port <= 0) return;
+        long now = Environment.TickCount64;
+        c.BeginRelayBind(relayId, token, new IPEndPoint(ip, port), now);
+        var bind = c.RelayBindAddress;
+        if (bind != null && c.RelayBindPayload != null)
+        {
+            byte[] datagram = new byte[c.RelayBindPayload.Length + 1];
+            datagram[0] = ChannelServer;
+            c.RelayBindPayload.CopyTo(datagram, 1);
+            TrySend(c, datagram, bind, ip.AddressFamily == AddressFamily.InterNetworkV6, now);
+            c.RelayLastBindTick = now;
+        }
+        AppLog.Info("Relay", $"{c.UserName} への中継を割り当てられました ({ip}:{port})");
+    }
+
+    public void ApplyRelayDenied(string peer, string reason)
+    {
+        var c = FindByUser(peer);
+        if (c == null) return;
+        c.ClearRelay(Environment.TickCount64, failed: true);
+        AppLog.Info("Relay", $"{c.UserName} への中継は使えませんでした ({reason})");
+    }
+
+    public void ApplyRelayClosed(string peer, string reason)
+    {
+        var c = FindByUser(peer);
+        if (c == null) return;
+        c.ClearRelay(Environment.TickCount64, failed: false);
+        AppLog.Info("Relay", $"{c.UserName} への中継を閉じました ({reason})");
+    }
+
+    public void ClearAllRelays(string reason)
+    {
+        long now = Environment.TickCount64;
+        foreach (var c in Volatile.Read(ref snapshot))
+            if (c.Relay != ConnectionInfo.RelayPhase.None) c.ClearRelay(now, failed: false);
+        AppLog.Info("Relay", "中継をすべて閉じました: " + reason);
+    }
+
+    private ConnectionInfo FindByUser(string peer)
+    {
+        foreach (var c in Volatile.Read(ref snapshot))
+            if (!c.IsMe && (c.UserId == peer || c.UserName == peer)) return c;
+        return null;
+    }
+
+    // ---- cloud lobby (WebSocket member list, UDP reflector) ----
+
+    private IPEndPoint reflector;
+    private Timer reflectionTimer;
+
+    public bool CloudReflectorHasV6 { get; private set; }
+
+    /// <summary>A member whose right to the room was revoked stops being sent to at once.</summary>
+    public void NoteMemberRevoked(string userId)
+    {
+        lock (gate)
+        {
+            var c = connections.Find(x => !x.IsMe && x.UserId == userId);
+            if (c == null) return;
+            connections.Remove(c);
+            Volatile.Write(ref snapshot, connections.ToArray());
+        }
+        OnMembersUpdate?.Invoke();
+    }
+
+    /// <summary>The cloud lobby's member list replaces the UDP lobby's; the generation is logged only.</summary>
+    public void ApplyCloudMembers(string room, string myUserId, RabbitHoleV2Client.MemberInfo[] members, int generation)
+    {
+        Volatile.Write(ref roomName, room ?? "");
+        var records = new List<MemberRecord>();
+        string me = null;
+        foreach (var m in members)
+        {
+            if (m.UserId == myUserId) me = m.Name;
+            records.Add(new MemberRecord(m.Name, m.V4, m.V4Port, m.LocalV4, m.LocalPortV4, m.MemberIndex,
+                m.UserId, m.V6, m.V6Port, m.NatV4));
+        }
+        if (me != null) Volatile.Write(ref userName, me);
+        if (records.Count == 0)
+        {
+            Volatile.Write(ref connected, false);
+            ReplaceMembers(Array.Empty<MemberRecord>(), announce: true);
+            return;
+        }
+        Volatile.Write(ref lastServerTick, Environment.TickCount64);
+        ApplyMembers(records.ToArray());
+    }
+
+    public bool ConfigureCloudReflector(string host, int port)
+    {
+        try
+        {
+            var addresses = Dns.GetHostAddresses(host ?? "");
+            var v4 = Array.Find(addresses, a => a.AddressFamily == AddressFamily.InterNetwork);
+            CloudReflectorHasV6 = Array.Exists(addresses, a => a.AddressFamily == AddressFamily.InterNetworkV6);
+            if (v4 == null || port <= 0) return false;
+            reflector = new IPEndPoint(v4, port);
+            return true;
+        }
+        catch (SocketException) { return false; }
+        catch (ArgumentException) { return false; }
+    }
+
+    /// <summary>Sends the room's UDP token to the reflector (and its NAT probe ports) every second, so the lobby learns our public address.</summary>
+    public void StartCloudReflection(string token, int[] natProbePorts)
+    {
+        StopCloudReflection();
+        var target = reflector;
+        if (target == null) return;
+        byte[] body = Encoding.UTF8.GetBytes("T\t" + token);
+        byte[] datagram = new byte[body.Length + 1];
+        datagram[0] = ChannelServer;
+        body.CopyTo(datagram, 1);
+        reflectionTimer = new Timer(_ =>
+        {
+            try
+            {
+                socket.CountedSendTo(datagram, 0, datagram.Length, SocketFlags.None, MapForSocket(target));
+                foreach (int p in natProbePorts ?? Array.Empty<int>())
+                    socket.CountedSendTo(datagram, 0, datagram.Length, SocketFlags.None, MapForSocket(new IPEndPoint(target.Address, p)));
+            }
+            catch (SocketException) { }
+            catch (ObjectDisposedException) { }
+        }, null, 0, KeepAliveMs);
+    }
+
+    /// <summary>Slow mode once every member is reachable: one reflection every 5 seconds.</summary>
+    public void SetCloudReflectionSlowMode(bool slow)
+        => reflectionTimer?.Change(slow ? 5000 : KeepAliveMs, slow ? 5000 : KeepAliveMs);
+
+    public void StopCloudReflection()
+    {
+        reflectionTimer?.Dispose();
+        reflectionTimer = null;
+    }
+
+    // ---- shared helpers (also used by ConnectionInfo) ----
+
+    /// <summary>IPv4 (or IPv4-mapped IPv6) address as a host-order number, a.b.c.d = a&lt;&lt;24 | b&lt;&lt;16 | c&lt;&lt;8 | d.</summary>
+    public static bool TryGetIPv4AddressValue(IPAddress address, out uint value)
+    {
+        value = 0;
+        if (address == null) return false;
+        if (address.IsIPv4MappedToIPv6) address = address.MapToIPv4();
+        if (address.AddressFamily != AddressFamily.InterNetwork) return false;
+        Span<byte> b = stackalloc byte[4];
+        address.TryWriteBytes(b, out _);
+        value = (uint)(b[0] << 24 | b[1] << 16 | b[2] << 8 | b[3]);
+        return true;
+    }
+
+    /// <summary>A (non-mapped) IPv6 address as two big-endian 64-bit words.</summary>
+    public static bool TryGetIPv6Words(IPAddress address, out ulong hi, out ulong lo)
+    {
+        hi = lo = 0;
+        if (address == null || address.AddressFamily != AddressFamily.InterNetworkV6 || address.IsIPv4MappedToIPv6) return false;
+        Span<byte> b = stackalloc byte[16];
+        address.TryWriteBytes(b, out _);
+        hi = System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(b);
+        lo = System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(b.Slice(8));
+        return true;
+    }
+
+    public static IPEndPoint CreateEndPointFromSource(in PacketSource ps)
+    {
+        if (ps.IsV4)
+            return new IPEndPoint(new IPAddress(new[] { (byte)(ps.V4 >> 24), (byte)(ps.V4 >> 16), (byte)(ps.V4 >> 8), (byte)ps.V4 }), ps.Port);
+        byte[] b = new byte[16];
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt64BigEndian(b, ps.V6Hi);
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt64BigEndian(b.AsSpan(8), ps.V6Lo);
+        return new IPEndPoint(new IPAddress(b), ps.Port);
+    }
+
+    /// <summary>Counts one more occurrence; true for the 1st, 10th, 100th ... so a repeating error logs ever more rarely.</summary>
+    public static bool ShouldLogRepeated(ref int counter, out int count)
+    {
+        count = Interlocked.Increment(ref counter);
+        int n = count;
+        while (n >= 10 && n % 10 == 0) n /= 10;
+        return n == 1;
+    }
+
+    /// <summary>Bytes sent and received on every UDP socket of the program.</summary>
+    public static void ReadTrafficTotals(out long sentBytes, out long receivedBytes)
+    {
+        var t = UdpSocketTraffic.Read();
+        sentBytes = t.SentBytes;
+        receivedBytes = t.ReceivedBytes;
+    }
+
+    private IPEndPoint ResolveLobby()
+    {
+        string host = !ForceIPv4Setting && IsDualModeSocket && HasLocalIPv6 && lobbyAddressV6.Length > 0 ? lobbyAddressV6 : lobbyAddress;
+        if (host.Length == 0 || lobbyPort <= 0) return null;
+        if (IPAddress.TryParse(host, out var ip)) return new IPEndPoint(ip, lobbyPort);
+        try
+        {
+            foreach (var a in Dns.GetHostAddresses(host))
+                if (a.AddressFamily == AddressFamily.InterNetwork || IsDualModeSocket) return new IPEndPoint(a, lobbyPort);
+        }
+        catch (SocketException e) { AppLog.Warn("RabbitHole", $"サーバー {host} が見つかりません: {e.SocketErrorCode}"); }
+        return null;
+    }
+
+    private EndPoint MapForSocket(IPEndPoint ep)
+        => IsDualModeSocket && ep.AddressFamily == AddressFamily.InterNetwork ? new IPEndPoint(ep.Address.MapToIPv6(), ep.Port) : ep;
+
+    private static IPEndPoint Normalize(IPEndPoint ep)
+        => ep.Address.IsIPv4MappedToIPv6 ? new IPEndPoint(ep.Address.MapToIPv4(), ep.Port) : ep;
+
+    private static string DetectLocalIPv4()
+    {
+        try
+        {
+            using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            // Connecting a UDP socket sends nothing; it only picks the interface a route would use.
+            probe.Connect(new IPEndPoint(IPAddress.Parse("192.0.2.1"), 9));
+            return ((IPEndPoint)probe.LocalEndPoint).Address.ToString();
+        }
+        catch (SocketException) { return IPAddress.Loopback.ToString(); }
+    }
+
+    private static bool DetectHasIPv6()
+    {
+        try
+        {
+            foreach (var ni in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+                foreach (var u in ni.GetIPProperties().UnicastAddresses)
+                    if (u.Address.AddressFamily == AddressFamily.InterNetworkV6 && !u.Address.IsIPv6LinkLocal && !IPAddress.IsLoopback(u.Address))
+                        return true;
+        }
+        catch (System.Net.NetworkInformation.NetworkInformationException) { }
+        return false;
+    }
+
+    private static void NoteDrop(ref int counter, ref long atUnixMs)
+    {
+        Interlocked.Increment(ref counter);
+        Volatile.Write(ref atUnixMs, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+    }
+
+    private static long? AgeMs(ref long atUnixMs)
+    {
+        long at = Volatile.Read(ref atUnixMs);
+        return at <= 0 ? null : Math.Max(0, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - at);
+    }
+
+    private static int ParseInt(string s) => int.TryParse(s, out int v) ? v : 0;
+
+    private static string Escape(string s) => (s ?? "").Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\n", "\\n");
+
+    private static string Unescape(string s)
+    {
+        var sb = new StringBuilder(s.Length);
+        for (int i = 0; i < s.Length; i++)
+        {
+            if (s[i] == '\\' && i + 1 < s.Length)
+            {
+                char n = s[++i];
+                sb.Append(n == 't' ? '\t' : n == 'n' ? '\n' : n);
+            }
+            else sb.Append(s[i]);
+        }
+        return sb.ToString();
+    }
 }
