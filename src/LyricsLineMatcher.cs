@@ -26,7 +26,7 @@ internal static class LyricsLineMatcher
     public static string BodyOf(string? rawLine) =>
         string.IsNullOrEmpty(rawLine)
             ? ""
-            : LyricsTimestamp.Split(rawLine).body.Trim();
+            : LyricsTimestamp.Split(rawLine).Text.Trim();
 
     /// <summary>本文の正規化 (前後の空白を落とし、続く空白を 1 つの半角空白にまとめる)。</summary>
     /// <remarks>すでにその形の本文はそのまま返す。</remarks>
