@@ -1,0 +1,216 @@
+using System.Text;
+using PribeZa;
+using Xunit;
+
+namespace PribeZa.Tests;
+
+public sealed class LyricsTests : IDisposable
+{
+    private readonly string dir = Path.Combine(Path.GetTempPath(), "pribeza-lyrics-" + Guid.NewGuid().ToString("N"));
+
+    public LyricsTests() => Directory.CreateDirectory(dir);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(dir, true); } catch (IOException) { }
+    }
+
+    private void WriteLyrics(string key, string text) =>
+        File.WriteAllText(Path.Combine(dir, key + ".txt"), text, new UTF8Encoding(false));
+
+    // ── jobs ──
+
+    [Fact]
+    public void LyricsFileReadIntoTimedLinesAndLineAtTimeFound()
+    {
+        WriteLyrics("Song", "[00:01.00]はじまり\n\n[00:05.50]まんなか\nつづき\n[00:09.00]おわり\n");
+        var library = new LyricsLibrary(dir);
+        Assert.Equal(new[] { "Song" }, library.ListLyricsKeys());
+
+        var lines = LyricsLineMatcher.SplitLines(library.ReadText("Song"));
+        var starts = LyricsLineMatcher.SectionStarts(lines);
+        Assert.Equal(new[] { 0, 2, 4 }, starts);
+
+        // The line shown at 6.0 s is the last section that started at or before it.
+        int at = -1;
+        foreach (var s in starts)
+            if (LyricsTimestamp.Split(lines[s]).Seconds <= 6.0) at = s;
+        Assert.Equal(2, at);
+        Assert.Equal("まんなか\nつづき", LyricsLineMatcher.SectionText(lines, at));
+    }
+
+    [Fact]
+    public void LyricsMessageWrittenAndReadBackBetweenTwoMembers()
+    {
+        var text = string.Concat(Enumerable.Repeat("[00:01.00]歌詞の行です\n", 40));
+        int payload = LyricsProtocol.ComputeChunkPayloadSize(new byte[100], 300);
+        var chunks = LyricsProtocol.Pack(LyricsProtocol.ComputeSongHash("My Song"), text, payload);
+        Assert.True(chunks.Count > 1);
+        Assert.All(chunks, c => Assert.True(c.Length <= 300 - 100 - LyricsProtocol.PacketOverhead));
+
+        // The other member gets the chunks out of order and rebuilds the text once all are in.
+        var receiver = new LyricsProtocol.Reassembler();
+        string? combined = null;
+        foreach (var chunk in chunks.AsEnumerable().Reverse())
+        {
+            Assert.Null(combined);
+            Assert.True(LyricsProtocol.TryParseHeader(chunk, out var header));
+            // Song keys that differ only in case name the same song.
+            Assert.Equal(LyricsProtocol.ComputeSongHash("my song"), header.SongHash);
+            combined = receiver.Feed(chunk, "member-a");
+        }
+        Assert.Equal(text, combined);
+    }
+
+    [Fact]
+    public void StagingRecordSavedAndLoaded()
+    {
+        var text = "[00:01.00]一行目\n[00:03.00]二行目\n[00:05.00]一行目\n";
+        var path = Path.Combine(dir, "Song.staging.json");
+        var file = new LyricsStagingFile(path, "Song");
+        var at = new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero);
+        string? patternId = null;
+        var entries = new[]
+        {
+            new LyricsStagingRecordEntry(text, 2, "fade", "auto"),
+            new LyricsStagingRecordEntry(text, 1, "random", "Bad#Font"),
+        };
+        Assert.True(file.TryUpdate(doc =>
+        {
+            var begun = LyricsStagingRecord.Begin(doc, true, at);
+            patternId = begun.PatternId;
+            var applied = LyricsStagingRecord.Apply(doc, begun.PatternId!, text, entries, at);
+            return (applied.Ok, applied.Error);
+        }, out var error), error);
+
+        var reloaded = new LyricsStagingFile(path, "Song").Snapshot();
+        Assert.Equal(patternId, reloaded.Active);
+        Assert.Equal("ライブ記録 1/2 03:04", reloaded.ActivePattern!.Name);
+        var map = LyricsStaging.Resolve(reloaded, text, null, null, 7);
+        Assert.Equal("fade", map.FxAt(2));
+        Assert.Equal("auto", map.FontAt(2));
+        // "random" and a font name of the wrong shape are never recorded, and the first
+        // "一行目" (line 0) is told apart from the second.
+        Assert.Null(map.FxAt(1));
+        Assert.Null(map.FxAt(0));
+        Assert.Equal(1, map.LineCount);
+    }
+
+    // ── line matcher ──
+
+    [Fact]
+    public void RemapFollowsInsertedRemovedAndRepeatedLines()
+    {
+        var oldText = "A\nB\nA\nC";
+        Assert.Equal(new[] { 0, 2, 3, 4 }, LyricsLineMatcher.Remap(oldText, "A\nX\nB\nA\nC"));
+        Assert.Equal(new[] { 0, -1, 1, 2 }, LyricsLineMatcher.Remap(oldText, "A\nA\nC"));
+        // Timestamps and spacing do not make a line another line.
+        Assert.Equal(new[] { 0, 1, 2, 3 }, LyricsLineMatcher.Remap(oldText, "[00:01.00] A\nB  \n[00:02.00]A\nC"));
+    }
+
+    [Fact]
+    public void StagingFollowsEditedLyricsAndReportsOrphans()
+    {
+        var oldText = "A\nB\nC";
+        var doc = LyricsStagingDocument.CreateEmpty("Song");
+        var pattern = LyricsStaging.AddPattern(doc, "p", null, DateTimeOffset.Now)!;
+        Assert.True(LyricsStaging.SetLine(pattern, oldText, 1, true, "zoom", false, null));
+        Assert.True(LyricsStaging.SetLine(pattern, oldText, 2, true, "fade", false, null));
+        Assert.False(LyricsStaging.SetLine(pattern, oldText, 2, true, "fade", false, null));
+
+        // Entries follow their line's text, so an inserted line moves nothing; a reworded line
+        // takes its entry along.
+        Assert.False(LyricsStaging.Retarget(doc, oldText, "A\nNew\nB\nC"));
+        Assert.True(LyricsStaging.Retarget(doc, oldText, "A\nB!\nC"));
+        Assert.Equal("zoom", LyricsStaging.FindLine(pattern, "A\nB!\nC", 1)?.Fx);
+
+        // A line removed outside the program leaves its entry as an orphan.
+        var orphans = LyricsStaging.Orphans(pattern, "A\nC");
+        Assert.Equal("B!", Assert.Single(orphans).Text);
+        // Clearing both parts removes the entry.
+        Assert.True(LyricsStaging.SetLine(pattern, "A\nC", 1, true, null, true, null));
+        Assert.Single(pattern.Lines!);
+    }
+
+    // ── duplicate rules ──
+
+    [Fact]
+    public void DuplicatesGroupSameTextAndPreferSetsWithExtras()
+    {
+        WriteLyrics("Song", "la la\r\nlu  \n\n");
+        WriteLyrics("Song (off vocal)", "la la\nlu");
+        WriteLyrics("Other", "different");
+        WriteLyrics("Linked", "la la\nlu");
+        File.WriteAllText(Path.Combine(dir, "Song (off vocal).karaoke.json"), "{}");
+        var library = new LyricsLibrary(dir);
+        Assert.True(library.Links.TrySetLink("Linked", "Other", 0, out var error), error);
+
+        // Linked songs are never candidates; the set with karaoke data comes first even though
+        // its name looks instrumental.
+        var group = Assert.Single(library.FindDuplicateGroups());
+        Assert.Equal(new[] { "Song (off vocal)", "Song" }, group);
+        Assert.Equal(new[] { "Song (off vocal)" }, library.FindSameText("Song", "la la\nlu"));
+        Assert.Empty(library.FindSameText("Song", " \n "));
+
+        var plain = new[]
+        {
+            new LyricsSetInfo("Song (karaoke)", false, false, new DateTime(2026, 1, 1)),
+            new LyricsSetInfo("Song", false, false, new DateTime(2025, 1, 1)),
+        };
+        Assert.Equal("Song", LyricsDuplicates.ChooseParent(plain));
+    }
+
+    [Fact]
+    public void MergeLinksChildrenAndKeepsTheirFilesInBackup()
+    {
+        WriteLyrics("Parent", "same");
+        WriteLyrics("Child", "same");
+        var library = new LyricsLibrary(dir);
+        Assert.True(library.TryMerge("Parent", new[] { "Child", "parent" }, out var error, out _), error);
+
+        var resolved = library.Links.Resolve("Child");
+        Assert.True(resolved.IsLinked);
+        Assert.Equal("Parent", resolved.LyricsKey);
+        Assert.False(File.Exists(library.PathFor("Child")));
+        Assert.True(File.Exists(Path.Combine(library.BackupDir, "Child.txt")));
+        Assert.Equal(2, library.Links.ShareCount("Parent"));
+
+        // A new store on the same folder reads the same link back.
+        Assert.Equal("Parent", new LyricsLinkStore(dir).Resolve("child").LyricsKey);
+    }
+
+    // ── error paths ──
+
+    [Fact]
+    public void UnreadableFilesAreNeverOverwritten()
+    {
+        var stagingPath = Path.Combine(dir, "Song.staging.json");
+        File.WriteAllText(stagingPath, "{ not json");
+        var staging = new LyricsStagingFile(stagingPath, "Song");
+        Assert.Equal(LyricsStagingFileState.Corrupt, staging.State);
+        Assert.False(staging.TryUpdate(d => (true, null), out var error));
+        Assert.NotNull(error);
+        Assert.Equal("{ not json", File.ReadAllText(stagingPath));
+
+        File.WriteAllText(Path.Combine(dir, LyricsLinkStore.FileName), "{\"version\": 99}");
+        var links = new LyricsLinkStore(dir);
+        Assert.Equal(LyricsLinkFileState.NewerVersion, links.State);
+        Assert.False(links.CanWrite);
+        Assert.False(links.TrySetLink("a", "b", 0, out _));
+    }
+
+    [Fact]
+    public void ReassemblerDropsUnfinishedMessagesAndOversizeBodiesAreRefused()
+    {
+        var receiver = new LyricsProtocol.Reassembler();
+        var first = LyricsProtocol.PackBytes(1, new byte[30], 10);
+        var second = LyricsProtocol.PackBytes(1, Encoding.UTF8.GetBytes("new"), 10);
+        Assert.Null(receiver.FeedBytes(first[0], "s"));
+        // A newer message on the stream replaces the half-received one.
+        Assert.Equal("new", Encoding.UTF8.GetString(receiver.FeedBytes(second[0], "s")!));
+        Assert.Null(receiver.FeedBytes(first[1], "s"));
+        Assert.Null(receiver.FeedBytes(new byte[3], "s"));
+
+        Assert.Throws<InvalidOperationException>(() => LyricsProtocol.PackBytes(1, new byte[256], 1));
+    }
+}
