@@ -125,7 +125,7 @@ internal sealed class KaraokeFile
             }
             // Memory is updated only after the write succeeds; if the write throws, doc and the
             // stamp still describe the old file.
-            try { AtomicFile.WriteAllText(FilePath, next, new UTF8Encoding(false), backupText: true); }
+            try { AtomicFile.WriteAllText(FilePath, next, new UTF8Encoding(false), keepBackup: true); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             { AppLog.Warn("Lyrics", "文字の時刻のデータを書けませんでした: " + FilePath, e); error = "文字の時刻のデータを書けませんでした (" + e.Message + ")"; return false; }
             doc = d;

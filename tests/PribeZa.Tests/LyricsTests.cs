@@ -96,6 +96,35 @@ public sealed class LyricsTests : IDisposable
         Assert.Equal(1, map.LineCount);
     }
 
+    [Fact]
+    public void KaraokeTimesReadAndLineTagsWrittenBack()
+    {
+        var path = Path.Combine(dir, "Song.karaoke.json");
+        File.WriteAllText(path, "{\"version\":1,\"song\":\"Song\",\"extra\":\"kept\",\"lines\":[" +
+            "{\"text\":\"きみ\",\"tag\":1.0,\"units\":[\"き\",\"み\"],\"offsets\":[0,0.5],\"notes\":[[1,0.5,0.25,64]]}," +
+            "{\"text\":\"ＡＢ\",\"units\":[\"Ａ\",\"Ｂ\"],\"offsets\":[0,0.2]}]}");
+        var file = new KaraokeFile(path, "Song");
+        file.Load();
+        Assert.Equal(KaraokeFileState.Loaded, file.State);
+        var doc = file.Document!;
+        Assert.Equal(new[] { 0.0, 0.5 }, doc.Lines[0].Offsets);
+        Assert.Equal(64, doc.Lines[0].Notes![0].Pitch);
+        Assert.Null(doc.Lines[1].Tag);
+
+        Assert.True(file.TryWriteTags(new[] { (1, 4.25) }, out var error), error);
+        var reread = new KaraokeFile(path, "Song");
+        reread.Load();
+        Assert.Equal(4.25, reread.Document!.Lines[1].Tag);
+        Assert.Contains("\"extra\"", File.ReadAllText(path));
+        // Width and case are folded when units are compared.
+        Assert.Equal(new[] { "a", "b" }, new KaraokeSection(1, 1, doc.Lines[1].Units, new[] { 4.25, 4.45 }, []).FoldedUnits);
+
+        // A change made outside is never overwritten from the old copy.
+        File.WriteAllText(path, File.ReadAllText(path) + " ");
+        Assert.False(file.TryWriteTags(new[] { (0, 2.0) }, out error));
+        Assert.NotNull(error);
+    }
+
     // ── line matcher ──
 
     [Fact]
