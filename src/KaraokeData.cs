@@ -13,7 +13,7 @@ namespace PribeZa;
 ///                "notes": [[unit, start, duration, pitch]] } ] }
 /// </code>
 /// </summary>
-internal static class KaraokeData
+internal static partial class KaraokeData
 {
     public const int CurrentVersion = 1;
 

@@ -125,6 +125,55 @@ public sealed class LyricsTests : IDisposable
         Assert.NotNull(error);
     }
 
+    private const string KaraokeJson = "{\"version\":1,\"audio_duration_ms\":200000,\"lines\":[" +
+        "{\"text\":\"きみ\",\"tag\":10.0,\"start\":10.2,\"units\":[\"き\",\"み\"],\"offsets\":[0,0.5]}," +
+        "{\"text\":\"おわり\",\"tag\":20.0,\"start\":20.0,\"units\":[\"お\",\"わ\",\"り\"],\"offsets\":[0,0.3,0.6]}]}";
+
+    [Fact]
+    public void KaraokeCharactersFollowTheLyricLines()
+    {
+        Assert.Null(KaraokeData.Parse(KaraokeJson, out var doc, out _));
+        var text = "[00:11.00]きみ\n[00:15.00]ないしょ\n[00:20.00]おわり";
+        LyricsKaraokeState.Set(KaraokeData.Bind(doc!, text));
+
+        // The first line was moved one second later in the lyrics: its characters move with it.
+        var first = LyricsKaraokeState.SectionFor(text, 0)!;
+        Assert.Equal(new[] { 11.2, 11.7 }, first.Times.Select(t => Math.Round(t, 3)));
+        Assert.Null(LyricsKaraokeState.SectionFor(text, 1));
+        Assert.Equal(new[] { 20.0, 20.3, 20.6 }, LyricsKaraokeState.SectionFor(text, 2)!.Times.Select(t => Math.Round(t, 3)));
+        // Another text never gets this binding's sections.
+        Assert.Null(LyricsKaraokeState.SectionFor("[00:11.00]きみ", 0));
+        LyricsKaraokeState.Set(null!);
+    }
+
+    [Fact]
+    public void KaraokeSuggestionsBecomeTagEditsAndOnlyKeptTagsAreCommitted()
+    {
+        Assert.Null(KaraokeData.Parse(KaraokeJson, out var doc, out _));
+        var text = "[00:11.00] きみ\r\n\r\n[00:25.00]おわり";
+        var suggestions = KaraokeData.Suggest(doc!, text);
+        Assert.Equal(new[] { (0, 10.2), (2, 20.0) }, suggestions.Select(s => (s.LineIndex, s.Estimated)));
+        Assert.Equal(-0.8, Math.Round(suggestions[0].Difference!.Value, 3));
+
+        var edit2 = KaraokeData.BuildTagEdit(text, 2, 20.0)!.Value;
+        var edit0 = KaraokeData.BuildTagEdit(text, 0, 10.2)!.Value;
+        var edited = text.Remove(edit2.Start, edit2.Length).Insert(edit2.Start, edit2.Replacement);
+        edited = edited.Remove(edit0.Start, edit0.Length).Insert(edit0.Start, edit0.Replacement);
+        Assert.Equal("[00:10.20] きみ\r\n\r\n[00:20.00]おわり", edited);
+        Assert.Empty(KaraokeData.Suggest(doc!, edited));
+        // A line without a tag gets one in the text's style; a line past the end gets none.
+        Assert.Equal("[00:01.00] ", KaraokeData.BuildTagEdit("a\nb", 1, 1.0)!.Value.Replacement);
+        Assert.Null(KaraokeData.BuildTagEdit(text, 5, 1.0));
+
+        // A tag the user changed again before saving is not written into the data.
+        var commit = KaraokeData.TagsToCommit(doc!, edited.Replace("[00:20.00]", "[00:21.00]"), new[] { (0, 10.2), (1, 20.0) });
+        Assert.Equal(new[] { (0, 10.2) }, commit);
+
+        Assert.True(KaraokeData.IsAudioDurationMismatch(200000, 190));
+        Assert.False(KaraokeData.IsAudioDurationMismatch(200000, 201));
+        Assert.False(KaraokeData.IsAudioDurationMismatch(null, 190));
+    }
+
     // ── line matcher ──
 
     [Fact]
