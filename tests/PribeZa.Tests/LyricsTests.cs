@@ -292,3 +292,76 @@ public sealed class LyricsTests : IDisposable
         Assert.Throws<InvalidOperationException>(() => LyricsProtocol.PackBytes(1, new byte[256], 1));
     }
 }
+
+public sealed class WorldMvLyricsCatalogTests
+{
+    private static UInt128 Mask(params WorldMvLyricsEffect[] effects) =>
+        WorldMvLyricsCatalog.EffectMask(effects.Select(WorldMvLyricsCatalog.StorageName));
+
+    [Fact]
+    public void EffectNamesAndMasksRoundTrip()
+    {
+        foreach (var effect in WorldMvLyricsCatalog.Effects)
+        {
+            var name = WorldMvLyricsCatalog.StorageName(effect);
+            Assert.True(LyricsStagingNames.IsEffectNameShape(name), name);
+            Assert.Equal(effect, WorldMvLyricsCatalog.Parse(name, WorldMvLyricsEffect.Random));
+        }
+        Assert.Equal("karaoke_wipe", WorldMvLyricsCatalog.StorageName(WorldMvLyricsEffect.KaraokeWipe));
+        Assert.Equal(WorldMvLyricsEffect.Fade, WorldMvLyricsCatalog.Parse("not_an_effect", WorldMvLyricsEffect.Fade));
+        Assert.Equal(WorldMvLyricsEffect.Random, WorldMvLyricsCatalog.Parse("random", WorldMvLyricsEffect.Fade));
+
+        // A null list means every effect; unknown names add nothing.
+        Assert.Equal(WorldMvLyricsCatalog.Effects.Count, WorldMvLyricsCatalog.CountOf(WorldMvLyricsCatalog.EffectMask(null)));
+        var mask = WorldMvLyricsCatalog.EffectMask(new[] { "fade", "wave", "from_the_future" });
+        Assert.Equal(2, WorldMvLyricsCatalog.CountOf(mask));
+        Assert.True(WorldMvLyricsCatalog.Contains(mask, WorldMvLyricsEffect.Wave));
+        Assert.False(WorldMvLyricsCatalog.Contains(mask, WorldMvLyricsEffect.Random));
+    }
+
+    [Fact]
+    public void LinePickIsSeededAndNarrowsOnlyWhileSomethingIsLeft()
+    {
+        var all = WorldMvLyricsCatalog.AllEffectsMask;
+        var a = WorldMvLyricsCatalog.Explain(42, 3, 10, 8, WorldSongMood.Unknown, true, all, 0, WorldMvLyricsEffect.Random, WorldMvLyricsFamily.None);
+        var b = WorldMvLyricsCatalog.Explain(42, 3, 10, 8, WorldSongMood.Unknown, true, all, 0, WorldMvLyricsEffect.Random, WorldMvLyricsFamily.None);
+        Assert.Equal(a, b);
+
+        // Vertical effects are taken out of a line that can't be set vertically.
+        var vertical = Mask(WorldMvLyricsEffect.Vertical, WorldMvLyricsEffect.Fade);
+        for (int ordinal = 0; ordinal < 8; ordinal++)
+        {
+            var pick = WorldMvLyricsCatalog.Explain(1, ordinal, 10, 4, WorldSongMood.Unknown, false, vertical, 0, WorldMvLyricsEffect.Random, WorldMvLyricsFamily.None);
+            Assert.Equal(WorldMvLyricsEffect.Fade, pick.Effect);
+            Assert.True(pick.VerticalExcluded && pick.VerticalKept);
+        }
+
+        // Nothing fits a very short line: every enabled effect stays a candidate.
+        var tight = WorldMvLyricsCatalog.Explain(1, 0, 0.1, 30, WorldSongMood.Unknown, true, vertical, 0, WorldMvLyricsEffect.Random, WorldMvLyricsFamily.None);
+        Assert.True(tight.FittingFallback);
+        Assert.Equal(0, tight.FittingCount);
+
+        // The pattern's pool narrows the draw; a pool with nothing enabled is dropped.
+        var pooled = WorldMvLyricsCatalog.Explain(5, 1, 10, 4, WorldSongMood.Unknown, true, all, Mask(WorldMvLyricsEffect.Wave), WorldMvLyricsEffect.Random, WorldMvLyricsFamily.None);
+        Assert.Equal(WorldMvLyricsEffect.Wave, pooled.Effect);
+        var dropped = WorldMvLyricsCatalog.Explain(5, 1, 10, 4, WorldSongMood.Unknown, true, vertical, Mask(WorldMvLyricsEffect.Wave), WorldMvLyricsEffect.Random, WorldMvLyricsFamily.None);
+        Assert.True(dropped.PoolDropped);
+
+        // The previous line's effect is passed over while another is possible.
+        var two = Mask(WorldMvLyricsEffect.Fade, WorldMvLyricsEffect.Wave);
+        for (int ordinal = 0; ordinal < 8; ordinal++)
+            Assert.Equal(WorldMvLyricsEffect.Wave, WorldMvLyricsCatalog.Explain(9, ordinal, 10, 4, WorldSongMood.Unknown, true, two, 0, WorldMvLyricsEffect.Fade, WorldMvLyricsFamily.None).Effect);
+        Assert.Equal(WorldMvLyricsEffect.Fade, WorldMvLyricsCatalog.Explain(9, 0, 10, 4, WorldSongMood.Unknown, true, Mask(WorldMvLyricsEffect.Fade), 0, WorldMvLyricsEffect.Fade, WorldMvLyricsFamily.None).Effect);
+    }
+
+    [Fact]
+    public void OmittedPartsLeaveTheDrawnText()
+    {
+        var omit = WorldMvLyricsOmit.Emoji | WorldMvLyricsOmit.Brackets | WorldMvLyricsOmit.Arrows;
+        Assert.Equal("きみと → 歩く 🌸 (Yeah)", WorldMvLyricsCatalog.DrawnText("[00:01.00]きみと → 歩く 🌸 (Yeah)", WorldMvLyricsOmit.None));
+        Assert.Equal("きみと 歩く Yeah", WorldMvLyricsCatalog.DrawnText("[00:01.00]きみと → 歩く 🌸 (Yeah)", omit));
+        Assert.Equal(4, WorldMvLyricsCatalog.CountCharacters("き み\nと🌸"));
+        Assert.True(WorldMvLyricsCatalog.IsVerticalFriendly("さくら"));
+        Assert.False(WorldMvLyricsCatalog.IsVerticalFriendly("Love さくら"));
+    }
+}
