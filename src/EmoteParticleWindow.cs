@@ -125,7 +125,7 @@ internal sealed class EmoteParticleWindow : IDisposable
             return;
         }
         var glyph = EmoteCatalog.Glyph(kind);
-        bool largeMark = kind is EmoteKind.Tentou or EmoteKind.Busy;
+        bool largeMark = kind is EmoteKind.Ok or EmoteKind.Ng;
         var font = CreateFontW(-(largeMark ? 32 : 52), 0, 0, 0, FW_BOLD, 0, 0, 0,
             DEFAULT_CHARSET, 0, 0, ANTIALIASED_QUALITY, 0, "Segoe UI Emoji");
         var oldFont = SelectObject(memDc, font);

@@ -61,10 +61,6 @@ internal sealed class VrmSkin
     public Matrix4x4[] InverseBindMatrices = Array.Empty<Matrix4x4>();
 }
 
-internal enum VrmAlphaMode { Opaque, Mask, Blend }
-
-internal enum VrmOutlineMode { None, WorldCoordinates, ScreenCoordinates }
-
 internal sealed class VrmMaterial
 {
     public string Name { get; init; } = "";

@@ -39,6 +39,11 @@ internal enum WorldVrmExpression : byte
 	Ih, Ou, Ee, Oh, Happy, Angry, Sad, Relaxed, Surprised, HappyMouth, RelaxedMouth,
 }
 
-internal enum WorldVrmHandShape : byte { Relaxed, Open, Fist, Peace, Point, ThumbsUp, Ok, Heart }
+internal enum WorldVrmHandShape : byte { Relaxed, Open, Fist, Peace, Point, ThumbsUp, Ok, Heart,
+	// Names the clips use for shapes the eight-row finger table already holds (same values, so the
+	// wire byte and the table index stay as they are).
+	Two = Peace, Three = Ok, Four = Open, Five = Open, Grip = Fist, Palm = Open, RelaxedOpen = Relaxed,
+	Thumb = ThumbsUp, TrophyPalm = Open, Shoot = Point, Air = Open,
+}
 
 internal enum WorldVrmPenetration : byte { Standard, Weak, Off }

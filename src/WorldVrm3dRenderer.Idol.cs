@@ -268,7 +268,7 @@ internal static partial class WorldVrmClips
         list.Add(new WorldVrmClip
         {
             Id = "big_heart", Number = 45, Label = "大きなハート",
-            Duration = 2.0f, Loop = true, BeatsPerCycle = 4, FallbackEmote = WorldVrmEmote.Heart,
+            Duration = 2.0f, Loop = true, BeatsPerCycle = 4, FallbackEmote = (byte)EmoteKind.Heart,
             Arms = [HeartTop(), HeartTop()],
             Body =
             [
@@ -313,7 +313,7 @@ internal static partial class WorldVrmClips
         list.Add(new WorldVrmClip
         {
             Id = "heart_shot", Number = 46, Label = "ハートを飛ばす",
-            Duration = 3.4f, FallbackEmote = WorldVrmEmote.Heart,
+            Duration = 3.4f, FallbackEmote = (byte)EmoteKind.Heart,
             Arms = [HeartShot(), HeartShot()],
             Body =
             [

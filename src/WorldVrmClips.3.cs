@@ -240,8 +240,8 @@ internal static partial class WorldVrmClips
             },
             Bounce =
             [
-                (0f, 0f), (0.15f, 0.04f), (0.5f, 0.01f), ..mlk(0.7f, 2.5f, 0.01f), ..mlk(3.4f, 5f, 0.01f),
-                (5.2f, 0.01f), ..mlk(6.4f, 8f, 0.05f), (8.2f, 0.05f), ..mlk(9.4f, 11f, 0.02f), (11.2f, 0.02f),
+                (0f, 0f), (0.15f, 0.04f), (0.5f, 0.01f), ..RibbonChaseSteps(0.7f, 2.5f, 0.01f), ..RibbonChaseSteps(3.4f, 5f, 0.01f),
+                (5.2f, 0.01f), ..RibbonChaseSteps(6.4f, 8f, 0.05f), (8.2f, 0.05f), ..RibbonChaseSteps(9.4f, 11f, 0.02f), (11.2f, 0.02f),
                 (12.2f, 0f), (12.6f, 0f),
             ],
             Expressions = new[]

@@ -210,8 +210,8 @@ internal static class WorldVrmFaceParts
     /// <summary>The mouth targets' expressions, one-to-one by index: happy's mouth is happy's.</summary>
     private static readonly (WorldVrmExpression, WorldVrmExpression)[] MouthOnly =
     [
-        (WorldVrmExpression.Happy,   WorldVrmExpression.CalletroHappyMouth),
-        (WorldVrmExpression.Relaxed, WorldVrmExpression.CalletroRelaxedMouth),
+        (WorldVrmExpression.Happy,   WorldVrmExpression.HappyMouth),
+        (WorldVrmExpression.Relaxed, WorldVrmExpression.RelaxedMouth),
     ];
 }
 

@@ -54,7 +54,7 @@ internal sealed class WorldVrmSettingsWindow : Window
     static readonly (string Label, WorldVrmPenetration Level)[] PenetrationLevels =
     [
         ("標準 (骨と布の形の両方)", WorldVrmPenetration.Standard),
-        ("弱め (骨だけ。布は伸ばさない)", WorldVrmPenetration.Soft),
+        ("弱め (骨だけ。布は伸ばさない)", WorldVrmPenetration.Weak),
         ("OFF (モデルの設定のまま)", WorldVrmPenetration.Off),
     ];
 
@@ -68,14 +68,14 @@ internal sealed class WorldVrmSettingsWindow : Window
     static readonly (string Label, WorldVrmLookMode Mode)[] LookModes =
     [
         ("自動 (話している人・カーソル・カメラ)", WorldVrmLookMode.Auto),
-        ("マウスカーソル", WorldVrmLookMode.FollowMouse),
-        ("カメラ (正面)", WorldVrmLookMode.FollowCamera),
-        ("話している人", WorldVrmLookMode.FollowVoice),
+        ("マウスカーソル", WorldVrmLookMode.Cursor),
+        ("カメラ (正面)", WorldVrmLookMode.Camera),
+        ("話している人", WorldVrmLookMode.Speaker),
     ];
 
     static readonly (string Label, WorldVrmFraming Framing)[] Framings =
     [
-        ("全身", WorldVrmFraming.Full),
+        ("全身", WorldVrmFraming.FullBody),
         ("膝上", WorldVrmFraming.KneeUp),
         ("バストアップ", WorldVrmFraming.BustUp),
     ];
@@ -458,7 +458,7 @@ internal sealed class WorldVrmSettingsWindow : Window
         hideCursor.IsChecked = true;
         allowGrab.IsChecked = true;
         idlePose.SelectedIndex = Array.IndexOf(IdlePoses, WorldVrmIdlePose.Auto);
-        motionStyle.SelectedIndex = Array.IndexOf(MotionStyles, WorldVrmMotionStyle.Auto);
+        motionStyle.SelectedIndex = Array.IndexOf(MotionStyles, WorldVrmMotionStyle.Neutral);
         singMic.IsChecked = false;
         talkGesture.IsChecked = true;
         SetIdleChecks(WorldVrmIdlePoses.DefaultSet);

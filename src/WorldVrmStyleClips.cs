@@ -18,7 +18,7 @@ internal static class WorldVrmStyleClips
     /// <summary>The same gesture expressed in another motion style: the style's variant,
     /// else the standard clip; a variant passed in maps back to its standard clip.</summary>
     public static WorldVrmClip Variant(WorldVrmClip clip, WorldVrmMotionStyle style) =>
-        style == WorldVrmMotionStyle.Standard
+        style == WorldVrmMotionStyle.Neutral
             ? clip.Number != 0 && IsVariant(clip) && WorldVrmClips.Find(clip.Number) is { } found
                 ? found
                 : clip
