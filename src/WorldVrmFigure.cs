@@ -24,7 +24,7 @@ internal static class WorldVrmFigure
             {
                 var time = i / 60.0;
                 var input = new WorldVrmPoseInput(time, 0f, false, 1, default, forceOutline, true, false, default, framing,
-                    false, 1f, 1f, default, false, 1f, null, WorldVrmIdlePose.Standing, 0u, null, null, default, float.NaN,
+                    false, 1f, 1f, default, false, 1f, null, WorldVrmIdlePose.Classic, 0u, null, null, default, float.NaN,
                     false, null, false, true, default);
                 // The surface holds the last rendered frame; it is saved once the loop ends.
                 instance.Render(Width, Height, in input, 2048);

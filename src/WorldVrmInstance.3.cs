@@ -428,7 +428,7 @@ internal sealed partial class WorldVrmInstance : IDisposable
             // Framed in a fixed rest pose, so the camera does not follow the
             // live motion.
             var restInput = new WorldVrmPoseInput(0d, 0f, false, input.Seed, default, false, true, false, default,
-                WorldVrmFraming.FullBody, false, 1f, 1f, default, false, 1f, null, WorldVrmIdlePose.Rest, 0u,
+                WorldVrmFraming.FullBody, false, 1f, 1f, default, false, 1f, null, WorldVrmIdlePose.Classic, 0u,
                 null, null, default, float.NaN, false, null, false, true, default);
             // The pose and joints are rebuilt in rest before Frame, because SkinnedBounds reads
             // jointMatrices and world.

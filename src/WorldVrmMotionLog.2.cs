@@ -325,8 +325,8 @@ internal static class WorldVrmMotionLog
                     for (int i = 0; i < avatar.Bones.Length; i++) avatar.Bones[i] = new(float.NaN);
                     // Bool and float defaults here stand in for any input column the log lacks.
                     avatar.Input = new(0, 0f, false, 0, default(Vector2), false, true, false, default(Vector2),
-                        WorldVrmFraming.Face, false, 1f, 1f, default(AvatarBodyFollow), false, 1f, null,
-                        WorldVrmIdlePose.Standing, 0, null, null, default(WorldVrmMotionStyle), float.NaN, false, null,
+                        WorldVrmFraming.BustUp, false, 1f, 1f, default(AvatarBodyFollow), false, 1f, null,
+                        WorldVrmIdlePose.Classic, 0, null, null, default(WorldVrmMotionStyle), float.NaN, false, null,
                         false, true, default(WorldVrmLocomotionInput));
                     Fill(avatar, AvatarColumns, avatarIndex, f);
                     // Rows are grouped by the avatar number read from the row itself. If the

@@ -35,7 +35,7 @@ internal sealed class WorldVrmMotionAvatarRow
     public double DisplayX,DisplayY,DisplayWidth,DisplayHeight;
     public int SurfaceWidth,SurfaceHeight;
     public float PadLeft,PadTop,PadRight;
-    public WorldVrmPoseInput? Input;
+    public WorldVrmPoseInput Input;
     /// <summary>
     /// Holds one screen position per entry of WorldVrmMotionLog.Bones, so its length follows that
     /// table.
