@@ -270,3 +270,91 @@ public class VmcOscTests
         Assert.Equal(1, sink.Applies);
     }
 }
+
+public class VrmIdleTests
+{
+    [Fact]
+    public void IdlesInAStanceFromItsSetAndPlaysAFidgetOnce()
+    {
+        uint set = WorldVrmIdlePoses.ChosenBit | WorldVrmIdlePoses.PoseBit(WorldVrmIdlePose.HandsBehind) | WorldVrmIdlePoses.FidgetBit(1);
+        var idle = new WorldVrmIdlePlayer(7);
+        idle.Update(0, WorldVrmIdlePose.Selected, false, set, WorldVrmMotionStyle.Neutral);
+        Assert.Equal(WorldVrmIdlePose.HandsBehind, idle.ShownPose);
+        Assert.Same(WorldVrmIdlePoses.Clip(WorldVrmIdlePose.HandsBehind), idle.Current);
+        Assert.True(idle.Active);
+
+        // Stepping on, the stance eases in and the one allowed fidget plays and then ends.
+        int fidgetSeen = -1;
+        double fidgetEnd = double.NaN;
+        for (double t = 0.1; t < 40; t += 0.1)
+        {
+            idle.Update(t, WorldVrmIdlePose.Selected, false, set, WorldVrmMotionStyle.Neutral);
+            if (idle.ShownFidget >= 0) fidgetSeen = idle.ShownFidget;
+            else if (fidgetSeen >= 0 && double.IsNaN(fidgetEnd)) fidgetEnd = t;
+        }
+        Assert.Equal(1f, idle.Blend);
+        Assert.Equal(1, fidgetSeen);
+        Assert.False(double.IsNaN(fidgetEnd));
+    }
+
+    [Fact]
+    public void BusyAvatarStartsNoFidgetAndFollowerShowsThePublishedIdle()
+    {
+        var busy = new WorldVrmIdlePlayer(3);
+        for (double t = 0; t < 60; t += 0.25)
+            busy.Update(t, WorldVrmIdlePose.HandsFront, true, WorldVrmIdlePoses.DefaultSet, WorldVrmMotionStyle.Neutral);
+        Assert.Equal(-1, busy.ShownFidget);
+        Assert.Equal(WorldVrmIdlePose.HandsFront, busy.ShownPose);
+
+        var other = new WorldVrmIdlePlayer(99);
+        other.Follow(10.5, new WorldVrmIdleFollow(WorldVrmIdlePose.ArmsCrossed, 0, 2.0, 10.0));
+        Assert.Equal(WorldVrmIdlePose.ArmsCrossed, other.ShownPose);
+        Assert.Same(WorldVrmIdlePoses.Fidgets[0], other.Fidget);
+        Assert.Equal(0.5f, other.FidgetTime, 3);
+        // A fidget number this side does not know is shown as none.
+        other.Follow(11, new WorldVrmIdleFollow(WorldVrmIdlePose.ArmsCrossed, 99, 2.0, 10.0));
+        Assert.Null(other.Fidget);
+    }
+
+    [Fact]
+    public void IdleSetsSurviveTheSettingsTextAndUnchosenSetsMeanDefault()
+    {
+        uint set = WorldVrmIdlePoses.ChosenBit | WorldVrmIdlePoses.PoseBit(WorldVrmIdlePose.ToeStand) | WorldVrmIdlePoses.FidgetBit(2);
+        Assert.Equal(set, WorldVrmIdlePoses.SetFromText(WorldVrmIdlePoses.SetToText(set)));
+        Assert.Equal("none", WorldVrmIdlePoses.SetToText(WorldVrmIdlePoses.ChosenBit));
+        Assert.Equal(WorldVrmIdlePoses.ChosenBit, WorldVrmIdlePoses.SetFromText("none"));
+        Assert.Equal(WorldVrmIdlePoses.DefaultSet, WorldVrmIdlePoses.NormalizeSet(0));
+        Assert.Equal(WorldVrmIdlePoses.DefaultSet, WorldVrmIdlePoses.SetFromText(""));
+        // The two ways of choosing are not stances and take no bit.
+        Assert.Equal(0u, WorldVrmIdlePoses.PoseBit(WorldVrmIdlePose.Auto));
+        Assert.DoesNotContain(WorldVrmIdlePose.Selected, WorldVrmIdlePoses.SelectablePoses);
+        Assert.True(WorldVrmIdlePoses.RaisesArms(WorldVrmIdlePoses.Fidgets[0]));
+        Assert.False(WorldVrmIdlePoses.RaisesArms(WorldVrmIdlePoses.Fidgets[1]));
+    }
+
+    [Fact]
+    public void LivelyMotionBlinksAndFollowsAnotherMembersQuirk()
+    {
+        var own = new WorldVrmMotion(5);
+        float maxBlink = 0f;
+        for (double t = 0; t < 10; t += 1 / 60.0)
+            maxBlink = MathF.Max(maxBlink, own.Update(t, 0, 0, false, false, 1, 1, 1, AvatarBodyFollow.Default).Blink);
+        Assert.True(maxBlink > 0.9f);
+
+        var follower = new WorldVrmMotion(6)
+        {
+            Follow = new WorldVrmLivelyFollow(WorldVrmMotion.IdleQuirk.Glance, 1.0, true, 0.5f, double.NaN, held: true),
+        };
+        var frame = follower.Update(1.8, 0, 0, false, false, 1, 1, 1, AvatarBodyFollow.Default);
+        Assert.Equal(WorldVrmMotion.IdleQuirk.Glance, follower.ShownQuirk);
+        Assert.True(frame.HeadYaw > 5f, $"{frame.HeadYaw}");
+        Assert.Equal(0.5f, follower.ShownWeightTarget);
+        // The look turns the head and the body only as far as the body follow allows.
+        var looking = new WorldVrmMotion(8);
+        WorldVrmMotionFrame last = default;
+        for (double t = 0; t < 5; t += 1 / 60.0)
+            last = looking.Update(t, 60, 0, true, true, 1, 1, 1, new AvatarBodyFollow(100, 5, 0, 0));
+        Assert.Equal(5f, last.BodyYaw, 3);
+        Assert.True(last.HeadYaw > 20f);
+    }
+}
