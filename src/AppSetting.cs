@@ -137,10 +137,10 @@ public partial class AppSetting
         if (LastLoadFailed) return;
         lock (sync)
         {
-            var sb = new System.Text.StringBuilder();
-            using (var writer = XmlWriter.Create(sb, new XmlWriterSettings { Indent = true }))
+            var ms = new MemoryStream();
+            using (var writer = XmlWriter.Create(ms, new XmlWriterSettings { Indent = true, Encoding = new System.Text.UTF8Encoding(false) }))
                 Serializer.Serialize(writer, this);
-            AtomicFile.WriteAllText(SettingFilePath, sb.ToString());
+            AtomicFile.WriteAllBytes(SettingFilePath, ms.ToArray());
         }
     }
 

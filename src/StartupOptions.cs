@@ -25,9 +25,11 @@ internal static class StartupOptions
     public static bool InstallObsPlugin { get; private set; }
     public static bool CleanupXamlFonts { get; private set; }
 
-    public static void ApplyFromCommandLine()
+    public static void ApplyFromCommandLine() => ApplyFromCommandLine(Environment.GetCommandLineArgs());
+
+    /// <summary>args[0] is the executable path, as in Environment.GetCommandLineArgs.</summary>
+    internal static void ApplyFromCommandLine(string[] args)
     {
-        var args = Environment.GetCommandLineArgs();
         // Only the executable path is present, so there is nothing to apply.
         if (args.Length <= 1) return;
 
