@@ -24,6 +24,8 @@ internal static class StartupOptions
     public static bool InstallVst3Machine { get; private set; }
     public static bool InstallObsPlugin { get; private set; }
     public static bool CleanupXamlFonts { get; private set; }
+    /// <summary>The world window slot that hosts test windows (clock, avatar pin); null outside a world.</summary>
+    public static int? RoomWindowSlot { get; set; }
 
     public static void ApplyFromCommandLine() => ApplyFromCommandLine(Environment.GetCommandLineArgs());
 
