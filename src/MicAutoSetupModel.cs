@@ -3,48 +3,7 @@ using System.Collections.Generic;
 
 namespace PribeZa;
 
-/// <summary>
-/// 自動セットアップで選ぶ音作りのスタイル。
-/// </summary>
-public enum MicAutoSetupStyle
-{
-    /// <summary>どんな環境でも破綻せず滑らかに聞こえる。</summary>
-    Natural,
-    /// <summary>子音や高域が聞き取りやすい。</summary>
-    Clear,
-    /// <summary>明瞭度優先で配信・ボイスチャットに乗せやすい。</summary>
-    Broadcast,
-}
-
-/// <summary>
-/// 自動セットアップの計測ステップ。
-/// </summary>
-public enum MicAutoSetupStep
-{
-    /// <summary>マイクの自然な声</summary>
-    Speech,
-    /// <summary>一番大きく歌う高音</summary>
-    Sing,
-    /// <summary>「タ、タ、タ、タ」</summary>
-    Ta,
-    /// <summary>キーを打つ音</summary>
-    ClickNote,
-}
-
-/// <summary>
-/// 自動セットアップの調整対象の段。
-/// </summary>
-public enum MicAutoSetupStage
-{
-    MicVolume,
-    NoiseSuppressor,
-    Eq,
-    Gate,
-    Enhancer,
-    DeEsser,
-    Comp,
-    Limiter,
-}
+// MicAutoSetupStyle, MicAutoSetupStep and MicAutoSetupStage are declared in Enums.cs.
 
 /// <summary>
 /// 自動セットアップで調整する各段の設定値。

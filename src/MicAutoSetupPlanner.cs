@@ -459,7 +459,7 @@ public static class MicAutoSetupPlanner
             while (true)
             {
                 float[] renderedNoise = (float[])allIn.Clone();
-                double reduction = MicAutoSetupValues.NsReductionDb(nsLevel);
+                float reduction = MicAutoSetupValues.NsReductionDb(nsLevel);
                 if (!nsRenderer(renderedNoise, renderedNoise.Length, sr, reduction, block))
                 {
                     result.NsLossUnchecked = true;

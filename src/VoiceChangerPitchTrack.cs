@@ -2,9 +2,8 @@ using System;
 
 namespace PribeZa;
 
-// Per-slot correction path. Off means no correction, Psola means the correction is
-// pitch-synchronous, Consonant is any other active correction.
-enum VoiceChangerPath : byte { Off, Consonant, Psola }
+// Per-slot correction path (VoiceChangerPath, declared in Enums.cs). Off means no correction,
+// Psola means the correction is pitch-synchronous, Consonant is any other active correction.
 
 readonly record struct VoiceChangerPitchSlot(
     float PitchHz,

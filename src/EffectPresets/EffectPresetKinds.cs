@@ -62,7 +62,7 @@ namespace PribeZa.EffectPresets
                 new EffectPresetParam("mix", 0f, 1f),
                 new EffectPresetParam("low_cut_hz", 20f, 1000f),
                 new EffectPresetParam("high_cut_hz", 1000f, 20000f),
-                new EffectPresetParam("ping_pong", 0f, 1f, IsBoolean: true),
+                new EffectPresetParam("ping_pong", 0f, 1f, IsBool: true),
             }),
             new EffectPresetKindInfo(EffectPresetKind.Reverb, "reverb", "響き", new[]
             {
