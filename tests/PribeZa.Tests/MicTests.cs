@@ -275,3 +275,79 @@ public class MicAutoSetupTests
         Assert.Equal(MicAutoSetupPlanner.DescribeIssue(MicAutoSetupStepIssue.Clipped), r.AbortReason);
     }
 }
+
+public class MicLatencyTests
+{
+    const int Rate = 48000;
+
+    // Follows one pulse of a stage through a loop-back signal the way the measurement does: the
+    // noise bins set the thresholds, then the onset gate listens from the emit frame on.
+    static double MeasureMs(MicLatencyPolicy.Stage stage, int delayFrames, double pathGain, int noiseAmplitude)
+    {
+        var rnd = new Random(7);
+        int noiseFrames = Rate * 300 / 1000, emitAt = noiseFrames + Rate / 100;
+        var signal = new float[emitAt + delayFrames + Rate / 5];
+        for (int i = 0; i < signal.Length; i++) signal[i] = (float)(noiseAmplitude * (rnd.NextDouble() * 2 - 1));
+        for (int i = 0; i < MicLatencyPolicy.PulseFrameCount(stage, Rate); i++)
+            signal[emitAt + delayFrames + i] += (float)(pathGain * MicLatencyPolicy.PulseSampleAt(stage, i, Rate));
+
+        var filter = new MicLatencyPolicy.ToneBandFilter();
+        filter.Configure(Rate);
+        int Level(int i)
+        {
+            float band = Math.Abs(filter.Process(0, signal[i]));
+            return stage.BandPass ? (int)band : (int)Math.Abs(signal[i]);
+        }
+
+        var bins = new List<int>();
+        for (int start = 0; start < noiseFrames; start += Rate / 1000)
+        {
+            int peak = 0;
+            for (int i = start; i < start + Rate / 1000; i++) peak = Math.Max(peak, Level(i));
+            bins.Add(peak);
+        }
+        int noise = MicLatencyPolicy.NoiseLevelFromBinPeaks(bins);
+        int threshold = MicLatencyPolicy.DetectionThreshold(noise, stage.MarginDb, stage.MinThreshold, out _);
+        int rise = MicLatencyPolicy.RiseThreshold(threshold, noise, stage);
+
+        var gate = new MicLatencyPolicy.OnsetGate();
+        gate.Reset();
+        for (int i = noiseFrames; i < emitAt; i++) Level(i);
+        for (int i = emitAt; i < signal.Length; i++)
+        {
+            int level = Level(i);
+            gate.Step(level >= threshold, level >= rise, i, 72, 144);
+            if (gate.IsConfirmed(Rate * stage.ConfirmMs / 1000))
+                return (gate.Onset - emitAt) * 1000.0 / Rate;
+        }
+        return double.NaN;
+    }
+
+    [Fact]
+    public void MeasurementFindsTheDelayPutIntoALoopBackSignal()
+    {
+        var click = MicLatencyPolicy.Stages[0];
+        Assert.Equal(37.5, MeasureMs(click, Rate * 375 / 10000, 0.5, 60), 1);
+        var tone = MicLatencyPolicy.Stages[6];
+        Assert.Equal(120, MeasureMs(tone, Rate * 120 / 1000, 0.2, 200), tone.PrecisionMs);
+    }
+
+    [Fact]
+    public void LoudNoiseCapsTheThresholdAndSaysSo()
+    {
+        Assert.Equal(MicLatencyPolicy.MaxDetectionThreshold, MicLatencyPolicy.DetectionThreshold(2000, out bool tooLoud));
+        Assert.True(tooLoud);
+        Assert.Equal(MicLatencyPolicy.MinDetectionThreshold, MicLatencyPolicy.DetectionThreshold(3, out tooLoud));
+        Assert.False(tooLoud);
+    }
+
+    [Fact]
+    public void MissedPulsesEscalateToALouderStageAndTheLastStageFinishes()
+    {
+        Assert.Equal(MicLatencyPolicy.NextStep.Pulse, MicLatencyPolicy.AfterPulse(0, 2, 2));
+        Assert.Equal(MicLatencyPolicy.NextStep.Escalate, MicLatencyPolicy.AfterPulse(0, 1, 0));
+        Assert.Equal(MicLatencyPolicy.NextStep.Finish, MicLatencyPolicy.AfterPulse(MicLatencyPolicy.Stages.Length - 1, 3, 0));
+        Assert.Equal(-1, MicLatencyPolicy.MeasurementResult(double.NaN));
+        Assert.Equal(500, MicLatencyPolicy.MeasurementResult(500.4));
+    }
+}
