@@ -27,16 +27,16 @@ sealed class EffectPresetPicker
 
     public EffectPresetPicker(
         ComboBox box, EffectPresetKind kind, Microsoft.UI.Xaml.Window owner,
-        Action<int> applyBuiltIn,
-        Func<IReadOnlyDictionary<string, float>> capture,
-        Action<IReadOnlyDictionary<string, float>> applyUser)
+        Action<int> onApply,
+        Func<IReadOnlyDictionary<string, float>> snapshotOwn,
+        Action<IReadOnlyDictionary<string, float>> applySnapshot)
     {
         this.box = box;
         this.kind = kind;
         this.owner = owner;
-        this.applyBuiltIn = applyBuiltIn;
-        this.capture = capture;
-        this.applyUser = applyUser;
+        this.applyBuiltIn = onApply;
+        this.capture = snapshotOwn;
+        this.applyUser = applySnapshot;
         // Prunes references whose picker has been collected before adding this one, so the shared
         // list does not grow each time a page is rebuilt.
         pickers.RemoveAll(w => !w.TryGetTarget(out _));
@@ -362,7 +362,7 @@ sealed class EffectPresetPicker
             };
             void Refresh()
             {
-                var r = store.CheckName(kind, input.Text, excluding: null);
+                var r = store.CheckName(kind, input.Text, renamingFrom: null);
                 // 同じ名前のユーザープリセットがあれば、その時は上書き保存になる
                 var overwrite = r.Status == EffectPresetNameStatus.DuplicateUser;
                 dialog.IsPrimaryButtonEnabled = r.Status == EffectPresetNameStatus.Ok || overwrite;
