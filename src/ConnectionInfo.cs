@@ -430,7 +430,7 @@ namespace PribeZa
             var tagOk = PeerIdentity.VerifyBeaconTag(PeerBeaconKey, identity, tag);
             var verdict = Identity.OnBeacon(identity, sourceMatched, nowTick,
                 ps.IsV4, ps.V4, ps.V6Hi, ps.V6Lo, ps.Port,
-                tagExpected: tag != null, tagOk: tagOk);
+                tagged: tag != null, tagValid: tagOk);
             // Only a LearnAddress verdict changes the observed destination, so the send endpoint
             // is rebuilt only then.
             if (verdict == PeerIdentityVerdict.LearnAddress) RebuildObservedEndPoint();
@@ -1246,8 +1246,8 @@ namespace PribeZa
             var v4 = directProbeV4.Tally(now);
             var v6 = directProbeV6.Tally(now);
             return $"active{ep} ({RelayReason}, {(now - RelaySinceTick) / 1000}s)"
-                 + $" up v4 {v4.answers}/{v4.sent} {directProbeV4.MedianRttMs()?.ToString() ?? "-"}ms"
-                 + $" v6 {v6.answers}/{v6.sent} {directProbeV6.MedianRttMs()?.ToString() ?? "-"}ms"
+                 + $" up v4 {v4.Answered}/{v4.Matured} {directProbeV4.MedianRttMs()?.ToString() ?? "-"}ms"
+                 + $" v6 {v6.Answered}/{v6.Matured} {directProbeV6.MedianRttMs()?.ToString() ?? "-"}ms"
                  + $" relay {relayProbe.MedianRttMs()?.ToString() ?? "-"}ms";
         }
 

@@ -160,5 +160,21 @@ namespace PribeZa
         }
 
         public double Value { get; private set; }
+
+        /// <summary>Median of the window, smoothed as NetRttFilter does; non-finite readings are dropped.</summary>
+        public double Push(double rawMs)
+        {
+            if (!double.IsFinite(rawMs)) return Value;
+            ring[head] = rawMs;
+            head = (head + 1) % ring.Length;
+            if (count < ring.Length) count++;
+            var sorted = new double[count];
+            Array.Copy(ring, sorted, count);
+            Array.Sort(sorted);
+            var median = sorted[count / 2];
+            Value = count == 1 && Value == 0 ? median
+                : Value + (median >= Value ? AttackAlpha : ReleaseAlpha) * (median - Value);
+            return Value;
+        }
     }
 }

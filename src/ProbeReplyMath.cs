@@ -1,0 +1,32 @@
+namespace PribeZa;
+
+/// <summary>
+/// The probe clock that rides on audio packets: [my send time, echo of the peer's last send
+/// time, how long I held that echo] in microseconds. The echo coming back gives the network
+/// round trip without either side's dwell.
+/// </summary>
+public static class ProbeReplyMath
+{
+    /// <summary>Only my time until a peer time has been received; then the echo and the dwell too.</summary>
+    public static long[] BuildClock(long nowUs, long peerOriginUs, long peerReceivedUs)
+        => peerOriginUs > 0 && peerReceivedUs > 0
+            ? new[] { nowUs, peerOriginUs, Math.Max(0, nowUs - peerReceivedUs) }
+            : new[] { nowUs };
+
+    /// <summary>Net round trip in ms from a received clock; false without an echo or when it comes out negative.</summary>
+    public static bool TryClockNetRtt(long receiveUs, long[] clock, out double netRttMs, out long echoUs)
+    {
+        netRttMs = 0;
+        echoUs = 0;
+        if (clock == null || clock.Length < 3 || clock[1] <= 0 || clock[2] < 0) return false;
+        echoUs = clock[1];
+        double us = receiveUs - clock[1] - clock[2];
+        if (!(us >= 0)) return false;
+        netRttMs = us / 1000.0;
+        return true;
+    }
+
+    /// <summary>The probe round trip the net round trip stands for: both dwells added back (a negative dwell counts as 0).</summary>
+    public static double SubstituteRttMs(double netRttMs, double peerDwellMs, double selfDwellMs)
+        => netRttMs + Math.Max(0, peerDwellMs) + Math.Max(0, selfDwellMs);
+}
