@@ -889,7 +889,7 @@ namespace PribeZa
 					var stream = entry.Value;
 					long streamReadAllocStart = AllocationDiagnostics.GetThreadAllocatedBytes();
 					short[] samples = stream.GetSamplesAsShort(requestSamples, Channels);
-					AllocationDiagnostics.Record(AllocationDiagnostics.AudioStreamRead, streamReadAllocStart);
+					AllocationDiagnostics.Record(AllocationDiagnostics.AudioMixerStreamRead, streamReadAllocStart);
 
 					float[]? stripOut = null;
 					if (samples.Length > 0)
@@ -935,7 +935,7 @@ namespace PribeZa
 								strip.LastPeakR,
 								Channels >= 2);
 						}
-						AllocationDiagnostics.Record(AllocationDiagnostics.AudioStripProcess, stripAllocStart);
+						AllocationDiagnostics.Record(AllocationDiagnostics.ChannelStripProcess, stripAllocStart);
 					}
 					else
 					{
@@ -980,7 +980,7 @@ namespace PribeZa
 							send ??= GetCachedSendBuffer(mixLen);
 							ProcessStreamReverb(streamRv, stripOut, samples, streamSend, send, requestSamples);
 							streamWet = send;
-							AllocationDiagnostics.Record(AllocationDiagnostics.AudioStreamReverb, reverbAllocStart);
+							AllocationDiagnostics.Record(AllocationDiagnostics.ReverbBusProcess, reverbAllocStart);
 						}
 					}
 
@@ -1032,7 +1032,7 @@ namespace PribeZa
 					}
 					if (samples.Length == 0)
 					{
-						AllocationDiagnostics.Record(AllocationDiagnostics.AudioMixerDry, dryMixAllocStart);
+						AllocationDiagnostics.Record(AllocationDiagnostics.AudioMixerMixLoop, dryMixAllocStart);
 						continue;
 					}
 
@@ -1047,7 +1047,7 @@ namespace PribeZa
 						for (int i = 0; i < copyLenD; i++)
 							accum[i] += samples[i] * streamVol;
 					}
-					AllocationDiagnostics.Record(AllocationDiagnostics.AudioMixerDry, dryMixAllocStart);
+					AllocationDiagnostics.Record(AllocationDiagnostics.AudioMixerMixLoop, dryMixAllocStart);
 				}
 
 				// The shared phase advances once per read, and only while reverb is on. Streams
@@ -1061,12 +1061,12 @@ namespace PribeZa
 				long masterStripAllocStart = AllocationDiagnostics.GetThreadAllocatedBytes();
 				masterStrip.SampleRate = SampleRate;
 				masterStrip.Process(accum, requestSamples, (int)Channels);
-				AllocationDiagnostics.Record(AllocationDiagnostics.AudioStripProcess, masterStripAllocStart);
+				AllocationDiagnostics.Record(AllocationDiagnostics.ChannelStripProcess, masterStripAllocStart);
 
 				long limiterAllocStart = AllocationDiagnostics.GetThreadAllocatedBytes();
 				limiter.Process(accum, requestSamples, Channels);
 				limiter.ConvertToPcm16(accum, mixed, mixLen);
-				AllocationDiagnostics.Record(AllocationDiagnostics.AudioMasterLimiter, limiterAllocStart);
+				AllocationDiagnostics.Record(AllocationDiagnostics.LimiterProcess, limiterAllocStart);
 
 				if (mtrTick)
 					mtr.EndTick(requestSamples);
@@ -1092,7 +1092,7 @@ namespace PribeZa
 			}
 			finally
 			{
-				AllocationDiagnostics.Record(AllocationDiagnostics.AudioMixerRead, readAllocStart);
+				AllocationDiagnostics.Record(AllocationDiagnostics.AudioMixerReadSamples, readAllocStart);
 			}
 		}
 

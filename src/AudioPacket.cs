@@ -442,7 +442,7 @@ namespace PribeZa
                 BgmStampSource = BgmStampSource,
                 TxDiscontinuity = TxDiscontinuity,
             };
-            AllocationDiagnostics.Record(AudioAllocCounter.PacketClone, threadBegin);
+            AllocationDiagnostics.Record(AllocationDiagnostics.AudioPacketCloneForFanout, threadBegin);
             return cloned;
         }
 

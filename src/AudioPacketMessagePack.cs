@@ -63,7 +63,7 @@ namespace PribeZa
                 // The fast path is expected to be exactly 0 bytes. Any surviving
                 // fallback array allocation is recorded on the hot-path threads.
                 AllocationDiagnostics.Record(
-                    AllocationDiagnostics.Component.MessagePackDeserialize,
+                    AllocationDiagnostics.ReceiveAudioPacketDecode,
                     before);
             }
         }

@@ -493,7 +493,7 @@ namespace PribeZa
         {
             var data = ap.Data;
             if (data == null) return filled;
-            int srcCh = Math.Max(1, ap.Channels);
+            int srcCh = Math.Max(1, (int)ap.Channels);
             // Lookahead reads raw 16-bit little-endian PCM. When the packet's channel count
             // differs from the request, all source channels are averaged to mono. When they match,
             // only channel 0 is taken.
@@ -1994,7 +1994,7 @@ namespace PribeZa
                     PacketsInQueue = audioPackets.Count
                 });
             }
-            finally { AllocationDiagnostics.Record(AllocationDiagnosticsPoint.AudioStreamLogBufferOperation, __a); }
+            finally { AllocationDiagnostics.Record(AllocationDiagnostics.AudioStreamLogBufferOperation, __a); }
         }
 
         public short[] GetSamplesAsShort(int requestSamples, int requestChannels = 0)
@@ -2011,7 +2011,7 @@ namespace PribeZa
                 int bopBefore = 0;
                 int bopDrop = 0;
                 string lastContext = "normal";
-                AllocationDiagnostics.Record(AllocationDiagnosticsPoint.AudioStreamGetSamplesAsShortPreLock, __rStart);
+                AllocationDiagnostics.Record(AllocationDiagnostics.AudioStreamPreLockSetup, __rStart);
                 lock (lockObj)
             {
                 __lockWaitStart = AllocationDiagnostics.GetThreadAllocatedBytes();
@@ -2555,7 +2555,7 @@ namespace PribeZa
                     long __f = AllocationDiagnostics.GetThreadAllocatedBytes();
                     EnsureAudioRepair(requestChannels);
                     audioRepair.FeedHistory(result.AsSpan(0, filledSamples * requestChannels));
-                    AllocationDiagnostics.Record(AllocationDiagnosticsPoint.AudioStreamGetSamplesAsShortFeedHistory, __f);
+                    AllocationDiagnostics.Record(AllocationDiagnostics.AudioStreamFeedHistory, __f);
                 }
                 if (PlcVisCaptureEnabled)
                 {
@@ -2570,7 +2570,7 @@ namespace PribeZa
                             lastReadTail = new short[tailLen];
                         Array.Copy(result, (filledSamples - tailFrames) * requestChannels, lastReadTail, 0, tailLen);
                     }
-                    AllocationDiagnostics.Record(AllocationDiagnosticsPoint.AudioStreamGetSamplesAsShortLastReadTail, __p1);
+                    AllocationDiagnostics.Record(AllocationDiagnostics.AudioStreamTailCopy, __p1);
                     long __p2 = AllocationDiagnostics.GetThreadAllocatedBytes();
                     for (int i = 0; i < filledSamples; i++)
                     {
@@ -2582,12 +2582,12 @@ namespace PribeZa
                             recentPlaybackRingFilled = true;
                         }
                     }
-                    AllocationDiagnostics.Record(AllocationDiagnosticsPoint.AudioStreamGetSamplesAsShortRingCopy, __p2);
+                    AllocationDiagnostics.Record(AllocationDiagnostics.AudioStreamRecentRing, __p2);
                 }
                 int filledResultSamples = filledSamples * requestChannels;
                 long __m = AllocationDiagnostics.GetThreadAllocatedBytes();
                 UpdateLevelFromSamples(result, filledResultSamples, requestChannels);
-                AllocationDiagnostics.Record(AllocationDiagnosticsPoint.AudioStreamGetSamplesAsShortLevelUpdate, __m);
+                AllocationDiagnostics.Record(AllocationDiagnostics.AudioStreamUpdateLevel, __m);
 
                 // A short read synthesizes only the missing tail after the real frames. Holdoff is
                 // preferred when the streak or debt limit would be exceeded. Holdoff returns just
@@ -2664,7 +2664,7 @@ namespace PribeZa
                 return CheckAndReturn(result, requestChannels, lastContext, boundaryBlendFrames);
             }
             }
-            finally { if (__lockWaitSamplesStart) AllocationDiagnostics.Record(AllocationDiagnosticsPoint.AudioStreamGetSamplesAsShortLockWait, __lockWaitStart); AllocationDiagnostics.Record(AllocationDiagnosticsPoint.AudioStreamGetSamplesAsShort, __total); }
+            finally { if (__lockWaitSamplesStart) AllocationDiagnostics.Record(AllocationDiagnostics.AudioStreamLockBody, __lockWaitStart); AllocationDiagnostics.Record(AllocationDiagnostics.AudioStreamGetSamples, __total); }
         }
 
         const int PlcMaxSyntheticMs = 130;
@@ -2729,7 +2729,7 @@ namespace PribeZa
                 AppendSyncMonitorWaveform(data, channels);
                 return data;
             }
-            finally { AllocationDiagnostics.Record(AllocationDiagnosticsPoint.AudioStreamCheckAndReturn, __a); }
+            finally { AllocationDiagnostics.Record(AllocationDiagnostics.AudioStreamCheckAndReturn, __a); }
         }
 
         void AppendSyncMonitorWaveform(short[] data, int channels)
@@ -2782,7 +2782,7 @@ namespace PribeZa
                 // different updates, so snapshots can be off by one block at the edge.
                 System.Threading.Volatile.Write(ref syncMonitorWaveformTotalFrames, System.Threading.Volatile.Read(ref syncMonitorWaveformTotalFrames) + frames);
             }
-            finally { AllocationDiagnostics.Record(AllocationDiagnosticsPoint.AudioStreamAppendSyncMonitorWaveform, __a); }
+            finally { AllocationDiagnostics.Record(AllocationDiagnostics.AudioStreamAppendSyncMonitor, __a); }
         }
 
         void AppendSyncMonitorInputWaveform(AudioPacket packet, int frames)
@@ -2791,7 +2791,7 @@ namespace PribeZa
             if (!SyncMonitorWaveformCaptureRequested) return;
             var data = packet.Data;
             if (data == null || frames <= 0) return;
-            int srcCh = Math.Max(1, packet.Channels);
+            int srcCh = Math.Max(1, (int)packet.Channels);
             int bytesPerFrame = AudioPacket.BitsPerSample / 8 * srcCh;
             if (bytesPerFrame <= 0 || packet.DataByteLength < bytesPerFrame) return;
             int available = Math.Min(frames, packet.DataByteLength / bytesPerFrame);
@@ -3280,7 +3280,7 @@ namespace PribeZa
                 PublishBgmStampCursorLocked();
                 return filled;
             }
-            finally { AllocationDiagnostics.Record(AllocationDiagnosticsPoint.AudioStreamReadFromQueue, __a); }
+            finally { AllocationDiagnostics.Record(AllocationDiagnostics.AudioStreamReadFromQueue, __a); }
 
         }
 

@@ -186,7 +186,7 @@ public sealed class ChimeTrack
     {
         double f1, f2;
         // Any kind other than Leave plays the JOIN pitches.
-        if (kind == (int)ChimeKind.Leave) { f1 = LeaveFirstHz; f2 = LeaveSecondHz; }
+        if (kind == (int)ChimeKind.MemberLeave) { f1 = LeaveFirstHz; f2 = LeaveSecondHz; }
         else { f1 = JoinFirstHz; f2 = JoinSecondHz; }
 
         Volatile.Write(ref activeKind, kind);

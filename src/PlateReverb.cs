@@ -45,6 +45,7 @@ public sealed class PlateReverb
     private int preDelaySamples;
     private float bandwidth = 0.9995f, damping = 0.0005f, decay = 0.5f;
     private float bwState, dampA, dampB;
+    private long lastRunSerial = long.MinValue;
 
     public int SampleRate { get; }
 
@@ -69,6 +70,17 @@ public sealed class PlateReverb
         apB = new Line(S(2656));
         delayB2 = new Line(S(3163));
         SetDecaySeconds(2f);
+    }
+
+    /// <summary>
+    /// Marks a run in the mixer read <paramref name="serial"/>. True when the plate did not run in
+    /// the read before, so its modulation phase must be taken from the mixer's shared phase.
+    /// </summary>
+    public bool PrepareRun(long serial)
+    {
+        bool resync = serial != lastRunSerial + 1;
+        lastRunSerial = serial;
+        return resync;
     }
 
     /// <summary>Phase after <paramref name="frames"/> frames at <paramref name="sampleRate"/>.</summary>

@@ -122,6 +122,91 @@ internal static class NativeRecordingWriter
         }
     }
 
+    /// <summary>
+    /// Writes what the capture delivers until it has stopped and is drained. Each block holds, for
+    /// every track whose bit is set in Mask (ascending), Frames × channels floats. Track 0 is the
+    /// mix (written to <paramref name="mix"/>), 1 the local mic, 2 the BGM, 3 to 20 member slots 0
+    /// to 17 (named through <paramref name="peerNames"/> with the block identity as the device
+    /// generation), 21 and 22 the follow tracks. The other tracks go to 16-bit WAV files in the
+    /// session folder; a track missing from a block is filled with silence so all tracks stay
+    /// aligned. Returns null, or the error the capture reported.
+    /// </summary>
+    internal static unsafe string? Run(IRecordingSource source, WaveFileWriter mix, string sessionFolder, string mixPath,
+        int sampleRate, int channels, int tracks, ConcurrentDictionary<(int Slot, ulong Generation), string>? peerNames)
+    {
+        channels = Math.Max(1, channels);
+        tracks = Math.Clamp(tracks, 1, NativeRecordingCapture.TrackCount);
+        var files = new Track?[tracks];
+        files[0] = new Track(mix, Path.GetFileNameWithoutExtension(mixPath ?? "mix"));
+        var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        if (!string.IsNullOrEmpty(mixPath)) used.Add(Path.GetFileName(mixPath));
+        var silence = (new byte[NativeRecordingCapture.MaxFrames * channels * sizeof(short)], channels);
+        var samples = new float[NativeRecordingCapture.MaxFrames * channels * tracks];
+        byte[] pcm = new byte[NativeRecordingCapture.MaxFrames * channels * sizeof(short)];
+        ulong end = 0;
+        string? error = null;
+        try
+        {
+            while (true)
+            {
+                int n = source.Read(samples, out var block);
+                if (n < 0) { error = $"ネイティブ録音の読み出しに失敗 ({n})"; break; }
+                if (n == 0)
+                {
+                    var status = source.GetStatus();
+                    if (status.Active == 0 && status.Queued == 0) break;
+                    Thread.Sleep(2);
+                    continue;
+                }
+                int frames = (int)Math.Min(block.Frames, (uint)NativeRecordingCapture.MaxFrames);
+                int floatsPerTrack = frames * channels;
+                int offset = 0;
+                for (int t = 0; t < tracks && offset + floatsPerTrack <= n; t++)
+                {
+                    if ((block.Mask & (1u << t)) == 0) continue;
+                    var track = files[t] ??= OpenTrack(t, block.Identities[t], sessionFolder, sampleRate, channels, used, peerNames);
+                    FillTo(track, block.Position, in silence);
+                    for (int i = 0; i < floatsPerTrack; i++)
+                    {
+                        float v = Math.Clamp(samples[offset + i], -1f, 1f);
+                        short s = (short)MathF.Round(v * 32767f);
+                        pcm[i * 2] = (byte)s;
+                        pcm[i * 2 + 1] = (byte)(s >> 8);
+                    }
+                    track.File.Write(pcm, 0, floatsPerTrack * sizeof(short));
+                    track.Position = Math.Max(track.Position, block.Position) + (uint)frames;
+                    offset += floatsPerTrack;
+                }
+                end = Math.Max(end, block.Position + (uint)frames);
+            }
+            foreach (var track in files)
+                if (track != null) FillTo(track, end, in silence);
+        }
+        finally
+        {
+            mix.Flush();
+            for (int t = 1; t < files.Length; t++) files[t]?.File.Dispose();
+        }
+        return error;
+    }
+
+    private static Track OpenTrack(int track, ulong identity, string folder, int sampleRate, int channels,
+        HashSet<string> used, ConcurrentDictionary<(int Slot, ulong Generation), string>? peerNames)
+    {
+        string baseName = track switch
+        {
+            1 => "local",
+            2 => "bgm",
+            _ when RecordingTrackNames.IsFollowTrack(track) => RecordingTrackNames.FollowBaseName(peerNames, track, identity),
+            _ => RecordingTrackNames.LookupPeerName(peerNames, track - 3, identity) is { } name
+                ? RecordingTrackNames.Sanitize(name) : $"peer{track - 2:D2}",
+        };
+        string file = RecordingTrackNames.Unique(baseName, used);
+        Directory.CreateDirectory(folder);
+        var writer = new WaveFileWriter(Path.Combine(folder, file), new WaveFormat(sampleRate, 16, channels));
+        return new Track(writer, baseName);
+    }
+
     // 届かない残り時間を無音で埋めて、トラック間に時刻のずれを残さない。
     private static void FillTo(Track track, ulong until, in (byte[] silence, int channels) state)
     {

@@ -1,0 +1,140 @@
+using System.Collections.Concurrent;
+using NAudio.Wave;
+using PribeZa;
+using PribeZa.NativeBridge;
+using Xunit;
+
+namespace PribeZa.Tests;
+
+public class AudioJobTests
+{
+    /// <summary>A capture that hands out prepared blocks, then reports itself stopped and drained.</summary>
+    sealed class ScriptedSource : IRecordingSource
+    {
+        readonly Queue<(ulong Pos, uint Frames, uint Mask, ulong[] Ids, float[] Data)> blocks = new();
+        public void Add(ulong pos, uint frames, uint mask, float[] data, ulong[]? ids = null)
+            => blocks.Enqueue((pos, frames, mask, ids ?? new ulong[NativeRecordingCapture.TrackCount], data));
+        public int Error;
+        public unsafe int Read(float[] samples, out NativeRecordingCapture.Block block)
+        {
+            block = default;
+            if (Error != 0 && blocks.Count == 0) return Error;
+            if (blocks.Count == 0) return 0;
+            var b = blocks.Dequeue();
+            block.Position = b.Pos; block.Frames = b.Frames; block.Mask = b.Mask;
+            for (int i = 0; i < b.Ids.Length; i++) block.Identities[i] = b.Ids[i];
+            b.Data.CopyTo(samples, 0);
+            return b.Data.Length;
+        }
+        public NativeRecordingCapture.Status GetStatus() => default;   // not active, nothing queued
+        public void Stop() { }
+    }
+
+    static float[] Sine(int frames, double hz, float amp) =>
+        Enumerable.Range(0, frames).Select(i => (float)(amp * Math.Sin(2 * Math.PI * hz * i / 48000))).ToArray();
+
+    static short[] ReadPcm(string path, out WaveFormat format)
+    {
+        using var r = new WaveFileReader(path);
+        format = r.WaveFormat;
+        var bytes = new byte[r.Length];
+        int n = r.Read(bytes, 0, bytes.Length);
+        var s = new short[n / 2];
+        Buffer.BlockCopy(bytes, 0, s, 0, n);
+        return s;
+    }
+
+    [Fact]
+    public void Recording_KnownSignalIsReadBackFromTheTrackFiles()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "pribeza-rec-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            string mixPath = Path.Combine(dir, "mix.wav");
+            var mix = new WaveFileWriter(mixPath, new WaveFormat(48000, 16, 1));
+            var src = new ScriptedSource();
+            var tone = Sine(480, 1000, 0.5f);
+            var mic = Sine(480, 440, 0.25f);
+            // Block 1: mix and local mic. Block 2, 480 frames later: mix and member slot 0 only.
+            src.Add(0, 480, 0b011, tone.Concat(mic).ToArray());
+            var ids = new ulong[NativeRecordingCapture.TrackCount];
+            ids[3] = 7;
+            src.Add(480, 480, 0b1001, tone.Concat(tone).ToArray(), ids);
+            var names = new ConcurrentDictionary<(int Slot, ulong Generation), string>();
+            names[(0, 7)] = "alice";
+
+            string? error = NativeRecordingWriter.Run(src, mix, dir, mixPath, 48000, 1, NativeRecordingCapture.TrackCount, names);
+            mix.Dispose();
+
+            Assert.Null(error);
+            var mixPcm = ReadPcm(mixPath, out var fmt);
+            Assert.Equal((48000, 16, 1), (fmt.SampleRate, fmt.BitsPerSample, fmt.Channels));
+            Assert.Equal(960, mixPcm.Length);
+            for (int i = 0; i < 480; i++) Assert.Equal((short)MathF.Round(tone[i] * 32767f), mixPcm[480 + i]);
+
+            // The mic stopped after the first block: its file is padded with silence to the end.
+            var local = ReadPcm(Path.Combine(dir, "track_local.wav"), out _);
+            Assert.Equal(960, local.Length);
+            Assert.Equal((short)MathF.Round(mic[100] * 32767f), local[100]);
+            Assert.All(local.Skip(480), s => Assert.Equal(0, s));
+
+            // The member joined late: silence first, then the signal, under the member's name.
+            var alice = ReadPcm(Path.Combine(dir, "track_alice.wav"), out _);
+            Assert.Equal(960, alice.Length);
+            Assert.All(alice.Take(480), s => Assert.Equal(0, s));
+            Assert.Equal((short)MathF.Round(tone[10] * 32767f), alice[490]);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void Recording_ReportsTheCaptureErrorAndClosesTheFiles()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "pribeza-rec-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            string mixPath = Path.Combine(dir, "mix.wav");
+            using var mix = new WaveFileWriter(mixPath, new WaveFormat(48000, 16, 2));
+            var src = new ScriptedSource { Error = -5 };
+            src.Add(0, 4, 0b101, new float[16]);
+            Assert.Contains("-5", NativeRecordingWriter.Run(src, mix, dir, mixPath, 48000, 2, NativeRecordingCapture.TrackCount, null));
+            // The BGM track was closed by the writer, so it can be opened again.
+            using var bgm = new WaveFileReader(Path.Combine(dir, "track_bgm.wav"));
+            Assert.Equal(4, bgm.SampleCount);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void Metronome_TicksAtItsTempoWithTheAccentOnTheDownbeat()
+    {
+        var click = new ClickTrack();
+        click.Configure(48000);
+        click.SetTempo(120, 3);
+        click.Start();
+        var buf = new float[48000 * 2];          // two seconds, mono
+        click.Render(buf, buf.Length, 1);
+        // Onsets: a sound after at least 1000 silent frames. A click starts at sin(0) = 0, so its
+        // first audible frame is one after the beat.
+        var onsets = new List<int>();
+        int quiet = 1000;
+        for (int i = 0; i < buf.Length; i++)
+        {
+            if (buf[i] != 0f) { if (quiet >= 1000) onsets.Add(i - 1); quiet = 0; }
+            else quiet++;
+        }
+        Assert.Equal(new[] { 0, 24000, 48000, 72000 }, onsets);
+        Assert.Equal(0, click.CurrentBeat);          // fourth click starts bar 2
+        // The downbeat is the 1500 Hz accent, the others 1000 Hz: compare the first zero crossing.
+        int FirstCrossing(int from) { for (int i = from + 2; ; i++) if (buf[i - 1] > 0 && buf[i] <= 0) return i - from; }
+        Assert.True(FirstCrossing(0) < FirstCrossing(24000));
+        Assert.Equal(FirstCrossing(0), FirstCrossing(72000));
+
+        click.Stop();
+        click.Render(buf, 2000, 1);                 // stopped: no new click
+        Assert.All(buf.Take(2000), v => Assert.Equal(0f, v));
+        Assert.False(click.IsActive);
+    }
+}
