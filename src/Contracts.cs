@@ -100,10 +100,6 @@ namespace PribeZa {
         void Xor(long pos, Span<byte> data);
     }
 
-    internal interface IPerWindowPin {
-        string PinToolTip(bool pinned);
-    }
-
     internal interface IRtmpKeyProtector {
         /// <summary>
         /// Unprotect must return exactly the bytes that were given to Protect. Bytes stored through
@@ -152,34 +148,4 @@ namespace PribeZa {
         void OnOk(int loaded);
     }
 
-    internal interface IWorldBrowserFrames {
-        void Refresh(CanvasDevice device, WorldSceneModel model, int outputWidth, long nowMs);
-        /// <summary>
-        /// This follows the Try pattern. When it returns false, bitmap holds no usable frame.
-        /// </summary>
-        bool TryGetFrame(CanvasDevice device, WorldBrowserItemState item, out CanvasBitmap bitmap);
-    }
-
-    internal interface IWorldLocomotionEnvironment {
-        double GroundLift(double x, double z);
-        WorldLocomotionSweep Sweep(WorldPoint from, WorldPoint to, double radius, double stepUp);
-        WorldRect ClampAvatar(WorldRect rect);
-    }
-
-    internal interface IWorldStackedObject {
-        int ZOrder { get; set; }
-        bool IsVisible { get; }
-        bool IsLocked { get; set; }
-        string GroupId { get; set; }
-        double Rotation { get; set; }
-        WorldFlip Flip { get; set; }
-    }
-
-    internal interface IYouTubeNameStyle {
-        YouTubeChatLayout Layout { get; set; }
-        bool ShowIcons { get; set; }
-        bool ShowNames { get; set; }
-        int NameScale { get; set; }
-        WorldColor NameColor { get; set; }
-    }
 }

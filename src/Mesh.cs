@@ -33,14 +33,7 @@ public sealed class PeerMeshReport
     public const int MaxEntries = 16;
 }
 
-public enum MeshOneWayBasis
-{
-    None,
-    Split,
-    ProbeRttHalf,
-    PingPlusPipeline,
-    PingHalf
-}
+// MeshOneWayBasis is built from Enums.cs (same values).
 
 public static class MeshOneWayBasisExtensions
 {

@@ -4,13 +4,7 @@ using System.Linq;
 
 namespace PribeZa;
 
-internal readonly record struct WorldBackgroundChoice(
-    string Name,
-    WorldBackgroundMode Mode,
-    WorldColor Color,
-    string AssetPath,
-    string BackgroundId,
-    string AssetReference);
+// WorldBackgroundChoice is in WorldBackgroundChoice.cs (the world settings need it without the cloud client).
 
 internal static class WorldBackgroundChoices
 {

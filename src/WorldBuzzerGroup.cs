@@ -9,11 +9,7 @@ namespace PribeZa;
 /// Given two simultaneous presses the one with the lower serial wins; later presses
 /// are dropped.
 /// </summary>
-internal enum WorldBuzzerPressResult
-{
-    Pressed,
-    AlreadyDecided,
-}
+// WorldBuzzerPressResult is built from WorldBrowser.2.cs (same values).
 
 internal static class WorldBuzzerGroup
 {

@@ -2,7 +2,7 @@ using MessagePack;
 
 namespace PribeZa;
 
-[MessagePackObject(AllowPrivate = true)]
+[MessagePackObject]
 internal sealed class WorldSyncOperation
 {
     [Key(0)] public WorldSyncOperationKind Kind { get; set; }
@@ -549,7 +549,7 @@ internal static class WorldSyncOrientation
     }
 }
 
-[MessagePackObject(AllowPrivate = true)]
+[MessagePackObject]
 internal sealed class WorldSyncSnapshot
 {
     [Key(0)] public string WorldId { get; set; } = "";
@@ -566,7 +566,7 @@ internal sealed class WorldSyncSnapshot
     [Key(11)] public bool PostProcessBypass { get; set; }
 }
 
-[MessagePackObject(AllowPrivate = true)]
+[MessagePackObject]
 internal sealed class WorldSyncMessage
 {
     [Key(0)] public byte ProtocolVersion { get; set; } = 8;

@@ -4,7 +4,7 @@ using MessagePack;
 namespace PribeZa;
 
 /// <summary>色補正。既定は無補正とし、音や背景へ一切依存しない。</summary>
-[MessagePackObject(AllowPrivate = true)]
+[MessagePackObject]
 internal sealed class WorldSceneColorGradeSettings
 {
     [Key(0), JsonPropertyName("exposure")] public float Exposure { get; set; }
@@ -43,7 +43,7 @@ internal sealed class WorldSceneColorGradeSettings
 }
 
 /// <summary>シーン全体グロー。</summary>
-[MessagePackObject(AllowPrivate = true)]
+[MessagePackObject]
 internal sealed class WorldSceneGlowSettings
 {
     [Key(0), JsonPropertyName("enabled")] public bool Enabled { get; set; }
@@ -71,7 +71,7 @@ internal sealed class WorldSceneGlowSettings
 }
 
 /// <summary>画面ぼかし。</summary>
-[MessagePackObject(AllowPrivate = true)]
+[MessagePackObject]
 internal sealed class WorldSceneBlurSettings
 {
     [Key(0), JsonPropertyName("enabled")] public bool Enabled { get; set; }
@@ -81,7 +81,7 @@ internal sealed class WorldSceneBlurSettings
     public void Normalize() => Amount = WorldSceneColorGradeSettings.FiniteClamp(Amount, 0, 20);
 }
 
-[MessagePackObject(AllowPrivate = true)]
+[MessagePackObject]
 internal sealed class WorldSceneVignetteSettings
 {
     [Key(0), JsonPropertyName("enabled")] public bool Enabled { get; set; }
@@ -106,7 +106,7 @@ internal sealed class WorldSceneVignetteSettings
 }
 
 /// <summary>1セットの全項目。BeatFlash/Chromatic/Parallax/Motion Blur等は持たない。</summary>
-[MessagePackObject(AllowPrivate = true)]
+[MessagePackObject]
 internal sealed class WorldScenePostProcessSettings
 {
     /// <summary>
@@ -145,7 +145,7 @@ internal sealed class WorldScenePostProcessSettings
     }
 }
 
-[MessagePackObject(AllowPrivate = true)]
+[MessagePackObject]
 internal sealed class WorldScenePostProcessSet
 {
     [Key(0), JsonPropertyName("id")] public string Id { get; set; } = "";
@@ -166,7 +166,7 @@ internal sealed class WorldScenePostProcessSet
     };
 }
 
-[MessagePackObject(AllowPrivate = true)]
+[MessagePackObject]
 internal sealed class WorldScenePostProcessLibrary
 {
     public const string StandardSetId = "fx_standard";

@@ -3,7 +3,7 @@ using MessagePack;
 namespace PribeZa;
 
 /// <summary>シーン切替計画</summary>
-[MessagePackObject(AllowPrivate = true)]
+[MessagePackObject]
 sealed class WorldSceneSwitchPlan
 {
     /// <summary>依頼ID</summary>

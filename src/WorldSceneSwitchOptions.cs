@@ -1,0 +1,11 @@
+namespace PribeZa;
+
+/// <summary>
+/// How the next scene switch is shown: the transition and its length. A cut has no length, so its
+/// effective duration is zero while the chosen seconds are kept for the next transition.
+/// </summary>
+internal readonly record struct WorldSceneSwitchOptions(WorldVisualTransition Transition, double DurationSeconds)
+{
+    public double EffectiveDurationSeconds =>
+        Transition == WorldVisualTransition.Cut || !double.IsFinite(DurationSeconds) ? 0d : Math.Clamp(DurationSeconds, 0.1d, 5d);
+}
