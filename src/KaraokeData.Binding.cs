@@ -1,3 +1,5 @@
+using System.Text;
+
 namespace PribeZa;
 
 internal static partial class KaraokeData
@@ -118,5 +120,41 @@ internal static partial class KaraokeData
         var a = new int[length];
         Array.Fill(a, -1);
         return a;
+    }
+}
+
+internal static partial class KaraokeData
+{
+    /// <summary>
+    /// Each drawn element's start, in seconds from lineStartSeconds, taken from the karaoke unit that
+    /// holds it (matched in order on folded text). An element no unit holds keeps the previous start.
+    /// Null when no element matched.
+    /// </summary>
+    public static float[]? ElementOffsets(KaraokeSection section, double lineStartSeconds, IReadOnlyList<string> elements)
+    {
+        var joined = new StringBuilder();
+        var unitAt = new List<int>();
+        for (int u = 0; u < section.FoldedUnits.Length; u++)
+        {
+            joined.Append(section.FoldedUnits[u]);
+            for (int c = 0; c < section.FoldedUnits[u].Length; c++) unitAt.Add(u);
+        }
+        var text = joined.ToString();
+        var offsets = new float[elements.Count];
+        int cursor = 0, matched = 0;
+        float last = 0f;
+        for (int i = 0; i < elements.Count; i++)
+        {
+            var folded = Fold(elements[i]);
+            int at = folded.Length == 0 ? -1 : text.IndexOf(folded, cursor, StringComparison.Ordinal);
+            if (at >= 0)
+            {
+                last = (float)(section.Times[unitAt[at]] - lineStartSeconds);
+                cursor = at + folded.Length;
+                matched++;
+            }
+            offsets[i] = last;
+        }
+        return matched == 0 ? null : offsets;
     }
 }
