@@ -174,6 +174,91 @@ public sealed class LyricsTests : IDisposable
         Assert.False(KaraokeData.IsAudioDurationMismatch(null, 190));
     }
 
+    [Fact]
+    public void StagingMapSentToMembersArrivesWithItsEffectsAndFonts()
+    {
+        var text = "[00:01.00]A\n[00:02.00]B\n[00:03.00]C";
+        var doc = LyricsStagingDocument.CreateEmpty("Song");
+        doc.Base = new LyricsStagingBase { Font = "Song Font" };
+        var pattern = LyricsStaging.AddPattern(doc, "ライブ", null, DateTimeOffset.Now)!;
+        pattern.Base = new LyricsStagingBase { Pool = new List<string> { "wave", "fade" } };
+        LyricsStaging.SetLine(pattern, text, 0, true, "zoom_in", true, "Line Font");
+        LyricsStaging.SetLine(pattern, text, 2, true, "auto", false, null);
+        doc.Active = pattern.Id;
+
+        var map = LyricsStaging.Resolve(doc, text, null, null, 0).WithRev(3);
+        var chunks = LyricsProtocol.PackBytes(LyricsProtocol.ComputeSongHash("Song"), LyricsStagingWire.Encode(map), 40);
+        var receiver = new LyricsProtocol.Reassembler();
+        byte[]? body = null;
+        foreach (var chunk in chunks) body = receiver.FeedBytes(chunk, "member-a");
+        Assert.True(LyricsStagingWire.TryDecode(body, out var received));
+
+        Assert.True(received.ContentEquals(map));
+        Assert.Equal(3, received.Rev);
+        Assert.Equal("ライブ", received.PatternName);
+        Assert.Equal("Song Font", received.Font);
+        Assert.False(received.FontFromPattern);
+        Assert.Equal("zoom_in", received.FxAt(0));
+        Assert.Equal("auto", received.FxAt(2));
+        Assert.Equal((0, 0), received.FxBefore(2));
+        Assert.Equal(new[] { "Song Font", "Line Font" }, received.FontsInUse());
+    }
+
+    [Fact]
+    public void SetlistPatternChoiceAndFontsTheSongMayNotUse()
+    {
+        var text = "A\nB";
+        var doc = LyricsStagingDocument.CreateEmpty("Song");
+        var first = LyricsStaging.AddPattern(doc, "通常", null, DateTimeOffset.Now)!;
+        var second = LyricsStaging.AddPattern(doc, "通常", first, DateTimeOffset.Now)!;
+        Assert.Equal("通常 (2)", second.Name);
+        LyricsStaging.SetLine(second, text, 1, true, "wave", true, "Unknown Font");
+        doc.Active = first.Id;
+
+        // The setlist remembers a pattern by name; "none" means no pattern; an unknown name is missing.
+        var byName = LyricsStagingSetlist.Resolve(doc, text, " 通常 (2) ", f => f != "Unknown Font", out var choice);
+        Assert.Equal(second.Id, choice.PatternId);
+        Assert.Equal("wave", byName.FxAt(1));
+        Assert.Null(byName.FontAt(1));
+        Assert.True(LyricsStagingSetlist.Resolve(doc, text, "none", null, out choice).IsEmpty);
+        Assert.Equal("", choice.PatternId);
+        LyricsStagingSetlist.Resolve(doc, text, "消したパターン", null, out choice);
+        Assert.True(choice.Missing);
+        Assert.Equal(first.Id, LyricsStagingSetlist.Resolve(doc, text, null, null, out choice).PatternId);
+
+        // At 32 patterns no more are added, and recording into a new one is refused.
+        while (doc.Patterns!.Count < 32) LyricsStaging.AddPattern(doc, "p", null, DateTimeOffset.Now);
+        Assert.Null(LyricsStaging.AddPattern(doc, "p", null, DateTimeOffset.Now));
+        Assert.False(LyricsStagingRecord.Begin(doc, true, DateTimeOffset.Now).Ok);
+        Assert.True(LyricsStagingRecord.Begin(doc, false, DateTimeOffset.Now).Ok);
+    }
+
+    [Fact]
+    public void RenamedSongsKeepTheirLyrics()
+    {
+        WriteLyrics("Old", "la");
+        File.WriteAllText(Path.Combine(dir, "Old.staging.json"), "{}");
+        var library = new LyricsLibrary(dir);
+        Assert.Equal(LyricsCarryOver.Moved, library.CarryOverRenamedSong("Old", "New", false, out _));
+        Assert.True(library.HasText("New"));
+        Assert.True(File.Exists(library.PathFor("New", ".staging.json")));
+
+        // Kept under the old name too: the new name links to the old lyrics instead of moving them.
+        Assert.Equal(LyricsCarryOver.LinkedToOld, library.CarryOverRenamedSong("New", "Newer", true, out _));
+        Assert.Equal("New", library.Links.Resolve("Newer").LyricsKey);
+        // A linked song renamed again carries its link; a name that has lyrics is never overwritten.
+        Assert.Equal(LyricsCarryOver.LinkCopied, library.CarryOverRenamedSong("Newer", "Newest", false, out _));
+        Assert.Equal("New", library.Links.Resolve("Newest").LyricsKey);
+        Assert.Equal(LyricsCarryOver.NewKeyHasLyrics, library.CarryOverRenamedSong("Newer", "New", false, out _));
+
+        // Unlinking with a copy shifts the copy's tags by the link's offset.
+        WriteLyrics("Base", "[00:10.00]a");
+        Assert.True(library.TryLinkSong("Cover", "Base", 1.5, out var error), error);
+        Assert.True(library.TryUnlinkSong("Cover", true, out error), error);
+        Assert.False(library.Links.IsLinkedSong("Cover"));
+        Assert.Equal("[00:11.50]a", library.ReadText("Cover"));
+    }
+
     // ── line matcher ──
 
     [Fact]
