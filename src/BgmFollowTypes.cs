@@ -347,16 +347,7 @@ internal enum BgmFollowSegmentState : byte
     Plain = 4,
 }
 
-internal enum BgmFollowSeparateBlocker : byte
-{
-    None = 0,
-    SettingOff = 1,
-    NativeUnsupported = 2,
-    LocalPath = 3,
-    NotAddingBack = 4,
-    LegacySender = 5,
-    NoOutputSlot = 6,
-}
+// BgmFollowSeparateBlocker: built from BgmFollowSeparatePolicy.cs (the same enum stood here too).
 
 internal enum BgmFollowStage : byte
 {

@@ -410,4 +410,4 @@ internal static class PlaylistArchiveService
     }
 }
 
-public readonly record struct PlaylistRelinkCandidate(string OldPath, string NewPath);
+// PlaylistRelinkCandidate: built from PlaylistRelink.cs (the same record stood here too).

@@ -2,7 +2,6 @@ using MessagePack;
 using Microsoft.UI.Dispatching;
 using NAudio.CoreAudioApi;
 using System.Buffers;
-using static PribeZa.NetClock;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Threading.Channels;
