@@ -24,5 +24,5 @@ internal sealed class SongSourceRef
         new(SongSourceKind.File, path ?? "", null, displayName);
 
     public static SongSourceRef FromStore(string audioIdHex, string? displayName = null) =>
-        new(SongSourceKind.Store, "", audioIdHex, displayName ?? SharedAudioIds.Short(audioIdHex));
+        new(SongSourceKind.Store, "", audioIdHex, displayName ?? (audioIdHex.Length <= 12 ? audioIdHex : audioIdHex[..12]));
 }
