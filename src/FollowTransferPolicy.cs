@@ -379,7 +379,7 @@ namespace PribeZa
         /// </summary>
         public bool Queued => State == FollowTransferState.Receiving
             && (WantState == SongTransferReceiveState.Queued
-                || WantState == SongTransferReceiveState.Undecided
+                || WantState == SongTransferReceiveState.Pending
                 || WantState == SongTransferReceiveState.Requesting);
         public bool InProgress => State == FollowTransferState.Asked
             || State == FollowTransferState.Receiving

@@ -340,7 +340,7 @@ internal sealed class FollowTransferWants
 				{
 					lock (sync) { a.State = FollowTransferState.Completed; completions++; }
 				}
-				else if (ws is SongTransferReceiveState.Failed or SongTransferReceiveState.Canceled)
+				else if (ws is SongTransferReceiveState.Failed or SongTransferReceiveState.Cancelled)
 				{
 					var err = want.Error;
 					// With no error yet the failure is not handled; it is checked again on the

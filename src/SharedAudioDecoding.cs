@@ -69,7 +69,7 @@ internal static class SharedAudioDecoding
 		try
 		{
 			r = CreateReaderStream(plain, ext, method);
-			var reader = new SharedAudioReader(r, plain, method);
+			var reader = new SharedAudioReader(r, plain, method, null);
 			// Set to null so the catch does not dispose a stream the reader now owns.
 			r = null;
 			return reader;

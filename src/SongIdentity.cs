@@ -32,9 +32,23 @@ public static class SongIdentity
         try
         {
             using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 16);
+            return Compute(fs, NormalizeExtension(path), ct);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            return new SongIdentityResult { Status = SongIdentityStatus.Unreadable, Error = e.GetType().Name };
+        }
+    }
+
+    /// <summary>The identity of the song bytes a seekable stream holds (ext as ".mp3").</summary>
+    public static SongIdentityResult Compute(Stream fs, string ext, CancellationToken ct = default)
+    {
+        try
+        {
             long length = fs.Length;
             if (length <= 0) return new SongIdentityResult { Status = SongIdentityStatus.Malformed, Error = "空のファイル" };
-            var (offset, soundBytes, kind) = SoundRange(fs, NormalizeExtension(path));
+            fs.Position = 0;
+            var (offset, soundBytes, kind) = SoundRange(fs, ext);
             using var whole = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             using var sound = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             fs.Position = 0;
@@ -64,7 +78,7 @@ public static class SongIdentity
     }
 
     // Where the sound bytes lie: after an ID3v2 tag for MP3, the data chunk for WAV, else all.
-    static (long Offset, long Bytes, SongSoundKind Kind) SoundRange(FileStream fs, string ext)
+    static (long Offset, long Bytes, SongSoundKind Kind) SoundRange(Stream fs, string ext)
     {
         long length = fs.Length;
         Span<byte> head = stackalloc byte[12];

@@ -329,7 +329,7 @@ public sealed class SongTransferEndpoint
         if (e.Kind == SongTransferEventKind.Started)
             return $"送る: {e.DisplayName} ({s.Ext}, {Mb(s.ByteSize)}, {SlotName(s.Slot)}) → {s.Peer} を受けた [tid {s.TransferId:x8}]";
         return $"{(s.Outcome == SongTransferOutcome.Done ? "送り終えた" : "送るのをやめた")}: {e.DisplayName} → {s.Peer}"
-            + $"{(s.Outcome == SongTransferOutcome.Done ? "" : ": " + OutcomeName(s.Outcome) + (s.Reason != SongTransferReasonCode.None ? " (" + SongTransferReceiver.ReasonName(s.Reason) + ")" : ""))}"
+            + $"{(s.Outcome == SongTransferOutcome.Done ? "" : ": " + OutcomeName(s.Outcome) + (s.Reason != SongTransferReason.None ? " (" + SongTransferReceiver.ReasonName(s.Reason) + ")" : ""))}"
             + $" ({Seconds(s.StartUs, s.EndUs)}, 片 {s.PiecesSent} 通・うち届け直し {s.Retransmits}{(s.SendFailures > 0 ? $"・送信の失敗 {s.SendFailures}" : "")}) [tid {s.TransferId:x8}]";
     }
     internal static string FormatReceive(in SongTransferReceiveEvent e)
@@ -370,7 +370,7 @@ public sealed class SongTransferEndpoint
     private void RouteControl(SongTransferPeer peer, ReadOnlySpan<byte> d, long rxUs, long nowUs)
     {
         // A datagram whose header fails to parse is dropped without a reply.
-        if (SongTransferWire.ReadHeader(d, out var h) != SongTransferWireResult.Ok) return;
+        if (SongTransferWire.ReadHeader(d, out var h) != SongTransferParseResult.Ok) return;
         switch (h.Kind)
         {
             case SongTransferKind.Request:

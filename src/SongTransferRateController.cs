@@ -912,11 +912,11 @@ public sealed class SongTransferRateController : ISongTransferRateControl
             // during which GetRateBps returns 0.
             if (now >= holdUntilUs)
             {
-                guardCounts[(int)SongTransferGuard.TxQueue]++;
+                guardCounts[(int)SongTransferGuard.SendQueue]++;
                 foreach (Lane l in lanes)
                 {
                     if (l.Active)
-                        l.Guards[(int)SongTransferGuard.TxQueue]++;
+                        l.Guards[(int)SongTransferGuard.SendQueue]++;
                 }
             }
             holdUntilUs = now + QueueHoldUs; // held rate, not halving

@@ -419,8 +419,8 @@ public sealed class SongTransferWant
     /// <summary>
     /// Done, Declined and Failed are the terminal states. No other state counts as finished.
     /// </summary>
-    public bool IsFinished => State is SongTransferReceiveState.Done
-        or SongTransferReceiveState.Declined
+    public bool IsFinished => State is SongTransferReceiveState.Completed
+        or SongTransferReceiveState.Cancelled
         or SongTransferReceiveState.Failed;
     public string? Error { get; internal set; }
     public SongTransferReason DeclineReason { get; internal set; }

@@ -515,7 +515,7 @@ public sealed class SongTransferReceiver
             }
             // A non-null part with any other status is disposed right away, because it never
             // reaches retired.
-            if (part == null || begin is not (SongTransferBeginStatus.Created or SongTransferBeginStatus.Resumed))
+            if (part == null || begin is not (SongTransferBeginStatus.Started or SongTransferBeginStatus.Resumed))
             {
                 string error;
                 switch (begin)
@@ -576,7 +576,7 @@ public sealed class SongTransferReceiver
             a.Accepting = true;
             inbound.Register(a);
             var startSt = Snapshot(want);
-            PushEvent(SongTransferEventKind.ReceiveStart, in startSt);
+            PushEvent(SongTransferEventKind.Started, in startSt);
 
             // Have が採用されなかったら Have 無しで要求し直す
             if (a.SendHave && !part.Resumed)
