@@ -9,7 +9,7 @@ namespace PribeZa;
 /// timing, the masks an item keeps of the effects it allows, and the seeded pick of an effect for a
 /// line (<see cref="Explain"/>), which the preview and the offline composite share.
 /// </summary>
-internal static class WorldMvLyricsCatalog
+internal static partial class WorldMvLyricsCatalog
 {
     private sealed record Info(WorldMvLyricsEffect Effect, string StorageName, string DisplayName,
         WorldMvLyricsFamily Family, int Energy, bool Vertical, WorldMvLyricsTiming Timing);
