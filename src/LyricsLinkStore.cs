@@ -99,6 +99,10 @@ internal sealed class LyricsLinkStore
                 var total = LyricsTimeline.Normalize(offset + (target?.Offset ?? 0d));
                 if (LyricsKeys.Same(song, lyricsKey)) return $"「{song}」を自分自身の歌詞へはリンクできません";
                 list.links.RemoveAll(l => LyricsKeys.Same(l.Song, song));
+                // Songs that sang song's lyrics follow them to the new target.
+                for (int i = 0; i < list.links.Count; i++)
+                    if (LyricsKeys.Same(list.links[i].Lyrics, song))
+                        list.links[i] = list.links[i] with { Lyrics = lyricsKey, Offset = LyricsTimeline.Normalize(list.links[i].Offset + total) };
                 list.links.Add(new LyricsLink(song, lyricsKey, total));
             }
             return null;

@@ -338,6 +338,13 @@ public sealed class LyricsTests : IDisposable
         Assert.True(File.Exists(Path.Combine(library.BackupDir, "Child.txt")));
         Assert.Equal(2, library.Links.ShareCount("Parent"));
 
+        // A song that sang the child's lyrics follows them to the parent when the child is merged.
+        WriteLyrics("Child2", "same");
+        Assert.True(library.Links.TrySetLink("Cover", "Child2", 2.0, out error), error);
+        Assert.True(library.TryMerge("Parent", new[] { "Child2" }, out error, out _), error);
+        Assert.Equal(("Parent", 2.0, false), (library.Links.Resolve("Cover").LyricsKey, library.Links.Resolve("Cover").OffsetSeconds,
+            library.Links.Resolve("Cover").SecondHopIgnored));
+
         // A new store on the same folder reads the same link back.
         Assert.Equal("Parent", new LyricsLinkStore(dir).Resolve("child").LyricsKey);
     }
