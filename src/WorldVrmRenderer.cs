@@ -22,7 +22,7 @@ namespace PribeZa;
 /// <item>揺れもの (布・髪) の頂点は体のカプセルの外へ押し出す (<see cref="PushData"/>)。</item>
 /// </list>
 /// </summary>
-internal sealed class WorldVrmGpu : IDisposable
+internal sealed partial class WorldVrmGpu : IDisposable
 {
     /// <summary>
     /// The HLSL is compiled at runtime from this string. Every cbuffer here must keep the same
@@ -484,7 +484,7 @@ float4 PSOutline(PSIn i, out uint coverage : SV_Coverage) : SV_Target
 /// <summary>
 /// These are definitions for reaching native Direct3D and DXGI objects behind Win2D.
 /// </summary>
-internal static class WorldVrmInterop
+internal static partial class WorldVrmInterop
 {
     /// <summary>
     /// This is the interface ID of IDirect3DDxgiInterfaceAccess. It must match exactly, or
