@@ -59,9 +59,13 @@ public class VrmModelTests
     };
 
     [Fact]
-    public void LoadsVrmGlbWithItsBones()
+    public async Task LoadsVrmFileWithItsBones()
     {
-        var model = WorldVrmModel.Parse(Glb(Avatar()));
+        var path = Path.Combine(Path.GetTempPath(), $"vrm-test-{Guid.NewGuid():N}.vrm");
+        File.WriteAllBytes(path, Glb(Avatar()));
+        WorldVrmModel model;
+        try { model = (await WorldVrmAsset.LoadAsync(path)).Model; }
+        finally { File.Delete(path); }
 
         Assert.Equal(1, model.SpecVersion);
         Assert.Equal("Test Figure", model.Title);
