@@ -6,6 +6,94 @@ namespace PribeZa
 {
     internal sealed partial class WorldVrmInstance : IDisposable
     {
+        private readonly partial struct ArmBody
+            : IEquatable<ArmBody>
+        {
+            public static bool operator !=(ArmBody left, ArmBody right)
+            {
+                return !(left == right);
+            }
+
+            public static bool operator ==(ArmBody left, ArmBody right)
+            {
+                return left.Equals(right);
+            }
+
+            /// <summary>
+            /// Folds each field into the hash in the same order Equals compares them, so equal
+            /// values always hash alike.
+            /// </summary>
+            public override int GetHashCode()
+            {
+                int h = EqualityComparer<Vector3>.Default.GetHashCode(aakm);
+                h = h * -1521134295 + EqualityComparer<Quaternion>.Default.GetHashCode(aakn);
+                h = h * -1521134295 + EqualityComparer<Vector3>.Default.GetHashCode(aako);
+                h = h * -1521134295 + EqualityComparer<Quaternion>.Default.GetHashCode(aakp);
+                h = h * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(aakq);
+                h = h * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(aakr);
+                h = h * -1521134295 + EqualityComparer<Vector3>.Default.GetHashCode(aaks);
+                h = h * -1521134295 + EqualityComparer<Vector3>.Default.GetHashCode(aakt);
+                h = h * -1521134295 + EqualityComparer<Quaternion>.Default.GetHashCode(aaku);
+                h = h * -1521134295 + EqualityComparer<float>.Default.GetHashCode(aakv);
+                h = h * -1521134295 + EqualityComparer<float>.Default.GetHashCode(aakw);
+                h = h * -1521134295 + EqualityComparer<float>.Default.GetHashCode(aakx);
+                return h;
+            }
+
+            public override bool Equals(object? obj)
+            {
+                return obj is ArmBody
+                    && Equals((ArmBody)obj);
+            }
+
+            public bool Equals(
+                ArmBody other)
+            {
+                // Floats and vectors compare exactly, so values that differ by rounding count as
+                // unequal.
+                return EqualityComparer<Vector3>.Default.Equals(aakm, other.aakm)
+                    && EqualityComparer<Quaternion>.Default.Equals(aakn, other.aakn)
+                    && EqualityComparer<Vector3>.Default.Equals(aako, other.aako)
+                    && EqualityComparer<Quaternion>.Default.Equals(aakp, other.aakp)
+                    && EqualityComparer<bool>.Default.Equals(aakq, other.aakq)
+                    && EqualityComparer<bool>.Default.Equals(aakr, other.aakr)
+                    && EqualityComparer<Vector3>.Default.Equals(aaks, other.aaks)
+                    && EqualityComparer<Vector3>.Default.Equals(aakt, other.aakt)
+                    && EqualityComparer<Quaternion>.Default.Equals(aaku, other.aaku)
+                    && EqualityComparer<float>.Default.Equals(aakv, other.aakv)
+                    && EqualityComparer<float>.Default.Equals(aakw, other.aakw)
+                    && EqualityComparer<float>.Default.Equals(aakx, other.aakx);
+            }
+
+            /// <summary>
+            /// Outputs follow the field order used by Equals and GetHashCode, which lets callers
+            /// unpack an ArmBody positionally.
+            /// </summary>
+            public void Deconstruct(
+                out Vector3 Shoulder,
+                out Quaternion Chest,
+                out Vector3 ChestPosition,
+                out Quaternion ChestInverse,
+                out bool UseHead,
+                out bool UseNeck,
+                out Vector3 NeckPosition,
+                out Vector3 HeadPosition,
+                out Quaternion HeadInverse,
+                out float UpperLength,
+                out float LowerLength,
+                out float ArmLength)
+            {
+                (Shoulder, Chest, ChestPosition, ChestInverse)
+                    = (this.Shoulder, this.Chest, this.ChestPosition, this.ChestInverse);
+                (UseHead, UseNeck)
+                    = (this.UseHead, this.UseNeck);
+                (NeckPosition, HeadPosition, HeadInverse)
+                    = (this.NeckPosition, this.HeadPosition, this.HeadInverse);
+                (UpperLength, LowerLength, ArmLength)
+                    = (this.UpperLength, this.LowerLength, this.ArmLength);
+            }
+        }
+
         private struct MorphCentroid
         {
             /// <summary>
