@@ -362,3 +362,41 @@ public class VrmIdleTests
         Assert.True(last.HeadYaw > 20f);
     }
 }
+
+public class VrmWristDragTests
+{
+    // Twist about screen X (a vertical drag), bend about Y (a sideways drag), swing about Z.
+    private static WorldVrmWristFrame Frame(float twist, float bend, float swing)
+        => new(Vector3.UnitX, Vector3.UnitY, Vector3.UnitZ, Quaternion.Identity, twist, bend, swing);
+
+    [Fact]
+    public void SidewaysDragBendsTheWristAlongTheMatchingAxisOnly()
+    {
+        var state = new WorldVrmWristDragState();
+        float twist = 0, bend = 0, swing = 0;
+        WorldVrmWristDrag.Drag(Frame(0, 0, 0), new Vector2(20, 0), ref state, ref twist, ref bend, ref swing);
+
+        // 20 units at half a degree each: 10 degrees of bend, nothing on the other axes.
+        Assert.Equal(10f, bend, 2);
+        Assert.Equal(0f, twist, 3);
+        Assert.Equal(0f, swing, 3);
+        Assert.True(state.Started);
+    }
+
+    [Fact]
+    public void WristStopsAtItsLimitAndTheDragBaseFollowsBack()
+    {
+        var state = new WorldVrmWristDragState();
+        float twist = 0, bend = 0, swing = 0;
+        // Swing is aligned with no screen drag, so a frame already near its limit stays put there,
+        // while bend is clamped at BendMax however far the drag goes.
+        var frame = Frame(0, WorldVrmWristDrag.BendMax - 1f, 0);
+        WorldVrmWristDrag.Drag(frame, new Vector2(60, 0), ref state, ref twist, ref bend, ref swing);
+        Assert.Equal(WorldVrmWristDrag.BendMax, bend, 3);
+
+        // The part of the drag the wrist could not take is dropped from the base (beyond the
+        // slack), so dragging back acts at once.
+        var unreached = WorldVrmWristDrag.RotationVector(WorldVrmWristDrag.Target(in state));
+        Assert.True(unreached.Length() * 180f / MathF.PI < 5f, $"{unreached}");
+    }
+}
