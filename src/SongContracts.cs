@@ -34,9 +34,6 @@ namespace PribeZa {
         int Read(Span<float> dest);
     }
 
-    internal interface IBgmWorkerWrap {
-        bool TryWrap();
-    }
 
     internal interface ISharedAudioKeyProtector {
         byte[] Protect(byte[] plain);
