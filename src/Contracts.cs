@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Controls;
 
 namespace PribeZa {
 
-
     public interface ILinkWitnessSource {
         bool TryGetWitness(string reporter, string target, out int silentMs, out long receivedAtTick);
     }

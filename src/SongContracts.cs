@@ -34,7 +34,6 @@ namespace PribeZa {
         int Read(Span<float> dest);
     }
 
-
     internal interface ISharedAudioKeyProtector {
         byte[] Protect(byte[] plain);
         byte[] Unprotect(byte[] protectedBytes);
