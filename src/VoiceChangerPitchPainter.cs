@@ -37,6 +37,20 @@ sealed class VoiceChangerPitchPainter
 
     public void Clear() => count = 0;
 
+    /// <summary>Takes the newest <see cref="VisibleSlots"/> slots of the track and rates each one against the pitch before it.</summary>
+    public void Update(ReadOnlySpan<VoiceChangerPitchSlot> track)
+    {
+        var skip = Math.Max(0, track.Length - VisibleSlots);
+        count = track.Length - skip;
+        float prevHz = skip > 0 && track[skip - 1].HasPitch ? track[skip - 1].PitchHz : 0f;
+        for (var i = 0; i < count; i++)
+        {
+            slots[i] = track[skip + i];
+            confidence[i] = VoiceChangerPitchConfidence.Evaluate(slots[i], prevHz);
+            prevHz = slots[i].HasPitch ? slots[i].PitchHz : 0f;
+        }
+    }
+
     public static double YOfHz(double hz)
     {
         var lo = Math.Log2(MinHz);

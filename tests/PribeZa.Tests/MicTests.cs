@@ -213,6 +213,49 @@ public class MicVoiceChangerTests
     }
 }
 
+public class MicVoiceChangerPitchTests
+{
+    static readonly VoiceChangerPitchColors Colors = new(
+        new(10, 10, 10), new(0, 200, 0), new(200, 200, 0), new(200, 0, 0), new(90, 90, 90), new(0, 0, 200), new(200, 0, 200));
+
+    static VoiceChangerPitchSlot Voiced(float hz) => new(hz, 0.02f, 0f, 2, 1,
+        VoiceChangerPitchSlot.FlagStateValid | VoiceChangerPitchSlot.FlagAnalysed,
+        VoiceChangerPitchSlot.DecisionActive | VoiceChangerPitchSlot.DecisionPitchSync);
+
+    static int Alpha(byte[] px, int width, int x, int y) => px[(y * width + x) * 4 + 3];
+
+    [Fact]
+    public void PitchTrackIsDrawnAtTheRowOfItsPitch()
+    {
+        const int W = 500, H = 120;
+        var painter = new VoiceChangerPitchPainter();
+        painter.Update(Enumerable.Repeat(Voiced(220f), 50).ToArray());
+        var px = new byte[W * H * 4];
+        painter.Paint(px, W, H, Colors, 1f);
+
+        int bottom = H - 5 - 1;
+        int y220 = (int)(VoiceChangerPitchPainter.YOfHz(220) * bottom);
+        int y110 = (int)(VoiceChangerPitchPainter.YOfHz(110) * bottom);
+        Assert.Equal(255, Alpha(px, W, W - 1, y220));
+        Assert.Equal(0, Alpha(px, W, W - 1, y110));
+        // Only the newest 50 slots are drawn, right-aligned: the left side carries no trace.
+        Assert.Equal(0, Alpha(px, W, 10, y220));
+        // A well-periodic detected pitch is rated good.
+        Assert.True(painter.ConfidenceAt(painter.Count - 1) > 0.9f);
+    }
+
+    [Fact]
+    public void TrackLongerThanTheViewKeepsItsNewestSlots()
+    {
+        var painter = new VoiceChangerPitchPainter();
+        var track = Enumerable.Range(0, VoiceChangerPitchPainter.VisibleSlots + 20)
+            .Select(i => i < 20 ? new VoiceChangerPitchSlot(0, 1, 0, 0, 0, VoiceChangerPitchSlot.FlagStateValid, 0) : Voiced(330f)).ToArray();
+        painter.Update(track);
+        Assert.Equal(VoiceChangerPitchPainter.VisibleSlots, painter.Count);
+        Assert.True(painter.ConfidenceAt(0) >= 0);
+    }
+}
+
 public class MicAutoSetupTests
 {
     // A low rate keeps the planner's repeated renders of the takes quick.
