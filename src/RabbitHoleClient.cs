@@ -273,7 +273,8 @@ public sealed partial class RabbitHoleClient
         SendServer($"L\t{room}\t{Volatile.Read(ref userName)}");
         joining = false;
         Volatile.Write(ref connected, false);
-        ReplaceMembers(Array.Empty<MemberRecord>(), announce: true);
+        // Our own leave is not the others leaving: no leave is announced for them.
+        ReplaceMembers(Array.Empty<MemberRecord>(), announce: false);
         Volatile.Write(ref roomName, "");
         LinkOutage.Reset();
     }
@@ -349,17 +350,17 @@ public sealed partial class RabbitHoleClient
     private void ReceiveLoop()
     {
         byte[] buffer = new byte[MaxDatagram];
-        EndPoint any = IsDualModeSocket ? new IPEndPoint(IPAddress.IPv6Any, 0) : new IPEndPoint(IPAddress.Any, 0);
+        var any = IsDualModeSocket ? new IPEndPoint(IPAddress.IPv6Any, 0) : new IPEndPoint(IPAddress.Any, 0);
+        var from = new SocketAddress(socket.AddressFamily);
         while (!stop.IsCancellationRequested)
         {
-            EndPoint from = any;
             int length;
-            try { length = socket.ReceiveFrom(buffer, ref from); }
+            try { length = socket.CountedReceiveFrom(buffer, SocketFlags.None, from); }
             catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset || e.SocketErrorCode == SocketError.MessageSize) { continue; }
             catch (SocketException) { if (stop.IsCancellationRequested) break; continue; }
             catch (ObjectDisposedException) { break; }
             if (length < 1) continue;
-            var ep = Normalize((IPEndPoint)from);
+            var ep = Normalize((IPEndPoint)any.Create(from));
             try { OnDatagram(ep, buffer, length); }
             catch (Exception e) { AppLog.Warn("RabbitHole", "受信の処理に失敗しました: " + e.Message); }
         }
