@@ -53,7 +53,7 @@ internal sealed class BgmFollowDecoder : IDisposable
 
 	// 置き場の曲なら置き場の解読器から、そうでなければファイルから開く。
 	public static BgmFollowDecoder Open(SongSourceRef source, int sampleRate,
-		SharedAudioStore? store)
+		SharedAudioStore? store = null)
 	{
 		ArgumentNullException.ThrowIfNull(source);
 		if (!source.IsStore)
