@@ -259,6 +259,17 @@ public sealed class LyricsTests : IDisposable
         Assert.Equal("[00:11.50]a", library.ReadText("Cover"));
     }
 
+    [Fact]
+    public void DrawnCharactersTakeTheirKaraokeUnitsTimes()
+    {
+        var section = new KaraokeSection(0, 1, new[] { "きゃ", "Ｏ", "ー" }, new[] { 10.0, 10.5, 11.0 }, []);
+        var elements = WorldMvLyricsCatalog.StaggerElements("きゃ o ー!");
+        Assert.Equal(new[] { "き", "ゃ", "o", "ー", "!" }, elements);
+        // A unit of two characters starts both; a character no unit holds keeps the previous start.
+        Assert.Equal(new[] { 0f, 0f, 0.5f, 1f, 1f }, KaraokeData.ElementOffsets(section, 10.0, elements));
+        Assert.Null(KaraokeData.ElementOffsets(section, 10.0, new[] { "x" }));
+    }
+
     // ── line matcher ──
 
     [Fact]
