@@ -169,3 +169,16 @@ public class SingleInstanceGuardTests
         second!.Dispose();
     }
 }
+
+public class ConfigDirArgumentTests
+{
+    [Fact]
+    public void ConfigDirIsTheLastNonEmptyValueBeforeTheProtocolUrl()
+    {
+        Assert.Equal("B", ConfigDirArgument.Find(new[] { "app.exe", "--config-dir", "A", "--config-dir", "", "--config-dir", "B" }));
+        // Windows appends the protocol URL: anything after it belongs to the URL.
+        Assert.Equal("A", ConfigDirArgument.Find(new[] { "app.exe", "--config-dir", "A", "SyncueSong://join/x", "--config-dir", "C" }));
+        Assert.Null(ConfigDirArgument.Find(new[] { "app.exe", "--config-dir" }));
+        Assert.Equal("--config-dir", ConfigDirArgument.Find(new[] { "app.exe", "--config-dir", "--config-dir" }));
+    }
+}
