@@ -191,7 +191,7 @@ public partial class AppSetting
     public McpSetting mcpSetting = new();
     public RoleAudioSetting monitorAudioSetting = new();
     public MvLyricsPaletteSetting mvLyricsPaletteSetting = new();
-    public bool nativeReturnPromptAsked;
+    public int nativeReturnPromptAsked;
     public UserSetting userSetting = new();
     public WasapiSetting wasapiSetting = new();
 

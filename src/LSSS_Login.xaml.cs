@@ -545,7 +545,7 @@ namespace PribeZa
             // that is not loaded can ask on a later start.
             if (!IsLoaded || XamlRoot is null)
                 return;
-            appSetting.nativeReturnPromptAsked = true;
+            appSetting.nativeReturnPromptAsked = NativeReturnPromptPolicy.CurrentPrompt;
             appSetting.Save();
 
             var dialog = new ContentDialog
