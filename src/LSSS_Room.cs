@@ -10,7 +10,7 @@ using static AppAudioCapture;
 using static AppAudioProcesses;
 using static AppAudioSettingsPolicy;
 using static AppLog;
-using static AppSetting;
+using static PribeZa.AppSetting;
 using static AudioEngine;
 using static AvatarMotionProtocol;
 using static AvatarMotionStateMath;

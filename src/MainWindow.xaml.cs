@@ -155,7 +155,7 @@ namespace PribeZa
                 {
                     // The room is left first so the leave request is already on its way when
                     // WaitLeaveConfirmed runs further down.
-                    try { room.LeaveAndNavigateToLogin(preserveData: false, "app_close"); }
+                    try { room.LeaveAndNavigateToLogin(false, "app_close"); }
                     catch (Exception) { }
                 }
 
@@ -249,7 +249,7 @@ namespace PribeZa
                 AppTitleBar.PointerEntered += (_, _) => TitleBarPointerEntered?.Invoke(this, EventArgs.Empty);
                 AppTitleBar.PointerExited += (_, _) => TitleBarPointerExited?.Invoke(this, EventArgs.Empty);
                 // Alt の押下は処理済みのイベントでも拾ってページへ知らせる
-                WindowRoot.AddHandler(KeyDownEvent, new KeyEventHandler((_, e) =>
+                WindowRoot.AddHandler(UIElement.KeyDownEvent, new KeyEventHandler((_, e) =>
                 {
                     if (e.Key == Windows.System.VirtualKey.Menu)
                     {

@@ -39,9 +39,9 @@ internal static class SettingsRecoveryNotice
             // otherwise the toast is shown at low priority on the queue.
             if (q == null || !q.TryEnqueue(
                     DispatcherQueuePriority.Low,
-                    () => Toast.Show(message, ToastLevel.Warning, App.MainWindow, ttlMs: 20_000)))
+                    () => Toast.Show(message, ToastLevel.Warning, App.MainWindow, durationMs: 20_000)))
             {
-                Toast.Show(message, ToastLevel.Warning, App.MainWindow, ttlMs: 20_000); // 万一の既定経路
+                Toast.Show(message, ToastLevel.Warning, App.MainWindow, durationMs: 20_000); // 万一の既定経路
             }
         }
         catch (Exception ex)
