@@ -65,6 +65,19 @@ public class MicChannelStripTests
     }
 
     [Fact]
+    public void DeEsserTakesDownTheSibilantBandAndLeavesTheVoiceBand()
+    {
+        var p = new ChannelStripParams { DeEsserEnabled = true, DeEsserFreqHz = 5000, DeEsserThresholdDb = -40, DeEsserRatio = 20, DeEsserRangeDb = 12 };
+        var hiss = new ChannelStrip();
+        hiss.SetParams(p);
+        Assert.InRange(TailDb(Run(hiss, Sine(12000, -10, Rate)), Rate / 4), -23.5, -20.5);
+        Assert.InRange(hiss.LastDeEsserReductionDb, 11, 12.01);
+        var voice = new ChannelStrip();
+        voice.SetParams(p);
+        Assert.Equal(-10, TailDb(Run(voice, Sine(300, -10, Rate)), Rate / 4), 0.3);
+    }
+
+    [Fact]
     public void NeutralSettingsLeaveTheSignalUntouched()
     {
         var strip = new ChannelStrip();
