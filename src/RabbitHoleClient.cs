@@ -84,6 +84,7 @@ public sealed partial class RabbitHoleClient
     private bool connected;
     private long lastServerTick;
     private long lastAudioTxTick;
+    private volatile bool nativeTxRunning;
 
     private int sendDropCount;
     private long lastSendDropUnixMs;
@@ -148,8 +149,8 @@ public sealed partial class RabbitHoleClient
     public string CurrentRoomNameForTransfer => Volatile.Read(ref roomName);
     public bool IsConnected => Volatile.Read(ref connected);
 
-    /// <summary>Audio went out within the last second.</summary>
-    public bool IsAudioTxActive => Environment.TickCount64 - Volatile.Read(ref lastAudioTxTick) < 1000;
+    /// <summary>Audio went out within the last second, or the native engine sends it.</summary>
+    public bool IsAudioTxActive => nativeTxRunning || Environment.TickCount64 - Volatile.Read(ref lastAudioTxTick) < 1000;
 
     /// <summary>Received audio is dispatched here in managed code: there is no native receiver.</summary>
     public bool IsNativeRecvActive => false;
@@ -290,6 +291,7 @@ public sealed partial class RabbitHoleClient
     {
         if (stop.IsCancellationRequested) return;
         if (Volatile.Read(ref roomName).Length > 0) LeaveRoom();
+        OnShutdown();
         stop.Cancel();
         timer?.Dispose();
         sendQueue.CompleteAdding();
@@ -328,7 +330,21 @@ public sealed partial class RabbitHoleClient
             return;
         }
         TickLinkOutage(now);
+        OnTick(now);
     }
+
+    // Hooks for the other parts of this class (native send, song transfer, fault tests).
+    partial void OnTick(long now);
+    partial void OnMembersChanged();
+    partial void OnPlayerDatagram(ConnectionInfo conn, byte[] buffer, int length, ref bool handled);
+    partial void OnMemberLeft(ConnectionInfo conn);
+    partial void OnShutdown();
+    partial void FilterSend(ConnectionInfo conn, bool relay, byte kind, ref bool drop);
+    partial void FilterReceive(ConnectionInfo conn, bool relay, byte kind, ref bool drop);
+
+    /// <summary>The packet kind ('a' audio, 'f' transfer ...) of a member datagram, or 0.</summary>
+    private static byte KindOf(ReadOnlySpan<byte> datagram)
+        => datagram.Length > 1 && datagram[0] == ChannelPlayer ? datagram[1] : (byte)0;
 
     private void TickLinkOutage(long now)
     {
@@ -393,6 +409,9 @@ public sealed partial class RabbitHoleClient
             NoteDrop(ref recvUnknownPeerDropCount, ref lastRecvUnknownPeerDropUnixMs);
             return;
         }
+        bool dropped = false;
+        FilterReceive(conn, match == ConnectionInfo.MatchRelay, KindOf(buffer.AsSpan(0, length)), ref dropped);
+        if (dropped) return;
         conn.NoteReceive(match, ps.IsV4, now);
         conn.Update();
         if (conn.Relay == ConnectionInfo.RelayPhase.Binding && match == ConnectionInfo.MatchRelay)
@@ -400,6 +419,9 @@ public sealed partial class RabbitHoleClient
         switch (buffer[0])
         {
             case ChannelPlayer:
+                bool handled = false;
+                OnPlayerDatagram(conn, buffer, length, ref handled);
+                if (handled) return;
                 if (recvQueue.Count >= MaxQueueDepth)
                 {
                     NoteDrop(ref recvDropCount, ref lastRecvDropUnixMs);
@@ -535,9 +557,17 @@ public sealed partial class RabbitHoleClient
         if (announce)
         {
             foreach (var c in joined) OnReceivePlayerJoin?.Invoke(c);
-            foreach (var c in left) OnReceivePlayerLeave?.Invoke(c);
+            foreach (var c in left)
+            {
+                OnMemberLeft(c);
+                OnReceivePlayerLeave?.Invoke(c);
+            }
         }
-        if (joined.Count > 0 || left.Count > 0) OnNativePeerIndexChanged?.Invoke();
+        if (joined.Count > 0 || left.Count > 0)
+        {
+            OnMembersChanged();
+            OnNativePeerIndexChanged?.Invoke();
+        }
         OnMembersUpdate?.Invoke();
     }
 
@@ -617,6 +647,9 @@ public sealed partial class RabbitHoleClient
     {
         long now = Environment.TickCount64;
         var relay = c.RelaySendAddress;
+        bool drop = false;
+        FilterSend(c, relay != null, KindOf(datagram), ref drop);
+        if (drop) return;
         if (relay != null)
         {
             TrySend(c, datagram, relay, false, now);
