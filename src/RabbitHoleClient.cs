@@ -330,6 +330,7 @@ public sealed partial class RabbitHoleClient
             return;
         }
         TickLinkOutage(now);
+        TickRelays(now);
         OnTick(now);
     }
 
@@ -414,8 +415,18 @@ public sealed partial class RabbitHoleClient
         if (dropped) return;
         conn.NoteReceive(match, ps.IsV4, now);
         conn.Update();
-        if (conn.Relay == ConnectionInfo.RelayPhase.Binding && match == ConnectionInfo.MatchRelay)
-            conn.ActivateRelay(now);
+        if (match == ConnectionInfo.MatchRelay && conn.Relay == ConnectionInfo.RelayPhase.Binding)
+        {
+            // The relay answers the bind with "RBA,<relay id>" in plain text.
+            if (RelayPolicy.TryParseBindAck(Encoding.ASCII.GetString(buffer, 0, Math.Min(length, 64)), out string relayId)
+                && relayId == conn.RelayId)
+            {
+                conn.ActivateRelay(now);
+                conn.NoteRelayServerReply(now);
+                AppLog.Info("Relay", $"{conn.UserName} への中継がつながりました ({conn.RelayReason})");
+            }
+            return;
+        }
         switch (buffer[0])
         {
             case ChannelPlayer:
@@ -744,17 +755,74 @@ public sealed partial class RabbitHoleClient
         if (!IPAddress.TryParse(host ?? "", out var ip) || port <= 0) return;
         long now = Environment.TickCount64;
         c.BeginRelayBind(relayId, token, new IPEndPoint(ip, port), now);
-        var bind = c.RelayBindAddress;
-        if (bind != null && c.RelayBindPayload != null)
-        {
-            byte[] datagram = new byte[c.RelayBindPayload.Length + 1];
-            datagram[0] = ChannelServer;
-            c.RelayBindPayload.CopyTo(datagram, 1);
-            TrySend(c, datagram, bind, ip.AddressFamily == AddressFamily.InterNetworkV6, now);
-            c.RelayLastBindTick = now;
-        }
+        SendRelayBind(c, now);
         AppLog.Info("Relay", $"{c.UserName} への中継を割り当てられました ({ip}:{port})");
     }
+
+    /// <summary>The bind ("RB,relay id,token") goes to the relay as plain text, as the relay reads it.</summary>
+    private void SendRelayBind(ConnectionInfo c, long now)
+    {
+        var bind = c.RelayBindAddress;
+        var payload = c.RelayBindPayload;
+        if (bind == null || payload == null) return;
+        TrySend(c, payload, bind, UdpSocketTraffic.IsWireV6(c.RelayEndPoint), now);
+        c.RelayLastBindTick = now;
+    }
+
+    /// <summary>
+    /// Per member, once a second: ask the lobby for a relay when the direct path is predicted
+    /// impossible or has failed (RelayPolicy), give up on a request or bind that gets no answer,
+    /// and repeat the bind while it is pending.
+    /// </summary>
+    private void TickRelays(long now)
+    {
+        var sink = RelayRequestSink;
+        if (!ServerRelayEnabled || sink == null) return;
+        var me = GetMyConnection();
+        if (me == null) return;
+        bool ownLinkAlive = !LinkOutage.Snapshot.SelfActive && now - Volatile.Read(ref lastServerTick) < RelayPolicy.OtherPeerAliveMs * 2;
+        foreach (var c in Volatile.Read(ref snapshot))
+        {
+            if (c.IsMe) continue;
+            string peer = c.UserId.Length > 0 ? c.UserId : c.UserName;
+            c.NoteRelayInputs(now);
+            switch (c.Relay)
+            {
+                case ConnectionInfo.RelayPhase.None:
+                    if (now < c.RelayNextRequestTick) break;
+                    string reason = null;
+                    if (!c.RelayPredictionChecked && now - c.RelayInputsChangedTick >= RelayPolicy.PredictStableMs)
+                    {
+                        c.RelayPredictionChecked = true;
+                        if (RelayPolicy.PredictUnreachable(me.Address.Length > 0, me.AddressV6.Length > 0, me.NatV4,
+                                c.Address.Length > 0, c.AddressV6.Length > 0, c.NatV4))
+                            reason = RelayPolicy.ReasonPredicted;
+                    }
+                    reason ??= RelayPolicy.ShouldRequest(now - c.CreatedTick, AgeOf(c.LastRecvAnyTick, now), ownLinkAlive,
+                        c.ForwardUnconfirmedCount, AgeOf(c.LastForwardProgressTick, now), IsAudioTxActive, c.Sweep.Active);
+                    if (reason == null) break;
+                    c.MarkRelayRequested(reason, now);
+                    AppLog.Info("Relay", $"{c.UserName} への中継を頼みます ({reason})");
+                    sink(peer, reason).Forget("RabbitHole.RelayRequest");
+                    break;
+                case ConnectionInfo.RelayPhase.Requested:
+                    if (now - c.RelayRequestTick >= RelayPolicy.RequestTimeoutMs)
+                        c.ClearRelay(now, failed: true);
+                    break;
+                case ConnectionInfo.RelayPhase.Binding:
+                    if (now - c.RelayBindStartTick >= RelayPolicy.BindGiveUpMs)
+                    {
+                        c.ClearRelay(now, failed: true);
+                        RelayReleaseSink?.Invoke(peer).Forget("RabbitHole.RelayRelease");
+                    }
+                    else if (now - c.RelayLastBindTick >= RelayPolicy.BindRetryMs)
+                        SendRelayBind(c, now);
+                    break;
+            }
+        }
+    }
+
+    private static long? AgeOf(long tick, long now) => tick == 0 ? null : Math.Max(0, now - tick);
 
     public void ApplyRelayDenied(string peer, string reason)
     {

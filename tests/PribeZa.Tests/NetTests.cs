@@ -233,4 +233,69 @@ public class NetTests
         Assert.Contains(PeerCapacity.MaxAudioMembers.ToString(), RoomCapacityText.EffectiveLimitNote(50));
         Assert.Equal(PeerCapacity.UpstreamLevel.OverCapacity, PeerCapacity.Classify(100, PeerCapacity.MaxAudioMembers));
     }
+
+    [Fact]
+    public void RelayIsPredictedOnlyForTwoHardIPv4OnlyEnds()
+    {
+        var edm = PeerNatMapping.From("edm", 0, 0);
+        var mape = PeerNatMapping.From("MapE", 0, 4096);
+        var easy = PeerNatMapping.From("eim", 0, 0);
+        Assert.True(RelayPolicy.PredictUnreachable(true, false, edm, true, false, mape));
+        Assert.False(RelayPolicy.PredictUnreachable(true, false, edm, true, false, easy));
+        // A shared IPv6 path is taken as reachable; no shared family never is.
+        Assert.False(RelayPolicy.PredictUnreachable(true, true, edm, true, true, edm));
+        Assert.True(RelayPolicy.PredictUnreachable(false, true, easy, true, false, easy));
+        // Unknown families on either side: no prediction.
+        Assert.False(RelayPolicy.PredictUnreachable(false, false, edm, true, false, edm));
+    }
+
+    [Fact]
+    public void RelayIsRequestedForSilenceOnlyWhileOurOwnLinkLives()
+    {
+        long old = RelayPolicy.MinConnectionAgeMs;
+        Assert.Null(RelayPolicy.ShouldRequest(old - 1, null, true, 5, null, true, false));
+        Assert.Equal(RelayPolicy.ReasonNoReceive, RelayPolicy.ShouldRequest(old, null, true, 0, null, false, false));
+        Assert.Null(RelayPolicy.ShouldRequest(old, RelayPolicy.NoReceiveMs, false, 0, null, false, false));
+        Assert.Equal(RelayPolicy.ReasonUnconfirmed,
+            RelayPolicy.ShouldRequest(old, 100, true, 2, RelayPolicy.UnconfirmedMs, true, false));
+        Assert.Null(RelayPolicy.ShouldRequest(old, 100, true, 2, RelayPolicy.UnconfirmedMs, false, false));
+        // A MAP-E sweep goes first.
+        Assert.Null(RelayPolicy.ShouldRequest(old, null, true, 0, null, false, sweepFirst: true));
+        // Failed requests back off from 30 s, doubling, up to 10 min.
+        Assert.Equal(30_000, RelayPolicy.RetryDelayMs(1));
+        Assert.Equal(60_000, RelayPolicy.RetryDelayMs(2));
+        Assert.Equal(RelayPolicy.MaxRetryMs, RelayPolicy.RetryDelayMs(40));
+    }
+
+    [Fact]
+    public void RelayGoesBackToDirectOnlyOnAFullWindowOfAnsweredProbes()
+    {
+        var window = new RelayProbeWindow();
+        for (int i = 0; i < RelayPolicy.UpgradeWindow; i++) window.Sent(i, 1000 + i);
+        for (int i = 0; i < RelayPolicy.UpgradeMinAnswered; i++) Assert.True(window.Answered(i, 1000 + i, 1040 + i));
+        Assert.False(window.Answered(0, 1000, 1100));
+        var (matured, answered) = window.Tally(1000 + RelayProbeWindow.MatureMs + 20);
+        Assert.Equal((RelayPolicy.UpgradeWindow, RelayPolicy.UpgradeMinAnswered), (matured, answered));
+        Assert.Equal(40, window.MedianRttMs());
+
+        long relayAge = RelayPolicy.UpgradeMinRelayMs;
+        Assert.True(RelayPolicy.CanUpgrade(relayAge, answered, matured, 42, 38, 0, 0));
+        Assert.False(RelayPolicy.CanUpgrade(relayAge, answered, matured, 50, 38, 0, 0));
+        Assert.False(RelayPolicy.CanUpgrade(relayAge - 1, answered, matured, 30, 38, 0, 0));
+        Assert.False(RelayPolicy.CanUpgrade(relayAge, answered - 1, matured, 30, 38, 0, 0));
+        Assert.False(RelayPolicy.CanUpgrade(relayAge, answered, matured, 30, 38, RelayPolicy.MaxUpgradeFailures, long.MaxValue));
+    }
+
+    [Fact]
+    public void RelayBindAndProbeMessagesRoundTrip()
+    {
+        Assert.Equal("RB,r1,tok", RelayPolicy.BuildBind("r1", "tok"));
+        Assert.True(RelayPolicy.TryParseBindAck("RBA,r1", out var id));
+        Assert.Equal("r1", id);
+        Assert.False(RelayPolicy.TryParseBindAck("RBA,r1,x", out _));
+        Assert.True(RelayPolicy.TryBuildProbeAnswer(RelayPolicy.BuildProbe(RelayPolicy.PathV4, 7, 123), out var answer));
+        Assert.True(RelayPolicy.TryParseProbeAnswer(answer, out int path, out int seq, out long sent));
+        Assert.Equal((RelayPolicy.PathV4, 7, 123L), (path, seq, sent));
+        Assert.False(RelayPolicy.TryBuildProbeAnswer("P,1,5,7,123", out _));
+    }
 }
