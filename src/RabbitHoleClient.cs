@@ -734,7 +734,7 @@ public sealed partial class RabbitHoleClient
         else if (buffer[1] == (byte)'r')
         {
             long sent = BitConverter.ToInt64(buffer, 2);
-            conn.PingTime = Stopwatch.GetElapsedTime(sent).TotalMilliseconds;
+            conn.PingTime = Stopwatch.GetElapsedTime(sent).TotalSeconds; // seconds, as the readers take it
             conn.PingUpdatedAtTick = Environment.TickCount64;
         }
     }
