@@ -331,6 +331,7 @@ public sealed partial class RabbitHoleClient
         }
         TickLinkOutage(now);
         TickRelays(now);
+        TickLanProofs(now);
         OnTick(now);
     }
 
@@ -397,6 +398,7 @@ public sealed partial class RabbitHoleClient
             return;
         }
         var ps = PacketSource.From(from);
+        if (TryHandleLanProof(in ps, buffer, length, now)) return;
         ConnectionInfo conn = null;
         int match = ConnectionInfo.MatchNone;
         foreach (var c in Volatile.Read(ref snapshot))
@@ -462,7 +464,8 @@ public sealed partial class RabbitHoleClient
     }
 
     private readonly record struct MemberRecord(string Name, string Address, int Port, string LocalAddress,
-        int LocalPort, int Index, string UserId, string AddressV6, int PortV6, PeerNatMapping Nat);
+        int LocalPort, int Index, string UserId, string AddressV6, int PortV6, PeerNatMapping Nat,
+        string LanKey = "", string PeerKey = "");
 
     /// <summary>
     /// Lobby text: "M\troom\n" then one member a line (name, address, port, local address, local
@@ -553,6 +556,7 @@ public sealed partial class RabbitHoleClient
                 c.MemberIndex = m.Index;
                 c.NatV4 = m.Nat;
                 if (m.UserId.Length > 0) c.UserId = m.UserId;
+                c.SetPeerBeaconKey(m.PeerKey);
                 c.RefreshEndPoints();
                 keep.Add(c);
             }
@@ -562,7 +566,14 @@ public sealed partial class RabbitHoleClient
             connections.AddRange(keep);
             var self = connections.Find(x => x.IsMe);
             foreach (var c in connections)
-                if (!c.IsMe) c.LocalEndPointTrusted = self != null && LanConnectionPolicy.SamePublicAddress(self.Address, c.Address);
+            {
+                if (c.IsMe) continue;
+                c.LocalEndPointTrusted = self != null && LanConnectionPolicy.SamePublicAddress(self.Address, c.Address);
+                // The LAN path is proven with the room's key before anything goes to the LAN address.
+                string lanKey = Array.Find(members, m => m.Name == c.UserName).LanKey ?? "";
+                c.ConfigureLanProof(lanKey, self?.MemberIndex ?? 0, c.MemberIndex, self?.Address ?? "",
+                    c.LocalEndPointTrusted && lanKey.Length > 0);
+            }
             Volatile.Write(ref snapshot, connections.ToArray());
         }
         if (announce)
@@ -822,6 +833,39 @@ public sealed partial class RabbitHoleClient
         }
     }
 
+    /// <summary>Sends each LAN probe that is due (plain "LP1,Q,..." text) to the member's LAN address, and notes lapsed proofs.</summary>
+    private void TickLanProofs(long now)
+    {
+        foreach (var c in Volatile.Read(ref snapshot))
+        {
+            if (c.IsMe || !c.LocalEndPointTrusted || c.LocalSocketAddress == null) continue;
+            if (c.LanProof.Expire(now))
+                AppLog.Info("Route", $"{c.UserName} との LAN 経路の確認が切れました");
+            string probe = c.LanProof.CreateProbe(now);
+            if (probe != null) TrySend(c, Encoding.ASCII.GetBytes(probe), c.LocalSocketAddress, false, now);
+        }
+    }
+
+    /// <summary>A LAN probe or reply from a member's LAN address (not yet a trusted source): answered and/or taken as proof.</summary>
+    private bool TryHandleLanProof(in PacketSource ps, byte[] buffer, int length, long now)
+    {
+        if (length < 4 || buffer[0] != (byte)'L' || buffer[1] != (byte)'P' || buffer[2] != (byte)'1' || buffer[3] != (byte)',')
+            return false;
+        foreach (var c in Volatile.Read(ref snapshot))
+        {
+            if (c.IsMe || !c.MatchesLanCandidate(in ps)) continue;
+            string text = Encoding.ASCII.GetString(buffer, 0, Math.Min(length, 200));
+            if (c.LanProof.Receive(text, sourceMatches: true, now, out string reply, out bool newlyVerified))
+            {
+                if (reply != null && c.LocalSocketAddress != null)
+                    TrySend(c, Encoding.ASCII.GetBytes(reply), c.LocalSocketAddress, false, now);
+                if (newlyVerified) AppLog.Info("Route", $"{c.UserName} との LAN 経路を確認しました");
+            }
+            break;
+        }
+        return true;
+    }
+
     private static long? AgeOf(long tick, long now) => tick == 0 ? null : Math.Max(0, now - tick);
 
     public void ApplyRelayDenied(string peer, string reason)
@@ -885,7 +929,7 @@ public sealed partial class RabbitHoleClient
         {
             if (m.UserId == myUserId) me = m.Name;
             records.Add(new MemberRecord(m.Name, m.V4, m.V4Port, m.LocalV4, m.LocalPortV4, m.MemberIndex,
-                m.UserId, m.V6, m.V6Port, m.NatV4));
+                m.UserId, m.V6, m.V6Port, m.NatV4, m.LanProofKey, m.PeerKey));
         }
         if (me != null) Volatile.Write(ref userName, me);
         if (records.Count == 0)
