@@ -112,7 +112,7 @@ internal sealed class BeatGridCache
             Directory.CreateDirectory(directory);
             var e = new Entry { Path = Path.GetFullPath(path), Size = size, WriteTicks = ticks, Rev = Rev, Result = result };
             AtomicFile.WriteAllText(Path.Combine(directory, key + ".json"),
-                System.Text.Json.JsonSerializer.Serialize(e), System.Text.Encoding.UTF8, backup: false);
+                System.Text.Json.JsonSerializer.Serialize(e), System.Text.Encoding.UTF8, keepBackup: false);
         }
         catch (Exception)
         {
