@@ -99,17 +99,14 @@ public class SongTransferTests
             var info = new SongTransferPartInfo(e.AudioId, e.SoundId, e.Ext, e.ByteSize, e.SoundBytes, 0, e.Slot);
             var want = b.Receiver.Want(aAsSeenByB, in info, now);
 
-            var until = DateTime.UtcNow.AddSeconds(10);
-            while (!want.IsFinished && DateTime.UtcNow < until)
+            // Each endpoint runs on its transfer threads, as the program runs it.
+            using (var runA = new SongTransferRuntime(a, () => SongTransferClock.NowUs, 30000, 2000))
+            using (var runB = new SongTransferRuntime(b, () => SongTransferClock.NowUs, 30000, 2000))
             {
-                now = SongTransferClock.NowUs;
-                foreach (var ep in new[] { a, b })
-                {
-                    ep.Tick(now);
-                    ep.PumpPacer(now);
-                    ep.ServiceWriter(now);
-                }
-                Thread.Sleep(1);
+                runA.Start();
+                runB.Start();
+                var until = DateTime.UtcNow.AddSeconds(10);
+                while (!want.IsFinished && DateTime.UtcNow < until) Thread.Sleep(5);
             }
 
             Assert.Equal(SongTransferReceiveState.Completed, want.State);
