@@ -197,7 +197,7 @@ internal static partial class WorldMvLyricsCatalog
     public static string StorageName(WorldMvLyricsEffect effect) => InfoOf(effect)?.StorageName ?? "random";
 
     /// <summary>The effect a stored name stands for; fallback when the name is unknown or empty.</summary>
-    public static WorldMvLyricsEffect Parse(string? name, WorldMvLyricsEffect fallback)
+    public static WorldMvLyricsEffect Parse(string? name, WorldMvLyricsEffect fallback = WorldMvLyricsEffect.Random)
     {
         if (string.IsNullOrWhiteSpace(name)) return fallback;
         var trimmed = name.Trim();

@@ -289,7 +289,7 @@ static class WorldMvLyricsStyleRules
                 }
             }
             else if (!followSong && font is null && (staging.Font is not null
-                     || staging.FontIndexAt(line.Ordinal) >= 0 || (line.Ordinal >= 0 && staging.FontBefore(line.Ordinal).Index >= 0)))
+                     || staging.FontIndexAt(line.Ordinal) >= 0 || (line.Ordinal >= 0 && staging.FontBefore(line.Ordinal).index >= 0)))
             {
                 notes |= WorldMvLyricsStyleNotes.SongIgnored;
             }
@@ -397,7 +397,7 @@ static class WorldMvLyricsStyleRules
 
     /// <summary>書体として使えるもの — 使える書体の一覧にある名前だけ</summary>
     public static bool FontAllowed(string? family)
-        => !string.IsNullOrWhiteSpace(family) && WorldItemRules.Font(family!.Trim()).Length > 0;
+        => !string.IsNullOrWhiteSpace(family) && WorldItemRules.Font(family!.Trim(), "").Length > 0;
 
     public static UInt128 PoolMaskOf(LyricsStagingMap? staging)
         => staging is null ? 0 : CacheOf(staging).PoolMask;
