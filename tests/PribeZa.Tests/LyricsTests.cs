@@ -70,11 +70,13 @@ public sealed class LyricsTests : IDisposable
         var file = new LyricsStagingFile(path, "Song");
         var at = new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero);
         string? patternId = null;
-        var entries = new[]
-        {
-            new LyricsStagingRecordEntry(text, 2, "fade", "auto"),
-            new LyricsStagingRecordEntry(text, 1, "random", "Bad#Font"),
-        };
+        // While the song plays, the recorder keeps what each sung line was given.
+        var recorder = new LyricsStagingRecorder();
+        recorder.Observe(text, 1, "random", "Bad#Font", 0);
+        recorder.Observe(text, 2, "fade", "auto", 1000);
+        Assert.Empty(recorder.TakeDue(1500));
+        var entries = recorder.TakeAll(4000);
+        Assert.Equal(new[] { 1, 2 }, entries.Select(e => e.Ordinal));
         Assert.True(file.TryUpdate(doc =>
         {
             var begun = LyricsStagingRecord.Begin(doc, true, at);
@@ -94,6 +96,12 @@ public sealed class LyricsTests : IDisposable
         Assert.Null(map.FxAt(1));
         Assert.Null(map.FxAt(0));
         Assert.Equal(1, map.LineCount);
+
+        // Lines recorded against an older text land on the same line of the text now open.
+        var edited = "[00:00.50]まえがき\n" + text;
+        var late = new[] { new LyricsStagingRecordEntry(text, 1, "wave", "") };
+        Assert.True(file.TryUpdate(doc => (LyricsStagingRecord.Apply(doc, patternId!, edited, late, at).Ok, null), out error), error);
+        Assert.Equal("wave", LyricsStaging.Resolve(file.Snapshot(), edited, null, null, 0).FxAt(2));
     }
 
     [Fact]
