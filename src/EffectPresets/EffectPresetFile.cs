@@ -19,6 +19,8 @@ namespace PribeZa.EffectPresets
             public static ImportResult Fail(string error) => new(false, error, Array.Empty<Entry>(), Array.Empty<string>());
         }
 
+        private static string? Text(JsonNode? node) => node is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
+
         /// <summary>One preset is named after itself, several after the kind.</summary>
         public static string SuggestedFileName(EffectPresetKind kind, IReadOnlyList<string> names)
         {
@@ -59,9 +61,9 @@ namespace PribeZa.EffectPresets
             JsonObject? root;
             try { root = JsonNode.Parse(json) as JsonObject; }
             catch (JsonException) { root = null; }
-            if (root is null || (string?)root["format"] != Format || root["presets"] is not JsonArray presets)
+            if (root is null || Text(root["format"]) != Format || root["presets"] is not JsonArray presets)
                 return ImportResult.Fail("プリセットのファイルではありません。");
-            var fileKind = (string?)root["kind"];
+            var fileKind = Text(root["kind"]);
             if (fileKind != info.Id)
             {
                 var other = fileKind is null ? null : EffectPresetKinds.FindById(fileKind);
@@ -75,9 +77,7 @@ namespace PribeZa.EffectPresets
             for (var i = 0; i < presets.Count; i++)
             {
                 var p = presets[i] as JsonObject;
-                string name;
-                try { name = (string?)p?["name"] ?? ""; }
-                catch (InvalidOperationException) { name = ""; }
+                var name = Text(p?["name"]) ?? "";
                 var raw = new Dictionary<string, float>(StringComparer.Ordinal);
                 if (p?["values"] is JsonObject values)
                 {

@@ -175,6 +175,7 @@ public class MicEffectPresetTests
         Assert.Contains("EQ", wrongKind.Error);
         Assert.False(EffectPresetFile.Import(EffectPresetKind.Eq, "{ not json").Ok);
         Assert.False(EffectPresetFile.Import(EffectPresetKind.Eq, "[1,2]").Ok);
+        Assert.False(EffectPresetFile.Import(EffectPresetKind.Eq, "{\"format\":3,\"kind\":\"eq\",\"presets\":[]}").Ok);
     }
 
     [Fact]
