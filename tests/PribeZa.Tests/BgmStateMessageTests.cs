@@ -7,6 +7,26 @@ namespace PribeZa.Tests;
 public class BgmStateMessageTests
 {
     [Fact]
+    public void StateGoesOutInAnAudioPacketDatagramAndOutOfRangeFieldsAreDropped()
+    {
+        var sent = new BgmStateMessage { State = 1, Title = "  a\u0007b  ", Ext = ".MP3", SampleRate = 48000, Speed = 9,
+            KeySemitones = 30, VoiceLagFrames = 48000, VoiceLagBasis = 1, FollowAllowed = true };
+        byte[] datagram = BgmStateProtocol.BuildDatagram(sent);
+        Assert.Equal(97, datagram[0]);
+        var packet = MessagePackSerializer.Deserialize<AudioPacket>(datagram.AsMemory(1));
+        Assert.Equal(131, packet.Type);
+        Assert.True(BgmStateProtocol.TryDecode(packet.Data, out var got));
+
+        Assert.Equal("ab", got!.Title);
+        Assert.Equal(".mp3", got.Ext);
+        Assert.Null(got.Speed);
+        Assert.Null(got.KeySemitones);
+        Assert.Null(got.VoiceLagFrames);     // over 550 ms
+        Assert.True(BgmStateProtocol.AnswersFollowRequests(got));
+        Assert.False(BgmStateProtocol.TryDecode(new byte[] { 0x81, 0x00, 0x00 }, out _));  // a map, not the array
+    }
+
+    [Fact]
     public void StateIsWrittenAsThePositionalArrayAndReadBack()
     {
         var id = Enumerable.Range(0, 32).Select(i => (byte)i).ToArray();
@@ -19,7 +39,7 @@ public class BgmStateMessageTests
             BuildRev = 0x21, BuildInput = 2, MetronomeBpm = 120, MetronomeStartSec = 0.5, MetronomeBeatsPerBar = 3,
             MetronomeVolume = 0.8f, MetronomeAudible = true,
         };
-        byte[] wire = MessagePackSerializer.Serialize(sent);
+        byte[] wire = BgmStateProtocol.Encode(sent);
 
         // The layout the room reads: 45 positions, 30 to 39 left nil, the metronome from 40.
         var reader = new MessagePackReader(wire);
@@ -28,7 +48,8 @@ public class BgmStateMessageTests
         for (int i = 30; i < 40; i++) Assert.True(reader.TryReadNil());
         Assert.Equal(120.0, reader.ReadDouble());
 
-        var back = MessagePackSerializer.Deserialize<BgmStateMessage>(wire);
+        Assert.True(BgmStateProtocol.TryDecode(wire, out var back));
+        Assert.True(BgmStateProtocol.ContentEquals(sent, back!));
         Assert.Equal(BgmStateMessage.CurrentVersion, back.Version);
         Assert.Equal(sent.AudioId, back.AudioId);
         Assert.Equal(sent.SoundId, back.SoundId);
