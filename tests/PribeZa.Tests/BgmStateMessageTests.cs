@@ -30,15 +30,18 @@ public class BgmStateMessageTests
     public void StateIsWrittenAsThePositionalArrayAndReadBack()
     {
         var id = Enumerable.Range(0, 32).Select(i => (byte)i).ToArray();
-        var sent = new BgmStateMessage
+        var song = new SongIdentityRecord(@"C:\Music\夜明けのうた.mp3", 5_000_000, 1, id, id.Reverse().ToArray(), 4_900_000, SongSoundKind.Mp3);
+        var playing = new BgmFollowSenderSnapshot
         {
-            Rev = 7, State = 1, AudioId = id, SoundId = id.Reverse().ToArray(), Ext = ".mp3",
-            ByteSize = 5_000_000, SoundBytes = 4_900_000, Title = "夜明けのうた", DurationFrames = 9_600_000,
-            SampleRate = 48000, Speed = 1.25, KeySemitones = -2, VcAmount = 0.5f, SongChannels = 2,
-            SegStart = 480_000, FollowAllowed = true, OfferTransfer = true, VoiceLagFrames = 2400, VoiceLagBasis = 1,
-            BuildRev = 0x21, BuildInput = 2, MetronomeBpm = 120, MetronomeStartSec = 0.5, MetronomeBeatsPerBar = 3,
-            MetronomeVolume = 0.8f, MetronomeAudible = true,
+            Loaded = true, Playing = true, Speed = 1.25, Key = -2, VcAmount = 0.5f, SongChannels = 2, ProgramChannels = 2,
+            SendChannels = 2, SampleRate = 48000, TotalFrames = 9_600_000, SegStart = 480_000, FollowAllowed = true,
+            OfferTransfer = true, BuildRev = 0x21, BuildInput = 2, VoiceLagMs = 50, VoiceLagBasis = 1,
+            MetroAudible = true, MetroBpm = 120, MetroStartSec = 0.5, MetroBeatsPerBar = 3, MetroVolume = 0.8f,
         };
+        // The state the player sends to the room for the song it plays.
+        var sent = BgmFollowSenderState.BuildMessage(in playing, song, "夜明けのうた", song.Path);
+        Assert.Equal(".mp3", sent.Ext);
+        Assert.Equal(2400, sent.VoiceLagFrames);
         byte[] wire = BgmStateProtocol.Encode(sent);
 
         // The layout the room reads: 45 positions, 30 to 39 left nil, the metronome from 40.
