@@ -7,19 +7,42 @@ namespace PribeZa.Tests;
 public class BgmStateMessageTests
 {
     [Fact]
+    public void StateGoesOutInAnAudioPacketDatagramAndOutOfRangeFieldsAreDropped()
+    {
+        var sent = new BgmStateMessage { State = 1, Title = "  a\u0007b  ", Ext = ".MP3", SampleRate = 48000, Speed = 9,
+            KeySemitones = 30, VoiceLagFrames = 48000, VoiceLagBasis = 1, FollowAllowed = true };
+        byte[] datagram = BgmStateProtocol.BuildDatagram(sent);
+        Assert.Equal(97, datagram[0]);
+        var packet = MessagePackSerializer.Deserialize<AudioPacket>(datagram.AsMemory(1));
+        Assert.Equal(131, packet.Type);
+        Assert.True(BgmStateProtocol.TryDecode(packet.Data, out var got));
+
+        Assert.Equal("ab", got!.Title);
+        Assert.Equal(".mp3", got.Ext);
+        Assert.Null(got.Speed);
+        Assert.Null(got.KeySemitones);
+        Assert.Null(got.VoiceLagFrames);     // over 550 ms
+        Assert.True(BgmStateProtocol.AnswersFollowRequests(got));
+        Assert.False(BgmStateProtocol.TryDecode(new byte[] { 0x81, 0x00, 0x00 }, out _));  // a map, not the array
+    }
+
+    [Fact]
     public void StateIsWrittenAsThePositionalArrayAndReadBack()
     {
         var id = Enumerable.Range(0, 32).Select(i => (byte)i).ToArray();
-        var sent = new BgmStateMessage
+        var song = new SongIdentityRecord(@"C:\Music\夜明けのうた.mp3", 5_000_000, 1, id, id.Reverse().ToArray(), 4_900_000, SongSoundKind.Mp3);
+        var playing = new BgmFollowSenderSnapshot
         {
-            Rev = 7, State = 1, AudioId = id, SoundId = id.Reverse().ToArray(), Ext = ".mp3",
-            ByteSize = 5_000_000, SoundBytes = 4_900_000, Title = "夜明けのうた", DurationFrames = 9_600_000,
-            SampleRate = 48000, Speed = 1.25, KeySemitones = -2, VcAmount = 0.5f, SongChannels = 2,
-            SegStart = 480_000, FollowAllowed = true, OfferTransfer = true, VoiceLagFrames = 2400, VoiceLagBasis = 1,
-            BuildRev = 0x21, BuildInput = 2, MetronomeBpm = 120, MetronomeStartSec = 0.5, MetronomeBeatsPerBar = 3,
-            MetronomeVolume = 0.8f, MetronomeAudible = true,
+            Loaded = true, Playing = true, Speed = 1.25, Key = -2, VcAmount = 0.5f, SongChannels = 2, ProgramChannels = 2,
+            SendChannels = 2, SampleRate = 48000, TotalFrames = 9_600_000, SegStart = 480_000, FollowAllowed = true,
+            OfferTransfer = true, BuildRev = 0x21, BuildInput = 2, VoiceLagMs = 50, VoiceLagBasis = 1,
+            MetroAudible = true, MetroBpm = 120, MetroStartSec = 0.5, MetroBeatsPerBar = 3, MetroVolume = 0.8f,
         };
-        byte[] wire = MessagePackSerializer.Serialize(sent);
+        // The state the player sends to the room for the song it plays.
+        var sent = BgmFollowSenderState.BuildMessage(in playing, song, "夜明けのうた", song.Path);
+        Assert.Equal(".mp3", sent.Ext);
+        Assert.Equal(2400, sent.VoiceLagFrames);
+        byte[] wire = BgmStateProtocol.Encode(sent);
 
         // The layout the room reads: 45 positions, 30 to 39 left nil, the metronome from 40.
         var reader = new MessagePackReader(wire);
@@ -28,7 +51,8 @@ public class BgmStateMessageTests
         for (int i = 30; i < 40; i++) Assert.True(reader.TryReadNil());
         Assert.Equal(120.0, reader.ReadDouble());
 
-        var back = MessagePackSerializer.Deserialize<BgmStateMessage>(wire);
+        Assert.True(BgmStateProtocol.TryDecode(wire, out var back));
+        Assert.True(BgmStateProtocol.ContentEquals(sent, back!));
         Assert.Equal(BgmStateMessage.CurrentVersion, back.Version);
         Assert.Equal(sent.AudioId, back.AudioId);
         Assert.Equal(sent.SoundId, back.SoundId);
