@@ -40,7 +40,7 @@ internal static class LocalPcmPacket
         var pooled = System.Buffers.ArrayPool<byte>.Shared.Rent(byteLen);
         Buffer.BlockCopy(samples, 0, pooled, 0, byteLen);
         // A non-positive timestamp is replaced with the current time.
-        var packet = AudioPacket.RentAudio((byte)1, (byte)channels, 0, timestampUs > 0 ? timestampUs : AudioPacket.NowUs);
+        var packet = AudioPacket.RentAudio((byte)1, (byte)channels, 0, timestampUs > 0 ? timestampUs : AudioPacket.NowUs, 0, 0, 0, 0);
         packet.SetPooledData(pooled, byteLen);
         return packet;
     }

@@ -480,7 +480,7 @@ namespace PribeZa
                 // HW 由来ドライ検出
                 DetectRenderDry(prevReadTicks, prevExpected, procStart, requestSamples0);
             }
-            AllocationDiagnostics.Record(AllocationDiagnostics.MyWaveProviderRecordInterval, alloc0);
+            AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderSetupGap, alloc0);
 
             // BGM クロック駆動: DrivesBgmClock の出力だけが要求サンプル数を BGM へ供給する
             if (DrivesBgmClock)
@@ -488,12 +488,12 @@ namespace PribeZa
                 long bgmAlloc = AllocationDiagnostics.GetThreadAllocatedBytes();
                 long bgmStart = Stopwatch.GetTimestamp();
                 BgmPlayer.Instance.FeedSamples(requestSamples0, AsioManager.Instance.CurrentFeedFrame);
-                AllocationDiagnostics.Record(AllocationDiagnostics.MyWaveProviderBgmFeedSamples, bgmAlloc);
+                AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderBgmFeed, bgmAlloc);
                 if (asioTiming)
                 {
                     long bgmAlloc50 = AllocationDiagnostics.GetThreadAllocatedBytes();
                     asioMgr.RecordPlaybackBgmFeedProcessing(bgmStart, Stopwatch.GetTimestamp(), requestSamples0);
-                    AllocationDiagnostics.Record(AllocationDiagnostics.AsioPlaybackTimingRecord, bgmAlloc50);
+                    AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderPlaybackStats, bgmAlloc50);
                 }
             }
 
@@ -503,18 +503,18 @@ namespace PribeZa
             // regardless of the output format.
             int internalBytes = requestSamples * waveFormat.Channels * 2; // mixer は常に PCM16
             EnsureMixedByteBuffer(internalBytes);
-            AllocationDiagnostics.Record(AllocationDiagnostics.MyWaveProviderEnsureMixedBuffer, mixAlloc);
+            AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderBufferGap, mixAlloc);
 
             long mixerStart = Stopwatch.GetTimestamp();
             long mixerAlloc = AllocationDiagnostics.GetThreadAllocatedBytes();
             AsioGcSnapshot mixerGc = asioTiming ? asioMgr.CaptureGcSnapshot() : default;
             int mixedBytes = audioMixer.ReadSamplesAsByteInto(requestSamples, mixedByteBuffer);
-            AllocationDiagnostics.Record(AllocationDiagnostics.MyWaveProviderAudioMixerRead, mixerAlloc);
+            AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderMixerRead, mixerAlloc);
             if (asioTiming)
             {
                 long mixerAlloc50 = AllocationDiagnostics.GetThreadAllocatedBytes();
                 asioMgr.RecordPlaybackMixerReadProcessing(mixerStart, Stopwatch.GetTimestamp(), requestSamples, mixerGc);
-                AllocationDiagnostics.Record(AllocationDiagnostics.AsioPlaybackTimingRecord, mixerAlloc50);
+                AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderPlaybackStats, mixerAlloc50);
             }
 
             long masterStart = Stopwatch.GetTimestamp();
@@ -528,7 +528,7 @@ namespace PribeZa
             // recorder gets the gain returned by GetMasterVolumeBeforeMute rather than the muted
             // output.
             ApplyMasterVolume(mixedByteBuffer, mixedBytes, GetMasterVolumeBeforeMute(Role));
-            AllocationDiagnostics.Record(AllocationDiagnostics.MyWaveProviderApplyMasterVolume, masterAlloc);
+            AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderMasterVolume, masterAlloc);
 
             // マイク遅延計測のテストパルスは、モニター出力のミックスにだけ載せる。
             if (Role == AudioRoleId.Monitor)
@@ -546,7 +546,7 @@ namespace PribeZa
             {
                 long masterAlloc50 = AllocationDiagnostics.GetThreadAllocatedBytes();
                 asioMgr.RecordPlaybackMasterVolumeProcessing(masterStart, Stopwatch.GetTimestamp(), requestSamples);
-                AllocationDiagnostics.Record(AllocationDiagnostics.AsioPlaybackTimingRecord, masterAlloc50);
+                AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderPlaybackStats, masterAlloc50);
             }
 
             long convertStart = Stopwatch.GetTimestamp();
@@ -623,28 +623,28 @@ namespace PribeZa
                     Array.Clear(buffer, offset + copyBytes, count - copyBytes);
             }
 
-            AllocationDiagnostics.Record(AllocationDiagnostics.MyWaveProviderConvertWrite, convertAlloc);
+            AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderConvert, convertAlloc);
             if (asioTiming)
             {
                 long convertAlloc50 = AllocationDiagnostics.GetThreadAllocatedBytes();
                 asioMgr.RecordPlaybackConvertProcessing(convertStart, Stopwatch.GetTimestamp(), requestSamples);
-                AllocationDiagnostics.Record(AllocationDiagnostics.AsioPlaybackTimingRecord, convertAlloc50);
+                AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderPlaybackStats, convertAlloc50);
             }
 
             long recorderAlloc = AllocationDiagnostics.GetThreadAllocatedBytes();
             bool recorderEnabled = SessionManager.IsActiveRecordingRole(Role);
-            AllocationDiagnostics.Record(AllocationDiagnostics.MyWaveProviderRecorderFlag, recorderAlloc);
+            AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderRecordingSource, recorderAlloc);
             if (recorderEnabled)
             {
                 long recorderStart = Stopwatch.GetTimestamp();
                 long recorderWriteAlloc = AllocationDiagnostics.GetThreadAllocatedBytes();
                 PlaybackRecorder.Instance.WriteSamples(mixedByteBuffer, 0, mixedBytes);
-                AllocationDiagnostics.Record(AllocationDiagnostics.MyWaveProviderRecorderWrite, recorderWriteAlloc);
+                AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderRecorder, recorderWriteAlloc);
                 if (asioTiming)
                 {
                     long recorderAlloc50 = AllocationDiagnostics.GetThreadAllocatedBytes();
                     asioMgr.RecordPlaybackRecorderWriteProcessing(recorderStart, Stopwatch.GetTimestamp(), requestSamples);
-                    AllocationDiagnostics.Record(AllocationDiagnostics.AsioPlaybackTimingRecord, recorderAlloc50);
+                    AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderPlaybackStats, recorderAlloc50);
                 }
             }
 
@@ -660,12 +660,12 @@ namespace PribeZa
                 // The sync test is given the whole buffer, which may be longer than this
                 // callback's mixedBytes.
                 SyncTestController.Instance.OnAsioMixOutputSamples(mixedByteBuffer, waveFormat.Channels);
-                AllocationDiagnostics.Record(AllocationDiagnostics.MyWaveProviderSyncTest, syncAlloc);
+                AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderSyncTest, syncAlloc);
                 if (asioTiming)
                 {
                     long syncAlloc50 = AllocationDiagnostics.GetThreadAllocatedBytes();
                     asioMgr.RecordPlaybackSyncTestProcessing(syncStart, Stopwatch.GetTimestamp(), requestSamples);
-                    AllocationDiagnostics.Record(AllocationDiagnostics.AsioPlaybackTimingRecord, syncAlloc50);
+                    AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderPlaybackStats, syncAlloc50);
                 }
             }
 
@@ -685,12 +685,12 @@ namespace PribeZa
                 int abs = v == short.MinValue ? short.MaxValue : Math.Abs(v);
                 if (abs > StatMaxVol) StatMaxVol = abs;
             }
-            AllocationDiagnostics.Record(AllocationDiagnostics.MyWaveProviderPeakScan, peakAlloc);
+            AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderPeak, peakAlloc);
             if (asioTiming)
             {
                 long peakAlloc50 = AllocationDiagnostics.GetThreadAllocatedBytes();
                 asioMgr.RecordPlaybackPeakProcessing(peakStart, Stopwatch.GetTimestamp(), requestSamples);
-                AllocationDiagnostics.Record(AllocationDiagnostics.AsioPlaybackTimingRecord, peakAlloc50);
+                AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderPlaybackStats, peakAlloc50);
             }
 
             // The peak flag is only set here, never cleared, so it holds until another component
@@ -700,14 +700,14 @@ namespace PribeZa
                 long peakFlagAlloc = AllocationDiagnostics.GetThreadAllocatedBytes();
                 StatIsPeak = true;
                 StatPeakTime = DateTime.Now;
-                AllocationDiagnostics.Record(AllocationDiagnostics.MyWaveProviderPeakFlag, peakFlagAlloc);
+                AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderStatsGap, peakFlagAlloc);
             }
 
             if (asioTiming)
             {
                 long asioPhaseAlloc = AllocationDiagnostics.GetThreadAllocatedBytes();
                 asioMgr.RecordAsioPlaybackProcessing(procStart, requestSamples);
-                AllocationDiagnostics.Record(AllocationDiagnostics.MyWaveProviderAsioPhase, asioPhaseAlloc);
+                AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderPhaseStats, asioPhaseAlloc);
             }
 
             routerNs = AllocationDiagnostics.GetThreadAllocatedBytes();
@@ -721,9 +721,9 @@ namespace PribeZa
                 // routerNs is set only when the body finishes, so an exception skips the second
                 // record.
                 if (routerNs != 0)
-                    AllocationDiagnostics.Record(AllocationDiagnostics.MyWaveProviderReadBodyRouterFinally, routerNs);
+                    AllocationDiagnostics.Record(AllocationDiagnostics.WaveProviderFinalGap, routerNs);
                 AllocationDiagnostics.Record(
-                    AllocationDiagnostics.MyWaveProviderRead,
+                    AllocationDiagnostics.WaveProviderReadTotal,
                     alloc0);
             }
         }

@@ -303,7 +303,7 @@ internal static class AudioStartFailureUi
             return result switch
             {
                 ContentDialogResult.Primary => wasapiLabel != null
-                    ? AudioStartFailureChoice.Wasapi
+                    ? AudioStartFailureChoice.UseWasapi
                     : AudioStartFailureChoice.OpenSettings,
                 ContentDialogResult.Secondary => AudioStartFailureChoice.OpenSettings,
                 _ => AudioStartFailureChoice.Close
