@@ -138,3 +138,40 @@ public class AudioJobTests
         Assert.False(click.IsActive);
     }
 }
+
+public class AudioPacketStampTests
+{
+    static AudioPacket RoundTrip(byte[]? stamp)
+    {
+        var sent = new AudioPacket(1, new byte[480 * 2 * 2], 2, 7, 123456) { BgmStamp = stamp };
+        byte[] wire = MessagePack.MessagePackSerializer.Serialize(sent);
+        return AudioPacketMessagePack.Deserialize(wire);
+    }
+
+    [Fact]
+    public void ReceivedPacket_CarriesItsSongPositionStampOrMarksItMalformed()
+    {
+        var v = new BgmStampValue { Pflags = BgmStampFormat.PflagVoiceOnly, Runs = 1 };
+        v.Run0 = new BgmStampRun { Rev = 2, SongTag = BgmStampFormat.SongTagFromSoundId("song-1"), SegStart = 96000, Offset = 4800, Gain = 1f };
+        var bytes = new byte[BgmStampFormat.HeaderBytes + BgmStampFormat.RunBytes];
+        BgmStampFormat.Encode(v, bytes);
+
+        var got = RoundTrip(bytes);
+        Assert.Equal((7, (byte)2), (got.Counter, got.Channels));
+        Assert.Equal(BgmStampFormat.SourceStamped, got.BgmStampSource);
+        Assert.Equal((4800u, 96000u), (got.BgmStampInfo.Run0.Offset, got.BgmStampInfo.Run0.SegStart));
+
+        // A stamp whose run starts past the 480-frame packet does not reject the audio.
+        v.Run0.StartFrame = 0;
+        v.Runs = 2;
+        v.Run1 = new BgmStampRun { StartFrame = 600 };
+        var bad = new byte[BgmStampFormat.HeaderBytes + 2 * BgmStampFormat.RunBytes];
+        BgmStampFormat.Encode(v, bad);
+        got = RoundTrip(bad);
+        Assert.Equal(BgmStampFormat.SourceMalformed, got.BgmStampSource);
+        Assert.Equal(0, got.BgmStampInfo.Runs);
+        Assert.Equal(480 * 2 * 2, got.DataByteLength);
+
+        Assert.Equal(BgmStampFormat.SourceNone, RoundTrip(null).BgmStampSource);
+    }
+}
