@@ -175,3 +175,37 @@ public class AudioPacketStampTests
         Assert.Equal(BgmStampFormat.SourceNone, RoundTrip(null).BgmStampSource);
     }
 }
+
+public class SoundPadTests
+{
+    [Fact]
+    public void Pads_OneShotPlaysOnceAndHoldPadLoopsUntilReleasedThenFades()
+    {
+        var sfx = new SfxPlayer();
+        var clip = Enumerable.Repeat(0.5f, 100).ToArray();          // 100 mono frames
+        Assert.False(sfx.Trigger(0));                                // empty pad
+        Assert.True(sfx.LoadPad(0, "a.wav", clip, 1, 48000));
+        Assert.True(sfx.LoadPad(SfxPlayer.PadIndexZero, "b.wav", clip, 1, 48000));
+        Assert.True(sfx.HasAnySound);
+        sfx.SetPadVolume(0, 0.5f);
+
+        var buf = new float[300 * 2];
+        Assert.True(sfx.Trigger(0));
+        Assert.True(sfx.Render(buf, 300, 2));
+        Assert.Equal(0.25f, buf[0]);                                 // pad volume, both channels
+        Assert.Equal(0.25f, buf[199]);
+        Assert.Equal(0f, buf[200]);                                  // one-shot ended after 100 frames
+        Assert.False(sfx.Render(buf, 300, 2));
+
+        sfx.Trigger(SfxPlayer.PadIndexZero);
+        Assert.True(sfx.IsHeld(SfxPlayer.PadIndexZero));
+        sfx.Render(buf, 300, 1);
+        Assert.All(buf.Take(300), v => Assert.Equal(0.5f, v));       // loops while held
+        sfx.Release(SfxPlayer.PadIndexZero);
+        sfx.Render(buf, 600, 1);
+        int fade = (int)(0.008 * 48000);
+        Assert.True(buf[0] > buf[fade / 2] && buf[fade / 2] > 0f);   // release fades out
+        Assert.Equal(0f, buf[fade + 1]);
+        Assert.False(sfx.Render(buf, 10, 1));
+    }
+}
