@@ -84,6 +84,7 @@ public sealed partial class RabbitHoleClient
     private bool connected;
     private long lastServerTick;
     private long lastAudioTxTick;
+    private volatile bool nativeTxRunning;
 
     private int sendDropCount;
     private long lastSendDropUnixMs;
@@ -148,8 +149,8 @@ public sealed partial class RabbitHoleClient
     public string CurrentRoomNameForTransfer => Volatile.Read(ref roomName);
     public bool IsConnected => Volatile.Read(ref connected);
 
-    /// <summary>Audio went out within the last second.</summary>
-    public bool IsAudioTxActive => Environment.TickCount64 - Volatile.Read(ref lastAudioTxTick) < 1000;
+    /// <summary>Audio went out within the last second, or the native engine sends it.</summary>
+    public bool IsAudioTxActive => nativeTxRunning || Environment.TickCount64 - Volatile.Read(ref lastAudioTxTick) < 1000;
 
     /// <summary>Received audio is dispatched here in managed code: there is no native receiver.</summary>
     public bool IsNativeRecvActive => false;
@@ -290,6 +291,7 @@ public sealed partial class RabbitHoleClient
     {
         if (stop.IsCancellationRequested) return;
         if (Volatile.Read(ref roomName).Length > 0) LeaveRoom();
+        OnShutdown();
         stop.Cancel();
         timer?.Dispose();
         sendQueue.CompleteAdding();
@@ -328,7 +330,23 @@ public sealed partial class RabbitHoleClient
             return;
         }
         TickLinkOutage(now);
+        TickRelays(now);
+        TickLanProofs(now);
+        OnTick(now);
     }
+
+    // Hooks for the other parts of this class (native send, song transfer, fault tests).
+    partial void OnTick(long now);
+    partial void OnMembersChanged();
+    partial void OnPlayerDatagram(ConnectionInfo conn, byte[] buffer, int length, ref bool handled);
+    partial void OnMemberLeft(ConnectionInfo conn);
+    partial void OnShutdown();
+    partial void FilterSend(ConnectionInfo conn, bool relay, byte kind, ref bool drop);
+    partial void FilterReceive(ConnectionInfo conn, bool relay, byte kind, ref bool drop);
+
+    /// <summary>The packet kind ('a' audio, 'f' transfer ...) of a member datagram, or 0.</summary>
+    private static byte KindOf(ReadOnlySpan<byte> datagram)
+        => datagram.Length > 1 && datagram[0] == ChannelPlayer ? datagram[1] : (byte)0;
 
     private void TickLinkOutage(long now)
     {
@@ -380,6 +398,7 @@ public sealed partial class RabbitHoleClient
             return;
         }
         var ps = PacketSource.From(from);
+        if (TryHandleLanProof(in ps, buffer, length, now)) return;
         ConnectionInfo conn = null;
         int match = ConnectionInfo.MatchNone;
         foreach (var c in Volatile.Read(ref snapshot))
@@ -393,13 +412,29 @@ public sealed partial class RabbitHoleClient
             NoteDrop(ref recvUnknownPeerDropCount, ref lastRecvUnknownPeerDropUnixMs);
             return;
         }
+        bool dropped = false;
+        FilterReceive(conn, match == ConnectionInfo.MatchRelay, KindOf(buffer.AsSpan(0, length)), ref dropped);
+        if (dropped) return;
         conn.NoteReceive(match, ps.IsV4, now);
         conn.Update();
-        if (conn.Relay == ConnectionInfo.RelayPhase.Binding && match == ConnectionInfo.MatchRelay)
-            conn.ActivateRelay(now);
+        if (match == ConnectionInfo.MatchRelay && conn.Relay == ConnectionInfo.RelayPhase.Binding)
+        {
+            // The relay answers the bind with "RBA,<relay id>" in plain text.
+            if (RelayPolicy.TryParseBindAck(Encoding.ASCII.GetString(buffer, 0, Math.Min(length, 64)), out string relayId)
+                && relayId == conn.RelayId)
+            {
+                conn.ActivateRelay(now);
+                conn.NoteRelayServerReply(now);
+                AppLog.Info("Relay", $"{conn.UserName} への中継がつながりました ({conn.RelayReason})");
+            }
+            return;
+        }
         switch (buffer[0])
         {
             case ChannelPlayer:
+                bool handled = false;
+                OnPlayerDatagram(conn, buffer, length, ref handled);
+                if (handled) return;
                 if (recvQueue.Count >= MaxQueueDepth)
                 {
                     NoteDrop(ref recvDropCount, ref lastRecvDropUnixMs);
@@ -429,7 +464,8 @@ public sealed partial class RabbitHoleClient
     }
 
     private readonly record struct MemberRecord(string Name, string Address, int Port, string LocalAddress,
-        int LocalPort, int Index, string UserId, string AddressV6, int PortV6, PeerNatMapping Nat);
+        int LocalPort, int Index, string UserId, string AddressV6, int PortV6, PeerNatMapping Nat,
+        string LanKey = "", string PeerKey = "");
 
     /// <summary>
     /// Lobby text: "M\troom\n" then one member a line (name, address, port, local address, local
@@ -520,6 +556,7 @@ public sealed partial class RabbitHoleClient
                 c.MemberIndex = m.Index;
                 c.NatV4 = m.Nat;
                 if (m.UserId.Length > 0) c.UserId = m.UserId;
+                c.SetPeerBeaconKey(m.PeerKey);
                 c.RefreshEndPoints();
                 keep.Add(c);
             }
@@ -529,15 +566,30 @@ public sealed partial class RabbitHoleClient
             connections.AddRange(keep);
             var self = connections.Find(x => x.IsMe);
             foreach (var c in connections)
-                if (!c.IsMe) c.LocalEndPointTrusted = self != null && LanConnectionPolicy.SamePublicAddress(self.Address, c.Address);
+            {
+                if (c.IsMe) continue;
+                c.LocalEndPointTrusted = self != null && LanConnectionPolicy.SamePublicAddress(self.Address, c.Address);
+                // The LAN path is proven with the room's key before anything goes to the LAN address.
+                string lanKey = Array.Find(members, m => m.Name == c.UserName).LanKey ?? "";
+                c.ConfigureLanProof(lanKey, self?.MemberIndex ?? 0, c.MemberIndex, self?.Address ?? "",
+                    c.LocalEndPointTrusted && lanKey.Length > 0);
+            }
             Volatile.Write(ref snapshot, connections.ToArray());
         }
         if (announce)
         {
             foreach (var c in joined) OnReceivePlayerJoin?.Invoke(c);
-            foreach (var c in left) OnReceivePlayerLeave?.Invoke(c);
+            foreach (var c in left)
+            {
+                OnMemberLeft(c);
+                OnReceivePlayerLeave?.Invoke(c);
+            }
         }
-        if (joined.Count > 0 || left.Count > 0) OnNativePeerIndexChanged?.Invoke();
+        if (joined.Count > 0 || left.Count > 0)
+        {
+            OnMembersChanged();
+            OnNativePeerIndexChanged?.Invoke();
+        }
         OnMembersUpdate?.Invoke();
     }
 
@@ -617,6 +669,9 @@ public sealed partial class RabbitHoleClient
     {
         long now = Environment.TickCount64;
         var relay = c.RelaySendAddress;
+        bool drop = false;
+        FilterSend(c, relay != null, KindOf(datagram), ref drop);
+        if (drop) return;
         if (relay != null)
         {
             TrySend(c, datagram, relay, false, now);
@@ -690,7 +745,7 @@ public sealed partial class RabbitHoleClient
         else if (buffer[1] == (byte)'r')
         {
             long sent = BitConverter.ToInt64(buffer, 2);
-            conn.PingTime = Stopwatch.GetElapsedTime(sent).TotalMilliseconds;
+            conn.PingTime = Stopwatch.GetElapsedTime(sent).TotalSeconds; // seconds, as the readers take it
             conn.PingUpdatedAtTick = Environment.TickCount64;
         }
     }
@@ -711,17 +766,107 @@ public sealed partial class RabbitHoleClient
         if (!IPAddress.TryParse(host ?? "", out var ip) || port <= 0) return;
         long now = Environment.TickCount64;
         c.BeginRelayBind(relayId, token, new IPEndPoint(ip, port), now);
-        var bind = c.RelayBindAddress;
-        if (bind != null && c.RelayBindPayload != null)
-        {
-            byte[] datagram = new byte[c.RelayBindPayload.Length + 1];
-            datagram[0] = ChannelServer;
-            c.RelayBindPayload.CopyTo(datagram, 1);
-            TrySend(c, datagram, bind, ip.AddressFamily == AddressFamily.InterNetworkV6, now);
-            c.RelayLastBindTick = now;
-        }
+        SendRelayBind(c, now);
         AppLog.Info("Relay", $"{c.UserName} への中継を割り当てられました ({ip}:{port})");
     }
+
+    /// <summary>The bind ("RB,relay id,token") goes to the relay as plain text, as the relay reads it.</summary>
+    private void SendRelayBind(ConnectionInfo c, long now)
+    {
+        var bind = c.RelayBindAddress;
+        var payload = c.RelayBindPayload;
+        if (bind == null || payload == null) return;
+        TrySend(c, payload, bind, UdpSocketTraffic.IsWireV6(c.RelayEndPoint), now);
+        c.RelayLastBindTick = now;
+    }
+
+    /// <summary>
+    /// Per member, once a second: ask the lobby for a relay when the direct path is predicted
+    /// impossible or has failed (RelayPolicy), give up on a request or bind that gets no answer,
+    /// and repeat the bind while it is pending.
+    /// </summary>
+    private void TickRelays(long now)
+    {
+        var sink = RelayRequestSink;
+        if (!ServerRelayEnabled || sink == null) return;
+        var me = GetMyConnection();
+        if (me == null) return;
+        bool ownLinkAlive = !LinkOutage.Snapshot.SelfActive && now - Volatile.Read(ref lastServerTick) < RelayPolicy.OtherPeerAliveMs * 2;
+        foreach (var c in Volatile.Read(ref snapshot))
+        {
+            if (c.IsMe) continue;
+            string peer = c.UserId.Length > 0 ? c.UserId : c.UserName;
+            c.NoteRelayInputs(now);
+            switch (c.Relay)
+            {
+                case ConnectionInfo.RelayPhase.None:
+                    if (now < c.RelayNextRequestTick) break;
+                    string reason = null;
+                    if (!c.RelayPredictionChecked && now - c.RelayInputsChangedTick >= RelayPolicy.PredictStableMs)
+                    {
+                        c.RelayPredictionChecked = true;
+                        if (RelayPolicy.PredictUnreachable(me.Address.Length > 0, me.AddressV6.Length > 0, me.NatV4,
+                                c.Address.Length > 0, c.AddressV6.Length > 0, c.NatV4))
+                            reason = RelayPolicy.ReasonPredicted;
+                    }
+                    reason ??= RelayPolicy.ShouldRequest(now - c.CreatedTick, AgeOf(c.LastRecvAnyTick, now), ownLinkAlive,
+                        c.ForwardUnconfirmedCount, AgeOf(c.LastForwardProgressTick, now), IsAudioTxActive, c.Sweep.Active);
+                    if (reason == null) break;
+                    c.MarkRelayRequested(reason, now);
+                    AppLog.Info("Relay", $"{c.UserName} への中継を頼みます ({reason})");
+                    sink(peer, reason).Forget("RabbitHole.RelayRequest");
+                    break;
+                case ConnectionInfo.RelayPhase.Requested:
+                    if (now - c.RelayRequestTick >= RelayPolicy.RequestTimeoutMs)
+                        c.ClearRelay(now, failed: true);
+                    break;
+                case ConnectionInfo.RelayPhase.Binding:
+                    if (now - c.RelayBindStartTick >= RelayPolicy.BindGiveUpMs)
+                    {
+                        c.ClearRelay(now, failed: true);
+                        RelayReleaseSink?.Invoke(peer).Forget("RabbitHole.RelayRelease");
+                    }
+                    else if (now - c.RelayLastBindTick >= RelayPolicy.BindRetryMs)
+                        SendRelayBind(c, now);
+                    break;
+            }
+        }
+    }
+
+    /// <summary>Sends each LAN probe that is due (plain "LP1,Q,..." text) to the member's LAN address, and notes lapsed proofs.</summary>
+    private void TickLanProofs(long now)
+    {
+        foreach (var c in Volatile.Read(ref snapshot))
+        {
+            if (c.IsMe || !c.LocalEndPointTrusted || c.LocalSocketAddress == null) continue;
+            if (c.LanProof.Expire(now))
+                AppLog.Info("Route", $"{c.UserName} との LAN 経路の確認が切れました");
+            string probe = c.LanProof.CreateProbe(now);
+            if (probe != null) TrySend(c, Encoding.ASCII.GetBytes(probe), c.LocalSocketAddress, false, now);
+        }
+    }
+
+    /// <summary>A LAN probe or reply from a member's LAN address (not yet a trusted source): answered and/or taken as proof.</summary>
+    private bool TryHandleLanProof(in PacketSource ps, byte[] buffer, int length, long now)
+    {
+        if (length < 4 || buffer[0] != (byte)'L' || buffer[1] != (byte)'P' || buffer[2] != (byte)'1' || buffer[3] != (byte)',')
+            return false;
+        foreach (var c in Volatile.Read(ref snapshot))
+        {
+            if (c.IsMe || !c.MatchesLanCandidate(in ps)) continue;
+            string text = Encoding.ASCII.GetString(buffer, 0, Math.Min(length, 200));
+            if (c.LanProof.Receive(text, sourceMatches: true, now, out string reply, out bool newlyVerified))
+            {
+                if (reply != null && c.LocalSocketAddress != null)
+                    TrySend(c, Encoding.ASCII.GetBytes(reply), c.LocalSocketAddress, false, now);
+                if (newlyVerified) AppLog.Info("Route", $"{c.UserName} との LAN 経路を確認しました");
+            }
+            break;
+        }
+        return true;
+    }
+
+    private static long? AgeOf(long tick, long now) => tick == 0 ? null : Math.Max(0, now - tick);
 
     public void ApplyRelayDenied(string peer, string reason)
     {
@@ -784,7 +929,7 @@ public sealed partial class RabbitHoleClient
         {
             if (m.UserId == myUserId) me = m.Name;
             records.Add(new MemberRecord(m.Name, m.V4, m.V4Port, m.LocalV4, m.LocalPortV4, m.MemberIndex,
-                m.UserId, m.V6, m.V6Port, m.NatV4));
+                m.UserId, m.V6, m.V6Port, m.NatV4, m.LanProofKey, m.PeerKey));
         }
         if (me != null) Volatile.Write(ref userName, me);
         if (records.Count == 0)
