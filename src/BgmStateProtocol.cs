@@ -37,6 +37,10 @@ public static class BgmStateProtocol
     /// <summary>ファイル容量上限 (1 TiB)。</summary>
     private const long MaxFileBytes = 1_099_511_627_776L;
 
+    /// <summary>Build revs kept per segment nibble and per VC nibble (4 bits each, see <see cref="BuildRevByte"/>).</summary>
+    public const int SegModulo = 16;
+    public const int VcModulo = 16;
+
     /// <summary>build 入力種別 — 不明。</summary>
     public const byte BuildInputInexact = 0;
     /// <summary>build 入力種別 — 復号済みバッファ。</summary>
