@@ -111,7 +111,7 @@ internal sealed class WorldAvatarLocomotion
             }
         }
         var jumpPhase = Jumping ? WorldJumpTimeline.PhaseAt(now - jumpStart, out _) : WorldJumpPhase.None;
-        bool airborne = jumpPhase is WorldJumpPhase.Lift or WorldJumpPhase.Hang;
+        bool airborne = jumpPhase is WorldJumpPhase.Air;
 
         double walk = body.Speed(false);
         double run = body.Speed(true);

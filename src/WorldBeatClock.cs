@@ -194,7 +194,7 @@ internal static class WorldBeatClock
             bands.IsEmpty && old.SongKey == (songKey ?? "")
                 ? old.Bands
                 : bands,
-            receivedTickMs: receivedTickMs ?? Environment.TickCount64);
+            ReceivedTickMs: receivedTickMs ?? Environment.TickCount64);
 
         // Hide the rebase by gliding. Skipped for a new song, a tempo /
         // phase-grid change (beat callbacks would fire twice or skip), a

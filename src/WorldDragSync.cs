@@ -82,34 +82,7 @@ internal sealed class WorldSyncOperation
     [Key(70)] public string YouTubeSettingsJson { get; set; }
 }
 
-/// <summary>
-/// Lyrics input travels as ItemGameInput. DisplayName "cue" or "rec" tells the two request kinds
-/// apart.
-/// </summary>
-internal static class WorldMvLyricsCueWire
-{
-    public static WorldSyncOperation ToOperation(this WorldMvLyricsCueRequest request, string itemId, string userId)
-        => new()
-        {
-            Kind = WorldSyncOperationKind.ItemGameInput,
-            ObjectId = itemId,
-            TargetUserId = userId,
-            ItemKind = WorldItemKind.MvLyrics,
-            DisplayName = "cue",
-            RuntimeStateJson = request.ToJson(),
-        };
-
-    public static WorldSyncOperation ToOperation(this WorldMvLyricsRecordRequest request, string itemId, string userId)
-        => new()
-        {
-            Kind = WorldSyncOperationKind.ItemGameInput,
-            ObjectId = itemId,
-            TargetUserId = userId,
-            ItemKind = WorldItemKind.MvLyrics,
-            DisplayName = "rec",
-            RuntimeStateJson = request.ToJson(),
-        };
-}
+// WorldMvLyricsCueWire is in WorldMvLyricsCueWire.cs (it needs the MV lyrics item).
 
 internal static class WorldAvatarGrooveWire
 {

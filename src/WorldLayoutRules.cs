@@ -147,12 +147,12 @@ internal static class WorldLayoutRules
         }
         int[] order = Enumerable
             .Range(0, result.Length)
-            .OrderBy(index => distribution == WorldLayoutDistribution.Horizontal
+            .OrderBy(index => distribution == WorldLayoutDistribution.HorizontalSpacing
                 ? result[index].X
                 : result[index].Y)
             .ThenBy(index => index)
             .ToArray();
-        if (distribution == WorldLayoutDistribution.Horizontal)
+        if (distribution == WorldLayoutDistribution.HorizontalSpacing)
         {
             double left = result[order[0]].X;
             // The far end is the right edge of the card with the largest left edge, which need not

@@ -14,4 +14,6 @@ internal enum WorldPongStepResult
 	Goal = 4,
 	GameOver = 8,
 	ServeStarted = 16,
+	Serve = ServeStarted,
+	Playing = 32,
 }

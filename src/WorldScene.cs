@@ -91,6 +91,7 @@ internal enum WorldRotateCommand
 	Right90 = 0,
 	Left90 = 1,
 	Reset = 2,
+	Clockwise = Right90,
 }
 
 internal enum WorldSizeCommand

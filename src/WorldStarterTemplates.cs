@@ -113,21 +113,21 @@ internal static class WorldStarterTemplates
             case WorldStarterTemplateKind.Solo:
                 yield return (WorldItemKind.SongTitle, 96, 64, 1300, 110, null);
                 yield return (WorldItemKind.Clock, 1510, 64, 314, 110, null);
-                yield return (WorldItemKind.LyricsArea, 160, 750, 1600, 250, null);
+                yield return (WorldItemKind.Lyrics, 160, 750, 1600, 250, null);
                 break;
             case WorldStarterTemplateKind.Collaboration:
-                yield return (WorldItemKind.StreamTitle, 96, 64, 1300, 110, "コラボ配信");
+                yield return (WorldItemKind.Text, 96, 64, 1300, 110, "コラボ配信");
                 yield return (WorldItemKind.Clock, 1510, 64, 314, 110, null);
-                yield return (WorldItemKind.Backing, 96, 190, 1300, 100, null);
-                yield return (WorldItemKind.LyricsArea, 96, 790, 1728, 220, null);
+                yield return (WorldItemKind.BgmTitle, 96, 190, 1300, 100, null);
+                yield return (WorldItemKind.Lyrics, 96, 790, 1728, 220, null);
                 break;
             case WorldStarterTemplateKind.Practice:
-                yield return (WorldItemKind.Backing, 96, 64, 1250, 110, null);
-                yield return (WorldItemKind.BpmTimer, 1480, 64, 344, 110, null);
+                yield return (WorldItemKind.BgmTitle, 96, 64, 1250, 110, null);
+                yield return (WorldItemKind.Bpm, 1480, 64, 344, 110, null);
                 // The Timer is placed below the BPM box in the right-hand column, which keeps it
                 // clear of the lyrics area that starts at y 650.
-                yield return (WorldItemKind.Timer, 1440, 220, 384, 170, null);
-                yield return (WorldItemKind.LyricsArea, 96, 650, 1728, 350, null);
+                yield return (WorldItemKind.CountdownTimer, 1440, 220, 384, 170, null);
+                yield return (WorldItemKind.Lyrics, 96, 650, 1728, 350, null);
                 break;
         }
     }
@@ -141,19 +141,19 @@ internal static class WorldStarterTemplates
             case WorldStarterTemplateKind.Solo:
                 yield return (WorldItemKind.SongTitle, 60, 110, 900, 120, null);
                 yield return (WorldItemKind.Clock, 660, 250, 300, 100, null);
-                yield return (WorldItemKind.LyricsArea, 60, 600, 900, 260, null);
+                yield return (WorldItemKind.Lyrics, 60, 600, 900, 260, null);
                 break;
             case WorldStarterTemplateKind.Collaboration:
-                yield return (WorldItemKind.StreamTitle, 60, 110, 900, 110, "コラボ配信");
-                yield return (WorldItemKind.Backing, 60, 240, 580, 100, null);
+                yield return (WorldItemKind.Text, 60, 110, 900, 110, "コラボ配信");
+                yield return (WorldItemKind.BgmTitle, 60, 240, 580, 100, null);
                 yield return (WorldItemKind.Clock, 660, 240, 300, 100, null);
-                yield return (WorldItemKind.LyricsArea, 60, 620, 900, 240, null);
+                yield return (WorldItemKind.Lyrics, 60, 620, 900, 240, null);
                 break;
             case WorldStarterTemplateKind.Practice:
-                yield return (WorldItemKind.Backing, 60, 110, 900, 110, null);
-                yield return (WorldItemKind.BpmTimer, 60, 240, 300, 110, null);
-                yield return (WorldItemKind.Timer, 580, 240, 380, 150, null);
-                yield return (WorldItemKind.LyricsArea, 60, 520, 900, 340, null);
+                yield return (WorldItemKind.BgmTitle, 60, 110, 900, 110, null);
+                yield return (WorldItemKind.Bpm, 60, 240, 300, 110, null);
+                yield return (WorldItemKind.CountdownTimer, 580, 240, 380, 150, null);
+                yield return (WorldItemKind.Lyrics, 60, 520, 900, 340, null);
                 break;
         }
     }
@@ -167,22 +167,22 @@ internal static class WorldStarterTemplates
             case WorldStarterTemplateKind.Solo:
                 yield return (WorldItemKind.SongTitle, 50, 40, 720, 100, null);
                 yield return (WorldItemKind.Clock, 790, 40, 240, 100, null);
-                yield return (WorldItemKind.LyricsArea, 80, 170, 920, 200, null);
+                yield return (WorldItemKind.Lyrics, 80, 170, 920, 200, null);
                 break;
             case WorldStarterTemplateKind.Collaboration:
-                yield return (WorldItemKind.StreamTitle, 50, 40, 720, 100, "コラボ配信");
+                yield return (WorldItemKind.Text, 50, 40, 720, 100, "コラボ配信");
                 yield return (WorldItemKind.Clock, 790, 40, 240, 100, null);
-                yield return (WorldItemKind.Backing, 50, 150, 720, 90, null);
-                yield return (WorldItemKind.LyricsArea, 50, 260, 980, 170, null);
+                yield return (WorldItemKind.BgmTitle, 50, 150, 720, 90, null);
+                yield return (WorldItemKind.Lyrics, 50, 260, 980, 170, null);
                 break;
             case WorldStarterTemplateKind.Practice:
-                yield return (WorldItemKind.Backing, 50, 40, 700, 100, null);
-                yield return (WorldItemKind.BpmTimer, 770, 40, 260, 100, null);
-                yield return (WorldItemKind.Timer, 770, 160, 260, 140, null);
+                yield return (WorldItemKind.BgmTitle, 50, 40, 700, 100, null);
+                yield return (WorldItemKind.Bpm, 770, 40, 260, 100, null);
+                yield return (WorldItemKind.CountdownTimer, 770, 160, 260, 140, null);
                 // In the square Practice layout the lyrics start at y 160, level with the Timer,
                 // and sit in the left column (x 50 to 750) so they do not overlap the right-hand
                 // column starting at x 770.
-                yield return (WorldItemKind.LyricsArea, 50, 160, 700, 280, null);
+                yield return (WorldItemKind.Lyrics, 50, 160, 700, 280, null);
                 break;
         }
     }

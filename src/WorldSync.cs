@@ -14,6 +14,7 @@ internal enum WorldSnsAction
 	EnterWorld = 0,
 	CreateWorld = 1,
 	UploadImage = 2,
+	Broadcast = 3,
 }
 
 public enum WorldStarterTemplateKind
@@ -62,6 +63,8 @@ internal enum WorldSyncMessageType : byte
 	ParticipantBye = 21,
 	ControllerHandoff = 22,
 	ControllerReclaim = 23,
+	ControllerTakeoverRequest = 24,
+	ControllerTakeoverVote = 25,
 }
 
 /// <summary>
@@ -102,4 +105,20 @@ internal enum WorldSyncOperationKind : byte
 	ScenePostProcessActivate = 31,
 	ScenePostProcessBypass = 32,
 	MouseCursor = 33,
+	// Names some files use for the kinds above.
+	ObjectMove = ObjectTransform,
+	ObjectResize = ObjectTransform,
+	ItemMove = ItemTransform,
+	ItemResize = ItemTransform,
+	ItemDelete = ItemRemove,
+	ItemInput = ItemGameInput,
+	ItemButton = ItemGameInput,
+	GroupDelete = GroupRemove,
+	// Kinds that are checked for but not sent by this version.
+	ObjectRename = 34,
+	ObjectHotkey = 35,
+	BackgroundMove = 36,
+	BackgroundVisibility = 37,
+	AvatarSkinSet = 38,
+	AvatarActionSet = 39,
 }

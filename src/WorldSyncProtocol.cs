@@ -215,7 +215,7 @@ internal static class WorldSyncProtocol
         plan.TargetRevision >= 0 &&
         WorldVisualTransitions.IsConcrete(plan.Transition) &&
         plan.DurationMilliseconds is >= 0 and <= 5000 &&
-        (plan.Transition == WorldVisualTransitionKind.None || plan.DurationMilliseconds >= 100) &&
+        (plan.Transition == WorldVisualTransition.None || plan.DurationMilliseconds >= 100) &&
         plan.StartUnixMilliseconds >= 0 &&
         plan.ActivationProof.Length <= 512;
 

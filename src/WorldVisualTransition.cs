@@ -36,6 +36,7 @@ internal enum WorldVisualTransition : byte
     Checkerboard,
     FlipHorizontal,
     Random,
+    None = Cut,
 }
 
 internal readonly record struct WorldVisualTransitionChoice(

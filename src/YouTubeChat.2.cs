@@ -46,6 +46,7 @@ internal enum YouTubeCommentersMode : byte
 	List = 0,
 	Credits = 1,
 	Fit = 2,
+	Tile = List,
 }
 
 internal enum YouTubeFeedStatus : byte

@@ -105,7 +105,7 @@ internal sealed class YouTubeChatOptions
 
         // Ordinary messages with no text are dropped; other kinds keep a placeholder line in the
         // shaping methods.
-        return message.Kind != YouTubeChatKind.Message || message.Text.Length > 0;
+        return message.Kind != YouTubeChatKind.Text || message.Text.Length > 0;
     }
 
     /// <summary>表示の材料を作る。名前は描く時に別に置き、本文は 1 行に収める。</summary>
@@ -236,7 +236,7 @@ internal sealed class YouTubeChatOptions
         HideUrls = c.YouTubeHideUrls ?? HideUrls;
         // A missing value keeps the current MaxChars, but even that is clamped.
         MaxChars = Math.Clamp(c.YouTubeMaxChars ?? MaxChars, MinMaxChars, MaxMaxChars);
-        Audience = c.YouTubeAudience is >= (int)YouTubeChatAudience.Everyone
+        Audience = c.YouTubeAudience is >= (int)YouTubeChatAudience.All
             and <= (int)YouTubeChatAudience.ModeratorsAndOwner
             ? (YouTubeChatAudience)c.YouTubeAudience.Value : Audience;
         ShowSuperChats = c.YouTubeShowSuperChats ?? ShowSuperChats;

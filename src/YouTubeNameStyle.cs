@@ -20,7 +20,7 @@ internal static class YouTubeNameStyle
     public static void Read(IYouTubeNameStyle style, WorldItemConfiguration c)
     {
         // An out-of-range layout number keeps the current layout.
-        style.Layout = c.YouTubeLayout is >= (int)YouTubeChatLayout.NameAbove and <= (int)YouTubeChatLayout.Line
+        style.Layout = c.YouTubeLayout is >= (int)YouTubeChatLayout.Inline and <= (int)YouTubeChatLayout.NameAbove
             ? (YouTubeChatLayout)c.YouTubeLayout.Value : style.Layout;
         style.ShowIcons = c.YouTubeIcons ?? style.ShowIcons;
         style.NameScale = Math.Clamp(c.YouTubeNameScale ?? style.NameScale, MinScale, MaxScale);
