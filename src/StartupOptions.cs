@@ -24,10 +24,14 @@ internal static class StartupOptions
     public static bool InstallVst3Machine { get; private set; }
     public static bool InstallObsPlugin { get; private set; }
     public static bool CleanupXamlFonts { get; private set; }
+    /// <summary>The world window slot that hosts test windows (clock, avatar pin); null outside a world.</summary>
+    public static int? RoomWindowSlot { get; set; }
 
-    public static void ApplyFromCommandLine()
+    public static void ApplyFromCommandLine() => ApplyFromCommandLine(Environment.GetCommandLineArgs());
+
+    /// <summary>args[0] is the executable path, as in Environment.GetCommandLineArgs.</summary>
+    internal static void ApplyFromCommandLine(string[] args)
     {
-        var args = Environment.GetCommandLineArgs();
         // Only the executable path is present, so there is nothing to apply.
         if (args.Length <= 1) return;
 

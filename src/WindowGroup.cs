@@ -5,54 +5,61 @@ using WinRT.Interop;
 namespace PribeZa;
 
 /// <summary>
-/// The program's windows as one group: the main window and every window registered here. With
-/// "group window activation" on, each registered window is owned by the main window, so they come
-/// to the front, minimize and hide together; off, each stands alone. CloseAll closes them on exit.
+/// The program's windows as one group around the main window. With the "activation sync" setting
+/// (uiSetting.groupWindowActivation) every registered window is owned by the main window, so
+/// they come forward and minimize together; CloseAll closes them when the room or program ends.
 /// </summary>
 internal static class WindowGroup
 {
-    private const int GwlpHwndParent = -8;
-    private static readonly List<(Window Window, nint Hwnd)> windows = [];
+    private const int GWLP_HWNDPARENT = -8;
+
+    private static readonly object sync = new();
+    private static readonly Dictionary<nint, Window> members = [];
     private static nint mainHwnd;
+
+    [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
+    private static extern nint SetWindowLongPtr(nint hwnd, int index, nint value);
 
     public static void RegisterMain(Window main) => mainHwnd = WindowNative.GetWindowHandle(main);
 
     public static bool IsMain(nint hwnd) => hwnd != 0 && hwnd == mainHwnd;
 
     /// <summary>Adds a window to the group until it closes.</summary>
-    public static void Register(Window window)
+    public static void Register(Window w)
     {
-        nint hwnd = WindowNative.GetWindowHandle(window);
-        windows.Add((window, hwnd));
-        WindowEventHooks.AddClosed(window, () => windows.RemoveAll(x => x.Hwnd == hwnd));
+        nint hwnd = WindowNative.GetWindowHandle(w);
+        lock (sync) members[hwnd] = w;
+        w.Closed += (_, _) => { lock (sync) members.Remove(hwnd); };
         RefreshOwner(hwnd);
     }
 
-    /// <summary>Sets the window's owner to the main window when grouping is on, else clears it.</summary>
-    public static void RefreshOwner(nint hwnd)
-    {
-        if (hwnd == 0 || IsMain(hwnd)) return;
-        SetWindowLongPtr(hwnd, GwlpHwndParent, Grouped ? mainHwnd : 0);
-    }
+    /// <summary>Points the window's owner at the main window, or at none when the setting is off.</summary>
+    public static void RefreshOwner(nint hwnd) => SetOwner(hwnd, AppSetting.Instance.uiSetting.groupWindowActivation);
 
     public static void ApplyToAll(bool enabled)
     {
-        foreach (var (_, hwnd) in windows.ToArray())
-            if (!IsMain(hwnd)) SetWindowLongPtr(hwnd, GwlpHwndParent, enabled ? mainHwnd : 0);
+        foreach (var hwnd in Snapshot().Keys) SetOwner(hwnd, enabled);
     }
 
+    /// <summary>Closes every registered window (not the main one).</summary>
     public static void CloseAll()
     {
-        foreach (var (window, _) in windows.ToArray())
+        foreach (var w in Snapshot().Values)
         {
-            try { window.Close(); }
-            catch (Exception) { }
+            try { w.Close(); }
+            catch (Exception ex) { AppLog.Warn("WindowGroup", "close failed", ex); }
         }
-        windows.Clear();
     }
 
-    private static bool Grouped => AppSetting.Instance.uiSetting.groupWindowActivation && mainHwnd != 0;
+    private static Dictionary<nint, Window> Snapshot()
+    {
+        lock (sync) return new Dictionary<nint, Window>(members);
+    }
 
-    [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
-    private static extern nint SetWindowLongPtr(nint hwnd, int index, nint value);
+    private static void SetOwner(nint hwnd, bool grouped)
+    {
+        if (hwnd == 0 || IsMain(hwnd)) return;
+        try { SetWindowLongPtr(hwnd, GWLP_HWNDPARENT, grouped ? mainHwnd : 0); }
+        catch (Exception ex) { AppLog.Warn("WindowGroup", "owner change failed", ex); }
+    }
 }

@@ -70,11 +70,13 @@ public sealed class LyricsTests : IDisposable
         var file = new LyricsStagingFile(path, "Song");
         var at = new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero);
         string? patternId = null;
-        var entries = new[]
-        {
-            new LyricsStagingRecordEntry(text, 2, "fade", "auto"),
-            new LyricsStagingRecordEntry(text, 1, "random", "Bad#Font"),
-        };
+        // While the song plays, the recorder keeps what each sung line was given.
+        var recorder = new LyricsStagingRecorder();
+        recorder.Observe(text, 1, "random", "Bad#Font", 0);
+        recorder.Observe(text, 2, "fade", "auto", 1000);
+        Assert.Empty(recorder.TakeDue(1500));
+        var entries = recorder.TakeAll(4000);
+        Assert.Equal(new[] { 1, 2 }, entries.Select(e => e.Ordinal));
         Assert.True(file.TryUpdate(doc =>
         {
             var begun = LyricsStagingRecord.Begin(doc, true, at);
@@ -94,6 +96,12 @@ public sealed class LyricsTests : IDisposable
         Assert.Null(map.FxAt(1));
         Assert.Null(map.FxAt(0));
         Assert.Equal(1, map.LineCount);
+
+        // Lines recorded against an older text land on the same line of the text now open.
+        var edited = "[00:00.50]まえがき\n" + text;
+        var late = new[] { new LyricsStagingRecordEntry(text, 1, "wave", "") };
+        Assert.True(file.TryUpdate(doc => (LyricsStagingRecord.Apply(doc, patternId!, edited, late, at).Ok, null), out error), error);
+        Assert.Equal("wave", LyricsStaging.Resolve(file.Snapshot(), edited, null, null, 0).FxAt(2));
     }
 
     [Fact]
@@ -259,6 +267,17 @@ public sealed class LyricsTests : IDisposable
         Assert.Equal("[00:11.50]a", library.ReadText("Cover"));
     }
 
+    [Fact]
+    public void DrawnCharactersTakeTheirKaraokeUnitsTimes()
+    {
+        var section = new KaraokeSection(0, 1, new[] { "きゃ", "Ｏ", "ー" }, new[] { 10.0, 10.5, 11.0 }, []);
+        var elements = WorldMvLyricsCatalog.StaggerElements("きゃ o ー!");
+        Assert.Equal(new[] { "き", "ゃ", "o", "ー", "!" }, elements);
+        // A unit of two characters starts both; a character no unit holds keeps the previous start.
+        Assert.Equal(new[] { 0f, 0f, 0.5f, 1f, 1f }, KaraokeData.ElementOffsets(section, 10.0, elements));
+        Assert.Null(KaraokeData.ElementOffsets(section, 10.0, new[] { "x" }));
+    }
+
     // ── line matcher ──
 
     [Fact]
@@ -337,6 +356,13 @@ public sealed class LyricsTests : IDisposable
         Assert.False(File.Exists(library.PathFor("Child")));
         Assert.True(File.Exists(Path.Combine(library.BackupDir, "Child.txt")));
         Assert.Equal(2, library.Links.ShareCount("Parent"));
+
+        // A song that sang the child's lyrics follows them to the parent when the child is merged.
+        WriteLyrics("Child2", "same");
+        Assert.True(library.Links.TrySetLink("Cover", "Child2", 2.0, out error), error);
+        Assert.True(library.TryMerge("Parent", new[] { "Child2" }, out error, out _), error);
+        Assert.Equal(("Parent", 2.0, false), (library.Links.Resolve("Cover").LyricsKey, library.Links.Resolve("Cover").OffsetSeconds,
+            library.Links.Resolve("Cover").SecondHopIgnored));
 
         // A new store on the same folder reads the same link back.
         Assert.Equal("Parent", new LyricsLinkStore(dir).Resolve("child").LyricsKey);
