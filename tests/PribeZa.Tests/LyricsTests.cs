@@ -70,11 +70,13 @@ public sealed class LyricsTests : IDisposable
         var file = new LyricsStagingFile(path, "Song");
         var at = new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.Zero);
         string? patternId = null;
-        var entries = new[]
-        {
-            new LyricsStagingRecordEntry(text, 2, "fade", "auto"),
-            new LyricsStagingRecordEntry(text, 1, "random", "Bad#Font"),
-        };
+        // While the song plays, the recorder keeps what each sung line was given.
+        var recorder = new LyricsStagingRecorder();
+        recorder.Observe(text, 1, "random", "Bad#Font", 0);
+        recorder.Observe(text, 2, "fade", "auto", 1000);
+        Assert.Empty(recorder.TakeDue(1500));
+        var entries = recorder.TakeAll(4000);
+        Assert.Equal(new[] { 1, 2 }, entries.Select(e => e.Ordinal));
         Assert.True(file.TryUpdate(doc =>
         {
             var begun = LyricsStagingRecord.Begin(doc, true, at);
@@ -94,6 +96,12 @@ public sealed class LyricsTests : IDisposable
         Assert.Null(map.FxAt(1));
         Assert.Null(map.FxAt(0));
         Assert.Equal(1, map.LineCount);
+
+        // Lines recorded against an older text land on the same line of the text now open.
+        var edited = "[00:00.50]まえがき\n" + text;
+        var late = new[] { new LyricsStagingRecordEntry(text, 1, "wave", "") };
+        Assert.True(file.TryUpdate(doc => (LyricsStagingRecord.Apply(doc, patternId!, edited, late, at).Ok, null), out error), error);
+        Assert.Equal("wave", LyricsStaging.Resolve(file.Snapshot(), edited, null, null, 0).FxAt(2));
     }
 
     [Fact]
@@ -257,6 +265,17 @@ public sealed class LyricsTests : IDisposable
         Assert.True(library.TryUnlinkSong("Cover", true, out error), error);
         Assert.False(library.Links.IsLinkedSong("Cover"));
         Assert.Equal("[00:11.50]a", library.ReadText("Cover"));
+    }
+
+    [Fact]
+    public void DrawnCharactersTakeTheirKaraokeUnitsTimes()
+    {
+        var section = new KaraokeSection(0, 1, new[] { "きゃ", "Ｏ", "ー" }, new[] { 10.0, 10.5, 11.0 }, []);
+        var elements = WorldMvLyricsCatalog.StaggerElements("きゃ o ー!");
+        Assert.Equal(new[] { "き", "ゃ", "o", "ー", "!" }, elements);
+        // A unit of two characters starts both; a character no unit holds keeps the previous start.
+        Assert.Equal(new[] { 0f, 0f, 0.5f, 1f, 1f }, KaraokeData.ElementOffsets(section, 10.0, elements));
+        Assert.Null(KaraokeData.ElementOffsets(section, 10.0, new[] { "x" }));
     }
 
     // ── line matcher ──
