@@ -138,3 +138,74 @@ public class AudioJobTests
         Assert.False(click.IsActive);
     }
 }
+
+public class AudioPacketStampTests
+{
+    static AudioPacket RoundTrip(byte[]? stamp)
+    {
+        var sent = new AudioPacket(1, new byte[480 * 2 * 2], 2, 7, 123456) { BgmStamp = stamp };
+        byte[] wire = MessagePack.MessagePackSerializer.Serialize(sent);
+        return AudioPacketMessagePack.Deserialize(wire);
+    }
+
+    [Fact]
+    public void ReceivedPacket_CarriesItsSongPositionStampOrMarksItMalformed()
+    {
+        var v = new BgmStampValue { Pflags = BgmStampFormat.PflagVoiceOnly, Runs = 1 };
+        v.Run0 = new BgmStampRun { Rev = 2, SongTag = BgmStampFormat.SongTagFromSoundId("song-1"), SegStart = 96000, Offset = 4800, Gain = 1f };
+        var bytes = new byte[BgmStampFormat.HeaderBytes + BgmStampFormat.RunBytes];
+        BgmStampFormat.Encode(v, bytes);
+
+        var got = RoundTrip(bytes);
+        Assert.Equal((7, (byte)2), (got.Counter, got.Channels));
+        Assert.Equal(BgmStampFormat.SourceStamped, got.BgmStampSource);
+        Assert.Equal((4800u, 96000u), (got.BgmStampInfo.Run0.Offset, got.BgmStampInfo.Run0.SegStart));
+
+        // A stamp whose run starts past the 480-frame packet does not reject the audio.
+        v.Run0.StartFrame = 0;
+        v.Runs = 2;
+        v.Run1 = new BgmStampRun { StartFrame = 600 };
+        var bad = new byte[BgmStampFormat.HeaderBytes + 2 * BgmStampFormat.RunBytes];
+        BgmStampFormat.Encode(v, bad);
+        got = RoundTrip(bad);
+        Assert.Equal(BgmStampFormat.SourceMalformed, got.BgmStampSource);
+        Assert.Equal(0, got.BgmStampInfo.Runs);
+        Assert.Equal(480 * 2 * 2, got.DataByteLength);
+
+        Assert.Equal(BgmStampFormat.SourceNone, RoundTrip(null).BgmStampSource);
+    }
+}
+
+public class SoundPadTests
+{
+    [Fact]
+    public void Pads_OneShotPlaysOnceAndHoldPadLoopsUntilReleasedThenFades()
+    {
+        var sfx = new SfxPlayer();
+        var clip = Enumerable.Repeat(0.5f, 100).ToArray();          // 100 mono frames
+        Assert.False(sfx.Trigger(0));                                // empty pad
+        Assert.True(sfx.LoadPad(0, "a.wav", clip, 1, 48000));
+        Assert.True(sfx.LoadPad(SfxPlayer.PadIndexZero, "b.wav", clip, 1, 48000));
+        Assert.True(sfx.HasAnySound);
+        sfx.SetPadVolume(0, 0.5f);
+
+        var buf = new float[300 * 2];
+        Assert.True(sfx.Trigger(0));
+        Assert.True(sfx.Render(buf, 300, 2));
+        Assert.Equal(0.25f, buf[0]);                                 // pad volume, both channels
+        Assert.Equal(0.25f, buf[199]);
+        Assert.Equal(0f, buf[200]);                                  // one-shot ended after 100 frames
+        Assert.False(sfx.Render(buf, 300, 2));
+
+        sfx.Trigger(SfxPlayer.PadIndexZero);
+        Assert.True(sfx.IsHeld(SfxPlayer.PadIndexZero));
+        sfx.Render(buf, 300, 1);
+        Assert.All(buf.Take(300), v => Assert.Equal(0.5f, v));       // loops while held
+        sfx.Release(SfxPlayer.PadIndexZero);
+        sfx.Render(buf, 600, 1);
+        int fade = (int)(0.008 * 48000);
+        Assert.True(buf[0] > buf[fade / 2] && buf[fade / 2] > 0f);   // release fades out
+        Assert.Equal(0f, buf[fade + 1]);
+        Assert.False(sfx.Render(buf, 10, 1));
+    }
+}
