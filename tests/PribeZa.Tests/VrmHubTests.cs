@@ -85,6 +85,18 @@ public class VrmHubTests
         Assert.False(VmcReceiver.IsRunning);
     }
 
+    [Fact]
+    public void MotionPacketsOutOfOrderAreDroppedUnlessThePeerRestarted()
+    {
+        long now = 100_000;
+        Assert.True(WorldVrmMotionHub.AcceptSequence(false, 7, 0, 0, now));          // first heard
+        Assert.True(WorldVrmMotionHub.AcceptSequence(true, 10, 65530, now, now));     // ahead across the wrap
+        Assert.False(WorldVrmMotionHub.AcceptSequence(true, 99, 100, now, now));      // late
+        Assert.False(WorldVrmMotionHub.AcceptSequence(true, 100, 100, now, now));     // repeated
+        Assert.True(WorldVrmMotionHub.AcceptSequence(true, 5, 100, now, now));        // far behind: restarted
+        Assert.True(WorldVrmMotionHub.AcceptSequence(true, 99, 100, now - 60_000, now)); // silent long enough
+    }
+
     private static byte[] Message(string address, string tags, params object[] args)
     {
         var b = new List<byte>();
