@@ -145,7 +145,7 @@ internal static class BgmFollowSeparatePolicy
         // prerequisite is the one reported.
         var blocker = !settingOn ? BgmFollowSeparateBlocker.SettingOff
             : !nativeAnnouncesSeparate ? BgmFollowSeparateBlocker.NativeUnsupported
-            : localPath != BgmFollowLocalPath.None ? BgmFollowSeparateBlocker.LocalPath
+            : localPath != BgmFollowLocalPath.Native ? BgmFollowSeparateBlocker.LocalPath
             : !addBackConfigured ? BgmFollowSeparateBlocker.NotAddingBack
             : !buildMode ? BgmFollowSeparateBlocker.LegacySender
             : !hasOutputSlot ? BgmFollowSeparateBlocker.NoOutputSlot
@@ -158,7 +158,7 @@ internal static class BgmFollowSeparatePolicy
     /// timing, add-back and output slot availability.</summary>
     public static bool Intends(bool settingOn, bool nativeAnnouncesSeparate,
         BgmFollowLocalPath localPath, BgmStateMessage? state, bool songUnavailable)
-        => settingOn && nativeAnnouncesSeparate && localPath == BgmFollowLocalPath.None
+        => settingOn && nativeAnnouncesSeparate && localPath == BgmFollowLocalPath.Native
         && state is { BuildRev: not null } && BgmStateProtocol.AnswersFollowRequests(state)
         && !songUnavailable;
 

@@ -61,3 +61,30 @@ public class BgmFollowRequestTests
         Assert.False(BgmFollowRequestProtocol.TryDecodeReply(new byte[] { 0x92, 0x01, 0x00 }, out _));
     }
 }
+
+public class BgmFollowSeparateRulesTests
+{
+    [Fact]
+    public void FirstMissingPrerequisiteBlocksAndTheVoiceLagComesMeasuredThenDeclaredThenFromTheMicOffset()
+    {
+        var state = new BgmStateMessage { BuildRev = 0x11, FollowAllowed = true, SampleRate = 48000, VoiceLagBasis = 1, VoiceLagFrames = 4800 };
+
+        var ok = BgmFollowSeparatePolicy.Decide(true, true, BgmFollowLocalPath.Native, true, true, state);
+        Assert.True(ok.Requested);
+        Assert.Equal(100, ok.VoiceLagMs, 3);
+        Assert.Equal(BgmFollowVoiceLagSource.Declared, ok.LagSource);
+
+        Assert.Equal(BgmFollowSeparateBlocker.SettingOff,
+            BgmFollowSeparatePolicy.Decide(false, false, BgmFollowLocalPath.VstInput, false, false, state).Blocker);
+        Assert.Equal(BgmFollowSeparateBlocker.LocalPath,
+            BgmFollowSeparatePolicy.Decide(true, true, BgmFollowLocalPath.ManagedMonitor, false, true, state).Blocker);
+        Assert.Equal(BgmFollowSeparateBlocker.NoOutputSlot,
+            BgmFollowSeparatePolicy.Decide(true, true, BgmFollowLocalPath.Native, true, true, state, hasOutputSlot: false).Blocker);
+
+        Assert.Equal(42, BgmFollowSeparatePolicy.ResolveVoiceLag(state, 42, out var measured, out _), 3);
+        Assert.Equal(BgmFollowVoiceLagSource.Measured, measured);
+        var zero = new BgmStateMessage { SampleRate = 48000, VoiceLagBasis = 1, VoiceLagFrames = 0 };
+        Assert.Equal(30, BgmFollowSeparatePolicy.ResolveVoiceLag(zero, -1, out var mic, out _, peerMicOffsetMs: 30), 3);
+        Assert.Equal(BgmFollowVoiceLagSource.MicOffset, mic);
+    }
+}
