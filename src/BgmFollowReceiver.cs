@@ -473,7 +473,7 @@ internal sealed class BgmFollowReceiver
             Requester.Phase == BgmFollowRequesterPhase.Continuing)
             return EnterFollowing(now);
 
-        if (Requester.Phase == BgmFollowRequesterPhase.Stopped)
+        if (Requester.Phase == BgmFollowRequesterPhase.Idle)
         {
             var req = Requester.Outcome.Length > 0 ? Requester.Outcome : "start-failed";
             // A declined start means the peer never stopped mixing, so the release treats the
@@ -500,7 +500,7 @@ internal sealed class BgmFollowReceiver
         if (TryReleaseTrigger(in o, out var why, out var keepAddBack))
             return ReleaseFor(now, in o, why!, keepAddBack);
 
-        if (Requester.Phase == BgmFollowRequesterPhase.Stopped)
+        if (Requester.Phase == BgmFollowRequesterPhase.Idle)
         {
             var req = Requester.Outcome.Length > 0 ? Requester.Outcome : "declined";
             SetDeclineRetry(now, req);
@@ -644,7 +644,7 @@ internal sealed class BgmFollowReceiver
             addBack, monitor, broadcast);
         // While the release is pending, add-back stays as it was decided at release, even if the
         // configured paths have dropped.
-        if (outcome == BgmFollowReleaseOutcome.Pending) return Directive(hold: true, arm: true, addBack: ReleaseAddBack);
+        if (outcome == BgmFollowReleaseOutcome.Waiting) return Directive(hold: true, arm: true, addBack: ReleaseAddBack);
 
         LastReleaseOutcome = outcome;
         logDetail = string.Create(CultureInfo.InvariantCulture,
