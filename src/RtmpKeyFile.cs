@@ -168,7 +168,7 @@ internal static class RtmpKeyFile
             var protectedBytes = protector.Protect(plain);
             // No backup of the old file is kept, so a replaced key leaves no earlier encrypted
             // copy beside it.
-            AtomicFile.WriteAllBytes(path, protectedBytes, backupOld: false);
+            AtomicFile.WriteAllBytes(path, protectedBytes, keepBackup: false);
         }
         finally
         {

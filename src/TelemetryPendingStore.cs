@@ -178,7 +178,7 @@ internal sealed class TelemetryPendingStore
                     if (result == TelemetryUploadResult.Retry) { for (int j = 0; j < n; j++) keep[idxs[pos + j]] = true; stop = true; continue; }
                     // Results other than Delivered and Retry still drop the lines, since they are
                     // not kept, but they are not counted as sent.
-                    if (result == TelemetryUploadResult.Delivered) sent += n;
+                    if (result == TelemetryUploadResult.Ok) sent += n;
                     // Reset after any attempted batch, so the dropped count is reported only once
                     // even when that batch is not delivered.
                     dropped = 0;   // attached to the first batch sent

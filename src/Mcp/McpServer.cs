@@ -126,7 +126,7 @@ public class McpServer
 			}
 			finally
 			{
-				AllocationDiagnostics.Record(AllocationSite.McpJsonRpcDispatch, allocBefore);
+				AllocationDiagnostics.Record(AllocationDiagnostics.McpDispatchJsonRpc, allocBefore);
 			}
 			// An empty response only comes from a notification; every error path returns a
 			// JSON-RPC error body instead.
@@ -139,7 +139,7 @@ public class McpServer
 
 			var utf8Before = AllocationDiagnostics.GetThreadAllocatedBytes();
 			var responseBytes = Encoding.UTF8.GetBytes(response);
-			AllocationDiagnostics.Record(AllocationSite.McpResponseUtf8, utf8Before);
+			AllocationDiagnostics.Record(AllocationDiagnostics.McpJsonSerialize, utf8Before);
 			ctx.Response.StatusCode = 200;
 			ctx.Response.ContentType = "application/json";
 			ctx.Response.ContentLength64 = responseBytes.Length;
@@ -236,13 +236,13 @@ public class McpServer
 		}
 		finally
 		{
-			AllocationDiagnostics.Record(AllocationSite.McpToolDispatch, debugBefore);
+			AllocationDiagnostics.Record(AllocationDiagnostics.McpToolsCall, debugBefore);
 		}
 		var jsonBefore = AllocationDiagnostics.GetThreadAllocatedBytes();
 		// The result is serialised twice: once as compact text for the content block and once as
 		// structuredContent in the final response.
 		string compact = JsonSerializer.Serialize(result, JsonOpts);
-		AllocationDiagnostics.Record(AllocationSite.McpResponseUtf8, jsonBefore);
+		AllocationDiagnostics.Record(AllocationDiagnostics.McpJsonSerialize, jsonBefore);
 		return new
 		{
 			content = new[]
@@ -267,7 +267,7 @@ public class McpServer
 			writer.WriteEndObject();
 		}
 		var response = Encoding.UTF8.GetString(stream.ToArray());
-		AllocationDiagnostics.Record(AllocationSite.McpResponseUtf8, allocBefore);
+		AllocationDiagnostics.Record(AllocationDiagnostics.McpJsonSerialize, allocBefore);
 		return response;
 	}
 

@@ -1,0 +1,484 @@
+#nullable enable
+using PribeZa.NativeBridge;
+
+namespace PribeZa;
+
+/// <summary>
+/// The two audio roles (monitor output, broadcast output): picks the backend each role's setting
+/// names, starts and stops it, and keeps its state, last error and last warning for the UI,
+/// the diagnostics and the telemetry. The backends do the audio; this only routes.
+/// </summary>
+public sealed partial class AudioEngine
+{
+    public static AudioEngine Instance { get; } = new();
+
+    public enum WasapiMonitorRoute { None, Native, Managed, ManagedFallback }
+    public enum AsioBroadcastRoute { None, Native, Managed, ManagedFallback }
+
+    public readonly record struct MonitorWasapiDropouts(string Path, long RenderDryEvents, long CaptureStarvations,
+        double MaxRenderGapMs, int RenderBufferFrames);
+    public readonly record struct BroadcastDropouts(string Path, string Sink, long DropoutEvents, long DropoutFrames,
+        double MaxGapMs, int BufferFrames, long Blocks);
+    public readonly record struct ObsStatus(bool Selected, bool Running, bool Receiving, bool ReaderSeen, long ReaderAgeMs,
+        double ReaderLatencyMs, long ReaderFrames, long ReaderDropFrames, long ReaderResyncs, uint ReaderVersion,
+        long FramesWritten, long ClockResyncs, int MaxTickGapUs, string Channel);
+    internal readonly record struct RtmpStatus(bool PublishRequested, bool SinkRunning, RtmpPublishState State);
+
+    private sealed class Role(AudioRoleId id)
+    {
+        public readonly AudioRoleId Id = id;
+        public IAudioBackend? Backend;
+        public AudioBackendState State;
+        public string? LastError;
+        public string? LastWarning;
+    }
+
+    private readonly object gate = new();
+    private readonly Role monitor = new(AudioRoleId.Monitor);
+    private readonly Role broadcast = new(AudioRoleId.Broadcast);
+    private static readonly BackendStatus idleStatus = new();
+
+    /// <summary>(role, new state) after every change of a role's state.</summary>
+    public event Action<AudioRoleId, AudioBackendState>? RoleStateChanged;
+    /// <summary>(role, warning text) when a running backend reports trouble it recovered from.</summary>
+    public event Action<AudioRoleId, string>? RoleWarning;
+
+    public AudioBackendState MonitorState => monitor.State;
+    public AudioBackendState BroadcastState => broadcast.State;
+    public BackendStatus MonitorStatus => monitor.Backend?.Status ?? idleStatus;
+    public BackendStatus BroadcastStatus => broadcast.Backend?.Status ?? idleStatus;
+    public string? MonitorLastError => monitor.LastError;
+    public string? BroadcastLastError => broadcast.LastError;
+    public string? MonitorLastWarning => monitor.LastWarning;
+    public string? BroadcastLastWarning => broadcast.LastWarning;
+    public bool IsBroadcastRunning => broadcast.Backend?.IsRunning == true;
+    public bool LastBroadcastStartInBackground { get; private set; }
+
+    public AudioBackendKind MonitorBackendKind => monitor.Backend?.Kind ?? KindOf(AppSetting.Instance.ResolvedMonitorBackend);
+    public AudioBackendKind BroadcastBackendKind =>
+        broadcast.Backend?.Kind ?? BroadcastBackendKindOf(AppSetting.Instance.ResolvedBroadcastBackend);
+    public string MonitorBackendDisplay => DisplayOf(MonitorBackendKind, IsMonitorNativeWasapi || monitor.Backend is NativeVstMonitorBackend);
+    public string BroadcastBackendDisplay => DisplayOf(BroadcastBackendKind, UsingNativeBroadcastMixer);
+
+    public bool IsMonitorVst => monitor.Backend is VstBridgeBackend or NativeVstMonitorBackend;
+    public bool IsMonitorNativeWasapi => monitor.Backend is NativeWasapiMonitorBackend;
+    public bool IsBroadcastNativeAsio => broadcast.Backend is WasapiBackend { IsAsioSink: true, UsingNativeRender: true };
+    public bool UsingNativeBroadcastMixer => (broadcast.Backend as WasapiBackend)?.UsingNativeMixer == true;
+    /// <summary>The managed broadcast mixer is fed unless the native mixer renders the broadcast itself.</summary>
+    public bool ShouldFeedManagedBroadcastMixer => !UsingNativeBroadcastMixer;
+    public bool CanMeasureMicLatency => monitor.State == AudioBackendState.Running && !IsMonitorVst;
+    public MyWaveProvider? BroadcastWaveProvider => broadcast.Backend switch
+    {
+        WasapiBackend w => w.WaveProvider,
+        AsioRenderBackend a => a.WaveProvider,
+        _ => null,
+    };
+    internal object? NativeBroadcastWaveformSource => (broadcast.Backend as WasapiBackend)?.NativeMixerRender;
+
+    public WasapiMonitorRoute MonitorWasapiRoute { get; private set; }
+    public string? MonitorWasapiManagedReason { get; private set; }
+    public WasapiMonitorRoute MonitorVstRoute { get; private set; }
+    public string? MonitorVstManagedReason { get; private set; }
+    public AsioBroadcastRoute BroadcastAsioRoute { get; private set; }
+    public string? BroadcastAsioManagedReason { get; private set; }
+    public string? MonitorCaptureShortPendingReason { get; private set; }
+    public bool MonitorOnManagedForCaptureShort { get; private set; }
+
+    // Recovery counters (the watch that reopens a faulted backend counts here).
+    public int NativeWasapiReopenCount { get; private set; }
+    public int NativeWasapiReopenFallbackCount { get; private set; }
+    public int NativeWasapiReopenFailureCount { get; private set; }
+    public string? NativeWasapiLastRecovery { get; private set; }
+    public int NativeAsioBroadcastReopenCount { get; private set; }
+    public int NativeAsioBroadcastReopenFallbackCount { get; private set; }
+    public int NativeAsioBroadcastReopenFailureCount { get; private set; }
+    public string? NativeAsioBroadcastLastRecovery { get; private set; }
+    public int RtmpBroadcastReopenCount { get; private set; }
+    public int RtmpBroadcastReopenFailureCount { get; private set; }
+    public string? RtmpBroadcastLastRecovery { get; private set; }
+    public bool MonitorRecoveryRetrying { get; private set; }
+    public int MonitorRecoveryRetries { get; private set; }
+    public long MonitorRecoveryNextRetryInMs { get; private set; }
+    public string? MonitorRecoveryReason { get; private set; }
+    public string? MonitorRecoveryLastError { get; private set; }
+    public int MonitorRecoveryCount { get; private set; }
+    public bool MonitorNativeReturnWaiting { get; private set; }
+    public int MonitorNativeReturnAttempts { get; private set; }
+    public int MonitorNativeReturnCount { get; private set; }
+    public long MonitorNativeReturnNextInMs { get; private set; }
+    public string? MonitorNativeReturnLastError { get; private set; }
+
+    public bool RtmpPublishRequested { get; private set; }
+
+    public static AudioBackendKind BroadcastBackendKindOf(string? backend) => (backend ?? "").Trim().ToUpperInvariant() switch
+    {
+        "ASIO" => AudioBackendKind.Asio,
+        "RTMP" => AudioBackendKind.Rtmp,
+        "OBS" => AudioBackendKind.Obs,
+        _ => AudioBackendKind.Wasapi,
+    };
+
+    private static AudioBackendKind KindOf(string? backend) => (backend ?? "").Trim().ToUpperInvariant() switch
+    {
+        "ASIO" => AudioBackendKind.Asio,
+        "VST" => AudioBackendKind.VstBridge,
+        "TESTPUMP" => AudioBackendKind.TestPump,
+        _ => AudioBackendKind.Wasapi,
+    };
+
+    private static string DisplayOf(AudioBackendKind kind, bool native) => kind switch
+    {
+        AudioBackendKind.Asio => native ? "ASIO (native)" : "ASIO",
+        AudioBackendKind.Wasapi => native ? "WASAPI (native)" : "WASAPI",
+        AudioBackendKind.VstBridge => native ? "VST (native)" : "VST",
+        AudioBackendKind.TestPump => "TestPump",
+        AudioBackendKind.Rtmp => "RTMP",
+        AudioBackendKind.Obs => "OBS",
+        _ => kind.ToString(),
+    };
+
+    /// <summary>The native WASAPI monitor is tried unless the setting turns it off.</summary>
+    public static bool ShouldTryNativeWasapiMonitor(out string reason) => ShouldTryNativeWasapiMonitor(out reason, out _);
+
+    public static bool ShouldTryNativeWasapiMonitor(out string reason, out string code)
+    {
+        if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable(NativeWasapiMonitorBackend.ForceFailEnv)))
+        {
+            reason = "native WASAPI forced off by environment";
+            code = AudioRouteReason.SettingOff;
+            return false;
+        }
+        reason = "";
+        code = "";
+        return true;
+    }
+
+    public static bool ShouldTryNativeVstMonitor(out string reason)
+    {
+        reason = string.IsNullOrEmpty(Environment.GetEnvironmentVariable(NativeVstMonitorBackend.ForceFailEnv))
+            ? "" : "native VST forced off by environment";
+        return reason.Length == 0;
+    }
+
+    /// <summary>Roles can be restarted only when neither is between start and stop.</summary>
+    public bool CanRestartRoles(out string reason)
+    {
+        if (monitor.State is AudioBackendState.Starting or AudioBackendState.Stopping ||
+            broadcast.State is AudioBackendState.Starting or AudioBackendState.Stopping)
+        {
+            reason = "audio output is starting or stopping";
+            return false;
+        }
+        reason = "";
+        return true;
+    }
+
+    public bool StartMonitor()
+    {
+        var setting = AppSetting.Instance;
+        var kind = KindOf(setting.ResolvedMonitorBackend);
+        IAudioBackend backend;
+        MonitorWasapiRoute = WasapiMonitorRoute.None;
+        MonitorVstRoute = WasapiMonitorRoute.None;
+        switch (kind)
+        {
+            case AudioBackendKind.Asio: backend = new AsioBackend(); break;
+            case AudioBackendKind.TestPump: backend = new TestPumpBackend(); break;
+            case AudioBackendKind.VstBridge:
+                bool nativeVst = !MonitorOnManagedForCaptureShort && ShouldTryNativeVstMonitor(out string vstReason);
+                MonitorVstManagedReason = nativeVst ? null : (MonitorOnManagedForCaptureShort ? AudioRouteReason.CaptureShort : vstReason);
+                MonitorVstRoute = nativeVst ? WasapiMonitorRoute.Native : WasapiMonitorRoute.Managed;
+                backend = nativeVst ? new NativeVstMonitorBackend() : new VstBridgeBackend();
+                break;
+            default:
+                bool nativeWasapi = !MonitorOnManagedForCaptureShort && ShouldTryNativeWasapiMonitor(out _, out string code);
+                MonitorWasapiManagedReason = nativeWasapi ? null : (MonitorOnManagedForCaptureShort ? AudioRouteReason.CaptureShort : code);
+                MonitorWasapiRoute = nativeWasapi ? WasapiMonitorRoute.Native : WasapiMonitorRoute.Managed;
+                backend = nativeWasapi ? new NativeWasapiMonitorBackend() : new WasapiBackend();
+                break;
+        }
+        var session = SessionManager.InstanceOrNull;
+        return Start(monitor, backend, new AudioBackendStartContext
+        {
+            Role = AudioRoleId.Monitor,
+            RenderSource = session?.PlaybackAudioMixer,
+            CaptureSink = session as ICaptureSink,
+        });
+    }
+
+    /// <summary>Starts the broadcast output the setting names. inBackground: started by the room, not by the user.</summary>
+    public bool StartBroadcast(bool inBackground = false)
+    {
+        LastBroadcastStartInBackground = inBackground;
+        var kind = BroadcastBackendKindOf(AppSetting.Instance.ResolvedBroadcastBackend);
+        IAudioBackend backend = kind switch
+        {
+            AudioBackendKind.Asio => new WasapiBackend(asioSink: true),
+            AudioBackendKind.Rtmp => WasapiBackend.ForRtmp(),
+            AudioBackendKind.Obs => WasapiBackend.ForObs(),
+            _ => new WasapiBackend(),
+        };
+        bool ok = Start(broadcast, backend, new AudioBackendStartContext
+        {
+            Role = AudioRoleId.Broadcast,
+            RenderSource = SessionManager.InstanceOrNull?.BroadcastMixer,
+        });
+        if (kind == AudioBackendKind.Asio)
+        {
+            BroadcastAsioRoute = ok && UsingNativeBroadcastMixer ? AsioBroadcastRoute.Native
+                : ok ? AsioBroadcastRoute.ManagedFallback : AsioBroadcastRoute.None;
+            BroadcastAsioManagedReason = BroadcastAsioRoute == AsioBroadcastRoute.ManagedFallback
+                ? (backend as WasapiBackend)?.ManagedMixerReasonCode() : null;
+        }
+        else
+        {
+            BroadcastAsioRoute = AsioBroadcastRoute.None;
+            BroadcastAsioManagedReason = null;
+        }
+        if (ok && kind == AudioBackendKind.Rtmp && RtmpPublishRequested)
+            SetRtmpPublish(true);
+        return ok;
+    }
+
+    private bool Start(Role role, IAudioBackend backend, AudioBackendStartContext ctx)
+    {
+        lock (gate)
+        {
+            StopCore(role);
+            role.Backend = backend;
+            role.LastError = null;
+            SetState(role, AudioBackendState.Starting);
+            try
+            {
+                backend.Start(ctx);
+            }
+            catch (Exception ex)
+            {
+                role.LastError = ex.Message;
+                role.Backend = null;
+                AppLog.Warn("Audio", $"AudioEngine: {role.Id} start failed: {ex.Message}");
+                SetState(role, AudioBackendState.Stopped);
+                return false;
+            }
+            SetState(role, AudioBackendState.Running);
+            return true;
+        }
+    }
+
+    public void StopMonitor()
+    {
+        lock (gate) StopCore(monitor);
+    }
+
+    public void StopBroadcast()
+    {
+        lock (gate) StopCore(broadcast);
+    }
+
+    /// <summary>Stops both roles.</summary>
+    public void EnsureStopped()
+    {
+        lock (gate)
+        {
+            StopCore(broadcast);
+            StopCore(monitor);
+        }
+    }
+
+    public void ClearLastStartError()
+    {
+        monitor.LastError = null;
+        broadcast.LastError = null;
+    }
+
+    private void StopCore(Role role)
+    {
+        var backend = role.Backend;
+        if (backend == null) return;
+        SetState(role, AudioBackendState.Stopping);
+        try { backend.Stop(); }
+        catch (Exception ex) { AppLog.Warn("Audio", $"AudioEngine: {role.Id} stop failed: {ex.Message}"); }
+        role.Backend = null;
+        SetState(role, AudioBackendState.Stopped);
+    }
+
+    private void SetState(Role role, AudioBackendState state)
+    {
+        if (role.State == state) return;
+        role.State = state;
+        RoleStateChanged?.Invoke(role.Id, state);
+    }
+
+    /// <summary>A broadcast backend failed on its own thread: the role is faulted and keeps the reason.</summary>
+    public void NotifyBroadcastFault(string reason)
+    {
+        lock (gate)
+        {
+            broadcast.LastError = reason;
+            SetState(broadcast, AudioBackendState.Faulted);
+        }
+    }
+
+    public void NotifyBroadcastWarning(string warning) => Warn(broadcast, warning);
+
+    public void NotifyMonitorWarning(string warning) => Warn(monitor, warning);
+
+    private void Warn(Role role, string warning)
+    {
+        role.LastWarning = warning;
+        RoleWarning?.Invoke(role.Id, warning);
+    }
+
+    /// <summary>The route each role takes and why, as the telemetry and the quality window record them.</summary>
+    internal void GetTelemetryRoutes(out AudioRoute monitorRoute, out string monitorReason,
+        out AudioRoute broadcastRoute, out string broadcastReason)
+    {
+        monitorRoute = monitor.Backend == null ? AudioRoute.None
+            : IsMonitorNativeWasapi || monitor.Backend is NativeVstMonitorBackend ? AudioRoute.Native
+            : (MonitorWasapiManagedReason ?? MonitorVstManagedReason) is { Length: > 0 } ? AudioRoute.ManagedFallback
+            : AudioRoute.Managed;
+        monitorReason = MonitorWasapiManagedReason ?? MonitorVstManagedReason ?? "";
+        broadcastRoute = broadcast.Backend == null ? AudioRoute.None
+            : UsingNativeBroadcastMixer ? AudioRoute.Native
+            : BroadcastAsioRoute == AsioBroadcastRoute.ManagedFallback ? AudioRoute.ManagedFallback
+            : AudioRoute.Managed;
+        broadcastReason = BroadcastAsioManagedReason ?? "";
+    }
+
+    /// <summary>The native mixer of the broadcast picks up changed strip settings.</summary>
+    public void RefreshNativeBroadcastMixerSettings() => (broadcast.Backend as WasapiBackend)?.RefreshNativeBroadcastSettings();
+
+    public void RebindBroadcastRenderSource()
+    {
+        if (broadcast.Backend != null) StartBroadcast(LastBroadcastStartInBackground);
+    }
+
+    internal void DetachNativeBroadcastMixerBeforeMonitorStop() => (broadcast.Backend as WasapiBackend)?.DetachNativeMixerBeforeMonitorStop();
+    internal void TryAttachNativeBroadcastMixerToCurrentMonitor() => (broadcast.Backend as WasapiBackend)?.TryAttachNativeMixerToCurrentMonitor();
+    internal void SuspendNativeBroadcastMixerForSyncTest() => (broadcast.Backend as WasapiBackend)?.SuspendNativeMixerForSyncTest();
+    internal void ResumeNativeBroadcastMixerAfterSyncTest() => (broadcast.Backend as WasapiBackend)?.ResumeNativeMixerAfterSyncTest();
+
+    internal bool SetBroadcastWaveformCapture(bool enabled) => (broadcast.Backend as WasapiBackend)?.SetWaveformCapture(enabled) == true;
+
+    internal bool TryReadBroadcastWaveform(int track, int windowFrames, long endFrame, bool resetLevel, short[] dest,
+        int destCapacity, NativeAudioCoreInterop.SsAudioWaveformEvent[] events, out NativeAudioCoreInterop.SsAudioWaveformInfo info)
+    {
+        info = default;
+        return broadcast.Backend is WasapiBackend w && w.TryReadWaveform(track, windowFrames, endFrame, resetLevel, dest, destCapacity, events, out info);
+    }
+
+    internal bool TryGetBroadcastNativeRenderDiagnostics(out NativeAudioCoreInterop.SsWasapiRenderDiagnostics diagnostics)
+    {
+        diagnostics = default;
+        return broadcast.Backend is WasapiBackend w && w.TryGetNativeDiagnostics(out diagnostics);
+    }
+
+    internal bool TryGetRtmpDiagnostics(out NativeAudioCoreInterop.SsRtmpSinkDiagnostics diagnostics)
+    {
+        diagnostics = default;
+        return broadcast.Backend is WasapiBackend w && w.TryGetRtmpDiagnostics(out diagnostics);
+    }
+
+    internal bool TryGetMonitorVstBridgeDiagnostics(out NativeAudioCoreInterop.SsVstBridgeDiagnostics diagnostics)
+    {
+        diagnostics = default;
+        return monitor.Backend is NativeVstMonitorBackend v && v.TryGetDiagnostics(out diagnostics);
+    }
+
+    internal bool TryGetMonitorWasapiDuplexDiagnostics(out NativeAudioCoreInterop.SsWasapiDuplexDiagnostics diagnostics)
+    {
+        diagnostics = default;
+        return monitor.Backend is NativeWasapiMonitorBackend n && n.TryGetDuplexDiagnostics(out diagnostics);
+    }
+
+    internal unsafe ObsStatus GetObsStatus()
+    {
+        bool selected = BroadcastBackendKindOf(AppSetting.Instance.ResolvedBroadcastBackend) == AudioBackendKind.Obs;
+        string channel = ObsDirectPolicy.NormalizeChannel(AppSetting.Instance.broadcastAudioSetting.Obs.channel);
+        if (broadcast.Backend is not WasapiBackend { IsObsSink: true } w || !w.TryGetObsDiagnostics(out var d))
+            return new ObsStatus(selected, false, false, false, 0, 0, 0, 0, 0, 0, 0, 0, 0, channel);
+        bool seen = d.ReaderSeen != 0;
+        return new ObsStatus(selected, d.Running != 0, seen && d.ReaderAgeMs < 1000, seen, d.ReaderAgeMs,
+            d.ReaderLatencyUs / 1000.0, d.ReaderFrames, d.ReaderDropFrames, d.ReaderResyncs, d.ReaderVersion,
+            d.FramesWritten, d.ClockResyncs, d.MaxTickGapUs, channel);
+    }
+
+    internal RtmpStatus GetRtmpStatus()
+    {
+        bool running = broadcast.Backend is WasapiBackend { IsRtmpSink: true } w && w.IsRunning;
+        var state = TryGetRtmpDiagnostics(out var d) ? (RtmpPublishState)d.State : RtmpPublishState.Off;
+        return new RtmpStatus(RtmpPublishRequested, running, state);
+    }
+
+    /// <summary>Asks the RTMP sink to publish or stop; the request is kept for a sink started later.</summary>
+    public bool SetRtmpPublish(bool enabled)
+    {
+        RtmpPublishRequested = enabled;
+        return broadcast.Backend is WasapiBackend { IsRtmpSink: true } w && w.SetRtmpPublish(enabled);
+    }
+
+    public MonitorWasapiDropouts GetMonitorWasapiDropouts()
+    {
+        if (monitor.Backend is not WasapiBackend and not NativeWasapiMonitorBackend)
+            return new MonitorWasapiDropouts("none", 0, 0, 0, 0);
+        var s = MonitorStatus;
+        return new MonitorWasapiDropouts(IsMonitorNativeWasapi ? "native" : "managed", s.Xruns, 0, 0, s.RenderQuantumFrames);
+    }
+
+    public BroadcastDropouts GetBroadcastDropouts()
+    {
+        switch (broadcast.Backend)
+        {
+            case AsioRenderBackend { Dropouts: { } c } a:
+                return new BroadcastDropouts("managed", "asio", c.DropoutEvents, 0, 0, a.BufferFrames, c.Blocks);
+            case WasapiBackend w when w.TryGetNativeDiagnostics(out var d):
+                return new BroadcastDropouts("native", w.IsAsioSink ? "asio" : w.IsRtmpSink ? "rtmp" : w.IsObsSink ? "obs" : "wasapi",
+                    d.UnderrunEvents, d.UnderrunFrames, 0, w.Status.RenderQuantumFrames, 0);
+            default:
+                return new BroadcastDropouts("none", "", 0, 0, 0, 0, 0);
+        }
+    }
+
+    internal NativeRecordingCapture? StartNativeRecording(AudioRoleId role, int sampleRate, int channels, bool playbackCapture)
+        => role == AudioRoleId.Broadcast && broadcast.Backend is WasapiBackend w
+            ? w.StartNativeRecording(sampleRate, channels, playbackCapture) : null;
+
+    /// <summary>Waits until the native ASIO broadcast sink has let go of the driver.</summary>
+    public bool WaitForNativeAsioBroadcastRelease(TimeSpan timeout)
+    {
+        var until = DateTime.UtcNow + timeout;
+        while (IsBroadcastNativeAsio && broadcast.State != AudioBackendState.Stopped)
+        {
+            if (DateTime.UtcNow >= until) return false;
+            Thread.Sleep(20);
+        }
+        return true;
+    }
+
+    /// <summary>A monitor left running while its backend stopped is marked faulted.</summary>
+    public void CheckMonitorAlive()
+    {
+        if (monitor.State == AudioBackendState.Running && monitor.Backend?.IsRunning == false)
+        {
+            lock (gate) SetState(monitor, AudioBackendState.Faulted);
+        }
+    }
+
+    /// <summary>The native monitor reported a short capture: the user chose the managed route.</summary>
+    public void SwitchMonitorToManagedForCaptureShort()
+    {
+        MonitorCaptureShortPendingReason = null;
+        MonitorOnManagedForCaptureShort = true;
+        StartMonitor();
+    }
+
+    public void KeepMonitorNativeForCaptureShort() => MonitorCaptureShortPendingReason = null;
+
+    /// <summary>Settings: leave the managed route taken for a short capture and try native again.</summary>
+    public void AllowNativeAfterCaptureShort()
+    {
+        if (!MonitorOnManagedForCaptureShort) return;
+        MonitorOnManagedForCaptureShort = false;
+        if (monitor.Backend != null) StartMonitor();
+    }
+}
