@@ -31,16 +31,16 @@ internal static class RoomMenuMirror
                 onBuildFailed?.Invoke(section.Title, ex);
                 // The fallback entry is disabled and has no action, so Wrap returns it unchanged
                 // apart from the text.
-                raw = [new MenuAction(BuildFailedText, false)];
+                raw = [new MenuAction(BuildFailedText, false, null)];
             }
 
             var children = Wrap(raw, post, bringHostFront);
             // A section that returns no items would otherwise show an empty submenu, so a disabled
             // placeholder entry is added instead.
             if (children.Count == 0)
-                children.Add(new MenuAction("項目がありません", false));
+                children.Add(new MenuAction("項目がありません", false, null));
 
-            top.Add(new MenuAction(section.Title, true, Children: children));
+            top.Add(new MenuAction(section.Title, true, null, Children: children));
         }
 
         return top;
@@ -64,7 +64,7 @@ internal static class RoomMenuMirror
             {
                 // Header entries are rebuilt as plain disabled text, so any action or children
                 // they carried are dropped.
-                list.Add(new MenuAction(text, false, IsSeparatorBefore: item.IsSeparatorBefore));
+                list.Add(new MenuAction(text, false, null, IsSeparatorBefore: item.IsSeparatorBefore));
                 continue;
             }
 

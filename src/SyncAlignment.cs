@@ -257,7 +257,7 @@ public sealed class SyncAlignment
         double micOwn = opt.Kind == SyncReferenceKind.SelfMic
             ? 0.0
             : Math.Max(0.0, opt.OwnMicOffsetMs);
-        State = opt.Kind == SyncReferenceKind.None ? SyncAlignmentState.Disabled : SyncAlignmentState.Aligned;
+        State = opt.Kind == SyncReferenceKind.None ? SyncAlignmentState.Inactive : SyncAlignmentState.Aligned;
         TooFarCount = 0;
         RateMismatchCount = 0;
         UnmeasuredCount = 0;
@@ -635,10 +635,10 @@ public sealed class SyncAlignment
             peer.ArrivalMs = peer.RefToPeerOneWayMs + remoteMic + oneWay;
             peer.ArrivalMicMs = remoteMic;
             peer.Source = peer.ReportedOffsetMs >= 0.0 && !peer.ReportedRefMatches
-                ? SyncArrivalSource.ReportedMismatch
+                ? SyncArrivalSource.Mismatch
                 : peer.RefToPeerIsRough
-                    ? SyncArrivalSource.RoughOffset
-                    : SyncArrivalSource.Measured;
+                    ? SyncArrivalSource.MeshRough
+                    : SyncArrivalSource.Mesh;
             return;
         }
 
