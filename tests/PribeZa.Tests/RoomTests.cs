@@ -1,0 +1,298 @@
+using NAudio.Wave;
+using PribeZa;
+using Xunit;
+
+namespace PribeZa.Tests;
+
+/// <summary>The room's jobs and rules: the sync test's delay measurement, sync alignment, automatic
+/// sync reference, and the receive-gap warning.</summary>
+public class RoomTests
+{
+    // ---- the sync test measures delay ----
+
+    private static void WriteClickTrain(string path, int sampleRate, int offsetFrames, int periodFrames, int pulses)
+    {
+        using var writer = new WaveFileWriter(path, new WaveFormat(sampleRate, 16, 1));
+        var samples = new short[offsetFrames + periodFrames * pulses];
+        for (int p = 0; p < pulses; p++)
+            for (int i = 0; i < 20; i++)
+                samples[offsetFrames + p * periodFrames + i] = 20000;
+        var bytes = new byte[samples.Length * 2];
+        Buffer.BlockCopy(samples, 0, bytes, 0, bytes.Length);
+        writer.Write(bytes, 0, bytes.Length);
+    }
+
+    [Fact]
+    public void SyncTestAnalyzerFindsTheDelayPutIntoAPeerTrack()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "room-synctest-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            const int rate = 48000;
+            // 200 ms clicks; the peer's track arrives 37 ms (1776 frames) later.
+            WriteClickTrain(Path.Combine(dir, "track_local.wav"), rate, 4800, 9600, 10);
+            WriteClickTrain(Path.Combine(dir, "track_peer.wav"), rate, 4800 + 1776, 9600, 10);
+
+            var report = SyncTestAnalyzer.Analyze(dir, 200);
+
+            Assert.True(report.Success);
+            Assert.Equal(10, report.Streams["track_local"].PeakCount);
+            Assert.Equal(200, report.Streams["track_local"].MeanPeriodMs, 3);
+            var pair = Assert.Single(report.Alignments);
+            Assert.Equal("track_peer", pair.StreamB);
+            Assert.Equal(10, pair.MatchedPairs);
+            Assert.Equal(37, pair.MeanDeltaMs, 3);
+            Assert.Equal(0, pair.StdDeltaMs, 3);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void SyncTestAnalyzerSaysWhenTheRecordingsAreSilent()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "room-synctest-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            WriteClickTrain(Path.Combine(dir, "track_local.wav"), 48000, 4800, 9600, 0);
+            var report = SyncTestAnalyzer.Analyze(dir);
+            Assert.False(report.Success);
+            Assert.Contains("silent", report.Message);
+            Assert.Empty(report.Alignments);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    // ---- sync alignment ----
+
+    [Fact]
+    public void BroadcastIsHeldToTheSlowestAlignablePeerAndExcludedPeersAreCounted()
+    {
+        var sync = new SyncAlignment();
+        sync.BeginFrame();
+        var slow = sync.AddPeer("slow");
+        slow.ProbeRttMs = 100; slow.PeerMicOffsetMs = 10;      // arrives at 110
+        var fast = sync.AddPeer("fast");
+        fast.ProbeRttMs = 60;                                   // arrives at 60
+        var far = sync.AddPeer("far");
+        far.ProbeRttMs = 2000; far.ManualCorrectionMs = 15;     // beyond 1500 ms
+        var unmeasured = sync.AddPeer("unmeasured");
+        var otherRate = sync.AddPeer("otherRate");
+        otherRate.ProbeRttMs = 50; otherRate.RateMismatch = true;
+
+        sync.Compute(new SyncAlignment.Options(SyncReferenceKind.SelfBgm, ownMicOffsetMs: 20,
+            broadcastEnabled: true, monitorEnabled: false, MonitorSyncMode.Off, useClockModel: true));
+
+        Assert.Equal(SyncAlignmentState.Aligned, sync.State);
+        Assert.Equal(SyncArrivalSource.Direct, slow.Source);
+        Assert.Equal(110, slow.ArrivalMs);
+        Assert.Same(slow, sync.BroadcastSlowestPeer);
+        Assert.Equal(90, sync.BroadcastSyncDelayMs);   // 110 less the own 20 ms mic
+        Assert.Equal(30, fast.BroadcastExtraMs);        // 110 - 60 - 20
+        Assert.True(fast.BroadcastAligned);
+        Assert.False(far.BroadcastAligned);
+        Assert.Equal(15, far.BroadcastExtraMs);          // manual correction only
+        Assert.Equal(1, sync.TooFarCount);
+        Assert.Equal(1, sync.UnmeasuredCount);
+        Assert.Equal(1, sync.RateMismatchCount);
+        Assert.Equal(SyncArrivalSource.Unmeasured, unmeasured.Source);
+    }
+
+    [Fact]
+    public void APeerReferenceThatCannotAnchorLeavesOnlyManualCorrections()
+    {
+        var sync = new SyncAlignment();
+        var options = new SyncAlignment.Options(SyncReferenceKind.Peer, 0, true, true, MonitorSyncMode.Full, true);
+
+        sync.BeginFrame();
+        var reference = sync.AddPeer("ref");
+        reference.IsReference = true;                    // no RTT yet
+        sync.AddPeer("other").ProbeRttMs = 80;
+        sync.Compute(options);
+        Assert.Equal(SyncAlignmentState.ReferenceUnmeasured, sync.State);
+        Assert.Equal(0, sync.BroadcastSyncDelayMs);
+
+        sync.BeginFrame();
+        reference = sync.AddPeer("ref");
+        reference.IsReference = true;
+        reference.ProbeRttMs = 40;
+        reference.RateMismatch = true;
+        sync.Compute(options);
+        Assert.Equal(SyncAlignmentState.ReferenceExcluded, sync.State);
+
+        sync.BeginFrame();
+        sync.Compute(new SyncAlignment.Options(SyncReferenceKind.None, 0, true, true, MonitorSyncMode.Full, true));
+        Assert.Equal(SyncAlignmentState.Inactive, sync.State);
+    }
+
+    [Fact]
+    public void AReusedPeerSlotStartsFromItsSentinels()
+    {
+        var sync = new SyncAlignment();
+        sync.BeginFrame();
+        var first = sync.AddPeer("a");
+        first.RefToPeerOneWayMs = 30;
+        first.ReportedOffsetMs = 12;
+        first.VoiceLagMs = 5;
+        sync.BeginFrame();
+        var again = sync.AddPeer("b");
+        Assert.Same(first, again);
+        Assert.Equal("b", again.UserName);
+        Assert.Equal(-1, again.RefToPeerOneWayMs);
+        Assert.Equal(-1, again.ReportedOffsetMs);
+        Assert.Equal(-1, again.VoiceLagMs);
+        Assert.Equal(1, sync.PeerCount);
+    }
+
+    [Fact]
+    public void BroadcastDelaysCountOnlyWhatApplies()
+    {
+        Assert.Equal(40, SyncAlignment.BroadcastIngressDelay(-5, 40, true));
+        Assert.Equal(0, SyncAlignment.BroadcastIngressDelay(-5, 40, false));
+        Assert.Equal(10, SyncAlignment.BroadcastLocalDelay(30, 10, 0));
+        Assert.Equal(40, SyncAlignment.BroadcastLocalDelay(30, 10, 2));
+        Assert.Equal(90, SyncAlignment.AppAudioBroadcastAlignment(10, 120, 30));
+        Assert.Equal(10, SyncAlignment.AppAudioBroadcastAlignment(10, 120, 200));
+    }
+
+    // ---- automatic sync reference ----
+
+    private static readonly string[] None = [];
+
+    [Fact]
+    public void AutoReferenceFollowsWhoPlaysAndHoldsForTheNextSong()
+    {
+        var latch = new AutoSyncReferenceLatch();
+        string[] room = ["aki", "ben"];
+
+        Assert.Equal(("Peer", "aki"), latch.Update(false, room, ["aki"], false, 0));
+        Assert.Equal(AutoSyncStatus.Playing, latch.Status);
+
+        // aki stops and ben starts: aki is held while waiting for the next song.
+        Assert.Equal(("Peer", "aki"), latch.Update(false, room, ["ben"], false, 1000));
+        Assert.Equal(AutoSyncStatus.Holding, latch.Status);
+        Assert.Equal(("Peer", "aki"), latch.Update(false, room, ["ben"], false, 5999));
+
+        // After the hold, the one playing takes over.
+        Assert.Equal(("Peer", "ben"), latch.Update(false, room, ["ben"], false, 6000));
+        Assert.Equal(AutoSyncStatus.Playing, latch.Status);
+
+        // The own BGM is a candidate too.
+        latch.Reset();
+        Assert.Equal(("SelfBgm", ""), latch.Update(true, room, ["ben"], false, 7000));
+    }
+
+    [Fact]
+    public void AutoReferenceDoesNotMoveWhileRecordingUnlessResetNow()
+    {
+        var latch = new AutoSyncReferenceLatch();
+        string[] room = ["aki", "ben"];
+        latch.Update(false, room, ["aki"], false, 0);
+
+        Assert.Equal(("Peer", "aki"), latch.Update(false, room, ["ben"], true, 100));
+        Assert.Equal(AutoSyncStatus.Recording, latch.Status);
+        Assert.Equal(("Peer", "ben"), latch.HeldCandidate);
+
+        latch.Reset(immediate: true);
+        Assert.Equal(("Peer", "ben"), latch.Update(false, room, ["ben"], true, 200));
+        Assert.Equal(AutoSyncStatus.Playing, latch.Status);
+        // Only that one Update: recording holds again afterwards.
+        Assert.Equal(("Peer", "ben"), latch.Update(false, room, ["aki"], true, 300));
+        Assert.Equal(AutoSyncStatus.Recording, latch.Status);
+    }
+
+    [Fact]
+    public void AutoReferenceThatLeftStaysUntilItReturnsOrAnotherSongStarts()
+    {
+        var latch = new AutoSyncReferenceLatch();
+        latch.Update(false, ["aki", "ben"], ["aki"], false, 0);
+
+        Assert.Equal(("Peer", "aki"), latch.Update(false, ["ben"], None, false, 100));
+        Assert.Equal(AutoSyncStatus.Departed, latch.Status);
+        Assert.Equal(("Peer", "ben"), latch.Update(false, ["ben"], ["ben"], false, 200));
+    }
+
+    // ---- receive gaps ----
+
+    private sealed class Clock { public long Ms; }
+
+    [Fact]
+    public void ReceiveGapShowsOnEnoughGapsOverEnoughPacketsAndHidesBelowTheLowerLine()
+    {
+        var clock = new Clock();
+        var watch = new ReceiveGapWatch(() => clock.Ms);
+        var peer = new object();
+        long rx = 0, gaps = 0;
+        ReceiveGapVerdict Tick(long packets, long newGaps)
+        {
+            clock.Ms += 1000;
+            rx += packets; gaps += newGaps;
+            watch.BeginTick();
+            watch.ObservePeer(peer, "aki", 0, rx, gaps);
+            return watch.EndTick();
+        }
+
+        Tick(0, 0);                                        // baseline
+        Assert.False(Tick(1000, 40).Show);                 // 4% but under 3000 packets
+        Assert.False(Tick(1000, 40).Show);
+        var shown = Tick(1000, 40);                        // 3120 packets, 120 gaps
+        Assert.True(shown.Show);
+        Assert.False(shown.ByWorstPeer);
+        Assert.Equal(120.0 / 3120, shown.Rate, 6);
+
+        // A whole minute of clean audio pushes the gaps out of the window.
+        ReceiveGapVerdict v = default;
+        for (int i = 0; i < 60; i++) v = Tick(1000, 0);
+        Assert.False(v.Show);
+    }
+
+    [Fact]
+    public void ReceiveGapNamesTheOnePeerThatRaisedIt()
+    {
+        var clock = new Clock();
+        var watch = new ReceiveGapWatch(() => clock.Ms);
+        object good = new(), bad = new();
+        watch.BeginTick();
+        watch.ObservePeer(good, "good", 0, 0, 0);
+        watch.ObservePeer(bad, "bad", 0, 0, 0);
+        watch.EndTick();
+
+        clock.Ms += 1000;
+        watch.BeginTick();
+        watch.ObservePeer(good, "good", 0, 40000, 0);
+        watch.ObservePeer(bad, "bad", 0, 3000, 300);       // 9% of its audio
+        var v = watch.EndTick();
+
+        Assert.True(v.Show);
+        Assert.True(v.ByWorstPeer);
+        Assert.Equal("bad", v.WorstPeerName);
+        Assert.Equal(300.0 / 3300, v.WorstPeerRate, 6);
+        Assert.True(v.Rate < ReceiveGapWarningPolicy.ShowRate);
+        Assert.Contains("bad さんから届いた音", ReceiveGapWarningPolicy.Describe(v, ReceiveGapSuggestion.Auto, 10, false, 40).Message);
+    }
+
+    [Fact]
+    public void ReceiveGapCountsAfreshWhenAPeersStreamStartsAgain()
+    {
+        var clock = new Clock();
+        var watch = new ReceiveGapWatch(() => clock.Ms);
+        var peer = new object();
+        watch.BeginTick();
+        watch.ObservePeer(peer, "aki", 0, 50000, 10);
+        watch.EndTick();
+
+        // A new source with totals from zero is a new baseline, not a jump of gaps.
+        clock.Ms += 1000;
+        watch.BeginTick();
+        watch.ObservePeer(peer, "aki", 1001, 100, 5000);
+        var v = watch.EndTick();
+        Assert.False(v.Show);
+        Assert.Equal(0, v.Rate);
+
+        clock.Ms += 1000;
+        watch.BeginTick();
+        watch.ObservePeer(peer, "aki", 1001, 3100, 5150);   // 150 gaps over 3150
+        Assert.True(watch.EndTick().Show);
+    }
+}
