@@ -209,3 +209,35 @@ public class SoundPadTests
         Assert.False(sfx.Render(buf, 10, 1));
     }
 }
+
+public class SendPathTests
+{
+    [Fact]
+    public void SendToMembers_SplitsABlockIntoBudgetChunksWithFollowingCounters()
+    {
+        // Stereo 16-bit: 1200 bytes hold 300 frames (150 with FEC), so 480 frames go as 2 × 240
+        // (4 × 120 with FEC).
+        Assert.Equal(240, AudioSendPacketizer.GetChunkSamples(480, 2, fecEnabled: false));
+        Assert.Equal(120, AudioSendPacketizer.GetChunkSamples(480, 2, fecEnabled: true));
+        Assert.Equal(128, AudioSendPacketizer.GetChunkSamples(128, 2, false));
+
+        var pk = new AudioSendPacketizer();
+        ushort first = pk.ReserveCounters(2);
+        var data = new byte[480 * 2 * 2];
+        for (int i = 0; i < data.Length; i++) data[i] = (byte)(i / 960);   // chunk 0 bytes 0, chunk 1 bytes 1
+        var source = new AudioPacket(1, data, 2, first, 1_000_000) { TxDiscontinuity = true };
+        var sent = new List<(ushort Counter, long Timestamp, byte FirstByte, int Length, bool Disc, ushort Block)>();
+        pk.Send(source, 240, 48000, false, (p, fec) =>
+            sent.Add((p.Counter, p.Timestamp, p.Data[0], p.DataByteLength, p.TxDiscontinuity, p.BlockSamples)));
+
+        Assert.Equal(2, sent.Count);
+        Assert.Equal((first, 1_000_000L, (byte)0, 960, true, (ushort)480), sent[0]);
+        Assert.Equal(((ushort)(first + 1), 1_005_000L, (byte)1, 960, false, (ushort)480), sent[1]);
+        Assert.Equal(first + 2, pk.ReserveCounters(1));
+
+        // A packet within one chunk goes as it is.
+        int whole = 0;
+        pk.Send(new AudioPacket(1, new byte[100 * 4], 2, 9, 0), 240, 48000, false, (p, _) => whole++);
+        Assert.Equal(1, whole);
+    }
+}
