@@ -140,20 +140,3 @@ internal enum BroadcastCardMode
     Guide = 1,
     Controls = 2,
 }
-
-/// <summary>
-/// Start takes its settings in one context object. IsRunning and Status can be read separately from
-/// Start and Stop.
-/// </summary>
-public interface IAudioBackend
-{
-    AudioBackendKind Kind { get; }
-
-    void Start(AudioBackendStartContext ctx);
-
-    void Stop();
-
-    bool IsRunning { get; }
-
-    BackendStatus Status { get; }
-}
