@@ -241,3 +241,56 @@ public class SendPathTests
         Assert.Equal(1, whole);
     }
 }
+
+public class ReceiveStreamTests
+{
+    static byte[] Sine(int frames, int start)
+    {
+        var b = new byte[frames * 2];
+        for (int i = 0; i < frames; i++)
+        {
+            short s = (short)(8000 * Math.Sin(2 * Math.PI * (start + i) / 240.0));   // 200 Hz
+            b[i * 2] = (byte)s; b[i * 2 + 1] = (byte)(s >> 8);
+        }
+        return b;
+    }
+
+    static AudioStream Fed(bool plc)
+    {
+        var st = new AudioStream(1) { Name = "peer" };
+        st.UseLpcPitchPlc = plc;
+        for (int k = 0; k < 4; k++) st.Enqueue(new AudioPacket(1, Sine(480, k * 480), 1, (ushort)k, k * 10000));
+        return st;
+    }
+
+    [Fact]
+    public void MemberStream_PlaysWhatArrivedAndCountsTheGapAfterIt()
+    {
+        var st = Fed(plc: false);
+        var expected = Sine(480, 0);
+        var got = st.GetSamplesAsShort(480, 1);
+        Assert.Equal(480, got.Length);
+        for (int i = 0; i < 480; i++) Assert.Equal(BitConverter.ToInt16(expected, i * 2), got[i]);
+        for (int r = 1; r < 4; r++) Assert.Equal(480, st.GetSamplesAsShort(480, 1).Length);
+        Assert.Empty(st.GetSamplesAsShort(480, 1));            // nothing left: silence, counted
+        Assert.Equal((1L, 0L), (st.UnderrunCount, st.RepairCount));
+    }
+
+    [Fact]
+    public void MemberStream_WithRepairFillsTheGapWithTheContinuingWaveThatFadesOut()
+    {
+        var st = Fed(plc: true);
+        for (int r = 0; r < 4; r++) st.GetSamplesAsShort(480, 1);
+        var gap = st.GetSamplesAsShort(480, 1);
+        Assert.Equal(480, gap.Length);
+        Assert.Equal((1L, 1L), (st.UnderrunCount, st.RepairCount));
+        // The repair goes on with the 200 Hz wave where the real audio stopped.
+        var cont = Sine(480, 4 * 480);
+        double dot = 0, a = 0, b = 0;
+        for (int i = 0; i < 480; i++) { double x = gap[i], y = BitConverter.ToInt16(cont, i * 2); dot += x * y; a += x * x; b += y * y; }
+        Assert.True(dot / Math.Sqrt(a * b) > 0.95);
+        int peak = 8000;
+        for (int r = 0; r < 30 && peak > 0; r++) { var s = st.GetSamplesAsShort(480, 1); peak = s.Length == 0 ? 0 : s.Max(v => Math.Abs((int)v)); }
+        Assert.True(peak < 8000);                                  // a long gap fades instead of looping on
+    }
+}
