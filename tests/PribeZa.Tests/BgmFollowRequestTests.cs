@@ -88,3 +88,43 @@ public class BgmFollowSeparateRulesTests
         Assert.Equal(BgmFollowVoiceLagSource.MicOffset, mic);
     }
 }
+
+public class BgmFollowReceiverTests
+{
+    [Fact]
+    public void MemberWithTheSameWavSkipsMatchingAsksAndFollowsOnAccept()
+    {
+        uint id = 100;
+        var receiver = new BgmFollowReceiver(() => id++);
+        var sound = Enumerable.Repeat((byte)3, 32).ToArray();
+        var o = new BgmFollowObservation
+        {
+            FollowEnabled = true, LocalPath = BgmFollowLocalPath.Native, PeerSupportsFollow = true, HasPeerIndex = true,
+            HasState = true, SoundId = sound, Rev = 1, AnswersFollowRequests = true, RemoteRate = 48000, LocalRate = 48000,
+            Plain = true, ChannelsSupported = true, SongChannels = 2, ProgramChannels = 2, SendChannels = 2,
+            StampsSeen = true, StampAgeMs = 20, Prepare = BgmFollowPrepareState.Ready, ArmConfigured = true, AddBackConfigured = true,
+            RemoteExt = ".wav", LocalIsFile = true, LocalExt = ".wav",
+            LocalWav = new BgmFollowLocalWav(BgmFollowLocalWavState.Read, new BgmFollowWavFormat(1, 2, 48000, 16)),
+        };
+
+        receiver.Step(0, in o, slotAvailable: true);
+        Assert.Equal(BgmFollowStage.Preparing, receiver.Stage);
+        receiver.Step(10, in o, true);
+        Assert.Equal(BgmFollowStage.Requesting, receiver.Stage);
+        Assert.Equal(1, receiver.SameSourceSkips);
+        receiver.Step(15, in o, true);   // add-back configured: the start goes out
+
+        Assert.True(receiver.Requester.TryNext(15, out var start));
+        Assert.Equal((byte)BgmFollowRequestKind.Start, start.Kind);
+        receiver.Requester.OnReply(new BgmFollowReplyMessage { RequestId = start.RequestId, RequestKind = start.Kind,
+            Result = (byte)BgmFollowReplyResult.Accepted, GrantMs = 5000 }, 20);
+        receiver.Step(30, in o, true);
+        Assert.Equal(BgmFollowStage.Following, receiver.Stage);
+
+        // The sender changes song: the follow lets go.
+        var changed = o;
+        changed.SoundId = Enumerable.Repeat((byte)4, 32).ToArray();
+        receiver.Step(40, in changed, true);
+        Assert.NotEqual(BgmFollowStage.Following, receiver.Stage);
+    }
+}
