@@ -167,7 +167,7 @@ internal static class WorldSyncPlacement
     public const double PreviousMaxY = 2160;
     private const double LegacyAvatarMaxHeight = 3240;
     private const double LegacyAvatarMaxWidth = 12960;
-    private static readonly MessagePackSerializerOptions CopyOptions = MessagePackSerializerOptions.Standard;
+    private static readonly MessagePackSerializerOptions CopyOptions = MessagePack.Resolvers.StandardResolverAllowPrivate.Options;
 
     public static bool IsPositional(WorldSyncOperation operation)
         => operation is not null && operation.Kind is

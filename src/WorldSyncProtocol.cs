@@ -21,14 +21,17 @@ internal static class WorldSyncProtocol
     public const int MaxParticipants = 64;
     public const int FragmentPayloadBytes = 700;
     public const int MaxFragmentedBytes = 64 * 1024;
-    private static readonly MessagePackSerializerOptions UntrustedOptions = MessagePackSerializerOptions.Standard.WithSecurity(MessagePackSecurity.UntrustedData);
+    // The wire types are internal: MessagePack 2.x reaches them only through its AllowPrivate
+    // resolver (the [MessagePackObject(AllowPrivate = true)] form belongs to 3.x).
+    private static readonly MessagePackSerializerOptions WireOptions = MessagePack.Resolvers.StandardResolverAllowPrivate.Options;
+    private static readonly MessagePackSerializerOptions UntrustedOptions = WireOptions.WithSecurity(MessagePackSecurity.UntrustedData);
 
     public static byte[] Encode(WorldSyncMessage message)
     {
         // The caller's message is changed here. Every encoded packet carries the current Version,
         // and ValidateEnvelope on the receiving side rejects any other value.
         message.ProtocolVersion = Version;
-        byte[] payload = MessagePackSerializer.Serialize(WorldSyncPlacement.ForWire(message));
+        byte[] payload = MessagePackSerializer.Serialize(WorldSyncPlacement.ForWire(message), WireOptions);
         // The extra byte is the PacketTag prefix. A payload of 1099 bytes is the largest one
         // accepted.
         if (payload.Length + 1 > MaxPacketBytes) throw new InvalidDataException($"world packet too large: {payload.Length + 1}");
@@ -55,7 +58,7 @@ internal static class WorldSyncProtocol
     public static byte[][] Fragment(WorldSyncMessage message)
     {
         message.ProtocolVersion = Version;
-        byte[] raw = Compress(MessagePackSerializer.Serialize(WorldSyncPlacement.ForWire(message)));
+        byte[] raw = Compress(MessagePackSerializer.Serialize(WorldSyncPlacement.ForWire(message), WireOptions));
         if (raw.Length > MaxFragmentedBytes) throw new InvalidDataException($"world message too large to fragment: {raw.Length}");
         // The hash covers the compressed bytes, which are what the receiver reassembles, not the
         // serialized message.
@@ -403,7 +406,7 @@ internal static class WorldSyncProtocol
 
     private static byte[] CompressSnapshot(WorldSyncSnapshot snapshot)
     {
-        byte[] raw = MessagePackSerializer.Serialize(WorldSyncPlacement.ForWire(snapshot));
+        byte[] raw = MessagePackSerializer.Serialize(WorldSyncPlacement.ForWire(snapshot), WireOptions);
         using var output = new MemoryStream();
         using (var brotli = new BrotliStream(output, CompressionLevel.Fastest, leaveOpen: true)) brotli.Write(raw);
         return output.ToArray();

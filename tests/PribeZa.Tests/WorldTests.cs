@@ -1,0 +1,312 @@
+using PribeZa;
+using Xunit;
+
+namespace PribeZa.Tests;
+
+/// <summary>The world stage: items, undo, layouts, sync between members, dice and roulette.</summary>
+public class WorldTests
+{
+    private static WorldSyncOperation ItemAdd(WorldItemState item) => new()
+    {
+        Kind = WorldSyncOperationKind.ItemAdd,
+        ObjectId = item.ItemId,
+        ItemKind = item.Kind,
+        X = item.X, Y = item.Y, Width = item.Width, Height = item.Height,
+        ConfigurationJson = WorldItemSerializer.SerializeConfiguration(item),
+        RuntimeStateJson = WorldItemSerializer.SerializeRuntime(item),
+        AuthorUserId = "alice",
+    };
+
+    // ---- job: an item is added, moved and undone --------------------------------------------
+
+    [Fact]
+    public void ItemAddedMovedAndUndone_UndoGivesTheOldPlaceAndRedoTheNew()
+    {
+        long now = 1000;
+        var undo = new WorldUndoManager(() => now);
+        var scene = new WorldSceneModel();
+        var item = WorldItemFactory.Create(WorldItemKind.Dice, "dice1", new WorldRect(100, 100, 240, 240));
+        scene.Items.Add(item);
+        Assert.True(undo.Observe(ItemAdd(item)));
+
+        var reference = new WorldObjectRef(WorldObjectKind.Item, "dice1");
+        scene.SetRect(reference, new WorldRect(600, 300, 240, 240));
+        var move = WorldEditCommands.TransformOperation(scene, reference)!;
+        move.AuthorUserId = "alice";
+        now += 5000;
+        Assert.True(undo.Observe(move));
+
+        Assert.True(undo.TryUndo(out var undone));
+        var back = undone!.ReverseSteps[0];
+        Assert.Equal(WorldSyncOperationKind.ItemTransform, back.Kind);
+        Assert.Equal((100d, 100d), (back.X, back.Y));
+        Assert.True(undo.TryRedo(out var redone));
+        Assert.Equal((600d, 300d), (redone!.ForwardSteps[0].X, redone.ForwardSteps[0].Y));
+        // Undoing the add removes the item again.
+        undo.TryUndo(out _);
+        Assert.True(undo.TryUndo(out var add));
+        Assert.Equal(WorldSyncOperationKind.ItemRemove, add!.ReverseSteps[0].Kind);
+        Assert.False(undo.CanUndo);
+    }
+
+    // ---- job: a world layout is saved and loaded ----------------------------------------------
+
+    [Fact]
+    public void WorldLayoutSavedAndLoaded_ItemsComeBackWithTheirSettings()
+    {
+        var dice = (WorldDiceItemState)WorldItemFactory.Create(WorldItemKind.Dice, "dice1", new WorldRect(10, 20, 240, 240));
+        dice.Sides = 20;
+        var snapshot = new WorldSyncSnapshot
+        {
+            WorldId = "world1",
+            WorldName = "ステージ",
+            Revision = 3,
+            Items = [ItemAdd(dice)],
+        };
+
+        byte[] saved = WorldSyncProtocol.SerializeSnapshot(snapshot);
+        Assert.True(WorldSyncProtocol.TryDeserializeSnapshot(saved, out var loaded));
+
+        Assert.Equal("ステージ", loaded.WorldName);
+        var op = Assert.Single(loaded.Items);
+        var restored = (WorldDiceItemState)WorldItemFactory.Create(op.ItemKind, op.ObjectId, new WorldRect(op.X, op.Y, op.Width, op.Height));
+        Assert.True(WorldItemSerializer.TryApplyConfiguration(restored, op.ConfigurationJson));
+        Assert.Equal(20, restored.Sides);
+        Assert.Equal((10d, 20d), (restored.X, restored.Y));
+    }
+
+    // ---- job: a world change is written by one sync session and applied by another ----------
+
+    /// <summary>Two members' sessions joined by an in-memory relay (sender id, target or null for everyone).</summary>
+    private sealed class Room
+    {
+        public readonly Dictionary<string, WorldSyncSession> Members = new();
+        public readonly Queue<(string From, string? To, byte[] Packet)> Wire = new();
+        public readonly List<(string Member, WorldSyncOperation Operation)> Applied = new();
+
+        public WorldSyncSession Join(string id, string owner)
+        {
+            var session = new WorldSyncSession();
+            session.DispatchUi = action => action();
+            session.CaptureSnapshot = () => new WorldSyncSnapshot { WorldId = "world1" };
+            session.ApplySnapshot = _ => { };
+            session.ApplyOperation = (operation, _) => { Applied.Add((id, operation)); return true; };
+            session.VerifyActivation = (_, _, _) => Task.FromResult(true);
+            session.Configure(id, owner, (packet, to) => Wire.Enqueue((id, to, packet)));
+            session.UpdateRoomMembers(["alice", "bob"]);
+            session.OnWindowOpened();
+            Members[id] = session;
+            return session;
+        }
+
+        public void Deliver()
+        {
+            for (int guard = 0; guard < 1000 && Wire.Count > 0; guard++)
+            {
+                var (from, to, packet) = Wire.Dequeue();
+                foreach (var (id, member) in Members)
+                    if (id != from && (to == null || to == id)) member.Receive(from, packet);
+            }
+        }
+    }
+
+    [Fact]
+    public void WorldChangeWrittenByOneSessionIsAppliedByAnother()
+    {
+        var room = new Room();
+        var alice = room.Join("alice", "alice");
+        var bob = room.Join("bob", "alice");
+        alice.RequestActivation("world1", "proof");
+        room.Deliver();
+        Assert.True(alice.HasActiveSession);
+        Assert.True(bob.HasActiveSession);
+
+        var dice = WorldItemFactory.Create(WorldItemKind.Dice, "dice1", new WorldRect(100, 100, 240, 240));
+        alice.SubmitCommittedOperation(ItemAdd(dice));
+        room.Deliver();
+
+        var (member, operation) = Assert.Single(room.Applied, x => x.Member == "bob");
+        Assert.Equal(WorldSyncOperationKind.ItemAdd, operation.Kind);
+        Assert.Equal("dice1", operation.ObjectId);
+    }
+
+    /// <summary>A commit carrying a text item with a long random text (too big for one packet).</summary>
+    private static WorldSyncMessage LongTextCommit()
+    {
+        var text = WorldItemFactory.Create(WorldItemKind.Text, "text1", new WorldRect(0, 0, 640, 180));
+        text.ApplyConfiguration(new WorldItemConfiguration
+        {
+            Content = new string(Enumerable.Range(0, 1500).Select(i => (char)(0x4E00 + new Random(i).Next(20000))).ToArray()),
+        });
+        return new WorldSyncMessage
+        {
+            MessageType = WorldSyncMessageType.CommitOperation,
+            SenderId = "alice",
+            SessionId = "s1",
+            SessionEpoch = 1,
+            SessionRevision = 1,
+            OperationId = "op1",
+            Operation = new WorldSyncOperation
+            {
+                Kind = WorldSyncOperationKind.ItemConfigure,
+                ObjectId = "text1",
+                ItemKind = WorldItemKind.Text,
+                ConfigurationJson = WorldItemSerializer.SerializeConfiguration(text),
+            },
+        };
+    }
+
+    [Fact]
+    public void LargeMessageIsFragmentedAndReassembledInAnyOrder()
+    {
+        var message = LongTextCommit();
+        var packets = WorldSyncProtocol.Fragment(message);
+        Assert.True(packets.Length > 1);
+
+        var assembler = new WorldSyncFragmentAssembler();
+        WorldSyncMessage? whole = null;
+        foreach (var packet in packets.Reverse())
+        {
+            Assert.True(WorldSyncProtocol.TryDecode(packet, out var fragment));
+            Assert.Null(whole);
+            assembler.TryAssemble("alice", fragment, out whole);
+        }
+        Assert.NotNull(whole);
+        Assert.Equal(message.Operation.ConfigurationJson, whole!.Operation.ConfigurationJson);
+    }
+
+    [Fact]
+    public void FragmentsFromAnotherSenderOrWithABadHashDoNotAssemble()
+    {
+        var message = LongTextCommit();
+        var fragments = WorldSyncProtocol.Fragment(message)
+            .Select(p => { WorldSyncProtocol.TryDecode(p, out var m); return m; }).ToArray();
+
+        // A peer cannot complete (or inject into) someone else's transfer.
+        var assembler = new WorldSyncFragmentAssembler();
+        foreach (var fragment in fragments)
+            Assert.False(assembler.TryAssemble("mallory", fragment, out _));
+
+        // A chunk whose bytes do not match the hash spoils the transfer.
+        var spoiled = new WorldSyncFragmentAssembler();
+        fragments[0].Payload = fragments[0].Payload.Select(b => (byte)(b ^ 0x5A)).ToArray();
+        WorldSyncMessage? result = null;
+        bool any = false;
+        foreach (var fragment in fragments) any |= spoiled.TryAssemble("alice", fragment, out result);
+        Assert.False(any);
+        Assert.Null(result);
+    }
+
+    // ---- job: a die and a roulette settle on a result --------------------------------------
+
+    [Fact]
+    public void DieRollSettlesOnAFaceThatAnotherMemberSeesToo()
+    {
+        var die = (WorldDiceItemState)WorldItemFactory.Create(WorldItemKind.Dice, "d");
+        die.Sides = 12;
+        die.Roll(new Random(7), 10_000);
+        Assert.True(die.IsRolling(10_500));
+        Assert.False(die.IsRolling(10_000 + WorldDiceItemState.RollMs));
+        Assert.InRange(die.Face, 1, 12);
+
+        var copy = (WorldDiceItemState)WorldItemFactory.Create(WorldItemKind.Dice, "d");
+        Assert.True(WorldItemSerializer.TryApplyConfiguration(copy, WorldItemSerializer.SerializeConfiguration(die)));
+        Assert.True(WorldItemSerializer.TryApplyRuntime(copy, WorldItemSerializer.SerializeRuntime(die)));
+        Assert.Equal(die.Face, copy.DisplayFace);
+    }
+
+    [Fact]
+    public void RouletteSpinStopsUnderTheNeedleOnItsResultOnEverySurface()
+    {
+        var clock = WorldRouletteItemState.Clock;
+        long now = 50_000;
+        WorldRouletteItemState.Clock = () => now;
+        try
+        {
+            var wheel = (WorldRouletteItemState)WorldItemFactory.Create(WorldItemKind.Roulette, "r");
+            wheel.CellCount = 10;
+            Assert.True(wheel.Spin(new Random(3), now));
+            Assert.True(wheel.IsSpinning(now + 1000));
+            Assert.False(wheel.Spin(new Random(4), now + 1000));
+            Assert.Null(wheel.ResultLabel(now + 1000));
+
+            // Another member receives the spin 2 s in and sees the same stop.
+            now += 2000;
+            var other = (WorldRouletteItemState)WorldItemFactory.Create(WorldItemKind.Roulette, "r");
+            Assert.True(WorldItemSerializer.TryApplyConfiguration(other, WorldItemSerializer.SerializeConfiguration(wheel)));
+            Assert.True(WorldItemSerializer.TryApplyRuntime(other, WorldItemSerializer.SerializeRuntime(wheel)));
+
+            long stop = 50_000 + WorldRouletteMotion.TotalMs;
+            Assert.Equal(wheel.Result, wheel.IndexUnderNeedle(stop));
+            Assert.Equal((wheel.Result + 1).ToString(), wheel.ResultLabel(stop));
+            Assert.Equal(wheel.ResultLabel(stop), other.ResultLabel(stop + 5));
+            Assert.False(wheel.IsSpinning(stop));
+
+            // Reset leaves the wheel where it stopped and allows the next spin.
+            Assert.True(wheel.ClearResult(stop));
+            Assert.False(wheel.HasSpun);
+            Assert.Equal(wheel.Result, WorldRouletteMotion.IndexAt(wheel.AngleAt(stop + 10), wheel.Cells));
+        }
+        finally { WorldRouletteItemState.Clock = clock; }
+    }
+
+    // ---- rules the jobs rest on ---------------------------------------------------------------
+
+    [Fact]
+    public void UndoCoalescesQuickSettingEditsOfOneAuthorButNotOthers()
+    {
+        long now = 0;
+        var undo = new WorldUndoManager(() => now);
+        WorldSyncOperation Configure(string author, string json) => new()
+        {
+            Kind = WorldSyncOperationKind.ItemConfigure, ObjectId = "dice1", ItemKind = WorldItemKind.Dice,
+            ConfigurationJson = json, AuthorUserId = author,
+        };
+        var dice = WorldItemFactory.Create(WorldItemKind.Dice, "dice1", new WorldRect(0, 0, 240, 240));
+        undo.Observe(ItemAdd(dice));
+        now = 10_000;
+        undo.Observe(Configure("alice", "{\"dice_sides\":8}"));
+        now += 1500;
+        undo.Observe(Configure("alice", "{\"dice_sides\":10}"));
+        now += 1500;
+        undo.Observe(Configure("alice", "{\"dice_sides\":12}"));
+        now += 500;
+        undo.Observe(Configure("bob", "{\"dice_sides\":20}"));
+
+        Assert.True(undo.TryUndo(out var bobs));
+        Assert.Equal("bob", bobs!.AuthorUserId);
+        Assert.True(undo.TryUndo(out var burst));
+        // One undo takes alice's whole burst back to the sides before it.
+        Assert.Contains("\"dice_sides\":6", burst!.Reverse.ConfigurationJson);
+        Assert.Contains("\"dice_sides\":12", burst.Forward.ConfigurationJson);
+    }
+
+    [Theory]
+    [InlineData(16, 16, true)]
+    [InlineData(15, 40, false)]
+    [InlineData(3841, 100, false)]
+    [InlineData(double.NaN, 100, false)]
+    public void TransformsOutsideTheReceiveLimitsAreRejected(double width, double height, bool valid)
+    {
+        var operation = new WorldSyncOperation
+        {
+            Kind = WorldSyncOperationKind.ItemTransform, ObjectId = "dice1", X = 10, Y = 10, Width = width, Height = height,
+        };
+        Assert.Equal(valid, WorldSyncProtocol.ValidateOperation(operation));
+    }
+
+    [Fact]
+    public void SnapshotWithAnUnknownItemKindLoadsWithoutIt()
+    {
+        var dice = WorldItemFactory.Create(WorldItemKind.Dice, "dice1", new WorldRect(0, 0, 240, 240));
+        var future = ItemAdd(dice);
+        future.ObjectId = "future";
+        future.ItemKind = (WorldItemKind)250;
+        var bytes = WorldSyncProtocol.SerializeSnapshot(new WorldSyncSnapshot { Items = [ItemAdd(dice), future] });
+        Assert.True(WorldSyncProtocol.TryDeserializeSnapshot(bytes, out var loaded));
+        Assert.Equal("dice1", Assert.Single(loaded.Items).ObjectId);
+
+        Assert.False(WorldSyncProtocol.TryDeserializeSnapshot(bytes.Take(bytes.Length / 2).ToArray(), out _));
+    }
+}
+
