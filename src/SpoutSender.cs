@@ -73,7 +73,7 @@ internal sealed class SpoutSender : IDisposable
 
         // fAddRef: true gives the bridge its own reference to the canvas resource for the call;
         // the finally block releases that reference even if the native send throws.
-        nint resourcePointer = MarshalInspectable<CanvasRenderTarget>.FromManaged(target, fAddRef: true);
+        nint resourcePointer = MarshalInspectable<CanvasRenderTarget>.FromManaged(target);
         try
         {
             return (SpoutSendResult)Native.spout_bridge_send_canvas_resource(handle, resourcePointer);

@@ -149,7 +149,7 @@ internal sealed class TransparentBackdrop : SystemBackdrop
 
         // A Compositor needs a DispatcherQueue on the current thread. One is created only when
         // none exists, and at most once per process.
-        if (DispatcherQueue.GetForCurrentThread() is null && dispatcherQueueController == IntPtr.Zero)
+        if (Windows.System.DispatcherQueue.GetForCurrentThread() is null && dispatcherQueueController == IntPtr.Zero)
         {
             var options = new DispatcherQueueOptions
             {
