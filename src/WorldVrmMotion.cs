@@ -52,6 +52,15 @@ internal sealed class WorldVrmMotion
     public float ShownWeightTarget { get; private set; }
     public double ShownBlinkSince { get; private set; } = double.NegativeInfinity;
 
+    /// <summary>The frame the last Update returned.</summary>
+    public WorldVrmMotionFrame Frame { get; private set; }
+
+    /// <summary>A pause in the avatar's speech: a quirk (a nod or a glance) may come right after it.</summary>
+    public void NoteSpeechPause(double now)
+    {
+        if (Follow == null && ShownQuirk == IdleQuirk.None) nextQuirk = Math.Min(nextQuirk, now + 0.3);
+    }
+
     public WorldVrmMotionFrame Update(double time, float lookYaw, float lookPitch, bool talking, bool busy, float amount,
         float yawScale, float pitchScale, AvatarBodyFollow bodyFollow)
     {
@@ -144,6 +153,7 @@ internal sealed class WorldVrmMotion
         bodyPitch += (Math.Clamp(pitch * 0.2f, -maxAngle, maxAngle) - bodyPitch) * follow1;
         f.BodyYaw = bodyYaw;
         f.BodyPitch = bodyPitch;
+        Frame = f;
         return f;
     }
 

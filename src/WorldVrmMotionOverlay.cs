@@ -57,6 +57,10 @@ internal sealed class WorldVrmMotionOverlay
     public bool CaptureHasEyes;
     public float CaptureEyeYaw, CaptureEyePitch;
 
+    /// <summary>A clip, a hand, a grab or the captured body is moving the avatar (its idle waits).</summary>
+    public bool MovesBody =>
+        GrabCount > 0 || (Clip != null && ClipWeight > 0f) || Hands[0].Weight > 0f || Hands[1].Weight > 0f || CaptureWeight > 0f;
+
     /// <summary>True when anything here would move the avatar.</summary>
     public bool Any =>
         GrabCount > 0 || (Clip != null && ClipWeight > 0f) || Hands[0].Weight > 0f || Hands[1].Weight > 0f ||
