@@ -1,0 +1,108 @@
+using System.Text;
+using PribeZa;
+using Xunit;
+
+namespace PribeZa.Tests;
+
+public class TelemetryPendingTests : IDisposable
+{
+    private readonly string dir = Path.Combine(Path.GetTempPath(), "pribeza-telemetry-" + Guid.NewGuid().ToString("N"));
+    private string PendingPath => Path.Combine(dir, "telemetry-pending.jsonl");
+
+    public void Dispose()
+    {
+        try { Directory.Delete(dir, recursive: true); } catch { }
+    }
+
+    private TelemetryPendingStore StoreWith(int events)
+    {
+        var buffer = new TelemetryBuffer(16);
+        for (int i = 0; i < events; i++)
+            buffer.Add(new TelemetryEntry { Event = TelemetryEvent.PageView, T = i * 10, S0 = "room" });
+        var slice = new List<TelemetryEntry>();
+        buffer.DrainTo(slice);
+        var store = new TelemetryPendingStore(PendingPath);
+        store.Append(slice, new TelemetrySessionHeader("s1", 1700000000, "1.0.0"));
+        return store;
+    }
+
+    [Fact]
+    public async Task BufferedEventsAreSentInOneBatchAndLeaveTheStore()
+    {
+        var store = StoreWith(3);
+        Assert.True(store.HasPending());
+        var bodies = new List<string>();
+
+        int sent = await store.UploadAsync("install-1", anon: false, dropped: 0, (body, anon, ct) =>
+        {
+            bodies.Add(Encoding.UTF8.GetString(body));
+            return Task.FromResult(TelemetryUploadResult.Ok);
+        }, CancellationToken.None);
+
+        Assert.Equal(3, sent);
+        Assert.Single(bodies);
+        Assert.Contains("install-1", bodies[0]);
+        Assert.False(store.HasPending());
+    }
+
+    [Fact]
+    public async Task RetryKeepsTheLinesForTheNextUploadAndRejectDropsThemUncounted()
+    {
+        var store = StoreWith(2);
+
+        int sent = await store.UploadAsync("i", false, 0, (_, _, _) => Task.FromResult(TelemetryUploadResult.Retry), CancellationToken.None);
+        Assert.Equal(0, sent);
+        Assert.True(store.HasPending());
+
+        sent = await store.UploadAsync("i", false, 0, (_, _, _) => Task.FromResult(TelemetryUploadResult.Reject), CancellationToken.None);
+        Assert.Equal(0, sent);
+        Assert.False(store.HasPending());
+    }
+}
+
+public class RtmpKeyFileTests : IDisposable
+{
+    private readonly string dir = Path.Combine(Path.GetTempPath(), "pribeza-rtmp-" + Guid.NewGuid().ToString("N"));
+
+    public RtmpKeyFileTests() => Directory.CreateDirectory(dir);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(dir, recursive: true); } catch { }
+    }
+
+    // Stands in for DPAPI (Windows only): a reversible scramble so the plain key never reaches the disk.
+    private sealed class XorProtector : IRtmpKeyProtector
+    {
+        public byte[] Protect(byte[] plain) => plain.Select(b => (byte)(b ^ 0x5A)).ToArray();
+        public byte[] Unprotect(byte[] protectedBytes) => protectedBytes.Select(b => (byte)(b ^ 0x5A)).ToArray();
+    }
+
+    [Fact]
+    public void ReplacedKeyIsStoredProtectedAndLeavesNoOlderCopy()
+    {
+        string path = Path.Combine(dir, RtmpKeyFile.FileName);
+        var protector = new XorProtector();
+        RtmpKeyFile.Save(path, Encoding.ASCII.GetBytes("live_old_key"), protector);
+        RtmpKeyFile.Save(path, Encoding.ASCII.GetBytes("live_new_key"), protector);
+
+        Assert.DoesNotContain("live_", Encoding.ASCII.GetString(File.ReadAllBytes(path)));
+        Assert.Equal([path], Directory.GetFiles(dir));
+        var key = RtmpKeyFile.Load(path, protector, out var state, out _);
+        Assert.Equal(RtmpKeyState.Loaded, state);
+        Assert.Equal("live_new_key", Encoding.ASCII.GetString(key!));
+    }
+
+    [Fact]
+    public void MissingAndForeignFilesAreToldApart()
+    {
+        string path = Path.Combine(dir, RtmpKeyFile.FileName);
+        Assert.Null(RtmpKeyFile.Load(path, new XorProtector(), out var state, out _));
+        Assert.Equal(RtmpKeyState.Missing, state);
+
+        File.WriteAllBytes(path, Encoding.ASCII.GetBytes("not a key file at all"));
+        Assert.Null(RtmpKeyFile.Load(path, new XorProtector(), out state, out var detail));
+        Assert.Equal(RtmpKeyState.Unreadable, state);
+        Assert.NotNull(detail);
+    }
+}
