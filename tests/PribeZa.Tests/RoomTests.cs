@@ -295,4 +295,45 @@ public class RoomTests
         watch.ObservePeer(peer, "aki", 1001, 3100, 5150);   // 150 gaps over 3150
         Assert.True(watch.EndTick().Show);
     }
+
+    // ---- audio stall telemetry ----
+
+    [Fact]
+    public void AudioStallsCountAPeerWhosePacketsStopUnlessItsVoiceIsOffAndADeviceWhoseCallbacksStop()
+    {
+        var window = new AudioStallWindow();
+        var peer = new object();
+        void Tick(long rx, bool voiceOff, long callbacks)
+        {
+            window.BeginTick();
+            window.ObservePeer(peer, true, 3, rx, voiceOff);
+            window.ObserveDevice(true, callbacks);
+            window.EndTick(0.5);
+        }
+
+        Tick(100, false, 10);
+        Tick(150, false, 20);
+        Tick(150, false, 30);      // packets stop: 0.5 s
+        Tick(150, false, 40);      // 1.0 s
+        Tick(200, false, 50);      // back
+        Tick(200, true, 60);       // voice off on purpose: no stall
+        Tick(250, false, 60);      // device stops
+        Tick(300, false, 60);      // still stopped at the end
+
+        Assert.True(window.TryTake(out var s));
+        Assert.Equal(4.0, s.DurationSec);
+        Assert.Equal(1, s.Peers);
+        Assert.Equal(1, s.PeerCount);
+        Assert.Equal(1.0, s.PeerSec);
+        Assert.Equal(1.0, s.PeerMaxSec);
+        Assert.Equal(1, s.DevCount);
+        Assert.Equal(1.0, s.DevSec);
+        Assert.Equal(1.0, s.DevEndSec);
+        Assert.Equal(2, s.AllCount);
+        Assert.Equal(2.0, s.AllSec);
+        Assert.Equal(1.0, s.AllEndSec);
+
+        // Taking starts a new, empty window.
+        Assert.False(window.TryTake(out _));
+    }
 }
