@@ -336,4 +336,41 @@ public class RoomTests
         // Taking starts a new, empty window.
         Assert.False(window.TryTake(out _));
     }
+
+    // ---- the correction window says why a member is delayed ----
+
+    [Fact]
+    public void CorrectionToolTipSplitsThePeersDelayIntoTheTargetItIsAlignedToAndItsOwnVoice()
+    {
+        // At 48 kHz: peer mic 0.5 ms, 12.5 ms extra of which 2 ms manual; aligned to aki (12 ms, 1 ms of it aki's mic).
+        var b = SyncCorrectionBreakdown.ForPeer(24, 0, 600, 96, 0)
+            with { ReferenceKind = SyncReferenceKind.Peer, ReferenceName = "aki" };
+        b = b.WithBasis(576, 24, "aki", 48, "ben");
+        Assert.Equal(624, b.TargetSamples);
+
+        string text = SyncCorrectionToolTipText.Build(624, b, 48000);
+        Assert.Equal(
+            "【音をそろえるため 13ms遅らせて再生します（配信・録音出力）】\n"
+            + "内訳：そろえる先12ms − この人の声1ms（akiに合わせる）＋手動補正2ms\n"
+            + "そろえる先：akiの声（ネット遅延11ms＋相手のマイク1ms）\n"
+            + "この人の声：ネット遅延0.5ms＋相手のマイク0.5ms",
+            text);
+
+        // While the applied delay still differs from the breakdown, the tip says it is switching.
+        Assert.EndsWith("（内訳の合計 13ms へ切り替え待ち）", SyncCorrectionToolTipText.Build(480, b, 48000));
+    }
+
+    [Fact]
+    public void CorrectionToolTipWithoutBasisListsTheTermsAndSaysWhenNothingIsDelayed()
+    {
+        var self = SyncCorrectionBreakdown.ForSelf(480, 0, 96) with { ReferenceKind = SyncReferenceKind.SelfMic };
+        Assert.Equal(
+            "【音をそろえるため 8ms遅らせて再生します（配信・録音出力）】\n内訳：ネット遅延10ms（自分の声が基準）−全員共通2ms",
+            SyncCorrectionToolTipText.Build(self.TargetSamples, self, 48000));
+
+        var nothing = SyncCorrectionBreakdown.ForSelf(0, 0, 0);
+        Assert.Equal("【遅延補正なし（配信・録音出力）】", SyncCorrectionToolTipText.Build(0, nothing, 48000));
+        var waiting = SyncCorrectionBreakdown.ForPeer(0, 0, 0, 0, 0) with { ReferenceWaiting = true, ReferenceName = "aki" };
+        Assert.Equal("akiを計測中", SyncCorrectionToolTipText.ReferenceLabel(waiting));
+    }
 }
