@@ -373,4 +373,27 @@ public class RoomTests
         var waiting = SyncCorrectionBreakdown.ForPeer(0, 0, 0, 0, 0) with { ReferenceWaiting = true, ReferenceName = "aki" };
         Assert.Equal("akiを計測中", SyncCorrectionToolTipText.ReferenceLabel(waiting));
     }
+
+    // ---- leaving and being put out of the room ----
+
+    [Fact]
+    public void LeavingAsksFirstWhenOthersAreThereOrRecordingOrReconnecting()
+    {
+        Assert.False(RoomScreenPolicy.LeaveNeedsConfirmation(0, false, false));
+        Assert.Equal("", RoomScreenPolicy.LeaveConfirmBody(0, false, false));
+        Assert.True(RoomScreenPolicy.LeaveNeedsConfirmation(0, false, true));
+        Assert.StartsWith("いまサーバーとの接続を自動でつなぎ直しています。",
+            RoomScreenPolicy.LeaveConfirmBody(2, true, true));
+        Assert.EndsWith("ほかに 2 人が参加していて、録音中です。\n抜けると録音も止まります。",
+            RoomScreenPolicy.LeaveConfirmBody(2, true, true));
+
+        // Closing the room oneself gives no notice; others see it closed; a ban or kick is a forced-out notice.
+        Assert.Equal(ForcedOutKind.None, RoomScreenPolicy.ForcedOutNotice("room_closed", true).Kind);
+        Assert.Equal("room_closed_self", RoomScreenPolicy.ForcedOutVia("room_closed", true));
+        Assert.Equal(ForcedOutKind.RoomClosed, RoomScreenPolicy.ForcedOutNotice("room_closed", false).Kind);
+        Assert.Equal(ForcedOutKind.Banned, RoomScreenPolicy.ForcedOutNotice("banned", false).Kind);
+        Assert.Equal(ForcedOutKind.Kicked, RoomScreenPolicy.ForcedOutNotice("something_else", false).Kind);
+        Assert.False(RoomScreenPolicy.NotifiesSessionEnded(false, "leave"));
+        Assert.Equal("session_ended_other", RoomScreenPolicy.SessionEndedTelemetryCode("boom"));
+    }
 }
