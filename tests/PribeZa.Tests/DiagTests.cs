@@ -106,3 +106,39 @@ public class RtmpKeyFileTests : IDisposable
         Assert.NotNull(detail);
     }
 }
+
+[Collection("AppSetting")]
+public class CrashFlightRecordTests : IDisposable
+{
+    private readonly string dir = Path.Combine(Path.GetTempPath(), "pribeza-flight-" + Guid.NewGuid().ToString("N"));
+
+    public CrashFlightRecordTests() => Directory.CreateDirectory(dir);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(dir, recursive: true); } catch { }
+    }
+
+    // The flight record is one per process: this test starts it, and reads it back as the next start would.
+    [Fact]
+    public void RecordOfASessionThatDidNotExitCleanlyIsFoundAgainAndCleanOrTornOnesAreNot()
+    {
+        AppSetting.SetSettingDirOverride(dir);
+        CrashFlightRecorder.Start("9.9.9");
+        CrashFlightRecorder.Note("joined room".AsSpan());
+        CrashFlightRecorder.SetStage(CrashFlightRecorder.Stage.WorldDraw);
+        var bytes = File.ReadAllBytes(CrashFlightRecorder.FilePath);
+
+        var previous = CrashFlightRecorder.PreviousSession.TryParse(bytes);
+        Assert.NotNull(previous);
+        Assert.Equal("9.9.9", previous!.AppVersion);
+        Assert.Equal(Environment.ProcessId, previous.ProcessId);
+        Assert.Equal(CrashFlightRecorder.Stage.WorldDraw, previous.Stage);
+        Assert.Contains(previous.Events, e => e.Text == "joined room");
+
+        var clean = (byte[])bytes.Clone();
+        clean[12] = 1; // the clean-exit flag a normal shutdown sets
+        Assert.Null(CrashFlightRecorder.PreviousSession.TryParse(clean));
+        Assert.Null(CrashFlightRecorder.PreviousSession.TryParse(bytes[..^1]));
+    }
+}
