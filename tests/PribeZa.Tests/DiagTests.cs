@@ -142,3 +142,62 @@ public class CrashFlightRecordTests : IDisposable
         Assert.Null(CrashFlightRecorder.PreviousSession.TryParse(bytes[..^1]));
     }
 }
+
+public class ObsWebSocketTests
+{
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
+
+    [Fact]
+    public async Task ConnectsWithThePasswordAndAddsTheAudioSourceToTheCurrentScene()
+    {
+        using var obs = new PribeZa.Stubs.ObsWebSocketStandIn("secret");
+        await using var client = new ObsWebSocketClient();
+
+        var (failure, _) = await client.ConnectAsync(obs.Port, "secret", Timeout);
+        Assert.Equal(ObsWebSocketClient.ConnectFailure.None, failure);
+        Assert.Equal("5.5.0", client.ObsWebSocketVersion);
+        Assert.Equal("30.2.0", await client.GetObsVersionAsync());
+
+        var plan = await client.PlanAddToCurrentSceneAsync("pribeza_audio", "PribeZa");
+        Assert.Equal(new ObsWebSocketClient.AddPlan(ObsWebSocketClient.AddKind.CreateNew, "Scene", "PribeZa"), plan);
+        await client.ApplyAddAsync(plan, "pribeza_audio", new System.Text.Json.Nodes.JsonObject());
+        Assert.Equal("pribeza_audio", obs.Inputs["PribeZa"]);
+
+        // Asked again, the source is already in the scene: nothing more is created.
+        plan = await client.PlanAddToCurrentSceneAsync("pribeza_audio", "PribeZa");
+        Assert.Equal(ObsWebSocketClient.AddKind.AlreadyInScene, plan.Kind);
+    }
+
+    [Fact]
+    public async Task NameTakenByAnotherKindGetsANumberAndAnInputOfOurKindIsReused()
+    {
+        using var obs = new PribeZa.Stubs.ObsWebSocketStandIn();
+        obs.Inputs["PribeZa"] = "wasapi_input_capture";
+        await using var client = new ObsWebSocketClient();
+        Assert.Equal(ObsWebSocketClient.ConnectFailure.None, (await client.ConnectAsync(obs.Port, "", Timeout)).Failure);
+
+        var plan = await client.PlanAddToCurrentSceneAsync("pribeza_audio", "PribeZa");
+        Assert.Equal("PribeZa 2", plan.SourceName);
+
+        obs.Inputs["Ours"] = "pribeza_audio";
+        plan = await client.PlanAddToCurrentSceneAsync("pribeza_audio", "PribeZa");
+        Assert.Equal(new ObsWebSocketClient.AddPlan(ObsWebSocketClient.AddKind.AddExisting, "Scene", "Ours"), plan);
+    }
+
+    [Fact]
+    public async Task MissingWrongAndUnansweredConnectionsAreToldApart()
+    {
+        using var obs = new PribeZa.Stubs.ObsWebSocketStandIn("secret");
+        await using (var noPassword = new ObsWebSocketClient())
+            Assert.Equal(ObsWebSocketClient.ConnectFailure.AuthRequired, (await noPassword.ConnectAsync(obs.Port, "", Timeout)).Failure);
+        await using (var wrong = new ObsWebSocketClient())
+            Assert.Equal(ObsWebSocketClient.ConnectFailure.AuthFailed, (await wrong.ConnectAsync(obs.Port, "nope", Timeout)).Failure);
+
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int closedPort = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        await using var refused = new ObsWebSocketClient();
+        Assert.Equal(ObsWebSocketClient.ConnectFailure.Refused, (await refused.ConnectAsync(closedPort, "", Timeout)).Failure);
+    }
+}
