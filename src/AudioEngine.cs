@@ -185,13 +185,14 @@ public sealed partial class AudioEngine
             case AudioBackendKind.Asio: backend = new AsioBackend(); break;
             case AudioBackendKind.TestPump: backend = new TestPumpBackend(); break;
             case AudioBackendKind.VstBridge:
-                bool nativeVst = !MonitorOnManagedForCaptureShort && ShouldTryNativeVstMonitor(out string vstReason);
+                bool nativeVst = ShouldTryNativeVstMonitor(out string vstReason) && !MonitorOnManagedForCaptureShort && !vstManagedFallback;
+                if (vstManagedFallback) vstReason = vstFallbackCode ?? AudioRouteReason.Other;
                 MonitorVstManagedReason = nativeVst ? null : (MonitorOnManagedForCaptureShort ? AudioRouteReason.CaptureShort : vstReason);
-                MonitorVstRoute = nativeVst ? WasapiMonitorRoute.Native : WasapiMonitorRoute.Managed;
+                MonitorVstRoute = nativeVst ? WasapiMonitorRoute.Native : vstManagedFallback ? WasapiMonitorRoute.ManagedFallback : WasapiMonitorRoute.Managed;
                 backend = nativeVst ? new NativeVstMonitorBackend() : new VstBridgeBackend();
                 break;
             default:
-                bool nativeWasapi = !MonitorOnManagedForCaptureShort && ShouldTryNativeWasapiMonitor(out _, out string code);
+                bool nativeWasapi = ShouldTryNativeWasapiMonitor(out _, out string code) && !MonitorOnManagedForCaptureShort;
                 MonitorWasapiManagedReason = nativeWasapi ? null : (MonitorOnManagedForCaptureShort ? AudioRouteReason.CaptureShort : code);
                 MonitorWasapiRoute = nativeWasapi ? WasapiMonitorRoute.Native : WasapiMonitorRoute.Managed;
                 backend = nativeWasapi ? new NativeWasapiMonitorBackend() : new WasapiBackend();
@@ -470,6 +471,23 @@ public sealed partial class AudioEngine
         MonitorCaptureShortPendingReason = null;
         MonitorOnManagedForCaptureShort = true;
         StartMonitor();
+    }
+
+    private bool vstManagedFallback;
+    private string? vstFallbackCode;
+
+    /// <summary>
+    /// The native VST monitor can't take the DAW's audio: restart the monitor on the managed VST
+    /// route and keep it there for this run.
+    /// </summary>
+    internal void RequestVstManagedFallback(string code, string detail)
+    {
+        if (vstManagedFallback) return;
+        vstManagedFallback = true;
+        vstFallbackCode = code;
+        Warn(monitor, detail);
+        if (monitor.Backend is NativeVstMonitorBackend)
+            ThreadPool.QueueUserWorkItem(_ => StartMonitor());
     }
 
     public void KeepMonitorNativeForCaptureShort() => MonitorCaptureShortPendingReason = null;
