@@ -3,6 +3,9 @@ using PribeZa.NativeBridge;
 
 namespace PribeZa;
 
+/// <summary>Who asked the RTMP sink to publish.</summary>
+internal enum RtmpPublishInitiator { Manual, Auto }
+
 /// <summary>
 /// The two audio roles (monitor output, broadcast output): picks the backend each role's setting
 /// names, starts and stops it, and keeps its state, last error and last warning for the UI,
@@ -416,6 +419,42 @@ public sealed partial class AudioEngine
     {
         RtmpPublishRequested = enabled;
         return broadcast.Backend is WasapiBackend { IsRtmpSink: true } w && w.SetRtmpPublish(enabled);
+    }
+
+    /// <summary>Publishes now when the RTMP sink runs; false when there is none to publish on.</summary>
+    internal bool RequestRtmpPublish(RtmpPublishInitiator initiator)
+    {
+        if (broadcast.Backend is not WasapiBackend { IsRtmpSink: true, IsRunning: true }) return false;
+        AppLog.Info("Audio", $"AudioEngine: RTMP publish requested ({initiator})");
+        return SetRtmpPublish(true);
+    }
+
+    /// <summary>Entering a room: publishing starts with the broadcast when the RTMP setting says so.</summary>
+    public void BeginRtmpPublishForRoom() => RtmpPublishRequested = AppSetting.Instance.broadcastAudioSetting.Rtmp.autoPublish;
+
+    /// <summary>Leaving a room always stops publishing.</summary>
+    public void EndRtmpPublishForRoom() => SetRtmpPublish(false);
+
+    /// <summary>Test hook: reopen the RTMP sink as the fault watch would.</summary>
+    internal bool RequestRtmpBroadcastRecoveryForTest(string reason)
+    {
+        if (broadcast.Backend is not WasapiBackend { IsRtmpSink: true }) return false;
+        bool ok = StartBroadcast(LastBroadcastStartInBackground);
+        if (ok) RtmpBroadcastReopenCount++; else RtmpBroadcastReopenFailureCount++;
+        RtmpBroadcastLastRecovery = reason;
+        return ok;
+    }
+
+    /// <summary>Test hook: reopen the native ASIO broadcast sink as the fault watch would.</summary>
+    internal bool RequestNativeAsioBroadcastRecoveryForTest(string reason)
+    {
+        if (!IsBroadcastNativeAsio) return false;
+        bool ok = StartBroadcast(LastBroadcastStartInBackground);
+        if (!ok) NativeAsioBroadcastReopenFailureCount++;
+        else if (IsBroadcastNativeAsio) NativeAsioBroadcastReopenCount++;
+        else NativeAsioBroadcastReopenFallbackCount++;
+        NativeAsioBroadcastLastRecovery = reason;
+        return ok;
     }
 
     public MonitorWasapiDropouts GetMonitorWasapiDropouts()
