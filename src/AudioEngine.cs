@@ -3,6 +3,9 @@ using PribeZa.NativeBridge;
 
 namespace PribeZa;
 
+/// <summary>Who asked the RTMP sink to publish.</summary>
+internal enum RtmpPublishInitiator { Manual, Auto }
+
 /// <summary>
 /// The two audio roles (monitor output, broadcast output): picks the backend each role's setting
 /// names, starts and stops it, and keeps its state, last error and last warning for the UI,
@@ -185,13 +188,14 @@ public sealed partial class AudioEngine
             case AudioBackendKind.Asio: backend = new AsioBackend(); break;
             case AudioBackendKind.TestPump: backend = new TestPumpBackend(); break;
             case AudioBackendKind.VstBridge:
-                bool nativeVst = !MonitorOnManagedForCaptureShort && ShouldTryNativeVstMonitor(out string vstReason);
+                bool nativeVst = ShouldTryNativeVstMonitor(out string vstReason) && !MonitorOnManagedForCaptureShort && !vstManagedFallback;
+                if (vstManagedFallback) vstReason = vstFallbackCode ?? AudioRouteReason.Other;
                 MonitorVstManagedReason = nativeVst ? null : (MonitorOnManagedForCaptureShort ? AudioRouteReason.CaptureShort : vstReason);
-                MonitorVstRoute = nativeVst ? WasapiMonitorRoute.Native : WasapiMonitorRoute.Managed;
+                MonitorVstRoute = nativeVst ? WasapiMonitorRoute.Native : vstManagedFallback ? WasapiMonitorRoute.ManagedFallback : WasapiMonitorRoute.Managed;
                 backend = nativeVst ? new NativeVstMonitorBackend() : new VstBridgeBackend();
                 break;
             default:
-                bool nativeWasapi = !MonitorOnManagedForCaptureShort && ShouldTryNativeWasapiMonitor(out _, out string code);
+                bool nativeWasapi = ShouldTryNativeWasapiMonitor(out _, out string code) && !MonitorOnManagedForCaptureShort;
                 MonitorWasapiManagedReason = nativeWasapi ? null : (MonitorOnManagedForCaptureShort ? AudioRouteReason.CaptureShort : code);
                 MonitorWasapiRoute = nativeWasapi ? WasapiMonitorRoute.Native : WasapiMonitorRoute.Managed;
                 backend = nativeWasapi ? new NativeWasapiMonitorBackend() : new WasapiBackend();
@@ -417,6 +421,42 @@ public sealed partial class AudioEngine
         return broadcast.Backend is WasapiBackend { IsRtmpSink: true } w && w.SetRtmpPublish(enabled);
     }
 
+    /// <summary>Publishes now when the RTMP sink runs; false when there is none to publish on.</summary>
+    internal bool RequestRtmpPublish(RtmpPublishInitiator initiator)
+    {
+        if (broadcast.Backend is not WasapiBackend { IsRtmpSink: true, IsRunning: true }) return false;
+        AppLog.Info("Audio", $"AudioEngine: RTMP publish requested ({initiator})");
+        return SetRtmpPublish(true);
+    }
+
+    /// <summary>Entering a room: publishing starts with the broadcast when the RTMP setting says so.</summary>
+    public void BeginRtmpPublishForRoom() => RtmpPublishRequested = AppSetting.Instance.broadcastAudioSetting.Rtmp.autoPublish;
+
+    /// <summary>Leaving a room always stops publishing.</summary>
+    public void EndRtmpPublishForRoom() => SetRtmpPublish(false);
+
+    /// <summary>Test hook: reopen the RTMP sink as the fault watch would.</summary>
+    internal bool RequestRtmpBroadcastRecoveryForTest(string reason)
+    {
+        if (broadcast.Backend is not WasapiBackend { IsRtmpSink: true }) return false;
+        bool ok = StartBroadcast(LastBroadcastStartInBackground);
+        if (ok) RtmpBroadcastReopenCount++; else RtmpBroadcastReopenFailureCount++;
+        RtmpBroadcastLastRecovery = reason;
+        return ok;
+    }
+
+    /// <summary>Test hook: reopen the native ASIO broadcast sink as the fault watch would.</summary>
+    internal bool RequestNativeAsioBroadcastRecoveryForTest(string reason)
+    {
+        if (!IsBroadcastNativeAsio) return false;
+        bool ok = StartBroadcast(LastBroadcastStartInBackground);
+        if (!ok) NativeAsioBroadcastReopenFailureCount++;
+        else if (IsBroadcastNativeAsio) NativeAsioBroadcastReopenCount++;
+        else NativeAsioBroadcastReopenFallbackCount++;
+        NativeAsioBroadcastLastRecovery = reason;
+        return ok;
+    }
+
     public MonitorWasapiDropouts GetMonitorWasapiDropouts()
     {
         if (monitor.Backend is not WasapiBackend and not NativeWasapiMonitorBackend)
@@ -470,6 +510,23 @@ public sealed partial class AudioEngine
         MonitorCaptureShortPendingReason = null;
         MonitorOnManagedForCaptureShort = true;
         StartMonitor();
+    }
+
+    private bool vstManagedFallback;
+    private string? vstFallbackCode;
+
+    /// <summary>
+    /// The native VST monitor can't take the DAW's audio: restart the monitor on the managed VST
+    /// route and keep it there for this run.
+    /// </summary>
+    internal void RequestVstManagedFallback(string code, string detail)
+    {
+        if (vstManagedFallback) return;
+        vstManagedFallback = true;
+        vstFallbackCode = code;
+        Warn(monitor, detail);
+        if (monitor.Backend is NativeVstMonitorBackend)
+            ThreadPool.QueueUserWorkItem(_ => StartMonitor());
     }
 
     public void KeepMonitorNativeForCaptureShort() => MonitorCaptureShortPendingReason = null;
