@@ -10,7 +10,7 @@ namespace PribeZa
         {
             private partial class LSSS_Room_obj31_BindingsTracking
             {
-                public void UpdateChildListeners_(global::RoomMemberViewModel obj)
+                public void UpdateChildListeners_(global::PribeZa.RoomMemberViewModel obj)
                 {
                     // If the bindings object has already been collected, nothing is rewired and
                     // the handlers stay on the old root.
@@ -77,7 +77,7 @@ namespace PribeZa
                     if (bindings != null)
                     {
                         string propName = e.PropertyName;
-                        global::MemberNameLook obj = sender as global::MemberNameLook;
+                        global::PribeZa.MemberNameLook obj = sender as global::PribeZa.MemberNameLook;
                         // A null or empty property name means every property may have changed, so
                         // both the font family and the size are refreshed.
                         if (string.IsNullOrEmpty(propName))  
@@ -104,7 +104,7 @@ namespace PribeZa
                         }
                     }
                 }
-                public void UpdateChildListeners_NameLook(global::MemberNameLook obj)
+                public void UpdateChildListeners_NameLook(global::PribeZa.MemberNameLook obj)
                 {
                     if (obj != cache_NameLook)
                     {
@@ -126,9 +126,9 @@ namespace PribeZa
                 /// The lambda only looks up the bindings object when it runs. A fader that outlives
                 /// its bindings then sends nothing back. The registration token is not kept.
                 /// </summary>
-                public void RegisterTwoWayListener_39(global::VolumeFaderMeter sourceObject)
+                public void RegisterTwoWayListener_39(global::PribeZa.VolumeFaderMeter sourceObject)
                 {
-                    ((global::Microsoft.UI.Xaml.DependencyObject)sourceObject).RegisterPropertyChangedCallback(global::VolumeFaderMeter.VolumeProperty, 
+                    ((global::Microsoft.UI.Xaml.DependencyObject)sourceObject).RegisterPropertyChangedCallback(global::PribeZa.VolumeFaderMeter.VolumeProperty, 
                         (global::Microsoft.UI.Xaml.DependencyObject sender, global::Microsoft.UI.Xaml.DependencyProperty prop) =>
                         {
                             LSSS_Room_obj31_Bindings bindings;
@@ -144,9 +144,9 @@ namespace PribeZa
                 /// Volume and SecondaryVolume each get their own callback, so moving either value
                 /// writes back only that value.
                 /// </summary>
-                public void RegisterTwoWayListener_40(global::VolumeFaderMeter sourceObject)
+                public void RegisterTwoWayListener_40(global::PribeZa.VolumeFaderMeter sourceObject)
                 {
-                    ((global::Microsoft.UI.Xaml.DependencyObject)sourceObject).RegisterPropertyChangedCallback(global::VolumeFaderMeter.VolumeProperty, 
+                    ((global::Microsoft.UI.Xaml.DependencyObject)sourceObject).RegisterPropertyChangedCallback(global::PribeZa.VolumeFaderMeter.VolumeProperty, 
                         (global::Microsoft.UI.Xaml.DependencyObject sender, global::Microsoft.UI.Xaml.DependencyProperty prop) =>
                         {
                             LSSS_Room_obj31_Bindings bindings;
@@ -156,7 +156,7 @@ namespace PribeZa
                                 bindings.UpdateTwoWay_40_Volume();
                             }
                         });
-                    ((global::Microsoft.UI.Xaml.DependencyObject)sourceObject).RegisterPropertyChangedCallback(global::VolumeFaderMeter.SecondaryVolumeProperty, 
+                    ((global::Microsoft.UI.Xaml.DependencyObject)sourceObject).RegisterPropertyChangedCallback(global::PribeZa.VolumeFaderMeter.SecondaryVolumeProperty, 
                         (global::Microsoft.UI.Xaml.DependencyObject sender, global::Microsoft.UI.Xaml.DependencyProperty prop) =>
                         {
                             LSSS_Room_obj31_Bindings bindings;
@@ -182,9 +182,9 @@ namespace PribeZa
                         });
                 }
 
-                public void RegisterTwoWayListener_94(global::VolumeFaderMeter sourceObject)
+                public void RegisterTwoWayListener_94(global::PribeZa.VolumeFaderMeter sourceObject)
                 {
-                    ((global::Microsoft.UI.Xaml.DependencyObject)sourceObject).RegisterPropertyChangedCallback(global::VolumeFaderMeter.VolumeProperty, 
+                    ((global::Microsoft.UI.Xaml.DependencyObject)sourceObject).RegisterPropertyChangedCallback(global::PribeZa.VolumeFaderMeter.VolumeProperty, 
                         (global::Microsoft.UI.Xaml.DependencyObject sender, global::Microsoft.UI.Xaml.DependencyProperty prop) =>
                         {
                             LSSS_Room_obj31_Bindings bindings;
@@ -196,9 +196,9 @@ namespace PribeZa
                         });
                 }
 
-                public void RegisterTwoWayListener_95(global::VolumeFaderMeter sourceObject)
+                public void RegisterTwoWayListener_95(global::PribeZa.VolumeFaderMeter sourceObject)
                 {
-                    ((global::Microsoft.UI.Xaml.DependencyObject)sourceObject).RegisterPropertyChangedCallback(global::VolumeFaderMeter.VolumeProperty, 
+                    ((global::Microsoft.UI.Xaml.DependencyObject)sourceObject).RegisterPropertyChangedCallback(global::PribeZa.VolumeFaderMeter.VolumeProperty, 
                         (global::Microsoft.UI.Xaml.DependencyObject sender, global::Microsoft.UI.Xaml.DependencyProperty prop) =>
                         {
                             LSSS_Room_obj31_Bindings bindings;
@@ -208,7 +208,7 @@ namespace PribeZa
                                 bindings.UpdateTwoWay_95_Volume();
                             }
                         });
-                    ((global::Microsoft.UI.Xaml.DependencyObject)sourceObject).RegisterPropertyChangedCallback(global::VolumeFaderMeter.SecondaryVolumeProperty, 
+                    ((global::Microsoft.UI.Xaml.DependencyObject)sourceObject).RegisterPropertyChangedCallback(global::PribeZa.VolumeFaderMeter.SecondaryVolumeProperty, 
                         (global::Microsoft.UI.Xaml.DependencyObject sender, global::Microsoft.UI.Xaml.DependencyProperty prop) =>
                         {
                             LSSS_Room_obj31_Bindings bindings;
@@ -264,7 +264,7 @@ namespace PribeZa
             global::Microsoft.UI.Xaml.Markup.IComponentConnector,
             ILSSS_Room_Bindings
         {
-            private global::RemoteDiagnosisFindingViewModel dataRoot; // Root data context for the template
+            private global::PribeZa.RemoteDiagnosisFindingViewModel dataRoot; // Root data context for the template
             private bool initialized = false;
             /// <summary>
             /// 1 &lt;&lt; 31 sets the sign bit, so NOT_PHASED equals int.MinValue (-2147483648). It
@@ -379,7 +379,7 @@ namespace PribeZa
                 // Phase number n becomes the bit 1 << n, so the masks in Update_ can choose which
                 // properties each phase fills. This runs on every phase, not only phase 0. The
                 // cast of a null item gives null, and Update_ then sets nothing.
-                Update_(global::WinRT.CastExtensions.As<global::RemoteDiagnosisFindingViewModel>(item), 1 << phase);
+                Update_(global::WinRT.CastExtensions.As<global::PribeZa.RemoteDiagnosisFindingViewModel>(item), 1 << phase);
             }
 
             public void Recycle()
@@ -419,14 +419,14 @@ namespace PribeZa
                 // value.
                 if (newDataRoot != null)
                 {
-                    dataRoot = global::WinRT.CastExtensions.As<global::RemoteDiagnosisFindingViewModel>(newDataRoot);
+                    dataRoot = global::WinRT.CastExtensions.As<global::PribeZa.RemoteDiagnosisFindingViewModel>(newDataRoot);
                     return true;
                 }
                 return false;
             }
 
             // Update methods for each path node used in binding steps.
-            private void Update_(global::RemoteDiagnosisFindingViewModel obj, int phase)
+            private void Update_(global::PribeZa.RemoteDiagnosisFindingViewModel obj, int phase)
             {
                 if (obj != null)
                 {
@@ -605,7 +605,7 @@ namespace PribeZa
                 }
             }
 
-            private void Update_Members(global::System.Collections.ObjectModel.ObservableCollection<global::RoomMemberViewModel> obj, int phase)
+            private void Update_Members(global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RoomMemberViewModel> obj, int phase)
             {
                 // The tracking step runs before the phase check on purpose. Listeners move to the
                 // new collection even when this phase does not set ItemsSource, and a null
@@ -619,7 +619,7 @@ namespace PribeZa
                     XamlBindingSetters.Set_Microsoft_UI_Xaml_Controls_ItemsControl_ItemsSource(obj27, obj, null);
                 }
             }
-            private void Update_RemoteDiagnosisFindings(global::System.Collections.ObjectModel.ObservableCollection<global::RemoteDiagnosisFindingViewModel> obj, int phase)
+            private void Update_RemoteDiagnosisFindings(global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RemoteDiagnosisFindingViewModel> obj, int phase)
             {
                 this.bindingsTracking.UpdateChildListeners_RemoteDiagnosisFindings(obj);
                 if ((phase & ((1 << 31) | (1 << 30) | (1 << 0))) != 0)
@@ -688,14 +688,14 @@ namespace PribeZa
                     UpdateChildListeners_RemoteDiagnosisFindings(null);
                 }
 
-                private global::System.Collections.ObjectModel.ObservableCollection<global::RoomMemberViewModel> cache_Members = null;
+                private global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RoomMemberViewModel> cache_Members = null;
                 public void PropertyChanged_Members(object sender, global::System.ComponentModel.PropertyChangedEventArgs e)
                 {
                     LSSS_Room_obj1_Bindings bindings = TryGetBindingObject();
                     if(bindings != null)
                     {
                         string propName = e.PropertyName;
-                        global::System.Collections.ObjectModel.ObservableCollection<global::RoomMemberViewModel> obj = sender as global::System.Collections.ObjectModel.ObservableCollection<global::RoomMemberViewModel>;
+                        global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RoomMemberViewModel> obj = sender as global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RoomMemberViewModel>;
                         // Only a change notification with a null or empty property name, meaning
                         // that all properties changed, reaches this branch.
                         if(string.IsNullOrEmpty(propName))
@@ -708,10 +708,10 @@ namespace PribeZa
                     LSSS_Room_obj1_Bindings bindings = TryGetBindingObject();
                     if(bindings != null)
                     {
-                        global::System.Collections.ObjectModel.ObservableCollection<global::RoomMemberViewModel> obj = sender as global::System.Collections.ObjectModel.ObservableCollection<global::RoomMemberViewModel>;
+                        global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RoomMemberViewModel> obj = sender as global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RoomMemberViewModel>;
                     }
                 }
-                public void UpdateChildListeners_Members(global::System.Collections.ObjectModel.ObservableCollection<global::RoomMemberViewModel> obj)
+                public void UpdateChildListeners_Members(global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RoomMemberViewModel> obj)
                 {
                     // Reference equality stops a repeated update with the same collection from
                     // adding a second pair of handlers.
@@ -737,14 +737,14 @@ namespace PribeZa
                     }
                 }
 
-                private global::System.Collections.ObjectModel.ObservableCollection<global::RemoteDiagnosisFindingViewModel> cache_RemoteDiagnosisFindings = null;
+                private global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RemoteDiagnosisFindingViewModel> cache_RemoteDiagnosisFindings = null;
                 public void PropertyChanged_RemoteDiagnosisFindings(object sender, global::System.ComponentModel.PropertyChangedEventArgs e)
                 {
                     LSSS_Room_obj1_Bindings bindings = TryGetBindingObject();
                     if(bindings != null)
                     {
                         string propName = e.PropertyName;
-                        global::System.Collections.ObjectModel.ObservableCollection<global::RemoteDiagnosisFindingViewModel> obj = sender as global::System.Collections.ObjectModel.ObservableCollection<global::RemoteDiagnosisFindingViewModel>;
+                        global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RemoteDiagnosisFindingViewModel> obj = sender as global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RemoteDiagnosisFindingViewModel>;
                         if(string.IsNullOrEmpty(propName))
                         {
                         }
@@ -755,10 +755,10 @@ namespace PribeZa
                     LSSS_Room_obj1_Bindings bindings = TryGetBindingObject();
                     if(bindings != null)
                     {
-                        global::System.Collections.ObjectModel.ObservableCollection<global::RemoteDiagnosisFindingViewModel> obj = sender as global::System.Collections.ObjectModel.ObservableCollection<global::RemoteDiagnosisFindingViewModel>;
+                        global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RemoteDiagnosisFindingViewModel> obj = sender as global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RemoteDiagnosisFindingViewModel>;
                     }
                 }
-                public void UpdateChildListeners_RemoteDiagnosisFindings(global::System.Collections.ObjectModel.ObservableCollection<global::RemoteDiagnosisFindingViewModel> obj)
+                public void UpdateChildListeners_RemoteDiagnosisFindings(global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RemoteDiagnosisFindingViewModel> obj)
                 {
                     // Same rule as for Members: only an actual change of collection instance moves
                     // the handlers, and null releases them.

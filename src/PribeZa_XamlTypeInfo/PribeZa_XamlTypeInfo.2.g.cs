@@ -16,47 +16,47 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private object Activate_43_LyricsOutlineLayer()
         {
-            return new global::LyricsOutlineLayer();
+            return new global::PribeZa.LyricsOutlineLayer();
         }
 
         private object Activate_48_LSSS_Lyrics()
         {
-            return new global::LSSS_Lyrics();
+            return new global::PribeZa.LSSS_Lyrics();
         }
 
         private object Activate_49_ObservableCollection()
         {
-            return new global::System.Collections.ObjectModel.ObservableCollection<global::LineItem>();
+            return new global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.LineItem>();
         }
 
         private object Activate_50_Collection()
         {
-            return new global::System.Collections.ObjectModel.Collection<global::LineItem>();
+            return new global::System.Collections.ObjectModel.Collection<global::PribeZa.LineItem>();
         }
 
         private object Activate_51_LineItem()
         {
-            return new global::LineItem();
+            return new global::PribeZa.LineItem();
         }
 
         private object Activate_54_LSSS_Metronome()
         {
-            return new global::LSSS_Metronome();
+            return new global::PribeZa.LSSS_Metronome();
         }
 
         private object Activate_55_LSSS_MicLatencyDialog()
         {
-            return new global::LSSS_MicLatencyDialog();
+            return new global::PribeZa.LSSS_MicLatencyDialog();
         }
 
         private object Activate_58_PerMilleToPercentConverter()
         {
-            return new global::PerMilleToPercentConverter();
+            return new global::PribeZa.PerMilleToPercentConverter();
         }
 
         private object Activate_59_ValueThumbSlider()
         {
-            return new global::ValueThumbSlider();
+            return new global::PribeZa.ValueThumbSlider();
         }
 
         private object Activate_62_SelectorBar()
@@ -81,67 +81,67 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private object Activate_75_VolumeFaderMeter()
         {
-            return new global::VolumeFaderMeter();
+            return new global::PribeZa.VolumeFaderMeter();
         }
 
         private object Activate_76_LSSS_Player()
         {
-            return new global::LSSS_Player();
+            return new global::PribeZa.LSSS_Player();
         }
 
         private object Activate_77_ObservableCollection()
         {
-            return new global::System.Collections.ObjectModel.ObservableCollection<global::PlaylistItemViewModel>();
+            return new global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.PlaylistItemViewModel>();
         }
 
         private object Activate_78_Collection()
         {
-            return new global::System.Collections.ObjectModel.Collection<global::PlaylistItemViewModel>();
+            return new global::System.Collections.ObjectModel.Collection<global::PribeZa.PlaylistItemViewModel>();
         }
 
         private object Activate_79_PlaylistItemViewModel()
         {
-            return new global::PlaylistItemViewModel();
+            return new global::PribeZa.PlaylistItemViewModel();
         }
 
         private object Activate_82_FaderPositionToDbConverter()
         {
-            return new global::FaderPositionToDbConverter();
+            return new global::PribeZa.FaderPositionToDbConverter();
         }
 
         private object Activate_83_MemberWrapPanel()
         {
-            return new global::MemberWrapPanel();
+            return new global::PribeZa.MemberWrapPanel();
         }
 
         private object Activate_84_PhraseWrapPanel()
         {
-            return new global::PhraseWrapPanel();
+            return new global::PribeZa.PhraseWrapPanel();
         }
 
         private object Activate_85_NetFlowHost()
         {
-            return new global::NetFlowHost();
+            return new global::PribeZa.NetFlowHost();
         }
 
         private object Activate_86_RoomMemberViewModel()
         {
-            return new global::RoomMemberViewModel();
+            return new global::PribeZa.RoomMemberViewModel();
         }
 
         private object Activate_87_SendBar()
         {
-            return new global::SendBar();
+            return new global::PribeZa.SendBar();
         }
 
         private object Activate_88_PanBar()
         {
-            return new global::PanBar();
+            return new global::PribeZa.PanBar();
         }
 
         private object Activate_89_BadgeWrapPanel()
         {
-            return new global::BadgeWrapPanel();
+            return new global::PribeZa.BadgeWrapPanel();
         }
 
         private object Activate_90_Expander()
@@ -151,12 +151,12 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private object Activate_94_RoomMessageBanner()
         {
-            return new global::RoomMessageBanner();
+            return new global::PribeZa.RoomMessageBanner();
         }
 
         private object Activate_95_RoomMicFxStrip()
         {
-            return new global::RoomMicFxStrip();
+            return new global::PribeZa.RoomMicFxStrip();
         }
 
         private object Activate_96_InfoBadge()
@@ -181,42 +181,42 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private object Activate_105_LSSS_Room()
         {
-            return new global::LSSS_Room();
+            return new global::PribeZa.LSSS_Room();
         }
 
         private object Activate_106_ObservableCollection()
         {
-            return new global::System.Collections.ObjectModel.ObservableCollection<global::RoomMemberViewModel>();
+            return new global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RoomMemberViewModel>();
         }
 
         private object Activate_107_Collection()
         {
-            return new global::System.Collections.ObjectModel.Collection<global::RoomMemberViewModel>();
+            return new global::System.Collections.ObjectModel.Collection<global::PribeZa.RoomMemberViewModel>();
         }
 
         private object Activate_113_NetFlowSeries()
         {
-            return new global::NetFlowSeries();
+            return new global::PribeZa.NetFlowSeries();
         }
 
         private object Activate_114_ObservableCollection()
         {
-            return new global::System.Collections.ObjectModel.ObservableCollection<global::RemoteDiagnosisFindingViewModel>();
+            return new global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RemoteDiagnosisFindingViewModel>();
         }
 
         private object Activate_115_Collection()
         {
-            return new global::System.Collections.ObjectModel.Collection<global::RemoteDiagnosisFindingViewModel>();
+            return new global::System.Collections.ObjectModel.Collection<global::PribeZa.RemoteDiagnosisFindingViewModel>();
         }
 
         private object Activate_116_RemoteDiagnosisFindingViewModel()
         {
-            return new global::RemoteDiagnosisFindingViewModel();
+            return new global::PribeZa.RemoteDiagnosisFindingViewModel();
         }
 
         private object Activate_117_LSSS_Ruler()
         {
-            return new global::LSSS_Ruler();
+            return new global::PribeZa.LSSS_Ruler();
         }
 
         private object Activate_118_NavigationView()
@@ -236,17 +236,17 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private object Activate_131_BufferSizeToolTipConverter()
         {
-            return new global::BufferSizeToolTipConverter();
+            return new global::PribeZa.BufferSizeToolTipConverter();
         }
 
         private object Activate_133_ObservableCollection()
         {
-            return new global::System.Collections.ObjectModel.ObservableCollection<global::AvatarLibraryRowVm>();
+            return new global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.AvatarLibraryRowVm>();
         }
 
         private object Activate_134_Collection()
         {
-            return new global::System.Collections.ObjectModel.Collection<global::AvatarLibraryRowVm>();
+            return new global::System.Collections.ObjectModel.Collection<global::PribeZa.AvatarLibraryRowVm>();
         }
 
         private object Activate_136_LSSS_SfxPad()
@@ -271,17 +271,17 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private object Activate_144_LSSS_SyncMonitor()
         {
-            return new global::LSSS_SyncMonitor();
+            return new global::PribeZa.LSSS_SyncMonitor();
         }
 
         private object Activate_145_LSSS_Wizard()
         {
-            return new global::LSSS_Wizard();
+            return new global::PribeZa.LSSS_Wizard();
         }
 
         private object Activate_147_MainWindow()
         {
-            return new global::MainWindow();
+            return new global::PribeZa.MainWindow();
         }
 
         private object Activate_150_TreeViewNode()
@@ -321,17 +321,17 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private void StaticInitializer_13_LSSS_AsioIntervalWindow()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_AsioIntervalWindow).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_AsioIntervalWindow).TypeHandle);
         }
 
         private void StaticInitializer_15_LSSS_Credits()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_Credits).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_Credits).TypeHandle);
         }
 
         private void StaticInitializer_16_LSSS_Debug()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_Debug).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_Debug).TypeHandle);
         }
 
         private void StaticInitializer_17_ProgressRing()
@@ -386,7 +386,7 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private void StaticInitializer_36_LSSS_Login()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_Login).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_Login).TypeHandle);
         }
 
         private void StaticInitializer_39_CanvasControl()
@@ -401,27 +401,27 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private void StaticInitializer_43_LyricsOutlineLayer()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LyricsOutlineLayer).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LyricsOutlineLayer).TypeHandle);
         }
 
         private void StaticInitializer_48_LSSS_Lyrics()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_Lyrics).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_Lyrics).TypeHandle);
         }
 
         private void StaticInitializer_49_ObservableCollection()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.ObservableCollection<global::LineItem>).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.LineItem>).TypeHandle);
         }
 
         private void StaticInitializer_50_Collection()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.Collection<global::LineItem>).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.Collection<global::PribeZa.LineItem>).TypeHandle);
         }
 
         private void StaticInitializer_51_LineItem()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LineItem).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LineItem).TypeHandle);
         }
 
         private void StaticInitializer_52_Nullable()
@@ -431,32 +431,32 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private void StaticInitializer_53_LyricsLook()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LyricsLook).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LyricsLook).TypeHandle);
         }
 
         private void StaticInitializer_54_LSSS_Metronome()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_Metronome).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_Metronome).TypeHandle);
         }
 
         private void StaticInitializer_55_LSSS_MicLatencyDialog()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_MicLatencyDialog).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_MicLatencyDialog).TypeHandle);
         }
 
         private void StaticInitializer_58_PerMilleToPercentConverter()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PerMilleToPercentConverter).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.PerMilleToPercentConverter).TypeHandle);
         }
 
         private void StaticInitializer_59_ValueThumbSlider()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::ValueThumbSlider).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.ValueThumbSlider).TypeHandle);
         }
 
         private void StaticInitializer_61_ValueThumbKind()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::ValueThumbKind).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.ValueThumbKind).TypeHandle);
         }
 
         private void StaticInitializer_62_SelectorBar()
@@ -501,72 +501,72 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private void StaticInitializer_75_VolumeFaderMeter()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::VolumeFaderMeter).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.VolumeFaderMeter).TypeHandle);
         }
 
         private void StaticInitializer_76_LSSS_Player()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_Player).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_Player).TypeHandle);
         }
 
         private void StaticInitializer_77_ObservableCollection()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.ObservableCollection<global::PlaylistItemViewModel>).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.PlaylistItemViewModel>).TypeHandle);
         }
 
         private void StaticInitializer_78_Collection()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.Collection<global::PlaylistItemViewModel>).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.Collection<global::PribeZa.PlaylistItemViewModel>).TypeHandle);
         }
 
         private void StaticInitializer_79_PlaylistItemViewModel()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PlaylistItemViewModel).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.PlaylistItemViewModel).TypeHandle);
         }
 
         private void StaticInitializer_81_HighlightState()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PlaylistItemViewModel.HighlightState).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.PlaylistItemViewModel.HighlightState).TypeHandle);
         }
 
         private void StaticInitializer_82_FaderPositionToDbConverter()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::FaderPositionToDbConverter).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.FaderPositionToDbConverter).TypeHandle);
         }
 
         private void StaticInitializer_83_MemberWrapPanel()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::MemberWrapPanel).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.MemberWrapPanel).TypeHandle);
         }
 
         private void StaticInitializer_84_PhraseWrapPanel()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PhraseWrapPanel).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.PhraseWrapPanel).TypeHandle);
         }
 
         private void StaticInitializer_85_NetFlowHost()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::NetFlowHost).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.NetFlowHost).TypeHandle);
         }
 
         private void StaticInitializer_86_RoomMemberViewModel()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::RoomMemberViewModel).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.RoomMemberViewModel).TypeHandle);
         }
 
         private void StaticInitializer_87_SendBar()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::SendBar).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.SendBar).TypeHandle);
         }
 
         private void StaticInitializer_88_PanBar()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PanBar).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.PanBar).TypeHandle);
         }
 
         private void StaticInitializer_89_BadgeWrapPanel()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::BadgeWrapPanel).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.BadgeWrapPanel).TypeHandle);
         }
 
         private void StaticInitializer_90_Expander()
@@ -586,12 +586,12 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private void StaticInitializer_94_RoomMessageBanner()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::RoomMessageBanner).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.RoomMessageBanner).TypeHandle);
         }
 
         private void StaticInitializer_95_RoomMicFxStrip()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::RoomMicFxStrip).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.RoomMicFxStrip).TypeHandle);
         }
 
         private void StaticInitializer_96_InfoBadge()
@@ -636,22 +636,22 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private void StaticInitializer_105_LSSS_Room()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_Room).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_Room).TypeHandle);
         }
 
         private void StaticInitializer_106_ObservableCollection()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.ObservableCollection<global::RoomMemberViewModel>).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RoomMemberViewModel>).TypeHandle);
         }
 
         private void StaticInitializer_107_Collection()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.Collection<global::RoomMemberViewModel>).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.Collection<global::PribeZa.RoomMemberViewModel>).TypeHandle);
         }
 
         private void StaticInitializer_108_MemberNameLook()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::MemberNameLook).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.MemberNameLook).TypeHandle);
         }
 
         private void StaticInitializer_110_GridLength()
@@ -661,27 +661,27 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private void StaticInitializer_113_NetFlowSeries()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::NetFlowSeries).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.NetFlowSeries).TypeHandle);
         }
 
         private void StaticInitializer_114_ObservableCollection()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.ObservableCollection<global::RemoteDiagnosisFindingViewModel>).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.RemoteDiagnosisFindingViewModel>).TypeHandle);
         }
 
         private void StaticInitializer_115_Collection()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.Collection<global::RemoteDiagnosisFindingViewModel>).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.Collection<global::PribeZa.RemoteDiagnosisFindingViewModel>).TypeHandle);
         }
 
         private void StaticInitializer_116_RemoteDiagnosisFindingViewModel()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::RemoteDiagnosisFindingViewModel).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.RemoteDiagnosisFindingViewModel).TypeHandle);
         }
 
         private void StaticInitializer_117_LSSS_Ruler()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_Ruler).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_Ruler).TypeHandle);
         }
 
         private void StaticInitializer_118_NavigationView()
@@ -741,27 +741,27 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private void StaticInitializer_131_BufferSizeToolTipConverter()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::BufferSizeToolTipConverter).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.BufferSizeToolTipConverter).TypeHandle);
         }
 
         private void StaticInitializer_132_LSSS_Setting()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_Setting).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_Setting).TypeHandle);
         }
 
         private void StaticInitializer_133_ObservableCollection()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.ObservableCollection<global::AvatarLibraryRowVm>).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.ObservableCollection<global::PribeZa.AvatarLibraryRowVm>).TypeHandle);
         }
 
         private void StaticInitializer_134_Collection()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.Collection<global::AvatarLibraryRowVm>).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::System.Collections.ObjectModel.Collection<global::PribeZa.AvatarLibraryRowVm>).TypeHandle);
         }
 
         private void StaticInitializer_135_AvatarLibraryRowVm()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::AvatarLibraryRowVm).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.AvatarLibraryRowVm).TypeHandle);
         }
 
         private void StaticInitializer_136_LSSS_SfxPad()
@@ -796,27 +796,27 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private void StaticInitializer_143_LSSS_Stastics()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_Stastics).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_Stastics).TypeHandle);
         }
 
         private void StaticInitializer_144_LSSS_SyncMonitor()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_SyncMonitor).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_SyncMonitor).TypeHandle);
         }
 
         private void StaticInitializer_145_LSSS_Wizard()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_Wizard).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_Wizard).TypeHandle);
         }
 
         private void StaticInitializer_146_LSSS_World()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_World).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_World).TypeHandle);
         }
 
         private void StaticInitializer_147_MainWindow()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::MainWindow).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.MainWindow).TypeHandle);
         }
 
         private void StaticInitializer_148_CornerRadius()
@@ -841,7 +841,7 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private void VectorAdd_49_ObservableCollection(global::System.Object instance, global::System.Object item)
         {
-            ((global::System.Collections.Generic.ICollection<global::LineItem>)instance).Add((global::LineItem)item);
+            ((global::System.Collections.Generic.ICollection<global::PribeZa.LineItem>)instance).Add((global::PribeZa.LineItem)item);
         }
     }
 }
