@@ -62,8 +62,13 @@ internal sealed class AudioStallWindow
     /// </summary>
     public void ObservePeer(object conn, bool have, int id, long rxPackets, bool voiceOff)
     {
-        if (!have) return;
         peersInWindow.Add(conn);
+        if (!have)
+        {
+            // Present without a stat: kept, but nothing to judge this tick.
+            if (peers.TryGetValue(conn, out var kept)) kept.Seen = true;
+            return;
+        }
         if (peers.TryGetValue(conn, out var last) && last.Id == id)
         {
             if (rxPackets == last.RxPackets && !voiceOff) peerStalled = true;
