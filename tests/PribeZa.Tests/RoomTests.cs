@@ -295,4 +295,105 @@ public class RoomTests
         watch.ObservePeer(peer, "aki", 1001, 3100, 5150);   // 150 gaps over 3150
         Assert.True(watch.EndTick().Show);
     }
+
+    // ---- audio stall telemetry ----
+
+    [Fact]
+    public void AudioStallsCountAPeerWhosePacketsStopUnlessItsVoiceIsOffAndADeviceWhoseCallbacksStop()
+    {
+        var window = new AudioStallWindow();
+        var peer = new object();
+        void Tick(long rx, bool voiceOff, long callbacks)
+        {
+            window.BeginTick();
+            window.ObservePeer(peer, true, 3, rx, voiceOff);
+            window.ObserveDevice(true, callbacks);
+            window.EndTick(0.5);
+        }
+
+        Tick(100, false, 10);
+        Tick(150, false, 20);
+        Tick(150, false, 30);      // packets stop: 0.5 s
+        Tick(150, false, 40);      // 1.0 s
+        Tick(200, false, 50);      // back
+        Tick(200, true, 60);       // voice off on purpose: no stall
+        Tick(250, false, 60);      // device stops
+        Tick(300, false, 60);      // still stopped at the end
+
+        Assert.True(window.TryTake(out var s));
+        Assert.Equal(4.0, s.DurationSec);
+        Assert.Equal(1, s.Peers);
+        Assert.Equal(1, s.PeerCount);
+        Assert.Equal(1.0, s.PeerSec);
+        Assert.Equal(1.0, s.PeerMaxSec);
+        Assert.Equal(1, s.DevCount);
+        Assert.Equal(1.0, s.DevSec);
+        Assert.Equal(1.0, s.DevEndSec);
+        Assert.Equal(2, s.AllCount);
+        Assert.Equal(2.0, s.AllSec);
+        Assert.Equal(1.0, s.AllEndSec);
+
+        // Taking starts a new, empty window.
+        Assert.False(window.TryTake(out _));
+    }
+
+    // ---- the correction window says why a member is delayed ----
+
+    [Fact]
+    public void CorrectionToolTipSplitsThePeersDelayIntoTheTargetItIsAlignedToAndItsOwnVoice()
+    {
+        // At 48 kHz: peer mic 0.5 ms, 12.5 ms extra of which 2 ms manual; aligned to aki (12 ms, 1 ms of it aki's mic).
+        var b = SyncCorrectionBreakdown.ForPeer(24, 0, 600, 96, 0)
+            with { ReferenceKind = SyncReferenceKind.Peer, ReferenceName = "aki" };
+        b = b.WithBasis(576, 24, "aki", 48, "ben");
+        Assert.Equal(624, b.TargetSamples);
+
+        string text = SyncCorrectionToolTipText.Build(624, b, 48000);
+        Assert.Equal(
+            "【音をそろえるため 13ms遅らせて再生します（配信・録音出力）】\n"
+            + "内訳：そろえる先12ms − この人の声1ms（akiに合わせる）＋手動補正2ms\n"
+            + "そろえる先：akiの声（ネット遅延11ms＋相手のマイク1ms）\n"
+            + "この人の声：ネット遅延0.5ms＋相手のマイク0.5ms",
+            text);
+
+        // While the applied delay still differs from the breakdown, the tip says it is switching.
+        Assert.EndsWith("（内訳の合計 13ms へ切り替え待ち）", SyncCorrectionToolTipText.Build(480, b, 48000));
+    }
+
+    [Fact]
+    public void CorrectionToolTipWithoutBasisListsTheTermsAndSaysWhenNothingIsDelayed()
+    {
+        var self = SyncCorrectionBreakdown.ForSelf(480, 0, 96) with { ReferenceKind = SyncReferenceKind.SelfMic };
+        Assert.Equal(
+            "【音をそろえるため 8ms遅らせて再生します（配信・録音出力）】\n内訳：ネット遅延10ms（自分の声が基準）−全員共通2ms",
+            SyncCorrectionToolTipText.Build(self.TargetSamples, self, 48000));
+
+        var nothing = SyncCorrectionBreakdown.ForSelf(0, 0, 0);
+        Assert.Equal("【遅延補正なし（配信・録音出力）】", SyncCorrectionToolTipText.Build(0, nothing, 48000));
+        var waiting = SyncCorrectionBreakdown.ForPeer(0, 0, 0, 0, 0) with { ReferenceWaiting = true, ReferenceName = "aki" };
+        Assert.Equal("akiを計測中", SyncCorrectionToolTipText.ReferenceLabel(waiting));
+    }
+
+    // ---- leaving and being put out of the room ----
+
+    [Fact]
+    public void LeavingAsksFirstWhenOthersAreThereOrRecordingOrReconnecting()
+    {
+        Assert.False(RoomScreenPolicy.LeaveNeedsConfirmation(0, false, false));
+        Assert.Equal("", RoomScreenPolicy.LeaveConfirmBody(0, false, false));
+        Assert.True(RoomScreenPolicy.LeaveNeedsConfirmation(0, false, true));
+        Assert.StartsWith("いまサーバーとの接続を自動でつなぎ直しています。",
+            RoomScreenPolicy.LeaveConfirmBody(2, true, true));
+        Assert.EndsWith("ほかに 2 人が参加していて、録音中です。\n抜けると録音も止まります。",
+            RoomScreenPolicy.LeaveConfirmBody(2, true, true));
+
+        // Closing the room oneself gives no notice; others see it closed; a ban or kick is a forced-out notice.
+        Assert.Equal(ForcedOutKind.None, RoomScreenPolicy.ForcedOutNotice("room_closed", true).Kind);
+        Assert.Equal("room_closed_self", RoomScreenPolicy.ForcedOutVia("room_closed", true));
+        Assert.Equal(ForcedOutKind.RoomClosed, RoomScreenPolicy.ForcedOutNotice("room_closed", false).Kind);
+        Assert.Equal(ForcedOutKind.Banned, RoomScreenPolicy.ForcedOutNotice("banned", false).Kind);
+        Assert.Equal(ForcedOutKind.Kicked, RoomScreenPolicy.ForcedOutNotice("something_else", false).Kind);
+        Assert.False(RoomScreenPolicy.NotifiesSessionEnded(false, "leave"));
+        Assert.Equal("session_ended_other", RoomScreenPolicy.SessionEndedTelemetryCode("boom"));
+    }
 }
