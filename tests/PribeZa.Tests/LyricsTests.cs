@@ -476,3 +476,30 @@ public sealed class WorldMvLyricsCatalogTests
         Assert.False(WorldMvLyricsCatalog.IsVerticalFriendly("Love さくら"));
     }
 }
+
+public sealed class WorldMvLyricsCueTests
+{
+    [Fact]
+    public void MemberCueWrittenAndReadBackOnlyWithKnownEffects()
+    {
+        var cue = new WorldMvLyricsCueRequest(4, WorldMvLyricsCatalog.StorageName(WorldMvLyricsEffect.Wave), " Song Font ");
+        Assert.True(WorldMvLyricsCueRequest.TryParse(cue.ToJson(), out var read));
+        Assert.Equal((4, "wave", "Song Font"), (read.LineOrdinal, read.EffectName, read.FontFamily));
+        Assert.True(WorldMvLyricsCueRequest.TryParse(new WorldMvLyricsCueRequest(0, "auto", null).ToJson(), out _));
+        Assert.False(WorldMvLyricsCueRequest.TryParse(new WorldMvLyricsCueRequest(1, "from_the_future", null).ToJson(), out _));
+        Assert.False(WorldMvLyricsCueRequest.TryParse(new WorldMvLyricsCueRequest(-1, "wave", null).ToJson(), out _));
+    }
+
+    [Fact]
+    public void EffectsSplitIntoFittingAndTooShortForTheLine()
+    {
+        var item = new WorldMvLyricsItemState { ItemId = "mv" };
+        var fitting = new List<WorldMvLyricsEffect>();
+        var tooShort = new List<WorldMvLyricsEffect>();
+        WorldMvLyricsCueRules.SplitEffects(item, 1.0, 20, false, fitting, tooShort);
+        Assert.DoesNotContain(WorldMvLyricsEffect.Vertical, fitting.Concat(tooShort));
+        Assert.All(fitting, e => Assert.True(WorldMvLyricsCatalog.RequiredSeconds(e, 20) <= 1.0));
+        Assert.NotEmpty(tooShort);
+        Assert.InRange(WorldMvLyricsCueRules.SettledSeconds(WorldMvLyricsEffect.Fade, 200), 1.2f, 3.3f);
+    }
+}
