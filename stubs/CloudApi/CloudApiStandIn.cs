@@ -1,0 +1,151 @@
+// Stand-in for the cloud API that CloudApiClient talks to (cloudSetting.apiBaseUrl), which can't
+// be had here. Loopback only, plain HTTP. It hands out guest sessions (a JWT and a refresh token),
+// renews them, revokes them on logout, answers the app version check and takes telemetry batches.
+// Tokens are plain counters: nothing is signed.
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace PribeZa.Stubs;
+
+public sealed class CloudApiStandIn : IDisposable
+{
+    private readonly HttpListener listener = new();
+    private readonly object gate = new();
+    private int issued;
+
+    public int Port { get; }
+    public string BaseUrl => $"http://127.0.0.1:{Port}/";
+    /// <summary>JWTs the stand-in accepts now.</summary>
+    public HashSet<string> ValidJwts { get; } = new();
+    /// <summary>Refresh tokens not yet used or revoked.</summary>
+    public HashSet<string> ValidRefreshTokens { get; } = new();
+    /// <summary>"METHOD path" of every request, in order.</summary>
+    public List<string> Requests { get; } = new();
+    /// <summary>Telemetry batches received (anonymous or not).</summary>
+    public List<string> TelemetryBatches { get; } = new();
+    /// <summary>The next this many requests are answered 429 with Retry-After: 1.</summary>
+    public int RateLimitNext { get; set; }
+    public string LatestVersion { get; set; } = "1.0.0";
+
+    public CloudApiStandIn()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        listener.Prefixes.Add(BaseUrl);
+        listener.Start();
+        _ = LoopAsync();
+    }
+
+    public void Dispose()
+    {
+        try { listener.Stop(); listener.Close(); } catch { }
+    }
+
+    private async Task LoopAsync()
+    {
+        while (listener.IsListening)
+        {
+            HttpListenerContext ctx;
+            try { ctx = await listener.GetContextAsync(); }
+            catch { return; }
+            try { await ServeAsync(ctx); }
+            catch { try { ctx.Response.Abort(); } catch { } }
+        }
+    }
+
+    private async Task ServeAsync(HttpListenerContext ctx)
+    {
+        var req = ctx.Request;
+        string path = req.Url!.AbsolutePath.TrimStart('/');
+        string body = await new StreamReader(req.InputStream, Encoding.UTF8).ReadToEndAsync();
+        string? bearer = req.Headers["Authorization"] is { } a && a.StartsWith("Bearer ") ? a[7..] : null;
+        int status = 200;
+        JsonNode? answer;
+        lock (gate)
+        {
+            Requests.Add(req.HttpMethod + " " + path);
+            if (RateLimitNext > 0)
+            {
+                RateLimitNext--;
+                ctx.Response.AddHeader("Retry-After", "1");
+                Write(ctx, 429, new JsonObject { ["error"] = "rate_limited", ["message"] = "Too many requests" });
+                return;
+            }
+            var json = body.Length > 0 ? JsonNode.Parse(body) as JsonObject : null;
+            switch (path)
+            {
+                case "api/auth/guest":
+                    answer = Issue("guest-" + ((string?)json?["install_id"] ?? "").GetHashCode().ToString("x"));
+                    break;
+                case "api/refresh":
+                    string? rt = (string?)json?["refresh_token"];
+                    if (rt != null && ValidRefreshTokens.Remove(rt)) answer = Issue(rt.Split(':')[0]);
+                    else { status = 401; answer = new JsonObject { ["error"] = "invalid_refresh_token", ["message"] = "refresh token rejected" }; }
+                    break;
+                case "api/auth/logout":
+                    ValidRefreshTokens.Remove((string?)json?["refresh_token"] ?? "");
+                    answer = new JsonObject();
+                    break;
+                case "api/app/version":
+                    if (bearer is null || !ValidJwts.Contains(bearer)) { status = 401; answer = new JsonObject { ["error"] = "unauthorized" }; break; }
+                    answer = new JsonObject
+                    {
+                        ["latest_version"] = LatestVersion,
+                        ["update_available"] = false,
+                        ["update_required"] = false,
+                        ["channel"] = req.QueryString["channel"],
+                        ["stable_latest_version"] = LatestVersion,
+                    };
+                    break;
+                case "api/events":
+                    if (bearer is null || !ValidJwts.Contains(bearer)) { status = 401; answer = new JsonObject { ["error"] = "unauthorized" }; break; }
+                    TelemetryBatches.Add(body);
+                    answer = new JsonObject();
+                    break;
+                case "api/events/anon":
+                    TelemetryBatches.Add(body);
+                    answer = new JsonObject();
+                    break;
+                default:
+                    status = 404;
+                    answer = new JsonObject { ["error"] = "not_found" };
+                    break;
+            }
+        }
+        Write(ctx, status, answer);
+    }
+
+    // A session for userId: a fresh JWT and refresh token ("<user>:<n>").
+    private JsonObject Issue(string userId)
+    {
+        issued++;
+        string jwt = $"jwt-{userId}-{issued}";
+        string refresh = $"{userId}:{issued}";
+        ValidJwts.Add(jwt);
+        ValidRefreshTokens.Add(refresh);
+        return new JsonObject
+        {
+            ["user_id"] = userId,
+            ["display_name"] = "Guest",
+            ["plan"] = "free",
+            ["auth_type"] = "guest",
+            ["jwt"] = jwt,
+            ["refresh_token"] = refresh,
+            ["expires_in"] = 900,
+        };
+    }
+
+    private static void Write(HttpListenerContext ctx, int status, JsonNode? json)
+    {
+        var bytes = Encoding.UTF8.GetBytes(json?.ToJsonString() ?? "{}");
+        ctx.Response.StatusCode = status;
+        ctx.Response.ContentType = "application/json";
+        ctx.Response.ContentLength64 = bytes.Length;
+        ctx.Response.OutputStream.Write(bytes);
+        ctx.Response.Close();
+    }
+}
