@@ -67,9 +67,9 @@ internal static class Telemetry
         var wasFirstRun = AppSetting.LoadedWithoutFile;
         installId = LoadOrCreateInstallId();
         header = new(
-            SessionId: Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant(),
-            StartEpoch: DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-            AppVersion: SanitizeVersion(appVersion));
+            sid: Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant(),
+            st: DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+            v: SanitizeVersion(appVersion));
         startTimestamp = Stopwatch.GetTimestamp();
         var monBackend = settings.monitorAudioSetting.backend ?? "";
         var bcBackend = settings.wasapiSetting.enabled
@@ -80,7 +80,7 @@ internal static class Telemetry
         // The first text field starts as "unknown" and is patched with the previous exit cause
         // once prevExit completes. If the row has already been drained or persisted, the patch may
         // fail silently.
-        var startSeq = Add(TelemetryEvent.AudioProfile,
+        var startSeq = Add(TelemetryEvent.SessionStart,
             s0: "unknown", s1: monBackend, s2: bcBackend, s3: asio,
             s4: Environment.OSVersion.Version.Build.ToString(),
             n0: wasFirstRun ? 1 : 0);
@@ -349,7 +349,7 @@ internal static class Telemetry
     {
         if (!enabled) return;
         var wifi = info.Kind == NetworkKind.Wifi;
-        Track(TelemetryEvent.NetworkChange,
+        Track(TelemetryEvent.Network,
               NetworkConnectionClassifier.TelemetryId(info.Kind),
               wifi ? info.WifiPhyId : null,
               n0: wifi && info.WifiSignalPercent >= 0 ? info.WifiSignalPercent : double.NaN,
@@ -500,7 +500,7 @@ internal static class Telemetry
                 // Runtime status is taken per slot index only while the index is within the
                 // runtime list; otherwise the row carries NaN.
                 var r = live && i < rt.Count ? rt[i] : null;
-                Track(TelemetryEvent.VstDetected, where, point_,
+                Track(TelemetryEvent.VstPlugin, where, point_,
                     sl.name, sl.vendor, sl.category,
                     i, ins.enabled ? 1 : 0, sl.bypass ? 1 : 0,
                     r is null ? double.NaN : r.Loaded ? 1 : 0,
@@ -762,7 +762,7 @@ internal static class Telemetry
                 double.NaN, double.NaN, double.NaN, double.NaN, double.NaN,
                 double.NaN, double.NaN, double.NaN, double.NaN, double.NaN, null, null);
         }
-        Add(TelemetryEvent.AppClose, n0: Stopwatch.GetElapsedTime(startTimestamp).TotalMilliseconds);
+        Add(TelemetryEvent.SessionEnd, n0: Stopwatch.GetElapsedTime(startTimestamp).TotalMilliseconds);
     }
 
     // ── インストールID ──
