@@ -882,7 +882,7 @@ namespace PribeZa
                 ws = null;
                 name = roomName;
                 // Remote diagnostics consent applies to one room and ends when leaving it.
-                Training.RemoteDiagnosticsConsent.Clear();   // 退室したら解除
+                Mcp.RemoteDiagnosticsConsent.Clear();   // 退室したら解除
                 // 退室の世代を先に進め、古い接続のメンバー一覧を捨てさせる
                 leaveGeneration = NextMemberGeneration();
                 memberGeneration = leaveGeneration;

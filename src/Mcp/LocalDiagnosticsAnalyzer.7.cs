@@ -195,7 +195,7 @@ public static partial class LocalDiagnosticsAnalyzer
         string net = m?.AudioStatus?.NetKind switch { 1 => "wired", 2 => "wifi", 3 => "mobile", _ => "" };
         return new ReceiveLossAdvice.Sender(
             name, false, packetFrames, channels, backend,
-            fec > 0 ? ReceiveLossAdvice.FecState.Enabled : ReceiveLossAdvice.FecState.Unknown,
+            fec > 0 ? ReceiveLossAdvice.FecState.On : ReceiveLossAdvice.FecState.Unknown,
             fec, pps, net, net == "wifi" ? (m?.AudioStatus?.WifiSignalPercent ?? -1) : -1);
     }
 
@@ -225,7 +225,7 @@ public static partial class LocalDiagnosticsAnalyzer
         bool localCh = loc is 1 or 2;
         return new ReceiveLossAdvice.Sender(
             "", true, packetFrames, localCh ? audio.SendMixerChannels : 0, backend,
-            audio.FecEnabled ? ReceiveLossAdvice.FecState.Enabled : ReceiveLossAdvice.FecState.Disabled,
+            audio.FecEnabled ? ReceiveLossAdvice.FecState.On : ReceiveLossAdvice.FecState.Off,
             0, packetFrames > 0 ? rate / packetFrames : 0,
             snapshot.Network?.ConnectionKind ?? "", snapshot.Network?.WifiSignalPercent ?? -1);
     }

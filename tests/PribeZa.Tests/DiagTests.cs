@@ -201,3 +201,24 @@ public class ObsWebSocketTests
         Assert.Equal(ObsWebSocketClient.ConnectFailure.Refused, (await refused.ConnectAsync(closedPort, "", Timeout)).Failure);
     }
 }
+
+public class DiagnosticsPrivacyTests
+{
+    [Fact]
+    public void CredentialsLinksAndAddressesAreMaskedBeforeAnythingIsSent()
+    {
+        string text = "join https://app.example/invite/AbC123 | Authorization: Bearer abc.def-ghi | "
+            + "{\"refresh_token\":\"rt-1\"} password=hunter2; mail ren@example.com | "
+            + "rtmp://live.example/app/sk_live_123 stream_key=sk2 | buffer 256 frames";
+
+        string masked = DiagnosticsPrivacy.Sanitize(text);
+
+        foreach (var secret in new[] { "AbC123", "abc.def-ghi", "rt-1", "hunter2", "ren@example.com", "sk_live_123", "sk2" })
+            Assert.DoesNotContain(secret, masked);
+        Assert.Contains("<invite-url>", masked);
+        Assert.Contains("Bearer <token>", masked);
+        Assert.Contains("\"refresh_token\":\"<secret>\"", masked);
+        Assert.Contains("rtmp://live.example/app/***", masked);
+        Assert.Contains("buffer 256 frames", masked);
+    }
+}
