@@ -221,6 +221,7 @@ public partial class AppSetting
         public int inputChannelOffset;
         public int micChannels = 1;
         public double nativeBgmLookaheadMs = 20;
+        public double nativeHostMixCushionMs;
         public int outputChannelOffset;
         public int playChannels = 2;
         public int sampleRate = 48000;
@@ -231,6 +232,7 @@ public partial class AppSetting
         public bool useNativeMonitorPath;
         public bool useNativePeerMix;
         public bool useNativePeerPath;
+        public bool useNativeSendPath;
         public bool useNativeTestPump;
         public bool useNativeVstStems;
         public bool useNativeWasapiMonitor;

@@ -66,7 +66,7 @@ namespace PribeZa
             finally
             {
                 AllocationDiagnostics.Record(
-                    AllocationDiagnosticPhase.AsioCallback,
+                    AllocationDiagnostics.AsioCallbackTotal,
                     allocationStart);
             }
         }

@@ -229,21 +229,21 @@ namespace PribeZa
             bool monitoring = runtimeStateInitialized && nativeMonitorBgmActive;
             bool sending = nativeSendActive;
             var input = new NativePumpInputs(
-                PumpTickDisabled: pumpTickDisabled,
-                Monitoring: monitoring,
-                LightDemand: ManagedPeerDemand.LightActive,
-                Sending: sending,
-                UdpSending: nativeUdpSendActive,
-                CaptureDemand: CaptureTapDemand.ActiveMask,
-                SuppressSelfMonitor: MicLatencyMeasurement.SuppressSelfMonitor,
-                EchoActive: EchoReturn.IsActive,
-                InjectorActive: TestSignalInjector.IsActive,
-                BgmInjectorActive: TestBgmInjector.IsActive,
+                Disabled: pumpTickDisabled,
+                NativeMonitorRoute: monitoring,
+                LightActive: ManagedPeerDemand.LightActive,
+                NativeSendActive: sending,
+                NativeUdpSendActive: nativeUdpSendActive,
+                CaptureConsumerMask: CaptureTapDemand.ActiveMask,
+                MicLatencyDialog: MicLatencyMeasurement.SuppressSelfMonitor,
+                EchoReturnActive: EchoReturn.IsActive,
+                TestSignalInjectorActive: TestSignalInjector.IsActive,
+                TestBgmInjectorActive: TestBgmInjector.IsActive,
                 BgmPlaying: player.IsPlaying,
                 BgmProgramPrepared: player.IsNativeProgramPrepared,
-                AuxNativeMonitorLaneNeeded: AuxSoundEngine.NativeMonitorLaneNeeded(auxCanOwn && monitoring),
-                AuxNativeSendLaneNeeded: sending && AuxSoundEngine.NativeSendLaneNeeded(auxCanOwn && sending),
-                CaptureWaveformTap: AudioStream.SyncMonitorWaveformCaptureEnabled);
+                AuxMonitorLaneNeeded: AuxSoundEngine.NativeMonitorLaneNeeded(auxCanOwn && monitoring),
+                AuxSendLaneNeeded: sending && AuxSoundEngine.NativeSendLaneNeeded(auxCanOwn && sending),
+                ManagedWaveformCapture: AudioStream.SyncMonitorWaveformCaptureEnabled);
             // Returns None only when nothing needs per-block processing; any other reason keeps
             // block mode.
             return NativePumpModePolicy.Decide(in input);

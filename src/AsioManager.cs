@@ -425,7 +425,7 @@ namespace PribeZa
 
         static void ResetAudioPacket(AudioPacket packet, byte[] data, int channels, ushort counter, long timestamp)
         {
-            packet.Type = PacketType.Audio;
+            packet.Type = (byte)AudioPacketType.Audio;
             packet.Data = data;
             packet.DataLength = data?.Length ?? 0;
             packet.Channels = (byte)channels;

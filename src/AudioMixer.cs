@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 namespace PribeZa
 {
-	public class AudioMixer
+	public partial class AudioMixer
 	{
 		public enum StreamName
 		{
