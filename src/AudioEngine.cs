@@ -22,7 +22,7 @@ public sealed partial class AudioEngine
         double MaxRenderGapMs, int RenderBufferFrames);
     public readonly record struct BroadcastDropouts(string Path, string Sink, long DropoutEvents, long DropoutFrames,
         double MaxGapMs, int BufferFrames, long Blocks);
-    public readonly record struct ObsStatus(bool Selected, bool Running, bool Receiving, bool ReaderSeen, long ReaderAgeMs,
+    public readonly record struct ObsStatus(bool Selected, bool Running, bool Receiving, bool ReaderSeen, int ReaderAgeMs,
         double ReaderLatencyMs, long ReaderFrames, long ReaderDropFrames, long ReaderResyncs, uint ReaderVersion,
         long FramesWritten, long ClockResyncs, int MaxTickGapUs, string Channel);
     internal readonly record struct RtmpStatus(bool PublishRequested, bool SinkRunning, RtmpPublishState State);

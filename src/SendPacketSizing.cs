@@ -10,6 +10,9 @@ internal static class SendPacketSizing
     /// <summary>送信用データペイロードの最大バイト数。</summary>
     public const int MaxCombinedPayloadBytes = 1200;
 
+    /// <summary>The largest UDP payload that an Ethernet MTU of 1500 carries without IP fragmentation (1500 - 20 - 8).</summary>
+    public const int MaxDatagramWithoutFragmentation = 1472;
+
     /// <summary>送信チャンクの最小値（フレーム数）。<see cref="NativeTxCanonicalFrames"/> 参照。</summary>
     public const int NativeTxCanonicalMin = 32;
 

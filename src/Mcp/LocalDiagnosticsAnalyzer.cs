@@ -114,10 +114,10 @@ public static partial class LocalDiagnosticsAnalyzer
         {
             result.Findings.Add(Finding(
                 severity: BroadcastNoiseSeverity,
-                id: "local-asio-buffer-not-observed",
+                code: "local-asio-buffer-not-observed",
                 title: "ASIO バッファサイズをまだ観測できていません",
-                evidence: "ASIO は起動中ですが、ObservedAsioBufferSamples=0 です。",
-                recommendation: "ASIO callback が届いているか、デバイス開始直後でないか確認してください。"));
+                detail: "ASIO は起動中ですが、ObservedAsioBufferSamples=0 です。",
+                suggestion: "ASIO callback が届いているか、デバイス開始直後でないか確認してください。"));
         }
 
         AsioCallbackWindowStats callback = audio.ObservedAsioCallbackRecent60Sec;

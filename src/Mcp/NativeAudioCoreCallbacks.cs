@@ -110,8 +110,8 @@ public sealed class NativeWasapiDuplexDiagnostics {
             CaptureConvert = NativeBridge.NativeAudioCoreInterop.WasapiConvertName(d.CaptureConvert),
             CapturePositionSkippedFrames = d.CapturePositionSkippedFrames,
             CaptureMaxDrainFrames = d.CaptureMaxDrainFrames,
-            CaptureName = NativeBridge.NativeAudioCoreInterop.ReadUtf8(&d.CaptureName.FixedElementField, 64),
-            RenderName = NativeBridge.NativeAudioCoreInterop.ReadUtf8(&d.RenderName.FixedElementField, 64),
+            CaptureName = NativeBridge.NativeAudioCoreInterop.ReadUtf8(d.CaptureName, 64),
+            RenderName = NativeBridge.NativeAudioCoreInterop.ReadUtf8(d.RenderName, 64),
         };
 }
 
