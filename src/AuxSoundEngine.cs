@@ -50,7 +50,7 @@ namespace PribeZa
         /// <summary>メトロノームの出力路。</summary>
         static int metronomeRouteBits = RouteBitsOf(AudioOutputRoute.All);
         static readonly AudioOutputRoute ChimeRoute =
-            new AudioOutputRoute(monitor: true, broadcast: false, others: false);
+            new AudioOutputRoute(Monitor: true, Broadcast: false, Others: false);
 
         static int RouteBitsOf(AudioOutputRoute r) =>
             (r.Monitor ? 1 : 0) | (r.Broadcast ? 2 : 0) | (r.Others ? 4 : 0);

@@ -250,11 +250,11 @@ namespace PribeZa
         // Source snapshot for the segment build; caller holds lockObj.
         private byte SourceInputLocked()
             => BgmBuildInputs.Of(
-                sourceIsPcm: FileReader is PcmFileSource,
-                sourceIsStream: FileReader != null,
-                readerRewound: readerFresh,
-                sourceFallback: SampleProvider != FileReader,
-                knownSourcePath: FilePath != null && !NeedsPcmExpansion(FilePath));
+                decodedPcm: FileReader is PcmFileSource,
+                hasReader: FileReader != null,
+                readerFresh: readerFresh,
+                resampled: SampleProvider != FileReader,
+                positionExact: FilePath != null && !NeedsPcmExpansion(FilePath));
 
         // Caller holds lockObj and has already done readerFresh = false.
         private void BeginSegmentLocked(long segStart, bool forceNewBuild = false)

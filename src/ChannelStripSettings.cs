@@ -318,18 +318,18 @@ public static partial class ChannelStripSettings
         core.ConfigurePeer(
             peerIndex,
             enabled: true,
-            feedIndex: 1,
+            channels: 1,
             gain: muted ? 0f : vol,
-            bufferSamples: playbackBuffer,
-            underrun: session.underrunRepair,
-            alignDelaySamples: alignFrames,
+            targetQueueFrames: playbackBuffer,
+            plcEnabled: session.underrunRepair,
+            alignDelayFrames: alignFrames,
             autoTune: autoTune,
             allowedUnderrunPerSec: allowedUnderrunPerSec,
-            autoTuneUseGuard: AppSetting.Instance.sessionSetting.autoTuneUseGuard,
+            autoUseGuard: AppSetting.Instance.sessionSetting.autoTuneUseGuard,
             drainMode: AppSetting.Instance.sessionSetting.ResolvedDrainMode(),
-            isBufferAuto: isBufferAuto,
-            autoTuneExtraMs: BufferAutoPolicy.ClampExtraMs(session.bufferAutoExtraMs),
-            holdShrink: BufferAutoHoldShrink);
+            autoRescue: isBufferAuto,
+            autoExtraMs: BufferAutoPolicy.ClampExtraMs(session.bufferAutoExtraMs),
+            autoHoldShrink: BufferAutoHoldShrink);
     }
 
     /// <summary>

@@ -920,7 +920,7 @@ public sealed partial class RabbitHoleClient
     }
 
     /// <summary>The cloud lobby's member list replaces the UDP lobby's; the generation is logged only.</summary>
-    public void ApplyCloudMembers(string room, string myUserId, RabbitHoleV2Client.MemberInfo[] members, int generation)
+    public void ApplyCloudMembers(string room, string myUserId, RabbitHoleV2Client.MemberInfo[] members, long generation)
     {
         Volatile.Write(ref roomName, room ?? "");
         var records = new List<MemberRecord>();

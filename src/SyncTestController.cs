@@ -139,8 +139,8 @@ namespace PribeZa
                 if (broadcastMixerHeldManaged)
                     AudioEngine.Instance.SuspendNativeBroadcastMixerForSyncTest();
                 recStarted = recorder.Start(sessionDir, AudioMixer.SampleRate,
-                    AppSetting.Instance.asioSetting.playChannels, timestamp, isTest: true,
-                    sessionSuffixOverride: testFileSuffix);
+                    AppSetting.Instance.asioSetting.playChannels, timestamp, createSessionFolder: true,
+                    sessionFolderSuffix: testFileSuffix);
             }
             if (!recStarted)
             {

@@ -756,10 +756,10 @@ namespace PribeZa
                 monRev.enabled && selfReverbSend > 0f,
                 selfReverbSend,
                 Math.Clamp(monRev.wetGain, 0f, 2f),
-                Math.Clamp(selfReverb.decay, 0.2f, 12f),
-                Math.Clamp(selfReverb.damping, 0f, 0.95f),
-                Math.Clamp(selfReverb.wetTone, 0.05f, 1f),
-                Math.Clamp(selfReverb.growTime, 0f, 190f));
+                Math.Clamp(selfReverb.DecaySec, 0.2f, 12f),
+                Math.Clamp(selfReverb.Damping, 0f, 0.95f),
+                Math.Clamp(selfReverb.Bandwidth, 0.05f, 1f),
+                Math.Clamp(selfReverb.PreDelayMs, 0f, 190f));
 
             // 相手。使われていないスロットは無効にして送る
             var candidates = new List<(string name, int slot)>();
@@ -798,7 +798,7 @@ namespace PribeZa
                     bool muted = strip != null && strip.muted;
                     var peerBgm = ChannelStripSettings.ResolvePeerBgmVolume(strip, sessionSettings.separateMonitorBroadcastMemberVolume);
                     float? peerBgmBroadcast = BgmFollowSeparatePolicy.TryBroadcastBgmGain(
-                        peerBgm.announced, muted, peerBgm.locallyApplied, out var peerBgmGain) ? peerBgmGain : null;
+                        peerBgm.link, muted, peerBgm.broadcastLinear, out var peerBgmGain) ? peerBgmGain : null;
                     float peerSend = strip != null && strip.reverbEnabled
                         ? Math.Clamp(strip.reverbSend, 0f, 1f)
                         : 0f;
