@@ -22,7 +22,7 @@ namespace PribeZa
         private const int AsioCallbackStatsBucketCount = 120;
         private const int ControlPanelWindowGraceMs = 3000;
         private const int NativeDeadlineBuckets = 64;
-        private const int NativeTxCanonicalFrames = 480;
+        private const int NativeTxCanonicalFrames = SendPacketSizing.NativeTxCanonicalMin;
         private const int NativeVstFramesPerBlock = 256;
 
         // Device and native core
