@@ -1068,12 +1068,19 @@ public sealed partial class RabbitHoleClient
     {
         try
         {
-            using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            // Connecting a UDP socket sends nothing; it only picks the interface a route would use.
-            probe.Connect(new IPEndPoint(IPAddress.Parse("192.0.2.1"), 9));
-            return ((IPEndPoint)probe.LocalEndPoint).Address.ToString();
+            // The IPv4 address of the first interface that is up and has a gateway.
+            foreach (var ni in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+            {
+                if (ni.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
+                var props = ni.GetIPProperties();
+                if (props.GatewayAddresses.Count == 0) continue;
+                foreach (var u in props.UnicastAddresses)
+                    if (u.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(u.Address))
+                        return u.Address.ToString();
+            }
         }
-        catch (SocketException) { return IPAddress.Loopback.ToString(); }
+        catch (System.Net.NetworkInformation.NetworkInformationException) { }
+        return IPAddress.Loopback.ToString();
     }
 
     private static bool DetectHasIPv6()
