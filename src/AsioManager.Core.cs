@@ -51,6 +51,9 @@ namespace PribeZa
         public DateTime StatPeakTime;
         public int StatPeakThreshold = 1000;
         public int ObservedAsioBufferSamples;
+        public double? ObservedAsioBufferMs => ObservedAsioBufferSamples > 0 && appSetting.asioSetting.sampleRate > 0
+            ? ObservedAsioBufferSamples * 1000.0 / appSetting.asioSetting.sampleRate
+            : null;
         public double? ObservedAsioCallbackIntervalMs;
         public double? ObservedAsioCallbackMaxIntervalMs;
         public double? ObservedAsioCallbackProcessingMs;

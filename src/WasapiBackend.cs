@@ -821,10 +821,10 @@ namespace PribeZa
                         ChannelStripSettings.BuildParams(strip, true),
                         monRev.enabled && peerSend > 0f, peerSend,
                         Math.Clamp(monRev.wetGain, 0f, 2f),
-                        Math.Clamp(peerRev.decay, 0.2f, 12f),
-                        Math.Clamp(peerRev.damping, 0f, 0.95f),
-                        Math.Clamp(peerRev.wetTone, 0.05f, 1f),
-                        Math.Clamp(peerRev.growTime, 0f, 190f),
+                        Math.Clamp(peerRev.DecaySec, 0.2f, 12f),
+                        Math.Clamp(peerRev.Damping, 0f, 0.95f),
+                        Math.Clamp(peerRev.Bandwidth, 0.05f, 1f),
+                        Math.Clamp(peerRev.PreDelayMs, 0f, 190f),
                         peerBgmBroadcast);
                     if (peerOk)
                         dict[name] = Math.Max(0, peerFollow);
