@@ -16,7 +16,7 @@ namespace PribeZa
         public static AsioManager Instance => instance ??= new AsioManager();
         internal static AsioManager? InstanceOrNull => instance;
 
-        private readonly AppSetting appSetting = AppSetting.Instance;
+        private AppSetting appSetting => AppSetting.Instance;
         private SessionManager session => SessionManager.Instance;
 
         private const int AsioCallbackStatsBucketCount = 120;
