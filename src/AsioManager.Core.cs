@@ -16,7 +16,7 @@ namespace PribeZa
         public static AsioManager Instance => instance ??= new AsioManager();
         internal static AsioManager? InstanceOrNull => instance;
 
-        private readonly AppSetting appSetting = AppSetting.Instance;
+        private AppSetting appSetting => AppSetting.Instance;
         private SessionManager session => SessionManager.Instance;
 
         private const int AsioCallbackStatsBucketCount = 120;
@@ -51,6 +51,9 @@ namespace PribeZa
         public DateTime StatPeakTime;
         public int StatPeakThreshold = 1000;
         public int ObservedAsioBufferSamples;
+        public double? ObservedAsioBufferMs => ObservedAsioBufferSamples > 0 && appSetting.asioSetting.sampleRate > 0
+            ? ObservedAsioBufferSamples * 1000.0 / appSetting.asioSetting.sampleRate
+            : null;
         public double? ObservedAsioCallbackIntervalMs;
         public double? ObservedAsioCallbackMaxIntervalMs;
         public double? ObservedAsioCallbackProcessingMs;
