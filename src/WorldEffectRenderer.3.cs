@@ -45,8 +45,10 @@ sealed partial class WorldEffectRenderer : IDisposable
         var antialiasing = drawing.Antialiasing;
         // Bloom is rendered before the clip begins, so the bloom source is drawn unclipped; bloom
         // below 0.002 is treated as off.
+        float bloomGain = 0;
+        Rect bloomBounds = default;
         var bloomReady = bloom > 0.002f && RenderBloomSource(
-            drawing, scene, effect, bloom, device, frame, out var bloomGain, out var bloomBounds);
+            drawing, scene, effect, bloom, device, frame, out bloomGain, out bloomBounds);
         var sourceBounds = new Rect(scene.X, scene.Y, scene.W, scene.H);
         var clipState = clip ? clipper.Begin(drawing, sourceBounds) : default;
         try
@@ -319,13 +321,13 @@ sealed partial class WorldEffectRenderer : IDisposable
         => Math.Clamp((int)MathF.Round(baseCount * s.Amount * MathF.Sqrt(s.AreaFactor)), 1, max);
 
     /// <summary>Beat-locked phase, 0–1.</summary>
-    static float Ph(in WorldEffectScene s, double cyclesPerBeat, float offset = 0f)
+    static float Ph(in WorldEffectScene s, double cyclesPerBeat, double offset = 0)
         => Frac(s.T * cyclesPerBeat + offset);
 
-    static float Sn(in WorldEffectScene s, double cyclesPerBeat, float offset = 0f)
+    static float Sn(in WorldEffectScene s, double cyclesPerBeat, double offset = 0)
         => MathF.Sin(Ph(s, cyclesPerBeat, offset) * MathF.PI * 2f);
 
-    static float Cs(in WorldEffectScene s, double cyclesPerBeat, float offset = 0f)
+    static float Cs(in WorldEffectScene s, double cyclesPerBeat, double offset = 0)
         => MathF.Cos(Ph(s, cyclesPerBeat, offset) * MathF.PI * 2f);
 
     /// <summary>Sum-of-three-sines noise.</summary>
