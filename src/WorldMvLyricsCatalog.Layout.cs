@@ -111,9 +111,11 @@ internal static partial class WorldMvLyricsCatalog
 
     /// <summary>For each character of current, the index of the same character in previous (each used once), else -1.</summary>
     public static int[] CommonCharacters(string? current, string? previous)
+        => CommonCharacters(StaggerElements(current), StaggerElements(previous));
+
+    /// <summary>The same match over elements already split (one per glyph).</summary>
+    public static int[] CommonCharacters(string[] cur, string[] prev)
     {
-        var cur = StaggerElements(current);
-        var prev = StaggerElements(previous);
         var used = new bool[prev.Length];
         var result = new int[cur.Length];
         for (int i = 0; i < cur.Length; i++)

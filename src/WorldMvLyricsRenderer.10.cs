@@ -290,8 +290,8 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
       float cx = (corner == 0 ? s.OriginX - fontSize * 0.22f : s.OriginX + s.BlockWidth + fontSize * 0.22f) + (Rand(glitch, 90 + corner) - 0.5f) * 2;
       float cy = corner == 0 ? s.OriginY + fontSize * 0.02f : s.OriginY + s.BlockHeight - fontSize * 0.02f;
       d.DrawCircle(cx, cy, span * 0.6f, ink, strokeWidth);
-      Line(d, cx - span, cy, cx + span, cy, ink, strokeWidth, close: false);
-      Line(d, cx, cy - span, cx, cy + span, ink, strokeWidth, close: false);
+      Line(d, cx - span, cy, cx + span, cy, ink, strokeWidth, round: false);
+      Line(d, cx, cy - span, cx, cy + span, ink, strokeWidth, round: false);
     }
   }
 
@@ -353,7 +353,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
         float y0 = Zig(boil, step + 1, baseline, squirm, fontSize);
         // The final step is drawn partly so the line grows smoothly and does not jump by whole
         // steps.
-        Line(d, x0, lastY, x0 + (right - left) / steps * part, lastY + (y0 - lastY) * part, chalk, brush, close: chalk.A >= 240);
+        Line(d, x0, lastY, x0 + (right - left) / steps * part, lastY + (y0 - lastY) * part, chalk, brush, round: chalk.A >= 240);
         lastY = y0;
       }
     }
@@ -480,8 +480,8 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
     float baseline = centreY + height * 0.05f;
     float barTop = y + height * 0.09f, barBottom = y + height * 0.91f, reach = width * 0.96f;
     var rule = Alpha(s.Text, 0.45f * s.Fade);
-    Line(d, centreX - reach / 2, barTop, centreX - reach / 2 + reach * ease, barTop, rule, 1.5f, close: false);
-    Line(d, centreX + reach / 2 - reach * ease, barBottom, centreX + reach / 2, barBottom, rule, 1.5f, close: false);
+    Line(d, centreX - reach / 2, barTop, centreX - reach / 2 + reach * ease, barTop, rule, 1.5f, round: false);
+    Line(d, centreX + reach / 2 - reach * ease, barBottom, centreX + reach / 2, barBottom, rule, 1.5f, round: false);
     for (int index = 0; index < starts.Length; index++)
     {
       int first = starts[index], last = PhraseEnd(starts, index, count);

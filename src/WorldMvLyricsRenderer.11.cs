@@ -322,7 +322,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
         int g = gl.Length;
         float fs = s.FontSize;
         float rh = t.RowHeight;
-        var vp = AreaOf(s);
+        (float left, float top, float w, float h) vp = AreaOf(s);
         float areaLeft = vp.left, areaTop = vp.top, areaW = vp.w, areaH = vp.h;
 
         float enter = EaseOut(s.Elapsed / 0.2f);

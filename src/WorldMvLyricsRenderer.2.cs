@@ -34,7 +34,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
             clipper.ResetForNewDevice();
         }
         // None still previews as Fade so the preview is never blank.
-        if (effect == WorldMvLyricsEffect.None)
+        if (effect == WorldMvLyricsEffect.Random)
         {
             effect = WorldMvLyricsEffect.Fade;
         }

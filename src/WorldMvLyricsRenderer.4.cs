@@ -518,7 +518,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
     // Draw one glyph moved to a live center.
     private static void DrawGlyphAt(CanvasDrawingSession d, in MvGlyph glyph, in MvScene s,
         float cx, float cy, float sx, float sy, float rotation, float alpha, Windows.UI.Color fill,
-        float outlineWidth = -1f)
+        float stroke = -1f)
     {
         // Nearly invisible or zero-scaled glyphs are skipped. A zero scale would also make the
         // transform degenerate.
@@ -527,7 +527,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
         var baseY = s.OriginY + glyph.Y + glyph.Height / 2f;
         var topX = s.OriginX + glyph.X;
         var topY = s.OriginY + glyph.Y;
-        var width = outlineWidth < 0 ? s.OutlineWidth : outlineWidth;
+        var width = stroke < 0 ? s.OutlineWidth : stroke;
         // An untransformed glyph is just offset, which avoids swapping the session transform.
         if (sx == 1f && sy == 1f && rotation == 0f)
         {

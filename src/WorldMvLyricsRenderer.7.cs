@@ -174,7 +174,7 @@ sealed partial class WorldMvLyricsRenderer : IDisposable
         for (int k = 0; k < phrases; k++)
         {
             int start = starts[k];
-            var bounds = BoundsOf(in s, t, start, PhraseEnd(starts, k, count));
+            (float x0, float y0, float width, float height) bounds = BoundsOf(in s, t, start, PhraseEnd(starts, k, count));
             px[k] = speedX;
             py[k] = speedY;
             pw[k] = bounds.width;
@@ -307,7 +307,7 @@ sealed partial class WorldMvLyricsRenderer : IDisposable
                 if (e < 0) continue;
                 int start = starts[k];
                 int end = PhraseEnd(starts, k, count);
-                var bounds = BoundsOf(in s, t, start, end);
+                (float x0, float y0, float width, float height) bounds = BoundsOf(in s, t, start, end);
                 float cx = bounds.x0 + bounds.width / 2f, cy = bounds.y0 + bounds.height / 2f, tail = 0f;
                 // Every later phrase that has landed pushes this one sideways with a damped
                 // wobble, so older phrases flinch at each new impact.
@@ -379,7 +379,7 @@ sealed partial class WorldMvLyricsRenderer : IDisposable
             // later, and the glyphs from 0.26 s.
             float e = s.Elapsed - ElementStart(in s, start, in timing);
             if (e < 0) continue;
-            var bounds = BoundsOf(in s, t, start, end);
+            (float x0, float y0, float width, float height) bounds = BoundsOf(in s, t, start, end);
             // Salt 5 with the phrase index makes the wipe side alternate between phrases.
             bool rightToLeft = Coin(s.Seed, 5, k);
             float x0 = bounds.x0 - fontSize * 0.1f;
@@ -445,7 +445,7 @@ sealed partial class WorldMvLyricsRenderer : IDisposable
         float total = 0f;
         for (int k = 0; k < phrases; k++)
         {
-            var bounds = BoundsOf(in s, t, starts[k], PhraseEnd(starts, k, count));
+            (float x0, float y0, float width, float height) bounds = BoundsOf(in s, t, starts[k], PhraseEnd(starts, k, count));
             pw[k] = bounds.width;
             wText[k] = bounds.x0;
             cy[k] = bounds.y0 + bounds.height / 2f;
@@ -565,7 +565,7 @@ sealed partial class WorldMvLyricsRenderer : IDisposable
             if (MathF.Abs(a) > 1.1f) continue;
             int start = starts[k];
             int end = PhraseEnd(starts, k, count);
-            var bounds = BoundsOf(in s, t, start, end);
+            (float x0, float y0, float width, float height) bounds = BoundsOf(in s, t, start, end);
             float scale = MathF.Min(2.2f, MathF.Min(limit * 0.8f / bounds.width, ah * 0.72f / t.RowHeight));
             float cos = MathF.Cos(a), sin = MathF.Sin(a);
             bool active = k == m;

@@ -98,7 +98,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
                 // between steps, up to 3% of the font size each way.
                 d.Transform = Matrix3x2.CreateTranslation((Rand(settled.Seed, steps) - 0.5f) * fs * 0.06f,
                     (Rand(settled.Seed, steps + 9) - 0.5f) * fs * 0.06f) * m;
-                DrawEffect(d, previous.LastEffect, previous, settled);
+                DrawEffect(d, previous.LastEffect, previous, settled, null, default);
             }
             else if (tr.Sliced)
             {
@@ -112,7 +112,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
                     // Odd bands move right and even bands left, reaching 0.9 of the font size when
                     // t reaches 1.
                     d.Transform = Matrix3x2.CreateTranslation((band % 2 == 1 ? 1f : -1f) * fs * 0.9f * t, 0f) * m;
-                    DrawEffect(d, previous.LastEffect, previous, settled);
+                    DrawEffect(d, previous.LastEffect, previous, settled, null, default);
                 }
             }
             else
@@ -123,7 +123,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
                 d.Transform = FitAround(px + pw / 2f, py + ph / 2f, 1f + (tr.Scale - 1f) * eased)
                               * Matrix3x2.CreateTranslation(tr.Dx * fs * eased, tr.Dy * previous.RowHeight * eased)
                               * m;
-                DrawEffect(d, previous.LastEffect, previous, settled);
+                DrawEffect(d, previous.LastEffect, previous, settled, null, default);
             }
         }
         finally

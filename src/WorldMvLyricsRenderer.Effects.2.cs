@@ -359,9 +359,7 @@ internal sealed partial class WorldMvLyricsRenderer
         if (text.ElementStarts is null)
             return scene;
 
-        MvScene timed = scene;
-        timed.ElementStarts = text.ElementStarts;
-        timed.ElementLineSeconds = lineSeconds;
+        MvScene timed = scene with { ElementStarts = text.ElementStarts, ElementLineSeconds = lineSeconds };
         return timed;
     }
 
@@ -514,8 +512,7 @@ internal sealed partial class WorldMvLyricsRenderer
         {
             for (int i = 0; i < glyphs.Length; i++)
             {
-                WorldMvLyricsTiming popTiming = timing;
-                popTiming.Lead = 0f;
+                WorldMvLyricsTiming popTiming = timing with { Lead = 0f };
                 MorphPop(d, in glyphs[i], in s, SinceStart(in s, i, in popTiming), timing.Span);
             }
             return;
