@@ -211,7 +211,7 @@ internal sealed class WorldMvLyricsThumbnailSheet : IDisposable
 
     public void SetHover(int index, long nowMs)
     {
-        SetHover(index, WorldMvLyricsThumbnailPart.Thumbnail, nowMs);
+        SetHover(index, WorldMvLyricsThumbnailPart.Thumb, nowMs);
     }
 
     /// <summary>マウスの乗ったカードと部分。カードが変わったときだけ再生の起点を取り直す。</summary>
@@ -301,7 +301,7 @@ internal sealed class WorldMvLyricsThumbnailSheet : IDisposable
             return (index, WorldMvLyricsThumbnailPart.Pin);
         if (ShowTrash && Inside(IconRect(index, width, WorldMvLyricsThumbnailPart.Trash), point))
             return (index, WorldMvLyricsThumbnailPart.Trash);
-        return (index, WorldMvLyricsThumbnailPart.Thumbnail);
+        return (index, WorldMvLyricsThumbnailPart.Thumb);
     }
 
     private static bool Inside(Rect rect, Windows.Foundation.Point point) =>

@@ -161,7 +161,7 @@ internal static class WorldVoiceGraphRenderer {
         // shared tempo. While recording, or with no take, the grid starts at beat 0.
         float startBeat = !recording && !item.Take.IsEmpty ? item.TakeStartBeat : 0;
         var axis = layout.Axis;
-        (int lower, int upper) = item.Range != WorldVoiceRange.Auto
+        (int lower, int upper) = item.Range != WorldVoiceGraphRange.Auto
             ? WorldVoiceGraphScale.Bounds(item.Range)
             : WorldVoiceGraphScale.AutoBounds(take);
         float low = WorldVoiceGraphScale.StaffPosition(lower);
@@ -738,7 +738,7 @@ internal static class WorldVoiceGraphRenderer {
             family,
             Math.Clamp(size, 6, 96),
             FontWeights.Normal,
-            FontStyle.Normal);
+            Windows.UI.Text.FontStyle.Normal);
         // All three layout properties are set on every call, so the returned format never depends
         // on what an earlier caller set.
         format.HorizontalAlignment = alignment;
