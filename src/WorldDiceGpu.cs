@@ -94,7 +94,7 @@ internal sealed class WorldDiceGpu : IDisposable
     { Position = new Vector3(x, 0, z), Normal = Vector3.UnitY, LabelUv = new Vector2(-1, -1), Cell = Vector4.Zero };
 
     /// <summary>形のメッシュ (一度だけ作って、以後使い回す)。</summary>
-    public (WorldDiceMesh Data, ID3D11Buffer VB, ID3D11Buffer IB) Mesh(WorldDiceShape shape)
+    public (WorldDiceMesh Mesh, ID3D11Buffer VertexBuffer, ID3D11Buffer IndexBuffer) Mesh(WorldDiceShape shape)
     {
         if (meshes.TryGetValue(shape, out var cached)) return cached;
         var data = WorldDiceMeshes.Build(shape,
@@ -141,7 +141,8 @@ internal sealed class WorldDiceGpu : IDisposable
             }
         }
 
-        return ToMippedTexture(canvas, size);
+        var mipped = ToMippedTexture(canvas, size);
+        return (mipped.Texture, mipped.View, cells);
     }
 
     /// <summary>絵をミップ付きにして出す (文字は小さく見るとにじむので、1 枚ずつ縮める)。</summary>
@@ -152,7 +153,7 @@ internal sealed class WorldDiceGpu : IDisposable
             BindFlags.ShaderResource | BindFlags.RenderTarget, ResourceUsage.Default, CpuAccessFlags.None, 1, 0, ResourceOptionFlags.GenerateMips));
         // The Direct3D context belongs to the CanvasDevice, so every use of it here is done under
         // the Win2D device lock. Only mip 0 is copied; the rest of the chain is generated below.
-        using (CanvasDevice.Lock()) Context.CopySubresourceRegion(tex, 0, 0, 0, 0, staging);
+        using (CanvasDevice.Lock()) Context.CopySubresourceRegion(tex, 0, 0, 0, 0, staging, 0);
         staging.Dispose();
         var view = Device.CreateShaderResourceView(tex);
         using (CanvasDevice.Lock())
