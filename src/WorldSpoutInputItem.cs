@@ -184,10 +184,10 @@ internal sealed class WorldSpoutInputItemState : WorldItemState
 
 internal readonly record struct WorldSpoutInputStatus(
     WorldSpoutInputState State,
-    string SenderName,
-    int Width,
-    int Height,
-    string Detail)
+    string SenderName = "",
+    int Width = 0,
+    int Height = 0,
+    string Detail = "")
 {
     /// <summary>
     /// Unknown describes as an empty string.

@@ -265,7 +265,7 @@ internal sealed class WorldSpoutInputs : IDisposable
                 0,
                 exception.Message);
         }
-        if (result != SpoutSendResult.Success)
+        if (result != SpoutSendResult.Ok)
         {
             source.DropBitmap();
             source.NextAttemptMs = nowMs + RetryIntervalMs;
@@ -308,7 +308,7 @@ internal sealed class WorldSpoutInputs : IDisposable
             // Device is set only after the bitmap exists, so TryGetFrame never pairs a null bitmap
             // with a matching device.
             source.Device = device;
-            (source.Width, source.Height) = source.Receiver.Info;
+            (source.Width, source.Height, _) = source.Receiver.Info;
             source.Status = new WorldSpoutInputStatus(
                 WorldSpoutInputState.Receiving,
                 source.Name,
