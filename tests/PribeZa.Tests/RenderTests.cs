@@ -54,3 +54,25 @@ public class RenderTests
         Assert.Equal(1f, WorldEffectRenderer.PauseGain(item, 1f, 12_100), 3);
     }
 }
+
+/// <summary>The lyrics blocks the MV lyrics renderer is handed: the current and next blocks and the countdown.</summary>
+public class RenderLyricsContextTests
+{
+    private const string Lyrics = "[00:10.00]一行目\n続き\n[00:25.00]二行目\n[00:27.00]三行目";
+
+    // Before the first row and across a long gap the seconds are counted; within five seconds
+    // of the next block dots count down instead; after the last row there is nothing to count.
+    [Theory]
+    [InlineData(3.0, "", "一行目\n続き", "♪ あと 7 秒")]
+    [InlineData(18.0, "一行目\n続き", "二行目", "♪ あと 7 秒")]
+    [InlineData(22.3, "一行目\n続き", "二行目", "● ● ●")]
+    [InlineData(25.5, "二行目", "三行目", "● ●")]
+    [InlineData(30.0, "三行目", "", "")]
+    public void CurrentAndNextBlocksWithTheCountdown(double seconds, string current, string next, string countdown)
+    {
+        WorldDynamicItemContext.ParseLyrics(Lyrics, seconds, -1, out var c, out var n, out var cd);
+        Assert.Equal(current, c);
+        Assert.Equal(next, n);
+        Assert.Equal(countdown, cd);
+    }
+}
