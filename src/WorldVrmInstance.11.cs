@@ -323,14 +323,14 @@ namespace PribeZa
                 int bone = (int)HeadDragBones[i];
                 bonePose[bone] = headDragSavedPose[i]; bonePosed[bone] = headDragSavedPosed[i];
             }
-            if (r.hipsNode >= 0 && nodeMove.Length > 0) nodeMove[r.hipsNode] = r.savedMove;
-            bodyMoved = r.savedMoved; leanHeightDone = r.savedHeight; Array.Clear(chainKnown);
+            if (r.HipsNode >= 0 && nodeMove.Length > 0) nodeMove[r.HipsNode] = r.SavedMove;
+            bodyMoved = r.SavedMoved; leanHeightDone = r.SavedHeight; Array.Clear(chainKnown);
         }
-        private (float, float, float) SolveHeadDrag(float bow, float tilt, float turnAngle, float weight, bool final, ref HeadDragState r)
+        private (float, float, float) PoseHeadStages(float bow, float tilt, float turnAngle, float weight, bool final, ref HeadDragState r)
         {
             // The saved pose is restored first, so repeated solves in one frame all start from the
             // same pose and do not stack.
-            RestoreHeadDragPose(ref r); float bowLeft = bow; float tiltLeft = tilt * r.tiltShare; float turnLeft = turnAngle;
+            RestoreHeadDragPose(ref r); float bowLeft = bow; float tiltLeft = tilt * r.TiltShare; float turnLeft = turnAngle;
             Span<float> b = stackalloc float[HeadDragStages.Length], bc = stackalloc float[HeadDragStages.Length], d2 = stackalloc float[HeadDragStages.Length];
             for (int i = 0; i < HeadDragStages.Length; i++)
             {
@@ -351,7 +351,7 @@ namespace PribeZa
             {
                 if (b[i] == 0 && bc[i] == 0 && d2[i] == 0) continue;
                 if (HeadDragStages[i].Item1 == WorldVrmBone.Hips) continue;
-                var q = Quaternion.CreateFromAxisAngle(Vector3.UnitY, d2[i] * weight) * Quaternion.CreateFromAxisAngle(r.side, b[i] * weight) * Quaternion.CreateFromAxisAngle(r.forward, -bc[i] * weight);
+                var q = Quaternion.CreateFromAxisAngle(Vector3.UnitY, d2[i] * weight) * Quaternion.CreateFromAxisAngle(r.Side, b[i] * weight) * Quaternion.CreateFromAxisAngle(r.Forward, -bc[i] * weight);
                 var bone = HeadDragStages[i].Item1; if (bone == WorldVrmBone.Neck && HasBone(WorldVrmBone.Neck) && HasBone(WorldVrmBone.Head))
                 {
                     // When both neck and head exist, the neck stage splits its rotation in half
@@ -363,16 +363,16 @@ namespace PribeZa
             }
             // Trunk use sums the absolute hip bow plus the middle stages' bow and tilt. A total of
             // 0.35 rad feeds 1 to Ramp.
-            int hip = HeadDragStages.Length - 1; float actualBow = b[hip] * weight; float trunk = MathF.Abs(actualBow); for (int j = 1; j < hip; j++) trunk += (MathF.Abs(b[j]) + MathF.Abs(bc[j])) * weight; float actualTilt = tilt * r.tiltShare * weight; headTrunkUse = Ramp(trunk / 0.35f);
+            int hip = HeadDragStages.Length - 1; float actualBow = b[hip] * weight; float trunk = MathF.Abs(actualBow); for (int j = 1; j < hip; j++) trunk += (MathF.Abs(b[j]) + MathF.Abs(bc[j])) * weight; float actualTilt = tilt * r.TiltShare * weight; headTrunkUse = Ramp(trunk / 0.35f);
             float ownSquat = HeadSquatLateForTest || bow <= 0 ? 0 : HeadSinkOutsideSolveForTest ? HeadSink((bow * weight - 0.2617994f) / 1.0471976f) : HeadSink((bow - 0.2617994f) / 1.0471976f) * weight;
-            headDebug = (bow, weight, ownSquat, r.squatByHeight, actualBow);
-            float outwardSquat = MathF.Max(MathF.Max(Ramp((actualBow - 0.2f) / 0.6f), ownSquat), r.squatByHeight * weight);
+            headDebug = (bow, weight, ownSquat, r.SquatByHeight, actualBow);
+            float outwardSquat = MathF.Max(MathF.Max(Ramp((actualBow - 0.2f) / 0.6f), ownSquat), r.SquatByHeight * weight);
             if (final) outwardSquat = SmoothHeadSquat(outwardSquat);
-            LeanBody(actualBow, 0, outwardSquat, r.side * MathF.Sign(actualTilt) * Ramp((MathF.Abs(actualTilt) - 0.2f) / 0.6f), 0, headTrunkUse, false);
-            Chain(WorldVrmBone.Head, out var rot, out var pos); var move = pos + Vector3.Transform(r.headLocal, rot) - r.grabbed;
-            // Returns how far the grabbed head point moved: downward drop, sideways along r.side,
-            // and forward along r.forward.
-            return (-move.Y, Vector3.Dot(move, r.side), Vector3.Dot(move, r.forward));
+            LeanBody(actualBow, 0, outwardSquat, r.Side * MathF.Sign(actualTilt) * Ramp((MathF.Abs(actualTilt) - 0.2f) / 0.6f), 0, headTrunkUse, false);
+            Chain(WorldVrmBone.Head, out var rot, out var pos); var move = pos + Vector3.Transform(r.HeadLocal, rot) - r.Grabbed;
+            // Returns how far the grabbed head point moved: downward drop, sideways along r.Side,
+            // and forward along r.Forward.
+            return (-move.Y, Vector3.Dot(move, r.Side), Vector3.Dot(move, r.Forward));
         }
         private float HeadLeverSink(float total, bool tilt, ref HeadDragState r, ref HeadLeverState lever)
         {
@@ -380,7 +380,7 @@ namespace PribeZa
             // Squat sink applies only to a forward bow (total ≥ 0). It uses the larger of the
             // bow-driven squat, which starts past 15° and is full over the next 60° (in radians),
             // and the height-driven squat.
-            if (!tilt && total >= 0 && lever.sinkDrop > 0) sinkDrop += lever.sinkDrop * MathF.Max(HeadSquatLateForTest ? 0 : HeadSink((total - 0.2617994f) / 1.0471976f), r.squatByHeight);
+            if (!tilt && total >= 0 && lever.sinkDrop > 0) sinkDrop += lever.sinkDrop * MathF.Max(HeadSquatLateForTest ? 0 : HeadSink((total - 0.2617994f) / 1.0471976f), r.SquatByHeight);
             for (int i = 0; i < HeadDragStages.Length; i++)
             {
                 float drop = tilt ? headLeverTilt[i] : headLeverBow[i];

@@ -97,7 +97,7 @@ namespace PribeZa
             var goal = anchorAt + arm.AnchorOffset + (keyed - arm.AnchorBase);
             var side = right ? 1 : 0;
             // The weight is clamped to 0..1 before it is stored, as it is for the blend below.
-            if (arm.Anchor is WorldVrmHandAnchor.OtherHand or WorldVrmHandAnchor.OtherForearm or WorldVrmHandAnchor.OtherUpperArm)
+            if (arm.Anchor is WorldVrmHandAnchor.OtherHand or WorldVrmHandAnchor.OtherElbow or WorldVrmHandAnchor.OtherUpperArm)
                 lastOtherAnchor[side] = new OtherAnchor(arm.Anchor, anchorAt, Math.Clamp(weight, 0f, 1f));
             if (arm.AnchorTouch != WorldVrmHandTouch.None)
             {

@@ -57,7 +57,7 @@ internal sealed partial class WorldVrmInstance : System.IDisposable {
     private Vector3 leanShiftVelocity;
     private bool leanShiftKnown;
     private double leanShiftAt;
-    private (float, float, float, float, float) leanDebug;
+    private (float side, float front, float balance, float squat, float depth) leanDebug;
     private Vector2 leanDebugCom;
 
     private readonly WorldVrmAsset asset;

@@ -1,0 +1,205 @@
+using System.Numerics;
+using Vortice.Direct3D11;
+
+namespace PribeZa;
+
+// The nested types of WorldVrmInstance that its other files use but none declares.
+internal sealed partial class WorldVrmInstance
+{
+    /// <summary>One primitive's vertex streams: position/normal/uv (0), skin (1), push data (2).</summary>
+    private sealed class VertexSet
+    {
+        public required VrmPrimitive Source { get; init; }
+        public int Mesh { get; init; }
+        public required ID3D11Buffer Stream0 { get; init; }
+        public required ID3D11Buffer Stream1 { get; init; }
+        public required ID3D11Buffer Stream2 { get; init; }
+        public bool HasMorphs { get; init; }
+        public float[] Scratch { get; init; } = [];
+        public float[] LastWeights { get; init; } = [];
+        public bool Uploaded { get; set; }
+    }
+
+    /// <summary>The per-vertex push data of stream 2 (TEXCOORD1, TEXCOORD2 in the shader).</summary>
+    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+    private struct PushVertex
+    {
+        public Vector4 A;
+        public Vector4 B;
+    }
+
+    /// <summary>One draw call: a vertex set drawn with one material, skinned by one skin.</summary>
+    private sealed class Draw
+    {
+        public required VertexSet Set { get; init; }
+        public required ID3D11Buffer IndexBuffer { get; init; }
+        public int IndexCount { get; init; }
+        public int Material { get; init; }
+        public int Node { get; init; }
+        public int Skin { get; init; }
+        public int Order { get; init; }
+    }
+
+    /// <summary>A material's fixed draw state and constant data.</summary>
+    private sealed class MaterialState
+    {
+        public VrmAlphaMode AlphaMode;
+        public bool DepthWrite;
+        public VrmOutlineMode OutlineMode;
+        public float OutlineScaledMaxDistance;
+        public bool Unlit;
+        public int Cull;
+        public bool ForcedOutlineAllowed;
+        public readonly int[] Images = new int[9];
+        public readonly bool[] DefaultBlack = new bool[9];
+        public WorldVrmGpu.MaterialData Data;
+    }
+
+    /// <summary>A hand's aim: finger and palm directions (a second pair blended by T2), its
+    /// weight, how far it turns toward the camera, its rest share and grip firmness.</summary>
+    private readonly record struct HandAim(Vector3 Palm, Vector3 Finger, float Weight, float Camera)
+    {
+        public Vector3 Palm2 { get; init; }
+        public Vector3 Finger2 { get; init; }
+        public float T2 { get; init; }
+        public float Rest { get; init; }
+        public float Firm { get; init; }
+
+        /// <summary>The aim a clip's arm track holds at a time.</summary>
+        public static HandAim Of(WorldVrmArmTrack arm, float time, bool loop, float duration)
+            => arm.HasAim
+                ? new HandAim(arm.PalmAim, arm.FingerAim, arm.AimWeight(time, loop, duration), arm.AimAtCamera ? 1f : 0f) { Firm = arm.GripsProp ? 1f : 0f }
+                : default;
+
+        /// <summary>Blends toward <paramref name="b"/> by <paramref name="w"/>; the first clip replaces.</summary>
+        public static HandAim Mix(HandAim a, HandAim b, float w, bool first)
+        {
+            if (first) return b;
+            if (a.Weight <= 0) return b with { Weight = b.Weight * w, Firm = b.Firm * w };
+            if (b.Weight <= 0) return a with { Weight = a.Weight * (1 - w) };
+            return new HandAim(a.Palm, a.Finger, a.Weight + (b.Weight - a.Weight) * w, a.Camera + (b.Camera - a.Camera) * w)
+            {
+                Palm2 = b.Palm, Finger2 = b.Finger, T2 = w,
+                Rest = a.Rest + (b.Rest - a.Rest) * w, Firm = a.Firm + (b.Firm - a.Firm) * w,
+            };
+        }
+    }
+
+    /// <summary>The palm facing blended between two clips: from one facing to another by T.</summary>
+    private readonly record struct PalmBlend(WorldVrmPalm From, WorldVrmPalm To, float T)
+    {
+        public static PalmBlend Mix(PalmBlend a, WorldVrmPalm b, float w, bool first)
+            => first ? new PalmBlend(b, b, 1f) : new PalmBlend(a.To, b, w);
+    }
+
+    /// <summary>Where a hand anchored on the other arm was put, and how strongly.</summary>
+    private readonly record struct OtherAnchor(WorldVrmHandAnchor Anchor, Vector3 At, float Weight)
+    {
+        public static OtherAnchor Mix(OtherAnchor a, OtherAnchor b, float w, bool first)
+            => first ? b with { Weight = b.Weight * w }
+                : new OtherAnchor(w >= .5f ? b.Anchor : a.Anchor, Vector3.Lerp(a.At, b.At, w), a.Weight + (b.Weight - a.Weight) * w);
+    }
+
+    /// <summary>One arm's layer while the arms are solved: its target, weight, pull and whether the hand leads.</summary>
+    private struct ArmLayer
+    {
+        public Vector3 Target;
+        public float Weight;
+        public float Pull;
+        public bool ByHand;
+    }
+
+    /// <summary>The running state of clips blended onto one arm.</summary>
+    private struct ArmClipBlend
+    {
+        public int side;
+        public float weight;
+        public float strongest;
+    }
+
+    /// <summary>The free heel height summed over the clips.</summary>
+    private struct HeelBlend
+    {
+        public float heel;
+    }
+
+    /// <summary>The lever of a head drag: the extra sink of a squat.</summary>
+    private struct HeadLeverState
+    {
+        public float sinkDrop;
+    }
+
+    /// <summary>The fixed inputs of the elbow search.</summary>
+    private struct ElbowSearch
+    {
+        public ArmBody shape;
+        public Vector3 wrist, forward, pole, outward, fallbackDown, fingerAim;
+        public float minReach, maxReach, a, b, fingerAimWeight, handScale;
+        public bool soft;
+    }
+
+    /// <summary>The head's vertices and its bone position.</summary>
+    private struct HeadShape
+    {
+        public List<Vector3> headVertices;
+        public Vector3 head;
+    }
+
+    /// <summary>The head's side and front axes.</summary>
+    private struct HeadAxes
+    {
+        public Vector3 sideAxis, frontAxis;
+    }
+
+    /// <summary>Stream 1 of a vertex: uv, four joints and their weights (TEXCOORD0, BLENDINDICES, BLENDWEIGHT).</summary>
+    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+    private struct SkinVertex
+    {
+        public Vector2 Uv;
+        public uint J0, J1, J2, J3;
+        public Vector4 Weights;
+    }
+
+    /// <summary>The weighted centre of the vertices an expression's morphs move, and their spread.</summary>
+    private sealed class MorphCentroid
+    {
+        private Vector3 sum;
+        private float total;
+        private readonly List<(Vector3 At, float Weight)> points = [];
+
+        public bool Known => total > 0;
+        public Vector3 Center => total > 0 ? sum / total : default;
+
+        /// <summary>Adds one vertex, weighted by how far the expression's morphs move it.</summary>
+        public void Add(VrmPrimitive source, int mesh, int vertex, Vector3 world, List<VrmMorphBind>? shapes)
+        {
+            if (shapes == null) return;
+            float moved = 0;
+            foreach (var bind in shapes)
+            {
+                if (bind.Mesh != mesh || bind.Morph < 0 || bind.Morph >= source.MorphPositions.Count) continue;
+                var delta = source.MorphPositions[bind.Morph];
+                if (delta == null) continue;
+                moved += new Vector3(delta[vertex * 3], delta[vertex * 3 + 1], delta[vertex * 3 + 2]).Length() * MathF.Abs(bind.Weight);
+            }
+            if (moved <= 0) return;
+            sum += world * moved; total += moved; points.Add((world, moved));
+        }
+
+        /// <summary>Half the weighted spread of the moved vertices along an axis.</summary>
+        public float HalfSpan(Vector3 axis)
+        {
+            if (!Known) return 0;
+            float c = Vector3.Dot(Center, axis), spread = 0;
+            foreach (var (at, w) in points) spread += MathF.Abs(Vector3.Dot(at, axis) - c) * w;
+            return spread / total;
+        }
+    }
+
+    /// <summary>The head lever solve with the squat sink handed in as a plain drop.</summary>
+    private float SolveHeadAxis(float pulled, float share, float high, bool tilt, ref HeadDragState r, ref float sinkDrop)
+    {
+        var lever = new HeadLeverState { sinkDrop = sinkDrop };
+        return SolveHeadLever(pulled, share, high, tilt, ref r, ref lever);
+    }
+}
