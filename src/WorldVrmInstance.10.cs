@@ -264,7 +264,7 @@ namespace PribeZa {
             bool motionBusy = NoTalkGestureForTest || (input.Motion?.MovesBody ?? false);
             if (input.TalkFollow is WorldVrmTalkFollow follow) {
                 if (motionBusy) {
-                    follow.Posture = false;
+                    follow = follow with { Posture = false };
                 }
                 talk.Follow(input.TimeSeconds, in follow);
                 return;

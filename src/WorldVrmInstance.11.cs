@@ -446,7 +446,7 @@ namespace PribeZa
             return ArmBodyDepth(c.shape.Shoulder, elbowPos, wristPos,
                 wristPos + armDir * (0.35f * c.handScale * c.shape.ArmLength), in c.shape);
         }
-        private float RestDistance(WorldVrmBone a, WorldVrmBone b, ref HeadShape r)
+        private float MaxSpan(WorldVrmBone a, WorldVrmBone b)
             => (HasBone(a) && HasBone(b)) ? Vector3.Distance(RestPosition(a), RestPosition(b)) : 0f;
         private bool FrontmostHeadPoint(float sideAt, float y, float radius, out Vector3 found, ref HeadShape vertices, ref HeadAxes c)
         {

@@ -486,6 +486,9 @@ internal sealed partial class WorldVrmInstance
         var outward = BodyOffset(right, Vector3.UnitX, shape.Chest, 1.0f);
         var fallbackDown = Vector3.Transform(ToModel(-Vector3.UnitY), shape.Chest);
         const float step = 0.10f;
+        var search = new ElbowSearch { shape = shape, wrist = wrist, forward = forward, minReach = minReach, maxReach = maxReach, pole = pole,
+            outward = outward, fallbackDown = fallbackDown, soft = soft, a = a, b = b, fingerAim = fingerAim, fingerAimWeight = fingerAimWeight, handScale = handScale };
+        float DepthAtPush(float tryPush, float trySwivel) => ElbowBodyDepth(tryPush, trySwivel, ref search);
         // Nearly resting arms only try swivels at the given reach, without pushing the hand
         // forward.
         int pushSteps = restWeight >= 0.5f && !NoAimClearanceForTest ? 0 : 5;

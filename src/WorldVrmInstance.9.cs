@@ -345,6 +345,20 @@ internal sealed partial class WorldVrmInstance : IDisposable
             float span = eyesAt.Y - mouthAt.Y;
             float mouthSide = Vector3.Dot(mouthAt, sideAxis), mouthFront = Vector3.Dot(mouthAt, frontAxis);
             float nape = float.MaxValue;
+            var headShape = new HeadShape { headVertices = headVertices, head = head };
+            var headAxes = new HeadAxes { sideAxis = sideAxis, frontAxis = frontAxis };
+            bool MouthMoment(float sideAt, float y, float radius, out Vector3 found) => FrontmostHeadPoint(sideAt, y, radius, out found, ref headShape, ref headAxes);
+            // The ear: the head vertex farthest out to one side near eye height; NaN when none is.
+            Vector3 EarPoint(float sign)
+            {
+                Vector3 best = new(float.NaN); float far = 0;
+                foreach (var v in headVertices)
+                {
+                    var q = v - head; float d = Vector3.Dot(q, sideAxis) * sign;
+                    if (MathF.Abs(q.Y - eyesAt.Y) <= span * .5f && d > far) { far = d; best = q; }
+                }
+                return best;
+            }
             foreach (var v in headVertices)
             {
                 var q = v - head;

@@ -33,7 +33,7 @@ internal sealed partial class WorldVrmInstance
     {
         public required VertexSet Set { get; init; }
         public required ID3D11Buffer IndexBuffer { get; init; }
-        public int IndexCount { get; init; }
+        public uint IndexCount { get; init; }
         public int Material { get; init; }
         public int Node { get; init; }
         public int Skin { get; init; }
@@ -201,5 +201,50 @@ internal sealed partial class WorldVrmInstance
     {
         var lever = new HeadLeverState { sinkDrop = sinkDrop };
         return SolveHeadLever(pulled, share, high, tilt, ref r, ref lever);
+    }
+}
+
+internal sealed partial class WorldVrmInstance
+{
+    /// <summary>Adds an idle clip's hold on one arm, as independent coverage.</summary>
+    private static void AddIdleArmBusy(WorldVrmClip? clip, float w, int side, ref float weight)
+    {
+        if (clip == null || w <= 0 || clip.Arms[side] == null) return;
+        weight = 1 - (1 - weight) * (1 - Math.Clamp(w, 0f, 1f));
+    }
+
+    /// <summary>An arm track's target at a time: the keyed point, from the body centre when the
+    /// track says so, pulled onto its hand anchor.</summary>
+    private Vector3 ArmClipTarget(WorldVrmArmTrack arm, float time, bool loop, float duration, bool right, HandAim aim)
+    {
+        var keyed = WorldVrmClipSampler.Sample(arm.Keys, time, loop, duration);
+        var target = keyed;
+        if (arm.FromBodyCenter) target.X -= ClipBodyCenter(right);
+        return AnchorArmTarget(arm, target, keyed, time, loop, duration, right);
+    }
+}
+
+internal sealed partial class WorldVrmInstance
+{
+    /// <summary>A hand's reach disc on screen, as fractions of the frame: centred on the shoulder,
+    /// one arm length across, the same in pixels on both axes.</summary>
+    private void ReachCircle(bool right, out Vector2 center, out Vector2 radius)
+    {
+        var shoulder = lastShoulder[right ? 1 : 0];
+        center = OnScreen(shoulder, viewProj, out _);
+        float pixels = ((OnScreen(shoulder + Vector3.UnitY * ArmLength(right), viewProj, out _) - center) * FrameSize).Length();
+        radius = new Vector2(pixels) / Vector2.Max(FrameSize, Vector2.One);
+    }
+
+    /// <summary>Pulls a screen point (frame fractions) into the hand's reach disc. False when the
+    /// avatar is not framed yet or has no arm.</summary>
+    public bool TryClampToHandReach(bool right, ref Vector2 point)
+    {
+        if (!framed || ArmLength(right) <= 0) return false;
+        ReachCircle(right, out var center, out var radius);
+        if (radius.X <= 0 || radius.Y <= 0) return false;
+        var unit = (point - center) / radius;
+        if (unit.LengthSquared() > 1f) point = center + Vector2.Normalize(unit) * radius;
+        return true;
     }
 }

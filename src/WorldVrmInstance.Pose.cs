@@ -464,7 +464,7 @@ namespace PribeZa
             // Without a solved chest this frame the axis is turned as if the chest were unrotated.
             var chest = solvedChestKnown ? solvedChestRotation : Quaternion.Identity;
             var axis = WorldVrmClipSampler.Sample(clip.PropAxis, overlay!.ClipTime, clip.Loop, clip.Duration);
-            axis = BodyOffset(right: true, axis, chest);
+            axis = BodyOffset(right: true, axis, chest, 1f);
             if (axis.LengthSquared() < 1e-8f) return;
             axis = WinVector3.Normalize(axis);
             // The prop's length and grip span scale with the arm.
@@ -549,11 +549,11 @@ namespace PribeZa
             // offset, as the lit pipeline's vertex input reads three streams.
             var skinVertices = new SkinVertex[uvs.Length];
             for (var i = 0; i < uvs.Length; i++) skinVertices[i].Uv = uvs[i];
-            propStream0 = gpu.Device.CreateBuffer<float>(interleaved.AsSpan());
-            propStream1 = gpu.Device.CreateBuffer<SkinVertex>(skinVertices.AsSpan());
+            propStream0 = gpu.Device.CreateBuffer<float>(interleaved.AsSpan(), Vortice.Direct3D11.BindFlags.VertexBuffer);
+            propStream1 = gpu.Device.CreateBuffer<SkinVertex>(skinVertices.AsSpan(), Vortice.Direct3D11.BindFlags.VertexBuffer);
             var pushVertices = new PushVertex[uvs.Length];
             // Push offsets stay zero so the prop is never pushed by the body capsules.
-            propStream2 = gpu.Device.CreateBuffer<PushVertex>(pushVertices.AsSpan());
+            propStream2 = gpu.Device.CreateBuffer<PushVertex>(pushVertices.AsSpan(), Vortice.Direct3D11.BindFlags.VertexBuffer);
             propIndices = gpu.Device.CreateBuffer<uint>(indices.AsSpan(), Vortice.Direct3D11.BindFlags.IndexBuffer);
             propIndexCount = (uint)indices.Length;
             var (flake, flakeW, flakeH) = WorldVrmProps.BatTexture();

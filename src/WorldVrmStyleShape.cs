@@ -6,7 +6,7 @@ namespace PribeZa;
 /// width (a fraction of body height, added to the rest stance). Blended between styles.
 /// </summary>
 internal readonly record struct WorldVrmStyleShape(
-    float HeadTilt, float ArmTuck, float ElbowBend, float HipSway, float Bounce, float StanceWidth)
+    float HeadTilt, float ArmTuck, float ElbowBend, float HipSway, float Bounce, float StanceWidth, float ToeOut = 0f)
 {
     public static WorldVrmStyleShape For(WorldVrmMotionStyle style) => style switch
     {
@@ -22,5 +22,6 @@ internal readonly record struct WorldVrmStyleShape(
         a.ElbowBend + (b.ElbowBend - a.ElbowBend) * t,
         a.HipSway + (b.HipSway - a.HipSway) * t,
         a.Bounce + (b.Bounce - a.Bounce) * t,
-        a.StanceWidth + (b.StanceWidth - a.StanceWidth) * t);
+        a.StanceWidth + (b.StanceWidth - a.StanceWidth) * t,
+        a.ToeOut + (b.ToeOut - a.ToeOut) * t);
 }
