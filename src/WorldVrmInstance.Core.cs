@@ -156,7 +156,7 @@ internal sealed partial class WorldVrmInstance
     private struct SkinVertex
     {
         public Vector2 Uv;
-        public uint J0, J1, J2, J3;
+        public ushort J0, J1, J2, J3;
         public Vector4 Weights;
     }
 
@@ -246,5 +246,64 @@ internal sealed partial class WorldVrmInstance
         var unit = (point - center) / radius;
         if (unit.LengthSquared() > 1f) point = center + Vector2.Normalize(unit) * radius;
         return true;
+    }
+}
+
+internal sealed partial class WorldVrmInstance
+{
+    /// <summary>Uploads a material's constants (with the outline width of this pass) and binds its
+    /// nine images, white or black where it has none.</summary>
+    private void BindMaterial(MaterialState state, bool outline, bool forced, float forcedWidth, float widthScale)
+    {
+        var data = state.Data;
+        if (outline)
+        {
+            // A forced outline is a screen outline of the given width, in a dark shade.
+            if (forced) { data.Outline = new Vector4(0.1f, 0.08f, 0.08f, 0f); data.Outline2 = new Vector4(2f, forcedWidth, 0f, 0f); }
+            else data.Outline2.Y *= widthScale;
+        }
+        gpu.Context.UpdateSubresource(in data, gpu.MaterialConstants);
+        for (int i = 0; i < state.Images.Length; i++)
+        {
+            int image = state.Images[i];
+            boundViews[i] = image >= 0 && image < textureViews.Length && textureViews[image] != null ? textureViews[image]
+                : state.DefaultBlack[i] ? gpu.Black : gpu.White;
+        }
+        gpu.Context.PSSetShaderResources(0, boundViews);
+        gpu.Context.VSSetShaderResources(0, boundViews);
+    }
+
+    /// <summary>Per frame: starts building the per-vertex push data once (in the background, from
+    /// a snapshot of the pose), uploads it when ready, and sends this frame's body capsules.</summary>
+    private unsafe void UpdateVertexPush()
+    {
+        var shape = springs.BodyShape;
+        bool on = shape != null && PenetrationVertexPush && PenetrationGuard;
+        if (on && pushData == null && pushTask == null)
+        {
+            var snapshot = (Matrix4x4[])world.Clone();
+            pushTask = Task.Run(() => BuildPushData(shape!, snapshot));
+        }
+        if (pushTask is { IsCompleted: true } done)
+        {
+            pushTask = null;
+            if (done.IsCompletedSuccessfully) { pushData = done.Result; pushUploaded = false; }
+        }
+        if (pushData != null && !pushUploaded)
+        {
+            foreach (var (set, vertices) in pushData) gpu.Context.UpdateSubresource<PushVertex>(vertices, set.Stream2);
+            pushUploaded = true;
+        }
+        ref var push = ref pushConstants[0];
+        push = default;
+        if (on && pushData != null)
+        {
+            PushCapsulesAt(shape!, world, ref capsuleA, ref capsuleB, out groupLower, out groupHead, out groupUpper);
+            push.Info = new Vector4(capsuleA.Length, 0, 0, 0);
+            push.GroupLower = groupLower; push.GroupHead = groupHead; push.GroupUpper = groupUpper;
+            for (int c = 0; c < capsuleA.Length; c++)
+                for (int k = 0; k < 4; k++) { push.A[c * 4 + k] = capsuleA[c][k]; push.B[c * 4 + k] = capsuleB[c][k]; }
+        }
+        gpu.Context.UpdateSubresource(in push, gpu.PushConstants);
     }
 }
