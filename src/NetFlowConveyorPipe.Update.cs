@@ -39,10 +39,7 @@ public sealed partial class NetFlowConveyorPipe
             if (age < recent.Length)
             {
                 var s = recent[recent.Length - 1 - age];
-                brush = !s.Valid ? palette.HistoryOutage
-                    : s.LossRate > 0 ? palette.HistoryLoss
-                    : s.LateRate > 0 ? palette.HistoryLate
-                    : palette.HistoryNone;
+                brush = palette.HistoryBrush(s);
             }
             if (ReferenceEquals(historyBrush[i], brush)) continue;
             historyBrush[i] = brush;

@@ -57,10 +57,7 @@ public sealed partial class NetFlowPipe
             if (i < recent.Length)
             {
                 var s = recent[recent.Length - 1 - i];
-                brush = !s.Valid ? palette.HistoryOutage
-                    : s.LossRate > 0 ? palette.HistoryLoss
-                    : s.LateRate > 0 ? palette.HistoryLate
-                    : palette.HistoryNone;
+                brush = palette.HistoryBrush(s);
             }
             if (ReferenceEquals(historyBrush[i], brush)) continue;
             historyBrush[i] = brush;

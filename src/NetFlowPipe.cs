@@ -491,6 +491,10 @@ public sealed partial class NetFlowPipe : INetFlowPipe, IDisposable
             Late, Loss, Pipe, PipeStroke, HistoryNone, HistoryLate, HistoryLoss, HistoryOutage;
         internal readonly CompositionEllipseGeometry Dot;
         internal readonly CompositionRectangleGeometry CrossBar;
+
+        /// <summary>The history cell's brush for one second: outage, loss, late, or none.</summary>
+        public CompositionColorBrush HistoryBrush(in Second s) =>
+            !s.Valid ? HistoryOutage : s.LossRate > 0 ? HistoryLoss : s.LateRate > 0 ? HistoryLate : HistoryNone;
         private readonly List<IDisposable> owned;
 
         public Palette(Compositor c, Windows.UI.Color send, Windows.UI.Color recv,
