@@ -21,15 +21,6 @@ namespace PribeZa {
         void Update(in NetFlowPipe.Second latest, ReadOnlySpan<NetFlowPipe.Second> recent, bool outage, bool calmWhenHealthy);
     }
 
-    internal interface IRtmpKeyProtector {
-        /// <summary>
-        /// Unprotect must return exactly the bytes that were given to Protect. Bytes stored through
-        /// Protect can only be read back through this pair.
-        /// </summary>
-        byte[] Protect(byte[] plain);
-        byte[] Unprotect(byte[] protectedBytes);
-    }
-
     internal interface ITitleBarPinProvider {
         Button CreateTitleBarPin(double barHeight);
     }
