@@ -133,7 +133,7 @@ internal sealed partial class BgmFollowService
     }
 
     // Snapshot of one separate receiver's applied output and endpoint state.
-    internal readonly record struct SeparateInfo(
+    internal readonly partial record struct SeparateInfo(
         int OutputSlot,
         int SeparateIndex,
         bool ApplyNowPending,

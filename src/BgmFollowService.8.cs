@@ -1,5 +1,3 @@
-using SyncueSong.Core;
-using SyncueSong.Core.Specifications;
 
 namespace PribeZa;
 sealed class BgmFollowTapClaim

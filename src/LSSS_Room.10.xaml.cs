@@ -25,8 +25,6 @@ using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.UI;
 using WinRT.Interop;
-using SyncueSong;
-using SyncueSong.Controls;
 
 namespace PribeZa
 {

@@ -13,8 +13,6 @@ using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using NAudio.CoreAudioApi;
-using PeerTalk;
-using PeerTalk.Media;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.WinRT;
 using System;

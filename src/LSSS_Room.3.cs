@@ -4,15 +4,6 @@ using System.Threading.Tasks;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using SyncueApp;
-using SyncueApp.Diagnostics;
-using SyncueApp.Helpers;
-using SyncueApp.Models;
-using SyncueApp.Services;
-using SyncueSong;
-using SyncueSong.Services.CloudApi;
-using SyncueSong.Services.CloudApiModels;
-using LSSS.Session;
 
 namespace PribeZa;
 

@@ -1,5 +1,4 @@
 using NAudio.Wave;
-using RabbitHoleV2Client.Room;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;

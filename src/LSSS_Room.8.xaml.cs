@@ -15,7 +15,6 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using WinRT.Interop;
-using AsioAudio;
 
 namespace PribeZa
 {

@@ -5,8 +5,6 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using MonoSound.Audio;
-using MonoSound.Audio.Broadcast;
 using NAudio.CoreAudioApi;
 using NAudio.Dsp;
 using static MonoSound.Audio.AsioManager;

@@ -3,7 +3,6 @@ using System.Linq;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Windows.System;
-using MonoSound.Audio;
 using PribeZa.VstBridge;
 
 namespace PribeZa;

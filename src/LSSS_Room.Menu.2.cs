@@ -2,8 +2,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Markup;
-using Syncue.Song.Output;
-using SyncueSong.Shared.Audio;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

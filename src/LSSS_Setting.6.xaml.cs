@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.Pickers;
-using Paddio.Audio;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;

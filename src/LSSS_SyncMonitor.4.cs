@@ -1,6 +1,5 @@
 global using NAudio.Wave;
 using System;
-using M5StickROOM;
 using System.Security.Cryptography;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Windows.UI;
-using GalbeliaGames;
 
 namespace PribeZa;
 

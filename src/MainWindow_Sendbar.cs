@@ -1,4 +1,3 @@
-using Duetto;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
