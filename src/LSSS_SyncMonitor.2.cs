@@ -703,7 +703,7 @@ public sealed partial class LSSS_SyncMonitor : global::Microsoft.UI.Xaml.Window,
             {
                 try
                 {
-                    ApplyWaveformFrame(pendingFrame, session, showAsio, showWasapi, showPeaks, showTextDetails, rebuildFailureComplete: true);
+                    ApplyWaveformFrame(pendingFrame, session, showAsio, showWasapi, showPeaks, showTextDetails, drawWaveform: true);
                 }
                 finally
                 {
@@ -724,12 +724,12 @@ public sealed partial class LSSS_SyncMonitor : global::Microsoft.UI.Xaml.Window,
                 peakOptions,
                 showAsio,
                 showWasapi,
-                snapshotOnFailure: showTextDetails || measurementActive,
-                rebuildFailureComplete: showPeaks);
+                needAnalysis: showTextDetails || measurementActive,
+                includeEvents: showPeaks);
         }
         finally
         {
-            AllocationDiagnostics.Record(AllocationDiagnostics.SyncMonitorTimeline, memoryStart);
+            AllocationDiagnostics.Record(AllocationDiagnostics.SyncMonitorWaveformTimeline, memoryStart);
         }
     }
 }

@@ -205,7 +205,7 @@ public sealed partial class LSSS_SyncMonitor : Window
 
             // 基準がピアのときは「声が自分に届くまで」の合計を出す
             if (referenceIsPeer && delayInfo.TryGetValue(node.PeerName, out var info)
-                && info.ArrivalSource != SyncArrivalSource.NotApplicable)
+                && info.ArrivalSource != SyncArrivalSource.Unmeasured)
             {
                 var arrivalKind = info.ArrivalSource switch
                 {

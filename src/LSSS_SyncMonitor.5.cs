@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
-using Microsoft.Windows.Graphics.Display;
 using Microsoft.Graphics.Canvas;
 using Windows.Foundation;
 using Windows.Storage;
@@ -40,7 +39,7 @@ public required AudioStream Stream{get;init;}
 public required int SampleRate{get;init;}
 public required double WindowMs{get;init;}
 public required AudioStream.SyncMonitorWaveformSnapshot Snapshot{get;init;}
-public required(double MeanSquare,double Peak,bool Active)Level{get;init;}
+public required(double PeakDb,double RmsDb,bool HasSignal)Level{get;init;}
 public required IReadOnlyList<WaveformPeak>Peaks{get;init;}
 public required WaveformPeak Peak{get;init;}
 /// <summary>
@@ -194,8 +193,8 @@ public bool AsioNative{get;init;}
 public bool WasapiNative{get;init;}}
 sealed partial class WaveformFrame:IDisposable
 {
-public required IReadOnlyList<WaveformLaneModel>AsioModels{get;init;}
-public required IReadOnlyList<WaveformLaneModel>WasapiModels{get;init;}
+public IReadOnlyList<WaveformLaneModel>AsioModels{get;set;}=null!;
+public IReadOnlyList<WaveformLaneModel>WasapiModels{get;set;}=null!;
 /// <summary>
 /// Hands the rented sample buffers of both lane lists back; a frame must be disposed once, after
 /// its models are no longer read, or the buffers stay out of the pool.

@@ -19,7 +19,7 @@ public sealed partial class LSSS_SyncMonitor : Window
 {
     private double networkCanvasWidth = 908d;
     private double networkCanvasHeight = 460d;
-    private string syncMonitorViewMode = "Waveform";
+    // syncMonitorViewMode stands in LSSS_SyncMonitor.xaml.cs.
     private string networkMasterNodeId = "";
     private readonly Dictionary<string, NetworkNode> networkNodes = new(StringComparer.Ordinal);
     private readonly Dictionary<(string FromId, string ToId), NetworkEdge> networkEdges = new();

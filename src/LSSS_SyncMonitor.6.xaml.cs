@@ -320,24 +320,7 @@ public sealed partial class LSSS_SyncMonitor : Window
         public string TooltipText = "";
     }
 
-    private readonly partial struct MeasurementCorrectionSuggestion
-        : IEquatable<MeasurementCorrectionSuggestion>
-    {
-        public MeasurementCorrectionSuggestion(string UserName,
-            int DeltaMs, int CurrentMs, int NewMs, int Count,
-            double ErrorMedianMs, string SourceId)
-        {
-            this.UserName = UserName;
-            this.DeltaMs = DeltaMs;
-            this.CurrentMs = CurrentMs;
-            this.NewMs = NewMs;
-            this.Count = Count;
-            this.ErrorMedianMs = ErrorMedianMs;
-            this.SourceId = SourceId;
-        }
-
-        public string UserName { get; init; }
-    }
+    // MeasurementCorrectionSuggestion stands in LSSS_SyncMonitor.5.cs.
 
     /// <summary>
     /// Scale bar lengths are in milliseconds, in steps of 1, 2 and 5.

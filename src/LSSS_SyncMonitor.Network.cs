@@ -11,67 +11,7 @@ using System.Text;
 
 public sealed partial class LSSS_SyncMonitor
 {
-    /// <summary>
-    /// オーバーレイパネル上のネットワーク図。ノードとエッジは再計算のたびに同じ要素を更新し、
-    /// 更新ごとの要素再生成を行わない。
-    /// </summary>
-    private sealed class NetworkNode
-    {
-        public required string NodeId { get; init; }
-
-        public string PeerName = "";
-
-        public bool IsSelf;
-
-        public bool IsMic;
-
-        public Ellipse Circle = null!;
-
-        public TextBlock Label = null!;
-
-        public Ellipse MasterRing = null!;
-
-        public TextBlock ValueText = null!;
-
-        public Ellipse? AvatarBackground;
-
-        public PersonPicture? Avatar;
-
-        public double X,
-            Y;
-
-        public double DrawX,
-            DrawY;
-
-        public bool DrawValid;
-
-        public double ScreenX,
-            ScreenY;
-
-        public bool Alive,
-            Pinned,
-            Dragging,
-            Moved,
-            PositionAssigned;
-
-        public double PressX,
-            PressY;
-    }
-
-    private sealed class NetworkEdge
-    {
-        public Line Line = null!;
-
-        public TextBlock Label = null!;
-
-        public double DistMs = -1,
-            PosMs,
-            NegMs,
-            Jitter,
-            Loss;
-
-        public bool Alive;
-    }
+    // NetworkNode and NetworkEdge stand in LSSS_SyncMonitor.6.xaml.cs.
 
     private const double DragMoveThresholdPx = 4.0;
 
@@ -772,7 +712,7 @@ public sealed partial class LSSS_SyncMonitor
             builder.AppendLine();
             // Negative mic offsets are shown as 0 in the breakdown.
             var micMs = Math.Max(0, peer.MicOffsetMs);
-            if (!session.CurrentSyncPeerDelayInfo.TryGetValue(peer.UserName, out var info) || info.ArrivalSource == SyncArrivalSource.None)
+            if (!session.CurrentSyncPeerDelayInfo.TryGetValue(peer.UserName, out var info) || info.ArrivalSource == SyncArrivalSource.Unmeasured)
             {
                 builder.Append($"  {peer.UserName}: 経由遅延 -  (到着時刻を測れていません)");
             }

@@ -112,7 +112,7 @@ public sealed partial class LSSS_SyncMonitor
         // (推定を実測のふりで出さない）
         private static void UpdateArrivalCell(TextBlock cell, SessionManager.SyncPeerDelayInfo? info, bool isReferencePeer)
         {
-            if (info is null || info.ArrivalSource == SyncArrivalSource.None)
+            if (info is null || info.ArrivalSource == SyncArrivalSource.Unmeasured)
             {
                 cell.Text = "-";
                 cell.Foreground = null;
@@ -349,8 +349,8 @@ public sealed partial class LSSS_SyncMonitor
 
         private void InitializeSyncControlButtons()
         {
-            AsioNoSyncButton.Click += (_, _) => SetOutputSyncEnabled(asioSyncDelay: true, wasapiSyncDelay: false);
-            WasapiNoSyncButton.Click += (_, _) => SetOutputSyncEnabled(asioSyncDelay: false, wasapiSyncDelay: false);
+            AsioNoSyncButton.Click += (_, _) => SetOutputSyncEnabled(isAsio: true, enabled: false);
+            WasapiNoSyncButton.Click += (_, _) => SetOutputSyncEnabled(isAsio: false, enabled: false);
             MonitorSyncModeCombo.SelectionChanged += MonitorSyncModeCombo_SelectionChanged;
             MonitorLeadRefreshButton.Click += (_, _) => { RefreshRoomMonitorAlign(); UpdateMonitorSyncModeUi(); };
             EchoReturnCheck.Checked += (_, _) => ApplyEchoReturn(on: true);

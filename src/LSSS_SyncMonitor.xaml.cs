@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Dispatching;
 
 namespace PribeZa {
-    [global::WinRT.WinRTExposedType(typeof(global::WinRT.SyncueSongVtableClasses.PribeZa_LSSS_SfxPadWinRTTypeDetails))]
     public sealed partial class LSSS_SyncMonitor : Window {
         private const string ViewModeWaveform = "Waveform";
         private const string ViewModeNetwork = "Network";
