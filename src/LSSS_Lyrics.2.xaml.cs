@@ -466,7 +466,7 @@ public sealed partial class LSSS_Lyrics : Window
     {
         if (!IsEditDirty)
         {
-            ExitEditMode(reload: false);
+            ExitEditMode(applyText: false);
             return;
         }
 
@@ -478,11 +478,11 @@ public sealed partial class LSSS_Lyrics : Window
             {
                 // 保存してから閉じる
                 lyrics.SaveForSong(LyricsEditor.Text ?? "");
-                ExitEditMode(reload: true);
+                ExitEditMode(applyText: true);
                 return;
             }
 
-            ExitEditMode(reload: false); // 保存しない = 書き換えた内容を捨てる
+            ExitEditMode(applyText: false); // 保存しない = 書き換えた内容を捨てる
         }
         catch (Exception e)
         {

@@ -465,7 +465,7 @@ public sealed partial class LSSS_Lyrics : Window
         if (_editing || lyrics.IsReceiver) return;
         var item = LineItemFromSource(e.OriginalSource) ?? LyricsView.SelectedItem as LineItem;
         if (item == null) return;
-        PlayFromLine(item, 2.0, broadcast: true);
+        PlayFromLine(item, 2.0, play: true);
     }
 
     void BgmTimer_Tick(object sender, object e)

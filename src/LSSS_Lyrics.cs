@@ -109,7 +109,7 @@ namespace PribeZa {
         void UnlinkMissingButton_Click(object sender, RoutedEventArgs e) {
             // The linked lyrics are missing, so there is nothing to copy and only the no-lyrics
             // choice is possible.
-            if (!lyrics.UnlinkCurrentSong(copyLyrics: false, out string error)) {
+            if (!lyrics.UnlinkCurrentSong(duplicate: false, out string error)) {
                 Toast.Show("リンクを外せませんでした: " + error, ToastLevel.Error, this);
                 return;
             }
@@ -133,7 +133,7 @@ namespace PribeZa {
                 UpdateLinkUi();
                 return;
             }
-            string lead = proposal.Kind == LyricsProposalKind.MergeCandidate
+            string lead = proposal.Kind == LyricsProposalKind.SameText
                 ? $"「{proposal.TargetKey}」の歌詞にまとめました"
                 : $"ガイドの「{proposal.OtherKey}」の歌詞を使います";
             // The extra lines returned by the accept call are appended to the toast one per line.

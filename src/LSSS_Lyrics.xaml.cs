@@ -12,7 +12,6 @@ namespace PribeZa;
 
 /// <summary>歌詞の窓。右クリックで時刻の付いた行から再生 ("ここから再生") できる。</summary>
 [global::WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.Markup.IComponentConnector")]
-[global::WinRT.WinRTExposedType(typeof(global::WinRT.SyncueSongVtableClasses.PribeZa_LSSS_SfxPadWinRTTypeDetails))]
 public sealed partial class LSSS_Lyrics : global::Microsoft.UI.Xaml.Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
 {
     // その場から再生するときの戻り幅。
@@ -64,13 +63,13 @@ public sealed partial class LSSS_Lyrics : global::Microsoft.UI.Xaml.Window, glob
     private global::Microsoft.UI.Windowing.AppWindow? stagingAppWindow;
     private global::Windows.Foundation.TypedEventHandler<global::Microsoft.UI.Windowing.AppWindow, global::Microsoft.UI.Windowing.AppWindowClosingEventArgs>? stagingClosingHandler;
     private global::Microsoft.UI.Xaml.FrameworkElement? stagingPoolContent;
-    private global::PribeZa.App.ViewModels.WorldMvLyricsThumbnailGrid? stagingPoolGrid;
+    private global::PribeZa.WorldMvLyricsThumbnailGrid? stagingPoolGrid;
     private global::PribeZa.LyricsStagingPickerWindow? stagingEffectPicker;
     private global::PribeZa.LyricsStagingPickerWindow? stagingFontPicker;
-    private LyricsStagingPickerHost stagingPickerHost = LyricsStagingPickerHost.Effect;
+    private LyricsStagingPickerHost stagingPickerHost;
     private bool stagingPickerRefreshQueued;
     private global::Microsoft.UI.Xaml.Media.FontFamily? stagingDefaultLineFont;
-    private global::PribeZa.App.ViewModels.WorldMvLyricsThumbnailSheet? stagingRowSheet;
+    private global::PribeZa.WorldMvLyricsThumbnailSheet? stagingRowSheet;
     private global::Microsoft.Graphics.Canvas.CanvasDevice? stagingRowDevice;
     private global::Microsoft.Graphics.Canvas.UI.Xaml.CanvasControl? stagingRowDriver;
     private int stagingRowDrawFailures;

@@ -2164,6 +2164,10 @@ namespace PribeZa {
 
         public event Action StagingRecordChanged;
 
+        /// <summary>True while the lyrics window's colour flyout is open (set by that window).</summary>
+        internal bool IsLightRevealActive { get; private set; }
+        internal void SetLightRevealActive(bool active) => IsLightRevealActive = active;
+
         internal bool IsStagingRecording => _stagingRecord != null;
         internal string StagingRecordPatternName => _stagingRecord?.PatternName;
         internal string StagingRecordPatternId => _stagingRecord?.PatternId;

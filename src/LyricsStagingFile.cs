@@ -38,6 +38,9 @@ internal sealed class LyricsStagingFile
         }
     }
 
+    /// <summary>The document as JSON, as TryRestore reads it back (an undo step).</summary>
+    public string SnapshotJson() => LyricsStaging.Serialize(Snapshot());
+
     /// <summary>
     /// Runs mutate on a copy and writes it when it reports a change. False with a null error when
     /// nothing changed; false with the reason when mutate refused or the file can't be written.

@@ -20,11 +20,6 @@ namespace PribeZa
     /// </summary>
     public sealed partial class LSSS_Lyrics : Window
     {
-        public LSSS_Lyrics()
-        {
-            this.InitializeComponent();
-        }
-
         /// <summary>
         /// 歌詞 1 行分の表示 (背景、アウトライン、本文、カウントダウン)
         /// </summary>
