@@ -1,3 +1,4 @@
+#nullable enable
 using System.ComponentModel;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

@@ -20,6 +20,9 @@ namespace PribeZa
     /// </summary>
     public sealed partial class LSSS_Lyrics : Window
     {
+        // The window's constructor stands once, in LSSS_Lyrics.2.cs (the fuller copy); these rows
+        // are the lists' item views, hooked up in LSSS_Lyrics.g.cs.
+
         /// <summary>
         /// 歌詞 1 行分の表示 (背景、アウトライン、本文、カウントダウン)
         /// </summary>
