@@ -237,11 +237,11 @@ internal sealed class LyricsStagingPickerWindow : Window, ITitleBarPinProvider
 
     private static void AddSpecialEntries(List<WorldMvLyricsThumbnail> entries, List<string> values)
     {
-        entries.Add(new WorldMvLyricsThumbnail(WorldMvLyricsEffect.Update, null, KeepLabel, null, false, "指定を消す", null));
+        entries.Add(new WorldMvLyricsThumbnail(WorldMvLyricsEffect.Random, null, KeepLabel, null, false, "指定を消す", null));
         // A null value clears the setting so the earlier one carries on; "auto" stops it from
         // carrying over.
         values.Add(null);
-        entries.Add(new WorldMvLyricsThumbnail(WorldMvLyricsEffect.Update, null, "ここからおまかせ", null, false, "前の指定を続けない", null));
+        entries.Add(new WorldMvLyricsThumbnail(WorldMvLyricsEffect.Random, null, "ここからおまかせ", null, false, "前の指定を続けない", null));
         values.Add("auto");
     }
 
@@ -274,7 +274,7 @@ internal sealed class LyricsStagingPickerWindow : Window, ITitleBarPinProvider
     }
 
     private static WorldMvLyricsThumbnail FontEntry(string family, string display, bool available, string note = null) =>
-        new(WorldMvLyricsEffect.Update, family, display, null, available, available ? note : "未取得 ↓", 2f);
+        new(WorldMvLyricsEffect.Random, family, display, null, available, available ? note : "未取得 ↓", 2f);
 
     /// <summary>値の位置を返す。null 同士は一致とみなし、無ければ -1。比べ方は呼ぶ側が決める (演出は Ordinal、書体は OrdinalIgnoreCase)。</summary>
     private static int IndexOf(List<string> values, string value, StringComparer comparer)

@@ -86,10 +86,6 @@ internal enum WorldMvLyricsThumbnailPart : byte
 	Thumb = 1,
 	Pin = 2,
 	Trash = 3,
-	/// <summary>A card's second action (its own button on the card).</summary>
-	Second = 4,
-	/// <summary>A card's vocal action.</summary>
-	Vocal = 5,
 }
 
 internal enum WorldMvLyricsTrashBlock : byte

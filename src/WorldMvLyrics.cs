@@ -114,8 +114,6 @@ internal enum WorldMvLyricsEffect : byte
     InkBloom = 105,
     LetterPaper = 106,
     SnowType = 107,
-    /// <summary>Not an effect: a picker card that sets no effect (a font, or "keep"/"auto"), drawn plain.</summary>
-    Update = 108,
 }
 
 /// <summary>

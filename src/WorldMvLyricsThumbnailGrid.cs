@@ -80,7 +80,7 @@ internal sealed class WorldMvLyricsThumbnailGrid : IDisposable
         OnWidthChanged(canvas.ActualWidth);
         // A tooltip bound to the previous tile must not outlive it: if that
         // tile's part went away on refresh, it would linger on the canvas.
-        if (shownToolTip != null || Sheet.HoverPart is WorldMvLyricsThumbnailPart.Second or WorldMvLyricsThumbnailPart.Vocal)
+        if (shownToolTip != null || Sheet.HoverPart is WorldMvLyricsThumbnailPart.Pin or WorldMvLyricsThumbnailPart.Trash)
             UpdatePartToolTip(Sheet.HoverIndex, Sheet.HoverPart);
         canvas.Invalidate();
     }
@@ -175,9 +175,9 @@ internal sealed class WorldMvLyricsThumbnailGrid : IDisposable
 
     private void UpdatePartToolTip(int index, WorldMvLyricsThumbnailPart part)
     {
-        // Only the Second and Vocal parts carry tooltips, matching the parts that raise
+        // Only the Pin and Trash parts carry tooltips, matching the parts that raise
         // PartInvoked.
-        string text = part is WorldMvLyricsThumbnailPart.Second or WorldMvLyricsThumbnailPart.Vocal
+        string text = part is WorldMvLyricsThumbnailPart.Pin or WorldMvLyricsThumbnailPart.Trash
             ? PartToolTip?.Invoke(index, part)
             : null;
         // Unchanged text returns early, so the host callback runs per part change but the open
@@ -216,7 +216,7 @@ internal sealed class WorldMvLyricsThumbnailGrid : IDisposable
         // pinned card the Pin part is kept.
         if (part == WorldMvLyricsThumbnailPart.Pin && touch && !Sheet.IsPinned(index))
             part = WorldMvLyricsThumbnailPart.Thumb;
-        if (part is WorldMvLyricsThumbnailPart.Second or WorldMvLyricsThumbnailPart.Vocal)
+        if (part is WorldMvLyricsThumbnailPart.Pin or WorldMvLyricsThumbnailPart.Trash)
             PartInvoked?.Invoke(index, part);
         else Invoked?.Invoke(index);
         canvas.Invalidate();
