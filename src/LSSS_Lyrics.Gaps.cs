@@ -29,8 +29,9 @@ public sealed partial class LSSS_Lyrics
     /// <summary>The countdown dots before the next timed line, indexed by whole seconds left (1 to 5).</summary>
     private static readonly string[] CountdownDots = { "", "●", "●●", "●●●", "●●●●", "●●●●●" };
 
-    /// <summary>How long a received position is extrapolated before the window waits for the next one.</summary>
-    private static readonly TimeSpan RemoteTimeFreshWindow = TimeSpan.FromSeconds(3);
+    /// <summary>How long a received position is extrapolated before the window waits for the next one
+    /// (the sender sends one every PositionIntervalMs while playing; a few may be lost).</summary>
+    private static readonly TimeSpan RemoteTimeFreshWindow = TimeSpan.FromMilliseconds(LyricsSyncProtocol.PositionIntervalMs * 4);
 
     /// <summary>Lyrics keys whose shared-edit notice was shown in this window.</summary>
     private readonly HashSet<string> sharedEditNoticeShown = new(StringComparer.OrdinalIgnoreCase);
