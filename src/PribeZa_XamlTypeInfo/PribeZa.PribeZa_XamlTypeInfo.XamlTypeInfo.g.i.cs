@@ -607,198 +607,198 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private object get_49_LyricsOutlineLayer_Text(object instance)
         {
-            var that = (global::LyricsOutlineLayer)instance;
+            var that = (global::PribeZa.LyricsOutlineLayer)instance;
             return that.Text;
         }
         private void set_49_LyricsOutlineLayer_Text(object instance, object Value)
         {
-            var that = (global::LyricsOutlineLayer)instance;
+            var that = (global::PribeZa.LyricsOutlineLayer)instance;
             that.Text=(string)Value;
         }
 
 
         private object get_50_LyricsOutlineLayer_OutlineBrush(object instance)
         {
-            var that = (global::LyricsOutlineLayer)instance;
+            var that = (global::PribeZa.LyricsOutlineLayer)instance;
             return that.OutlineBrush;
         }
         private void set_50_LyricsOutlineLayer_OutlineBrush(object instance, object Value)
         {
-            var that = (global::LyricsOutlineLayer)instance;
+            var that = (global::PribeZa.LyricsOutlineLayer)instance;
             that.OutlineBrush=(global::Microsoft.UI.Xaml.Media.Brush)Value;
         }
 
 
         private object get_51_LyricsOutlineLayer_OutlineThickness(object instance)
         {
-            var that = (global::LyricsOutlineLayer)instance;
+            var that = (global::PribeZa.LyricsOutlineLayer)instance;
             return that.OutlineThickness;
         }
         private void set_51_LyricsOutlineLayer_OutlineThickness(object instance, object Value)
         {
-            var that = (global::LyricsOutlineLayer)instance;
+            var that = (global::PribeZa.LyricsOutlineLayer)instance;
             that.OutlineThickness=(double)Value;
         }
 
 
         private object get_52_LyricsOutlineLayer_TextFontSize(object instance)
         {
-            var that = (global::LyricsOutlineLayer)instance;
+            var that = (global::PribeZa.LyricsOutlineLayer)instance;
             return that.TextFontSize;
         }
         private void set_52_LyricsOutlineLayer_TextFontSize(object instance, object Value)
         {
-            var that = (global::LyricsOutlineLayer)instance;
+            var that = (global::PribeZa.LyricsOutlineLayer)instance;
             that.TextFontSize=(double)Value;
         }
 
 
         private object get_53_LyricsOutlineLayer_TextFontFamily(object instance)
         {
-            var that = (global::LyricsOutlineLayer)instance;
+            var that = (global::PribeZa.LyricsOutlineLayer)instance;
             return that.TextFontFamily;
         }
         private void set_53_LyricsOutlineLayer_TextFontFamily(object instance, object Value)
         {
-            var that = (global::LyricsOutlineLayer)instance;
+            var that = (global::PribeZa.LyricsOutlineLayer)instance;
             that.TextFontFamily=(global::Microsoft.UI.Xaml.Media.FontFamily)Value;
         }
 
 
         private object get_54_LSSS_Lyrics_Lines(object instance)
         {
-            var that = (global::LSSS_Lyrics)instance;
+            var that = (global::PribeZa.LSSS_Lyrics)instance;
             return that.Lines;
         }
 
         private object get_55_LineItem_Index(object instance)
         {
-            var that = (global::LineItem)instance;
+            var that = (global::PribeZa.LineItem)instance;
             return that.Index;
         }
         private void set_55_LineItem_Index(object instance, object Value)
         {
-            var that = (global::LineItem)instance;
+            var that = (global::PribeZa.LineItem)instance;
             that.Index=(int)Value;
         }
 
 
         private object get_56_LineItem_Text(object instance)
         {
-            var that = (global::LineItem)instance;
+            var that = (global::PribeZa.LineItem)instance;
             return that.Text;
         }
         private void set_56_LineItem_Text(object instance, object Value)
         {
-            var that = (global::LineItem)instance;
+            var that = (global::PribeZa.LineItem)instance;
             that.Text=(string)Value;
         }
 
 
         private object get_57_LineItem_TimestampSeconds(object instance)
         {
-            var that = (global::LineItem)instance;
+            var that = (global::PribeZa.LineItem)instance;
             return that.TimestampSeconds;
         }
         private void set_57_LineItem_TimestampSeconds(object instance, object Value)
         {
-            var that = (global::LineItem)instance;
+            var that = (global::PribeZa.LineItem)instance;
             that.TimestampSeconds=(global::System.Nullable<double>)Value;
         }
 
 
         private object get_58_LineItem_IsActive(object instance)
         {
-            var that = (global::LineItem)instance;
+            var that = (global::PribeZa.LineItem)instance;
             return that.IsActive;
         }
         private void set_58_LineItem_IsActive(object instance, object Value)
         {
-            var that = (global::LineItem)instance;
+            var that = (global::PribeZa.LineItem)instance;
             that.IsActive=(bool)Value;
         }
 
 
         private object get_59_LineItem_Countdown(object instance)
         {
-            var that = (global::LineItem)instance;
+            var that = (global::PribeZa.LineItem)instance;
             return that.Countdown;
         }
         private void set_59_LineItem_Countdown(object instance, object Value)
         {
-            var that = (global::LineItem)instance;
+            var that = (global::PribeZa.LineItem)instance;
             that.Countdown=(string)Value;
         }
 
 
         private object get_60_LineItem_IsSelected(object instance)
         {
-            var that = (global::LineItem)instance;
+            var that = (global::PribeZa.LineItem)instance;
             return that.IsSelected;
         }
         private void set_60_LineItem_IsSelected(object instance, object Value)
         {
-            var that = (global::LineItem)instance;
+            var that = (global::PribeZa.LineItem)instance;
             that.IsSelected=(bool)Value;
         }
 
 
         private object get_61_LineItem_Look(object instance)
         {
-            var that = (global::LineItem)instance;
+            var that = (global::PribeZa.LineItem)instance;
             return that.Look;
         }
 
         private object get_62_LSSS_MicLatencyDialog_MeasuredMs(object instance)
         {
-            var that = (global::LSSS_MicLatencyDialog)instance;
+            var that = (global::PribeZa.LSSS_MicLatencyDialog)instance;
             return that.MeasuredMs;
         }
 
         private object get_63_ValueThumbSlider_ThumbKind(object instance)
         {
-            var that = (global::ValueThumbSlider)instance;
+            var that = (global::PribeZa.ValueThumbSlider)instance;
             return that.ThumbKind;
         }
         private void set_63_ValueThumbSlider_ThumbKind(object instance, object Value)
         {
-            var that = (global::ValueThumbSlider)instance;
-            that.ThumbKind=(global::ValueThumbKind)Value;
+            var that = (global::PribeZa.ValueThumbSlider)instance;
+            that.ThumbKind=(global::PribeZa.ValueThumbKind)Value;
         }
 
 
         private object get_64_ValueThumbSlider_ThumbText(object instance)
         {
-            var that = (global::ValueThumbSlider)instance;
+            var that = (global::PribeZa.ValueThumbSlider)instance;
             return that.ThumbText;
         }
         private void set_64_ValueThumbSlider_ThumbText(object instance, object Value)
         {
-            var that = (global::ValueThumbSlider)instance;
+            var that = (global::PribeZa.ValueThumbSlider)instance;
             that.ThumbText=(string)Value;
         }
 
 
         private object get_65_ValueThumbSlider_ThumbWidth(object instance)
         {
-            var that = (global::ValueThumbSlider)instance;
+            var that = (global::PribeZa.ValueThumbSlider)instance;
             return that.ThumbWidth;
         }
         private void set_65_ValueThumbSlider_ThumbWidth(object instance, object Value)
         {
-            var that = (global::ValueThumbSlider)instance;
+            var that = (global::PribeZa.ValueThumbSlider)instance;
             that.ThumbWidth=(double)Value;
         }
 
 
         private object get_66_ValueThumbSlider_ThumbBrush(object instance)
         {
-            var that = (global::ValueThumbSlider)instance;
+            var that = (global::PribeZa.ValueThumbSlider)instance;
             return that.ThumbBrush;
         }
         private void set_66_ValueThumbSlider_ThumbBrush(object instance, object Value)
         {
-            var that = (global::ValueThumbSlider)instance;
+            var that = (global::PribeZa.ValueThumbSlider)instance;
             that.ThumbBrush=(global::Microsoft.UI.Xaml.Media.Brush)Value;
         }
 

@@ -251,7 +251,7 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private object Activate_136_LSSS_SfxPad()
         {
-            return new global::LSSS_SfxPad();
+            return new global::PribeZa.LSSS_SfxPad();
         }
 
         private object Activate_137_TabView()
@@ -766,7 +766,7 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private void StaticInitializer_136_LSSS_SfxPad()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::LSSS_SfxPad).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_SfxPad).TypeHandle);
         }
 
         private void StaticInitializer_137_TabView()
@@ -811,7 +811,7 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private void StaticInitializer_146_LSSS_World()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_World).TypeHandle);
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(_typeTable[146].TypeHandle); // typeof(global::PribeZa.LSSS_World) once the world page is built
         }
 
         private void StaticInitializer_147_MainWindow()
