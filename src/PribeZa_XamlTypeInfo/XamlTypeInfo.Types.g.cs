@@ -7,7 +7,7 @@
 namespace PribeZa.PribeZa_XamlTypeInfo
 {
     /// <summary>Main class for providing metadata for the app.</summary>
-    public sealed class XamlMetaDataProvider : global::Microsoft.UI.Xaml.Markup.IXamlMetadataProvider
+    public sealed partial class XamlMetaDataProvider : global::Microsoft.UI.Xaml.Markup.IXamlMetadataProvider
     {
         private XamlTypeInfoProvider _provider;
 
@@ -48,7 +48,7 @@ namespace PribeZa.PribeZa_XamlTypeInfo
     internal delegate void Setter(object instance, object value);
 
     /// <summary>A type the framework knows itself: only its name and underlying type are given.</summary>
-    internal class XamlSystemBaseType : global::Microsoft.UI.Xaml.Markup.IXamlType
+    internal partial class XamlSystemBaseType : global::Microsoft.UI.Xaml.Markup.IXamlType
     {
         private readonly string _fullName;
         private readonly global::System.Type _underlyingType;
@@ -82,7 +82,7 @@ namespace PribeZa.PribeZa_XamlTypeInfo
     }
 
     /// <summary>A type of the app's tables: its base, members by short name, activator, adders and enum values.</summary>
-    internal class XamlUserType : XamlSystemBaseType
+    internal partial class XamlUserType : XamlSystemBaseType
     {
         private readonly XamlTypeInfoProvider _provider;
         private readonly global::Microsoft.UI.Xaml.Markup.IXamlType _baseType;
@@ -192,7 +192,7 @@ namespace PribeZa.PribeZa_XamlTypeInfo
     }
 
     /// <summary>A member of the app's tables: its name, type name, flags, getter and setter.</summary>
-    internal class XamlMember : global::Microsoft.UI.Xaml.Markup.IXamlMember
+    internal partial class XamlMember : global::Microsoft.UI.Xaml.Markup.IXamlMember
     {
         private readonly XamlTypeInfoProvider _provider;
         private readonly string _name;
