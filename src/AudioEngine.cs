@@ -25,7 +25,10 @@ public sealed partial class AudioEngine
     public readonly record struct ObsStatus(bool Selected, bool Running, bool Receiving, bool ReaderSeen, int ReaderAgeMs,
         double ReaderLatencyMs, long ReaderFrames, long ReaderDropFrames, long ReaderResyncs, uint ReaderVersion,
         long FramesWritten, long ClockResyncs, int MaxTickGapUs, string Channel);
-    internal readonly record struct RtmpStatus(bool PublishRequested, bool SinkRunning, RtmpPublishState State);
+    internal readonly record struct RtmpStatus(bool PublishRequested, bool SinkRunning, RtmpPublishState State,
+        RtmpErrorKind LastError = default, string ServerMessage = "", string ServerHost = "", long PublishingMs = 0,
+        int NextRetryMs = 0, long ConnectAttempts = 0, long PublishCount = 0, long Reconnects = 0, long QueueDropEvents = 0,
+        long QueueDropFrames = 0, long ClockResyncs = 0, int QueueDepthMs = 0, int AacBitrate = 0, bool BlackVideo = false);
 
     private sealed class Role(AudioRoleId id)
     {
@@ -407,11 +410,16 @@ public sealed partial class AudioEngine
             d.FramesWritten, d.ClockResyncs, d.MaxTickGapUs, channel);
     }
 
-    internal RtmpStatus GetRtmpStatus()
+    internal unsafe RtmpStatus GetRtmpStatus()
     {
         bool running = broadcast.Backend is WasapiBackend { IsRtmpSink: true } w && w.IsRunning;
-        var state = TryGetRtmpDiagnostics(out var d) ? (RtmpPublishState)d.State : RtmpPublishState.Off;
-        return new RtmpStatus(RtmpPublishRequested, running, state);
+        if (!TryGetRtmpDiagnostics(out var d))
+            return new RtmpStatus(RtmpPublishRequested, running, RtmpPublishState.Off);
+        string host = NativeAudioCoreInterop.ReadUtf8(d.ServerHost, NativeAudioCoreInterop.MsgLen);
+        string msg = NativeAudioCoreInterop.ReadUtf8(d.LastServerMessage, NativeAudioCoreInterop.MsgLen);
+        return new RtmpStatus(RtmpPublishRequested, running, (RtmpPublishState)d.State,
+            (RtmpErrorKind)d.LastErrorKind, msg, host, d.PublishingMs, d.NextRetryMs, d.ConnectAttempts, d.PublishCount,
+            d.Reconnects, d.QueueDropEvents, d.QueueDropFrames, d.ClockResyncs, d.QueueDepthMs, d.AacBitrate, d.VideoMode == 1);
     }
 
     /// <summary>Asks the RTMP sink to publish or stop; the request is kept for a sink started later.</summary>

@@ -92,16 +92,16 @@ namespace PribeZa.Mcp {
             if (!setting.enabled) return null;
             // Only the first failed source in snapshot order is reported; later failures count
             // toward SourcesFailed but their result codes are dropped.
-            var firstFail = snap.Sources.FirstOrDefault(x => x.State == AppAudioCapture.SourceState.Failed);
+            var firstFail = snap.Sources.FirstOrDefault(x => x.State == AppAudioCapture.SourceRunState.Failed);
             return new AppAudioDiagnostics {
                 Mode = snap.Mode,
                 SelectedApps = setting.apps.Count,
                 NativeReady = snap.NativeReady,
                 Unavailable = snap.Unavailable,
                 Sources = snap.Sources.Count,
-                SourcesRunning = snap.Sources.Count(x => x.State == AppAudioCapture.SourceState.Running),
-                SourcesFailed = snap.Sources.Count(x => x.State == AppAudioCapture.SourceState.Failed),
-                SourcesNoProcess = snap.Sources.Count(x => x.State == AppAudioCapture.SourceState.NoProcess),
+                SourcesRunning = snap.Sources.Count(x => x.State == AppAudioCapture.SourceRunState.Running),
+                SourcesFailed = snap.Sources.Count(x => x.State == AppAudioCapture.SourceRunState.Failed),
+                SourcesNoProcess = snap.Sources.Count(x => x.State == AppAudioCapture.SourceRunState.NoProcess),
                 FirstFailureHr = firstFail == null ? "" : $"0x{firstFail.ActivateHr:X8} / 0x{firstFail.InitializeHr:X8}",
                 ToPeers = snap.ToPeers, ToBroadcast = snap.ToBroadcast, ToMonitor = snap.ToMonitor,
                 PeersSuppressedForAll = snap.PeersSuppressedForAll,

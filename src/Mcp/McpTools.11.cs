@@ -25,7 +25,7 @@ public static partial class McpTools
         var filter = TryGetString(args, "filter") ?? "";
         var folder = TryGetString(args, "folder");   // default roots when absent
         IReadOnlyList<PluginHost.Vst3Scanner.ModuleRecord> mods = run
-            ? PluginHost.Vst3Scanner.ScanAsync(folder is null ? null : [folder], force).GetAwaiter().GetResult()
+            ? PluginHost.Vst3Scanner.ScanAsync(folder is null ? null : [folder], force, null).GetAwaiter().GetResult()
             : PluginHost.Vst3Scanner.Cached();
         // Modules that failed to load are listed with their error, and their classes are left out.
         // The filter applies only to classes.
@@ -487,7 +487,7 @@ public static partial class McpTools
             if (!NativeWaveformSource.TryTrackOf(name, out var t)) continue;
             AudioStream.SyncMonitorWaveformSnapshot snap;
             if (!NativeWaveformSource.TryRead(onEar, t, frames, end, scratch, scratch.Length,
-                    anchorLast: true, out snap)) continue;
+                    includeEvents: true, out snap)) continue;
             // The first lane that reads successfully fixes the end frame. Every later lane is read
             // against that same frame, so onsets and events line up across lanes. A zero end on
             // the first read lets it anchor to the latest frame.

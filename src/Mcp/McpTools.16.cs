@@ -493,7 +493,7 @@ public static partial class McpTools
         t.Add(
             WorldMvCueToolDefinition(),
             args => WorldMvCue(args),
-            mutates: true);
+            mutation: true);
     }
 
     static object WorldMvCueToolDefinition() =>
@@ -645,7 +645,7 @@ public static partial class McpTools
         t.Add(
             WorldVrmToolDefinition(),
             args => WorldVrm(args),
-            mutates: true);
+            mutation: true);
     }
 
     static object WorldVrmToolDefinition() =>
@@ -947,6 +947,6 @@ public static partial class McpTools
         t.Add(
             WorldVrmMotionToolDefinition(),
             args => WorldVrmMotion(args),
-            mutates: true);
+            mutation: true);
     }
 }

@@ -404,7 +404,7 @@ public static partial class McpTools
     private static string lastPageScrollForTest = "";
 
     /// <summary>Tool name to handler, its definition, and whether it mutates.</summary>
-    private sealed class ToolTable
+    private sealed partial class ToolTable
     {
         /// <summary>
         /// Handlers, Definitions and Mutations are all keyed by the tool name taken from the

@@ -165,7 +165,7 @@ public static partial class McpTools
 
     private static void RegisterAudioSwitchTestTools(ToolTable t)
     {
-        t.Add(AudioSwitchTestToolDefinition(), args => AudioSwitchTest(args), requiresMutation: true);
+        t.Add(AudioSwitchTestToolDefinition(), args => AudioSwitchTest(args), mutation: true);
     }
 
     private static object AudioSwitchTestToolDefinition()
@@ -375,7 +375,7 @@ public static partial class McpTools
                 inputSchema = new { type = "object", properties = new { } },
             },
             _ => GetBgmStatus(),
-            requiresMutation: false);
+            mutation: false);
 
         t.Add(
             new
@@ -400,7 +400,7 @@ public static partial class McpTools
                 },
             },
             args => StartBgm(args),
-            requiresMutation: true);
+            mutation: true);
 
         t.Add(
             new
@@ -410,7 +410,7 @@ public static partial class McpTools
                 inputSchema = new { type = "object", properties = new { } },
             },
             _ => StopBgm(),
-            requiresMutation: true);
+            mutation: true);
 
         t.Add(
             new
@@ -431,7 +431,7 @@ public static partial class McpTools
                 },
             },
             args => StepBgmPlaylist(+1, args),
-            requiresMutation: true);
+            mutation: true);
 
         t.Add(
             new
@@ -452,7 +452,7 @@ public static partial class McpTools
                 },
             },
             args => StepBgmPlaylist(-1, args),
-            requiresMutation: true);
+            mutation: true);
 
         t.Add(
             new
@@ -470,7 +470,7 @@ public static partial class McpTools
                 },
             },
             SetBgmSpeedPitch,
-            requiresMutation: true);
+            mutation: true);
     }
 
     private static object CaptureLyricsSyncStatus()
@@ -888,8 +888,8 @@ public static partial class McpTools
     // ----- BGM follow-mode / membership proof hooks --------------------------
     private static void RegisterBgmFollowTools(ToolTable t)
     {
-        t.Add(BgmFollowStatusToolDefinition(), GetBgmFollowStatus, requiresMutation: false);
-        t.Add(BgmFollowDebugRequestToolDefinition(), BgmFollowDebugRequest, requiresMutation: true);
-        t.Add(BgmFollowDebugRenderToolDefinition(), BgmFollowDebugRender, requiresMutation: true);
+        t.Add(BgmFollowStatusToolDefinition(), GetBgmFollowStatus, mutation: false);
+        t.Add(BgmFollowDebugRequestToolDefinition(), BgmFollowDebugRequest, mutation: true);
+        t.Add(BgmFollowDebugRenderToolDefinition(), BgmFollowDebugRender, mutation: true);
     }
 }

@@ -209,14 +209,14 @@ public static partial class McpTools
         var tOvr = SongTransferSettingOverride.Current;
         // The override block is null only when no test override of any kind is active, so a
         // non-null value signals that the reported settings may not be what the room really uses.
-        object? tOverride = tOvr.offerCurrentSong is null && tOvr.receiveOfferedSong is null
-                            && SongTransferSettingOverride.Room == SongTransferRoomPolicy.OverrideRoom.None
+        object? tOverride = tOvr.Offer is null && tOvr.Receive is null
+                            && SongTransferSettingOverride.Room == FollowRoomOverride.None
                             && !SongTransferSettingOverride.RightsDialog
             ? null
             : new
             {
-                offerCurrentSong = tOvr.offerCurrentSong,
-                receiveOfferedSong = tOvr.receiveOfferedSong,
+                offerCurrentSong = tOvr.Offer,
+                receiveOfferedSong = tOvr.Receive,
                 room = FollowTransferPolicy.RoomOverrideName(SongTransferSettingOverride.Room),
                 rightsDialog = SongTransferSettingOverride.RightsDialog,
             };
@@ -360,11 +360,11 @@ public static partial class McpTools
 
     static object DescribeStamp(byte source, in BgmStampValue v)
     {
-        string src = PribeZa.Services.BgmStampFormat.SourceName(source);
+        string src = BgmStampFormat.SourceName(source);
         // pflags is kept raw next to its decoded text so that bits DescribePflags does not name
         // are still visible.
         byte pflags = v.Pflags;
-        string flags = PribeZa.Services.BgmStampFormat.DescribePflags(v.Pflags);
+        string flags = BgmStampFormat.DescribePflags(v.Pflags);
         byte runs = v.Runs;
         // Every Run0 field is read only when Runs > 0; with no runs, Run0 holds no stamp, so all
         // four values are null.

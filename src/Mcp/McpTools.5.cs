@@ -19,7 +19,7 @@ public static partial class McpTools
         var speed = state?.Speed is > 0 ? state.Speed.Value : 1.0;
         // This stays null when the partner has announced no sound, which later leaves songTagMatch
         // null rather than false.
-        uint? expectedTag = state?.SoundId == null ? null : BgmStampFormat.SongTagFromSoundId(state.SoundId);
+        uint? expectedTag = state?.SoundId == null ? null : BgmStampFormat.SongTagFromSoundId(SongIdentity.ToHex(state.SoundId));
         var asio = AsioManager.InstanceOrNull;
         object? native = null;
         double? nativeSongSeconds = null;

@@ -290,7 +290,7 @@ namespace PribeZa.Mcp
 				// This waits synchronously for the analysis on the tool's thread and always
 				// reanalyzes, so the call lasts as long as the analysis. The elapsed time is
 				// reported as elapsedMs.
-				var analysisResult = BgmMetronome.AnalyzeAsync(songPath, forceReanalyze: true, CancellationToken.None)
+				var analysisResult = BgmMetronome.AnalyzeAsync(songPath, apply: true, CancellationToken.None)
 					.GetAwaiter().GetResult();
 				analysis = new
 				{

@@ -32,6 +32,7 @@ using Windows.Foundation.Collections;
 using Windows.Graphics;
 using Windows.Storage;
 using Windows.Storage.Pickers;
+using Py = PribeZa;
 
 namespace PribeZa.Mcp;
 

@@ -29,7 +29,7 @@ public static partial class McpTools
                     required = new[] { "message" },
                 },
             },
-            args => ShowToast(args), mutates: true);
+            args => ShowToast(args), mutation: true);
         t.Add(new
             {
                 name = "get_world_status",
@@ -60,7 +60,7 @@ public static partial class McpTools
                     },
                 },
             },
-            args => SetAvatarOverlay(args), mutates: true);
+            args => SetAvatarOverlay(args), mutation: true);
         t.Add(new
             {
                 name = "get_room_layout",
@@ -87,7 +87,7 @@ public static partial class McpTools
                     required = new[] { "width", "height", "individualFx", "separateVolume" },
                 },
             },
-            args => SetRoomLayoutTest(args), mutates: true);
+            args => SetRoomLayoutTest(args), mutation: true);
     }
 
     private static object ShowToast(JsonElement args)
@@ -199,7 +199,7 @@ public static partial class McpTools
                     },
                 },
             },
-            args => ProbeWindowLeak(args), mutates: true);
+            args => ProbeWindowLeak(args), mutation: true);
     }
 
     private static object ProbeWindowLeak(JsonElement args)
@@ -393,7 +393,7 @@ public static partial class McpTools
                     required = new[] { "window", "pinned" },
                 },
             },
-            args => SetWindowPin(args), mutates: true);
+            args => SetWindowPin(args), mutation: true);
         t.Add(new
             {
                 name = "open_app_window",
@@ -416,7 +416,7 @@ public static partial class McpTools
                     required = new[] { "kind" },
                 },
             },
-            args => OpenAppWindow(args), mutates: true);
+            args => OpenAppWindow(args), mutation: true);
     }
 
     private static object ListAppWindows()
@@ -697,6 +697,6 @@ public static partial class McpTools
 
     private static void RegisterWorldAbsenceTools(ToolTable t)
     {
-        t.Add(WorldTestToolDefinition(), args => WorldTest(args), mutates: true);
+        t.Add(WorldTestToolDefinition(), args => WorldTest(args), mutation: true);
     }
 }
