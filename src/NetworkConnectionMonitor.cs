@@ -7,6 +7,12 @@ namespace PribeZa;
 public readonly record struct NetworkConnectionInfo(NetworkKind Kind, int WifiSignalPercent, string? WifiPhyId, bool IsVirtual)
 {
     public static readonly NetworkConnectionInfo Unknown = new(NetworkKind.Unknown, -1, null, false);
+
+    /// <summary>One line for diagnostics, e.g. "Wi-Fi 72% 802.11ac (仮想)".</summary>
+    public string Describe() => NetworkConnectionClassifier.Label(Kind)
+        + (Kind == NetworkKind.Wifi && WifiSignalPercent >= 0 ? $" {WifiSignalPercent}%" : "")
+        + (Kind == NetworkKind.Wifi && !string.IsNullOrEmpty(WifiPhyId) ? $" {WifiPhyId}" : "")
+        + (IsVirtual ? " (仮想)" : "");
 }
 
 public static class NetworkConnectionClassifier

@@ -76,4 +76,8 @@ public static class SongTransferAudioGuard
         double b = double.IsNaN(baseline) ? 0 : baseline;
         return recent - b >= MinRise && recent >= b * MinFactor;
     }
+
+    /// <summary>A guard's name for the diagnostics ("txGap", "peerVoice", ...).</summary>
+    public static string Name(SongTransferGuard guard)
+        => System.Text.Json.JsonNamingPolicy.CamelCase.ConvertName(guard.ToString());
 }

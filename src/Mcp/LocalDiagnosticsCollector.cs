@@ -11,7 +11,7 @@ using System.Diagnostics;
 
 namespace PribeZa.Mcp
 {
-    public static class LocalDiagnosticsCollector
+    public static partial class LocalDiagnosticsCollector
     {
         private static readonly object audioRepairStatisticsGate = new();
         private static readonly AudioRepairStatisticsTracker audioRepairStatistics = new();

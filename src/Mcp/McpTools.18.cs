@@ -181,7 +181,7 @@ namespace PribeZa.Mcp
             catch (Exception) { }
             finally
             {
-                AllocationDiagnostics.Record(AllocationDiagnostics.Source.McpMetricsSample, allocationStart);
+                AllocationDiagnostics.Record(AllocationDiagnostics.MetricsHistorySample, allocationStart);
                 // Released last, after allocation accounting, so the next tick cannot start before
                 // this pass is fully done.
                 Volatile.Write(ref sampleRunning, 0);
