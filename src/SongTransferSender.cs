@@ -11,7 +11,7 @@ namespace PribeZa;
 /// queueing the rest), sends the pieces paced by the rate control, learns from acks what arrived,
 /// sends again what was lost, and closes a transfer on the receiver's Done or Cancel.
 /// </summary>
-public sealed class SongTransferSender
+public sealed partial class SongTransferSender
 {
     public const int EventRingSize = 64;
 
@@ -507,6 +507,7 @@ public sealed class SongTransferSender
         events[serial & (EventRingSize - 1)] = new SongTransferSendEvent(serial, kind, Status(t),
             Path.GetFileName(t.Offer.Path));
         Volatile.Write(ref eventSerial, serial);
+        CountEvent(kind, t);
     }
 
     private static SongTransferSendStatus Status(Tx t) => new(
