@@ -25,7 +25,7 @@ public static partial class McpTools
         var filter = TryGetString(args, "filter") ?? "";
         var folder = TryGetString(args, "folder");   // default roots when absent
         IReadOnlyList<PluginHost.Vst3Scanner.ModuleRecord> mods = run
-            ? PluginHost.Vst3Scanner.ScanAsync(folder is null ? null : [folder], force, null).GetAwaiter().GetResult()
+            ? PluginHost.Vst3Scanner.ScanAsync(folder is null ? null : [folder], force, null, CancellationToken.None).GetAwaiter().GetResult()
             : PluginHost.Vst3Scanner.Cached();
         // Modules that failed to load are listed with their error, and their classes are left out.
         // The filter applies only to classes.

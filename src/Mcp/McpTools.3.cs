@@ -228,7 +228,7 @@ public static partial class McpTools
                     // open the driver's panel, return it afterwards. The
                     // engine's monitor is stopped first.
                     engine.StopMonitor();
-                    AsioManager.Instance.QueueControlPanelOpen();
+                    AsioManager.Instance.ShowControlPanel(setting.asioSetting.asioDeviceName);
                     return AudioSwitchStatus(null, 0);
                 }
 
@@ -247,7 +247,7 @@ public static partial class McpTools
                         ?? throw new ArgumentException("switch requires backend (ASIO|WASAPI|VST).");
                     // The old kind is read before SetBackend overwrites it, so the report can show
                     // the transition.
-                    var oldBackendKind = setting.monitorAudioSetting.backend.kind.ToString();
+                    var oldBackendKind = setting.monitorAudioSetting.backend;
 
                     var asioDevice = TryGetString(args, "asioDevice");
                     // An empty asioDevice is treated as absent, so it cannot blank out the stored
@@ -270,9 +270,9 @@ public static partial class McpTools
                     // from asioDeviceName after any override above.
                     switch (backend.ToUpperInvariant())
                     {
-                        case "ASIO":   kind = AudioBackendKind.ASIO; instanceName = setting.asioSetting.asioDeviceName; break;
-                        case "WASAPI": kind = AudioBackendKind.WASAPI; break;
-                        case "VST":    kind = AudioBackendKind.VST_INTERNAL_STUB; break;
+                        case "ASIO":   kind = AudioBackendKind.Asio; instanceName = setting.asioSetting.asioDeviceName; break;
+                        case "WASAPI": kind = AudioBackendKind.Wasapi; break;
+                        case "VST":    kind = AudioBackendKind.VstBridge; break;
                         default:       throw new ArgumentException($"unknown backend: {backend}");
                     }
                     setting.monitorAudioSetting.SetBackend(kind, instanceName);
@@ -283,7 +283,7 @@ public static partial class McpTools
                     // window's Apply, so the new backend never starts against the old
                     // configuration.
                     engine.StopMonitor();
-                    setting.ApplyAllObjectSetting();
+                    SessionManager.Instance.ApplyAudioMixerSettings(setting);
                     bool started;
                     try
                     {

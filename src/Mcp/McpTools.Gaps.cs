@@ -59,4 +59,16 @@ public static partial class McpTools
         => obj.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number
             ? v.GetDouble()
             : throw new ArgumentException($"position.{name} must be a number.");
+
+    /// <summary>
+    /// Answers the capture-short confirmation like the room dialog: switch the monitor to the
+    /// managed route, or keep it native.
+    /// </summary>
+    private static object CaptureShortAnswer(bool switchSilence)
+    {
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        if (switchSilence) AudioEngine.Instance.SwitchMonitorToManagedForCaptureShort();
+        else AudioEngine.Instance.KeepMonitorNativeForCaptureShort();
+        return AudioSwitchStatus(null, sw.ElapsedMilliseconds);
+    }
 }
