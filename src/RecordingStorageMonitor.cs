@@ -31,7 +31,7 @@ public sealed class RecordingStorageMonitor
         int sampleRate = AudioMixer.SampleRate > 0 ? AudioMixer.SampleRate : 48000;
         return new Inputs(recorder.IsRecording, RecordingFileNameBuilder.ResolveFolder(setting.folderPath),
             recorder.CurrentFilePath, recorder.CurrentSessionFolder, recorder.Elapsed.TotalSeconds,
-            sampleRate, 2, setting.multiTrack, expectedTrackCount, setting.fileFormat ?? "wav",
+            sampleRate, Math.Max(1, AppSetting.Instance.asioSetting.playChannels), setting.multiTrack, expectedTrackCount, setting.fileFormat ?? "wav",
             setting.encodeBitrateKbps, setting.restoreOriginalSpeed ? BgmPlayer.Instance.PlaybackSpeed : 1.0);
     }
 
