@@ -91,7 +91,7 @@ namespace PribeZa
         }
 
         /// <summary>画像ファイルを正規化し、確認のうえでアバターライブラリへ登録する。</summary>
-        private async Task RegisterAvatarFileAsync(StorageFile file)
+        private async Task AddAvatarFromFileAsync(StorageFile file)
         {
             if (avatarBusy)
             {

@@ -429,7 +429,7 @@ namespace PribeZa
                         Content = message ?? "",
                         CloseButtonText = "OK",
                         XamlRoot = Content.XamlRoot,
-                    }, caller: "/_/LSSS_Setting.xaml.cs", triggerName: "TryRestartRoleAsync");
+                    }, callerFile: "/_/LSSS_Setting.xaml.cs", callerMember: "TryRestartRoleAsync");
                 }
                 catch (Exception) { }
                 return;
@@ -450,7 +450,7 @@ namespace PribeZa
                 else
                 {
                     AudioEngine.Instance.StopBroadcast();
-                    AudioEngine.Instance.StartBroadcast(desireBroadcast: true);
+                    AudioEngine.Instance.StartBroadcast();
                 }
             }
             catch (Exception ex)
@@ -463,7 +463,7 @@ namespace PribeZa
                         Content = ex.Message,
                         CloseButtonText = "OK",
                         XamlRoot = Content.XamlRoot,
-                    }, caller: "/_/LSSS_Setting.xaml.cs", triggerName: "TryRestartRoleAsync");
+                    }, callerFile: "/_/LSSS_Setting.xaml.cs", callerMember: "TryRestartRoleAsync");
                 }
                 catch (Exception) { }
             }
@@ -628,7 +628,7 @@ namespace PribeZa
                 };
                 // Any result other than Primary cancels, including dismissing the dialog. The
                 // default button is Cancel.
-                if (await DialogHost.ShowAsync(confirm, caller: "/_/LSSS_Setting.xaml.cs", triggerName: "AccountLogoutButton_Click") != ContentDialogResult.Primary) { return; }
+                if (await DialogHost.ShowAsync(confirm, callerFile: "/_/LSSS_Setting.xaml.cs", callerMember: "AccountLogoutButton_Click") != ContentDialogResult.Primary) { return; }
                 AccountLogoutButton.IsEnabled = false;
                 try
                 {

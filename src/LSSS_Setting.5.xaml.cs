@@ -11,7 +11,7 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using static PribeZa.AudioEngine;
-using static SyncueSong.AppSetting;
+using static PribeZa.AppSetting;
 using CheckBox = Microsoft.UI.Xaml.Controls.CheckBox;
 using ComboBox = Microsoft.UI.Xaml.Controls.ComboBox;
 using WaveFormat = NAudio.Wave.WaveFormat;
@@ -189,31 +189,31 @@ namespace PribeZa
                     // モニター: 入力→出力
                     AudioDeviceExclusionUi.PopulateWasapiCombo(
                         MonitorWasapiCaptureCombo, monitorWasapiCaptureDevices,
-                        excludeDeviceId: null, excludeReason: "",
+                        excludeId: null, excludeLabel: "",
                         selectId: mon.captureDeviceId, selectName: mon.captureDeviceName,
-                        allowDefault: true);
+                        includeDefaultEntry: true);
 
                     // The monitor output hides the broadcast device only when the broadcast
                     // backend is WASAPI. The monitor capture list is never filtered.
                     AudioDeviceExclusionUi.PopulateWasapiCombo(
                         MonitorWasapiRenderCombo, monitorWasapiRenderDevices,
-                        excludeDeviceId: broadcastBackendMode == "WASAPI" ? broadcastWasapiSelectId : null,
-                        excludeReason: "配信で使用中",
+                        excludeId: broadcastBackendMode == "WASAPI" ? broadcastWasapiSelectId : null,
+                        excludeLabel: "配信で使用中",
                         selectId: mon.renderDeviceId, selectName: mon.renderDeviceName,
-                        allowDefault: true);
+                        includeDefaultEntry: true);
 
                     // 配信WASAPI出力: モニターで使用中の機器を除外し、同じ機器かもしれないものを示す
                     string monRenderSelectedId = AudioDeviceExclusionUi.SelectedWasapiDevice(MonitorWasapiRenderCombo).Item1;
                     string monAsioNameForExclude = MonitorAsioDeviceForSameHardware();
                     AudioDeviceExclusionUi.PopulateWasapiCombo(
                         WasapiDeviceComboBox, broadcastWasapiRenderDevices,
-                        excludeDeviceId: monInputMode == "WASAPI" ? monRenderSelectedId : null,
-                        excludeReason: "モニターで使用中",
+                        excludeId: monInputMode == "WASAPI" ? monRenderSelectedId : null,
+                        excludeLabel: "モニターで使用中",
                         selectId: bcast.wasapi.renderDeviceId,
                         selectName: appSetting.wasapiSetting.deviceName,
-                        allowDefault: true,
-                        suspectFn: name => BroadcastSameHardwareGuide.LikelySameHardware(monAsioNameForExclude, name),
-                        suspectReason: "モニターと同じ機器かも");
+                        includeDefaultEntry: true,
+                        caution: name => BroadcastSameHardwareGuide.LikelySameHardware(monAsioNameForExclude, name),
+                        cautionLabel: "モニターと同じ機器かも");
 
                     // The broadcast ASIO list gets the persisted name, which was captured before
                     // any combo changed.
@@ -232,26 +232,26 @@ namespace PribeZa
                 // resolved to. If a saved device is no longer present, later comparisons use the
                 // shown selection, not the stale ID.
                 snapshot = new AudioRestartSettings(
-                    Mode: GetSelectedAudioInputMode(),
-                    UseAsio: asioSetting.useAsio,
-                    AsioDeviceName: asioSetting.asioDeviceName ?? "",
-                    DeviceSampleRate: AsioDeviceRatePolicy.IndexToChoice(AsioDeviceRatePolicy.ChoiceToIndex(asioSetting.deviceSampleRate)),
-                    PlayChannels: asioSetting.playChannels,
-                    MicChannels: asioSetting.micChannels,
-                    SendMixerChannels: asioSetting.sendMixerChannels,
-                    InputChannelOffset: asioSetting.inputChannelOffset,
-                    OutputChannelOffset: asioSetting.outputChannelOffset,
-                    MonCaptureId: AudioDeviceExclusionUi.SelectedWasapiDevice(MonitorWasapiCaptureCombo).Item1,
-                    MonRenderId: AudioDeviceExclusionUi.SelectedWasapiDevice(MonitorWasapiRenderCombo).Item1,
-                    MonBufferMs: mon.bufferMs,
-                    MonExclusive: mon.exclusiveMode,
-                    BroadcastWasapiAutoBuffer: appSetting.wasapiSetting.autoBuffer,
-                    BroadcastWasapiEnabled: appSetting.wasapiSetting.enabled,
-                    BroadcastWasapiDeviceId: AudioDeviceExclusionUi.SelectedWasapiDevice(WasapiDeviceComboBox).Item1,
-                    BroadcastWasapiBufferMs: appSetting.wasapiSetting.bufferMs,
-                    BroadcastWasapiAppBufferMs: appSetting.wasapiSetting.appBufferMs,
-                    BroadcastBackendMode: NormalizedBroadcastBackend(bcast.backend),
-                    BroadcastAsioDeviceName: bcastAsioDevPersist);
+                    GetSelectedAudioInputMode(),
+                    asioSetting.useAsio,
+                    asioSetting.asioDeviceName ?? "",
+                    AsioDeviceRatePolicy.IndexToChoice(AsioDeviceRatePolicy.ChoiceToIndex(asioSetting.deviceSampleRate)),
+                    asioSetting.playChannels,
+                    asioSetting.micChannels,
+                    asioSetting.sendMixerChannels,
+                    asioSetting.inputChannelOffset,
+                    asioSetting.outputChannelOffset,
+                    AudioDeviceExclusionUi.SelectedWasapiDevice(MonitorWasapiCaptureCombo).Item1,
+                    AudioDeviceExclusionUi.SelectedWasapiDevice(MonitorWasapiRenderCombo).Item1,
+                    mon.bufferMs,
+                    mon.exclusiveMode,
+                    appSetting.wasapiSetting.autoBuffer,
+                    appSetting.wasapiSetting.enabled,
+                    AudioDeviceExclusionUi.SelectedWasapiDevice(WasapiDeviceComboBox).Item1,
+                    appSetting.wasapiSetting.bufferMs,
+                    appSetting.wasapiSetting.appBufferMs,
+                    NormalizedBroadcastBackend(bcast.backend),
+                    bcastAsioDevPersist);
 
                 // 変更イベント
                 AudioInputModeComboBox.SelectionChanged += OnAudioInputModeChanged;
@@ -275,9 +275,9 @@ namespace PribeZa
                 MonitorWasapiBufferMsBox.ValueChanged += OnRestartRelevantChanged;
                 MonitorWasapiExclusiveToggle.Toggled += OnRestartRelevantChanged;
                 // モニター／配信間で機器選択が変わったとき
-                MonitorWasapiRenderCombo.SelectionChanged += (_, _) => OnCrossDeviceSelectionChanged(isMonitor: true);
-                BroadcastAsioDeviceComboBox.SelectionChanged += (_, _) => OnCrossDeviceSelectionChanged(isMonitor: false);
-                WasapiDeviceComboBox.SelectionChanged += (_, _) => OnCrossDeviceSelectionChanged(isMonitor: false);
+                MonitorWasapiRenderCombo.SelectionChanged += (_, _) => OnCrossDeviceSelectionChanged(true);
+                BroadcastAsioDeviceComboBox.SelectionChanged += (_, _) => OnCrossDeviceSelectionChanged(false);
+                WasapiDeviceComboBox.SelectionChanged += (_, _) => OnCrossDeviceSelectionChanged(false);
                 // 同一機器かも の警告は配信 WASAPI 出力の変更で更新
                 WasapiDeviceComboBox.SelectionChanged += (_, _) => UpdateBroadcastSameHardwareWarning();
                 WasapiAutoBufferCheck.Checked += OnWasapiAutoBufferChanged;

@@ -244,7 +244,7 @@ namespace PribeZa
             {
                 var s = appSetting.sessionSetting;
                 MaxBufferSizeBox.Value = SamplesToMs(s.maxBufferSize);
-                SyncBufferSizeUi(s.jitterBufferSize, apply: false);
+                SyncBufferSizeUi(s.jitterBufferSize, false);
                 AutoTuneJitterToggle.IsChecked = s.autoTuneJitter;
                 AutoTuneTargetUnderrunRateSlider.Value = s.autoTuneTargetUnderrunRate;
                 UnderrunRepairToggle.IsOn = s.underrunRepair;
@@ -278,10 +278,10 @@ namespace PribeZa
         }
 
         private void JoinChimePreviewButton_Click(object sender, RoutedEventArgs e)
-            => AuxSoundEngine.PlayChime(ChimeKind.MemberJoin, forPreview: true);
+            => AuxSoundEngine.PlayChime(ChimeKind.MemberJoin, ignoreSetting: true);
 
         private void LeaveChimePreviewButton_Click(object sender, RoutedEventArgs e)
-            => AuxSoundEngine.PlayChime(ChimeKind.MemberLeave, forPreview: true);
+            => AuxSoundEngine.PlayChime(ChimeKind.MemberLeave, ignoreSetting: true);
 
         // ── Extra 設定 ─────────────────────────────────────────────────────────
 
@@ -421,26 +421,26 @@ namespace PribeZa
 
         /// <summary>現在の UI 値から再起動判定用の設定を組み立てる。</summary>
         private AudioRestartSettings CurrentUiRestartSettings() => new(
-            inputMode: GetSelectedAudioInputMode(),
-            useAsio: UseAsioToggle.IsOn,
-            asioDeviceName: AudioDeviceExclusionUi.SelectedTag(AsioDeviceComboBox),
-            sampleRate: AsioDeviceRatePolicy.IndexToChoice(DeviceSampleRateBox.SelectedIndex),
-            playChannels: SettingsValuePolicy.IndexToChannels(PlayChannelsBox.SelectedIndex),
-            micChannels: SettingsValuePolicy.IndexToChannels(MicChannelsBox.SelectedIndex),
-            sendMixerChannels: SettingsValuePolicy.IndexToChannels(SendMixerChannelsBox.SelectedIndex),
-            inputChannelOffset: (int)InputChannelOffsetBox.Value,
-            outputChannelOffset: (int)OutputChannelOffsetBox.Value,
-            monitorWasapiCaptureDeviceId: AudioDeviceExclusionUi.SelectedWasapiDevice(MonitorWasapiCaptureCombo).Item1,
-            monitorWasapiRenderDeviceId: AudioDeviceExclusionUi.SelectedWasapiDevice(MonitorWasapiRenderCombo).Item1,
-            monitorWasapiBufferMs: (int)MonitorWasapiBufferMsBox.Value,
-            monitorWasapiExclusive: MonitorWasapiExclusiveToggle.IsOn,
-            wasapiAutoBuffer: WasapiAutoBufferCheck.IsChecked == true,
-            wasapiEnabled: WasapiEnabledToggle.IsOn,
-            broadcastWasapiRenderDeviceId: AudioDeviceExclusionUi.SelectedWasapiDevice(WasapiDeviceComboBox).Item1,
-            broadcastWasapiBufferMs: (int)WasapiBufferMsBox.Value,
-            broadcastWasapiAppBufferMs: (int)WasapiAppBufferMsBox.Value,
-            broadcastBackend: GetSelectedBroadcastBackend(),
-            broadcastAsioDeviceName: GetSelectedBroadcastAsioDevice());
+            GetSelectedAudioInputMode(),
+            UseAsioToggle.IsOn,
+            AudioDeviceExclusionUi.SelectedTag(AsioDeviceComboBox),
+            AsioDeviceRatePolicy.IndexToChoice(DeviceSampleRateBox.SelectedIndex),
+            SettingsValuePolicy.IndexToChannels(PlayChannelsBox.SelectedIndex),
+            SettingsValuePolicy.IndexToChannels(MicChannelsBox.SelectedIndex),
+            SettingsValuePolicy.IndexToChannels(SendMixerChannelsBox.SelectedIndex),
+            (int)InputChannelOffsetBox.Value,
+            (int)OutputChannelOffsetBox.Value,
+            AudioDeviceExclusionUi.SelectedWasapiDevice(MonitorWasapiCaptureCombo).Item1,
+            AudioDeviceExclusionUi.SelectedWasapiDevice(MonitorWasapiRenderCombo).Item1,
+            (int)MonitorWasapiBufferMsBox.Value,
+            MonitorWasapiExclusiveToggle.IsOn,
+            WasapiAutoBufferCheck.IsChecked == true,
+            WasapiEnabledToggle.IsOn,
+            AudioDeviceExclusionUi.SelectedWasapiDevice(WasapiDeviceComboBox).Item1,
+            (int)WasapiBufferMsBox.Value,
+            (int)WasapiAppBufferMsBox.Value,
+            GetSelectedBroadcastBackend(),
+            GetSelectedBroadcastAsioDevice());
 
         /// <summary>
         /// Builds the same shape as CurrentUiRestartSettings from the stored settings, with the
@@ -453,26 +453,26 @@ namespace PribeZa
             var monW = appSetting.monitorAudioSetting.wasapi;
             var bcastA = appSetting.broadcastAudioSetting;
             return new AudioRestartSettings(
-                inputMode: asio.audioInputMode ?? "ASIO",
-                useAsio: asio.useAsio,
-                asioDeviceName: asio.asioDeviceName ?? "",
-                sampleRate: AsioDeviceRatePolicy.IndexToChoice(AsioDeviceRatePolicy.ChoiceToIndex(asio.deviceSampleRate)),
-                playChannels: asio.playChannels,
-                micChannels: asio.micChannels,
-                sendMixerChannels: asio.sendMixerChannels,
-                inputChannelOffset: asio.inputChannelOffset,
-                outputChannelOffset: asio.outputChannelOffset,
-                monitorWasapiCaptureDeviceId: monW.captureDeviceId ?? "",
-                monitorWasapiRenderDeviceId: monW.renderDeviceId ?? "",
-                monitorWasapiBufferMs: monW.bufferMs,
-                monitorWasapiExclusive: monW.exclusiveMode,
-                wasapiAutoBuffer: wasapi.autoBuffer,
-                wasapiEnabled: wasapi.enabled,
-                broadcastWasapiRenderDeviceId: bcastA.wasapi.renderDeviceId ?? "",
-                broadcastWasapiBufferMs: wasapi.bufferMs,
-                broadcastWasapiAppBufferMs: wasapi.appBufferMs,
-                broadcastBackend: bcastA.backend ?? "WASAPI",
-                broadcastAsioDeviceName: bcastA.asio.deviceName ?? "");
+                asio.audioInputMode ?? "ASIO",
+                asio.useAsio,
+                asio.asioDeviceName ?? "",
+                AsioDeviceRatePolicy.IndexToChoice(AsioDeviceRatePolicy.ChoiceToIndex(asio.deviceSampleRate)),
+                asio.playChannels,
+                asio.micChannels,
+                asio.sendMixerChannels,
+                asio.inputChannelOffset,
+                asio.outputChannelOffset,
+                monW.captureDeviceId ?? "",
+                monW.renderDeviceId ?? "",
+                monW.bufferMs,
+                monW.exclusiveMode,
+                wasapi.autoBuffer,
+                wasapi.enabled,
+                bcastA.wasapi.renderDeviceId ?? "",
+                wasapi.bufferMs,
+                wasapi.appBufferMs,
+                bcastA.backend ?? "WASAPI",
+                bcastA.asio.deviceName ?? "");
         }
 
         /// <summary>
@@ -640,8 +640,8 @@ namespace PribeZa
                 "モニターで使用中",
                 bcastWasapiId,
                 bcastWasapiName,
-                sameHardwareMatch: name => BroadcastSameHardwareGuide.LikelySameHardware(monAsio, name),
-                sameHardwareLabel: "モニターと同じ機器かも");
+                caution: name => BroadcastSameHardwareGuide.LikelySameHardware(monAsio, name),
+                cautionLabel: "モニターと同じ機器かも");
 
             UpdateBroadcastSameHardwareWarning();
         }

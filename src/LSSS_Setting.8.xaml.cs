@@ -81,7 +81,7 @@ namespace PribeZa
         {
             UpdateAsioControlPanelButton();
             // Only the output side is passed here.
-            OnCrossDeviceSelectionChanged(isOutputSide: true);
+            OnCrossDeviceSelectionChanged(true);
         }
 
 

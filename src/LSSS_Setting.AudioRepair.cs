@@ -11,7 +11,7 @@ public sealed partial class LSSS_Setting
     {
         get
         {
-            AppSetting settings = LSSS_Setting.appSetting;
+            AppSetting settings = this.appSetting;
             settings.appAudioSetting ??= new AppSetting.AppAudioSetting();
             return settings.appAudioSetting;
         }
@@ -89,7 +89,7 @@ public sealed partial class LSSS_Setting
     {
         // Changes made while this page or the whole settings window is loading come from code, not
         // the user, and must not be saved.
-        if (this.appAudioLoading || LSSS_Setting.isLoading)
+        if (this.appAudioLoading || this.isLoading)
         {
             return;
         }
@@ -133,7 +133,7 @@ public sealed partial class LSSS_Setting
         AppAudioCapture.ClearLoopStop();
         // もう着いているかも知れないので今の自分の取得状態を作り直させる。
         AppAudioCapture.RequestApply();
-        LSSS_Setting.appSetting.Save();
+        this.appSetting.Save();
         this.UpdateAppAudioSettingUi();
     }
 
@@ -600,8 +600,7 @@ public sealed partial class LSSS_Setting
         e.Handled = true;
     }
 
-    /// <summary>VRM の登録中に出す進捗トースト。</summary>
-    private Toast? avatarProgress;
+    // avatarProgress (VRM の登録中に出す進捗トースト) stands in LSSS_Setting.xaml.cs.
 
     private async Task AddVrmAvatarAsync(string? path)
     {

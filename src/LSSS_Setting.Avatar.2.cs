@@ -71,7 +71,7 @@ public sealed partial class LSSS_Setting
       return await DialogHost.ShowAsync(dialog) == ContentDialogResult.Primary;
    }
 
-   private async void OnAvatarDrop(object sender, DragEventArgs e)
+   private async void AvatarDrop_Drop(object sender, DragEventArgs e)
    {
       // Marked handled before any early return so the drop does not bubble to parent handlers even
       // when it is ignored.

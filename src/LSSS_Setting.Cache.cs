@@ -40,7 +40,7 @@ public sealed partial class LSSS_Setting
             bufferSliderShowsAuto = false;
             // Restoring the displayed value must not raise ValueChanged, or leaving Auto would
             // look like a user edit of the buffer size.
-            SyncBufferSizeUi(displayedBufferSamples, raiseValueChanged: false);
+            SyncBufferSizeUi(displayedBufferSamples, false);
         }
     }
 

@@ -95,7 +95,7 @@ namespace PribeZa
         private bool plcWaveformCaptureStarted;
         private bool plcWaveformClosed;
 
-        private bool rtmpFixingKey;
+        // rtmpFixingKey stands in LSSS_Setting.2.xaml.cs.
         private bool rtmpChangedOnLastSave;
 
         private bool vst3OperationRunning;
