@@ -237,7 +237,7 @@ namespace PribeZa
             // Fire-and-forget; Forget attaches the label to any failure. Overlapping ticks may
             // each enqueue a draw, and because each draw clears the canvas, the last one to run
             // wins.
-            _ = System.Threading.Tasks.Task.Run(() =>
+            System.Threading.Tasks.Task.Run(() =>
             {
                 var beforePoints = CalcWaveformPoints(beforeCopy, canvasWidth, canvasHeight);
                 var afterPoints = CalcWaveformPoints(afterCopy, canvasWidth, canvasHeight);

@@ -178,7 +178,7 @@ public sealed partial class LSSS_Setting
                 return await ShowBgmOfferRightsDialogAsync() == ContentDialogResult.Primary;
             });
             // Ignored leaves the switch and the settings untouched.
-            if (outcome == FollowOfferRightsOutcome.Ignored) return;
+            if (outcome == FollowOfferRightsOutcome.Busy) return;
             if (FollowOfferRightsPrompt.TurnsOn(outcome))
             {
                 BgmFollow.offerCurrentSong = true;
@@ -381,7 +381,7 @@ public sealed partial class LSSS_Setting
             {
                 var root = bgmDefaultRoots[i];
                 // A missing source entry is labelled as a folder where a song was opened.
-                var source = sources != null && i < sources.Count ? sources[i] : SongSearchFolderSource.OpenedSong;
+                var source = sources != null && i < sources.Count ? sources[i] : SongSearchFolderSource.OpenedFolder;
                 AddBgmSearchFolderRow(root.Path, BgmSearchFolderSourceLabel(source), root.Recursive);
             }
             if (bgmDefaultRoots.Count == 0)
@@ -417,7 +417,7 @@ public sealed partial class LSSS_Setting
             // the user makes a custom list.
             if (root.Recursive) continue; // 下まで探す行は出さない
             if (configured.Any(f => SongSearchFolderList.SameFolder(f, root.Path))) continue;
-            var source = sources != null && i < sources.Count ? sources[i] : SongSearchFolderSource.OpenedSong;
+            var source = sources != null && i < sources.Count ? sources[i] : SongSearchFolderSource.OpenedFolder;
             AddBgmSearchFolderRow(root.Path, BgmSearchFolderSourceLabel(source), removable: false);
         }
     }

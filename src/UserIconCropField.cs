@@ -44,6 +44,19 @@ internal sealed class UserIconCropState
     }
 
     public void SetZoom(double zoom) { Zoom = Math.Clamp(zoom, 1, MaxZoom); ClampCenter(); }
+
+    // The viewport size the last Placement was made for; PanBy moves in its pixels.
+    private double placedViewport = 280;
+
+    public void PanBy(double dx, double dy) => PanByViewport(dx, dy, placedViewport);
+
+    /// <summary>Where the whole source image stands in a square viewport showing the crop square.</summary>
+    public (double ImageWidth, double ImageHeight, double Left, double Top) Placement(double viewportSize)
+    {
+        placedViewport = viewportSize;
+        var scale = viewportSize / Side;
+        return (SourceWidth * scale, SourceHeight * scale, -Left * scale, -Top * scale);
+    }
     /// <summary>
     /// Drag deltas are in viewport pixels; scaling by Side over viewportSize keeps the image moving
     /// with the pointer.
@@ -157,6 +170,10 @@ internal sealed class UserIconSource
     public int Width;
     public int Height;
     public byte[] Pixels = [];
+
+    /// <summary>The whole image resampled to width × height, BGRA.</summary>
+    public byte[] ToBgraBytes(int width, int height)
+        => UserIconResampler.Resample(Pixels, Width, Height, 0, 0, Width, Height, width, height);
 }
 
 internal static class UserIconEncoder
