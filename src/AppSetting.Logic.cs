@@ -94,6 +94,16 @@ public partial class AppSetting
         asioSetting.allowManagedAudioFallback = false;
     }
 
+    /// <summary>
+    /// After the monitor backend was chosen outside the settings window (MCP), writes the input
+    /// mode the settings window stores beside it, as its Apply does, and saves both.
+    /// </summary>
+    public void ApplyAllObjectSetting()
+    {
+        asioSetting.audioInputMode = ResolvedMonitorBackend;
+        Save();
+    }
+
     public partial class RoleAudioSetting
     {
         /// <summary>Chooses the backend by the name of the caller's backend kind (ASIO, WASAPI, VST...).</summary>

@@ -93,7 +93,7 @@ internal static partial class FileDialogs
     }
 
     /// <summary>出力フォルダ選択用。選んだフォルダのパスを返す（取消なら null）。</summary>
-    public static string? PickFolder(IntPtr owner, string title, string initialFolder)
+    public static string? PickFolder(IntPtr owner, string title, string initialFolder = "")
     {
         // Folder mode passes no filter or extension, so the picker shows folders only.
         return Show(save: false, owner, title, filterName: "", extension: "", initialFolder,
