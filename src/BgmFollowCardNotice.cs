@@ -1,7 +1,7 @@
 namespace PribeZa;
 
-// Moved from BgmDelayFollow.cs. It names follow stages (On, Resyncing, FollowingKey) and a local path
-// (None) that BgmFollowStage and BgmFollowLocalPath do not have, so it stays out of the build.
+// Moved from BgmDelayFollow.cs. Its follow stages (On, Resyncing, FollowingKey) are BgmFollowStage.Following,
+// and its local path None is BgmFollowLocalPath.Native.
 /// <summary>
 /// State-surface hysteresis: keep the "following" cue for a short hold after the engine
 /// stops folding the relayed stream, so a one-poll dip never flashes the state.
@@ -11,6 +11,9 @@ internal struct BgmFollowCardNotice
 {
     /// <summary>How long the cue outlives the first poll the engine stops folding the stream.</summary>
     public const int HideHoldMs = 1500;
+
+    /// <summary>No cue: the state a new row starts in.</summary>
+    public static BgmFollowCardNotice None => default;
 
     private long falseSince;
 
@@ -25,12 +28,12 @@ internal struct BgmFollowCardNotice
     public static bool IsPlayingLocal(BgmFollowStage stage, in BgmFollowObservation o)
     {
         // `AddBackConfigured` is required: with the setting off the observation gives no verdict.
-        bool ready = stage is BgmFollowStage.On or BgmFollowStage.Resyncing or BgmFollowStage.FollowingKey
+        bool ready = stage is BgmFollowStage.Following
             && o.AddBackConfigured
             && o.MonitorState is >= 1 and <= 2;
         // `is A or B` binds only to LocalPath, so this reads as ready && voice-only && (path is
         // None or ManagedBroadcast).
-        return ready && o.MonitorVoiceOnly && o.LocalPath is BgmFollowLocalPath.None
+        return ready && o.MonitorVoiceOnly && o.LocalPath is BgmFollowLocalPath.Native
             or BgmFollowLocalPath.ManagedBroadcast;
     }
 

@@ -79,6 +79,14 @@ internal static class BgmFollowReadyBuilds
         b[9] = build.Flags;
     }
 
+    /// <summary>Writes the builds (at most six, as many as fit) and returns the bytes written.</summary>
+    public static int Encode(ReadOnlySpan<BgmFollowReadyBuild> builds, Span<byte> dest)
+    {
+        var n = Math.Min(Math.Min(builds.Length, MaxEntries), dest.Length / EntryBytes);
+        for (int i = 0; i < n; i++) Write(dest, i, builds[i]);
+        return n * EntryBytes;
+    }
+
     /// <summary>
     /// Whether one entry names a frame as ready: same rev, the frame belongs to the entry's cut
     /// (seg_start or any_start), and segment_start + frame_offset >= base_frame.

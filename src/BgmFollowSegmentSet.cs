@@ -338,7 +338,7 @@ namespace PribeZa
 
         // 時間をおいても直らない失敗は再試行しない。
         private static bool IsPermanent(BgmFollowSegmentError error) =>
-            error == BgmFollowSegmentError.SizeMismatch || error == BgmFollowSegmentError.RateMismatch || error == BgmFollowSegmentError.BadSpec;
+            error == BgmFollowSegmentError.FormatMismatch || error == BgmFollowSegmentError.TooLong || error == BgmFollowSegmentError.Empty;
 
         private BgmSpeedPitchProcessor RentProcessorLocked() => processorPool.Count > 0 ? processorPool.Pop() : null;
 

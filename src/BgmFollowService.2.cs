@@ -138,7 +138,7 @@ internal sealed partial class BgmFollowService
         // plays. ArmConfigured already required core to be non-null, which is why core! is used
         // here.
         if (o.ArmConfigured &&
-            (vr == BgmFollowStage.Alongside || vr == BgmFollowStage.Quitting || vr == BgmFollowStage.Blocked) &&
+            (vr == BgmFollowStage.Requesting || vr == BgmFollowStage.Following || vr == BgmFollowStage.Releasing) &&
             core!.TryReadFollowStatus(idx, out var fst))
         {
             o.MonitorVoiceOnly    = fst.Monitor.LastVoiceOnly != 0;
@@ -171,7 +171,7 @@ internal sealed partial class BgmFollowService
         {
             o.MatchFailWindow = e.Tap.LastMatch.FailWindow;
         }
-        if (o.Match is BgmFollowMatchVerdict.Success or BgmFollowMatchVerdict.Failed)
+        if (o.Match is BgmFollowMatchVerdict.Passed or BgmFollowMatchVerdict.Failed)
         {
             o.MatchStats = e.Tap.LastMatch;
         }
@@ -205,7 +205,7 @@ internal sealed partial class BgmFollowService
         {
             e.SourceWav = swt.IsCompletedSuccessfully
                 ? swt.Result
-                : new BgmFollowLocalWav(BgmFollowLocalWavState.Unreadable, default);
+                : new BgmFollowLocalWav(BgmFollowLocalWavState.Failed, default);
             e.SourceWavTask = null;
         }
         o.LocalWav = e.SourceWav;

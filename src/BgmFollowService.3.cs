@@ -127,7 +127,7 @@ internal sealed partial class BgmFollowService
             FollowNextSong n = e.Next;
             // Next-song details are shown only while one is wanted or its phase has moved off
             // Idle.
-            if (n.Wanted || n.Phase != FollowNextPhase.Idle)
+            if (n.Wanted || n.Phase != FollowNextSongPhase.None)
             {
                 info.NextPhase = FollowNextSong.PhaseName(n.Phase);
                 // A zero audio id is shown as null, not as a string of zero digits.

@@ -359,9 +359,8 @@ namespace PribeZa
 
         private static bool IsSeparateStage(BgmFollowStage stage)
         {
-            return stage == BgmFollowStage.Locking
-                || stage == BgmFollowStage.Following
-                || stage == BgmFollowStage.Resyncing;
+            return stage == BgmFollowStage.Requesting
+                || stage == BgmFollowStage.Following;
         }
 
         /// <summary>

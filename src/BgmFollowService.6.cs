@@ -285,7 +285,7 @@ namespace PribeZa
             /// A new entry starts with no prepare needed, so it shows no prepare work until a song
             /// asks for one.
             /// </summary>
-            public BgmFollowPrepareState Prepare = BgmFollowPrepareState.NotNeeded;
+            public BgmFollowPrepareState Prepare = BgmFollowPrepareState.None;
             /// <summary>A prepare-Unable cause. 1 = the local rights gate blocked the
             /// search, not that the song is absent; Rust passes it through
             /// unchanged so the C# side can show the honest wording.</summary>

@@ -67,7 +67,7 @@ namespace PribeZa
                         Interlocked.Increment(ref followStale);
                     // A lease is published only for an accepted request from another player; this
                     // player's own connection never gets one.
-                    if (outcome.Disposition == BgmFollowRequestDisposition.Accepted && !conn.IsMe)
+                    if (outcome.Disposition == BgmFollowRequestDisposition.Applied && !conn.IsMe)
                         grants.PublishLease(key, ref probe);
                     // A request with no reply to send ends here, after its counters and lease are
                     // done.
@@ -443,7 +443,7 @@ namespace PribeZa
                 try
                 {
                     var cache = SongIdentityCache.Instance;
-                    var rec = await cache.GetOrComputeAsync(path, force: false).ConfigureAwait(false);
+                    var rec = await cache.GetOrComputeAsync(path).ConfigureAwait(false);
                     if (rec == null)
                     {
                         prep.Result = FollowOfferPrepResult.Unreadable;
@@ -488,7 +488,7 @@ namespace PribeZa
                 sender.ReadEvents(ref telemetrySendCursor, telemetrySendEvents);
                 foreach (var ev in telemetrySendEvents)
                     if (ev.Kind == SongTransferEventKind.Closed &&
-                        SongTransferTelemetry.FromSend(in ev.Status, out var row))
+                        SongTransferTelemetry.FromSend(ev.Status, out var row))
                         Telemetry.TrackSongTransfer(in row);
                 telemetrySendEvents.Clear();
             }
@@ -498,7 +498,7 @@ namespace PribeZa
                 receiver.ReadEvents(ref telemetryRecvCursor, telemetryRecvEvents);
                 foreach (var ev in telemetryRecvEvents)
                     if (ev.Kind == SongTransferEventKind.Closed &&
-                        SongTransferTelemetry.FromReceive(in ev.Status, out var row))
+                        SongTransferTelemetry.FromReceive(ev.Status, out var row))
                         Telemetry.TrackSongTransfer(in row);
                 telemetryRecvEvents.Clear();
             }
@@ -546,7 +546,7 @@ namespace PribeZa
                 lock (requestersLock)
                 {
                     if (requesters.TryGetValue(key, out var existing) && !existing.Auto
-                        && existing.Conn == conn && existing.Requester.Phase != BgmFollowPhase.Idle)
+                        && existing.Conn == conn && existing.Requester.Phase != BgmFollowRequesterPhase.Idle)
                         continue;// an operator's requester owns this peer
                 }
                 // Matches are kept per connection object and shared by every receiver made for
@@ -625,7 +625,7 @@ namespace PribeZa
                 // replaced with this row's own.
                 if (requesters.TryGetValue(e.Key, out var existing) && !ReferenceEquals(existing.Requester, requester))
                 {
-                    if (!existing.Auto && existing.Conn == e.Conn && existing.Requester.Phase != BgmFollowPhase.Idle)
+                    if (!existing.Auto && existing.Conn == e.Conn && existing.Requester.Phase != BgmFollowRequesterPhase.Idle)
                     {
                         /// An operator already owns this seat (`DebugRequest`);
                         /// never swap it out for an auto one -- this row's
@@ -681,7 +681,7 @@ namespace PribeZa
             e.AutoApplySegment = obs.MonitorHasRun ? BgmFollowAutoApplyNow.SegmentKey(e.SongTag, obs.MonitorSegStart) : 0;
             /// An idle row with following off is dropped; everything else
             /// survives until its peer leaves.
-            if (!followEnabled && r.Requester.Phase == BgmFollowPhase.Idle
+            if (!followEnabled && r.Requester.Phase == BgmFollowRequesterPhase.Idle
                 && r.Stage == BgmFollowStage.Idle)
                 return false;
             return true;

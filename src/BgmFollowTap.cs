@@ -79,7 +79,7 @@ internal sealed class BgmFollowTapScheduler<TCore>
         // Rotation needs another claim to move to; with a single claim the holder keeps the tap
         // however long it has been held.
         if (select is not null && firstOther is not null &&
-            ((nowMs - select.Since >= RotateMs && select.LastMatch.Verdict == BgmFollowMatchVerdict.Undecided) ||
+            ((nowMs - select.Since >= RotateMs && select.LastMatch.Verdict is BgmFollowMatchVerdict.Waiting or BgmFollowMatchVerdict.Measuring) ||
              nowMs - select.Since >= RotateUndecidedMs))
         {
             select = firstOther;

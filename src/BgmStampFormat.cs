@@ -135,12 +135,12 @@ internal static class BgmStampFormat
         return SourceFecDerived;
     }
 
-    /// <summary>32-bit tag of a song id (FNV-1a over its UTF-8 bytes); 0 for none.</summary>
-    public static uint SongTagFromSoundId(string? soundId)
+    /// <summary>32-bit tag of a song id (FNV-1a over its bytes); 0 for none.</summary>
+    public static uint SongTagFromSoundId(byte[]? soundId)
     {
-        if (string.IsNullOrEmpty(soundId)) return 0u;
+        if (soundId == null || soundId.Length == 0) return 0u;
         uint h = 2166136261u;
-        foreach (byte b in Encoding.UTF8.GetBytes(soundId))
+        foreach (byte b in soundId)
             h = (h ^ b) * 16777619u;
         return h == 0 ? 1u : h;
     }

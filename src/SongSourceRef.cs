@@ -19,6 +19,8 @@ internal sealed class SongSourceRef
     public string? AudioIdHex { get; }
     public string DisplayName { get; }
     public bool IsStore => Kind == SongSourceKind.Store;
+    /// <summary>The extension with its dot (".wav"), from the file path or, for a store song, its name.</summary>
+    public string Ext => System.IO.Path.GetExtension(IsStore ? DisplayName : Path);
 
     public static SongSourceRef FromFile(string path, string? displayName = null) =>
         new(SongSourceKind.File, path ?? "", null, displayName);
