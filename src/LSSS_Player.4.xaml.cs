@@ -276,7 +276,7 @@ public sealed partial class LSSS_Player
         var songOpen = BgmPlayerSettingsPolicy.ResolveOnOpen(
             remember,
             activeSongPlaylistId is not null,
-            playlistRecord is { } pr ? new PlaylistSongSettings(pr.Volume, pr.Repeat) : null,
+            playlistRecord is { } pr ? new PlaylistSongSettings(pr.volume, pr.repeat) : null,
             song is null
                 ? null
                 : new SongSettingsMemory(song.volume, song.repeat, song.speedPercent, song.keySemitones));
@@ -767,7 +767,7 @@ public sealed partial class LSSS_Player
         foreach (var it in PlaylistItems)
         {
             it.Highlight = it.FilePath == curPath
-                ? (playing ? PlaylistItemViewModel.HighlightState.Playing : PlaylistItemViewModel.HighlightState.Paused)
+                ? (playing ? PlaylistItemViewModel.HighlightState.Playing : PlaylistItemViewModel.HighlightState.CurrentStopped)
                 : PlaylistItemViewModel.HighlightState.None;
         }
     }
