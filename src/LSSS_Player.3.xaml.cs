@@ -660,7 +660,7 @@ namespace PribeZa
             DragOperationDeferral deferral = e.GetDeferral();
             try
             {
-                return await GetDroppedFilePathsAsync(e.DataView, area);
+                return await ReadDroppedFilePathsAsync(e.DataView, area);
             }
             finally
             {

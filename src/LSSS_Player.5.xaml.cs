@@ -102,7 +102,7 @@ namespace PribeZa
             // Coalesces a burst of collection changes (such as a drag reorder that removes then
             // inserts) into one save at low priority; orderSavePending stays true until the queued
             // save runs, so further changes in the same burst only rely on it.
-            DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
+            DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
             {
                 orderSavePending = false;
                 // The window may have closed between enqueue and run, so the save is skipped then
@@ -261,7 +261,7 @@ namespace PribeZa
             if (string.IsNullOrEmpty(path)) return ("", "", "");
             // requireExisting limits the lookup to playlists that still exist; null means no
             // source playlist and only the current title is returned.
-            string id = FindSourcePlaylist(path, requireExisting: true);
+            string id = FindSourcePlaylist(path, preferLast: true);
 
             // Current-song title: the entry title for dummy rows and existing files.
             string currentTitle = PlaylistItemViewModel.IsDummy(path) || File.Exists(path)
@@ -318,7 +318,7 @@ namespace PribeZa
             // Linked peers are notified before the local move, even when the move ends up stopping
             // at the end of the list.
             AppAudioPlayLink.OnTransportPressed(direction < 0
-                ? AppAudioSettingsPolicy.PlayLinkCommand.Prev
+                ? AppAudioSettingsPolicy.PlayLinkCommand.Previous
                 : AppAudioSettingsPolicy.PlayLinkCommand.Next);
             MoveCursor(direction, AutoPlayOnStep);
         }
@@ -491,7 +491,7 @@ namespace PribeZa
                     // Setting the flag before starting the fade makes later ticks not start it
                     // again.
                     entryFadeStarted = true;
-                    StartFadeOut(decision.FadeSeconds, advanceOnEnd: true);
+                    StartFadeOut(decision.FadeSeconds, advanceAfter: true);
                     break;
                 case SequenceAction.Advance:
                     MoveCursor(1, autoPlay: true);

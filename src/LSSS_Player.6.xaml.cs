@@ -275,7 +275,7 @@ namespace PribeZa
             if (!multiSelectMode)
             {
                 var edit = new MenuFlyoutItem { Text = "この行の設定…" };
-                edit.Click += (_, __) => _ = ShowEntryPlanDialogAsync(item);
+                edit.Click += (_, __) => ShowEntryPlanDialogAsync(item);
                 menu.Items.Add(edit);
             }
 

@@ -119,7 +119,7 @@ public sealed partial class LSSS_Player {
       create.Checked += (_, _) => { UpdateArchiveTarget(); };
       nameBox.TextChanged += (_, _) => { UpdateArchiveTarget(); };
       changeButton.Click += async (_, _) => {
-        var folder = FileDialogs.PickFolder(WinRT.Interop.WindowNative.GetWindowHandle(this), "音源の置き場所を選ぶ");
+        var folder = FileDialogs.PickFolder(WinRT.Interop.WindowNative.GetWindowHandle(this), "音源の置き場所を選ぶ", folderBox.Text);
         if (folder != null) {
           customFolder = true;
           folderBox.Text = PlaylistArchiveService.SanitizeFolderPath(preview.Manifest.Name, folder);

@@ -512,7 +512,7 @@ public sealed partial class LSSS_Player : Window
             bgmPlayer.SetFadingOut(false);
             UpdatePlayPauseIcon();
             if (completed && advanceAfter)
-                MoveCursor(1, play: true);
+                MoveCursor(1, autoPlay: true);
         }
     }
 

@@ -33,6 +33,11 @@ public class Playlist
     // Per-entry attributes parallel to `songs` (index-aligned). Written as `<EntryPlan>`.
     public List<EntryPlan> entryPlans = new();
 
+    // The folder of its first audio file (where an import put its audio); not written to the file.
+    [XmlIgnore]
+    public string? defaultAudioFolder => songs.Where(p => !p.StartsWith("dummy:", System.StringComparison.Ordinal))
+        .Select(System.IO.Path.GetDirectoryName).FirstOrDefault();
+
     // Identifies the playlist at run time; not written to the file.
     [XmlIgnore]
     public string Id = "";

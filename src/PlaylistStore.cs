@@ -733,6 +733,13 @@ public class PlaylistStore
         }
     }
 
+    /// <summary>新しく作ると重複する名前なら、区別して表示される名前 (baseName (2) など)。重複しなければ ""。</summary>
+    public string SuffixAfterCopy(string baseName)
+    {
+        var unique = UniquifyName(baseName);
+        return unique == baseName ? "" : unique;
+    }
+
     /// <summary>
     /// 曲削除の直前に呼び、current プレイリストの状態を記録します。
     /// 元に戻す時に RestoreRemoval へ渡します。
