@@ -191,6 +191,10 @@ public sealed class PlaylistArchivePreview
     public long AudioBytes { get; internal set; }
     public long ExtractBytes { get; internal set; }
     public int AudioCount { get; internal set; }
+    /// <summary>Audio files with no same file on hand, which import has to extract.</summary>
+    public int UnresolvedCount { get; internal set; }
+    /// <summary>The largest of those files.</summary>
+    public long MaxReferencedAudioBytes { get; internal set; }
     public string ZipPath { get; init; } = "";
     public PlaylistArchiveManifest Manifest { get; init; } = new();
     internal string ManifestHash { get; init; } = "";

@@ -139,6 +139,30 @@ internal static class PlaylistArchiveService
         return Path.Combine(root, PlaylistArchive.SafeFolderName(name));
     }
 
+    /// <summary>A folder the user picked, as the root under which the playlist gets its own folder.</summary>
+    public static string SanitizeFolderPath(string name, string folder) =>
+        Path.Combine(Path.GetFullPath(folder), PlaylistArchive.SafeFolderName(name));
+
+    public static PlaylistArchivePreview Preview(string path, PlaylistArchiveContext context) =>
+        PlaylistArchive.ReadPreview(path, context);
+
+    /// <summary>Extracts the archive into the folder; commit runs (on the UI thread) before lyrics are written.</summary>
+    public static PlaylistArchiveImportResult Import(string path, string? overwriteId, string folder, bool replaceLyrics,
+        IProgress<long>? progress, CancellationToken token, Action commit, PlaylistArchiveContext context)
+    {
+        var preview = PlaylistArchive.ReadPreview(path, context);
+        return PlaylistArchive.Extract(preview, new PlaylistArchiveImportOptions
+        {
+            AudioFolder = folder,
+            ReplaceLyrics = replaceLyrics,
+            BeginCommit = () =>
+            {
+                OnUi(() => { RequireImport(overwriteId); return true; });
+                commit();
+            },
+        }, context, progress, token);
+    }
+
     public static void RequireImport(string? overwriteId)
     {
         PlaylistStore store = PlaylistStore.Instance;
