@@ -145,6 +145,10 @@ internal static class BgmStampFormat
         return h == 0 ? 1u : h;
     }
 
+    /// <summary>The same tag from the sound id in hex (SongIdentity.ToHex).</summary>
+    public static uint SongTagFromSoundId(string? soundIdHex) =>
+        string.IsNullOrEmpty(soundIdHex) ? 0u : SongTagFromSoundId(Convert.FromHexString(soundIdHex));
+
     public static uint ClampU32(long value) => value <= 0 ? 0u : value >= uint.MaxValue ? uint.MaxValue : (uint)value;
 
     public static string SourceName(byte source) => source switch

@@ -11,7 +11,7 @@ namespace PribeZa;
 /// queueing the rest), sends the pieces paced by the rate control, learns from acks what arrived,
 /// sends again what was lost, and closes a transfer on the receiver's Done or Cancel.
 /// </summary>
-public sealed class SongTransferSender
+public sealed partial class SongTransferSender
 {
     public const int EventRingSize = 64;
 
@@ -33,7 +33,6 @@ public sealed class SongTransferSender
     private int offerBurstSent;
     private uint sendSeq;
     private long eventSerial;
-    private long closedAckedBytes;
 
     public SongTransferSender(ISongTransferLink link, ISongTransferRateControl rate, SongTransferOptions opt)
     {
@@ -488,7 +487,6 @@ public sealed class SongTransferSender
             if (n > 0) link.TrySend(t.Peer, buf.AsSpan(0, n));
         }
         transfers.Remove(t);
-        closedAckedBytes += AckedBytes(t);
         if (t.Lane >= 0)
         {
             rate.OnStop(t.Lane);
@@ -501,42 +499,6 @@ public sealed class SongTransferSender
         t.Reason = reason;
         t.EndUs = nowUs == 0 ? 1 : nowUs;
         PushEvent(SongTransferEventKind.Closed, t);
-    }
-
-    private static long AckedBytes(Tx t) => Math.Min(t.ByteSize, (long)t.AckedCount * SongTransferProtocol.PieceSize);
-
-    /// <summary>
-    /// The sender's state in short: peers with a transfer, how many are sending, queued and
-    /// stalled, the bytes still to go, whether a WAV is among them, and every byte acked so far.
-    /// </summary>
-    public void GetSendSummary(out SongTransferSendSummary summary)
-    {
-        lock (gate)
-        {
-            var peers = new HashSet<SongTransferPeer>();
-            int sending = 0, queued = 0, stalled = 0;
-            long remaining = 0, acked = closedAckedBytes;
-            bool wav = false;
-            foreach (var t in transfers)
-            {
-                peers.Add(t.Peer);
-                if (t.State == SongTransferSendState.Sending) sending++;
-                else if (t.State == SongTransferSendState.Queued) queued++;
-                else if (t.State == SongTransferSendState.Stalled) stalled++;
-                long done = AckedBytes(t);
-                acked += done;
-                remaining += t.ByteSize - done;
-                wav |= string.Equals(t.Offer.Entry.Ext, ".wav", StringComparison.OrdinalIgnoreCase);
-            }
-            summary = new SongTransferSendSummary(peers.Count, sending, queued, stalled, remaining, wav, acked);
-        }
-    }
-
-    /// <summary>The summary while the sender is enabled; false when it is off.</summary>
-    public bool TryGetSendSummary(out SongTransferSendSummary summary)
-    {
-        GetSendSummary(out summary);
-        return Enabled;
     }
 
     private void PushEvent(SongTransferEventKind kind, Tx t)
