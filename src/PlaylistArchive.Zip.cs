@@ -227,7 +227,7 @@ internal static class PlaylistArchive
     }
 
     public static PlaylistArchiveImportResult Extract(PlaylistArchivePreview preview, PlaylistArchiveImportOptions options,
-        PlaylistArchiveContext context, IProgress<long>? progress, CancellationToken token)
+        PlaylistArchiveContext context, IProgress<long>? progress = null, CancellationToken token = default)
     {
         var result = new PlaylistArchiveImportResult();
         using var zip = ZipFile.OpenRead(preview.ZipPath);

@@ -10,7 +10,7 @@ namespace PribeZa;
 /// <see cref="SharedAudioSidecar"/>). Session songs belong to the room they came in and go
 /// <see cref="SharedAudioStoreOptions.LeaveGrace"/> after leaving it; kept songs stay.
 /// </summary>
-internal sealed class SharedAudioStore
+internal sealed partial class SharedAudioStore
 {
     public const string DataExtension = ".ssa";
     public const string SidecarExtension = ".json";
