@@ -2,7 +2,8 @@ namespace PribeZa;
 
 // What the XAML compiler would generate for LSSS_Player.xaml: the named elements, InitializeComponent
 // (the XAML below is the shipped file without the Window root, x:Class, event attributes and
-// x:Bind attributes, whose targets the code sets itself) and the event hook-ups.
+// x:Bind attributes, whose targets the code sets itself; the transitions naming a type WinUI lacks,
+// Grid.ZIndex as Canvas.ZIndex, the BeatIcon glyphs as a note character) and the event hook-ups.
 partial class LSSS_Player
 {
     internal global::Microsoft.UI.Xaml.Controls.Border PlaylistPanel = null!;
@@ -1167,7 +1168,7 @@ partial class LSSS_Player
                 <RowDefinition Height="*"/>
                 <RowDefinition Height="44"/>
             </Grid.RowDefinitions>
-            <Grid Grid.Row="2" Grid.ZIndex="1">
+            <Grid Grid.Row="2" Canvas.ZIndex="1">
                 <Grid.ColumnDefinitions>
                     <ColumnDefinition Width="400"/>
                     <ColumnDefinition Width="400"/>
