@@ -338,7 +338,8 @@ namespace PribeZa
                     }
             }
             foreach (var (key, st) in wants) lookups.SetPeer(key, st.SoundId, st.SoundBytes, st.Ext);
-            lookups.Pump(AppSetting.Instance.bgmFollowSetting.followEnabled);
+            // Searches start only when asked (LookupAll); the receiver rows search for their own songs.
+            lookups.Pump(autoStart: false);
         }
 
         /// <summary>Starts a search for every peer's song and waits up to waitMs for them.</summary>
