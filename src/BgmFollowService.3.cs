@@ -67,8 +67,8 @@ internal sealed partial class BgmFollowService
                 MatchTapReads = e.Tap.UsedFrames,
                 MatchTapDiscarded = e.Tap.DiscardedFrames,
                 PassedMatches = r.PassedMatchCount,
-                LastMatchFail = r.LastMatchFail,
-                LastMatchFailAgeMs = r.LastMatchFail.At == 0 ? 0 : now - r.LastMatchFail.At,
+                LastMatchFail = r.LastMatchFail ?? default,
+                LastMatchFailAgeMs = r.LastMatchFail is { At: not 0 } fail ? now - fail.At : 0,
                 ReleaseAddBack = r.ReleaseAddBack,
                 ReleaseAgeMs = r.Stage == BgmFollowStage.Releasing ? now - r.ReleaseSince : 0,
                 LastReleaseReason = r.LastReleaseReason,
@@ -127,7 +127,7 @@ internal sealed partial class BgmFollowService
             FollowNextSong n = e.Next;
             // Next-song details are shown only while one is wanted or its phase has moved off
             // Idle.
-            if (n.Wanted || n.Phase != FollowNextPhase.Idle)
+            if (n.Wanted || n.Phase != FollowNextSongPhase.None)
             {
                 info.NextPhase = FollowNextSong.PhaseName(n.Phase);
                 // A zero audio id is shown as null, not as a string of zero digits.
