@@ -186,5 +186,25 @@ internal static partial class AppAudioCapture
 
     internal sealed record SourceState(string App, int Kind, uint ProcessId, int State, int ActivateHr,
         int InitializeHr, bool Active, float PeakDb, long Packets, long FifoUnderruns, long SlipDrops,
-        long SlipInserts, int FifoFill, int FifoTarget);
+        long SlipInserts, int FifoFill, int FifoTarget)
+    {
+        // Run states of the native core (NativeAudioCoreInterop.AppState*).
+        public const int Running = SourceRunState.Running, Failed = SourceRunState.Failed, NoProcess = SourceRunState.NoProcess;
+    }
+
+    // The native slot kinds and run states that SourceState.Kind and SourceState.State carry.
+    internal static class SourceKind
+    {
+        public const int Include = NativeAudioCoreInterop.AppSourceProcessInclude;
+        public const int ExcludeSelf = NativeAudioCoreInterop.AppSourceProcessExclude;
+    }
+
+    internal static class SourceRunState
+    {
+        public const int Idle = NativeAudioCoreInterop.AppStateIdle;
+        public const int Starting = NativeAudioCoreInterop.AppStateStarting;
+        public const int Running = NativeAudioCoreInterop.AppStateRunning;
+        public const int Failed = NativeAudioCoreInterop.AppStateFailed;
+        public const int NoProcess = NativeAudioCoreInterop.AppStateNoProcess;
+    }
 }

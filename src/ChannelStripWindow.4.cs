@@ -441,6 +441,14 @@ public sealed partial class ChannelStripWindow : Window
         // Converts a physical value to a knob position, which is a log-scaled slider position for
         // log rows.
         double ToKnob(double physical) => isLog ? LogToSlider(physical, min, max) : physical;
+
+        // Shows the physical value on the knob as number and unit.
+        void ApplyKnobUnit(RotaryKnob k, double physical)
+        {
+            var (number, unit) = knobText != null ? knobText(physical) : KnobTexts(fmt(physical));
+            k.ValueDisplay = number;
+            k.UnitDisplay = unit;
+        }
     }
 
     /// <summary>表示文字列を数値と単位に分け、1000 以上の Hz は kHz、ms は秒へ換算する（4桁にしない）</summary>

@@ -311,7 +311,7 @@ public sealed partial class ChannelStripWindow : Window
 			HorizontalAlignment = HorizontalAlignment.Stretch,
 			VerticalAlignment = VerticalAlignment.Center
 		};
-		vcBankNameBox.TextChanged += OnVcBankNameTextChanged;
+		vcBankNameBox.TextChanged += OnVcBankNameChanged;
 		vcBankNameBox.LostFocus += OnVcBankNameLostFocus;
 		ToolTipService.SetToolTip(vcBankNameBox, "選んでいるバンクの表示名です。空にすると連番へ戻ります。");
 		vcPresetBox = new ComboBox
@@ -321,7 +321,7 @@ public sealed partial class ChannelStripWindow : Window
 		};
 		// The picker reads and writes values through these delegates so presets load into the
 		// selected bank without knowing its fields.
-		vcPresetPicker = new PribeZa.EffectPresets.EffectPresetPicker(vcPresetBox, PribeZa.EffectPresets.EffectPresetKind.VoiceChanger, this, new Action<int>(OnVcPresetPicked), new Func<IReadOnlyDictionary<string, float>>(VoiceChangerPresetValues), new Action<IReadOnlyDictionary<string, float>>(ApplyVoiceChangerPresetValues));
+		vcPresetPicker = new PribeZa.EffectPresets.EffectPresetPicker(vcPresetBox, PribeZa.EffectPresets.EffectPresetKind.VoiceChanger, this, new Action<int>(ApplyVoiceChangerPreset), new Func<IReadOnlyDictionary<string, float>>(VoiceChangerPresetValues), new Action<IReadOnlyDictionary<string, float>>(ApplyVoiceChangerUserPreset));
 		ToolTipService.SetToolTip(vcPresetBox, "選んでいるバンクに、あらかじめ用意した音程と声質の組み合わせを読み込みます。読み込んだあとにつまみで微調整できます。");
 		FlowRowPanel pitchRow = CreateKnobRow();
 		AddRow(pitchRow, "音程", -12.0, 12.0, 0.1, GetPitchSemitones, SetPitchSemitones, FormatPitchSemitones, false, CommitVoiceChanger, 0.0, null);
@@ -334,7 +334,7 @@ public sealed partial class ChannelStripWindow : Window
 		{
 			vcRangeBox.Items.Add(choice.Item1);
 		}
-		vcRangeBox.SelectionChanged += OnVcRangeSelectionChanged;
+		vcRangeBox.SelectionChanged += OnVcRangeChanged;
 		ToolTipService.SetToolTip(vcRangeBox, "音程の探索範囲の下限です。自分の声の一番低い音より低いものを選んでください。高すぎると低い声が加工されずに素通ししようとします。遅延はこの設定だけで決まり、低いほど大きくなります。");
 		vcLatencyText = new TextBlock
 		{
@@ -375,7 +375,7 @@ public sealed partial class ChannelStripWindow : Window
 		vcResponseBox.Items.Add("速い");
 		vcResponseBox.Items.Add("標準");
 		vcResponseBox.Items.Add("ゆっくり");
-		vcResponseBox.SelectionChanged += OnVcResponseSelectionChanged;
+		vcResponseBox.SelectionChanged += OnVcResponseChanged;
 		vcDetectBox = new ComboBox
 		{
 			MinWidth = 150.0
@@ -384,7 +384,7 @@ public sealed partial class ChannelStripWindow : Window
 		{
 			vcDetectBox.Items.Add(choice.Item1);
 		}
-		vcDetectBox.SelectionChanged += OnVcDetectSelectionChanged;
+		vcDetectBox.SelectionChanged += OnVcDetectChanged;
 		ToolTipService.SetToolTip(vcDetectBox, "音程を調べる間隔です。細かいほど声の変化に速く追従しますが CPU を使います。遅延は変わりません。");
 		vcModeBox = new ComboBox
 		{
@@ -396,9 +396,8 @@ public sealed partial class ChannelStripWindow : Window
 		{
 			if (!isApplying)
 			{
-				// The combo box index is mapped into the stored mode, so its item order has to
-				// stay in step with ResponseModeFromInt.
-				Vc().responseMode = VoiceChangerUi.ResponseModeFromInt(vcModeBox.SelectedIndex);
+				// Item 1 is the aperiodic gate mode, as RefreshVoiceChangerControls reads it back.
+				Vc().aperiodicGate = vcModeBox.SelectedIndex == 1;
 				CommitVoiceChanger();
 			}
 		};

@@ -106,7 +106,7 @@ public sealed partial class ChannelStripWindow : Window
                 int index = 1;
                 for (int i = 0; i < VoiceRangeChoices.Length; i++)
                 {
-                    if (VoiceRangeChoices[i].value == vc.voiceRange) { index = i; }
+                    if (VoiceRangeChoices[i].Value == vc.voiceRange) { index = i; }
                 }
                 vcRangeBox.SelectedIndex = index;
             }
@@ -119,7 +119,7 @@ public sealed partial class ChannelStripWindow : Window
                 int index = 1;
                 for (int i = 0; i < PitchDetectChoices.Length; i++)
                 {
-                    if (PitchDetectChoices[i].value == vc.analysisBlockSize) { index = i; }
+                    if (PitchDetectChoices[i].Value == vc.analysisBlockSize) { index = i; }
                 }
                 vcDetectBox.SelectedIndex = index;
             }

@@ -475,7 +475,7 @@ public sealed partial class ChannelStripWindow : Window
                 RefreshPluginCandidates();
                 // A scan starts automatically only when the cache is empty. The rescan button
                 // forces a full scan.
-                if (!PluginHost.Vst3Scanner.Cached().Any()) StartPluginScan(rescanAll: false);
+                if (!PluginHost.Vst3Scanner.Cached().Any()) StartPluginScan(force: false);
             }
         };
 
@@ -491,7 +491,7 @@ public sealed partial class ChannelStripWindow : Window
         pluginScanText = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = 0.72 }
             .WithRole(TextRole.Caption);
         pluginRescanButton = new Button { Content = "一覧を作り直す" };
-        pluginRescanButton.Click += (_, _) => StartPluginScan(rescanAll: true);
+        pluginRescanButton.Click += (_, _) => StartPluginScan(force: true);
         ToolTipService.SetToolTip(pluginRescanButton,
             "C:\\Program Files\\Common Files\\VST3 のプラグインを 1 本ずつ別のプロセスで開いて一覧にします。落ちる・固まるプラグインは外します。");
 

@@ -5,7 +5,7 @@ namespace PribeZa;
 public sealed partial class ChannelStripWindow : Window
 {
     /// <summary>操作対象。Peer は相手ごとの PeerChannelStrip を編集する。</summary>
-    public enum StripTarget { Peer, Self, SelfMonitor, MonitorMaster, BroadcastMaster, SendMaster }
+    public enum StripTarget { Peer, Self, SelfMonitor, MonitorMaster, BroadcastMaster, SendMaster, SelfBroadcastForMonitor, MutedMaster }
 
     /// <summary>メーター更新1回ぶんの読み取り値。</summary>
     private struct StripMeterView

@@ -151,7 +151,7 @@ public sealed class GateBar : UserControl
                 return;
             }
             reportedRedrawFailure = true;
-            CrashReport.Write("GateBar.Redraw", ex);
+            CrashReport.Write("GateBar.Redraw", ex, null);
         }
     }
 

@@ -354,7 +354,7 @@ internal sealed class NativeMenuBar : IDisposable
         {
             // Headers add nothing to the popup and so take no position.
             if (item.IsHeader) continue;
-            bool radio = item.Check is MenuCheck.Radio or MenuCheck.RadioOn;
+            bool radio = item.Check is MenuCheck.RadioOff or MenuCheck.RadioOn;
             // A run of radio members ends before any non-radio entry.
             if (!radio && runStart >= 0)
             {

@@ -194,8 +194,8 @@ internal static class NetFlowRoom
 	{
 		var m = h.Member;
 		if (m == null) return;
-		h.Tx?.Update(m.FlowTx.Latest, m.FlowTx.Recent, m.FlowOutage, scroll: true);
-		h.Rx?.Update(m.FlowRx.Latest, m.FlowRx.Recent, m.FlowOutage, scroll: true);
+		h.Tx?.Update(m.FlowTx.Latest, m.FlowTx.Recent, m.FlowOutage, calmWhenHealthy: false);
+		h.Rx?.Update(m.FlowRx.Latest, m.FlowRx.Recent, m.FlowOutage, calmWhenHealthy: false);
 	}
 
 	internal static void Recolor()

@@ -218,6 +218,19 @@ public sealed partial class RabbitHoleClient
         return false;
     }
 
+    /// <summary>The member name of the engine's peer slot (the inverse of TryGetNativePeerIndex).</summary>
+    public bool TryGetNativePeerKey(int peerIndex, out string key)
+    {
+        int i = 0;
+        foreach (var c in Volatile.Read(ref snapshot))
+        {
+            if (c.IsMe) continue;
+            if (i++ == peerIndex) { key = c.UserName; return true; }
+        }
+        key = null;
+        return false;
+    }
+
     /// <summary>The key the engine knows a peer by: its member name (a user id is mapped to it).</summary>
     public bool TryGetNativePeerKey(string peer, out string key)
     {

@@ -7,6 +7,50 @@ namespace PribeZa
     {
         private static readonly object gate = new object();
 
+        /// <summary>最後の Start が失敗した理由。成功したとき、または理由を言えないときは null。</summary>
+        public static string? LastStartError { get; private set; }
+
+        /// <summary>
+        /// 録音を始める。録る role を凍結し、設定のフォルダ・ファイル名でミックスを録る。
+        /// マルチトラックのときはセッションフォルダを作り、各トラックも録る。
+        /// </summary>
+        public static bool Start(string? folderPath = null, bool? multiTrack = null)
+        {
+            lock (gate)
+            {
+                LastStartError = null;
+                var rec = PlaybackRecorder.Instance;
+                if (rec.IsRecording)
+                {
+                    LastStartError = "すでに録音中です。";
+                    return false;
+                }
+                var s = AppSetting.Instance.recordingSetting;
+                bool multi = multiTrack ?? s.multiTrack;
+                string folder = RecordingFileNameBuilder.ResolveFolder(folderPath ?? s.folderPath);
+                // The role is frozen before the mixers are read, since the tap sits on the role's mixer.
+                AudioRoleId role = SessionManager.ResolveRecordingRoleForDisplay();
+                SessionManager.SetActiveRecordingRole(role);
+                SessionManager.Instance.EnsureAudioMixersInitialized();
+                int sampleRate = AudioMixer.SampleRate;
+                int channels = AppSetting.Instance.asioSetting.playChannels;
+                string baseName = RecordingFileNameBuilder.BuildBaseName(DateTime.Now);
+                if (!rec.Start(folder, sampleRate, channels, baseName, createSessionFolder: multi))
+                {
+                    SessionManager.SetActiveRecordingRole(null);
+                    LastStartError = "録音ファイルを作れませんでした。\n" + folder
+                        + (rec.LastError != null ? "\n" + rec.LastError : "");
+                    return false;
+                }
+                if (multi && rec.CurrentSessionFolder is { } sessionFolder
+                    && MultiTrackRecorder.Instance.Start(sessionFolder, sampleRate, channels))
+                {
+                    SessionManager.Instance.ConfigureMultiTrackTapForRecording(true, role);
+                }
+                return true;
+            }
+        }
+
         /// <summary>録音を止める。録音していなければ何もしない。</summary>
         public static void Stop()
         {

@@ -42,6 +42,32 @@ internal static class NativeAuxSound
         SendOwned = CanOwn && sendOwned && ReferenceEquals(core, c);
     }
 
+    /// <summary>
+    /// The MCP aux_sound_probe tool. The aux lanes stay on the managed path here, so "status" reports
+    /// where they are rendered and every other action answers that the native lanes are not owned.
+    /// </summary>
+    public static object RunProbe(System.Text.Json.JsonElement args)
+    {
+        string action = args.ValueKind == System.Text.Json.JsonValueKind.Object
+            && args.TryGetProperty("action", out var a) && a.ValueKind == System.Text.Json.JsonValueKind.String
+            ? a.GetString() ?? "status" : "status";
+        var status = new
+        {
+            action,
+            canOwn = CanOwn,
+            monitorOwned = MonitorOwned,
+            sendOwned = SendOwned,
+            worldNativeReady = WorldNativeReady,
+            coreAttached = core != null,
+            metronomeHooked = metronome != null,
+            sfxHooked = sfx != null,
+            chimeHooked = chime != null,
+            worldHooked = world != null,
+        };
+        if (action == "status") return status;
+        return new { ok = false, error = "native aux lanes are not owned (managed lane path)", status };
+    }
+
     /// <summary>The beat the native click is sounding; false while the managed click plays.</summary>
     public static bool TryGetAudibleMetronomeBeat(out int beat)
     {
