@@ -56,7 +56,10 @@ namespace PribeZa
         {
             lock (gate)
             {
+                // The path is read before Stop; the finished WAV then goes to the encoder.
+                string? filePath = PlaybackRecorder.Instance.IsRecording ? PlaybackRecorder.Instance.CurrentFilePath : null;
                 PlaybackRecorder.Instance.Stop();
+                RecordingEncoder.Instance.EnqueueFromSettings(filePath);
                 if (MultiTrackRecorder.Instance.IsRecording)
                     MultiTrackRecorder.Instance.Stop();
                 // The tap is disarmed and the frozen role cleared, so the next session does not
