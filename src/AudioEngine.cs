@@ -25,7 +25,24 @@ public sealed partial class AudioEngine
     public readonly record struct ObsStatus(bool Selected, bool Running, bool Receiving, bool ReaderSeen, int ReaderAgeMs,
         double ReaderLatencyMs, long ReaderFrames, long ReaderDropFrames, long ReaderResyncs, uint ReaderVersion,
         long FramesWritten, long ClockResyncs, int MaxTickGapUs, string Channel);
-    internal readonly record struct RtmpStatus(bool PublishRequested, bool SinkRunning, RtmpPublishState State);
+    internal readonly record struct RtmpStatus(bool PublishRequested, bool SinkRunning, RtmpPublishState State)
+    {
+        // The RTMP client's counters, read from the sink's diagnostics when it runs.
+        public RtmpErrorKind LastError { get; init; }
+        public string ServerMessage { get; init; } = "";
+        public string ServerHost { get; init; } = "";
+        public long PublishingMs { get; init; }
+        public int NextRetryMs { get; init; }
+        public long ConnectAttempts { get; init; }
+        public long PublishCount { get; init; }
+        public long Reconnects { get; init; }
+        public long QueueDropEvents { get; init; }
+        public long QueueDropFrames { get; init; }
+        public long ClockResyncs { get; init; }
+        public int QueueDepthMs { get; init; }
+        public int AacBitrate { get; init; }
+        public bool BlackVideo { get; init; }
+    }
 
     private sealed class Role(AudioRoleId id)
     {
@@ -410,8 +427,31 @@ public sealed partial class AudioEngine
     internal RtmpStatus GetRtmpStatus()
     {
         bool running = broadcast.Backend is WasapiBackend { IsRtmpSink: true } w && w.IsRunning;
-        var state = TryGetRtmpDiagnostics(out var d) ? (RtmpPublishState)d.State : RtmpPublishState.Off;
-        return new RtmpStatus(RtmpPublishRequested, running, state);
+        if (!TryGetRtmpDiagnostics(out var d))
+            return new RtmpStatus(RtmpPublishRequested, running, RtmpPublishState.Off);
+        string host, message;
+        unsafe
+        {
+            host = NativeAudioCoreInterop.ReadUtf8(d.ServerHost, NativeAudioCoreInterop.MsgLen);
+            message = NativeAudioCoreInterop.ReadUtf8(d.LastServerMessage, NativeAudioCoreInterop.MsgLen);
+        }
+        return new RtmpStatus(RtmpPublishRequested, running, (RtmpPublishState)d.State)
+        {
+            LastError = (RtmpErrorKind)d.LastErrorKind,
+            ServerMessage = message,
+            ServerHost = host,
+            PublishingMs = d.PublishingMs,
+            NextRetryMs = d.NextRetryMs,
+            ConnectAttempts = d.ConnectAttempts,
+            PublishCount = d.PublishCount,
+            Reconnects = d.Reconnects,
+            QueueDropEvents = d.QueueDropEvents,
+            QueueDropFrames = d.QueueDropFrames,
+            ClockResyncs = d.ClockResyncs,
+            QueueDepthMs = d.QueueDepthMs,
+            AacBitrate = d.AacBitrate,
+            BlackVideo = d.VideoMode == 1,
+        };
     }
 
     /// <summary>Asks the RTMP sink to publish or stop; the request is kept for a sink started later.</summary>
