@@ -35,14 +35,29 @@ namespace PribeZa
                 int sampleRate = AudioMixer.SampleRate;
                 int channels = AppSetting.Instance.asioSetting.playChannels;
                 string baseName = RecordingFileNameBuilder.BuildBaseName(DateTime.Now);
-                if (!rec.Start(folder, sampleRate, channels, baseName, createSessionFolder: multi))
+                // The native mixer's recording tap is used where the role mixes natively (it then
+                // writes the tracks itself); otherwise the managed mixers feed the recorder.
+                NativeBridge.NativeRecordingCapture? capture = null;
+                try
+                {
+                    SessionManager.Instance.Client?.RegisterRecordingPeerNames(AsioManager.InstanceOrNull?.NativeCore);
+                    capture = AudioEngine.Instance.StartNativeRecording(role, sampleRate, channels, playbackCapture: multi);
+                }
+                catch (Exception ex)
+                {
+                    AppLog.Warn("Recording", "ネイティブの録音タップを使えないので C# の録音で録ります", ex);
+                }
+                bool started = capture != null
+                    ? rec.StartNative(folder, sampleRate, channels, baseName, multi, capture)
+                    : rec.Start(folder, sampleRate, channels, baseName, createSessionFolder: multi);
+                if (!started)
                 {
                     SessionManager.SetActiveRecordingRole(null);
                     LastStartError = "録音ファイルを作れませんでした。\n" + folder
                         + (rec.LastError != null ? "\n" + rec.LastError : "");
                     return false;
                 }
-                if (multi && rec.CurrentSessionFolder is { } sessionFolder
+                if (multi && capture == null && rec.CurrentSessionFolder is { } sessionFolder
                     && MultiTrackRecorder.Instance.Start(sessionFolder, sampleRate, channels))
                 {
                     SessionManager.Instance.ConfigureMultiTrackTapForRecording(true, role);

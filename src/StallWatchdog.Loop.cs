@@ -6,12 +6,14 @@ using System.Threading;
 
 namespace PribeZa
 {
-    // The watchdog's polling loop: spins with short sleeps, records every gap over the threshold
-    // (attributed to a GC when a collection ran during it), and once a second samples the last GC
-    // pause, the allocation rate and, after a gen2 collection, the heap growth.
+    // The watchdog's polling loop: sleeps one timer period (1 ms with timeBeginPeriod) per pass,
+    // records every excess over that period beyond the threshold (attributed to a GC when a
+    // collection ran during it), and once a second samples the last GC pause, the allocation rate
+    // and, after a gen2 collection, the heap growth.
     public sealed partial class StallWatchdog
     {
         private const int PollSampleMs = 1000;
+        private const int PollPeriodMs = 1;
 
         private void LoopBody()
         {
@@ -25,9 +27,10 @@ namespace PribeZa
                 int lastGen0 = GC.CollectionCount(0), lastGen1 = GC.CollectionCount(1), lastGen2 = GC.CollectionCount(2);
                 while (running)
                 {
-                    Thread.Sleep(0);
+                    Thread.Sleep(PollPeriodMs);
                     long now = Stopwatch.GetTimestamp();
-                    double gapMs = (now - last) * 1000.0 / Stopwatch.Frequency;
+                    // The excess over the asked sleep is the time the thread was held off.
+                    double gapMs = (now - last) * 1000.0 / Stopwatch.Frequency - PollPeriodMs;
                     last = now;
 
                     int gen0 = GC.CollectionCount(0), gen1 = GC.CollectionCount(1), gen2 = GC.CollectionCount(2);
