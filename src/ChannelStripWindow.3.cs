@@ -8,6 +8,8 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.Graphics;
+using static PribeZa.MainPage;
+using static PribeZa.LSSS_Client;
 
 namespace PribeZa
 {
