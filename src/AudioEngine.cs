@@ -25,31 +25,10 @@ public sealed partial class AudioEngine
     public readonly record struct ObsStatus(bool Selected, bool Running, bool Receiving, bool ReaderSeen, int ReaderAgeMs,
         double ReaderLatencyMs, long ReaderFrames, long ReaderDropFrames, long ReaderResyncs, uint ReaderVersion,
         long FramesWritten, long ClockResyncs, int MaxTickGapUs, string Channel);
-<<<<<<< HEAD
     internal readonly record struct RtmpStatus(bool PublishRequested, bool SinkRunning, RtmpPublishState State,
         RtmpErrorKind LastError = default, string ServerMessage = "", string ServerHost = "", long PublishingMs = 0,
         int NextRetryMs = 0, long ConnectAttempts = 0, long PublishCount = 0, long Reconnects = 0, long QueueDropEvents = 0,
         long QueueDropFrames = 0, long ClockResyncs = 0, int QueueDepthMs = 0, int AacBitrate = 0, bool BlackVideo = false);
-=======
-    internal readonly record struct RtmpStatus(bool PublishRequested, bool SinkRunning, RtmpPublishState State)
-    {
-        // The RTMP client's counters, read from the sink's diagnostics when it runs.
-        public RtmpErrorKind LastError { get; init; }
-        public string ServerMessage { get; init; } = "";
-        public string ServerHost { get; init; } = "";
-        public long PublishingMs { get; init; }
-        public int NextRetryMs { get; init; }
-        public long ConnectAttempts { get; init; }
-        public long PublishCount { get; init; }
-        public long Reconnects { get; init; }
-        public long QueueDropEvents { get; init; }
-        public long QueueDropFrames { get; init; }
-        public long ClockResyncs { get; init; }
-        public int QueueDepthMs { get; init; }
-        public int AacBitrate { get; init; }
-        public bool BlackVideo { get; init; }
-    }
->>>>>>> cyc-audio
 
     private sealed class Role(AudioRoleId id)
     {
@@ -436,37 +415,11 @@ public sealed partial class AudioEngine
         bool running = broadcast.Backend is WasapiBackend { IsRtmpSink: true } w && w.IsRunning;
         if (!TryGetRtmpDiagnostics(out var d))
             return new RtmpStatus(RtmpPublishRequested, running, RtmpPublishState.Off);
-<<<<<<< HEAD
         string host = NativeAudioCoreInterop.ReadUtf8(d.ServerHost, NativeAudioCoreInterop.MsgLen);
         string msg = NativeAudioCoreInterop.ReadUtf8(d.LastServerMessage, NativeAudioCoreInterop.MsgLen);
         return new RtmpStatus(RtmpPublishRequested, running, (RtmpPublishState)d.State,
             (RtmpErrorKind)d.LastErrorKind, msg, host, d.PublishingMs, d.NextRetryMs, d.ConnectAttempts, d.PublishCount,
             d.Reconnects, d.QueueDropEvents, d.QueueDropFrames, d.ClockResyncs, d.QueueDepthMs, d.AacBitrate, d.VideoMode == 1);
-=======
-        string host, message;
-        unsafe
-        {
-            host = NativeAudioCoreInterop.ReadUtf8(d.ServerHost, NativeAudioCoreInterop.MsgLen);
-            message = NativeAudioCoreInterop.ReadUtf8(d.LastServerMessage, NativeAudioCoreInterop.MsgLen);
-        }
-        return new RtmpStatus(RtmpPublishRequested, running, (RtmpPublishState)d.State)
-        {
-            LastError = (RtmpErrorKind)d.LastErrorKind,
-            ServerMessage = message,
-            ServerHost = host,
-            PublishingMs = d.PublishingMs,
-            NextRetryMs = d.NextRetryMs,
-            ConnectAttempts = d.ConnectAttempts,
-            PublishCount = d.PublishCount,
-            Reconnects = d.Reconnects,
-            QueueDropEvents = d.QueueDropEvents,
-            QueueDropFrames = d.QueueDropFrames,
-            ClockResyncs = d.ClockResyncs,
-            QueueDepthMs = d.QueueDepthMs,
-            AacBitrate = d.AacBitrate,
-            BlackVideo = d.VideoMode == 1,
-        };
->>>>>>> cyc-audio
     }
 
     /// <summary>Asks the RTMP sink to publish or stop; the request is kept for a sink started later.</summary>
