@@ -20,14 +20,6 @@ internal sealed partial class WorldVrmInstance
         public bool Uploaded { get; set; }
     }
 
-    /// <summary>The per-vertex push data of stream 2 (TEXCOORD1, TEXCOORD2 in the shader).</summary>
-    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
-    private struct PushVertex
-    {
-        public Vector4 A;
-        public Vector4 B;
-    }
-
     /// <summary>One draw call: a vertex set drawn with one material, skinned by one skin.</summary>
     private sealed class Draw
     {
@@ -100,15 +92,6 @@ internal sealed partial class WorldVrmInstance
                 : new OtherAnchor(w >= .5f ? b.Anchor : a.Anchor, Vector3.Lerp(a.At, b.At, w), a.Weight + (b.Weight - a.Weight) * w);
     }
 
-    /// <summary>One arm's layer while the arms are solved: its target, weight, pull and whether the hand leads.</summary>
-    private struct ArmLayer
-    {
-        public Vector3 Target;
-        public float Weight;
-        public float Pull;
-        public bool ByHand;
-    }
-
     /// <summary>The running state of clips blended onto one arm.</summary>
     private struct ArmClipBlend
     {
@@ -149,51 +132,6 @@ internal sealed partial class WorldVrmInstance
     private struct HeadAxes
     {
         public Vector3 sideAxis, frontAxis;
-    }
-
-    /// <summary>Stream 1 of a vertex: uv, four joints and their weights (TEXCOORD0, BLENDINDICES, BLENDWEIGHT).</summary>
-    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
-    private struct SkinVertex
-    {
-        public Vector2 Uv;
-        public ushort J0, J1, J2, J3;
-        public Vector4 Weights;
-    }
-
-    /// <summary>The weighted centre of the vertices an expression's morphs move, and their spread.</summary>
-    private sealed class MorphCentroid
-    {
-        private Vector3 sum;
-        private float total;
-        private readonly List<(Vector3 At, float Weight)> points = [];
-
-        public bool Known => total > 0;
-        public Vector3 Center => total > 0 ? sum / total : default;
-
-        /// <summary>Adds one vertex, weighted by how far the expression's morphs move it.</summary>
-        public void Add(VrmPrimitive source, int mesh, int vertex, Vector3 world, List<VrmMorphBind>? shapes)
-        {
-            if (shapes == null) return;
-            float moved = 0;
-            foreach (var bind in shapes)
-            {
-                if (bind.Mesh != mesh || bind.Morph < 0 || bind.Morph >= source.MorphPositions.Count) continue;
-                var delta = source.MorphPositions[bind.Morph];
-                if (delta == null) continue;
-                moved += new Vector3(delta[vertex * 3], delta[vertex * 3 + 1], delta[vertex * 3 + 2]).Length() * MathF.Abs(bind.Weight);
-            }
-            if (moved <= 0) return;
-            sum += world * moved; total += moved; points.Add((world, moved));
-        }
-
-        /// <summary>Half the weighted spread of the moved vertices along an axis.</summary>
-        public float HalfSpan(Vector3 axis)
-        {
-            if (!Known) return 0;
-            float c = Vector3.Dot(Center, axis), spread = 0;
-            foreach (var (at, w) in points) spread += MathF.Abs(Vector3.Dot(at, axis) - c) * w;
-            return spread / total;
-        }
     }
 
     /// <summary>The head lever solve with the squat sink handed in as a plain drop.</summary>
