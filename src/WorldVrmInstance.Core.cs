@@ -1,4 +1,5 @@
 using System.Numerics;
+using System.Linq;
 using Vortice.Direct3D11;
 
 namespace PribeZa;
@@ -243,5 +244,134 @@ internal sealed partial class WorldVrmInstance
                 for (int k = 0; k < 4; k++) { push.A[c * 4 + k] = capsuleA[c][k]; push.B[c * 4 + k] = capsuleB[c][k]; }
         }
         gpu.Context.UpdateSubresource(in push, gpu.PushConstants);
+    }
+}
+
+internal sealed partial class WorldVrmInstance
+{
+    /// <summary>Builds an avatar from a loaded asset: the rest pose from its nodes, one draw per
+    /// drawn primitive with its vertex set and material, the joint buffers, the springs, and the
+    /// body measures the posing reads. Images upload on the first render.</summary>
+    public WorldVrmInstance(WorldVrmGpu gpu, WorldVrmAsset asset)
+    {
+        this.gpu = gpu;
+        this.asset = asset;
+        var model = asset.Model;
+        int n = model.Nodes.Count;
+        // The rest pose: each node's own rotation, and the world pass run once over it (parents first).
+        restRotations = model.Nodes.Select(node => node.Rotation).ToArray();
+        localRotations = (Quaternion[])restRotations.Clone();
+        world = new Matrix4x4[n];
+        int[] depth = RotationUtils.DepthOf(model);
+        order = Enumerable.Range(0, n).OrderBy(i => depth[i]).ToArray();
+        ComputeWorld();
+        restWorldPositions = world.Select(m => m.Translation).ToArray();
+        restWorldRotations = world.Select(m => Matrix4x4.Decompose(m, out _, out var r, out _) ? r : Quaternion.Identity).ToArray();
+        // VRM 0.x models face -Z; the room sees every model facing +Z.
+        rootYaw = model.FacesMinusZ ? Quaternion.CreateFromAxisAngle(Vector3.UnitY, MathF.PI) : Quaternion.Identity;
+        forward = ToModel(Vector3.UnitZ);
+        boneNodes = ResolveBones(model);
+        bonePose = new Quaternion[55]; bonePosed = new bool[55];
+        chainRotation = new Quaternion[55]; chainPosition = new Vector3[55]; chainKnown = new bool[55];
+        leftArmDown = ArmDown("leftUpperArm", "leftLowerArm");
+        rightArmDown = ArmDown("rightUpperArm", "rightLowerArm");
+        expressions = new float[Enum.GetValues<WorldVrmExpression>().Length];
+        // Per mesh, one weight per morph target of its widest primitive.
+        morphWeights = model.Meshes.Select(m => new float[m.Primitives.Select(p => p.MorphPositions.Count).DefaultIfEmpty(0).Max()]).ToArray();
+
+        // The materials, with a default one last for primitives that name none.
+        materials = model.Materials.Append(new VrmMaterial()).Select(BuildMaterial).ToArray();
+        hasOwnOutline = model.Materials.Any(m => m.OutlineMode != VrmOutlineMode.None);
+        textures = new ID3D11Texture2D[asset.Images.Length];
+        textureViews = new ID3D11ShaderResourceView[asset.Images.Length];
+        boundViews = new ID3D11ShaderResourceView[9];
+        propViews = new ID3D11ShaderResourceView[9];
+        pushConstants = new WorldVrmGpu.PushData[1];
+        // One draw per primitive of every node with a mesh; nodes sharing a mesh share its vertex sets.
+        vertexSets = new List<VertexSet>();
+        draws = new List<Draw>();
+        var sets = new Dictionary<VrmPrimitive, VertexSet>();
+        for (int node = 0; node < n; node++)
+        {
+            int mesh = model.Nodes[node].Mesh, skin = model.Nodes[node].Skin;
+            if ((uint)mesh >= (uint)model.Meshes.Count) continue;
+            foreach (var primitive in model.Meshes[mesh].Primitives)
+            {
+                if (primitive.Indices.Length == 0 || primitive.VertexCount == 0) continue;
+                if (!sets.TryGetValue(primitive, out var set)) vertexSets.Add(sets[primitive] = set = CreateVertexSet(primitive, mesh));
+                draws.Add(new Draw
+                {
+                    Set = set,
+                    IndexBuffer = gpu.Device.CreateBuffer(primitive.Indices, BindFlags.IndexBuffer),
+                    IndexCount = (uint)primitive.Indices.Length,
+                    Material = (uint)primitive.Material < (uint)model.Materials.Count ? primitive.Material : model.Materials.Count,
+                    Node = node,
+                    Skin = (uint)skin < (uint)model.Skins.Count && primitive.Joints != null ? skin : -1,
+                    Order = draws.Count,
+                });
+            }
+        }
+        draws.Sort(CompareDraws);
+        // Per skin, its joint matrices and a structured buffer as wide as the widest skin.
+        jointMatrices = model.Skins.Select(s => new Matrix4x4[s.Joints.Count]).ToArray();
+        uint widest = (uint)Math.Max(1, jointMatrices.Select(j => j.Length).DefaultIfEmpty(0).Max());
+        jointBuffers = new ID3D11Buffer[jointMatrices.Length];
+        jointViews = new ID3D11ShaderResourceView[jointMatrices.Length];
+        for (int s = 0; s < jointBuffers.Length; s++)
+        {
+            jointBuffers[s] = gpu.Device.CreateBuffer(new BufferDescription(widest * 64, BindFlags.ShaderResource,
+                ResourceUsage.Dynamic, CpuAccessFlags.Write, ResourceOptionFlags.BufferStructured, 64));
+            jointViews[s] = gpu.Device.CreateShaderResourceView(jointBuffers[s],
+                new ShaderResourceViewDescription(jointBuffers[s], Vortice.DXGI.Format.Unknown, 0, widest));
+        }
+        springs = new WorldVrmSpringSystem(model, localRotations, world, (Matrix4x4[])world.Clone());
+        noOverlay = CreateEmptyOverlay();
+
+        // The per-side and per-stage state, at rest; times start unknown so the first frame snaps.
+        reachArm = new float[2]; reachArmPoint = new Vector3[2];
+        stanceAnkle = new Vector3[2]; stanceFoot = new Quaternion[2]; stanceToe = new Vector3[2]; stanceLeg = new float[2];
+        plantAnkle = new Vector3[2]; plantFoot = new Quaternion[2];
+        headDragSavedPose = new Quaternion[HeadDragBones.Length]; headDragSavedPosed = new bool[HeadDragBones.Length];
+        headLeverBow = new float[HeadDragStages.Length]; headLeverTilt = new float[HeadDragStages.Length];
+        groundFoot = new Vector3[2]; groundBalance = new float[2];
+        walkHeelExtra = new float[2]; walkHeelExtraSpeed = new float[2]; walkHeelExtraTime = [double.NaN, double.NaN];
+        lastShoulder = new Vector3[2]; lastOtherAnchor = new OtherAnchor[2];
+        reachNow = new float[2]; reachVelocity = new float[2]; reachTimeNow = new float[2]; reachPullBefore = new float[2]; reachPoint = new Vector3[2];
+        armElbowRaw = new Vector3[2]; armElbowLag = new float[2]; armElbowVelocity = new float[2]; armElbowOn = new bool[2];
+        trunkTurnNow = new Vector3[2]; trunkTurnVelocity = new Vector3[2]; trunkTurnKnown = new bool[2]; trunkTurnSeen = new bool[2];
+        handInput = new Vector3[2]; handInputVelocity = new Vector3[2]; handInputOn = new bool[2]; handInputTime = [double.NaN, double.NaN];
+        solvedArm = new Vector3[2]; solvedArmVelocity = new Vector3[2]; solvedArmRawBefore = new Vector3[2];
+        solvedArmTargetBefore = new Vector3[2]; solvedArmJump = new float[2]; solvedArmOn = new bool[2];
+        torsoWidth = new float[TorsoBands]; torsoFront = new float[TorsoBands]; torsoBack = new float[TorsoBands];
+        lowerBandFront = new float[LowerBands];
+        armPushVelocity = new float[2]; armSwivelVelocity = new float[2]; armPushNow = new float[2]; armSwivelNow = new float[2];
+        armTwistNow = new float[2]; armTwistVelocity = new float[2]; armTwistTarget = new float[2]; armTwistRef = new Vector3[2];
+        armWristTwistNow = new float[2]; armWristBendNow = new float[2]; armWristSwingNow = new float[2];
+        armWristAxisTwist = new Vector3[2]; armWristAxisBend = new Vector3[2]; armWristAxisSwing = new Vector3[2];
+        armWristAxesKnown = new bool[2]; armWristAnglesTarget = new Vector3[2]; armWristHandTarget = new Quaternion[2];
+        armPalmNormal = new Vector3[2]; armAvoidTime = [double.NaN, double.NaN]; armReach = new Vector3[2]; armReachValid = new bool[2];
+        fingerCurlNow = new float[2, 5]; fingerSpreadNow = new float[2, 5]; fingerCurlVelocity = new float[2, 5]; fingerSpreadVelocity = new float[2, 5];
+        handShapeTime = [double.NaN, double.NaN];
+        anchorCorrection = new Vector3[2]; anchorCorrectionWant = new Vector3[2]; anchorCorrectionVelocity = new Vector3[2];
+        anchorSeenWeight = new float[2]; anchorSeen = new WorldVrmHandAnchor[2]; anchorWantOffset = new Vector3[2]; anchorTouch = new WorldVrmHandTouch[2];
+        armWantForTest = new Vector3[2]; armSolvedForTest = new Vector3[2];
+        walkFootVel = new Vector2[2]; walkPrevFootWorld = new Vector2[2]; walkSwingVel0 = new Vector2[2];
+        walkLiftVel = new float[2]; walkPrevFootLift = new float[2]; walkSwingLiftVel0 = new float[2];
+        walkPitchVel = new float[2]; walkPrevFootPitch = new float[2]; walkSwingPitchVel0 = new float[2];
+        walkToeFlat = new float[2]; walkHold = new Vector2[2]; walkHoldYaw = new float[2]; walkSwinging = new bool[2];
+        walkSwingStart = new double[2]; walkSwingLength = new double[2]; walkSwingFrom = new Vector2[2];
+        walkSwingFromYaw = new float[2]; walkSwingFromHeel = new float[2];
+        walkLandedAt = [double.NaN, double.NaN]; walkAirLandedAt = [double.NaN, double.NaN]; walkAirRel = new Vector2[2];
+        walkAirLift0 = new float[2]; walkAirPitch0 = new float[2]; walkLandHeel = new float[2];
+        walkFootOffset = new Vector3[2]; walkFootYaw = new float[2]; walkFootPitch = new float[2]; walkPlantWeight = new float[2]; walkPivot = new float[2];
+        walkArmAngle = new float[2]; walkArmSpeed = new float[2]; walkForeAngle = new float[2]; walkForeSpeed = new float[2];
+        walkArmFree = new float[2]; walkSlip = new Vector2[2];
+        walkStrike = new float[2]; walkTrailing = new float[2]; walkLiftTrailing = new float[2]; walkReachLift = new float[2];
+        nodeMove = [];
+        lastTime = styleChangedAt = walkTime = double.NaN;
+
+        // The measures read off the rest pose.
+        BuildBodyProfile();
+        BuildTorsoProfile();
     }
 }
