@@ -220,12 +220,13 @@ internal sealed partial class WorldVrmInstance
         float talkTime = 0f, talkWeight = TalkActive ? talk.Weight : 0f;
         var talkClip = TalkActive ? talk.Clip(styleNow, out talkTime) : null;
 
-        // Bodies and faces: the idle's poses and fidget, the talk gesture, then the clip.
+        // Bodies and faces: the idle's poses and fidget (giving way to a clip), the talk gesture, then the clip.
         if (idle != null)
         {
-            AddIdleBody(idle.Previous, 0f, 1f - idle.Blend);
-            AddIdleBody(idle.Current, 0f, idle.Blend);
-            AddIdleBody(idle.Fidget, idle.FidgetTime, idle.FidgetWeight);
+            float share = 1f - clipWeight;
+            AddIdleBody(idle.Previous, 0f, (1f - idle.Blend) * share);
+            AddIdleBody(idle.Current, 0f, idle.Blend * share);
+            AddIdleBody(idle.Fidget, idle.FidgetTime, idle.FidgetWeight * share);
         }
         AddIdleBody(talkClip, talkTime, talkWeight);
         AddIdleBody(clip, clipTime, clipWeight);
@@ -271,7 +272,9 @@ internal sealed partial class WorldVrmInstance
         float dt = following ? (float)passed : 0f;
         Span<ArmLayer> arms = stackalloc ArmLayer[2];
         Span<bool> pulled = stackalloc bool[2], aimed = stackalloc bool[2];
-        Span<Vector3> points = stackalloc Vector3[2], aimPoints = stackalloc Vector3[2];
+        Span<Vector3> points = stackalloc Vector3[2], aimPoints = stackalloc Vector3[2], shoulders = stackalloc Vector3[2];
+        Quaternion chest = Quaternion.Identity;
+        if (HasBone(ChestBone)) Chain(ChestBone, out chest, out _);
         for (int side = 0; side < 2; side++)
         {
             bool right = side == 1;
@@ -318,8 +321,11 @@ internal sealed partial class WorldVrmInstance
                 s.weight = 1f - (1f - s.weight) * (1f - grab);
             }
             arm.Weight = s.weight;
+            // A pulled hand's point in the room, from the body as it stands before the trunk moves.
             pulled[side] = arm.ByHand && lastChainValid;
-            if (pulled[side]) points[side] = lastShoulder[side] + BodyOffset(right, arm.Target, lastChestRotation, ArmLength(right));
+            if (!pulled[side]) continue;
+            Chain(right ? WorldVrmBone.RightUpperArm : WorldVrmBone.LeftUpperArm, out _, out shoulders[side]);
+            points[side] = shoulders[side] + BodyOffset(right, arm.Target, chest, ArmLength(right));
         }
         // Two hands on one prop follow the first hand's miss.
         var follow = GripFollow(overlay, clipWeight, arms[0].Aim);
@@ -342,10 +348,10 @@ internal sealed partial class WorldVrmInstance
                 Vector3 turn = default;
                 if (pulled[side] && armLength > 1e-4f)
                 {
-                    Vector3 toward = points[side] - lastShoulder[side];
+                    Vector3 toward = points[side] - shoulders[side];
                     float length = toward.Length();
                     want = Ramp((length / armLength - ReachBeyondStart) / ReachRiseSpan) * arms[side].Pull;
-                    Vector3 from = lastShoulder[side] - pivot, to = points[side] - pivot, axis = Vector3.Cross(from, to);
+                    Vector3 from = shoulders[side] - pivot, to = points[side] - pivot, axis = Vector3.Cross(from, to);
                     if (axis.LengthSquared() > 1e-10f)
                     {
                         float angle = MathF.Acos(Math.Clamp(Vector3.Dot(Vector3.Normalize(from), Vector3.Normalize(to)), -1f, 1f));
@@ -397,6 +403,8 @@ internal sealed partial class WorldVrmInstance
         float freeHeel = groundFreeHeel;
         groundFreeHeel = 0f;
         if (NoGroundForTest || !HasBone(WorldVrmBone.Hips)) return;
+        // Feet no clip moved this frame start from their stance.
+        if (!groundFootMoved) groundFoot[0] = groundFoot[1] = Vector3.Zero;
         BlendWalkFeet();
         Array.Clear(chainKnown);
         CaptureStance();
