@@ -375,3 +375,19 @@ internal sealed partial class WorldVrmInstance
         BuildTorsoProfile();
     }
 }
+
+internal sealed partial class WorldVrmInstance
+{
+    /// <summary>A hand target from a point on screen (fractions of the frame) at a depth read
+    /// back from a pick: from the shoulder, in the chest frame and arm lengths, mirrored for the
+    /// right arm, as the overlay's hands carry it. False before a frame is posed or without the arm.</summary>
+    public bool TryHandTargetFromScreen(bool right, Vector2 screen, float depth, out Vector3 target)
+    {
+        target = default;
+        float armLength = ArmLength(right);
+        if (!lastChainValid || armLength <= 1e-4f || !TryScreenToModel(screen, depth, out var point)) return false;
+        var local = Vector3.Transform(Vector3.Transform(point - lastShoulder[right ? 1 : 0], Quaternion.Inverse(lastChestRotation)), rootYaw) / armLength;
+        target = new Vector3(right ? -local.X : local.X, local.Y, local.Z);
+        return true;
+    }
+}
