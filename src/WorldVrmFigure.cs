@@ -12,7 +12,7 @@ internal static class WorldVrmFigure
     /// Renders a model standing at rest into a PNG. Frames advance at 60 per second for up to
     /// two seconds; after the first second rendering stops as soon as the blink has decayed.
     /// </summary>
-    public static async Task<byte[]> RenderPngAsync(CanvasDevice device, WorldVrmAsset asset, WorldVrmFraming framing, bool forceOutline)
+    public static async Task<byte[]> RenderPngAsync(CanvasDevice device, WorldVrmAsset asset, WorldVrmFraming framing, bool trial)
     {
         using var gpu = new WorldVrmGpu(device);
         using var instance = new WorldVrmInstance(gpu, asset);
@@ -23,7 +23,7 @@ internal static class WorldVrmFigure
             for (int i = 0; i <= 120; i++)
             {
                 var time = i / 60.0;
-                var input = new WorldVrmPoseInput(time, 0f, false, 1, default, forceOutline, true, false, default, framing,
+                var input = new WorldVrmPoseInput(time, 0f, false, 1, default, trial, true, false, default, framing,
                     false, 1f, 1f, default, false, 1f, null, WorldVrmIdlePose.Classic, 0u, null, null, default, float.NaN,
                     false, null, false, true, default);
                 // The surface holds the last rendered frame; it is saved once the loop ends.
