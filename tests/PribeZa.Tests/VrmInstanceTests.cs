@@ -128,4 +128,24 @@ public class VrmInstanceTests
         Assert.False(avatar.ReachReturning);
         Assert.False(avatar.PoseHasNaN());
     }
+
+    [Fact]
+    public void CapturedBodyAndFaceDriveThePose()
+    {
+        var faceOnly = Skeleton();
+        var driven = Skeleton();
+        var overlay = Overlay();
+        overlay.CaptureWeight = 1f;
+        overlay.CaptureHasExpression[(int)WorldVrmExpression.Happy] = true;
+        overlay.CaptureExpressions[(int)WorldVrmExpression.Happy] = 0.8f;
+        Play(faceOnly, overlay, 0, 5);
+        overlay.CaptureHasBone[(int)WorldVrmBone.Head] = true;
+        overlay.CaptureRotations[(int)WorldVrmBone.Head] = Quaternion.CreateFromAxisAngle(Vector3.UnitY, 0.5f);
+        Play(driven, overlay, 0, 5);
+
+        Assert.Equal(0.8f, driven.ExpressionWeight(WorldVrmExpression.Happy), 4);
+        // The captured head turn changes the pose beyond the face.
+        Assert.NotEqual(faceOnly.PoseFingerprint(), driven.PoseFingerprint());
+        Assert.False(driven.PoseHasNaN());
+    }
 }
