@@ -4,7 +4,8 @@ namespace PribeZa;
 
 /// <summary>
 /// Echo return for delay measurement: while on, what this member hears is sent back to the others
-/// with left and right swapped, in place of the mic (the send lane belongs to the echo).
+/// in place of the mic (the send lane belongs to the echo). In stereo the echo crosses over: the
+/// other side is played back on the return channel (<see cref="ReturnChannel"/>), the other channel is silent.
 /// </summary>
 public static class EchoReturn
 {
@@ -17,6 +18,8 @@ public static class EchoReturn
     private static float[] laneBuffer = Array.Empty<float>();
 
     public static bool IsActive { get; private set; }
+    public static EchoChannelSwap.Target ReturnChannel { get; set; } = EchoChannelSwap.Target.Right;
+    private static int ReturnIndex => ReturnChannel == EchoChannelSwap.Target.Left ? 0 : 1;
     public static SourceKind Source { get; private set; }
     public static long FramesEchoed => Interlocked.Read(ref framesEchoed);
 
@@ -40,7 +43,8 @@ public static class EchoReturn
             for (int c = 0; c < channels; c++)
             {
                 int from = (f * channels + (channels == 2 ? 1 - c : c)) * 2;
-                int v = (int)Math.Clamp((short)(playback[from] | (playback[from + 1] << 8)) * gain, short.MinValue, short.MaxValue);
+                int v = channels == 2 && c != ReturnIndex ? 0
+                    : (int)Math.Clamp((short)(playback[from] | (playback[from + 1] << 8)) * gain, short.MinValue, short.MaxValue);
                 int at = (f * channels + c) * 2;
                 pcm[at] = (byte)v;
                 pcm[at + 1] = (byte)(v >> 8);
@@ -67,7 +71,8 @@ public static class EchoReturn
             for (int c = 0; c < txChannels; c++)
             {
                 int from = tapChannels == 2 && txChannels == 2 ? 1 - c : Math.Min(c, tapChannels - 1);
-                laneBuffer[f * txChannels + c] = tapBuffer[f * tapChannels + from] * gain;
+                laneBuffer[f * txChannels + c] = tapChannels == 2 && txChannels == 2 && c != ReturnIndex ? 0f
+                    : tapBuffer[f * tapChannels + from] * gain;
             }
         core.WriteLane(2, laneBuffer, got);
         Interlocked.Add(ref framesEchoed, got);
