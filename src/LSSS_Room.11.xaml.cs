@@ -45,7 +45,7 @@ namespace PribeZa
                 stream.FollowLagSamples = lagSamples;
         }
 
-        private readonly partial struct SyncReference : IEquatable<SyncReference>
+        private readonly partial record struct SyncReference : IEquatable<SyncReference>
         {
             /// <summary>
             /// Lists the four members for ToString output; returns true to signal members were
@@ -64,10 +64,6 @@ namespace PribeZa
                 return true;
             }
 
-            public static bool operator !=(SyncReference left, SyncReference right) => !(left == right);
-
-            public static bool operator ==(SyncReference left, SyncReference right) => left.Equals(right);
-
             /// <summary>
             /// Combines all four members that Equals compares, so equal references give equal
             /// hashes.
@@ -80,7 +76,6 @@ namespace PribeZa
                 return hash * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(AwaitingMeasurement);
             }
 
-            public override bool Equals(object? obj) => obj is SyncReference other && Equals(other);
 
             public bool Equals(SyncReference other)
             {

@@ -256,7 +256,6 @@ namespace PribeZa
 
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2609")]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-        [global::WinRT.WinRTExposedType(typeof(global::WinRT.SyncueSongVtableClasses.PribeZa_LSSS_Setting_LSSS_Setting_obj80_BindingsWinRTTypeDetails))]
         [global::WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.IDataTemplateExtension")]
         private class LSSS_Room_obj148_Bindings : 
             global::Microsoft.UI.Xaml.IDataTemplateExtension,
@@ -474,7 +473,6 @@ namespace PribeZa
 
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2609")]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-        [global::WinRT.WinRTExposedType(typeof(global::WinRT.SyncueSongVtableClasses.PribeZa_LSSS_SfxPadWinRTTypeDetails))]
         [global::WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.Markup.IComponentConnector")]
         private class LSSS_Room_obj1_Bindings : 
             global::Microsoft.UI.Xaml.Markup.IComponentConnector,

@@ -14,7 +14,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using NAudio.CoreAudioApi;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.WinRT;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -113,7 +113,7 @@ namespace PribeZa
         private readonly AudioStallWindow audioStallWindow = new();
         private readonly BufferAutoWindow bufferAutoWindow = new();
         private readonly Stopwatch roomEnterClock = Stopwatch.StartNew();
-        private readonly Dictionary<TeachingTip, DispatcherQueueTimer> copyToastTimers = new();
+        private readonly Dictionary<TeachingTip, Microsoft.UI.Dispatching.DispatcherQueueTimer> copyToastTimers = new();
         private int lastInfoMembers = -1;
         private int lastInfoMax = -1;
         private long lastInfoRemainSec = -1;

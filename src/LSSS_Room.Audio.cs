@@ -7,7 +7,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using NAudio.CoreAudioApi;
 using NAudio.Dsp;
-using static MonoSound.Audio.AsioManager;
+using static PribeZa.AsioManager;
 using PribeZa.VstBridge;
 
 namespace PribeZa;

@@ -6,18 +6,16 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using System.Buffers;
 using Windows.System;
-using static AppAudioCapture;
-using static AppAudioProcesses;
-using static AppAudioSettingsPolicy;
-using static AppLog;
+using static PribeZa.AppAudioCapture;
+using static PribeZa.AppAudioProcesses;
+using static PribeZa.AppAudioSettingsPolicy;
+using static PribeZa.AppLog;
 using static PribeZa.AppSetting;
-using static AudioEngine;
-using static AvatarMotionProtocol;
-using static AvatarMotionStateMath;
-using static EmoteProtocol;
-using static SettingsWindowLauncher;
-using static WorldController;
-using static WorldVrmMotionHub;
+using static PribeZa.AudioEngine;
+using static PribeZa.AvatarMotionProtocol;
+using static PribeZa.EmoteProtocol;
+using static PribeZa.SettingsWindowLauncher;
+using static PribeZa.WorldVrmMotionHub;
 namespace PribeZa;
 
 public sealed partial class LSSS_Room : Page

@@ -10,7 +10,6 @@ namespace PribeZa
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2609")]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.IDataTemplateExtension")]
-        [global::WinRT.WinRTExposedType(typeof(global::WinRT.SyncueSongVtableClasses.PribeZa_LSSS_Setting_LSSS_Setting_obj80_BindingsWinRTTypeDetails))]
         private partial class LSSS_Room_obj31_Bindings :
             global::Microsoft.UI.Xaml.IDataTemplateExtension,
             global::Microsoft.UI.Xaml.Markup.IDataTemplateComponent,

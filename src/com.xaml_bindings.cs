@@ -275,7 +275,7 @@ namespace PribeZa
                         Update_MuteIconSize((double) obj.MuteIconSize, phase);                    
                         Update_SelfMuteGlyphSize((double) obj.SelfMuteGlyphSize, phase);                    
                         Update_MicOffsetText((string) obj.MicOffsetText, phase);                    
-                        Update_MuteIcon((string) obj.MuteIcon, phase);                    
+                        Update_MuteIcon((global::Microsoft.UI.Xaml.Media.Imaging.BitmapImage) obj.MuteIcon, phase);                    
                         Update_IsUnmuted((bool) obj.IsUnmuted, phase);                    
                     }
                     // Name follows the same narrower mask, without DATA_CHANGED. A
