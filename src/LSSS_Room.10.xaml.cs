@@ -161,7 +161,7 @@ namespace PribeZa
             /// Requested, awaiting, withdrawing and unreachable requests all count as live; applied
             /// is tracked apart and is not live.
             /// </summary>
-            public bool IsLive => Status is PeerBufferSenderStatus.Requested or PeerBufferSenderStatus.Awaiting or PeerBufferSenderStatus.Withdrawing or PeerBufferSenderStatus.Unreachable;
+            public bool IsLive => Status is PeerBufferSenderStatus.Sending or PeerBufferSenderStatus.AwaitingConsent or PeerBufferSenderStatus.Withdrawing or PeerBufferSenderStatus.Unreachable;
             public bool IsApplied => Status == PeerBufferSenderStatus.Applied;
         }
 

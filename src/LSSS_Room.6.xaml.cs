@@ -311,7 +311,7 @@ namespace PribeZa
         }
 
         // モニター/配信が止まったら原因を説明する
-        private void OnRoleStateChangedForRoom()
+        private void OnRoleStateChangedForRoom(AudioRoleId role, AudioBackendState state)
         {
             dispatcherQueue.TryEnqueue(() =>
             {

@@ -39,7 +39,7 @@ public sealed partial class LSSS_Room : Page, IComponentConnector
       switch (connectionId)
       {
         case 2:
-          ((global::Microsoft.UI.Xaml.Input.KeyboardAccelerator)target).Invoked += InvitePasteAccelerator_Invoked;
+          ((global::Microsoft.UI.Xaml.Input.KeyboardAccelerator)target).Invoked += PasteInviteAccelerator_Invoked;
           break;
         case 17:
           this.RoomRoot = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);

@@ -51,7 +51,7 @@ public sealed partial class LSSS_Room
         // This check runs before the in-progress flag is set, so a blocked attempt returns without
         // touching the flag.
         var block = GetTestInstanceBlock();
-        if (block != TestInstanceBlock.OK)
+        if (block != TestInstanceBlock.None)
         {
             await CloudAccountUi.ShowErrorDialogAsync(XamlRoot!, "テストインスタンスを起動できません", DescribeTestInstanceBlock(block));
             return;

@@ -65,7 +65,7 @@ public sealed partial class LSSS_Room : Page
         // is running and at least one callback was counted.
         bool? asioBurst = null;
         var asio = AsioManager.Instance;
-        if (AudioEngine.Instance.MonitorBackendKind == LatencyBackend.ASIO ||
+        if (AudioEngine.Instance.MonitorBackendKind == AudioBackendKind.Asio ||
             AudioEngine.Instance.IsMonitorNativeWasapi)
         {
             if (asio.IsRunning)

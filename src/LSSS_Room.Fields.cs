@@ -70,7 +70,7 @@ public sealed partial class LSSS_Room
     private long selfTailBgmHoldUntil;
     private double titleBarBudgetCorrection;
     private bool bgmVolumeLayoutTest;
-    private bool bgmVolumeLayoutTestActive;
+    private static bool bgmVolumeLayoutTestActive;
     private Storyboard? bgmTitleMarquee;
     private RectangleGeometry? bgmTitleClip;
 
@@ -186,7 +186,7 @@ public sealed partial class LSSS_Room
     private byte[]? fecPrevPayload;
     private bool fecPrevValid;
     private ushort fecPrevCounter;
-    private AvatarMotionCaptureWire? avatarMotionCaptureScratch;
+    private static AvatarMotionCaptureWire? avatarMotionCaptureScratch;
 
     // Emotes.
     private bool emotesStopped;

@@ -91,10 +91,10 @@ public sealed partial class LSSS_Room
         var stereoSend = appSetting.asioSetting.sendMixerChannels == 2;
         var items = new List<MenuAction>
         {
-            new("マイクをミュート\tM", true, ToggleMicMuteFromMenu, false, null, null, null, null, false, MicMuteToggle.IsChecked.GetValueOrDefault() ? MenuCheck.Checked : MenuCheck.Unchecked),
-            new("リバーブ (ECHO)\tE", true, ToggleSelfReverbFromMenu, false, null, null, null, null, false, SelfReverbBar.ReverbEnabled ? MenuCheck.Checked : MenuCheck.Unchecked),
+            new("マイクをミュート\tM", true, ToggleMicMuteFromMenu, false, null, null, null, null, false, MicMuteToggle.IsChecked.GetValueOrDefault() ? MenuCheck.On : MenuCheck.Off),
+            new("リバーブ (ECHO)\tE", true, ToggleSelfReverbFromMenu, false, null, null, null, null, false, SelfReverbBar.ReverbEnabled ? MenuCheck.On : MenuCheck.Off),
             new("マイクFx...", true, () => SelfEqButton_Click(this, MenuArgs)),
-            new("声を送る\tV", true, ToggleSendVoiceFromMenu, true, null, null, null, null, false, SendToggle.IsChecked.GetValueOrDefault() ? MenuCheck.Checked : MenuCheck.Unchecked)
+            new("声を送る\tV", true, ToggleSendVoiceFromMenu, true, null, null, null, null, false, SendToggle.IsChecked.GetValueOrDefault() ? MenuCheck.On : MenuCheck.Off)
         };
         items.Add(new("送信チャンネル", true, null, false, new List<MenuAction>
         {
@@ -102,11 +102,11 @@ public sealed partial class LSSS_Room
             new("モノラル", true, () => SetSendChannels(1), false, null, null, null, null, false, stereoSend ? MenuCheck.RadioOff : MenuCheck.RadioOn)
         }));
         items.Add(new("送信の出力Fx...", true, () => SendMasterEffectMenuItem_Click(this, MenuArgs)));
-        items.Add(new("モニター出力", true, ToggleMonitorOutputFromMenu, true, null, null, null, null, false, MonitorOutputToggle.IsChecked.GetValueOrDefault() ? MenuCheck.Checked : MenuCheck.Unchecked));
+        items.Add(new("モニター出力", true, ToggleMonitorOutputFromMenu, true, null, null, null, null, false, MonitorOutputToggle.IsChecked.GetValueOrDefault() ? MenuCheck.On : MenuCheck.Off));
         items.Add(new("モニターの出力Fx...", true, () => MonitorMasterEffectMenuItem_Click(this, MenuArgs)));
         // The item is disabled while broadcast output is off, and it is only checked when output
         // is enabled and the broadcast master is not muted.
-        items.Add(new("配信出力\tO", appSetting.wasapiSetting.enabled, ToggleBroadcastOutputFromMenu, true, null, null, null, null, false, appSetting.wasapiSetting.enabled && !appSetting.outputSetting.wasapiMasterMuted ? MenuCheck.Checked : MenuCheck.Unchecked));
+        items.Add(new("配信出力\tO", appSetting.wasapiSetting.enabled, ToggleBroadcastOutputFromMenu, true, null, null, null, null, false, appSetting.wasapiSetting.enabled && !appSetting.outputSetting.wasapiMasterMuted ? MenuCheck.On : MenuCheck.Off));
         items.Add(new("配信・録音の出力Fx...", true, () => BroadcastMasterEffectMenuItem_Click(this, MenuArgs)));
         items.Add(new("部屋の響き...", true, OpenRoomReverbWindow, true));
         items.Add(new("パン配置", true, null, false, new List<MenuAction>
@@ -311,11 +311,11 @@ public sealed partial class LSSS_Room
 
         return new List<MenuAction>
         {
-            new("録音を開始／停止\tR", true, () => RecordButton_Click(this, MenuArgs), false, null, null, null, null, false, recording ? MenuCheck.Checked : MenuCheck.Unchecked),
+            new("録音を開始／停止\tR", true, () => RecordButton_Click(this, MenuArgs), false, null, null, null, null, false, recording ? MenuCheck.On : MenuCheck.Off),
             new("直近の録音を再生", hasLast, () => PlayLastRecordingMenuItem_Click(this, MenuArgs), true),
             new("直近の録音の名前を変更...", hasLast, () => RenameLastRecordingMenuItem_Click(this, MenuArgs)),
             new("保存先フォルダを開く", true, () => OpenRecordingFolderMenuItem_Click(this, MenuArgs)),
-            new("メンバー別に録音 (マルチトラック)", true, ToggleMultiTrackFromMenu, true, null, null, null, null, false, appSetting.recordingSetting.multiTrack ? MenuCheck.Checked : MenuCheck.Unchecked),
+            new("メンバー別に録音 (マルチトラック)", true, ToggleMultiTrackFromMenu, true, null, null, null, null, false, appSetting.recordingSetting.multiTrack ? MenuCheck.On : MenuCheck.Off),
             new("録音元", true, null, false, new List<MenuAction>
             {
                 new("自動", true, () => SetRecordSourceFromMenu("Auto"), false, null, null, null, null, false, !srcMonitor && !srcBroadcast ? MenuCheck.RadioOn : MenuCheck.RadioOff),
@@ -408,7 +408,7 @@ public sealed partial class LSSS_Room
                 true,
                 () => vm.SetMutedFromUser(!vm.IsMuted),
                 false, null, null, null, null, false,
-                vm.IsMuted ? MenuCheck.Checked : MenuCheck.Unchecked),
+                vm.IsMuted ? MenuCheck.On : MenuCheck.Off),
             vm.IsSelf
                 ? new MenuAction("通信バッファ設定...", true, () => OpenSettingWindow(SettingTab.Buffer))
                 : new MenuAction("遅延・音質の調整...", true, () => vm.OnBufferSettingClick(this, MenuArgs))

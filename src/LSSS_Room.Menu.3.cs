@@ -23,8 +23,8 @@ namespace PribeZa
                     OpenWorldForAllMembers),
                 new MenuAction("新規メンバーのワールドを自動で開く",
                     WorldController.Instance.IsLocalRoomOwner, ToggleAutoOpenWorldForNewMembers,
-                    check: appSetting.worldClientSetting.autoOpenWorldForNewMembers
-                        ? MenuCheck.Checked : MenuCheck.Unchecked),
+                    Check: appSetting.worldClientSetting.autoOpenWorldForNewMembers
+                        ? MenuCheck.On : MenuCheck.Off),
                 new MenuAction("ワールドを終了 (全員)...", WorldController.Instance.CanEndWorldForAll,
                     () => EndWorldForAllFromRoomAsync().Forget("LSSS_Room.EndWorldForAll")),
                 new MenuAction("SYNC", true, null, true, BuildSyncToolMenuItems()),
@@ -42,7 +42,7 @@ namespace PribeZa
                     () => ReportStatusMenuItem_Click(this, MenuArgs)),
                 new MenuAction("定規", true, () =>
                     RulerMenuItem_Click(this, MenuArgs),
-                    separatorAbove: true),
+                    IsSeparatorBefore: true),
             };
             if (ShowAdvancedMenuItems)
             {
@@ -58,7 +58,7 @@ namespace PribeZa
             {
                 items.Add(new MenuAction("通信の統計 (Debug)...", true, () =>
                     DebugButton_Click(this, MenuArgs),
-                    separatorAbove: true));
+                    IsSeparatorBefore: true));
 
                 if (!StartupOptions.IsTestInstance)
                 {
@@ -72,11 +72,11 @@ namespace PribeZa
                             StopTestInstancesAsync().Forget("LSSS_Room.StopTestInstances")),
                         new MenuAction("音声: TestPump (デバイスを使わない)", true, () =>
                             TestInstanceLauncher.Backend = "TestPump",
-                            separatorAbove: true,
-                            check: TestInstanceLauncher.Backend == "TestPump" ? MenuCheck.RadioOn : MenuCheck.RadioOff),
+                            IsSeparatorBefore: true,
+                            Check: TestInstanceLauncher.Backend == "TestPump" ? MenuCheck.RadioOn : MenuCheck.RadioOff),
                         new MenuAction("音声: WASAPI (既定デバイス)", true, () =>
                             TestInstanceLauncher.Backend = "WASAPI",
-                            check: TestInstanceLauncher.Backend == "TestPump" ? MenuCheck.RadioOff : MenuCheck.RadioOn),
+                            Check: TestInstanceLauncher.Backend == "TestPump" ? MenuCheck.RadioOff : MenuCheck.RadioOn),
                     }));
                 }
                 items.Add(new MenuAction("ダミーメンバーを追加", true, () =>
@@ -94,7 +94,7 @@ namespace PribeZa
             {
                 items.Add(new MenuAction("設定...", true, () =>
                     OpenSettingWindow(),
-                    separatorAbove: true));
+                    IsSeparatorBefore: true));
             }
             return items;
         }
@@ -106,43 +106,43 @@ namespace PribeZa
             {
                 new MenuAction("アバター表示", true, () =>
                     AvatarOverlayMenuItem_Click(this, MenuArgs),
-                    check: AvatarOverlayController.Instance.Enabled ? MenuCheck.Checked : MenuCheck.Unchecked),
+                    Check: AvatarOverlayController.Instance.Enabled ? MenuCheck.On : MenuCheck.Off),
                 new MenuAction("クイック操作パネル...", true, QuickControlPanelWindow.ShowOrActivate),
                 new MenuAction("ライト/ダーク（" + AppThemePolicy.Label(AppTheme.Mode) + "）", true,
-                    separatorAbove: true,
-                    submenu: new[]
+                    IsSeparatorBefore: true,
+                    Children: new[]
                     {
                         ThemeAction(AppThemeMode.Light),
                         ThemeAction(AppThemeMode.Dark),
                         ThemeAction(AppThemeMode.Auto),
                     }),
                 new MenuAction("表示モード（" + UiExperiencePolicy.DetailName(appSetting.uiSetting.interfaceDetailLevel) + "）", true,
-                    submenu: new[]
+                    Children: new[]
                     {
                         ExperienceModeAction("かんたん", 0),
                         ExperienceModeAction("標準", 1),
                         ExperienceModeAction("詳細", 2),
                     }),
                 new MenuAction("メンバーの並び", true,
-                    submenu: new[]
+                    Children: new[]
                     {
                         MemberColumnAction("自動 (窓の幅で決める)", MemberColumnMode.Auto),
                         MemberColumnAction("1 列", MemberColumnMode.One),
                         MemberColumnAction("2 列", MemberColumnMode.Two),
                     }),
                 new MenuAction("マイクFxストリップ", true, ToggleMicFxStripVisible,
-                    check: appSetting.uiSetting.showMicFxStrip ? MenuCheck.Checked : MenuCheck.Unchecked),
+                    Check: appSetting.uiSetting.showMicFxStrip ? MenuCheck.On : MenuCheck.Off),
                 new MenuAction("ウィンドウをまとめて前面に出す", true, ToggleGroupWindowActivation,
-                    separatorAbove: true,
-                    check: appSetting.uiSetting.groupWindowActivation ? MenuCheck.Checked : MenuCheck.Unchecked),
+                    IsSeparatorBefore: true,
+                    Check: appSetting.uiSetting.groupWindowActivation ? MenuCheck.On : MenuCheck.Off),
                 new MenuAction("メニューを常に表示", true, ToggleRoomMenuAlwaysVisible,
-                    check: RoomMenuMode == "Always" ? MenuCheck.Checked : MenuCheck.Unchecked),
+                    Check: RoomMenuMode == "Always" ? MenuCheck.On : MenuCheck.Off),
             };
         }
 
         private static MenuAction ThemeAction(AppThemeMode mode) => new MenuAction(
             AppThemePolicy.Label(mode), true, () => AppTheme.Set(mode),
-            check: AppTheme.Mode == mode ? MenuCheck.RadioOn : MenuCheck.RadioOff);
+            Check: AppTheme.Mode == mode ? MenuCheck.RadioOn : MenuCheck.RadioOff);
 
         /// <summary>
         /// The check mark compares against the normalized mode, so stored values outside the enum
@@ -152,8 +152,8 @@ namespace PribeZa
             label,
             true,
             () => SetMemberColumnMode(mode),
-            check: RoomLayoutPolicy.NormalizeColumnMode(appSetting.uiSetting.memberColumnMode) == mode
-                ? MenuCheck.Checked : MenuCheck.Unchecked);
+            Check: RoomLayoutPolicy.NormalizeColumnMode(appSetting.uiSetting.memberColumnMode) == mode
+                ? MenuCheck.On : MenuCheck.Off);
 
         private void SetMemberColumnMode(MemberColumnMode mode)
         {
@@ -209,9 +209,9 @@ namespace PribeZa
         {
             return new List<MenuAction>
             {
-                new MenuAction("マニュアル", true, submenu: BuildManualMenu()),
+                new MenuAction("マニュアル", true, Children: BuildManualMenu()),
                 new MenuAction("操作ガイド", true,
-                    submenu: new[]
+                    Children: new[]
                     {
                         new MenuAction("やりたいことから探す", true, () => OpenOperationGuide(0),
                             false, null, null, null, null, false, MenuCheck.None, MenuAccent.None, null, true),
@@ -222,7 +222,7 @@ namespace PribeZa
                     }),
                 new MenuAction("キー操作一覧", true,
                     () => ShowShortcutHelpAsync().Forget("LSSS_Room.ShowShortcutHelp"),
-                    separatorAbove: true),
+                    IsSeparatorBefore: true),
                 new MenuAction("困ったことを知らせる...", true,
                     () => StuckReportUi.ShowAsync(XamlRoot, "room").Forget("LSSS_Room.StuckReport")),
                 new MenuAction(DiagReplyNoticeState.MenuLabel(DiagReplyInbox.UnreadCount), true,
@@ -231,7 +231,7 @@ namespace PribeZa
                     () => ReportStatusAsync("障害報告とお問い合わせ").Forget("LSSS_Room.ReportStatus")),
                 new MenuAction("バージョン情報", true,
                     () => ShowVersionInfoAsync().Forget("LSSS_Room.ShowVersionInfo"),
-                    separatorAbove: true),
+                    IsSeparatorBefore: true),
                 new MenuAction("アップデート確認", true,
                     () => CheckForUpdateAsync().Forget("LSSS_Room.CheckForUpdate"),
                     false, null, null, null, null, false, MenuCheck.None, MenuAccent.None, null, true),
@@ -324,7 +324,7 @@ namespace PribeZa
             {
                 new MenuAction("総合マニュアル", true, () => OpenSite("/manual/")),
                 new MenuAction("目的別ガイド（目次）", true, () => OpenSite("/manual/guides"),
-                    separatorAbove: true),
+                    IsSeparatorBefore: true),
                 new MenuAction("最初のインストールとセットアップ", true, () => OpenSite("/manual/setup")),
                 new MenuAction("とりあえず一人で使う", true, () => OpenSite("/manual/solo")),
                 new MenuAction("OBSなどで配信・録音する", true, () => OpenSite("/manual/streaming")),
@@ -332,7 +332,7 @@ namespace PribeZa
                 new MenuAction("公開ルームを作る", true, () => OpenSite("/manual/public-room")),
                 new MenuAction("SYNCでタイミングを揃える", true, () => OpenSite("/manual/sync")),
                 new MenuAction("Webサイトトップ", true, () => OpenSite("/"),
-                    separatorAbove: true),
+                    IsSeparatorBefore: true),
             };
         }
 
@@ -428,8 +428,8 @@ namespace PribeZa
             label,
             true,
             () => SetExperienceMode(level),
-            check: UiExperiencePolicy.NormalizeDetail(appSetting.uiSetting.interfaceDetailLevel) == level
-                ? MenuCheck.Checked : MenuCheck.Unchecked);
+            Check: UiExperiencePolicy.NormalizeDetail(appSetting.uiSetting.interfaceDetailLevel) == level
+                ? MenuCheck.On : MenuCheck.Off);
 
         private void OpenOperationGuide(int guide)
         {
@@ -613,7 +613,7 @@ namespace PribeZa
             if (MonitorDawLinkWarning == null) return;
             var link = VstBridgeService.DawLinkNow;
             // A missing link snapshot is treated as state None with reason None.
-            var state = link?.State ?? DawLinkState.None;
+            var state = link?.State ?? DawLinkState.NotVst;
             var reason = link?.Reason ?? DawLinkLossReason.None;
             string text = DawLinkText.CardLine(state, reason);
             // CardLine returning null means there is nothing to report, and the warning is hidden.
@@ -645,7 +645,7 @@ namespace PribeZa
             AppSetting.SessionSetting session = appSetting.sessionSetting;
             // All three conditions must hold: the sync feature is on, the ASIO sync delay is on,
             // and a sync kind has been resolved.
-            bool visible = session.syncFeatureEnabled && session.asioSyncDelay && resolvedSyncKind != SyncKind.None;
+            bool visible = session.syncFeatureEnabled && session.asioSyncDelay && resolvedSyncKind != SyncReferenceKind.None;
             MonitorSyncWarningButton.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
             if (!visible)
             {

@@ -57,7 +57,7 @@ namespace PribeZa
             session.MonitorAlignTargetMs = monitorAlignLatch.Applied(rawTargetMs);
             session.MonitorAlignTargetRawMs = rawTargetMs;
             // Only a Self or Peer reference makes this side the clock. Auto does not.
-            session.MonitorAlignIsMaster = kind == SyncReferenceKind.Self || kind == SyncReferenceKind.Peer;
+            session.MonitorAlignIsMaster = kind is SyncReferenceKind.SelfMic or SyncReferenceKind.SelfBgm || kind == SyncReferenceKind.Peer;
             session.MonitorSelfDelayMs = syncAlignment.MonitorSyncDelayMs;
         }
 
@@ -147,7 +147,7 @@ namespace PribeZa
             bool master = session.MonitorAlignIsMaster;
             // 基準が外れた・聴かない瞬間に UpdateSyncDelay が 0 を入れて戻る。
             bool visible = s.asioSyncDelay && monitorMode == MonitorSyncMode.Full
-                && resolvedSyncKind != SyncReferenceKind.Auto
+                && resolvedSyncKind != SyncReferenceKind.None
                 && session.MonitorAlignTargetMs > 0.5;
 
             // The master shows the latched target, and others show their own monitor delay.
@@ -227,7 +227,7 @@ namespace PribeZa
             SyncReferenceKind referenceKind = referenceDecision.Kind;
             string referencePeerName = referenceDecision.PeerName;
             // 聞いておらず BGM が止まっているなどでピアを参照にしていないときは false → 早期に広域モード。
-            session.BroadcastAlignmentHasReference = referenceKind != SyncReferenceKind.Auto;
+            session.BroadcastAlignmentHasReference = referenceKind != SyncReferenceKind.None;
             // UI が基準の種類と、Twin の左右指示棒の表記に使う参照反対側を示せるよう記録（2026-07-17）
             resolvedSyncKind = referenceKind;
             resolvedSyncPeerName = referencePeerName;

@@ -194,7 +194,7 @@ partial class LSSS_Room
     internal global::Microsoft.UI.Xaml.Controls.TextBlock RoomTitleText = null!;
     internal global::Microsoft.UI.Xaml.Controls.Button CopyRoomNameButton = null!;
     internal global::Microsoft.UI.Xaml.Controls.Button UpdateDownloadButton = null!;
-    private bool contentLoaded;
+    private bool _contentLoaded;
 
     private static readonly (int Id, global::System.Func<object> Create)[] PageElements =
     {
@@ -527,8 +527,7 @@ partial class LSSS_Room
 
     public void InitializeComponent()
     {
-        if (contentLoaded) return;
-        contentLoaded = true;
+        if (_contentLoaded) return;
         var body = new global::Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 4 };
         var made = new global::System.Collections.Generic.Dictionary<int, object>();
         foreach (var (id, create) in PageElements)

@@ -35,7 +35,7 @@ public sealed partial class LSSS_Room : Page
             // Writing the fader value while the Flyout is opening raises this event too. The flag
             // keeps that echo out of the setting.
             if (appAudioUiLoading) return; // 開閉時の同期で自分発の変化は聞かない。
-            AppAudioSetting.volume = ClampVolume((float)vol);
+            AppAudioSetting.volume = AppAudioSettingsPolicy.ClampVolume((float)vol);
             RequestApply();
             RequestSave();
         };
@@ -50,7 +50,7 @@ public sealed partial class LSSS_Room : Page
         {
             var s = AppAudioSetting;
             AppAudioToggle.IsOn = s.enabled;
-            AppAudioFaderMeter.Volume = ClampVolume(s.volume);
+            AppAudioFaderMeter.Volume = AppAudioSettingsPolicy.ClampVolume(s.volume);
             bool all = s.mode == "allExceptSelf";
             AppAudioAllModeText.Visibility = all ? Visibility.Visible : Visibility.Collapsed;
             AppAudioListHeader.Visibility = all ? Visibility.Collapsed : Visibility.Visible;
@@ -487,7 +487,7 @@ public sealed partial class LSSS_Room : Page
             // Any single peer's playing BGM counts as playing, the same as local BGM.
             if (!playing && IsPeerBgmPlaying(c)) playing = true;
         }
-        bool effective = resolvedSyncKind != ResolvedSyncPairKind.None;
+        bool effective = resolvedSyncKind != SyncReferenceKind.None;
         bool misaligned = BroadcastSyncNoticePolicy.IsMisaligned(
             AudioEngine.Instance.IsBroadcastRunning && !appSetting.outputSetting.wasapiMasterMuted,
             playing, peerCount, s.syncFeatureEnabled, s.wasapiSyncDelay,

@@ -545,7 +545,7 @@ public sealed partial class LSSS_Room : Page
         else
         {
             s.syncAutoBgmReference = false;
-            s.syncReferenceMode = choice == SyncSelfChoice.Mic ? "SelfMic" : "SelfBgm";
+            s.syncReferenceMode = choice == SyncSelfChoice.SelfMic ? "SelfMic" : "SelfBgm";
             s.syncReferencePeerName = "";
             // Clearing these keeps ResolveSyncReference from falling back to an old peer if the
             // mode later becomes Peer.

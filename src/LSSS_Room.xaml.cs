@@ -86,7 +86,7 @@ public sealed partial class LSSS_Room : Page
         {
             AppSetting.SessionSetting s = appSetting.sessionSetting;
             // AUTO の値に従うのは 自動機構が決めた参照のときだけ（保留・探索中は選ばない）。
-            bool resolved = resolvedSyncKind != SyncDelay.BgmSyncKind.None;
+            bool resolved = resolvedSyncKind != SyncReferenceKind.None;
             bool autoSelected = BroadcastSyncNoticePolicy.ActionSelectsAuto(
                 s.syncFeatureEnabled, s.syncAutoBgmReference, resolved, syncEffectReferenceWaiting);
             bool autoReselected = BroadcastSyncNoticePolicy.ActionReselectsAuto(

@@ -325,7 +325,7 @@ namespace PribeZa
 
             member.IsRoomOwner = true;
             member.Ipv6RouteActive = true;
-            member.SetLanConnection(index % 3 switch
+            member.SetLanConnection((index % 3) switch
             {
                 1 => LanConnectionState.Connected,
                 2 => LanConnectionState.Unconfirmed,
@@ -434,7 +434,7 @@ namespace PribeZa
                 // Cleared so the next attach builds a fresh menu instead of reusing a
                 // half-initialised one.
                 titleBarMenu = null;
-                CrashReport.Write("LSSS_Room.AttachTitleBarMenu", ex);
+                CrashReport.Write("LSSS_Room.AttachTitleBarMenu", ex, null);
             }
         }
 
@@ -547,11 +547,10 @@ namespace PribeZa
             return new List<MenuAction>
             {
                 new("ルーム詳細...", true, () => ShowRoomDetailsAsync().Forget("LSSS_Room.ShowRoomDetails")),
-                new("メンバーを招待...", true, () => InviteMembersButton_Click(this, MenuArgs), forFilter: true),
-                new("招待リンクをコピー", InviteMenuButton.IsEnabled, () => CopyInviteLinkMenuItem_Click(this, MenuArgs), forFilter: true),
-                new("ルーム名をコピー", true, () => CopyRoomNameButton_Click(this, MenuArgs), forFilter: true),
-                new("他のルームを選ぶ", true, () => LeaveFromUiAsync("menu").Forget("LSSS_Room.MenuLeave"), isDestructive: true,
-                    forFilter: true),
+                new("メンバーを招待...", true, () => InviteMembersButton_Click(this, MenuArgs)),
+                new("招待リンクをコピー", InviteMenuButton.IsEnabled, () => CopyInviteLinkMenuItem_Click(this, MenuArgs)),
+                new("ルーム名をコピー", true, () => CopyRoomNameButton_Click(this, MenuArgs)),
+                new("他のルームを選ぶ", true, () => LeaveFromUiAsync("menu").Forget("LSSS_Room.MenuLeave")),
                 new("アプリを終了", true, () =>
                 {
                     // Closing is deferred out of the menu callback, so the window is not torn down

@@ -1821,7 +1821,7 @@ namespace PribeZa
                 }
                 return;
             }
-            if (action == SyncCardClickAction.Unsync)
+            if (action == SyncCardClickAction.TurnOffAll)
             {
                 // Unsyncing turns off the sync delay on both driver paths and clears the reference
                 // peer.
