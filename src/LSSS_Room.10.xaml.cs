@@ -42,13 +42,13 @@ namespace PribeZa
         };
 
         private static readonly string[] RawJsonEventHistoryKeys = new[] {
-            nameof(MicCaptureDiagnostics.ObservedAsioDeadlineMissEvents),
-            nameof(MicCaptureDiagnostics.ObservedAsioIntervalOverEvents),
-            nameof(MicCaptureDiagnostics.WasapiLowWaterEvents),
-            nameof(MicCaptureDiagnostics.DelayStepEvents),
-            nameof(MicCaptureDiagnostics.WasapiRenderBurstEvents),
-            nameof(MicCaptureFaultRecord.RecentGcPauses),
-            nameof(MicCaptureFaultRecord.MajorStalls),
+            nameof(PribeZa.Mcp.AudioDiagnostics.ObservedAsioDeadlineMissEvents),
+            nameof(PribeZa.Mcp.AudioDiagnostics.ObservedAsioIntervalOverEvents),
+            nameof(PribeZa.Mcp.AudioDiagnostics.WasapiLowWaterEvents),
+            nameof(PribeZa.Mcp.AudioDiagnostics.DelayStepEvents),
+            nameof(PribeZa.Mcp.AudioDiagnostics.WasapiRenderBurstEvents),
+            nameof(StallWatchdog.StallWatchdogReport.RecentGcPauses),
+            nameof(StallWatchdog.StallWatchdogReport.MajorStalls),
         };
 
         private static readonly double TestExtraGapRate = ParseTestExtraGapRate();

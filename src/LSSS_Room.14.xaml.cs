@@ -13,7 +13,7 @@ namespace PribeZa
     {
         internal enum PeerBufferSenderStatus
         {
-            Idle = 0,
+            None = 0,
             Unsupported = 1,
             Sending = 2,
             AwaitingConsent = 3,

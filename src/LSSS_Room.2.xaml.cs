@@ -53,7 +53,7 @@ public sealed partial class LSSS_Room : Page
         // once. The flag takes the method's return value, so a reminder that was not shown can
         // fire again on the next rising edge.
         if (bgmPlaying && !lastBgmPlayingForRtmp && !requested && !rtmpBgmReminderShown)
-            rtmpBgmReminderShown = ShowRtmpNotSendingReminder(offTrigger: true);
+            rtmpBgmReminderShown = ShowRtmpNotSendingReminder(bgm: true);
         // The previous state is updated every tick, even when sending is on, so the edge test
         // above compares against the last tick.
         lastBgmPlayingForRtmp = bgmPlaying;

@@ -170,7 +170,7 @@ public sealed partial class LSSS_Room
                 // check and the transit time below measure from the same instant.
                 packet.ReceiveTimestamp = AudioPacket.NowUs;
 
-                if (packet.Type == AudioPacket.TYPE_DATA)
+                if (packet.Type == (byte)AudioPacketType.Probe)
                 {
                     conn.UpdatePeerAudioStatus(packet.AudioStatus);
                     // This must run before the keepalive branch, because the substitute RTT path
@@ -301,7 +301,7 @@ public sealed partial class LSSS_Room
                         session.PeerMeshStore.ApplyReport(conn.UserName, packet.MeshData);
                     }
                 }
-                else if (packet.Type == AudioPacket.TYPE_PEER_BUFF_REQ)
+                else if (packet.Type == (byte)AudioPacketType.PeerBufferRequest)
                 {
                     // DataByteLength bounds the decode, so the buffer may be longer than the
                     // payload it holds.
@@ -309,13 +309,13 @@ public sealed partial class LSSS_Room
                         break;
                     OnPeerBufferRequestReceived(conn, req);
                 }
-                else if (packet.Type == AudioPacket.TYPE_PEER_BUFF_REPLY)
+                else if (packet.Type == (byte)AudioPacketType.PeerBufferReply)
                 {
                     if (packet.Data == null || !PeerBufferReplyPayload.TryDecode(packet.Data.AsSpan(0, packet.DataByteLength), out var rep))
                         break;
                     OnPeerBufferReplyReceived(conn, rep);
                 }
-                else if (packet.Type == AudioPacket.TYPE_MIC_OFFSET)
+                else if (packet.Type == (byte)AudioPacketType.MicLatency)
                 {
                     // 相手が測ったこちらのマイクのずれ（ms）
                     if (packet.Data == null || packet.DataByteLength < 4) break;
@@ -323,7 +323,7 @@ public sealed partial class LSSS_Room
                     int offsetMs = BitConverter.ToInt32(packet.Data, 0);
                     conn.MicOffsetMs = offsetMs;
                 }
-                else if (packet.Type == MicLevelProtocol.PacketType)
+                else if (packet.Type == (byte)AudioPacketType.MicLevel)
                 {
                     // 相手の入力レベル。時刻つき履歴へ積む。
                     if (packet.Data == null
@@ -333,39 +333,39 @@ public sealed partial class LSSS_Room
                     // 状態フラグは届いた時だけ更新し、直前値を保つ
                     conn.RemoteMicLevelFlags = micFlags;
                 }
-                else if (packet.Type == AudioPacket.TYPE_FIGURE_CHANGED)
+                else if (packet.Type == (byte)AudioPacketType.FigureChanged)
                 {
                     OnFigureChangedReceived(conn, packet);
                 }
-                else if (packet.Type == AudioPacket.TYPE_LYRICS_CHUNK)
+                else if (packet.Type == (byte)AudioPacketType.Lyrics)
                 {
                     LyricsManager.Instance.OnLyricsChunkReceived(conn.UserId, conn.UserName, packet);
                 }
-                else if (packet.Type == AudioPacket.TYPE_LYRICS_POS)
+                else if (packet.Type == (byte)AudioPacketType.LyricsPos)
                 {
                     LyricsManager.Instance.OnPosReceived(conn.UserId, conn.UserName, packet);
                 }
-                else if (packet.Type == AudioPacket.TYPE_LYRICS_TIME)
+                else if (packet.Type == (byte)AudioPacketType.LyricsTime)
                 {
                     LyricsManager.Instance.OnTimeReceived(conn.UserId, conn.UserName, packet);
                 }
-                else if (packet.Type == AudioPacket.TYPE_STAGING_CHUNK)
+                else if (packet.Type == (byte)AudioPacketType.LyricsStaging)
                 {
                     LyricsManager.Instance.OnStagingChunkReceived(conn.UserId, conn.UserName, packet);
                 }
-                else if (packet.Type == AudioPacket.TYPE_KARAOKE_CHUNK)
+                else if (packet.Type == (byte)AudioPacketType.LyricsKaraoke)
                 {
                     LyricsManager.Instance.OnKaraokeChunkReceived(conn.UserId, conn.UserName, packet);
                 }
-                else if (packet.Type == AudioPacket.TYPE_BGM_STATE)
+                else if (packet.Type == (byte)AudioPacketType.BgmState)
                 {
                     BgmFollowService.Instance.OnBgmStatePacket(conn, packet.Data, packet.DataByteLength);
                 }
-                else if (packet.Type == AudioPacket.TYPE_BGM_FOLLOW_REQ || packet.Type == AudioPacket.TYPE_BGM_FOLLOW_ACK)
+                else if (packet.Type == (byte)AudioPacketType.FollowRequest || packet.Type == (byte)AudioPacketType.FollowReply)
                 {
                     BgmFollowService.Instance.OnFollowPacket(conn, packet.Type, packet.Data, packet.DataByteLength);
                 }
-                else if (packet.Type == AudioPacket.TYPE_DATA_AUTH)
+                else if (packet.Type == (byte)AudioPacketType.Audio)
                 {
                     // A skipped peer still has its stream kept alive, and its packet is released
                     // here because it never reaches AudioReceive.

@@ -359,10 +359,10 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
                 continue;
             }
             AudioPacket pkt = new AudioPacket(
-                bufferSize: (byte)RecommendedAsioBufferSamples,
-                audioData: Array.Empty<byte>(),
+                type: (byte)RecommendedAsioBufferSamples,
+                data: Array.Empty<byte>(),
                 channels: 0,
-                sequenceNumber: 0,
+                counter: 0,
                 timestamp: ts,
                 delayUs,
                 packetsReceived,
@@ -398,10 +398,10 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
         // 旧クライアント互換: 未対応ピアへは送らない
         if (!conn.SupportsAudioStatus) return;
         var pkt = new AudioPacket(
-            bufferSize: (byte)RecommendedAsioBufferSamples,
-            audioData: Array.Empty<byte>(),
+            type: (byte)RecommendedAsioBufferSamples,
+            data: Array.Empty<byte>(),
             channels: 0,
-            sequenceNumber: 0,
+            counter: 0,
             timestamp: 0L
         );
         pkt.AudioStatus = status;
@@ -426,10 +426,10 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
         {
             if (conn.IsMe) continue;
             AudioPacket pkt = new AudioPacket(
-                bufferSize: (byte)127,
-                audioData: data,
+                type: (byte)127,
+                data: data,
                 channels: 0,
-                sequenceNumber: 0,
+                counter: 0,
                 timestamp: AudioPacket.NowUs
             );
             var msgBytes = MessagePack.MessagePackSerializer.Serialize(pkt);

@@ -308,7 +308,7 @@ namespace PribeZa
                     // Driver XRUNs and host-deadline misses are counted separately.
                     mixFb = AsioManager.InstanceOrNull?.HostMixFallbacks ?? -1;
                 }
-                else if (AudioEngine.Instance.MonitorBackendKind == AudioBackendKind.MonitorAudio)
+                else if (AudioEngine.Instance.MonitorBackendKind == AudioBackendKind.Asio)
                 {
                     // Legacy fallback: use the observed ASIO callback deadline misses.
                     var asio = AsioManager.InstanceOrNull;
@@ -359,8 +359,8 @@ namespace PribeZa
                 return;
             if (!Telemetry.HasFired(TelemetryEvent.BroadcastStarted))
                 Telemetry.TrackOnce(TelemetryEvent.BroadcastStarted,
-                    backend: BackendId(engine.BroadcastBackendKind),
-                    value: engine.UsingNativeBroadcastMixer ? 1 : 0);
+                    s0: BackendId(engine.BroadcastBackendKind),
+                    n0: engine.UsingNativeBroadcastMixer ? 1 : 0);
             if (!Telemetry.HasFired(TelemetryEvent.BroadcastFlowing))
             {
                 foreach (var member in Members)
@@ -576,7 +576,7 @@ namespace PribeZa
                 // A new packet is built for each peer, so no packet instance is shared between
                 // queued sends.
                 var peerPacket = new AudioPacket(
-                    (byte)AudioPacketType.MicLevelTick,
+                    (byte)AudioPacketType.MicLevel,
                     micLevelPayload,
                     0,
                     0,

@@ -121,7 +121,7 @@ namespace PribeZa
         public LSSS_Room()
         {
             this.InitializeComponent();
-            dispatcherQueue = DispatcherQueue.GetForCurrentThread();
+            dispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
             // The method-group delegates are created once here, so each captured packet reuses
             // them instead of allocating a new delegate.
             returnCaptureSendBufferAction = ReturnCaptureSendBuffer;
@@ -130,8 +130,8 @@ namespace PribeZa
             // most 256 reusable leases.
             captureSendPipeline = new CaptureSendPipeline<CaptureSendLease>(
                 capacity: 256,
-                factory: () => new CaptureSendLease(),
-                processor: ProcessCaptureSendLease,
+                leaseFactory: () => new CaptureSendLease(),
+                process: ProcessCaptureSendLease,
                 threadName: "LSSS CaptureSendWorker");
             captureSendQueueDepthProvider = () => captureSendPipeline.QueueDepth;
 

@@ -503,7 +503,7 @@ namespace PribeZa
                 engine.StartMonitor();
                 if (appSetting.wasapiSetting.enabled)
                 {
-                    engine.StartBroadcast(userInitiated: true);
+                    engine.StartBroadcast(inBackground: false);
                 }
                 return;
             }
@@ -518,7 +518,7 @@ namespace PribeZa
                 AudioBackendKind kind = engine.MonitorBackendKind;
                 // The switch-to-WASAPI dialog is offered only for ASIO backends. Other backends
                 // just log the failure.
-                if (kind == AudioBackendKind.Asio || kind == AudioBackendKind.AsioNative)
+                if (kind == AudioBackendKind.Asio)
                 {
                     ShowMonitorStartErrorAsync(kind, ex).Forget("LSSS_Room.ShowMonitorStartError");
                 }
@@ -527,7 +527,7 @@ namespace PribeZa
             // Broadcast is started even when the monitor failed to start.
             if (appSetting.wasapiSetting.enabled)
             {
-                engine.StartBroadcast(userInitiated: true);
+                engine.StartBroadcast(inBackground: false);
             }
         }
 

@@ -63,7 +63,7 @@ public sealed partial class LSSS_Room
     private double lastMemberExtraWidth;
     private int outputCardCount;
     private int outputCardColumns;
-    private (BroadcastCardMode Mode, bool ShowSend) experienceCards;
+    private (BroadcastCardMode Mode, bool ShowSend)? experienceCards;
     private bool pendingSelfPanHidden;
     private bool selfPanLayoutUpdateQueued;
     private int micFxStripRefitPasses;

@@ -395,7 +395,7 @@ public sealed partial class LSSS_Room
         // An empty room gets a single disabled placeholder so the menu is never empty.
         if (items.Count == 0)
         {
-            items.Add(new MenuAction("メンバーはいません", false));
+            items.Add(new MenuAction("メンバーはいません", false, () => { }));
         }
         return items;
     }

@@ -108,7 +108,7 @@ namespace PribeZa
                     AvatarOverlayMenuItem_Click(this, MenuArgs),
                     Check: AvatarOverlayController.Instance.Enabled ? MenuCheck.On : MenuCheck.Off),
                 new MenuAction("クイック操作パネル...", true, QuickControlPanelWindow.ShowOrActivate),
-                new MenuAction("ライト/ダーク（" + AppThemePolicy.Label(AppTheme.Mode) + "）", true,
+                new MenuAction("ライト/ダーク（" + AppThemePolicy.Label(AppTheme.Mode) + "）", true, () => { },
                     IsSeparatorBefore: true,
                     Children: new[]
                     {
@@ -116,14 +116,14 @@ namespace PribeZa
                         ThemeAction(AppThemeMode.Dark),
                         ThemeAction(AppThemeMode.Auto),
                     }),
-                new MenuAction("表示モード（" + UiExperiencePolicy.DetailName(appSetting.uiSetting.interfaceDetailLevel) + "）", true,
+                new MenuAction("表示モード（" + UiExperiencePolicy.DetailName(appSetting.uiSetting.interfaceDetailLevel) + "）", true, () => { },
                     Children: new[]
                     {
                         ExperienceModeAction("かんたん", 0),
                         ExperienceModeAction("標準", 1),
                         ExperienceModeAction("詳細", 2),
                     }),
-                new MenuAction("メンバーの並び", true,
+                new MenuAction("メンバーの並び", true, () => { },
                     Children: new[]
                     {
                         MemberColumnAction("自動 (窓の幅で決める)", MemberColumnMode.Auto),
@@ -209,8 +209,8 @@ namespace PribeZa
         {
             return new List<MenuAction>
             {
-                new MenuAction("マニュアル", true, Children: BuildManualMenu()),
-                new MenuAction("操作ガイド", true,
+                new MenuAction("マニュアル", true, () => { }, Children: BuildManualMenu()),
+                new MenuAction("操作ガイド", true, () => { },
                     Children: new[]
                     {
                         new MenuAction("やりたいことから探す", true, () => OpenOperationGuide(0),
@@ -387,7 +387,7 @@ namespace PribeZa
                 AudioEngine engine = AudioEngine.Instance;
                 // Interval measurement is offered for the native backend or native WASAPI. If the
                 // engine cannot be read, the item is disabled and a warning is logged.
-                return engine.MonitorBackendKind == AudioEngine.BackendKind.Native
+                return engine.MonitorBackendKind == AudioBackendKind.Asio
                     || engine.IsMonitorNativeWasapi;
             }
             catch (Exception ex)
@@ -461,16 +461,16 @@ namespace PribeZa
                 switch (guide)
                 {
                     case 0:
-                        OpenSettingWindow(SettingTab.General);
+                        OpenSettingWindow(SettingTab.Monitor);
                         break;
                     case 1:
-                        OpenSettingWindow(SettingTab.Route);
+                        OpenSettingWindow(SettingTab.Broadcast);
                         break;
                     case 2:
                         OpenSettingWindow(SettingTab.Monitor);
                         break;
                     default:
-                        OpenSettingWindow(SettingTab.General);
+                        OpenSettingWindow(SettingTab.Monitor);
                         break;
                 }
             });
@@ -482,7 +482,7 @@ namespace PribeZa
         private ValueTuple<int, int> GetMonitorAsioBuffer()
         {
             AudioEngine audio = AudioEngine.Instance;
-            if (audio.MonitorBackendKind != AudioEngine.BackendKind.Native
+            if (audio.MonitorBackendKind != AudioBackendKind.Asio
                 || audio.MonitorState != AudioBackendState.Running)
             {
                 // (0, 0) means there is no native running monitor. Callers treat a value of 0 as

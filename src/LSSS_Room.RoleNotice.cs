@@ -73,7 +73,7 @@ public sealed partial class LSSS_Room
         if (result == ContentDialogResult.Primary)
             await RestartRoleFromNoticeAsync(role);
         else if (result == ContentDialogResult.Secondary)
-            OpenSettingWindow(role == AudioRoleId.Monitor ? SettingTab.AudioIo : SettingTab.Broadcast);
+            OpenSettingWindow(role == AudioRoleId.Monitor ? SettingTab.Monitor : SettingTab.Broadcast);
     }
 
     /// <summary>

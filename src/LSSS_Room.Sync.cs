@@ -15,13 +15,13 @@ namespace PribeZa
             AppSetting.SessionSetting s, SyncReferenceKind kind, MonitorSyncMode monitorMode, double latchMs)
         {
             return new SyncAlignment.Options(
-                EffectiveKind: kind,
-                SelfMicOffsetMs: Math.Max(0, s.micOffsetMs),
-                WasapiSyncOn: s.wasapiSyncDelay,
-                AsioSyncOn: s.asioSyncDelay,
-                MonitorMode: monitorMode,
-                ClockModel: s.syncClockModel,
-                MonitorLatchMs: latchMs);
+                kind: kind,
+                ownMicOffsetMs: Math.Max(0, s.micOffsetMs),
+                broadcastEnabled: s.wasapiSyncDelay,
+                monitorEnabled: s.asioSyncDelay,
+                monitorMode: monitorMode,
+                useClockModel: !string.IsNullOrEmpty(s.syncClockModel),
+                latchedMonitorTargetMs: latchMs);
         }
 
         /// <summary>共有点入力（BGM/再生録音中は待たない・ピア BGM/低量測定完了は待つ）でラッチを掴み直す。</summary>
@@ -45,13 +45,13 @@ namespace PribeZa
             monitorQuietProbe ??= IsMonitorQuiet;
             monitorAlignLatch.Update(
                 kind: kind,
-                referenceName: reference.PeerName,
+                peer: reference.PeerName,
                 peerCount: syncAlignment.PeerCount,
-                sharedPointActive: sharedPointActive,
+                takeActive: sharedPointActive,
                 measurementsSettled: measurementsSettled,
-                rawTargetMs: rawTargetMs,
-                nowTickMs: Environment.TickCount64,
-                isMonitorQuiet: monitorQuietProbe);
+                liveMs: rawTargetMs,
+                nowMs: Environment.TickCount64,
+                isQuiet: monitorQuietProbe);
 
             // (2026-07-14) SyncEffect はラッチ適用後のバーを表示する。KPI は raw を保持する。
             session.MonitorAlignTargetMs = monitorAlignLatch.Applied(rawTargetMs);

@@ -592,10 +592,26 @@ partial class LSSS_Room
             var column = new global::Microsoft.UI.Xaml.Controls.StackPanel();
             root.Children.Add(column);
             Place(elements, made, column, e => e == root);
+            if (rootId == 31) AttachNetStatusCard(made, column);
             bindings = (global::Microsoft.UI.Xaml.IDataTemplateExtension)connector;
         }
         bindings.ProcessBindings(args);
         args.Handled = true;
+    }
+
+    // The member card's net status figures (74..83) open as a flyout of its net status button (73),
+    // which NetStatusHoverCard shows on hover.
+    private static void AttachNetStatusCard(global::System.Collections.Generic.Dictionary<int, object> made, global::Microsoft.UI.Xaml.Controls.Panel column)
+    {
+        var card = new global::Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 2 };
+        for (int id = 74; id <= 83; id++)
+        {
+            var e = (global::Microsoft.UI.Xaml.UIElement)made[id];
+            column.Children.Remove(e);
+            card.Children.Add(e);
+        }
+        global::Microsoft.UI.Xaml.Controls.Primitives.FlyoutBase.SetAttachedFlyout(
+            (global::Microsoft.UI.Xaml.FrameworkElement)made[73], new global::Microsoft.UI.Xaml.Controls.Flyout { Content = card });
     }
 
     // The last element id each flyout of the page holds.
@@ -624,7 +640,8 @@ partial class LSSS_Room
                     KeyboardAccelerators.Add(k);
                     continue;
                 case global::Microsoft.UI.Xaml.Controls.MenuFlyout m:
-                    if (lastButton != null && lastButton.Flyout == null) lastButton.Flyout = m;
+                    if (id == 25) DisplayModeIconButton.Flyout = m;
+                    else if (lastButton != null && lastButton.Flyout == null) lastButton.Flyout = m;
                     else if (last != null) last.ContextFlyout = m;
                     menu = m.Items;
                     continue;

@@ -652,7 +652,7 @@ public sealed partial class LSSS_Room : Page
         captureSerializeBuffer.Clear();
         MessagePackSerializer.Serialize(captureSerializeBuffer, ap);
         AllocationDiagnostics.Record(
-            AllocationDiagnostics.Stage.CaptureSendSerialize,
+            AllocationDiagnostics.CaptureSerialize,
             serializeThreadAllocBefore);
         ReadOnlySpan<byte> serialized = captureSerializeBuffer.WrittenSpan;
         long serializeEnd = Stopwatch.GetTimestamp();
@@ -695,7 +695,7 @@ public sealed partial class LSSS_Room : Page
         data[0] = 0x61;
         serialized.CopyTo(data.AsSpan(1, serializedLen));
         AllocationDiagnostics.Record(
-            AllocationDiagnostics.Stage.CaptureSendHeaderCopy,
+            AllocationDiagnostics.CaptureHeaderCopy,
             headerThreadAllocBefore);
         long headerEnd = Stopwatch.GetTimestamp();
         asioManager.RecordCaptureHeaderCopyProcessing(
@@ -711,7 +711,7 @@ public sealed partial class LSSS_Room : Page
         // to the pool through the return action, not here.
         client.EnqueueSendBinaryReusable(ConnectionInfo.ALL, data, total, returnCaptureSendBufferAction);
         AllocationDiagnostics.Record(
-            AllocationDiagnostics.Stage.CaptureSendEnqueue,
+            AllocationDiagnostics.CaptureEnqueueSend,
             enqueueThreadAllocBefore);
         long enqueueEnd = Stopwatch.GetTimestamp();
         asioManager.RecordCaptureEnqueueSendProcessing(
