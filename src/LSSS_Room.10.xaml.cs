@@ -47,8 +47,8 @@ namespace PribeZa
             nameof(PribeZa.Mcp.AudioDiagnostics.WasapiLowWaterEvents),
             nameof(PribeZa.Mcp.AudioDiagnostics.DelayStepEvents),
             nameof(PribeZa.Mcp.AudioDiagnostics.WasapiRenderBurstEvents),
-            nameof(StallWatchdog.StallWatchdogReport.RecentGcPauses),
-            nameof(StallWatchdog.StallWatchdogReport.MajorStalls),
+            nameof(StallWatchdogReport.RecentGcPauses),
+            nameof(StallWatchdogReport.MajorStalls),
         };
 
         private static readonly double TestExtraGapRate = ParseTestExtraGapRate();

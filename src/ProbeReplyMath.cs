@@ -29,4 +29,18 @@ public static class ProbeReplyMath
     /// <summary>The probe round trip the net round trip stands for: both dwells added back (a negative dwell counts as 0).</summary>
     public static double SubstituteRttMs(double netRttMs, double peerDwellMs, double selfDwellMs)
         => netRttMs + Math.Max(0, peerDwellMs) + Math.Max(0, selfDwellMs);
+
+    /// <summary>The alignment delay of a stream in microseconds (e.g. 480 samples at 48 kHz give 10000).</summary>
+    public static long AlignDelayUs(int delaySamples, int sampleRate)
+        => sampleRate > 0 ? Math.Max(0, delaySamples) * 1_000_000L / sampleRate : 0;
+
+    /// <summary>
+    /// The probe reply of a managed stream: the echoed timestamp stays, and the reported delay is
+    /// how long the packet sat here plus the stream's alignment delay.
+    /// </summary>
+    public static void ComputeReply(long timestamp, long dwellUs, long alignedDelayUs, out long replyTimestamp, out long delayUs)
+    {
+        replyTimestamp = timestamp;
+        delayUs = Math.Max(0, dwellUs) + Math.Max(0, alignedDelayUs);
+    }
 }
