@@ -5,22 +5,21 @@ using Microsoft.UI.Xaml.Controls;
 namespace PribeZa;
 
 // The emote picker the room opens on a member's avatar: the emote buttons (EmotePickerPanel) with
-// the world audio footer under them, shown at a screen point. The avatar switch and VRM motion
-// strips belong to the world/VRM parts and are taken as plain objects; they are shown when they
-// are elements.
+// the world audio footer, the avatar switch strip and the VRM motion strip under them, shown at
+// a screen point.
 internal sealed class AvatarEmotePickerWindow : Window
 {
     private bool closed;
 
     public AvatarEmotePickerWindow(DispatcherQueue dispatcherQueue, Action<EmoteKind> send, Action<EmoteKind>? pin,
-        FrameworkElement? audioFooter, object? avatarStrip, object? vrmStrip)
+        FrameworkElement? audioFooter, AvatarSwitchStrip? avatarStrip, VrmMotionStrip? vrmStrip)
     {
         var panel = new EmotePickerPanel(dispatcherQueue, send, pin);
         var column = new StackPanel();
         column.Children.Add(panel.Root);
-        foreach (object? part in new[] { audioFooter, avatarStrip, vrmStrip })
+        foreach (var part in new[] { audioFooter, avatarStrip?.Root, vrmStrip?.Root })
         {
-            if (part is UIElement element) column.Children.Add(element);
+            if (part != null) column.Children.Add(part);
         }
         Content = column;
         Title = "エモート";

@@ -357,7 +357,7 @@ public sealed partial class LSSS_Room
         var choice = new ComboBox { MinWidth = 240 };
         foreach (var option in choices)
         {
-            _ = choice.Items.Add(RoomBehaviorPolicy.VisibilityChoiceLabel(option));
+            choice.Items.Add(RoomBehaviorPolicy.VisibilityChoiceLabel(option));
         }
 
         choice.SelectedIndex = RoomBehaviorPolicy.InitialVisibilityChoice(currentVisibility);
