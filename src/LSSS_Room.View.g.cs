@@ -536,6 +536,10 @@ partial class LSSS_Room
             made[id] = element;
             Connect(id, element);
         }
+        // The page's one keyboard accelerator pastes an invite link (Ctrl+V).
+        var paste = (global::Microsoft.UI.Xaml.Input.KeyboardAccelerator)made[2];
+        paste.Key = global::Windows.System.VirtualKey.V;
+        paste.Modifiers = global::Windows.System.VirtualKeyModifiers.Control;
         Place(PageElements, made, body, e => e == MemberListView || e == MemberEmptyStatePanel || e == WaitingRoomPanel || e == EmoteOverlayCanvas || e == RoomRoot);
         MemberSectionGrid.Children.Add(MemberListView);
         MemberSectionGrid.Children.Add(MemberEmptyStatePanel);
