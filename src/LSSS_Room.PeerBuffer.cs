@@ -110,14 +110,11 @@ public sealed partial class LSSS_Room
             ShowNextPeerBufferTipIfIdle();
             return;
         }
-        // A resent request we already answered gets the same answer again.
+        // A resent request gets the same answer again (Pending while the tip waits for the user).
         if (st != null && st.RequestId == req.RequestId)
         {
-            if (st.Status != PeerBufferReplyStatus.Pending)
-            {
-                st.RepliesLeft = Math.Max(st.RepliesLeft, 1);
-                SendPendingPeerBufferReplies(Environment.TickCount64);
-            }
+            st.RepliesLeft = Math.Max(st.RepliesLeft, 1);
+            SendPendingPeerBufferReplies(Environment.TickCount64);
             return;
         }
         st = new PeerBufferReceivedState
@@ -145,9 +142,8 @@ public sealed partial class LSSS_Room
         {
             if (!peerBufferTipQueue.Contains(requester)) peerBufferTipQueue.Enqueue(requester);
             ShowNextPeerBufferTipIfIdle();
-            return;
         }
-        st.RepliesLeft = PeerBufferReplySends;
+        st.RepliesLeft = st.Status == PeerBufferReplyStatus.Pending ? 1 : PeerBufferReplySends;
         SendPendingPeerBufferReplies(Environment.TickCount64);
     }
 
