@@ -723,10 +723,10 @@ public sealed class SyncCorrectionWindow : Window
             {
                 requestStateText.Text = requestMessage;
             }
-            // The text blinks only while the request is Pending or Retrying. Any other state stops
+            // The text blinks only while the request is awaiting consent or being sent. Any other state stops
             // the blink and restores the normal opacity.
-            UpdateRequestPendingBlink(requestState?.Status is LSSS_Room.PeerBufferSenderStatus.Pending
-                or LSSS_Room.PeerBufferSenderStatus.Retrying);
+            UpdateRequestPendingBlink(requestState?.Status is LSSS_Room.PeerBufferSenderStatus.AwaitingConsent
+                or LSSS_Room.PeerBufferSenderStatus.Sending);
             requestButton.IsEnabled = peerSupportsRequests;
             withdrawButton.IsEnabled = requestState?.IsLive == true;
             requestEditButton.IsEnabled = peerSupportsRequests;

@@ -478,7 +478,7 @@ namespace PribeZa.Mcp
                     // and the call throws.
                     if (App.MainWindow?.CurrentPage is LSSS_Room room)
                     {
-                        room.LeaveAndNavigateToLogin(fromExit: false, "mcp");
+                        room.LeaveAndNavigateToLogin(false, "mcp");
                         didLeave = true;
                     }
                 }
@@ -518,7 +518,7 @@ namespace PribeZa.Mcp
                     try
                     {
                         if (App.MainWindow?.CurrentPage is LSSS_Room room)
-                            room.LeaveAndNavigateToLogin(fromExit: false, "mcp");
+                            room.LeaveAndNavigateToLogin(false, "mcp");
                     }
                     catch (Exception) { }
 

@@ -408,7 +408,7 @@ public static partial class McpTools
                     string user = TryGetString(args, "userName") ?? throw new ArgumentException("userName is required.");
                     return RunOnUi(() =>
                     {
-                        bool ok = Pages.RoomPage.TestShowMemberNetPopup(user);
+                        bool ok = App.MainWindow?.CurrentPage is LSSS_Room room && room.OpenNetStatusPopupForTest(user);
                         return (object)new { ok };
                     });
                 }
@@ -418,7 +418,7 @@ public static partial class McpTools
                     int count = Math.Clamp(TryGetInt(args, "peers") ?? 8, 1, 32);
                     return RunOnUi(() =>
                     {
-                        Pages.RoomPage.TestNetProbeSimulate(count);
+                        (App.MainWindow?.CurrentPage as LSSS_Room)?.AddDummyMembersForTest(count);
                         return (object)new { ok = true };
                     });
                 }

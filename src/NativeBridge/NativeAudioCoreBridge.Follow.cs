@@ -172,4 +172,19 @@ internal sealed partial class NativeAudioCoreBridge
             }
         }
     }
+
+    /// <summary>The last captured PLC gap of a route (0 monitor, 1 broadcast): its bins into dest and its info.</summary>
+    public unsafe bool TryReadPlcWaveform(int route, SsAudioPlcWaveformPoint[] dest, out SsAudioPlcWaveformInfo info)
+    {
+        info = default;
+        if (handle == IntPtr.Zero) return false;
+        info.Size = (uint)sizeof(SsAudioPlcWaveformInfo);
+        info.Version = 115u;
+        fixed (SsAudioPlcWaveformPoint* d = dest)
+        fixed (SsAudioPlcWaveformInfo* i = &info)
+        {
+            try { return ss_audio_read_plc_waveform(handle, route, d, dest.Length, i) == 0; }
+            catch (EntryPointNotFoundException) { return false; }
+        }
+    }
 }
