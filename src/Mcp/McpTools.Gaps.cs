@@ -71,4 +71,8 @@ public static partial class McpTools
         else AudioEngine.Instance.KeepMonitorNativeForCaptureShort();
         return AudioSwitchStatus(null, sw.ElapsedMilliseconds);
     }
+
+    /// <summary>Whether a member of that stream name is in the open room.</summary>
+    private static bool IsRoomMember(string name) =>
+        App.MainWindow?.CurrentPage is LSSS_Room room && room.Members.Any(m => string.Equals(m.Name, name, StringComparison.Ordinal));
 }

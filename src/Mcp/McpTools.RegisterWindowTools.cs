@@ -550,32 +550,28 @@ public static partial class McpTools
                     new LSSS_Setting(tabArg).Activate();
                     break;
                 case "quick_panel":
-                    ViewProvider.OpenQuickPanel();
+                    QuickControlPanelWindow.ShowOrActivate();
                     break;
                 case "channel_strip":
                     // target: self_monitor | self | monitor_master | peer (+ peerName = stream name).
                     var target = TryGetString(args, "target") ?? "self_monitor";
-                    bool isSelf;
-                    FxEnums fx;
-                    bool useLocal;
+                    string stripName = "";
+                    ChannelStripWindow.StripTarget stripTarget;
                     switch (target)
                     {
-                        // self_monitor and self use the same master flags entry and differ only in
-                        // isSelf.
-                        case "self_monitor": isSelf = false; fx = ProcAddOnManager.fx_info.MasterFlags[0]; useLocal = true; break;
-                        case "self": isSelf = true; fx = ProcAddOnManager.fx_info.MasterFlags[0]; useLocal = true; break;
-                        case "monitor_master": isSelf = false; fx = ProcAddOnManager.fx_info.MasterFlags[2]; useLocal = true; break;
+                        case "self_monitor": stripTarget = ChannelStripWindow.StripTarget.SelfMonitor; break;
+                        case "self": stripTarget = ChannelStripWindow.StripTarget.Self; break;
+                        case "monitor_master": stripTarget = ChannelStripWindow.StripTarget.MonitorMaster; break;
                         case "peer":
-                            var peerName = TryGetString(args, "peerName") ?? throw new ArgumentException("peerName is required for target=peer.");
-                            // The member must be in the room, because its effect flags are needed
-                            // to build the window.
-                            if (ViewProvider.Instance.TryGetMember(peerName, out var memberXi) == null)
-                                throw new ArgumentException("member '" + peerName + "' is not in the room.");
-                            isSelf = false; fx = memberXi.Effects.Flags[0]; useLocal = false;
+                            stripName = TryGetString(args, "peerName") ?? throw new ArgumentException("peerName is required for target=peer.");
+                            // The member must be in the room, because its strip is built from its stream.
+                            if (!IsRoomMember(stripName))
+                                throw new ArgumentException("member '" + stripName + "' is not in the room.");
+                            stripTarget = ChannelStripWindow.StripTarget.Peer;
                             break;
                         default: throw new ArgumentException("unknown target '" + target + "'.");
                     }
-                    new LSSS_ChannelStrip(isSelf, fx, useLocal).Activate();
+                    new ChannelStripWindow(stripName, null, stripTarget).Activate();
                     break;
                 case "lyrics":
                     // Staging test: enter edit mode + ribbon before activation (no async work triggered).
@@ -610,13 +606,12 @@ public static partial class McpTools
                     break;
                 case "statistics":
                     var peerNameStats = TryGetString(args, "peerName") ?? throw new ArgumentException("peerName is required for statistics (member stream name).");
-                    if (ViewProvider.Instance.TryGetMember(peerNameStats, out var memberXiStats) == null)
+                    if (!IsRoomMember(peerNameStats))
                         throw new ArgumentException("member '" + peerNameStats + "' is not in the room.");
-                    new LSSS_Statistics(peerNameStats).Activate();
+                    new LSSS_Stastics(peerNameStats).Activate();
                     break;
                 case "sfx_pad":
-                    new LSSS_SFX_Pad(TryGetString(args, "tab"),
-                        TryGetInt(args, "pinIndex") is int padPin && padPin >= 0 && padPin < OLSC_Message.SoundReplayPlayersCount ? padPin : null).Activate();
+                    new LSSS_SfxPad().Activate();
                     break;
                 case "obs_guide":
                     // Test instances get the deterministic offline guide (no cloud fetch, OBS run defaults);
