@@ -8,18 +8,7 @@ using Microsoft.UI.Dispatching;
 
 namespace PribeZa;
 
-/// <summary>Desired state for one avatar overlay (members are the peers currently in the room).</summary>
-internal struct AvatarMemberDesc
-{
-  public string UserId = "";
-  public string Name = "";
-  public bool IsSelf;
-  public string FigureUrl = "";
-  public string IconUrl = "";
-  public string ConnName = "";
-
-  public AvatarMemberDesc() { }
-}
+// AvatarMemberDesc (the desired state for one avatar overlay) stands in AvatarMemberDesc.cs.
 
 internal sealed class AvatarOverlayController
 {

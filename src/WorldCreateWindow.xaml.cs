@@ -1,4 +1,4 @@
-using CloudApiClient;
+using static PribeZa.CloudApiClient;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;

@@ -17,7 +17,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Media.Animation;
 using WinRT.Interop;
-using Spout = SyncueSong.Spout;
 namespace PribeZa {
 internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
     /// <summary>
@@ -289,7 +288,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         void refreshNow() {
             // Leaves out this app's own Spout outputs so an item cannot choose to receive the
             // world's own output.
-            names = Spout.Shared.SenderNames().Where(name => !WorldSpoutInput.AppOutput(name)).ToList();
+            names = SpoutReceiver.ListSenders().Select(s => s.Name).Where(name => !WorldSpoutInput.AppOutput(name)).ToList();
             filling = true;
             combo.Items.Clear();
             combo.Items.Add("（指定なし: 一つだけのとき、それを受ける）");

@@ -1,4 +1,4 @@
-using CloudApiClient;
+using static PribeZa.CloudApiClient;
 using Microsoft.UI.Xaml.Media;
 
 namespace PribeZa;
