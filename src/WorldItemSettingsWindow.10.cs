@@ -71,13 +71,13 @@ sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         internal void SetBody(WorldColor value)
         {
             // Dice colours are always stored fully opaque, whatever alpha the picker supplies.
-            value.A = 255;
+            value = value with { A = 255 };
             dice.BodyColor = value;
         }
 
         internal void SetInk(WorldColor value)
         {
-            value.A = 255;
+            value = value with { A = 255 };
             dice.InkColor = value;
         }
     }
@@ -606,13 +606,13 @@ sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         internal void SetColorA(WorldColor value)
         {
             // Roulette colours, like the dice colours, are always stored opaque.
-            value.A = 255;
+            value = value with { A = 255 };
             roulette.ColorA = value;
         }
 
         internal void SetColorB(WorldColor value)
         {
-            value.A = 255;
+            value = value with { A = 255 };
             roulette.ColorB = value;
         }
 

@@ -15,7 +15,7 @@ namespace PribeZa;
 
 sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
 {
-    sealed partial class cmh
+    sealed partial class SkippedSongsList
     {
         internal void RemoveSelected(object sender, RoutedEventArgs e)
         {
@@ -29,24 +29,24 @@ sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 return;
             // The previous message is cleared first, so a successful removal leaves no stale error
             // on screen.
-            ykd.error.Text = "";
+            owner.error.Text = "";
             try
             {
                 // If no handler is attached, nothing happens and no error is shown.
-                ykd.UnskipSetlistSongs?.Invoke (selected);
+                owner.UnskipSetlistSongs?.Invoke (selected);
             }
             catch (Exception exception)
             {
                 // Any failure from the handler is shown to the user instead of escaping the click
                 // event.
-                ykd.error.Text = exception.Message;
+                owner.error.Text = exception.Message;
             }
         }
         internal void Refresh()
         {
             // Prefers the running item's state and falls back to the draft, so the draft must be a
             // setlist state whenever no live reader is set.
-            var item = ykd.readLive?.Invoke () as WorldSetlistItemState ?? (WorldSetlistItemState) ykd.draft;
+            var item = owner.readLive?.Invoke () as WorldSetlistItemState ?? (WorldSetlistItemState) owner.draft;
             // The list is rebuilt only when the content sequence or entry count changes.
             // Rebuilding on every tick would clear the user's selection between ticks.
             if (item.ContentSequence == shownSequence && item.Entries.Count == shownEntries)
@@ -75,8 +75,8 @@ sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         {
             // The shared timer is stopped and dropped on close, so later ticks cannot touch this
             // window's controls.
-            ykd.liveTimer?.Stop ();
-            ykd.liveTimer = null;
+            owner.liveTimer?.Stop ();
+            owner.liveTimer = null;
         }
     }
     sealed class cmi

@@ -38,7 +38,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 AddToggle("24時間制（OFFで12時間制）", clock.Is24Hour, value => clock.Is24Hour = value);
                 AddToggle("秒を表示", clock.ShowSeconds, value => clock.ShowSeconds = value);
                 AddFontAppearance(clock);
-                AddNumber("アナログ針の太さ", clock.HandThickness, 1, 20, value => clock.HandThickness = value);
+                AddNumber("アナログ針の太さ", clock.HandThickness, 1, 20, value => clock.HandThickness = (float)value);
                 AddColor("針の色", clock.HandColor, value => clock.HandColor = value);
                 AddColor("背景色", clock.FaceColor, value => clock.FaceColor = value, allowTransparent: true);
                 AddBorderAppearance(clock);
@@ -139,12 +139,12 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 var swingIndex = Array.IndexOf(WorldMovingLightItemState.SwingRates, lightState.SwingRate);
                 AddChoice(swingRateLabel, swingTexts, swingIndex >= 0 ? swingIndex : 2, value => lightState.SwingRate = WorldMovingLightItemState.SwingRates[value]);
                 AddNumber("ライトの数（上下から照らす場合は片側の数）", lightState.LightCount, 1, 8, value => lightState.LightCount = (byte)value);
-                AddNumber("振り幅（片側の角度。正面では円の大小の振れ幅）", lightState.SwingAngle, 5, 80, value => lightState.SwingAngle = value);
-                AddNumber("ビームの広がり（角度）", lightState.BeamAngle, 2, 30, value => lightState.BeamAngle = value);
+                AddNumber("振り幅（片側の角度。正面では円の大小の振れ幅）", lightState.SwingAngle, 5, 80, value => lightState.SwingAngle = (float)value);
+                AddNumber("ビームの広がり（角度）", lightState.BeamAngle, 2, 30, value => lightState.BeamAngle = (float)value);
                 AddToggle("隣どうしを逆向きに振る（中央で交差）", lightState.Mirror, value => lightState.Mirror = value);
                 // Brightness is stored as 0–1 and edited as percent: 0.8 shows as 80. The minimum
                 // of 10 keeps the light from being fully dark.
-                AddNumber("明るさ（%）", lightState.Brightness * 100f, 10, 100, value => lightState.Brightness = value / 100f);
+                AddNumber("明るさ（%）", lightState.Brightness * 100f, 10, 100, value => lightState.Brightness = (float)value / 100f);
                 AddColor("ライトの色", lightState.LightColor, value => lightState.LightColor = value, allowTransparent: true);
                 AddToggle("ライトごとに色相をずらす", lightState.VaryHue, value => lightState.VaryHue = value);
                 AddToggle("曲の調子に合わせて色を変える（固定色より優先）", lightState.MoodColor, value => lightState.MoodColor = value);
@@ -161,7 +161,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 }, (int)lightState.ReactBand, value => lightState.ReactBand = (WorldMovingLightBand)value);
                 // Depth uses the same 0–1 to percent scale, but here 0 is allowed and turns the
                 // flicker off.
-                AddNumber("明滅の深さ（%）", lightState.ReactDepth * 100f, 0, 100, value => lightState.ReactDepth = value / 100f);
+                AddNumber("明滅の深さ（%）", lightState.ReactDepth * 100f, 0, 100, value => lightState.ReactDepth = (float)value / 100f);
                 AddToggle("拍の頭でストロボを焚く", lightState.BeatStrobe, value => lightState.BeatStrobe = value);
                 AddToggle("ビームの先に光だまりを描く", lightState.ShowPool, value => lightState.ShowPool = value);
                 AddMovingLightLiveInfo();
@@ -306,7 +306,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     shapeState.CornerRadius,
                     0,
                     540,
-                    value => shapeState.CornerRadius = value,
+                    value => shapeState.CornerRadius = (float)value,
                     roundedProperties,
                     " px");
                 // Ratios are stored as 0–1 and shown as percent. For example, 0.5 shows as 50, and
@@ -317,7 +317,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     shapeState.TrapezoidTopRatio * 100,
                     1,
                     100,
-                    value => shapeState.TrapezoidTopRatio = value / 100,
+                    value => shapeState.TrapezoidTopRatio = (float)value / 100,
                     trapezoidProperties,
                     "%");
                 AddSlider(
@@ -325,7 +325,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     shapeState.TrapezoidBottomRatio * 100,
                     1,
                     100,
-                    value => shapeState.TrapezoidBottomRatio = value / 100,
+                    value => shapeState.TrapezoidBottomRatio = (float)value / 100,
                     trapezoidProperties,
                     "%");
                 AddSlider(
@@ -333,7 +333,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     shapeState.ParallelogramEdgeRatio * 100,
                     1,
                     100,
-                    value => shapeState.ParallelogramEdgeRatio = value / 100,
+                    value => shapeState.ParallelogramEdgeRatio = (float)value / 100,
                     parallelogramProperties,
                     "%");
                 AddChoice(
@@ -357,11 +357,11 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     shapeState.TriangleApexRatio * 100,
                     0,
                     100,
-                    value => shapeState.TriangleApexRatio = value / 100,
+                    value => shapeState.TriangleApexRatio = (float)value / 100,
                     triangleProperties,
                     "%");
                 AddChoice("頂点の向き", ["上", "下", "左", "右"], (int)shapeState.TriangleDirection, value => shapeState.TriangleDirection = (WorldShapeTriangleDirection)value, triangleProperties);
-                AddNumber("直線の太さ", shapeState.LineThickness, 1, 64, value => shapeState.LineThickness = value, lineProperties);
+                AddNumber("直線の太さ", shapeState.LineThickness, 1, 64, value => shapeState.LineThickness = (float)value, lineProperties);
                 AddChoice(
                     "直線を引く位置",
                     ["上の辺", "下の辺", "右の辺", "左の辺", "左上から右下", "左下から右上"],
@@ -393,7 +393,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     shapeState.GradientAngle,
                     0,
                     359,
-                    value => shapeState.GradientAngle = value,
+                    value => shapeState.GradientAngle = (float)value,
                     gradientAngleProperties);
                 fillProperties.Children.Add(gradientColorProperties);
                 fillProperties.Children.Add(gradientAngleProperties);
@@ -426,7 +426,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     pictureState.SlideSeconds,
                     1,
                     600,
-                    value => pictureState.SlideSeconds = value);
+                    value => pictureState.SlideSeconds = (int)value);
                 {
                     // If no transition matches the stored value, the index stays 0 and the first
                     // entry is shown.

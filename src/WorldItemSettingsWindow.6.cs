@@ -129,7 +129,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
     private void AddDiceColors(WorldDiceItemState dice) {
         WorldDiceColors[] presets = WorldDicePalette.Presets;
         int matched = Array.FindIndex(presets, preset =>
-            preset.Background.Equals(dice.BodyColor) && preset.Ink.Equals(dice.InkColor));
+            preset.Background.Equals(dice.BodyColor) && WorldDiceItemState.Opaque(preset.Ink).Equals(dice.InkColor));
         var labels = presets.Select(preset => preset.Label).ToList();
         // Colours that match no preset get an extra final entry; choosing it leaves the colours
         // unchanged, because the callback only acts on preset indexes.
@@ -140,7 +140,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         AddChoice("色の組み合わせ", labels, matched, selected => {
             if (selected >= 0 && selected < presets.Length) {
                 dice.BodyColor = presets[selected].Background;
-                dice.InkColor = presets[selected].Ink;
+                dice.InkColor = WorldDiceItemState.Opaque(presets[selected].Ink);
             }
         });
         AddColor("本体の色", dice.BodyColor, value => dice.BodyColor = value, false);
@@ -288,7 +288,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         filling = false;
     }
 
-    private Button AddColor(string label, WorldColor current, Action<WorldColor> changed, bool alpha, Panel? host = null) {
+    private Button AddColor(string label, WorldColor current, Action<WorldColor> changed, bool allowTransparent = false, Panel? host = null) {
         var valueText = new TextBlock { Text = WorldItemSerializer.ColorText(current), VerticalAlignment = VerticalAlignment.Center };
         var swatch = new Border {
             Width = 34, Height = 22, CornerRadius = UiStyles.ControlCorner, BorderBrush = ThemeBrushes.Follow("ControlStrongStrokeColorDefaultBrush"),
@@ -299,9 +299,9 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         content.Children.Add(valueText);
         var button = new Button { Content = content, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
         var picker = new ColorPicker {
-            Color = NamedColor.FromArgb(current.A, current.R, current.G, current.B), IsAlphaEnabled = alpha,
+            Color = NamedColor.FromArgb(current.A, current.R, current.G, current.B), IsAlphaEnabled = allowTransparent,
             IsColorSpectrumVisible = true, IsColorPreviewVisible = true, IsColorSliderVisible = true,
-            IsAlphaSliderVisible = alpha, IsMoreButtonVisible = true, MinWidth = 360
+            IsAlphaSliderVisible = allowTransparent, IsMoreButtonVisible = true, MinWidth = 360
         };
         picker.ColorChanged += (_, e) => {
             var selected = new WorldColor(e.NewColor.A, e.NewColor.R, e.NewColor.G, e.NewColor.B);

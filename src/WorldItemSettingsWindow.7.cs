@@ -74,18 +74,17 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         UpdateEffectCaption(item);
         UpdateEffectControls(item);
 
-        categoryBox.SelectionChanged += (_, _) => grid.Sheet.SetItems(
+        categoryBox.SelectionChanged += (_, _) => grid.Sheet.SetEntries(
             categoryBox.SelectedIndex == 0
                 ? PinnedEffects()
                 : WorldEffectCatalog.InCategory(categories[categoryBox.SelectedIndex - 1]));
-        grid.PinInvoked += effect =>
+        grid.PinInvoked += index =>
         {
             var setting = EffectItemSetting();
-            // Toggle returns false when nothing changed, so no log, save or redraw happens then.
-            if (!WorldEffectPins.Toggle(setting.pinnedEffects, effect)) return;
-            AppLog.Info("effect.settings", WorldEffectPins.DescribeChange(effect, pinned: true,
-                WorldEffectPins.Known(setting.pinnedEffects).Count));
-            AppSettingStore.SaveIfReady();
+            // The grid reports a cell index; Toggle gives the new pin list (as in the effect picker).
+            setting.pinnedEffects = WorldEffectPins.Toggle(setting.pinnedEffects, grid.Sheet.Entries[index]);
+            AppLog.Info("effect.settings", $"pins: {WorldEffectPins.Known(setting.pinnedEffects).Count}");
+            AppSetting.RequestSave();
             grid.Sheet.SetPinned(PinnedEffects());
             // The pinned label carries a count, so it is replaced in place to stay in step with
             // the pins.
@@ -93,9 +92,9 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         };
         // Blend, bloom and parameters are kept per effect, so every per-effect panel is refilled
         // from the newly chosen effect's memory.
-        grid.Invoked += effect =>
+        grid.Invoked += index =>
         {
-            item.Effect = effect;
+            item.Effect = grid.Sheet.Entries[index];
             UpdateEffectCaption(item);
             FillEffectSpeed(item);
             FillEffectParameters(item);
@@ -184,7 +183,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         host.Children.Add(EffectNote("「" + info.DisplayName
             + "」の見た目です。速さ・合成方法・発光も含めて演出ごとに覚えます。"));
         WorldEffectBlend blend = item.Blend(info);
-        AddChoice("合成方法", EffectBlendChoices.Select(choice => choice.Name).ToArray(),
+        AddChoice("合成方法", EffectBlendChoices.Select(choice => choice.Label).ToArray(),
             Math.Max(0, Array.FindIndex(EffectBlendChoices, choice => choice.Blend == blend)), value =>
             {
                 item.SetBlend(info, EffectBlendChoices[Math.Clamp(value, 0, EffectBlendChoices.Length - 1)].Blend);
@@ -209,11 +208,11 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         effectFixedColorControls.Add(AddColor("色 1", item.Color1, value =>
         {
             item.Color1 = value;
-        }, clear: false, host));
+        }, allowTransparent: false, host));
         effectFixedColorControls.Add(AddColor("色 2", item.Color2, value =>
         {
             item.Color2 = value;
-        }, clear: false, host));
+        }, allowTransparent: false, host));
         // Run again after the new colour controls exist so their enabled state matches the colour
         // mode.
         UpdateEffectControls(item);
@@ -248,30 +247,10 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         row.Children.Add(button);
         row.Children.Add(status);
 
-        bool shownPaused = false;
-        bool shown = false;
-        button.Click += (_, _) =>
-        {
-            if (draft.Kind == WorldItemKind.Effect)
-            {
-                // For effects the button toggles pause; it only calls Stop when pausing, and
-                // resuming relies on the pause state the timer reads.
-                shownPaused = !EffectManager.IsPaused(draft.Id);
-                if (shownPaused) EffectManager.Stop(draft.Id, false);
-            }
-            else
-            {
-                // For non-effect items the button toggles moving-light test mode, firing a test
-                // request only when turning it on.
-                shown = !movingLightSettings!.TestMode;
-                if (shown) MovingLightSettingsInput.FireTestRequest();
-                movingLightSettings!.TestMode = shown;
-                MovingLightSettingsInput.NotifyChanged(movingLightSettings);
-            }
-
-            UpdatePauseRow();
-        };
-        UpdatePauseRow();
+        // The row's state and handlers are kept in PauseButton.
+        var pause = new PauseButton { owner = this, icon = icon, label = label, status = status, button = button };
+        button.Click += pause.OnClick;
+        pause.Refresh();
         // Inserted at the top of the form so pausing stays reachable above the effect picker.
         form.Children.Insert(0, row);
 
@@ -279,10 +258,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         effectPauseTimer.Interval = TimeSpan.FromMilliseconds(500);
         // Polls every 500 ms so the row follows pause changes made elsewhere; only effect items
         // are polled.
-        effectPauseTimer.Tick += (_, _) =>
-        {
-            if (draft.Kind == WorldItemKind.Effect) UpdatePauseRow();
-        };
+        effectPauseTimer.Tick += pause.OnTick;
         effectPauseTimer.Start();
     }
 
