@@ -208,7 +208,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     // is shown instead. Edits still go to the draft.
                     var liveTopic = readLive?.Invoke() as WorldCurrentTopicItemState;
                     var topicText = (liveTopic ?? topicState).CurrentTopic;
-                    AddRuntimeText("表示する文字（手動）", topicText, 64, value => topicState.CurrentTopic = value);
+                    AddRuntimeText("表示する文字（手動）", topicText, 64, value => topicState.SetCurrentTopic(value));
                 }
                 AddTextAppearance(topicState);
                 AddLayoutTextSettings(topicState);
@@ -379,7 +379,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 form.Children.Add(lineProperties);
                 AddToggle("塗りを表示", shapeState.FillEnabled, value => shapeState.FillEnabled = value);
                 var fillStyleProperties = new StackPanel { Spacing = 12 };
-                AddColor("色・透明度", shapeState.FillColor, value => shapeState.FillColor = value, allowTransparent: true, target: fillStyleProperties);
+                AddColor("色・透明度", shapeState.FillColor, value => shapeState.FillColor = value, allowTransparent: true, host: fillStyleProperties);
                 fillProperties.Children.Add(fillStyleProperties);
                 AddChoice(
                     "グラデーション",
@@ -387,7 +387,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     (int)shapeState.Gradient,
                     value => { shapeState.Gradient = (WorldShapeGradient)value; RefreshShapeVisibility(); },
                     fillProperties);
-                AddColor("グラデーションの終端色・透明度", shapeState.GradientColor, value => shapeState.GradientColor = value, allowTransparent: true, target: gradientColorProperties);
+                AddColor("グラデーションの終端色・透明度", shapeState.GradientColor, value => shapeState.GradientColor = value, allowTransparent: true, host: gradientColorProperties);
                 AddNumber(
                     "グラデーションの角度（度）",
                     shapeState.GradientAngle,
@@ -489,7 +489,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     // The live count is shown when available, because clicks on the stage change
                     // it outside this draft. Changes go through SetCounterCount rather than into
                     // the draft field.
-                    AddNumber("現在のカウント", (liveCounter ?? counterState).Count, 0, int.MaxValue, SetCounterCount);
+                    AddNumber("現在のカウント", (liveCounter ?? counterState).Count, 0, int.MaxValue, SetCounterValue);
                 }
                 AddTextAppearance(counterState);
                 form.Children.Add(new InfoBar {
@@ -515,7 +515,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 AddToggle("小節・拍の線を表示", graphState.ShowGrid, value => graphState.ShowGrid = value);
                 AddToggle("拾った音の名前を表示", graphState.ShowNoteNames, value => graphState.ShowNoteNames = value);
                 AddToggle("音量の波形を表示", graphState.ShowLevel, value => graphState.ShowLevel = value);
-                AddFontFamilyPicker(form, graphState.FontFamily, value => graphState.FontFamily = value, includeAppDefault: true);
+                AddFontFamilyPicker(form, graphState.FontFamily, value => graphState.FontFamily = value);
                 AddColor("音程の線の色", graphState.PitchColor, value => graphState.PitchColor = value, allowTransparent: true);
                 AddColor("認識した音程（ガイド）の色", graphState.GuideColor, value => graphState.GuideColor = value, allowTransparent: true);
                 AddColor("波形の色", graphState.LevelColor, value => graphState.LevelColor = value, allowTransparent: true);
@@ -530,7 +530,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                         "ダブルクリックで自分のマイクの録音を始め、もう一度ダブルクリックするか録音の長さに達すると止まります。録れたグラフは参加メンバーへ配られます。録音は右クリックメニューから消せます。",
                 });
                 // The voice graph uses the shared live panel, but without latency calibration.
-                AddLivePanel(includeLatencyCalibration: false);
+                AddLivePanel();
                 break;
             case WorldSetlistItemState setlistItemState:
                 AddSetlistSettings(setlistItemState);

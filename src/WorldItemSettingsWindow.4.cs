@@ -333,7 +333,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             {
                 // For example 220 Hz gives 69 + 12 × log2(0.5) = 57.
                 var n = 69f + 12f * MathF.Log2(hz / 440f);   // MIDI ノート番号
-                note = $"{WorldVoiceGraphScale.NoteName(n)}  {hz:0.0} Hz（確からしさ {clarity:0.00}）";
+                note = $"{WorldVoiceGraphScale.NoteName((int)MathF.Round(n))}  {hz:0.0} Hz（確からしさ {clarity:0.00}）";
             }
         }
         // A zero peak would make Log10 negative infinity, so silence is printed as text instead; a
@@ -412,7 +412,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             var bar = has
                 ? new string('█', (int)Math.Round(level * 20)).PadRight(20, '·')
                 : "（届いていません）";
-            text.AppendLine($"{mark}{SongBands.DisplayName(band),-16} {bar}");
+            text.AppendLine($"{mark}{SongBands.DisplayName((byte)band),-16} {bar}");
         }
 
         // The note appears only when no band reported a level during this tick.

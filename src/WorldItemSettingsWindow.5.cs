@@ -441,7 +441,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             item.FontSize = (float)value;
             Update(value);
         }, host);
-        void UpdateEnabled(bool on) => sliderHost.IsEnabled = on;
+        void UpdateEnabled(bool on) { foreach (var c in sliderHost.Children.OfType<Control>()) c.IsEnabled = on; }
         slider.ValueChanged += (_, e) =>
         {
             // Ignores the ValueChanged raised by Update's own slider.Value assignment, so a size

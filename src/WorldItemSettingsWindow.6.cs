@@ -21,7 +21,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
     private (ToggleButton Bold, ToggleButton Italic) CreateFontStyleToggles(
         WorldItemFontWeight weight, WorldItemFontStyle style,
         Action<WorldItemFontWeight> weightChanged, Action<WorldItemFontStyle> styleChanged) {
-        var bold = new ToggleButton { Content = "ボールド", IsChecked = weight is WorldItemFontWeight.Bold or WorldItemFontWeight.ExtraBold };
+        var bold = new ToggleButton { Content = "ボールド", IsChecked = weight is WorldItemFontWeight.Bold };
         var italic = new ToggleButton { Content = "イタリック", IsChecked = style == WorldItemFontStyle.Italic };
         bold.Click += (_, _) => {
             weightChanged(bold.IsChecked == true ? WorldItemFontWeight.Bold : WorldItemFontWeight.Regular);
@@ -45,7 +45,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         ScrollViewer.SetVerticalScrollBarVisibility(text, ScrollBarVisibility.Auto);
         text.Text = normalized;
         // Each keystroke schedules a save; ApplyDraftImmediately debounces these.
-        text.TextChanged += (_, _) => { changed(WorldItemRules.UserText(text.Text)); ApplyDraftImmediately(); };
+        text.TextChanged += (_, _) => { changed(WorldItemRules.UserText(text.Text, "")); ApplyDraftImmediately(); };
         form.Children.Add(text);
     }
 
@@ -54,7 +54,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
     /// </summary>
     private void AddRuntimeText(string label, string current, int maxLength, Action<string> changed) {
         var text = new TextBox { Header = label, MaxLength = maxLength, Text = current, TextWrapping = TextWrapping.Wrap };
-        text.TextChanged += (_, _) => changed(WorldItemRules.UserText(text.Text));
+        text.TextChanged += (_, _) => changed(WorldItemRules.UserText(text.Text, ""));
         form.Children.Add(text);
     }
 
@@ -119,7 +119,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         // The catalog loads in the background. Rebuild runs only once here, so families that
         // arrive later appear only after the form is rebuilt.
         if (FontCatalog.Current == null)
-            _ = Task.Run(() => {
+            Task.Run(() => {
                 try { FontCatalog.EnsureLoaded(name => AppLog.Info("WorldItemSettings", $"on-demand font download: {name}")); }
                 catch (Exception ex) { AppLog.Warn("WorldItemSettings", "font catalog load failed", ex); }
             }).Forget("WorldItemSettings.LoadFontCatalog");

@@ -74,10 +74,10 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         UpdateEffectCaption(item);
         UpdateEffectControls(item);
 
-        categoryBox.SelectionChanged += (_, _) => grid.Sheet.SetEntries(
+        categoryBox.SelectionChanged += (_, _) => grid.Sheet.SetEntries((
             categoryBox.SelectedIndex == 0
                 ? PinnedEffects()
-                : WorldEffectCatalog.InCategory(categories[categoryBox.SelectedIndex - 1]));
+                : WorldEffectCatalog.InCategory(categories[categoryBox.SelectedIndex - 1])).ToList());
         grid.PinInvoked += index =>
         {
             var setting = EffectItemSetting();

@@ -66,7 +66,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             "コメントを読んで降らせるのはワールドのオーナーの PC です (オーナーがいないあいだは降りません)。ワールド設定で「ログインして読む」をオンにすると、メンバー限定の配信のコメントも" +
                 "降らせます (降ったコメントは全員に見えます)。降っている途中のコメントをつかむと、その場に残ってふつうのアイテムと同じに動かせます");
         // Passing allowUnusable: false leaves out chat choices the rain cannot use.
-        AddYouTubeChatOptions(rain.Options, allowUnusable: false);
+        AddYouTubeChatOptions(rain.Options);
         var look = AddYouTubeNameStyle(rain);
         AddToggle("長いコメントを折り返して複数行にする", rain.Wrap, value => rain.Wrap = value, look);
         AddNumber("折り返す幅 (px)", rain.WrapWidth, 200, 1800,
@@ -141,7 +141,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 applyMode();
             }, look);
         size = AddNumber("文字の大きさ (一覧・エンドロール)", item.FontSize, 10, 96, value => item.FontSize = (float)value, look, 1);
-        speed = AddNumber("エンドロールの速さ (px / 秒)", item.CreditsSpeed, 5, 400, value => item.CreditsSpeed = (float)value, look, 5);
+        speed = AddNumber("エンドロールの速さ (px / 秒)", item.CreditsSpeed, 5, 400, value => item.CreditsSpeed = (int)value, look, 5);
         // The three boxes are declared before AddChoice, so the mode callback can fire while some
         // are still null; applyMode checks each one and is called once more after all exist.
         line = AddNumber("エンドロールの行の間隔 (文字の大きさに対する %)", item.LineSpacing, 100, 500, value => item.LineSpacing = (int)Math.Round(value), look, 10);

@@ -14,15 +14,69 @@ internal sealed partial class WorldItemSettingsWindow
     /// <summary>The microphone this window borrowed for the voice meter, if any.</summary>
     private IDisposable? microphone;
 
+    /// <summary>
+    /// The settings window of one world item. It edits a copy (the draft) and saves it through
+    /// <paramref name="save"/>; <paramref name="readLive"/> reads the running item and
+    /// <paramref name="editRuntime"/> changes it (counts, pauses, reloads) outside the draft.
+    /// </summary>
+    public WorldItemSettingsWindow(WorldItemState item, Func<WorldItemState, Task> save,
+        Func<WorldItemState> readLive, Action<Action<WorldItemState>> editRuntime)
+    {
+        draft = item.Clone();
+        this.save = save;
+        this.readLive = readLive;
+        this.editRuntime = editRuntime;
+        baselineJson = WorldItemSerializer.SerializeConfiguration(draft);
+        effectSyncOnlyControls = new();
+        effectFixedColorControls = new();
+        mvSampleText = "";
+        Title = WorldItemCatalog.DisplayName(draft.Kind) + " の設定";
+        error = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = ThemeBrushes.Follow("SystemFillColorCriticalBrush") };
+        closeButton = new Button { Content = "閉じる", HorizontalAlignment = HorizontalAlignment.Right };
+        closeButton.Click += OnCloseClick;
+        noticeText = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        refreshButton = new Button { Content = "表示を更新", Visibility = Visibility.Collapsed };
+        refreshButton.Click += OnRebuildRequested;
+        noticePanel = new StackPanel { Spacing = 4, Visibility = Visibility.Collapsed };
+        noticePanel.Children.Add(noticeText);
+        noticePanel.Children.Add(refreshButton);
+        form = new StackPanel { Spacing = 8 };
+        var root = new StackPanel { Padding = UiStyles.WindowPadding, Spacing = 8 };
+        root.Children.Add(noticePanel);
+        root.Children.Add(form);
+        Content = new ScrollViewer { Content = root };
+        // RebuildForm builds the form and puts the error text and close button under it.
+        RebuildForm();
+        Closed += OnClosedFlushPendingApply;
+        Closed += OnClosedCloseSelectionWindows;
+        Closed += (_, _) => mvSettingsClosed = true;
+        Resize(draft is WorldEffectItemState ? EffectWindowWidth : 520,
+            draft switch { WorldEffectItemState => EffectWindowHeight, WorldMvLyricsItemState => MvLyricsWindowHeight, _ => 720 });
+        WindowGroup.Register(this);
+    }
+
+    /// <summary>Closes, unless an MV lyrics item has no effect or no font chosen (it could not be drawn).</summary>
+    private void TryClose()
+    {
+        if (MvSelectionIncomplete)
+        {
+            error.Text = mvEffectChoice is { Count: 0 } ? MvEffectEmptyText : MvFontEmptyText;
+            return;
+        }
+        Close();
+    }
+
+    private void CloseMvSelectionWindows()
+    {
+        if (mvEffectWindow is { IsDisposed: false }) mvEffectWindow.Close();
+        if (mvFontWindow is { IsDisposed: false }) mvFontWindow.Close();
+    }
+
     private void RefreshForm() => RebuildForm();
 
     private static double ReadNumber(NumberBox box) => NumberBoxValueOrZero(box);
 
     private void OnLiveTimerTick(DispatcherQueueTimer sender, object args) => RefreshLiveInfo();
-
-    /// <summary>The stage's counter is changed on the running item, not in the draft.</summary>
-    private void SetCounterCount(double value) =>
-        EditRuntime(live => (live as WorldCounterItemState)?.SetCount((int)Math.Round(value)));
 
     // ----- the browser page (the work is done by BrowserSection / OperatorPanel) -----
 

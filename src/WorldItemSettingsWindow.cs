@@ -299,7 +299,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 // rebuilt only when the change was applied, so the panel never shows a scope that
                 // was not saved.
                 if (TryApplyWorldItemEdit(
-                    item => item.Browser.Operators = (WorldOperatorScope)index,
+                    item => item.Browser.Operators = (WorldBrowserOperators)index,
                     "ページの操作権", "ほかのアイテムの編集が終わってから")) RebuildOperators();
             }, section).IsEnabled = BrowserCanEditOperators;
         section.Children.Add(operatorPanel);

@@ -52,11 +52,11 @@ internal sealed class WorldLibraryWindow:Window{
   // A world without both dimensions is treated as Landscape.
   var current=world.CanvasWidth is {}w&&world.CanvasHeight is {}h?new WorldCanvasSize(w,h):WorldCanvasSize.Landscape;
   // The current shape is excluded, so the dialog only offers a different preset.
-  var shapes=WorldCanvasRules.Presets.Where(x=>x.Size!=current).ToArray();
+  var shapes=WorldCanvasRules.Presets.Where(x=>x.Canvas!=current).ToArray();
   var shapeBox=new ComboBox{HorizontalAlignment=HorizontalAlignment.Stretch};
   foreach(var (_,label) in shapes)shapeBox.Items.Add(label);
   // Any size that is neither Portrait nor Square is labelled as landscape.
-  string name(int index)=>shapes[index].Size==WorldCanvasSize.Portrait?"縦":shapes[index].Size==WorldCanvasSize.Square?"正方形":"横";
+  string name(int index)=>shapes[index].Canvas==WorldCanvasSize.Portrait?"縦":shapes[index].Canvas==WorldCanvasSize.Square?"正方形":"横";
   shapeBox.SelectedIndex=0;
   var input=new TextBox{Text=world.Name+" ("+name(0)+")",MaxLength=64};
   // Changing the shape rewrites the name, discarding anything the user typed.
@@ -66,7 +66,7 @@ internal sealed class WorldLibraryWindow:Window{
   // Cancel, or no shape selected, yields null.
   if(await DialogHost.ShowAsync(dialog)!=ContentDialogResult.Primary||shapeBox.SelectedIndex<0)return null;
   // A name that is blank after trimming is treated like cancel.
-  var userName=input.Text.Trim();return userName.Length==0?null:(userName,shapes[shapeBox.SelectedIndex].Size);
+  var userName=input.Text.Trim();return userName.Length==0?null:(userName,shapes[shapeBox.SelectedIndex].Canvas);
  }
  private async Task<string?>PromptNameAsync(string title,string initial,string action){var input=new TextBox{Text=initial,MaxLength=64};input.Loaded+=(_,_)=>{input.Focus(FocusState.Programmatic);input.SelectAll();};var dialog=new ContentDialog{XamlRoot=(Content as FrameworkElement)?.XamlRoot,Title=title,Content=input,PrimaryButtonText=action,CloseButtonText="キャンセル",DefaultButton=ContentDialogButton.Primary};if(await DialogHost.ShowAsync(dialog)!=ContentDialogResult.Primary)return null;var name=input.Text.Trim();return name.Length==0?null:name;}
  /// <summary>

@@ -14,3 +14,9 @@ internal static class PInvoke
 
 /// <summary>A window handle, as CsWin32 wraps it.</summary>
 internal readonly record struct HWND(nint Value);
+
+/// <summary>The native handle of a WinUI window (zero when it has none yet).</summary>
+internal static class WindowFocusGuard
+{
+    public static HWND HwndFromWindow(Microsoft.UI.Xaml.Window window) => new(WinRT.Interop.WindowNative.GetWindowHandle(window));
+}
