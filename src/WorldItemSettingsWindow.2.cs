@@ -277,21 +277,21 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     lineProperties.Visibility = shapeState.Shape == WorldShapeKind.Line
                         ? Visibility.Visible
                         : Visibility.Collapsed;
-                    gradientColorProperties.Visibility = shapeState.Gradient == WorldShapeGradient.None
+                    gradientColorProperties.Visibility = shapeState.Gradient == WorldShapeGradientKind.None
                         ? Visibility.Collapsed
                         : Visibility.Visible;
                     // A radial gradient has no direction, so the angle is hidden for Radial as
                     // well as for None.
                     gradientAngleProperties.Visibility = shapeState.Gradient switch
                     {
-                        WorldShapeGradient.None or WorldShapeGradient.Radial => Visibility.Collapsed,
+                        WorldShapeGradientKind.None or WorldShapeGradientKind.Radial => Visibility.Collapsed,
                         _ => Visibility.Visible,
                     };
                 }
                 // Both slant combo boxes write the same property. Index 0 and 1 mean right/left in
                 // one box and down/up in the other, so their label order must stay in step with
                 // WorldShapeHorizontalSlant.
-                void SetSlantDirection(int value) => shapeState.ParallelogramSlantDirection = (WorldShapeHorizontalSlant)value;
+                void SetSlantDirection(int value) => shapeState.ParallelogramSlantDirection = (WorldShapeSlantDirection)value;
                 AddChoice(
                     "形状",
                     ["四角", "角丸", "丸", "台形", "平行四辺形", "三角", "直線"],
@@ -385,7 +385,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     "グラデーション",
                     ["なし（単色）", "線形", "放射状"],
                     (int)shapeState.Gradient,
-                    value => { shapeState.Gradient = (WorldShapeGradient)value; RefreshShapeVisibility(); },
+                    value => { shapeState.Gradient = (WorldShapeGradientKind)value; RefreshShapeVisibility(); },
                     fillProperties);
                 AddColor("グラデーションの終端色・透明度", shapeState.GradientColor, value => shapeState.GradientColor = value, allowTransparent: true, host: gradientColorProperties);
                 AddNumber(
@@ -408,7 +408,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 // Leaving the window shape releases the picture window selection before the form
                 // is rebuilt for the new shape.
                 AddChoice("枠の形", ["四角", "丸", "ダイヤ", "ハート", "窓（上がかまぼこ）"], (int)pictureState.Shape, value => { pictureState.Shape = (WorldPictureShape)value;
-                        if (pictureState.Shape != WorldPictureShape.Window)
+                        if (pictureState.Shape != WorldPictureShape.Arch)
                         {
                             pictureState.DeselectPictureWindow();
                         }

@@ -376,7 +376,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         text.AppendLine(WorldBeatClock.IsPlaying
             ? "曲　　: " + WorldBeatClock.SongKey
             : "曲　　: 再生していません（ライトは消えています）");
-        text.AppendLine(WorldBeatClock.Mood == SongMood.Unknown
+        text.AppendLine(WorldBeatClock.Mood == WorldSongMood.Unknown
             ? "曲調　: 未判定（固定色で光ります）"
             : "曲調　: " + SongMoodAnalyzer.DisplayName(WorldBeatClock.Mood));
         if (WorldBeatClock.HasTempo)

@@ -35,7 +35,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
 
         // 再生中で曲調がまだ判定できていないときは、終わってから判定するってことを書く。
         // 何も説明しないとスタイルの未判定がバグに見える。
-        if (WorldBeatClock.Mood == SongMood.Unknown)
+        if (WorldBeatClock.Mood == WorldSongMood.Unknown)
         {
             b.AppendLine(player.IsPlaying
                 ? "曲調　: 解析中…（終わるまでは曲調で絞りません）"
@@ -55,7 +55,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             b.AppendLine($"明るさ: {sound.Value.Brightness:0.00}（高域寄りの度合い 0〜1）");
             b.AppendLine("　　　　※ テンポ・音圧・明るさから曲調を決めています");
         }
-        else if (WorldBeatClock.Mood != SongMood.Unknown)
+        else if (WorldBeatClock.Mood != WorldSongMood.Unknown)
         {
             b.AppendLine("音圧　: -（解析した人の手元だけに残る値です）");
         }
@@ -66,10 +66,10 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         {
             b.AppendLine("系統　: （演出が手動選択なので、系統ではそろえません）");
         }
-        else if (family != WorldMvLyricsFamily.Any)
+        else if (family != WorldMvLyricsFamily.None)
         {
             b.AppendLine($"系統　: {WorldMvLyricsCatalog.FamilyDisplayName(family)}"
-                + (item.FixedFamily != WorldMvLyricsFamily.Any ? "（設定で指定）" : "（曲ごとに自動。種と曲調で決定）"));
+                + (item.FixedFamily != WorldMvLyricsFamily.None ? "（設定で指定）" : "（曲ごとに自動。種と曲調で決定）"));
         }
         else
         {
@@ -100,7 +100,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 b.AppendLine($"理由　: 系統「{WorldMvLyricsCatalog.FamilyDisplayName(pick.StyleFamily)}」のおすすめの書体 {pick.RecommendedCount} 種のうち、使える {pick.RecommendedUsable} 種");
                 b.AppendLine($"　　　　その先頭 {pick.CandidateCount} 種から、曲ごとの種で選択");
             }
-            else if (WorldBeatClock.Mood == SongMood.Unknown)
+            else if (WorldBeatClock.Mood == WorldSongMood.Unknown)
             {
                 b.AppendLine("理由　: 曲調が未判定のため、今の書体のまま");
             }
@@ -130,7 +130,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         // Calls Explain again with the same inputs as the branch above, because this note is
         // needed even when AutoFont's recommended path was not taken. It only appears when a style
         // family is in force.
-        if (item.AutoFont && !item.HasSongFontForCurrentSong && family != WorldMvLyricsFamily.Any
+        if (item.AutoFont && !item.HasSongFontForCurrentSong && family != WorldMvLyricsFamily.None
             && !WorldMvLyricsFontPicker.Explain(WorldBeatClock.Mood, item.Seed,
                 item.AllowedFontsOn(), family).RecommendedApplied)
         {
@@ -154,7 +154,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         // Ordinal comparison detects whether the omit setting changed the line, so the original is
         // shown only when something was actually removed.
         var omitted = !string.Equals(line, raw, StringComparison.Ordinal);
-        if (item.Omit != WorldMvLyricsPart.None)
+        if (item.Omit != WorldMvLyricsOmit.None)
         {
             b.AppendLine($"除外　　: {WorldMvLyricsCatalog.OmitDisplayName(item.Omit)}");
         }
@@ -204,7 +204,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             b.AppendLine("　　　　  （手動選択なので曲調では絞りません）");
         }
         else if (decision.EffectSource == default
-            && item.AutoStyle && WorldBeatClock.Mood == SongMood.Unknown)
+            && item.AutoStyle && WorldBeatClock.Mood == WorldSongMood.Unknown)
         {
             b.AppendLine("　　　　  （曲調が未判定なので絞りません）");
         }

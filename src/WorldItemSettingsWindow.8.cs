@@ -189,73 +189,18 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         lines.Children.Add(view);
         lines.Children.Add(remove);
 
-        // Both caches start at -1, which no real sequence or count matches here, so the first
-        // show() always fills the list.
-        int shownSequence = -1;
-        int shownEntries = -1;
-
-        void show() {
-            IReadOnlyList<string> skipped = BackgroundMusicClient.Shared.SkippedSongs;
-            BackgroundMusicClient client = BackgroundMusicClient.Shared;
-            // Skips the rebuild when neither the playlist sequence nor the skipped count has moved
-            // since the last tick, so the 1-second timer does not reset ItemsSource and clear the
-            // user's selection every second.
-            if (client.PlaylistSequence == shownSequence && skipped.Count == shownEntries) {
-                return;
-            }
-            shownSequence = client.PlaylistSequence;
-            shownEntries = skipped.Count;
-            empty.Visibility = skipped.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-            view.Visibility = skipped.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
-            remove.Visibility = skipped.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
-            view.ItemsSource = skipped;
-            remove.IsEnabled = view.SelectedItems.Count > 0;
-            // Only a playing or paused song counts as current; in any other state the key stays
-            // empty and the "mixed" message cannot appear.
-            string current = state() switch {
-                BackgroundMusicPlaybackState.Playing or BackgroundMusicPlaybackState.Paused =>
-                    NameRules.SetlistKey(string.IsNullOrWhiteSpace(client.Title) ? client.FileName : client.Title),
-                _ => "",
-            };
-            // Uses NameRules.Comparer so the match follows the same rules as the stored keys,
-            // while anyDifferent below uses a plain ordinal case-insensitive compare.
-            bool mixed = current.Length > 0 && skipped.Contains(current, NameRules.Comparer);
-            bool anyDifferent = skipped.Any(v => !string.Equals(v, current, StringComparison.OrdinalIgnoreCase));
-            // Picks the caption from two flags: both set, only other songs, only the current song,
-            // or nothing when the list is empty.
-            summary.Text = $"{skipped.Count} 曲　右クリックで外せます。" +
-                (mixed && anyDifferent ? "同じ曲が複数の版のファイルなら、どの版の同じ曲も対象になっています"
-                    : anyDifferent ? "下の欄でも次の曲から効きます"
-                    : mixed ? "下の欄を空にすれば次の曲から戻ります"
-                    : "");
-            BackgroundMusicPlaybackState state() => client.State;
-        }
-
-        // Kept in a local variable so the exact same delegate can be removed on close.
-        SelectionChangedEventHandler handler = (_, _) => remove.IsEnabled = view.SelectedItems.Count > 0;
-        view.SelectionChanged += handler;
-        remove.Click += (_, _) => {
-            string[] chosen = view.SelectedItems.OfType<string>().ToArray();
-            if (chosen.Length == 0) return;
-            BackgroundMusicClient client = BackgroundMusicClient.Shared;
-            foreach (string song in chosen) client.SetSkipped(song, false);
-            ApplyDraftImmediately();
-            // Forcing the cached count to -1 makes the next show() rebuild even if the removal
-            // left the count unchanged, for example when SetSkipped drops nothing.
-            shownEntries = -1;
-            show();
-        };
-        show();
-        // Assigns the shared liveTimer field, so only one kind of item section is expected per
-        // window; a second section built the same way would replace the earlier timer reference.
+        // The list's state and handlers are kept in SkippedSongsList; it reads the setlist item
+        // (the running one first) once a second.
+        var list = new SkippedSongsList { owner = this, remove = remove, view = view, summary = summary, empty = empty, shownSequence = -1, shownEntries = -1 };
+        view.SelectionChanged += list.OnSelectionChanged;
+        remove.Click += list.RemoveSelected;
+        list.Refresh();
         liveTimer = DispatcherQueue.CreateTimer();
         liveTimer.Interval = TimeSpan.FromSeconds(1);
         liveTimer.IsRepeating = true;
-        liveTimer.Tick += (_, _) => show();
+        liveTimer.Tick += list.OnTimerTick;
         liveTimer.Start();
-        // Detaches the selection handler when the window closes so the ListView no longer calls
-        // into this closure afterwards.
-        WindowEventHooks.AddClosed(this, (_, _) => view.SelectionChanged -= handler);
+        Closed += list.OnClosed;
     }
 
     private void AddSpoutInputSettings(WorldSpoutInputItemState spout) {
@@ -281,14 +226,14 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
             if (filling) return;
             // Index 0 is the "not specified" entry, so sender names sit one slot higher than in
             // the names list.
-            spout.SourceName = combo.SelectedIndex == 0 ? "" : names[combo.SelectedIndex - 1];
+            spout.SenderName = combo.SelectedIndex == 0 ? "" : names[combo.SelectedIndex - 1];
             ApplyDraftImmediately();
             show();
         };
         void refreshNow() {
             // Leaves out this app's own Spout outputs so an item cannot choose to receive the
             // world's own output.
-            names = SpoutReceiver.ListSenders().Select(s => s.Name).Where(name => !WorldSpoutInput.AppOutput(name)).ToList();
+            names = WorldSpoutInputs.ListSelectableSenders(WorldSpoutInputs.Current?.OwnOutputName ?? "").Select(s => s.Name).ToList();
             filling = true;
             combo.Items.Clear();
             combo.Items.Add("（指定なし: 一つだけのとき、それを受ける）");
@@ -296,7 +241,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
             // A saved name that is no longer sending gets IndexOf -1, so +1 gives 0 and the combo
             // shows "not specified" while SourceName is kept. With names ["A","B"] and a saved
             // "B", the index is 2.
-            combo.SelectedIndex = spout.SourceName.Length == 0 ? 0 : Math.Max(names.IndexOf(spout.SourceName) + 1, 0);
+            combo.SelectedIndex = spout.SenderName.Length == 0 ? 0 : Math.Max(names.IndexOf(spout.SenderName) + 1, 0);
             filling = false;
         }
         refresh.Click += (_, _) => {
@@ -313,12 +258,12 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
 
         StackPanel image = AddSection("映像", null);
         AddChoice("透明の扱い", ["ストレート（ふつうの Spout の送信元）", "乗算済み（SyncueSong のワールド出力など）", "透明を使わない（不透明として描く）"],
-            (byte)spout.AlphaMode, value => spout.AlphaMode = (WorldSpoutInputAlphaMode)(byte)value, image);
+            (byte)spout.AlphaMode, value => spout.AlphaMode = (WorldSpoutAlphaMode)(byte)value, image);
         TextBlock alpha = UiStyles.Text("透けるところの縁が暗く見えるときは「乗算済み」、送信元は動いているのに何も映らないときは「透明を使わない」を試してください。", TextRole.Caption);
         alpha.TextWrapping = TextWrapping.Wrap;
         image.Children.Add(alpha);
         AddChoice("フィット方法", ["内側にフィット（余白ができる）", "外側にフィット（はみ出しを切る）", "枠に合わせて引き伸ばす"],
-            (byte)spout.Fit, value => spout.Fit = (WorldSpoutInputFit)(byte)value, image);
+            (byte)spout.Fit, value => spout.Fit = (WorldSpoutFit)(byte)value, image);
         AddBorderAppearance(spout, image);
         form.Children.Add(new InfoBar {
             IsOpen = true,
@@ -329,9 +274,9 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         // The status only shows "receiving" when SpoutInputManager reports a connection for this
         // item id and name; an empty name always shows the generic text.
         void show() {
-            status.Text = spout.SourceName.Length == 0
+            status.Text = spout.SenderName.Length == 0
                 ? "この PC に送っている送信元 (一つになっているなら、それを受けます)"
-                : SpoutInputManager.Shared.Connected(spout.Id, spout.SourceName)
+                : WorldSpoutInputs.Current?.StatusOf(spout.ItemId).State == WorldSpoutInputState.Receiving
                     ? "受けています"
                     : "見つかりません。送信元側のアプリが動いているか確かめてください";
         }

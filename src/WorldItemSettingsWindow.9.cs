@@ -125,7 +125,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         // the other two modes do the reverse. Keep this in step with the choice order below.
         void applyMode()
         {
-            var packed = item.Mode == WorldYouTubeCommentersMode.Pack;
+            var packed = item.Mode == YouTubeCommentersMode.Fit;
             if (size is not null) size.IsEnabled = !packed;
             if (speed is not null) speed.IsEnabled = !packed;
             if (line is not null) line.IsEnabled = !packed;
@@ -137,7 +137,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             {
                 // The choice index is cast straight to the enum, so the label order must match the
                 // WorldYouTubeCommentersMode values.
-                item.Mode = (WorldYouTubeCommentersMode)(byte)value;
+                item.Mode = (YouTubeCommentersMode)(byte)value;
                 applyMode();
             }, look);
         size = AddNumber("文字の大きさ (一覧・エンドロール)", item.FontSize, 10, 96, value => item.FontSize = (float)value, look, 1);
