@@ -850,8 +850,8 @@ sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         {
             // The active side's label gets the emphasised font: automatic when the toggle is off,
             // manual when it is on.
-            WorldItemSettingsWindow.ApplyTypeFont(this.autoLabel!, !this.toggle!.IsOn);
-            WorldItemSettingsWindow.ApplyTypeFont(this.manualLabel!, this.toggle.IsOn);
+            WorldItemSettingsWindow.ApplySelectedLabelStyle(this.autoLabel!, !this.toggle!.IsOn);
+            WorldItemSettingsWindow.ApplySelectedLabelStyle(this.manualLabel!, this.toggle.IsOn);
             AutomationProperties.SetName(this.toggle,
                 this.name + ": " + (this.toggle.IsOn ? "手動選択" : "自動選択"));
         }

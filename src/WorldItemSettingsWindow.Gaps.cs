@@ -169,6 +169,161 @@ internal sealed partial class WorldItemSettingsWindow
         page.UpdateMode();
     }
 
+    // ----- the MV lyrics effect selection -----
+
+    /// <summary>The lyric line the effects are shown with: the playing line, else the line last sent.</summary>
+    private static string CurrentMvSample(WorldMvLyricsItemState item)
+    {
+        var log = WorldDynamicItemContext.Capture();
+        var raw = log is { PlaybackActive: true } && !string.IsNullOrWhiteSpace(log.CurrentLyrics) ? log.CurrentLyrics : item.SyncedLine;
+        return string.IsNullOrWhiteSpace(raw) ? "" : item.DisplayLine(raw);
+    }
+
+    /// <summary>Sends the effect list (name, on, added since the save) to the open selection window.</summary>
+    private void PushMvEffectWindow(WorldMvLyricsItemState item)
+    {
+        if (mvEffectWindow is not { IsDisposed: false } window) return;
+        var effects = WorldMvLyricsCatalog.Effects;
+        window.SetItems(effects.Select((effect, index) =>
+            (WorldMvLyricsCatalog.DisplayName(effect), IsMvEffectOn(item, effect), index >= mvEffectFirstNew)).ToList());
+    }
+
+    /// <summary>Shows the chosen effects' count, the ones added since the save and the empty warning.</summary>
+    private void RefreshMvEffectSelection(WorldMvLyricsItemState item)
+    {
+        if (mvEffectCount != null) mvEffectCount.Text = MvEffectCountText(item);
+        var effects = WorldMvLyricsCatalog.Effects;
+        if (mvEffectCaption != null)
+        {
+            var on = effects.Where(effect => IsMvEffectOn(item, effect)).Select(WorldMvLyricsCatalog.DisplayName).ToList();
+            mvEffectCaption.Text = string.Join("・", on.Take(8)) + (on.Count > 8 ? $" ほか {on.Count - 8} 種" : "");
+        }
+        int added = Math.Max(0, effects.Count - Math.Min(mvEffectFirstNew, effects.Count));
+        if (mvEffectAddedText != null) mvEffectAddedText.Text = $"保存の後に追加された演出: {added} 種";
+        if (mvEffectAddedPanel != null) mvEffectAddedPanel.Visibility = added > 0 ? Visibility.Visible : Visibility.Collapsed;
+        if (mvEffectEmpty != null) mvEffectEmpty.Visibility = mvEffectChoice is { Count: 0 } ? Visibility.Visible : Visibility.Collapsed;
+        PushMvEffectWindow(item);
+    }
+
+    /// <summary>Keeps the sample line current while a song plays, and the open effect window with it.</summary>
+    private void RefreshMvThumbnails()
+    {
+        if (draft is not WorldMvLyricsItemState item) return;
+        var sample = CurrentMvSample(item);
+        if (sample == mvSampleText) return;
+        mvSampleText = sample;
+        PushMvEffectWindow(item);
+    }
+
+    /// <summary>Applies a song-font edit to the MV lyrics draft, saves it and redraws the song font rows.</summary>
+    private void ApplyMvSong(Action<WorldMvLyricsItemState> edit)
+    {
+        if (draft is not WorldMvLyricsItemState item) return;
+        error.Text = "";
+        try { edit(item); }
+        catch (Exception ex) { error.Text = ex.Message; return; }
+        ApplyDraftImmediately();
+        mvSongFontShown = null;
+        RefreshMvSongFont();
+    }
+
+    // ----- the MV lyrics font selection (the same shape as the effect selection) -----
+
+    /// <summary>The catalogue's fonts (family, description, whether free to use), built once per catalogue load.</summary>
+    private IReadOnlyList<(string RequestedFamilyName, string Description, bool LicenseIsFree)> MvFontList()
+    {
+        if (mvFontList != null && mvFontListGeneration >= 0) return mvFontList;
+        var fonts = FontCatalog.Current?.Fonts ?? new List<FontCatalog.Entry>();
+        mvFontList = fonts.Where(font => font.Family.Length > 0)
+            .Select(font => (font.Family, font.DisplayName.Length > 0 ? font.DisplayName : font.Family,
+                font.License.StartsWith("OFL", StringComparison.OrdinalIgnoreCase)))
+            .ToList();
+        mvFontListGeneration = Math.Max(0, mvFontListGeneration) + 1;
+        return mvFontList;
+    }
+
+    private bool IsMvFontOn(WorldMvLyricsItemState item, string family) =>
+        mvFontChoice?.Contains(family, StringComparer.OrdinalIgnoreCase) ?? item.IsFontOn(family);
+
+    /// <summary>The "使う書体" row, its caption and the empty warning; choosing is in its own window.</summary>
+    private void AddMvFontSelection(WorldMvLyricsItemState item, Panel host)
+    {
+        mvFontChoice = null;
+        host.Children.Add(MvSelectionRow("使う書体", out mvFontCount, OpenMvFontWindow));
+        mvFontCaption = MvCaption("");
+        host.Children.Add(mvFontCaption);
+        mvFontEmpty = MvCaption(MvFontEmptyText);
+        mvFontEmpty.Foreground = ThemeBrushes.Danger;
+        host.Children.Add(mvFontEmpty);
+        if (FontCatalog.Current == null && !mvFontCatalogRequested)
+        {
+            mvFontCatalogRequested = true;
+            new MvFontSection { owner = this, item = item }.ReloadFontsAsync().Forget("WorldItemSettings.LoadMvFonts");
+        }
+        RefreshMvFontSelection(item);
+    }
+
+    private void OpenMvFontWindow()
+    {
+        if (mvSettingsClosed || draft is not WorldMvLyricsItemState item) return;
+        var window = mvFontWindow;
+        if (window == null)
+        {
+            var section = new MvFontSection { owner = this, item = item };
+            window = new WorldMvLyricsSelectionWindow(WorldMvLyricsSelectionKind.Fonts);
+            window.Toggled += section.ToggleFont;
+            window.AllRequested += section.SelectAll;
+            window.NoneRequested += section.SelectNone;
+            window.CloseBlocked = section.IsNoneSelected;
+            var opened = window;
+            WindowEventHooks.AddClosed(window, () => section.ForgetFontWindow(opened));
+            mvFontWindow = window;
+            PushMvFontWindow(item);
+            if (!window.HasSavedPosition) window.PlaceBeside(this, mvEffectWindow != null);
+        }
+        window.Activate();
+    }
+
+    private void ToggleMvFont(WorldMvLyricsItemState item, int index)
+    {
+        var fonts = MvFontList();
+        if ((uint)index >= (uint)fonts.Count) return;
+        var next = mvFontChoice ?? fonts.Select(font => font.RequestedFamilyName).Where(family => item.IsFontOn(family)).ToList();
+        var family = fonts[index].RequestedFamilyName;
+        if (next.RemoveAll(name => string.Equals(name, family, StringComparison.OrdinalIgnoreCase)) == 0) next.Add(family);
+        SetMvFontChoice(item, next);
+    }
+
+    /// <summary>Changes the choice; a non-empty one goes to the item at once (an empty one stays on screen only).</summary>
+    private void SetMvFontChoice(WorldMvLyricsItemState item, List<string> families)
+    {
+        if (families.Count == 0) mvFontChoice = families;
+        else
+        {
+            mvFontChoice = null;
+            item.SetFontsOn(families, MvFontList().Select(font => font.RequestedFamilyName).ToList());
+            ApplyDraftImmediately();
+        }
+        if (!MvSelectionIncomplete) error.Text = "";
+        RefreshMvFontSelection(item);
+    }
+
+    private void PushMvFontWindow(WorldMvLyricsItemState item)
+    {
+        if (mvFontWindow is not { IsDisposed: false } window) return;
+        window.SetItems(MvFontList().Select(font => (font.Description, IsMvFontOn(item, font.RequestedFamilyName), false)).ToList());
+    }
+
+    private void RefreshMvFontSelection(WorldMvLyricsItemState item)
+    {
+        var fonts = MvFontList();
+        int on = fonts.Count(font => IsMvFontOn(item, font.RequestedFamilyName));
+        if (mvFontCount != null) mvFontCount.Text = fonts.Count == 0 ? (mvFontDownloading ? "取得中…" : "一覧がありません") : $"{on} / {fonts.Count} 書体";
+        if (mvFontCaption != null) mvFontCaption.Text = item.RestrictsFonts ? "" : "すべての書体を使います";
+        if (mvFontEmpty != null) mvFontEmpty.Visibility = mvFontChoice is { Count: 0 } ? Visibility.Visible : Visibility.Collapsed;
+        PushMvFontWindow(item);
+    }
+
     // ----- rows of the MV lyrics settings -----
 
     private static TextBlock MvCaption(string text)
