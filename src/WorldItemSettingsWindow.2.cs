@@ -55,23 +55,8 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     var startFields = new StackPanel { Spacing = 8 };
                     void RefreshStartFields()
                     {
-                        startFields.Children.Clear();
-                        if (countdownState.SetFromTime)
-                        {
-                            // The stored offset is turned into a choice index by
-                            // CountdownOffsetHour, and the chosen index goes back through
-                            // SetOffsetHour. The index fits in a byte because there are only five
-                            // labels.
-                            AddChoice("目標となる時刻", ["1時間後", "3時間後", "6時間後", "12時間後", "24時間後"], HomeWorldItemCatalog.CountdownOffsetHour(countdownState.OffsetHours), value => countdownState.OffsetHours = countdownState.SetOffsetHour((byte)value));
-                            AddInfo($"{countdownState.Target:HH:mm:ss} になったら動き始めます。");
-                        }
-                        else
-                        {
-                            // The number ranges fit in a byte, so the casts can't overflow.
-                            AddNumber("現在の値（時）", countdownState.Hours, 0, 99, value => countdownState.Hours = (byte)value, startFields);
-                            AddNumber("現在の値（分）", countdownState.Minutes, 0, 59, value => countdownState.Minutes = (byte)value, startFields);
-                            AddNumber("現在の値（秒）", countdownState.Seconds, 0, 59, value => countdownState.Seconds = (byte)value, startFields);
-                        }
+                        // The start value is edited as hours, minutes and seconds (FillDurationFields); the item keeps seconds.
+                        FillDurationFields(startFields, "現在の値", countdownState.StartSeconds, countdownState.Format, 1, MaxTimerSeconds, value => countdownState.StartSeconds = (int)value);
                     }
                     // The index is cast directly to WorldTimerFormat, so these labels must follow
                     // the enum's order. Changing the format rebuilds the whole form.
@@ -90,11 +75,11 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     }
                     // FindIndex returns -1 for an unknown stored id. Math.Max below turns that
                     // into 0, so the choice shows "なし".
-                    var currentEmote = completionEmotes.FindIndex(choice => choice.Id == countdownState.OnCompletionEmote);
+                    var currentEmote = completionEmotes.FindIndex(choice => choice.Id == countdownState.CompletionEmote);
                     // An unknown stored sound also falls back to the first entry. The stored value
                     // only changes once the user picks a sound.
                     AddChoice("0になったときの効果音", completionSounds.Select(WorldCountdownCompletionEffects.SoundLabel).ToArray(), Math.Max(0, Array.IndexOf(completionSounds, countdownState.CompletionSound)), value => countdownState.CompletionSound = completionSounds[value]);
-                    AddChoice("0になったときに弾け飛ばすエモート", completionEmotes.Select(choice => choice.Label).ToArray(), Math.Max(0, currentEmote), value => countdownState.OnCompletionEmote = completionEmotes[value].Id);
+                    AddChoice("0になったときに弾け飛ばすエモート", completionEmotes.Select(choice => choice.Label).ToArray(), Math.Max(0, currentEmote), value => countdownState.CompletionEmote = completionEmotes[value].Id);
                     AddTextAppearance(countdownState);
                 }
                 break;
@@ -103,10 +88,9 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     var currentFields = new StackPanel { Spacing = 8 };
                     void RefreshCurrentFields()
                     {
-                        currentFields.Children.Clear();
-                        AddNumber("現在の値（時）", countupState.Hours, 0, 99, value => countupState.Hours = (byte)value, currentFields);
-                        AddNumber("現在の値（分）", countupState.Minutes, 0, 59, value => countupState.Minutes = (byte)value, currentFields);
-                        AddNumber("現在の値（秒）", countupState.Seconds, 0, 59, value => countupState.Seconds = (byte)value, currentFields);
+                        // The running item's elapsed time is shown; a change restarts the count from it (SetTimerElapsedSeconds).
+                        var running = readLive?.Invoke() as WorldCountupItemState ?? countupState;
+                        FillDurationFields(currentFields, "現在の値", running.ElapsedMs(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) / 1000, countupState.Format, 0, MaxTimerSeconds, SetTimerElapsedSeconds);
                     }
                     // Count-up offers only two formats, so the mapping is written out instead of
                     // cast. Any stored format other than HourMinuteSecond is shown as "MM:SS".

@@ -72,14 +72,14 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         void Rebuild() {
             applying = true;
             combo.Items.Clear();
-            combo.Items.Add($"{AppFonts.Default}（標準）");
-            string[] families = FontCatalog.Current?.Families ?? [];
+            combo.Items.Add($"{AppFonts.BundledFamily}（標準）");
+            string[] families = FontCatalog.Current?.Fonts.Select(font => font.Family).ToArray() ?? [];
             for (int i = 0; i < families.Length; i++) {
-                if (families[i] == AppFonts.Default) continue;
+                if (families[i] == AppFonts.BundledFamily) continue;
                 combo.Items.Add(families[i]);
             }
             // PC に入っていない書体でも読み込み済みなら表示できるので、現在値が一覧に無ければ足す
-            if (!AppFonts.IsInstalled(current) && current != AppFonts.Default) {
+            if (!AppFonts.IsAvailable(current) && current != AppFonts.BundledFamily) {
                 long id = ParticipantColors.Fnv1a(current);
                 bool already = false;
                 for (int i = 0; i < combo.Items.Count; i++) if (IdOf(combo.Items[i]?.ToString()) == id) { already = true; break; }
@@ -109,7 +109,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
             string chosen = (combo.SelectedItem?.ToString() ?? "").Replace("  ①貼付中", "").Trim();
             if (chosen.EndsWith(PurgedSuffix, StringComparison.Ordinal)) chosen = chosen[..^PurgedSuffix.Length];
             // The labelled default entry maps back to the bare default family name.
-            if (chosen == $"{AppFonts.Default}（標準）") chosen = AppFonts.Default;
+            if (chosen == $"{AppFonts.BundledFamily}（標準）") chosen = AppFonts.BundledFamily;
             current = chosen;
             familyChanged(chosen);
             ApplyDraftImmediately();
@@ -120,7 +120,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         // arrive later appear only after the form is rebuilt.
         if (FontCatalog.Current == null)
             Task.Run(() => {
-                try { FontCatalog.EnsureLoaded(name => AppLog.Info("WorldItemSettings", $"on-demand font download: {name}")); }
+                try { FontCatalog.LoadAsync().GetAwaiter().GetResult(); }
                 catch (Exception ex) { AppLog.Warn("WorldItemSettings", "font catalog load failed", ex); }
             }).Forget("WorldItemSettings.LoadFontCatalog");
         return combo;

@@ -74,6 +74,9 @@ internal sealed partial class WorldItemSettingsWindow
 
     private void RefreshForm() => RebuildForm();
 
+    /// <summary>The largest timer value the hour, minute and second boxes can hold (99:59:59).</summary>
+    private const long MaxTimerSeconds = 99 * 3600 + 59 * 60 + 59;
+
     private static double ReadNumber(NumberBox box) => NumberBoxValueOrZero(box);
 
     private void OnLiveTimerTick(DispatcherQueueTimer sender, object args) => RefreshLiveInfo();
