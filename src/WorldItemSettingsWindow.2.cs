@@ -534,7 +534,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             case WorldDiceItemState diceState:
                 AddChoice(
                     "種類",
-                    WorldDiceItemState.SidesChoices.Select(sides => WorldDiceItemState.SidesLabel(sides)).ToArray(),
+                    WorldDiceItemState.SidesChoices.Select(sides => sides == 2 ? "コイン" : $"{sides} 面ダイス").ToArray(),
                     Array.IndexOf(WorldDiceItemState.SidesChoices, diceState.Sides),
                     value => diceState.Sides = WorldDiceItemState.SidesChoices[value]);
                 // 100面だけの選択肢。常に表示して選ばせずに済むよう、100 以外は畳んでおく
@@ -597,7 +597,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                             // The copy is submitted instead. It also sets Moves to empty, so
                             // changing the grid size always clears the board, as the hint text
                             // below says.
-                            Submit25TicTacToe(ticTacToeItemState with { GridSize = (int)value, Moves = [] });
+                            ticTacToeItemState.GridSize = (int)value; // a new geometry empties the board where it is applied
                             if (ticTacToeWinLength is not null)
                             {
                                 ticTacToeWinLength.Maximum = value;
@@ -608,9 +608,9 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                         ticTacToeItemState.WinLength,
                         3,
                         ticTacToeItemState.GridSize,
-                        value => Submit25TicTacToe(ticTacToeItemState with { WinLength = (int)value }));
+                        value => ticTacToeItemState.WinLength = (int)value);
                 }
-                AddFixPlayers(ticTacToeItemState.FixPlayers, value => Submit25TicTacToe(ticTacToeItemState with { FixPlayers = value }));
+                AddFixPlayers(ticTacToeItemState.FixPlayers, value => ticTacToeItemState.FixPlayers = value);
                 form.Children.Add(new InfoBar
                 {
                     IsOpen = true,
@@ -621,7 +621,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 });
                 break;
             case WorldOthelloItemState othelloItemState:
-                AddFixPlayers(othelloItemState.FixPlayers, value => Submit26Othello(othelloItemState with { FixPlayers = value }));
+                AddFixPlayers(othelloItemState.FixPlayers, value => othelloItemState.FixPlayers = value);
                 form.Children.Add(new InfoBar
                 {
                     IsOpen = true,

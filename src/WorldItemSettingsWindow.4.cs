@@ -141,7 +141,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             var clear = MvRowButton("解除");
             clear.Click += (_, _) => ApplyMvSong(it =>
             {
-                it.SongFonts.Remove(song);
+                it.UnpinSongFont(song);
                 it.FollowSong = false;
                 SongFontEdits.ClearFile(song);
                 EchoFollowSongToStaging(it);
@@ -172,7 +172,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 }
                 ApplyMvSong(it =>
                 {
-                    it.SongFonts[song] = fam;
+                    it.PinSongFont(song, fam);
                     // holds is captured when the section was drawn, so a click after the song
                     // changes still saves to the song key shown, and the next refresh redraws the
                     // section.
@@ -207,7 +207,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             }
             else
             {
-                it.SongFonts.Remove(song);
+                it.UnpinSongFont(song);
             }
         });
         MvInfoRow("この曲のフォント", FontLabel(songFont) + (file != null ? "（このワールド）" : ""), clearFont);
