@@ -79,6 +79,13 @@ internal sealed class AvatarOverlayController
   private static AppSetting.AvatarOverlaySetting Setting => AppSetting.Instance.uiSetting.avatarOverlay;
   private static SessionManager Session => SessionManager.Instance;
 
+  /// <summary>Turns the overlay on or off with the members it already shows (the room passes them in SyncMembers).</summary>
+  public void SetEnabled(bool on) => SetEnabled(on, order.Where(entries.ContainsKey).Select(key => entries[key].Desc).ToList());
+
+  public void SetDimWhenSilent(bool on) { Setting.dimWhenSilent = on; SaveSetting(); }
+
+  public void SetShowNameLabel(bool on) { Setting.showNameLabel = on; SaveSetting(); ApplyDisplayOptions(); }
+
   public void SetEnabled(bool on, IReadOnlyList<AvatarMemberDesc> members)
   {
     // The setting is saved even when the state is unchanged, and an already-enabled call still

@@ -345,7 +345,7 @@ public static partial class McpTools
             var text = TryGetString(args, "value") ?? "";
             // An empty value clears the test page (null); any text is served under the fixed test
             // URL.
-            Controls.WorldBrowserHost.TestPage = text.Length == 0
+            WorldBrowserHost.TestPage = text.Length == 0
                 ? null
                 : ("https://browser.test/", text);
             return new { on = text.Length > 0 };
