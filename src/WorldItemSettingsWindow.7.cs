@@ -122,9 +122,6 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             AddToggle("音量に合わせて明滅させる（BGMに同期するとき）", item.VolumeReact, v =>
             {
                 item.VolumeReact = v;
-                // Volume reaction and band also feed the moving-light settings, so they are told
-                // of the change when present.
-                if (movingLightSettings != null) MovingLightSettingsInput.NotifyChanged(movingLightSettings);
                 ApplyDraftImmediately();
             }, motion));
         effectSyncOnlyControls.Add(
@@ -138,7 +135,6 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             }, (int)item.ReactBand, v =>
             {
                 item.ReactBand = (WorldMovingLightBand)v;
-                if (movingLightSettings != null) MovingLightSettingsInput.NotifyChanged(movingLightSettings);
                 ApplyDraftImmediately();
             }, motion));
 

@@ -327,6 +327,22 @@ internal sealed partial class WorldItemSettingsWindow
         PushMvFontWindow(item);
     }
 
+    /// <summary>The fields and fill steps of FontPicker (its loading step is in WorldItemSettingsWindow.10.cs).</summary>
+    private sealed partial class FontPicker
+    {
+        public WorldItemSettingsWindow owner = null!;
+        public ComboBox combo = null!;
+        public string current = "";
+
+        internal void FillFonts()
+        {
+            combo.Items.Clear();
+            foreach (var font in FontCatalog.Current?.Fonts ?? new List<FontCatalog.Entry>()) combo.Items.Add(font.Family);
+        }
+
+        internal void SelectCurrentFont() => combo.SelectedIndex = Math.Max(0, combo.Items.IndexOf(current));
+    }
+
     // ----- rows of the MV lyrics settings -----
 
     private static TextBlock MvCaption(string text)
