@@ -42,13 +42,13 @@ namespace PribeZa
         };
 
         private static readonly string[] RawJsonEventHistoryKeys = new[] {
-            nameof(MicCaptureDiagnostics.ObservedAsioDeadlineMissEvents),
-            nameof(MicCaptureDiagnostics.ObservedAsioIntervalOverEvents),
-            nameof(MicCaptureDiagnostics.WasapiLowWaterEvents),
-            nameof(MicCaptureDiagnostics.DelayStepEvents),
-            nameof(MicCaptureDiagnostics.WasapiRenderBurstEvents),
-            nameof(MicCaptureFaultRecord.RecentGcPauses),
-            nameof(MicCaptureFaultRecord.MajorStalls),
+            nameof(PribeZa.Mcp.AudioDiagnostics.ObservedAsioDeadlineMissEvents),
+            nameof(PribeZa.Mcp.AudioDiagnostics.ObservedAsioIntervalOverEvents),
+            nameof(PribeZa.Mcp.AudioDiagnostics.WasapiLowWaterEvents),
+            nameof(PribeZa.Mcp.AudioDiagnostics.DelayStepEvents),
+            nameof(PribeZa.Mcp.AudioDiagnostics.WasapiRenderBurstEvents),
+            nameof(StallWatchdogReport.RecentGcPauses),
+            nameof(StallWatchdogReport.MajorStalls),
         };
 
         private static readonly double TestExtraGapRate = ParseTestExtraGapRate();
@@ -161,7 +161,7 @@ namespace PribeZa
             /// Requested, awaiting, withdrawing and unreachable requests all count as live; applied
             /// is tracked apart and is not live.
             /// </summary>
-            public bool IsLive => Status is PeerBufferSenderStatus.Requested or PeerBufferSenderStatus.Awaiting or PeerBufferSenderStatus.Withdrawing or PeerBufferSenderStatus.Unreachable;
+            public bool IsLive => Status is PeerBufferSenderStatus.Sending or PeerBufferSenderStatus.AwaitingConsent or PeerBufferSenderStatus.Withdrawing or PeerBufferSenderStatus.Unreachable;
             public bool IsApplied => Status == PeerBufferSenderStatus.Applied;
         }
 
