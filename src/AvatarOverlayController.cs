@@ -8,18 +8,7 @@ using Microsoft.UI.Dispatching;
 
 namespace PribeZa;
 
-/// <summary>Desired state for one avatar overlay (members are the peers currently in the room).</summary>
-internal struct AvatarMemberDesc
-{
-  public string UserId = "";
-  public string Name = "";
-  public bool IsSelf;
-  public string FigureUrl = "";
-  public string IconUrl = "";
-  public string ConnName = "";
-
-  public AvatarMemberDesc() { }
-}
+// AvatarMemberDesc (the desired state for one avatar overlay) stands in AvatarMemberDesc.cs.
 
 internal sealed class AvatarOverlayController
 {
@@ -89,6 +78,13 @@ internal sealed class AvatarOverlayController
 
   private static AppSetting.AvatarOverlaySetting Setting => AppSetting.Instance.uiSetting.avatarOverlay;
   private static SessionManager Session => SessionManager.Instance;
+
+  /// <summary>Turns the overlay on or off with the members it already shows (the room passes them in SyncMembers).</summary>
+  public void SetEnabled(bool on) => SetEnabled(on, order.Where(entries.ContainsKey).Select(key => entries[key].Desc).ToList());
+
+  public void SetDimWhenSilent(bool on) { Setting.dimWhenSilent = on; SaveSetting(); }
+
+  public void SetShowNameLabel(bool on) { Setting.showNameLabel = on; SaveSetting(); ApplyDisplayOptions(); }
 
   public void SetEnabled(bool on, IReadOnlyList<AvatarMemberDesc> members)
   {

@@ -38,7 +38,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 AddToggle("24時間制（OFFで12時間制）", clock.Is24Hour, value => clock.Is24Hour = value);
                 AddToggle("秒を表示", clock.ShowSeconds, value => clock.ShowSeconds = value);
                 AddFontAppearance(clock);
-                AddNumber("アナログ針の太さ", clock.HandThickness, 1, 20, value => clock.HandThickness = value);
+                AddNumber("アナログ針の太さ", clock.HandThickness, 1, 20, value => clock.HandThickness = (float)value);
                 AddColor("針の色", clock.HandColor, value => clock.HandColor = value);
                 AddColor("背景色", clock.FaceColor, value => clock.FaceColor = value, allowTransparent: true);
                 AddBorderAppearance(clock);
@@ -55,23 +55,8 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     var startFields = new StackPanel { Spacing = 8 };
                     void RefreshStartFields()
                     {
-                        startFields.Children.Clear();
-                        if (countdownState.SetFromTime)
-                        {
-                            // The stored offset is turned into a choice index by
-                            // CountdownOffsetHour, and the chosen index goes back through
-                            // SetOffsetHour. The index fits in a byte because there are only five
-                            // labels.
-                            AddChoice("目標となる時刻", ["1時間後", "3時間後", "6時間後", "12時間後", "24時間後"], HomeWorldItemCatalog.CountdownOffsetHour(countdownState.OffsetHours), value => countdownState.OffsetHours = countdownState.SetOffsetHour((byte)value));
-                            AddInfo($"{countdownState.Target:HH:mm:ss} になったら動き始めます。");
-                        }
-                        else
-                        {
-                            // The number ranges fit in a byte, so the casts can't overflow.
-                            AddNumber("現在の値（時）", countdownState.Hours, 0, 99, value => countdownState.Hours = (byte)value, startFields);
-                            AddNumber("現在の値（分）", countdownState.Minutes, 0, 59, value => countdownState.Minutes = (byte)value, startFields);
-                            AddNumber("現在の値（秒）", countdownState.Seconds, 0, 59, value => countdownState.Seconds = (byte)value, startFields);
-                        }
+                        // The start value is edited as hours, minutes and seconds (FillDurationFields); the item keeps seconds.
+                        FillDurationFields(startFields, "現在の値", countdownState.StartSeconds, countdownState.Format, 1, MaxTimerSeconds, value => countdownState.StartSeconds = (int)value);
                     }
                     // The index is cast directly to WorldTimerFormat, so these labels must follow
                     // the enum's order. Changing the format rebuilds the whole form.
@@ -90,11 +75,11 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     }
                     // FindIndex returns -1 for an unknown stored id. Math.Max below turns that
                     // into 0, so the choice shows "なし".
-                    var currentEmote = completionEmotes.FindIndex(choice => choice.Id == countdownState.OnCompletionEmote);
+                    var currentEmote = completionEmotes.FindIndex(choice => choice.Id == countdownState.CompletionEmote);
                     // An unknown stored sound also falls back to the first entry. The stored value
                     // only changes once the user picks a sound.
                     AddChoice("0になったときの効果音", completionSounds.Select(WorldCountdownCompletionEffects.SoundLabel).ToArray(), Math.Max(0, Array.IndexOf(completionSounds, countdownState.CompletionSound)), value => countdownState.CompletionSound = completionSounds[value]);
-                    AddChoice("0になったときに弾け飛ばすエモート", completionEmotes.Select(choice => choice.Label).ToArray(), Math.Max(0, currentEmote), value => countdownState.OnCompletionEmote = completionEmotes[value].Id);
+                    AddChoice("0になったときに弾け飛ばすエモート", completionEmotes.Select(choice => choice.Label).ToArray(), Math.Max(0, currentEmote), value => countdownState.CompletionEmote = completionEmotes[value].Id);
                     AddTextAppearance(countdownState);
                 }
                 break;
@@ -103,10 +88,9 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     var currentFields = new StackPanel { Spacing = 8 };
                     void RefreshCurrentFields()
                     {
-                        currentFields.Children.Clear();
-                        AddNumber("現在の値（時）", countupState.Hours, 0, 99, value => countupState.Hours = (byte)value, currentFields);
-                        AddNumber("現在の値（分）", countupState.Minutes, 0, 59, value => countupState.Minutes = (byte)value, currentFields);
-                        AddNumber("現在の値（秒）", countupState.Seconds, 0, 59, value => countupState.Seconds = (byte)value, currentFields);
+                        // The running item's elapsed time is shown; a change restarts the count from it (SetTimerElapsedSeconds).
+                        var running = readLive?.Invoke() as WorldCountupItemState ?? countupState;
+                        FillDurationFields(currentFields, "現在の値", running.ElapsedMs(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) / 1000, countupState.Format, 0, MaxTimerSeconds, SetTimerElapsedSeconds);
                     }
                     // Count-up offers only two formats, so the mapping is written out instead of
                     // cast. Any stored format other than HourMinuteSecond is shown as "MM:SS".
@@ -139,12 +123,12 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 var swingIndex = Array.IndexOf(WorldMovingLightItemState.SwingRates, lightState.SwingRate);
                 AddChoice(swingRateLabel, swingTexts, swingIndex >= 0 ? swingIndex : 2, value => lightState.SwingRate = WorldMovingLightItemState.SwingRates[value]);
                 AddNumber("ライトの数（上下から照らす場合は片側の数）", lightState.LightCount, 1, 8, value => lightState.LightCount = (byte)value);
-                AddNumber("振り幅（片側の角度。正面では円の大小の振れ幅）", lightState.SwingAngle, 5, 80, value => lightState.SwingAngle = value);
-                AddNumber("ビームの広がり（角度）", lightState.BeamAngle, 2, 30, value => lightState.BeamAngle = value);
+                AddNumber("振り幅（片側の角度。正面では円の大小の振れ幅）", lightState.SwingAngle, 5, 80, value => lightState.SwingAngle = (float)value);
+                AddNumber("ビームの広がり（角度）", lightState.BeamAngle, 2, 30, value => lightState.BeamAngle = (float)value);
                 AddToggle("隣どうしを逆向きに振る（中央で交差）", lightState.Mirror, value => lightState.Mirror = value);
                 // Brightness is stored as 0–1 and edited as percent: 0.8 shows as 80. The minimum
                 // of 10 keeps the light from being fully dark.
-                AddNumber("明るさ（%）", lightState.Brightness * 100f, 10, 100, value => lightState.Brightness = value / 100f);
+                AddNumber("明るさ（%）", lightState.Brightness * 100f, 10, 100, value => lightState.Brightness = (float)value / 100f);
                 AddColor("ライトの色", lightState.LightColor, value => lightState.LightColor = value, allowTransparent: true);
                 AddToggle("ライトごとに色相をずらす", lightState.VaryHue, value => lightState.VaryHue = value);
                 AddToggle("曲の調子に合わせて色を変える（固定色より優先）", lightState.MoodColor, value => lightState.MoodColor = value);
@@ -161,7 +145,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 }, (int)lightState.ReactBand, value => lightState.ReactBand = (WorldMovingLightBand)value);
                 // Depth uses the same 0–1 to percent scale, but here 0 is allowed and turns the
                 // flicker off.
-                AddNumber("明滅の深さ（%）", lightState.ReactDepth * 100f, 0, 100, value => lightState.ReactDepth = value / 100f);
+                AddNumber("明滅の深さ（%）", lightState.ReactDepth * 100f, 0, 100, value => lightState.ReactDepth = (float)value / 100f);
                 AddToggle("拍の頭でストロボを焚く", lightState.BeatStrobe, value => lightState.BeatStrobe = value);
                 AddToggle("ビームの先に光だまりを描く", lightState.ShowPool, value => lightState.ShowPool = value);
                 AddMovingLightLiveInfo();
@@ -208,7 +192,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     // is shown instead. Edits still go to the draft.
                     var liveTopic = readLive?.Invoke() as WorldCurrentTopicItemState;
                     var topicText = (liveTopic ?? topicState).CurrentTopic;
-                    AddRuntimeText("表示する文字（手動）", topicText, 64, value => topicState.CurrentTopic = value);
+                    AddRuntimeText("表示する文字（手動）", topicText, 64, value => topicState.SetCurrentTopic(value));
                 }
                 AddTextAppearance(topicState);
                 AddLayoutTextSettings(topicState);
@@ -277,21 +261,21 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     lineProperties.Visibility = shapeState.Shape == WorldShapeKind.Line
                         ? Visibility.Visible
                         : Visibility.Collapsed;
-                    gradientColorProperties.Visibility = shapeState.Gradient == WorldShapeGradient.None
+                    gradientColorProperties.Visibility = shapeState.Gradient == WorldShapeGradientKind.None
                         ? Visibility.Collapsed
                         : Visibility.Visible;
                     // A radial gradient has no direction, so the angle is hidden for Radial as
                     // well as for None.
                     gradientAngleProperties.Visibility = shapeState.Gradient switch
                     {
-                        WorldShapeGradient.None or WorldShapeGradient.Radial => Visibility.Collapsed,
+                        WorldShapeGradientKind.None or WorldShapeGradientKind.Radial => Visibility.Collapsed,
                         _ => Visibility.Visible,
                     };
                 }
                 // Both slant combo boxes write the same property. Index 0 and 1 mean right/left in
                 // one box and down/up in the other, so their label order must stay in step with
                 // WorldShapeHorizontalSlant.
-                void SetSlantDirection(int value) => shapeState.ParallelogramSlantDirection = (WorldShapeHorizontalSlant)value;
+                void SetSlantDirection(int value) => shapeState.ParallelogramSlantDirection = (WorldShapeSlantDirection)value;
                 AddChoice(
                     "形状",
                     ["四角", "角丸", "丸", "台形", "平行四辺形", "三角", "直線"],
@@ -306,7 +290,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     shapeState.CornerRadius,
                     0,
                     540,
-                    value => shapeState.CornerRadius = value,
+                    value => shapeState.CornerRadius = (float)value,
                     roundedProperties,
                     " px");
                 // Ratios are stored as 0–1 and shown as percent. For example, 0.5 shows as 50, and
@@ -317,7 +301,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     shapeState.TrapezoidTopRatio * 100,
                     1,
                     100,
-                    value => shapeState.TrapezoidTopRatio = value / 100,
+                    value => shapeState.TrapezoidTopRatio = (float)value / 100,
                     trapezoidProperties,
                     "%");
                 AddSlider(
@@ -325,7 +309,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     shapeState.TrapezoidBottomRatio * 100,
                     1,
                     100,
-                    value => shapeState.TrapezoidBottomRatio = value / 100,
+                    value => shapeState.TrapezoidBottomRatio = (float)value / 100,
                     trapezoidProperties,
                     "%");
                 AddSlider(
@@ -333,7 +317,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     shapeState.ParallelogramEdgeRatio * 100,
                     1,
                     100,
-                    value => shapeState.ParallelogramEdgeRatio = value / 100,
+                    value => shapeState.ParallelogramEdgeRatio = (float)value / 100,
                     parallelogramProperties,
                     "%");
                 AddChoice(
@@ -357,11 +341,11 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     shapeState.TriangleApexRatio * 100,
                     0,
                     100,
-                    value => shapeState.TriangleApexRatio = value / 100,
+                    value => shapeState.TriangleApexRatio = (float)value / 100,
                     triangleProperties,
                     "%");
                 AddChoice("頂点の向き", ["上", "下", "左", "右"], (int)shapeState.TriangleDirection, value => shapeState.TriangleDirection = (WorldShapeTriangleDirection)value, triangleProperties);
-                AddNumber("直線の太さ", shapeState.LineThickness, 1, 64, value => shapeState.LineThickness = value, lineProperties);
+                AddNumber("直線の太さ", shapeState.LineThickness, 1, 64, value => shapeState.LineThickness = (float)value, lineProperties);
                 AddChoice(
                     "直線を引く位置",
                     ["上の辺", "下の辺", "右の辺", "左の辺", "左上から右下", "左下から右上"],
@@ -379,21 +363,21 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 form.Children.Add(lineProperties);
                 AddToggle("塗りを表示", shapeState.FillEnabled, value => shapeState.FillEnabled = value);
                 var fillStyleProperties = new StackPanel { Spacing = 12 };
-                AddColor("色・透明度", shapeState.FillColor, value => shapeState.FillColor = value, allowTransparent: true, target: fillStyleProperties);
+                AddColor("色・透明度", shapeState.FillColor, value => shapeState.FillColor = value, allowTransparent: true, host: fillStyleProperties);
                 fillProperties.Children.Add(fillStyleProperties);
                 AddChoice(
                     "グラデーション",
                     ["なし（単色）", "線形", "放射状"],
                     (int)shapeState.Gradient,
-                    value => { shapeState.Gradient = (WorldShapeGradient)value; RefreshShapeVisibility(); },
+                    value => { shapeState.Gradient = (WorldShapeGradientKind)value; RefreshShapeVisibility(); },
                     fillProperties);
-                AddColor("グラデーションの終端色・透明度", shapeState.GradientColor, value => shapeState.GradientColor = value, allowTransparent: true, target: gradientColorProperties);
+                AddColor("グラデーションの終端色・透明度", shapeState.GradientColor, value => shapeState.GradientColor = value, allowTransparent: true, host: gradientColorProperties);
                 AddNumber(
                     "グラデーションの角度（度）",
                     shapeState.GradientAngle,
                     0,
                     359,
-                    value => shapeState.GradientAngle = value,
+                    value => shapeState.GradientAngle = (float)value,
                     gradientAngleProperties);
                 fillProperties.Children.Add(gradientColorProperties);
                 fillProperties.Children.Add(gradientAngleProperties);
@@ -408,7 +392,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 // Leaving the window shape releases the picture window selection before the form
                 // is rebuilt for the new shape.
                 AddChoice("枠の形", ["四角", "丸", "ダイヤ", "ハート", "窓（上がかまぼこ）"], (int)pictureState.Shape, value => { pictureState.Shape = (WorldPictureShape)value;
-                        if (pictureState.Shape != WorldPictureShape.Window)
+                        if (pictureState.Shape != WorldPictureShape.Arch)
                         {
                             pictureState.DeselectPictureWindow();
                         }
@@ -426,7 +410,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     pictureState.SlideSeconds,
                     1,
                     600,
-                    value => pictureState.SlideSeconds = value);
+                    value => pictureState.SlideSeconds = (int)value);
                 {
                     // If no transition matches the stored value, the index stays 0 and the first
                     // entry is shown.
@@ -489,7 +473,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     // The live count is shown when available, because clicks on the stage change
                     // it outside this draft. Changes go through SetCounterCount rather than into
                     // the draft field.
-                    AddNumber("現在のカウント", (liveCounter ?? counterState).Count, 0, int.MaxValue, SetCounterCount);
+                    AddNumber("現在のカウント", (liveCounter ?? counterState).Count, 0, int.MaxValue, SetCounterValue);
                 }
                 AddTextAppearance(counterState);
                 form.Children.Add(new InfoBar {
@@ -515,7 +499,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 AddToggle("小節・拍の線を表示", graphState.ShowGrid, value => graphState.ShowGrid = value);
                 AddToggle("拾った音の名前を表示", graphState.ShowNoteNames, value => graphState.ShowNoteNames = value);
                 AddToggle("音量の波形を表示", graphState.ShowLevel, value => graphState.ShowLevel = value);
-                AddFontFamilyPicker(form, graphState.FontFamily, value => graphState.FontFamily = value, includeAppDefault: true);
+                AddFontFamilyPicker(form, graphState.FontFamily, value => graphState.FontFamily = value);
                 AddColor("音程の線の色", graphState.PitchColor, value => graphState.PitchColor = value, allowTransparent: true);
                 AddColor("認識した音程（ガイド）の色", graphState.GuideColor, value => graphState.GuideColor = value, allowTransparent: true);
                 AddColor("波形の色", graphState.LevelColor, value => graphState.LevelColor = value, allowTransparent: true);
@@ -530,7 +514,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                         "ダブルクリックで自分のマイクの録音を始め、もう一度ダブルクリックするか録音の長さに達すると止まります。録れたグラフは参加メンバーへ配られます。録音は右クリックメニューから消せます。",
                 });
                 // The voice graph uses the shared live panel, but without latency calibration.
-                AddLivePanel(includeLatencyCalibration: false);
+                AddLivePanel();
                 break;
             case WorldSetlistItemState setlistItemState:
                 AddSetlistSettings(setlistItemState);
@@ -550,7 +534,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             case WorldDiceItemState diceState:
                 AddChoice(
                     "種類",
-                    WorldDiceItemState.SidesChoices.Select(sides => WorldDiceItemState.SidesLabel(sides)).ToArray(),
+                    WorldDiceItemState.SidesChoices.Select(sides => sides == 2 ? "コイン" : $"{sides} 面ダイス").ToArray(),
                     Array.IndexOf(WorldDiceItemState.SidesChoices, diceState.Sides),
                     value => diceState.Sides = WorldDiceItemState.SidesChoices[value]);
                 // 100面だけの選択肢。常に表示して選ばせずに済むよう、100 以外は畳んでおく
@@ -613,7 +597,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                             // The copy is submitted instead. It also sets Moves to empty, so
                             // changing the grid size always clears the board, as the hint text
                             // below says.
-                            Submit25TicTacToe(ticTacToeItemState with { GridSize = (int)value, Moves = [] });
+                            ticTacToeItemState.GridSize = (int)value; // a new geometry empties the board where it is applied
                             if (ticTacToeWinLength is not null)
                             {
                                 ticTacToeWinLength.Maximum = value;
@@ -624,9 +608,9 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                         ticTacToeItemState.WinLength,
                         3,
                         ticTacToeItemState.GridSize,
-                        value => Submit25TicTacToe(ticTacToeItemState with { WinLength = (int)value }));
+                        value => ticTacToeItemState.WinLength = (int)value);
                 }
-                AddFixPlayers(ticTacToeItemState.FixPlayers, value => Submit25TicTacToe(ticTacToeItemState with { FixPlayers = value }));
+                AddFixPlayers(ticTacToeItemState.FixPlayers, value => ticTacToeItemState.FixPlayers = value);
                 form.Children.Add(new InfoBar
                 {
                     IsOpen = true,
@@ -637,7 +621,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 });
                 break;
             case WorldOthelloItemState othelloItemState:
-                AddFixPlayers(othelloItemState.FixPlayers, value => Submit26Othello(othelloItemState with { FixPlayers = value }));
+                AddFixPlayers(othelloItemState.FixPlayers, value => othelloItemState.FixPlayers = value);
                 form.Children.Add(new InfoBar
                 {
                     IsOpen = true,

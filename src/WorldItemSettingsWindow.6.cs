@@ -21,7 +21,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
     private (ToggleButton Bold, ToggleButton Italic) CreateFontStyleToggles(
         WorldItemFontWeight weight, WorldItemFontStyle style,
         Action<WorldItemFontWeight> weightChanged, Action<WorldItemFontStyle> styleChanged) {
-        var bold = new ToggleButton { Content = "ボールド", IsChecked = weight is WorldItemFontWeight.Bold or WorldItemFontWeight.ExtraBold };
+        var bold = new ToggleButton { Content = "ボールド", IsChecked = weight is WorldItemFontWeight.Bold };
         var italic = new ToggleButton { Content = "イタリック", IsChecked = style == WorldItemFontStyle.Italic };
         bold.Click += (_, _) => {
             weightChanged(bold.IsChecked == true ? WorldItemFontWeight.Bold : WorldItemFontWeight.Regular);
@@ -45,7 +45,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         ScrollViewer.SetVerticalScrollBarVisibility(text, ScrollBarVisibility.Auto);
         text.Text = normalized;
         // Each keystroke schedules a save; ApplyDraftImmediately debounces these.
-        text.TextChanged += (_, _) => { changed(WorldItemRules.UserText(text.Text)); ApplyDraftImmediately(); };
+        text.TextChanged += (_, _) => { changed(WorldItemRules.UserText(text.Text, "")); ApplyDraftImmediately(); };
         form.Children.Add(text);
     }
 
@@ -54,7 +54,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
     /// </summary>
     private void AddRuntimeText(string label, string current, int maxLength, Action<string> changed) {
         var text = new TextBox { Header = label, MaxLength = maxLength, Text = current, TextWrapping = TextWrapping.Wrap };
-        text.TextChanged += (_, _) => changed(WorldItemRules.UserText(text.Text));
+        text.TextChanged += (_, _) => changed(WorldItemRules.UserText(text.Text, ""));
         form.Children.Add(text);
     }
 
@@ -72,14 +72,14 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         void Rebuild() {
             applying = true;
             combo.Items.Clear();
-            combo.Items.Add($"{AppFonts.Default}（標準）");
-            string[] families = FontCatalog.Current?.Families ?? [];
+            combo.Items.Add($"{AppFonts.BundledFamily}（標準）");
+            string[] families = FontCatalog.Current?.Fonts.Select(font => font.Family).ToArray() ?? [];
             for (int i = 0; i < families.Length; i++) {
-                if (families[i] == AppFonts.Default) continue;
+                if (families[i] == AppFonts.BundledFamily) continue;
                 combo.Items.Add(families[i]);
             }
             // PC に入っていない書体でも読み込み済みなら表示できるので、現在値が一覧に無ければ足す
-            if (!AppFonts.IsInstalled(current) && current != AppFonts.Default) {
+            if (!AppFonts.IsAvailable(current) && current != AppFonts.BundledFamily) {
                 long id = ParticipantColors.Fnv1a(current);
                 bool already = false;
                 for (int i = 0; i < combo.Items.Count; i++) if (IdOf(combo.Items[i]?.ToString()) == id) { already = true; break; }
@@ -109,7 +109,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
             string chosen = (combo.SelectedItem?.ToString() ?? "").Replace("  ①貼付中", "").Trim();
             if (chosen.EndsWith(PurgedSuffix, StringComparison.Ordinal)) chosen = chosen[..^PurgedSuffix.Length];
             // The labelled default entry maps back to the bare default family name.
-            if (chosen == $"{AppFonts.Default}（標準）") chosen = AppFonts.Default;
+            if (chosen == $"{AppFonts.BundledFamily}（標準）") chosen = AppFonts.BundledFamily;
             current = chosen;
             familyChanged(chosen);
             ApplyDraftImmediately();
@@ -119,8 +119,8 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         // The catalog loads in the background. Rebuild runs only once here, so families that
         // arrive later appear only after the form is rebuilt.
         if (FontCatalog.Current == null)
-            _ = Task.Run(() => {
-                try { FontCatalog.EnsureLoaded(name => AppLog.Info("WorldItemSettings", $"on-demand font download: {name}")); }
+            Task.Run(() => {
+                try { FontCatalog.LoadAsync().GetAwaiter().GetResult(); }
                 catch (Exception ex) { AppLog.Warn("WorldItemSettings", "font catalog load failed", ex); }
             }).Forget("WorldItemSettings.LoadFontCatalog");
         return combo;
@@ -129,7 +129,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
     private void AddDiceColors(WorldDiceItemState dice) {
         WorldDiceColors[] presets = WorldDicePalette.Presets;
         int matched = Array.FindIndex(presets, preset =>
-            preset.Background.Equals(dice.BodyColor) && preset.Ink.Equals(dice.InkColor));
+            preset.Background.Equals(dice.BodyColor) && WorldDiceItemState.Opaque(preset.Ink).Equals(dice.InkColor));
         var labels = presets.Select(preset => preset.Label).ToList();
         // Colours that match no preset get an extra final entry; choosing it leaves the colours
         // unchanged, because the callback only acts on preset indexes.
@@ -140,7 +140,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         AddChoice("色の組み合わせ", labels, matched, selected => {
             if (selected >= 0 && selected < presets.Length) {
                 dice.BodyColor = presets[selected].Background;
-                dice.InkColor = presets[selected].Ink;
+                dice.InkColor = WorldDiceItemState.Opaque(presets[selected].Ink);
             }
         });
         AddColor("本体の色", dice.BodyColor, value => dice.BodyColor = value, false);
@@ -288,7 +288,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         filling = false;
     }
 
-    private Button AddColor(string label, WorldColor current, Action<WorldColor> changed, bool alpha, Panel? host = null) {
+    private Button AddColor(string label, WorldColor current, Action<WorldColor> changed, bool allowTransparent = false, Panel? host = null) {
         var valueText = new TextBlock { Text = WorldItemSerializer.ColorText(current), VerticalAlignment = VerticalAlignment.Center };
         var swatch = new Border {
             Width = 34, Height = 22, CornerRadius = UiStyles.ControlCorner, BorderBrush = ThemeBrushes.Follow("ControlStrongStrokeColorDefaultBrush"),
@@ -299,9 +299,9 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         content.Children.Add(valueText);
         var button = new Button { Content = content, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
         var picker = new ColorPicker {
-            Color = NamedColor.FromArgb(current.A, current.R, current.G, current.B), IsAlphaEnabled = alpha,
+            Color = NamedColor.FromArgb(current.A, current.R, current.G, current.B), IsAlphaEnabled = allowTransparent,
             IsColorSpectrumVisible = true, IsColorPreviewVisible = true, IsColorSliderVisible = true,
-            IsAlphaSliderVisible = alpha, IsMoreButtonVisible = true, MinWidth = 360
+            IsAlphaSliderVisible = allowTransparent, IsMoreButtonVisible = true, MinWidth = 360
         };
         picker.ColorChanged += (_, e) => {
             var selected = new WorldColor(e.NewColor.A, e.NewColor.R, e.NewColor.G, e.NewColor.B);

@@ -3,15 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using DuettoKit;
-using DuettoKit.AudioDevices;
-using DuettoKit.Domain;
-using DuettoKit.LyricSources;
-using DuettoKit.Lyrics;
-using DuettoKit.Songs;
-using DuettoKit.Streaming;
-using DuettoKit.Updating;
-using DuettoKit.Weather;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -308,7 +299,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 // rebuilt only when the change was applied, so the panel never shows a scope that
                 // was not saved.
                 if (TryApplyWorldItemEdit(
-                    item => item.Browser.Operators = (WorldOperatorScope)index,
+                    item => item.Browser.Operators = (WorldBrowserOperators)index,
                     "ページの操作権", "ほかのアイテムの編集が終わってから")) RebuildOperators();
             }, section).IsEnabled = BrowserCanEditOperators;
         section.Children.Add(operatorPanel);
