@@ -8,7 +8,6 @@ using Microsoft.Graphics.Canvas.UI;
 using Windows.Foundation;
 using Windows.Graphics.Imaging;
 using Windows.UI;
-using GpuV3 = Vortice.Mathematics.Vector3;
 
 namespace PribeZa;
 
@@ -174,13 +173,5 @@ internal sealed partial class WorldSceneRenderer : IDisposable
         public long ChangedAtMs;
     }
 
-    private readonly record struct DiceMotion(
-        int FaceFrames,
-        int Bounces,
-        float BounceHeight,
-        float WobbleDegrees,
-        int WobbleCycles,
-        int SpinTurns);
-
-    private readonly partial record struct DiceFaceLayout(float CenterX, float CenterY, float FontSize);
+    // DiceMotion and DiceFaceLayout stand in WorldSceneRenderer.6.cs.
 }

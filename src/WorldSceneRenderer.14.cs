@@ -9,52 +9,7 @@ namespace PribeZa;
 
 internal sealed partial class WorldSceneRenderer : IDisposable
 {
-    private readonly partial struct DiceFaceLayout : IEquatable<DiceFaceLayout>
-    {
-        /// <summary>
-        /// Boxed comparison: any object that is not a DiceFaceLayout, including null, compares
-        /// unequal.
-        /// </summary>
-        public override bool Equals(object? obj)
-        {
-            return obj is DiceFaceLayout other && Equals(other);
-        }
-
-        public bool Equals(DiceFaceLayout other)
-        {
-            // Uses float.Equals rather than ==, so two NaN coordinates count as equal and the
-            // struct can still find itself in a hash set; 0.0 and -0.0 also compare equal here.
-            return CenterX.Equals(other.CenterX) &&
-                   CenterY.Equals(other.CenterY) &&
-                   FontSize.Equals(other.FontSize);
-        }
-
-        public override int GetHashCode()
-        {
-            unchecked
-            {
-                // Same multiply-and-add mix as the other keys; unchecked lets the product wrap
-                // instead of throwing when the build checks overflow.
-                return (CenterX.GetHashCode() * -1521134295 + CenterY.GetHashCode()) * -1521134295 + FontSize.GetHashCode();
-            }
-        }
-
-        /// <summary>
-        /// Only == is declared in this part; the partial struct needs its matching != in another
-        /// part to compile.
-        /// </summary>
-        public static bool operator ==(DiceFaceLayout left, DiceFaceLayout right)
-        {
-            return left.Equals(right);
-        }
-
-        public void Deconstruct(out float centerX, out float centerY, out float fontSize)
-        {
-            centerX = CenterX;
-            centerY = CenterY;
-            fontSize = FontSize;
-        }
-    }
+    // DiceFaceLayout stands in WorldSceneRenderer.6.cs (a record struct: its equality is generated).
 
     /// <summary>
     /// Cache key for one rendered die. Every field that changes the pixels must be in here,

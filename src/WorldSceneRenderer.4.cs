@@ -12,7 +12,6 @@ using Windows.Graphics.DirectX;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.UI;
-using DuettoPlayer.Lyrics;
 
 namespace PribeZa;
 
