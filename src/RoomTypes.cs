@@ -61,6 +61,9 @@ internal enum FigureKind
     Figure = 0,
     Icon = 1,
     Preset = 2,
+    // Figures drawn from the head top down (the world renderer places their head at the top).
+    Voxel = 3,
+    Chibi = 4,
 }
 
 public enum ForcedOutKind

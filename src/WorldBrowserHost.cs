@@ -85,7 +85,7 @@ internal sealed class WorldBrowserHost : IDisposable
     public bool NeedsRestart { get; private set; }
     public int ViewWidth => viewWidth;
     public int ViewHeight => viewHeight;
-    public ulong FramesArrived => capture?.Info.Frames ?? 0;
+    public ulong FramesArrived => capture?.Info.framesArrived ?? 0;
     /// <summary>Navigations the allow-list or the unsolicited-navigation rule refused.</summary>
     public int BlockedNavigations { get; private set; }
     /// <summary>The peer scrolled further than this page reaches and held the bottom.</summary>
@@ -509,7 +509,7 @@ internal sealed class WorldBrowserHost : IDisposable
             return;
         }
         // Drop the texture and stop advertising frames until a grab finishes cleanly again.
-        if (result != SpoutSendResult.Sent)
+        if (result != SpoutSendResult.Ok)
         {
             DropBitmap();
             if (Status.State != WorldBrowserState.Unavailable)
@@ -947,11 +947,11 @@ internal sealed class WorldBrowserHost : IDisposable
         }
         else if (e.HttpStatusCode >= 400)
         {
-            SetStatus(new(WorldBrowserState.HttpError, url, $"HTTP {e.HttpStatusCode}"));
+            SetStatus(new(WorldBrowserState.Failed, url, $"HTTP {e.HttpStatusCode}"));
         }
         else if (Status.State != WorldBrowserState.Blocked)
         {
-            SetStatus(new(WorldBrowserState.ConnectError, url, e.WebErrorStatus.ToString()));
+            SetStatus(new(WorldBrowserState.Failed, url, e.WebErrorStatus.ToString()));
         }
         if (Status.State == WorldBrowserState.Ready && pendingScroll is { } held)
         {

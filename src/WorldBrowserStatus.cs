@@ -6,8 +6,8 @@ namespace PribeZa;
 /// </summary>
 internal readonly record struct WorldBrowserStatus(
     WorldBrowserState State,
-    string Url,
-    string Detail)
+    string Url = "",
+    string Detail = "")
 {
     /// <summary>表示用ページも実体もない初期状態。</summary>
     public static readonly WorldBrowserStatus Unknown =

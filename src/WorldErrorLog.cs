@@ -110,7 +110,7 @@ internal sealed class WorldErrorLogWindow : Window
         // closes.
         WindowEventHooks.AddClosed(this, (_, _) => WorldErrorLog.Changed -= OnChanged);
         Refresh();
-        var appWindow = AppWindow.GetFromWindowId(Win32Interop.GetWindowIdFromWindow(WindowNative.GetWindowHandle(this)));
+        var appWindow = AppWindow.GetFromWindowId(Microsoft.UI.Win32Interop.GetWindowIdFromWindow(WindowNative.GetWindowHandle(this)));
         WindowDpi.ResizeDips(appWindow, 780, 580);
         appWindow.IsShownInSwitchers = false;
         WindowGroup.Register(this);

@@ -484,7 +484,7 @@ sealed partial class WorldSceneRenderer : IDisposable
                 graph.PitchColor,
                 graph.LevelColor,
                 graph.GuideColor),
-            graph.BackgroundColor.GetHashCode(StringComparison.Ordinal),
+            graph.BackgroundColor.GetHashCode(),
             graph.FontFamily.GetHashCode(StringComparison.Ordinal));
         var content = HashCode.Combine(
             graph.TakeSequence,

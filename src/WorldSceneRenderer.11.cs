@@ -68,7 +68,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
                 slot.Instance.PenetrationGuard = penetration != WorldVrmPenetration.Off;
                 // Vertex push only runs in Soft mode and at 100 or more display pixels tall; below
                 // that its cost buys nothing visible.
-                slot.Instance.PenetrationVertexPush = penetration is WorldVrmPenetration.Soft && displayHeight >= 100;
+                slot.Instance.PenetrationVertexPush = penetration is WorldVrmPenetration.Standard && displayHeight >= 100;
                 slot.Instance.PenetrationSkirtFollow = WorldVrmTrial.SkirtFollowFor(slot.Path);
                 var (surfaceWidth, surfaceHeight) = WorldVrmInstance.FitSurface(displayWidth, displayHeight, MaxVrmSurfaceSide);
                 // The mic level is clamped to 0..1 and mapped over a -60 dB to 0 dB bar, so
@@ -81,7 +81,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
                 // NaN marks no beat phase this frame; the pose input receives it as is rather than
                 // a made-up phase.
                 var phase = WorldBeatClock.TryCyclePhase(voiceNowMs, 4f, out var cyclePhase) ? cyclePhase : float.NaN;
-                var groove = dynamicItemContext.PlaybackActive && entry.Groove != WorldAvatarGroove.Rest;
+                var groove = dynamicItemContext.PlaybackActive && entry.Groove != WorldAvatarGroove.None;
                 var display = WorldAvatarDisplayRules.Resolve(entry, voiceNowMs, dynamicItemContext.PlaybackActive);
                 // Offset of the displayed position from the item's own position, in item sizes,
                 // with Y flipped so up is positive; Math.Max(1, ...) keeps a zero-sized item from

@@ -158,7 +158,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
 				double height = Math.Max(messageHeight, iconSize);
 				cursor -= height;
 				YouTubeChatKind kind = message.Kind;
-				if (kind is YouTubeChatKind.Super or YouTubeChatKind.Membership or YouTubeChatKind.MembershipGift)
+				if (kind is YouTubeChatKind.SuperChat or YouTubeChatKind.SuperSticker or YouTubeChatKind.Membership or YouTubeChatKind.Gift)
 				{
 					// The accent's low 24 bits are used as RGB and the alpha is fixed at 0xD0.
 					// Without an accent, a membership is green and the other kinds are red.

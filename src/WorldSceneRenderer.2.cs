@@ -22,7 +22,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
         drawing.DrawRoundedRectangle(body, 20f, 20f, Color.FromArgb(200, 255, 192, 85), 3f);
         if (!assets.TryGet(CheersAssetPath, out var bitmap))
         {
-            DrawAssetPlaceholder(drawing, body, WorldItemAssets.StateForImages(WorldItemKind.ToastRack));
+            DrawAssetPlaceholder(drawing, body, WorldItemAssets.StateForImages(WorldItemKind.Cheers));
             return;
         }
 

@@ -145,7 +145,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
 
         // The stage is recorded before each phase, so a crash report can name the phase and item
         // index that was drawing.
-        CrashFlightRecorder.SetStage(CrashFlightRecorder.Stage.WorldDrawBackground, itemIndex: -1, kind: -1);
+        CrashFlightRecorder.SetStage(CrashFlightRecorder.Stage.WorldDrawBackground, index: -1, kind: -1);
         backgroundZoomForOutput = WorldViewZoom.OutputBackgroundZoom(model.Settings);
         // Without the background the target is cleared to fully transparent, so it can be
         // composited over other content.
@@ -216,7 +216,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
             DrawStackedItem(drawing, device, item, model, assets, unixNowMs, stackIndex, oriented, sceneTransform);
         }
 
-        CrashFlightRecorder.SetStage(CrashFlightRecorder.Stage.WorldDrawOverlay, itemIndex: -1, kind: -1);
+        CrashFlightRecorder.SetStage(CrashFlightRecorder.Stage.WorldDrawOverlay, index: -1, kind: -1);
         // The returned flag feeds both DrawAvatar and DrawMicLevelMeters as the "above head"
         // placement. BelowNameplate counts as above the head only when the nameplate itself sits
         // above the head; otherwise it falls to the below-feet slot.
@@ -237,7 +237,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
         }
         // The meters are drawn after every avatar, so no avatar body covers another avatar's
         // meter.
-        if (model.Settings.MicLevelMeterPosition != WorldMicLevelMeterPosition.Off)
+        if (model.Settings.MicLevelMeterPosition != WorldMicLevelMeterPosition.None)
         {
             DrawMicLevelMeters(drawing, model, meterBelowNameplate);
         }
@@ -257,7 +257,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
         DrawEmotes(drawing, model, emotes, assets, nowMs);
         DrawItemBurstParticles(drawing, itemBurstParticles, assets, nowMs);
         DrawMouseCursors(drawing, device, model, assets, unixNowMs);
-        CrashFlightRecorder.SetStage(CrashFlightRecorder.Stage.WorldEndDraw, itemIndex: -1, kind: -1);
+        CrashFlightRecorder.SetStage(CrashFlightRecorder.Stage.WorldEndDraw, index: -1, kind: -1);
     }
 
     private void DrawStackedItem(
@@ -419,7 +419,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
 
     internal static string VoiceEffectPath(WorldVoiceEffectKind kind)
         => WorldItemAssets.PathOf(
-            kind == WorldVoiceEffectKind.Singing
+            kind == WorldVoiceEffectKind.Note
                 ? "world.voice.note"
                 : "world.voice.speech");
 
@@ -579,8 +579,8 @@ internal sealed partial class WorldSceneRenderer : IDisposable
             return;
         CrashReport.Write(
             "WorldSceneRenderer.DrawItem",
-            exception: null,
-            detail: $"アイテムの寸法が描画できない値でした (描画を飛ばしました): item={item.ItemId} " +
+            ex: null,
+            extra: $"アイテムの寸法が描画できない値でした (描画を飛ばしました): item={item.ItemId} " +
                     $"kind={item.Kind} x={item.X:0.###} y={item.Y:0.###} " +
                     $"w={item.Width:0.###} h={item.Height:0.###}");
     }

@@ -245,7 +245,7 @@ internal sealed partial class WorldSceneRenderer
         var nextLayout = GetWrappedTextLayout(drawing, new TextLayoutKey("lyrics-next", item.ItemId, 0), next,
             nextRect, item.FontFamily, (float)Math.Clamp(bounds.Height * 0.11, 14.0, 42.0), item.FontWeight, item.FontStyle, CanvasWordWrapping.Wrap, CanvasHorizontalAlignment.Center, CanvasVerticalAlignment.Center);
         DrawFontTextLayout(drawing, nextLayout, (float)nextRect.X, (float)nextRect.Y,
-            Color.FromArgb((byte)Math.Min(216, item.TextColor.A), item.TextColor.R, item.TextColor.G, item.TextColor.B), item);
+            Color.FromArgb((byte)Math.Min(216, (int)item.TextColor.A), item.TextColor.R, item.TextColor.G, item.TextColor.B), item);
     }
 
     private void DrawLayoutText(CanvasDrawingSession drawing, WorldLayoutTextItemState item, string displayText, long unixNowMs)
@@ -282,7 +282,7 @@ internal sealed partial class WorldSceneRenderer
         bool shrink = item.AutoFontSize || item.Overflow == WorldItemTextOverflow.Shrink;
         // Only visible overflow without shrinking lets text run past the box, so it is laid out in
         // a tall 8192 px area and positioned by its ink instead of the box.
-        if (item.Overflow == WorldItemTextOverflow.Visible && !shrink)
+        if (item.Overflow == WorldItemTextOverflow.Overflow && !shrink)
         {
             Rect visibleRect = new(0, 0, heldLayout.Width, 8192.0);
             // The text is cut to about three scene heights before layout, so a huge paste cannot

@@ -20,7 +20,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable {
         WorldFontItemState item,
         float? outlineThickness = null) {
         if (item.OutlineEnabled && item.OutlineThickness > 0f) {
-            Windows.UI.Color outline = item.OutlineColor;
+            Windows.UI.Color outline = ToColor(item.OutlineColor);
             if (outline.A > 0) {
                 byte alpha = outline.A;
                 // When the caller passes a colour fainter than the item's own text colour, the
@@ -84,7 +84,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable {
         drawing.FillRoundedRectangle(bounds, radius, radius, Windows.UI.Color.FromArgb(236, 9, 18, 37));
         drawing.DrawRoundedRectangle(bounds, radius, radius, Windows.UI.Color.FromArgb(255, 72, 215, 255), 3);
         var scoreBounds = new Windows.Foundation.Rect(bounds.X + bounds.Width * 0.035, bounds.Y + bounds.Height * 0.012, bounds.Width * 0.45, bounds.Height * 0.09);
-        var scoreLayout = GetWrappedTextLayout(drawing, new TextLayoutKey("breakout-score", game.ItemId, 0), string.Format(System.Globalization.CultureInfo.CurrentCulture, "SCORE  {0:N0}    BALL  {1:N0}", game.Score, game.Balls.Count), scoreBounds, "Segoe UI", (float)Math.Clamp(bounds.Height * 0.055, 16, 42), WorldItemFontWeight.Bold, WorldItemFontStyle.Normal, CanvasWordWrapping.NoWrap, CanvasHorizontalAlignment.Left, CanvasVerticalAlignment.Bottom, wholeWordsOnly: false);
+        var scoreLayout = GetWrappedTextLayout(drawing, new TextLayoutKey("breakout-score", game.ItemId, 0), string.Format(System.Globalization.CultureInfo.CurrentCulture, "SCORE  {0:N0}    BALL  {1:N0}", game.Score, game.Balls.Count), scoreBounds, "Segoe UI", (float)Math.Clamp(bounds.Height * 0.055, 16, 42), WorldItemFontWeight.Bold, WorldItemFontStyle.Normal, CanvasWordWrapping.NoWrap, CanvasHorizontalAlignment.Left, CanvasVerticalAlignment.Bottom);
         drawing.DrawTextLayout(scoreLayout, (float)scoreBounds.X, (float)scoreBounds.Y, Windows.UI.Color.FromArgb(255, 245, 251, 255));
         double gap = Math.Clamp(bounds.Width * 0.0035, 2, 6);
         double gridWidth = bounds.Width;
@@ -418,7 +418,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable {
         var destination = new Windows.Foundation.Rect(avatar.X - 20, labelY, avatar.Width + 40, NameplateHeight);
         // Outline mode keeps the glyphs clean — the plate is what gives the name
         // its background, so it only exists there.
-        if (mode == WorldNameplateMode.Outline) {
+        if (mode == WorldNameplateMode.Plate) {
             drawing.FillRoundedRectangle(destination, 12, 12, Windows.UI.Color.FromArgb(184, 0, 0, 0));
         }
         var layout = GetFittedSingleLineTextLayout(drawing, new TextLayoutKey("avatar-name", avatar.UserId, 0), avatar.Name, destination, AppFonts.FamilyOf(FontRole.MemberName), 24, WorldItemFontWeight.Regular, WorldItemFontStyle.Normal);

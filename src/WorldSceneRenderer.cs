@@ -32,7 +32,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
     private CanvasRenderTarget? target;
     private long targetCreateCount;
     private long targetDisposeCount;
-    private WorldDynamicItemContext? dynamicItemContext;
+    private WorldDynamicItemContext dynamicItemContext;
     private long dynamicItemContextAtMs;
     private int reportedDrawSessionFailures;
 
@@ -49,7 +49,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
     private const double MeterTopOffset = 24.0;
     private const double NameplateHeight = 34.0;
     private bool hasLocalPointer;
-    private WorldPoint localPointer = new WorldPoint(x: 0.5, y: 0.5);
+    private WorldPoint localPointer = new WorldPoint(X: 0.5, Y: 0.5);
 
     private WorldDiceGpu? diceGpu;
     private CanvasDevice? diceGpuFailedDevice;
