@@ -7,7 +7,11 @@ namespace PribeZa;
 internal readonly record struct WorldDicePose(Vector3 Position, Quaternion Orientation, float Scale, float Height);
 
 /// <summary>The direction the dice camera looks from (a unit vector from the scene toward the eye).</summary>
-internal readonly record struct WorldDiceCamera(Vector3 ToCamera);
+internal readonly record struct WorldDiceCamera(Vector3 ToCamera)
+{
+    /// <summary>From above and in front, as the stage looks at the table.</summary>
+    public static readonly WorldDiceCamera Default = new(Vector3.Normalize(new Vector3(0, 1f, 0.7f)));
+}
 
 /// <summary>The part of the table a dice frame shows: the point at its centre and its width in world units.</summary>
 internal readonly record struct WorldDiceView(Vector3 Center, float Width);

@@ -396,7 +396,7 @@ internal sealed class YouTubeLogin
             Directory.CreateDirectory(Path.GetDirectoryName(p)!);
             // The bytes are already encrypted with DPAPI; the file is replaced atomically so a
             // crash does not leave half a file.
-            AtomicFile.WriteAllBytes(p, protect(plain), secret: false);
+            AtomicFile.WriteAllBytes(p, protect(plain));
         }
         catch (Exception e)
         {

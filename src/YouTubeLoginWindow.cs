@@ -56,7 +56,7 @@ internal sealed class YouTubeLoginWindow : Window
             Microsoft.UI.Win32Interop.GetWindowIdFromWindow(WinRT.Interop.WindowNative.GetWindowHandle(this))), 520, 760);
 
         WindowGroup.Register(this);
-        WindowEventHooks.AddClosed(this, delegate
+        WindowEventHooks.AddClosed(this, () =>
         {
             closed = true;
             // Exceptions from closing the view are only logged so they don't escape the Closed
