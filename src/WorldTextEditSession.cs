@@ -236,7 +236,7 @@ internal sealed class WorldTextEditSession
 
     private void Defer(Action action)
     {
-        DispatcherQueue dispatcherQueue = editor.DispatcherQueue;
+        var dispatcherQueue = editor.DispatcherQueue;
         // If there is no dispatcher queue, or enqueueing fails, the action runs at once, so a
         // commit or cancel is never silently dropped.
         if (dispatcherQueue is null || !dispatcherQueue.TryEnqueue(() => action()))
