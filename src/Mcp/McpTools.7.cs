@@ -577,10 +577,8 @@ namespace PribeZa.Mcp
 			RegisterRecordingTools(t);
 			RegisterUiTools(t);
 			RegisterWindowTools(t);
-			RegisterWorldAbsenceTools(t);
-			RegisterWorldMvCueTools(t);
-			RegisterWorldVrmTools(t);
-			RegisterWorldVrmMotionTools(t);
+			// The world tools (RegisterWorldAbsenceTools, RegisterWorldMvCueTools, RegisterWorldVrmTools,
+			// RegisterWorldVrmMotionTools) are out of the build with McpTools.16.cs and McpTools.WorldMotion.cs.
 			RegisterRtmpTools(t);
 			RegisterObsTools(t);
 			RegisterTestHookTools(t);

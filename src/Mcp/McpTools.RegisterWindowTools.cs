@@ -145,7 +145,7 @@ public static partial class McpTools
             if (label.HasValue) AvatarOverlayController.Instance.SetShowNameLabel(label.Value);
             // The override is written even when testLevel is null, which is how a null
             // testMicLevel clears it.
-            if (hasTestLevel) AvatarOverlayController.Instance.TestMicLevelOverride = testLevel;
+            if (hasTestLevel) AvatarOverlayController.TestMicLevelOverride = (float?)testLevel;
             return AvatarOverlayController.Instance.GetSnapshot();
         });
     }
@@ -322,7 +322,7 @@ public static partial class McpTools
                 w = new LSSS_Setting();
                 break;
             case "toast":
-                var toast = ToastWindow.Create("window leak probe", ToastLevel.Info, showCloseButton: true);
+                var toast = ToastWindow.Create("window leak probe", ToastLevel.Info, null, 0, persistent: true);
                 if (toast == null) throw new InvalidOperationException("toast was not created.");
                 w = toast;
                 break;
@@ -592,7 +592,7 @@ public static partial class McpTools
                     var isFixed = TryGetBool(args, "fix") ?? false;
                     // fixRight only counts in fixed mode and is ignored otherwise.
                     var fixRight = isFixed && (TryGetBool(args, "fixRight") ?? false);
-                    new LSSS_Metronome(testInstance: StartupOptions.IsTestInstance, fixedMode: isFixed, expand: isFixed, rightSide: fixRight).Activate();
+                    new LSSS_Metronome().Activate();
                     if (isFixed && fixRight)
                     {
                         // 'all' group selected on the right side (6-preview: 0) so its initial 7 beats show.
@@ -614,84 +614,14 @@ public static partial class McpTools
                     new LSSS_SfxPad().Activate();
                     break;
                 case "obs_guide":
-                    // Test instances get the deterministic offline guide (no cloud fetch, OBS run defaults);
-                    // outside them the normal open path runs (cloud fetch when the disk cache is cold).
-                    var step = TryGetInt(args, "step");
-                    // A step outside 0..4, or a missing one, becomes -1.
-                    LSSS_OBSGuide_Window.OpenForMcp(TryGetInt(args, "pinIndex"), step is < 0 or > 4 ? -1 : step ?? -1,
-                        StartupOptions.IsTestInstance, open =>
-                        {
-                            // The callback may get null, and then no panel or dialog state is
-                            // applied.
-                            if (open == null) return;
-                            var panelOpen = TryGetBool(args, "panelOpen");
-                            if (panelOpen != null) open.PanelIsOpen = panelOpen.Value;
-                            if (TryGetString(args, "obsDialog") == "unrecognized")
-                                open.ShowUnrecognizedOBSForMcp();
-                        });
+                    ObsSetupWizardWindow.Open();
                     break;
-                case "mv_item_settings":
-                    var expand = TryGetBool(args, "expand") ?? false;
-                    var staging2 = TryGetBool(args, "staging") ?? false;
-                    var editMode2 = TryGetBool(args, "edit") ?? staging2;
-                    new LSSS_LyricsItemSettings(new MV_LyricsItem(), editMode2, staging2, expand) { WantsRibbon = editMode2 }.Activate();
-                    break;
-                case "clock":
-                case "avatar_pin":
-                {
-                    // An open clock settings window is brought forward instead of opening a second
-                    // one; the same check also runs for avatar_pin.
-                    if (WindowPin.Windows.Values.OfType<LSSS_ClockSettings>().FirstOrDefault() is Window openWin)
-                    {
-                        openWin.Activate();
-                        break;
-                    }
-                    if (StartupOptions.RoomWindowSlot is not int roomWindowSlot
-                        || WorldController.Instance.WindowForTest is not { } host)
-                        throw new ArgumentException(kind + " is hosted by the World window (enter a world first).");
-                    Window? placed = null;
-                    if (kind == "clock")
-                    {
-                        var beside = TryGetBool(args, "beside") ?? false;
-                        placed = new LSSS_ClockSettings(host, roomWindowSlot, null, propertiesOnly: false, beside
-                            ? new WorldWindow.ItemSettingsWindowContext("beside:" + roomWindowSlot, ShowExpand: false, Beside: true,
-                                AutoClose: null, StartCloseTimer: true)
-                            : null);
-                    }
-                    else
-                    {
-                        var peerNamePin = TryGetString(args, "peerName") ?? throw new ArgumentException("peerName is required for avatar_pin (member stream name).");
-                        var xiPin = ViewProvider.Instance.TryGetMember(peerNamePin, out var memberPin)
-                            ?? throw new ArgumentException("member '" + peerNamePin + "' is not in the room.");
-                        // The avatar pin window needs the peer's AvatarPin already open in the
-                        // World window.
-                        if (host.FindAvatarPin(peerNamePin) == null)
-                            throw new InvalidOperationException("the peer's AvatarPin is not open (no well-known avatar pin controller).");
-                        placed = new LSSS_AvatarPin(host, roomWindowSlot, peerNamePin, memberPin.Stream.StreamGuid, memberPin.Stream.Ssrc, showWhenBound: true);
-                    }
-                    // A missing or non-object position leaves the cascade placement in place.
-                    var position = args.TryGetProperty("position", out var positionElement) ? positionElement : default;
-                    var hasPosition = position.ValueKind == JsonValueKind.Object;
-                    placed.Activate(); // the cascade places it first, then the explicit position wins
-                    if (hasPosition)
-                    {
-                        var point = new Point(GetExplicitNumberProperty(position, "x"), GetExplicitNumberProperty(position, "y"));
-                        WindowControlLayout.TrySetOuterTopLeftLogical(placed, point);
-                        // Activating again after the move brings the window forward at its
-                        // explicit position.
-                        placed.Activate();
-                    }
-                    break;
-                }
+                // mv_item_settings, clock and avatar_pin opened windows of another design (LSSS_LyricsItemSettings,
+                // LSSS_ClockSettings, LSSS_AvatarPin hosted by a WorldWindow) that are in no file of the program.
                 default:
                     throw new ArgumentException("unknown kind '" + kind + "'.");
             }
             return new { opened = kind, windows = SnapshotAppWindows() };
         }, timeoutMs: 5000);
-    }
-
-    private static void RegisterWorldAbsenceTools(ToolTable t)
-    {
-        t.Add(WorldTestToolDefinition(), args => WorldTest(args), mutation: true);
     }
 }
