@@ -2,8 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using LSSS.KikuyaAvatar.Vrm;
-using LSSS.Monotone.WorldStudio;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -690,7 +688,7 @@ public sealed partial class LSSS_World
         {
             // With menuBar null, every later menu call does nothing.
             menuBar = null;
-            CrashReport.Write("LSSS_World.CreateMenuBar", ex);
+            CrashReport.Write("LSSS_World.CreateMenuBar", ex, null);
         }
     }
 
@@ -739,13 +737,13 @@ public sealed partial class LSSS_World
         {
             new("ワールド選択...", owner && editable, OpenLibraryWindow),
             new("新規作成...", owner && editable, OpenCreateWindow),
-            new(owner ? "ワールド設定..." : "ワールド詳細...", editable, OpenSettingsWindow, FullRow: true),
+            new(owner ? "ワールド設定..." : "ワールド詳細...", editable, OpenSettingsWindow),
             new("背景変更...", owner && editable, OpenBackgroundPicker),
-            new("いますぐ保存\tCtrl+S", CloudSaveBlockReason().Length == 0, SaveNow, FullRow: true),
+            new("いますぐ保存\tCtrl+S", CloudSaveBlockReason().Length == 0, SaveNow),
             new("ワールドを終了 (全員)...", WorldController.Instance.CanEndWorldForAll,
-                () => uiQueue.TryEnqueue(() => ConfirmEndWorldForAllAsync().Forget("LSSS_World.EndWorldForAll")), FullRow: true),
+                () => uiQueue.TryEnqueue(() => ConfirmEndWorldForAllAsync().Forget("LSSS_World.EndWorldForAll"))),
             new("閉じる", true, () =>
-                uiQueue.TryEnqueue(CloseFromUser), FullRow: true),
+                uiQueue.TryEnqueue(CloseFromUser)),
         };
     }
 
@@ -756,14 +754,14 @@ public sealed partial class LSSS_World
         {
             new("配信パネル表示", owner, OpenBroadcastPanelWindow),
             new("シーンの順番変更...", owner, OpenSceneSwitcherWindow),
-            new("スクリーンショット\tF12", latestProgramSceneTarget is not null, SaveWorldScreenshot, FullRow: true),
+            new("スクリーンショット\tF12", latestProgramSceneTarget is not null, SaveWorldScreenshot),
             new("スクリーンショットのフォルダを開く", true, OpenScreenshotFolder),
-            new("配信モード", owner, ToggleBroadcastMode, FullRow: true,
-                Check: isBroadcastMode ? MenuCheck.Checked : MenuCheck.Unchecked),
+            new("配信モード", owner, ToggleBroadcastMode,
+                Check: isBroadcastMode ? MenuCheck.On : MenuCheck.Off),
             new("VRM の動きを受けない", owner, ToggleBlockVrmMotion,
-                Check: WorldVrmMotionHub.Blocked ? MenuCheck.Checked : MenuCheck.Unchecked),
-            new("Spout 出力", true, ToggleSpoutOutput, FullRow: true,
-                Check: AppSetting.Instance.worldClientSetting.spoutOutputEnabled ? MenuCheck.Checked : MenuCheck.Unchecked),
+                Check: WorldVrmMotionHub.Blocked ? MenuCheck.On : MenuCheck.Off),
+            new("Spout 出力", true, ToggleSpoutOutput,
+                Check: AppSetting.Instance.worldClientSetting.spoutOutputEnabled ? MenuCheck.On : MenuCheck.Off),
         };
     }
 }

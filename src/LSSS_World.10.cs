@@ -53,7 +53,7 @@ namespace PribeZa
 {
     sealed partial class LSSS_World
     {
-        async Task PasteFromClipboard()
+        async Task PasteFromClipboardAsync()
         {
             if (!RequireEditingMode("貼り付け")) return;
             try
@@ -165,7 +165,7 @@ namespace PribeZa
                     // A read failure is reported only when no text was ever obtained, and at most
                     // once per window through the shared flag.
                     if (text is null && lastError is not null && Interlocked.CompareExchange(ref reportedClipboardReadFailures, 1, 0) == 0)
-                        CrashReport.Write("LSSS_World.ReadCurrentTopicFromClipboardAsync", lastError);
+                        CrashReport.Write("LSSS_World.ReadCurrentTopicFromClipboardAsync", lastError, null);
                     return;
                 }
 
@@ -189,7 +189,7 @@ namespace PribeZa
             catch (Exception ex)
             {
                 if (Interlocked.CompareExchange(ref reportedClipboardReadFailures, 1, 0) == 0)
-                    CrashReport.Write("LSSS_World.ReadCurrentTopicFromClipboardAsync", ex);
+                    CrashReport.Write("LSSS_World.ReadCurrentTopicFromClipboardAsync", ex, null);
             }
         }
 

@@ -23,8 +23,7 @@ namespace PribeZa
 {
 	sealed partial class LSSS_World
 	{
-		bool displaySizeReloadRunning;
-		int reportedClipboardReadFailures;
+		// displaySizeReloadRunning and reportedClipboardReadFailures stand in LSSS_World.cs
 
 		Task ReloadDisplayResolutionWallsAsync()
 		{

@@ -432,7 +432,7 @@ public sealed partial class LSSS_World
         }
         catch (Exception ex)
         {
-            CrashReport.Write("LSSS_World.RunCloudSaveDebounce", ex);
+            CrashReport.Write("LSSS_World.RunCloudSaveDebounce", ex, null);
         }
         finally
         {

@@ -48,10 +48,10 @@ namespace PribeZa
                 new MenuAction("メンバーを複数選択", true, () => SelectDisplayGroup(group.GroupId)),
                 new MenuAction("表示", WorldController.Instance.IsLocalWorldOwner,
                     () => SetGroupVisibility(group.GroupId, !group.IsVisible), true, null, null, null, null, false,
-                    group.IsVisible ? MenuCheck.Checked : MenuCheck.Unchecked),
+                    group.IsVisible ? MenuCheck.On : MenuCheck.Off),
                 new MenuAction("ロック", CanManageGroups(),
                     () => ToggleGroupLock(group.GroupId), false, null, null, null, null, false,
-                    group.IsLocked ? MenuCheck.Checked : MenuCheck.Unchecked),
+                    group.IsLocked ? MenuCheck.On : MenuCheck.Off),
                 new MenuAction("ショートカット", CanManageGroups(), null, false, BuildGroupHotkeyActions(group)),
                 new MenuAction("名前変更...", CanManageGroups(), () => PromptRenameGroup(group.GroupId), true),
                 new MenuAction("グループ解除", CanManageGroups(), () => RemoveDisplayGroup(group.GroupId)),
@@ -63,7 +63,7 @@ namespace PribeZa
             var actions = new List<MenuAction>
             {
                 new("なし", true, () => SetGroupHotkey(group.GroupId, 0), false, null, null, null, null, false,
-                    group.Hotkey == 0 ? MenuCheck.RadioChecked : MenuCheck.RadioUnchecked),
+                    group.Hotkey == 0 ? MenuCheck.RadioOn : MenuCheck.RadioOff),
             };
             // Offers Ctrl+1 to Ctrl+9 plus "none" (0), matching the keys TryToggleGroupHotkey
             // recognises.
@@ -73,7 +73,7 @@ namespace PribeZa
                 // would let every entry set whatever value the loop ended on.
                 int hotkey = number;
                 actions.Add(new MenuAction($"Ctrl+{number}", true, () => SetGroupHotkey(group.GroupId, hotkey), false, null, null, null, null, false,
-                    group.Hotkey == number ? MenuCheck.RadioChecked : MenuCheck.RadioUnchecked));
+                    group.Hotkey == number ? MenuCheck.RadioOn : MenuCheck.RadioOff));
             }
             return actions;
         }

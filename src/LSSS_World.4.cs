@@ -56,7 +56,7 @@ public sealed partial class LSSS_World
         }
         else
         {
-            SubmitGameInput(pong, localUserId, "start", 0.5, 0.5, localPresence: true);
+            SubmitGameInput(pong, localUserId, "start", 0.5, 0.5, active: true);
         }
     }
 
@@ -75,7 +75,7 @@ public sealed partial class LSSS_World
         }
         else
         {
-            SubmitGameInput(pong, localUserId, "reset", 0.5, 0.5, localPresence: true);
+            SubmitGameInput(pong, localUserId, "reset", 0.5, 0.5, active: true);
         }
 
         RefreshItemInteractionOverlay();
@@ -97,7 +97,7 @@ public sealed partial class LSSS_World
             WorldGameSounds.Play(WorldGameSound.Cheers);
         }
 
-        SubmitGameInput(cheers, localUserId, "cheers", 0.5, 0.5, localPresence: true);
+        SubmitGameInput(cheers, localUserId, "cheers", 0.5, 0.5, active: true);
     }
 
     void DrinkSelectedCheers()
@@ -121,7 +121,7 @@ public sealed partial class LSSS_World
                 WorldGameSounds.Play(WorldGameSound.Gulp);
         }
 
-        SubmitGameInput(cheers, localUserId, "drink", 0.5, 0.5, localPresence: true);
+        SubmitGameInput(cheers, localUserId, "drink", 0.5, 0.5, active: true);
         SceneCanvas?.Invalidate();
     }
 
@@ -412,8 +412,8 @@ public sealed partial class LSSS_World
         [
             new MenuAction("グリッドを表示", true, () => SetLayoutOption(setting => setting.layoutGridVisible = !setting.layoutGridVisible), Check: LayoutSetting.layoutGridVisible ? MenuCheck.On : MenuCheck.Off),
             new MenuAction("グリッドに吸着", true, () => SetLayoutOption(setting => setting.layoutGridSnap = !setting.layoutGridSnap), Check: LayoutSetting.layoutGridSnap ? MenuCheck.On : MenuCheck.Off),
-            new MenuAction("グリッド間隔", true, Substructure: BuildLayoutGridSizeMenu(current)),
-            new MenuAction("中央ガイドを表示", true, () => SetLayoutOption(setting => setting.layoutCenterGuidesVisible = !setting.layoutCenterGuidesVisible), Separator: true, Check: LayoutSetting.layoutCenterGuidesVisible ? MenuCheck.On : MenuCheck.Off),
+            new MenuAction("グリッド間隔", true, Children: BuildLayoutGridSizeMenu(current)),
+            new MenuAction("中央ガイドを表示", true, () => SetLayoutOption(setting => setting.layoutCenterGuidesVisible = !setting.layoutCenterGuidesVisible), IsSeparatorBefore: true, Check: LayoutSetting.layoutCenterGuidesVisible ? MenuCheck.On : MenuCheck.Off),
             new MenuAction("セーフエリアを表示", true, () => SetLayoutOption(setting => setting.layoutSafeAreasVisible = !setting.layoutSafeAreasVisible), Check: LayoutSetting.layoutSafeAreasVisible ? MenuCheck.On : MenuCheck.Off),
         ];
     }

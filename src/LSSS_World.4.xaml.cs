@@ -15,7 +15,6 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.System;
 using Windows.UI.Core;
-using Windows.Win32;
 using WinRT.Interop;
 
 namespace PribeZa

@@ -29,7 +29,6 @@ using WinRT.Interop;
 
 namespace PribeZa
 {
-    [global::WinRT.WinRTExposedType(typeof(global::WinRT.SyncueSongVtableClasses.PribeZa_LSSS_SfxPadWinRTTypeDetails))]
     [global::WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.Markup.IComponentConnector")]
     public sealed partial class LSSS_World : Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
     {
@@ -221,7 +220,7 @@ namespace PribeZa
             if (includeFlip)
             {
                 children.Add(new MenuAction(
-                    "左右反転", CanFlipSelection(), FlipSelectionHorizontal, separatorBefore: true));
+                    "左右反転", CanFlipSelection(), FlipSelectionHorizontal, IsSeparatorBefore: true));
                 children.Add(new MenuAction("上下反転", CanFlipSelection(), FlipSelectionVertical));
             }
             return new MenuAction(includeFlip ? "回転・反転" : "回転", true, null, false, children);
@@ -886,7 +885,7 @@ namespace PribeZa
                 var target = image;
                 children.Add(new MenuAction(label, true, () =>
                     ShowPictureImage(picture, target.ObjectId),
-                    check: target.ObjectId == current ? MenuCheck.Radio : MenuCheck.RadioUnchecked));
+                    Check: target.ObjectId == current ? MenuCheck.RadioOn : MenuCheck.RadioOff));
             }
             return children;
         }
@@ -899,12 +898,12 @@ namespace PribeZa
             {
                 new MenuAction("次の画像", hasImages, () => StepPictureImage(picture, 1)),
                 new MenuAction("前の画像", hasImages, () => StepPictureImage(picture, -1)),
-                new MenuAction("任意の画像", hasImages, null, children: BuildPictureImageActions(picture)),
-                new MenuAction("画像を追加...", !isBroadcastMode, () => AddPictureImageFromFileAsync(picture).Forget("LSSS_World.AddPictureImageFromFile"), separatorBefore: true),
-                new MenuAction("スライドショー", !isBroadcastMode, ToggleSelectedPictureSlideshow, separatorBefore: true,
-                    check: picture.Slideshow ? MenuCheck.Check : MenuCheck.Unchecked),
-                new MenuAction("スクラッチ", !isBroadcastMode, ToggleSelectedPictureScratch, separatorBefore: true,
-                    check: picture.ScratchEnabled ? MenuCheck.Check : MenuCheck.Unchecked),
+                new MenuAction("任意の画像", hasImages, null, Children: BuildPictureImageActions(picture)),
+                new MenuAction("画像を追加...", !isBroadcastMode, () => AddPictureImageFromFileAsync(picture).Forget("LSSS_World.AddPictureImageFromFile"), IsSeparatorBefore: true),
+                new MenuAction("スライドショー", !isBroadcastMode, ToggleSelectedPictureSlideshow, IsSeparatorBefore: true,
+                    Check: picture.Slideshow ? MenuCheck.On : MenuCheck.Off),
+                new MenuAction("スクラッチ", !isBroadcastMode, ToggleSelectedPictureScratch, IsSeparatorBefore: true,
+                    Check: picture.ScratchEnabled ? MenuCheck.On : MenuCheck.Off),
                 new MenuAction("すべてめくる", picture.ScratchEnabled && !picture.IsFullyScratched,
                     () => RevealSelectedPictureScratch(picture)),
                 new MenuAction("削った跡を戻す", picture.ScratchEnabled, ResetSelectedPictureScratch),

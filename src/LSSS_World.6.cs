@@ -400,7 +400,7 @@ public sealed partial class LSSS_World : Window
             // An exception from a room action is written to a crash report rather than being
             // allowed to escape the queued callback.
             try { action(); }
-            catch (Exception ex) { CrashReport.Write("LSSS_World.RoomMenuAction", ex); }
+            catch (Exception ex) { CrashReport.Write("LSSS_World.RoomMenuAction", ex, null); }
         });
     }
 
@@ -461,7 +461,7 @@ public sealed partial class LSSS_World : Window
             return;
         }
         // The detailed message is intentionally sent even when the item is hidden.
-        SubmitItemRuntime(roulette, alsoBroadcast: true);
+        SubmitItemRuntime(roulette);
     }
 
     /// <summary>Clears the previous roulette result and returns the item to idle.</summary>
@@ -496,7 +496,7 @@ public sealed partial class LSSS_World : Window
         // The sound and the publish happen only when the result was actually cleared.
         if (!roulette.ClearResult(now)) return;
         if (scene.IsEffectivelyVisible(roulette)) WorldGameSounds.Play(WorldGameSound.Click);
-        SubmitItemRuntime(roulette, alsoBroadcast: true);
+        SubmitItemRuntime(roulette);
     }
 
     /// <summary>Online members in deterministic roulette label order.</summary>
@@ -547,7 +547,7 @@ public sealed partial class LSSS_World : Window
             if (controllerView && roulette.CellsChangedSinceResult())
             {
                 // Once its result is cleared, the roulette skips cue processing for this tick.
-                if (roulette.ClearResult(now, true)) SubmitItemRuntime(roulette, alsoBroadcast: true);
+                if (roulette.ClearResult(now, true)) SubmitItemRuntime(roulette);
                 continue;
             }
             // AdvanceSound runs on every surface so the cue state moves forward, but sounds play

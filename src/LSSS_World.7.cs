@@ -150,7 +150,7 @@ namespace PribeZa
         private MenuAction ViewZoomInAction() => new("拡大\tCtrl++",
             IsViewZoomAllowed && viewState.Zoom < 3.999999999,
             () => ZoomViewAtCenter(1.25))
-        { Separator = true };
+        { IsSeparatorBefore = true };
 
         private MenuAction ViewZoomOutAction() => new("縮小\tCtrl+-",
             IsViewZoomAllowed && viewState.Zoom > 0.100000001,
@@ -163,7 +163,7 @@ namespace PribeZa
         { Check = AppSetting.Instance.worldClientSetting.spoutReflectViewZoom ? MenuCheck.On : MenuCheck.Off };
 
         private MenuAction ViewResetAction(bool separator = false) =>
-            new("表示を元に戻す\tCtrl+0", IsViewZoomed, ResetView) { Separator = separator };
+            new("表示を元に戻す\tCtrl+0", IsViewZoomed, ResetView) { IsSeparatorBefore = separator };
 
         private string ViewZoomStatusText() =>
             IsViewZoomed ? $"  |  表示 {viewState.Zoom * 100:0}%" : "";
@@ -242,7 +242,7 @@ namespace PribeZa
             voiceRecorder.Start(graph.ItemId, graph.FrameCapacity, bpm, startBeat, unixNowMs, graph.StartOnSound);
             graph.BeginRecording(localId, LocalWorldUserName(), unixNowMs, graph.StartOnSound);
             WorldGameSounds.Play(WorldGameSound.Click);
-            SubmitItemRuntime(graph, forceRepair: false);
+            SubmitItemRuntime(graph);
             // Resetting the live-send clock keeps the periodic submit from firing right after the
             // start submit.
             lastVoiceGraphLiveSentMs = Environment.TickCount64;
@@ -298,7 +298,7 @@ namespace PribeZa
             graph.StopRecording();
             voiceRecorder.Stop();
             WorldGameSounds.Play(WorldGameSound.Whistle);
-            SubmitItemRuntime(graph, forceRepair: false);
+            SubmitItemRuntime(graph);
             // A new take has to reach every client as definition too.
             if (kept) SubmitItemConfigure(graph);
         }
@@ -317,7 +317,7 @@ namespace PribeZa
             WorldGameSounds.PlayPitch(graph.BuildPitchTrack(0.2f));
             graph.BeginPlayback(now);
             voicePlaybackItemId = graph.ItemId;
-            SubmitItemRuntime(graph, forceRepair: false);
+            SubmitItemRuntime(graph);
         }
 
         private void StopVoiceGraphPlayback(WorldVoiceGraphItemState graph)
@@ -325,7 +325,7 @@ namespace PribeZa
             WorldGameSounds.StopPitch();
             if (voicePlaybackItemId == graph.ItemId) voicePlaybackItemId = "";
             graph.StopPlayback();
-            SubmitItemRuntime(graph, forceRepair: false);
+            SubmitItemRuntime(graph);
         }
 
         private void StopOtherVoiceGraphPlayback(string exceptItemId)
@@ -356,7 +356,7 @@ namespace PribeZa
             {
                 voiceRecorder.Stop();
                 graph.StopRecording();
-                SubmitItemRuntime(graph, forceRepair: false);
+                SubmitItemRuntime(graph);
             }
             if (graph.IsPlaying(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())) StopVoiceGraphPlayback(graph);
             graph.ClearTake();
@@ -419,14 +419,14 @@ namespace PribeZa
                 voiceRecorder.SetBeatReference(armedBpm, armedStart, nowUnixMs);
                 recordingItem.BeginCapturingSound(nowUnixMs);
                 lastVoiceGraphLiveSentMs = now;
-                SubmitItemRuntime(recordingItem, forceRepair: false);
+                SubmitItemRuntime(recordingItem);
             }
             else if (voiceRecorder.IsArmed && (nowUnixMs - voiceRecorder.StartedUnixMs) > 20000)
             {
                 // Nobody sang for 20 s: give up rather than record silence forever.
                 voiceRecorder.Stop();
                 recordingItem.StopRecording();
-                SubmitItemRuntime(recordingItem, forceRepair: false);
+                SubmitItemRuntime(recordingItem);
                 ShowWorldToast("声が聞こえなかったので録音待ちをやめました。");
             }
             else if (voiceRecorder.IsFull)
@@ -436,7 +436,7 @@ namespace PribeZa
             else if (now - lastVoiceGraphLiveSentMs >= VoiceGraphLiveSyncMs)
             {
                 lastVoiceGraphLiveSentMs = now;
-                SubmitItemRuntime(recordingItem, forceRepair: false);
+                SubmitItemRuntime(recordingItem);
             }
         }
 
@@ -549,7 +549,7 @@ namespace PribeZa
             // checked; the send is skipped when under 60 ms have passed since the last one.
             if (!force && unchecked(tick - lastVoiceGraphViewSentMs) < 60) return;
             lastVoiceGraphViewSentMs = tick;
-            SubmitItemRuntime(graph, forceRepair: false);
+            SubmitItemRuntime(graph);
         }
 
         // Runtime applied frames from the network. While this computer records a graph, peers may

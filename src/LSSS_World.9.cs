@@ -100,13 +100,7 @@ public sealed partial class LSSS_World : Microsoft.UI.Xaml.Window, Microsoft.UI.
     /// Observed and Handled start empty. ObservedSinceMs is a millisecond timestamp for the current
     /// Observed value.
     /// </summary>
-    private sealed class SetlistTracker
-    {
-        public long ObservedSinceMs;
-
-        public string Observed = "";
-        public string Handled = "";
-    }
+    // SetlistTracker stands in LSSS_World.axaml.cs
 
     /// <summary>
     /// Grid steps in pixels, each double the one before.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SyncueSong.Helpers;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;

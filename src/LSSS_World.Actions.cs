@@ -147,7 +147,7 @@ public sealed partial class LSSS_World
         }
     }
 
-    public async Task<WorldBackgroundChoice?> RegisterSharedBackgroundIfNeededAsync(
+    internal async Task<WorldBackgroundChoice?> RegisterSharedBackgroundIfNeededAsync(
         WorldBackgroundChoice choice)
     {
         // Non-image choices, choices without a file, and choices that already have a background id

@@ -289,7 +289,7 @@ namespace PribeZa
 			// discarded.
 			browser.Scroll = null;
 			pendingBrowserScrolls.Remove(browser.ItemId);
-			SubmitItemRuntime(browser, navigated: true);
+			SubmitItemRuntime(browser);
 			RefreshBrowserOverlay();
 		}
 		void CommitBrowserReload(WorldBrowserItemState browser, string userId)

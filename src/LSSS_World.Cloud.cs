@@ -657,7 +657,7 @@ namespace PribeZa
                     UpdateStatus();
                     if (saved) RefreshBroadcastPanel();
                 }
-                catch (Exception ex) { CrashReport.Write("LSSS_World.SaveCloudWorld.UpdateStatus", ex); }
+                catch (Exception ex) { CrashReport.Write("LSSS_World.SaveCloudWorld.UpdateStatus", ex, null); }
                 if (again && cloudDirty) StartCloudSave(lifetime.Token);
                 else if (retryDelay is { } delay && cloudDirty) ScheduleCloudSaveRetry(delay);
             });

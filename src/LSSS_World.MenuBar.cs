@@ -33,10 +33,10 @@ namespace PribeZa
             {
                 new(UndoMenuText(false), editable && WorldController.Instance.IsLocalWorldOwner && undoManager.CanUndo, UndoLastEdit),
                 new(UndoMenuText(true), editable && WorldController.Instance.IsLocalWorldOwner && undoManager.CanRedo, RedoLastEdit),
-                new("コピー\tCtrl+C", hasSelection, () => CopySelectedToClipboard(), separatorBefore: true),
+                new("コピー\tCtrl+C", hasSelection, () => CopySelectedToClipboard(), IsSeparatorBefore: true),
                 new("貼り付け\tCtrl+V", editable, () => TaskExtensions.Forget(PasteFromClipboardAsync(), "LSSS_World.PasteFromClipboard"), false),
                 new("複製\tCtrl+D", hasSelection && editable, DuplicateSelected),
-                new("削除\tDelete", hasSelection && editable, DeleteSelectedStackedObjects, separatorBefore: true),
+                new("削除\tDelete", hasSelection && editable, DeleteSelectedStackedObjects, IsSeparatorBefore: true),
                 new("選択解除\tEsc", hasSelection, ClearSelection),
             };
             // With no item or image selected, a disabled notice is added and object actions are
@@ -118,8 +118,8 @@ namespace PribeZa
 
             var list = new List<MenuAction>
             {
-                new("アイテム", true, children: BuildSelectEntries(ordered.OfType<WorldItemState>(), OpenItemListWindow, true)),
-                new("画像", true, children: BuildSelectEntries(ordered.OfType<WorldImageState>(), OpenImageListWindow, true)),
+                new("アイテム", true, Children: BuildSelectEntries(ordered.OfType<WorldItemState>(), OpenItemListWindow, true)),
+                new("画像", true, Children: BuildSelectEntries(ordered.OfType<WorldImageState>(), OpenImageListWindow, true)),
             };
             // The combined list, newest first, follows the two kind-filtered submenus. Its "..."
             // opens the item list window.
@@ -150,7 +150,7 @@ namespace PribeZa
                     true,
                     () => SelectStackedFromList(reference),
                     false,
-                    check: multiSelection.Contains(reference) ? MenuCheck.Checked : MenuCheck.Unchecked,
+                    Check: multiSelection.Contains(reference) ? MenuCheck.On : MenuCheck.Off,
                     accent: SelectEntryAccent(stacked),
                     // 項目に指を乗せないと種別が分からなかったので、小メニューを出せる入口にする。
                     showSubmenu: (x, y) => uiQueue.TryEnqueue(
@@ -216,7 +216,7 @@ namespace PribeZa
                 ViewResetAction(false),
                 ViewReflectAction(),
                 new("アバターを表示", true, ToggleAvatarsVisible, true,
-                    check: scene.Settings.ShowAvatars ? MenuCheck.Checked : MenuCheck.Unchecked),
+                    Check: scene.Settings.ShowAvatars ? MenuCheck.On : MenuCheck.Off),
                 new("音量メーター", true, null, false, new List<MenuAction>
                 {
                     MicLevelMeterAction(WorldMicLevelMeterPosition.None),
@@ -232,11 +232,11 @@ namespace PribeZa
                     NameplateAnchorAction(WorldNameplateAnchor.Feet, false),
                 }),
                 new("マウスカーソル", true, ToggleMouseCursor, false,
-                    check: AppSetting.Instance.worldClientSetting.mouseCursorVisible ? MenuCheck.Checked : MenuCheck.Unchecked),
+                    Check: AppSetting.Instance.worldClientSetting.mouseCursorVisible ? MenuCheck.On : MenuCheck.Off),
                 new("ステータス・操作説明を表示", true, ToggleStatusOverlays, false,
-                    check: AppSetting.Instance.worldClientSetting.statusOverlaysVisible ? MenuCheck.Checked : MenuCheck.Unchecked),
+                    Check: AppSetting.Instance.worldClientSetting.statusOverlaysVisible ? MenuCheck.On : MenuCheck.Off),
                 new("最前面に固定 (ピン留め)", true, TogglePin, true,
-                    check: WindowPin.IsPinned(this) ? MenuCheck.Checked : MenuCheck.Unchecked),
+                    Check: WindowPin.IsPinned(this) ? MenuCheck.On : MenuCheck.Off),
                 ClientAreaOnlyAction(false),
             };
             return list;
@@ -295,7 +295,7 @@ namespace PribeZa
                 string label = (name.Length > 0 ? name : "(名前なし)") + (item.IsVrm ? " (VRM)" : "");
                 list.Add(new MenuAction(label, true,
                     () => uiQueue.TryEnqueue(() => TaskExtensions.Forget(SwitchAvatarFromMenuAsync(id, name), "LSSS_World.SwitchAvatarFromMenu")),
-                    i == 0, check: item.IsActive ? MenuCheck.Checked : MenuCheck.Unchecked));
+                    i == 0, Check: item.IsActive ? MenuCheck.On : MenuCheck.Off));
             }
             return list;
         }

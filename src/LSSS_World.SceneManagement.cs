@@ -66,7 +66,7 @@ public sealed partial class LSSS_World : Window
         var items = new List<MenuAction>(WorldAvatarGrooveRules.MenuOrder.Length + 1);
         foreach (var groove in WorldAvatarGrooveRules.MenuOrder)
         {
-            items.Add(new MenuAction(WorldAvatarGrooveRules.DisplayName(groove), true, () => SetAvatarGroove(userId, groove), Check: groove == avatar.Groove ? MenuCheck.RadioChecked : MenuCheck.RadioUnchecked));
+            items.Add(new MenuAction(WorldAvatarGrooveRules.DisplayName(groove), true, () => SetAvatarGroove(userId, groove), Check: groove == avatar.Groove ? MenuCheck.RadioOn : MenuCheck.RadioOff));
         }
         items.Add(AvatarAmountAction(avatar, AvatarAmountKind.Groove));
         return items;
@@ -113,7 +113,7 @@ public sealed partial class LSSS_World : Window
                 WorldAvatarVoiceReactionRules.DisplayName(reaction),
                 true,
                 () => SetAvatarVoiceReaction(userId, reaction),
-                Check: reaction == avatar.VoiceReaction ? MenuCheck.RadioChecked : MenuCheck.RadioUnchecked));
+                Check: reaction == avatar.VoiceReaction ? MenuCheck.RadioOn : MenuCheck.RadioOff));
         }
         items.Add(AvatarAmountAction(avatar, AvatarAmountKind.VoiceReaction));
         return items;
@@ -255,10 +255,10 @@ public sealed partial class LSSS_World : Window
         actions.AddRange(new[]
         {
             stateAsCheck
-                ? new MenuAction("非表示", true, () => ToggleSelectedImageVisibility(), includeEditVerbs, Check: image is { IsVisible: false } ? MenuCheck.Checked : MenuCheck.Unchecked)
+                ? new MenuAction("非表示", true, () => ToggleSelectedImageVisibility(), includeEditVerbs, Check: image is { IsVisible: false } ? MenuCheck.On : MenuCheck.Off)
                 : new MenuAction(image?.IsVisible == false ? "表示" : "非表示", true, () => ToggleSelectedImageVisibility(), includeEditVerbs),
             stateAsCheck
-                ? new MenuAction("ロック", !isBroadcastMode, () => ToggleSelectedLock(), Check: image?.IsLocked == true ? MenuCheck.Checked : MenuCheck.Unchecked)
+                ? new MenuAction("ロック", !isBroadcastMode, () => ToggleSelectedLock(), Check: image?.IsLocked == true ? MenuCheck.On : MenuCheck.Off)
                 : new MenuAction(image?.IsLocked == true ? "ロック解除" : "ロック", !isBroadcastMode, () => ToggleSelectedLock()),
             new MenuAction("画面全体に広げる", CanResizeSelection(), () => ExpandSelectionToScene()),
             new MenuAction("既定サイズに戻す", CanResizeSelection(), () => ResetSelectionSize()),
@@ -302,7 +302,7 @@ public sealed partial class LSSS_World : Window
         if (item is WorldDiceItemState dice)
         {
             actions.Add(new MenuAction("サイコロを振る", true, () => RollSelectedDice()));
-            actions.Add(new MenuAction("同時に振る", !isBroadcastMode, () => ToggleSelectedDiceRollTogether(), Check: dice.RollTogether ? MenuCheck.Checked : MenuCheck.Unchecked));
+            actions.Add(new MenuAction("同時に振る", !isBroadcastMode, () => ToggleSelectedDiceRollTogether(), Check: dice.RollTogether ? MenuCheck.On : MenuCheck.Off));
         }
         if (item is WorldRouletteItemState roulette)
         {
@@ -383,10 +383,10 @@ public sealed partial class LSSS_World : Window
         bool hidden = item is not null && !item.IsVisible;
         bool locked = item is not null && item.IsLocked;
         actions.Add(stateAsCheck
-            ? new MenuAction("非表示", true, () => ToggleSelectedItemVisibility(), includeSpecific && !includeEditVerbs, Check: hidden ? MenuCheck.Checked : MenuCheck.Unchecked)
+            ? new MenuAction("非表示", true, () => ToggleSelectedItemVisibility(), includeSpecific && !includeEditVerbs, Check: hidden ? MenuCheck.On : MenuCheck.Off)
             : new MenuAction(hidden ? "表示" : "非表示", true, () => ToggleSelectedItemVisibility(), includeSpecific && !includeEditVerbs));
         actions.Add(stateAsCheck
-            ? new MenuAction("ロック", !isBroadcastMode, () => ToggleSelectedLock(), Check: locked ? MenuCheck.Checked : MenuCheck.Unchecked)
+            ? new MenuAction("ロック", !isBroadcastMode, () => ToggleSelectedLock(), Check: locked ? MenuCheck.On : MenuCheck.Off)
             : new MenuAction(locked ? "ロック解除" : "ロック", !isBroadcastMode, () => ToggleSelectedLock()));
         actions.Add(new MenuAction("画面全体に広げる", CanResizeSelection(), () => ExpandSelectionToScene()));
         actions.Add(new MenuAction("既定サイズに戻す", CanResizeSelection(), () => ResetSelectionSize()));
@@ -413,14 +413,14 @@ public sealed partial class LSSS_World : Window
             WorldSettingsRules.MicLevelMeterPositionLabel(position),
             true,
             () => SetLocalMicLevelMeterPosition(position),
-            Check: scene.Settings.MicLevelMeterPosition == position ? MenuCheck.RadioChecked : MenuCheck.RadioUnchecked);
+            Check: scene.Settings.MicLevelMeterPosition == position ? MenuCheck.RadioOn : MenuCheck.RadioOff);
 
     private MenuAction NameplateModeAction(WorldNameplateMode mode) =>
         new(
             WorldSettingsRules.NameplateModeLabel(mode),
             true,
             () => SetLocalNameplateMode(mode),
-            Check: scene.Settings.NameplateMode == mode ? MenuCheck.RadioChecked : MenuCheck.RadioUnchecked);
+            Check: scene.Settings.NameplateMode == mode ? MenuCheck.RadioOn : MenuCheck.RadioOff);
 
     private MenuAction NameplateAnchorAction(WorldNameplateAnchor anchor, bool separator = false) =>
         new(
@@ -428,7 +428,7 @@ public sealed partial class LSSS_World : Window
             scene.Settings.NameplateMode != WorldNameplateMode.None,
             () => SetLocalNameplateAnchor(anchor),
             separator,
-            Check: scene.Settings.NameplateAnchor == anchor ? MenuCheck.RadioChecked : MenuCheck.RadioUnchecked);
+            Check: scene.Settings.NameplateAnchor == anchor ? MenuCheck.RadioOn : MenuCheck.RadioOff);
 
     /// <summary>
     /// Nameplate settings are local: applied to the scene, persisted in app settings, and redrawn,

@@ -234,7 +234,7 @@ public sealed partial class LSSS_World
                 // failure is reported so a repeating fault does not flood the reports.
                 if (reportedTickFailures++ == 0)
                 {
-                    CrashReport.Write("LSSS_World.TickFrame", ex);
+                    CrashReport.Write("LSSS_World.TickFrame", ex, null);
                     RecordWorldException("フレーム更新", ex);
                 }
             }

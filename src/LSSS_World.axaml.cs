@@ -41,7 +41,7 @@ using Windows.UI;
 using Windows.UI.Core;
 using WinRT.Interop;
 using static PribeZa.WorldConstants;
-using VorticeVector2 = Vortice.Mathematics.Vector2;
+using VorticeVector2 = System.Numerics.Vector2;
 
 namespace PribeZa;
 
@@ -100,7 +100,7 @@ public sealed partial class LSSS_World
             // failure repeated every refresh does not flood the crash log.
             if (reportedSelectionOverlayFailures++ == 0)
             {
-                CrashReport.Write(nameof(LSSS_World) + ".RefreshSelectionOverlay", exception);
+                CrashReport.Write(nameof(LSSS_World) + ".RefreshSelectionOverlay", exception, null);
                 RecordWorldException("選択表示", exception);
             }
             // Hiding is best effort. If the visual tree itself is broken, this must not throw out
@@ -451,8 +451,8 @@ public sealed partial class LSSS_World
             // it clears the preview.
             actions.Add(new MenuAction(label, true,
                 () => SelectOverlappingObject(reference),
-                imagePath: imagePath, thumbnailGlyph: icon,
-                hoverChanged: active => PreviewOverlappingObject(reference, active)));
+                ThumbnailPath: imagePath, Glyph: icon,
+                HoverChanged: active => PreviewOverlappingObject(reference, active)));
         }
         return actions;
     }
@@ -539,7 +539,7 @@ public sealed partial class LSSS_World
             // Now-playing state is pushed every frame, whether or not a song was appended. It is
             // sent only when SetNowPlaying reports a change, and with broadcastRuntime false.
             if (setlist.SetNowPlaying(observed, playing))
-                SubmitItemRuntime(setlist, broadcastRuntime: false);
+                SubmitItemRuntime(setlist);
         }
     }
 
@@ -742,7 +742,7 @@ public sealed partial class LSSS_World
     private IReadOnlyList<MenuAction> BuildSoundMenu() => new List<MenuAction>
     {
         new MenuAction("ミュート", true, ToggleWorldSoundMute, false, null, null, null, null, false,
-            WorldGameSounds.IsMuted ? MenuCheck.Checked : MenuCheck.Unchecked),
+            WorldGameSounds.IsMuted ? MenuCheck.On : MenuCheck.Off),
         new MenuAction($"音量指定（{WorldGameSounds.VolumePercent}%）", true, OpenSoundVolumePopup)
     };
 
@@ -796,7 +796,7 @@ public sealed partial class LSSS_World
             {
                 // If creation or display fails, no half-built popup stays recorded.
                 soundVolumePopup = null;
-                CrashReport.Write(nameof(LSSS_World) + ".OpenSoundVolumePopup", exception);
+                CrashReport.Write(nameof(LSSS_World) + ".OpenSoundVolumePopup", exception, null);
                 ShowWorldToast("音量の設定を開けませんでした: " + exception.Message, ToastLevel.Error);
             }
         });

@@ -25,7 +25,6 @@ using Windows.Foundation;
 using Windows.Graphics;
 using WinRT;
 using WinRT.Interop;
-using LiveSyncDevice;
 namespace PribeZa
 {
     public sealed partial class LSSS_World : Window

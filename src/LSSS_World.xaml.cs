@@ -123,7 +123,7 @@ public sealed partial class LSSS_World : Window
             catch (Exception exception)
             {
                 avatarAmountPopup = null;
-                CrashReport.Write("LSSS_World.OpenAvatarAmountPopup", exception);
+                CrashReport.Write("LSSS_World.OpenAvatarAmountPopup", exception, null);
                 ShowWorldToast("反応する量の設定を開けませんでした: " + exception.Message, ToastLevel.Error);
             }
         });

@@ -552,7 +552,7 @@ public sealed partial class LSSS_World : Window
         });
     }
 
-    private static void SubmitGameInput(WorldItemState game, string userId, string action, double x, double y, bool active, bool preview)
+    private static void SubmitGameInput(WorldItemState game, string userId, string action, double x = 0.5, double y = 0.5, bool active = true, bool preview = false)
     {
         var operation = new WorldSyncOperation
         {

@@ -7,7 +7,7 @@ namespace PribeZa;
 internal readonly record struct MenuAction(
     string Text,
     bool IsEnabled,
-    Action Invoke,
+    Action Invoke = null!, // headers and submenus carry no action of their own
     bool IsSeparatorBefore = false,
     IReadOnlyList<MenuAction>? Children = null,
     string? ThumbnailPath = null,

@@ -150,23 +150,23 @@ public sealed partial class LSSS_World
         if (IsMovingMultiSelection && dragGroupStartValid)
         {
             double dx = world.X - pointerStart.X, dy = world.Y - pointerStart.Y;
-            WorldRect moved = dragGroupStartBounds; moved.X += dx; moved.Y += dy;
+            WorldRect moved = dragGroupStartBounds with { X = dragGroupStartBounds.X + dx, Y = dragGroupStartBounds.Y + dy };
             // The snap is found on the moved group bounds, but the offset is applied to the
             // primary object's start rect. MoveMultiSelection then moves the others by the same
             // delta.
-            WorldRect requested = objectStart; requested.X += dx; requested.Y += dy;
+            WorldRect requested = objectStart with { X = objectStart.X + dx, Y = objectStart.Y + dy };
             WorldPoint gridless = snapGuides.SnapMoveOffset(moved, new(requested.X, requested.Y), in options);
-            requested.X += gridless.X; requested.Y += gridless.Y;
+            requested = requested with { X = requested.X + gridless.X, Y = requested.Y + gridless.Y };
             return requested;
         }
         if (activeObject.Kind == WorldObjectKind.Avatar)
         {
-            WorldRect requested = objectStart;
-            requested.X = objectStart.X + (world.X - pointerStart.X);
-            requested.Y = objectStart.Y + (world.Y - pointerStart.Y);
+            WorldRect requested = objectStart with
+            { X = objectStart.X + (world.X - pointerStart.X),
+              Y = objectStart.Y + (world.Y - pointerStart.Y) };
             WorldPoint avatarOffset = snapGuides.SnapMoveOffset(requested, new(requested.X, requested.Y), in options);
-            requested.X += avatarOffset.X;
-            requested.Y += avatarOffset.Y;
+            requested = requested with { X = requested.X + avatarOffset.X,
+                Y = requested.Y + avatarOffset.Y };
             // Avatars are clamped to the stage canvas, not the placement area.
             return WorldObjectGeometry.ClampAvatarToScene(requested, StageCanvas);
         }
@@ -176,7 +176,7 @@ public sealed partial class LSSS_World
         WorldPoint offset = snapGuides.SnapMoveOffset(moveBounds, new(moveBounds.X, moveBounds.Y), in options);
         // Without a snap, the result of Move is returned without a second clamp.
         if (offset.X == 0 && offset.Y == 0) return next; // スナップ無しの移動はそのまま返す
-        next.X += offset.X; next.Y += offset.Y;
+        next = next with { X = next.X + offset.X, Y = next.Y + offset.Y };
         // A snap offset can push the rect outside the placement area, so it is clamped again.
         return WorldObjectGeometry.ClampToScene(next, PlacementArea);
     }

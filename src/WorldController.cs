@@ -461,7 +461,7 @@ internal sealed class WorldController
         // Only the first dispatch failure is written to a crash report. Later failures are dropped
         // so a failing dispatcher can't flood the reports.
         if (Interlocked.Exchange(ref reportedUiDispatchFailures, 1) != 0) return;
-        CrashReport.Write("WorldController.DispatchUi", exception);
+        CrashReport.Write("WorldController.DispatchUi", exception, null);
     }
 
     private IReadOnlyList<AvatarMemberDesc> members = Array.Empty<AvatarMemberDesc>();

@@ -75,6 +75,10 @@ internal enum WorldObjectKind
 	Avatar = 1,
 	Image = 2,
 	Item = 3,
+	// Kinds the world page checks for; nothing in the scene model is of them yet.
+	Marker = 4,
+	Text = 5,
+	Stroke = 6,
 }
 
 internal enum WorldResizeCorner

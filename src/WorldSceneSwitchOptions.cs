@@ -6,6 +6,9 @@ namespace PribeZa;
 /// </summary>
 internal readonly record struct WorldSceneSwitchOptions(WorldVisualTransition Transition, double DurationSeconds)
 {
+    /// <summary>A switch with no transition, as used when following the room's scene.</summary>
+    public static readonly WorldSceneSwitchOptions Cut = new(WorldVisualTransition.Cut, 0);
+
     public double EffectiveDurationSeconds =>
         Transition == WorldVisualTransition.Cut || !double.IsFinite(DurationSeconds) ? 0d : Math.Clamp(DurationSeconds, 0.1d, 5d);
 }

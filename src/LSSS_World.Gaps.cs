@@ -1,0 +1,84 @@
+using Windows.Foundation;
+using System.Threading;
+
+namespace PribeZa;
+
+// Members of the world page that its files call but none declares.
+public sealed partial class LSSS_World
+{
+    /// <summary>A client point (SceneCanvas coordinates) in world units; false outside the shown canvas.</summary>
+    private bool TryClientToWorld(Point clientPoint, out WorldPoint world) =>
+        CurrentViewport().TryClientToWorld(new WorldPoint(clientPoint.X, clientPoint.Y), out world);
+
+    /// <summary>Like TryClientToWorld, but a point outside the shown canvas is pulled to its nearest edge first.</summary>
+    private bool TryClientToWorldClamped(Point clientPoint, out WorldPoint world)
+    {
+        var viewport = CurrentViewport();
+        if (!viewport.IsUsable || !double.IsFinite(clientPoint.X) || !double.IsFinite(clientPoint.Y))
+        {
+            world = default;
+            return false;
+        }
+        var clamped = new WorldPoint(
+            Math.Clamp(clientPoint.X, viewport.OffsetX, viewport.OffsetX + viewport.DisplayWidth),
+            Math.Clamp(clientPoint.Y, viewport.OffsetY, viewport.OffsetY + viewport.DisplayHeight));
+        return viewport.TryClientToWorld(clamped, out world);
+    }
+
+    /// <summary>The resize handle of the selection under the point (11 screen pixels each way), or None.</summary>
+    private WorldResizeCorner HitResizeCorner(WorldPoint world)
+    {
+        if (selection.IsNone || !scene.TryGetRect(selection, out var rect)) return WorldResizeCorner.None;
+        var viewport = CurrentViewport();
+        double tolerance = viewport.IsUsable ? 11 / viewport.Scale : 11;
+        double rotation = scene.RotationOf(selection);
+        foreach (var corner in ResizeCorners)
+        {
+            var point = WorldObjectTransform.Corner(rect, rotation, corner);
+            if (Near(world, point.X, point.Y, tolerance)) return corner;
+        }
+        return WorldResizeCorner.None;
+    }
+
+    /// <summary>The rotation handle shows for one selected object that may be rotated now.</summary>
+    private bool CanShowRotationHandle() => !selection.IsNone && multiSelection.Count <= 1 && CanRotateSelection();
+}
+
+public sealed partial class LSSS_World
+{
+    /// <summary>A scene switch from a menu, the switcher or the room's selection; requestChange publishes it to the room.</summary>
+    private Task SwitchToCloudSceneAsync(string id, WorldSceneSwitchOptions options, bool requestChange) =>
+        SwitchWorldSceneAsync(id, requestChange, options);
+
+    /// <summary>Stops a switch that a newer one replaced or that was cancelled.</summary>
+    private void ThrowIfSceneSwitchIsStale(int generation, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        if (generation != Volatile.Read(ref sceneSwitchGeneration)) throw new OperationCanceledException(token);
+    }
+
+    /// <summary>Waits until the shared start time (a Unix time in ms); a time already past returns at once.</summary>
+    private static Task DelayUntilUnixTimeAsync(long unixMilliseconds, CancellationToken token)
+    {
+        long wait = unixMilliseconds - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        return wait > 0 ? Task.Delay(TimeSpan.FromMilliseconds(Math.Min(wait, 10_000)), token) : Task.CompletedTask;
+    }
+
+    /// <summary>A transition can blend two frames only when both scenes render at the same output size.</summary>
+    private bool SameCanvasShape(WorldSettingsState next) =>
+        next.OutputPixelSize == scene.Settings.OutputPixelSize;
+
+    /// <summary>The world owner turned down one of our proposed edits: the local preview is put back by the next snapshot.</summary>
+    internal void OnProposalRejected(WorldSyncOperationKind kind)
+    {
+        AppLog.Warn("World", $"proposal rejected: {kind}");
+        ShowWorldToast("この操作はワールドのオーナーに受け付けられませんでした", ToastLevel.Warning);
+    }
+
+    /// <summary>A sync problem the session reports (a lost fragment, a rejected message) goes to the log and a toast.</summary>
+    internal void OnSyncProblem(string message)
+    {
+        AppLog.Warn("World", "sync problem: " + message);
+        ShowWorldToast("ワールドの同期で問題が起きました\n" + message, ToastLevel.Warning);
+    }
+}
