@@ -61,7 +61,7 @@ public sealed partial class LSSS_World : Window
             vrmGrabHand[0] = vrmHandKeyDown[0];
             vrmGrabHand[1] = vrmHandKeyDown[1];
         }
-        var pointer = WorldVrmTrial.DesktopPointer.Point;
+        var pointer = WorldVrmTrial.DesktopPointer.Position;
         if (WorldVrmTrial.HandMouseRelative)
         {
             // If both hands hold the grab with started points, the right hand's point wins,
@@ -141,7 +141,7 @@ public sealed partial class LSSS_World : Window
     private void NoteVrmHandPressForGuide()
     {
         vrmHandGuideUntilMs = Environment.TickCount64 + VrmHandGuideMs;
-        vrmHandGuidePointer = WorldVrmTrial.DesktopPointer.Point;
+        vrmHandGuidePointer = WorldVrmTrial.DesktopPointer.Position;
     }
 
     // 手の印に出す、その手を動かすキーの名前(Z か C)。
@@ -159,7 +159,7 @@ public sealed partial class LSSS_World : Window
         {
             return;
         }
-        var pointer = WorldVrmTrial.DesktopPointer.Point;
+        var pointer = WorldVrmTrial.DesktopPointer.Position;
         var grabbable = VrmGuideForTest
             || vrmFacePressed && !VrmHandActive && !VrmSelfHeadDragging()
                 && SelfIsVrm() && GetAsyncKeyState(1) < 0;
@@ -608,7 +608,7 @@ public sealed partial class LSSS_World : Window
         {
             return;
         }
-        var pointer = WorldVrmTrial.DesktopPointer.Point;
+        var pointer = WorldVrmTrial.DesktopPointer.Position;
         var now = (long)WorldVrmClock.NowMs(Environment.TickCount64);
         for (int side = 0; side < 2; side++)
         {
@@ -938,7 +938,7 @@ public sealed partial class LSSS_World : Window
         // Stopwatch ticks are turned into milliseconds, giving a high-resolution clock to compare
         // with TickMs.
         input.QpcMs = Stopwatch.GetTimestamp() * 1000.0 / Stopwatch.Frequency;
-        var pointer = WorldVrmTrial.DesktopPointer.Point;
+        var pointer = WorldVrmTrial.DesktopPointer.Position;
         input.PointerX = pointer.X;
         input.PointerY = pointer.Y;
         input.LeftButton = (GetAsyncKeyState(1) & 0x8000) != 0;

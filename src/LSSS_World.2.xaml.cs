@@ -76,7 +76,7 @@ public sealed partial class LSSS_World
 	void SetBrowserAudible(bool value) {
 		AppSetting.Instance.worldClientSetting.browserAudible = value;
 		// Saved without awaiting; the in-memory setting takes effect right away.
-		_ = AppSetting.Instance.Save();
+		AppSetting.Instance.Save();
 		browsers.Audible = value;
 		ShowWorldToast(value
 			? "ブラウザの音をこの PC だけ出します (Windows の既定の出力から。通話・配信には混ざりません)"
@@ -86,7 +86,7 @@ public sealed partial class LSSS_World
 
 	void SetBrowserConsent(string value) {
 		AppSetting.Instance.worldClientSetting.browserConsent = value;
-		_ = AppSetting.Instance.Save();
+		AppSetting.Instance.Save();
 		browsers.Consent = value;
 		// The consent panel and toolbar note depend on consent, so the overlay and the scene are
 		// redrawn.

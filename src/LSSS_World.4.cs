@@ -291,7 +291,7 @@ public sealed partial class LSSS_World
     void NotifyItemSettingsChangedOutside(WorldItemState item)
     {
         var configurationJson = WorldItemSerializer.SerializeConfiguration(item);
-        ItemSettingsWindowFor(item.ItemId)?.OnConfigurationChanged(configurationJson);
+        ItemSettingsWindowFor(item.ItemId)?.OnConfigurationChanged(configurationJson, false);
     }
 
     /// <summary>Prepares the showing of an item's settings window.

@@ -508,7 +508,7 @@ namespace PribeZa
             return CreateCloudWorldAsync(
                 name,
                 new WorldBackgroundChoice("黒", WorldBackgroundMode.Color, WorldColor.Black, "", "", ""),
-                WorldStarterTemplateKind.Empty,
+                WorldStarterTemplateKind.Blank,
                 canvas ?? WorldCanvasSize.Landscape);
         }
 

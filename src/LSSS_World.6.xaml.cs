@@ -85,7 +85,7 @@ public sealed partial class LSSS_World
             // building a string on every frame.
             if (!spoutInputHintTexts.TryGetValue(item.ItemId, out var entryText) || entryText.Status != status)
             {
-                string main = status.State == WorldSpoutInputState.Idle
+                string main = status.State == WorldSpoutInputState.Unknown
                     ? "Spout を探しています"
                     : status.Describe();
                 entryText = (status, $"Spout 取り込み\n{main}");
@@ -111,7 +111,7 @@ public sealed partial class LSSS_World
             drawing.FillRectangle(rect, Windows.UI.Color.FromArgb(120, 16, 20, 28));
             drawing.DrawRectangle(rect, Windows.UI.Color.FromArgb(192, 159, 180, 208), 1.5f, spoutInputHintStroke);
             drawing.DrawText(
-                entryText.Text,
+                entryText.Hint,
                 rect,
                 Windows.UI.Color.FromArgb(224, 232, 236, 244),
                 spoutInputHintFormat);

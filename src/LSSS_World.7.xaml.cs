@@ -32,7 +32,7 @@ namespace PribeZa
             var window = new WorldImageListWindow(SetImageVisibility);
             // The field is cleared only if it still points at this window. A later window assigned
             // to the field is then never cleared by an older window's close.
-            WindowEventHooks.AddClosed(window, delegate { if (imageListWindow == window) { imageListWindow = null; } });
+            WindowEventHooks.AddClosed(window, () => { if (imageListWindow == window) { imageListWindow = null; } });
             imageListWindow = window;
             RefreshImageListWindow();
             window.Activate();
@@ -66,7 +66,7 @@ namespace PribeZa
                 ReorderStackedFromList,
                 OpenItemCatalogWindow,
                 () => TaskExtensions.Forget(AddPngFromFileAsync(), "LSSS_World.AddPngFromFile"));
-            WindowEventHooks.AddClosed(window, delegate { if (itemListWindow == window) { itemListWindow = null; } });
+            WindowEventHooks.AddClosed(window, () => { if (itemListWindow == window) { itemListWindow = null; } });
             itemListWindow = window;
             RefreshItemListWindow();
             window.Activate();
@@ -926,7 +926,7 @@ namespace PribeZa
                 return false;
             }
             SceneCanvas.Focus(Microsoft.UI.Xaml.FocusState.Pointer);
-            ctrlClickTarget = ResolveInteractionTarget(world, extendSelection: false);
+            ctrlClickTarget = ResolveInteractionTarget(world);
             ctrlClickDeferred = true;
             // Any in-progress manipulation is cleared, so the deferred press cannot also move or
             // resize an object.

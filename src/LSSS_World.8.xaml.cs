@@ -21,8 +21,8 @@ public sealed partial class LSSS_World : Window
 		WorldVrmTrial.HandMouseSpeed = Math.Clamp(s.vrmHandMouseSpeedPercent, 25, 300) / 100f;
 		// Text that does not parse as an enum name, including null, falls back to the default
 		// shown here, so old or edited settings never fail to load.
-		WorldVrmTrial.HandGrip = Enum.TryParse<WorldVrmGrip>(s.vrmHandGrip, out var grip) ? grip : WorldVrmGrip.Full;
-		WorldVrmTrial.HandGripBoth = Enum.TryParse<WorldVrmGrip>(s.vrmHandGripBoth, out var bothGrip) ? bothGrip : WorldVrmGrip.Pinch;
+		WorldVrmTrial.HandGrip = Enum.TryParse<WorldVrmGrip>(s.vrmHandGrip, out var grip) ? grip : WorldVrmGrip.Palm;
+		WorldVrmTrial.HandGripBoth = Enum.TryParse<WorldVrmGrip>(s.vrmHandGripBoth, out var bothGrip) ? bothGrip : WorldVrmGrip.Fingertip;
 		WorldVrmTrial.HideCursorWhileHand = s.vrmHideCursorWhileHand;
 		// The setting stores "allow grab", while the hub takes "no grab", so the value is inverted
 		// here and again when saving.
@@ -79,8 +79,8 @@ public sealed partial class LSSS_World : Window
 		s.vrmSelfSmoothMs = WorldVrmMotionHub.SelfDelayMs;
 		s.vrmRemoteSmoothMs = WorldVrmMotionHub.RemoteDelayMs;
 		var limits = WorldVrmMotionHub.LocalLookLimits;
-		s.vrmLookYawDegrees = limits.yaw;
-		s.vrmLookPitchDegrees = limits.pitch;
+		s.vrmLookYawDegrees = limits.Yaw;
+		s.vrmLookPitchDegrees = limits.Pitch;
 		var follow = WorldVrmMotionHub.LocalBodyFollow;
 		s.vrmBodyAngleResponse = follow.AngleResponse;
 		s.vrmBodyAngleMax = follow.AngleMax;

@@ -27,7 +27,7 @@ namespace PribeZa
         /// </summary>
         private long lastBroadcastModeBlockedMs = -2000;
         private readonly WorldBrowsers browsers = new(Path.Combine(AppSetting.CurrentSettingDir, "WorldBrowser"));
-        private readonly Dictionary<string, (WorldBrowserStatus Status, string Hint)> browserHintTexts = new(StringComparer.Ordinal);
+        private readonly Dictionary<string, (WorldBrowserStatus status, string text)> browserHintTexts = new(StringComparer.Ordinal);
         private string browserToolbarItemId = "";
         private string hoveredBrowserItemId = "";
         /// <summary>
@@ -39,14 +39,14 @@ namespace PribeZa
         private string browserOperateItemId = "";
         private readonly Dictionary<string, WorldBrowserHistory> browserHistories = new(StringComparer.Ordinal);
         private string browserHistoryController = "";
-        private readonly Dictionary<string, (WorldBrowserScroll Scroll, string Key, int Attempts, long NextMs)> pendingBrowserScrolls
+        private readonly Dictionary<string, (WorldBrowserScroll scroll, string userId, int navigation, long dueMs)> pendingBrowserScrolls
             = new(StringComparer.Ordinal);
         private readonly List<string> dueBrowserScrolls = new();
         private readonly Dictionary<string, long> buzzerRequestSentMs = new(StringComparer.Ordinal);
         private string lastUploadErrorCode = "";
         private readonly HashSet<string> reportedBackgroundFailures = new(StringComparer.Ordinal);
         private string lastSavedBodyHash = "";
-        private readonly List<(string Method, CloudApiClient.WorldWriteRequest Request)> unconfirmedSaves = new();
+        private readonly List<(string WorldId, CloudApiClient.WorldWriteRequest Request)> unconfirmedSaves = new();
         private readonly WorldNudgeBurst nudgeBurst = new();
         private readonly List<WorldObjectRef> nudgeTargets = new();
         private readonly List<WorldRect> nudgeRects = new();

@@ -84,7 +84,7 @@ public sealed partial class LSSS_World
                 await WorldApi.SetRoomWorldAsync(SessionManager.Instance.CloudRoom.RoomId, id, token);
                 ThrowIfSceneSwitchIsStale(generation, token);
                 SessionManager.Instance.CloudRoom.UpdateSelectedWorld(id);
-                await SessionManager.Instance.CloudRoom.PublishRoomMetadataAsync(id, force: true);
+                await SessionManager.Instance.CloudRoom.PublishRoomMetadataAsync(id, updateWorld: true);
                 ThrowIfSceneSwitchIsStale(generation, token);
             }
             // One switch publishes or applies at a time.

@@ -428,7 +428,7 @@ namespace PribeZa
 			var displayName = scene.Avatars.Find(avatar => avatar.UserId == userId)?.Name ?? userId;
 			// WorldBuzzerGroup decides who wins. Only a winning press plays the sound and is
 			// broadcast.
-			if (WorldBuzzerGroup.TryPress(scene.Items, buzzer, userId, displayName) != WorldBuzzerPressResult.Won) return;
+			if (WorldBuzzerGroup.TryPress(scene.Items, buzzer, userId, displayName) != WorldBuzzerPressResult.Pressed) return;
 			if (scene.IsEffectivelyVisible(buzzer)) WorldGameSounds.Play(WorldGameSound.BuzzerCorrect);
 			SubmitItemRuntime(buzzer);
 		}

@@ -615,7 +615,7 @@ namespace PribeZa
                         transient ? "ワールドを保存できませんでした\n" + ex.Message
                             + "\n自動で再試行しても届きませんでした"
                             : "ワールドを保存できませんでした\n" + ex.Message,
-                        ToastLevel.Error);
+                        ToastLevel.Error, transient);
                 }
             }
 
@@ -625,7 +625,7 @@ namespace PribeZa
                     .ConfigureAwait(false);
                 // If the body already landed, the save counts as done. That outcome is assumed to
                 // record the revision itself, since no revision is set here.
-                if (r == LandedSave.Landed) saved = true;
+                if (r == LandedSave.Saved) saved = true;
                 else if (r == LandedSave.NotOurs)
                 {
                     cloudStatus = "保存競合: ワールドを再読み込みしてください";

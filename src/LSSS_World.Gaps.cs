@@ -82,3 +82,45 @@ public sealed partial class LSSS_World
         ShowWorldToast("ワールドの同期で問題が起きました\n" + message, ToastLevel.Warning);
     }
 }
+
+public sealed partial class LSSS_World
+{
+    /// <summary>Logs a failure of the world page, shows it, and hands the message back to the caller.</summary>
+    private string ReportWorldError(string message)
+    {
+        RecordWorldError("World", message);
+        ShowWorldToast(message, ToastLevel.Error);
+        return message;
+    }
+
+    /// <summary>How an image is named in failure messages.</summary>
+    private static string ImageSubject(string name) =>
+        string.IsNullOrWhiteSpace(name) ? "画像" : "画像「" + WorldItemRules.DisplayText(name) + "」";
+
+    /// <summary>An image that could not be loaded goes to the world error log; showToast also tells the user.</summary>
+    private void ReportImageLoadFailure(string subject, string path, string reason, bool showToast)
+    {
+        RecordWorldError(subject, path + ": " + reason);
+        if (showToast) ShowWorldToast(subject + "を読み込めませんでした\n" + reason, ToastLevel.Warning);
+    }
+
+    private bool HasMvLyricsItem() => scene.Items.Any(item => item is WorldMvLyricsItemState);
+
+    /// <summary>
+    /// A member's side of a scene switch the owner is preparing: the target world is fetched, then
+    /// the owner is told this member is ready.
+    /// </summary>
+    internal void OnSceneSwitchPrepare(WorldSceneSwitchPlan plan) =>
+        TaskExtensions.Forget(PrepareSceneSwitchAsync(plan), "LSSS_World.OnSceneSwitchPrepare");
+
+    private async Task PrepareSceneSwitchAsync(WorldSceneSwitchPlan plan)
+    {
+        await WorldApi.GetWorldAsync(plan.TargetWorldId, lifetime.Token);
+        WorldController.Instance.MarkSceneSwitchReady(plan.RequestId);
+    }
+
+    /// <summary>A member's side of a committed scene switch: the same scene, with the owner's transition.</summary>
+    internal void OnSceneSwitchCommit(WorldSceneSwitchPlan plan) =>
+        TaskExtensions.Forget(SwitchWorldSceneAsync(plan.TargetWorldId, false,
+            new WorldSceneSwitchOptions(plan.Transition, plan.DurationMilliseconds / 1000d)), "LSSS_World.OnSceneSwitchCommit");
+}

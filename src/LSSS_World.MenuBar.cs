@@ -151,7 +151,7 @@ namespace PribeZa
                     () => SelectStackedFromList(reference),
                     false,
                     Check: multiSelection.Contains(reference) ? MenuCheck.On : MenuCheck.Off,
-                    accent: SelectEntryAccent(stacked),
+                    Accent: SelectEntryAccent(stacked),
                     // 項目に指を乗せないと種別が分からなかったので、小メニューを出せる入口にする。
                     showSubmenu: (x, y) => uiQueue.TryEnqueue(
                         () => ShowStackedMenuFromList(reference, x, y))));
@@ -356,7 +356,7 @@ namespace PribeZa
                 list.Add(new MenuAction("残した手を戻す\tEsc",
                     WorldVrmMotionHub.LocalHandMode(0) == 2
                         || WorldVrmMotionHub.LocalHandMode(1) == 2,
-                    ReleaseHeldVrmHands));
+                    () => ReleaseHeldVrmHands()));
                 list.Add(new MenuAction(WorldVrmMotionRecorder.Active ? "動きの記録を止める"
                     : "動きを記録 (解析用)", true, ToggleVrmMotionLog));
             }

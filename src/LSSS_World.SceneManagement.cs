@@ -221,7 +221,7 @@ public sealed partial class LSSS_World : Window
     {
         List<MenuAction> actions = BuildGeneralMenuActionsCore();
         // The view reset entry appears only while the view is zoomed, with a separator before it.
-        if (IsViewZoomed) actions.Add(ViewResetAction(addSeparatorBefore: true));
+        if (IsViewZoomed) actions.Add(ViewResetAction(separator: true));
         return actions;
     }
 
@@ -238,7 +238,7 @@ public sealed partial class LSSS_World : Window
         MicLevelMeterAction(WorldMicLevelMeterPosition.BelowNameplate),
         new MenuAction(AppSetting.Instance.worldClientSetting.spoutOutputEnabled ? "Spout 出力を停止" : "Spout 出力を開始", true, () => ToggleSpoutOutput(), true),
         new MenuAction("素材を取り直す", true, () => RetryWorldAssets()),
-        ClientAreaOnlyAction(addSeparatorBefore: true),
+        ClientAreaOnlyAction(separator: true),
     };
 
     private List<MenuAction> BuildImageMenuActions(WorldImageState? image, bool includeOther = true, bool includeEditVerbs = true, bool stateAsCheck = false)
@@ -263,7 +263,7 @@ public sealed partial class LSSS_World : Window
             new MenuAction("画面全体に広げる", CanResizeSelection(), () => ExpandSelectionToScene()),
             new MenuAction("既定サイズに戻す", CanResizeSelection(), () => ResetSelectionSize()),
             new MenuAction("位置とサイズ...", CanOpenSelectedTransformWindow(), () => OpenSelectedTransformWindow()),
-            BuildOrientationMenuAction(includeToggle: true),
+            BuildOrientationMenuAction(includeFlip: true),
             new MenuAction("最前面へ", !isBroadcastMode, () => MoveSelectedZOrder(int.MaxValue)),
             new MenuAction("前面へ", !isBroadcastMode, () => MoveSelectedZOrder(1)),
             new MenuAction("背面へ", !isBroadcastMode, () => MoveSelectedZOrder(-1)),

@@ -533,7 +533,7 @@ public sealed partial class LSSS_World
                 scene.Settings.ShowStatusOverlays,
                 broadcastMode: false, view: draft.View,
                 outputShortSide: draft.OutputShortSide,
-                keyboardWalk: draft.KeyboardWalk, youtube: draft.YouTube);
+                keyboardWalk: draft.KeyboardWalk, youTube: draft.YouTube);
         }
         finally { applyingSettingsFromWindow = false; }
         // The settings operation is sent after the state has been applied, so it carries the new
@@ -559,7 +559,7 @@ public sealed partial class LSSS_World
                 broadcastMode: false, view: draft.View,
                 outputShortSide: draft.OutputShortSide,
                 keyboardWalk: draft.KeyboardWalk,
-                youtube: draft.YouTube);
+                youTube: draft.YouTube);
         }
         finally { applyingSettingsFromWindow = false; }
     }

@@ -61,7 +61,7 @@ public sealed partial class LSSS_World
         foreach (var item in scene.Items)
         {
             string family = DrawnFontFamily(item);
-            if (!IsFontReady(family))
+            if (!IsFontResolved(family))
             {
                 missing = family;
                 break;
@@ -72,7 +72,7 @@ public sealed partial class LSSS_World
             foreach (var role in WorldFontRoles)
             {
                 string family = AppSetting.Instance.uiSetting.fonts.Get(role);
-                if (!IsFontReady(family))
+                if (!IsFontResolved(family))
                 {
                     missing = family;
                     break;
@@ -583,7 +583,7 @@ public sealed partial class LSSS_World
         }
         foreach (var avatar in scene.Avatars)
         {
-            mood |= avatar.Groove != WorldAvatarGroove.Off;
+            mood |= avatar.Groove != WorldAvatarGroove.None;
         }
         return (mood, bands);
     }
@@ -906,7 +906,7 @@ public sealed partial class LSSS_World
             if (sessions.Client is not null
                 && sessions.Client.TryGetNativePeerIndex(avatar.ConnName, out int nativeIndex))
             {
-                var asio = Audio.AsioManager.InstanceOrNull;
+                var asio = AsioManager.InstanceOrNull;
                 if (asio is not null && asio.TryGetNativePeerMeter(nativeIndex, out float left, out float right, out _))
                 {
                     // The native meter is measured before playback volume, so it is scaled by the

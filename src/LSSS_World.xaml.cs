@@ -566,7 +566,7 @@ public sealed partial class LSSS_World : Window
         // process. Handles are compared as 32-bit values, the same width as the handle the browser
         // passes in.
         standardCursorHandles ??= StandardCursorIds.Select(entry =>
-            ((uint)(nint)LoadCursorW(System.IntPtr.Zero, entry.Id), entry.Shape)).ToArray();
+            ((uint)(nint)LoadCursorW(System.IntPtr.Zero, entry.CursorId), entry.Shape)).ToArray();
         foreach (var (candidate, shape) in standardCursorHandles)
         {
             if (candidate == handle) return shape;
