@@ -285,7 +285,7 @@ namespace PribeZa
             WorldCanvasSize to)
         {
             // Only the horizontal scale is used, and only for font sizes in item configuration.
-            var (scaleX, _) = WorldCanvasConversion.Transform(from, to);
+            var (scaleX, _, _) = WorldCanvasConversion.Transform(from, to);
             foreach (var owned in request.Objects)
             {
                 // 親を持つものは変換しない
@@ -368,7 +368,7 @@ namespace PribeZa
                 BaseRevision = includeRevision ? detail.Revision : null,
                 Objects = detail.Objects.Select(x => new CloudApiClient.WorldWriteObject
                 {
-                    Id = duplicateIds?[x.Id] ?? x.Id,
+                    Id = duplicateIds?.ObjectId(x.Id) ?? x.Id,
                     AssetKey = x.AssetKey,
                     AssetId = null,
                     AssetReference = x.AssetReference,
@@ -387,7 +387,7 @@ namespace PribeZa
                     IsLocked = x.IsLocked,
                     OwnerItemId = string.IsNullOrEmpty(x.OwnerItemId)
                         ? null
-                        : duplicateIds?[x.OwnerItemId] ?? x.OwnerItemId,
+                        : duplicateIds?.ItemId(x.OwnerItemId) ?? x.OwnerItemId,
                     OwnerData = x.OwnerData,
                     GroupId = string.IsNullOrEmpty(x.GroupId)
                         ? null
@@ -404,7 +404,7 @@ namespace PribeZa
                 }).ToArray(),
                 Items = detail.Items.Select(x => new CloudApiClient.WorldWriteItem
                 {
-                    Id = duplicateIds?[x.Id] ?? x.Id,
+                    Id = duplicateIds?.ItemId(x.Id) ?? x.Id,
                     ItemKind = x.ItemKind,
                     X = x.X,
                     Y = x.Y,
@@ -419,7 +419,7 @@ namespace PribeZa
                     RuntimeStateJson = x.RuntimeStateJson,
                     OwnerItemId = string.IsNullOrEmpty(x.OwnerItemId)
                         ? null
-                        : duplicateIds?[x.OwnerItemId] ?? x.OwnerItemId,
+                        : duplicateIds?.ItemId(x.OwnerItemId) ?? x.OwnerItemId,
                     OwnerData = x.OwnerData,
                     GroupId = string.IsNullOrEmpty(x.GroupId)
                         ? null

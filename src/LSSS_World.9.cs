@@ -416,7 +416,7 @@ public sealed partial class LSSS_World : Microsoft.UI.Xaml.Window, Microsoft.UI.
         {
             var path = FileDialogs.OpenFile(
                 WindowNative.GetWindowHandle(this), "額へ入れる画像", "画像 (PNG / JPEG / GIF / WebP / BMP)",
-                ".png;*.jpg;*.jpeg;*.gif;*.webp;*.bmp");
+                ".png;*.jpg;*.jpeg;*.gif;*.webp;*.bmp", "");
             // A null or empty path means the dialog was cancelled, and the method returns
             // silently.
             if (string.IsNullOrEmpty(path))
@@ -443,7 +443,7 @@ public sealed partial class LSSS_World : Microsoft.UI.Xaml.Window, Microsoft.UI.
         {
             var path = FileDialogs.OpenFile(
                 WindowNative.GetWindowHandle(this), "画像を配置", "画像 (PNG / JPEG / GIF / WebP / BMP)",
-                ".png;*.jpg;*.jpeg;*.gif;*.webp;*.bmp");
+                ".png;*.jpg;*.jpeg;*.gif;*.webp;*.bmp", "");
             if (string.IsNullOrEmpty(path))
             {
                 return;

@@ -424,7 +424,7 @@ public sealed partial class LSSS_World
         {
             contextMenu?.CloseMenu();
             WorldController.Instance.RequestOpenEmotePicker(hit.Id, screen.X, screen.Y,
-                scene.Settings.MicLevelMeterPosition != default(MicLevelMeterPosition));
+                scene.Settings.MicLevelMeterPosition != default(WorldMicLevelMeterPosition));
             e.Handled = true;
             return;
         }

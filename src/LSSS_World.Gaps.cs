@@ -124,3 +124,17 @@ public sealed partial class LSSS_World
         TaskExtensions.Forget(SwitchWorldSceneAsync(plan.TargetWorldId, false,
             new WorldSceneSwitchOptions(plan.Transition, plan.DurationMilliseconds / 1000d)), "LSSS_World.OnSceneSwitchCommit");
 }
+
+public sealed partial class LSSS_World
+{
+    /// <summary>Where this member's mic meters show: a local choice, kept in the app settings like the nameplate mode.</summary>
+    private void SetLocalMicLevelMeterPosition(WorldMicLevelMeterPosition position)
+    {
+        if (!WorldSettingsRules.IsValidMicLevelMeterPosition(position)) return;
+        scene.Settings.MicLevelMeterPosition = position;
+        AppSetting.Instance.worldClientSetting.micLevelMeterPosition =
+            WorldSettingsRules.MicLevelMeterPositionStorage(position);
+        AppSetting.Instance.Save();
+        SceneCanvas?.Invalidate();
+    }
+}

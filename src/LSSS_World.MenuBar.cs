@@ -153,7 +153,7 @@ namespace PribeZa
                     Check: multiSelection.Contains(reference) ? MenuCheck.On : MenuCheck.Off,
                     Accent: SelectEntryAccent(stacked),
                     // 項目に指を乗せないと種別が分からなかったので、小メニューを出せる入口にする。
-                    showSubmenu: (x, y) => uiQueue.TryEnqueue(
+                    ContextInvoke: (x, y) => uiQueue.TryEnqueue(
                         () => ShowStackedMenuFromList(reference, x, y))));
             }
             // "ありません" is added only for the alwaysMore lists (item and image). The combined list

@@ -29,6 +29,16 @@ internal readonly record struct WorldViewSettings(
         double.IsFinite(BackgroundParallax) ? Math.Clamp(BackgroundParallax, MinParallax, MaxParallax) : Default.BackgroundParallax,
         double.IsFinite(BackgroundZoom) ? Math.Clamp(BackgroundZoom, MinBackgroundZoom, MaxBackgroundZoom) : Default.BackgroundZoom);
 
+    /// <summary>Writes the normalized values into the world's settings (the inverse of Of).</summary>
+    public void ApplyTo(WorldSettingsState settings)
+    {
+        var value = Normalize();
+        settings.AllowViewZoom = value.AllowZoom;
+        settings.BackgroundViewMode = value.BackgroundMode;
+        settings.BackgroundParallax = value.BackgroundParallax;
+        settings.BackgroundViewZoom = value.BackgroundZoom;
+    }
+
     public static string ModeStorage(WorldBackgroundViewMode mode) =>
         mode == WorldBackgroundViewMode.Fixed ? "fixed" : "scroll";
 

@@ -27,6 +27,9 @@ internal sealed record WorldYouTubeSettings(
         return own.Length > 0 ? own : CleanSource(Source);
     }
 
+    /// <summary>The same settings with the source cleaned as the settings window cleans it.</summary>
+    public WorldYouTubeSettings Normalize() => this with { Source = CleanSource(Source) };
+
     public string ToJson() => JsonSerializer.Serialize(this);
 
     /// <summary>Missing or broken JSON reads as None.</summary>
