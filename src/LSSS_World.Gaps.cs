@@ -138,3 +138,79 @@ public sealed partial class LSSS_World
         SceneCanvas?.Invalidate();
     }
 }
+
+public sealed partial class LSSS_World
+{
+    /// <summary>Screenshots go to Pictures\PribeZa World.</summary>
+    private static string ScreenshotFolder =>
+        System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "PribeZa World");
+
+    /// <summary>Saves the latest program frame (what the stage shows) as a PNG in the screenshot folder.</summary>
+    private void SaveWorldScreenshot()
+    {
+        if (latestProgramSceneTarget is null || canvasDevice is null)
+        {
+            ShowWorldToast("まだ画面が描かれていません", ToastLevel.Warning);
+            return;
+        }
+        try
+        {
+            System.IO.Directory.CreateDirectory(ScreenshotFolder);
+            var path = System.IO.Path.Combine(ScreenshotFolder, $"world_{DateTime.Now:yyyyMMdd_HHmmss_fff}.png");
+            CaptureProgramForTest(path);
+            ShowWorldToast("スクリーンショットを保存しました\n" + path, ToastLevel.Success);
+        }
+        catch (Exception ex)
+        {
+            RecordWorldException("スクリーンショット", ex);
+            ShowWorldToast("スクリーンショットを保存できませんでした\n" + ex.Message, ToastLevel.Error);
+        }
+    }
+
+    private void OpenScreenshotFolder()
+    {
+        try
+        {
+            System.IO.Directory.CreateDirectory(ScreenshotFolder);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ScreenshotFolder) { UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            ShowWorldToast("フォルダを開けませんでした\n" + ex.Message, ToastLevel.Error);
+        }
+    }
+}
+
+public sealed partial class LSSS_World
+{
+    /// <summary>
+    /// Fetches a cloud background into the cache and shows it, unless the world moved on to another
+    /// background meanwhile; a failed fetch or decode is reported once per background.
+    /// </summary>
+    private async Task LoadRemoteBackgroundAsync(string backgroundId, string reference)
+    {
+        var path = await WorldCloudAssetStore.GetBackgroundFileAsync(WorldApi, backgroundId, reference, lifetime.Token);
+        if (!IsCurrentRemoteBackground(backgroundId, reference)) return;
+        if (path is null)
+        {
+            ReportBackgroundFailure(backgroundId);
+            return;
+        }
+        WorldCloudAssetStore.PinForOpenWorld(path);
+        scene.Background.AssetKey = path;
+        if (await assets.LoadAsync(path, lifetime.Token) is null && IsCurrentRemoteBackground(backgroundId, reference))
+        {
+            ReportImageLoadFailure("背景画像", path, assets.LastLoadFailure(path) ?? "画像として読めませんでした", false);
+            ReportBackgroundFailure(backgroundId);
+        }
+        SceneCanvas?.Invalidate();
+    }
+
+    /// <summary>The image's original file for the clipboard, or null while it has no local file.</summary>
+    private static async Task<Windows.Storage.Streams.RandomAccessStreamReference?> OriginalImageReferenceAsync(WorldImageState? image)
+    {
+        if (image is null || string.IsNullOrEmpty(image.AssetKey) || !System.IO.File.Exists(image.AssetKey)) return null;
+        var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(image.AssetKey);
+        return Windows.Storage.Streams.RandomAccessStreamReference.CreateFromFile(file);
+    }
+}
