@@ -100,13 +100,7 @@ public sealed partial class LSSS_World : Microsoft.UI.Xaml.Window, Microsoft.UI.
     /// Observed and Handled start empty. ObservedSinceMs is a millisecond timestamp for the current
     /// Observed value.
     /// </summary>
-    private sealed class SetlistTracker
-    {
-        public long ObservedSinceMs;
-
-        public string Observed = "";
-        public string Handled = "";
-    }
+    // SetlistTracker stands in LSSS_World.axaml.cs
 
     /// <summary>
     /// Grid steps in pixels, each double the one before.
@@ -422,7 +416,7 @@ public sealed partial class LSSS_World : Microsoft.UI.Xaml.Window, Microsoft.UI.
         {
             var path = FileDialogs.OpenFile(
                 WindowNative.GetWindowHandle(this), "額へ入れる画像", "画像 (PNG / JPEG / GIF / WebP / BMP)",
-                ".png;*.jpg;*.jpeg;*.gif;*.webp;*.bmp");
+                ".png;*.jpg;*.jpeg;*.gif;*.webp;*.bmp", "");
             // A null or empty path means the dialog was cancelled, and the method returns
             // silently.
             if (string.IsNullOrEmpty(path))
@@ -449,7 +443,7 @@ public sealed partial class LSSS_World : Microsoft.UI.Xaml.Window, Microsoft.UI.
         {
             var path = FileDialogs.OpenFile(
                 WindowNative.GetWindowHandle(this), "画像を配置", "画像 (PNG / JPEG / GIF / WebP / BMP)",
-                ".png;*.jpg;*.jpeg;*.gif;*.webp;*.bmp");
+                ".png;*.jpg;*.jpeg;*.gif;*.webp;*.bmp", "");
             if (string.IsNullOrEmpty(path))
             {
                 return;

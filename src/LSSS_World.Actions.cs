@@ -84,7 +84,7 @@ public sealed partial class LSSS_World
                 await WorldApi.SetRoomWorldAsync(SessionManager.Instance.CloudRoom.RoomId, id, token);
                 ThrowIfSceneSwitchIsStale(generation, token);
                 SessionManager.Instance.CloudRoom.UpdateSelectedWorld(id);
-                await SessionManager.Instance.CloudRoom.PublishRoomMetadataAsync(id, force: true);
+                await SessionManager.Instance.CloudRoom.PublishRoomMetadataAsync(id, updateWorld: true);
                 ThrowIfSceneSwitchIsStale(generation, token);
             }
             // One switch publishes or applies at a time.
@@ -147,7 +147,7 @@ public sealed partial class LSSS_World
         }
     }
 
-    public async Task<WorldBackgroundChoice?> RegisterSharedBackgroundIfNeededAsync(
+    internal async Task<WorldBackgroundChoice?> RegisterSharedBackgroundIfNeededAsync(
         WorldBackgroundChoice choice)
     {
         // Non-image choices, choices without a file, and choices that already have a background id

@@ -289,7 +289,7 @@ namespace PribeZa
 			// discarded.
 			browser.Scroll = null;
 			pendingBrowserScrolls.Remove(browser.ItemId);
-			SubmitItemRuntime(browser, navigated: true);
+			SubmitItemRuntime(browser);
 			RefreshBrowserOverlay();
 		}
 		void CommitBrowserReload(WorldBrowserItemState browser, string userId)
@@ -428,7 +428,7 @@ namespace PribeZa
 			var displayName = scene.Avatars.Find(avatar => avatar.UserId == userId)?.Name ?? userId;
 			// WorldBuzzerGroup decides who wins. Only a winning press plays the sound and is
 			// broadcast.
-			if (WorldBuzzerGroup.TryPress(scene.Items, buzzer, userId, displayName) != WorldBuzzerPressResult.Won) return;
+			if (WorldBuzzerGroup.TryPress(scene.Items, buzzer, userId, displayName) != WorldBuzzerPressResult.Pressed) return;
 			if (scene.IsEffectivelyVisible(buzzer)) WorldGameSounds.Play(WorldGameSound.BuzzerCorrect);
 			SubmitItemRuntime(buzzer);
 		}

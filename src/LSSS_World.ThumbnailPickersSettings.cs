@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using AudioCore;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -534,7 +533,7 @@ public sealed partial class LSSS_World
                 scene.Settings.ShowStatusOverlays,
                 broadcastMode: false, view: draft.View,
                 outputShortSide: draft.OutputShortSide,
-                keyboardWalk: draft.KeyboardWalk, youtube: draft.YouTube);
+                keyboardWalk: draft.KeyboardWalk, youTube: draft.YouTube);
         }
         finally { applyingSettingsFromWindow = false; }
         // The settings operation is sent after the state has been applied, so it carries the new
@@ -560,7 +559,7 @@ public sealed partial class LSSS_World
                 broadcastMode: false, view: draft.View,
                 outputShortSide: draft.OutputShortSide,
                 keyboardWalk: draft.KeyboardWalk,
-                youtube: draft.YouTube);
+                youTube: draft.YouTube);
         }
         finally { applyingSettingsFromWindow = false; }
     }

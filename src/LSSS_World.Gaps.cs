@@ -1,0 +1,216 @@
+using Windows.Foundation;
+using System.Threading;
+
+namespace PribeZa;
+
+// Members of the world page that its files call but none declares.
+public sealed partial class LSSS_World
+{
+    /// <summary>A client point (SceneCanvas coordinates) in world units; false outside the shown canvas.</summary>
+    private bool TryClientToWorld(Point clientPoint, out WorldPoint world) =>
+        CurrentViewport().TryClientToWorld(new WorldPoint(clientPoint.X, clientPoint.Y), out world);
+
+    /// <summary>Like TryClientToWorld, but a point outside the shown canvas is pulled to its nearest edge first.</summary>
+    private bool TryClientToWorldClamped(Point clientPoint, out WorldPoint world)
+    {
+        var viewport = CurrentViewport();
+        if (!viewport.IsUsable || !double.IsFinite(clientPoint.X) || !double.IsFinite(clientPoint.Y))
+        {
+            world = default;
+            return false;
+        }
+        var clamped = new WorldPoint(
+            Math.Clamp(clientPoint.X, viewport.OffsetX, viewport.OffsetX + viewport.DisplayWidth),
+            Math.Clamp(clientPoint.Y, viewport.OffsetY, viewport.OffsetY + viewport.DisplayHeight));
+        return viewport.TryClientToWorld(clamped, out world);
+    }
+
+    /// <summary>The resize handle of the selection under the point (11 screen pixels each way), or None.</summary>
+    private WorldResizeCorner HitResizeCorner(WorldPoint world)
+    {
+        if (selection.IsNone || !scene.TryGetRect(selection, out var rect)) return WorldResizeCorner.None;
+        var viewport = CurrentViewport();
+        double tolerance = viewport.IsUsable ? 11 / viewport.Scale : 11;
+        double rotation = scene.RotationOf(selection);
+        foreach (var corner in ResizeCorners)
+        {
+            var point = WorldObjectTransform.Corner(rect, rotation, corner);
+            if (Near(world, point.X, point.Y, tolerance)) return corner;
+        }
+        return WorldResizeCorner.None;
+    }
+
+    /// <summary>The rotation handle shows for one selected object that may be rotated now.</summary>
+    private bool CanShowRotationHandle() => !selection.IsNone && multiSelection.Count <= 1 && CanRotateSelection();
+}
+
+public sealed partial class LSSS_World
+{
+    /// <summary>A scene switch from a menu, the switcher or the room's selection; requestChange publishes it to the room.</summary>
+    private Task SwitchToCloudSceneAsync(string id, WorldSceneSwitchOptions options, bool requestChange) =>
+        SwitchWorldSceneAsync(id, requestChange, options);
+
+    /// <summary>Stops a switch that a newer one replaced or that was cancelled.</summary>
+    private void ThrowIfSceneSwitchIsStale(int generation, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        if (generation != Volatile.Read(ref sceneSwitchGeneration)) throw new OperationCanceledException(token);
+    }
+
+    /// <summary>Waits until the shared start time (a Unix time in ms); a time already past returns at once.</summary>
+    private static Task DelayUntilUnixTimeAsync(long unixMilliseconds, CancellationToken token)
+    {
+        long wait = unixMilliseconds - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        return wait > 0 ? Task.Delay(TimeSpan.FromMilliseconds(Math.Min(wait, 10_000)), token) : Task.CompletedTask;
+    }
+
+    /// <summary>A transition can blend two frames only when both scenes render at the same output size.</summary>
+    private bool SameCanvasShape(WorldSettingsState next) =>
+        next.OutputPixelSize == scene.Settings.OutputPixelSize;
+
+    /// <summary>The world owner turned down one of our proposed edits: the local preview is put back by the next snapshot.</summary>
+    internal void OnProposalRejected(WorldSyncOperationKind kind)
+    {
+        AppLog.Warn("World", $"proposal rejected: {kind}");
+        ShowWorldToast("この操作はワールドのオーナーに受け付けられませんでした", ToastLevel.Warning);
+    }
+
+    /// <summary>A sync problem the session reports (a lost fragment, a rejected message) goes to the log and a toast.</summary>
+    internal void OnSyncProblem(string message)
+    {
+        AppLog.Warn("World", "sync problem: " + message);
+        ShowWorldToast("ワールドの同期で問題が起きました\n" + message, ToastLevel.Warning);
+    }
+}
+
+public sealed partial class LSSS_World
+{
+    /// <summary>Logs a failure of the world page, shows it, and hands the message back to the caller.</summary>
+    private string ReportWorldError(string message)
+    {
+        RecordWorldError("World", message);
+        ShowWorldToast(message, ToastLevel.Error);
+        return message;
+    }
+
+    /// <summary>How an image is named in failure messages.</summary>
+    private static string ImageSubject(string name) =>
+        string.IsNullOrWhiteSpace(name) ? "画像" : "画像「" + WorldItemRules.DisplayText(name) + "」";
+
+    /// <summary>An image that could not be loaded goes to the world error log; showToast also tells the user.</summary>
+    private void ReportImageLoadFailure(string subject, string path, string reason, bool showToast)
+    {
+        RecordWorldError(subject, path + ": " + reason);
+        if (showToast) ShowWorldToast(subject + "を読み込めませんでした\n" + reason, ToastLevel.Warning);
+    }
+
+    private bool HasMvLyricsItem() => scene.Items.Any(item => item is WorldMvLyricsItemState);
+
+    /// <summary>
+    /// A member's side of a scene switch the owner is preparing: the target world is fetched, then
+    /// the owner is told this member is ready.
+    /// </summary>
+    internal void OnSceneSwitchPrepare(WorldSceneSwitchPlan plan) =>
+        TaskExtensions.Forget(PrepareSceneSwitchAsync(plan), "LSSS_World.OnSceneSwitchPrepare");
+
+    private async Task PrepareSceneSwitchAsync(WorldSceneSwitchPlan plan)
+    {
+        await WorldApi.GetWorldAsync(plan.TargetWorldId, lifetime.Token);
+        WorldController.Instance.MarkSceneSwitchReady(plan.RequestId);
+    }
+
+    /// <summary>A member's side of a committed scene switch: the same scene, with the owner's transition.</summary>
+    internal void OnSceneSwitchCommit(WorldSceneSwitchPlan plan) =>
+        TaskExtensions.Forget(SwitchWorldSceneAsync(plan.TargetWorldId, false,
+            new WorldSceneSwitchOptions(plan.Transition, plan.DurationMilliseconds / 1000d)), "LSSS_World.OnSceneSwitchCommit");
+}
+
+public sealed partial class LSSS_World
+{
+    /// <summary>Where this member's mic meters show: a local choice, kept in the app settings like the nameplate mode.</summary>
+    private void SetLocalMicLevelMeterPosition(WorldMicLevelMeterPosition position)
+    {
+        if (!WorldSettingsRules.IsValidMicLevelMeterPosition(position)) return;
+        scene.Settings.MicLevelMeterPosition = position;
+        AppSetting.Instance.worldClientSetting.micLevelMeterPosition =
+            WorldSettingsRules.MicLevelMeterPositionStorage(position);
+        AppSetting.Instance.Save();
+        SceneCanvas?.Invalidate();
+    }
+}
+
+public sealed partial class LSSS_World
+{
+    /// <summary>Screenshots go to Pictures\PribeZa World.</summary>
+    private static string ScreenshotFolder =>
+        System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "PribeZa World");
+
+    /// <summary>Saves the latest program frame (what the stage shows) as a PNG in the screenshot folder.</summary>
+    private void SaveWorldScreenshot()
+    {
+        if (latestProgramSceneTarget is null || canvasDevice is null)
+        {
+            ShowWorldToast("まだ画面が描かれていません", ToastLevel.Warning);
+            return;
+        }
+        try
+        {
+            System.IO.Directory.CreateDirectory(ScreenshotFolder);
+            var path = System.IO.Path.Combine(ScreenshotFolder, $"world_{DateTime.Now:yyyyMMdd_HHmmss_fff}.png");
+            CaptureProgramForTest(path);
+            ShowWorldToast("スクリーンショットを保存しました\n" + path, ToastLevel.Success);
+        }
+        catch (Exception ex)
+        {
+            RecordWorldException("スクリーンショット", ex);
+            ShowWorldToast("スクリーンショットを保存できませんでした\n" + ex.Message, ToastLevel.Error);
+        }
+    }
+
+    private void OpenScreenshotFolder()
+    {
+        try
+        {
+            System.IO.Directory.CreateDirectory(ScreenshotFolder);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ScreenshotFolder) { UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            ShowWorldToast("フォルダを開けませんでした\n" + ex.Message, ToastLevel.Error);
+        }
+    }
+}
+
+public sealed partial class LSSS_World
+{
+    /// <summary>
+    /// Fetches a cloud background into the cache and shows it, unless the world moved on to another
+    /// background meanwhile; a failed fetch or decode is reported once per background.
+    /// </summary>
+    private async Task LoadRemoteBackgroundAsync(string backgroundId, string reference)
+    {
+        var path = await WorldCloudAssetStore.GetBackgroundFileAsync(WorldApi, backgroundId, reference, lifetime.Token);
+        if (!IsCurrentRemoteBackground(backgroundId, reference)) return;
+        if (path is null)
+        {
+            ReportBackgroundFailure(backgroundId);
+            return;
+        }
+        WorldCloudAssetStore.PinForOpenWorld(path);
+        scene.Background.AssetKey = path;
+        if (await assets.LoadAsync(path, lifetime.Token) is null && IsCurrentRemoteBackground(backgroundId, reference))
+        {
+            ReportImageLoadFailure("背景画像", path, assets.LastLoadFailure(path) ?? "画像として読めませんでした", false);
+            ReportBackgroundFailure(backgroundId);
+        }
+        SceneCanvas?.Invalidate();
+    }
+
+    /// <summary>The image's original file for the clipboard, or null while it has no local file.</summary>
+    private static async Task<Windows.Storage.Streams.RandomAccessStreamReference?> OriginalImageReferenceAsync(WorldImageState? image)
+    {
+        if (image is null || string.IsNullOrEmpty(image.AssetKey) || !System.IO.File.Exists(image.AssetKey)) return null;
+        var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(image.AssetKey);
+        return Windows.Storage.Streams.RandomAccessStreamReference.CreateFromFile(file);
+    }
+}
