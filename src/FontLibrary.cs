@@ -222,4 +222,36 @@ internal static class FontLibrary
         if (!IsReadyForXaml(inst.Family) || FaceFor(inst, weight) is not { } face) return "";
         return $"ms-appx:///Fonts/Downloaded/{Uri.EscapeDataString(inst.Id)}/{Uri.EscapeDataString(face.Name)}#{inst.Family}";
     }
+    /// <summary>
+    /// Writes the song's font (fonts[song]) into the playing song's lyrics data, as its staging
+    /// base font. The song's lyrics data is the one LyricsManager holds open.
+    /// </summary>
+    public static bool SaveSongFonts(string song, IReadOnlyDictionary<string, string> fonts) =>
+        fonts.TryGetValue(song, out var family) && UpdateSongBase(b =>
+        {
+            if (string.Equals(b.Font, family, StringComparison.Ordinal)) return false;
+            b.Font = family;
+            return true;
+        });
+
+    /// <summary>Removes the font from the playing song's lyrics data (its staging base font).</summary>
+    public static bool DeleteSongFont(string song) => UpdateSongBase(b =>
+    {
+        if (string.IsNullOrWhiteSpace(b.Font)) return false;
+        b.Font = null;
+        return true;
+    });
+
+    private static bool UpdateSongBase(Func<LyricsStagingBase, bool> edit)
+    {
+        var ok = LyricsManager.Instance.UpdateStaging(doc =>
+        {
+            var changed = edit(doc.Base ??= new LyricsStagingBase());
+            // A base with nothing left in it is dropped entirely.
+            if (doc.Base.IsEmpty) doc.Base = null;
+            return (changed, (string?)null);
+        }, out var error);
+        if (error != null) AppLog.Warn("Fonts", "曲の歌詞データの書体を書けませんでした: " + error);
+        return ok;
+    }
 }

@@ -1810,6 +1810,9 @@ namespace PribeZa {
         internal LyricsStagingFile CurrentStagingFile => IsReceiver ? null : _stagingFile;
         internal string StagingProblem => CurrentStagingFile?.Problem;
 
+        /// <summary>いまの曲の演出で決まっている書体 (パターン優先、無ければ null)。</summary>
+        internal string SongFontOverride => LyricsStagingState.Current?.Font;
+
         /// <summary>歌詞セットの演出を変えてよいか (読み込み済み・受信中でない・本文の編集中でない)。</summary>
         internal bool CanEditStaging {
             get {

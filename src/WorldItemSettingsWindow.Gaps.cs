@@ -230,6 +230,13 @@ internal sealed partial class WorldItemSettingsWindow
         RefreshMvSongFont();
     }
 
+    /// <summary>
+    /// Echoes whether the item follows the song to the running item at once, so it takes (or
+    /// leaves) the song's staging without waiting for the save.
+    /// </summary>
+    private void EchoFollowSongToStaging(WorldMvLyricsItemState item) =>
+        EditRuntime(live => { if (live is WorldMvLyricsItemState mv) mv.FollowSong = item.FollowSong; });
+
     // ----- the MV lyrics font selection (the same shape as the effect selection) -----
 
     /// <summary>The catalogue's fonts (family, description, whether free to use), built once per catalogue load.</summary>

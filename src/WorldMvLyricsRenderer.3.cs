@@ -654,6 +654,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
     private MvText Resolve(CanvasDrawingSession d, WorldMvLyricsItemState item, string text, Rect area, double seconds, long unixNowMs, string fontFamily)
     {
         string spec = ResolveFontSpec(item, fontFamily);
+        FontRenderer.Instance.ActiveFamily = fontFamily;
         string fontKey = $"{spec}|{(int)item.FontWeight}|{(int)item.FontStyle}";
         // A cached layout is reused only while both the text and the font key match. Any other
         // case falls through and rebuilds.

@@ -128,6 +128,9 @@ internal sealed class WorldPictureItemState : WorldItemState
         return marks;
     }
 
+    /// <summary>Releases the part of the picture chosen through the window frame (its pan and zoom).</summary>
+    public void DeselectPictureWindow() => ResetView();
+
     public void ResetView()
     {
         Zoom = MinZoom;
