@@ -152,6 +152,22 @@ internal sealed class YouTubeLogin
         return true;
     }
 
+    /// <summary>Forgets the sign-in: the cookies, the account name and the saved file.</summary>
+    public void SignOut()
+    {
+        EnsureLoaded();
+        lock (gate)
+        {
+            cookies.Clear();
+            accountName = "";
+            dirty = false;
+            Interlocked.Increment(ref generation);
+        }
+        try { File.Delete(path()); }
+        catch (Exception e) { AppLog.Warn("World", $"[YouTube] ログインのファイルを消せません ({e.GetType().Name})"); }
+        Changed?.Invoke();
+    }
+
     public void SetAccountName(string account)
     {
         var name = CleanAccountName(account);
