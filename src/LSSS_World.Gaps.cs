@@ -214,3 +214,48 @@ public sealed partial class LSSS_World
         return Windows.Storage.Streams.RandomAccessStreamReference.CreateFromFile(file);
     }
 }
+
+public sealed partial class LSSS_World
+{
+    /// <summary>Before the owner leaves a scene, pending edits go to the cloud (the running save is awaited first).</summary>
+    private async Task SaveCurrentSceneBeforeSwitchAsync(CancellationToken token)
+    {
+        await cloudSaveTask;
+        if (cloudDirty && !string.IsNullOrEmpty(worldId)) await StartCloudSave(token);
+    }
+
+    /// <summary>
+    /// Reads what the next scene needs before it is shown: its canvas settings (for the transition's
+    /// shape check) and its assets fetched into the cache.
+    /// </summary>
+    private async Task<PreparedCloudScene> PrepareCloudSceneAsync(CloudApiClient.WorldDetail detail, CancellationToken token)
+    {
+        var model = new WorldSceneModel();
+        ApplyDetailCanvas(model.Settings, detail);
+        foreach (var image in detail.Objects)
+        {
+            token.ThrowIfCancellationRequested();
+            if (!string.IsNullOrEmpty(image.AssetId))
+                await WorldCloudAssetStore.GetAssetFileAsync(WorldApi, image.AssetId, image.AssetSha256, token);
+        }
+        return new PreparedCloudScene { Detail = detail, Model = model };
+    }
+
+    /// <summary>Shows the prepared scene in place of the current one.</summary>
+    private void CommitPreparedScene(PreparedCloudScene prepared) =>
+        TaskExtensions.Forget(ApplyCloudWorldAsync(prepared.Detail), "LSSS_World.CommitPreparedScene");
+
+    /// <summary>Runs the transition from the shared start time over its length, redrawing each frame.</summary>
+    private async Task AnimateSceneTransitionAsync(double seconds, long startUnixMilliseconds, CancellationToken token)
+    {
+        double total = Math.Max(0.001, seconds) * 1000;
+        while (true)
+        {
+            double progress = (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - startUnixMilliseconds) / total;
+            sceneTransitionCompositor.SetProgress(progress);
+            SceneCanvas?.Invalidate();
+            if (progress >= 1) return;
+            await Task.Delay(16, token);
+        }
+    }
+}
