@@ -647,7 +647,7 @@ namespace PribeZa
                 return;
             }
             TaskExtensions.Forget(
-                ReloadAtDisplaySizeAsync(due), "LSSS_World.ReloadAtDisplaySize");
+                ReloadDisplayResolutionWallsAsync(due), "LSSS_World.ReloadAtDisplaySize");
         }
 
         private void PinBuiltInAssets()

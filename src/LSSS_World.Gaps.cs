@@ -259,3 +259,53 @@ public sealed partial class LSSS_World
         }
     }
 }
+
+public sealed partial class LSSS_World
+{
+    /// <summary>Images dropped from memory for lack of room are loaded again, one key after another.</summary>
+    private async Task ReloadDroppedAssetsAsync(string[] keys)
+    {
+        foreach (var key in keys)
+        {
+            if (closed) return;
+            await assets.LoadAsync(key, lifetime.Token);
+        }
+        SceneCanvas?.Invalidate();
+    }
+}
+
+public sealed partial class LSSS_World
+{
+    /// <summary>
+    /// After an edit, checks (at most every SnapshotSizeCheckIntervalMs) how full the sync snapshot
+    /// members join with is, and warns once when it passes 80% or no longer fits.
+    /// </summary>
+    private void CheckSnapshotSizeSoon()
+    {
+        if (snapshotSizeCheckScheduled || closed) return;
+        snapshotSizeCheckScheduled = true;
+        long wait = Math.Max(0, SnapshotSizeCheckIntervalMs - (Environment.TickCount64 - lastSnapshotSizeCheckMs));
+        TaskExtensions.Forget(Task.Delay(TimeSpan.FromMilliseconds(wait), lifetime.Token)
+            .ContinueWith(_ => uiQueue.TryEnqueue(CheckSnapshotSize), TaskScheduler.Default), "LSSS_World.CheckSnapshotSizeSoon");
+    }
+
+    private void CheckSnapshotSize()
+    {
+        snapshotSizeCheckScheduled = false;
+        if (closed || snapshotSizeCheckRunning) return;
+        snapshotSizeCheckRunning = true;
+        lastSnapshotSizeCheckMs = Environment.TickCount64;
+        try
+        {
+            int bytes = WorldSyncProtocol.MeasureSnapshotBytes(CaptureSyncSnapshot());
+            int level = bytes > WorldSyncProtocol.MaxSnapshotBytes ? 2
+                : bytes >= WorldSyncProtocol.MaxSnapshotBytes * SnapshotSizeWarnRatio ? 1 : 0;
+            if (level > snapshotSizeLevel)
+                ShowWorldToast(level == 2
+                    ? "ワールドが大きすぎて、メンバーへ送れません。アイテムや画像を減らしてください"
+                    : "ワールドの大きさが送れる上限の 8 割を超えました", level == 2 ? ToastLevel.Error : ToastLevel.Warning);
+            snapshotSizeLevel = level;
+        }
+        finally { snapshotSizeCheckRunning = false; }
+    }
+}
