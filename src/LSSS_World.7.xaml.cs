@@ -65,7 +65,7 @@ namespace PribeZa
                 ShowStackedMenuFromList,
                 ReorderStackedFromList,
                 OpenItemCatalogWindow,
-                () => TaskExtensions.Forget(AddPngFromFileAsync(), "LSSS_World.AddPngFromFile"));
+                () => TaskExtensions.Forget(PlaceImageFromFileAsync(), "LSSS_World.AddPngFromFile"));
             WindowEventHooks.AddClosed(window, () => { if (itemListWindow == window) { itemListWindow = null; } });
             itemListWindow = window;
             RefreshItemListWindow();

@@ -309,3 +309,63 @@ public sealed partial class LSSS_World
         finally { snapshotSizeCheckRunning = false; }
     }
 }
+
+public sealed partial class LSSS_World
+{
+    /// <summary>
+    /// Edits a text item in place: an editor over the item's box (kept there while it moves);
+    /// committing writes the text and sends it as the item's configuration.
+    /// </summary>
+    private void OpenTextEditor(WorldCustomTextItemState text)
+    {
+        if (!RequireEditingMode("文字の編集") || !CanEdit(new WorldObjectRef(WorldObjectKind.Item, text.ItemId))) return;
+        CloseTextEditor();
+        var session = new WorldTextEditSession(WinRT.Interop.WindowNative.GetWindowHandle(this), text.ItemId, text.Content,
+            value =>
+            {
+                if (scene.Items.Find(x => x.ItemId == text.ItemId) is not WorldCustomTextItemState target) return false;
+                target.Content = value.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n');
+                SubmitItemConfiguration(target);
+                SceneCanvas?.Invalidate();
+                return true;
+            },
+            closedSession =>
+            {
+                if (!ReferenceEquals(textEditSession, closedSession)) return;
+                textEditSession = null;
+                textEditTimer?.Stop();
+            });
+        textEditSession = session;
+        if (TryGetTextEditFrame(text, out var frame, out var workArea)) session.Place(frame, workArea);
+        session.Focus();
+        StartTextEditTracking();
+    }
+
+    private void OpenSelectedTextEditor()
+    {
+        if (scene.FindStacked(selection) is WorldCustomTextItemState text) OpenTextEditor(text);
+    }
+
+    /// <summary>A pasted bitmap as a PNG file in the temp folder, for the same path as a dropped image; null when it cannot be read.</summary>
+    private static async Task<Windows.Storage.StorageFile?> SaveClipboardBitmapAsPngAsync(Windows.Storage.Streams.RandomAccessStreamReference bitmap)
+    {
+        try
+        {
+            using var source = await bitmap.OpenReadAsync();
+            var decoder = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(source);
+            using var pixels = await decoder.GetSoftwareBitmapAsync(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied);
+            var folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(System.IO.Path.GetTempPath());
+            var file = await folder.CreateFileAsync($"clipboard_{DateTime.Now:yyyyMMdd_HHmmss_fff}.png", Windows.Storage.CreationCollisionOption.GenerateUniqueName);
+            using var target = await file.OpenAsync(Windows.Storage.FileAccessMode.ReadWrite);
+            var encoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, target);
+            encoder.SetSoftwareBitmap(pixels);
+            await encoder.FlushAsync();
+            return file;
+        }
+        catch (Exception ex)
+        {
+            AppLog.Warn("World", "clipboard bitmap could not be saved", ex);
+            return null;
+        }
+    }
+}

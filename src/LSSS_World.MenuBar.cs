@@ -108,7 +108,7 @@ namespace PribeZa
                 list.Add(new MenuAction(category.Name, !isBroadcastMode, null, false, entries));
             }
             list.Add(new MenuAction("アイテム一覧から選ぶ...", !isBroadcastMode, OpenItemCatalogWindow, true));
-            list.Add(new MenuAction("画像を配置...", !isBroadcastMode, () => TaskExtensions.Forget(AddPngFromFileAsync(), "LSSS_World.AddPngFromFile"), false));
+            list.Add(new MenuAction("画像を配置...", !isBroadcastMode, () => TaskExtensions.Forget(PlaceImageFromFileAsync(), "LSSS_World.AddPngFromFile"), false));
             return list;
         }
 
