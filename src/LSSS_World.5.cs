@@ -281,7 +281,7 @@ namespace PribeZa
                 {
                     if (!string.Equals(worldId, id, StringComparison.Ordinal))
                     {
-                        await LoadCloudWorldAsync(id, showToast: false);
+                        await LoadCloudWorldAsync(id, activateForRoom: false);
                     }
                     // A revision below 1 means no cloud identity has been applied yet, so it is
                     // fetched before the snapshot is requested.

@@ -134,7 +134,7 @@ namespace PribeZa
             WorldPictureItemState picture = PictureListTarget();
             if (picture != null)
             {
-                ShowPictureImage(picture, objectId, quietWhenMissing: true);
+                ShowPictureImage(picture, objectId);
             }
         }
 
@@ -149,7 +149,7 @@ namespace PribeZa
             foreach (StorageFile file in files)
             {
                 if (!await AddPictureImageAsync(
-                    picture, file, quietFailure: false))
+                    picture, file, false))
                 {
                     // Stops at the first file that fails so that the rest of the batch is not
                     // attempted after a failure has been shown.
@@ -515,7 +515,7 @@ namespace PribeZa
                     }
                 }
                 await WorldItemAssets.EnsureAsync(
-                    required, lifetime.Token, failFast: false);
+                    required, lifetime.Token);
                 BeginRefreshEffectSprites();
             }
             catch (OperationCanceledException)
