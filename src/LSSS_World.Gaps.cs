@@ -214,3 +214,158 @@ public sealed partial class LSSS_World
         return Windows.Storage.Streams.RandomAccessStreamReference.CreateFromFile(file);
     }
 }
+
+public sealed partial class LSSS_World
+{
+    /// <summary>Before the owner leaves a scene, pending edits go to the cloud (the running save is awaited first).</summary>
+    private async Task SaveCurrentSceneBeforeSwitchAsync(CancellationToken token)
+    {
+        await cloudSaveTask;
+        if (cloudDirty && !string.IsNullOrEmpty(worldId)) await StartCloudSave(token);
+    }
+
+    /// <summary>
+    /// Reads what the next scene needs before it is shown: its canvas settings (for the transition's
+    /// shape check) and its assets fetched into the cache.
+    /// </summary>
+    private async Task<PreparedCloudScene> PrepareCloudSceneAsync(CloudApiClient.WorldDetail detail, CancellationToken token)
+    {
+        var model = new WorldSceneModel();
+        ApplyDetailCanvas(model.Settings, detail);
+        foreach (var image in detail.Objects)
+        {
+            token.ThrowIfCancellationRequested();
+            if (!string.IsNullOrEmpty(image.AssetId))
+                await WorldCloudAssetStore.GetAssetFileAsync(WorldApi, image.AssetId, image.AssetSha256, token);
+        }
+        return new PreparedCloudScene { Detail = detail, Model = model };
+    }
+
+    /// <summary>Shows the prepared scene in place of the current one.</summary>
+    private void CommitPreparedScene(PreparedCloudScene prepared) =>
+        TaskExtensions.Forget(ApplyCloudWorldAsync(prepared.Detail), "LSSS_World.CommitPreparedScene");
+
+    /// <summary>Runs the transition from the shared start time over its length, redrawing each frame.</summary>
+    private async Task AnimateSceneTransitionAsync(double seconds, long startUnixMilliseconds, CancellationToken token)
+    {
+        double total = Math.Max(0.001, seconds) * 1000;
+        while (true)
+        {
+            double progress = (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - startUnixMilliseconds) / total;
+            sceneTransitionCompositor.SetProgress(progress);
+            SceneCanvas?.Invalidate();
+            if (progress >= 1) return;
+            await Task.Delay(16, token);
+        }
+    }
+}
+
+public sealed partial class LSSS_World
+{
+    /// <summary>Images dropped from memory for lack of room are loaded again, one key after another.</summary>
+    private async Task ReloadDroppedAssetsAsync(string[] keys)
+    {
+        foreach (var key in keys)
+        {
+            if (closed) return;
+            await assets.LoadAsync(key, lifetime.Token);
+        }
+        SceneCanvas?.Invalidate();
+    }
+}
+
+public sealed partial class LSSS_World
+{
+    /// <summary>
+    /// After an edit, checks (at most every SnapshotSizeCheckIntervalMs) how full the sync snapshot
+    /// members join with is, and warns once when it passes 80% or no longer fits.
+    /// </summary>
+    private void CheckSnapshotSizeSoon()
+    {
+        if (snapshotSizeCheckScheduled || closed) return;
+        snapshotSizeCheckScheduled = true;
+        long wait = Math.Max(0, SnapshotSizeCheckIntervalMs - (Environment.TickCount64 - lastSnapshotSizeCheckMs));
+        TaskExtensions.Forget(Task.Delay(TimeSpan.FromMilliseconds(wait), lifetime.Token)
+            .ContinueWith(_ => uiQueue.TryEnqueue(CheckSnapshotSize), TaskScheduler.Default), "LSSS_World.CheckSnapshotSizeSoon");
+    }
+
+    private void CheckSnapshotSize()
+    {
+        snapshotSizeCheckScheduled = false;
+        if (closed || snapshotSizeCheckRunning) return;
+        snapshotSizeCheckRunning = true;
+        lastSnapshotSizeCheckMs = Environment.TickCount64;
+        try
+        {
+            int bytes = WorldSyncProtocol.MeasureSnapshotBytes(CaptureSyncSnapshot());
+            int level = bytes > WorldSyncProtocol.MaxSnapshotBytes ? 2
+                : bytes >= WorldSyncProtocol.MaxSnapshotBytes * SnapshotSizeWarnRatio ? 1 : 0;
+            if (level > snapshotSizeLevel)
+                ShowWorldToast(level == 2
+                    ? "ワールドが大きすぎて、メンバーへ送れません。アイテムや画像を減らしてください"
+                    : "ワールドの大きさが送れる上限の 8 割を超えました", level == 2 ? ToastLevel.Error : ToastLevel.Warning);
+            snapshotSizeLevel = level;
+        }
+        finally { snapshotSizeCheckRunning = false; }
+    }
+}
+
+public sealed partial class LSSS_World
+{
+    /// <summary>
+    /// Edits a text item in place: an editor over the item's box (kept there while it moves);
+    /// committing writes the text and sends it as the item's configuration.
+    /// </summary>
+    private void OpenTextEditor(WorldCustomTextItemState text)
+    {
+        if (!RequireEditingMode("文字の編集") || !CanEdit(new WorldObjectRef(WorldObjectKind.Item, text.ItemId))) return;
+        CloseTextEditor();
+        var session = new WorldTextEditSession(WinRT.Interop.WindowNative.GetWindowHandle(this), text.ItemId, text.Content,
+            value =>
+            {
+                if (scene.Items.Find(x => x.ItemId == text.ItemId) is not WorldCustomTextItemState target) return false;
+                target.Content = value.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n');
+                SubmitItemConfiguration(target);
+                SceneCanvas?.Invalidate();
+                return true;
+            },
+            closedSession =>
+            {
+                if (!ReferenceEquals(textEditSession, closedSession)) return;
+                textEditSession = null;
+                textEditTimer?.Stop();
+            });
+        textEditSession = session;
+        if (TryGetTextEditFrame(text, out var frame, out var workArea)) session.Place(frame, workArea);
+        session.Focus();
+        StartTextEditTracking();
+    }
+
+    private void OpenSelectedTextEditor()
+    {
+        if (scene.FindStacked(selection) is WorldCustomTextItemState text) OpenTextEditor(text);
+    }
+
+    /// <summary>A pasted bitmap as a PNG file in the temp folder, for the same path as a dropped image; null when it cannot be read.</summary>
+    private static async Task<Windows.Storage.StorageFile?> SaveClipboardBitmapAsPngAsync(Windows.Storage.Streams.RandomAccessStreamReference bitmap)
+    {
+        try
+        {
+            using var source = await bitmap.OpenReadAsync();
+            var decoder = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(source);
+            using var pixels = await decoder.GetSoftwareBitmapAsync(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied);
+            var folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(System.IO.Path.GetTempPath());
+            var file = await folder.CreateFileAsync($"clipboard_{DateTime.Now:yyyyMMdd_HHmmss_fff}.png", Windows.Storage.CreationCollisionOption.GenerateUniqueName);
+            using var target = await file.OpenAsync(Windows.Storage.FileAccessMode.ReadWrite);
+            var encoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, target);
+            encoder.SetSoftwareBitmap(pixels);
+            await encoder.FlushAsync();
+            return file;
+        }
+        catch (Exception ex)
+        {
+            AppLog.Warn("World", "clipboard bitmap could not be saved", ex);
+            return null;
+        }
+    }
+}
