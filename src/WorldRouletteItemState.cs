@@ -210,6 +210,13 @@ internal sealed class WorldRouletteItemState : WorldFontItemState
         return true;
     }
 
+    /// <summary>A wheel loaded from storage shows its result at rest instead of spinning again.</summary>
+    public void SettleStored()
+    {
+        if (!HasSpun) return;
+        SpinStartLocalMs = Math.Min(SpinStartLocalMs, Clock() - WorldRouletteMotion.TotalMs);
+    }
+
     /// <summary>True when the cells no longer match those the last result was drawn from.</summary>
     public bool CellsChangedSinceResult() => HasSpun && !IsCleared && resultCellsKey != CellsKey();
 
