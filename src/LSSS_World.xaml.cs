@@ -198,10 +198,10 @@ public sealed partial class LSSS_World : Window
         self.GrooveAmount = WorldAvatarMotionAmount.Clamp(setting.avatarGrooveAmount);
         self.VoiceReactionAmount = WorldAvatarMotionAmount.Clamp(setting.avatarVoiceReactionAmount);
         self.VoiceReaction = WorldAvatarVoiceReactionRules.FromSaved(setting.avatarVoiceReaction);
-        // Default values (100, 100, Spin) are not broadcast.
+        // Default values (100, 100, Level) are not broadcast.
         if (self.GrooveAmount == 100 &&
             self.VoiceReactionAmount == 100 &&
-            self.VoiceReaction == WorldAvatarVoiceReaction.Spin)
+            self.VoiceReaction == WorldAvatarVoiceReaction.Level)
         {
             return;
         }
