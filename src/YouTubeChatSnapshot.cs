@@ -21,4 +21,10 @@ internal sealed class YouTubeChatSnapshot
     public IReadOnlyList<YouTubeChatMessage> Messages { get; init; } = Array.Empty<YouTubeChatMessage>();
     public IReadOnlyList<YouTubeCommenter> Commenters { get; init; } = Array.Empty<YouTubeCommenter>();
     public long LastSeq { get; init; }
+    /// <summary>The live video the feed reads; empty until one is found.</summary>
+    public string VideoId { get; init; } = "";
+    /// <summary>The LastSeq the feed had when it started: messages up to it are the backlog from before.</summary>
+    public long BacklogSeq { get; init; }
+    /// <summary>Whether the feed is read with the owner's YouTube sign-in.</summary>
+    public bool SignedIn { get; init; }
 }
