@@ -250,7 +250,7 @@ public sealed partial class LSSS_World : Window
 		if (item != null) { ShowWorldToast("VRM を「" + item.Name + "」として登録し、メンバーと共有しました", ToastLevel.Success); return null; }
 		// When registration fails, the figure is applied locally without sharing. A null error
 		// means the user cancelled.
-		await RegisterVrmFigureAsync(path, share: false);
+		await ApplyVrmFigureAsync(path, share: false);
 		if (error == null) return "取りやめました";
 		ShowWorldToast("VRM はこの画面だけで使います: " + error, ToastLevel.Warning);
 		return error;

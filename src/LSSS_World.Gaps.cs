@@ -369,3 +369,32 @@ public sealed partial class LSSS_World
         }
     }
 }
+
+public sealed partial class LSSS_World
+{
+    /// <summary>
+    /// Asks the user to link a Google account for an action that needs it, and runs the link when
+    /// they agree; true only when the action is allowed afterwards.
+    /// </summary>
+    private async Task<bool> PromptForWorldSnsAsync(WorldSnsAction action)
+    {
+        if (closed || Content?.XamlRoot is not { } root) return false;
+        var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+        {
+            XamlRoot = root,
+            Title = "Google アカウントの連携が必要です",
+            Content = action switch
+            {
+                WorldSnsAction.UploadImage => "画像をワールドに置くには、Google アカウントの連携が必要です。",
+                WorldSnsAction.CreateWorld => "ワールドを作るには、Google アカウントの連携が必要です。",
+                _ => "この操作には、Google アカウントの連携が必要です。",
+            },
+            PrimaryButtonText = "連携する",
+            CloseButtonText = "キャンセル",
+            DefaultButton = Microsoft.UI.Xaml.Controls.ContentDialogButton.Primary,
+        };
+        if (await DialogHost.ShowAsync(dialog, null) != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) return false;
+        if (!await CloudAccountUi.RunGoogleLinkAsync(root)) return false;
+        return WorldSnsAccess.IsAllowed(SessionManager.Instance.CloudApi.Store.AuthType, action);
+    }
+}
