@@ -6,18 +6,16 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using System.Buffers;
 using Windows.System;
-using static AppAudioCapture;
-using static AppAudioProcesses;
-using static AppAudioSettingsPolicy;
-using static AppLog;
+using static PribeZa.AppAudioCapture;
+using static PribeZa.AppAudioProcesses;
+using static PribeZa.AppAudioSettingsPolicy;
+using static PribeZa.AppLog;
 using static PribeZa.AppSetting;
-using static AudioEngine;
-using static AvatarMotionProtocol;
-using static AvatarMotionStateMath;
-using static EmoteProtocol;
-using static SettingsWindowLauncher;
-using static WorldController;
-using static WorldVrmMotionHub;
+using static PribeZa.AudioEngine;
+using static PribeZa.AvatarMotionProtocol;
+using static PribeZa.EmoteProtocol;
+using static PribeZa.SettingsWindowLauncher;
+using static PribeZa.WorldVrmMotionHub;
 namespace PribeZa;
 
 public sealed partial class LSSS_Room : Page
@@ -37,7 +35,7 @@ public sealed partial class LSSS_Room : Page
             // Writing the fader value while the Flyout is opening raises this event too. The flag
             // keeps that echo out of the setting.
             if (appAudioUiLoading) return; // 開閉時の同期で自分発の変化は聞かない。
-            AppAudioSetting.volume = ClampVolume((float)vol);
+            AppAudioSetting.volume = AppAudioSettingsPolicy.ClampVolume((float)vol);
             RequestApply();
             RequestSave();
         };
@@ -52,7 +50,7 @@ public sealed partial class LSSS_Room : Page
         {
             var s = AppAudioSetting;
             AppAudioToggle.IsOn = s.enabled;
-            AppAudioFaderMeter.Volume = ClampVolume(s.volume);
+            AppAudioFaderMeter.Volume = AppAudioSettingsPolicy.ClampVolume(s.volume);
             bool all = s.mode == "allExceptSelf";
             AppAudioAllModeText.Visibility = all ? Visibility.Visible : Visibility.Collapsed;
             AppAudioListHeader.Visibility = all ? Visibility.Collapsed : Visibility.Visible;
@@ -489,7 +487,7 @@ public sealed partial class LSSS_Room : Page
             // Any single peer's playing BGM counts as playing, the same as local BGM.
             if (!playing && IsPeerBgmPlaying(c)) playing = true;
         }
-        bool effective = resolvedSyncKind != ResolvedSyncPairKind.None;
+        bool effective = resolvedSyncKind != SyncReferenceKind.None;
         bool misaligned = BroadcastSyncNoticePolicy.IsMisaligned(
             AudioEngine.Instance.IsBroadcastRunning && !appSetting.outputSetting.wasapiMasterMuted,
             playing, peerCount, s.syncFeatureEnabled, s.wasapiSyncDelay,

@@ -55,23 +55,8 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     var startFields = new StackPanel { Spacing = 8 };
                     void RefreshStartFields()
                     {
-                        startFields.Children.Clear();
-                        if (countdownState.SetFromTime)
-                        {
-                            // The stored offset is turned into a choice index by
-                            // CountdownOffsetHour, and the chosen index goes back through
-                            // SetOffsetHour. The index fits in a byte because there are only five
-                            // labels.
-                            AddChoice("目標となる時刻", ["1時間後", "3時間後", "6時間後", "12時間後", "24時間後"], HomeWorldItemCatalog.CountdownOffsetHour(countdownState.OffsetHours), value => countdownState.OffsetHours = countdownState.SetOffsetHour((byte)value));
-                            AddInfo($"{countdownState.Target:HH:mm:ss} になったら動き始めます。");
-                        }
-                        else
-                        {
-                            // The number ranges fit in a byte, so the casts can't overflow.
-                            AddNumber("現在の値（時）", countdownState.Hours, 0, 99, value => countdownState.Hours = (byte)value, startFields);
-                            AddNumber("現在の値（分）", countdownState.Minutes, 0, 59, value => countdownState.Minutes = (byte)value, startFields);
-                            AddNumber("現在の値（秒）", countdownState.Seconds, 0, 59, value => countdownState.Seconds = (byte)value, startFields);
-                        }
+                        // The start value is edited as hours, minutes and seconds (FillDurationFields); the item keeps seconds.
+                        FillDurationFields(startFields, "現在の値", countdownState.StartSeconds, countdownState.Format, 1, MaxTimerSeconds, value => countdownState.StartSeconds = (int)value);
                     }
                     // The index is cast directly to WorldTimerFormat, so these labels must follow
                     // the enum's order. Changing the format rebuilds the whole form.
@@ -90,11 +75,11 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     }
                     // FindIndex returns -1 for an unknown stored id. Math.Max below turns that
                     // into 0, so the choice shows "なし".
-                    var currentEmote = completionEmotes.FindIndex(choice => choice.Id == countdownState.OnCompletionEmote);
+                    var currentEmote = completionEmotes.FindIndex(choice => choice.Id == countdownState.CompletionEmote);
                     // An unknown stored sound also falls back to the first entry. The stored value
                     // only changes once the user picks a sound.
                     AddChoice("0になったときの効果音", completionSounds.Select(WorldCountdownCompletionEffects.SoundLabel).ToArray(), Math.Max(0, Array.IndexOf(completionSounds, countdownState.CompletionSound)), value => countdownState.CompletionSound = completionSounds[value]);
-                    AddChoice("0になったときに弾け飛ばすエモート", completionEmotes.Select(choice => choice.Label).ToArray(), Math.Max(0, currentEmote), value => countdownState.OnCompletionEmote = completionEmotes[value].Id);
+                    AddChoice("0になったときに弾け飛ばすエモート", completionEmotes.Select(choice => choice.Label).ToArray(), Math.Max(0, currentEmote), value => countdownState.CompletionEmote = completionEmotes[value].Id);
                     AddTextAppearance(countdownState);
                 }
                 break;
@@ -103,10 +88,9 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                     var currentFields = new StackPanel { Spacing = 8 };
                     void RefreshCurrentFields()
                     {
-                        currentFields.Children.Clear();
-                        AddNumber("現在の値（時）", countupState.Hours, 0, 99, value => countupState.Hours = (byte)value, currentFields);
-                        AddNumber("現在の値（分）", countupState.Minutes, 0, 59, value => countupState.Minutes = (byte)value, currentFields);
-                        AddNumber("現在の値（秒）", countupState.Seconds, 0, 59, value => countupState.Seconds = (byte)value, currentFields);
+                        // The running item's elapsed time is shown; a change restarts the count from it (SetTimerElapsedSeconds).
+                        var running = readLive?.Invoke() as WorldCountupItemState ?? countupState;
+                        FillDurationFields(currentFields, "現在の値", running.ElapsedMs(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) / 1000, countupState.Format, 0, MaxTimerSeconds, SetTimerElapsedSeconds);
                     }
                     // Count-up offers only two formats, so the mapping is written out instead of
                     // cast. Any stored format other than HourMinuteSecond is shown as "MM:SS".
@@ -550,7 +534,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             case WorldDiceItemState diceState:
                 AddChoice(
                     "種類",
-                    WorldDiceItemState.SidesChoices.Select(sides => WorldDiceItemState.SidesLabel(sides)).ToArray(),
+                    WorldDiceItemState.SidesChoices.Select(sides => sides == 2 ? "コイン" : $"{sides} 面ダイス").ToArray(),
                     Array.IndexOf(WorldDiceItemState.SidesChoices, diceState.Sides),
                     value => diceState.Sides = WorldDiceItemState.SidesChoices[value]);
                 // 100面だけの選択肢。常に表示して選ばせずに済むよう、100 以外は畳んでおく
@@ -613,7 +597,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                             // The copy is submitted instead. It also sets Moves to empty, so
                             // changing the grid size always clears the board, as the hint text
                             // below says.
-                            Submit25TicTacToe(ticTacToeItemState with { GridSize = (int)value, Moves = [] });
+                            ticTacToeItemState.GridSize = (int)value; // a new geometry empties the board where it is applied
                             if (ticTacToeWinLength is not null)
                             {
                                 ticTacToeWinLength.Maximum = value;
@@ -624,9 +608,9 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                         ticTacToeItemState.WinLength,
                         3,
                         ticTacToeItemState.GridSize,
-                        value => Submit25TicTacToe(ticTacToeItemState with { WinLength = (int)value }));
+                        value => ticTacToeItemState.WinLength = (int)value);
                 }
-                AddFixPlayers(ticTacToeItemState.FixPlayers, value => Submit25TicTacToe(ticTacToeItemState with { FixPlayers = value }));
+                AddFixPlayers(ticTacToeItemState.FixPlayers, value => ticTacToeItemState.FixPlayers = value);
                 form.Children.Add(new InfoBar
                 {
                     IsOpen = true,
@@ -637,7 +621,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 });
                 break;
             case WorldOthelloItemState othelloItemState:
-                AddFixPlayers(othelloItemState.FixPlayers, value => Submit26Othello(othelloItemState with { FixPlayers = value }));
+                AddFixPlayers(othelloItemState.FixPlayers, value => othelloItemState.FixPlayers = value);
                 form.Children.Add(new InfoBar
                 {
                     IsOpen = true,

@@ -74,6 +74,9 @@ internal sealed partial class WorldItemSettingsWindow
 
     private void RefreshForm() => RebuildForm();
 
+    /// <summary>The largest timer value the hour, minute and second boxes can hold (99:59:59).</summary>
+    private const long MaxTimerSeconds = 99 * 3600 + 59 * 60 + 59;
+
     private static double ReadNumber(NumberBox box) => NumberBoxValueOrZero(box);
 
     private void OnLiveTimerTick(DispatcherQueueTimer sender, object args) => RefreshLiveInfo();
@@ -322,6 +325,22 @@ internal sealed partial class WorldItemSettingsWindow
         if (mvFontCaption != null) mvFontCaption.Text = item.RestrictsFonts ? "" : "すべての書体を使います";
         if (mvFontEmpty != null) mvFontEmpty.Visibility = mvFontChoice is { Count: 0 } ? Visibility.Visible : Visibility.Collapsed;
         PushMvFontWindow(item);
+    }
+
+    /// <summary>The fields and fill steps of FontPicker (its loading step is in WorldItemSettingsWindow.10.cs).</summary>
+    private sealed partial class FontPicker
+    {
+        public WorldItemSettingsWindow owner = null!;
+        public ComboBox combo = null!;
+        public string current = "";
+
+        internal void FillFonts()
+        {
+            combo.Items.Clear();
+            foreach (var font in FontCatalog.Current?.Fonts ?? new List<FontCatalog.Entry>()) combo.Items.Add(font.Family);
+        }
+
+        internal void SelectCurrentFont() => combo.SelectedIndex = Math.Max(0, combo.Items.IndexOf(current));
     }
 
     // ----- rows of the MV lyrics settings -----
