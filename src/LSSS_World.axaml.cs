@@ -40,7 +40,6 @@ using Windows.System;
 using Windows.UI;
 using Windows.UI.Core;
 using WinRT.Interop;
-using static PribeZa.WorldConstants;
 using VorticeVector2 = System.Numerics.Vector2;
 
 namespace PribeZa;

@@ -1,6 +1,0 @@
-namespace PribeZa;
-
-/// <summary>Constants of the world page, imported with <c>using static</c>.</summary>
-internal static class WorldConstants
-{
-}
