@@ -222,3 +222,52 @@ public class DiagnosticsPrivacyTests
         Assert.Contains("buffer 256 frames", masked);
     }
 }
+
+[Collection("AppSetting")]
+public class McpServerTests : IDisposable
+{
+    private readonly string dir = Path.Combine(Path.GetTempPath(), "pribeza-mcp-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        PribeZa.Mcp.McpServer.Instance.Stop();
+        AppSetting.SetSettingDirOverride("");
+        try { Directory.Delete(dir, recursive: true); } catch { }
+    }
+
+    [Fact]
+    public async Task EnabledServerListsItsToolsToItsOwnTokenAndRefusesMutationsUntilAllowed()
+    {
+        AppSetting.SetSettingDirOverride(dir);
+        var mcp = AppSetting.Instance.mcpSetting;
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        mcp.port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        mcp.enabled = true;
+        mcp.allowMutations = false;
+        var server = PribeZa.Mcp.McpServer.Instance;
+        server.StartIfEnabled();
+        Assert.True(server.IsRunning);
+        string token = File.ReadAllText(Path.Combine(dir, "mcp-token"));
+        using var http = new HttpClient();
+
+        async Task<(System.Net.HttpStatusCode Status, string Body)> Rpc(string bearer, string method, object? args = null)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{mcp.port}/mcp/")
+            {
+                Content = new StringContent(System.Text.Json.JsonSerializer.Serialize(new { jsonrpc = "2.0", id = 1, method, @params = args }), Encoding.UTF8, "application/json"),
+            };
+            request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + bearer);
+            using var response = await http.SendAsync(request);
+            return (response.StatusCode, await response.Content.ReadAsStringAsync());
+        }
+
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await Rpc("not-the-token", "tools/list")).Status);
+        var list = await Rpc(token, "tools/list");
+        Assert.Contains("\"get_vr_cursor_bridge\"", list.Body);
+        Assert.DoesNotContain("\"set_window_pin\"", list.Body);
+        var refused = await Rpc(token, "tools/call", new { name = "set_window_pin", arguments = new { } });
+        Assert.Contains("allowMutations", refused.Body);
+    }
+}

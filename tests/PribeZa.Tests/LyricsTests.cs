@@ -502,4 +502,22 @@ public sealed class WorldMvLyricsCueTests
         Assert.NotEmpty(tooShort);
         Assert.InRange(WorldMvLyricsCueRules.SettledSeconds(WorldMvLyricsEffect.Fade, 200), 1.2f, 3.3f);
     }
+
+    [Fact]
+    public void KaraokeDataSentInChunksIsRebuiltByTheReceiver()
+    {
+        string sent = "{\"lines\":[\"" + string.Join("\",\"", Enumerable.Range(0, 40).Select(i => "歌詞 " + i * 7919)) + "\"]}";
+        var body = LyricsKaraokeWire.Encode(Encoding.UTF8.GetBytes(sent));
+        Assert.True(LyricsKaraokeWire.TryPack(LyricsProtocol.ComputeSongHash("song"), body, 16, out var chunks));
+        Assert.True(chunks.Count > 1);
+        var receiver = new LyricsProtocol.Reassembler();
+        byte[]? rebuilt = null;
+        foreach (var chunk in Enumerable.Reverse(chunks)) rebuilt ??= receiver.FeedBytes(chunk, "ren");
+        Assert.True(LyricsKaraokeWire.TryDecode(rebuilt, out var json));
+        Assert.Equal(sent, json);
+        // An unknown format byte, a body of more than 255 chunks and broken deflate data are refused.
+        Assert.False(LyricsKaraokeWire.TryDecode(new byte[] { 2, 0, 0 }, out _));
+        Assert.False(LyricsKaraokeWire.TryPack(1, new byte[256], 1, out _));
+        Assert.False(LyricsKaraokeWire.TryDecode(new byte[] { LyricsKaraokeWire.FormatDeflateJson, 0xFF, 0xFF }, out _));
+    }
 }
