@@ -1570,11 +1570,13 @@ public partial class CloudApiClient
         [JsonPropertyName("flip")] public int Flip { get; set; }
         [JsonPropertyName("asset_id")] public string AssetId { get; set; } = "";
         [JsonPropertyName("asset_sha256")] public string AssetSha256 { get; set; } = "";
+        [JsonPropertyName("asset_key")] public string AssetKey { get; set; } = "";
         [JsonPropertyName("asset_reference")] public string AssetReference { get; set; } = "";
         [JsonPropertyName("display_name")] public string DisplayName { get; set; } = "";
         [JsonPropertyName("original_file_name")] public string OriginalFileName { get; set; } = "";
         [JsonPropertyName("is_visible")] public bool IsVisible { get; set; } = true;
         [JsonPropertyName("owner_item_id")] public string OwnerItemId { get; set; } = "";
+        [JsonPropertyName("owner_data")] public string? OwnerData { get; set; }
         [JsonPropertyName("group_id")] public string GroupId { get; set; } = "";
     }
 
@@ -1602,6 +1604,8 @@ public partial class CloudApiClient
         [JsonPropertyName("is_visible")] public bool IsVisible { get; set; } = true;
         [JsonPropertyName("configuration_json")] public string ConfigurationJson { get; set; } = "{}";
         [JsonPropertyName("runtime_state_json")] public string RuntimeStateJson { get; set; } = "{}";
+        [JsonPropertyName("owner_item_id")] public string OwnerItemId { get; set; } = "";
+        [JsonPropertyName("owner_data")] public string? OwnerData { get; set; }
         [JsonPropertyName("group_id")] public string GroupId { get; set; } = "";
     }
 
@@ -1665,19 +1669,25 @@ public partial class CloudApiClient
     public class WorldWriteObject
     {
         [JsonPropertyName("id")] public string Id { get; set; } = "";
+        [JsonPropertyName("asset_key")] public string AssetKey { get; set; } = "";
         [JsonPropertyName("asset_id")] public string AssetId { get; set; } = "";
+        [JsonPropertyName("asset_reference")] public string AssetReference { get; set; } = "";
+        [JsonPropertyName("asset_sha256")] public string AssetSha256 { get; set; } = "";
         [JsonPropertyName("display_name")] public string DisplayName { get; set; } = "";
         [JsonPropertyName("original_file_name")] public string OriginalFileName { get; set; } = "";
         [JsonPropertyName("x")] public double X { get; set; }
         [JsonPropertyName("y")] public double Y { get; set; }
         [JsonPropertyName("width")] public double Width { get; set; }
         [JsonPropertyName("height")] public double Height { get; set; }
+        [JsonPropertyName("source_width")] public int SourceWidth { get; set; }
+        [JsonPropertyName("source_height")] public int SourceHeight { get; set; }
         [JsonPropertyName("z_index")] public int ZIndex { get; set; }
         [JsonPropertyName("is_locked")] public bool IsLocked { get; set; }
         [JsonPropertyName("rotation")] public double Rotation { get; set; }
         [JsonPropertyName("flip")] public int Flip { get; set; }
         [JsonPropertyName("is_visible")] public bool IsVisible { get; set; } = true;
         [JsonPropertyName("owner_item_id")] public string OwnerItemId { get; set; } = "";
+        [JsonPropertyName("owner_data")] public string? OwnerData { get; set; }
         [JsonPropertyName("group_id")] public string GroupId { get; set; } = "";
     }
 
@@ -1705,6 +1715,8 @@ public partial class CloudApiClient
         [JsonPropertyName("is_visible")] public bool IsVisible { get; set; } = true;
         [JsonPropertyName("configuration_json")] public string ConfigurationJson { get; set; } = "{}";
         [JsonPropertyName("runtime_state_json")] public string RuntimeStateJson { get; set; } = "{}";
+        [JsonPropertyName("owner_item_id")] public string OwnerItemId { get; set; } = "";
+        [JsonPropertyName("owner_data")] public string? OwnerData { get; set; }
         [JsonPropertyName("group_id")] public string GroupId { get; set; } = "";
     }
 

@@ -67,6 +67,16 @@ public static class CloudApiRetryPolicy
     }
 
     /// <summary>
+    /// Retry hook for SendWithTransientRetryAsync: tells the user the retry is under way and lets
+    /// it go ahead.
+    /// </summary>
+    public static bool ShowTransientToast(string what, int attempt, int retries, CloudApiException ex)
+    {
+        Toast.Show($"{what}に時間がかかっています。再試行しています ({attempt}/{retries})", ToastLevel.Warning);
+        return true;
+    }
+
+    /// <summary>
     /// Returns null when the request should not be retried. Example: Retry-After 20 is over the 15
     /// s cap, so null; no hint gives 10 s plus up to 2 s of jitter.
     /// </summary>

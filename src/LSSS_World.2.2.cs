@@ -25,17 +25,6 @@ namespace PribeZa
 	{
 		// displaySizeReloadRunning and reportedClipboardReadFailures stand in LSSS_World.cs
 
-		Task ReloadDisplayResolutionWallsAsync()
-		{
-			// Only one reload runs at a time; a request during a run is dropped, not queued.
-			if (displaySizeReloadRunning) return Task.CompletedTask;
-			// Only image-type loading walls are reloaded, and walls sharing an asset key load it
-			// once.
-			var keys = System.Linq.Enumerable.Where(scene.Items.SelectMany(WorldItemEntries), item => item.item is WorldLoadingWallItemState { Content.Type: WorldLoadingWallContentType.Image })
-				.Select(item => assets.Key(item.content.AddressHash)).Distinct().ToArray();
-			return ReloadDisplayResolutionWallsAsync(keys);
-		}
-
 		async Task ReloadDisplayResolutionWallsAsync(string[] keys)
 		{
 			displaySizeReloadRunning = true;

@@ -277,21 +277,10 @@ namespace PribeZa
             {
                 return choice;
             }
-            var asset = await UploadAssetWithUiAsync(choice.AssetPath, AssetUploadKind.WorldBackground);
-            if (asset == null)
-            {
-                return null;
-            }
-            cloudStatus = "背景画像を登録しました";
-            UpdateStatus();
             // A blank name falls back to the file name without its extension. For example,
             // "C:\bg\sky.png" becomes "sky".
-            return new WorldBackgroundChoice(
-                string.IsNullOrWhiteSpace(choice.Name) ? Path.GetFileNameWithoutExtension(choice.AssetPath) : choice.Name,
-                WorldBackgroundMode.Image,
-                choice.Color,
-                asset.FullUrl,
-                asset.Id);
+            return await RegisterSharedBackgroundIfNeededAsync(string.IsNullOrWhiteSpace(choice.Name)
+                ? choice with { Name = Path.GetFileNameWithoutExtension(choice.AssetPath) } : choice);
         }
 
         private void DeleteSelectedImage()

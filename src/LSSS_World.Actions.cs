@@ -173,7 +173,7 @@ public sealed partial class LSSS_World
         int retries = CloudApiRetryPolicy.UploadRetryDelays.Length;
         string backgroundName = choice.Name;
         var uploaded = await CloudApiRetryPolicy.SendWithTransientRetryAsync(
-            _ => WorldApi.UploadBackgroundAsync(png, backgroundName, token: lifetime.Token),
+            _ => WorldApi.UploadWorldBackgroundAsync(png, backgroundName, lifetime.Token),
             CloudApiRetryPolicy.UploadRetryDelays,
             (attempt, ex) => CloudApiRetryPolicy.ShowTransientToast(
                 "共有背景のアップロード", attempt, retries, ex),
