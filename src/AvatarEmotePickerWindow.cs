@@ -10,6 +10,8 @@ namespace PribeZa;
 internal sealed class AvatarEmotePickerWindow : Window
 {
     private bool closed;
+    // The picker on screen, if any, so other windows can tell the pointer is over it.
+    private static AvatarEmotePickerWindow? shown;
 
     public AvatarEmotePickerWindow(DispatcherQueue dispatcherQueue, Action<EmoteKind> send, Action<EmoteKind>? pin,
         FrameworkElement? audioFooter, AvatarSwitchStrip? avatarStrip, VrmMotionStrip? vrmStrip)
@@ -29,13 +31,28 @@ internal sealed class AvatarEmotePickerWindow : Window
             // The picker closes once it loses focus, like a flyout.
             if (e.WindowActivationState == WindowActivationState.Deactivated) ClosePicker();
         };
-        Closed += (_, _) => closed = true;
+        Closed += (_, _) =>
+        {
+            closed = true;
+            if (ReferenceEquals(shown, this)) shown = null;
+        };
     }
 
     public void ShowAt(int screenX, int screenY)
     {
         AppWindow.Move(new Windows.Graphics.PointInt32(screenX, screenY));
+        shown = this;
         Activate();
+    }
+
+    /// <summary>Whether the screen point lies on the picker now shown.</summary>
+    public static bool ContainsScreenPoint(int screenX, int screenY)
+    {
+        if (shown is not { } window) return false;
+        var position = window.AppWindow.Position;
+        var size = window.AppWindow.Size;
+        return screenX >= position.X && screenY >= position.Y
+            && screenX < position.X + size.Width && screenY < position.Y + size.Height;
     }
 
     public void ClosePicker()

@@ -611,7 +611,7 @@ namespace PribeZa
                 // already exists.
                 await SaveSnapshotAsync(enc =>
                 {
-                    string path = Path.Combine(enc.folder, WorldVoiceGraphExport.BuildFileName(graph.Name, VoiceGraphRecordedAt(graph)));
+                    string path = Path.Combine(enc.folder, WorldVoiceGraphExport.BuildFileName(graph.TakeUserName, VoiceGraphRecordedAt(graph)));
                     image.SaveAsync(path, CanvasBitmapFileFormat.Png).AsTask().GetAwaiter().GetResult();
                     return path;
                 });
@@ -660,7 +660,7 @@ namespace PribeZa
                     graph.GridBpm(WorldBeatClock.Bpm, WorldBeatClock.IsPlaying && WorldBeatClock.HasTempo),
                     out string _);
                 await SaveSnapshotAsync(enc => WorldVoiceGraphExport.SaveMidi(path, Path.Combine(enc.folder,
-                    WorldVoiceGraphExport.BuildFileName(graph.Name, VoiceGraphRecordedAt(graph), "mid"))));
+                    WorldVoiceGraphExport.BuildFileName(graph.TakeUserName, VoiceGraphRecordedAt(graph), "mid"))));
             }
             catch (Exception ex)
             {

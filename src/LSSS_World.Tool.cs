@@ -310,7 +310,7 @@ public sealed partial class LSSS_World
                 voiceEffects.Add(new WorldVoiceEffectState
                 {
                     TargetKey = avatar.UserId,
-                    Kind = playing ? WorldVoiceEffectKind.BgmFollow : WorldVoiceEffectKind.Standby,
+                    Kind = playing ? WorldVoiceEffectKind.Note : WorldVoiceEffectKind.Speech,
                     StartMs = now,
                     DurationMs = 2000,
                     Variation = EmoteMotion.Variation(unchecked((uint)now), voiceEffects.Count),

@@ -143,6 +143,22 @@ internal sealed class WorldController
         created.StartCloudInitialization(false);
     }
 
+    /// <summary>
+    /// A bare world with two placeholder avatars (GLB 1/2) for trying things out: no room, no
+    /// roster, no client connection, so neither sync nor the cloud is started.
+    /// </summary>
+    public void OpenTestWorld()
+    {
+        members = [new("test:1", "GLB 1", "GLB 1", true, null, null), new("test:2", "GLB 2", "GLB 2", false, null, null)];
+        if (window != null)
+        {
+            window.UpdateMembers(members);
+            window.Activate();
+            return;
+        }
+        CreateWindow(false).Activate();
+    }
+
     public void BeginAdoption(IReadOnlyList<AvatarMemberDesc> currentMembers)
     {
         // Adoption only goes ahead for the room owner while the sync layer reports an adoption in

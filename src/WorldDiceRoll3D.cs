@@ -3,6 +3,12 @@ namespace PribeZa;
 // The part of the 3D dice roll the dice GPU uses: its seeded random numbers.
 internal static partial class WorldDiceRoll3D
 {
+    /// <summary>
+    /// When the die first touches the table: the first of the three bounces in WorldDiceScene ends
+    /// at a third of t = 0.8, about 267 ms into the roll.
+    /// </summary>
+    public const long FirstLandingMs = WorldDiceItemState.RollMs * 8 / 30;
+
     /// <summary>A repeatable number in [0, 1) for a seed and a salt.</summary>
     public static float Unit(int seed, int salt)
     {

@@ -31,4 +31,5 @@ internal enum WorldGameSound
     RouletteTick = 23,
     BuzzerCorrect = 24,
     BuzzerWrong = 25,
+    Tank = 26,
 }

@@ -321,6 +321,8 @@ internal sealed class WorldGameSoundPlayer
             WorldGameSound.Alarm3 => [new(1046.50, 0.18, 0.18), new(783.99, 0.18, 0.18)],
             WorldGameSound.Explosion => [new(92, 0.20, 0.24), new(54, 0.34, 0.22)],
             WorldGameSound.RouletteTick => [new(1975.53, 0.04, 0.16)],
+            // The metronome's off-beat tick.
+            WorldGameSound.Tank => [new(1046.50, 0.035, 0.16)],
             WorldGameSound.Fanfare or WorldGameSound.FanfareAlt => [new(523.25, 0.12, 0.20), new(659.25, 0.12, 0.20), new(783.99, 0.14, 0.22), new(1046.50, 0.28, 0.24)],
             _ => [new(523.25, 0.12, 0.20), new(659.25, 0.12, 0.20), new(783.99, 0.14, 0.22), new(1046.50, 0.28, 0.24)]
         };

@@ -502,6 +502,23 @@ static class WorldVrmMotionHub
         }
     }
 
+    /// <summary>Our own grab, step by step while dragging; bend locks the head as the limb bends.</summary>
+    public static void SetLocalGrab(string target, int node, Vector3 position, long nowMs, Vector3 offset, bool bend)
+    {
+        lock (sync)
+        {
+            var grab = GrabOf(SelfGrabber);
+            SetGrabTarget(grab, Encoding.UTF8.GetBytes(target));
+            BeginGrabIfNew(grab, true, node, nowMs);
+            grab.Node = node;
+            grab.Position = position;
+            grab.Offset = offset;
+            grab.On = true;
+            grab.LastHeardMs = nowMs;
+            grab.LockHead = bend;
+        }
+    }
+
     public static bool TryBuildGrab(long nowMs, Span<byte> dest, out int length)
     {
         length = 0;

@@ -13,7 +13,7 @@ namespace PribeZa;
 /// VRM に関する全部の設定を、ここ1か所にまとめる。
 /// 開いたまま触れば、そのたびに反映される。
 /// </summary>
-internal sealed class WorldVrmSettingsWindow : Window
+internal sealed partial class WorldVrmSettingsWindow : Window
 {
     readonly Action changed;
     readonly Action toggleVmc;
