@@ -152,7 +152,7 @@ public class AudioPacketStampTests
     public void ReceivedPacket_CarriesItsSongPositionStampOrMarksItMalformed()
     {
         var v = new BgmStampValue { Pflags = BgmStampFormat.PflagVoiceOnly, Runs = 1 };
-        v.Run0 = new BgmStampRun { Rev = 2, SongTag = BgmStampFormat.SongTagFromSoundId("song-1"), SegStart = 96000, Offset = 4800, Gain = 1f };
+        v.Run0 = new BgmStampRun { Rev = 2, SongTag = BgmStampFormat.SongTagFromSoundId("song-1"u8.ToArray()), SegStart = 96000, Offset = 4800, Gain = 1f };
         var bytes = new byte[BgmStampFormat.HeaderBytes + BgmStampFormat.RunBytes];
         BgmStampFormat.Encode(v, bytes);
 
