@@ -28,6 +28,9 @@ public sealed class CloudApiStandIn : IDisposable
     /// <summary>The next this many requests are answered 429 with Retry-After: 1.</summary>
     public int RateLimitNext { get; set; }
     public string LatestVersion { get; set; } = "1.0.0";
+    /// <summary>What the version check says: a newer version, and the installer it names (null: none).</summary>
+    public bool UpdateAvailable { get; set; }
+    public JsonObject? Installer { get; set; }
 
     public CloudApiStandIn()
     {
@@ -95,7 +98,8 @@ public sealed class CloudApiStandIn : IDisposable
                     answer = new JsonObject
                     {
                         ["latest_version"] = LatestVersion,
-                        ["update_available"] = false,
+                        ["update_available"] = UpdateAvailable,
+                        ["installer"] = Installer?.DeepClone(),
                         ["update_required"] = false,
                         ["channel"] = req.QueryString["channel"],
                         ["stable_latest_version"] = LatestVersion,

@@ -1,0 +1,169 @@
+using System.Text;
+using System.Text.Json.Nodes;
+using PribeZa;
+using PribeZa.Stubs;
+using Xunit;
+
+namespace PribeZa.Tests;
+
+// The diag part's jobs as the program joins them: the MCP server answering a tool, a crash written and
+// offered on the next start, telemetry sent to the cloud stand-in, the updater's version check, and the
+// payload bound of remote diagnostics.
+[Collection("AppSetting")]
+public class DiagJobTests : IDisposable
+{
+    private readonly string dir = Path.Combine(Path.GetTempPath(), "pribeza-diagjob-" + Guid.NewGuid().ToString("N"));
+
+    public DiagJobTests()
+    {
+        Directory.CreateDirectory(dir);
+        AppSetting.SetSettingDirOverride(dir);
+    }
+
+    public void Dispose()
+    {
+        PribeZa.Mcp.McpServer.Instance.Stop();
+        AppSetting.SetSettingDirOverride("");
+        try { Directory.Delete(dir, recursive: true); } catch { }
+    }
+
+    private static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    // --mcp-enable / --mcp-port end in mcpSetting; App.OnLaunched calls StartIfEnabled. A read tool answers.
+    [Fact]
+    public async Task McpServerAnswersAReadToolWithTheAppsRecentLogLines()
+    {
+        var mcp = AppSetting.Instance.mcpSetting;
+        mcp.port = FreePort();
+        mcp.enabled = true;
+        PribeZa.Mcp.McpServer.Instance.StartIfEnabled();
+        string token = File.ReadAllText(Path.Combine(dir, "mcp-token"));
+        PribeZa.Mcp.LogRingBuffer.Instance.Append("[Test] mcp probe line 4711");
+
+        using var http = new HttpClient();
+        var request = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{mcp.port}/mcp/")
+        {
+            Content = new StringContent("{\"jsonrpc\":\"2.0\",\"id\":7,\"method\":\"tools/call\",\"params\":{\"name\":\"get_recent_logs\",\"arguments\":{\"limit\":5}}}",
+                Encoding.UTF8, "application/json"),
+        };
+        request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
+        using var response = await http.SendAsync(request);
+        var reply = JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
+
+        Assert.Equal(7, (int)reply["id"]!);
+        Assert.Contains("mcp probe line 4711", reply["result"]!["content"]![0]!["text"]!.GetValue<string>());
+    }
+
+    // App's crash handlers call CrashReport.Write; the next start's login page offers TryGetPendingReport
+    // and MarkProcessed keeps a sent report from being offered again.
+    [Fact]
+    public void CrashWrittenIsOfferedOnceOnTheNextStartMaskedAndOnlyNewOnesAfterThat()
+    {
+        string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        CrashReport.Write("UnhandledException", new InvalidOperationException("first boom in " + Path.Combine(profile, "song.wav")), null);
+
+        string? pending = CrashReport.TryGetPendingReport();
+        Assert.NotNull(pending);
+        Assert.Contains("first boom", pending);
+        Assert.Contains("System.InvalidOperationException", pending);
+        if (profile.Length > 0)
+            Assert.DoesNotContain(Path.Combine(profile, "song.wav"), pending);
+
+        CrashReport.MarkProcessed();
+        Assert.Null(CrashReport.TryGetPendingReport());
+
+        CrashReport.Write("TaskScheduler", new TimeoutException("second boom"), null);
+        pending = CrashReport.TryGetPendingReport();
+        Assert.Contains("second boom", pending);
+        Assert.DoesNotContain("first boom", pending);
+        Assert.Equal("System.TimeoutException", CrashReport.TryGetLatestEntry()?.Type);
+    }
+
+    // Telemetry.UploadAsync hands the pending store CloudApiClient.PostTelemetryAsync: the batch reaches the
+    // stand-in (anonymously before sign-in) and leaves the store.
+    [Fact]
+    public async Task BufferedTelemetryReachesTheCloudStandInAndLeavesTheStore()
+    {
+        using var server = new CloudApiStandIn();
+        var client = new CloudApiClient(server.BaseUrl, new CloudAuthStore()) { RateLimitDelay = (_, _) => Task.CompletedTask };
+        var buffer = new TelemetryBuffer(16);
+        buffer.Add(new TelemetryEntry { Event = TelemetryEvent.PageView, T = 5, S0 = "login" });
+        buffer.Add(new TelemetryEntry { Event = TelemetryEvent.PageView, T = 9, S0 = "room" });
+        var slice = new List<TelemetryEntry>();
+        buffer.DrainTo(slice);
+        var store = new TelemetryPendingStore(Path.Combine(dir, "telemetry-pending.jsonl"));
+        store.Append(slice, new TelemetrySessionHeader("s1", 1700000000, "1.0.0"));
+
+        int sent = await store.UploadAsync("install-7", anon: !client.HasVerifiedSession, dropped: 0,
+            client.PostTelemetryAsync, CancellationToken.None);
+
+        Assert.Equal(2, sent);
+        Assert.Equal("POST api/events/anon", server.Requests[^1]);
+        Assert.Contains("install-7", Assert.Single(server.TelemetryBatches));
+        Assert.False(store.HasPending());
+    }
+
+    // The login page's AppUpdateNotice.EnsureCheckStarted asks the server; only an https installer on the
+    // allowed host with a sound hash and size becomes an automatic update.
+    [Fact]
+    public async Task UpdaterCheckFindsTheNewVersionAndPlansOnlyASafeInstaller()
+    {
+        using var server = new CloudApiStandIn { LatestVersion = "9.1.0", UpdateAvailable = true };
+        string sha = new string('a', 64);
+        JsonObject Installer(string url, string hash, long size) =>
+            new() { ["kind"] = "msi", ["url"] = url, ["sha256"] = hash, ["size"] = size };
+        server.Installer = Installer($"https://{AppUpdater.AllowedHost}/LansaNor-9.1.0.msi", sha.ToUpperInvariant(), 1000);
+        var client = new CloudApiClient(server.BaseUrl, new CloudAuthStore()) { RateLimitDelay = (_, _) => Task.CompletedTask };
+
+        var info = await AppUpdateNotice.RecheckAsync(client);
+        Assert.NotNull(info);
+        Assert.Equal("9.1.0", AppUpdateNotice.Result?.LatestVersion);
+        Assert.True(AppUpdater.TryPlan(info!, out var plan, out _));
+        Assert.Equal(("9.1.0", sha, "LansaNor-9.1.0.msi"), (plan.Version, plan.Sha256, plan.FileName));
+
+        var cases = new[]
+        {
+            (Installer($"http://{AppUpdater.AllowedHost}/a.msi", sha, 1000), "url_not_allowed"),
+            (Installer("https://evil.example/a.msi", sha, 1000), "url_not_allowed"),
+            (Installer($"https://{AppUpdater.AllowedHost}/a.msi", "zz" + sha[2..], 1000), "bad_sha256"),
+            (Installer($"https://{AppUpdater.AllowedHost}/a.msi", sha, 0), "bad_size"),
+        };
+        foreach (var (installer, problem) in cases)
+        {
+            server.Installer = installer;
+            info = await AppUpdateNotice.RecheckAsync(client);
+            Assert.False(AppUpdater.TryPlan(info!, out _, out var why));
+            Assert.Equal(problem, why);
+        }
+    }
+
+    // A member's diagnostics reply comes gzip+base64 through the session; a reply that inflates past the
+    // bound is refused instead of filling memory.
+    [Fact]
+    public void RemoteDiagnosticsPayloadIsDecodedAndAnOversizedOneRefused()
+    {
+        static string Pack(byte[] raw)
+        {
+            using var ms = new MemoryStream();
+            using (var gzip = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionLevel.Fastest, leaveOpen: true))
+                gzip.Write(raw);
+            return Convert.ToBase64String(ms.ToArray());
+        }
+        var options = new System.Text.Json.JsonSerializerOptions();
+
+        var ok = PribeZa.Mcp.RemoteDiagnosticsAgent.DecodePayloadBounded<Dictionary<string, string>>(
+            Pack("{\"kind\":\"snapshot\"}"u8.ToArray()), options);
+        Assert.Equal("snapshot", ok["kind"]);
+
+        var bomb = new byte[PribeZa.Mcp.RemoteDiagnosticsAgent.MaxDecodedPayloadBytes + 1];
+        Assert.Throws<InvalidDataException>(() =>
+            PribeZa.Mcp.RemoteDiagnosticsAgent.DecodePayloadBounded<Dictionary<string, string>>(Pack(bomb), options));
+    }
+}
