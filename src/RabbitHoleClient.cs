@@ -948,7 +948,8 @@ public sealed partial class RabbitHoleClient
         if (records.Count == 0)
         {
             Volatile.Write(ref connected, false);
-            ReplaceMembers(Array.Empty<MemberRecord>(), announce: true);
+            // Our own leave is not the others leaving (as in LeaveRoom): no leave is announced for them.
+            ReplaceMembers(Array.Empty<MemberRecord>(), announce: false);
             return;
         }
         Volatile.Write(ref lastServerTick, Environment.TickCount64);
