@@ -34,6 +34,9 @@ public sealed partial class LSSS_World
             WorldSyncOperationKind.ScenePostProcessActivate => operation.PostProcessSet is { } active && Set(() =>
                 TaskExtensions.Forget(ActivatePostProcessSetAtAsync(active, operation.ApplyAtUnixMilliseconds, lifetime.Token), "LSSS_World.ActivatePostProcessSet")),
             WorldSyncOperationKind.ScenePostProcessBypass => Set(() => postProcessBypass = operation.PostProcessBypass),
+            WorldSyncOperationKind.WorldRename => Set(() => worldName = operation.DisplayName),
+            WorldSyncOperationKind.SongAnalysis => Set(() => WorldBeatClock.Apply(operation.DisplayName, (WorldSongMood)operation.SongMood, operation.SongBpm, operation.SongBeatOffset,
+                operation.SongPlaybackSeconds, operation.SongPlaying, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), new SongBandWindow(operation.SongBands, operation.SongBandsStart))),
             _ => false,
         };
         if (!applied) return false;
