@@ -7,7 +7,7 @@ namespace PribeZa.Tests;
 /// the card's SYNC state, the own traffic rate, and the pairing of a peer's voice lag with its mic offset.</summary>
 public class RoomJobTests
 {
-    // ---- the member card follows the sync state (as LSSS_Room.UpdateSyncCardStates hands it to RoomMemberViewModel) ----
+    // ---- the member card follows the sync state (as LSSS_Room.UpdateMemberSyncButtons hands it to RoomMemberViewModel) ----
 
     [Fact]
     public void MemberCardSyncButtonLightsBlinksAndActsByTheReference()
