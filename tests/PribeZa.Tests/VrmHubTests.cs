@@ -68,10 +68,16 @@ public class VrmHubTests
             while (VmcReceiver.Current!.Messages == 0 && Environment.TickCount64 < deadline) Thread.Sleep(5);
             Assert.Equal(1, VmcReceiver.Current.Messages);
 
+            // The receiver counts the datagram before it hands the pose on: wait for the pose too.
             var overlay = new WorldVrmMotionOverlay();
-            long now = Environment.TickCount64;
-            WorldVrmMotionHub.Fill("me", now, 0, overlay);
-            Assert.True(WorldVrmMotionHub.Fill("me", now + 100, 0, overlay));
+            bool filled;
+            do
+            {
+                long now = Environment.TickCount64;
+                WorldVrmMotionHub.Fill("me", now, 0, overlay);
+                filled = WorldVrmMotionHub.Fill("me", now + 100, 0, overlay);
+            } while (!filled && Environment.TickCount64 < deadline + 900 && Sleep());
+            Assert.True(filled);
             Assert.True(overlay.CaptureWeight > 0f);
             Assert.True(overlay.CaptureHasBone[(int)WorldVrmBone.Hips]);
             // Turned into this program's right-handed space: Y and Z negated.
@@ -95,6 +101,12 @@ public class VrmHubTests
         Assert.False(WorldVrmMotionHub.AcceptSequence(true, 100, 100, now, now));     // repeated
         Assert.True(WorldVrmMotionHub.AcceptSequence(true, 5, 100, now, now));        // far behind: restarted
         Assert.True(WorldVrmMotionHub.AcceptSequence(true, 99, 100, now - 60_000, now)); // silent long enough
+    }
+
+    private static bool Sleep()
+    {
+        Thread.Sleep(5);
+        return true;
     }
 
     private static byte[] Message(string address, string tags, params object[] args)
