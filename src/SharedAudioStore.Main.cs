@@ -57,6 +57,8 @@ internal sealed partial class SharedAudioStore
             foreach (var path in Directory.EnumerateFiles(options.Directory, "*" + SidecarExtension))
             {
                 string id = Path.GetFileNameWithoutExtension(path);
+                // Songs written under a key that was lost cannot be read with the new one: drop them.
+                if (state == SharedAudioKeyState.Recreated) { File.Delete(DataPath(id)); File.Delete(path); continue; }
                 var s = SharedAudioSidecar.TryRead(path, id, options.SongLimitBytes, out _);
                 if (s != null && File.Exists(DataPath(id))) entries[id] = s;
             }

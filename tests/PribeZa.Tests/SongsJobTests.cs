@@ -64,4 +64,73 @@ public class SongsJobTests : IDisposable
             new PlaylistArchiveImportOptions { AudioFolder = folder }, context);
         Assert.Equal((0, 2, 1), (again.ExtractedAudio, again.ReusedAudio, again.SkippedDuplicates));
     }
+
+    private sealed class XorKeyProtector(byte mask) : ISharedAudioKeyProtector
+    {
+        public byte[] Protect(byte[] plain) => plain.Select(b => (byte)(b ^ mask)).ToArray();
+        public byte[] Unprotect(byte[] protectedBytes) => protectedBytes.Select(b => (byte)(b ^ mask)).ToArray();
+    }
+
+    private static SharedAudioStore OpenStore(string folder, byte mask)
+    {
+        var store = new SharedAudioStore(new SharedAudioStoreOptions
+        {
+            Directory = folder, KeyProtector = new XorKeyProtector(mask), FreeSpaceProbe = _ => long.MaxValue / 2,
+        });
+        store.Initialize();
+        store.EnterRoom("room");
+        return store;
+    }
+
+    [Fact]
+    public void StoredSongIsEncryptedOnDiskAndReadsBackAfterARestartOnlyWithItsKeyFile()
+    {
+        Directory.CreateDirectory(dir);
+        string song = Path.Combine(dir, "song.wav");
+        var samples = new short[4800 * 2];
+        for (int i = 0; i < samples.Length; i++) samples[i] = (short)(i * 37);
+        using (var w = new NAudio.Wave.WaveFileWriter(song, new NAudio.Wave.WaveFormat(48000, 16, 2)))
+            w.WriteSamples(samples, 0, samples.Length);
+        byte[] bytes = File.ReadAllBytes(song);
+        var id = SongIdentity.Compute(song);
+        string folder = Path.Combine(dir, "store"), audioHex = SongIdentity.ToHex(id.AudioId);
+
+        var store = OpenStore(folder, 0x5A);
+        Assert.Equal(SharedAudioKeyState.Created, store.KeyState);
+        ISongTransferPartStore parts = new SongTransferStoreAdapter(store);
+        var info = new SongTransferPartInfo(SongId256.FromBytes(id.AudioId), SongId256.FromBytes(id.SoundId), ".wav",
+            bytes.Length, id.Layout.SoundBytes, 0, SongTransferSlot.Current);
+        Assert.Equal(SongTransferBeginStatus.Started, parts.BeginPart(in info, out var part, out _));
+        using (part)
+        {
+            Assert.True(part.TryWrite(0, bytes.ToArray()));  // the writer encrypts the piece in place
+            Assert.Equal(SongTransferVerifyResult.Ok, part.FinishAndVerify(CancellationToken.None));
+        }
+        store.Shutdown();
+
+        // On disk: the 32-byte header, then the song XORed with the CTR stream, never the plain bytes.
+        byte[] onDisk = File.ReadAllBytes(Path.Combine(folder, audioHex + SharedAudioStore.DataExtension));
+        Assert.Equal(bytes.Length + 32, onDisk.Length);
+        Assert.False(onDisk.AsSpan(32).SequenceEqual(bytes));
+        Assert.False(onDisk.AsSpan(32, 4).SequenceEqual("RIFF"u8));
+
+        // After a restart the key file is loaded and the song reads back the same.
+        var reopened = OpenStore(folder, 0x5A);
+        Assert.Equal(SharedAudioKeyState.Loaded, reopened.KeyState);
+        Assert.True(reopened.IsUsable(audioHex));
+        using (var plain = reopened.OpenPlain(audioHex))
+        using (var ms = new MemoryStream())
+        {
+            plain.CopyTo(ms);
+            Assert.Equal(bytes, ms.ToArray());
+        }
+        reopened.Shutdown();
+
+        // A key file this user cannot unprotect is replaced by a new key: the old song is dropped, not offered.
+        var otherUser = OpenStore(folder, 0x33);
+        Assert.Equal(SharedAudioKeyState.Recreated, otherUser.KeyState);
+        Assert.False(otherUser.TryFindUsable(SongIdentity.ToHex(id.SoundId), out _));
+        Assert.Empty(Directory.GetFiles(folder, "*" + SharedAudioStore.DataExtension));
+        otherUser.Shutdown();
+    }
 }
