@@ -133,4 +133,35 @@ public class SongsJobTests : IDisposable
         Assert.Empty(Directory.GetFiles(folder, "*" + SharedAudioStore.DataExtension));
         otherUser.Shutdown();
     }
+
+    [Fact]
+    public void PlayerOpensASongPlaysPausesAndSeeksByTheBlock()
+    {
+        Directory.CreateDirectory(dir);
+        string song = Path.Combine(dir, "ten.wav");
+        using (var w = new NAudio.Wave.WaveFileWriter(song, new NAudio.Wave.WaveFormat(48000, 16, 2)))
+            w.WriteSamples(new short[48000 * 2 * 10], 0, 48000 * 2 * 10);
+        var player = BgmPlayer.Instance;
+        try
+        {
+            player.OpenFile(song, 48000, "ten");
+            Assert.Equal(10, player.TotalTime.TotalSeconds, 2);
+            player.Play();
+            Assert.True(player.IsPlaying);
+            player.Pause();
+            Assert.False(player.IsPlaying);
+            Assert.True(player.IsPaused);
+
+            // Seeking half way lands on a whole frame; past the end is held at the end.
+            player.Seek(500);
+            Assert.Equal(5.0, player.LastSeekActualSec, 3);
+            Assert.Equal(500, player.GetPositionPerMille());
+            player.SeekSeconds(99);
+            Assert.Equal(10.0, player.LastSeekActualSec, 3);
+        }
+        finally
+        {
+            player.Stop();
+        }
+    }
 }
