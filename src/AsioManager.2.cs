@@ -559,7 +559,8 @@ public partial class AsioManager
 
         // The system timer is raised to 1 ms resolution so that Sleep(1) below wakes close to 1
         // ms. The finally block restores it even after an exception ends the loop.
-        timeBeginPeriod(1);
+        bool period = false;
+        try { period = timeBeginPeriod(1) == 0; } catch (Exception) { }   // winmm is Windows-only
         try
         {
             while (testPumpRunning)
@@ -746,7 +747,7 @@ public partial class AsioManager
         }
         finally
         {
-            timeEndPeriod(1);
+            if (period) timeEndPeriod(1);
         }
     }
 

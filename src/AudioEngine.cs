@@ -40,6 +40,7 @@ public sealed partial class AudioEngine
     }
 
     private readonly object gate = new();
+    private readonly SessionCaptureSink captureSink = new();   // one capture counter across restarts
     private readonly Role monitor = new(AudioRoleId.Monitor);
     private readonly Role broadcast = new(AudioRoleId.Broadcast);
     private static readonly BackendStatus idleStatus = new();
@@ -209,7 +210,7 @@ public sealed partial class AudioEngine
         {
             Role = AudioRoleId.Monitor,
             RenderSource = session?.PlaybackAudioMixer,
-            CaptureSink = session as ICaptureSink,
+            CaptureSink = captureSink,
         });
     }
 

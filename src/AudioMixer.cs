@@ -1186,7 +1186,7 @@ namespace PribeZa
 			for (int i = 0; i < cachedWetBuffers.Length; i++)
 			{
 				var cand = cachedWetBuffers[i];
-				if (cand.Length == len) { Array.Clear(cand, 0, len); return cand; }
+				if (cand?.Length == len) { Array.Clear(cand, 0, len); return cand; }
 			}
 
 			var buf = new short[len];
@@ -1203,7 +1203,7 @@ namespace PribeZa
 			for (int i = 0; i < cachedAccumBuffers.Length; i++)
 			{
 				var cand = cachedAccumBuffers[i];
-				if (cand.Length == len) { Array.Clear(cand, 0, len); return cand; }
+				if (cand?.Length == len) { Array.Clear(cand, 0, len); return cand; }
 			}
 
 			var buf = new float[len];
@@ -1218,7 +1218,7 @@ namespace PribeZa
 			for (int i = 0; i < cachedSendBuffers.Length; i++)
 			{
 				var cand = cachedSendBuffers[i];
-				if (cand.Length == len) { Array.Clear(cand, 0, len); return cand; }
+				if (cand?.Length == len) { Array.Clear(cand, 0, len); return cand; }
 			}
 
 			var buf = new float[len];
@@ -1238,7 +1238,7 @@ namespace PribeZa
 			for (int i = 0; i < cachedMixBuffers.Length; i++)
 			{
 				var candidate = cachedMixBuffers[i];
-				if (candidate.Length == mixLen)
+				if (candidate?.Length == mixLen)
 				{
 					Array.Clear(candidate, 0, mixLen);
 					return candidate;
