@@ -116,6 +116,7 @@ public sealed partial class AudioEngine
     public string? MonitorNativeReturnLastError { get; private set; }
 
     public bool RtmpPublishRequested { get; private set; }
+    private RtmpPublishSession? rtmpSession;   // from the publish request until it is withdrawn
 
     public static AudioBackendKind BroadcastBackendKindOf(string? backend) => (backend ?? "").Trim().ToUpperInvariant() switch
     {
@@ -231,6 +232,7 @@ public sealed partial class AudioEngine
             Role = AudioRoleId.Broadcast,
             RenderSource = SessionManager.InstanceOrNull?.BroadcastMixer,
         });
+        rtmpSession?.SinkRestarted();
         if (kind == AudioBackendKind.Asio)
         {
             BroadcastAsioRoute = ok && UsingNativeBroadcastMixer ? AsioBroadcastRoute.Native
@@ -418,6 +420,7 @@ public sealed partial class AudioEngine
             return new RtmpStatus(RtmpPublishRequested, running, RtmpPublishState.Off);
         string host = NativeAudioCoreInterop.ReadUtf8(d.ServerHost, NativeAudioCoreInterop.MsgLen);
         string msg = NativeAudioCoreInterop.ReadUtf8(d.LastServerMessage, NativeAudioCoreInterop.MsgLen);
+        rtmpSession?.Sample(running, d.PublishingMs, d.Reconnects, d.QueueDropFrames, AppSetting.Instance.asioSetting.sampleRate);
         return new RtmpStatus(RtmpPublishRequested, running, (RtmpPublishState)d.State,
             (RtmpErrorKind)d.LastErrorKind, msg, host, d.PublishingMs, d.NextRetryMs, d.ConnectAttempts, d.PublishCount,
             d.Reconnects, d.QueueDropEvents, d.QueueDropFrames, d.ClockResyncs, d.QueueDepthMs, d.AacBitrate, d.VideoMode == 1);
@@ -427,6 +430,17 @@ public sealed partial class AudioEngine
     public bool SetRtmpPublish(bool enabled)
     {
         RtmpPublishRequested = enabled;
+        var status = GetRtmpStatus();   // samples the open session one last time
+        var rtmp = AppSetting.Instance.broadcastAudioSetting.Rtmp;
+        if (enabled)
+            rtmpSession ??= new RtmpPublishSession(rtmp.service, RtmpDestinationPolicy.NormalizeAacBitrate(rtmp.aacBitrate),
+                RtmpDestinationPolicy.ResolveBlackVideo(rtmp.service, rtmp.blackVideo), status.Reconnects, status.QueueDropFrames);
+        else if (rtmpSession is { } ended && ended.End())
+        {
+            rtmpSession = null;
+            Telemetry.TrackRtmpPublish(ended, status.State == RtmpPublishState.Failed ? "failed" : "stopped",
+                RtmpDestinationPolicy.ErrorName(status.LastError));
+        }
         return broadcast.Backend is WasapiBackend { IsRtmpSink: true } w && w.SetRtmpPublish(enabled);
     }
 

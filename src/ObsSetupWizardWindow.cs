@@ -30,6 +30,9 @@ internal sealed class ObsSetupWizardWindow : Window
         Title = "OBS 直送のセットアップ";
         var done = new Button { Content = "完了", Style = (Style)Application.Current.Resources["AccentButtonStyle"] };
         installButton.Click += async (_, _) => await InstallPluginAsync();
+        var addSource = new Button { Content = "OBS のシーンに音声ソースを加える (OBS の WebSocket を使います)" };
+        addSource.Click += async (_, _) => messageText.Text = await ObsSourceSetup.AddToCurrentSceneAsync(
+            AppSetting.Instance.broadcastAudioSetting.Obs.channel);
         done.Click += (_, _) =>
         {
             AppSetting.Instance.broadcastAudioSetting.Obs.guideCompleted = true;
@@ -45,6 +48,7 @@ internal sealed class ObsSetupWizardWindow : Window
         panel.Children.Add(obsText);
         panel.Children.Add(pluginText);
         panel.Children.Add(installButton);
+        panel.Children.Add(addSource);
         panel.Children.Add(messageText);
         panel.Children.Add(done);
         Content = new ScrollViewer { Content = panel };

@@ -25,6 +25,8 @@ public sealed class ObsWebSocketStandIn : IDisposable
     public Dictionary<string, string> Inputs { get; } = new();
     /// <summary>Source names in <see cref="Scene"/>, in order.</summary>
     public List<string> SceneItems { get; } = new();
+    /// <summary>Input kinds OBS offers (those of loaded plug-ins).</summary>
+    public List<string> InputKinds { get; } = new() { "wasapi_input_capture" };
     /// <summary>Request types received, in order.</summary>
     public List<string> Requests { get; } = new();
 
@@ -106,6 +108,8 @@ public sealed class ObsWebSocketStandIn : IDisposable
             {
                 case "GetVersion":
                     return new JsonObject { ["obsVersion"] = "30.2.0", ["obsWebSocketVersion"] = "5.5.0" };
+                case "GetInputKindList":
+                    return new JsonObject { ["inputKinds"] = new JsonArray(InputKinds.Select(k => (JsonNode?)k).ToArray()) };
                 case "GetCurrentProgramScene":
                     return new JsonObject { ["sceneName"] = Scene };
                 case "GetInputList":
