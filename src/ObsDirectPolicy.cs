@@ -10,7 +10,7 @@ public static class ObsDirectPolicy
     public const string DefaultChannel = "SyncueSong";
     const string PluginName = "syncuesong-obs-audio";
     /// <summary>The input kind the plug-in registers in OBS: the audio source that reads the channel.</summary>
-    public const string SourceKind = "syncuesong_obs_audio";
+    public static readonly string SourceKind = PluginName.Replace('-', '_');
     /// <summary>The plug-in is built against the OBS 28 (Qt 6) plug-in interface.</summary>
     static readonly Version MinimumObsVersion = new(28, 0);
 
