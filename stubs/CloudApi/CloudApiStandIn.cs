@@ -2,6 +2,8 @@
 // be had here. Loopback only, plain HTTP. It hands out guest sessions (a JWT and a refresh token),
 // renews them, revokes them on logout, answers the app version check and takes telemetry batches.
 // Tokens are plain counters: nothing is signed.
+// Rooms (in memory, CloudApiStandIn.Rooms.cs): create, join, list, details and world over HTTP, and the
+// lobby WebSocket (wssUrl = WsUrl) that RabbitHoleV2Client speaks: join/joined, members, ping/pong, leave.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -9,7 +11,7 @@ using System.Text.Json.Nodes;
 
 namespace PribeZa.Stubs;
 
-public sealed class CloudApiStandIn : IDisposable
+public sealed partial class CloudApiStandIn : IDisposable
 {
     private readonly HttpListener listener = new();
     private readonly object gate = new();
@@ -64,6 +66,7 @@ public sealed class CloudApiStandIn : IDisposable
     {
         var req = ctx.Request;
         string path = req.Url!.AbsolutePath.TrimStart('/');
+        if (path == "ws" && req.IsWebSocketRequest) { _ = RunSocketAsync(ctx); return; }
         string body = await new StreamReader(req.InputStream, Encoding.UTF8).ReadToEndAsync();
         string? bearer = req.Headers["Authorization"] is { } a && a.StartsWith("Bearer ") ? a[7..] : null;
         int status = 200;
@@ -114,6 +117,10 @@ public sealed class CloudApiStandIn : IDisposable
                     TelemetryBatches.Add(body);
                     answer = new JsonObject();
                     break;
+                case var _ when path.StartsWith("api/rooms/"):
+                    if (bearer is null || !ValidJwts.Contains(bearer) || !jwtUsers.TryGetValue(bearer, out var user)) { status = 401; answer = new JsonObject { ["error"] = "unauthorized" }; break; }
+                    (status, answer) = ServeRoom(req.HttpMethod, path["api/rooms/".Length..], json, user);
+                    break;
                 default:
                     status = 404;
                     answer = new JsonObject { ["error"] = "not_found" };
@@ -130,11 +137,12 @@ public sealed class CloudApiStandIn : IDisposable
         string jwt = $"jwt-{userId}-{issued}";
         string refresh = $"{userId}:{issued}";
         ValidJwts.Add(jwt);
+        jwtUsers[jwt] = userId;
         ValidRefreshTokens.Add(refresh);
         return new JsonObject
         {
             ["user_id"] = userId,
-            ["display_name"] = "Guest",
+            ["display_name"] = "Guest " + userId[^4..], // each guest its own name: the lobby tells members apart by name
             ["plan"] = "free",
             ["auth_type"] = "guest",
             ["jwt"] = jwt,
