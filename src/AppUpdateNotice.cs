@@ -84,7 +84,7 @@ internal static class AppUpdateNotice
         string what = targetVersion is null ? "更新" : $"v{targetVersion} への入れ直し";
         if (AppUpdater.OtherInstancesRunning())
         {
-            report($"ほかの SyncueSong が動いているため{what}できません。閉じてからもう一度お試しください。");
+            report($"このアプリがほかにも動いているため{what}できません。閉じてからもう一度お試しください。");
             return true;
         }
         var holders = AppUpdater.FindVst3Holders();

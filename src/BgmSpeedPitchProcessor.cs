@@ -10,7 +10,7 @@ namespace PribeZa;
 /// </summary>
 internal sealed class BgmSpeedPitchProcessor
 {
-    /// <summary>The native speed/pitch engine (SyncueAudioCore.dll), same calls as this class.</summary>
+    /// <summary>The native speed/pitch engine (the native audio core), same calls as this class.</summary>
     internal interface INativeEngine
     {
         void Configure(int sampleRate, int channels);
