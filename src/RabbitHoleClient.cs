@@ -814,8 +814,10 @@ public sealed partial class RabbitHoleClient
             {
                 case ConnectionInfo.RelayPhase.None:
                     if (now < c.RelayNextRequestTick) break;
-                    string reason = null;
-                    if (!c.RelayPredictionChecked && now - c.RelayInputsChangedTick >= RelayPolicy.PredictStableMs)
+                    // The debug setting "relay from the start" asks as soon as the connection is old enough.
+                    string reason = RelayPolicy.ShouldForce(AppSetting.Instance.debugSetting.forceRelay, now - c.CreatedTick, ownLinkAlive)
+                        ? RelayPolicy.ReasonForced : null;
+                    if (reason == null && !c.RelayPredictionChecked && now - c.RelayInputsChangedTick >= RelayPolicy.PredictStableMs)
                     {
                         c.RelayPredictionChecked = true;
                         if (RelayPolicy.PredictUnreachable(me.Address.Length > 0, me.AddressV6.Length > 0, me.NatV4,

@@ -2,14 +2,14 @@
 // loopback that joins members to rooms, hands every member the list of the room (with the
 // address it saw them from), confirms leaves, drops members that go silent, and relays
 // diagnostics messages to the member they name. Text messages after the channel byte 0x01,
-// fields split by tab, records by newline.
+// fields split by tab, records by newline. LobbyServer.Relay.cs adds the audio relay.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
 namespace PribeZa.Stubs;
 
-public sealed class LobbyServer : IDisposable
+public sealed partial class LobbyServer : IDisposable
 {
     private const byte ChannelServer = 0x01;
 
@@ -149,5 +149,6 @@ public sealed class LobbyServer : IDisposable
         stopped = true;
         sweep.Dispose();
         socket.Close();
+        CloseRelays();
     }
 }
