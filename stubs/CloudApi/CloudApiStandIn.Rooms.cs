@@ -1,7 +1,9 @@
 // The cloud API stand-in's rooms: kept in memory, created and joined over HTTP (each join hands out a
 // room token), and met in over the lobby WebSocket, which answers "join" with "joined", sends every
 // member the room's "members" list whenever it changes, answers "ping" with "pong" and drops a member
-// on "leave" or when the socket closes. A room goes away when its last member leaves. No UDP reflector:
+// on "leave" or when the socket closes. A room goes away when its last member leaves. "relay_request"
+// opens one audio relay (AudioRelays) for the pair and sends "relay" to both members; "relay_release"
+// closes it and sends both "relay_closed". No UDP reflector:
 // a member's address is the one it connected from with the port it named in "join".
 using System.Net;
 using System.Net.WebSockets;
@@ -19,6 +21,7 @@ public sealed partial class CloudApiStandIn
         public bool IsPrivate;
         public int NextIndex = 1;
         public readonly List<Member> Members = new();
+        public readonly Dictionary<string, (string RelayId, int Port)> Relays = new();
     }
 
     private sealed class Member
@@ -33,6 +36,7 @@ public sealed partial class CloudApiStandIn
     private readonly Dictionary<string, string> jwtUsers = new();
     private readonly Dictionary<string, Room> rooms = new();
     private readonly Dictionary<string, (string RoomId, string UserId)> roomTokens = new();
+    private readonly AudioRelays relays = new();
 
     /// <summary>The lobby WebSocket (cloudSetting.wssUrl).</summary>
     public string WsUrl => $"ws://127.0.0.1:{Port}/ws";
@@ -163,6 +167,7 @@ public sealed partial class CloudApiStandIn
                                     ["role"] = room.OwnerId == me.UserId ? "owner" : "member",
                                     ["max_members"] = MaxMembers,
                                     ["udp_token"] = "udp-" + me.Index,
+                                    ["relay"] = 1,
                                 };
                             }
                         }
@@ -172,6 +177,10 @@ public sealed partial class CloudApiStandIn
                         break;
                     case "ping":
                         await SendAsync(socket, me?.SendLock, new JsonObject { ["type"] = "pong", ["ts"] = msg!["ts"]?.DeepClone() });
+                        break;
+                    case "relay_request" when me != null:
+                    case "relay_release" when me != null:
+                        await RelayAsync(room!, me, (string)msg!["type"]! == "relay_request", (string?)msg["peer_user_id"] ?? "");
                         break;
                     case "leave":
                         return;
@@ -187,6 +196,8 @@ public sealed partial class CloudApiStandIn
                 lock (gate)
                 {
                     room.Members.Remove(me);
+                    foreach (var pair in room.Relays.Where(p => p.Key.Split('+').Contains(me.UserId)).ToArray())
+                        if (room.Relays.Remove(pair.Key)) relays.Close(pair.Value.RelayId);
                     empty = room.Members.Count == 0;
                     if (empty) rooms.Remove(room.Id);
                 }
@@ -195,6 +206,31 @@ public sealed partial class CloudApiStandIn
             try { await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "leave", CancellationToken.None); } catch { }
             socket.Dispose();
         }
+    }
+
+    // One relay per pair of members, asked for by either of them: both get "relay" (or "relay_closed").
+    private async Task RelayAsync(Room room, Member me, bool open, string peerId)
+    {
+        Member? peer;
+        (string RelayId, int Port) relay = default;
+        lock (gate)
+        {
+            peer = room.Members.Find(m => m.UserId == peerId && m != me);
+            string pair = string.Join("+", new[] { me.UserId, peerId }.Order());
+            if (peer != null && open && !room.Relays.TryGetValue(pair, out relay))
+                room.Relays[pair] = relay = relays.Open();
+            else if (!open && room.Relays.Remove(pair, out relay))
+                relays.Close(relay.RelayId);
+        }
+        if (peer == null)
+        {
+            await SendAsync(me.Socket, me.SendLock, new JsonObject { ["type"] = open ? "relay_denied" : "relay_closed", ["peer"] = peerId, ["reason"] = "no_peer" });
+            return;
+        }
+        foreach (var (to, other) in new[] { (me, peer), (peer, me) })
+            await SendAsync(to.Socket, to.SendLock, open
+                ? new JsonObject { ["type"] = "relay", ["peer"] = other.UserId, ["relay_id"] = relay.RelayId, ["v4"] = "127.0.0.1", ["v6"] = "", ["port"] = relay.Port, ["token"] = "" }
+                : new JsonObject { ["type"] = "relay_closed", ["peer"] = other.UserId, ["reason"] = "released" });
     }
 
     private async Task SendMembersAsync(Room room)

@@ -48,6 +48,7 @@ public sealed partial class CloudApiStandIn : IDisposable
     public void Dispose()
     {
         try { listener.Stop(); listener.Close(); } catch { }
+        relays.Dispose();
     }
 
     private async Task LoopAsync()

@@ -2,7 +2,7 @@
 // loopback that joins members to rooms, hands every member the list of the room (with the
 // address it saw them from), confirms leaves, drops members that go silent, and relays
 // diagnostics messages to the member they name. Text messages after the channel byte 0x01,
-// fields split by tab, records by newline. LobbyServer.Relay.cs adds the audio relay.
+// fields split by tab, records by newline. The audio relay is AudioRelays (AudioRelays.cs).
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -30,6 +30,7 @@ public sealed partial class LobbyServer : IDisposable
     private readonly Thread thread;
     private readonly Timer sweep;
     private volatile bool stopped;
+    private readonly AudioRelays relays = new();
 
     /// <summary>A member not heard from for this long is dropped.</summary>
     public int MemberTimeoutMs { get; set; } = 5000;
@@ -144,11 +145,14 @@ public sealed partial class LobbyServer : IDisposable
         catch (ObjectDisposedException) { }
     }
 
+    /// <summary>Opens a relay for one pair of members, as the cloud lobby allocates it; returns its id and port on 127.0.0.1.</summary>
+    public (string RelayId, int Port) OpenRelay() => relays.Open();
+
     public void Dispose()
     {
         stopped = true;
         sweep.Dispose();
         socket.Close();
-        CloseRelays();
+        relays.Dispose();
     }
 }

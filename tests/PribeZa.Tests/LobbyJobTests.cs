@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Text;
 using PribeZa;
 using PribeZa.Stubs;
 using Xunit;
@@ -88,5 +90,35 @@ public class LobbyJobTests : IDisposable
 
         await alice.Room.LeaveAsync();
         WaitFor(() => bob.Api.ListRoomsAsync().Result.Length == 0);
+    }
+
+    [Fact]
+    public async Task ForcedRelayIsAllocatedByTheCloudLobbyAndCarriesAudioBothWays()
+    {
+        AppSetting.Instance.debugSetting.forceRelay = true;
+        using var alice = new Player(server.BaseUrl);
+        using var bob = new Player(server.BaseUrl);
+        var received = new BlockingCollection<(string At, string Text)>();
+        alice.Client.OnReceivePlayerBinary = (_, bytes) => received.Add(("alice", Encoding.UTF8.GetString(bytes.Span)));
+        bob.Client.OnReceivePlayerBinary = (_, bytes) => received.Add(("bob", Encoding.UTF8.GetString(bytes.Span)));
+        await alice.Api.EnsureAuthenticatedAsync();
+        await bob.Api.EnsureAuthenticatedAsync();
+        var created = await alice.Room.CreateAndEnterAsync("relay", null, isPrivate: false);
+        await bob.Room.JoinAndEnterAsync(created.RoomId, null);
+
+        ConnectionInfo Peer(Player p) => p.Client.GetConnections().FirstOrDefault(c => !c.IsMe);
+        var until = DateTime.UtcNow.AddSeconds(6);
+        while (!(Peer(alice)?.IsRelayed == true && Peer(bob)?.IsRelayed == true) && DateTime.UtcNow < until) Thread.Sleep(5);
+        Assert.True(Peer(alice).IsRelayed && Peer(bob).IsRelayed);
+        Assert.Equal(RelayPolicy.ReasonForced, Peer(alice).RelayReason);
+
+        // The direct path is cut both ways; only the cloud lobby's relay carries the audio now.
+        alice.Client.SetTestBlackhole(5000, "", dropTx: true, dropRecv: true, directOnly: true);
+        bob.Client.SetTestBlackhole(5000, "", dropTx: true, dropRecv: true, directOnly: true);
+        alice.Client.EnqueueSendBinary(Peer(alice), Encoding.UTF8.GetBytes("a-from-alice"));
+        bob.Client.EnqueueSendBinary(Peer(bob), Encoding.UTF8.GetBytes("a-from-bob"));
+        var got = new[] { received.Take(new CancellationTokenSource(2000).Token), received.Take(new CancellationTokenSource(2000).Token) };
+        Assert.Contains(("bob", "a-from-alice"), got);
+        Assert.Contains(("alice", "a-from-bob"), got);
     }
 }

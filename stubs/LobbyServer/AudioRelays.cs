@@ -1,39 +1,48 @@
-// The audio relay of the lobby stand-in. The cloud lobby hands both members of a pair the same
-// relay (id, address, port); each client then sends "RB,<relay id>,<token>" in plain text to that
-// port, gets "RBA,<relay id>" back, and from then on sends every datagram for the other member
-// there. Each relay has its own loopback port, since the client tells members apart by the
-// address a datagram comes from; everything else from one bound end goes to the other end.
+// The audio relay of the lobby stand-ins (LobbyServer, and CloudApiStandIn, which compiles this file
+// too). The cloud lobby hands both members of a pair the same relay (id, address, port); each client
+// then sends "RB,<relay id>,<token>" in plain text to that port, gets "RBA,<relay id>" back, and from
+// then on sends every datagram for the other member there. Each relay has its own loopback port,
+// since the client tells members apart by the address a datagram comes from; everything else from
+// one bound end goes to the other end.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
 namespace PribeZa.Stubs;
 
-public sealed partial class LobbyServer
+internal sealed class AudioRelays : IDisposable
 {
-    private readonly List<Socket> relays = new();
+    private readonly Dictionary<string, Socket> relays = new();
 
-    /// <summary>Opens a relay for one pair of members, as the cloud lobby allocates it; returns its id and port on 127.0.0.1.</summary>
-    public (string RelayId, int Port) OpenRelay()
+    /// <summary>Opens a relay for one pair of members; returns its id and port on 127.0.0.1.</summary>
+    public (string RelayId, int Port) Open()
     {
         var relay = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
         relay.Bind(new IPEndPoint(IPAddress.Loopback, 0));
         string id = "r" + Guid.NewGuid().ToString("N")[..8];
-        lock (gate) relays.Add(relay);
-        new Thread(() => RunRelay(relay, id)) { IsBackground = true, Name = "LobbyServer.Relay" }.Start();
+        lock (relays) relays.Add(id, relay);
+        new Thread(() => Run(relay, id)) { IsBackground = true, Name = "LobbyServer.Relay" }.Start();
         return (id, ((IPEndPoint)relay.LocalEndPoint!).Port);
     }
 
-    private void RunRelay(Socket relay, string id)
+    /// <summary>Closes one relay (its id from <see cref="Open"/>).</summary>
+    public void Close(string relayId)
+    {
+        lock (relays)
+            if (relays.Remove(relayId, out var relay)) relay.Close();
+    }
+
+    private static void Run(Socket relay, string id)
     {
         var buffer = new byte[65507];
         var ends = new List<IPEndPoint>(2);
         byte[] ack = Encoding.ASCII.GetBytes("RBA," + id);
-        while (!stopped)
+        while (true)
         {
             EndPoint fromAny = new IPEndPoint(IPAddress.Any, 0);
             int n;
             try { n = relay.ReceiveFrom(buffer, ref fromAny); }
+            catch (SocketException) when (relay.SafeHandle.IsClosed) { break; }
             catch (SocketException) { continue; }
             catch (ObjectDisposedException) { break; }
             var from = (IPEndPoint)fromAny;
@@ -54,9 +63,12 @@ public sealed partial class LobbyServer
         }
     }
 
-    private void CloseRelays()
+    public void Dispose()
     {
-        lock (gate)
-            foreach (var relay in relays) relay.Close();
+        lock (relays)
+        {
+            foreach (var relay in relays.Values) relay.Close();
+            relays.Clear();
+        }
     }
 }
