@@ -52,9 +52,9 @@ public class LobbyJobTests : IDisposable
         }
     }
 
-    private static void WaitFor(Func<bool> condition)
+    private static void WaitFor(Func<bool> condition, int seconds = 3)
     {
-        var until = DateTime.UtcNow.AddSeconds(3);
+        var until = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition() && DateTime.UtcNow < until) Thread.Sleep(5);
         Assert.True(condition());
     }
@@ -107,9 +107,7 @@ public class LobbyJobTests : IDisposable
         await bob.Room.JoinAndEnterAsync(created.RoomId, null);
 
         ConnectionInfo Peer(Player p) => p.Client.GetConnections().FirstOrDefault(c => !c.IsMe);
-        var until = DateTime.UtcNow.AddSeconds(6);
-        while (!(Peer(alice)?.IsRelayed == true && Peer(bob)?.IsRelayed == true) && DateTime.UtcNow < until) Thread.Sleep(5);
-        Assert.True(Peer(alice).IsRelayed && Peer(bob).IsRelayed);
+        WaitFor(() => Peer(alice)?.IsRelayed == true && Peer(bob)?.IsRelayed == true, 6);
         Assert.Equal(RelayPolicy.ReasonForced, Peer(alice).RelayReason);
 
         // The direct path is cut both ways; only the cloud lobby's relay carries the audio now.
