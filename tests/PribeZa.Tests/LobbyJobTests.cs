@@ -108,7 +108,8 @@ public class LobbyJobTests : IDisposable
 
         ConnectionInfo Peer(Player p) => p.Client.GetConnections().FirstOrDefault(c => !c.IsMe);
         WaitFor(() => Peer(alice)?.IsRelayed == true && Peer(bob)?.IsRelayed == true, 6);
-        Assert.Equal(RelayPolicy.ReasonForced, Peer(alice).RelayReason);
+        // Whichever side asks first is relayed as forced; the other may take the pair's relay as the peer's.
+        Assert.Contains(RelayPolicy.ReasonForced, new[] { Peer(alice).RelayReason, Peer(bob).RelayReason });
 
         // The direct path is cut both ways; only the cloud lobby's relay carries the audio now.
         alice.Client.SetTestBlackhole(5000, "", dropTx: true, dropRecv: true, directOnly: true);

@@ -67,7 +67,8 @@ public class RelayJobTests : IDisposable
             var alice = clients["alice"];
             var bob = clients["bob"];
             WaitFor(() => alice.GetConnectionByName("bob")?.IsRelayed == true && bob.GetConnectionByName("alice")?.IsRelayed == true, 6);
-            Assert.Equal(RelayPolicy.ReasonForced, alice.GetConnectionByName("bob").RelayReason);
+            // Whichever side asks first is relayed as forced; the other may take the pair's relay as the peer's.
+            Assert.Contains(RelayPolicy.ReasonForced, new[] { alice.GetConnectionByName("bob").RelayReason, bob.GetConnectionByName("alice").RelayReason });
 
             // The direct path is cut both ways; only the relay carries the audio now.
             alice.SetTestBlackhole(5000, "", dropTx: true, dropRecv: true, directOnly: true);
