@@ -1,3 +1,5 @@
+using static PribeZa.GeneratedXaml;
+
 namespace PribeZa;
 
 // What the XAML compiler would generate for LSSS_Credits.xaml: the named elements, InitializeComponent
@@ -24,9 +26,6 @@ partial class LSSS_Credits
         LineSeedLicenseButton.Click += OnOpenLineSeedLicense;
         ThirdPartyNoticesButton.Click += OnOpenThirdPartyNotices;
     }
-
-    private static object FindIn(global::Microsoft.UI.Xaml.FrameworkElement root, string name) =>
-        root.FindName(name) ?? throw new InvalidOperationException("XAML element not found: " + name);
 
     private const string XamlText = """
 <Grid xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation" xmlns:x="http://schemas.microsoft.com/winfx/2006/xaml" Padding="16" RowSpacing="12">

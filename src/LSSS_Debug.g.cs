@@ -1,3 +1,5 @@
+using static PribeZa.GeneratedXaml;
+
 namespace PribeZa;
 
 // What the XAML compiler would generate for LSSS_Debug.xaml: the named elements, InitializeComponent
@@ -33,9 +35,6 @@ partial class LSSS_Debug
         ((global::Microsoft.UI.Xaml.Controls.Button)FindIn(root, "__Button1")).Click += ResetStatsButton_Click;
         PlcFilterCombo.SelectionChanged += PlcFilterCombo_SelectionChanged;
     }
-
-    private static object FindIn(global::Microsoft.UI.Xaml.FrameworkElement root, string name) =>
-        root.FindName(name) ?? throw new InvalidOperationException("XAML element not found: " + name);
 
     private const string XamlText = """
 <Grid xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation" xmlns:x="http://schemas.microsoft.com/winfx/2006/xaml" Padding="12" RowSpacing="8">

@@ -1,3 +1,5 @@
+using static PribeZa.GeneratedXaml;
+
 namespace PribeZa;
 
 // What the XAML compiler would generate for LSSS_Login.xaml: the named elements, InitializeComponent
@@ -104,9 +106,6 @@ partial class LSSS_Login
         EnteringCancelButton.Click += EnteringCancelButton_Click;
         StartupChooseRoomButton.Click += StartupChooseRoomButton_Click;
     }
-
-    private static object FindIn(global::Microsoft.UI.Xaml.FrameworkElement root, string name) =>
-        root.FindName(name) ?? throw new InvalidOperationException("XAML element not found: " + name);
 
     private const string XamlText = """
 <Page xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation" xmlns:x="http://schemas.microsoft.com/winfx/2006/xaml">

@@ -1,3 +1,5 @@
+using static PribeZa.GeneratedXaml;
+
 namespace PribeZa;
 
 // What the XAML compiler would generate for LSSS_Metronome.xaml: the named elements, InitializeComponent
@@ -43,9 +45,6 @@ partial class LSSS_Metronome
         BpmSlider.ValueChanged += BpmSlider_ValueChanged;
         BpmValueBorder.DoubleTapped += BpmValue_DoubleTapped;
     }
-
-    private static object FindIn(global::Microsoft.UI.Xaml.FrameworkElement root, string name) =>
-        root.FindName(name) ?? throw new InvalidOperationException("XAML element not found: " + name);
 
     private const string XamlText = """
 <Grid xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation" xmlns:x="http://schemas.microsoft.com/winfx/2006/xaml" xmlns:local="using:PribeZa" xmlns:controls="using:Microsoft.UI.Xaml.Controls" xmlns:ms="using:Microsoft.UI.Xaml.Controls" x:Name="Root" Padding="16" RowSpacing="12">

@@ -1,3 +1,5 @@
+using static PribeZa.GeneratedXaml;
+
 namespace PribeZa;
 
 // What the XAML compiler would generate for LSSS_Player.xaml: the named elements, InitializeComponent
@@ -305,9 +307,6 @@ partial class LSSS_Player
                 if (c is global::Microsoft.UI.Xaml.Controls.Button b) b.Click += PlaySongButton_Click;
         };
     }
-
-    private static object FindIn(global::Microsoft.UI.Xaml.FrameworkElement root, string name) =>
-        root.FindName(name) ?? throw new InvalidOperationException("XAML element not found: " + name);
 
     private const string XamlText = """
 <Grid xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation" xmlns:x="http://schemas.microsoft.com/winfx/2006/xaml" xmlns:local="using:PribeZa" xmlns:controls="using:Microsoft.UI.Xaml.Controls" xmlns:ms="using:Microsoft.UI.Xaml.Controls" AllowDrop="True"

@@ -1,3 +1,5 @@
+using static PribeZa.GeneratedXaml;
+
 namespace PribeZa;
 
 // What the XAML compiler would generate for LSSS_Ruler.xaml: the named elements, InitializeComponent
@@ -28,9 +30,6 @@ partial class LSSS_Ruler
         ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)FindIn(root, "__MenuFlyoutItem1")).Click += CloseMenuItem_Click;
         ((global::Microsoft.UI.Xaml.Input.KeyboardAccelerator)FindIn(root, "__KeyboardAccelerator2")).Invoked += EscAccelerator_Invoked;
     }
-
-    private static object FindIn(global::Microsoft.UI.Xaml.FrameworkElement root, string name) =>
-        root.FindName(name) ?? throw new InvalidOperationException("XAML element not found: " + name);
 
     private const string XamlText = """
 <Grid xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation" xmlns:x="http://schemas.microsoft.com/winfx/2006/xaml" x:Name="Root" IsTabStop="True" Background="{ThemeResource SolidBackgroundFillColorBaseBrush}">
