@@ -39,11 +39,12 @@ public static class EchoReturn
         Source = SourceKind.ManagedMonitor;
         int frames = length / (channels * 2);
         var pcm = new byte[frames * channels * 2];
+        int returnIndex = ReturnIndex;
         for (int f = 0; f < frames; f++)
             for (int c = 0; c < channels; c++)
             {
                 int from = (f * channels + (channels == 2 ? 1 - c : c)) * 2;
-                int v = channels == 2 && c != ReturnIndex ? 0
+                int v = channels == 2 && c != returnIndex ? 0
                     : (int)Math.Clamp((short)(playback[from] | (playback[from + 1] << 8)) * gain, short.MinValue, short.MaxValue);
                 int at = (f * channels + c) * 2;
                 pcm[at] = (byte)v;
@@ -67,11 +68,12 @@ public static class EchoReturn
         if (laneBuffer.Length < frames * txChannels) laneBuffer = new float[frames * txChannels];
         int got = core.ReadMonitorTap(tapBuffer, frames);
         if (got <= 0) return;
+        int returnIndex = ReturnIndex;
         for (int f = 0; f < got; f++)
             for (int c = 0; c < txChannels; c++)
             {
                 int from = tapChannels == 2 && txChannels == 2 ? 1 - c : Math.Min(c, tapChannels - 1);
-                laneBuffer[f * txChannels + c] = tapChannels == 2 && txChannels == 2 && c != ReturnIndex ? 0f
+                laneBuffer[f * txChannels + c] = tapChannels == 2 && txChannels == 2 && c != returnIndex ? 0f
                     : tapBuffer[f * tapChannels + from] * gain;
             }
         core.WriteLane(2, laneBuffer, got);
