@@ -397,17 +397,16 @@ public static partial class McpTools
         t.Add(new
             {
                 name = "open_app_window",
-                description = "Open an auxiliary window for window-management tests. kind: credits|debug|setting|quick_panel|world|channel_strip|lyrics|mv_item_settings|player (player = the BGM player window, volumeVertical switches the volume slider orientation and saves it; world = a bare world window not connected to the room or cloud, with two placeholder avatars; channel_strip = the effects window, target self_monitor|self|monitor_master|peer (peer needs peerName); statistics = a member's communication analyzer window (needs peerName); lyrics = the lyrics window showing the currently loaded song; mv_item_settings = the settings window of a fresh MV lyrics item, not connected to any world, changes are discarded, expand=true also opens the effect/font selection windows). Restricted to --test-instance. Requires allowMutations.",
+                description = "Open an auxiliary window for window-management tests. kind: credits|debug|setting|quick_panel|world|channel_strip|lyrics|player|statistics|sync_monitor|metronome|sfx_pad|obs_guide (player = the BGM player window, volumeVertical switches the volume slider orientation and saves it; world = a bare world window not connected to the room or cloud, with two placeholder avatars; channel_strip = the effects window, target self_monitor|self|monitor_master|peer (peer needs peerName); statistics = a member's communication analyzer window (needs peerName); lyrics = the lyrics window showing the currently loaded song). Restricted to --test-instance. Requires allowMutations.",
                 inputSchema = new
                 {
                     type = "object",
                     properties = new
                     {
-                        kind = new { type = "string", @enum = new[] { "credits", "debug", "setting", "quick_panel", "world", "channel_strip", "lyrics", "mv_item_settings", "player", "statistics", "sync_monitor", "metronome", "sfx_pad", "obs_guide" } },
+                        kind = new { type = "string", @enum = new[] { "credits", "debug", "setting", "quick_panel", "world", "channel_strip", "lyrics", "player", "statistics", "sync_monitor", "metronome", "sfx_pad", "obs_guide" } },
                         step = new { type = "number", description = "obs_guide: the wizard step to show (0 = 調べる … 4 = 確かめる)." },
                         target = new { type = "string", @enum = new[] { "self_monitor", "self", "monitor_master", "peer" } },
                         peerName = new { type = "string", description = "channel_strip with target=peer: the member's stream name (the peer's member effects window). statistics: the member whose communication analyzer window to open." },
-                        expand = new { type = "boolean", description = "mv_item_settings: also open the effect/font selection windows (beside the settings window)." },
                         staging = new { type = "boolean", description = "lyrics: open the staging (per-line effect/font pattern) view." },
                         tab = new { type = "string", description = "setting: tab to show (SettingTab name, e.g. Avatar). Optional." },
                         edit = new { type = "boolean", description = "lyrics: enter edit mode and open the timing ribbon with the estimated-timing (karaoke data) list." },
