@@ -3,7 +3,7 @@
 // member the room's "members" list whenever it changes, answers "ping" with "pong" and drops a member
 // on "leave" or when the socket closes. A room goes away when its last member leaves. "relay_request"
 // opens one audio relay (AudioRelays) for the pair and sends "relay" to both members; "relay_release"
-// closes it and sends both "relay_closed". No UDP reflector:
+// closes it and sends both "relay_closed". "diag" goes on to the member it names. No UDP reflector:
 // a member's address is the one it connected from with the port it named in "join".
 using System.Net;
 using System.Net.WebSockets;
@@ -17,7 +17,7 @@ public sealed partial class CloudApiStandIn
     private sealed class Room
     {
         public required string Id, Name, OwnerId;
-        public string? Password;
+        public string? Password, WorldId;
         public bool IsPrivate;
         public int NextIndex = 1;
         public readonly List<Member> Members = new();
@@ -75,9 +75,10 @@ public sealed partial class CloudApiStandIn
             return (200, Token(room, user));
         }
         var parts = path.Split('/');
+        if (parts.Length == 2 && parts[1] == "world" && rooms.TryGetValue(Uri.UnescapeDataString(parts[0]), out var rw))
+            return RoomWorld(method, rw, json, user);
         if (method == "GET" && parts.Length == 2 && rooms.TryGetValue(Uri.UnescapeDataString(parts[0]), out var r2))
         {
-            if (parts[1] == "world") return (200, new JsonObject { ["ok"] = true, ["world_id"] = null });
             if (parts[1] == "details")
             {
                 var d = Info(r2, user);
@@ -181,6 +182,9 @@ public sealed partial class CloudApiStandIn
                     case "relay_request" when me != null:
                     case "relay_release" when me != null:
                         await RelayAsync(room!, me, (string)msg!["type"]! == "relay_request", (string?)msg["peer_user_id"] ?? "");
+                        break;
+                    case "diag" when me != null:
+                        await DiagAsync(room!, me, msg!);
                         break;
                     case "leave":
                         return;

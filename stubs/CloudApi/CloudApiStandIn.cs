@@ -4,6 +4,8 @@
 // Tokens are plain counters: nothing is signed.
 // Rooms (in memory, CloudApiStandIn.Rooms.cs): create, join, list, details and world over HTTP, and the
 // lobby WebSocket (wssUrl = WsUrl) that RabbitHoleV2Client speaks: join/joined, members, ping/pong, leave.
+// Worlds, the world activation check, diagnostics uploads and the font files: CloudApiStandIn.Worlds.cs.
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -68,7 +70,10 @@ public sealed partial class CloudApiStandIn : IDisposable
         var req = ctx.Request;
         string path = req.Url!.AbsolutePath.TrimStart('/');
         if (path == "ws" && req.IsWebSocketRequest) { _ = RunSocketAsync(ctx); return; }
-        string body = await new StreamReader(req.InputStream, Encoding.UTF8).ReadToEndAsync();
+        if (req.HttpMethod == "GET" && path.StartsWith("fonts/")) { ServeFontFile(ctx, path["fonts/".Length..]); return; }
+        // The client gzips bodies of 4 KiB and more.
+        Stream input = req.Headers["Content-Encoding"] == "gzip" ? new GZipStream(req.InputStream, CompressionMode.Decompress) : req.InputStream;
+        string body = await new StreamReader(input, Encoding.UTF8).ReadToEndAsync();
         string? bearer = req.Headers["Authorization"] is { } a && a.StartsWith("Bearer ") ? a[7..] : null;
         int status = 200;
         JsonNode? answer;
@@ -123,8 +128,8 @@ public sealed partial class CloudApiStandIn : IDisposable
                     (status, answer) = ServeRoom(req.HttpMethod, path["api/rooms/".Length..], json, user);
                     break;
                 default:
-                    status = 404;
-                    answer = new JsonObject { ["error"] = "not_found" };
+                    (status, answer) = ServeMore(req.HttpMethod, path, json,
+                        bearer != null && ValidJwts.Contains(bearer) && jwtUsers.TryGetValue(bearer, out var signedIn) ? signedIn : null);
                     break;
             }
         }

@@ -7,8 +7,8 @@ using Xunit;
 namespace PribeZa.Tests;
 
 // The diag part's jobs as the program joins them: the MCP server answering a tool, a crash written and
-// offered on the next start, telemetry sent to the cloud stand-in, the updater's version check, and the
-// payload bound of remote diagnostics.
+// sent on the next start, telemetry sent to the cloud stand-in, the updater's version check, and remote
+// diagnostics between cloud room members with its payload bound.
 [Collection("AppSetting")]
 public class DiagJobTests : IDisposable
 {
@@ -61,26 +61,32 @@ public class DiagJobTests : IDisposable
         Assert.Contains("mcp probe line 4711", reply["result"]!["content"]![0]!["text"]!.GetValue<string>());
     }
 
-    // App's crash handlers call CrashReport.Write; the next start's login page offers TryGetPendingReport
-    // and MarkProcessed keeps a sent report from being offered again.
+    // App's crash handlers call CrashReport.Write; on the next start CrashReportUploadUi sends the pending report
+    // with UploadDiagnosticsAsync and marks it processed, so it is not offered again; a newer crash is.
     [Fact]
-    public void CrashWrittenIsOfferedOnceOnTheNextStartMaskedAndOnlyNewOnesAfterThat()
+    public async Task CrashReportSentOnTheNextStartReachesTheCloudMaskedAndIsNotOfferedAgain()
     {
+        using var server = new CloudApiStandIn();
+        var client = new CloudApiClient(server.BaseUrl, new CloudAuthStore()) { RateLimitDelay = (_, _) => Task.CompletedTask };
+        await client.EnsureAuthenticatedAsync();
         string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         CrashReport.Write("UnhandledException", new InvalidOperationException("first boom in " + Path.Combine(profile, "song.wav")), null);
 
-        string? pending = CrashReport.TryGetPendingReport();
-        Assert.NotNull(pending);
-        Assert.Contains("first boom", pending);
-        Assert.Contains("System.InvalidOperationException", pending);
-        if (profile.Length > 0)
-            Assert.DoesNotContain(Path.Combine(profile, "song.wav"), pending);
-
+        string payload = CrashReport.TryGetPendingReport()!;
+        var receipt = await client.UploadDiagnosticsAsync(payload, null, "[crash] " + CrashReport.SummarizeForComment(payload));
         CrashReport.MarkProcessed();
+
+        var sent = Assert.Single(server.DiagnosticsUploads);
+        Assert.NotEmpty(receipt.Id);
+        Assert.Contains("first boom", (string)sent["payload"]!);
+        Assert.Contains("System.InvalidOperationException", (string)sent["payload"]!);
+        if (profile.Length > 0)
+            Assert.DoesNotContain(Path.Combine(profile, "song.wav"), (string)sent["payload"]!);
+        Assert.StartsWith("[crash] ", (string)sent["comment"]!);
         Assert.Null(CrashReport.TryGetPendingReport());
 
         CrashReport.Write("TaskScheduler", new TimeoutException("second boom"), null);
-        pending = CrashReport.TryGetPendingReport();
+        string? pending = CrashReport.TryGetPendingReport();
         Assert.Contains("second boom", pending);
         Assert.DoesNotContain("first boom", pending);
         Assert.Equal("System.TimeoutException", CrashReport.TryGetLatestEntry()?.Type);
@@ -144,18 +150,72 @@ public class DiagJobTests : IDisposable
         }
     }
 
+    private static string Pack(byte[] raw)
+    {
+        using var ms = new MemoryStream();
+        using (var gzip = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionLevel.Fastest, leaveOpen: true))
+            gzip.Write(raw);
+        return Convert.ToBase64String(ms.ToArray());
+    }
+
+    // A fresh start: SessionManager and the agent bound to it are built again from the settings.
+    private static void FreshStart()
+    {
+        foreach (var type in new[] { typeof(SessionManager), typeof(PribeZa.Mcp.RemoteDiagnosticsAgent) })
+            type.GetField("instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
+    }
+
+    // In a cloud room the room page's RemoteDiagnosticsAgent sends its request through SessionManager's
+    // CloudRoomSession. The agent is one per process, so the member asked answers through its own session here.
+    [Fact]
+    public async Task RemoteDiagnosticsRequestInACloudRoomGetsTheMembersAnswer()
+    {
+        using var server = new CloudApiStandIn();
+        var cloud = AppSetting.Instance.cloudSetting;
+        (cloud.apiBaseUrl, cloud.wssUrl, cloud.udpReflectorHost) = (server.BaseUrl, server.WsUrl, "127.0.0.1");
+        FreshStart();
+        var session = SessionManager.Instance;
+        var bobApi = new CloudApiClient(server.BaseUrl, new CloudAuthStore()) { RateLimitDelay = (_, _) => Task.CompletedTask };
+        var bobClient = new RabbitHoleClient("", 0, 0, "", forceIPv4: true);
+        var bobRoom = new CloudRoomSession(bobApi, () => bobClient);
+        var asked = new System.Collections.Concurrent.BlockingCollection<string>();
+        bobRoom.OnDiag = (from, requestId, kind, payload) =>
+        {
+            asked.Add(from + " " + kind);
+            _ = bobRoom.SendDiagAsync(from, requestId, "response", Pack("{\"Ok\":true}"u8.ToArray()));
+        };
+        try
+        {
+            _ = session.Client.Listen();
+            _ = bobClient.Listen();
+            await session.CloudApi.EnsureAuthenticatedAsync();
+            await bobApi.EnsureAuthenticatedAsync();
+            var room = await session.CloudRoom.CreateAndEnterAsync("diag", null, isPrivate: false);
+            await bobRoom.JoinAndEnterAsync(room.RoomId, null);
+            var until = DateTime.UtcNow.AddSeconds(3);
+            while (session.Client.GetConnections().Length < 2 && DateTime.UtcNow < until) Thread.Sleep(5);
+            string bobName = session.Client.GetConnections().Single(c => !c.IsMe).UserName;
+
+            var result = await PribeZa.Mcp.RemoteDiagnosticsAgent.Instance.InspectMemberAsync(bobName, 3000);
+            Assert.True(result.Received, result.Error);
+            Assert.Equal(bobName, result.Target);
+            Assert.Equal(session.CloudApi.Store.UserId + " request", Assert.Single(asked));
+        }
+        finally
+        {
+            bobRoom.Dispose();
+            bobClient.Shutdown();
+            session.CloudRoom.Dispose();
+            session.Client.Shutdown();
+            FreshStart();
+        }
+    }
+
     // A member's diagnostics reply comes gzip+base64 through the session; a reply that inflates past the
     // bound is refused instead of filling memory.
     [Fact]
     public void RemoteDiagnosticsPayloadIsDecodedAndAnOversizedOneRefused()
     {
-        static string Pack(byte[] raw)
-        {
-            using var ms = new MemoryStream();
-            using (var gzip = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionLevel.Fastest, leaveOpen: true))
-                gzip.Write(raw);
-            return Convert.ToBase64String(ms.ToArray());
-        }
         var options = new System.Text.Json.JsonSerializerOptions();
 
         var ok = PribeZa.Mcp.RemoteDiagnosticsAgent.DecodePayloadBounded<Dictionary<string, string>>(

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text;
+using System.Text.Json;
 using PribeZa;
 using PribeZa.Stubs;
 using Xunit;
@@ -90,6 +91,51 @@ public class LobbyJobTests : IDisposable
 
         await alice.Room.LeaveAsync();
         WaitFor(() => bob.Api.ListRoomsAsync().Result.Length == 0);
+    }
+
+    // The world page saves its scene with CreateWorldAsync / UpdateWorldAsync and selects it for the room; the
+    // room owner's WorldSyncSession checks an activation with VerifyWorldActivationAsync (WorldController).
+    [Fact]
+    public async Task WorldSavedToTheCloudReadsBackEqualAndOnlyTheRoomsWorldPassesTheActivationCheck()
+    {
+        using var alice = new Player(server.BaseUrl);
+        using var bob = new Player(server.BaseUrl);
+        await alice.Api.EnsureAuthenticatedAsync();
+        await bob.Api.EnsureAuthenticatedAsync();
+        var room = await alice.Room.CreateAndEnterAsync("stage", null, isPrivate: false);
+        await bob.Room.JoinAndEnterAsync(room.RoomId, null);
+
+        var scene = new CloudApiClient.WorldWriteRequest
+        {
+            Name = "stage", BackgroundColor = "#FF102030", CanvasWidth = 2560, CanvasHeight = 1440,
+            Objects = [new() { Id = "o2", AssetKey = "k", X = 10, Y = 20, Width = 30, Height = 40 }, new() { Id = "o1", ZIndex = 3 }],
+            Items = [new() { Id = "i1", ItemKind = "clock", ConfigurationJson = "{\"f\":1}" }],
+            Avatars = [new() { UserId = alice.Api.Store.UserId, FootX = 5, Height = 200 }],
+            Groups = [new() { Id = "g1", Name = "front" }],
+        };
+        var created = await alice.Api.CreateWorldAsync(scene);
+        scene.Name = "stage 2";
+        scene.BaseRevision = created.Revision;
+        var updated = await alice.Api.UpdateWorldAsync(created.Id, scene);
+        Assert.True(updated.Revision > created.Revision);
+        var other = await alice.Api.CreateWorldAsync(new CloudApiClient.WorldWriteRequest { Name = "other" });
+        Assert.Equal(new[] { "other", "stage 2" }, (await alice.Api.ListWorldsAsync()).Select(w => w.Name).Order());
+        await alice.Api.SetRoomWorldAsync(room.RoomId, created.Id);
+
+        // A member finds the room's world, and it reads back as it was saved.
+        var selected = await bob.Api.GetRoomWorldAsync(room.RoomId);
+        var detail = await bob.Api.GetWorldAsync(selected.WorldId!);
+        Assert.Equal((alice.Api.Store.UserId, updated.Revision), (detail.OwnerId, detail.Revision));
+        var readBack = JsonSerializer.Deserialize<CloudApiClient.WorldWriteRequest>(JsonSerializer.Serialize(detail))!;
+        Assert.True(CloudApiClient.WorldWriteRequest.SameContent(scene, readBack));
+
+        // The activation check passes for the room's world and its owner only.
+        string aliceId = alice.Api.Store.UserId;
+        Assert.True(await bob.Api.VerifyWorldActivationAsync(detail.Id, aliceId, detail.ActivationProof));
+        Assert.False(await bob.Api.VerifyWorldActivationAsync(other.Id, aliceId, detail.ActivationProof));
+        Assert.False(await bob.Api.VerifyWorldActivationAsync(detail.Id, bob.Api.Store.UserId, detail.ActivationProof));
+        var missing = await Assert.ThrowsAsync<CloudApiException>(() => bob.Api.GetWorldAsync("no-such-world"));
+        Assert.Equal(404, missing.StatusCode);
     }
 
     [Fact]

@@ -1,41 +1,33 @@
 using System.Buffers.Binary;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using PribeZa;
+using PribeZa.Stubs;
 using Xunit;
 
 namespace PribeZa.Tests;
 
 // The fonts job: the catalog is fetched from the cloud base URL, a font is downloaded, checked and
-// installed beside the settings, then offered by its family. The cloud is a loopback listener.
+// installed beside the settings, then offered by its family. The cloud is the cloud API stand-in, serving
+// the fonts folder it is given.
 [Collection("AppSetting")]
 public sealed class LyricsFontJobTests : IDisposable
 {
     private readonly string dir = Path.Combine(Path.GetTempPath(), "pribeza-fonts-" + Guid.NewGuid().ToString("N"));
-    private readonly HttpListener listener = new();
-    private readonly Dictionary<string, byte[]> files = new(StringComparer.Ordinal);
-    private readonly string baseUrl;
+    private readonly CloudApiStandIn server = new();
     private readonly string id = "test-font-" + Guid.NewGuid().ToString("N")[..8];
 
     public LyricsFontJobTests()
     {
         Directory.CreateDirectory(dir);
         AppSetting.SetSettingDirOverride(dir);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        baseUrl = $"http://127.0.0.1:{port}/api/";
-        listener.Prefixes.Add(baseUrl);
-        listener.Start();
-        _ = Task.Run(Serve);
+        server.FontsFolder = Path.Combine(dir, "served");
+        Directory.CreateDirectory(Path.Combine(server.FontsFolder, "files"));
     }
 
     public void Dispose()
     {
-        listener.Close();
+        server.Dispose();
         FontCatalog.ClearCache();
         AppSetting.SetSettingDirOverride(null!);
         try { Directory.Delete(dir, true); } catch { }
@@ -43,23 +35,6 @@ public sealed class LyricsFontJobTests : IDisposable
         var xamlFonts = Path.Combine(AppContext.BaseDirectory, "Fonts");
         try { Directory.Delete(Path.Combine(xamlFonts, "Downloaded", id), true); } catch { }
         try { Directory.Delete(Path.Combine(xamlFonts, "Downloaded")); Directory.Delete(xamlFonts); } catch { }
-    }
-
-    private async Task Serve()
-    {
-        while (listener.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await listener.GetContextAsync(); } catch { return; }
-            var path = ctx.Request.Url!.AbsolutePath;
-            if (files.TryGetValue(path, out var body))
-            {
-                ctx.Response.ContentLength64 = body.Length;
-                await ctx.Response.OutputStream.WriteAsync(body);
-            }
-            else ctx.Response.StatusCode = 404;
-            ctx.Response.Close();
-        }
     }
 
     /// <summary>The smallest file the font check takes: a TrueType directory of the six needed tables.</summary>
@@ -78,16 +53,16 @@ public sealed class LyricsFontJobTests : IDisposable
     public async Task FontCatalogFetchedAndFontDownloadedCheckedAndOffered()
     {
         var font = TinyFont();
-        files["/api/fonts/files/tiny.ttf"] = font;
-        files["/api/fonts/files/OFL.txt"] = Encoding.UTF8.GetBytes("licence");
-        files["/api/fonts/manifest.json"] = Encoding.UTF8.GetBytes($$"""
+        File.WriteAllBytes(Path.Combine(server.FontsFolder!, "files", "tiny.ttf"), font);
+        File.WriteAllText(Path.Combine(server.FontsFolder!, "files", "OFL.txt"), "licence");
+        File.WriteAllText(Path.Combine(server.FontsFolder!, "manifest.json"), $$"""
             {"version":1,"fonts":[
               {"id":"../escape","family":"Bad","faces":[{"file":"files/tiny.ttf"}]},
               {"id":"{{id}}","family":"Tiny Sans","revision":2,"licenseFile":"files/OFL.txt",
                "faces":[{"face":"Regular","weight":400,"file":"files/tiny.ttf","sha256":"{{Convert.ToHexString(SHA256.HashData(font))}}"}]},
               {"id":"broken","family":"Broken","faces":[{"file":"files/tiny.ttf","sha256":"00"}]}]}
             """);
-        AppSetting.Instance.cloudSetting.apiBaseUrl = baseUrl.TrimEnd('/');
+        AppSetting.Instance.cloudSetting.apiBaseUrl = server.BaseUrl;
 
         // The catalog drops entries whose id would leave the fonts folder.
         var catalog = await FontCatalog.LoadAsync();
@@ -112,7 +87,7 @@ public sealed class LyricsFontJobTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(FontLibrary.Root, "broken.downloading")));
 
         // With the cloud away, the catalog saved last time is offered.
-        listener.Stop();
+        server.Dispose();
         var offline = await FontCatalog.LoadAsync();
         Assert.NotSame(catalog, offline);
         Assert.Equal(new[] { id, "broken" }, offline!.Fonts.Select(f => f.Id));
