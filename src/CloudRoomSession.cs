@@ -555,6 +555,8 @@ namespace PribeZa
             // follow reconnects; with no open connection they complete without sending.
             client.RelayRequestSink = (peer, reason) => CurrentOpenWs()?.SendRelayRequestAsync(peer, reason) ?? Task.CompletedTask;
             client.RelayReleaseSink = peer => CurrentOpenWs()?.SendRelayReleaseAsync(peer) ?? Task.CompletedTask;
+            // Our own link is judged from the open connection's ping/pong; with none open it is down.
+            client.CloudPingWaitMs = now => CurrentOpenWs()?.PingWaitMs(now) ?? long.MaxValue;
             // A UDP port of zero or less falls back to the configured reflector port.
             int reflectorPort = joined.UdpPort > 0 ? joined.UdpPort : cfg.udpReflectorPort;
             if (!client.ConfigureCloudReflector(cfg.udpReflectorHost, reflectorPort))

@@ -82,6 +82,7 @@ public sealed partial class RabbitHoleClient
     private string userName = "";
     private bool joining;
     private bool connected;
+    private bool cloudRoom;
     private long lastServerTick;
     private long lastAudioTxTick;
     private volatile bool nativeTxRunning;
@@ -274,6 +275,7 @@ public sealed partial class RabbitHoleClient
     {
         Volatile.Write(ref roomName, room ?? "");
         Volatile.Write(ref userName, user ?? "");
+        Volatile.Write(ref cloudRoom, false);
         LinkOutage.Reset();
         joining = true;
         SendJoin();
@@ -332,20 +334,34 @@ public sealed partial class RabbitHoleClient
         long now = Environment.TickCount64;
         string room = Volatile.Read(ref roomName);
         if (room.Length == 0) return;
-        if (joining && !connected) SendJoin();
-        else SendServer($"K\t{room}\t{Volatile.Read(ref userName)}");
-        if (connected && now - Volatile.Read(ref lastServerTick) > ServerSilenceDisconnectMs)
+        bool cloud = Volatile.Read(ref cloudRoom);
+        // A room from the cloud member list is kept by the cloud lobby (its own ping/pong), not by the UDP lobby.
+        if (!cloud)
         {
-            AppLog.Warn("RabbitHole", "サーバーからの応答が途絶えました");
-            Volatile.Write(ref connected, false);
-            joining = false;
-            OnDisconnected?.Invoke();
+            if (joining && !connected) SendJoin();
+            else SendServer($"K\t{room}\t{Volatile.Read(ref userName)}");
+        }
+        if (connected && LobbySilenceEndsSession(cloud, now - Volatile.Read(ref lastServerTick)))
+        {
+            EndSession("サーバーからの応答が途絶えました");
             return;
         }
         TickLinkOutage(now);
         TickRelays(now);
         TickLanProofs(now);
         OnTick(now);
+    }
+
+    /// <summary>The UDP lobby's silence ends the session only in a room it keeps (not one from the cloud member list).</summary>
+    public static bool LobbySilenceEndsSession(bool cloudRoom, long silenceMs) => !cloudRoom && silenceMs > ServerSilenceDisconnectMs;
+
+    /// <summary>The session is lost (the room page takes it as being dropped); told once.</summary>
+    private void EndSession(string why)
+    {
+        if (!Interlocked.Exchange(ref connected, false)) return;
+        AppLog.Warn("RabbitHole", why);
+        joining = false;
+        OnDisconnected?.Invoke();
     }
 
     // Hooks for the other parts of this class (native send, song transfer, fault tests).
@@ -482,7 +498,7 @@ public sealed partial class RabbitHoleClient
 
     /// <summary>
     /// Lobby text: "M\troom\n" then one member a line (name, address, port, local address, local
-    /// port, index); "l\troom" confirms a leave; "D\t..." is a diagnostics relay; "E\tmessage" an error.
+    /// port, index); "l\troom" confirms a leave; "D\t..." is a diagnostics relay; "E\tmessage" an error, which ends the session.
     /// </summary>
     private void OnServerText(string text)
     {
@@ -519,6 +535,7 @@ public sealed partial class RabbitHoleClient
                 break;
             case "E":
                 AppLog.Warn("RabbitHole", "サーバー: " + (head.Length > 1 ? head[1] : ""));
+                if (!Volatile.Read(ref cloudRoom)) EndSession("サーバーに部屋から外されました");
                 break;
         }
     }
@@ -527,7 +544,11 @@ public sealed partial class RabbitHoleClient
     {
         string me = Volatile.Read(ref userName);
         bool hasMe = Array.Exists(members, m => m.Name == me);
-        if (!hasMe) return;
+        if (!hasMe)
+        {
+            EndSession("メンバー一覧から外れました");
+            return;
+        }
         bool first = !connected;
         ReplaceMembers(members, announce: !first);
         if (first)
@@ -770,6 +791,9 @@ public sealed partial class RabbitHoleClient
     public Func<string, string, Task> RelayRequestSink { get; set; }
     public Func<string, Task> RelayReleaseSink { get; set; }
 
+    /// <summary>In a cloud room: how long our oldest unanswered ping to the cloud lobby has waited (ms; 0 none) at a tick.</summary>
+    public Func<long, long> CloudPingWaitMs { get; set; }
+
     /// <summary>Binds the member to its relay: the bind goes out now, and the first datagram back from the relay makes it active.</summary>
     public void ApplyRelayAllocation(string peer, string relayId, string v4, string v6, int port, string token)
     {
@@ -804,7 +828,9 @@ public sealed partial class RabbitHoleClient
         if (!ServerRelayEnabled || sink == null) return;
         var me = GetMyConnection();
         if (me == null) return;
-        bool ownLinkAlive = !LinkOutage.Snapshot.SelfActive && now - Volatile.Read(ref lastServerTick) < RelayPolicy.OtherPeerAliveMs * 2;
+        bool cloud = Volatile.Read(ref cloudRoom);
+        bool ownLinkAlive = OwnLinkAlive(LinkOutage.Snapshot.SelfActive, cloud, now - Volatile.Read(ref lastServerTick),
+            cloud ? CloudPingWaitMs?.Invoke(now) ?? long.MaxValue : 0);
         foreach (var c in Volatile.Read(ref snapshot))
         {
             if (c.IsMe) continue;
@@ -881,6 +907,14 @@ public sealed partial class RabbitHoleClient
         return true;
     }
 
+    /// <summary>
+    /// Our own link, for the relay decisions: no outage of ours, and the lobby answers. In a room from the cloud
+    /// member list no ping of ours to the cloud lobby has waited <see cref="RelayPolicy.ReflectorAliveMs"/> for
+    /// its pong; in a UDP lobby room the UDP lobby was heard within twice <see cref="RelayPolicy.OtherPeerAliveMs"/>.
+    /// </summary>
+    public static bool OwnLinkAlive(bool selfOutage, bool cloudRoom, long lobbySilenceMs, long cloudPingWaitMs)
+        => !selfOutage && (cloudRoom ? cloudPingWaitMs < RelayPolicy.ReflectorAliveMs : lobbySilenceMs < RelayPolicy.OtherPeerAliveMs * 2);
+
     private static long? AgeOf(long tick, long now) => tick == 0 ? null : Math.Max(0, now - tick);
 
     public void ApplyRelayDenied(string peer, string reason)
@@ -938,6 +972,7 @@ public sealed partial class RabbitHoleClient
     public void ApplyCloudMembers(string room, string myUserId, RabbitHoleV2Client.MemberInfo[] members, long generation)
     {
         Volatile.Write(ref roomName, room ?? "");
+        Volatile.Write(ref cloudRoom, true);
         var records = new List<MemberRecord>();
         string me = null;
         foreach (var m in members)

@@ -110,6 +110,16 @@ public class RabbitHoleV2Client : IDisposable
     /// loop compares against it to spot a silent connection.
     /// </summary>
     private DateTime LastInboundUtc = DateTime.UtcNow;
+    /// <summary>When our oldest unanswered ping went out, and when the last pong came (Environment.TickCount64).</summary>
+    private long pingSentTick, pongTick;
+
+    /// <summary>How long our oldest unanswered ping has waited for its pong (0: none waits).</summary>
+    public long PingWaitMs(long now)
+    {
+        long sent = Volatile.Read(ref pingSentTick);
+        return sent > Volatile.Read(ref pongTick) ? now - sent : 0;
+    }
+
     private readonly ClientWebSocket ws = new();
     private readonly SemaphoreSlim sendLock = new(1, 1);
     private readonly CancellationTokenSource cts = new();
@@ -218,6 +228,8 @@ public class RabbitHoleV2Client : IDisposable
                 // The first ping goes out 30 s after connecting, not immediately.
                 await Task.Delay(PingIntervalMs, ct).ConfigureAwait(false);
                 long nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                if (Volatile.Read(ref pingSentTick) <= Volatile.Read(ref pongTick))
+                    Volatile.Write(ref pingSentTick, Environment.TickCount64);
                 await SendJsonAsync(new { type = "ping", ts = nowMs }, ct).ConfigureAwait(false);
 
                 // ネット瞬断で TCP half-open のまま残ると、Receive がいつまでも戻らない。
@@ -417,6 +429,7 @@ public class RabbitHoleV2Client : IDisposable
                 break;
             case "pong":
                 {
+                    Volatile.Write(ref pongTick, Environment.TickCount64);
                     long sentMs = GetLong(root, "ts");
                     // A pong without a numeric ts, or one whose time is ahead of the local clock
                     // (negative RTT), gives no RTT.

@@ -268,6 +268,28 @@ public class NetTests
     }
 
     [Fact]
+    public void QuietCloudRoomIsNotLostToTheUdpLobbysSilence()
+    {
+        long quiet = RabbitHoleClient.ServerSilenceDisconnectMs + 2_000;
+        Assert.True(RabbitHoleClient.LobbySilenceEndsSession(cloudRoom: false, quiet));
+        Assert.False(RabbitHoleClient.LobbySilenceEndsSession(cloudRoom: false, RabbitHoleClient.ServerSilenceDisconnectMs));
+        Assert.False(RabbitHoleClient.LobbySilenceEndsSession(cloudRoom: true, quiet));
+    }
+
+    [Fact]
+    public void OwnLinkInACloudRoomIsJudgedByTheCloudLobbysPingPong()
+    {
+        long quiet = 12_000; // no word from the UDP lobby, no member change
+        Assert.True(RabbitHoleClient.OwnLinkAlive(false, cloudRoom: true, quiet, cloudPingWaitMs: 0));
+        Assert.True(RabbitHoleClient.OwnLinkAlive(false, cloudRoom: true, quiet, RelayPolicy.ReflectorAliveMs - 1));
+        Assert.False(RabbitHoleClient.OwnLinkAlive(false, cloudRoom: true, 0, RelayPolicy.ReflectorAliveMs));
+        Assert.False(RabbitHoleClient.OwnLinkAlive(true, cloudRoom: true, 0, 0));
+        // A UDP lobby room goes by the UDP lobby.
+        Assert.False(RabbitHoleClient.OwnLinkAlive(false, cloudRoom: false, quiet, 0));
+        Assert.True(RabbitHoleClient.OwnLinkAlive(false, cloudRoom: false, 1_000, long.MaxValue));
+    }
+
+    [Fact]
     public void RelayGoesBackToDirectOnlyOnAFullWindowOfAnsweredProbes()
     {
         var window = new RelayProbeWindow();

@@ -69,6 +69,21 @@ public class SessionTests
     }
 
     [Fact]
+    public void AMemberTheLobbyDropsIsToldAndNoLongerConnected()
+    {
+        using var server = new LobbyServer();
+        using var alice = new Member(server, "room3", "alice");
+        Assert.True(alice.Connected.Wait(3000));
+        var dropped = new ManualResetEventSlim();
+        alice.Client.OnDisconnected = () => dropped.Set();
+        // The lobby now drops a member between two keepalives; the next keepalive is answered "not in room".
+        server.MemberTimeoutMs = 100;
+        WaitFor(() => server.MembersOf("room3").Length == 0);
+        Assert.True(dropped.Wait(2000));
+        Assert.False(alice.Client.IsConnected);
+    }
+
+    [Fact]
     public void DatagramsFromStrangersAreDroppedAndCounted()
     {
         using var server = new LobbyServer();
