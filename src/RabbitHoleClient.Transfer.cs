@@ -46,10 +46,11 @@ public sealed partial class RabbitHoleClient
         Volatile.Read(ref tBlackholed), Volatile.Read(ref tStaleClient), Volatile.Read(ref tRecvDispatched), Volatile.Read(ref tRecvDropped),
         Volatile.Read(ref mBytes), Volatile.Read(ref mDatagrams), Volatile.Read(ref mDatagramsV6), 0);
 
-    /// <summary>Sends one transfer datagram to the member's direct target (relay phases and an undecided route hold it back).</summary>
+    /// <summary>Sends one transfer datagram to the member's direct target (relay phases and an undecided route hold it back);
+    /// a stopped client, or one that did not make the member's transfer peer, is stale and sends nothing.</summary>
     public SongTransferSendResult TrySendTransfer(ConnectionInfo c, ReadOnlySpan<byte> datagram)
     {
-        if (stop.IsCancellationRequested || !ReferenceEquals(SessionManager.InstanceOrNull?.Client, this))
+        if (stop.IsCancellationRequested || !ReferenceEquals(c.TransferClient, this))
         {
             Interlocked.Increment(ref tStaleClient);
             return SongTransferSendResult.NoTarget;
@@ -80,6 +81,9 @@ public sealed partial class RabbitHoleClient
         bool v6 = kind == TransferTargetKind.V6;
         Interlocked.Add(ref v6 ? ref tBytesV6 : ref tBytesV4, datagram.Length);
         Interlocked.Increment(ref v6 ? ref tDatagramsV6 : ref tDatagramsV4);
+        Interlocked.Add(ref mBytes, datagram.Length);
+        Interlocked.Increment(ref mDatagrams);
+        if (v6) Interlocked.Increment(ref mDatagramsV6);
         return SongTransferSendResult.Sent;
     }
 

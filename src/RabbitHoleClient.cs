@@ -590,6 +590,8 @@ public sealed partial class RabbitHoleClient
                 c.MemberIndex = m.Index;
                 c.NatV4 = m.Nat;
                 if (m.UserId.Length > 0) c.UserId = m.UserId;
+                // Song transfer needs the member's transfer peer before anything is sent either way.
+                if (!c.IsMe) c.EnsureTransferPeer(this);
                 c.SetPeerBeaconKey(m.PeerKey);
                 c.RefreshEndPoints();
                 keep.Add(c);

@@ -1,48 +1,29 @@
-using System.Net;
-using System.Net.Sockets;
 using PribeZa;
+using PribeZa.Stubs;
 using Xunit;
 
 namespace PribeZa.Tests;
 
-public class SongTransferTests
+/// <summary>The song transfer job: two members meet through the lobby stand-in, alice offers a song through the
+/// program's own SongTransferService and bob asks for it over his session client.</summary>
+[Collection("AppSetting")]
+public class SongTransferTests : IDisposable
 {
+    private readonly string root = Path.Combine(Path.GetTempPath(), "songs-transfer-" + Guid.NewGuid().ToString("N"));
+
+    public SongTransferTests() => Directory.CreateDirectory(root);
+
+    public void Dispose()
+    {
+        AppSetting.SetSettingDirOverride(null);
+        try { Directory.Delete(root, true); } catch (IOException) { }
+    }
+
     /// <summary>Test key protection: the key bytes as they are (DPAPI is Windows only).</summary>
     private sealed class PlainKeyProtector : ISharedAudioKeyProtector
     {
         public byte[] Protect(byte[] plain) => (byte[])plain.Clone();
         public byte[] Unprotect(byte[] protectedBytes) => (byte[])protectedBytes.Clone();
-    }
-
-    /// <summary>One endpoint's UDP socket on loopback; the peer's address rides in Peer.Owner.</summary>
-    private sealed class UdpLink : ISongTransferLink, IDisposable
-    {
-        public readonly UdpClient Udp = new(new IPEndPoint(IPAddress.Loopback, 0));
-        public IPEndPoint Local => (IPEndPoint)Udp.Client.LocalEndPoint!;
-
-        public SongTransferSendResult TrySend(SongTransferPeer peer, ReadOnlySpan<byte> datagram)
-        {
-            if (peer.Owner is not IPEndPoint to) return SongTransferSendResult.NoTarget;
-            try { Udp.Send(datagram, to); return SongTransferSendResult.Sent; }
-            catch (SocketException) { return SongTransferSendResult.Failed; }
-        }
-
-        public void Listen(SongTransferEndpoint endpoint, SongTransferPeer from, CancellationToken ct) =>
-            new Thread(() =>
-            {
-                var any = new IPEndPoint(IPAddress.Any, 0);
-                while (!ct.IsCancellationRequested)
-                {
-                    try
-                    {
-                        byte[] d = Udp.Receive(ref any);
-                        endpoint.OnDatagram(from, d, SongTransferClock.NowUs);
-                    }
-                    catch (Exception e) when (e is SocketException or ObjectDisposedException) { return; }
-                }
-            }) { IsBackground = true }.Start();
-
-        public void Dispose() => Udp.Dispose();
     }
 
     private static SharedAudioStore NewStore(string dir) => new(new SharedAudioStoreOptions
@@ -62,71 +43,84 @@ public class SongTransferTests
         return ms.ToArray();
     }
 
-    [Fact]
-    public void SongSentOverLoopbackLandsWholeInTheSharedAudioStore()
+    private static void WaitFor(Func<bool> condition, int seconds = 3)
     {
-        string root = Path.Combine(Path.GetTempPath(), "songs-transfer-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(root);
-        using var cts = new CancellationTokenSource();
-        using var linkA = new UdpLink();
-        using var linkB = new UdpLink();
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition() && DateTime.UtcNow < until) Thread.Sleep(5);
+        Assert.True(condition());
+    }
+
+    [Fact]
+    public void SongOfferedToAMemberArrivesEqualInTheMembersStore()
+    {
+        using var server = new LobbyServer();
+        AppSetting.SetSettingDirOverride(root);
+        var net = AppSetting.Instance.networkSettingSetting;
+        net.lobbyAddress = "127.0.0.1";
+        net.port = server.Port;
+        AppSetting.Instance.cloudSetting.apiBaseUrl = "http://127.0.0.1:9/";
+        // The session's client is rebuilt on this lobby (a changed IPv4 setting rebuilds it): it is alice.
+        var session = SessionManager.Instance;
+        net.forceIPv4 = !session.Client.ForceIPv4Setting;
+        session.EnsureClientMode();
+        var alice = session.Client;
+        var service = SongTransferService.EnsureStarted();
+
+        // Bob's transfer endpoint is built as the service builds its own, over his client and his store.
+        var bob = new RabbitHoleClient("127.0.0.1", server.Port, 0, "", net.forceIPv4);
+        string roomKey = SharedAudioRoomKey.ForLegacyRoom("room-t");
+        var storeB = NewStore(Path.Combine(root, "b"));
+        storeB.Initialize();
+        storeB.EnterRoom(roomKey);
+        var endpointB = new SongTransferEndpoint(new SongTransferService.RabbitHoleLink(() => bob), new SongTransferStoreAdapter(storeB),
+            null, new SongTransferRateController(new SongTransferService.RabbitHoleAudioSource(() => bob), SongTransferOptions.Default.MaxLanes, 1_000_000L));
+        bob.SongTransfer = endpointB;
+        using var runB = new SongTransferRuntime(endpointB, () => AudioPacket.NowUs, 30000, 2000);
+        string song = Path.Combine(root, "song.wav");
+        byte[] bytes = WavBytes(120_000, 7);
+        File.WriteAllBytes(song, bytes);
         try
         {
-            string song = Path.Combine(root, "song.wav");
-            byte[] bytes = WavBytes(300_000, 7);
-            File.WriteAllBytes(song, bytes);
-            var offer = SongTransferOffer.FromFile(SongTransferSlot.Current, song)!;
-            Assert.NotNull(offer);
+            _ = alice.Listen();
+            _ = bob.Listen();
+            alice.JoinRoom("room-t", "alice");
+            bob.JoinRoom("room-t", "bob");
+            WaitFor(() => alice.GetConnections().Length == 2 && bob.GetConnections().Length == 2);
+            SongTransferService.OnRoomEntered();
+            runB.Start();
+            endpointB.Receiver.NoteEnteredRoom(roomKey, AudioPacket.NowUs);
+            // As the room page does on alice's beacon: bob notes what her client can do.
+            var aliceAtBob = bob.GetConnectionByName("alice");
+            aliceAtBob.UpdatePeerCapabilities(SongTransferService.ProbeCapabilities);
 
-            var storeA = NewStore(Path.Combine(root, "a"));
-            var storeB = NewStore(Path.Combine(root, "b"));
-            storeB.Initialize();
-            storeB.EnterRoom("room-1");
-            var opt = new SongTransferOptions { AckDelayMs = 2 };
-            var a = new SongTransferEndpoint(linkA, new SongTransferStoreAdapter(storeA), opt, new FixedSongTransferRate(40_000_000));
-            var b = new SongTransferEndpoint(linkB, new SongTransferStoreAdapter(storeB), opt, new FixedSongTransferRate(40_000_000));
-            var bAsSeenByA = new SongTransferPeer("B", linkB.Local) { SupportsTransfer = true };
-            var aAsSeenByB = new SongTransferPeer("A", linkA.Local) { SupportsTransfer = true };
-            linkA.Listen(a, bAsSeenByA, cts.Token);
-            linkB.Listen(b, aAsSeenByB, cts.Token);
-
-            long now = SongTransferClock.NowUs;
-            a.Sender.SetEnabled(true, now);
-            a.Sender.SetOffers([offer], now);
-            a.Sender.SetOfferRecipients([bAsSeenByA]);
-            b.Receiver.NoteEnteredRoom("room-1", now);
-            var e = offer.Entry;
-            var info = new SongTransferPartInfo(e.AudioId, e.SoundId, e.Ext, e.ByteSize, e.SoundBytes, 0, e.Slot);
-            var want = b.Receiver.Want(aAsSeenByB, in info, now);
-
-            // Each endpoint runs on its transfer threads, as the program runs it.
-            using (var runA = new SongTransferRuntime(a, () => SongTransferClock.NowUs, 30000, 2000))
-            using (var runB = new SongTransferRuntime(b, () => SongTransferClock.NowUs, 30000, 2000))
-            {
-                runA.Start();
-                runB.Start();
-                var until = DateTime.UtcNow.AddSeconds(10);
-                while (!want.IsFinished && DateTime.UtcNow < until) Thread.Sleep(5);
-            }
+            var (entry, peers) = service.DebugOffer(song, SongTransferSlot.Current, "bob");
+            Assert.Equal(1, peers);
+            var peer = aliceAtBob.TransferPeer;
+            SongTransferOfferEntry offer = default;
+            WaitFor(() => endpointB.Receiver.TryGetOffer(peer, SongTransferSlot.Current, out offer));
+            Assert.Equal(entry.AudioId, offer.AudioId);
+            var info = new SongTransferPartInfo(offer.AudioId, offer.SoundId, offer.Ext, offer.ByteSize, offer.SoundBytes, offer.Retention, SongTransferSlot.Current);
+            var want = endpointB.Receiver.Want(peer, in info, AudioPacket.NowUs);
+            WaitFor(() => want.IsFinished, 10);
 
             Assert.Equal(SongTransferReceiveState.Completed, want.State);
-            string id = SharedAudioIds.ToHex(e.AudioId.ToArray());
+            string id = SharedAudioIds.ToHex(offer.AudioId.ToArray());
             Assert.True(storeB.IsUsable(id));
-            Assert.True(storeB.TryFindUsable(e.SoundId.ToString(), out var found));
-            Assert.Equal(id, found!.AudioIdHex);
-            // Stored encrypted, read back the same.
-            Assert.NotEqual(bytes, File.ReadAllBytes(Path.Combine(root, "b", id + SharedAudioStore.DataExtension))[SharedAudioHeader.Size..]);
             using var plain = storeB.OpenPlain(id);
             var back = new MemoryStream();
             plain.CopyTo(back);
             Assert.Equal(bytes, back.ToArray());
+            // The managed sends are counted where the transfer counters are read.
+            var sent = alice.GetSongTransferCounters();
+            Assert.Equal(sent.DatagramsSentV4 + sent.DatagramsSentV6, sent.ManagedDatagramsSent);
+            Assert.True(sent.ManagedBytesSent > bytes.Length);
         }
         finally
         {
-            cts.Cancel();
-            linkA.Dispose();
-            linkB.Dispose();
-            try { Directory.Delete(root, true); } catch (IOException) { }
+            service.DebugStopOffer();
+            SongTransferService.OnRoomLeft();
+            alice.LeaveRoom();
+            bob.Shutdown();
         }
     }
 }
