@@ -64,11 +64,12 @@ public partial class AppSetting
     [XmlIgnore]
     public bool NeedsSetupWizard => LoadedWithoutFile;
 
-    /// <summary>Puts the volumes of the metronome and the chimes back into range.</summary>
+    /// <summary>Puts the volumes of the metronome and the chimes back into range and gives every sound pad its setting.</summary>
     public void NormalizeAuxSoundSettings()
     {
         metronomeSetting.volume = Math.Clamp(metronomeSetting.volume, 0f, 1f);
         chimeSetting.volume = Math.Clamp(chimeSetting.volume, 0f, 1f);
+        while (sfxSetting.pads.Count < SfxPlayer.PadCount) sfxSetting.pads.Add(new SfxSetting.SfxPadSetting());
     }
 
     /// <summary>Puts the WASAPI buffer values back into range.</summary>

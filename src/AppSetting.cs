@@ -300,7 +300,7 @@ public partial class AppSetting
         public int beatsPerBar = 4;
         public int bpm = 120;
         public bool outputBroadcast;
-        public bool outputMonitor;
+        public bool outputMonitor = true;
         public bool outputOthers;
         public float volume = 0.5f;
     }

@@ -553,6 +553,7 @@ public partial class AsioManager
         // This frame is zero-filled 16-bit PCM and acts as silent mic input unless the test signal
         // injector fills a copy.
         byte[] frame = new byte[samplesPerTick * micChannels * sizeof(short)];
+        short[] micSamples = new short[samplesPerTick * micChannels];   // the mic as the latency measurement reads it
 
         Stopwatch clock = Stopwatch.StartNew();
         long producedSamples = 0;
@@ -611,6 +612,15 @@ public partial class AsioManager
                             TestSignalInjector.FillBuffer(micFrame, samplesPerTick, micChannels);
                         AudioPacket micPacket = new AudioPacket(micFrame, micChannels, 0);
 
+                        // The mic latency measurement, as the ASIO callback calls it (the pump has no peak meter).
+                        Buffer.BlockCopy(micFrame, 0, micSamples, 0, micFrame.Length);
+                        MicLatencyMeasurement.FeedScopeSamples(micSamples, samplesPerTick, micChannels, sampleRate);
+                        if (MicLatencyMeasurement.IsActive)
+                        {
+                            MicLatencyMeasurement.EmitPulseIfRequested(asioSetting.playChannels, sampleRate);
+                            MicLatencyMeasurement.InspectMic(0);
+                        }
+
                         // The peer encode mixer only receives the mic when sending.
                         bool shouldSendMic = appSetting.sessionSetting.isSendVoice;
                         if (shouldSendMic)
@@ -662,6 +672,7 @@ public partial class AsioManager
                         byte[] playbackBuffer = monitorMixer.ReadSamplesAsByte(samplesPerTick);
                         MyWaveProvider.ApplyMasterVolume(playbackBuffer,
                             MyWaveProvider.GetMasterOutputVolume(AudioRoleId.Monitor));
+                        MicLatencyMeasurement.MixPulseInto(playbackBuffer, playbackBuffer.Length, asioSetting.playChannels);
                         SyncTestController.Instance.OnAsioMixOutputSamples(playbackBuffer, asioSetting.playChannels);
 
                         if (EchoReturn.IsActive)

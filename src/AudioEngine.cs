@@ -203,7 +203,7 @@ public sealed partial class AudioEngine
                 bool nativeWasapi = ShouldTryNativeWasapiMonitor(out _, out string code) && !MonitorOnManagedForCaptureShort;
                 MonitorWasapiManagedReason = nativeWasapi ? null : (MonitorOnManagedForCaptureShort ? AudioRouteReason.CaptureShort : code);
                 MonitorWasapiRoute = nativeWasapi ? WasapiMonitorRoute.Native : WasapiMonitorRoute.Managed;
-                backend = nativeWasapi ? new NativeWasapiMonitorBackend() : new WasapiBackend();
+                backend = nativeWasapi ? new NativeWasapiMonitorBackend() : new NoManagedWasapiMonitor(MonitorWasapiManagedReason);
                 break;
         }
         var session = SessionManager.InstanceOrNull;
@@ -227,6 +227,8 @@ public sealed partial class AudioEngine
             AudioBackendKind.Obs => WasapiBackend.ForObs(),
             _ => new WasapiBackend(),
         };
+        BroadcastAsioRoute = AsioBroadcastRoute.None;   // a start that throws leaves no route
+        BroadcastAsioManagedReason = null;
         bool ok = Start(broadcast, backend, new AudioBackendStartContext
         {
             Role = AudioRoleId.Broadcast,
@@ -268,7 +270,7 @@ public sealed partial class AudioEngine
                 role.Backend = null;
                 AppLog.Warn("Audio", $"AudioEngine: {role.Id} start failed: {ex.Message}");
                 SetState(role, AudioBackendState.Stopped);
-                return false;
+                throw;   // the callers show the start failure (AudioStartFailureUi)
             }
             SetState(role, AudioBackendState.Running);
             return true;
@@ -360,7 +362,14 @@ public sealed partial class AudioEngine
 
     public void RebindBroadcastRenderSource()
     {
-        if (broadcast.Backend != null) StartBroadcast(LastBroadcastStartInBackground);
+        if (broadcast.Backend != null) RestartQuietly(() => StartBroadcast(LastBroadcastStartInBackground));
+    }
+
+    /// <summary>A restart the engine makes by itself: a failure stays in the role (state, last error) and is not thrown.</summary>
+    private static bool RestartQuietly(Func<bool> start)
+    {
+        try { return start(); }
+        catch (Exception) { return false; }
     }
 
     internal void DetachNativeBroadcastMixerBeforeMonitorStop() => (broadcast.Backend as WasapiBackend)?.DetachNativeMixerBeforeMonitorStop();
@@ -462,7 +471,7 @@ public sealed partial class AudioEngine
     internal bool RequestRtmpBroadcastRecoveryForTest(string reason)
     {
         if (broadcast.Backend is not WasapiBackend { IsRtmpSink: true }) return false;
-        bool ok = StartBroadcast(LastBroadcastStartInBackground);
+        bool ok = RestartQuietly(() => StartBroadcast(LastBroadcastStartInBackground));
         if (ok) RtmpBroadcastReopenCount++; else RtmpBroadcastReopenFailureCount++;
         RtmpBroadcastLastRecovery = reason;
         return ok;
@@ -472,7 +481,7 @@ public sealed partial class AudioEngine
     internal bool RequestNativeAsioBroadcastRecoveryForTest(string reason)
     {
         if (!IsBroadcastNativeAsio) return false;
-        bool ok = StartBroadcast(LastBroadcastStartInBackground);
+        bool ok = RestartQuietly(() => StartBroadcast(LastBroadcastStartInBackground));
         if (!ok) NativeAsioBroadcastReopenFailureCount++;
         else if (IsBroadcastNativeAsio) NativeAsioBroadcastReopenCount++;
         else NativeAsioBroadcastReopenFallbackCount++;
@@ -549,7 +558,7 @@ public sealed partial class AudioEngine
         vstFallbackCode = code;
         Warn(monitor, detail);
         if (monitor.Backend is NativeVstMonitorBackend)
-            ThreadPool.QueueUserWorkItem(_ => StartMonitor());
+            ThreadPool.QueueUserWorkItem(_ => RestartQuietly(StartMonitor));
     }
 
     public void KeepMonitorNativeForCaptureShort() => MonitorCaptureShortPendingReason = null;
@@ -559,6 +568,20 @@ public sealed partial class AudioEngine
     {
         if (!MonitorOnManagedForCaptureShort) return;
         MonitorOnManagedForCaptureShort = false;
-        if (monitor.Backend != null) StartMonitor();
+        if (monitor.Backend != null) RestartQuietly(StartMonitor);
+    }
+
+    /// <summary>
+    /// The managed WASAPI monitor route: this program holds no managed WASAPI monitor (the managed
+    /// WasapiBackend is the broadcast output), so its start fails with the reason the route was taken.
+    /// </summary>
+    private sealed class NoManagedWasapiMonitor(string? reason) : IAudioBackend
+    {
+        public AudioBackendKind Kind => AudioBackendKind.Wasapi;
+        public bool IsRunning => false;
+        public BackendStatus Status { get; } = new();
+        public void Start(AudioBackendStartContext ctx) =>
+            throw new InvalidOperationException($"WASAPI モニターの C# 経路はありません (理由: {reason})");
+        public void Stop() { }
     }
 }

@@ -18,6 +18,8 @@ public class AudioMicJobTests : IDisposable
     public void Dispose()
     {
         AudioEngine.Instance.EnsureStopped();
+        MicLatencyMeasurement.Stop();
+        AuxSoundEngine.Metronome.Stop();
         TestSignalInjector.Stop();
         RecordingController.Stop();
         AppSetting.SetSettingDirOverride("");
@@ -66,5 +68,106 @@ public class AudioMicJobTests : IDisposable
         Assert.Equal(3, clicks.Count);
         Assert.Equal(period, clicks[1] - clicks[0]);
         Assert.Equal(period, clicks[2] - clicks[1]);
+    }
+
+    static void StartTestPump()
+    {
+        var s = AppSetting.Instance;
+        s.monitorAudioSetting.backend = "TestPump";
+        s.asioSetting.useNativeAudioCore = false;
+        Assert.True(AudioEngine.Instance.StartMonitor());
+    }
+
+    // Entering a room: its load handler applies the metronome and sound pad settings, here fresh ones.
+    [Fact]
+    public void RoomLoad_AppliesTheAuxSoundSettingsOfFreshSettings()
+    {
+        AuxSoundEngine.ApplySettings();
+        Assert.Equal(SfxPlayer.PadCount, AppSetting.Instance.sfxSetting.pads.Count);
+    }
+
+    // A monitor that cannot start (no ASIO driver here) throws to the caller that shows the failure
+    // dialog; the role keeps the reason and is not running.
+    [Fact]
+    public void MonitorStartFailure_ReachesTheCallerWithItsReasonKept()
+    {
+        AppSetting.Instance.monitorAudioSetting.backend = "ASIO";
+        var ex = Assert.ThrowsAny<Exception>(() => AudioEngine.Instance.StartMonitor());
+        Assert.Equal(AudioBackendState.Stopped, AudioEngine.Instance.MonitorState);
+        Assert.Equal(ex.Message, AudioEngine.Instance.MonitorLastError);
+    }
+
+    // The room's "switch to the C# route" for a short capture: no managed WASAPI monitor exists, so
+    // the start fails with the route's reason instead of reporting Running with nothing open.
+    [Fact]
+    public void ManagedWasapiMonitor_FailsToStartWithItsReason()
+    {
+        AppSetting.Instance.monitorAudioSetting.backend = "WASAPI";
+        try
+        {
+            Assert.Throws<InvalidOperationException>(() => AudioEngine.Instance.SwitchMonitorToManagedForCaptureShort());
+            Assert.Equal(AudioEngine.WasapiMonitorRoute.Managed, AudioEngine.Instance.MonitorWasapiRoute);
+            Assert.Equal(AudioBackendState.Stopped, AudioEngine.Instance.MonitorState);
+            Assert.Contains(AudioRouteReason.CaptureShort, AudioEngine.Instance.MonitorLastError);
+        }
+        finally { AudioEngine.Instance.AllowNativeAfterCaptureShort(); }
+    }
+
+    // The TestPump has no way back from its output to its input: the test stands in for the
+    // speaker-to-mic path by answering each measurement pulse, after the delay, with a click put into
+    // the pump's mic input through its test signal path.
+    [Fact]
+    public void MicLatency_OnTheTestPumpFindsTheDelayPutIntoItsInput()
+    {
+        StartTestPump();
+        Assert.True(AudioEngine.Instance.CanMeasureMicLatency);
+        const int delayMs = 80;
+        int sampleRate = AppSetting.Instance.asioSetting.sampleRate;
+
+        MicLatencyMeasurement.Start();
+        int answered = 0;
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (!MicLatencyMeasurement.IsFinished && DateTime.UtcNow < until)
+        {
+            if (MicLatencyMeasurement.PulsesAttempted > answered)
+            {
+                answered = MicLatencyMeasurement.PulsesAttempted;
+                Thread.Sleep(delayMs);
+                TestSignalInjector.Start(TestSignalInjector.SignalType.ClickTrain, sampleRate, 1, 0.5);
+            }
+            Thread.Sleep(1);
+        }
+
+        Assert.True(MicLatencyMeasurement.IsFinished);
+        Assert.True(MicLatencyMeasurement.Detected, MicLatencyMeasurement.DescribeResult());
+        Assert.Equal(MicLatencyPolicy.PulseCount, answered);
+        Assert.InRange(MicLatencyMeasurement.MeasuredMs, delayMs - 15, delayMs + 25);
+    }
+
+    // The metronome window's start button on default settings, after the room applied them: the
+    // clicks are in the monitor output (its recording tap).
+    [Fact]
+    public void Metronome_OnDefaultSettingsIsHeardOnTheMonitorOutput()
+    {
+        var s = AppSetting.Instance;
+        s.recordingSetting.multiTrack = false;
+        s.recordingSetting.fileFormat = "wav";
+        StartTestPump();
+        AuxSoundEngine.ApplySettings();
+        Assert.True(RecordingController.Start(Path.Combine(dir, "rec"), multiTrack: false), RecordingController.LastStartError);
+
+        AuxSoundEngine.Prepare();
+        AuxSoundEngine.Metronome.Start();
+        Thread.Sleep(300);
+        AuxSoundEngine.Metronome.Stop();
+        string path = PlaybackRecorder.Instance.CurrentFilePath;
+        RecordingController.Stop();
+
+        using var r = new WaveFileReader(path);
+        var bytes = new byte[r.Length];
+        int n = r.Read(bytes, 0, bytes.Length);
+        int peak = 0;
+        for (int i = 0; i + 1 < n; i += 2) peak = Math.Max(peak, Math.Abs((int)(short)(bytes[i] | (bytes[i + 1] << 8))));
+        Assert.True(peak > 1000, $"monitor output peak {peak}");
     }
 }
