@@ -771,6 +771,8 @@ public partial class AppSetting
         public bool vrmSingMicHand;
         public bool vrmSprings;
         public bool vrmTalkGesture;
+        /// <summary>Where YouTube's pages and live chat are read (the world's chat, commenters and count items).</summary>
+        public string youTubeBaseUrl = "https://www.youtube.com";
     }
 
     public partial class BgmSetting

@@ -37,6 +37,24 @@ internal sealed class YouTubeChatMessage
     /// Local receive time in milliseconds; Seq, not this, is what ordering and catch-up rely on.
     /// </summary>
     public long ReceivedMs { get; set; }
+
+    /// <summary>
+    /// A YouTube text (simpleText, or runs) as plain text: a standard emoji run is its character,
+    /// a channel's own emoji its first shortcut (":_name:").
+    /// </summary>
+    internal static string ExtractRuns(JsonNode? text)
+    {
+        if (text?["simpleText"] is { } simple) return YouTubeLiveParser.Str(simple);
+        var plain = new System.Text.StringBuilder();
+        foreach (var run in text?["runs"] as JsonArray ?? [])
+        {
+            var emoji = run?["emoji"];
+            plain.Append(emoji == null ? YouTubeLiveParser.Str(run?["text"])
+                : emoji["isCustomEmoji"] is JsonValue custom && custom.GetValue<bool>() ? YouTubeLiveParser.Str(emoji["shortcuts"]?[0])
+                : YouTubeLiveParser.Str(emoji["emojiId"]));
+        }
+        return plain.ToString();
+    }
 }
 
 internal sealed class YouTubeChatPage

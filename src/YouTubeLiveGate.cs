@@ -13,6 +13,12 @@ internal static class YouTubeLiveGate
     private static Action<YouTubeLiveFailure>? failureReported;
 
     public static bool Enabled => current.Enabled;
+    public static int MinIntervalMs => current.MinIntervalMs;
+    public static string ClientVersion => current.ClientVersion;
+    public static string Message => current.Message;
+
+    /// <summary>Tells whoever Configure named that reading YouTube failed, and why.</summary>
+    public static void ReportFailure(YouTubeLiveFailure failure) => failureReported?.Invoke(failure);
 
     /// <summary>Sets where the settings come from and who hears of chat failures, and reads the settings once.</summary>
     public static void Configure(Func<CancellationToken, Task<Settings>> fetch, Action<YouTubeLiveFailure> onFailure)
