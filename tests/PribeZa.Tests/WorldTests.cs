@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using PribeZa;
+using PribeZa.Stubs;
 using Xunit;
 
 namespace PribeZa.Tests;
@@ -310,3 +312,120 @@ public class WorldTests
     }
 }
 
+
+/// <summary>
+/// The world's YouTube chat, commenters and count items, read through YouTubeLiveHub from the
+/// YouTube stand-in (the settings' YouTube address points at it).
+/// </summary>
+[Collection("AppSetting")]
+public class WorldYouTubeTests : IDisposable
+{
+    private readonly string dir = Path.Combine(Path.GetTempPath(), "pribeza-youtube-" + Guid.NewGuid().ToString("N"));
+    // A video of its own for each test: the hub keeps one feed per source.
+    private readonly YouTubeStandIn youTube = new(Guid.NewGuid().ToString("N")[..11]) { TimeoutMs = 50 };
+    private readonly WorldYouTubeSettings world;
+
+    public WorldYouTubeTests()
+    {
+        Directory.CreateDirectory(dir);
+        AppSetting.SetSettingDirOverride(dir);
+        AppSetting.Instance.worldClientSetting.youTubeBaseUrl = youTube.BaseUrl;
+        world = new WorldYouTubeSettings("https://www.youtube.com/watch?v=" + youTube.VideoId, false);
+    }
+
+    public void Dispose()
+    {
+        YouTubeLiveHub.Login = null;
+        youTube.Dispose();
+        try { Directory.Delete(dir, recursive: true); } catch { }
+    }
+
+    private static async Task<T> Until<T>(Func<T> read, Func<T, bool> done)
+    {
+        var deadline = Environment.TickCount64 + 5000;
+        T value;
+        while (!done(value = read()) && Environment.TickCount64 < deadline) await Task.Delay(20);
+        return value;
+    }
+
+    [Fact]
+    public async Task ChatItemGetsTheLiveChatInOrderWithoutRepeatsAndLosesARemovedMessage()
+    {
+        youTube.AddMessage("あお", "こんばんは");
+        var second = youTube.AddMessage("みどり", "はじまった");
+        var item = (WorldYouTubeChatItemState)WorldItemFactory.Create(WorldItemKind.YouTubeChat, "chat1", new WorldRect(0, 0, 440, 860));
+        YouTubeChatSnapshot Read() => WorldSceneRenderer.YouTubeChatSource(world.SourceFor(item.Options.Source), item.Options.View)!;
+
+        var chat = await Until(Read, s => s.Messages.Count == 2);
+        Assert.Equal(YouTubeFeedStatus.Live, chat.Status);
+        Assert.Equal(2, chat.BacklogSeq);
+
+        youTube.AddMessage("あか", "888");
+        var polls = youTube.Polls;
+        // Two answers that hand out the new message (each overlaps the last by it) have been read.
+        await Until(() => youTube.Polls, p => p >= polls + 3);
+        chat = Read();
+        Assert.Equal(["こんばんは", "はじまった", "888"], chat.Messages.Select(m => m.Text));
+        Assert.Equal([1L, 2, 3], chat.Messages.Select(m => m.Seq));
+        Assert.Equal("あか", chat.Messages[2].Author);
+
+        youTube.RemoveMessage(second);
+        chat = await Until(Read, s => s.Messages.Count == 2);
+        Assert.Equal(["こんばんは", "888"], chat.Messages.Select(m => m.Text));
+    }
+
+    [Fact]
+    public async Task CountItemShowsTheLiveViewers()
+    {
+        var count = (WorldYouTubeCountItemState)WorldItemFactory.Create(WorldItemKind.YouTubeViewers, "viewers1", new WorldRect(0, 0, 300, 100));
+        var stats = await Until(() => YouTubeLiveHub.Instance.GetStats(world.SourceFor(count.Source), false), s => s.Status != YouTubeFeedStatus.Starting);
+
+        Assert.Equal(YouTubeFeedStatus.Live, stats.Status);
+        Assert.True(count.SetReading(count.Pick(stats), stats.StatusText));
+        Assert.Equal("視聴者 1,234", count.DisplayText);
+        Assert.Equal((56L, 7890L), (stats.Likes, stats.Subscribers));
+    }
+
+    [Fact]
+    public async Task CommenterWithoutANameIsNamedFromTheirChannel()
+    {
+        youTube.AddMessage("きいろ", "やあ", withoutName: true);
+        var chat = await Until(() => WorldSceneRenderer.YouTubeCommentersSource(world.Source)!, s => s.Commenters.Count == 1);
+
+        Assert.Equal("きいろ", chat.Commenters.Single().Name);
+        Assert.Equal("きいろ", chat.Messages.Single().Author);
+    }
+
+    [Fact]
+    public async Task SourceThatIsNotYouTubeIsInvalidAndA500IsTheHttpFailure()
+    {
+        var failures = new ConcurrentQueue<YouTubeLiveFailure>();
+        YouTubeLiveGate.Configure(_ => Task.FromResult(new YouTubeLiveGate.Settings(true, 0, "", "")), failures.Enqueue);
+        var hub = YouTubeLiveHub.Instance;
+        Assert.Equal(YouTubeFeedStatus.Invalid, hub.GetChat("https://example.com/watch?v=" + youTube.VideoId, YouTubeChatView.Top, false).Status);
+
+        youTube.FailWith = 500;
+        var chat = await Until(() => hub.GetChat(world.Source, YouTubeChatView.Top, false), s => s.Status != YouTubeFeedStatus.Starting);
+        Assert.Equal(YouTubeFeedStatus.Error, chat.Status);
+        Assert.Contains("500", chat.StatusText);
+        Assert.Contains(YouTubeLiveFailure.Http, failures);
+    }
+
+    [Fact]
+    public async Task AccountNameIsReadWithTheSignInsHeaders()
+    {
+        youTube.Sapisid = "sapisid-1";
+        youTube.AccountName = "はいしんしゃ";
+        var login = new YouTubeLogin(() => Path.Combine(dir, YouTubeLogin.FileName), b => b, b => b);
+        YouTubeLiveHub.Login = login;
+        var hub = YouTubeLiveHub.Instance;
+
+        Assert.Equal("", await hub.ReadAccountNameAsync(CancellationToken.None)); // not signed in: no headers
+        login.SetCookies([new("SAPISID", "other")]);
+        Assert.Equal("", await hub.ReadAccountNameAsync(CancellationToken.None));
+        Assert.Equal(401, hub.LastAuthedHttpStatus);
+        login.SetCookies([new("SAPISID", "sapisid-1")]);
+        Assert.Equal("はいしんしゃ", await hub.ReadAccountNameAsync(CancellationToken.None));
+        Assert.Equal(200, hub.LastAuthedHttpStatus);
+    }
+}
