@@ -538,7 +538,7 @@ public partial class AppSetting
             public bool deEsserEnabled;
             public float deEsserFreqHz = 6000f;
             public bool deEsserListen;
-            public float deEsserRangeDb = -10f;
+            public float deEsserRangeDb = 10f;
             public float deEsserRatio = 4f;
             public float deEsserReleaseMs = 50f;
             public float deEsserThresholdDb = -30f;
@@ -561,7 +561,7 @@ public partial class AppSetting
             public bool gateEnabled;
             public float gateHoldMs = 50f;
             public float gateHysteresisDb = 3f;
-            public float gateRangeDb = -40f;
+            public float gateRangeDb = 40f;
             public float gateReleaseMs = 100f;
             public float gateThresholdDb = -50f;
             public float highFreq = 8000f;
@@ -630,7 +630,8 @@ public partial class AppSetting
             public float bandwidth = 0.8f;
             public float damping = 0.5f;
             public float decaySec = 1.5f;
-            public bool enabled;
+            // No control switches a bus itself: each strip's reverb switch and send decide what reaches it.
+            public bool enabled = true;
             public float preDelayMs = 20f;
             public float wetGain = 0.3f;
         }

@@ -123,7 +123,7 @@ public sealed partial class ChannelStripWindow
             Commit();
         };
         var gateKnobs = CreateKnobRow();
-        AddRow(gateKnobs, "レンジ", -80, 0, 1, () => Strip().gateRangeDb, v => Strip().gateRangeDb = (float)v, v => $"{v:0} dB", false);
+        AddRow(gateKnobs, "レンジ", 0, 80, 1, () => Strip().gateRangeDb, v => Strip().gateRangeDb = (float)v, v => $"{v:0} dB", false);
         AddRow(gateKnobs, "アタック", 0.1, 50, 0.1, () => Strip().gateAttackMs, v => Strip().gateAttackMs = (float)v, v => $"{v:0.0} ms", false);
         AddRow(gateKnobs, "ホールド", 0, 500, 1, () => Strip().gateHoldMs, v => Strip().gateHoldMs = (float)v, v => $"{v:0} ms", false);
         AddRow(gateKnobs, "リリース", 5, 1000, 1, () => Strip().gateReleaseMs, v => Strip().gateReleaseMs = (float)v, v => $"{v:0} ms", false);
@@ -154,7 +154,7 @@ public sealed partial class ChannelStripWindow
         AddLogRow(deEssKnobs, "周波数", 2000, 12000, () => Strip().deEsserFreqHz, v => Strip().deEsserFreqHz = (float)v, v => $"{v:0} Hz");
         AddRow(deEssKnobs, "しきい値", -60, 0, 0.5, () => Strip().deEsserThresholdDb, v => Strip().deEsserThresholdDb = (float)v, v => $"{v:0.0} dB", false);
         AddRow(deEssKnobs, "レシオ", 1, 20, 0.1, () => Strip().deEsserRatio, v => Strip().deEsserRatio = (float)v, v => $"{v:0.0} :1", false);
-        AddRow(deEssKnobs, "レンジ", -24, 0, 0.5, () => Strip().deEsserRangeDb, v => Strip().deEsserRangeDb = (float)v, v => $"{v:0.0} dB", false);
+        AddRow(deEssKnobs, "レンジ", 0, 30, 0.5, () => Strip().deEsserRangeDb, v => Strip().deEsserRangeDb = (float)v, v => $"{v:0.0} dB", false);
         var deesserPage = CreatePage(CreateHeaderRow(deEssSwitch, deEssListenCheck, deEssGrText), CreateGroup(deEssKnobs),
             CreateNote("サ行の刺さる高い音だけを抑えます。"));
 
