@@ -549,6 +549,8 @@ public partial class AsioManager
         // Samples per tick come from the rate and tick length. For example, 48000 Hz with 10 ms
         // gives 480 samples per tick.
         int samplesPerTick = sampleRate * tickMs / 1000;
+        // The mic's voice changer runs on this input as on the ASIO one, one tick a block.
+        ConfigureVoiceChanger(samplesPerTick, sampleRate);
 
         // This frame is zero-filled 16-bit PCM and acts as silent mic input unless the test signal
         // injector fills a copy.
@@ -609,6 +611,8 @@ public partial class AsioManager
                         byte[] micFrame = (byte[])frame.Clone();
                         if (TestSignalInjector.IsActive)
                             TestSignalInjector.FillBuffer(micFrame, samplesPerTick, micChannels);
+                        if (MicVoiceChanger.IsEnabledInSettings)
+                            MicVoiceChanger.ProcessPcm16(micFrame, samplesPerTick, micChannels);
                         AudioPacket micPacket = new AudioPacket(micFrame, micChannels, 0);
 
                         // The peer encode mixer only receives the mic when sending.

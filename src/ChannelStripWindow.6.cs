@@ -227,6 +227,11 @@ public sealed partial class ChannelStripWindow : Window
                     + VoiceRangeChoices[Math.Clamp(EffectiveVoiceRange(), 0, 2)].Item1
                     + " に下げて動作しています。バッファを大きくすると設定どおりになります。";
             }
+            else if (vc.enabled && VoiceChangerCore.UsesManagedCore && !NativeVc(out _))
+            {
+                // The managed stand-in runs the mic (no native audio core): it says what it cannot do.
+                message = MicVoiceChanger.NativeFailureReason + "。";
+            }
             vcWarningText.Text = message ?? "";
             // With no message, the text is emptied and the block collapsed so it takes no space.
             vcWarningText.Visibility = message == null

@@ -495,6 +495,7 @@ public sealed partial class ChannelStripWindow
             {
                 RefreshNoiseSuppressorStatus();
                 RefreshVoiceChangerStatusTexts();
+                vcScopeView?.Tick(AsioManager.InstanceOrNull?.NativeCore, Vc().enabled, Vc().pitchSemitones);
             }
             RefreshLatencyFooter();
         }

@@ -56,7 +56,8 @@ public static class MicVoiceChanger
         }
     }
 
-    /// <summary>False when the native library could not be loaded.</summary>
+    /// <summary>False when the core cannot be used; without the native library its managed
+    /// stand-in is used, and NativeFailureReason says what that lacks.</summary>
     public static bool NativeUsable => VoiceChangerCore.NativeUsable;
     public static string? NativeFailureReason => VoiceChangerCore.NativeFailureReason;
     public static long ProcessedBlocks => Interlocked.Read(ref processedBlocks);
@@ -91,10 +92,23 @@ public static class MicVoiceChanger
     }
 
     /// <summary>Whether dry suppression is currently on - an enabled
-    /// conversion with a nonzero profile. The "none" profile keeps it off.</summary>
+    /// conversion with a nonzero profile. The "none" profile keeps it off, and so does the
+    /// managed stand-in, which has no dry suppression.</summary>
     public static bool DrySuppressionActive
     {
-        get { lock (gate) return enabled && !appliedParams.HasNoConversion; }
+        get { lock (gate) return enabled && !appliedParams.HasNoConversion && !VoiceChangerCore.UsesManagedCore; }
+    }
+
+    /// <summary>Pitch (Hz) and activity (0 silence, 1 unvoiced, 2 voiced) the core read from the
+    /// last processed block; 0 while idle.</summary>
+    public static float LastPitchHz
+    {
+        get { lock (gate) return enabled && core.IsPrepared ? core.LastPitchHz() : 0f; }
+    }
+
+    public static int LastActivity
+    {
+        get { lock (gate) return enabled && core.IsPrepared ? core.LastActivity() : 0; }
     }
 
     /// <summary>Last / maximum process times (ms), and the audio budget of the

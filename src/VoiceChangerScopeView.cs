@@ -73,6 +73,8 @@ internal sealed class VoiceChangerScopeView
     private long lastTrackEnd = -1;
     private uint lastTrackEpoch;
     private float heldPitchHz;
+    private int managedSlots;
+    private long managedTrackMs;
     private int pitchHoldLeft;
     private string shownPitch = "";
     private string shownStatus = "";
@@ -417,6 +419,10 @@ internal sealed class VoiceChangerScopeView
         {
             available = core.TryReadVoiceChangerScope(centerHz, beforeDb, afterDb, out status, out sequence, out hasFrame);
         }
+        else
+        {
+            available = TryReadManagedStatus(out status);
+        }
 
         // Flips only when the label state disagrees with enabled: offShown is true exactly while
         // enabled is false, so the Visibility write runs once per transition rather than every
@@ -428,7 +434,7 @@ internal sealed class VoiceChangerScopeView
         }
 
         string? note = core is null
-            ? "音声デバイスを開始すると出ます"
+            ? available ? "ネイティブコアが無いので音程だけを出します" : "音声デバイスを開始すると出ます"
             : !available ? "このネイティブコアの版では表示できません" : null;
         if (note != shownNote)
         {
@@ -466,7 +472,7 @@ internal sealed class VoiceChangerScopeView
 
         // Output pitch is the held input shifted by equal-temperament semitones: 220 Hz at +12
         // gives 440 Hz, and at -7 about 146.8 Hz. With no held pitch it stays 0.
-        float outHz = heldPitchHz > 0 ? heldPitchHz * MathF.Pow(2f, pitchSemitones / 12f) : 0f;
+        float outHz = OutputPitchHz(heldPitchHz, pitchSemitones);
         bool dirty = painter.SetPitch(heldPitchHz, outHz);
         string confidence = "";
         if (processing && core is not null && core.TryReadVoiceChangerPitchTrack(trackSlots, out VoiceChangerPitchTrackInfo track))
@@ -483,8 +489,15 @@ internal sealed class VoiceChangerScopeView
 
             confidence = track.StateAvailable ? FormatConfidence(pitchPainter) : "推定 取得不可 (DLL が古い)";
         }
+        else if (processing && core is null)
+        {
+            AppendManagedSlots(in status);
+            pitchPainter.Update(trackSlots.AsSpan(0, managedSlots));
+            PaintPitch();
+        }
         else if (!processing && pitchPainter.Count > 0)
         {
+            managedSlots = 0;
             pitchPainter.Clear();
             lastTrackEnd = -1;
             PaintPitch();
@@ -518,6 +531,37 @@ internal sealed class VoiceChangerScopeView
         shown = text;
         block.Text = text;
     }
+
+    /// <summary>
+    /// Lays the managed readout into the track: one slot per 10 ms since the last tick (the native
+    /// track's 500 slots over 5 s), the oldest dropping off the front, with no tracker state.
+    /// </summary>
+    private void AppendManagedSlots(in VoiceChangerScopeStatus status)
+    {
+        long now = Environment.TickCount64;
+        int add = managedSlots == 0 ? 1 : (int)Math.Clamp((now - managedTrackMs) / 10, 1, trackSlots.Length);
+        managedTrackMs = now;
+        int keep = Math.Min(managedSlots, trackSlots.Length - add);
+        Array.Copy(trackSlots, managedSlots - keep, trackSlots, 0, keep);
+        Array.Fill(trackSlots, new VoiceChangerPitchSlot(status.PitchHz, -1f, 0f, (byte)status.Activity,
+            VoiceChangerPitchSlot.OriginNone, 0, 0), keep, add);
+        managedSlots = keep + add;
+    }
+
+    /// <summary>
+    /// Without the native audio core, the managed voice changer's own readout (pitch, activity,
+    /// latency); levels read as none. False while it is not processing.
+    /// </summary>
+    internal static bool TryReadManagedStatus(out VoiceChangerScopeStatus status)
+    {
+        bool active = MicVoiceChanger.IsActive;
+        status = new VoiceChangerScopeStatus(MicVoiceChanger.LastActivity, MicVoiceChanger.LastPitchHz,
+            MicVoiceChanger.LatencySamples, AppSetting.Instance.asioSetting.sampleRate, -200f, -200f);
+        return active;
+    }
+
+    internal static float OutputPitchHz(float inHz, float pitchSemitones)
+        => inHz > 0 ? inHz * MathF.Pow(2f, pitchSemitones / 12f) : 0f;
 
     internal static string FormatPitch(float inHz, float outHz)
     {
@@ -604,7 +648,10 @@ internal sealed class VoiceChangerScopeView
         NativeAudioCoreBridge? core = lastCore;
         if (core is null || !lastEnabled)
         {
-            ShowRecord("ボイスチェンジャーが動いている間だけ記録できます", null);
+            // The managed core keeps no clip of the audio, so it has nothing to record.
+            ShowRecord(core is null && lastEnabled && MicVoiceChanger.IsActive
+                ? "記録はネイティブコアでだけできます (代わりの処理は音を残しません)"
+                : "ボイスチェンジャーが動いている間だけ記録できます", null);
             return;
         }
 

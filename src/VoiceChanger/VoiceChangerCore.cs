@@ -26,6 +26,7 @@ internal sealed class VoiceChangerCore : IDisposable
     private static bool nativeProbed = false;
     private static bool nativeUsable = false;
     private static string nativeFailureReason = "";
+    private static bool managed = false;
 #pragma warning restore CA1805
     public static bool NativeUsable
     {
@@ -34,6 +35,19 @@ internal sealed class VoiceChangerCore : IDisposable
             // The probe runs once per process; later reads return the cached result.
             ProbeNative();
             return nativeUsable;
+        }
+    }
+
+    /// <summary>
+    /// True when SyncueVcCore.dll could not be loaded and its managed stand-in (VcManaged) does the
+    /// pitch; the features it lacks are named in <see cref="NativeFailureReason"/>.
+    /// </summary>
+    public static bool UsesManagedCore
+    {
+        get
+        {
+            ProbeNative();
+            return managed;
         }
     }
 
@@ -67,8 +81,9 @@ internal sealed class VoiceChangerCore : IDisposable
         }
         catch (DllNotFoundException)
         {
-            nativeUsable = false;
-            nativeFailureReason = "SyncueVcCore.dll が見つからない";
+            managed = true;
+            nativeUsable = true;
+            nativeFailureReason = $"SyncueVcCore.dll が見つからないので、代わりの処理で音程だけを変えます ({VcManaged.Unavailable}は使えません)";
         }
         catch (Exception ex)
         {
@@ -104,14 +119,16 @@ internal sealed class VoiceChangerCore : IDisposable
             // recreate it.
             if (handle == IntPtr.Zero)
             {
-                handle = VcNative.vc_create();
+                handle = managed ? VcManaged.vc_create() : VcNative.vc_create();
                 if (handle == IntPtr.Zero)
                 {
                     nativeFailureReason = "vc_create が失敗";
                     return false;
                 }
             }
-            int rc = VcNative.vc_prepare(handle, sampleRate, maxBlockSize);
+            int rc = managed
+                ? VcManaged.vc_prepare(handle, sampleRate, maxBlockSize)
+                : VcNative.vc_prepare(handle, sampleRate, maxBlockSize);
             if (rc != 0)
             {
                 // Clearing the rate makes IsPrepared false so ProcessMono refuses to run on a
@@ -125,9 +142,7 @@ internal sealed class VoiceChangerCore : IDisposable
             this.maxBlockSize = maxBlockSize;
             this.preparedSampleRate = sampleRate;
             // Params are pushed again after prepare so values set while unprepared take effect.
-            VcNative.vc_set_params(handle, ref parameters);
-            VcNative.vc_apply_params(handle);
-            latencySamples = VcNative.vc_latency_samples(handle);
+            PushParams();
             return true;
         }
         catch (Exception ex)
@@ -160,11 +175,9 @@ internal sealed class VoiceChangerCore : IDisposable
         {
             // The analysis block size is not kept in parameters; it reaches native only here,
             // clamped to 64..2048.
-            VcNative.vc_set_analysis_block_size(handle, Math.Clamp(analysisBlockSize, 64, 2048));
-            VcNative.vc_set_params(handle, ref parameters);
-            VcNative.vc_apply_params(handle);
+            if (!managed) VcNative.vc_set_analysis_block_size(handle, Math.Clamp(analysisBlockSize, 64, 2048));
             int before = latencySamples;
-            latencySamples = VcNative.vc_latency_samples(handle);
+            PushParams();
             // A true result means callers must re-read LatencySamples and reconfigure the chain.
             return latencySamples != before;
         }
@@ -176,10 +189,25 @@ internal sealed class VoiceChangerCore : IDisposable
         }
     }
 
+    /// <summary>Sends the parameters to the core, applies them and reads its latency back.</summary>
+    private void PushParams()
+    {
+        if (managed)
+        {
+            VcManaged.vc_set_params(handle, ref parameters);
+            VcManaged.vc_apply_params(handle);
+            latencySamples = VcManaged.vc_latency_samples(handle);
+            return;
+        }
+        VcNative.vc_set_params(handle, ref parameters);
+        VcNative.vc_apply_params(handle);
+        latencySamples = VcNative.vc_latency_samples(handle);
+    }
+
     /// <summary>乾いた音を消すかどうか。</summary>
     public void SetDrySuppression(bool suppress)
     {
-        if (handle == IntPtr.Zero || !nativeUsable) return;
+        if (handle == IntPtr.Zero || !nativeUsable || managed) return;
         try { VcNative.vc_set_dry_suppression(handle, suppress ? 1 : 0); }
         catch (Exception ex) { nativeUsable = false; nativeFailureReason = $"vc_set_dry_suppression で例外: {ex.Message}"; }
     }
@@ -187,7 +215,7 @@ internal sealed class VoiceChangerCore : IDisposable
     /// <summary>周期的でない音も拾うかどうか。</summary>
     public void SetAperiodicGate(bool enabled)
     {
-        if (handle == IntPtr.Zero || !nativeUsable) return;
+        if (handle == IntPtr.Zero || !nativeUsable || managed) return;
         try { VcNative.vc_set_aperiodic_gate(handle, enabled ? 1 : 0); }
         catch (Exception ex) { nativeUsable = false; nativeFailureReason = $"vc_set_aperiodic_gate で例外: {ex.Message}"; }
     }
@@ -200,7 +228,7 @@ internal sealed class VoiceChangerCore : IDisposable
     {
         // Once the entry point is found missing, later calls return early instead of throwing
         // again.
-        if (handle == IntPtr.Zero || !nativeUsable || epochVetoMissing) return;
+        if (handle == IntPtr.Zero || !nativeUsable || epochVetoMissing || managed) return;
         try { VcNative.vc_set_epoch_veto(handle, Math.Clamp(strength, 0f, 1f)); }
         catch (EntryPointNotFoundException) { epochVetoMissing = true; }
         catch (Exception ex) { nativeUsable = false; nativeFailureReason = $"vc_set_epoch_veto で例外: {ex.Message}"; }
@@ -210,7 +238,7 @@ internal sealed class VoiceChangerCore : IDisposable
     public void Reset()
     {
         if (handle == IntPtr.Zero || !nativeUsable) return;
-        try { VcNative.vc_reset(handle); }
+        try { if (managed) VcManaged.vc_reset(handle); else VcNative.vc_reset(handle); }
         catch (Exception ex) { nativeUsable = false; nativeFailureReason = $"vc_reset で例外: {ex.Message}"; }
     }
 
@@ -222,21 +250,21 @@ internal sealed class VoiceChangerCore : IDisposable
         if (buffer == null || count <= 0) return false;
         // 用意したブロック長を超えたら触らない。
         if (count > maxBlockSize || count > buffer.Length) return false;
-        return VcNative.vc_process(handle, buffer, count) == 0;
+        return (managed ? VcManaged.vc_process(handle, buffer, count) : VcNative.vc_process(handle, buffer, count)) == 0;
     }
 
     /// <summary>最後に処理したブロックの活動性。呼べなければ 0。</summary>
     public int LastActivity()
     {
         if (handle == IntPtr.Zero || !nativeUsable) return 0;
-        try { return VcNative.vc_last_activity(handle); } catch { return 0; }
+        try { return managed ? VcManaged.vc_last_activity(handle) : VcNative.vc_last_activity(handle); } catch { return 0; }
     }
 
     /// <summary>最後に処理したブロックで追随した音の高さ (Hz)。呼べなければ 0。</summary>
     public float LastPitchHz()
     {
         if (handle == IntPtr.Zero || !nativeUsable) return 0f;
-        try { return VcNative.vc_last_pitch_hz(handle); } catch { return 0f; }
+        try { return managed ? VcManaged.vc_last_pitch_hz(handle) : VcNative.vc_last_pitch_hz(handle); } catch { return 0f; }
     }
 
     /// <summary>native のハンドルを片付ける。</summary>
@@ -247,7 +275,7 @@ internal sealed class VoiceChangerCore : IDisposable
         disposed = true;
         if (handle != IntPtr.Zero)
         {
-            try { VcNative.vc_destroy(handle); } catch { }
+            try { if (managed) VcManaged.vc_destroy(handle); else VcNative.vc_destroy(handle); } catch { }
             handle = IntPtr.Zero;
         }
         preparedSampleRate = 0;

@@ -1,5 +1,6 @@
 using NAudio.Wave;
 using PribeZa;
+using PribeZa.VoiceChanger;
 using Xunit;
 
 namespace PribeZa.Tests;
@@ -19,6 +20,7 @@ public class AudioMicJobTests : IDisposable
     {
         AudioEngine.Instance.EnsureStopped();
         TestSignalInjector.Stop();
+        MicVoiceChanger.Configure(VoiceChangerParams.CreateDefault(), 48000, 480);
         RecordingController.Stop();
         AppSetting.SetSettingDirOverride("");
         try { Directory.Delete(dir, recursive: true); } catch { }
@@ -120,5 +122,54 @@ public class AudioMicJobTests : IDisposable
         double sum = 0;
         foreach (float v in x) sum += v * v;
         return 20 * Math.Log10(Math.Sqrt(sum / x.Length) * Math.Sqrt(2) / 32767 + 1e-12);
+    }
+
+    // The voice changer on the device-free mic path: the TestPump's input, the sync test's click
+    // train at 444 Hz, comes out an octave down, and the scope's readout shows 444 Hz going to 222.
+    [Fact]
+    public void VoiceChanger_OnTheTestPumpMicMovesItsPitchByTheIntervalAndShowsTheNewPitch()
+    {
+        var s = AppSetting.Instance;
+        s.monitorAudioSetting.backend = "TestPump";
+        s.asioSetting.useNativeAudioCore = false;
+        s.recordingSetting.multiTrack = false;
+        s.recordingSetting.fileFormat = "wav";
+        s.sessionSetting.selfMonitorVolume = 1f;
+        s.sessionSetting.micVoiceChanger.enabled = true;
+        s.sessionSetting.micVoiceChanger.SetConversion(-12f, 0f);
+
+        Assert.True(AudioEngine.Instance.StartMonitor());
+        Assert.True(RecordingController.Start(Path.Combine(dir, "rec"), multiTrack: false), RecordingController.LastStartError);
+        TestSignalInjector.Start(TestSignalInjector.SignalType.ClickTrain, 108, 400, 0.5);   // 48000 / 108 = 444.4 Hz
+        var until = DateTime.UtcNow.AddSeconds(2);
+        while (TestSignalInjector.PulsesEmitted < 300 && DateTime.UtcNow < until) Thread.Sleep(10);
+        Assert.True(VoiceChangerScopeView.TryReadManagedStatus(out var status));
+        // What the managed core cannot do is reported, not claimed.
+        Assert.False(MicVoiceChanger.DrySuppressionActive);
+        Assert.Contains("声質", MicVoiceChanger.NativeFailureReason);
+        string path = PlaybackRecorder.Instance.CurrentFilePath;
+        RecordingController.Stop();
+        AudioEngine.Instance.StopMonitor();
+
+        Assert.Equal(444.4f, status.PitchHz, 2f);
+        Assert.Equal(2, status.Activity);
+        string shown = VoiceChangerScopeView.FormatPitch(status.PitchHz, VoiceChangerScopeView.OutputPitchHz(status.PitchHz, -12f));
+        Assert.Matches(@"→\s+222 Hz A3", shown);
+
+        // The recorded output's pitch, averaged down to the detector's 16 kHz.
+        using var r = new WaveFileReader(path);
+        var frames = new List<float>();
+        var sample = new float[r.WaveFormat.Channels];
+        var provider = r.ToSampleProvider();
+        while (provider.Read(sample, 0, sample.Length) == sample.Length) frames.Add(sample[0]);
+        int end = frames.FindLastIndex(v => Math.Abs(v) > 0.01f) - 4800;
+        var window = new float[VoicePitchDetector.WindowSamples];
+        for (int i = 0; i < window.Length; i++)
+        {
+            int at = end - 3 * window.Length + 3 * i;
+            window[i] = (frames[at] + frames[at + 1] + frames[at + 2]) / 3;
+        }
+        Assert.True(new VoicePitchDetector().TryDetect(window, out float hz, out _));
+        Assert.Equal(222.2f, hz, 2f);
     }
 }

@@ -1,6 +1,5 @@
 using PribeZa;
 using PribeZa.EffectPresets;
-using PribeZa.VoiceChanger;
 using Xunit;
 
 namespace PribeZa.Tests;
@@ -205,25 +204,6 @@ public class MicEffectPresetTests
         store.Save(EffectPresetKind.Comp, "Mine", v, out _);
         var added = store.AddImported(EffectPresetKind.Comp, new[] { new EffectPresetFile.Entry("Mine", v), new EffectPresetFile.Entry("Vocal", v) }, out _);
         Assert.Equal(new[] { "Mine (2)", "Vocal (2)" }, added);
-    }
-}
-
-public class MicVoiceChangerTests
-{
-    [Fact]
-    public void WithoutItsNativeCoreTheVoiceChangerLeavesTheVoiceAlone()
-    {
-        // The pitch shifter is the native SyncueVcCore library, which is not shipped here: the
-        // core must say so and pass the voice through untouched.
-        using var core = new VoiceChangerCore();
-        Assert.False(VoiceChangerCore.NativeUsable);
-        Assert.Contains("SyncueVcCore.dll", VoiceChangerCore.NativeFailureReason);
-        Assert.False(core.Prepare(48000, 480));
-        var block = Enumerable.Range(0, 480).Select(i => MathF.Sin(i * 0.1f)).ToArray();
-        var copy = (float[])block.Clone();
-        Assert.False(core.ProcessMono(block, block.Length));
-        Assert.Equal(copy, block);
-        Assert.Equal(0f, core.LastPitchHz());
     }
 }
 
