@@ -1,5 +1,6 @@
 using NAudio.Wave;
 using PribeZa;
+using PribeZa.VoiceChanger;
 using Xunit;
 
 namespace PribeZa.Tests;
@@ -20,6 +21,7 @@ public class AudioMicJobTests : IDisposable
         AudioEngine.Instance.EnsureStopped();
         MicLatencyMeasurement.Stop();
         AuxSoundEngine.Metronome.Stop();
+        MicVoiceChanger.Configure(VoiceChangerParams.CreateDefault(), 48000, 480);
         TestSignalInjector.Stop();
         RecordingController.Stop();
         AppSetting.SetSettingDirOverride("");
@@ -169,5 +171,108 @@ public class AudioMicJobTests : IDisposable
         int peak = 0;
         for (int i = 0; i + 1 < n; i += 2) peak = Math.Max(peak, Math.Abs((int)(short)(bytes[i] | (bytes[i + 1] << 8))));
         Assert.True(peak > 1000, $"monitor output peak {peak}");
+    }
+
+    // The mic strip as the channel strip window commits it, into the send mixer: the window's gate
+    // and de-esser (their default ranges, 40 and 10 dB) take a quiet tone and a hiss down by those
+    // ranges, and the reverb switch with a send leaves a tail after a burst.
+    [Fact]
+    public void MicStrip_AsTheWindowCommitsIt_GatesDeEssesAndLeavesAReverbTail()
+    {
+        var s = AppSetting.Instance.sessionSetting;
+        SessionManager.Instance.InitAudioMixers(1, 2);
+        AudioMixer mixer = SessionManager.Instance.SendAudioMixer!;
+        s.micChannelStrip.gateEnabled = true;
+        s.micChannelStrip.gateThresholdDb = -20;   // as the gate bar is dragged
+        s.micChannelStrip.deEsserEnabled = true;
+        s.micChannelStrip.deEsserFreqHz = 3000;     // and the de-esser's knobs are turned
+        s.micChannelStrip.deEsserThresholdDb = -50;
+        ChannelStripSettings.CommitSelfChange();
+        Assert.Equal(-30 - 40, Db(Through(mixer, 1000, -30, 48000).AsSpan(36000)), 1.5);
+        Assert.Equal(-10 - 10, Db(Through(mixer, 12000, -10, 24000).AsSpan(12000)), 1.0);
+
+        // A burst, then silence: only with the reverb on is anything left 50 to 300 ms after it.
+        s.micReverbSendToMonitor = 0.5f;
+        ChannelStripSettings.CommitSelfChange();
+        Through(mixer, 300, -6, 4800);
+        Assert.True(Db(Through(mixer, 300, -200, 14400).AsSpan(2400)) < -90);
+        s.micChannelStrip.reverbEnabled = true;
+        ChannelStripSettings.CommitSelfChange();
+        Through(mixer, 300, -6, 4800);
+        Assert.InRange(Db(Through(mixer, 300, -200, 14400).AsSpan(2400)), -50, -6);
+    }
+
+    // A mono tone through the mixer's mic stream, a 10 ms block at a time; returns channel 0.
+    static float[] Through(AudioMixer mixer, double hz, double dbfs, int frames)
+    {
+        var output = new float[frames];
+        double a = 32767 * Math.Pow(10, dbfs / 20);
+        for (int start = 0; start < frames; start += 480)
+        {
+            var pcm = new byte[960];
+            for (int i = 0; i < 480; i++)
+                BitConverter.TryWriteBytes(pcm.AsSpan(2 * i), (short)(a * Math.Sin(2 * Math.PI * hz * (start + i) / 48000)));
+            mixer.EnqueuePacket(ChannelStripSettings.MicStreamName, new AudioPacket(pcm, 1));
+            short[] mixed = mixer.ReadSamplesAsShort(480);
+            for (int i = 0; i < 480 && start + i < frames; i++) output[start + i] = mixed[i * mixer.Channels];
+        }
+        return output;
+    }
+
+    // RMS as dBFS of a sine's peak (a full-scale sine reads 0).
+    static double Db(ReadOnlySpan<float> x)
+    {
+        double sum = 0;
+        foreach (float v in x) sum += v * v;
+        return 20 * Math.Log10(Math.Sqrt(sum / x.Length) * Math.Sqrt(2) / 32767 + 1e-12);
+    }
+
+    // The voice changer on the device-free mic path: the TestPump's input, the sync test's click
+    // train at 444 Hz, comes out an octave down, and the scope's readout shows 444 Hz going to 222.
+    [Fact]
+    public void VoiceChanger_OnTheTestPumpMicMovesItsPitchByTheIntervalAndShowsTheNewPitch()
+    {
+        var s = AppSetting.Instance;
+        s.monitorAudioSetting.backend = "TestPump";
+        s.asioSetting.useNativeAudioCore = false;
+        s.recordingSetting.multiTrack = false;
+        s.recordingSetting.fileFormat = "wav";
+        s.sessionSetting.selfMonitorVolume = 1f;
+        s.sessionSetting.micVoiceChanger.enabled = true;
+        s.sessionSetting.micVoiceChanger.SetConversion(-12f, 0f);
+
+        Assert.True(AudioEngine.Instance.StartMonitor());
+        Assert.True(RecordingController.Start(Path.Combine(dir, "rec"), multiTrack: false), RecordingController.LastStartError);
+        TestSignalInjector.Start(TestSignalInjector.SignalType.ClickTrain, 108, 400, 0.5);   // 48000 / 108 = 444.4 Hz
+        var until = DateTime.UtcNow.AddSeconds(2);
+        while (TestSignalInjector.PulsesEmitted < 300 && DateTime.UtcNow < until) Thread.Sleep(10);
+        Assert.True(VoiceChangerScopeView.TryReadManagedStatus(out var status));
+        // What the managed core cannot do is reported, not claimed.
+        Assert.False(MicVoiceChanger.DrySuppressionActive);
+        Assert.Contains("声質", MicVoiceChanger.NativeFailureReason);
+        string path = PlaybackRecorder.Instance.CurrentFilePath;
+        RecordingController.Stop();
+        AudioEngine.Instance.StopMonitor();
+
+        Assert.Equal(444.4f, status.PitchHz, 2f);
+        Assert.Equal(2, status.Activity);
+        string shown = VoiceChangerScopeView.FormatPitch(status.PitchHz, VoiceChangerScopeView.OutputPitchHz(status.PitchHz, -12f));
+        Assert.Matches(@"→\s+222 Hz A3", shown);
+
+        // The recorded output's pitch, averaged down to the detector's 16 kHz.
+        using var r = new WaveFileReader(path);
+        var frames = new List<float>();
+        var sample = new float[r.WaveFormat.Channels];
+        var provider = r.ToSampleProvider();
+        while (provider.Read(sample, 0, sample.Length) == sample.Length) frames.Add(sample[0]);
+        int end = frames.FindLastIndex(v => Math.Abs(v) > 0.01f) - 4800;
+        var window = new float[VoicePitchDetector.WindowSamples];
+        for (int i = 0; i < window.Length; i++)
+        {
+            int at = end - 3 * window.Length + 3 * i;
+            window[i] = (frames[at] + frames[at + 1] + frames[at + 2]) / 3;
+        }
+        Assert.True(new VoicePitchDetector().TryDetect(window, out float hz, out _));
+        Assert.Equal(222.2f, hz, 2f);
     }
 }
