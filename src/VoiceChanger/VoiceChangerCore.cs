@@ -39,7 +39,7 @@ internal sealed class VoiceChangerCore : IDisposable
     }
 
     /// <summary>
-    /// True when SyncueVcCore.dll could not be loaded and its managed stand-in (VcManaged) does the
+    /// True when the native library (VcNative.Dll) could not be loaded and its managed stand-in (VcManaged) does the
     /// pitch; the features it lacks are named in <see cref="NativeFailureReason"/>.
     /// </summary>
     public static bool UsesManagedCore
@@ -83,7 +83,7 @@ internal sealed class VoiceChangerCore : IDisposable
         {
             managed = true;
             nativeUsable = true;
-            nativeFailureReason = $"SyncueVcCore.dll が見つからないので、代わりの処理で音程だけを変えます ({VcManaged.Unavailable}は使えません)";
+            nativeFailureReason = $"{VcNative.Dll} が見つからないので、代わりの処理で音程だけを変えます ({VcManaged.Unavailable}は使えません)";
         }
         catch (Exception ex)
         {

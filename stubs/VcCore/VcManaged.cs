@@ -1,4 +1,4 @@
-// Stand-in (stubs/): SyncueVcCore.dll, the native voice changer library VcNative binds to, which is not
+// Stand-in (stubs/): the native voice changer library that VcNative binds to (VcNative.Dll), which is not
 // in the tree and which no registry serves. VoiceChangerCore calls these in its place when the library
 // cannot be loaded.
 using System.Numerics;
