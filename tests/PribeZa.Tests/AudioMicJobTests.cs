@@ -34,13 +34,11 @@ public class AudioMicJobTests : IDisposable
     public void Engine_OnTheTestPumpCarriesTheTestSignalThroughTheMixerToTheOutput()
     {
         var s = AppSetting.Instance;
-        s.monitorAudioSetting.backend = "TestPump";
-        s.asioSetting.useNativeAudioCore = false;
         s.recordingSetting.multiTrack = false;
         s.recordingSetting.fileFormat = "wav";
         s.sessionSetting.selfMonitorVolume = 1f;
 
-        Assert.True(AudioEngine.Instance.StartMonitor());
+        StartTestPump();
         Assert.Equal(AudioBackendState.Running, AudioEngine.Instance.MonitorState);
         Assert.Equal(AudioBackendKind.TestPump, AudioEngine.Instance.MonitorBackendKind);
 
@@ -233,15 +231,13 @@ public class AudioMicJobTests : IDisposable
     public void VoiceChanger_OnTheTestPumpMicMovesItsPitchByTheIntervalAndShowsTheNewPitch()
     {
         var s = AppSetting.Instance;
-        s.monitorAudioSetting.backend = "TestPump";
-        s.asioSetting.useNativeAudioCore = false;
         s.recordingSetting.multiTrack = false;
         s.recordingSetting.fileFormat = "wav";
         s.sessionSetting.selfMonitorVolume = 1f;
         s.sessionSetting.micVoiceChanger.enabled = true;
         s.sessionSetting.micVoiceChanger.SetConversion(-12f, 0f);
 
-        Assert.True(AudioEngine.Instance.StartMonitor());
+        StartTestPump();
         Assert.True(RecordingController.Start(Path.Combine(dir, "rec"), multiTrack: false), RecordingController.LastStartError);
         TestSignalInjector.Start(TestSignalInjector.SignalType.ClickTrain, 108, 400, 0.5);   // 48000 / 108 = 444.4 Hz
         var until = DateTime.UtcNow.AddSeconds(2);
