@@ -1,6 +1,6 @@
 namespace PribeZa;
 
-// The mic auto-setup result kept in the settings (built once MicAutoSetupRecord is in the build).
+// The mic auto-setup result kept in the settings.
 public partial class AppSetting
 {
     public partial class SessionSetting

@@ -2,7 +2,8 @@ using System.Text;
 
 namespace PribeZa;
 
-// Members of AsioManager that the diagnostics, the start-failure dialogs and the MCP tools read.
+// AsioManager's readouts for the diagnostics and the MCP tools, the driver's control panel, and the
+// text of a failed start with the advice for its ASIO error code.
 public partial class AsioManager
 {
     /// <summary>Callbacks left out of the statistics during the start-up warm-up window.</summary>

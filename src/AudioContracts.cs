@@ -1,6 +1,6 @@
 namespace PribeZa;
 
-// Audio engine contracts, moved out of Contracts.cs so the engine builds on its own.
+// Audio engine contracts.
 
 internal interface IBgmWorkerWrap {
     bool TryWrap();

@@ -2,7 +2,6 @@ using System;
 
 namespace PribeZa;
 
-// Moved from BgmDelayFollow.cs, so the follow types build without the delayed-follow history.
 /// <summary>
 /// The per-build recipe the broadcast names — what one message's speed/key + VC are, keyed by that message's own
 /// <c>BuildRev</c> on the receiver like the SEG byte, so concurrent streams each name their own (a slowed build's VC holds

@@ -1,7 +1,5 @@
 namespace PribeZa;
 
-// Moved from BgmDelayFollow.cs. Its follow stages (On, Resyncing, FollowingKey) are BgmFollowStage.Following,
-// and its local path None is BgmFollowLocalPath.Native.
 /// <summary>
 /// State-surface hysteresis: keep the "following" cue for a short hold after the engine
 /// stops folding the relayed stream, so a one-poll dip never flashes the state.

@@ -2,7 +2,6 @@ using System;
 
 namespace PribeZa;
 
-// Moved from BgmDelayFollow.cs, so the PCM store builds without the delayed-follow history.
 /// <summary>
 /// The pure standard-int-stereo upmix/fold maps between the song's PCM and the running
 /// program's channel count, given an explicit <c>(songChannels, programChannels)</c> pair.

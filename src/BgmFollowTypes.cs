@@ -347,7 +347,7 @@ internal enum BgmFollowSegmentState : byte
     Plain = 4,
 }
 
-// BgmFollowSeparateBlocker: built from BgmFollowSeparatePolicy.cs (the same enum stood here too).
+// BgmFollowSeparateBlocker: built from BgmFollowSeparatePolicy.cs.
 
 internal enum BgmFollowStage : byte
 {

@@ -1,7 +1,5 @@
 namespace PribeZa;
 
-// Moved here from EqSpectrumOverlay.cs so the painter, which needs no XAML types, builds on its own.
-
 /// <summary>EQ 前後の音を1枚に描くうえで、画面向けの色の種類と、静止画向けに素の 3 色で持つ形を分ける。</summary>
 internal readonly record struct EqSpectrumColor(byte R, byte G, byte B);
 

@@ -1,6 +1,6 @@
 namespace PribeZa;
 
-// Shared by the pages' hand-written .g.cs files (what the XAML compiler would generate): a named
+// Shared by the pages' .g.cs files (what the XAML compiler would generate): a named
 // element of the loaded XAML, or a clear error when the XAML does not hold it.
 internal static class GeneratedXaml
 {

@@ -1,6 +1,6 @@
 namespace PribeZa;
 
-// Split from AudioTypes.cs: the backend contract builds with the start context (ICaptureSink, AudioMixer).
+// The audio backend contract and its start context (ICaptureSink, AudioMixer).
 
 /// <summary>
 /// Start takes its settings in one context object. IsRunning and Status can be read separately from

@@ -1,6 +1,6 @@
 namespace PribeZa;
 
-// Moved out of Contracts.cs with the other audio engine contracts (AudioContracts.cs).
+// Where the audio engine's capture hands its packets: the send mixer and the capture counter.
 
 public interface ICaptureSink {
     AudioMixer SendMixer { get; }

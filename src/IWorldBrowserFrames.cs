@@ -1,7 +1,7 @@
 using Microsoft.Graphics.Canvas;
 
 namespace PribeZa {
-    // Moved here from Contracts.cs with the other world interfaces (needs Win2D).
+    // The frames the world's browser items show, as Win2D bitmaps.
 
     internal interface IWorldBrowserFrames {
         void Refresh(CanvasDevice device, WorldSceneModel model, int outputWidth, long nowMs);

@@ -4,7 +4,7 @@ using Microsoft.UI.Xaml.Controls;
 
 namespace PribeZa
 {
-    // What the XAML compiler would generate from LSSS_AsioIntervalWindow.xaml (it cannot run here):
+    // What the XAML compiler would generate from LSSS_AsioIntervalWindow.xaml:
     // the named elements built in code, in the .xaml's layout, and the event hook-ups.
     public sealed partial class LSSS_AsioIntervalWindow
     {

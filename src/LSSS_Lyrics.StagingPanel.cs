@@ -9,7 +9,9 @@ using Microsoft.UI.Xaml.Input;
 
 namespace PribeZa;
 
-// Members of the lyrics window that its files call but that none of them holds.
+// The lyrics window's staging controls above the list (patterns, fonts, the effect pool, live
+// recording), with the window's test-tool constructor, timing ribbon switch, font size keys and the
+// dialog that links the song to another song's lyrics.
 public sealed partial class LSSS_Lyrics
 {
     /// <summary>The window opened by the test tools: in edit mode, or with the staging view open.</summary>

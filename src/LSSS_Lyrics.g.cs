@@ -8,8 +8,8 @@ using Windows.System;
 
 namespace PribeZa;
 
-// What the XAML compiler would generate for the lyrics window. The first commit ships no
-// LSSS_Lyrics.xaml, so InitializeComponent builds the view in code, in its plainest form: the
+// What the XAML compiler would generate for the lyrics window. The window has no .xaml, so
+// InitializeComponent builds the view in code, in its plainest form: the
 // named elements the code looks up, the rows of its lists, and the event hook-ups.
 partial class LSSS_Lyrics
 {

@@ -6,7 +6,7 @@ using Microsoft.UI.Xaml.Shapes;
 
 namespace PribeZa
 {
-    // What the XAML compiler would generate from LSSS_MicLatencyDialog.xaml (it cannot run here):
+    // What the XAML compiler would generate from LSSS_MicLatencyDialog.xaml:
     // the dialog's texts and buttons, the named elements built in code, and the event hook-ups.
     public sealed partial class LSSS_MicLatencyDialog
     {

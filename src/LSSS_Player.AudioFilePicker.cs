@@ -2,7 +2,7 @@ using WinRT.Interop;
 
 namespace PribeZa;
 
-// Members of the player window its files call but did not bring.
+// The player window's audio file picker.
 public sealed partial class LSSS_Player
 {
     /// <summary>Asks for one audio file the player can open; null when cancelled.</summary>

@@ -1,7 +1,7 @@
 namespace PribeZa;
 
-// What the XAML compiler would generate for the member card template (obj31) and the first commit
-// lacks: its element fields, constructor, change tracking and the binding setters of the page.
+// What the XAML compiler would generate for the member card template (obj31): its element fields,
+// constructor, change tracking and the binding setters of the page.
 partial class LSSS_Room
 {
     private partial class LSSS_Room_obj31_Bindings

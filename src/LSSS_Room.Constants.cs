@@ -2,8 +2,8 @@ using Microsoft.UI.Xaml;
 
 namespace PribeZa;
 
-// Members of the room page that its partial files use and none declares: the page's constants,
-// the diagnostics it publishes for the MCP tools, and event handlers the generated Connect names.
+// The room page's constants, the sync state it publishes for the MCP tools, and event handlers the
+// generated Connect names.
 public sealed partial class LSSS_Room
 {
     // Timing (ms) and limits.

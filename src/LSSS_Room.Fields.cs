@@ -8,7 +8,7 @@ using PribeZa.VstBridge;
 
 namespace PribeZa;
 
-// The room page's state fields: the first commit's partial files use them but none declares them.
+// The room page's state fields.
 public sealed partial class LSSS_Room
 {
     private DispatcherQueue dispatcherQueue = null!;

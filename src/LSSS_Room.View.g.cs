@@ -1,6 +1,6 @@
 namespace PribeZa;
 
-// The room page's view. The first commit has no LSSS_Room.xaml; this is what the XAML compiler would
+// The room page's view. The page has no .xaml; this is what the XAML compiler would
 // give the code (the named elements, InitializeComponent, the member card template), with the view in
 // its plainest form: each element the code connects is made in code in document (connection id) order,
 // put in one column, and connected through the generated Connect methods.

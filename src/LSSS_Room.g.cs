@@ -1,6 +1,6 @@
 namespace PribeZa;
 
-// What the XAML compiler would generate for the room page and the first commit lacks: the bindings
+// What the XAML compiler would generate for the room page: the bindings
 // interface, the page's binding connector, the binding setters the Update_ methods call, the named
 // element fields and InitializeComponent (the page has no .xaml: its view is built in code).
 partial class LSSS_Room

@@ -4,10 +4,11 @@ using Microsoft.UI.Xaml.Controls;
 
 namespace PribeZa;
 
-// Members of the settings page that its other files call but the first commit lacks.
+// The settings page's design tab (theme, fonts), the system tab's display mode icon switch, the PLC
+// waveform drawing and the page's text formats.
 public sealed partial class LSSS_Setting
 {
-    // ---- generated-code stand-ins ----
+    // ---- x:Bind, role state ----
 
     /// <summary>The x:Bind object the XAML compiler would generate; this page's view has no x:Bind.</summary>
     private interface IGeneratedBindings { void StopTracking(); }

@@ -7,8 +7,7 @@ namespace PribeZa;
 
 /// <summary>
 /// One member's figures (opened from the member card): latency and what arrives in each direction,
-/// read from the member's connection once a second. The first commit has no view for it: this is
-/// its plainest form, a text that is refreshed.
+/// read from the member's connection once a second and shown as one text.
 /// </summary>
 public sealed class LSSS_Stastics : Window
 {

@@ -2,8 +2,8 @@ using static PribeZa.GeneratedXaml;
 
 namespace PribeZa;
 
-// What the XAML compiler would generate for the sync monitor window. The first commit has no
-// LSSS_SyncMonitor.xaml: its view is written below in its plainest working form, with just the elements
+// What the XAML compiler would generate for the sync monitor window. The window has no .xaml: its
+// view is written below in its plainest working form, with just the elements
 // the code looks up (named fields), InitializeComponent loading it, and the event hook-ups.
 partial class LSSS_SyncMonitor
 {

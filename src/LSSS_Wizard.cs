@@ -4,7 +4,7 @@ using Microsoft.UI.Xaml.Controls;
 namespace PribeZa;
 
 /// <summary>
-/// The first-start page (the first commit has no file for it). Plainest form: the user's name,
+/// The first-start page: the user's name,
 /// the audio settings through the settings window, then on to the lobby, which enters the
 /// user's room once (LSSS_Login.WizardCompletedAutoEnterParameter).
 /// </summary>

@@ -3,7 +3,9 @@ using System.Threading;
 
 namespace PribeZa;
 
-// Members of the world page that its files call but none declares.
+// The world page's scene switches (its own and a member's side of the owner's), with its point
+// mapping and handle hits, error and sync-problem reports, screenshots, cloud backgrounds, snapshot
+// size warnings, the in-place text editor and the Google link prompt.
 public sealed partial class LSSS_World
 {
     /// <summary>A client point (SceneCanvas coordinates) in world units; false outside the shown canvas.</summary>

@@ -8,7 +8,7 @@ namespace PribeZa;
 
 // What the XAML compiler would generate for LSSS_World.xaml: InitializeComponent and the event hook-ups.
 // The named fields stand in LSSS_World.cs. The tree is built in code, element for element as in the
-// shipped .xaml, since XamlReader cannot create the CanvasControl (a Win2D stand-in, not a WinRT type).
+// shipped .xaml, since XamlReader cannot create the CanvasControl.
 partial class LSSS_World
 {
     private bool contentLoaded;

@@ -1,6 +1,6 @@
 namespace PribeZa;
 
-// Moved out of PeerArrivalSource.cs: audio packets (AudioPacket) and the session carry it.
+// A peer's audio status, carried by audio packets (AudioPacket) and the session.
 
 /// <summary>
 /// Key numbers are the wire format; changing or reusing one breaks decoding against peers running

@@ -1,6 +1,6 @@
 namespace PribeZa;
 
-// Moved out of App.2.xaml.cs: the receive streams (AudioStream) use it.
+// Used by the receive streams (AudioStream).
 
 /// <summary>受信シーケンスが一定数、継続して大きく戻ったら相手の側の再起動と判断する検出器。
 /// 作り直した相手は番号もタイムスタンプも0に戻るため、どちらも信頼せずに数える。

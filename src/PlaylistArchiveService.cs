@@ -8,7 +8,6 @@ using Microsoft.UI.Dispatching;
 
 namespace PribeZa;
 
-// Moved from PlaylistArchive.cs, whose archive record classes build on their own.
 internal static class PlaylistArchiveService
 {
     private static int busy;
@@ -234,4 +233,4 @@ internal static class PlaylistArchiveService
     }
 }
 
-// PlaylistRelinkCandidate: built from PlaylistRelink.cs (the same record stood here too).
+// PlaylistRelinkCandidate: built from PlaylistRelink.cs.

@@ -1,6 +1,6 @@
 namespace PribeZa;
 
-// Small rules and texts of the room page that its files call and none declares.
+// Small rules and texts of the room page.
 
 /// <summary>What a click on a member card's SYNC button does, and how the buttons light.</summary>
 internal static class SyncCardClickPolicy

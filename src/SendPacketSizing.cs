@@ -1,6 +1,6 @@
 namespace PribeZa;
 
-// Moved out of MainWindow_Sendbar.cs: the audio send path (AsioManager, AudioSendPacketizer) sizes its packets with it.
+// How the audio send path (AsioManager, AudioSendPacketizer) sizes its packets.
 
 internal static class SendPacketSizing
 {

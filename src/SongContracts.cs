@@ -3,8 +3,7 @@ using System.Threading;
 
 namespace PribeZa {
 
-    // Song transfer, shared audio and BGM follow contracts (moved here from Contracts.cs, which the
-    // net part builds; these belong to the songs part).
+    // Song transfer, shared audio and BGM follow contracts.
 
     /// <summary>
     /// TPeer is limited to reference types, so peers are passed by reference and a peer argument

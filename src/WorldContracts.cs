@@ -1,5 +1,5 @@
 namespace PribeZa {
-    // World interfaces, moved here from Contracts.cs so the world builds without the rest of it.
+    // World interfaces.
 
     internal interface IPerWindowPin {
         string PinToolTip(bool pinned);

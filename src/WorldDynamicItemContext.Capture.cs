@@ -1,8 +1,6 @@
 namespace PribeZa;
 
-// Capture() of WorldDynamicItemContext, split from WorldDynamicItemContext.cs: it reads the
-// BGM player and the lyrics manager, which are not built yet, while the context itself (used by
-// the MV lyrics renderer) is.
+// Capture() of WorldDynamicItemContext: the context read from the BGM player and the lyrics manager.
 internal readonly partial record struct WorldDynamicItemContext
 {
     public static WorldDynamicItemContext Capture()

@@ -5,8 +5,8 @@ using Microsoft.Graphics.Canvas;
 
 namespace PribeZa;
 
-// Painters the dispatch in DrawEffect names that no other part of the renderer holds, and the
-// shape tables of the solids and confetti painters. Plain forms built from the shared helpers.
+// Painters the dispatch in DrawEffect calls, and the shape tables of the solids and confetti
+// painters, built from the shared helpers.
 internal sealed partial class WorldEffectRenderer
 {
     // Tetrahedron, cube, octahedron, icosahedron (unit size, at most 12 vertices each).

@@ -4,7 +4,8 @@ using Microsoft.UI.Xaml.Controls;
 
 namespace PribeZa;
 
-// Members of the item settings window that its other files call and none declares.
+// The item settings window's MV lyrics effect and font selection and its rows, with the window's
+// constructor and closing, and the browser and roulette pages.
 internal sealed partial class WorldItemSettingsWindow
 {
     /// <summary>Opens the world's item list (set by the world page).</summary>

@@ -4,8 +4,8 @@ using Windows.UI;
 
 namespace PribeZa;
 
-// Painters the effect dispatch names that no other part of the renderer holds. Plain forms built
-// from the renderer's own helpers: each glyph enters at its stagger time, then the line holds.
+// Painters the effect dispatch calls, built from the renderer's own helpers: each glyph enters at
+// its stagger time, then the line holds.
 internal sealed partial class WorldMvLyricsRenderer
 {
     /// <summary>弧: the glyphs rise onto an arc bowed above the block, each popping in at its turn.</summary>

@@ -1,7 +1,5 @@
 namespace PribeZa
 {
-    // Moved out of WorldMvLyrics.Fonts.cs (which waits for the font catalogue) so the MV lyrics
-    // renderer and the catalogue's transitions build without it.
     /// <summary>
     /// One step of the lyric track's run: its duration, the card's offset
     /// (Dx/Dy), its scale, and whether the travel is stepped or the card

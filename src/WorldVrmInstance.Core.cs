@@ -4,7 +4,7 @@ using Vortice.Direct3D11;
 
 namespace PribeZa;
 
-// The nested types of WorldVrmInstance that its other files use but none declares.
+// The nested types of WorldVrmInstance.
 internal sealed partial class WorldVrmInstance
 {
     /// <summary>One primitive's vertex streams: position/normal/uv (0), skin (1), push data (2).</summary>

@@ -615,8 +615,6 @@ public static partial class McpTools
                 case "obs_guide":
                     ObsSetupWizardWindow.Open();
                     break;
-                // mv_item_settings, clock and avatar_pin opened windows of another design (LSSS_LyricsItemSettings,
-                // LSSS_ClockSettings, LSSS_AvatarPin hosted by a WorldWindow) that are in no file of the program.
                 default:
                     throw new ArgumentException("unknown kind '" + kind + "'.");
             }

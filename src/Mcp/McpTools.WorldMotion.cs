@@ -1,6 +1,6 @@
 namespace PribeZa.Mcp;
 
-// The world tools moved out of McpTools.17.cs and McpTools.RegisterWindowTools.cs: the VRM motion tool and the
+// The world tools: the VRM motion tool and the
 // world test tool. They call request classes and world-window hooks of another design (see McpTools.16.cs);
 // with McpTools.16.cs they stay out of the build.
 public static partial class McpTools

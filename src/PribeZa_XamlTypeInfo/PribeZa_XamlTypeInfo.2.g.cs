@@ -811,7 +811,7 @@ namespace PribeZa.PribeZa_XamlTypeInfo
 
         private void StaticInitializer_146_LSSS_World()
         {
-            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(_typeTable[146].TypeHandle); // typeof(global::PribeZa.LSSS_World) once the world page is built
+            global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::PribeZa.LSSS_World).TypeHandle);
         }
 
         private void StaticInitializer_147_MainWindow()

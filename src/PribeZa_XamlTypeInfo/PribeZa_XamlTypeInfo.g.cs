@@ -430,7 +430,7 @@ namespace PribeZa.PribeZa_XamlTypeInfo
             _typeTable[143] = typeof(global::PribeZa.LSSS_Stastics);
             _typeTable[144] = typeof(global::PribeZa.LSSS_SyncMonitor);
             _typeTable[145] = typeof(global::PribeZa.LSSS_Wizard);
-            _typeTable[146] = global::System.Type.GetType("PribeZa.LSSS_World"); // the world page (world part) is not built yet: typeof(global::PribeZa.LSSS_World) once it is
+            _typeTable[146] = typeof(global::PribeZa.LSSS_World);
             _typeTable[147] = typeof(global::PribeZa.MainWindow);
             _typeTable[148] = typeof(global::Microsoft.UI.Xaml.CornerRadius);
             _typeTable[149] = typeof(global::Microsoft.UI.Xaml.Controls.Primitives.Thumb);
