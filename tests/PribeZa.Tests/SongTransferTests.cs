@@ -119,6 +119,8 @@ public class SongTransferTests : IDisposable
         {
             service.DebugStopOffer();
             SongTransferService.OnRoomLeft();
+            // As the app does when it closes: the transfer threads stop reading SessionManager.
+            SongTransferService.ShutdownIfRunning("test end");
             alice.LeaveRoom();
             bob.Shutdown();
         }
