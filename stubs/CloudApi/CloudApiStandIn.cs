@@ -5,6 +5,7 @@
 // Rooms (in memory, CloudApiStandIn.Rooms.cs): create, join, list, details and world over HTTP, and the
 // lobby WebSocket (wssUrl = WsUrl) that RabbitHoleV2Client speaks: join/joined, members, ping/pong, leave.
 // Worlds, the world activation check, diagnostics uploads and the font files: CloudApiStandIn.Worlds.cs.
+// Only JSON bodies are parsed; a route may answer bytes (fileAnswer) or a redirect (redirectTo).
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
@@ -35,6 +36,13 @@ public sealed partial class CloudApiStandIn : IDisposable
     /// <summary>What the version check says: a newer version, and the installer it names (null: none).</summary>
     public bool UpdateAvailable { get; set; }
     public JsonObject? Installer { get; set; }
+
+    // The request being served (set under gate): its headers, query and raw body, for the routes that
+    // take bytes. A route that answers a file or a redirect sets fileAnswer or redirectTo.
+    private HttpListenerRequest request = null!;
+    private byte[] requestBytes = [];
+    private (byte[] Bytes, string Type)? fileAnswer;
+    private string? redirectTo;
 
     public CloudApiStandIn()
     {
@@ -73,12 +81,20 @@ public sealed partial class CloudApiStandIn : IDisposable
         if (req.HttpMethod == "GET" && path.StartsWith("fonts/")) { ServeFontFile(ctx, path["fonts/".Length..]); return; }
         // The client gzips bodies of 4 KiB and more.
         Stream input = req.Headers["Content-Encoding"] == "gzip" ? new GZipStream(req.InputStream, CompressionMode.Decompress) : req.InputStream;
-        string body = await new StreamReader(input, Encoding.UTF8).ReadToEndAsync();
+        var raw = new MemoryStream();
+        await input.CopyToAsync(raw);
+        // Uploads (PNG, VRM) carry their bytes with their own type; only JSON bodies are parsed.
+        bool isJson = req.ContentType is not { } type || type.Contains("json");
+        string body = isJson ? Encoding.UTF8.GetString(raw.ToArray()) : "";
         string? bearer = req.Headers["Authorization"] is { } a && a.StartsWith("Bearer ") ? a[7..] : null;
         int status = 200;
         JsonNode? answer;
         lock (gate)
         {
+            request = req;
+            requestBytes = raw.ToArray();
+            fileAnswer = null;
+            redirectTo = null;
             Requests.Add(req.HttpMethod + " " + path);
             if (RateLimitNext > 0)
             {
@@ -131,6 +147,20 @@ public sealed partial class CloudApiStandIn : IDisposable
                     (status, answer) = ServeMore(req.HttpMethod, path, json,
                         bearer != null && ValidJwts.Contains(bearer) && jwtUsers.TryGetValue(bearer, out var signedIn) ? signedIn : null);
                     break;
+            }
+            if (redirectTo != null)
+            {
+                ctx.Response.Redirect(redirectTo);
+                ctx.Response.Close();
+                return;
+            }
+            if (fileAnswer is { } file && status == 200)
+            {
+                ctx.Response.ContentType = file.Type;
+                ctx.Response.ContentLength64 = file.Bytes.Length;
+                ctx.Response.OutputStream.Write(file.Bytes);
+                ctx.Response.Close();
+                return;
             }
         }
         Write(ctx, status, answer);
