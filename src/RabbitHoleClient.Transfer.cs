@@ -22,7 +22,7 @@ public sealed partial class RabbitHoleClient
     public readonly record struct NativeRecvStats(ulong TransferPackets, ulong TransferRingDropped);
 
     private long tBytesV4, tBytesV6, tDatagramsV4, tDatagramsV6, tSendFailures, tNoTarget, tUndecided,
-        tBlackholed, tStaleClient, tRecvDispatched, tRecvDropped, mBytes, mDatagrams, mDatagramsV6;
+        tBlackholed, tStaleClient, tRecvDispatched, tRecvDropped;
     private int tLastSendError;
     private long followLeaveFadesStarted;
 
@@ -40,11 +40,16 @@ public sealed partial class RabbitHoleClient
 
     public NativeRecvStats? GetNativeRecvStats() => null;
 
-    public SongTransferCounters GetSongTransferCounters() => new(
-        Volatile.Read(ref tBytesV4), Volatile.Read(ref tBytesV6), Volatile.Read(ref tDatagramsV4), Volatile.Read(ref tDatagramsV6),
-        Volatile.Read(ref tSendFailures), Volatile.Read(ref tLastSendError), Volatile.Read(ref tNoTarget), Volatile.Read(ref tUndecided),
-        Volatile.Read(ref tBlackholed), Volatile.Read(ref tStaleClient), Volatile.Read(ref tRecvDispatched), Volatile.Read(ref tRecvDropped),
-        Volatile.Read(ref mBytes), Volatile.Read(ref mDatagrams), Volatile.Read(ref mDatagramsV6), 0);
+    /// <summary>The transfer counters of this client; the managed values are the sends of every UDP socket (as in <see cref="ReadTransferTxSample"/>).</summary>
+    public SongTransferCounters GetSongTransferCounters()
+    {
+        var totals = UdpSocketTraffic.Read();
+        return new(
+            Volatile.Read(ref tBytesV4), Volatile.Read(ref tBytesV6), Volatile.Read(ref tDatagramsV4), Volatile.Read(ref tDatagramsV6),
+            Volatile.Read(ref tSendFailures), Volatile.Read(ref tLastSendError), Volatile.Read(ref tNoTarget), Volatile.Read(ref tUndecided),
+            Volatile.Read(ref tBlackholed), Volatile.Read(ref tStaleClient), Volatile.Read(ref tRecvDispatched), Volatile.Read(ref tRecvDropped),
+            totals.SentBytes, totals.SentDatagrams, totals.SentDatagramsV6, 0);
+    }
 
     /// <summary>Sends one transfer datagram to the member's direct target (relay phases and an undecided route hold it back);
     /// a stopped client, or one that did not make the member's transfer peer, is stale and sends nothing.</summary>
@@ -81,9 +86,6 @@ public sealed partial class RabbitHoleClient
         bool v6 = kind == TransferTargetKind.V6;
         Interlocked.Add(ref v6 ? ref tBytesV6 : ref tBytesV4, datagram.Length);
         Interlocked.Increment(ref v6 ? ref tDatagramsV6 : ref tDatagramsV4);
-        Interlocked.Add(ref mBytes, datagram.Length);
-        Interlocked.Increment(ref mDatagrams);
-        if (v6) Interlocked.Increment(ref mDatagramsV6);
         return SongTransferSendResult.Sent;
     }
 

@@ -355,12 +355,13 @@ public sealed partial class RabbitHoleClient
     /// <summary>The UDP lobby's silence ends the session only in a room it keeps (not one from the cloud member list).</summary>
     public static bool LobbySilenceEndsSession(bool cloudRoom, long silenceMs) => !cloudRoom && silenceMs > ServerSilenceDisconnectMs;
 
-    /// <summary>The session is lost (the room page takes it as being dropped); told once.</summary>
+    /// <summary>The session is lost (the room page takes it as being dropped); told once, and the room is no longer kept.</summary>
     private void EndSession(string why)
     {
         if (!Interlocked.Exchange(ref connected, false)) return;
         AppLog.Warn("RabbitHole", why);
         joining = false;
+        Volatile.Write(ref roomName, "");
         OnDisconnected?.Invoke();
     }
 

@@ -1,8 +1,9 @@
 // Stand-in for the lobby server of the session (RabbitHoleClient): a small UDP server on
 // loopback that joins members to rooms, hands every member the list of the room (with the
-// address it saw them from), confirms leaves, drops members that go silent, and relays
-// diagnostics messages to the member they name. Text messages after the channel byte 0x01,
-// fields split by tab, records by newline. The audio relay is AudioRelays (AudioRelays.cs).
+// address it saw them from, and again to a member in answer to its keepalive), confirms
+// leaves, drops members that go silent, and relays diagnostics messages to the member they
+// name. Text messages after the channel byte 0x01, fields split by tab, records by newline.
+// The audio relay is AudioRelays (AudioRelays.cs).
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -93,8 +94,9 @@ public sealed partial class LobbyServer : IDisposable
                     SendMembers(room, list);
                     break;
                 case "K":
-                    if (member != null) member.LastSeenTick = Environment.TickCount64;
-                    else Send(from, "E\tnot in room " + room);
+                    if (member == null) { Send(from, "E\tnot in room " + room); break; }
+                    member.LastSeenTick = Environment.TickCount64;
+                    SendMembers(room, list, member);
                     break;
                 case "L":
                     Send(from, "l\t" + room);
@@ -124,14 +126,15 @@ public sealed partial class LobbyServer : IDisposable
         }
     }
 
-    private void SendMembers(string room, List<Member> list)
+    private void SendMembers(string room, List<Member> list, Member? only = null)
     {
         var sb = new StringBuilder("M\t").Append(room);
         foreach (var m in list)
             sb.Append('\n').Append(m.Name).Append('\t').Append(m.EndPoint.Address).Append('\t').Append(m.EndPoint.Port)
               .Append('\t').Append(m.LocalAddress).Append('\t').Append(m.LocalPort).Append('\t').Append(m.Index);
         string text = sb.ToString();
-        foreach (var m in list) Send(m.EndPoint, text);
+        foreach (var m in list)
+            if (only == null || m == only) Send(m.EndPoint, text);
     }
 
     private void Send(IPEndPoint to, string text)

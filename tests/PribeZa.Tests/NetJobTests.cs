@@ -6,7 +6,7 @@ using Xunit;
 namespace PribeZa.Tests;
 
 /// <summary>The session job as the program joins it: the start options point the settings at the lobby,
-/// SessionManager builds its client from them, the client meets another member and is rebuilt on the IPv4 setting.</summary>
+/// SessionManager builds its client from them, the client meets another member, stays in the quiet room and is rebuilt on the IPv4 setting.</summary>
 [Collection("AppSetting")]
 public class NetJobTests : IDisposable
 {
@@ -28,7 +28,7 @@ public class NetJobTests : IDisposable
     }
 
     [Fact]
-    public void SessionClientFollowsTheServerOptionMeetsAMemberAndLeavesWhenRebuilt()
+    public void SessionClientFollowsTheServerOptionMeetsAMemberStaysInAQuietRoomAndLeavesWhenRebuilt()
     {
         using var server = new LobbyServer();
         StartupOptions.ApplyFromCommandLine(new[]
@@ -58,6 +58,11 @@ public class NetJobTests : IDisposable
             WaitFor(() => mine.GetConnections().Length == 2 && other.GetConnections().Length == 2);
             Assert.Equal(new[] { "alice", "bob" }, server.MembersOf("room-s").Order());
             Assert.False(mine.GetConnectionByName("bob").IsMe);
+
+            // A room where nothing changes outlasts the lobby silence limit: the lobby answers every keepalive.
+            Thread.Sleep(RabbitHoleClient.ServerSilenceDisconnectMs + 2 * RabbitHoleClient.KeepAliveMs);
+            Assert.True(mine.IsConnected && other.IsConnected);
+            Assert.Equal(2, mine.GetConnections().Length);
 
             // Changing the IPv4 setting replaces the client: the old one leaves the room and the others drop it.
             net.forceIPv4 = !net.forceIPv4;

@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Text;
 using PribeZa;
+using PribeZa.Mcp;
 using PribeZa.Stubs;
 using Xunit;
 
@@ -69,18 +71,32 @@ public class SessionTests
     }
 
     [Fact]
-    public void AMemberTheLobbyDropsIsToldAndNoLongerConnected()
+    public void AMemberTheLobbyDropsIsToldAndNoLongerKeepsTheRoom()
     {
-        using var server = new LobbyServer();
-        using var alice = new Member(server, "room3", "alice");
-        Assert.True(alice.Connected.Wait(3000));
-        var dropped = new ManualResetEventSlim();
-        alice.Client.OnDisconnected = () => dropped.Set();
-        // The lobby now drops a member between two keepalives; the next keepalive is answered "not in room".
-        server.MemberTimeoutMs = 100;
-        WaitFor(() => server.MembersOf("room3").Length == 0);
-        Assert.True(dropped.Wait(2000));
-        Assert.False(alice.Client.IsConnected);
+        // The client's log, as the program collects it: each "not in room" the lobby answers is one line.
+        var log = new LogRingBuffer(10000);
+        var listener = new DebugTraceListener(log);
+        Trace.Listeners.Add(listener);
+        try
+        {
+            using var server = new LobbyServer();
+            using var alice = new Member(server, "room3", "alice");
+            Assert.True(alice.Connected.Wait(3000));
+            var dropped = new ManualResetEventSlim();
+            alice.Client.OnDisconnected = () => dropped.Set();
+            // The lobby now drops a member between two keepalives; the next keepalive is answered "not in room".
+            server.MemberTimeoutMs = 100;
+            WaitFor(() => server.MembersOf("room3").Length == 0);
+            Assert.True(dropped.Wait(2000));
+            Assert.False(alice.Client.IsConnected);
+            // Told once, it sends no more keepalives for the room, so no more answers come.
+            Thread.Sleep(3 * RabbitHoleClient.KeepAliveMs);
+            Assert.Single(log.Snapshot(int.MaxValue, null), e => e.Message.Contains("not in room room3"));
+        }
+        finally
+        {
+            Trace.Listeners.Remove(listener);
+        }
     }
 
     [Fact]

@@ -79,6 +79,7 @@ public class SongTransferTests : IDisposable
         string song = Path.Combine(root, "song.wav");
         byte[] bytes = WavBytes(120_000, 7);
         File.WriteAllBytes(song, bytes);
+        var before = UdpSocketTraffic.Read();
         try
         {
             _ = alice.Listen();
@@ -110,10 +111,10 @@ public class SongTransferTests : IDisposable
             var back = new MemoryStream();
             plain.CopyTo(back);
             Assert.Equal(bytes, back.ToArray());
-            // The managed sends are counted where the transfer counters are read.
+            // The managed values are the sockets' sends: since the start, the transfer's and alice's lobby messages besides.
             var sent = alice.GetSongTransferCounters();
-            Assert.Equal(sent.DatagramsSentV4 + sent.DatagramsSentV6, sent.ManagedDatagramsSent);
-            Assert.True(sent.ManagedBytesSent > bytes.Length);
+            Assert.True(sent.ManagedDatagramsSent > before.SentDatagrams + sent.DatagramsSentV4 + sent.DatagramsSentV6);
+            Assert.True(sent.ManagedBytesSent > before.SentBytes + sent.BytesSentV4 + sent.BytesSentV6);
         }
         finally
         {
