@@ -1,7 +1,8 @@
 // The cloud API stand-in's rooms: kept in memory, created and joined over HTTP (each join hands out a
 // room token), and met in over the lobby WebSocket, which answers "join" with "joined", sends every
 // member the room's "members" list whenever it changes, answers "ping" with "pong" and drops a member
-// on "leave" or when the socket closes. A room goes away when its last member leaves. "relay_request"
+// on "leave" or when the socket closes. A room goes away when its last member leaves, unless it is
+// persistent (CloudApiStandIn.RoomOwner.cs). "relay_request"
 // opens one audio relay (AudioRelays) for the pair and sends "relay" to both members; "relay_release"
 // closes it and sends both "relay_closed". "diag" goes on to the member it names. No UDP reflector:
 // a member's address is the one it connected from with the port it named in "join".
@@ -14,7 +15,7 @@ namespace PribeZa.Stubs;
 
 public sealed partial class CloudApiStandIn
 {
-    private sealed class Room
+    private sealed partial class Room
     {
         public required string Id, Name, OwnerId;
         public string? Password, WorldId;
@@ -44,6 +45,7 @@ public sealed partial class CloudApiStandIn
     // Under gate. path is what follows "api/rooms/".
     private (int, JsonNode?) ServeRoom(string method, string path, JsonObject? json, string user)
     {
+        if (ServeOwner(method, path, json, user) is { } owned) return owned;
         if (method == "GET" && path == "list")
         {
             var list = new JsonArray();
@@ -90,7 +92,7 @@ public sealed partial class CloudApiStandIn
         return (404, new JsonObject { ["error"] = "not_found" });
     }
 
-    private JsonObject Info(Room r, string user) => new()
+    private JsonObject Info(Room r, string user) => Owned(r, user, new()
     {
         ["room_id"] = r.Id,
         ["name"] = r.Name,
@@ -100,7 +102,7 @@ public sealed partial class CloudApiStandIn
         ["has_password"] = r.Password != null,
         ["is_mine"] = r.OwnerId == user,
         ["visibility"] = r.IsPrivate ? "private" : "public",
-    };
+    });
 
     private JsonObject Token(Room r, string user)
     {
@@ -186,6 +188,9 @@ public sealed partial class CloudApiStandIn
                     case "diag" when me != null:
                         await DiagAsync(room!, me, msg!);
                         break;
+                    case "room_metadata" when me != null:
+                        await MetadataAsync(room!, me, msg!);
+                        break;
                     case "leave":
                         return;
                 }
@@ -203,7 +208,7 @@ public sealed partial class CloudApiStandIn
                     foreach (var pair in room.Relays.Where(p => p.Key.Split('+').Contains(me.UserId)).ToArray())
                         if (room.Relays.Remove(pair.Key)) relays.Close(pair.Value.RelayId);
                     empty = room.Members.Count == 0;
-                    if (empty) rooms.Remove(room.Id);
+                    if (empty && !room.Persistent) rooms.Remove(room.Id);
                 }
                 if (!empty) await SendMembersAsync(room);
             }

@@ -28,6 +28,7 @@ public sealed partial class CloudApiStandIn
     // Under gate. The routes not handled elsewhere; user is null when the request is not signed in.
     private (int, JsonNode?) ServeMore(string method, string path, JsonObject? json, string? user)
     {
+        if (ServeAccount(method, path, json, user) is { } account) return account;
         var notFound = new JsonObject { ["error"] = "not_found" };
         if (path != "api/worlds" && !path.StartsWith("api/worlds/") && path != "api/world-activations/verify" && path != "api/diagnostics/upload")
             return (404, notFound);
@@ -36,6 +37,7 @@ public sealed partial class CloudApiStandIn
         if (method == "POST" && path == "api/diagnostics/upload")
         {
             DiagnosticsUploads.Add(json ?? new JsonObject());
+            diagnosticsSenders.Add(user);
             return (200, new JsonObject { ["id"] = "diag-" + DiagnosticsUploads.Count, ["created_at"] = now });
         }
         if (method == "POST" && path == "api/world-activations/verify")

@@ -175,7 +175,7 @@ public sealed partial class CloudApiStandIn : IDisposable
         ValidJwts.Add(jwt);
         jwtUsers[jwt] = userId;
         ValidRefreshTokens.Add(refresh);
-        return new JsonObject
+        return WithProfile(userId, new JsonObject
         {
             ["user_id"] = userId,
             ["display_name"] = "Guest " + userId[^4..], // each guest its own name: the lobby tells members apart by name
@@ -184,7 +184,7 @@ public sealed partial class CloudApiStandIn : IDisposable
             ["jwt"] = jwt,
             ["refresh_token"] = refresh,
             ["expires_in"] = 900,
-        };
+        });
     }
 
     private static void Write(HttpListenerContext ctx, int status, JsonNode? json)

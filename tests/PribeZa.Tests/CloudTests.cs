@@ -79,4 +79,82 @@ public class CloudClientTests : IDisposable
         Assert.Equal("POST api/events", server.Requests[^1]);
         Assert.Equal(2, server.TelemetryBatches.Count);
     }
+
+    // CloudAccountUi's Google link and login: CloudOAuthBroker opens the sign-in page in the browser (here a
+    // browser stand-in on PATH that keeps the address it is given), the page redirects to the program's
+    // callback, and the code goes to the server with the flow's verifier.
+    [Fact]
+    public async Task LinkedGoogleAccountIsTheGuestsAndAnotherPcSignsInToItButNotWithAWrongVerifier()
+    {
+        string browser = Path.Combine(dir, "browser"), opened = Path.Combine(dir, "opened");
+        Directory.CreateDirectory(browser);
+        File.WriteAllText(Path.Combine(browser, "xdg-open"), $"#!/bin/sh\nprintf '%s' \"$1\" > '{opened}.tmp' && mv '{opened}.tmp' '{opened}'\n");
+        File.SetUnixFileMode(Path.Combine(browser, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        string path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        Environment.SetEnvironmentVariable("PATH", browser + Path.PathSeparator + path);
+        async Task<CloudOAuthBroker.OAuthCallback> SignInInBrowser()
+        {
+            File.Delete(opened);
+            var flow = CloudOAuthBroker.Instance.BeginGoogleLoginAsync(server.BaseUrl);
+            for (var until = DateTime.UtcNow.AddSeconds(5); !File.Exists(opened) && DateTime.UtcNow < until;) await Task.Delay(10);
+            using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            using var page = await http.GetAsync(File.ReadAllText(opened));
+            CloudOAuthBroker.Instance.HandleCallbackUrl(page.Headers.Location!.OriginalString);
+            return await flow;
+        }
+        try
+        {
+            var store = new CloudAuthStore();
+            var client = NewClient(store);
+            var guest = await client.EnsureAuthenticatedAsync();
+            Assert.False(WorldSnsAccess.IsAllowed(store.AuthType, WorldSnsAction.CreateWorld));
+            var link = await SignInInBrowser();
+            await client.LinkSnsAsync(link.Code, link.CodeVerifier, link.State);
+            Assert.Equal((guest.UserId, "sns"), (store.UserId, store.AuthType));
+            Assert.True(WorldSnsAccess.IsAllowed(store.AuthType, WorldSnsAction.CreateWorld));
+
+            var other = NewClient(new CloudAuthStore());
+            var login = await SignInInBrowser();
+            var wrong = await Assert.ThrowsAsync<CloudApiException>(() => other.ExchangeSnsAsync(login.Code, "not-the-verifier", login.State));
+            Assert.Equal("invalid_grant", wrong.ErrorCode);
+            Assert.False(other.HasVerifiedSession);
+            var session = await other.ExchangeSnsAsync(login.Code, login.CodeVerifier, login.State);
+            Assert.Equal((guest.UserId, "sns"), (session.UserId, other.Store.AuthType));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
+    // The account settings (LSSS_Setting*, CloudAccountUi): the name (a guest changes it once), the icon kept
+    // at the address the session names, the storage it takes, and deleting the account ends its session.
+    [Fact]
+    public async Task NameIconAndStorageAreKeptAndADeletedAccountsSessionStopsWorking()
+    {
+        var store = new CloudAuthStore();
+        var client = NewClient(store);
+        await client.EnsureAuthenticatedAsync();
+        Assert.Equal("Mika", await client.UpdateDisplayNameAsync("Mika"));
+        var limit = await Assert.ThrowsAsync<CloudApiException>(() => client.UpdateDisplayNameAsync("Mika 2"));
+        Assert.Equal("name_change_limit", limit.ErrorCode);
+
+        byte[] png = [0x89, (byte)'P', (byte)'N', (byte)'G', 1, 2, 3];
+        await client.UploadAvatarAsync(png);
+        Assert.True(CloudAvatar.IsUploaded(store.AvatarUrl));
+        Assert.Equal("Mika", store.DisplayName); // the session renewed after the upload keeps the name
+        using (var http = new HttpClient())
+            Assert.Equal(png, await http.GetByteArrayAsync(store.AvatarUrl));
+        var usage = await client.GetStorageUsageAsync();
+        Assert.Equal((png.Length, 1), ((int)usage.SizeBytes, usage.Objects));
+        await client.DeleteAvatarAsync();
+        Assert.False(CloudAvatar.IsUploaded(store.AvatarUrl));
+        Assert.Equal(0, (await client.GetStorageUsageAsync()).SizeBytes);
+
+        string jwt = store.Jwt, refresh = store.RefreshToken;
+        await client.DeleteAccountAsync();
+        Assert.True(string.IsNullOrEmpty(store.Jwt));
+        Assert.DoesNotContain(jwt, server.ValidJwts);
+        Assert.DoesNotContain(refresh, server.ValidRefreshTokens);
+    }
 }

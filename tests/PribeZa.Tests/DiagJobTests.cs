@@ -211,6 +211,42 @@ public class DiagJobTests : IDisposable
         }
     }
 
+    // The operator's reply to an uploaded report reaches its sender through DiagReplyInbox (polled from the
+    // start), and DiagReplyUi marks it read once shown; another account's inbox holds none of it.
+    [Fact]
+    public async Task OperatorsReplyToAReportReachesItsSendersInboxAndIsMarkedRead()
+    {
+        using var server = new CloudApiStandIn();
+        AppSetting.Instance.cloudSetting.apiBaseUrl = server.BaseUrl;
+        FreshStart();
+        try
+        {
+            var api = SessionManager.Instance.CloudApi;
+            await api.EnsureAuthenticatedAsync();
+            var receipt = await api.UploadDiagnosticsAsync("{}", null, "no sound");
+            server.ReplyToDiagnostics(receipt.Id, "check the cable");
+
+            var thread = Assert.Single((await DiagReplyInbox.RefreshAsync())!.Threads);
+            var reply = Assert.Single(thread.Messages);
+            Assert.Equal((receipt.Id, "no sound", "check the cable"), (thread.DiagId, thread.Report.Comment, reply.Body));
+            Assert.True(DiagReplyInbox.ShouldShowNotice);
+
+            var other = new CloudApiClient(server.BaseUrl, new CloudAuthStore()) { RateLimitDelay = (_, _) => Task.CompletedTask };
+            Assert.Empty((await other.GetDiagRepliesAsync()).Threads);
+            Assert.Equal(0, (await other.MarkDiagRepliesReadAsync([reply.Id])).Updated);
+
+            await api.MarkDiagRepliesReadAsync([reply.Id]);
+            DiagReplyInbox.MarkAllRead();
+            var read = await DiagReplyInbox.RefreshAsync();
+            Assert.NotNull(Assert.Single(read!.Threads[0].Messages).ReadAt);
+            Assert.Equal((0, false), (DiagReplyInbox.UnreadCount, DiagReplyInbox.ShouldShowNotice));
+        }
+        finally
+        {
+            FreshStart();
+        }
+    }
+
     // A member's diagnostics reply comes gzip+base64 through the session; a reply that inflates past the
     // bound is refused instead of filling memory.
     [Fact]

@@ -93,6 +93,95 @@ public class LobbyJobTests : IDisposable
         WaitFor(() => bob.Api.ListRoomsAsync().Result.Length == 0);
     }
 
+    // The room details dialog (LSSS_Room.Menu*.cs) keeps each change and publishes it to the members; the
+    // member list's kick (LSSS_Room.8.xaml.cs) is the owner's only, and a ban keeps the member out.
+    [Fact]
+    public async Task OwnersMenuChangesReachTheMembersAndAKickedMemberIsBannedFromTheRoom()
+    {
+        using var alice = new Player(server.BaseUrl);
+        using var bob = new Player(server.BaseUrl);
+        await alice.Api.EnsureAuthenticatedAsync();
+        await bob.Api.EnsureAuthenticatedAsync();
+        string aliceId = alice.Api.Store.UserId, bobId = bob.Api.Store.UserId;
+        var room = await alice.Room.CreateAndEnterAsync("jam", null, isPrivate: false);
+        RabbitHoleV2Client.RoomMetadataInfo? seen = null;
+        bob.Room.OnRoomMetadata = m => seen = m;
+        await bob.Room.JoinAndEnterAsync(room.RoomId, null);
+        WaitFor(() => seen != null && alice.Seen().Length == 2); // bob has read the room's details once
+
+        Assert.Equal("jam 2", (await alice.Api.RenameRoomAsync(room.RoomId, "jam 2")).Name);
+        await alice.Api.SetRoomPersistentAsync(room.RoomId, true);
+        var message = await alice.Api.SetRoomMessageAsync(room.RoomId, " tonight ", "#FFFF0000");
+        alice.Room.UpdateRoomMessage(message.RoomMessage, message.RoomMessageColor);
+        alice.Room.UpdatePrivacy((await alice.Api.SetRoomVisibilityAsync(room.RoomId, "private")).IsPrivate, "private");
+        alice.Room.UpdateHasPassword((await alice.Api.SetRoomPasswordAsync(room.RoomId, "secret")).HasPassword);
+        var world = await alice.Api.CreateWorldAsync(new CloudApiClient.WorldWriteRequest { Name = "stage" });
+        await alice.Api.SetRoomWorldAsync(room.RoomId, world.Id);
+        await alice.Room.PublishRoomMetadataAsync(world.Id, updateWorld: true);
+        WaitFor(() => bob.Room.SelectedWorldId == world.Id);
+        Assert.Equal(("tonight", "#FFFF0000", true, true), (bob.Room.RoomMessage, bob.Room.RoomMessageColor, bob.Room.IsPrivate, bob.Room.HasPassword));
+        var details = await bob.Api.GetRoomDetailsAsync(room.RoomId);
+        Assert.Equal(("jam 2", "private", true, true, false), (details.Name, details.Visibility, details.IsPersistent, details.HasPassword, details.IsOwner));
+        var listed = Assert.Single(await alice.Api.ListRoomsAsync());
+        Assert.Equal(("jam 2", "tonight", true, true), (listed.Name, listed.RoomMessage, listed.IsPersistent, listed.IsPrivate));
+
+        var refused = await Assert.ThrowsAsync<CloudApiException>(() => bob.Api.KickMemberAsync(room.RoomId, aliceId));
+        Assert.Equal("この操作はルームのオーナーだけが行えます。", RoomScreenPolicy.KickErrorText(refused.ErrorCode, refused.Message));
+        string? forcedOut = null;
+        bob.Room.OnForcedOut = (code, _) => forcedOut = code;
+        Assert.True((await alice.Api.KickMemberAsync(room.RoomId, bobId, "perm")).Kicked);
+        WaitFor(() => forcedOut == "banned" && alice.Seen().SequenceEqual(new[] { aliceId }));
+        var banned = await Assert.ThrowsAsync<CloudApiException>(() => bob.Room.JoinAndEnterAsync(room.RoomId, "secret"));
+        Assert.Equal("banned", banned.ErrorCode);
+
+        await alice.Api.CloseRoomSessionAsync(room.RoomId);
+        Assert.Empty(await alice.Api.ListRoomsAsync());
+    }
+
+    // A member shares the invite link (LSSS_Room.2.cs); the login page reads the pasted link's code, looks
+    // the invite up and joins through it, password and all (LSSS_Login.xaml.cs).
+    [Fact]
+    public async Task PrivateRoomIsJoinedThroughItsInviteAndAnUnknownCodeIsRefused()
+    {
+        using var alice = new Player(server.BaseUrl);
+        using var bob = new Player(server.BaseUrl);
+        await alice.Api.EnsureAuthenticatedAsync();
+        await bob.Api.EnsureAuthenticatedAsync();
+        var room = await alice.Room.CreateAndEnterAsync("secret jam", "pass", isPrivate: true);
+        Assert.Empty(await bob.Api.ListRoomsAsync());
+
+        var invite = await alice.Api.CreateInviteAsync(room.RoomId);
+        string code = InviteLinkService.ExtractCode("join us: " + invite.Url)!;
+        var info = await bob.Api.GetInviteAsync(code);
+        Assert.Equal((true, room.RoomId, "secret jam", true, alice.Api.Store.UserId), (info.Valid, info.RoomId, info.RoomName, info.HasPassword, info.OwnerId));
+        await bob.Room.JoinByInviteAndEnterAsync(code, "pass");
+        WaitFor(() => alice.Seen().Length == 2 && bob.Seen().Length == 2);
+        Assert.True(bob.Room.EnteredByInvite);
+
+        Assert.False((await bob.Api.GetInviteAsync("ZZZZZZZZZZ")).Valid);
+        var unknown = await Assert.ThrowsAsync<CloudApiException>(() => bob.Api.JoinByInviteAsync("ZZZZZZZZZZ"));
+        Assert.Equal("この招待リンクは無効か、有効期限が切れています。", CloudAccountUi.DescribeApiError(unknown));
+    }
+
+    // The login page's solo start (CloudRoomSession.CreateSoloAndEnterAsync) and its room search.
+    [Fact]
+    public async Task SoloRoomIsTheUsersUnlistedRoomAndSearchFindsRoomsByNameButNotIt()
+    {
+        using var alice = new Player(server.BaseUrl);
+        using var bob = new Player(server.BaseUrl);
+        await alice.Api.EnsureAuthenticatedAsync();
+        await bob.Api.EnsureAuthenticatedAsync();
+        var solo = await alice.Room.CreateSoloAndEnterAsync();
+        WaitFor(() => alice.Room.IsOwner && alice.Seen().SequenceEqual(new[] { alice.Api.Store.UserId }));
+        Assert.Equal("unlisted", alice.Room.Visibility);
+        Assert.Equal(solo.RoomId, (await alice.Api.CreateSoloRoomAsync()).RoomId);
+
+        await bob.Api.CreateRoomAsync("Friday Jam", null, isPrivate: false);
+        await bob.Api.CreateRoomAsync("jam (closed)", null, isPrivate: true);
+        Assert.Equal(new[] { "Friday Jam", "jam (closed)" }, (await alice.Api.SearchRoomsAsync("JAM")).Select(r => r.Name).Order());
+        Assert.Empty(await bob.Api.SearchRoomsAsync(solo.Name)); // the page says a my room is not found by name
+    }
+
     // The world page saves its scene with CreateWorldAsync / UpdateWorldAsync and selects it for the room; the
     // room owner's WorldSyncSession checks an activation with VerifyWorldActivationAsync (WorldController).
     [Fact]
