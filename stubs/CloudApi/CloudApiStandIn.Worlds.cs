@@ -1,5 +1,5 @@
 // The cloud API stand-in's worlds and what else members send it: worlds kept in memory (create, read,
-// update on the current revision, list one's own), the room's world selection, the world activation
+// update on the current revision, list one's own, delete by the owner), the room's world selection, the world activation
 // check (a world's proof is a plain random string handed out with it, nothing signed), diagnostics
 // uploads (kept as received), "diag" messages passed on to the member they name, and the font
 // catalog and files read from the folder the stand-in is given (FontsFolder, served under /fonts/).
@@ -28,6 +28,7 @@ public sealed partial class CloudApiStandIn
     // Under gate. The routes not handled elsewhere; user is null when the request is not signed in.
     private (int, JsonNode?) ServeMore(string method, string path, JsonObject? json, string? user)
     {
+        if (ServeAssets(method, path, json, user) is { } asset) return asset;
         var notFound = new JsonObject { ["error"] = "not_found" };
         if (path != "api/worlds" && !path.StartsWith("api/worlds/") && path != "api/world-activations/verify" && path != "api/diagnostics/upload")
             return (404, notFound);
@@ -48,7 +49,7 @@ public sealed partial class CloudApiStandIn
         {
             var list = new JsonArray();
             foreach (var w in worlds.Values.Where(w => w.OwnerId == user))
-                list.Add(new JsonObject
+                list.Add(WithPictures(w.Id, new JsonObject
                 {
                     ["id"] = w.Id,
                     ["owner_id"] = w.OwnerId,
@@ -61,7 +62,7 @@ public sealed partial class CloudApiStandIn
                     ["updated_at"] = w.UpdatedAt,
                     ["canvas_width"] = w.Body["canvas_width"]?.DeepClone(),
                     ["canvas_height"] = w.Body["canvas_height"]?.DeepClone(),
-                });
+                }));
             return (200, new JsonObject { ["worlds"] = list });
         }
         if (path == "api/worlds" && method == "POST")
@@ -87,7 +88,7 @@ public sealed partial class CloudApiStandIn
             detail["owner_id"] = world.OwnerId;
             detail["revision"] = world.Revision;
             detail["activation_proof"] = world.Proof;
-            return (200, detail);
+            return (200, WithPictures(world.Id, detail));
         }
         if (method == "PUT")
         {
@@ -98,6 +99,15 @@ public sealed partial class CloudApiStandIn
             world.Revision++;
             world.UpdatedAt = now;
             return (200, Mutation(world));
+        }
+        if (method == "DELETE")
+        {
+            // Only its owner deletes a world; its thumbnail goes with it and no room keeps it selected.
+            if (world.OwnerId != user) return (403, new JsonObject { ["error"] = "forbidden", ["message"] = "not the world's owner" });
+            worlds.Remove(world.Id);
+            worldThumbnails.Remove(world.Id);
+            foreach (var r in rooms.Values.Where(r => r.WorldId == world.Id)) r.WorldId = null;
+            return (200, new JsonObject { ["ok"] = true });
         }
         return (404, notFound);
     }

@@ -107,7 +107,8 @@ public sealed partial class CloudApiStandIn : IDisposable
             switch (path)
             {
                 case "api/auth/guest":
-                    answer = Issue("guest-" + ((string?)json?["install_id"] ?? "").GetHashCode().ToString("x"));
+                    // A user id as the client reads one: "user_" and 16 hex digits (WorldVrmShare takes no other).
+                    answer = Issue("user_" + ((uint)((string?)json?["install_id"] ?? "").GetHashCode()).ToString("x16"));
                     break;
                 case "api/refresh":
                     string? rt = (string?)json?["refresh_token"];

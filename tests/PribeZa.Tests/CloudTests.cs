@@ -79,4 +79,59 @@ public class CloudClientTests : IDisposable
         Assert.Equal("POST api/events", server.Requests[^1]);
         Assert.Equal(2, server.TelemetryBatches.Count);
     }
+
+    // A PNG's signature and IHDR chunk (its size), then bytes of its own: as much as the cloud reads of a picture.
+    internal static byte[] Png(int width, int height, byte fill)
+    {
+        var png = new byte[64];
+        new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R' }.CopyTo(png, 0);
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(png.AsSpan(16), width);
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(png.AsSpan(20), height);
+        png.AsSpan(24).Fill(fill);
+        return png;
+    }
+
+    internal static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done)
+    {
+        var deadline = Environment.TickCount64 + 5000;
+        T value;
+        while (!done(value = await read()) && Environment.TickCount64 < deadline) await Task.Delay(20);
+        return value;
+    }
+
+    // The avatar library (the room page's avatar menu) keeps its figures on the account: added, renamed,
+    // reordered and switched there, and read back as uploaded. A slot deleted elsewhere is refused when
+    // switched to and is then removed here as well.
+    [Fact]
+    public async Task AvatarLibraryKeepsItsFiguresOnTheAccountAndDropsOneDeletedElsewhere()
+    {
+        AppSetting.Instance.cloudSetting.apiBaseUrl = server.BaseUrl;
+        DiagJobTests.FreshStart();
+        try
+        {
+            var api = SessionManager.Instance.CloudApi;
+            byte[] everyday = Png(120, 240, 1), stage = Png(90, 180, 2);
+            var (first, error) = await AvatarLibrary.AddAsync(everyday, "image/png", "いつもの");
+            Assert.Null(error);
+            var (second, _) = await AvatarLibrary.AddAsync(stage, "image/png");
+            Assert.Equal((second!.Id, "いつもの", "1"), (AvatarLibrary.ActiveId, first!.Name, second.Name));
+
+            AvatarLibrary.Rename(first.Id, "よそいき");
+            AvatarLibrary.Reorder([second.Id, first.Id]);
+            Assert.Null(await AvatarLibrary.SwitchToAsync(first.Id));
+            var list = await Until(() => api.ListFiguresAsync(), l => l.Figures.Select(f => f.Name).SequenceEqual(["1", "よそいき"]));
+            Assert.Equal((first.Id, 120, 240), (list.ActiveFigureId, list.Figures[1].Width, list.Figures[1].Height));
+            Assert.Equal(everyday, await api.DownloadFigureAsync(api.Store.UserId, first.Id));
+
+            await api.DeleteFigureSlotAsync(second.Id); // from another PC of the account
+            Assert.Equal("そのアバターはサーバーにありません。一覧を更新してください。", await AvatarLibrary.SwitchToAsync(second.Id));
+            Assert.Null(await AvatarLibrary.RemoveAsync(second.Id));
+            Assert.Equal([first.Id], AvatarLibrary.Items.Select(i => i.Id));
+            Assert.Equal([first.Id], (await api.ListFiguresAsync()).Figures.Select(f => f.Id));
+        }
+        finally
+        {
+            DiagJobTests.FreshStart();
+        }
+    }
 }

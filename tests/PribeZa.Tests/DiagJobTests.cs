@@ -159,7 +159,7 @@ public class DiagJobTests : IDisposable
     }
 
     // A fresh start: SessionManager and the agent bound to it are built again from the settings.
-    private static void FreshStart()
+    internal static void FreshStart()
     {
         foreach (var type in new[] { typeof(SessionManager), typeof(PribeZa.Mcp.RemoteDiagnosticsAgent) })
             type.GetField("instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using PribeZa;
 using PribeZa.Stubs;
 using Xunit;
@@ -136,6 +137,96 @@ public class LobbyJobTests : IDisposable
         Assert.False(await bob.Api.VerifyWorldActivationAsync(detail.Id, bob.Api.Store.UserId, detail.ActivationProof));
         var missing = await Assert.ThrowsAsync<CloudApiException>(() => bob.Api.GetWorldAsync("no-such-world"));
         Assert.Equal(404, missing.StatusCode);
+    }
+
+    // The world page (its calls on SessionManager's CloudApi) uploads a placed picture, a background and the
+    // world's thumbnail; each reads back through WorldCloudAssetStore as uploaded, the picture and background
+    // by a member. Only the world's owner deletes it, and the room it was selected for no longer has it.
+    [Fact]
+    public async Task WorldPicturesReadBackAsUploadedAndOnlyTheOwnerDeletesTheWorld()
+    {
+        DiagJobTests.FreshStart();
+        try
+        {
+            var page = SessionManager.Instance.CloudApi;
+            using var bob = new Player(server.BaseUrl);
+            await page.EnsureAuthenticatedAsync();
+            await bob.Api.EnsureAuthenticatedAsync();
+            byte[] picture = CloudClientTests.Png(64, 48, 3), backdrop = CloudClientTests.Png(1920, 1080, 4), thumbnail = CloudClientTests.Png(320, 180, 5);
+
+            var placed = await page.UploadWorldAssetAsync(picture);
+            Assert.Equal((64, 48), (placed.Width, placed.Height));
+            var background = await page.UploadWorldBackgroundAsync(backdrop, "夜空");
+            Assert.Equal(background.Id, Assert.Single(await page.ListWorldBackgroundsAsync()).Id);
+            var world = await page.CreateWorldAsync(new CloudApiClient.WorldWriteRequest { Name = "stage", BackgroundId = background.Id });
+            var uploaded = await page.UploadWorldThumbnailAsync(world.Id, thumbnail);
+            Assert.Equal(Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(thumbnail)), uploaded.Sha256);
+
+            var detail = await bob.Api.GetWorldAsync(world.Id);
+            Assert.Equal("夜空", detail.BackgroundName);
+            Assert.Equal(picture, File.ReadAllBytes((await WorldCloudAssetStore.GetAssetFileAsync(bob.Api, placed.Id, placed.Sha256, default))!));
+            Assert.Equal(backdrop, File.ReadAllBytes((await WorldCloudAssetStore.GetBackgroundFileAsync(bob.Api, detail.BackgroundId!, detail.BackgroundPath, default))!));
+            var listed = Assert.Single(await page.ListWorldsAsync());
+            Assert.Equal(thumbnail, File.ReadAllBytes((await WorldCloudAssetStore.GetWorldThumbnailFileAsync(page, listed.Id, listed.ThumbnailSha256, default))!));
+
+            var room = await bob.Room.CreateAndEnterAsync("stage", null, isPrivate: false);
+            await bob.Api.SetRoomWorldAsync(room.RoomId, world.Id);
+            var refused = await Assert.ThrowsAsync<CloudApiException>(() => bob.Api.DeleteWorldAsync(world.Id));
+            Assert.Equal(403, refused.StatusCode);
+            await page.DeleteWorldAsync(world.Id);
+            Assert.Empty(await page.ListWorldsAsync());
+            Assert.Null((await bob.Api.GetRoomWorldAsync(room.RoomId)).WorldId);
+
+            server.AppFeatures = new() { ["youtube_live"] = new JsonObject { ["enabled"] = false } };
+            Assert.False((await page.GetAppFeaturesAsync()).YouTubeLive!.Enabled);
+        }
+        finally
+        {
+            DiagJobTests.FreshStart();
+        }
+    }
+
+    // A member's VRM, uploaded as WorldVrmRegistration sends it, is found by another member's WorldVrmShare in
+    // their room and downloaded into the VRM cache as uploaded; someone not in the room is refused.
+    [Fact]
+    public async Task MembersActiveVrmIsFoundAndDownloadedByAnotherMemberOfTheRoom()
+    {
+        DiagJobTests.FreshStart();
+        var session = SessionManager.Instance;
+        try
+        {
+            using var alice = new Player(server.BaseUrl);
+            _ = session.Client.Listen();
+            await alice.Api.EnsureAuthenticatedAsync();
+            await session.CloudApi.EnsureAuthenticatedAsync();
+            var room = await alice.Room.CreateAndEnterAsync("vrm", null, isPrivate: false);
+            await session.CloudRoom.JoinAndEnterAsync(room.RoomId, null);
+
+            var vrm = VrmModelTests.Glb(VrmModelTests.Avatar());
+            var list = await alice.Api.UploadVrmAsync(vrm, true);
+            string sha = Assert.Single(list.Vrms).Sha256, aliceId = alice.Api.Store.UserId, stranger = "user_00000000000000ff";
+            Assert.Equal(list.ActiveVrmId, list.Vrms[0].Id);
+
+            // Off Windows DPAPI can't wrap the VRM cache's key: the first write fails and keeps the key for this run.
+            try { WorldVrmCache.Write(new string('0', 64), []); } catch (PlatformNotSupportedException) { }
+            var share = new WorldVrmShare();
+            var scene = new WorldSceneModel();
+            foreach (var id in new[] { aliceId, stranger })
+                scene.Avatars.Add(new WorldAvatarState { UserId = id, Name = id, ConnName = id });
+            Task<(string, string)> Statuses() => Task.FromResult((share.StatusOf(aliceId), share.StatusOf(stranger)));
+            share.Tick(scene, 0);
+            Assert.Equal(("queued", "check-failed: 403 not_in_room"), await CloudClientTests.Until(Statuses, s => s.Item1 != "" && s.Item2 != ""));
+            share.Tick(scene, 1000);
+            await CloudClientTests.Until(Statuses, s => s.Item1.StartsWith("ready"));
+            Assert.Equal(("Test Figure", "A, B"), (share.InfoFor(aliceId)!.Title, share.InfoFor(aliceId)!.Author));
+            Assert.Equal(vrm, WorldVrmCache.Read(sha));
+        }
+        finally
+        {
+            session.CloudRoom.Dispose();
+            session.Client.Shutdown();
+            DiagJobTests.FreshStart();
+        }
     }
 
     [Fact]
