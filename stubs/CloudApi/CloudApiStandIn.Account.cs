@@ -106,7 +106,7 @@ public sealed partial class CloudApiStandIn
                 if (link && me!.Google != null)
                     return (409, new JsonObject { ["error"] = "account_already_linked", ["message"] = "the account is linked already" });
                 authCodes.Remove(given);
-                string id = link ? user! : linked ?? "user-" + Guid.NewGuid().ToString("N")[..8];
+                string id = link ? user! : linked ?? "user_" + Guid.NewGuid().ToString("N")[..16];
                 var account = AccountOf(id);
                 if (account.Deleted && (bool?)json?["restore"] != true)
                     return (403, new JsonObject { ["error"] = "account_deleted", ["message"] = "the account is to be deleted", ["restorable"] = true });
