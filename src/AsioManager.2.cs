@@ -504,15 +504,7 @@ public partial class AsioManager
             return;
         }
 
-        AppSetting.AsioSetting asioSetting = appSetting.asioSetting;
-        AppSetting.SessionSetting sessionSetting = appSetting.sessionSetting;
-
-        if (session.SendAudioMixer == null || session.PlaybackAudioMixer == null)
-        {
-            session.InitAudioMixers(asioSetting.sendMixerChannels, asioSetting.playChannels);
-        }
-
-        PrecreateLocalStreams();
+        PrepareMixBlocks();
 
         // The flag is set before the thread starts, so the loop condition is already true on its
         // first check.
@@ -524,6 +516,30 @@ public partial class AsioManager
             Priority = ThreadPriority.AboveNormal
         };
         testPumpThread.Start();
+    }
+
+    /// <summary>
+    /// The WASAPI monitor's C# route starts: its captured blocks of blockFrames go through
+    /// MixMicBlock as the TestPump's ticks do.
+    /// </summary>
+    internal void StartMixBlocks(AudioBackendStartContext ctx, int blockFrames)
+    {
+        captureSink = ctx.CaptureSink;
+        PrepareMixBlocks();
+        ConfigureVoiceChanger(blockFrames, appSetting.asioSetting.sampleRate);
+    }
+
+    // The mixers and local streams MixMicBlock feeds.
+    private void PrepareMixBlocks()
+    {
+        AppSetting.AsioSetting asioSetting = appSetting.asioSetting;
+
+        if (session.SendAudioMixer == null || session.PlaybackAudioMixer == null)
+        {
+            session.InitAudioMixers(asioSetting.sendMixerChannels, asioSetting.playChannels);
+        }
+
+        PrecreateLocalStreams();
     }
 
     public void StopTestPump()
@@ -555,7 +571,6 @@ public partial class AsioManager
         // This frame is zero-filled 16-bit PCM and acts as silent mic input unless the test signal
         // injector fills a copy.
         byte[] frame = new byte[samplesPerTick * micChannels * sizeof(short)];
-        short[] micSamples = new short[samplesPerTick * micChannels];   // the mic as the latency measurement reads it
 
         Stopwatch clock = Stopwatch.StartNew();
         long producedSamples = 0;
@@ -592,152 +607,14 @@ public partial class AsioManager
                     int ticksToRun = (int)Math.Min(shortfall / samplesPerTick, 4);
                     for (int i = 0; i < ticksToRun && testPumpRunning; i++)
                     {
-                        long sentTimestampUs = AudioPacket.NowUs;
-
-                        LocalAudioSources.Feed(
-                            samplesPerTick, asioSetting.playChannels, sentTimestampUs, 0);
-
-                        AudioMixer? captureMixer = captureSink?.SendMixer;
-                        AudioMixer? monitorMixer = session.PlaybackAudioMixer;
-                        if (captureMixer == null || monitorMixer == null)
+                        // Each consumer gets its own copy, because packets keep their buffer and
+                        // the shared frame is reused every tick.
+                        if (MixMicBlock((byte[])frame.Clone(), samplesPerTick) == null)
                         {
                             // If either mixer is gone, this pass stops without advancing
                             // producedSamples. The same ticks are attempted again on the next
                             // pass.
                             break;
-                        }
-
-                        // Each consumer gets its own copy, because packets keep their buffer and
-                        // the shared frame is reused every tick.
-                        byte[] micFrame = (byte[])frame.Clone();
-                        if (TestSignalInjector.IsActive)
-                            TestSignalInjector.FillBuffer(micFrame, samplesPerTick, micChannels);
-                        if (MicVoiceChanger.IsEnabledInSettings)
-                            MicVoiceChanger.ProcessPcm16(micFrame, samplesPerTick, micChannels);
-                        AudioPacket micPacket = new AudioPacket(micFrame, micChannels, 0);
-
-                        // The mic latency measurement, as the ASIO callback calls it (the pump has no peak meter).
-                        Buffer.BlockCopy(micFrame, 0, micSamples, 0, micFrame.Length);
-                        MicLatencyMeasurement.FeedScopeSamples(micSamples, samplesPerTick, micChannels, sampleRate);
-                        if (MicLatencyMeasurement.IsActive)
-                        {
-                            MicLatencyMeasurement.EmitPulseIfRequested(asioSetting.playChannels, sampleRate);
-                            MicLatencyMeasurement.InspectMic(0);
-                        }
-
-                        // The peer encode mixer only receives the mic when sending.
-                        bool shouldSendMic = appSetting.sessionSetting.isSendVoice;
-                        if (shouldSendMic)
-                            captureMixer.EnsureLocalStream("mic");
-                        if (shouldSendMic)
-                            captureMixer.EnqueuePacket("mic", micPacket);
-
-                        if (TestBgmInjector.IsActive)
-                        {
-                            TestBgmInjector.Tick(
-                                samplesPerTick, asioSetting.playChannels,
-                                monitorMixer, session.BroadcastMixer);
-                        }
-
-                        if (TestSignalInjector.IsActive)
-                        {
-                            float selfMonitorVol = appSetting.sessionSetting.selfMonitorVolume;
-                            float micVol = session.MicVolume;
-
-                            // Local monitoring signal path.
-
-                            AudioMixer localMixer = monitorMixer;
-
-                            AudioPacket selfMicPacket = new AudioPacket(
-                                (byte[])micFrame.Clone(), micChannels, 0);
-                            // Monitor volume is the mic volume scaled by self-monitor volume. It
-                            // is reapplied every tick, so setting changes take effect at once.
-                            localMixer.EnsureLocalStream("local").Volume =
-                                micVol * selfMonitorVol;
-                            localMixer.EnqueuePacket("local", selfMicPacket);
-
-                            // Stream broadcast leg.
-                            if (session.BroadcastMixer != null)
-                            {
-                                AudioPacket broadcastMicPacket = new AudioPacket(
-                                    (byte[])micFrame.Clone(), micChannels, 0);
-                                session.BroadcastMixer.EnsureLocalStream("local").Volume =
-                                    SelfOutputRouting.BroadcastGain(
-                                        micVol,
-                                        appSetting.sessionSetting.selfBroadcastVolume,
-                                        appSetting.sessionSetting.selfMonitorMuted);
-                                session.BroadcastMixer.EnqueuePacket(
-                                    "local", broadcastMicPacket);
-                            }
-                        }
-
-                        // The monitor mix is always drained one tick at a time, mirroring a device
-                        // pulling output. Otherwise queued packets would build up.
-                        byte[] playbackBuffer = monitorMixer.ReadSamplesAsByte(samplesPerTick);
-                        MyWaveProvider.ApplyMasterVolume(playbackBuffer,
-                            MyWaveProvider.GetMasterOutputVolume(AudioRoleId.Monitor));
-                        MicLatencyMeasurement.MixPulseInto(playbackBuffer, playbackBuffer.Length, asioSetting.playChannels);
-                        SyncTestController.Instance.OnAsioMixOutputSamples(playbackBuffer, asioSetting.playChannels);
-
-                        if (EchoReturn.IsActive)
-                        {
-                            EchoReturn.PumpManaged(playbackBuffer, playbackBuffer.Length,
-                                asioSetting.playChannels);
-                        }
-
-                        if (PlaybackRecorder.Instance.IsRecording &&
-                            SessionManager.IsActiveRecordingRole(AudioRoleId.Monitor))
-                        {
-                            PlaybackRecorder.Instance.WriteSamples(playbackBuffer, 0, playbackBuffer.Length);
-                        }
-
-                        bool needsPeerMixRead = LocalAudioSources.NeedsPeerSend(shouldSendMic);
-                        if (needsPeerMixRead)
-                        {
-                            // Drain the outbound mix in peer-sized chunks and
-                            // dispatch each one as a captured packet.
-                            int sendMixerChannels = asioSetting.sendMixerChannels;
-                            int chunkSamples = SendPacketSizing.GetChunkSamples(samplesPerTick,
-                                sendMixerChannels, appSetting.sessionSetting.fecEnabled);
-                            // A non-positive chunk size falls back to one whole tick per packet.
-                            // This keeps the loop below from never advancing.
-                            if (chunkSamples <= 0)
-                                chunkSamples = samplesPerTick;
-
-                            // Each chunk's timestamp is offset by its duration. For example, 240
-                            // samples at 48000 Hz is 5000 µs, so the second chunk is stamped 5 ms
-                            // after the first.
-                            long sampleIntervalUs = asioSetting.sampleRate > 0
-                                ? chunkSamples * 1000000L / asioSetting.sampleRate
-                                : 0;
-                            int chunkIndex = 0;
-
-                            for (int peerOffset = 0; peerOffset < samplesPerTick;
-                                peerOffset += chunkSamples)
-                            {
-                                int samplesToSend =
-                                    Math.Min(chunkSamples, samplesPerTick - peerOffset);
-                                AudioPacket packet = new AudioPacket(
-                                    captureMixer.ReadSamplesAsByte(samplesToSend),
-                                    sendMixerChannels,
-                                    captureSink!.NextCaptureCounter(),
-                                    sentTimestampUs + chunkIndex * sampleIntervalUs)
-                                {
-                                    BlockSamples = (ushort)Math.Min(
-                                        samplesPerTick, ushort.MaxValue)
-                                };
-
-                                captureSink.DispatchCaptured(packet);
-
-                                chunkIndex++;
-                            }
-                        }
-
-                        if (!AudioEngine.Instance.IsBroadcastRunning)
-                        {
-                            // When no broadcast is running, the broadcast mix is read and
-                            // discarded, so its queues do not grow without a consumer.
-                            session.BroadcastMixer?.ReadSamplesAsByte(samplesPerTick);
                         }
 
                         producedSamples += samplesPerTick;
@@ -764,6 +641,165 @@ public partial class AsioManager
         {
             if (period) timeEndPeriod(1);
         }
+    }
+
+    /// <summary>
+    /// One block of the mic and the mixes, as the TestPump ticks it and the WASAPI monitor's C# route
+    /// captures it (PCM16 at the mic's channel count): returns the monitor mix it played out, or null
+    /// when a mixer is missing.
+    /// </summary>
+    internal byte[]? MixMicBlock(byte[] micFrame, int samplesPerTick)
+    {
+        AppSetting.AsioSetting asioSetting = appSetting.asioSetting;
+        int sampleRate = asioSetting.sampleRate;
+        int micChannels = asioSetting.micChannels;
+        long sentTimestampUs = AudioPacket.NowUs;
+
+        LocalAudioSources.Feed(
+            samplesPerTick, asioSetting.playChannels, sentTimestampUs, 0);
+
+        AudioMixer? captureMixer = captureSink?.SendMixer;
+        AudioMixer? monitorMixer = session.PlaybackAudioMixer;
+        if (captureMixer == null || monitorMixer == null)
+            return null;
+
+        // Muted, the mic is silent on every path, as in the ASIO callback; the test signal still plays.
+        if (session.MicMuted)
+            Array.Clear(micFrame);
+        if (TestSignalInjector.IsActive)
+            TestSignalInjector.FillBuffer(micFrame, samplesPerTick, micChannels);
+        if (MicVoiceChanger.IsEnabledInSettings)
+            MicVoiceChanger.ProcessPcm16(micFrame, samplesPerTick, micChannels);
+        AudioPacket micPacket = new AudioPacket(micFrame, micChannels, 0);
+
+        // The mic latency measurement, as the ASIO callback calls it (the pump has no peak meter).
+        short[] micSamples = new short[samplesPerTick * micChannels];
+        Buffer.BlockCopy(micFrame, 0, micSamples, 0, micFrame.Length);
+        MicLatencyMeasurement.FeedScopeSamples(micSamples, samplesPerTick, micChannels, sampleRate);
+        if (MicLatencyMeasurement.IsActive)
+        {
+            MicLatencyMeasurement.EmitPulseIfRequested(asioSetting.playChannels, sampleRate);
+            MicLatencyMeasurement.InspectMic(0);
+        }
+
+        // The peer encode mixer only receives the mic when sending.
+        bool shouldSendMic = appSetting.sessionSetting.isSendVoice;
+        if (shouldSendMic)
+            captureMixer.EnsureLocalStream("mic");
+        if (shouldSendMic)
+            captureMixer.EnqueuePacket("mic", micPacket);
+
+        if (TestBgmInjector.IsActive)
+        {
+            TestBgmInjector.Tick(
+                samplesPerTick, asioSetting.playChannels,
+                monitorMixer, session.BroadcastMixer);
+        }
+
+        // The mic goes to the monitor and the broadcast unless the latency measurement holds it
+        // back; the monitor hears it when the speaker playback is on, the test signal always.
+        if (TestSignalInjector.IsActive || !MicLatencyMeasurement.SuppressSelfMonitor)
+        {
+            float selfMonitorVol = appSetting.sessionSetting.selfMonitorVolume;
+            float micVol = session.MicVolume;
+
+            // Local monitoring signal path.
+
+            AudioMixer localMixer = monitorMixer;
+
+            AudioPacket selfMicPacket = new AudioPacket(
+                (byte[])micFrame.Clone(), micChannels, 0);
+            // Monitor volume is the mic volume scaled by self-monitor volume. It
+            // is reapplied every tick, so setting changes take effect at once.
+            localMixer.EnsureLocalStream("local").Volume =
+                TestSignalInjector.IsActive || SelfMonitorGate.IsOn(appSetting.sessionSetting)
+                    ? micVol * selfMonitorVol : 0f;
+            localMixer.EnqueuePacket("local", selfMicPacket);
+
+            // Stream broadcast leg.
+            if (session.BroadcastMixer != null)
+            {
+                AudioPacket broadcastMicPacket = new AudioPacket(
+                    (byte[])micFrame.Clone(), micChannels, 0);
+                session.BroadcastMixer.EnsureLocalStream("local").Volume =
+                    SelfOutputRouting.BroadcastGain(
+                        micVol,
+                        appSetting.sessionSetting.selfBroadcastVolume,
+                        appSetting.sessionSetting.selfMonitorMuted);
+                session.BroadcastMixer.EnqueuePacket(
+                    "local", broadcastMicPacket);
+            }
+        }
+
+        // The monitor mix is always drained one tick at a time, mirroring a device
+        // pulling output. Otherwise queued packets would build up.
+        byte[] playbackBuffer = monitorMixer.ReadSamplesAsByte(samplesPerTick);
+        MyWaveProvider.ApplyMasterVolume(playbackBuffer,
+            MyWaveProvider.GetMasterOutputVolume(AudioRoleId.Monitor));
+        MicLatencyMeasurement.MixPulseInto(playbackBuffer, playbackBuffer.Length, asioSetting.playChannels);
+        SyncTestController.Instance.OnAsioMixOutputSamples(playbackBuffer, asioSetting.playChannels);
+
+        if (EchoReturn.IsActive)
+        {
+            EchoReturn.PumpManaged(playbackBuffer, playbackBuffer.Length,
+                asioSetting.playChannels);
+        }
+
+        if (PlaybackRecorder.Instance.IsRecording &&
+            SessionManager.IsActiveRecordingRole(AudioRoleId.Monitor))
+        {
+            PlaybackRecorder.Instance.WriteSamples(playbackBuffer, 0, playbackBuffer.Length);
+        }
+
+        bool needsPeerMixRead = LocalAudioSources.NeedsPeerSend(shouldSendMic);
+        if (needsPeerMixRead)
+        {
+            // Drain the outbound mix in peer-sized chunks and
+            // dispatch each one as a captured packet.
+            int sendMixerChannels = asioSetting.sendMixerChannels;
+            int chunkSamples = SendPacketSizing.GetChunkSamples(samplesPerTick,
+                sendMixerChannels, appSetting.sessionSetting.fecEnabled);
+            // A non-positive chunk size falls back to one whole tick per packet.
+            // This keeps the loop below from never advancing.
+            if (chunkSamples <= 0)
+                chunkSamples = samplesPerTick;
+
+            // Each chunk's timestamp is offset by its duration. For example, 240
+            // samples at 48000 Hz is 5000 µs, so the second chunk is stamped 5 ms
+            // after the first.
+            long sampleIntervalUs = asioSetting.sampleRate > 0
+                ? chunkSamples * 1000000L / asioSetting.sampleRate
+                : 0;
+            int chunkIndex = 0;
+
+            for (int peerOffset = 0; peerOffset < samplesPerTick;
+                peerOffset += chunkSamples)
+            {
+                int samplesToSend =
+                    Math.Min(chunkSamples, samplesPerTick - peerOffset);
+                AudioPacket packet = new AudioPacket(
+                    captureMixer.ReadSamplesAsByte(samplesToSend),
+                    sendMixerChannels,
+                    captureSink!.NextCaptureCounter(),
+                    sentTimestampUs + chunkIndex * sampleIntervalUs)
+                {
+                    BlockSamples = (ushort)Math.Min(
+                        samplesPerTick, ushort.MaxValue)
+                };
+
+                captureSink.DispatchCaptured(packet);
+
+                chunkIndex++;
+            }
+        }
+
+        if (!AudioEngine.Instance.IsBroadcastRunning)
+        {
+            // When no broadcast is running, the broadcast mix is read and
+            // discarded, so its queues do not grow without a consumer.
+            session.BroadcastMixer?.ReadSamplesAsByte(samplesPerTick);
+        }
+        return playbackBuffer;
     }
 
     public bool IsControlPanelDriverHeld

@@ -145,7 +145,7 @@ public sealed partial class AudioEngine
         _ => kind.ToString(),
     };
 
-    /// <summary>The native WASAPI monitor is tried unless the setting turns it off.</summary>
+    /// <summary>The native WASAPI monitor is tried unless the setting turns it, or the native audio core, off.</summary>
     public static bool ShouldTryNativeWasapiMonitor(out string reason) => ShouldTryNativeWasapiMonitor(out reason, out _);
 
     public static bool ShouldTryNativeWasapiMonitor(out string reason, out string code)
@@ -153,6 +153,12 @@ public sealed partial class AudioEngine
         if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable(NativeWasapiMonitorBackend.ForceFailEnv)))
         {
             reason = "native WASAPI forced off by environment";
+            code = AudioRouteReason.SettingOff;
+            return false;
+        }
+        if (!AppSetting.Instance.asioSetting.useNativeAudioCore)
+        {
+            reason = "ネイティブ音声コアが OFF (useNativeAudioCore=false)";
             code = AudioRouteReason.SettingOff;
             return false;
         }
@@ -203,16 +209,25 @@ public sealed partial class AudioEngine
                 bool nativeWasapi = ShouldTryNativeWasapiMonitor(out _, out string code) && !MonitorOnManagedForCaptureShort;
                 MonitorWasapiManagedReason = nativeWasapi ? null : (MonitorOnManagedForCaptureShort ? AudioRouteReason.CaptureShort : code);
                 MonitorWasapiRoute = nativeWasapi ? WasapiMonitorRoute.Native : WasapiMonitorRoute.Managed;
-                backend = nativeWasapi ? new NativeWasapiMonitorBackend() : new NoManagedWasapiMonitor(MonitorWasapiManagedReason);
+                backend = nativeWasapi ? new NativeWasapiMonitorBackend() : new WasapiMonitorBackend();
                 break;
         }
         var session = SessionManager.InstanceOrNull;
-        return Start(monitor, backend, new AudioBackendStartContext
+        var ctx = new AudioBackendStartContext
         {
             Role = AudioRoleId.Monitor,
             RenderSource = session?.PlaybackAudioMixer,
             CaptureSink = captureSink,
-        });
+        };
+        try { return Start(monitor, backend, ctx); }
+        catch (Exception ex) when (MonitorWasapiRoute == WasapiMonitorRoute.Native)
+        {
+            // A native WASAPI start that fails falls back to the C# route; its reason stays as the warning.
+            MonitorWasapiRoute = WasapiMonitorRoute.ManagedFallback;
+            MonitorWasapiManagedReason = NativeAudioCoreBridge.IsAvailable ? AudioRouteReason.StartFailed : AudioRouteReason.CoreLoadFailed;
+            Warn(monitor, ex.Message);
+            return Start(monitor, new WasapiMonitorBackend(), ctx);
+        }
     }
 
     /// <summary>Starts the broadcast output the setting names. inBackground: started by the room, not by the user.</summary>
@@ -266,15 +281,26 @@ public sealed partial class AudioEngine
             }
             catch (Exception ex)
             {
-                role.LastError = ex.Message;
-                role.Backend = null;
-                AppLog.Warn("Audio", $"AudioEngine: {role.Id} start failed: {ex.Message}");
-                SetState(role, AudioBackendState.Stopped);
+                StartFailed(role, ex.Message);
                 throw;   // the callers show the start failure (AudioStartFailureUi)
+            }
+            // The WASAPI broadcast keeps its own start failure instead of throwing it.
+            if ((backend as WasapiBackend)?.LastStartFailure is { } failure)
+            {
+                StartFailed(role, failure.Message);
+                return false;
             }
             SetState(role, AudioBackendState.Running);
             return true;
         }
+    }
+
+    private void StartFailed(Role role, string message)
+    {
+        role.LastError = message;
+        role.Backend = null;
+        AppLog.Warn("Audio", $"AudioEngine: {role.Id} start failed: {message}");
+        SetState(role, AudioBackendState.Stopped);
     }
 
     public void StopMonitor()
@@ -491,7 +517,7 @@ public sealed partial class AudioEngine
 
     public MonitorWasapiDropouts GetMonitorWasapiDropouts()
     {
-        if (monitor.Backend is not WasapiBackend and not NativeWasapiMonitorBackend)
+        if (monitor.Backend is not WasapiMonitorBackend and not NativeWasapiMonitorBackend)
             return new MonitorWasapiDropouts("none", 0, 0, 0, 0);
         var s = MonitorStatus;
         return new MonitorWasapiDropouts(IsMonitorNativeWasapi ? "native" : "managed", s.Xruns, 0, 0, s.RenderQuantumFrames);
@@ -569,19 +595,5 @@ public sealed partial class AudioEngine
         if (!MonitorOnManagedForCaptureShort) return;
         MonitorOnManagedForCaptureShort = false;
         if (monitor.Backend != null) RestartQuietly(StartMonitor);
-    }
-
-    /// <summary>
-    /// The managed WASAPI monitor route: this program holds no managed WASAPI monitor (the managed
-    /// WasapiBackend is the broadcast output), so its start fails with the reason the route was taken.
-    /// </summary>
-    private sealed class NoManagedWasapiMonitor(string? reason) : IAudioBackend
-    {
-        public AudioBackendKind Kind => AudioBackendKind.Wasapi;
-        public bool IsRunning => false;
-        public BackendStatus Status { get; } = new();
-        public void Start(AudioBackendStartContext ctx) =>
-            throw new InvalidOperationException($"WASAPI モニターの C# 経路はありません (理由: {reason})");
-        public void Stop() { }
     }
 }

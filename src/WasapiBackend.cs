@@ -273,7 +273,7 @@ namespace PribeZa
             {
                 System.Diagnostics.Trace.WriteLine($"[Broadcast] start failed: {ex.Message}");
                 // 失敗理由を状態 API から読めるように残す
-                LastStartFailure = ex as NativeAudioStartException;
+                LastStartFailure = ex;
                 StopNativeRender();
                 wasapiOut?.Dispose();
                 wasapiOut = null;
@@ -284,7 +284,7 @@ namespace PribeZa
         }
 
         // 開始がなぜ失敗したかを残す
-        internal NativeAudioStartException? LastStartFailure { get; private set; }
+        internal Exception? LastStartFailure { get; private set; }
 
         // ネイティブレンダーの開始閾値と ring 容量
         private static (int thresholdMs, int ringMs) RenderRingSizes() => (ManagedFeederRenderThresholdMs, RenderRingMs);

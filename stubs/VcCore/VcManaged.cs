@@ -11,7 +11,8 @@ namespace PribeZa.VoiceChanger;
 /// The native core's calls that VoiceChangerCore makes, done in managed code with the same names and
 /// return codes as <see cref="VcNative"/>. The pitch moves through NAudio's <see cref="SmbPitchShifter"/>
 /// (a phase vocoder); the pitch readout and the activity come from the program's own
-/// <see cref="VoicePitchDetector"/> run on the input taken down to its 16 kHz; the latency is the
+/// <see cref="VoicePitchDetector"/> run on the input low-passed (NAudio's <see cref="BiQuadFilter"/>)
+/// and taken down to its 16 kHz; the latency is the
 /// shifter's FFT frame less one hop. The formant shift in <see cref="VcParams"/> is not done, nor
 /// are dry suppression, the aperiodic gate, the epoch veto and the analysis block size, whose calls
 /// VoiceChangerCore skips here: it names them through <see cref="Unavailable"/>. The tracking tunings
@@ -25,10 +26,13 @@ internal static class VcManaged
     private const int Osamp = 4;
     // A block under this RMS counts as silence (0); louder without a pitch as unvoiced (1).
     private const float ActivityFloor = 0.0005f;
+    // Below the detector's Nyquist, so what is taken down to its rate does not fold back onto the pitch.
+    private const float LowPassHz = VoicePitchDetector.SampleRate / 4f;
 
     private sealed class Core
     {
         public SmbPitchShifter Shifter = new();
+        public BiQuadFilter? LowPass;
         public readonly VoicePitchDetector Detector = new();
         public readonly float[] Ring = new float[VoicePitchDetector.WindowSamples];
         public readonly float[] Window = new float[VoicePitchDetector.WindowSamples];
@@ -68,6 +72,7 @@ internal static class VcManaged
     {
         Core c = Of(handle);
         c.Shifter = new SmbPitchShifter();
+        c.LowPass = c.SampleRate > 0 ? BiQuadFilter.LowPassFilter(c.SampleRate, LowPassHz, 0.7071f) : null;
         Array.Clear(c.Ring);
         c.Written = 0;
         c.Phase = c.Sum = 0;
@@ -106,8 +111,8 @@ internal static class VcManaged
     internal static float vc_last_pitch_hz(nint handle) => Of(handle).PitchHz;
 
     /// <summary>
-    /// Averages the input down to the detector's rate into a ring of one window, then reads the pitch
-    /// of the newest window once the ring has filled.
+    /// Low-passes and averages the input down to the detector's rate into a ring of one window, then
+    /// reads the pitch of the newest window once the ring has filled.
     /// </summary>
     private static void Track(Core c, float[] io, int count)
     {
@@ -117,7 +122,7 @@ internal static class VcManaged
         for (int i = 0; i < count; i++)
         {
             squares += io[i] * io[i];
-            c.Sum += io[i];
+            c.Sum += c.LowPass!.Transform(io[i]);
             c.SumCount++;
             c.Phase += step;
             if (c.Phase < 1) continue;

@@ -86,31 +86,60 @@ public class AudioMicJobTests : IDisposable
         Assert.Equal(SfxPlayer.PadCount, AppSetting.Instance.sfxSetting.pads.Count);
     }
 
-    // A monitor that cannot start (no ASIO driver here) throws to the caller that shows the failure
-    // dialog; the role keeps the reason and is not running.
+    // A role that cannot start keeps the reason and is not running: the monitor (no ASIO driver here)
+    // throws to the caller that shows the failure dialog; the WASAPI broadcast (WASAPI cannot open
+    // here) keeps its failure to itself, and the engine takes it into the role: the start is false.
     [Fact]
-    public void MonitorStartFailure_ReachesTheCallerWithItsReasonKept()
+    public void RoleStartFailure_KeepsItsReasonAndIsNotReportedRunning()
     {
-        AppSetting.Instance.monitorAudioSetting.backend = "ASIO";
+        var s = AppSetting.Instance;
+        s.monitorAudioSetting.backend = "ASIO";
         var ex = Assert.ThrowsAny<Exception>(() => AudioEngine.Instance.StartMonitor());
         Assert.Equal(AudioBackendState.Stopped, AudioEngine.Instance.MonitorState);
         Assert.Equal(ex.Message, AudioEngine.Instance.MonitorLastError);
+
+        s.broadcastAudioSetting.backend = "WASAPI";
+        s.wasapiSetting.enabled = true;
+        SessionManager.Instance.InitAudioMixers(1, 2);
+        Assert.False(AudioEngine.Instance.StartBroadcast());
+        Assert.Equal(AudioBackendState.Stopped, AudioEngine.Instance.BroadcastState);
+        Assert.False(AudioEngine.Instance.IsBroadcastRunning);
+        Assert.False(string.IsNullOrEmpty(AudioEngine.Instance.BroadcastLastError));
     }
 
-    // The room's "switch to the C# route" for a short capture: no managed WASAPI monitor exists, so
-    // the start fails with the route's reason instead of reporting Running with nothing open.
+    // The WASAPI monitor's routes; WASAPI cannot open here, so each start ends in the C# route's own
+    // device failure. With the native audio core off the C# route is taken; with it on, the native
+    // start fails (no core here) and falls back to the C# route, the native reason kept as the
+    // warning; the room's "switch to the C# route" for a short capture takes it with that reason.
     [Fact]
-    public void ManagedWasapiMonitor_FailsToStartWithItsReason()
+    public void WasapiMonitor_TakesTheCSharpRouteWithoutTheCoreAfterAFailedNativeStartAndOnRequest()
     {
-        AppSetting.Instance.monitorAudioSetting.backend = "WASAPI";
+        var s = AppSetting.Instance;
+        var engine = AudioEngine.Instance;
+        s.monitorAudioSetting.backend = "WASAPI";
+        s.asioSetting.useNativeAudioCore = false;
+        var ex = Assert.ThrowsAny<Exception>(() => engine.StartMonitor());
+        Assert.Equal((AudioEngine.WasapiMonitorRoute.Managed, AudioRouteReason.SettingOff),
+            (engine.MonitorWasapiRoute, engine.MonitorWasapiManagedReason));
+        Assert.Equal(AudioBackendState.Stopped, engine.MonitorState);
+        Assert.Equal(ex.Message, engine.MonitorLastError);
+        string managedFailure = ex.Message;
+
+        s.asioSetting.useNativeAudioCore = true;
+        Assert.ThrowsAny<Exception>(() => engine.StartMonitor());
+        Assert.Equal((AudioEngine.WasapiMonitorRoute.ManagedFallback, AudioRouteReason.CoreLoadFailed),
+            (engine.MonitorWasapiRoute, engine.MonitorWasapiManagedReason));
+        Assert.Contains("ネイティブコアが使えません", engine.MonitorLastWarning);
+        Assert.Equal(managedFailure, engine.MonitorLastError);
+
         try
         {
-            Assert.Throws<InvalidOperationException>(() => AudioEngine.Instance.SwitchMonitorToManagedForCaptureShort());
-            Assert.Equal(AudioEngine.WasapiMonitorRoute.Managed, AudioEngine.Instance.MonitorWasapiRoute);
-            Assert.Equal(AudioBackendState.Stopped, AudioEngine.Instance.MonitorState);
-            Assert.Contains(AudioRouteReason.CaptureShort, AudioEngine.Instance.MonitorLastError);
+            Assert.ThrowsAny<Exception>(() => engine.SwitchMonitorToManagedForCaptureShort());
+            Assert.Equal((AudioEngine.WasapiMonitorRoute.Managed, AudioRouteReason.CaptureShort),
+                (engine.MonitorWasapiRoute, engine.MonitorWasapiManagedReason));
+            Assert.Equal(managedFailure, engine.MonitorLastError);
         }
-        finally { AudioEngine.Instance.AllowNativeAfterCaptureShort(); }
+        finally { engine.AllowNativeAfterCaptureShort(); }
     }
 
     // The TestPump has no way back from its output to its input: the test stands in for the
@@ -226,7 +255,8 @@ public class AudioMicJobTests : IDisposable
     }
 
     // The voice changer on the device-free mic path: the TestPump's input, the sync test's click
-    // train at 444 Hz, comes out an octave down, and the scope's readout shows 444 Hz going to 222.
+    // train at 220 Hz (a period the detector's rate does not divide), comes out an octave down, and
+    // the scope's readout shows 220 Hz going to 110.
     [Fact]
     public void VoiceChanger_OnTheTestPumpMicMovesItsPitchByTheIntervalAndShowsTheNewPitch()
     {
@@ -239,9 +269,9 @@ public class AudioMicJobTests : IDisposable
 
         StartTestPump();
         Assert.True(RecordingController.Start(Path.Combine(dir, "rec"), multiTrack: false), RecordingController.LastStartError);
-        TestSignalInjector.Start(TestSignalInjector.SignalType.ClickTrain, 108, 400, 0.5);   // 48000 / 108 = 444.4 Hz
+        TestSignalInjector.Start(TestSignalInjector.SignalType.ClickTrain, 218, 200, 0.5);   // 48000 / 218 = 220.2 Hz
         var until = DateTime.UtcNow.AddSeconds(2);
-        while (TestSignalInjector.PulsesEmitted < 300 && DateTime.UtcNow < until) Thread.Sleep(10);
+        while (TestSignalInjector.PulsesEmitted < 150 && DateTime.UtcNow < until) Thread.Sleep(10);
         Assert.True(VoiceChangerScopeView.TryReadManagedStatus(out var status));
         // What the managed core cannot do is reported, not claimed.
         Assert.False(MicVoiceChanger.DrySuppressionActive);
@@ -250,10 +280,10 @@ public class AudioMicJobTests : IDisposable
         RecordingController.Stop();
         AudioEngine.Instance.StopMonitor();
 
-        Assert.Equal(444.4f, status.PitchHz, 2f);
+        Assert.Equal(220.2f, status.PitchHz, 1f);
         Assert.Equal(2, status.Activity);
         string shown = VoiceChangerScopeView.FormatPitch(status.PitchHz, VoiceChangerScopeView.OutputPitchHz(status.PitchHz, -12f));
-        Assert.Matches(@"→\s+222 Hz A3", shown);
+        Assert.Matches(@"→\s+110 Hz A2", shown);
 
         // The recorded output's pitch, averaged down to the detector's 16 kHz.
         using var r = new WaveFileReader(path);
@@ -269,6 +299,6 @@ public class AudioMicJobTests : IDisposable
             window[i] = (frames[at] + frames[at + 1] + frames[at + 2]) / 3;
         }
         Assert.True(new VoicePitchDetector().TryDetect(window, out float hz, out _));
-        Assert.Equal(222.2f, hz, 2f);
+        Assert.Equal(110.1f, hz, 1f);
     }
 }
