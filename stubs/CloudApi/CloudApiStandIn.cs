@@ -5,6 +5,9 @@
 // Rooms (in memory, CloudApiStandIn.Rooms.cs): create, join, list, details and world over HTTP, and the
 // lobby WebSocket (wssUrl = WsUrl) that RabbitHoleV2Client speaks: join/joined, members, ping/pong, leave.
 // Worlds, the world activation check, diagnostics uploads and the font files: CloudApiStandIn.Worlds.cs.
+// The room owner's menu, invites, solo rooms and search: CloudApiStandIn.RoomOwner.cs. Sign-in with an
+// account, the profile, account deletion and diagnostics replies: CloudApiStandIn.Account.cs. Avatar
+// figures, VRMs, world pictures, thumbnails, backgrounds and feature gates: CloudApiStandIn.Assets.cs.
 // Only JSON bodies are parsed; a route may answer bytes (fileAnswer) or a redirect (redirectTo).
 using System.IO.Compression;
 using System.Net;
