@@ -80,11 +80,9 @@ public class CloudClientTests : IDisposable
         Assert.Equal(2, server.TelemetryBatches.Count);
     }
 
-    // CloudAccountUi's Google link and login: CloudOAuthBroker opens the sign-in page in the browser (here a
-    // browser stand-in on PATH that keeps the address it is given), the page redirects to the program's
-    // callback, and the code goes to the server with the flow's verifier.
-    [Fact]
-    public async Task LinkedGoogleAccountIsTheGuestsAndAnotherPcSignsInToItButNotWithAWrongVerifier()
+    // CloudOAuthBroker opens the sign-in page in the browser (here a browser stand-in on PATH that keeps the
+    // address it is given); the page redirects to the program's callback, which completes the flow.
+    private async Task<CloudOAuthBroker.OAuthCallback> SignInInBrowser()
     {
         string browser = Path.Combine(dir, "browser"), opened = Path.Combine(dir, "opened");
         Directory.CreateDirectory(browser);
@@ -92,7 +90,7 @@ public class CloudClientTests : IDisposable
         File.SetUnixFileMode(Path.Combine(browser, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         string path = Environment.GetEnvironmentVariable("PATH") ?? "";
         Environment.SetEnvironmentVariable("PATH", browser + Path.PathSeparator + path);
-        async Task<CloudOAuthBroker.OAuthCallback> SignInInBrowser()
+        try
         {
             File.Delete(opened);
             var flow = CloudOAuthBroker.Instance.BeginGoogleLoginAsync(server.BaseUrl);
@@ -102,29 +100,32 @@ public class CloudClientTests : IDisposable
             CloudOAuthBroker.Instance.HandleCallbackUrl(page.Headers.Location!.OriginalString);
             return await flow;
         }
-        try
-        {
-            var store = new CloudAuthStore();
-            var client = NewClient(store);
-            var guest = await client.EnsureAuthenticatedAsync();
-            Assert.False(WorldSnsAccess.IsAllowed(store.AuthType, WorldSnsAction.CreateWorld));
-            var link = await SignInInBrowser();
-            await client.LinkSnsAsync(link.Code, link.CodeVerifier, link.State);
-            Assert.Equal((guest.UserId, "sns"), (store.UserId, store.AuthType));
-            Assert.True(WorldSnsAccess.IsAllowed(store.AuthType, WorldSnsAction.CreateWorld));
-
-            var other = NewClient(new CloudAuthStore());
-            var login = await SignInInBrowser();
-            var wrong = await Assert.ThrowsAsync<CloudApiException>(() => other.ExchangeSnsAsync(login.Code, "not-the-verifier", login.State));
-            Assert.Equal("invalid_grant", wrong.ErrorCode);
-            Assert.False(other.HasVerifiedSession);
-            var session = await other.ExchangeSnsAsync(login.Code, login.CodeVerifier, login.State);
-            Assert.Equal((guest.UserId, "sns"), (session.UserId, other.Store.AuthType));
-        }
         finally
         {
             Environment.SetEnvironmentVariable("PATH", path);
         }
+    }
+
+    // CloudAccountUi's Google link and login: the code goes to the server with the flow's verifier.
+    [Fact]
+    public async Task LinkedGoogleAccountIsTheGuestsAndAnotherPcSignsInToItButNotWithAWrongVerifier()
+    {
+        var store = new CloudAuthStore();
+        var client = NewClient(store);
+        var guest = await client.EnsureAuthenticatedAsync();
+        Assert.False(WorldSnsAccess.IsAllowed(store.AuthType, WorldSnsAction.CreateWorld));
+        var link = await SignInInBrowser();
+        await client.LinkSnsAsync(link.Code, link.CodeVerifier, link.State);
+        Assert.Equal((guest.UserId, "sns"), (store.UserId, store.AuthType));
+        Assert.True(WorldSnsAccess.IsAllowed(store.AuthType, WorldSnsAction.CreateWorld));
+
+        var other = NewClient(new CloudAuthStore());
+        var login = await SignInInBrowser();
+        var wrong = await Assert.ThrowsAsync<CloudApiException>(() => other.ExchangeSnsAsync(login.Code, "not-the-verifier", login.State));
+        Assert.Equal("invalid_grant", wrong.ErrorCode);
+        Assert.False(other.HasVerifiedSession);
+        var session = await other.ExchangeSnsAsync(login.Code, login.CodeVerifier, login.State);
+        Assert.Equal((guest.UserId, "sns"), (session.UserId, other.Store.AuthType));
     }
 
     // The account settings (LSSS_Setting*, CloudAccountUi): the name (a guest changes it once), the icon kept
@@ -198,7 +199,15 @@ public class CloudClientTests : IDisposable
             Assert.Null(await AvatarLibrary.SwitchToAsync(first.Id));
             var list = await Until(() => api.ListFiguresAsync(), l => l.Figures.Select(f => f.Name).SequenceEqual(["1", "よそいき"]));
             Assert.Equal((first.Id, 120, 240), (list.ActiveFigureId, list.Figures[1].Width, list.Figures[1].Height));
-            Assert.Equal(everyday, await api.DownloadFigureAsync(api.Store.UserId, first.Id));
+
+            // Linked to an account, the library syncs: a PC without the pictures reads them back as uploaded.
+            var link = await SignInInBrowser();
+            await api.LinkSnsAsync(link.Code, link.CodeVerifier, link.State);
+            Directory.Delete(AvatarLibrary.Dir, recursive: true);
+            Assert.Null(await AvatarLibrary.SyncAsync());
+            Assert.Equal([second.Id, first.Id], AvatarLibrary.Items.Select(i => i.Id));
+            await Until(() => Task.FromResult(File.Exists(AvatarLibrary.PathFor(first.Id))), found => found);
+            Assert.Equal(everyday, File.ReadAllBytes(AvatarLibrary.PathFor(first.Id)));
 
             await api.DeleteFigureSlotAsync(second.Id); // from another PC of the account
             Assert.Equal("そのアバターはサーバーにありません。一覧を更新してください。", await AvatarLibrary.SwitchToAsync(second.Id));
