@@ -90,6 +90,8 @@ public sealed partial class AudioEngine
     public string? BroadcastAsioManagedReason { get; private set; }
     public string? MonitorCaptureShortPendingReason { get; private set; }
     public bool MonitorOnManagedForCaptureShort { get; private set; }
+    private readonly CaptureShortWatch captureShortWatch = new();
+    private string? captureShortReason;   // the managed reason while on the C# route for a short capture
 
     // Recovery counters (the watch that reopens a faulted backend counts here).
     public int NativeWasapiReopenCount { get; private set; }
@@ -194,6 +196,7 @@ public sealed partial class AudioEngine
         IAudioBackend backend;
         MonitorWasapiRoute = WasapiMonitorRoute.None;
         MonitorVstRoute = WasapiMonitorRoute.None;
+        captureShortWatch.Reset();
         switch (kind)
         {
             case AudioBackendKind.Asio: backend = new AsioBackend(); break;
@@ -207,7 +210,7 @@ public sealed partial class AudioEngine
                 break;
             default:
                 bool nativeWasapi = ShouldTryNativeWasapiMonitor(out _, out string code) && !MonitorOnManagedForCaptureShort;
-                MonitorWasapiManagedReason = nativeWasapi ? null : (MonitorOnManagedForCaptureShort ? AudioRouteReason.CaptureShort : code);
+                MonitorWasapiManagedReason = nativeWasapi ? null : (MonitorOnManagedForCaptureShort ? captureShortReason : code);
                 MonitorWasapiRoute = nativeWasapi ? WasapiMonitorRoute.Native : WasapiMonitorRoute.Managed;
                 backend = nativeWasapi ? new NativeWasapiMonitorBackend() : new WasapiMonitorBackend();
                 break;
@@ -375,7 +378,7 @@ public sealed partial class AudioEngine
             : IsMonitorNativeWasapi || monitor.Backend is NativeVstMonitorBackend ? AudioRoute.Native
             : (MonitorWasapiManagedReason ?? MonitorVstManagedReason) is { Length: > 0 } ? AudioRoute.ManagedFallback
             : AudioRoute.Managed;
-        monitorReason = MonitorWasapiManagedReason ?? MonitorVstManagedReason ?? "";
+        monitorReason = MonitorOnManagedForCaptureShort ? AudioRouteReason.CaptureShort : MonitorWasapiManagedReason ?? MonitorVstManagedReason ?? "";
         broadcastRoute = broadcast.Backend == null ? AudioRoute.None
             : UsingNativeBroadcastMixer ? AudioRoute.Native
             : BroadcastAsioRoute == AsioBroadcastRoute.ManagedFallback ? AudioRoute.ManagedFallback
@@ -562,11 +565,31 @@ public sealed partial class AudioEngine
         }
     }
 
-    /// <summary>The native monitor reported a short capture: the user chose the managed route.</summary>
+    /// <summary>Room status tick: while the monitor runs on the native WASAPI route, its duplex counters feed the capture-short watch.</summary>
+    public void WatchMonitorCaptureShort()
+    {
+        if (TryGetMonitorWasapiDuplexDiagnostics(out var d)) FeedCaptureShortWatch(Environment.TickCount64, d);
+    }
+
+    /// <summary>Captured against consumed (blocks × block size) frames and underruns; a short capture is left for the room to ask about.</summary>
+    internal void FeedCaptureShortWatch(long nowMs, in NativeAudioCoreInterop.SsWasapiDuplexDiagnostics d)
+    {
+        if (captureShortWatch.Feed(nowMs, d.CaptureFrames, d.Blocks * d.FramesPerBlock, d.CaptureUnderruns, AudioMixer.SampleRate, out string reason))
+            MonitorCaptureShortPendingReason = reason;
+    }
+
+    /// <summary>The native monitor reported a short capture: the user chose the managed route; a running recording stops first.</summary>
     public void SwitchMonitorToManagedForCaptureShort()
     {
+        captureShortReason = WasapiCaptureShortPolicy.FallbackMarker + "ていました"
+            + (MonitorCaptureShortPendingReason is { } why ? ": " + why : "");
         MonitorCaptureShortPendingReason = null;
         MonitorOnManagedForCaptureShort = true;
+        if (PlaybackRecorder.Instance.IsRecording)
+        {
+            RecordingController.Stop();
+            Warn(monitor, WasapiCaptureShortPolicy.RecordingStoppedNotice);
+        }
         StartMonitor();
     }
 

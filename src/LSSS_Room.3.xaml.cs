@@ -22,6 +22,8 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
             catch (Exception syncNoticeError) { LogStatusTickError("broadcast sync notice", syncNoticeError); }
             try { BufferAutoTick(); }
             catch (Exception autoTuneError) { LogStatusTickError("buffer auto", autoTuneError); }
+            try { AudioEngine.Instance.WatchMonitorCaptureShort(); }
+            catch (Exception captureShortError) { LogStatusTickError("capture short watch", captureShortError); }
             try { UpdateCrashReportNotice(); }
             catch (Exception crashError) { LogStatusTickError("crash notice", crashError); }
             try { UpdateDiagReplyNotice(); }

@@ -110,9 +110,9 @@ public class AudioMicJobTests : IDisposable
     // The WASAPI monitor's routes; WASAPI cannot open here, so each start ends in the C# route's own
     // device failure. With the native audio core off the C# route is taken; with it on, the native
     // start fails (no core here) and falls back to the C# route, the native reason kept as the
-    // warning; the room's "switch to the C# route" for a short capture takes it with that reason.
+    // warning.
     [Fact]
-    public void WasapiMonitor_TakesTheCSharpRouteWithoutTheCoreAfterAFailedNativeStartAndOnRequest()
+    public void WasapiMonitor_TakesTheCSharpRouteWithoutTheCoreAndAfterAFailedNativeStart()
     {
         var s = AppSetting.Instance;
         var engine = AudioEngine.Instance;
@@ -131,15 +131,36 @@ public class AudioMicJobTests : IDisposable
             (engine.MonitorWasapiRoute, engine.MonitorWasapiManagedReason));
         Assert.Contains("ネイティブコアが使えません", engine.MonitorLastWarning);
         Assert.Equal(managedFailure, engine.MonitorLastError);
+    }
 
-        try
+    // The room's status tick feeds the native WASAPI monitor's duplex counters to the capture-short
+    // watch (here the counters of a capture that delivers 80% of what the mix consumes, one read a
+    // second). Once the window is full the reason waits for the room's dialog; "switch" stops the
+    // recording and takes the C# route, and the local diagnosis names the capture-short fallback.
+    [Fact]
+    public void WasapiMonitor_ShortNativeCaptureAsksAndTheSwitchIsDiagnosedAsCaptureShort()
+    {
+        var engine = AudioEngine.Instance;
+        AppSetting.Instance.monitorAudioSetting.backend = "WASAPI";
+        AppSetting.Instance.asioSetting.useNativeAudioCore = false;
+        Assert.ThrowsAny<Exception>(() => engine.StartMonitor());
+        var d = new PribeZa.NativeBridge.NativeAudioCoreInterop.SsWasapiDuplexDiagnostics { FramesPerBlock = AudioMixer.SampleRate / 100 };
+        for (int s = 0; s <= 8; s++)
         {
-            Assert.ThrowsAny<Exception>(() => engine.SwitchMonitorToManagedForCaptureShort());
-            Assert.Equal((AudioEngine.WasapiMonitorRoute.Managed, AudioRouteReason.CaptureShort),
-                (engine.MonitorWasapiRoute, engine.MonitorWasapiManagedReason));
-            Assert.Equal(managedFailure, engine.MonitorLastError);
+            Assert.Null(engine.MonitorCaptureShortPendingReason);
+            (d.Blocks, d.CaptureFrames) = (s * 100, s * 80L * d.FramesPerBlock);
+            engine.FeedCaptureShortWatch(s * 1000L, d);
         }
+        Assert.Contains("80%", engine.MonitorCaptureShortPendingReason);
+
+        Assert.True(RecordingController.Start(Path.Combine(dir, "rec"), multiTrack: false), RecordingController.LastStartError);
+        try { Assert.ThrowsAny<Exception>(() => engine.SwitchMonitorToManagedForCaptureShort()); }
         finally { engine.AllowNativeAfterCaptureShort(); }
+        Assert.False(PlaybackRecorder.Instance.IsRecording);
+        Assert.Equal(WasapiCaptureShortPolicy.RecordingStoppedNotice, engine.MonitorLastWarning);
+        var diagnosis = PribeZa.Mcp.LocalDiagnosticsAnalyzer.Analyze(PribeZa.Mcp.LocalDiagnosticsCollector.Collect(false), null!, null);
+        var finding = Assert.Single(diagnosis.Findings, f => f.Code == "local-native-wasapi-capture-short-fallback");
+        Assert.Contains("80%", finding.Detail);
     }
 
     // The TestPump has no way back from its output to its input: the test stands in for the
