@@ -793,14 +793,14 @@ public partial class AppSetting
 
     public partial class CloudSetting
     {
-        public string apiBaseUrl = "http://localhost:8080";
+        public string apiBaseUrl = "http://127.0.0.1:8080";
         public string lastSessionSurveyUtc;
         public bool sendUsageStats;
-        public string udpReflectorHost;
+        public string udpReflectorHost = "127.0.0.1";
         public int udpReflectorPort;
         public string updateChannel = "stable";
         public bool wizardSurveyAsked;
-        public string wssUrl;
+        public string wssUrl = "ws://127.0.0.1:8080/ws";
     }
 
     public partial class DebugSetting

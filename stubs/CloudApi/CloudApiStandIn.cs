@@ -9,6 +9,7 @@
 // account, the profile, account deletion and diagnostics replies: CloudApiStandIn.Account.cs. Avatar
 // figures, VRMs, world pictures, thumbnails, backgrounds and feature gates: CloudApiStandIn.Assets.cs.
 // Only JSON bodies are parsed; a route may answer bytes (fileAnswer) or a redirect (redirectTo).
+// Program.cs runs it by itself, with the operator's diagnostics replies typed on the command line.
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
@@ -47,12 +48,16 @@ public sealed partial class CloudApiStandIn : IDisposable
     private (byte[] Bytes, string Type)? fileAnswer;
     private string? redirectTo;
 
-    public CloudApiStandIn()
+    public CloudApiStandIn(int port = 0)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        if (port == 0)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
+        Port = port;
         listener.Prefixes.Add(BaseUrl);
         listener.Start();
         _ = LoopAsync();
