@@ -4,9 +4,13 @@
 // on "leave" or when the socket closes. A room goes away when its last member leaves, unless it is
 // persistent (CloudApiStandIn.RoomOwner.cs). "relay_request"
 // opens one audio relay (AudioRelays) for the pair and sends "relay" to both members; "relay_release"
-// closes it and sends both "relay_closed". "diag" goes on to the member it names. No UDP reflector:
-// a member's address is the one it connected from with the port it named in "join".
+// closes it and sends both "relay_closed". "diag" goes on to the member it names. The UDP reflector
+// (127.0.0.1, "udp_port" in "joined") takes the client's token datagrams (the channel byte 0x01, then
+// "T\t" and the member's "udp_token"): a member's address is their source, and until the first arrives
+// the one it connected from with the port it named in "join".
+using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -29,6 +33,7 @@ public sealed partial class CloudApiStandIn
     {
         public required string UserId, Name, V4, LocalV4;
         public int Index, Port, LocalPort;
+        public readonly string UdpToken = "udp-" + Guid.NewGuid().ToString("N");
         public required WebSocket Socket;
         public readonly SemaphoreSlim SendLock = new(1, 1);
     }
@@ -38,6 +43,10 @@ public sealed partial class CloudApiStandIn
     private readonly Dictionary<string, Room> rooms = new();
     private readonly Dictionary<string, (string RoomId, string UserId)> roomTokens = new();
     private readonly AudioRelays relays = new();
+    private readonly UdpClient reflector = new(new IPEndPoint(IPAddress.Loopback, 0));
+
+    /// <summary>Where each user's token datagrams last came from, as the UDP reflector saw them.</summary>
+    public ConcurrentDictionary<string, IPEndPoint> ReflectedFrom { get; } = new();
 
     /// <summary>The lobby WebSocket (cloudSetting.wssUrl).</summary>
     public string WsUrl => $"ws://127.0.0.1:{Port}/ws";
@@ -169,7 +178,8 @@ public sealed partial class CloudApiStandIn
                                     ["member_index"] = me.Index,
                                     ["role"] = room.OwnerId == me.UserId ? "owner" : "member",
                                     ["max_members"] = MaxMembers,
-                                    ["udp_token"] = "udp-" + me.Index,
+                                    ["udp_token"] = me.UdpToken,
+                                    ["udp_port"] = ((IPEndPoint)reflector.Client.LocalEndPoint!).Port,
                                     ["relay"] = 1,
                                 };
                             }
@@ -214,6 +224,31 @@ public sealed partial class CloudApiStandIn
             }
             try { await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "leave", CancellationToken.None); } catch { }
             socket.Dispose();
+        }
+    }
+
+    // A token datagram from a new source moves its member there, and the room hears the members list again.
+    private async Task ReflectAsync()
+    {
+        while (true)
+        {
+            UdpReceiveResult got;
+            try { got = await reflector.ReceiveAsync(); }
+            catch { return; }
+            var (bytes, from) = (got.Buffer, got.RemoteEndPoint);
+            if (bytes.Length < 3 || bytes[0] != 0x01 || bytes[1] != 'T' || bytes[2] != '\t') continue;
+            string token = Encoding.UTF8.GetString(bytes, 3, bytes.Length - 3), v4 = from.Address.ToString();
+            Room? moved = null;
+            lock (gate)
+            {
+                foreach (var room in rooms.Values)
+                    if (room.Members.Find(m => m.UdpToken == token) is { } m)
+                    {
+                        ReflectedFrom[m.UserId] = from;
+                        if (m.V4 != v4 || m.Port != from.Port) (m.V4, m.Port, moved) = (v4, from.Port, room);
+                    }
+            }
+            if (moved != null) await SendMembersAsync(moved);
         }
     }
 

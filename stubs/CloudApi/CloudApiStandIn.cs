@@ -3,7 +3,8 @@
 // renews them, revokes them on logout, answers the app version check and takes telemetry batches.
 // Tokens are plain counters: nothing is signed.
 // Rooms (in memory, CloudApiStandIn.Rooms.cs): create, join, list, details and world over HTTP, and the
-// lobby WebSocket (wssUrl = WsUrl) that RabbitHoleV2Client speaks: join/joined, members, ping/pong, leave.
+// lobby WebSocket (wssUrl = WsUrl) that RabbitHoleV2Client speaks: join/joined, members, ping/pong, leave,
+// with the UDP reflector on 127.0.0.1 that the members' token datagrams go to.
 // Worlds, the world activation check, diagnostics uploads and the font files: CloudApiStandIn.Worlds.cs.
 // The room owner's menu, invites, solo rooms and search: CloudApiStandIn.RoomOwner.cs. Sign-in with an
 // account, the profile, account deletion and diagnostics replies: CloudApiStandIn.Account.cs. Avatar
@@ -56,12 +57,14 @@ public sealed partial class CloudApiStandIn : IDisposable
         listener.Prefixes.Add(BaseUrl);
         listener.Start();
         _ = LoopAsync();
+        _ = ReflectAsync();
     }
 
     public void Dispose()
     {
         try { listener.Stop(); listener.Close(); } catch { }
         relays.Dispose();
+        reflector.Dispose();
     }
 
     private async Task LoopAsync()

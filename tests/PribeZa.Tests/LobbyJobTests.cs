@@ -69,6 +69,8 @@ public class LobbyJobTests : IDisposable
         await alice.Api.EnsureAuthenticatedAsync();
         await bob.Api.EnsureAuthenticatedAsync();
         string aliceId = alice.Api.Store.UserId, bobId = bob.Api.Store.UserId;
+        var errors = new ConcurrentQueue<string>();
+        alice.Room.OnError = bob.Room.OnError = (code, _) => errors.Enqueue(code);
 
         var created = await alice.Room.CreateAndEnterAsync("jam", null, isPrivate: false);
         WaitFor(() => alice.Seen().SequenceEqual(new[] { aliceId }));
@@ -83,7 +85,12 @@ public class LobbyJobTests : IDisposable
         var both = new[] { aliceId, bobId }.OrderBy(u => u).ToArray();
         WaitFor(() => alice.Seen().SequenceEqual(both) && bob.Seen().SequenceEqual(both));
         Assert.False(bob.Room.IsOwner);
-        Assert.Equal(bob.Client.BoundLocalPort, alice.Client.GetConnections().Single(c => c.UserId == bobId).Port);
+        // Each member sees the other at the source of its token datagrams to the reflector ("udp_port" of "joined").
+        foreach (var (viewer, member) in new[] { (alice, bobId), (bob, aliceId) })
+            WaitFor(() => server.ReflectedFrom.TryGetValue(member, out var from)
+                && viewer.Client.GetConnections().Single(c => c.UserId == member) is var c
+                && (c.Address, c.Port) == (from.Address.ToString(), from.Port));
+        Assert.DoesNotContain("reflector_dns_failed", errors);
 
         await bob.Room.LeaveAsync();
         Assert.True(bobLeft);
