@@ -4,9 +4,10 @@
 // with its PKCE verifier (base64url SHA-256 of it must equal the challenge) and answer the session of the
 // account linked to it ("sns"; exchange makes one for a new Google account, link turns the signed-in
 // guest into it). The profile: display name (a guest may change it once), the icon (PNG kept and served
-// under api/avatar/{user}), storage used; api/account/delete revokes the account's sessions, and an
-// exchange for it is refused as restorable until asked to restore it. Diagnostics replies: the operator's
-// replies (ReplyToDiagnostics) to an upload reach its sender's inbox, and the sender marks them read.
+// under api/avatar/{user}), storage used (the icon, figures, VRMs and world files); api/account/delete
+// revokes the account's sessions, and an exchange or a guest sign-in for it is refused as restorable until
+// asked to restore it. Diagnostics replies: the operator's replies (ReplyToDiagnostics) to an upload reach
+// its sender's inbox with the upload's date, and the sender marks them read.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -26,7 +27,7 @@ public sealed partial class CloudApiStandIn
     private const long StorageLimitBytes = 100L * 1024 * 1024;
     private readonly Dictionary<string, Account> accounts = new();
     private readonly Dictionary<string, (string Challenge, string State, string Google)> authCodes = new();
-    private readonly List<string?> diagnosticsSenders = new(); // the sender of each of DiagnosticsUploads
+    private readonly List<(string? User, string CreatedAt)> diagnosticsSenders = new(); // the sender and date of each of DiagnosticsUploads
     private readonly Dictionary<string, List<JsonObject>> diagReplies = new();
 
     /// <summary>The Google account the stand-in's sign-in page signs in as.</summary>
@@ -108,9 +109,7 @@ public sealed partial class CloudApiStandIn
                 authCodes.Remove(given);
                 string id = link ? user! : linked ?? "user_" + Guid.NewGuid().ToString("N")[..16];
                 var account = AccountOf(id);
-                if (account.Deleted && (bool?)json?["restore"] != true)
-                    return (403, new JsonObject { ["error"] = "account_deleted", ["message"] = "the account is to be deleted", ["restorable"] = true });
-                account.Deleted = false;
+                if (RefusedUnlessRestored(account, json) is { } deleted) return deleted;
                 account.Google = grant.Google;
                 if (!link) account.Name ??= grant.Google;
                 return (200, Issue(id));
@@ -134,11 +133,12 @@ public sealed partial class CloudApiStandIn
                 me!.Avatar = null;
                 return (200, new JsonObject { ["avatar_url"] = null });
             case "GET api/profile/storage":
+                var stored = StoredFor(user!);
                 return (200, new JsonObject
                 {
-                    ["size_bytes"] = me!.Avatar?.Length ?? 0,
+                    ["size_bytes"] = stored.Sum(b => (long)b.Length),
                     ["limit_bytes"] = StorageLimitBytes,
-                    ["objects"] = me.Avatar == null ? 0 : 1,
+                    ["objects"] = stored.Count,
                     ["plan"] = "free",
                 });
             case "POST api/account/delete":
@@ -150,13 +150,13 @@ public sealed partial class CloudApiStandIn
             case "GET api/diagnostics/replies":
                 var threads = new JsonArray();
                 int unread = 0;
-                foreach (var (diagId, messages, upload) in MyDiagnostics(user!))
+                foreach (var (diagId, messages, upload, createdAt) in MyDiagnostics(user!))
                 {
                     unread += messages.Count(m => m["read_at"] == null);
                     threads.Add(new JsonObject
                     {
                         ["diag_id"] = diagId,
-                        ["report"] = new JsonObject { ["id"] = diagId, ["kind"] = "diag", ["comment"] = upload["comment"]?.DeepClone() },
+                        ["report"] = new JsonObject { ["id"] = diagId, ["kind"] = "diag", ["comment"] = upload["comment"]?.DeepClone(), ["created_at"] = createdAt },
                         ["messages"] = new JsonArray(messages.Select(m => (JsonNode)m.DeepClone()).ToArray()),
                         ["can_reply"] = false,
                     });
@@ -176,11 +176,27 @@ public sealed partial class CloudApiStandIn
         return null;
     }
 
+    // Under gate. What is kept for user: the icon, its figures and VRMs, and the world pictures, thumbnails
+    // (written by the world's owner) and backgrounds it uploaded.
+    private List<byte[]> StoredFor(string user) =>
+        shelves.Values.SelectMany(s => s.Figures.Concat(s.Vrms)).Concat(worldAssets.Values).Concat(worldBackgrounds.Values)
+            .Concat(worldThumbnails.Values).Where(f => f.OwnerId == user).Select(f => f.Bytes)
+            .Append(accounts.GetValueOrDefault(user)?.Avatar).OfType<byte[]>().ToList();
+
+    // Under gate. A sign-in to an account to be deleted is refused as restorable; asked with restore, it restores it.
+    private static (int, JsonNode?)? RefusedUnlessRestored(Account account, JsonObject? json)
+    {
+        if (account.Deleted && (bool?)json?["restore"] != true)
+            return (403, new JsonObject { ["error"] = "account_deleted", ["message"] = "the account is to be deleted", ["restorable"] = true });
+        account.Deleted = false;
+        return null;
+    }
+
     // Under gate. The user's uploaded reports that have replies.
-    private IEnumerable<(string DiagId, List<JsonObject> Messages, JsonObject Upload)> MyDiagnostics(string user)
+    private IEnumerable<(string DiagId, List<JsonObject> Messages, JsonObject Upload, string CreatedAt)> MyDiagnostics(string user)
     {
         for (int i = 0; i < diagnosticsSenders.Count; i++)
-            if (diagnosticsSenders[i] == user && diagReplies.TryGetValue("diag-" + (i + 1), out var messages))
-                yield return ("diag-" + (i + 1), messages, DiagnosticsUploads[i]);
+            if (diagnosticsSenders[i].User == user && diagReplies.TryGetValue("diag-" + (i + 1), out var messages))
+                yield return ("diag-" + (i + 1), messages, DiagnosticsUploads[i], diagnosticsSenders[i].CreatedAt);
     }
 }

@@ -38,7 +38,7 @@ public sealed partial class CloudApiStandIn
         if (method == "POST" && path == "api/diagnostics/upload")
         {
             DiagnosticsUploads.Add(json ?? new JsonObject());
-            diagnosticsSenders.Add(user);
+            diagnosticsSenders.Add((user, now));
             return (200, new JsonObject { ["id"] = "diag-" + DiagnosticsUploads.Count, ["created_at"] = now });
         }
         if (method == "POST" && path == "api/world-activations/verify")

@@ -1,6 +1,7 @@
 // Stand-in for the cloud API that CloudApiClient talks to (cloudSetting.apiBaseUrl), which can't
-// be had here. Loopback only, plain HTTP. It hands out guest sessions (a JWT and a refresh token),
-// renews them, revokes them on logout, answers the app version check and takes telemetry batches.
+// be had here. Loopback only, plain HTTP. It hands out guest sessions (a JWT and a refresh token; to an
+// account to be deleted only when asked to restore it), renews them, revokes them on logout, answers the
+// app version check and takes telemetry batches.
 // Tokens are plain counters: nothing is signed.
 // Rooms (in memory, CloudApiStandIn.Rooms.cs): create, join, list, details and world over HTTP, and the
 // lobby WebSocket (wssUrl = WsUrl) that RabbitHoleV2Client speaks: join/joined, members, ping/pong, leave.
@@ -111,7 +112,9 @@ public sealed partial class CloudApiStandIn : IDisposable
             {
                 case "api/auth/guest":
                     // A user id as the client reads one: "user_" and 16 hex digits (WorldVrmShare takes no other).
-                    answer = Issue("user_" + ((uint)((string?)json?["install_id"] ?? "").GetHashCode()).ToString("x16"));
+                    string guest = "user_" + ((uint)((string?)json?["install_id"] ?? "").GetHashCode()).ToString("x16");
+                    if (RefusedUnlessRestored(AccountOf(guest), json) is { } deleted) { (status, answer) = deleted; break; }
+                    answer = Issue(guest);
                     break;
                 case "api/refresh":
                     string? rt = (string?)json?["refresh_token"];

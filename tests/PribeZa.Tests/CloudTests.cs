@@ -129,7 +129,8 @@ public class CloudClientTests : IDisposable
     }
 
     // The account settings (LSSS_Setting*, CloudAccountUi): the name (a guest changes it once), the icon kept
-    // at the address the session names, the storage it takes, and deleting the account ends its session.
+    // at the address the session names, the storage it takes, and deleting the account ends its session until
+    // the install's guest sign-in restores it.
     [Fact]
     public async Task NameIconAndStorageAreKeptAndADeletedAccountsSessionStopsWorking()
     {
@@ -146,17 +147,22 @@ public class CloudClientTests : IDisposable
         Assert.Equal("Mika", store.DisplayName); // the session renewed after the upload keeps the name
         using (var http = new HttpClient())
             Assert.Equal(png, await http.GetByteArrayAsync(store.AvatarUrl));
+        await client.AddFigureAsync(png, "image/png", "me");
         var usage = await client.GetStorageUsageAsync();
-        Assert.Equal((png.Length, 1), ((int)usage.SizeBytes, usage.Objects));
+        Assert.Equal((png.Length * 2, 2), ((int)usage.SizeBytes, usage.Objects)); // the icon and the figure
         await client.DeleteAvatarAsync();
         Assert.False(CloudAvatar.IsUploaded(store.AvatarUrl));
-        Assert.Equal(0, (await client.GetStorageUsageAsync()).SizeBytes);
+        Assert.Equal(png.Length, (await client.GetStorageUsageAsync()).SizeBytes);
 
         string jwt = store.Jwt, refresh = store.RefreshToken;
         await client.DeleteAccountAsync();
         Assert.True(string.IsNullOrEmpty(store.Jwt));
         Assert.DoesNotContain(jwt, server.ValidJwts);
         Assert.DoesNotContain(refresh, server.ValidRefreshTokens);
+        // Signed in again on this install, it is refused as restorable (the login page's restore dialog), then restored.
+        var deleted = await Assert.ThrowsAsync<CloudApiException>(() => client.EnsureAuthenticatedAsync());
+        Assert.Equal(("account_deleted", true), (deleted.ErrorCode, deleted.Restorable));
+        Assert.Equal("Mika", (await client.GuestRegisterAsync(true)).DisplayName);
     }
     // A PNG's signature and IHDR chunk (its size), then bytes of its own: as much as the cloud reads of a picture.
     internal static byte[] Png(int width, int height, byte fill)

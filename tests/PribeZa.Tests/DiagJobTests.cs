@@ -228,7 +228,7 @@ public class DiagJobTests : IDisposable
 
             var thread = Assert.Single((await DiagReplyInbox.RefreshAsync())!.Threads);
             var reply = Assert.Single(thread.Messages);
-            Assert.Equal((receipt.Id, "no sound", "check the cable"), (thread.DiagId, thread.Report.Comment, reply.Body));
+            Assert.Equal((receipt.Id, "no sound", receipt.CreatedAt, "check the cable"), (thread.DiagId, thread.Report.Comment, thread.Report.CreatedAt, reply.Body));
             Assert.True(DiagReplyInbox.ShouldShowNotice);
 
             var other = new CloudApiClient(server.BaseUrl, new CloudAuthStore()) { RateLimitDelay = (_, _) => Task.CompletedTask };

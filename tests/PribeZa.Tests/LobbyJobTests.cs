@@ -140,7 +140,7 @@ public class LobbyJobTests : IDisposable
     }
 
     // A member shares the invite link (LSSS_Room.2.cs); the login page reads the pasted link's code, looks
-    // the invite up and joins through it, password and all (LSSS_Login.xaml.cs).
+    // the invite up and joins through it, password and all, a wrong one refused (LSSS_Login.xaml.cs).
     [Fact]
     public async Task PrivateRoomIsJoinedThroughItsInviteAndAnUnknownCodeIsRefused()
     {
@@ -155,6 +155,8 @@ public class LobbyJobTests : IDisposable
         string code = InviteLinkService.ExtractCode("join us: " + invite.Url)!;
         var info = await bob.Api.GetInviteAsync(code);
         Assert.Equal((true, room.RoomId, "secret jam", true, alice.Api.Store.UserId), (info.Valid, info.RoomId, info.RoomName, info.HasPassword, info.OwnerId));
+        var wrong = await Assert.ThrowsAsync<CloudApiException>(() => bob.Room.JoinByInviteAndEnterAsync(code, "guess"));
+        Assert.Equal("wrong_password", wrong.ErrorCode);
         await bob.Room.JoinByInviteAndEnterAsync(code, "pass");
         WaitFor(() => alice.Seen().Length == 2 && bob.Seen().Length == 2);
         Assert.True(bob.Room.EnteredByInvite);
