@@ -92,6 +92,7 @@ public partial class AppSetting
     public void ReturnAudioToNative()
     {
         asioSetting.useNativeAudioCore = true;
+        asioSetting.useNativeWasapiMonitor = true;
         asioSetting.allowManagedAudioFallback = false;
     }
 

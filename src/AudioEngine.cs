@@ -164,6 +164,12 @@ public sealed partial class AudioEngine
             code = AudioRouteReason.SettingOff;
             return false;
         }
+        if (!AppSetting.Instance.asioSetting.useNativeWasapiMonitor)
+        {
+            reason = "ネイティブ WASAPI モニターが OFF (useNativeWasapiMonitor=false)";
+            code = AudioRouteReason.SettingOff;
+            return false;
+        }
         reason = "";
         code = "";
         return true;
@@ -196,6 +202,7 @@ public sealed partial class AudioEngine
         IAudioBackend backend;
         MonitorWasapiRoute = WasapiMonitorRoute.None;
         MonitorVstRoute = WasapiMonitorRoute.None;
+        monitor.LastWarning = null;   // a warning belongs to the start that raised it
         captureShortWatch.Reset();
         switch (kind)
         {
@@ -585,12 +592,11 @@ public sealed partial class AudioEngine
             + (MonitorCaptureShortPendingReason is { } why ? ": " + why : "");
         MonitorCaptureShortPendingReason = null;
         MonitorOnManagedForCaptureShort = true;
-        if (PlaybackRecorder.Instance.IsRecording)
-        {
-            RecordingController.Stop();
-            Warn(monitor, WasapiCaptureShortPolicy.RecordingStoppedNotice);
-        }
-        StartMonitor();
+        bool stoppedRecording = PlaybackRecorder.Instance.IsRecording;
+        if (stoppedRecording) RecordingController.Stop();
+        // The notice is the new start's warning, raised once the start has cleared the last one.
+        try { StartMonitor(); }
+        finally { if (stoppedRecording) Warn(monitor, WasapiCaptureShortPolicy.RecordingStoppedNotice); }
     }
 
     private bool vstManagedFallback;
@@ -605,9 +611,10 @@ public sealed partial class AudioEngine
         if (vstManagedFallback) return;
         vstManagedFallback = true;
         vstFallbackCode = code;
-        Warn(monitor, detail);
+        // The detail is the restart's warning, raised once the restart has cleared the last one.
         if (monitor.Backend is NativeVstMonitorBackend)
-            ThreadPool.QueueUserWorkItem(_ => RestartQuietly(StartMonitor));
+            ThreadPool.QueueUserWorkItem(_ => { RestartQuietly(StartMonitor); Warn(monitor, detail); });
+        else Warn(monitor, detail);
     }
 
     public void KeepMonitorNativeForCaptureShort() => MonitorCaptureShortPendingReason = null;

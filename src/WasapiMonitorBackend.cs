@@ -34,9 +34,6 @@ internal sealed class WasapiMonitorBackend : IAudioBackend, IWaveProvider
         if (capture != null) return;
         var settings = AppSetting.Instance;
         var wasapi = settings.monitorAudioSetting.wasapi;
-        int sampleRate = settings.asioSetting.sampleRate;
-        latencyMs = Math.Clamp(wasapi.bufferMs, 10, 1000);
-        blockFrames = sampleRate / 100;
         try
         {
             // A device the settings do not name, or no longer find, is the OS default endpoint.
@@ -47,28 +44,20 @@ internal sealed class WasapiMonitorBackend : IAudioBackend, IWaveProvider
                 captureDevice ??= enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, NAudio.CoreAudioApi.Role.Console);
                 renderDevice ??= enumerator.GetDefaultAudioEndpoint(DataFlow.Render, NAudio.CoreAudioApi.Role.Console);
             }
-            mix = new BufferedWaveProvider(new WaveFormat(sampleRate, 16, settings.asioSetting.playChannels))
-            {
-                BufferDuration = TimeSpan.FromMilliseconds(4 * latencyMs + 100),
-                DiscardOnBufferOverflow = true,
-            };
+            StartMix(ctx);
             try { output = OpenOutput(renderDevice, eventDriven = true); }
             catch (Exception ex)
             {
                 AppLog.Warn("Audio", "WASAPI monitor (C#): event-driven output failed, polling", ex);
                 output = OpenOutput(renderDevice, eventDriven = false);
             }
-            int micChannels = settings.asioSetting.micChannels;
             capture = new WasapiCapture(captureDevice, true, latencyMs)
             {
-                WaveFormat = new WaveFormat(sampleRate, 16, micChannels),
+                WaveFormat = new WaveFormat(settings.asioSetting.sampleRate, 16, settings.asioSetting.micChannels),
             };
             capture.DataAvailable += OnCaptured;
-            block = new byte[blockFrames * micChannels * sizeof(short)];
-            blockFill = 0;
             openedDeviceName = $"{renderDevice.FriendlyName} / {captureDevice.FriendlyName}";
             openedDeviceHow = $"render={renderSel}/capture={captureSel}";
-            AsioManager.Instance.StartMixBlocks(ctx, blockFrames);
             output.Play();
             capture.StartRecording();
         }
@@ -77,6 +66,22 @@ internal sealed class WasapiMonitorBackend : IAudioBackend, IWaveProvider
             Stop();
             throw;
         }
+    }
+
+    // The device-free part of the start: the monitor mix, the capture block and the mic and mix path.
+    internal void StartMix(AudioBackendStartContext ctx)
+    {
+        var asio = AppSetting.Instance.asioSetting;
+        latencyMs = Math.Clamp(AppSetting.Instance.monitorAudioSetting.wasapi.bufferMs, 10, 1000);
+        blockFrames = asio.sampleRate / 100;
+        mix = new BufferedWaveProvider(new WaveFormat(asio.sampleRate, 16, asio.playChannels))
+        {
+            BufferDuration = TimeSpan.FromMilliseconds(4 * latencyMs + 100),
+            DiscardOnBufferOverflow = true,
+        };
+        block = new byte[blockFrames * asio.micChannels * sizeof(short)];
+        blockFill = 0;
+        AsioManager.Instance.StartMixBlocks(ctx, blockFrames);
     }
 
     private WasapiOut OpenOutput(MMDevice device, bool useEventSync)
@@ -92,7 +97,7 @@ internal sealed class WasapiMonitorBackend : IAudioBackend, IWaveProvider
     }
 
     // The capture thread: whole blocks go through the mic and mix path, their monitor mix to the output.
-    private void OnCaptured(object? sender, WaveInEventArgs e)
+    internal void OnCaptured(object? sender, WaveInEventArgs e)
     {
         for (int at = 0; at < e.BytesRecorded;)
         {

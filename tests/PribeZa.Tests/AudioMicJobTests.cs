@@ -24,6 +24,7 @@ public class AudioMicJobTests : IDisposable
         MicVoiceChanger.Configure(VoiceChangerParams.CreateDefault(), 48000, 480);
         TestSignalInjector.Stop();
         RecordingController.Stop();
+        SessionManager.Instance.MicMuted = false;
         AppSetting.SetSettingDirOverride("");
         try { Directory.Delete(dir, recursive: true); } catch { }
     }
@@ -108,9 +109,11 @@ public class AudioMicJobTests : IDisposable
     }
 
     // The WASAPI monitor's routes; WASAPI cannot open here, so each start ends in the C# route's own
-    // device failure. With the native audio core off the C# route is taken; with it on, the native
-    // start fails (no core here) and falls back to the C# route, the native reason kept as the
-    // warning.
+    // device failure. With the native audio core off the C# route is taken; returned to native, the
+    // native start fails (no core here) and falls back to the C# route, the native reason kept as the
+    // warning; with the native WASAPI monitor's own switch off the C# route is taken again, without
+    // the last start's warning. Then the route's capture handler, fed without devices: a click train
+    // of the mic comes out of its render side where it was sent, and not at all with the mic muted.
     [Fact]
     public void WasapiMonitor_TakesTheCSharpRouteWithoutTheCoreAndAfterAFailedNativeStart()
     {
@@ -125,12 +128,41 @@ public class AudioMicJobTests : IDisposable
         Assert.Equal(ex.Message, engine.MonitorLastError);
         string managedFailure = ex.Message;
 
-        s.asioSetting.useNativeAudioCore = true;
+        s.ReturnAudioToNative();
         Assert.ThrowsAny<Exception>(() => engine.StartMonitor());
         Assert.Equal((AudioEngine.WasapiMonitorRoute.ManagedFallback, AudioRouteReason.CoreLoadFailed),
             (engine.MonitorWasapiRoute, engine.MonitorWasapiManagedReason));
         Assert.Contains("ネイティブコアが使えません", engine.MonitorLastWarning);
         Assert.Equal(managedFailure, engine.MonitorLastError);
+
+        s.asioSetting.useNativeWasapiMonitor = false;
+        Assert.ThrowsAny<Exception>(() => engine.StartMonitor());
+        Assert.Equal((AudioEngine.WasapiMonitorRoute.Managed, AudioRouteReason.SettingOff),
+            (engine.MonitorWasapiRoute, engine.MonitorWasapiManagedReason));
+        Assert.Null(engine.MonitorLastWarning);
+
+        s.sessionSetting.isLocalPlayback = true;
+        int[] sent = [1000, 2000, 3000];
+        Assert.Equal(sent, ManagedWasapiMonitorClicks(sent));
+        SessionManager.Instance.MicMuted = true;
+        Assert.Empty(ManagedWasapiMonitorClicks(sent));
+    }
+
+    // 100 ms of a mono mic with clicks at the given frames, captured by the WASAPI monitor's C# route
+    // as its device would hand it over; returns the frames of the clicks its render side reads.
+    static List<int> ManagedWasapiMonitorClicks(int[] clicks)
+    {
+        var backend = new WasapiMonitorBackend();
+        backend.StartMix(new AudioBackendStartContext { Role = AudioRoleId.Monitor, CaptureSink = new SessionCaptureSink() });
+        var mic = new byte[4800 * sizeof(short)];
+        foreach (int at in clicks) BitConverter.TryWriteBytes(mic.AsSpan(at * sizeof(short)), (short)16000);
+        backend.OnCaptured(null, new WaveInEventArgs(mic, mic.Length));
+        var output = new byte[4800 * 2 * sizeof(short)];   // the stereo monitor mix
+        ((IWaveProvider)backend).Read(output, 0, output.Length);
+        var found = new List<int>();
+        for (int i = 0; i < 4800; i++)
+            if (Math.Abs((int)BitConverter.ToInt16(output, 4 * i)) > 8000) found.Add(i);
+        return found;
     }
 
     // The room's status tick feeds the native WASAPI monitor's duplex counters to the capture-short
