@@ -22,7 +22,10 @@ namespace PribeZa
         /// Monotonic microseconds since startup. Example: 10,000,000 ticks at a 10 MHz frequency
         /// gives 1,000,000 us.
         /// </summary>
-        public static long NowUs => sw.ElapsedTicks * 1_000_000 / Stopwatch.Frequency;
+        public static long NowUs => TicksToUs(sw.ElapsedTicks);
+
+        private static long TicksToUs(long ticks) =>
+            ticks / Stopwatch.Frequency * 1_000_000 + ticks % Stopwatch.Frequency * 1_000_000 / Stopwatch.Frequency;
         private static readonly ConcurrentQueue<AudioPacket> PacketPool = new();
         /// <summary>
         /// Tracks the pool size separately, because counting ConcurrentQueue items is costly; it
@@ -243,6 +246,8 @@ namespace PribeZa
             packet.QualityTotals = null;
             packet.ClearBgmStamp();
             packet.TxDiscontinuity = false;
+            packet.TxFlags = 0;
+            packet.ProbeClock = null;
             packet.isPooledData = false;
             packet.isPooledPrevData = false;
             // Marks the packet as rented, so its final Release sends it back to the pool.
