@@ -39,6 +39,8 @@ namespace PribeZa
                         "Invalid or excessively nested audio datagram");
 
                 var fallback = MessagePackSerializer.Deserialize<AudioPacket>(bytes, NetworkOptions);
+                if (fallback == null)
+                    throw new MessagePackSerializationException("Empty audio datagram");
                 // The fallback applies the same channel range as the fast path; the packet is
                 // released before throwing so its pooled buffers are not lost.
                 if (fallback.Type == 1 &&
