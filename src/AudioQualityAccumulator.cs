@@ -196,16 +196,16 @@ sealed class AudioQualityWindow
 
         if (hasLocal)
         {
-            // A delta is only taken when the baseline came from the same source and the counters
-            // moved forward; a source change or counter reset just re-bases. Example: LRx going
+            // A delta is only taken when the baseline came from the same source and no counter
+            // went backward; a source change or counter reset just re-bases. Example: LRx going
             // 1000→1200 adds 200, while 1200→50 adds nothing and re-bases at 50.
-            if (p.LocalInit && p.LocalSource == localSource && lRx > p.LRx && lUnder >= p.LUnder && lSkip >= p.LSkip)
+            if (p.LocalInit && p.LocalSource == localSource && lRx >= p.LRx && lUnder >= p.LUnder && lSkip >= p.LSkip)
             { p.WRx += lRx - p.LRx; p.WUnder += lUnder - p.LUnder; p.WSkip += lSkip - p.LSkip; }
             p.LocalInit = true; p.LocalSource = localSource; p.LRx = lRx; p.LUnder = lUnder; p.LSkip = lSkip;
         }
         if (hasRemote)
         {
-            if (p.RemoteInit && rRx > p.RRx && rUnder >= p.RUnder && rSkip >= p.RSkip)
+            if (p.RemoteInit && rRx >= p.RRx && rUnder >= p.RUnder && rSkip >= p.RSkip)
             { p.WRRx += rRx - p.RRx; p.WRUnder += rUnder - p.RUnder; p.WRSkip += rSkip - p.RSkip; }
             p.RemoteInit = true; p.RRx = rRx; p.RUnder = rUnder; p.RSkip = rSkip;
         }
