@@ -54,6 +54,7 @@ internal sealed class AvatarOverlayController
     public bool Placed;
     public bool Loaded;
     public int PendingWidth;
+    public int PendingGeneration;
     public bool Decoding;
     public double DelayMs;
     public long DelayCalcAtMs;
@@ -353,7 +354,7 @@ internal sealed class AvatarOverlayController
     // Only one decode runs per entry. A call that arrives mid-decode only records its width, and
     // the running loop picks it up after finishing, so rapid wheel steps cost at most one extra
     // decode.
-    if (e.Decoding) { e.PendingWidth = width; return; } // coalesce: the latest requested width wins
+    if (e.Decoding) { e.PendingWidth = width; e.PendingGeneration = gen; return; } // coalesce: the latest requested width wins
     e.Decoding = true;
     try
     {
@@ -368,6 +369,7 @@ internal sealed class AvatarOverlayController
         // The entry may have been removed by SyncMembers or DestroyAll while decoding; writing to
         // its disposed window must be avoided, so the entries lookup is checked alongside
         // generation and cancellation.
+        if (gen != e.Generation && e.PendingWidth > 0 && e.PendingGeneration == e.Generation) { gen = e.Generation; width = e.PendingWidth; continue; }
         if (gen != e.Generation || ct.IsCancellationRequested || !entries.ContainsKey(e.Desc.UserId)) return;
         if (bmp != null)
         {
