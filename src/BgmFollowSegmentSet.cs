@@ -35,6 +35,8 @@ namespace PribeZa
         private readonly Dictionary<long, Entry> entries = new Dictionary<long, Entry>();
         private readonly List<long> scratch = new List<long>();
         private readonly List<(BgmFollowBuildSpec Spec, long Offset)> pending = new List<(BgmFollowBuildSpec Spec, long Offset)>();
+        // 起動したビルドタスク(表から外れた区間の分も WaitIdle で待つため)。
+        private readonly List<Task> builds = new List<Task>();
         private Func<IBgmFollowFloatSource> openSource;
         private Func<IBgmFollowFloatSource> openStream;
         private uint plainPcmId;
@@ -441,7 +443,7 @@ namespace PribeZa
                     AppLog.Warn("BgmFollow", $"追従の区間の PCM を作れない ({BgmFollowSegmentBuilder.ErrorName(r.Error)}): {r.Detail}");
             }, CancellationToken.None, TaskCreationOptions.LongRunning);
             // The task is stored under the lock before it starts, so WaitIdle can see it.
-            lock (sync) e.Task = task;
+            lock (sync) { e.Task = task; builds.RemoveAll(t => t.IsCompleted); builds.Add(task); }
             task.Start(TaskScheduler.Default);
         }
 
@@ -625,6 +627,8 @@ namespace PribeZa
             {
                 foreach (var kv in entries.Values)
                     if (kv.Task is Task t) tasks.Add(t);
+                foreach (var b in builds)
+                    if (!b.IsCompleted) tasks.Add(b);
             }
             // A task that ends with an exception still counts as finished.
             try { return Task.WaitAll(tasks.ToArray(), timeoutMs); } catch (AggregateException) { return true; }
