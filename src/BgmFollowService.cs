@@ -211,14 +211,14 @@ namespace PribeZa
         internal List<BgmFollowGrantInfo> GetFollowGrants() =>
             grants.Snapshot(Environment.TickCount64);
 
-        /// Every requester, with its entry's `Auto` flag.
+        /// Every requester, with whether its entry is operator-owned (its `Auto` flag is false).
         internal List<(ConnectionInfo Conn, BgmFollowRequesterInfo Info, bool Debug)> GetFollowRequesters()
         {
             var now = Environment.TickCount64;
             var result = new List<(ConnectionInfo, BgmFollowRequesterInfo, bool)>();
             lock (requestersLock)
                 foreach (var e in requesters.Values)
-                    result.Add((e.Conn, e.Requester.Describe(now), e.Auto));
+                    result.Add((e.Conn, e.Requester.Describe(now), !e.Auto));
             return result;
         }
 
