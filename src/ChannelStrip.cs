@@ -120,6 +120,7 @@ public sealed partial class ChannelStrip
     private float deEssThresholdDb = -30f;
     private float deEssRangeDb = 12f;
     private float deEssFreq = -1f;
+    private int deEssCoeffSampleRate;
 
     private float[] wetScratch = Array.Empty<float>();
     private float[] dryScratch = Array.Empty<float>();
@@ -543,13 +544,14 @@ public sealed partial class ChannelStrip
 
         float sr = sampleRate;
         float freq = Math.Clamp(p!.DeEsserFreqHz, 2000f, 12000f);
-        // Crossover filters are only rebuilt when the frequency moves by more than 0.5 Hz. The
-        // sample rate is not part of this check.
-        if (Math.Abs(freq - deEssFreq) > 0.5f)
+        // Crossover filters are only rebuilt when the frequency moves by more than 0.5 Hz or the
+        // sample rate changes.
+        if (Math.Abs(freq - deEssFreq) > 0.5f || deEssCoeffSampleRate != sampleRate)
         {
             deEssLowCoeffs = BiquadCoeffs.LowPass(freq, ButterworthQ, sr);
             deEssHighCoeffs = BiquadCoeffs.HighPass(freq, ButterworthQ, sr);
             deEssFreq = freq;
+            deEssCoeffSampleRate = sampleRate;
         }
 
         deEssThresholdDb = Math.Clamp(p.DeEsserThresholdDb, -60f, 0f);
