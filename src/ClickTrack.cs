@@ -62,7 +62,7 @@ public sealed class ClickTrack
         // Clamped with literals equal to MinBeatsPerBar and MaxBeatsPerBar.
         Volatile.Write(ref this.beatsPerBar, Math.Clamp(beatsPerBar, 1, 8));
         Volatile.Write(ref resetPending, 1);
-        StateChanged?.Invoke(true);
+        StateChanged?.Invoke(running);
     }
 
     public void Start()
