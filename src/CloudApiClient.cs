@@ -1035,13 +1035,13 @@ public partial class CloudApiClient
                 restorable = true;
             // Only a positive integer counts. Zero, negatives, fractions or strings leave the
             // value unset, and the header is consulted instead.
-            if (root.TryGetProperty("retry_after_seconds", out var ra) && ra.TryGetInt32(out int raSec) && raSec > 0)
+            if (root.TryGetProperty("retry_after_seconds", out var ra) && ra.ValueKind == JsonValueKind.Number && ra.TryGetInt32(out int raSec) && raSec > 0)
                 retryAfter = raSec;
             // Read from error bodies such as a storage-quota refusal. They end up as UsedBytes and
             // QuotaBytes on the exception.
-            if (root.TryGetProperty("size_bytes", out var ub) && ub.TryGetInt64(out long ubv))
+            if (root.TryGetProperty("size_bytes", out var ub) && ub.ValueKind == JsonValueKind.Number && ub.TryGetInt64(out long ubv))
                 usedBytes = ubv;
-            if (root.TryGetProperty("limit_bytes", out var lb) && lb.TryGetInt64(out long lbv))
+            if (root.TryGetProperty("limit_bytes", out var lb) && lb.ValueKind == JsonValueKind.Number && lb.TryGetInt64(out long lbv))
                 quotaBytes = lbv;
         }
         catch (JsonException) { /* non-JSON error body */ }
