@@ -114,9 +114,10 @@ internal static class CloudFigureStore
 
     private static async Task<string?> DownloadAsync(string userId, string url, FigureKind kind, string file)
     {
-        // A fixed None token keeps the shared download independent of any single caller; the
-        // HttpClient timeout of 15 seconds is what bounds it.
-        var ct = CancellationToken.None;
+        // A token owned by this download keeps it independent of any single caller; it expires
+        // after the HttpClient timeout, which bounds the whole download including the body.
+        using var cts = new CancellationTokenSource(http.Timeout);
+        var ct = cts.Token;
         try
         {
             Directory.CreateDirectory(CacheDir);
