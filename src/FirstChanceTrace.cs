@@ -16,6 +16,7 @@ static class FirstChanceTrace
     static int written;
     static bool active;
     static string path = "";
+    [ThreadStatic] static bool inHandler;
 
     public static bool TraceDraw;
 
@@ -62,7 +63,8 @@ static class FirstChanceTrace
     {
         // This unlocked check is only a cheap early exit. The cap is enforced again under the
         // lock.
-        if (!active || written >= MaxEntries) return;
+        if (inHandler || !active || written >= MaxEntries) return;
+        inHandler = true;
         try
         {
             var ex = e.Exception;
@@ -85,5 +87,6 @@ static class FirstChanceTrace
             }
         }
         catch { }
+        finally { inHandler = false; }
     }
 }
