@@ -76,7 +76,7 @@ public sealed partial class LSSS_Lyrics : Window
 
         Flyout flyout = new();
 
-        bool armed = false;
+        bool armed = true;
         ColorPicker textPicker = ColorPickerFor(
             TryParseColor(ui.lyricsTextColor, out Color textCurrent)
                 ? textCurrent
