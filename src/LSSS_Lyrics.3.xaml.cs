@@ -16,7 +16,7 @@ public sealed partial class LSSS_Lyrics : Window
         if (lyrics.IsReceiver) return;
         double lyricsSec = lyrics.CurrentBgmSeconds;
         StatusText.Text = FormatPlaybackStatus(lyricsSec);
-        UpdateHighlightForTime(bgmPlayer.IsPlaying ? lyricsSec : StoppedHighlightSeconds(lyricsSec));
+        UpdateHighlightForTime(bgmPlayer.IsPlaying ? lyrics.ToDisplayLyricsSeconds(lyricsSec) : StoppedHighlightSeconds(lyricsSec));
     }
 
     string FormatPlaybackStatus(double seconds, string suffix = "")
