@@ -30,7 +30,7 @@ namespace PribeZa {
             double? target = null;
             // Walks backwards first, so an earlier timed line wins over a later one; the loop
             // stops at the first line that carries a timestamp.
-            for (int i = probe; i >= 0 && target == null; i--) {
+            for (int i = probe; i >= 0 && i < Lines.Count && target == null; i--) {
                 target = Lines[i].TimestampSeconds;
             }
             // Only reached when nothing at or before the probe is timed; then the first timed line
