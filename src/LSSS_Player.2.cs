@@ -303,6 +303,15 @@ namespace PribeZa
             {
                 timedRadio.Checked += (_, _) => error.Visibility = Visibility.Collapsed;
             }
+            // A badly formatted time keeps the dialog open and shows the format message.
+            dialog.PrimaryButtonClick += (_, args) =>
+            {
+                if (PlaylistRowPolicy.PlannedSecToSave(timeBox.Text, manualRadio?.IsChecked == true) < 0)
+                {
+                    error.Visibility = Visibility.Visible;
+                    args.Cancel = true;
+                }
+            };
 
             // Cancel or dismiss leaves the store untouched, because every write comes after this
             // check.
@@ -314,8 +323,8 @@ namespace PribeZa
             var timeText = timeBox.Text;
             var manualChosen = manualRadio?.IsChecked == true;
             // A negative result is treated as invalid input and ends the method before anything is
-            // saved. The dialog is already closed at that point, so every other edit is dropped
-            // too.
+            // saved. The OK handler keeps the dialog open for such input, so this is not normally
+            // reached.
             var chosenSecRaw = PlaylistRowPolicy.PlannedSecToSave(timeText, manualChosen);
             if (chosenSecRaw < 0)
             {
