@@ -131,7 +131,7 @@ public sealed partial class LSSS_Player {
         var target = overwrite.IsChecked == true && matches.Count > 0 ? matches[0].Id : null;
         // When overwriting into the folder the target playlist already uses, its audio is reused,
         // so the folder cannot be changed and no space check is needed.
-        var same = target != null
+        var same = target != null && !string.IsNullOrEmpty(matches[0].defaultAudioFolder)
           && string.Equals(Path.GetFullPath(folderBox.Text), Path.GetFullPath(matches[0].defaultAudioFolder ?? ""), StringComparison.OrdinalIgnoreCase);
         nameBox.IsEnabled = target == null;
         folderBox.IsEnabled = !same;
