@@ -481,7 +481,10 @@ public sealed partial class LSSS_Player : Window
         {
             for (var i = 0; i < steps; i++)
             {
-                if (token.IsCancellationRequested || !bgmPlayer.IsPlaying) break;
+                if (token.IsCancellationRequested) break;
+                // A paused song holds the fade where it is, and the fade goes on when it resumes.
+                if (bgmPlayer.IsPaused) { i--; await Task.Delay(50, token); continue; }
+                if (!bgmPlayer.IsPlaying) break;
                 bgmPlayer.Volume = originalVolume * BgmTransportPolicy.FadeRatio(i, steps);
                 // Each step waits 50 ms, so the number of steps sets the fade length; for example
                 // 5 s at 50 ms per step would take 100 steps, assuming FadeSteps divides seconds
