@@ -438,7 +438,7 @@ public sealed partial class LSSS_Room
         // None means the dialog was cancelled. Secondary means remove the password and sends null.
         if (action == ContentDialogResult.None) return;
         var newPassword = action == ContentDialogResult.Secondary ? null : password.Password;
-        if (newPassword is not null && (newPassword.Length < 4 || newPassword.Length > MaxRoomEmotes))
+        if (newPassword is not null && (newPassword.Length < 4 || newPassword.Length > 64))
         {
             await CloudAccountUi.ShowErrorDialogAsync(XamlRoot, "パスワードを設定できません", "パスワードは4～64文字で入力してください。");
             return;
