@@ -440,7 +440,7 @@ namespace PribeZa
                 // chosen role is stopped and then started again directly.
                 if (OnApplied is not null)
                 {
-                    OnApplied(new ChangeSummary { MonitorRestartRequired = isMonitor, BroadcastRestartRequired = true });
+                    OnApplied(new ChangeSummary { MonitorRestartRequired = isMonitor, BroadcastRestartRequired = !isMonitor });
                 }
                 else if (isMonitor)
                 {
