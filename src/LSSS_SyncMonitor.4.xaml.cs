@@ -277,7 +277,7 @@ namespace PribeZa
                 {
                     TextBlock label = GetReusableTextBlock(canvas, state.GridLabels, labelIndex++, 9);
                     label.Text = $"{ms}";
-                    label.Foreground = null;
+                    label.ClearValue(TextBlock.ForegroundProperty);
                     label.Opacity = 0.55;
                     label.Visibility = Visibility.Visible;
                     // Labels are kept from running past the right edge.

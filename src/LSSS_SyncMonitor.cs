@@ -99,7 +99,8 @@ public sealed partial class LSSS_SyncMonitor
 
                     row.TotalText.Text = $"{totalMs:F1}";
                     row.DriftText.Text = driftMs > 0.05 ? $"{driftMs:F1}" : "-";
-                    row.DriftText.Foreground = driftMs > 0.05 ? ThemeBrushes.Danger : null;
+                    if (driftMs > 0.05) row.DriftText.Foreground = ThemeBrushes.Danger;
+                    else row.DriftText.ClearValue(TextBlock.ForegroundProperty);
                 }
             } finally
             {
@@ -115,7 +116,7 @@ public sealed partial class LSSS_SyncMonitor
             if (info is null || info.ArrivalSource == SyncArrivalSource.Unmeasured)
             {
                 cell.Text = "-";
-                cell.Foreground = null;
+                cell.ClearValue(TextBlock.ForegroundProperty);
                 ToolTipService.SetToolTip(cell, "到着時刻を測れていません (整列の対象外)");
                 return;
             }
@@ -131,7 +132,8 @@ public sealed partial class LSSS_SyncMonitor
                 _ => "?"
             };
             cell.Text = $"{info.ArrivalMs:F0} {sourceLabel}";
-            cell.Foreground = info.ArrivalSource == SyncArrivalSource.Mismatch ? ThemeBrushes.Warning : null;
+            if (info.ArrivalSource == SyncArrivalSource.Mismatch) cell.Foreground = ThemeBrushes.Warning;
+            else cell.ClearValue(TextBlock.ForegroundProperty);
 
             var legs = isReferencePeer
                 ? $"基準ピア → 自分  {Fmt(info.PeerToSelfOneWayMs)} ms"
