@@ -213,7 +213,7 @@ public sealed partial class LSSS_SyncMonitor : Window
         // dB".
         double peakDb = peak > 0 ? 20.0 * Math.Log10(peak) : double.NegativeInfinity;
         double rmsDb = rms > 0 ? 20.0 * Math.Log10(rms) : double.NegativeInfinity;
-        bool clipped = peakAbs >= 32;
+        bool clipped = peakAbs >= 32767;
         return (peakDb, rmsDb, clipped);
     }
 
