@@ -186,9 +186,9 @@ public sealed partial class LSSS_World : Window
                 itemId = falling.ItemId;
                 break;
             case "pause":
-                if (target is WorldYouTubeCommentRainItemState)
+                if (target is WorldYouTubeCommentRainItemState pauseRain)
                 {
-                    ToggleSelectedYouTubeRainPaused();
+                    pauseRain.Paused = !pauseRain.Paused; SubmitItemConfigure(pauseRain);
                     break;
                 }
                 if (target is WorldYouTubeChatItemState chatBox)
