@@ -108,10 +108,9 @@ public sealed partial class LSSS_World : Window {
             if (image is null || !HasVisiblePixels(image)) return null;
         }
 
-        // The exported image is always drawn at scale 2, regardless of the fitted scale computed
-        // above.
+        // The exported image is drawn at the fitted scale computed above.
         using var image256x256 = renderer.RenderItemImage(
-            device, item, scene, assets, 2f,
+            device, item, scene, assets, scaleToFitTwoHundredFiftyTwoPixels,
             renderStarted);
         if (image256x256 is null) return null;
         var stream = new InMemoryRandomAccessStream();
