@@ -474,7 +474,7 @@ namespace PribeZa
                 rotatingSelection = true;
                 rotationDragStart = scene.RotationOf(selection);
             }
-            else if ((resizeCorner = HitResizeCorner(point)) != WorldResizeCorner.None && scene.TryGetRect(selection, out objectStart))
+            else if (CanEdit(selection) && (resizeCorner = HitResizeCorner(point)) != WorldResizeCorner.None && scene.TryGetRect(selection, out objectStart))
             {
                 HideStackSelectionBadge();
                 activeObject = selection;
