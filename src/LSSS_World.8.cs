@@ -571,7 +571,7 @@ public sealed partial class LSSS_World : Window
     }
     private void SpawnYouTubeComments(long now, int falling)
     {
-        foreach (var item in scene.Items)
+        foreach (var item in scene.Items.ToList())
         {
             if (item is not WorldYouTubeCommentRainItemState rain)
                 continue;
