@@ -57,7 +57,7 @@ public sealed partial class LSSS_World
 
         try
         {
-            var cloud = await WorldApi.GetWorldAsync(savingWorldId, cancellationToken).ConfigureAwait(false);
+            var cloud = await WorldApi.GetWorldAsync(savingWorldId, cancellationToken);
             // The cloud detail is rebuilt into a write request so it can be compared with what was
             // sent using the same content rule, rather than by revision number alone.
             var raw = BuildWriteRequestFromDetail(cloud, cloud.Name, true, false);
@@ -372,6 +372,9 @@ public sealed partial class LSSS_World
         lastDirtyBy = by;
         lastDirtyAtMs = Environment.TickCount64;
         dirtyCount++;
+        // The generation rises with every edit, so work started before this edit can tell that it
+        // is stale.
+        cloudDirtyGeneration++;
         if (string.IsNullOrEmpty(worldId))
         {
             // A world with no cloud id is created first; the first save is left to that path
@@ -379,9 +382,6 @@ public sealed partial class LSSS_World
             BeginAutoCreateCloudWorld();
             return;
         }
-        // The generation rises with every edit, so work started before this edit can tell that it
-        // is stale.
-        cloudDirtyGeneration++;
         cloudDirty = true;
         cloudStatus = "変更あり";
         // 編集ごとに差し替え、以前の遅延を取り消す。

@@ -381,11 +381,13 @@ namespace PribeZa
     {
         try
         {
+            var creatingGeneration = cloudDirtyGeneration;
             var created = await WorldApi.CreateWorldAsync(BuildWorldWriteRequest(false), lifetime.Token);
             worldId = created.Id;
             cloudRevision = created.Revision;
-            // The create request already holds the current scene, so the scene is marked clean.
-            cloudDirty = false;
+            // The create request holds the scene as it was when sent, so the scene is marked clean
+            // only if no edit arrived during the request.
+            cloudDirty = cloudDirtyGeneration != creatingGeneration;
             lastAutoCreateFailedMs = 0;
             cloudStatus = $"rev.{cloudRevision} 保存済み";
             AppSetting.Instance.worldClientSetting.lastWorldId = worldId;
@@ -396,6 +398,7 @@ namespace PribeZa
             activationProof = loaded.ActivationProof;
             WorldController.Instance.ActivateLocalWorld(worldId, activationProof);
             RefreshBroadcastPanel();
+            if (cloudDirty) StartCloudSave(lifetime.Token);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -564,11 +567,10 @@ namespace PribeZa
             var conflict = false;
             try
             {
-                // ConfigureAwait(false) lets the code after the await run off the UI thread. That
-                // is why UI-affecting state in the finally block is changed inside
-                // uiQueue.TryEnqueue.
+                // The await resumes on the calling UI thread, so the state changed after it stays
+                // on that thread.
                 var saveTask = WorldApi.UpdateWorldAsync(
-                    savingWorldId, request, cancellationToken).ConfigureAwait(false);
+                    savingWorldId, request, cancellationToken);
                 var result = await saveTask;
                 AcceptCloudSave(savingWorldId, result.Revision, bodyHash);
                 saved = true;
@@ -621,8 +623,7 @@ namespace PribeZa
 
             if (conflict)
             {
-                var r = await CheckLandedSaveAsync(savingWorldId, request, bodyHash, cancellationToken)
-                    .ConfigureAwait(false);
+                var r = await CheckLandedSaveAsync(savingWorldId, request, bodyHash, cancellationToken);
                 // If the body already landed, the save counts as done. That outcome is assumed to
                 // record the revision itself, since no revision is set here.
                 if (r == LandedSave.Saved) saved = true;
