@@ -100,11 +100,29 @@ public sealed partial class LSSS_World
         SceneCanvas?.Invalidate();
         long nowMs = Environment.TickCount64;
         // Local redraw happens on every call, but network submission is throttled to at most one
-        // every 60 ms. An update that falls inside the window is not sent.
+        // every 60 ms. An update that falls inside the window is sent once the window ends.
         if (nowMs - lastPictureViewSentMs < 60)
+        {
+            bool scheduled = pendingPictureView != null;
+            pendingPictureView = picture;
+            if (!scheduled)
+                SendPendingPictureViewLater(60 - (nowMs - lastPictureViewSentMs));
             return;
+        }
         lastPictureViewSentMs = nowMs;
         SubmitItemRuntime(picture, false);
+    }
+
+    private WorldPictureItemState? pendingPictureView;
+
+    private async void SendPendingPictureViewLater(long delayMs)
+    {
+        await System.Threading.Tasks.Task.Delay(TimeSpan.FromMilliseconds(Math.Max(1, delayMs)));
+        WorldPictureItemState? picture = pendingPictureView;
+        pendingPictureView = null;
+        if (picture == null || closed || !scene.Items.Contains(picture))
+            return;
+        SubmitPictureView(picture);
     }
 
     private void SceneCanvas_PointerReleased(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
