@@ -222,13 +222,13 @@ public static partial class McpTools
                     {
                         return (object)new { result = "ng the window has no roulette item." };
                     }
-                    // ControllerResetEnabled is read as "still spinning": both spin and reset are
-                    // refused while it is set, matching the double-click being ignored mid-spin.
+                    // A running rotation animation means "still spinning": both spin and reset are
+                    // refused while it runs, matching the double-click being ignored mid-spin.
                     var result = op switch
                     {
-                        "spin" when view.ControllerResetEnabled => "ng spinning.",
+                        "spin" when view.RotationForTest.IsAnimating => "ng spinning.",
                         "spin" => view.SpinFromDoubleClickForTest() ? "ok" : "ng cannot spin.",
-                        "reset" when view.ControllerResetEnabled => "ng spinning.",
+                        "reset" when view.RotationForTest.IsAnimating => "ng spinning.",
                         "reset" => view.ResetResultFromContextMenuForTest() ? "ok" : "ng nothing to reset.",
                         "status" => "status",
                         _ => throw new ArgumentException($"unknown roulette op '{op}'."),
