@@ -254,15 +254,15 @@ public static partial class McpTools
                     // device name.
                     if (!string.IsNullOrEmpty(asioDevice)) setting.asioSetting.asioDeviceName = asioDevice!;
                     var capName = TryGetString(args, "captureName");
-                    if (capName != null) setting.wasapiSetting.captureDeviceName = capName;
+                    if (capName != null) setting.monitorAudioSetting.wasapi.captureDeviceName = capName;
                     var renName = TryGetString(args, "renderName");
-                    if (renName != null) setting.wasapiSetting.renderDeviceName = renName;
+                    if (renName != null) setting.monitorAudioSetting.wasapi.renderDeviceName = renName;
                     var capId = TryGetString(args, "captureId");
                     // The id arguments write into the same name fields as captureName and
                     // renderName, and they run afterwards, so an id wins when both are given.
-                    if (capId != null) setting.wasapiSetting.captureDeviceName = capId;
+                    if (capId != null) setting.monitorAudioSetting.wasapi.captureDeviceName = capId;
                     var renId = TryGetString(args, "renderId");
-                    if (renId != null) setting.wasapiSetting.renderDeviceName = renId;
+                    if (renId != null) setting.monitorAudioSetting.wasapi.renderDeviceName = renId;
 
                     AudioBackendKind kind;
                     string? instanceName = null;
