@@ -89,14 +89,14 @@ internal static class MicAutoSetupCapture
         // Counted even when no step is open, so callers can see the tap path is delivering blocks.
         Interlocked.Increment(ref fedBlocks);
         int step = currentStep;
-        if (step < 0 || tap[step] is not { } buf) return;
+        if (step < 0 || step >= StepCount || tap[step] is not { } buf) return;
         Write(buf, ref tapFrames[step], samples, frames, ch);
     }
 
     public static void FeedDry(float[] samples, int frames, int ch)
     {
         int step = currentStep;
-        if (step < 0 || dry[step] is not { } buf) return;
+        if (step < 0 || step >= StepCount || dry[step] is not { } buf) return;
         Write(buf, ref dryFrames[step], samples, frames, ch);
     }
 
