@@ -434,6 +434,7 @@ public sealed class MicAutoSetupController
             // The planner runs off the caller thread; passing NativeNoiseSuppressor lets it rerun
             // the suppressor over the recorded audio offline.
             var r = await Task.Run(() => MicAutoSetupPlanner.Plan(rec, current, style, NativeNoiseSuppressor), ct);
+            ct.ThrowIfCancellationRequested();
             if (r.Aborted)
             {
                 Fail(r.AbortReason); return;
@@ -446,6 +447,7 @@ public sealed class MicAutoSetupController
             // 手を入れた段があるなら、丸めよりその段を優先します (仕様の15.16)
             lock (gate)
             {
+                if (ct.IsCancellationRequested) return;
                 result = r;
                 handEdited = hand;
                 adopted = a;
