@@ -194,7 +194,8 @@ namespace PribeZa
 
         /// <summary>
         /// Space for the whole tick is reserved up front: expectedTrackCount plus the Begin and End
-        /// commands. For example, 3 tracks need 5 free slots, or the tick is dropped and counted.
+        /// commands and one slot for the dry mic track. For example, 3 tracks need 6 free slots, or
+        /// the tick is dropped and counted.
         /// </summary>
         public bool BeginTick(int expectedTrackCount, int requestSamples)
         {
@@ -209,7 +210,7 @@ namespace PribeZa
                 producedFrames += Math.Max(0, requestSamples);
                 long write = Volatile.Read(ref commandWritePosition);
                 long read = Volatile.Read(ref commandReadPosition);
-                int required = Math.Max(0, expectedTrackCount) + 2;
+                int required = Math.Max(0, expectedTrackCount) + 3;
                 if (required > CommandCapacity || write - read > CommandCapacity - required)
                 {
                     currentTickAccepted = false;
