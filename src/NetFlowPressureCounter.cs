@@ -56,9 +56,10 @@ internal static class NetFlowPressureCounter
             // 本文を見る前にイベント 200 かを確かめる。
             if (e.EventId != 200 || e.Payload is not { Count: > 0 }) return;
             var v = Convert.ToInt64(e.Payload[0]);
-            // Values from 100,000 up to 1,100,000 are taken as markers. A genuine increase of that
-            // size is therefore not counted.
-            if (v >= MarkerBase && v < MarkerBase + 1_000_000)
+            // Values from 100,000 up to 1,100,000 that do not exceed the last issued marker are taken
+            // as markers. A genuine increase of such a size is therefore not counted.
+            if (v >= MarkerBase && v < MarkerBase + 1_000_000
+                && v <= MarkerBase + Interlocked.Read(ref markerSequence))
             {
                 // The count is stored before the marker, so a Sync that sees its marker reads a
                 // count taken at that point.
