@@ -144,7 +144,16 @@ internal sealed class ObsWebSocketClient : IAsyncDisposable
             var d = new JsonObject { ["requestType"] = requestType, ["requestId"] = id };
             if (requestData is not null) d["requestData"] = requestData;
 
-            await SendJsonAsync(new JsonObject { ["op"] = 6, ["d"] = d }, lifetime.Token).ConfigureAwait(false);
+            // A connection the receive loop has already dropped fails the send at once, with the
+            // same error as the requests it failed.
+            try
+            {
+                await SendJsonAsync(new JsonObject { ["op"] = 6, ["d"] = d }, lifetime.Token).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException)
+            {
+                throw new IOException("OBS との接続が切れました", ex);
+            }
 
             using var wait = new CancellationTokenSource(timeout ?? TimeSpan.FromSeconds(5));
             // Disposing reg before returning matters: a timer firing after the reply has already
@@ -347,7 +356,8 @@ internal sealed class ObsWebSocketClient : IAsyncDisposable
                 if (message is null) break;
                 if ((int?)message["op"] == 5 && message["d"] is JsonObject evt)
                 {
-                    EventReceived?.Invoke(evt);
+                    try { EventReceived?.Invoke(evt); }
+                    catch (Exception) { }
                     continue;
                 }
                 // Replies whose id is no longer pending (timed out or never ours) are ignored;
@@ -363,6 +373,7 @@ internal sealed class ObsWebSocketClient : IAsyncDisposable
         }
         // Reached on clean close, parse failure (null) or any exception, so every outstanding
         // request fails instead of waiting out its timer.
+        socket.Abort();
         foreach (var kv in pending)
             kv.Value.TrySetException(new IOException("OBS との接続が切れました"));
     }
