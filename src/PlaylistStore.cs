@@ -457,7 +457,7 @@ public class PlaylistStore
                     plan?.songTitle ?? "",
                     plan?.stagingPattern ?? "",
                     PlaylistRowColor.Normalize(plan?.rowColor),
-                    0));
+                    plan?.startMs ?? 0));
             }
             return list;
         }
