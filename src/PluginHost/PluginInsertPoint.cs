@@ -63,7 +63,10 @@ internal sealed class PluginInsertPoint
                 {
                     if (!appliedBypass.TryGetValue(i, out var b) || b != slots[i].bypass)
                     {
-                        bypassChanges.Add((i, slots[i].bypass));
+                        // While a load runs, it is marked to run again with these slots so the
+                        // newest bypass flags are the ones applied.
+                        if (loading) { pendingSlots = slots; loadAgain = true; }
+                        else bypassChanges.Add((i, slots[i].bypass));
                         appliedBypass[i] = slots[i].bypass;
                     }
                 }
