@@ -260,6 +260,8 @@ internal sealed class QuickMarqueeText : Grid
         // than half a pixel.
         appliedWidth = width;
         second.Visibility = Visibility.Collapsed;
+        first.Width = double.NaN;
+        first.TextTrimming = TextTrimming.None;
         if (width <= 0 || text.Length == 0)
         {
             Microsoft.UI.Xaml.Controls.Canvas.SetLeft(first, 0);
