@@ -112,7 +112,7 @@ public static class RecordingLocator
         string dir = Path.GetDirectoryName(filePath) ?? "";
         string baseName = Path.GetFileNameWithoutExtension(filePath);
         string selected = filePath;
-        foreach (string sibling in Directory.EnumerateFiles(dir))
+        foreach (string sibling in Directory.GetFiles(dir))
         {
             string fileName = Path.GetFileName(sibling);
             // ベース名の直後が "." か "_" のものだけ対象にする（前方一致で別名を巻き込まない）
