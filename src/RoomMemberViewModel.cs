@@ -833,6 +833,11 @@ namespace PribeZa
             AppSetting.SessionSetting.PeerChannelStrip? strip = BeginUserEdit();
             if (strip is null) return;
             strip.volume = (float)value;
+            if (!AppSetting.Instance.sessionSetting.separateMonitorBroadcastMemberVolume)
+            {
+                strip.broadcastVolume = strip.volume;
+                strip.broadcastVolumeInitialized = true;
+            }
             CommitStripChange();
         }
 
