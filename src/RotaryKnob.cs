@@ -86,6 +86,8 @@ public sealed class RotaryKnob : RangeBase
         FocusVisualMargin = new Thickness(-2);
         // Any value change, including one set from code, redraws the pointer and arc.
         ValueChanged += (_, _) => UpdateDial();
+        RegisterPropertyChangedCallback(MinimumProperty, (_, _) => UpdateDial());
+        RegisterPropertyChangedCallback(MaximumProperty, (_, _) => UpdateDial());
         IsEnabledChanged += (_, _) => ApplyEnabled();
     }
 
