@@ -85,7 +85,7 @@ namespace PribeZa
                 result.SepadPath = FindSepad(destination) ?? "";
                 return result;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 // Cancellation clears Error, so Result.Ok is false with no message to show.
                 CleanUp(destination);
