@@ -199,12 +199,13 @@ internal sealed class SongLookupScheduler
         {
             // Joining a running search marks it Forced so a later Pump will not cancel it for lack
             // of a peer want.
-            if (matches.TryGetValue(key, out var existing) && existing.Status == Searching)
+            if (matches.TryGetValue(key, out var existing) && existing.Status == Searching
+                && !existing.Cts.IsCancellationRequested)
             {
                 existing.Forced = true;
                 return existing.Task;
             }
-            if (DecideUnlocked(key, force, now) != Decision.Start) return null;
+            if (DecideUnlocked(key, force, now) == Decision.Skip) return null;
             if (!TryReserveUnlocked(key, true, now, out m)) return null;
         }
         Launch(m, soundId!, soundBytes!.Value, ext!);
