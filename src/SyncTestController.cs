@@ -118,6 +118,13 @@ namespace PribeZa
                 Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SyncueSong", "SyncTests");
             try { Directory.CreateDirectory(sessionDir); } catch { }
 
+            // 別の録音が進んでいるときは、その録音と役割に触れずに終える。
+            if (PlaybackRecorder.Instance.IsRecording)
+            {
+                SetState(State.Failed, "PlaybackRecorder.Start failed (already recording?)");
+                return false;
+            }
+
             // まず録る役割を決める(録音先のミキサーは役割ごとなので、これを先にする)。
             AudioRoleId tapRole = SessionManager.ResolveRecordingRoleForDisplay();
             SessionManager.SetActiveRecordingRole(tapRole);
