@@ -35,6 +35,7 @@ internal sealed class ToastWindow : Window
     internal bool isPersistent;
     private DispatcherQueueTimer? timer;
     private bool closing;
+    private int baseBottom;
 
     [DllImport("user32.dll")]
     private static extern bool GetWindowRect(nint hwnd, out NativeMethods.NativeRect rect);
@@ -234,11 +235,12 @@ internal sealed class ToastWindow : Window
         var width = (int)Math.Ceiling(LogicalWidth * scale);
         var height = (int)Math.Ceiling(logicalHeight * scale);
         appWindow.Resize(new Windows.Graphics.SizeInt32(width, height));
+        baseBottom = anchor.Bottom - (int)(LogicalMargin * scale);
         // The new toast goes to the bottom-right corner of the anchor, inset by the margin; Reflow
         // then lifts the older toasts above it.
         appWindow.Move(new Windows.Graphics.PointInt32(
             anchor.Right - width - (int)(LogicalMargin * scale),
-            anchor.Bottom - height - (int)(LogicalMargin * scale)));
+            baseBottom - height));
         // Show(false) shows the window without activating it, together with WS_EX_NOACTIVATE.
         appWindow.Show(false);
         Reflow();
@@ -272,9 +274,10 @@ internal sealed class ToastWindow : Window
     private static void Reflow()
     {
         var next = 0;
-        // Walk from newest to oldest. The newest stays put, and each older toast moves up by the
-        // total height plus gaps of the toasts after it. The shift is relative to the toast's
-        // current position.
+        int? bottom = null;
+        // Walk from newest to oldest. The newest sits on its bottom line, and each older toast sits
+        // above it by the total height plus gaps of the toasts after it. The position is measured
+        // from the newest toast's bottom line, not from the toast's current position.
         for (var i = Open.Count - 1; i >= 0; i--)
         {
             var window = Open[i];
@@ -286,7 +289,8 @@ internal sealed class ToastWindow : Window
                 var size = window.appWindow.Size;
                 var dpi = NativeMethods.GetDpiForWindow(window.hwnd);
                 if (dpi == 0) dpi = 96;
-                if (next > 0) window.appWindow.Move(new Windows.Graphics.PointInt32(pos.X, pos.Y - next));
+                bottom ??= window.baseBottom;
+                window.appWindow.Move(new Windows.Graphics.PointInt32(pos.X, bottom.Value - next - size.Height));
                 next += size.Height + (int)Math.Ceiling(LogicalGap * (dpi / 96.0));
             }
             catch (Exception)
