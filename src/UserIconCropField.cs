@@ -171,9 +171,13 @@ internal sealed class UserIconSource
     public int Height;
     public byte[] Pixels = [];
 
-    /// <summary>The whole image resampled to width × height, BGRA.</summary>
+    /// <summary>The whole image resampled to width × height, premultiplied BGRA as a WriteableBitmap takes it.</summary>
     public byte[] ToBgraBytes(int width, int height)
-        => UserIconResampler.Resample(Pixels, Width, Height, 0, 0, Width, Height, width, height);
+    {
+        var pixels = UserIconResampler.Resample(Pixels, Width, Height, 0, 0, Width, Height, width, height);
+        UserIconResampler.Premultiply(pixels);
+        return pixels;
+    }
 }
 
 internal static class UserIconEncoder
@@ -210,7 +214,7 @@ internal static class UserIconEncoder
         try
         {
             provider = await decoder.GetPixelDataAsync(
-                BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, transform,
+                BitmapPixelFormat.Bgra8, BitmapAlphaMode.Straight, transform,
                 ExifOrientationMode.RespectExifOrientation, ColorManagementMode.DoNotColorManage);
         }
         catch (Exception ex) { throw new UserIconEncodeException("undecodable", ex.Message); }
@@ -240,7 +244,7 @@ internal static class UserIconEncoder
 
         using var output = new InMemoryRandomAccessStream();
         var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, output);
-        encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, OutputSide, OutputSide, 96, 96, resampled);
+        encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Straight, OutputSide, OutputSide, 96, 96, resampled);
         await encoder.FlushAsync();
         // The encoded PNG is copied out in full before the stream is disposed.
         var bytes = new byte[output.Size];
