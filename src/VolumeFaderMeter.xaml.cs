@@ -42,6 +42,7 @@ public sealed partial class VolumeFaderMeter : UserControl
     private double peakHoldUntilMs;
     private double secondaryPeakHoldUntilMs;
     private double lastUpdateMs;
+    private double secondaryLastUpdateMs;
 
     private double peakHoldUntilMsR;
     private double lastUpdateMsR;
@@ -331,7 +332,8 @@ public sealed partial class VolumeFaderMeter : UserControl
     private void OnSecondaryLevelChanged(double newLevel)
     {
         double nowMs = sw.Elapsed.TotalMilliseconds;
-        double dtSec = Math.Max(0.0, (nowMs - lastUpdateMs) / 1000.0);
+        double dtSec = Math.Max(0.0, (nowMs - secondaryLastUpdateMs) / 1000.0);
+        secondaryLastUpdateMs = nowMs;
 
         double db = MeterMath.LinearToDb(newLevel);
 
@@ -619,7 +621,8 @@ public sealed partial class VolumeFaderMeter : UserControl
     private void UpdateSecondaryMeterVisual()
     {
         if (SecondaryMeterContainer == null) return;
-        double widthPx = SecondaryMeterContainer.ActualWidth;
+        bool v = IsVertical;
+        double widthPx = v ? SecondaryMeterContainer.ActualHeight : SecondaryMeterContainer.ActualWidth;
         if (widthPx <= 0) return;
 
         double lvl = SecondaryLevel;
@@ -627,8 +630,8 @@ public sealed partial class VolumeFaderMeter : UserControl
         if (lvl > 1.0) lvl = 1.0;
 
         double normFill = MeterMath.LinearToBarNormalized(lvl, -60.0, 0.0);
-        // The secondary lane is always laid out horizontally and uses the container width.
-        SetMaskFraction(SecondaryMeterMaskScale, 1.0 - normFill, vertical: false);
+        // The secondary lane follows the control's orientation and uses the container length.
+        SetMaskFraction(SecondaryMeterMaskScale, 1.0 - normFill, v);
 
         if (double.IsNegativeInfinity(secondaryPeakHoldDb))
         {
@@ -640,7 +643,7 @@ public sealed partial class VolumeFaderMeter : UserControl
             // Subtracting 1 centres the 2 px tick, as on the primary lane.
             double px = widthPx * peakNorm - 1;
             SecondaryPeakHoldTick.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-            ((FrameworkElement)SecondaryPeakHoldTick).Margin = new Thickness(px, 0, 0, 0);
+            ((FrameworkElement)SecondaryPeakHoldTick).Margin = PeakTickMargin(px, v);
         }
     }
 
