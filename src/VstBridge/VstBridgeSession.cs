@@ -1059,10 +1059,10 @@ public sealed partial class VstBridgeSession : IAsyncDisposable
             }
 
             var sourcePerTarget = (double)outputRate / ringSampleRate;
-            // Mixer frames needed for this many ring frames, including the carried fraction. For
-            // example, at 48 kHz into 44.1 kHz with position 0.3, 480 frames need ceil(0.3 + 480 ×
-            // 1.0884) = 523.
-            var sourceFrames = Math.Max(1, (int)Math.Ceiling(
+            // Mixer frames wholly passed for this many ring frames, including the carried fraction.
+            // For example, at 48 kHz into 44.1 kHz with position 0.3, 480 frames take floor(0.3 +
+            // 480 × 1.0884) = 522, and the remaining fraction carries to the next block.
+            var sourceFrames = Math.Max(1, (int)Math.Floor(
                 appOutputResamplePosition + (framesToWrite * sourcePerTarget)));
             if (!MicLatencyMeasurement.IsActive)
                 FeedLocalPlayback(sourceFrames, mixerChannels);
