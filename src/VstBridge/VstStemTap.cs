@@ -482,8 +482,8 @@ public sealed class VstStemTap
         int observed = micObservedSampleRate;
         PlateReverb? reverb = micReverb;
         // The plate is built for one sample rate, so a change in the microphone rate causes it to
-        // be rebuilt.
-        if (reverb != null && reverb.SampleRate != observed)
+        // be rebuilt; with the monitor reverb off it is dropped.
+        if (reverb != null && (reverb.SampleRate != observed || setting.monitorReverb.enabled != true))
         {
             micReverb = null;
             reverb = null;
