@@ -57,9 +57,9 @@ internal static class WinUiMenuRenderer
             MenuFlyoutItemBase entry;
             if (radio)
             {
-                // Each run of radio items gets a new name such as "g0", then "g1". The counter
-                // starts again at 0 in each Fill call, including submenus.
-                groupName ??= "g" + groupId++;
+                // Each run of radio items gets a new name that starts with "g0", then "g1", followed
+                // by a unique suffix, so runs in different Fill calls, including submenus, never share one.
+                groupName ??= "g" + groupId++ + "_" + Guid.NewGuid().ToString("N");
                 var r = new RadioMenuFlyoutItem { Text = text, GroupName = groupName,
                     IsChecked = action.Check == MenuCheck.RadioOn, IsEnabled = enabled };
                 if (hint != null) r.KeyboardAcceleratorTextOverride = hint;
