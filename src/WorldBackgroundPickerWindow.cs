@@ -12,6 +12,7 @@ internal sealed class WorldBackgroundPickerWindow : Window
     private readonly Action<WorldBackgroundChoice> selected;
     private bool activatedOnce;
     private bool closing;
+    private bool picking;
 
     public WorldBackgroundPickerWindow(
         Action<WorldBackgroundChoice> selected,
@@ -85,8 +86,7 @@ internal sealed class WorldBackgroundPickerWindow : Window
 
         var image2 = new Button { Content = "画像を登録... (PNG / JPEG / WebP など)", HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center, Padding = new Thickness(16, 8, 16, 8) };
         // The file dialog takes focus away from this window, so the Deactivated event fires while
-        // the dialog is open. Because activatedOnce is already set by then, the picker may close
-        // before the choice comes back; the callback still runs after the await.
+        // the dialog is open. The picking flag keeps the picker open until the dialog returns.
         image2.Click += async (_, _) =>
         {
             try
@@ -94,6 +94,7 @@ internal sealed class WorldBackgroundPickerWindow : Window
                 var picker = new Windows.Storage.Pickers.FileOpenPicker();
                 foreach (var extension in WorldImageIntake.Extensions) picker.FileTypeFilter.Add(extension);
                 WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+                picking = true;
                 var file = await picker.PickSingleFileAsync();
                 // Cancelling the dialog returns null; the picker stays open and nothing is
                 // reported.
@@ -107,6 +108,10 @@ internal sealed class WorldBackgroundPickerWindow : Window
             {
                 AppLog.Error("World", "background image pick failed", ex);
                 Toast.Show("画像を選べませんでした: " + ex.Message, ToastLevel.Error, this, 4200);
+            }
+            finally
+            {
+                picking = false;
             }
         };
         root.Children.Add(image2);
@@ -161,7 +166,7 @@ internal sealed class WorldBackgroundPickerWindow : Window
     {
         if (e.WindowActivationState == WindowActivationState.Deactivated)
         {
-            if (activatedOnce) ClosePicker();
+            if (activatedOnce && !picking) ClosePicker();
             return;
         }
         activatedOnce = true;
