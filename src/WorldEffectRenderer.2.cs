@@ -120,6 +120,7 @@ internal sealed unsafe partial class WorldEffectRenderer : IDisposable
             glints[count++] = glint;
             return;
         }
+        if (glints.Length == 0) return;
         int weakest = 0;
         for (int i = 1; i < count; i++)
             if (glints[i].Z < glints[weakest].Z) weakest = i;
