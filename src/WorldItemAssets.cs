@@ -96,7 +96,9 @@ internal static class WorldItemAssets
             }
             // GetOrAdd shares one download per id between concurrent callers. The factory can
             // still run more than once under a race, but only one stored task is awaited.
-            tasks.Add(InFlight.GetOrAdd(id, _ => DownloadAsync(catalog, entry, ct, quiet)));
+            Task task = InFlight.GetOrAdd(id, _ => DownloadAsync(catalog, entry, ct, quiet));
+            if (task.IsCompleted) InFlight.TryRemove(new KeyValuePair<string, Task>(id, task));
+            tasks.Add(task);
         }
         if (tasks.Count > 0) await Task.WhenAll(tasks).ConfigureAwait(false);
         RaiseChanged();
