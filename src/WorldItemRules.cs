@@ -511,8 +511,8 @@ internal sealed class WorldCheersItemState : WorldItemState
         bool triggered = false;
         foreach (WorldCheersParticipantState other in Participants.Values)
         {
-            // Mugs not updated for 1.5 s cannot clink, though they stay active.
-            if (other.UserId == userId || !other.IsActive || unixNowMs - other.UpdatedAtUnixMs > 1500) continue;
+            // Unpinned mugs not updated for 1.5 s cannot clink, though they stay active.
+            if (other.UserId == userId || !other.IsActive || (!other.IsPinned && unixNowMs - other.UpdatedAtUnixMs > 1500)) continue;
             // The pair key orders the two ids so both directions map to one entry; ids are assumed
             // not to contain a newline.
             string key = string.CompareOrdinal(userId, other.UserId) < 0
