@@ -461,7 +461,7 @@ sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         }
         internal void SetTransitionDuration(double value)
         {
-            this.picture!.TransitionMilliseconds = (int) Math.Round (value * FontSizeSliderSteps);
+            this.picture!.TransitionMilliseconds = (int) Math.Round (value * 1000.0);
         }
         internal void SetShowBpmLabel(bool value)
         {
