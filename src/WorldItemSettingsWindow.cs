@@ -274,7 +274,8 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             mvFontChoice = null;
             mvFontGenerations.Clear();
             // The handler removed here is OnLiveTimerTick, but the browser tick above was added as
-            // a lambda; the timer is stopped in neither case, only its reference is dropped.
+            // a lambda; stopping the timer ends either tick before its reference is dropped.
+            liveTimer?.Stop();
             if (liveTimer is not null) liveTimer.Tick -= OnLiveTimerTick;
             liveTimer = null;
             liveInfo = null;
