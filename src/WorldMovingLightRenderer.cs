@@ -120,7 +120,7 @@ internal static class WorldMovingLightRenderer
     {
         var radius = Math.Clamp(
             (float)rect.Height * 0.5f * MathF.Tan(spread / 2) * 2.2f,
-            (float)rect.Height * 0.04f,
+            Math.Min((float)rect.Height * 0.04f, (float)rect.Width / (count * 2.4f)),
             Math.Min((float)rect.Height * 0.38f, (float)rect.Width / (count * 2.4f)));
         // 80° swing shrinks a disc to zero at its cycle's low point; smaller swings shrink it
         // proportionally less.
@@ -191,7 +191,7 @@ internal static class WorldMovingLightRenderer
         var coreTop = Math.Max(1.5f, reach * topHalf * 0.1f);
         // Bottom width is kept at least a pixel wider than the top and at most 2.2 times the
         // unrotated spread.
-        var coreBottom = Math.Clamp(slant * topHalf, coreTop + 1, reach * topHalf * 2.2f);
+        var coreBottom = Math.Clamp(slant * topHalf, coreTop + 1, Math.Max(coreTop + 1, reach * topHalf * 2.2f));
         var sliceHeight = slant / steps;
         for (var index = 0; index < steps; index++)
         {
