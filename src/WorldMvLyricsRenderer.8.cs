@@ -45,7 +45,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
         // The new line starts 28% of the width to the right of enter and eases onto it. It adds
         // the same drift, dx, so both lines move together.
         TateColumns(d, t, in s, in s, enter + cw * 0.28f * (1f - h) + dx, 1f,
-                    (handoff ? Clamp01(s.Elapsed / TextFormatSizeStep) : EaseOut(Clamp01(s.Elapsed / 0.4f))) * s.Fade,
+                    (handoff ? Clamp01(s.Elapsed / 0.3f) : EaseOut(Clamp01(s.Elapsed / 0.4f))) * s.Fade,
                     true);
     }
 
@@ -429,7 +429,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
             if (since < 0f) { continue; }
             ref MvGlyph g = ref glyphs[i];
             float cx = CenterX(in s, in g), cy = CenterY(in s, in g);
-            float bloom = u * 0.5f * EaseOut(since / VerticalCornerShiftX) * (1f + 0.04f * MathF.Sin(s.Elapsed * 1.1f + i));
+            float bloom = u * 0.5f * EaseOut(since / 0.8f) * (1f + 0.04f * MathF.Sin(s.Elapsed * 1.1f + i));
             // Alpha is strongest at onset and settles to 0.05 after 1 s.
             Color drop = Alpha(s.Accent, (0.05f + 0.2f * (1f - Clamp01(since))) * s.Fade);
             FillDisc(d, cx, cy, bloom, drop);
