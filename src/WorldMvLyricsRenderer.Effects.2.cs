@@ -495,7 +495,7 @@ internal sealed partial class WorldMvLyricsRenderer
             float distance = s.FontSize * (0.5f + reach * 2.4f) * spread;
             d.FillRectangle(
                 x + offsets[i] + MathF.Cos(angle) * distance - size / 2f,
-                y + offsets[i + 1] + MathF.Sin(angle) * distance * VerticalCornerShiftX - size / 2f,
+                y + offsets[i + 1] + MathF.Sin(angle) * distance - size / 2f,
                 size,
                 size,
                 color);
@@ -704,7 +704,7 @@ internal sealed partial class WorldMvLyricsRenderer
             float top = y - t.RowHeight;
             using (clipper.Begin(d, new Rect(x - size, top, size * 2f, seam - top)))
             {
-                DrawGlyphAt(d, in g, in s, x + jitter * size * TextFormatSizeStep * shake, y, 1f, 1f, 0f,
+                DrawGlyphAt(d, in g, in s, x + jitter * size * 0.14f * shake, y, 1f, 1f, 0f,
                     s.Fade, s.Accent, -1f);
             }
             using (clipper.Begin(d, new Rect(x - size, seam, size * 2f, t.RowHeight * 1.5)))
