@@ -124,11 +124,11 @@ internal sealed partial class WorldSceneRenderer : IDisposable
       // The box height is the arc length at labelRadius, capped at a quarter turn and with 18%
       // left as margin. For example, 8 cells at 45° with labelRadius 72 give 72·0.785·0.82 ≈ 46,
       // which is then clamped to radius·0.3.
-      boxHeight = (float)Math.Clamp(labelRadius * Math.Min(cellRadians, Math.PI / 2.0) * 0.82, 4.0, radius * 0.3);
+      boxHeight = (float)Math.Clamp(labelRadius * Math.Min(cellRadians, Math.PI / 2.0) * 0.82, 4.0, Math.Max(4.0, radius * 0.3));
     }
     else
     {
-      boxWidth = (float)Math.Clamp(labelRadius * Math.Min(cellRadians, Math.PI / 2.0) * 0.9, 4.0, radius * 0.6);
+      boxWidth = (float)Math.Clamp(labelRadius * Math.Min(cellRadians, Math.PI / 2.0) * 0.9, 4.0, Math.Max(4.0, radius * 0.6));
       boxHeight = Math.Max(4f, radius * 0.24f);
     }
     var fontSize = Math.Max(4f, Math.Min(boxHeight * 0.82f, radius * (wordLabels ? 0.16f : 0.22f)));
