@@ -1861,9 +1861,9 @@ internal sealed class WorldSyncSession
         lock (sync)
         {
             fragmentedResends.Remove(key, out displaced);
-            fragmentedResends[key] = replacement;
             // More than 32 live chains cancels and disposes one of them to keep the map bounded.
-            if (fragmentedResends.Count > 32) DropOldestFragmentedResendLocked();
+            if (fragmentedResends.Count >= 32) DropOldestFragmentedResendLocked();
+            fragmentedResends[key] = replacement;
         }
         // The displaced source is cancelled and disposed outside the lock.
         try { displaced?.Cancel(); } catch (ObjectDisposedException) { }
