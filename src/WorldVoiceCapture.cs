@@ -164,24 +164,29 @@ internal static class WorldVoiceCapture
         // decimation.
         if (resamplePhase < 1d) return;
 
-        resamplePhase -= 1d;
         var averaged = sampleAccumulatorCount > 0
             ? (float)(sampleAccumulator / sampleAccumulatorCount)
             : 0f;
         sampleAccumulator = 0d;
         sampleAccumulatorCount = 0;
 
-        // First-order high-pass y = a(y1 + x - x1); running it twice makes the low-frequency cut
-        // steeper.
-        var filtered = HighPassCoefficient * (highPassY1 + averaged - highPassX1);
-        highPassX1 = averaged;
-        highPassY1 = filtered;
+        // Below 16 kHz the step exceeds 1, so the averaged value is held for each output it spans.
+        while (resamplePhase >= 1d)
+        {
+            resamplePhase -= 1d;
 
-        var f2 = HighPassCoefficient * (highPassY2 + filtered - highPassX2);
-        highPassX2 = filtered;
-        highPassY2 = f2;
+            // First-order high-pass y = a(y1 + x - x1); running it twice makes the low-frequency cut
+            // steeper.
+            var filtered = HighPassCoefficient * (highPassY1 + averaged - highPassX1);
+            highPassX1 = averaged;
+            highPassY1 = filtered;
 
-        ring[position & RingMask] = f2;
-        position++;
+            var f2 = HighPassCoefficient * (highPassY2 + filtered - highPassX2);
+            highPassX2 = filtered;
+            highPassY2 = f2;
+
+            ring[position & RingMask] = f2;
+            position++;
+        }
     }
 }
