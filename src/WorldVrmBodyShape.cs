@@ -118,12 +118,12 @@ internal sealed class WorldVrmBodyShape
                     // A vertex with more than 2% spring weight, or whose strongest bone is not a
                     // human bone, is dropped.
                     if (softWeight > 0.02f || bestJoint < 0 || !humanSet.Contains(bestJoint)) continue;
-                    // Blends all four joint matrices by weight, so the vertex lands where the rest
-                    // pose skins it.
-                    var m = palette![(int)prim.Joints[b]] * prim.Weights[b]
-                          + palette[(int)prim.Joints[b+1]] * prim.Weights[b+1]
-                          + palette[(int)prim.Joints[b+2]] * prim.Weights[b+2]
-                          + palette[(int)prim.Joints[b+3]] * prim.Weights[b+3];
+                    // Blends the joint matrices inside the skin's joint list by weight, so the
+                    // vertex lands where the rest pose skins it.
+                    var m = default(Matrix4x4);
+                    for (int k = 0; k < 4; k++)
+                        if ((int)prim.Joints[b + k] < palette!.Length)
+                            m += palette[(int)prim.Joints[b + k]] * prim.Weights[b + k];
                     var world = new Vector3(prim.Positions[v*3], prim.Positions[v*3+1], prim.Positions[v*3+2]);
                     samples[bestJoint].Add(Vector3.Transform(world, m));
                 }

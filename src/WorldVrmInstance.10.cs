@@ -113,12 +113,15 @@ namespace PribeZa {
                     // gets the full push. For example, a moving weight of 0.3 gives 0.6. A.Z is -1
                     // until the second pass writes the capsule index.
                     vertices[v].A = new Vector4(MathF.Min(1f, movingWeight * 2f), group, -1f, 0f);
-                    // Full linear blend skinning over all four influences, fixed ones included, so
-                    // the measured position matches what the GPU draws at this pose.
-                    Matrix4x4 skinning = jointMatrices[primitive.Joints[first]] * primitive.Weights[first]
-                        + jointMatrices[primitive.Joints[first + 1]] * primitive.Weights[first + 1]
-                        + jointMatrices[primitive.Joints[first + 2]] * primitive.Weights[first + 2]
-                        + jointMatrices[primitive.Joints[first + 3]] * primitive.Weights[first + 3];
+                    // Full linear blend skinning over the influences inside the skin's joint list,
+                    // fixed ones included, so the measured position matches what the GPU draws at
+                    // this pose.
+                    Matrix4x4 skinning = default;
+                    for (int k = 0; k < 4; k++) {
+                        if (primitive.Joints[first + k] < jointMatrices.Length) {
+                            skinning += jointMatrices[primitive.Joints[first + k]] * primitive.Weights[first + k];
+                        }
+                    }
                     Vector3 position = Vector3.Transform(new Vector3(primitive.Positions[v * 3], primitive.Positions[v * 3 + 1], primitive.Positions[v * 3 + 2]), skinning);
                     float gap = float.MaxValue;
                     uint mask = groupMasks[group];

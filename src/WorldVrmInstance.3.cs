@@ -189,10 +189,11 @@ internal sealed partial class WorldVrmInstance : IDisposable
                     // Skinned draws are assumed to carry joints and weights. The blend adds the
                     // matrices themselves, not the transformed points, and that gives the same
                     // result for an affine transform.
-                    pose = palette[primitive.Joints![offset]] * primitive.Weights![offset]
-                        + palette[primitive.Joints[offset + 1]] * primitive.Weights[offset + 1]
-                        + palette[primitive.Joints[offset + 2]] * primitive.Weights[offset + 2]
-                        + palette[primitive.Joints[offset + 3]] * primitive.Weights[offset + 3];
+                    // Joint slots past the skin's joint list are left out.
+                    pose = default;
+                    for (int k = 0; k < 4; k++)
+                        if (primitive.Joints![offset + k] < palette.Length)
+                            pose += palette[primitive.Joints[offset + k]] * primitive.Weights![offset + k];
                 }
                 else
                 {
