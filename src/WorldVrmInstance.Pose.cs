@@ -365,7 +365,7 @@ namespace PribeZa
 
         /// <summary>The whole-body follow, as a root offset in model space: when both
         /// hands grip the prop, the gap between the first arm's solved and wanted hand,
-        /// in the chest frame and arm lengths, mirrored, scaled by the clip weight and
+        /// in the chest frame and arm lengths, with the left side's sign, scaled by the clip weight and
         /// the aim's firmness.</summary>
         private WinVector3 GripFollow(WorldVrmMotionOverlay overlay, float clipWeight, HandAim aim)
         {
@@ -382,8 +382,8 @@ namespace PribeZa
             var pull = armSolvedForTest[0] - armWantForTest[0];
             Chain(ChestBone, out var chestRotation, out var _);
             var expressed = WinVector3.Transform(Vector3.Transform(pull, Quaternion.Inverse(chestRotation)), rootYaw) / armLength;
-            // Mirrored unconditionally, as the first arm is the left one.
-            return new WinVector3(-expressed.X, expressed.Y, expressed.Z) * gate;
+            // Not mirrored, as the first arm is the left one and the left side keeps its sign.
+            return new WinVector3(expressed.X, expressed.Y, expressed.Z) * gate;
         }
 
         /// <summary>The grip pad's rest offset from the hand bone: part of the way toward
