@@ -558,6 +558,7 @@ static class WorldVrmMotionHub
         lock (sync)
         {
             // a flood of distinct names must not be able to grow this without bound
+            if (!grabs.ContainsKey(grabber) && grabs.Count >= MaxTracks) ExpireGrabsLocked(nowMs);
             if (!grabs.ContainsKey(grabber) && grabs.Count >= MaxTracks) return;
             var grab = GrabOf(grabber);
             if (!AcceptSequence(grab.Seen, sequence, grab.Sequence, grab.LastHeardMs, nowMs)) return;
@@ -576,6 +577,15 @@ static class WorldVrmMotionHub
             // never honoured inactive
             grab.LockHead = active && lockHead;
         }
+    }
+
+    /// <summary>Drops remote grabs silent long enough to have timed out and faded.</summary>
+    static void ExpireGrabsLocked(long nowMs)
+    {
+        List<string>? stale = null;
+        foreach (var (id, g) in grabs)
+            if (id != SelfGrabber && nowMs - g.LastHeardMs > SequenceStaleMs) (stale ??= []).Add(id);
+        if (stale != null) foreach (var id in stale) grabs.Remove(id);
     }
 
     /// <summary>Whether someone other than this client currently holds the body.</summary>
@@ -975,7 +985,7 @@ static class WorldVrmMotionHub
         if (tracks.TryGetValue(userId, out var existing)) return existing;
         // Bounded, and cheaply: the stale ones go first, because that is exactly what a flood of
         // invented names cannot be and a collection of departed bodies is.
-        if (tracks.Count >= MaxTracks) ExpireLocked(nowMs, 0);
+        if (tracks.Count >= MaxTracks) ExpireLocked(nowMs, FollowFreshMs);
         return tracks.Count >= MaxTracks ? null : tracks[userId] = new Track();
     }
 
@@ -1246,8 +1256,7 @@ static class WorldVrmMotionHub
         List<string>? stale = null;
         foreach (var (id, t) in tracks)
         {
-            // Entries heard within olderThanMs are kept; zero keeps only those heard this very
-            // millisecond.
+            // Entries heard within olderThanMs are kept.
             if (nowMs - t.LastHeardMs <= olderThanMs) continue;
             (stale ??= []).Add(id);    // the common case -- a full room, nothing stale -- allocates nothing
         }
