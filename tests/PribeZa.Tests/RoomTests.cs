@@ -337,6 +337,28 @@ public class RoomTests
         Assert.False(window.TryTake(out _));
     }
 
+    [Fact]
+    public void AudioQualityCountsTheGapsOfATickInWhichNoPacketArrivedOnEitherLeg()
+    {
+        var window = new AudioQualityWindow();
+        var peer = new object();
+        window.Restart(AudioDeviceCounters.None);
+        void Tick(long rx, long gaps)
+        {
+            window.BeginTick();
+            window.ObservePeer(peer, true, 1, rx, gaps, 0, true, rx, gaps, 0, 20);
+            window.EndTick(15);
+        }
+
+        Tick(1000, 0);      // baseline
+        Tick(1000, 50);     // packets stop while the gaps go on
+        Tick(2000, 50);
+
+        Assert.True(window.TryTakeWindow(AudioDeviceCounters.None, out var s));
+        Assert.Equal(500, s.RxGapP10k);     // 50 gaps over 1000 packets
+        Assert.Equal(500, s.TxGapP10k);
+    }
+
     // ---- the correction window says why a member is delayed ----
 
     [Fact]
