@@ -71,4 +71,31 @@ public class SongLibraryTests
             try { Directory.Delete(root, true); } catch (IOException) { }
         }
     }
+
+    [Fact]
+    public void ExplicitRequestDuringACancelledSearchStartsAFreshOne()
+    {
+        var gate = new TaskCompletionSource();
+        int calls = 0;
+        var lookups = new SongLookupScheduler(async (id, bytes, ext, ct) =>
+        {
+            // The first search runs until the gate opens, then ends as cancelled.
+            if (Interlocked.Increment(ref calls) == 1) { await gate.Task; ct.ThrowIfCancellationRequested(); }
+            return null!;
+        });
+        var soundId = new byte[32];
+        lookups.SetPeer("peer", soundId, 100, "wav");
+        lookups.Pump(autoStart: true);
+        lookups.RemovePeer("peer");
+        lookups.Pump(autoStart: false);
+        Assert.Equal(1, lookups.CancelCount);
+
+        var request = lookups.Request(soundId, 100, "wav", force: true);
+        gate.SetResult();
+        Assert.True(request!.Wait(5000));
+
+        Assert.Equal(2, lookups.StartedCount);
+        Assert.True(lookups.TryGetStatus(soundId, 100, "wav", out string status, out _));
+        Assert.Equal(SongLookupScheduler.NotFound, status);
+    }
 }
