@@ -128,6 +128,32 @@ public class CloudClientTests : IDisposable
         Assert.Equal((guest.UserId, "sns"), (session.UserId, other.Store.AuthType));
     }
 
+    // An error body whose numbers are null (a refusal with no wait or usage to give) still becomes the
+    // CloudApiException the callers catch, with its code and flags.
+    [Fact]
+    public async Task ErrorBodyWithNullNumbersBecomesTheCloudError()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        string url = $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        var answer = Task.Run(async () =>
+        {
+            var ctx = await listener.GetContextAsync();
+            ctx.Response.StatusCode = 403;
+            byte[] body = """{"error":"account_deleted","restorable":true,"retry_after_seconds":null,"size_bytes":null,"limit_bytes":null}"""u8.ToArray();
+            await ctx.Response.OutputStream.WriteAsync(body);
+            ctx.Response.Close();
+        });
+        var client = new CloudApiClient(url, new CloudAuthStore());
+        var ex = await Assert.ThrowsAsync<CloudApiException>(() => client.GuestRegisterAsync());
+        Assert.Equal(("account_deleted", true, null), (ex.ErrorCode, ex.Restorable, ex.RetryAfterSeconds));
+        await answer;
+    }
+
     // The account settings (LSSS_Setting*, CloudAccountUi): the name (a guest changes it once), the icon kept
     // at the address the session names, the storage it takes, and deleting the account ends its session until
     // the install's guest sign-in restores it.
