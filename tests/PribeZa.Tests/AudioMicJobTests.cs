@@ -87,6 +87,21 @@ public class AudioMicJobTests : IDisposable
         Assert.Equal(SfxPlayer.PadCount, AppSetting.Instance.sfxSetting.pads.Count);
     }
 
+    // A sync test asked for while the user records fails without touching that recording: it keeps
+    // running, on its role.
+    [Fact]
+    public void SyncTest_StartedDuringARecordingFailsAndLeavesTheRecordingRunning()
+    {
+        AppSetting.Instance.recordingSetting.multiTrack = false;
+        Assert.True(RecordingController.Start(Path.Combine(dir, "rec"), multiTrack: false), RecordingController.LastStartError);
+        AudioRoleId? role = SessionManager.ActiveRecordingRole;
+
+        Assert.False(SyncTestController.Instance.Start(new SyncTestController.TestParams()));
+        Assert.Equal(SyncTestController.State.Failed, SyncTestController.Instance.CurrentState);
+        Assert.True(PlaybackRecorder.Instance.IsRecording);
+        Assert.Equal(role, SessionManager.ActiveRecordingRole);
+    }
+
     // A role that cannot start keeps the reason and is not running: the monitor (no ASIO driver here)
     // throws to the caller that shows the failure dialog; the WASAPI broadcast (WASAPI cannot open
     // here) keeps its failure to itself, and the engine takes it into the role: the start is false.
