@@ -252,6 +252,18 @@ public class WorldTests
         finally { WorldRouletteItemState.Clock = clock; }
     }
 
+    // ---- job: two mugs clink in the cheers item ----------------------------------------------
+
+    [Fact]
+    public void MugBroughtToAPinnedMugClinksLongAfterItWasPinned()
+    {
+        var cheers = (WorldCheersItemState)WorldItemFactory.Create(WorldItemKind.Cheers, "c");
+        cheers.SetPinned("alice", true, 0.5, 0.5, 1_000);
+        Assert.False(cheers.UpdatePointer("bob", 0.9, 0.9, 10_000));
+        Assert.True(cheers.UpdatePointer("bob", 0.52, 0.5, 10_100));
+        Assert.Equal(1, cheers.CheersSequence);
+    }
+
     // ---- rules the jobs rest on ---------------------------------------------------------------
 
     [Fact]
