@@ -132,6 +132,30 @@ public class WorldTests
         Assert.Equal("dice1", operation.ObjectId);
     }
 
+    // Each large commit keeps a resend chain of its own; past 32 of them the oldest goes, never the new one.
+    [Fact]
+    public void ManyLargeCommitsInARowAreAllSent()
+    {
+        var sent = new ConcurrentQueue<byte[]>();
+        var alice = new WorldSyncSession();
+        alice.DispatchUi = action => action();
+        alice.CaptureSnapshot = () => new WorldSyncSnapshot { WorldId = "world1" };
+        alice.VerifyActivation = (_, _, _) => Task.FromResult(true);
+        alice.Configure("alice", "alice", (packet, _) => sent.Enqueue(packet));
+        alice.UpdateRoomMembers(["alice", "bob"]);
+        alice.OnWindowOpened();
+        alice.RequestActivation("world1", "proof");
+        Assert.True(alice.HasActiveSession);
+
+        for (int i = 0; i < 40; i++)
+        {
+            var operation = LongTextCommit().Operation;
+            operation.ObjectId = $"text{i}";
+            alice.SubmitCommittedOperation(operation);
+        }
+        Assert.True(sent.Count >= 40 * 2);
+    }
+
     /// <summary>A commit carrying a text item with a long random text (too big for one packet).</summary>
     private static WorldSyncMessage LongTextCommit()
     {
