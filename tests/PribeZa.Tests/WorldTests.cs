@@ -288,6 +288,22 @@ public class WorldTests
         Assert.Equal(1, cheers.CheersSequence);
     }
 
+    // ---- job: the world voice tap resamples what it is fed to 16 kHz --------------------------
+
+    [Fact]
+    public void VoiceTapFedAt8kHzWritesTwoSamplesForEachOne()
+    {
+        WorldVoiceCapture.SetEnabled(true);
+        try
+        {
+            var start = WorldVoiceCapture.WritePosition;
+            WorldVoiceCapture.Feed(new float[8000], 8000, 1, 8000);
+            Assert.Equal(16000, WorldVoiceCapture.WritePosition - start);
+            Assert.True(WorldVoiceCapture.TryRead(start, new float[16000]));
+        }
+        finally { WorldVoiceCapture.SetEnabled(false); }
+    }
+
     // ---- rules the jobs rest on ---------------------------------------------------------------
 
     [Fact]
