@@ -103,6 +103,24 @@ public class VrmHubTests
         Assert.True(WorldVrmMotionHub.AcceptSequence(true, 99, 100, now - 60_000, now)); // silent long enough
     }
 
+    // The hub keeps at most 64 members and 64 grabbers: the silent ones make room for a newcomer,
+    // while those still heard stay.
+    [Fact]
+    public void NewcomerTakesTheRoomOfSilentMembersNotOfLiveOnes()
+    {
+        long now = 1_000_000;
+        for (int i = 0; i < 64; i++)
+        {
+            WorldVrmMotionHub.ReceiveLook($"member-{i}", 1, true, new Vector2(i, 0), now);
+            WorldVrmMotionHub.ReceiveGrab($"grabber-{i}", 1, true, 3, Vector3.Zero, "victim"u8, now);
+        }
+        WorldVrmMotionHub.ReceiveLook("newcomer", 1, true, Vector2.Zero, now + 10);
+        Assert.True(WorldVrmMotionHub.TryRemoteLook("member-0", now + 10, out _, out _));
+
+        WorldVrmMotionHub.ReceiveGrab("late", 1, true, 3, Vector3.Zero, "victim"u8, now + 5000);
+        Assert.True(WorldVrmMotionHub.IsGrabbedByOthers("victim", now + 5000));
+    }
+
     private static bool Sleep()
     {
         Thread.Sleep(5);
