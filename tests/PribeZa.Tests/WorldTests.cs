@@ -132,6 +132,30 @@ public class WorldTests
         Assert.Equal("dice1", operation.ObjectId);
     }
 
+    // Each large commit keeps a resend chain of its own; past 32 of them the oldest goes, never the new one.
+    [Fact]
+    public void ManyLargeCommitsInARowAreAllSent()
+    {
+        var sent = new ConcurrentQueue<byte[]>();
+        var alice = new WorldSyncSession();
+        alice.DispatchUi = action => action();
+        alice.CaptureSnapshot = () => new WorldSyncSnapshot { WorldId = "world1" };
+        alice.VerifyActivation = (_, _, _) => Task.FromResult(true);
+        alice.Configure("alice", "alice", (packet, _) => sent.Enqueue(packet));
+        alice.UpdateRoomMembers(["alice", "bob"]);
+        alice.OnWindowOpened();
+        alice.RequestActivation("world1", "proof");
+        Assert.True(alice.HasActiveSession);
+
+        for (int i = 0; i < 40; i++)
+        {
+            var operation = LongTextCommit().Operation;
+            operation.ObjectId = $"text{i}";
+            alice.SubmitCommittedOperation(operation);
+        }
+        Assert.True(sent.Count >= 40 * 2);
+    }
+
     /// <summary>A commit carrying a text item with a long random text (too big for one packet).</summary>
     private static WorldSyncMessage LongTextCommit()
     {
@@ -250,6 +274,34 @@ public class WorldTests
             Assert.Equal(wheel.Result, WorldRouletteMotion.IndexAt(wheel.AngleAt(stop + 10), wheel.Cells));
         }
         finally { WorldRouletteItemState.Clock = clock; }
+    }
+
+    // ---- job: two mugs clink in the cheers item ----------------------------------------------
+
+    [Fact]
+    public void MugBroughtToAPinnedMugClinksLongAfterItWasPinned()
+    {
+        var cheers = (WorldCheersItemState)WorldItemFactory.Create(WorldItemKind.Cheers, "c");
+        cheers.SetPinned("alice", true, 0.5, 0.5, 1_000);
+        Assert.False(cheers.UpdatePointer("bob", 0.9, 0.9, 10_000));
+        Assert.True(cheers.UpdatePointer("bob", 0.52, 0.5, 10_100));
+        Assert.Equal(1, cheers.CheersSequence);
+    }
+
+    // ---- job: the world voice tap resamples what it is fed to 16 kHz --------------------------
+
+    [Fact]
+    public void VoiceTapFedAt8kHzWritesTwoSamplesForEachOne()
+    {
+        WorldVoiceCapture.SetEnabled(true);
+        try
+        {
+            var start = WorldVoiceCapture.WritePosition;
+            WorldVoiceCapture.Feed(new float[8000], 8000, 1, 8000);
+            Assert.Equal(16000, WorldVoiceCapture.WritePosition - start);
+            Assert.True(WorldVoiceCapture.TryRead(start, new float[16000]));
+        }
+        finally { WorldVoiceCapture.SetEnabled(false); }
     }
 
     // ---- rules the jobs rest on ---------------------------------------------------------------
