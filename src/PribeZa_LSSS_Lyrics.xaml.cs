@@ -20,7 +20,7 @@ namespace PribeZa
     /// </summary>
     public sealed partial class LSSS_Lyrics : Window
     {
-        // The window's constructor stands once, in LSSS_Lyrics.2.cs (the fuller copy); these rows
+        // The window's constructor stands once, in LSSS_Lyrics.CtorAndView.cs (the fuller copy); these rows
         // are the lists' item views, hooked up in LSSS_Lyrics.g.cs.
 
         /// <summary>
