@@ -158,7 +158,7 @@ public sealed partial class LSSS_Player : Window
         }
     }
 
-    // ShowEntryPlanDialogCoreAsync, the row settings dialog, stands in LSSS_Player.2.cs.
+    // ShowEntryPlanDialogCoreAsync, the row settings dialog, stands in LSSS_Player.EntryPlanDialog.cs.
 
     /// <summary>
     /// Re-points the player at a dummy entry after a countdown-length edit so a
