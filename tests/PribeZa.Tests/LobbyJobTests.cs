@@ -102,7 +102,7 @@ public class LobbyJobTests : IDisposable
     }
 
     // The room details dialog (LSSS_Room.Menu*.cs) keeps each change and publishes it to the members; the
-    // member list's kick (LSSS_Room.8.xaml.cs) is the owner's only, and a ban keeps the member out.
+    // member list's kick (LSSS_Room.ExitAndWaitingRoom.cs) is the owner's only, and a ban keeps the member out.
     [Fact]
     public async Task OwnersMenuChangesReachTheMembersAndAKickedMemberIsBannedFromTheRoom()
     {
@@ -146,7 +146,7 @@ public class LobbyJobTests : IDisposable
         Assert.Empty(await alice.Api.ListRoomsAsync());
     }
 
-    // A member shares the invite link (LSSS_Room.2.cs); the login page reads the pasted link's code, looks
+    // A member shares the invite link (LSSS_Room.InvitesAndBanners.cs); the login page reads the pasted link's code, looks
     // the invite up and joins through it, password and all, a wrong one refused (LSSS_Login.xaml.cs).
     [Fact]
     public async Task PrivateRoomIsJoinedThroughItsInviteAndAnUnknownCodeIsRefused()
