@@ -70,7 +70,7 @@ public sealed partial class LSSS_Setting
 
     // ---- 自分のアイコン追加・削除 ----
 
-    // AccountIconPickButton_Click stands in LSSS_Setting.11.xaml.cs (the one that fits UserIconEncoder).
+    // AccountIconPickButton_Click stands in LSSS_Setting.ImageUpload.cs (the one that fits UserIconEncoder).
 
     private async void AccountIconResetButton_Click(object? sender, RoutedEventArgs e)
     {

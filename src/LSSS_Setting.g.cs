@@ -1,6 +1,6 @@
 namespace PribeZa
 {
-    // LSSS_Setting has no .xaml; its generated Connect (LSSS_Setting.9.xaml.cs)
+    // LSSS_Setting has no .xaml; its generated Connect (LSSS_Setting.Connect.cs)
     // names every element. This is the view in its plainest working form: each connected element
     // is created, handed to Connect (which keeps it and hooks its events) and put on the page of
     // its tab, one element under the other. The avatar list has no item template (ids 79-87).

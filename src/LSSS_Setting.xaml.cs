@@ -95,7 +95,7 @@ namespace PribeZa
         private bool plcWaveformCaptureStarted;
         private bool plcWaveformClosed;
 
-        // rtmpFixingKey stands in LSSS_Setting.2.xaml.cs.
+        // rtmpFixingKey stands in LSSS_Setting.PlcWaveformAndRtmp.cs.
         private bool rtmpChangedOnLastSave;
 
         private bool vst3OperationRunning;
