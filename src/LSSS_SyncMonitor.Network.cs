@@ -11,7 +11,7 @@ using System.Text;
 
 public sealed partial class LSSS_SyncMonitor
 {
-    // NetworkNode and NetworkEdge stand in LSSS_SyncMonitor.6.xaml.cs.
+    // NetworkNode and NetworkEdge stand in LSSS_SyncMonitor.UpdateTick.cs.
 
     private const double DragMoveThresholdPx = 4.0;
 
