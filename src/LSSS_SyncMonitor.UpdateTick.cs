@@ -320,7 +320,7 @@ public sealed partial class LSSS_SyncMonitor : Window
         public string TooltipText = "";
     }
 
-    // MeasurementCorrectionSuggestion stands in LSSS_SyncMonitor.5.cs.
+    // MeasurementCorrectionSuggestion stands in LSSS_SyncMonitor.WaveformTypes.cs.
 
     /// <summary>
     /// Scale bar lengths are in milliseconds, in steps of 1, 2 and 5.
