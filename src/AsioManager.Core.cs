@@ -7,7 +7,7 @@ using PribeZa.NativeBridge;
 
 namespace PribeZa
 {
-    // The state of the ASIO manager that its other files (AsioManager.cs, .2 to .6) share:
+    // The state of the ASIO manager that its other files (AsioManager.cs, .TimingStats, .Capture, .NativeLanes, .NativeStart, .NativePump) share:
     // the single instance, the device and native core handles, the per-phase meters and the
     // counters the pump, lanes and diagnostics read.
     public partial class AsioManager
