@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace PribeZa.Mcp;
 
-// The one Win32 call McpTools.16.cs makes.
+// The one Win32 call McpTools.World.cs makes.
 internal static class PInvoke
 {
     internal const uint WM_CLOSE = 0x0010;

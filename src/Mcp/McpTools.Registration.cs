@@ -6,7 +6,7 @@ using Microsoft.UI.Xaml.Media;
 namespace PribeZa.Mcp;
 
 // The tool files register their tools in three forms: an anonymous definition object with a
-// handler (ToolTable.Add in McpTools.17.cs), a ToolEntry record, and name/description/schema
+// handler (ToolTable.Add in McpTools.ToolTable.cs), a ToolEntry record, and name/description/schema
 // arguments. The last two are joined here to the one table; Schema builds the inputSchema object.
 public static partial class McpTools
 {

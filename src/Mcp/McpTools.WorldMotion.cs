@@ -1,8 +1,8 @@
 namespace PribeZa.Mcp;
 
 // The world tools: the VRM motion tool and the
-// world test tool. They call request classes and world-window hooks of another design (see McpTools.16.cs);
-// with McpTools.16.cs they stay out of the build.
+// world test tool. They call request classes and world-window hooks of another design (see McpTools.World.cs);
+// with McpTools.World.cs they stay out of the build.
 public static partial class McpTools
 {
     /// <summary>World VRM motion. One tool so the agent sees the whole surface: clips, hand control (screen brush or 3D), facial expressions, the

@@ -578,7 +578,7 @@ namespace PribeZa.Mcp
 			RegisterUiTools(t);
 			RegisterWindowTools(t);
 			// The world tools (RegisterWorldAbsenceTools, RegisterWorldMvCueTools, RegisterWorldVrmTools,
-			// RegisterWorldVrmMotionTools) are out of the build with McpTools.16.cs and McpTools.WorldMotion.cs.
+			// RegisterWorldVrmMotionTools) are out of the build with McpTools.World.cs and McpTools.WorldMotion.cs.
 			RegisterRtmpTools(t);
 			RegisterObsTools(t);
 			RegisterTestHookTools(t);
