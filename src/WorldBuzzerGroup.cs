@@ -9,7 +9,7 @@ namespace PribeZa;
 /// Given two simultaneous presses the one with the lower serial wins; later presses
 /// are dropped.
 /// </summary>
-// WorldBuzzerPressResult is built from WorldBrowser.2.cs (same values).
+// WorldBuzzerPressResult is built from WorldEnums.cs (same values).
 
 internal static class WorldBuzzerGroup
 {
