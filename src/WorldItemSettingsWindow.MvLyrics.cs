@@ -335,7 +335,7 @@ internal sealed partial class WorldItemSettingsWindow
         PushMvFontWindow(item);
     }
 
-    /// <summary>The fields and fill steps of FontPicker (its loading step is in WorldItemSettingsWindow.10.cs).</summary>
+    /// <summary>The fields and fill steps of FontPicker (its loading step is in WorldItemSettingsWindow.Editors.cs).</summary>
     private sealed partial class FontPicker
     {
         public WorldItemSettingsWindow owner = null!;
