@@ -173,5 +173,5 @@ internal sealed partial class WorldSceneRenderer : IDisposable
         public long ChangedAtMs;
     }
 
-    // DiceMotion and DiceFaceLayout stand in WorldSceneRenderer.6.cs.
+    // DiceMotion and DiceFaceLayout stand in WorldSceneRenderer.Dice.cs.
 }

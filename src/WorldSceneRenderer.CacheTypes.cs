@@ -9,7 +9,7 @@ namespace PribeZa;
 
 internal sealed partial class WorldSceneRenderer : IDisposable
 {
-    // DiceFaceLayout stands in WorldSceneRenderer.6.cs (a record struct: its equality is generated).
+    // DiceFaceLayout stands in WorldSceneRenderer.Dice.cs (a record struct: its equality is generated).
 
     /// <summary>
     /// Cache key for one rendered die. Every field that changes the pixels must be in here,

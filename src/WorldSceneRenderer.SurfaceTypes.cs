@@ -13,7 +13,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
     private readonly partial struct TextLayoutDescriptor : IEquatable<TextLayoutDescriptor>
     {
         public static bool operator ==(TextLayoutDescriptor left, TextLayoutDescriptor right) { return left.Equals(right); }
-        // != stands in WorldSceneRenderer.14.cs.
+        // != stands in WorldSceneRenderer.CacheTypes.cs.
 
         /// <summary>
         /// Mixes every field that Equals compares, so descriptors that compare equal always hash
