@@ -6,7 +6,7 @@ namespace PribeZa
 {
     internal sealed partial class WorldVrmInstance : IDisposable
     {
-        // ArmBody is the positional record struct in WorldVrmInstance.7.cs; its equality and Deconstruct come with it.
+        // ArmBody is the positional record struct in WorldVrmInstance.ArmClearance.cs; its equality and Deconstruct come with it.
 
         private struct MorphCentroid
         {
