@@ -1,7 +1,0 @@
-using Microsoft.UI.Xaml;
-
-namespace PribeZa;
-
-internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
-{
-}
