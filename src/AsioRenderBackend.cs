@@ -18,7 +18,7 @@ namespace PribeZa
         public AudioBackendKind Kind => AudioBackendKind.Asio;
         public bool IsRunning => asioOut != null;
         public MyWaveProvider? WaveProvider => waveProvider;
-        /// <summary>配信出力の途切れ計数 (#272)。出力が動いている間だけ存在する。</summary>
+        /// <summary>配信出力の途切れ計数。出力が動いている間だけ存在する。</summary>
         public AsioDropoutCounter? Dropouts => dropouts;
 
         public int BufferFrames => asioOut?.FramesPerBuffer ?? 0;
@@ -51,7 +51,7 @@ namespace PribeZa
                 };
                 asioOut = new NAudio.Wave.AsioOut(asioParams.deviceName); // チャンネル数指定しないと入力,出力ともに最大チャンネルで初期化される
                 asioOut.ChannelOffset = asioParams.outputChannelOffset;
-                // 配信出力の要求は途切れ計数を噛ませる (#272)
+                // 配信出力の要求は途切れ計数を噛ませる
                 var counter = new AsioDropoutCounter(waveProvider);
                 // The counter wraps the provider so every driver request is timed before its audio
                 // is produced.

@@ -47,7 +47,7 @@ namespace PribeZa
                 // Only active endpoints are listed. Disabled or unplugged devices never appear in
                 // selection lists.
                 var enumerator = new MMDeviceEnumerator();
-                // 名前だけでなく Id も返す。同名デバイスがあっても Id で一意に開ける (#12-2)。
+                // 名前だけでなく Id も返す。同名デバイスがあっても Id で一意に開ける。
                 var devices = enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active);
                 var infos = new List<WasapiDeviceInfo>();
                 foreach (var d in devices)

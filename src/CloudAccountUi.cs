@@ -282,9 +282,9 @@ public static class CloudAccountUi
     }
 
     /// <summary>
-    /// 名前変更ダイアログを表示して変更を試みる (issue #650)。ゲストは 1 回
+    /// 名前変更ダイアログを表示して変更を試みる。ゲストは 1 回
     /// まで (サーバー側で判定)。Google 連携済みはいつでも変更できる。
-    /// 呼び出し元は返り値を見て表示を更新する (Issue #675)。
+    /// 呼び出し元は返り値を見て表示を更新する。
     /// </summary>
     public static async Task<bool> ShowChangeNameDialogAsync(XamlRoot xamlRoot)
     {
