@@ -1714,7 +1714,7 @@ namespace PribeZa
                 return;
             }
             double elapsedSec = (double)(nowTick - autoTuneLastTick) / Stopwatch.Frequency;
-            if (elapsedSec > MinDelayDriftUsPerSec)
+            if (elapsedSec > 10.0)
             {
                 autoTuneLastTick = nowTick;
                 autoTuneBaselineUnderruns = UnderrunCount;
