@@ -148,18 +148,18 @@ namespace PribeZa
             WriteHand(body.Slice(11, 9), state.Left);
             WriteHand(body.Slice(20, 9), state.Right);
             body[29] = state.CaptureSource;
-            body[StateMinBodyBytes] = state.LookYawDegrees;
+            body[30] = state.LookYawDegrees;
             body[31] = state.LookPitchDegrees;
-            body[StateLookBodyBytes] = state.BodyFollow.AngleResponse;
+            body[32] = state.BodyFollow.AngleResponse;
             body[33] = state.BodyFollow.AngleMax;
             body[34] = state.BodyFollow.MoveResponse;
             body[35] = state.BodyFollow.MoveMax;
-            body[StateFollowBodyBytes] = state.Face;
-            body[StateFaceBodyBytes] = (byte)(state.NoGrab ? 1 : 0);
-            body[StateGrabBodyBytes] = state.IdlePose;
-            WriteWrist(body.Slice(StateIdleBodyBytes, 4), state.Left, state.Right);
-            BinaryPrimitives.WriteUInt16LittleEndian(body.Slice(StateWristBodyBytes, 2), state.IdleSet);
-            body[StateIdleSetBodyBytes] = state.IdleNowPose;
+            body[36] = state.Face;
+            body[37] = (byte)(state.NoGrab ? 1 : 0);
+            body[38] = state.IdlePose;
+            WriteWrist(body.Slice(39, 4), state.Left, state.Right);
+            BinaryPrimitives.WriteUInt16LittleEndian(body.Slice(43, 2), state.IdleSet);
+            body[45] = state.IdleNowPose;
             body[46] = state.IdleNowFidget;
             BinaryPrimitives.WriteUInt16LittleEndian(body.Slice(47, 2), state.IdleNowPoseMs);
             BinaryPrimitives.WriteUInt16LittleEndian(body.Slice(49, 2), state.IdleNowFidgetMs);
@@ -169,7 +169,7 @@ namespace PribeZa
                 // Bit 7 marks the lively block as present. Bits 0-1 hold the low two quirk bits,
                 // bit 2 is the glance flag, and bit 3 holds quirk bit 2. For example, quirk 4 with
                 // glance left gives 0x80 | 0x08 | 0x04 = 0x8C. Quirks above 4 are sent as 4.
-                body[StateIdleNowBodyBytes] = (byte)(0x80 | (quirk & 3) | ((quirk & 4) << 1) | (state.GlanceLeft ? 4 : 0));
+                body[51] = (byte)(0x80 | (quirk & 3) | ((quirk & 4) << 1) | (state.GlanceLeft ? 4 : 0));
                 // Quirk time travels in 20 ms steps, rounded to nearest: 1250 ms becomes 63, which
                 // decodes as 1260 ms. Anything past 5100 ms saturates at 255.
                 body[52] = state.Quirk == 0 ? (byte)0 : (byte)Math.Clamp((state.QuirkMs + 10) / 20, 0, 255);
@@ -180,24 +180,24 @@ namespace PribeZa
                 body[54] = state.BlinkMs == ushort.MaxValue ? (byte)255
                     : (byte)Math.Clamp((state.BlinkMs + 5) / 10, 0, 254);
             }
-            body[StateLivelyBodyBytes] = Math.Min(state.Style, (byte)3);
-            BinaryPrimitives.WriteUInt16LittleEndian(body.Slice(StateStyleBodyBytes, 2), state.IdleSetMore);
+            body[55] = Math.Min(state.Style, (byte)3);
+            BinaryPrimitives.WriteUInt16LittleEndian(body.Slice(56, 2), state.IdleSetMore);
             if (state.TalkKnown)
             {
-                body[StateIdleMoreBodyBytes] = (byte)(0x80 | (state.TalkPosture ? 0x40 : 0)
-                    | (state.TalkMic ? StateLookBodyBytes : 0) | (state.TalkLeft ? 1 : 0));
+                body[58] = (byte)(0x80 | (state.TalkPosture ? 0x40 : 0)
+                    | (state.TalkMic ? 0x20 : 0) | (state.TalkLeft ? 1 : 0));
                 body[59] = state.TalkBeatMs == ushort.MaxValue ? (byte)255
                     : (byte)Math.Clamp((state.TalkBeatMs + 5) / 10, 0, 254);
             }
             if (state.TurnKnown)
             {
-                body[StateTalkBodyBytes] = (byte)(0x80 | (state.TurnSlow ? 1 : 0));
+                body[60] = (byte)(0x80 | (state.TurnSlow ? 1 : 0));
                 // Turn is in tenths of a degree, limited to -1800..1800 (±180°). The decoder
                 // applies the same clamp.
                 BinaryPrimitives.WriteInt16LittleEndian(body.Slice(61, 2),
                     (short)Math.Clamp((int)state.TurnTenths, -1800, 1800));
             }
-            body[StateTurnBodyBytes] = (byte)state.Left.WristSwing;
+            body[63] = (byte)state.Left.WristSwing;
             body[64] = (byte)state.Right.WristSwing;
             return HeaderBytes + StateBodyBytes;
         }
@@ -247,7 +247,7 @@ namespace PribeZa
             BinaryPrimitives.WriteInt16LittleEndian(body.Slice(15, 2), QuantizeInt16(move.VelocityY, MoveVelocityScale));
             // MoveNoJump (65535) means no jump, and the decoder also assumes it for older 17-byte
             // bodies.
-            BinaryPrimitives.WriteUInt16LittleEndian(body.Slice(MoveMinBodyBytes, 2), move.JumpMs);
+            BinaryPrimitives.WriteUInt16LittleEndian(body.Slice(17, 2), move.JumpMs);
             BinaryPrimitives.WriteInt16LittleEndian(body.Slice(19, 2), QuantizeInt16(move.GroundLift, MoveVelocityScale));
             return HeaderBytes + MoveBodyBytes;
         }
@@ -271,7 +271,7 @@ namespace PribeZa
             // Older move packets ended after velocity.
             if (body.Length >= MoveBodyBytes)
             {
-                move.JumpMs = BinaryPrimitives.ReadUInt16LittleEndian(body.Slice(MoveMinBodyBytes, 2));
+                move.JumpMs = BinaryPrimitives.ReadUInt16LittleEndian(body.Slice(17, 2));
                 move.GroundLift = BinaryPrimitives.ReadInt16LittleEndian(body.Slice(19, 2)) / (double)MoveVelocityScale;
             }
             // Out-of-range foot positions still fill in move, but the result comes back false.
@@ -301,8 +301,8 @@ namespace PribeZa
             BinaryPrimitives.WriteUInt32LittleEndian(body.Slice(0, 4), senderMs);
             WriteHand(body.Slice(4, 9), left);
             WriteHand(body.Slice(13, 9), right);
-            WriteWrist(body.Slice(HandBodyBytes, 4), left, right);
-            body[HandWristBodyBytes] = (byte)left.WristSwing;
+            WriteWrist(body.Slice(22, 4), left, right);
+            body[26] = (byte)left.WristSwing;
             body[27] = (byte)right.WristSwing;
             // This equals HeaderBytes + HandSwingBodyBytes (6 + 28 = 34).
             return HeaderBytes + 4 + HandBytes + HandBytes + 4 + 2;
@@ -329,8 +329,8 @@ namespace PribeZa
                 offset += 4;
             }
             // Finger curl is a fixed run of ten bytes.
-            capture.FingerCurl.AsSpan().CopyTo(dest.Slice(offset, GrabFixedBytes));
-            offset += GrabFixedBytes;
+            capture.FingerCurl.AsSpan().CopyTo(dest.Slice(offset, 10));
+            offset += 10;
             // Only the low 13 bits name expressions, with one byte each in ascending bit order.
             ushort bitmap = (ushort)(capture.ExpressionMask & 0x1FFF);
             BinaryPrimitives.WriteUInt16LittleEndian(dest.Slice(offset, 2), bitmap); offset += 2;
@@ -377,69 +377,69 @@ namespace PribeZa
             state.Right = ReadHand(body.Slice(20, 9));
             state.CaptureSource = body[29];
             state.BodyFollow = body.Length >= StateFollowBodyBytes
-                ? AvatarBodyFollow.Clamped(body[StateLookBodyBytes], body[33],
+                ? AvatarBodyFollow.Clamped(body[32], body[33],
                     body[34], body[35])
                 : AvatarBodyFollow.Default;
             // Out-of-range enum-like bytes (face above 8, idle pose above 13, style above 3)
             // decode as 0 rather than failing the packet.
-            state.Face = body.Length >= StateFaceBodyBytes && body[StateFollowBodyBytes] <= 8
-                ? body[StateFollowBodyBytes] : (byte)0;
-            state.NoGrab = body.Length >= StateGrabBodyBytes && (body[StateFaceBodyBytes] & 1) != 0;
+            state.Face = body.Length >= StateFaceBodyBytes && body[36] <= 8
+                ? body[36] : (byte)0;
+            state.NoGrab = body.Length >= StateGrabBodyBytes && (body[37] & 1) != 0;
             state.IdlePose = body.Length >= StateIdleBodyBytes
-                && body[StateGrabBodyBytes] <= 13 ? body[StateGrabBodyBytes] : (byte)0;
+                && body[38] <= 13 ? body[38] : (byte)0;
             if (body.Length >= StateWristBodyBytes)
-                ReadWrist(body.Slice(StateIdleBodyBytes, 4), ref state.Left, ref state.Right);
+                ReadWrist(body.Slice(39, 4), ref state.Left, ref state.Right);
             state.IdleSet = body.Length >= StateIdleSetBodyBytes
-                ? BinaryPrimitives.ReadUInt16LittleEndian(body.Slice(StateWristBodyBytes, 2))
+                ? BinaryPrimitives.ReadUInt16LittleEndian(body.Slice(43, 2))
                 : (ushort)0;
             // ushort.MaxValue means "no blink time" and stays in place unless a lively block with
             // bit 7 set is present. TalkBeatMs below follows the same rule.
             state.BlinkMs = ushort.MaxValue;
-            if (body.Length >= StateLivelyBodyBytes && (body[StateIdleNowBodyBytes] & 0x80) != 0)
+            if (body.Length >= StateLivelyBodyBytes && (body[51] & 0x80) != 0)
             {
                 state.LivelyKnown = true;
                 // This reassembles the quirk from bits 0-1 and bit 3, the inverse of the encoder's
                 // layout. Bit 2 belongs to GlanceLeft.
-                int quirk = (body[StateIdleNowBodyBytes] & 3) | ((body[StateIdleNowBodyBytes] >> 1) & 4);
+                int quirk = (body[51] & 3) | ((body[51] >> 1) & 4);
                 state.Quirk = (byte)quirk;
-                state.GlanceLeft = (body[StateIdleNowBodyBytes] & 4) != 0;
+                state.GlanceLeft = (body[51] & 4) != 0;
                 state.QuirkMs = (ushort)(quirk == 0 ? 0 : body[52] * 20);
                 // The weight byte is read as signed and limited to -100..100 whatever the sender
                 // wrote.
                 state.WeightTarget = (sbyte)Math.Clamp((int)(sbyte)body[53], -100, 100);
                 state.BlinkMs = body[54] == 255 ? ushort.MaxValue : (ushort)(body[54] * 10);
             }
-            state.Style = body.Length >= StateStyleBodyBytes && body[StateLivelyBodyBytes] <= 3
-                ? body[StateLivelyBodyBytes] : (byte)0;
+            state.Style = body.Length >= StateStyleBodyBytes && body[55] <= 3
+                ? body[55] : (byte)0;
             state.IdleSetMore = body.Length >= StateIdleMoreBodyBytes
-                ? BinaryPrimitives.ReadUInt16LittleEndian(body.Slice(StateStyleBodyBytes, 2))
+                ? BinaryPrimitives.ReadUInt16LittleEndian(body.Slice(56, 2))
                 : (ushort)0;
             state.TalkBeatMs = ushort.MaxValue;
-            if (body.Length >= StateTalkBodyBytes && (body[StateIdleMoreBodyBytes] & 0x80) != 0)
+            if (body.Length >= StateTalkBodyBytes && (body[58] & 0x80) != 0)
             {
                 state.TalkKnown = true;
-                state.TalkPosture = (body[StateIdleMoreBodyBytes] & 0x40) != 0;
-                state.TalkLeft = (body[StateIdleMoreBodyBytes] & 1) != 0;
-                state.TalkMic = (body[StateIdleMoreBodyBytes] & 0x20) != 0;
+                state.TalkPosture = (body[58] & 0x40) != 0;
+                state.TalkLeft = (body[58] & 1) != 0;
+                state.TalkMic = (body[58] & 0x20) != 0;
                 state.TalkBeatMs = body[59] == 255 ? ushort.MaxValue
                     : (ushort)(body[59] * 10);
             }
-            if (body.Length >= StateTurnBodyBytes && (body[StateTalkBodyBytes] & 0x80) != 0)
+            if (body.Length >= StateTurnBodyBytes && (body[60] & 0x80) != 0)
             {
                 state.TurnKnown = true;
-                state.TurnSlow = (body[StateTalkBodyBytes] & 1) != 0;
+                state.TurnSlow = (body[60] & 1) != 0;
                 state.TurnTenths = (short)Math.Clamp((int)BinaryPrimitives
                     .ReadInt16LittleEndian(body.Slice(61, 2)), -1800, 1800);
             }
             if (body.Length >= StateBodyBytes)
             {
-                state.Left.WristSwing = (sbyte)body[StateTurnBodyBytes];
+                state.Left.WristSwing = (sbyte)body[63];
                 state.Right.WristSwing = (sbyte)body[64];
             }
             if (body.Length >= StateIdleNowBodyBytes)
             {
-                state.IdleNowPose = body[StateIdleSetBodyBytes] <= 13
-                    ? body[StateIdleSetBodyBytes] : (byte)0;
+                state.IdleNowPose = body[45] <= 13
+                    ? body[45] : (byte)0;
                 state.IdleNowFidget = body[46] <= 10
                     ? body[46] : (byte)0;
                 state.IdleNowPoseMs = BinaryPrimitives.ReadUInt16LittleEndian(body.Slice(47, 2));
@@ -449,7 +449,7 @@ namespace PribeZa
             bool hasOffsets = body.Length >= StateLookBodyBytes;
             // When the look bytes are missing, the cone defaults to 35° yaw and 18° pitch. When
             // they are present, they are capped at 70° and 40°.
-            state.LookYawDegrees = hasOffsets ? Math.Min(body[StateMinBodyBytes], (byte)70) : (byte)35;
+            state.LookYawDegrees = hasOffsets ? Math.Min(body[30], (byte)70) : (byte)35;
             state.LookPitchDegrees = hasOffsets ? Math.Min(body[31], (byte)40) : (byte)18;
             // The state is filled in even when this returns false. A false result means a hand
             // mode above 2 was received.
@@ -468,8 +468,8 @@ namespace PribeZa
             right = ReadHand(body.Slice(13, 9));
             // Wrist bytes are present only from 26 body bytes and swing bytes only from 28. Hands
             // from shorter packets keep zero wrist values.
-            if (body.Length >= HandWristBodyBytes) ReadWrist(body.Slice(HandBodyBytes, 4), ref left, ref right);
-            if (body.Length >= HandSwingBodyBytes) { left.WristSwing = (sbyte)body[HandWristBodyBytes]; right.WristSwing = (sbyte)body[27]; }
+            if (body.Length >= HandWristBodyBytes) ReadWrist(body.Slice(22, 4), ref left, ref right);
+            if (body.Length >= HandSwingBodyBytes) { left.WristSwing = (sbyte)body[26]; right.WristSwing = (sbyte)body[27]; }
             return left.Mode <= 2 && right.Mode <= 2;
         }
 
@@ -494,8 +494,8 @@ namespace PribeZa
                 capture.Rotations[i] = UnpackRotation(BinaryPrimitives.ReadUInt32LittleEndian(packet.Slice(offset, 4)));
                 offset += 4;
             }
-            if (packet.Length < offset + GrabFixedBytes + 2) return false;
-            packet.Slice(offset, GrabFixedBytes).CopyTo(capture.FingerCurl); offset += GrabFixedBytes;
+            if (packet.Length < offset + 10 + 2) return false;
+            packet.Slice(offset, 10).CopyTo(capture.FingerCurl); offset += 10;
             ushort bitmap = (ushort)(BinaryPrimitives.ReadUInt16LittleEndian(packet.Slice(offset, 2))
                 & 0x1FFF); offset += 2;
             capture.ExpressionMask = bitmap;
