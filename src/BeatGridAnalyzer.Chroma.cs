@@ -18,7 +18,7 @@ internal sealed partial class BeatGridAnalyzer
         Span<double> pcs = stackalloc double[12];
         pcs.Clear();
         double total = 0;
-        for (int b = 0; b < ChromaHop; b++)
+        for (int b = 0; b < 2048; b++)
         {
             int pc = binPitchClass[b];
             if (pc < 0) continue;

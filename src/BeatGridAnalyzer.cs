@@ -31,7 +31,7 @@ internal sealed partial class BeatGridAnalyzer
     private readonly float[] ring = new float[FftSize];
     private readonly double[] window = new double[FftSize];
     private readonly double[] fftRe = new double[FftSize], fftIm = new double[FftSize];
-    private readonly sbyte[] binPitchClass = new sbyte[ChromaHop];
+    private readonly sbyte[] binPitchClass = new sbyte[2048];
     private int ringPos;
     private long samplesSeen;
     private int sinceChroma;
@@ -57,7 +57,7 @@ internal sealed partial class BeatGridAnalyzer
         highHp = BiquadCoeffs.HighPass(3500, 0.707, sampleRate);
         for (int n = 0; n < FftSize; n++)
             window[n] = 0.5 - 0.5 * Math.Cos(2 * Math.PI * n / FftSize);
-        for (int b = 0; b < ChromaHop; b++)
+        for (int b = 0; b < 2048; b++)
         {
             double f = b * (double)sampleRate / FftSize;
             // Bins below 100 Hz or above 5000 Hz are marked -1 so they add nothing to the chroma;
