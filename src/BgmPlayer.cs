@@ -671,10 +671,9 @@ namespace PribeZa
         {
             int channels = Math.Max(1, Volatile.Read(ref prefetchChannels));
             int rate = Math.Max(1, Volatile.Read(ref prefetchSampleRate));
-            // Converts floats to milliseconds, with NativeProgramTargetMs serving as the 1000
-            // factor. For example, 9600 floats, 2 channels and 48000 Hz gives 4800 * 1000 / 48000
-            // = 100 ms.
-            return floats / channels * NativeProgramTargetMs / rate;
+            // Converts floats to milliseconds. For example, 9600 floats, 2 channels and 48000 Hz
+            // gives 4800 * 1000 / 48000 = 100 ms.
+            return floats / channels * 1000 / rate;
         }
         public string GuideFile => guideLane.FilePath;
         public double LastSeekRequestedSec => Volatile.Read(ref _lastSeekRequestedSec);
@@ -1088,7 +1087,7 @@ namespace PribeZa
             {
                 // Warmup needs at least 50 ms of audio and never less than one request. For
                 // example, at 48000 Hz stereo, 48000 * 50 / 1000 * 2 = 4800 floats.
-                int warmupFloats = Math.Max(requestedFloats, sampleRate * PrefetchWarmupMs / NativeProgramTargetMs * channels);
+                int warmupFloats = Math.Max(requestedFloats, sampleRate * PrefetchWarmupMs / 1000 * channels);
                 bool warmedUp;
                 // A source that has already ended counts as warm, so a song shorter than the
                 // warmup depth still plays out.
@@ -1438,7 +1437,7 @@ namespace PribeZa
         {
             prefetchStopRequested = true;
             prefetchSignal.Set();
-            prefetchThread?.Join(NativeProgramTargetMs);
+            prefetchThread?.Join(1000);
             prefetchThread = null;
         }
         private void ConfigurePrefetchBuffer(int sampleRate, int channels)
@@ -1987,7 +1986,7 @@ namespace PribeZa
             }
             var native = AsioManager.Instance;
             if (!native.TryGetNativeBgmProgramDiagnostics(out var diag)) return false;
-            int nativeFrames = Math.Max(blockFrames, sampleRate * NativeProgramTargetMs / NativeProgramTargetMs);
+            int nativeFrames = Math.Max(blockFrames, sampleRate * NativeProgramTargetMs / 1000);
             if (diag.BgmProgramRingCapacityFrames > 0)
                 nativeFrames = Math.Min(nativeFrames,
                     Math.Max(blockFrames, diag.BgmProgramRingCapacityFrames - blockFrames));
