@@ -91,7 +91,7 @@ public static partial class ChannelStripSettings
             CompKneeDb = Math.Clamp(st.compKneeDb, 0.0f, 24.0f),
             CompMakeupDb = Math.Clamp(st.compMakeupDb, -12.0f, 24.0f),
             EnhancerEnabled = st.enhancerEnabled,
-            EnhancerFreqHz = Math.Clamp(st.enhancerFreqHz, 1000.0f, MaxEnhancerFreqHz),
+            EnhancerFreqHz = Math.Clamp(st.enhancerFreqHz, MinEnhancerFreqHz, MaxEnhancerFreqHz),
             EnhancerAmount = Math.Clamp(st.enhancerAmount, 0.0f, 1.0f),
             EnhancerCharacter = Math.Clamp(st.enhancerCharacter, 0.0f, 1.0f),
             EnhancerListen = st.enhancerListen,
