@@ -206,8 +206,8 @@ public sealed partial class ChannelStripWindow : Window
         // HandleMinHz and HandleMaxHz are indexed by band, so they need five entries in the same
         // band order as the switch.
         hz = Math.Clamp(hz, HandleMinHz[band], HandleMaxHz[band]);
-        // The gain upper bound reuses LimGraphMaxDb rather than a curve constant.
-        db = Math.Clamp(db, -12.0, LimGraphMaxDb);
+        // The gain bounds are ±12 dB, not the curve's ±CurveMaxDb.
+        db = Math.Clamp(db, -12.0, 12d);
         switch (band)
         {
             // The HPF band writes frequency only and ignores db.

@@ -343,7 +343,7 @@ public sealed partial class ChannelStripWindow : Window
         // An unchecked filter is stored as 0 Hz. Re-checking takes the frequency from the slider's
         // current position.
         float freq = enabled
-            ? (float)SliderToLog(hpfSlider.Value, CurveMinHz, EqBandsOneRowWidth)
+            ? (float)SliderToLog(hpfSlider.Value, CurveMinHz, 400d)
             : 0f;
         Strip().hpfHz = freq;
         Commit();
@@ -370,7 +370,7 @@ public sealed partial class ChannelStripWindow : Window
 
     private RotaryKnob AddGainRow(Panel host, string label, Func<float> get, Action<double> set)
     {
-        return AddRow(host, label, -12.0, LimGraphMaxDb, 0.1, () => get(), set, v => $"{v:F1} dB", false);
+        return AddRow(host, label, -12.0, 12d, 0.1, () => get(), set, v => $"{v:F1} dB", false);
     }
 
     private RotaryKnob AddLogRow(Panel host, string label, double min, double max,
@@ -391,7 +391,7 @@ public sealed partial class ChannelStripWindow : Window
             Minimum = isLog ? 0 : min,
             Maximum = isLog ? SliderUnits : max,
             Step = isLog ? 1.0 : step,
-            SmallChange = isLog ? CurveMinHz : Math.Max(step, Math.Round(range / 50.0 / step) * step),
+            SmallChange = isLog ? 20d : Math.Max(step, Math.Round(range / 50.0 / step) * step),
             LargeChange = isLog ? 100.0 : Math.Max(step, Math.Round(range / 10.0 / step) * step),
             Value = ToKnob(initial),
             // 範囲が 0 をまたぐ値はノブに 0 の印を付ける
@@ -460,14 +460,14 @@ public sealed partial class ChannelStripWindow : Window
         string number = text[..space];
         // " 以上" is shortened to "〜" so the unit fits under the knob.
         string unit = text[(space + 1)..].Replace(" 以上", "〜", StringComparison.Ordinal);
-        // At or above SliderUnits, the value is divided by SliderUnits. Hz becomes kHz with one
+        // At or above 1000, the value is divided by 1000. Hz becomes kHz with one
         // decimal, and ms becomes seconds with two decimals.
-        if (double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) && Math.Abs(value) >= SliderUnits)
+        if (double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) && Math.Abs(value) >= 1000d)
         {
             if (unit.StartsWith("Hz", StringComparison.Ordinal))
-                return ((value / SliderUnits).ToString("0.0", CultureInfo.InvariantCulture), "k" + unit);
+                return ((value / 1000d).ToString("0.0", CultureInfo.InvariantCulture), "k" + unit);
             if (unit == "ms")
-                return ((value / SliderUnits).ToString("0.00", CultureInfo.InvariantCulture), "秒");
+                return ((value / 1000d).ToString("0.00", CultureInfo.InvariantCulture), "秒");
         }
         return (number, unit);
     }
@@ -482,8 +482,8 @@ public sealed partial class ChannelStripWindow : Window
         // parsing would fail.
         foreach (var (suffix, scale) in new (string, double)[]
         {
-            ("kHz", SliderUnits), ("k", SliderUnits), ("Hz", 1),
-            ("dBFS", 1), ("dB", 1), ("ms", 1), ("秒", SliderUnits),
+            ("kHz", 1000d), ("k", 1000d), ("Hz", 1),
+            ("dBFS", 1), ("dB", 1), ("ms", 1), ("秒", 1000d),
             ("半音", 1), ("以上", 1), (":1", 1)
         })
         {
@@ -503,7 +503,7 @@ public sealed partial class ChannelStripWindow : Window
             value /= 100;
         // A thousands suffix is ignored when the range tops out at 100 or less, so "k" on a
         // small-range control does not push the value to the clamp.
-        if (displayScale == SliderUnits && max <= 100) displayScale = 1;
+        if (displayScale == 1000d && max <= 100) displayScale = 1;
         // Out-of-range input is clamped rather than rejected. Only unparsable or non-finite text
         // returns null, and callers treat null as "leave the value unchanged".
         return Math.Clamp(value * displayScale, min, max);

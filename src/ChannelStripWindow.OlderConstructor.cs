@@ -46,7 +46,7 @@ namespace PribeZa
                 TextWrapping = TextWrapping.NoWrap,
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 Foreground = ThemeBrushes.TextSecondary,
-                FontSize = LimGraphMaxDb,
+                FontSize = 12d,
                 Margin = new Thickness(14, 6, 14, 6)
             };
             pluginRenderedKey = "";
@@ -179,7 +179,7 @@ namespace PribeZa
                 "丸をドラッグすると周波数とゲインを動かせます。"
                 + "中域の丸の上でホイールを回すと Q (幅) が変わります。");
 
-            eqBandsGrid = new Grid { RowSpacing = LimGraphMaxDb };
+            eqBandsGrid = new Grid { RowSpacing = 12d };
             var hpfColumn = CreateEqBandsColumn();
             // A low-cut frequency of zero or less counts as off. The check box mirrors that, so no
             // separate enabled flag is stored.
@@ -188,7 +188,7 @@ namespace PribeZa
             hpfCheck.Unchecked += OnHpfCheckedChanged;
             hpfSlider = AddLogRow(
                 hpfColumn, "ローカット",
-                CurveMinHz, EqBandsOneRowWidth,
+                CurveMinHz, 400d,
                 () => Strip().hpfHz,
                 v => Strip().hpfHz = (float)v,
                 hz => $"{hz:0} Hz");
@@ -263,7 +263,7 @@ namespace PribeZa
                 () => Strip().gateAttackMs, v => Strip().gateAttackMs = (float)v, ms => $"{ms:0.0} ms");
             AddRow(gateColumn, "ホールド", 0, 500, 5,
                 () => Strip().gateHoldMs, v => Strip().gateHoldMs = (float)v, ms => $"{ms:0} ms");
-            AddLogRow(gateColumn, "リリース", 5, SliderUnits,
+            AddLogRow(gateColumn, "リリース", 5, 1000d,
                 () => Strip().gateReleaseMs, v => Strip().gateReleaseMs = (float)v, ms => $"{ms:0} ms");
             var gateDetailsMenu = new Expander { Header = "ゲートの詳細", IsExpanded = true };
             gateDetailsMenu.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -284,7 +284,7 @@ namespace PribeZa
 
             deEssGrText = new TextBlock
             {
-                FontSize = LimGraphMaxDb,
+                FontSize = 12d,
                 Opacity = 0.85,
                 VerticalAlignment = VerticalAlignment.Center
             };
@@ -302,7 +302,7 @@ namespace PribeZa
             AddRow(deEssColumn, "しきい値", CompGraphMinDb, 0, 0.5,
                 () => Strip().deEsserThresholdDb, v => Strip().deEsserThresholdDb = (float)v,
                 db => $"{db:0.0} dB");
-            AddLogRow(deEssColumn, "レシオ", 1, CurveMinHz,
+            AddLogRow(deEssColumn, "レシオ", 1, 20d,
                 () => Strip().deEsserRatio, v => Strip().deEsserRatio = (float)v,
                 r => $"{r:0.0}:1");
             AddRow(deEssColumn, "抑制の上限", 0, 30, 0.5,
@@ -341,7 +341,7 @@ namespace PribeZa
             grText = new TextBlock
             {
                 Text = "GR 0.0 dB",
-                FontSize = LimGraphMaxDb,
+                FontSize = 12d,
                 Opacity = 0.8,
                 VerticalAlignment = VerticalAlignment.Center
             };
@@ -396,7 +396,7 @@ namespace PribeZa
             AddRow(compColumn, "しきい値", CompGraphMinDb, 0, 0.5,
                 () => Strip().compThresholdDb, v => Strip().compThresholdDb = (float)v,
                 db => $"{db:0.0} dB");
-            AddLogRow(compColumn, "レシオ", 1, CurveMinHz,
+            AddLogRow(compColumn, "レシオ", 1, 20d,
                 () => Strip().compRatio, v => Strip().compRatio = (float)v,
                 r => $"{r:0.0}:1");
             AddLogRow(compColumn, "アタック", 0.1, 200,
@@ -426,13 +426,13 @@ namespace PribeZa
 
             limiterGrText = new TextBlock
             {
-                FontSize = LimGraphMaxDb,
+                FontSize = 12d,
                 Opacity = 0.85,
                 VerticalAlignment = VerticalAlignment.Center
             };
             clampWarnText = new TextBlock
             {
-                FontSize = LimGraphMaxDb,
+                FontSize = 12d,
                 Foreground = ThemeBrushes.Danger,
                 TextWrapping = TextWrapping.Wrap,
                 Visibility = Visibility.Collapsed
@@ -474,10 +474,10 @@ namespace PribeZa
             AddRow(limColumn, "天井", -12, 0, 0.1,
                 () => Strip().limitCeilingDb, v => Strip().limitCeilingDb = (float)v,
                 db => $"{db:0.0} dBFS");
-            AddLogRow(limColumn, "アタック", 0.05, CurveMinHz,
+            AddLogRow(limColumn, "アタック", 0.05, 20d,
                 () => Strip().limitAttackMs, v => Strip().limitAttackMs = (float)v,
                 ms => $"{ms:0.00} ms");
-            AddLogRow(limColumn, "リリース", 5, SliderUnits,
+            AddLogRow(limColumn, "リリース", 5, 1000d,
                 () => Strip().limitReleaseMs, v => Strip().limitReleaseMs = (float)v,
                 ms => $"{ms:0} ms");
             var limiterPage = new StackPanel { Spacing = 6 };
@@ -493,7 +493,7 @@ namespace PribeZa
                         + "音量を揃えたい場合はコンプを使ってください。",
                 TextWrapping = TextWrapping.Wrap,
                 Opacity = 0.72,
-                FontSize = LimGraphMaxDb,
+                FontSize = 12d,
             });
             limiterPage.Children.Add(clampWarnText);
 
@@ -527,7 +527,7 @@ namespace PribeZa
                 "足している倍音だけを出力します。どの帯域からどんな倍音を作っているかを耳で確かめるためのものです。確認が済んだら必ず戻してください。");
 
             var enhancerColumn = CreateKnobRow();
-            AddLogRow(enhancerColumn, "帯域", SliderUnits, 8000,
+            AddLogRow(enhancerColumn, "帯域", 1000d, 8000,
                 () => Strip().enhancerFreqHz, v => Strip().enhancerFreqHz = (float)v,
                 hz => $"{hz:0} Hz 以上");
             AddRow(enhancerColumn, "量", 0, 1, 0.01,
@@ -563,7 +563,7 @@ namespace PribeZa
                 applySnapshot:   a => ApplyFxSection(AppSetting.FxSettingsHolder.Clone(EffectPresets.EffectPresetKind.Delay, a)));
 
             var delayColumn = CreateKnobRow();
-            AddLogRow(delayColumn, "時間", CurveMinHz, 2000,
+            AddLogRow(delayColumn, "時間", 20d, 2000,
                 () => Strip().delayTimeMs, v => Strip().delayTimeMs = (float)v,
                 ms => $"{ms:0} ms");
             // Feedback tops out at 0.9, below 1, so each repeat is quieter than the one before.
@@ -574,12 +574,12 @@ namespace PribeZa
             AddRow(delayColumn, "返りの量", 0, 1, 0.01,
                 () => Strip().delayMix, v => Strip().delayMix = (float)v,
                 v => $"{v * 100:0}%");
-            AddLogRow(delayColumn, "ローカット", CurveMinHz, SliderUnits,
+            AddLogRow(delayColumn, "ローカット", CurveMinHz, 1000d,
                 () => Strip().delayHpfHz, v => Strip().delayHpfHz = (float)v,
                 hz => $"{hz:0} Hz");
-            AddLogRow(delayColumn, "ハイカット", SliderUnits, CurveMaxHz,
+            AddLogRow(delayColumn, "ハイカット", 1000d, CurveMaxHz,
                 () => Strip().delayLpfHz, v => Strip().delayLpfHz = (float)v,
-                hz => hz >= SliderUnits ? $"{hz / SliderUnits:0.0} kHz" : $"{hz:0} Hz");
+                hz => hz >= 1000d ? $"{hz / 1000d:0.0} kHz" : $"{hz:0} Hz");
 
             delayPingPongCheck = new CheckBox
             {
@@ -692,7 +692,7 @@ namespace PribeZa
                 Text = "部屋の設定に追従中です。響きの質は「部屋の響き」で全員まとめて設定します。この人だけ変えたいときは上のチェックを外してください。",
                 TextWrapping = TextWrapping.Wrap,
                 Opacity = 0.72,
-                FontSize = LimGraphMaxDb
+                FontSize = 12d
             });
             followNoteStack.Children.Add(reverbRoomLinkButton);
             followNote = followNoteStack;
@@ -966,7 +966,7 @@ namespace PribeZa
                 Text = "モニターの設定に追従中です。エフェクトは「モニターのエフェクト」で設定します。この出力だけ変えたいときは上のチェックを外してください。",
                 TextWrapping = TextWrapping.Wrap,
                 Opacity = 0.72,
-                FontSize = LimGraphMaxDb
+                FontSize = 12d
             });
             if (isMaster && target != StripTarget.MonitorMaster)
             {

@@ -104,7 +104,7 @@ public sealed partial class ChannelStripWindow
         hpfCheck = new CheckBox { Content = "使う", IsChecked = Strip().hpfHz > 0, MinWidth = 0 };
         hpfCheck.Checked += (_, _) => OnHpfCheckChanged();
         hpfCheck.Unchecked += (_, _) => OnHpfCheckChanged();
-        hpfSlider = AddLogRow(hpfStack, "ローカット", CurveMinHz, EqBandsOneRowWidth,
+        hpfSlider = AddLogRow(hpfStack, "ローカット", CurveMinHz, 400d,
             () => Strip().hpfHz > 0 ? Strip().hpfHz : 80, v => Strip().hpfHz = (float)v, hz => $"{hz:0} Hz");
         StyleBandKnob(hpfSlider, 0, true, "ローカット (ここより下を削る)");
         hpfStack.Children.Add(hpfCheck);

@@ -35,7 +35,7 @@ public sealed partial class ChannelStripWindow : Window
         var text = new TextBlock
         {
             Text = label,
-            FontSize = LimGraphMaxDb,
+            FontSize = 12d,
             Opacity = 0.85,
             VerticalAlignment = VerticalAlignment.Center,
         };
@@ -456,19 +456,19 @@ public sealed partial class ChannelStripWindow : Window
         double height = curveHost.ActualHeight;
         // The layout may not have run yet. Drawing is skipped until the host has a real size.
         if (width <= 1 || height <= 1) { return; }
-        foreach (double db in new[] { -12.0, -6.0, 0.0, 6.0, LimGraphMaxDb })
+        foreach (double db in new[] { -12.0, -6.0, 0.0, 6.0, 12d })
         {
             double y = DbToY(db, height);
             var line = new Line { X1 = 0, X2 = width, Y1 = y, Y2 = y };
             line.Stroke = db == 0 ? CurveZeroBrush : CurveGridBrush;
             line.StrokeThickness = 1;
             gridCanvas.Children.Add(line);
-            if (db == LimGraphMaxDb || db == 0 || db == -12.0)
+            if (db == 12d || db == 0 || db == -12.0)
             {
                 var label = UiStyles.Text(db > 0 ? "+12 dB" : db < 0 ? "−12" : "0", TextRole.Micro);
                 label.Foreground = CurveLabelBrush;
                 Canvas.SetLeft(label, 4);
-                Canvas.SetTop(label, y - CurveMaxDb);
+                Canvas.SetTop(label, y - 15d);
                 gridCanvas.Children.Add(label);
             }
         }
