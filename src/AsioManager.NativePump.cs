@@ -390,7 +390,7 @@ namespace PribeZa
         private void PumpOneBlock(NativeAudioCoreBridge core, int got, int playCh, float fromPcm16)
         {
             long now = AudioPacket.NowUs;
-            long usBegin = Stopwatch.GetTimestamp();
+            long blockStartTicks = Stopwatch.GetTimestamp();
 
             // 前回のブロックからの間隔を測る。デッドラインの 2 倍を超えたら遅れとして数える。
             if (Volatile.Read(ref lastAsioCallbackUs) > 0)
@@ -473,9 +473,9 @@ namespace PribeZa
             {
                 NoteNativeVstClock(core);
             }
-            long usPickUp = Stopwatch.GetTimestamp();
-            ProcessCapturedBlock(capCh, got, now, -1, usBegin);
-            RecordPumpPhase(ref pumpCapturedMaxUs, ref pumpCapturedMaxAtBlock, usPickUp);
+            long captureStartTicks = Stopwatch.GetTimestamp();
+            ProcessCapturedBlock(capCh, got, now, -1, blockStartTicks);
+            RecordPumpPhase(ref pumpCapturedMaxUs, ref pumpCapturedMaxAtBlock, captureStartTicks);
 
             var provider = myWaveProvider;
             if (provider == null)
@@ -498,9 +498,9 @@ namespace PribeZa
                     return;
                 }
 
-                long usPlayt = Stopwatch.GetTimestamp();
+                long renderStartTicks = Stopwatch.GetTimestamp();
                 int read = provider.Read(nativeMonitorBytes, 0, bytes);
-                RecordPumpPhase(ref pumpRenderMaxUs, ref pumpRenderMaxAtBlock, usPlayt);
+                RecordPumpPhase(ref pumpRenderMaxUs, ref pumpRenderMaxAtBlock, renderStartTicks);
                 if (read <= 0)
                 {
                     return;
