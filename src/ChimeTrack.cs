@@ -173,8 +173,8 @@ public sealed class ChimeTrack
 
         // The overtone fades faster than the fundamental (tau 0.05 s against 0.14 s), so it
         // colours only the onset.
-        float edit = OvertoneGain * (float)Math.Exp(-secs / OvertoneDecayTau);
-        float s = ((float)(Math.Sin(phase) + edit * Math.Sin(2 * phase))) * env;
+        float overtone = OvertoneGain * (float)Math.Exp(-secs / OvertoneDecayTau);
+        float s = ((float)(Math.Sin(phase) + overtone * Math.Sin(2 * phase))) * env;
 
         phase += step;
         // Keeps the phase small so that precision holds up over a long note.
