@@ -59,8 +59,7 @@ public sealed class ClickTrack
     public void SetTempo(int bpm, int beatsPerBar)
     {
         Volatile.Write(ref this.bpm, Math.Clamp(bpm, MinBpm, MaxBpm));
-        // Clamped with literals equal to MinBeatsPerBar and MaxBeatsPerBar.
-        Volatile.Write(ref this.beatsPerBar, Math.Clamp(beatsPerBar, 1, 8));
+        Volatile.Write(ref this.beatsPerBar, Math.Clamp(beatsPerBar, MinBeatsPerBar, MaxBeatsPerBar));
         Volatile.Write(ref resetPending, 1);
         StateChanged?.Invoke(running);
     }
