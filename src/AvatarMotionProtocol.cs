@@ -165,7 +165,7 @@ namespace PribeZa
             BinaryPrimitives.WriteUInt16LittleEndian(body.Slice(49, 2), state.IdleNowFidgetMs);
             if (state.LivelyKnown)
             {
-                int quirk = Math.Min(state.Quirk, (byte)4);
+                int quirk = Math.Min(state.Quirk, AvatarMotionStateWire.MaxQuirk);
                 // Bit 7 marks the lively block as present. Bits 0-1 hold the low two quirk bits,
                 // bit 2 is the glance flag, and bit 3 holds quirk bit 2. For example, quirk 4 with
                 // glance left gives 0x80 | 0x08 | 0x04 = 0x8C. Quirks above 4 are sent as 4.
@@ -180,7 +180,7 @@ namespace PribeZa
                 body[54] = state.BlinkMs == ushort.MaxValue ? (byte)255
                     : (byte)Math.Clamp((state.BlinkMs + 5) / 10, 0, 254);
             }
-            body[55] = Math.Min(state.Style, (byte)3);
+            body[55] = Math.Min(state.Style, AvatarMotionStateWire.MaxStyle);
             BinaryPrimitives.WriteUInt16LittleEndian(body.Slice(56, 2), state.IdleSetMore);
             if (state.TalkKnown)
             {
@@ -195,7 +195,7 @@ namespace PribeZa
                 // Turn is in tenths of a degree, limited to -1800..1800 (±180°). The decoder
                 // applies the same clamp.
                 BinaryPrimitives.WriteInt16LittleEndian(body.Slice(61, 2),
-                    (short)Math.Clamp((int)state.TurnTenths, -1800, 1800));
+                    (short)Math.Clamp((int)state.TurnTenths, -AvatarMotionStateWire.MaxTurnTenths, AvatarMotionStateWire.MaxTurnTenths));
             }
             body[63] = (byte)state.Left.WristSwing;
             body[64] = (byte)state.Right.WristSwing;
@@ -382,11 +382,11 @@ namespace PribeZa
                 : AvatarBodyFollow.Default;
             // Out-of-range enum-like bytes (face above 8, idle pose above 13, style above 3)
             // decode as 0 rather than failing the packet.
-            state.Face = body.Length >= StateFaceBodyBytes && body[36] <= 8
+            state.Face = body.Length >= StateFaceBodyBytes && body[36] <= AvatarMotionStateWire.MaxFace
                 ? body[36] : (byte)0;
             state.NoGrab = body.Length >= StateGrabBodyBytes && (body[37] & 1) != 0;
             state.IdlePose = body.Length >= StateIdleBodyBytes
-                && body[38] <= 13 ? body[38] : (byte)0;
+                && body[38] <= AvatarMotionStateWire.MaxIdlePose ? body[38] : (byte)0;
             if (body.Length >= StateWristBodyBytes)
                 ReadWrist(body.Slice(39, 4), ref state.Left, ref state.Right);
             state.IdleSet = body.Length >= StateIdleSetBodyBytes
@@ -406,10 +406,10 @@ namespace PribeZa
                 state.QuirkMs = (ushort)(quirk == 0 ? 0 : body[52] * 20);
                 // The weight byte is read as signed and limited to -100..100 whatever the sender
                 // wrote.
-                state.WeightTarget = (sbyte)Math.Clamp((int)(sbyte)body[53], -100, 100);
+                state.WeightTarget = (sbyte)Math.Clamp((int)(sbyte)body[53], -AvatarMotionStateWire.MaxWeightTarget, AvatarMotionStateWire.MaxWeightTarget);
                 state.BlinkMs = body[54] == 255 ? ushort.MaxValue : (ushort)(body[54] * 10);
             }
-            state.Style = body.Length >= StateStyleBodyBytes && body[55] <= 3
+            state.Style = body.Length >= StateStyleBodyBytes && body[55] <= AvatarMotionStateWire.MaxStyle
                 ? body[55] : (byte)0;
             state.IdleSetMore = body.Length >= StateIdleMoreBodyBytes
                 ? BinaryPrimitives.ReadUInt16LittleEndian(body.Slice(56, 2))
@@ -429,7 +429,7 @@ namespace PribeZa
                 state.TurnKnown = true;
                 state.TurnSlow = (body[60] & 1) != 0;
                 state.TurnTenths = (short)Math.Clamp((int)BinaryPrimitives
-                    .ReadInt16LittleEndian(body.Slice(61, 2)), -1800, 1800);
+                    .ReadInt16LittleEndian(body.Slice(61, 2)), -AvatarMotionStateWire.MaxTurnTenths, AvatarMotionStateWire.MaxTurnTenths);
             }
             if (body.Length >= StateBodyBytes)
             {
@@ -438,9 +438,9 @@ namespace PribeZa
             }
             if (body.Length >= StateIdleNowBodyBytes)
             {
-                state.IdleNowPose = body[45] <= 13
+                state.IdleNowPose = body[45] <= AvatarMotionStateWire.MaxIdleNowPose
                     ? body[45] : (byte)0;
-                state.IdleNowFidget = body[46] <= 10
+                state.IdleNowFidget = body[46] <= AvatarMotionStateWire.MaxIdleNowFidget
                     ? body[46] : (byte)0;
                 state.IdleNowPoseMs = BinaryPrimitives.ReadUInt16LittleEndian(body.Slice(47, 2));
                 state.IdleNowFidgetMs = BinaryPrimitives.ReadUInt16LittleEndian(body.Slice(49, 2));
@@ -449,8 +449,8 @@ namespace PribeZa
             bool hasOffsets = body.Length >= StateLookBodyBytes;
             // When the look bytes are missing, the cone defaults to 35° yaw and 18° pitch. When
             // they are present, they are capped at 70° and 40°.
-            state.LookYawDegrees = hasOffsets ? Math.Min(body[30], (byte)70) : (byte)35;
-            state.LookPitchDegrees = hasOffsets ? Math.Min(body[31], (byte)40) : (byte)18;
+            state.LookYawDegrees = hasOffsets ? Math.Min(body[30], AvatarMotionStateWire.MaxLookYawDegrees) : AvatarMotionStateWire.DefaultLookYawDegrees;
+            state.LookPitchDegrees = hasOffsets ? Math.Min(body[31], AvatarMotionStateWire.MaxLookPitchDegrees) : AvatarMotionStateWire.DefaultLookPitchDegrees;
             // The state is filled in even when this returns false. A false result means a hand
             // mode above 2 was received.
             return state.Left.Mode <= 2 && state.Right.Mode <= 2;
