@@ -21,7 +21,7 @@ namespace PribeZa {
         /// </summary>
         void OffsetPreviewButton_Click(object sender, RoutedEventArgs e) {
             if (!IsCurrentSongOnPlayer()) {
-                // 別の盤を再生中は試聴しない (#90)。
+                // 別の盤を再生中は試聴しない。
                 return;
             }
             // Falls back to line 0 when no range has been active yet or the stored index is out of
@@ -53,7 +53,7 @@ namespace PribeZa {
             }
         }
 
-        #region リンクの管理 (目次 #67 廃止予定 #5)
+        #region リンクの管理
         #region リンクを外す
         /// <summary>
         /// 「リンクを外す」ボタン: 歌詞を複製して分けるか、この曲を歌詞なしにするかを選ぶダイアログを開く。
@@ -117,7 +117,7 @@ namespace PribeZa {
         }
 
         #endregion
-        #region 提案・確認 (目次 #67 #1 の第3層)
+        #region 提案・確認
         /// <summary>確認パネルの受け入れ: 提案 (同じ歌詞へのまとめ・ガイドの歌詞の利用) を受け入れる。</summary>
         void ProposalAcceptButton_Click(object sender, RoutedEventArgs e) {
             // The proposal is read before accepting, because the toast text still needs its kind
@@ -277,7 +277,7 @@ namespace PribeZa {
         }
         #endregion
 
-        #region 演出の試し打ち (目次 #98 第4段)
+        #region 演出の試し打ち
         /// <summary>
         /// 演出の一覧、窓を閉じるときの幅の戻し、Ctrl+Z での取り消しを結び付ける。
         /// </summary>
@@ -336,7 +336,7 @@ namespace PribeZa {
             stagingClosingHandler = null;
             // Recording is tied to this window and must not outlive it.
             if (lyrics.IsStagingRecording) {
-                // 開いている窓が消えたのに記録を続けないようにする (目次 #98 第5段)。
+                // 開いている窓が消えたのに記録を続けないようにする。
                 lyrics.StopStagingRecord("歌詞ウィンドウを閉じたので記録を止めました");
             }
             CloseStagingPickers();
@@ -355,7 +355,7 @@ namespace PribeZa {
             UpdateStagingUi();
         }
 
-        /// <summary>記録の開始・終了に合わせて、ボタンと記録の表示を更新する (目次 #98 第5段)。</summary>
+        /// <summary>記録の開始・終了に合わせて、ボタンと記録の表示を更新する。</summary>
         void OnStagingRecordChanged() {
             RefreshStagingToggleLabel();
             RefreshStagingRecordUi();
