@@ -222,13 +222,13 @@ internal static class CrashFlightRecorder
         // Each record holds ticks at byte 0, thread id at 8, a ushort length at 12 and text from
         // 16. The length is zeroed before the body is rewritten and set again afterwards, so a
         // record torn mid-write reads as length 0 and the parser skips it.
-        WriteUnaligned<ushort>(rec + OffCleanExit, 0);
+        WriteUnaligned<ushort>(rec + 12, 0);
         WriteUnaligned<long>(rec, DateTime.UtcNow.Ticks);
         WriteUnaligned<int>(rec + 8, Environment.CurrentManagedThreadId);
         // Text longer than 112 bytes is cut off; `written` is the byte count that actually fit.
-        Utf8.FromUtf16(text, new Span<byte>(rec + OffStartUtcTicks, TextBytes), out _, out int written,
+        Utf8.FromUtf16(text, new Span<byte>(rec + 16, TextBytes), out _, out int written,
             replaceInvalidSequences: true, isFinalBlock: true);
-        WriteUnaligned<ushort>(rec + OffCleanExit, checked((ushort)written));
+        WriteUnaligned<ushort>(rec + 12, checked((ushort)written));
         // The header count is published after the record is complete. The parser reads the last
         // min(count, 256) slots from it.
         WriteUnaligned<long>(ptr + OffRingCount, index + 1);
