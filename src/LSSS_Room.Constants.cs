@@ -7,7 +7,7 @@ namespace PribeZa;
 public sealed partial class LSSS_Room
 {
     // Timing (ms) and limits.
-    private const int MicFxStripSettleMs = 3000;       // after entering, layout and badge checks wait this long
+    private const int MicFxStripSettleMs = 3000;       // after entering, member list changes reopen the mic FX strip this long
     private const int SelfTailBgmHoldMs = 1500;        // the self card keeps its BGM tail this long after BGM stops
     private const double SelfTailLabelWidth = 44;      // width of the self card's tail label column
     private const int InviteLinkToastMs = 2000;

@@ -646,9 +646,9 @@ public sealed partial class LSSS_Room : Page
 
     private static string FormatStaleSuffix(long? ageMs)
     {
-        // A null age or one at or below MicFxStripSettleMs gets no suffix; only an age strictly
+        // A null age or one at or below 3000 ms gets no suffix; only an age strictly
         // above that threshold is flagged as stale.
-        if (!ageMs.HasValue || ageMs.Value <= MicFxStripSettleMs)
+        if (!ageMs.HasValue || ageMs.Value <= 3000)
         {
             return "";
         }

@@ -247,7 +247,7 @@ namespace PribeZa
             statusTimer.Tick += StatusTimer_Tick;
             statusTimer.Start();
             diagBadgeTimer = new DispatcherTimer();
-            diagBadgeTimer.Interval = TimeSpan.FromMilliseconds(MicFxStripSettleMs);
+            diagBadgeTimer.Interval = TimeSpan.FromMilliseconds(3000);
             diagBadgeTimer.Tick += DiagBadgeTimer_Tick;
             diagBadgeTimer.Start();
             StartStorageWarningTimer();

@@ -199,8 +199,8 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
             NetFlowPipe.Second rxFast = ToFlowSecond(conn.GetRemoteQuality(now, 1000L));
             NetFlowPipe.Second txFast = ToFlowSecond(conn.GetLocalQuality(now, 1000L));
             member.PushFlow(in rxFast, in txFast, signalLost);
-            MemberNetQualityPolicy.Split rx = conn.GetRemoteQuality(now, MicFxStripSettleMs);
-            MemberNetQualityPolicy.Split tx = conn.GetLocalQuality(now, MicFxStripSettleMs);
+            MemberNetQualityPolicy.Split rx = conn.GetRemoteQuality(now, 3000);
+            MemberNetQualityPolicy.Split tx = conn.GetLocalQuality(now, 3000);
             AppSetting.SessionSetting sessionSetting = appSetting.sessionSetting;
             MemberNetQualityPolicy.Tolerance rxTolerance = MemberNetQualityPolicy.ToleranceFor(
                 false,
@@ -461,7 +461,7 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
     private void StartStorageWarningTimer()
     {
         storageWarningTimer = new Microsoft.UI.Xaml.DispatcherTimer();
-        storageWarningTimer.Interval = TimeSpan.FromMilliseconds(MicFxStripSettleMs);
+        storageWarningTimer.Interval = TimeSpan.FromMilliseconds(3000);
         storageWarningTimer.Tick += StorageWarningTimer_Tick;
         storageWarningTimer.Start();
         UpdateVoiceChangerMonoNotice();
