@@ -82,13 +82,13 @@ public sealed partial class LSSS_Room {
 		// 化けないよう、高位サロゲートの直前で切る。
 		int end = Math.Min(report.Length, UploadMaxChars - suffix.Length);
 		// This coarse pass shrinks the cut by a fraction of its current length, at least one
-		// character per step. If end is 10000 and MaxRoomEmotes is 50, each step removes 200
+		// character per step. If end is 10000, each step removes a fiftieth, 200
 		// characters, so long reports do not need to recount bytes for every single character. It
 		// stops at 0 if even the suffix alone does not fit.
 		while (end > 0 &&
 			   Encoding.UTF8.GetByteCount(
 				   report.AsSpan(0, end)) + suffixBytes > UploadMaxUtf8Bytes) {
-			end -= Math.Max(1, end / MaxRoomEmotes);
+			end -= Math.Max(1, end / 50);
 		}
 		// The coarse steps can overshoot. This pass grows the cut one character at a time while
 		// both the byte and character limits still hold, so the kept prefix is as long as the

@@ -392,7 +392,7 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
     }
 
     private static byte ProbeCapabilitiesNow =>
-        (byte)(SongTransferService.ProbeCapabilities | MaxRoomEmotes);
+        (byte)(SongTransferService.ProbeCapabilities | 50);
 
     // 音声ストリーム未確立でも、音声ステータスだけの軽量パケットを送る（音声用 0x61 プレフィックス付き）
     private void SendAudioStatusOnly(ConnectionInfo conn, PeerAudioStatus status, byte[] meshBytes)
