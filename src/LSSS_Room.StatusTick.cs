@@ -361,7 +361,7 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
                 continue;
             }
             AudioPacket pkt = new AudioPacket(
-                type: (byte)RecommendedAsioBufferSamples,
+                type: (byte)AudioPacketType.Probe,
                 data: Array.Empty<byte>(),
                 channels: 0,
                 counter: 0,
@@ -400,7 +400,7 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
         // 旧クライアント互換: 未対応ピアへは送らない
         if (!conn.SupportsAudioStatus) return;
         var pkt = new AudioPacket(
-            type: (byte)RecommendedAsioBufferSamples,
+            type: (byte)AudioPacketType.Probe,
             data: Array.Empty<byte>(),
             channels: 0,
             counter: 0,
