@@ -428,7 +428,7 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
         {
             if (conn.IsMe) continue;
             AudioPacket pkt = new AudioPacket(
-                type: (byte)127,
+                type: (byte)AudioPacketType.MicLatency,
                 data: data,
                 channels: 0,
                 counter: 0,
