@@ -388,7 +388,7 @@ public sealed partial class LSSS_Room {
 		}
 		sb.AppendLine();
 
-		RecentLogsMarkdown.Append(sb, LogRingBuffer.Instance.Snapshot(300, null), 300, 48000, SyncBlinkHalfPeriodMs);
+		RecentLogsMarkdown.Append(sb, LogRingBuffer.Instance.Snapshot(300, null), 300, 48000, 500);
 
 		if (includeRecentCrashLogs) {
 			AppendRecentCrashLogsMarkdown(sb);
