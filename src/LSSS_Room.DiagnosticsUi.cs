@@ -295,8 +295,8 @@ public sealed partial class LSSS_Room
         try
         {
             var local = LocalDiagnosticsCollector.Collect(true);
-            var result = await RemoteDiagnosticsAgent.Instance.InspectMemberAsync(memberName, 5000, 1, true, EmoteResendMs);
-            var diagnosis = LinkDiagnosticsAnalyzer.Analyze(memberName, local, result, EmoteResendMs);
+            var result = await RemoteDiagnosticsAgent.Instance.InspectMemberAsync(memberName, 5000, 1, true, 120);
+            var diagnosis = LinkDiagnosticsAnalyzer.Analyze(memberName, local, result, 120);
             // The results are stored only after the inspection and analysis both succeed. On
             // failure they stay null.
             lastRemoteDiagnosticsResult = result;
