@@ -497,7 +497,7 @@ public sealed partial class LSSS_Room : Page
         target.SetSyncButtonDim(true);
         if (syncBlinkTimer == null)
         {
-            syncBlinkTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+            syncBlinkTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(SyncBlinkHalfPeriodMs) };
             syncBlinkTimer.Tick += SyncBlinkTimer_Tick;
         }
         syncBlinkTimer.Start();
