@@ -172,8 +172,8 @@ namespace PribeZa
             }
             else
             {
-                // The label font size reuses the 10 px tick spacing.
-                tb = new TextBlock() { FontSize = TickStep, Foreground = TickAccentBrush };
+                // The label font size is 10 px.
+                tb = new TextBlock() { FontSize = 10, Foreground = TickAccentBrush };
                 labelPool.Add(tb);
                 TickCanvas.Children.Add(tb);
             }
