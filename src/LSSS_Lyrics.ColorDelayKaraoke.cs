@@ -36,7 +36,7 @@ public sealed partial class LSSS_Lyrics : Window
             Maximum = 100,
             StepFrequency = 5,
             SmallChange = 5,
-            LargeChange = ContextPreRollLongSeconds,
+            LargeChange = 10,
             Width = 220,
             Value = Math.Clamp(ui.lyricsBackgroundTransparency, 0, 100)
         };
