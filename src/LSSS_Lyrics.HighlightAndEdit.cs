@@ -106,7 +106,7 @@ public sealed partial class LSSS_Lyrics : Window
         if (next >= 0)
         {
             double untilNext = nextTs - currentSec;
-            if (untilNext <= 5)
+            if (untilNext <= CountdownDotsWindowSec)
             {
                 // Rounding up gives the dot index from 1 to 5 for the last 5 seconds, for example
                 // 3.2 s left shows index 4; a value of exactly 0 is clamped to 1.
@@ -318,11 +318,11 @@ public sealed partial class LSSS_Lyrics : Window
     }
 
     // TimingRibbon の -5s/+5s は読込済みの音源をシークする。
-    void SeekBackButton_Click(object sender, RoutedEventArgs e) => SeekRelative(-5.0);
-    void SeekForwardButton_Click(object sender, RoutedEventArgs e) => SeekRelative(+5.0);
+    void SeekBackButton_Click(object sender, RoutedEventArgs e) => SeekRelative(-SeekStepSeconds);
+    void SeekForwardButton_Click(object sender, RoutedEventArgs e) => SeekRelative(+SeekStepSeconds);
 
-    void SeekBackAccelerator_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args) { if (_editing) { args.Handled = true; SeekRelative(-5.0); } }
-    void SeekForwardAccelerator_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args) { if (_editing) { args.Handled = true; SeekRelative(+5.0); } }
+    void SeekBackAccelerator_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args) { if (_editing) { args.Handled = true; SeekRelative(-SeekStepSeconds); } }
+    void SeekForwardAccelerator_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args) { if (_editing) { args.Handled = true; SeekRelative(+SeekStepSeconds); } }
     void SeekToCursorButton_Click(object sender, RoutedEventArgs e) => SeekToCursorTag();
     void SeekToCursorAccelerator_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args) { if (_editing) { args.Handled = true; SeekToCursorTag(); } }
 
@@ -361,7 +361,7 @@ public sealed partial class LSSS_Lyrics : Window
         }
         if (!targetSec.HasValue) return;
         // The seek lands 2 s before the tag in playback time, but never before 0.
-        bgmPlayer.SeekSeconds(Math.Max(0.0, lyrics.ToPlaybackSeconds(targetSec.Value) - 2.0));
+        bgmPlayer.SeekSeconds(Math.Max(0.0, lyrics.ToPlaybackSeconds(targetSec.Value) - SeekPreRollSeconds));
     }
 
     void MoveCursorUpAccelerator_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args) { if (_editing) { args.Handled = true; MoveEditorCursorLine(-1); } }
@@ -508,7 +508,7 @@ public sealed partial class LSSS_Lyrics : Window
                     _lastReceiverEstimatedSec = estimated;
                     long? durationMs = lyrics.ReceivedTrackDurationMs;
                     bool nearEnd = durationMs.HasValue
-                        && estimated + lyrics.ReceivedLyricsOffsetSeconds >= durationMs.Value / 1000.0 - 3.0;
+                        && estimated + lyrics.ReceivedLyricsOffsetSeconds >= durationMs.Value / 1000.0 - EndHoldWindowSec;
                     NotePlayingPosition(estimated, nearEnd);
                     StatusText.Text = FormatPlaybackStatus(estimated);
                     UpdateHighlightForTime(lyrics.ToDisplayLyricsSeconds(estimated));
@@ -539,7 +539,7 @@ public sealed partial class LSSS_Lyrics : Window
             double totalSec = bgmPlayer.TotalTime.TotalSeconds;
             // On the host, near end is measured on the raw player position against the track
             // length, not on the lyrics time.
-            NotePlayingPosition(lyricsSec, totalSec > 0 && bgmPlayer.CurrentTime.TotalSeconds >= totalSec - 3.0);
+            NotePlayingPosition(lyricsSec, totalSec > 0 && bgmPlayer.CurrentTime.TotalSeconds >= totalSec - EndHoldWindowSec);
             StatusText.Text = FormatPlaybackStatus(lyricsSec, StatusSuffix(""));
             // With no display delay, highlight and broadcast share one position. Otherwise the
             // highlight follows the delayed display time, while the broadcast uses the real lyrics

@@ -98,7 +98,7 @@ namespace PribeZa
                 }
                 var current = app.Size;
                 // 手本の幅は 900 DIP。物理の幅に直して、作業領域に収める。
-                int want = WindowDpi.ToPhysical(WindowNative.GetWindowHandle(this), 900);
+                int want = WindowDpi.ToPhysical(WindowNative.GetWindowHandle(this), StagingWideDips);
                 int height = current.Height;
                 WindowDpi.ClampToWorkArea(app.Id, ref want, ref height);
                 // The window is never shrunk; if it is already at least as wide, nothing is saved,
@@ -291,7 +291,7 @@ namespace PribeZa
                     LyricsStagingHoldKind.Held => "↑ " + StagingEffectLabel(effectHold.Value),
                     _ => "おまかせ"
                 };
-                it.EffectOpacity = effectKind == LyricsStagingHoldKind.Held ? 0.5 : 1.0;
+                it.EffectOpacity = effectKind == LyricsStagingHoldKind.Held ? StagingHeldOpacity : 1.0;
                 it.EffectTip = StagingEffectTip + StagingHoldTip(effectKind, effectHold, StagingEffectLabel, font: false);
 
                 // "random" is written on purpose and gets no warning; any other text that is not
@@ -338,7 +338,7 @@ namespace PribeZa
                     LyricsStagingHoldKind.Held => "↑ " + FontDisplay(hold.Value),
                     _ => "(パターンのまま)"
                 };
-                it.FontOpacity = fontKind == LyricsStagingHoldKind.Held ? 0.5 : 1.0;
+                it.FontOpacity = fontKind == LyricsStagingHoldKind.Held ? StagingHeldOpacity : 1.0;
                 it.FontTip = StagingFontTip + StagingHoldTip(fontKind, hold, FontDisplay, font: true);
 
                 if (pattern != null && !string.IsNullOrWhiteSpace(fonts[i]) && declaredFont == null)
