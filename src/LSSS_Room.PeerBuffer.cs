@@ -68,7 +68,7 @@ public sealed partial class LSSS_Room
         }
         state.Payload = state.Payload with { Withdraw = true };
         state.Status = PeerBufferSenderStatus.Withdrawing;
-        state.WithdrawSendsLeft = PeerBufferReplySends;
+        state.WithdrawSendsLeft = 3;
         state.LastSentTick = 0;
         PeerBufferRequestTick();
         return true;
