@@ -187,12 +187,12 @@ public sealed partial class LSSS_Room
                             // receives it as is.
                             double receiveTargetMs = -1;
                             double playbackTargetMs = -1;
-                            if (AudioMixer.SampleRate > 0 && client.TryGetNativePeerIndex(conn.UserName, out int sRtt))
+                            if (AudioMixer.SampleRate > 0 && client.TryGetNativePeerIndex(conn.UserName, out int sPeerIndex))
                             {
                                 var asioSub = AsioManager.InstanceOrNull;
                                 // The held value is used only when native playout reports it as
                                 // reliable, otherwise both targets stay -1.
-                                if (asioSub != null && asioSub.TryGetNativePeerDwell(sRtt, out int sHeldR, out bool sRelR) && sRelR)
+                                if (asioSub != null && asioSub.TryGetNativePeerDwell(sPeerIndex, out int sHeldR, out bool sRelR) && sRelR)
                                 {
                                     // Frames to milliseconds: 480 held frames at 48000 Hz give 10
                                     // ms.
