@@ -231,7 +231,7 @@ namespace PribeZa
             return SettingsValuePolicy.MonitorWasapiBufferUsed(
                 monitorRunning, monitorAsksExclusive, monDupKnown,
                 MonitorWasapiExclusiveToggle.IsOn, snapshot.MonitorWasapiExclusive,
-                monDup.RenderPolling != 0, monDup.RenderPath == 3, monDup.CapturePath == 3);
+                monDup.RenderPolling != 0, monDup.RenderPath == WasapiPathLegacy, monDup.CapturePath == WasapiPathLegacy);
         }
 
         /// <summary>
@@ -241,7 +241,7 @@ namespace PribeZa
             NativeBridge.NativeAudioCoreInterop.SsWasapiDuplexDiagnostics d)
         {
             return SettingsValuePolicy.BufferUsedByPath(
-                d.RenderPolling != 0, d.RenderPath == 3, d.CapturePath == 3);
+                d.RenderPolling != 0, d.RenderPath == WasapiPathLegacy, d.CapturePath == WasapiPathLegacy);
         }
 
         void ExternalSyncTimer_Tick(object sender, object e)
