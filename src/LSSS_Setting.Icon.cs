@@ -125,7 +125,7 @@ public sealed partial class LSSS_Setting
 
         // Scales the preview so its shorter side is at most 560 px. Images are never enlarged.
         // Example: 2000x1000 gives a scale of 0.56 and a 1120x560 preview.
-        var previewScale = Math.Min(1.0, 560.0 / Math.Min(source.Width, source.Height));
+        var previewScale = Math.Min(1.0, (double)IconCropPreviewShortSide / Math.Min(source.Width, source.Height));
         // Keeps each preview side at least 1 px after rounding.
         var previewW = Math.Max(1, (int)Math.Round(source.Width * previewScale));
         var previewH = Math.Max(1, (int)Math.Round(source.Height * previewScale));
