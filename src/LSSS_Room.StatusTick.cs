@@ -199,8 +199,8 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
             NetFlowPipe.Second rxFast = ToFlowSecond(conn.GetRemoteQuality(now, 1000L));
             NetFlowPipe.Second txFast = ToFlowSecond(conn.GetLocalQuality(now, 1000L));
             member.PushFlow(in rxFast, in txFast, signalLost);
-            MemberNetQualityPolicy.Split rx = conn.GetRemoteQuality(now, MicFxStripSettleMs);
-            MemberNetQualityPolicy.Split tx = conn.GetLocalQuality(now, MicFxStripSettleMs);
+            MemberNetQualityPolicy.Split rx = conn.GetRemoteQuality(now, 3000);
+            MemberNetQualityPolicy.Split tx = conn.GetLocalQuality(now, 3000);
             AppSetting.SessionSetting sessionSetting = appSetting.sessionSetting;
             MemberNetQualityPolicy.Tolerance rxTolerance = MemberNetQualityPolicy.ToleranceFor(
                 false,
@@ -361,7 +361,7 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
                 continue;
             }
             AudioPacket pkt = new AudioPacket(
-                type: (byte)RecommendedAsioBufferSamples,
+                type: (byte)AudioPacketType.Probe,
                 data: Array.Empty<byte>(),
                 channels: 0,
                 counter: 0,
@@ -392,7 +392,7 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
     }
 
     private static byte ProbeCapabilitiesNow =>
-        (byte)(SongTransferService.ProbeCapabilities | MaxRoomEmotes);
+        (byte)(SongTransferService.ProbeCapabilities | 50);
 
     // 音声ストリーム未確立でも、音声ステータスだけの軽量パケットを送る（音声用 0x61 プレフィックス付き）
     private void SendAudioStatusOnly(ConnectionInfo conn, PeerAudioStatus status, byte[] meshBytes)
@@ -400,7 +400,7 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
         // 旧クライアント互換: 未対応ピアへは送らない
         if (!conn.SupportsAudioStatus) return;
         var pkt = new AudioPacket(
-            type: (byte)RecommendedAsioBufferSamples,
+            type: (byte)AudioPacketType.Probe,
             data: Array.Empty<byte>(),
             channels: 0,
             counter: 0,
@@ -428,7 +428,7 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
         {
             if (conn.IsMe) continue;
             AudioPacket pkt = new AudioPacket(
-                type: (byte)127,
+                type: (byte)AudioPacketType.MicLatency,
                 data: data,
                 channels: 0,
                 counter: 0,
@@ -461,7 +461,7 @@ public sealed partial class LSSS_Room : Microsoft.UI.Xaml.Controls.Page, Microso
     private void StartStorageWarningTimer()
     {
         storageWarningTimer = new Microsoft.UI.Xaml.DispatcherTimer();
-        storageWarningTimer.Interval = TimeSpan.FromMilliseconds(MicFxStripSettleMs);
+        storageWarningTimer.Interval = TimeSpan.FromMilliseconds(3000);
         storageWarningTimer.Tick += StorageWarningTimer_Tick;
         storageWarningTimer.Start();
         UpdateVoiceChangerMonoNotice();
