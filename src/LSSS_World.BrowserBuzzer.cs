@@ -57,7 +57,7 @@ namespace PribeZa
 			text.Children.Add(buttons);
 			browserConsentPanel = new Border
 			{
-				Padding = new Thickness(SelectionHandleSize, 12, SelectionHandleSize, 12),
+				Padding = new Thickness(14, 12, 14, 12),
 				CornerRadius = new CornerRadius(8),
 				Background = new SolidColorBrush(Windows.UI.Color.FromArgb(240, 24, 32, 42)),
 				Child = text, Visibility = Visibility.Collapsed,

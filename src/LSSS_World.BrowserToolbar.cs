@@ -185,9 +185,9 @@ public sealed partial class LSSS_World
 		double width = Math.Clamp(topRight.X - topLeft.X, 320d, Math.Max(320d, SceneCanvas!.ActualWidth - 8d));
 		browserToolbar!.Width = width;
 		browserToolbar.Visibility = Visibility.Visible;
-		// Before the first layout pass ActualHeight is 0, so TurnLabelExitMarginPx stands in as
+		// Before the first layout pass ActualHeight is 0, so 40 px stands in as
 		// the height estimate until the toolbar has been measured.
-		double toolbarHeight = browserToolbar.ActualHeight > 0 ? browserToolbar.ActualHeight : TurnLabelExitMarginPx;
+		double toolbarHeight = browserToolbar.ActualHeight > 0 ? browserToolbar.ActualHeight : 40d;
 		// Place the toolbar 6 px above the item's top edge; if that would go above 4 px from the
 		// canvas top, drop it 6 px inside the item instead.
 		double top = topLeft.Y - toolbarHeight - 6d;
@@ -456,9 +456,9 @@ public sealed partial class LSSS_World
 		WorldPoint topLeft = viewport.WorldToClient(new WorldPoint(pending.X, pending.Y));
 		WorldPoint bottomRight = viewport.WorldToClient(
 			new WorldPoint(pending.X + pending.Width, pending.Y + pending.Height));
-		// Panel width follows the item's width less CheersDoubleClickSlack, kept between 280 and
+		// Panel width follows the item's width less 24 px, kept between 280 and
 		// 520 px.
-		double width = Math.Clamp(bottomRight.X - topLeft.X - CheersDoubleClickSlack, 280d, 520d);
+		double width = Math.Clamp(bottomRight.X - topLeft.X - 24d, 280d, 520d);
 		browserConsentPanel!.Width = width;
 		browserConsentPanel.Visibility = Visibility.Visible;
 		// 140 px is the height estimate used until the panel has been measured.

@@ -454,11 +454,11 @@ public sealed partial class LSSS_World : Window
     {
         // With a step s, the candidates are offset by s, 2s, … up to 17s. After 16 taken
         // positions, the 17th offset is used even if it is taken too.
-        var copy = new WorldRect(source.X + CheersDoubleClickSlack, source.Y + CheersDoubleClickSlack,
+        var copy = new WorldRect(source.X + 24.0, source.Y + 24.0,
             source.Width, source.Height);
         for (int i = 0; i < 16 && IsCopyRectTaken(copy); i++)
         {
-            copy = new WorldRect(copy.X + CheersDoubleClickSlack, copy.Y + CheersDoubleClickSlack,
+            copy = new WorldRect(copy.X + 24.0, copy.Y + 24.0,
                 copy.Width, copy.Height);
         }
         // Clamping comes last, so near the stage edge several copies can still end up in the same
@@ -800,7 +800,7 @@ public sealed partial class LSSS_World : Window
             // 配信中のセッションがあれば、一覧を読まずにそれを引き継ぐ
             bool liveFound = adopt ||
                 await WorldController.Instance.DiscoverLiveSessionAsync(
-                    TimeSpan.FromMilliseconds(ClipboardPollIntervalMs), lifetime.Token);
+                    TimeSpan.FromMilliseconds(LiveSessionDiscoveryMilliseconds), lifetime.Token);
             if (liveFound)
             {
                 await AdoptLiveSessionAsync();

@@ -447,9 +447,9 @@ namespace PribeZa
     internal void OnSyncSendFailed(WorldSyncMessageType type, string reason)
     {
         var now = Environment.TickCount64;
-        // Send-failure toasts are throttled by MissingFigureRetryIntervalMs regardless of message
+        // Send-failure toasts are throttled to one per 30 s regardless of message
         // type.
-        if (now - lastSyncSendFailureToastMs < MissingFigureRetryIntervalMs) return;
+        if (now - lastSyncSendFailureToastMs < 30000L) return;
         lastSyncSendFailureToastMs = now;
         ShowWorldToast(type == WorldSyncMessageType.SnapshotBegin
             ? "入室したメンバーへワールドを送れませんでした\n" + reason + "\n画像やアイテムを減らしてください"
@@ -465,7 +465,7 @@ namespace PribeZa
         // Only an identical message is throttled, so a failure with a different cause shows
         // immediately.
         if (string.Equals(lastSaveFailureMessage, message, StringComparison.Ordinal)
-            && now - lastSaveFailureToastMs < MissingFigureRetryIntervalMs) return;
+            && now - lastSaveFailureToastMs < 30000L) return;
         lastSaveFailureMessage = message;
         lastSaveFailureToastMs = now;
         ShowWorldToast(message, level);

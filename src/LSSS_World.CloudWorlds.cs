@@ -131,9 +131,9 @@ namespace PribeZa
         // 読み込み中の画像が無くなるまで、上限時間を限度に待つ
         private async Task WaitForWorldImagesAsync(ToastHandle progress)
         {
-            // The wait is bounded by MissingFigureRetryIntervalMs. Images that are still uploading
+            // The wait is bounded by 30 s. Images that are still uploading
             // when it runs out do not block, and failed images are not counted as pending.
-            var deadline = Environment.TickCount64 + MissingFigureRetryIntervalMs;
+            var deadline = Environment.TickCount64 + 30000L;
             while (!closed && Environment.TickCount64 < deadline)
             {
                 var pending = scene.Images.Count(x => x.IsUploading && !x.LoadFailed);

@@ -507,7 +507,7 @@ public sealed partial class LSSS_World : Window
     private List<string> RouletteViewerNames() =>
         WorldYouTubeCommentersLayout.RouletteNames(
             YouTubeCommentersSnapshot().Commenters,
-            MaxSelectMenuEntries,
+            WorldRouletteItemState.MaxCells,
             Random.Shared);
 
     /// <summary>Mirrors a roulette setting change on the original surface.</summary>

@@ -118,7 +118,7 @@ namespace PribeZa
             {
                 apply(name);
                 return Task.CompletedTask;
-            }, title, prompt, MaxWorldEmotes);
+            }, title, prompt, 64);
             WindowEventHooks.AddClosed(window, (_, _) =>
             {
                 // Clears the field only if it still points at this window, so a closing old window

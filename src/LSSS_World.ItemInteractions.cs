@@ -325,17 +325,17 @@ public sealed partial class LSSS_World : Window
         // used to place the panel on its first showing.
         double measuredWidth = ItemHoverStatusPanel.ActualWidth > 0 ? ItemHoverStatusPanel.ActualWidth : 250;
         double measuredHeight = ItemHoverStatusPanel.ActualHeight > 0 ? ItemHoverStatusPanel.ActualHeight : 34;
-        double left = hoveredStatusClientPoint.X + SelectionHandleSize;
+        double left = hoveredStatusClientPoint.X + 14;
         double top = hoveredStatusClientPoint.Y + 18;
         // Flips the panel to the left of or above the pointer when it would run past the canvas
         // edge minus a 4 px margin, and never places it closer than 4 px to the edge.
         if (left + measuredWidth > SceneCanvas.ActualWidth - 4)
         {
-            left = Math.Max(4, hoveredStatusClientPoint.X - measuredWidth - SelectionHandleSize);
+            left = Math.Max(4, hoveredStatusClientPoint.X - measuredWidth - 14);
         }
         if (top + measuredHeight > SceneCanvas.ActualHeight - 4)
         {
-            top = Math.Max(4, hoveredStatusClientPoint.Y - measuredHeight - SelectionHandleSize);
+            top = Math.Max(4, hoveredStatusClientPoint.Y - measuredHeight - 14);
         }
         Canvas.SetLeft(ItemHoverStatusPanel, left);
         Canvas.SetTop(ItemHoverStatusPanel, top);

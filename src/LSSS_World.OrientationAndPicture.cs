@@ -598,7 +598,7 @@ namespace PribeZa
             // away, so the slideshow never jumps right after a user pick. SlideSeconds below 1 is
             // treated as 1.
             slideshowNextMs[picture.ItemId] = Environment.TickCount64
-                + Math.Max(1, picture.SlideSeconds) * ClipboardPollIntervalMs;
+                + Math.Max(1, picture.SlideSeconds) * 1000L;
             // Each switch request bumps a per-picture generation; only the newest request may
             // apply its image once its asset has loaded, so a slow earlier load cannot overwrite a
             // later choice.
@@ -786,8 +786,8 @@ namespace PribeZa
                     continue;
                 }
                 // SlideSeconds is clamped to 1..600 here; with 5 seconds the interval is 5 *
-                // ClipboardPollIntervalMs.
-                long interval = Math.Clamp(picture.SlideSeconds, 1, 600) * ClipboardPollIntervalMs;
+                // 1000 ms.
+                long interval = Math.Clamp(picture.SlideSeconds, 1, 600) * 1000L;
                 // The first tick that sees a picture only schedules it, so no image changes at
                 // once.
                 if (!slideshowNextMs.TryGetValue(picture.ItemId, out long due))
@@ -952,8 +952,8 @@ namespace PribeZa
                 new WorldRect(
                     picture.X,
                     picture.Y,
-                    Math.Max(TurnLabelEnterMarginPx, picture.Width),
-                    Math.Max(TurnLabelEnterMarginPx, picture.Height)),
+                    Math.Max(16.0, picture.Width),
+                    Math.Max(16.0, picture.Height)),
                 WorldPlacementArea.ExtendedOf(StageCanvas));
             var image = new WorldImageState
             {

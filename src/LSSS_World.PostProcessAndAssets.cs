@@ -476,8 +476,8 @@ namespace PribeZa
             string reason, bool force = false)
         {
             long now = Environment.TickCount64;
-            // Non-forced logs are throttled to one per VrmHandGuideMs interval.
-            if (!force && now - lastWorldMemoryEventLogMs < VrmHandGuideMs)
+            // Non-forced logs are throttled to one per 2 s.
+            if (!force && now - lastWorldMemoryEventLogMs < 2000L)
             {
                 return;
             }
@@ -597,7 +597,7 @@ namespace PribeZa
         private void RetryMissingSceneAssetsIfDue(long now)
         {
             if (closed ||
-                now - lastSceneAssetRetryMs < MissingFigureRetryIntervalMs)
+                now - lastSceneAssetRetryMs < 30000L)
             {
                 return;
             }
@@ -608,7 +608,7 @@ namespace PribeZa
 
         private void ReloadDroppedAssetsIfDue(long now)
         {
-            if (closed || now - lastDroppedAssetReloadMs < ClipboardPollIntervalMs)
+            if (closed || now - lastDroppedAssetReloadMs < 1000L)
             {
                 return;
             }
@@ -636,7 +636,7 @@ namespace PribeZa
         private void ReviewDisplaySizesIfDue(long now)
         {
             if (closed || displaySizeReloadRunning ||
-                now - lastDisplaySizeReviewMs < ClipboardPollIntervalMs)
+                now - lastDisplaySizeReviewMs < 1000L)
             {
                 return;
             }

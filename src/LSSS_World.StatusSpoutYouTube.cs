@@ -47,14 +47,14 @@ public sealed partial class LSSS_World : Window
             Title = title;
     }
     /// <summary>
-    /// Throttled to one check per VrmHandGuideMs; each peer gets its toast only once per window,
+    /// Throttled to one check per 2 s; each peer gets its toast only once per window,
     /// while the count in the status bar is refreshed on every check.
     /// </summary>
     private void TickLegacyCanvasPeers(long now)
     {
         // いまの版のワールド画面は、横げしきよりせまい画面を広げて表示する。その形が分からない
         // 古い版のメンバーには正しく見えないため、同期は続けたうえで、こちらに知らせを出す。
-        if (now - lastLegacyCanvasCheckMs < (long)VrmHandGuideMs)
+        if (now - lastLegacyCanvasCheckMs < 2000L)
             return;
         lastLegacyCanvasCheckMs = now;
         var count = 0;
@@ -165,9 +165,9 @@ public sealed partial class LSSS_World : Window
             // Any failure clears the ready flag, so the next success rewrites the status back to
             // the ready text.
             spoutReadyStatusShown = false;
-            // Errors are shown at most once per VrmHandGuideMs so a failing sender every frame
+            // Errors are shown at most once per 2 s so a failing sender every frame
             // does not flood the error log.
-            if (now - lastSpoutErrorShownMs < VrmHandGuideMs)
+            if (now - lastSpoutErrorShownMs < 2000L)
                 return;
             lastSpoutErrorShownMs = now;
             var detail = sender.LastError;
@@ -178,7 +178,7 @@ public sealed partial class LSSS_World : Window
         }
         catch (Exception ex)
         {
-            if (now - lastSpoutErrorShownMs < VrmHandGuideMs)
+            if (now - lastSpoutErrorShownMs < 2000L)
                 return;
             lastSpoutErrorShownMs = now;
             spoutReadyStatusShown = false;
@@ -563,7 +563,7 @@ public sealed partial class LSSS_World : Window
         // Only the owner spawns comments, so members never add duplicates.
         if (owner && hasRain)
             SpawnYouTubeComments(yt, falling);
-        if (controlsLive && tickNow - lastYouTubeCountCheckMs >= (long)ClipboardPollIntervalMs)
+        if (controlsLive && tickNow - lastYouTubeCountCheckMs >= YouTubeCountCheckMs)
         {
             lastYouTubeCountCheckMs = tickNow;
             UpdateYouTubeCounts();

@@ -172,9 +172,9 @@ public sealed partial class LSSS_World
             return;
         }
         // This early return is taken only when both flags are clear and the stored hash length
-        // equals MaxWorldEmotes.
+        // equals 64.
         if (!worldThumbnailDirty && !worldThumbnailNeedsUpload &&
-            worldThumbnailSha256.Length == MaxWorldEmotes)
+            worldThumbnailSha256.Length == 64)
             return;
         // Capturing reads the live render target, so it happens here on the calling thread; only
         // encoding and upload move to the background.
@@ -268,7 +268,7 @@ public sealed partial class LSSS_World
             return await UploadCachedWorldThumbnailAsync(
                 savingWorldId, cached, worldThumbnailVersion, cancellationToken, reportFailure);
         if (!worldThumbnailDirty && !worldThumbnailNeedsUpload &&
-            worldThumbnailSha256.Length == MaxWorldEmotes &&
+            worldThumbnailSha256.Length == 64 &&
             await WorldCloudAssetStore.GetWorldThumbnailFileAsync(WorldApi, savingWorldId, worldThumbnailSha256, cancellationToken) != null)
             return true;
         var snapshot = CaptureWorldThumbnail();
@@ -469,7 +469,7 @@ public sealed partial class LSSS_World
             { Kind = WorldSyncOperationKind.WorldRename, DisplayName = name });
             MarkCloudDirty(nameof(OpenNameWindow));
             await StartCloudSave(lifetime.Token);
-        }, "ワールド名を変更", "新しいワールド名", MaxWorldEmotes);
+        }, "ワールド名を変更", "新しいワールド名", 64);
         WindowEventHooks.AddClosed(window, (_, _) =>
         {
             if (ReferenceEquals(nameWindow, window)) nameWindow = null;

@@ -293,14 +293,14 @@ public sealed partial class LSSS_World
             avatar.Opacity = avatar.Motion.Opacity;
 
             // A voice effect is spawned only above a small level floor. It is also rate-limited
-            // per user by the same interval used for clipboard polling.
+            // per user to one a second.
             if (level >= 0.015f
-                && (!lastVoiceEffectMs.TryGetValue(avatar.UserId, out var last) || now - last >= ClipboardPollIntervalMs))
+                && (!lastVoiceEffectMs.TryGetValue(avatar.UserId, out var last) || now - last >= 1000L))
             {
                 lastVoiceEffectMs[avatar.UserId] = now;
-                // The oldest effects are dropped first, so the list never grows past the emote
-                // cap.
-                while (voiceEffects.Count >= MaxWorldEmotes)
+                // The oldest effects are dropped first, so the list never grows past 64
+                // entries.
+                while (voiceEffects.Count >= 64)
                 {
                     voiceEffects.RemoveAt(0);
                 }
@@ -809,7 +809,7 @@ public sealed partial class LSSS_World
     /// the selection overlay, status, and canvas when any membership changed.</summary>
     private void RefreshAvatarPresenceIfDue(long now)
     {
-        if (now - lastAvatarPresenceRefreshMs < BuzzerRequestIntervalMs)
+        if (now - lastAvatarPresenceRefreshMs < 250L)
         {
             return;
         }

@@ -391,7 +391,7 @@ public sealed partial class LSSS_World
             scene.SetRect(reference, step.Rect);
             // Previews while walking are throttled by the sync frame rate. The committed operation
             // is sent separately when a step says it is due.
-            if (nowMs - locomotionLastPreviewMs >= Math.Max(MaxSelectMenuEntries, WorldSettingsRules.PreviewIntervalMs(scene.Settings.SyncFps))
+            if (nowMs - locomotionLastPreviewMs >= Math.Max(50, WorldSettingsRules.PreviewIntervalMs(scene.Settings.SyncFps))
                 && TryBuildTransformOperation(reference, out WorldSyncOperation preview))
             {
                 locomotionLastPreviewMs = nowMs;

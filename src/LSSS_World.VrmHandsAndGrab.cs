@@ -187,7 +187,7 @@ public sealed partial class LSSS_World : Window
             VrmCursorGuideText.Text = talkNote;
         }
         VrmCursorGuide.Visibility = Visibility.Visible;
-        PlaceInCanvas(VrmCursorGuide, world.X + SelectionHandleSize, world.Y + 18);
+        PlaceInCanvas(VrmCursorGuide, world.X + 14, world.Y + 18);
         PlaceVrmHandGuide(VrmHandGuideLeft, VrmHandGuideLeftText, side: 0, grabbable, viewport);
         PlaceVrmHandGuide(VrmHandGuideRight, VrmHandGuideRightText, side: 1, grabbable, viewport);
     }
@@ -717,9 +717,9 @@ public sealed partial class LSSS_World : Window
             // about 0.34.
             var arrive = 1f - MathF.Exp(-elapsedSeconds / 0.6f);
             // Leaving the reach only counts as a continuing state if the last frame was recent.
-            // After a gap longer than BuzzerRequestIntervalMs it starts fresh.
+            // After a gap longer than 250 ms it starts fresh.
             var armWentOut = vrmReachAtMs[side] != 0
-                && now - vrmReachAtMs[side] <= BuzzerRequestIntervalMs
+                && now - vrmReachAtMs[side] <= 250L
                 && vrmReachOutside[side];
             if (renderer.TryStepVrmHandReach(userId, isRight, vrmReachEdge[side], desiredGrip, vrmReachLastRaw[side], armWentOut, arrive, out var next, out var nowOutside))
             {
@@ -748,9 +748,9 @@ public sealed partial class LSSS_World : Window
     {
         var sinceLastMs = nowMs - vrmGripAtMs[side];
         // The damper starts over, with no smoothing, when this side has no known grip, when the
-        // grip kind changed, or when the last step is older than BuzzerRequestIntervalMs. This
+        // grip kind changed, or when the last step is older than 250 ms. This
         // stops a stale offset being eased toward after a pause.
-        var released = !vrmGripKnown[side] || grip != vrmGripKind[side] || sinceLastMs > BuzzerRequestIntervalMs;
+        var released = !vrmGripKnown[side] || grip != vrmGripKind[side] || sinceLastMs > 250L;
         if (released)
         {
             vrmGripKnown[side] = true;

@@ -389,7 +389,7 @@ public sealed partial class LSSS_World
             // Layout is forced first so the badge has its measured size when it is placed.
             StackSelectionBadge.UpdateLayout();
             PlaceInCanvas(StackSelectionBadge,
-                clientPoint.X + SelectionHandleSize, clientPoint.Y + 22);
+                clientPoint.X + 14, clientPoint.Y + 22);
         }
 
         // There is a single timer, created lazily. Stop then Start restarts the 1200 ms countdown,
@@ -521,11 +521,11 @@ public sealed partial class LSSS_World
                 tracker.Observed = observed;
                 tracker.ObservedSinceMs = now;
             }
-            // The wait reuses VrmHandGuideMs as the settle time. Comparing against Handled, not a
+            // The settle time is 2 s. Comparing against Handled, not a
             // flag, means each distinct observed title is handled at most once per run of that
             // title. A song that returns after another title was observed in between can be
             // appended again. TryAppend decides whether that adds an entry.
-            if (now - tracker.ObservedSinceMs >= VrmHandGuideMs &&
+            if (now - tracker.ObservedSinceMs >= 2000L &&
                 !string.Equals(tracker.Handled, observed, StringComparison.Ordinal))
             {
                 tracker.Handled = observed;
