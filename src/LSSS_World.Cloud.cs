@@ -684,7 +684,7 @@ namespace PribeZa
     {
         // The oldest entry is dropped first, so at most 6 bodies are kept. After 7 transient
         // failures, the first body can no longer be matched.
-        if (unconfirmedSaves.Count >= 6) unconfirmedSaves.RemoveAt(0);
+        if (unconfirmedSaves.Count >= MaxUnconfirmedSaves) unconfirmedSaves.RemoveAt(0);
         unconfirmedSaves.Add((savingWorldId, request));
     }
 

@@ -647,7 +647,7 @@ public sealed partial class LSSS_World
             return;
         if (TryHandleLocomotionKeyDown(e))
             return;
-        if (e.Key == Windows.System.VirtualKey.F9)
+        if (e.Key == MvCueHotkey)
         {
             e.Handled = true;
             if (!e.KeyStatus.WasKeyDown)

@@ -194,8 +194,8 @@ public sealed partial class LSSS_World
             var windowId = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(hwnd);
             double scale = WindowDpi.ScaleFor(hwnd);
             int menuHeight = menuBar?.HeightPixels ?? 0;
-            int width = (int)Math.Round(1280 * scale);
-            int height = (int)Math.Round(760 * scale) + menuHeight;
+            int width = (int)Math.Round(InitialWidth * scale);
+            int height = (int)Math.Round(InitialHeight * scale) + menuHeight;
             WindowDpi.ClampToWorkArea(windowId, ref width, ref height);
             Microsoft.UI.Windowing.AppWindow.GetFromWindowId(windowId)
                 .Resize(new Windows.Graphics.SizeInt32(width, height));

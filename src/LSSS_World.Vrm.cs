@@ -362,16 +362,16 @@ public sealed partial class LSSS_World : Window
 	{
 		vrmTurning = false;
 		vrmTurnFinished = true;
-		// Without hold, the turn is set back to 0 with 1000 as the last argument. With hold, the
+		// Without hold, the turn is set back to 0 over VrmTurnReturnMs. With hold, the
 		// angle stays where the drag left it.
-		if (!hold) WorldVrmMotionHub.SetLocalTurn(0, now, 1000);
+		if (!hold) WorldVrmMotionHub.SetLocalTurn(0, now, VrmTurnReturnMs);
 	}
 
 	private void ApplyVrmTurn(double cursorX, long now)
 	{
 		// Each DIP of horizontal cursor travel turns the avatar 0.6 degrees; for example, 100 DIP
 		// to the right adds 60 degrees.
-		WorldVrmMotionHub.SetLocalTurn(vrmTurnStartDegrees + (float)((cursorX - vrmTurnStartX) * 0.6f), now, 0);
+		WorldVrmMotionHub.SetLocalTurn(vrmTurnStartDegrees + (float)((cursorX - vrmTurnStartX) * VrmTurnDegreesPerPixel), now, 0);
 	}
 
 	private void TickVrmTurn()

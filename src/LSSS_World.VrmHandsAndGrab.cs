@@ -49,7 +49,7 @@ public sealed partial class LSSS_World : Window
         }
         // Windows sets the high bit of GetAsyncKeyState's result while the key is down, so a
         // result of zero or more means the left button has been released.
-        if (GetAsyncKeyState(1) >= 0 || !WorldVrmMotionHub.CanGrab(vrmGrabTarget))
+        if (GetAsyncKeyState(VkLeftButton) >= 0 || !WorldVrmMotionHub.CanGrab(vrmGrabTarget))
         {
             EndVrmGrab();
             return;
@@ -162,11 +162,11 @@ public sealed partial class LSSS_World : Window
         var pointer = WorldVrmTrial.DesktopPointer.Position;
         var grabbable = VrmGuideForTest
             || vrmFacePressed && !VrmHandActive && !VrmSelfHeadDragging()
-                && SelfIsVrm() && GetAsyncKeyState(1) < 0;
+                && SelfIsVrm() && GetAsyncKeyState(VkLeftButton) < 0;
         // 手を引っ込めたか、時間が過ぎたか、ポインターが動いたら手の案内を消す。
         if (vrmHandGuideUntilMs != 0
             && (!VrmHandActive || now >= vrmHandGuideUntilMs
-                || Vector2.Distance(pointer, vrmHandGuidePointer) >= 6f))
+                || Vector2.Distance(pointer, vrmHandGuidePointer) >= VrmHandGuideMoveWorld))
         {
             vrmHandGuideUntilMs = 0;
         }
@@ -230,13 +230,13 @@ public sealed partial class LSSS_World : Window
     // Shift を押しているか。手を出しているかつかんでいる間は右ボタンも Shift とみなす。
     private bool VrmShiftHeld()
     {
-        if ((GetAsyncKeyState(16) & 0x8000) != 0)
+        if ((GetAsyncKeyState(VkShift) & 0x8000) != 0)
         {
             return true;
         }
         // The right button only stands in for Shift while a hand is out or a grab is held. At
         // other times it keeps its usual job.
-        if (!VrmHandActive && !vrmGrabActive || (GetAsyncKeyState(2) & 0x8000) == 0)
+        if (!VrmHandActive && !vrmGrabActive || (GetAsyncKeyState(VkRightButton) & 0x8000) == 0)
         {
             return false;
         }
@@ -250,7 +250,7 @@ public sealed partial class LSSS_World : Window
     // その右ボタンを Shift として使ったものと覚えておく。
     private void TickVrmRightButton(long now)
     {
-        if ((GetAsyncKeyState(2) & 0x8000) != 0)
+        if ((GetAsyncKeyState(VkRightButton) & 0x8000) != 0)
         {
             vrmRightUpSinceMs = 0;
             if (VrmHandActive || vrmGrabActive)
@@ -472,7 +472,7 @@ public sealed partial class LSSS_World : Window
     {
         var number = NumberOfKey(e.Key);
         // Face keys only work while the left button that began on the avatar is still held.
-        if (number < 0 || !vrmFacePressed || (GetAsyncKeyState(1) & 0x8000) == 0)
+        if (number < 0 || !vrmFacePressed || (GetAsyncKeyState(VkLeftButton) & 0x8000) == 0)
         {
             return false;
         }
@@ -715,7 +715,7 @@ public sealed partial class LSSS_World : Window
             // This is the share of the gap the hand covers this frame, 1 - e^(-t/0.6) with t
             // capped at 0.25 s. A 16 ms frame gives about 0.026, and a gap of 0.25 s or more gives
             // about 0.34.
-            var arrive = 1f - MathF.Exp(-elapsedSeconds / 0.6f);
+            var arrive = 1f - MathF.Exp(-elapsedSeconds / VrmReachPullSeconds);
             // Leaving the reach only counts as a continuing state if the last frame was recent.
             // After a gap longer than 250 ms it starts fresh.
             var armWentOut = vrmReachAtMs[side] != 0
@@ -941,9 +941,9 @@ public sealed partial class LSSS_World : Window
         var pointer = WorldVrmTrial.DesktopPointer.Position;
         input.PointerX = pointer.X;
         input.PointerY = pointer.Y;
-        input.LeftButton = (GetAsyncKeyState(1) & 0x8000) != 0;
-        input.RightButton = (GetAsyncKeyState(2) & 0x8000) != 0;
-        input.Shift = (GetAsyncKeyState(16) & 0x8000) != 0;
+        input.LeftButton = (GetAsyncKeyState(VkLeftButton) & 0x8000) != 0;
+        input.RightButton = (GetAsyncKeyState(VkRightButton) & 0x8000) != 0;
+        input.Shift = (GetAsyncKeyState(VkShift) & 0x8000) != 0;
         input.HandDepth = vrmHandDepth;
         for (int side = 0; side < 2; side++)
         {
