@@ -237,7 +237,7 @@ namespace PribeZa
 			// it is 8 to 50 ms. For ASIO, the low edge has a 10 ms floor and the high edge is 1.5
 			// times the target.
 			if (isAsio)
-				return (Math.Max(targetMs * QueueViewFraction, 10.0), targetMs * 1.5);
+				return (Math.Max(targetMs * 0.30, 10.0), targetMs * 1.5);
 			return (Math.Max(targetMs * 0.2, 8.0), targetMs * 2.5);
 		}
 

@@ -262,9 +262,9 @@ namespace PribeZa
         {
             // The minor grid step grows with the window, and it is finer when labels are shown.
             int minorStepMs = showLabeledGridLines
-                ? windowMs <= 250 ? 25 : windowMs <= DefaultWaveformWindowMs ? 50 : 100
+                ? windowMs <= 250 ? 25 : windowMs <= 500 ? 50 : 100
                 : (windowMs <= 250 ? 50 : 100);
-            int majorStepMs = windowMs <= 250 ? 50 : windowMs <= DefaultWaveformWindowMs ? 100 : 250;
+            int majorStepMs = windowMs <= 250 ? 50 : windowMs <= 500 ? 100 : 250;
             int lineIndex = 0;
             int labelIndex = 0;
             for (int ms = 0; ms <= (int)windowMs; ms += minorStepMs)
