@@ -39,8 +39,8 @@ public sealed partial class LSSS_SyncMonitor : Window
     private string lastMonitorHeaderDevice = "";
     private AudioBackendKind lastBroadcastHeaderKind = (AudioBackendKind)255;
     private string lastBroadcastHeaderDevice = "";
-    private double waveformWindowMs = 500d;
-    private int waveformUpdateHz = 30;
+    private double waveformWindowMs = DefaultWaveformWindowMs;
+    private int waveformUpdateHz = DefaultWaveformUpdateHz;
     private string lastPeerCorrectionTableSignature = "";
     private readonly object waveformBuildLock = new object();
     private readonly HashSet<AudioStream> waveformCaptureTargets = new();
@@ -418,13 +418,13 @@ public sealed partial class LSSS_SyncMonitor : Window
         {
             return NormalizeWaveformUpdateHz(hz);
         }
-        return 30;
+        return DefaultWaveformUpdateHz;
     }
 
     private static int NormalizeWaveformUpdateHz(int hz)
     {
         // Only 1, 2, 5, 10, 15 and 30 Hz are accepted. Any other value becomes 30.
-        return hz is 1 or 2 or 5 or 10 or 15 or 30 ? hz : 30;
+        return hz is 1 or 2 or 5 or 10 or 15 or 30 ? hz : DefaultWaveformUpdateHz;
     }
 
     private void AppWindow_Changed(AppWindow sender, AppWindowChangedEventArgs args)

@@ -277,7 +277,7 @@ namespace PribeZa
 			var (minSamples, maxSamples) = QueueStatsAndReset(model);
 			view.GaugeStatHistory.Enqueue((SamplesToMs(minSamples, sampleRate), SamplesToMs(maxSamples, sampleRate)));
 			// Thirty one-second entries make the 30 s window named in the tooltip.
-			while (view.GaugeStatHistory.Count > 30)
+			while (view.GaugeStatHistory.Count > GaugeStatHistoryCount)
 				view.GaugeStatHistory.Dequeue();
 
 			var recentMinMs = double.MaxValue;

@@ -128,7 +128,7 @@ public sealed partial class LSSS_SyncMonitor : Window
             long age = pair.MeasurementAgeMs(now);
             // Style 0 means measured within 5 s, 1 means older, and 2 means nothing measured;
             // SetNetworkEdge turns these into solid, dashed and faint dotted lines.
-            int style = oneway < 0 ? 2 : age > 5000 ? 1 : 0;
+            int style = oneway < 0 ? NetworkEdgeUnknown : age > 5000 ? NetworkEdgeStale : NetworkEdgeFresh;
             var label = oneway >= 0 ? (basis.IsRough() ? "≈" : "") + oneway.ToString("F0", CultureInfo.InvariantCulture) : "";
             var basisLabel = basis switch
             {
@@ -290,7 +290,7 @@ public sealed partial class LSSS_SyncMonitor : Window
         // timestamp counts as long.MaxValue, so with neither measurement present the age stays
         // MaxValue and the tooltip shows "-".
         long worstAge = Math.Min(probeAge, pingAge);
-        style = onewayMs < 0 ? 2 : worstAge > 5000 ? 1 : 0;
+        style = onewayMs < 0 ? NetworkEdgeUnknown : worstAge > 5000 ? NetworkEdgeStale : NetworkEdgeFresh;
 
         label = onewayMs >= 0 ? onewayMs.ToString("F0", CultureInfo.InvariantCulture) : "";
         var probeText = conn.ProbeRttMs > 0 ? conn.ProbeRttMs.ToString("F1", CultureInfo.InvariantCulture) + "ms" : "-";
@@ -519,12 +519,12 @@ public sealed partial class LSSS_SyncMonitor : Window
         edge.AppliedStyle = style;
         switch (style)
         {
-            case 0: // 5 秒以内の計測 → 実線
+            case NetworkEdgeFresh: // 5 秒以内の計測 → 実線
                 edge.Line.StrokeDashArray = null;
                 edge.Line.Opacity = 0.55;
                 edge.Label.Opacity = 0.85;
                 break;
-            case 1: // 5 秒以上前 → 点線
+            case NetworkEdgeStale: // 5 秒以上前 → 点線
                 edge.Line.StrokeDashArray = new DoubleCollection { 4, 4 };
                 edge.Line.Opacity = 0.40;
                 edge.Label.Opacity = 0.55;
