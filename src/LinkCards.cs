@@ -51,7 +51,7 @@ namespace PribeZa
             LinkOutageSummary summary = snap.Summarize(name, now);
             // A finished episode is still shown as a warning for 30 seconds (30_000 ticks) after
             // it ended.
-            if (summary.Last is { } last && now - last.EndTick <= 30_000)
+            if (summary.Last is { } last && now - last.EndTick <= LinkOutagePolicy.RecentShowMs)
             {
                 string tail = DescribePeerTip(name, last.Verdict, last.LostWitnesses, true);
                 // The repeat count is only added when there were at least two outages in the
@@ -138,7 +138,7 @@ namespace PribeZa
                 {
                     // Only the user's own episodes that ended within the last 15 minutes (900_000
                     // ticks) and involved a network change mark the wired advice.
-                    if (episode.IsSelf && now - episode.EndTick <= 900_000 && episode.NetworkChange)
+                    if (episode.IsSelf && now - episode.EndTick <= LinkOutagePolicy.UnstableWindowMs && episode.NetworkChange)
                     {
                         selfNetworkChanged = true;
                     }
@@ -156,7 +156,7 @@ namespace PribeZa
                 return new LinkBannerState(LinkBannerKind.Unstable, "回線が不安定です", lead + advice, last.Serial);
             }
 
-            if (now - last.EndTick <= 30_000)
+            if (now - last.EndTick <= LinkOutagePolicy.RecentShowMs)
             {
                 return new LinkBannerState(LinkBannerKind.Recovered, "回線が一時途切れました",
                     $"約 {LinkOutagePolicy.Seconds(last.DurationMs)} 秒、全員と通信できませんでした。いまは戻っています。", last.Serial);

@@ -72,11 +72,11 @@ public sealed class LinkOutageMonitor
             this.serverContactTick = serverContactTick;
             // 前回の Tick から 1 秒を超えてあいたら、止まっていた時間が途切れに数えられないよう
             // その後の 1 秒は判定を止めます。
-            if (this.lastTickAt != 0 && now - this.lastTickAt > 1000)
+            if (this.lastTickAt != 0 && now - this.lastTickAt > LinkOutagePolicy.StallGuardGapMs)
             {
                 // Example: ticks at 0 and 1500 start a hold until 2500, so cycles before then
                 // return false without judging.
-                this.holdUntilTick = now + 1000;
+                this.holdUntilTick = now + LinkOutagePolicy.StallHoldMs;
             }
             // Updated even while holding, so only a new gap over 1 s extends the hold.
             this.lastTickAt = now;
@@ -175,7 +175,7 @@ public sealed class LinkOutageMonitor
                     st.Logged = false;
                     // 自分の回線の穴と重なる間（直ったばかりのときも）は自分の側の穴として扱う。
                     st.PartOfSelf = this.selfActive
-                        || (this.selfEndedTick != 0 && now - this.selfEndedTick < 3000);
+                        || (this.selfEndedTick != 0 && now - this.selfEndedTick < LinkOutagePolicy.PostSelfGraceMs);
                     changed = true;
                 }
                 if (st.Active && silent)
@@ -281,9 +281,9 @@ public sealed class LinkOutageMonitor
         this.episodes.Add(e);
         // History is capped at 64 episodes, oldest first; 15-minute counts cannot go higher than
         // what remains.
-        if (this.episodes.Count > 64)
+        if (this.episodes.Count > LinkOutagePolicy.MaxEpisodes)
         {
-            this.episodes.RemoveRange(0, this.episodes.Count - 64);
+            this.episodes.RemoveRange(0, this.episodes.Count - LinkOutagePolicy.MaxEpisodes);
         }
     }
 
@@ -295,7 +295,7 @@ public sealed class LinkOutageMonitor
         foreach (var e in this.episodes)
         {
             if (string.Equals(e.Peer, peer, StringComparison.Ordinal) &&
-                now - e.EndTick <= 900_000)
+                now - e.EndTick <= LinkOutagePolicy.UnstableWindowMs)
             {
                 count++;
                 longest = Math.Max(longest, e.DurationMs);

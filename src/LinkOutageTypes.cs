@@ -87,7 +87,7 @@ public sealed class LinkOutageSnapshot
             last = e;
             // 900_000 ms is the 15-minute window, measured from the episode end; an episode ending
             // exactly 900 s before now still counts.
-            if (now - e.EndTick > 900_000) { continue; }
+            if (now - e.EndTick > LinkOutagePolicy.UnstableWindowMs) { continue; }
             count++;
             if (e.DurationMs > longest) { longest = e.DurationMs; }
             // Only PeerLine and PeerSide count as the partner's side; PeerPath and PeerUnknown do
