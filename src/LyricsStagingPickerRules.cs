@@ -219,7 +219,7 @@ internal static class LyricsStagingPickerRules
     public static int Rescale(int value, int savedDpi, int nowDpi)
     {
         // An implausibly low DPI on either side is never used as a scale factor; the value is then kept unchanged.
-        return savedDpi < MinVerticalOverlap || nowDpi < MinVerticalOverlap || savedDpi == nowDpi
+        return savedDpi < 48 || nowDpi < 48 || savedDpi == nowDpi
             ? value
             : (int)Math.Round(value * (double)nowDpi / savedDpi);
     }
