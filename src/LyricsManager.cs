@@ -130,7 +130,7 @@ namespace PribeZa {
             player.PlayingStateChanged += NotifyPlaybackChanged;
             _tickLastPlaying = player.IsPlaying;
             _tickLastSeconds = player.CurrentTime.TotalSeconds;
-            _positionTimer = new Timer(OnPositionTick, null, 100, 100);
+            _positionTimer = new Timer(OnPositionTick, null, LyricsSyncProtocol.PositionTickMs, LyricsSyncProtocol.PositionTickMs);
         }
 
         public string DeferredSenderName => _deferred?.SenderName;
