@@ -94,7 +94,7 @@ namespace PribeZa.Mcp
                 suggestion = "パケットの欠番だけでは欠けた量を説明できません。相手の送出が止まっていた (相手の PC の停止・デバイスの切り替え・入り直し) 可能性があります。相手にも同じ時間帯の自己診断を取ってもらい、送信側の記録を確認してください。配信デバイスの変更では直りません。";
             }
 
-            return Finding(BroadcastNoiseSeverity, "local-peer-arrival-drift", title, detail.ToString(), suggestion);
+            return Finding(WarningSeverity, "local-peer-arrival-drift", title, detail.ToString(), suggestion);
         }
 
         internal static string FormatDelayStepEvent(DelayStepEventDiagnostics e)
@@ -282,10 +282,10 @@ namespace PribeZa.Mcp
             AddRecordingStorageFindings(result, snapshot.Recording);
 
             // The "no fault" entry is added only when every rule above found nothing. It uses
-            // MonitorNoiseSeverity, so the status stays "ok".
+            // InfoSeverity, so the status stays "ok".
             if (result.Findings.Count == 0)
             {
-                result.Findings.Add(Finding(MonitorNoiseSeverity, "no-obvious-local-fault", "明確なローカル異常は見つかりません",
+                result.Findings.Add(Finding(InfoSeverity, "no-obvious-local-fault", "明確なローカル異常は見つかりません",
                     "ローカル snapshot で ASIO/VST、送信状態、主要カウンタに大きな異常は見つかりませんでした。",
                     "一瞬だけの途切れを追う場合は直近の変化を確認してください。"));
             }
@@ -340,7 +340,7 @@ namespace PribeZa.Mcp
             // Any "error" finding makes the status "error". Otherwise one broadcast-noise finding
             // is enough to make it a warning. Monitor-noise findings alone leave the status "ok".
             if (result.Findings.Any(f => f.Severity == "error")) result.Status = "error";
-            else if (result.Findings.Any(f => f.Severity == BroadcastNoiseSeverity)) result.Status = BroadcastNoiseSeverity;
+            else if (result.Findings.Any(f => f.Severity == WarningSeverity)) result.Status = WarningSeverity;
             else result.Status = "ok";
             // OrderByDescending is stable, so among equal severities the earliest-added finding
             // supplies the summary. With no findings the summary is "".
@@ -364,8 +364,8 @@ namespace PribeZa.Mcp
             switch (severity)
             {
                 case "error": return 3;
-                case BroadcastNoiseSeverity: return 2;
-                case MonitorNoiseSeverity: return 1;
+                case WarningSeverity: return 2;
+                case InfoSeverity: return 1;
                 default: return 0;
             }
         }
@@ -393,9 +393,9 @@ namespace PribeZa.Mcp
             // counter has settled.
             if (!quietMs.HasValue || quietMs.Value < QuietDowngradeAfterMs)
             {
-                return Finding(BroadcastNoiseSeverity, code, title, detail, suggestion);
+                return Finding(WarningSeverity, code, title, detail, suggestion);
             }
-            return Finding(MonitorNoiseSeverity, code,
+            return Finding(InfoSeverity, code,
                 $"{title} (最後は {quietMs.Value / 60_000:N0} 分前。直近は落ち着いています)", detail,
                 $"{CaptureOverrunIdleInfoMin} 分以上増えていないため警告から外しています (また増えると警告に戻ります)。 " + suggestion);
         }
@@ -445,7 +445,7 @@ namespace PribeZa.Mcp
         {
             if (!watchdog.Running)
             {
-                result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-stall-watchdog-stopped", "GC・ストール監視が停止しています",
+                result.Findings.Add(Finding(WarningSeverity, "local-stall-watchdog-stopped", "GC・ストール監視が停止しています",
                     "ASIO の処理超過・到着間隔超過は確認できますが、GC停止やプロセス全体ストールとの時刻相関は未計測です。ゼロ表示は『発生なし』を意味しません。",
                     "アプリを再起動して監視を復旧し、音切れを感じた直後にもう一度自己診断を実行してください。"));
             }
@@ -457,7 +457,7 @@ namespace PribeZa.Mcp
             }
             if (!string.IsNullOrEmpty(audio.BroadcastLastWarning))
             {
-                result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-broadcast-device-fallback", "配信・録音が意図しないデバイスで動いています",
+                result.Findings.Add(Finding(WarningSeverity, "local-broadcast-device-fallback", "配信・録音が意図しないデバイスで動いています",
                     audio.BroadcastLastWarning + " (実際に開いたデバイス: " + (audio.BroadcastOpenedDevice ?? "不明") + ")",
                     "設定画面の「配信・録音出力」でデバイスを選び直してください。仮想オーディオデバイスの場合は、その製品のアプリを起動してからデバイスを選び直すと復帰することがあります。"));
             }
@@ -467,13 +467,13 @@ namespace PribeZa.Mcp
                 && !MonitorRecoveryPolicy.IsRecoveryNotice(audio.MonitorLastWarning)
                 && audio.MonitorLastWarning != "互換経路 (C#) へ切り替えるために録音を止めました。")
             {
-                result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-monitor-device-fallback", "モニター音声が意図しないデバイスで動いています",
+                result.Findings.Add(Finding(WarningSeverity, "local-monitor-device-fallback", "モニター音声が意図しないデバイスで動いています",
                     audio.MonitorLastWarning + " (実際に開いたデバイス 出力/入力: " + (audio.MonitorOpenedDevice ?? "不明") + ")",
                     "設定画面のモニター音声でデバイスを選び直してください。"));
             }
             if (audio.BroadcastRoleEnabled && audio.BroadcastMuted)
             {
-                result.Findings.Add(Finding(MonitorNoiseSeverity, "local-broadcast-muted", "配信はミュート中です (OBS などへは無音が流れています)",
+                result.Findings.Add(Finding(InfoSeverity, "local-broadcast-muted", "配信はミュート中です (OBS などへは無音が流れています)",
                     "ルーム画面の配信・録音カードのボタンでミュートしています。配信出力は動いたまま無音を渡しています。配信・録音から録る録音には音が入ります。",
                     "ルーム画面の配信・録音カードのボタン (O キー) を押すとミュートを解除できます。"));
             }
@@ -485,7 +485,7 @@ namespace PribeZa.Mcp
             if (audio == null) return;
             if (audio.MonitorRecoveryRetrying)
             {
-                result.Findings.Add(Finding(BroadcastNoiseSeverity, "monitor-device-reopening", "モニター機器を開き直しています",
+                result.Findings.Add(Finding(WarningSeverity, "monitor-device-reopening", "モニター機器を開き直しています",
                     MonitorRecoveryPolicy.RetryingDetail(audio.MonitorRecoveryReason, audio.MonitorRecoveryRetries, audio.MonitorRecoveryNextRetryInMs, audio.MonitorRecoveryLastError),
                     "音声デバイスの抜けやケーブル、他のアプリがデバイスを排他で使っていないかを確認してください。戻れば自動で鳴り始めます。設定画面でモニターを開き直すこともできます。"));
                 // While a retry is in progress, the earlier-recovery count is not reported as
@@ -494,7 +494,7 @@ namespace PribeZa.Mcp
             }
             if (audio.MonitorRecoveryCount > 0)
             {
-                result.Findings.Add(Finding(MonitorNoiseSeverity, "monitor-device-reopened", MonitorRecoveryPolicy.RecoveredTitle(audio.MonitorRecoveryCount),
+                result.Findings.Add(Finding(InfoSeverity, "monitor-device-reopened", MonitorRecoveryPolicy.RecoveredTitle(audio.MonitorRecoveryCount),
                     "モニターの音声デバイスが使えなくなり、自動で開き直しました (直近: " + (audio.NativeWasapiLastRecovery ?? "-") + ")。",
                     "続けて起きる場合は、デバイスの接続 (USB ハブ・スリープ設定) や既定デバイスの切り替えを確認してください。"));
             }
@@ -511,7 +511,7 @@ namespace PribeZa.Mcp
                 // it.
                 long ageMs = member.AudioStatusAgeMs ?? -1;
                 if (!SampleRatePolicy.IsMismatch(localRate, peerRate, ageMs)) continue;
-                result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-sample-rate-mismatch",
+                result.Findings.Add(Finding(WarningSeverity, "local-sample-rate-mismatch",
                     member.Name + ": " + SampleRatePolicy.Warning(peerRate, localRate),
                     $"相手のサンプルレート={peerRate}Hz、自分={localRate}Hz です (相手の状態通知 {ageMs / 1000.0:F1} 秒前)。"
                         + "音声は受け手のサンプルレートで鳴らすため、相手の声が違う速さ・音程で聞こえ、受信バッファも溢れ続けます。この相手は SYNC で揃える対象から外しています。",
@@ -530,21 +530,21 @@ namespace PribeZa.Mcp
             if ((managedFallback || managed)
                 && audio.MonitorWasapiManagedReason?.Contains("入力デバイスの音が欠け", StringComparison.Ordinal) == true)
             {
-                result.Findings.Add(Finding(MonitorNoiseSeverity, "local-native-wasapi-capture-short-fallback", "マイクの音がネイティブ経路で欠けていたため、互換経路 (C#) で動いています",
+                result.Findings.Add(Finding(InfoSeverity, "local-native-wasapi-capture-short-fallback", "マイクの音がネイティブ経路で欠けていたため、互換経路 (C#) で動いています",
                     "理由: " + audio.MonitorWasapiManagedReason + "。 音は C# 経路で普通に出ますが、GC の停止で途切れやすく、遅延も大きくなります。",
                     "設定のモニター音声の「ネイティブに戻す」で戻せます。入力デバイスを変えるか、アプリを起動し直しても、ネイティブをもう一度試します。"));
                 return;
             }
             if (managedFallback)
             {
-                result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-native-wasapi-fallback", "モニター (WASAPI) がネイティブで開始できず、C# 経路で動いています",
+                result.Findings.Add(Finding(WarningSeverity, "local-native-wasapi-fallback", "モニター (WASAPI) がネイティブで開始できず、C# 経路で動いています",
                     "理由: " + (audio.MonitorWasapiManagedReason ?? "不明") + "。 音は C# 経路で普通に出ますが、GC の停止で途切れやすく、遅延も大きくなります。",
                     "他のアプリ (特に排他モードで音を出すもの) を閉じてから、設定画面でモニターのデバイスを選び直すか開き直してください。ネイティブで開けることがあります。"));
                 return;
             }
             if (managed && nac.Available)
             {
-                result.Findings.Add(Finding(MonitorNoiseSeverity, "local-native-wasapi-not-applicable", "モニター (WASAPI) は C# 経路で動いています",
+                result.Findings.Add(Finding(InfoSeverity, "local-native-wasapi-not-applicable", "モニター (WASAPI) は C# 経路で動いています",
                     "この構成ではネイティブ WASAPI を使いません: " + (audio.MonitorWasapiManagedReason ?? "不明") + "。",
                     "ネイティブのほうが途切れにくく、遅延も小さくなります。排他モードを切るか、useNativeWasapiMonitor / useNativeAudioCore を有効に戻すとネイティブで動きます (以前の問題の多くは直っています)。"));
                 return;
@@ -559,7 +559,7 @@ namespace PribeZa.Mcp
                     : !string.IsNullOrWhiteSpace(audio.MonitorRoleBackend)
                         ? audio.MonitorRoleBackend
                         : !string.IsNullOrWhiteSpace(audio.MonitorBackendKind) ? audio.MonitorBackendKind : "ASIO 以外";
-                result.Findings.Add(Finding(MonitorNoiseSeverity, "local-native-core-not-applicable", "ネイティブ音声コアはこの構成では使いません",
+                result.Findings.Add(Finding(InfoSeverity, "local-native-core-not-applicable", "ネイティブ音声コアはこの構成では使いません",
                     "設定は有効ですが、モニターが " + monitorLabel + " なので音声コアは起動しません。 ネイティブ音声コアは ASIO ドライバを自分で開く作りで、モニターが ASIO のときだけ動きます (設計どおりの状態です)。 音声は C# 経路で処理されます (低遅延化・ネイティブ送信・SYNC のエコー返しのタップは無効)。",
                     "ネイティブ音声コアを使いたい場合は、モニターを ASIO にしてください。" + (nac.Recv.Active ? " 受信の取り込み (GC 停止に強い UDP 受信) はこの構成でもネイティブのままです。" : "")));
                 return;
@@ -591,7 +591,7 @@ namespace PribeZa.Mcp
                 }
                 // A DLL that cannot be loaded is an error because reinstalling is the only remedy.
                 // An ASIO start failure stays a warning.
-                result.Findings.Add(Finding(dllUnavailable ? "error" : BroadcastNoiseSeverity, "local-native-core-inactive", "ネイティブ音声コアが有効ですが動いていません", detail, suggestion));
+                result.Findings.Add(Finding(dllUnavailable ? "error" : WarningSeverity, "local-native-core-inactive", "ネイティブ音声コアが有効ですが動いていません", detail, suggestion));
             }
         }
     }

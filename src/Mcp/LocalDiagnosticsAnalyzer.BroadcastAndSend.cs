@@ -126,7 +126,7 @@ public static partial class LocalDiagnosticsAnalyzer
         string findingId = $"broadcast-receive-{pd.Index}";
         if (!problem)
         {
-            findings.Add(Finding(MonitorNoiseSeverity, findingId, title + " (警告の目安以内)",
+            findings.Add(Finding(InfoSeverity, findingId, title + " (警告の目安以内)",
                 bits.ToString().TrimStart(), string.Join(" ", causes)));
             return;
         }
@@ -262,7 +262,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (reconnects >= 3)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-rtmp-reconnects",
                 service + " への送信が何度も切れて繋ぎ直しています",
                 $"繋ぎ直し {reconnects:N0} 回 (診断のリセットから)。直近の分類: {rtmp.LastError}",
@@ -278,7 +278,7 @@ public static partial class LocalDiagnosticsAnalyzer
             long dropFrames = Since("local-rtmp-queue-drop-frames", rtmp.QueueDropFrames);
             double dropMs = rtmp.SampleRate > 0 ? dropFrames * 1000.0 / rtmp.SampleRate : 0;
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-rtmp-queue-drops",
                 "ネット配信の上りの回線が足りず、古い音を捨てました",
                 $"送信が 1 秒以上遅れて古い音を捨てた {queueDrops:N0} 回 (合計約 {dropMs:F0}ms)。" +
@@ -291,7 +291,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (resync > 0)
         {
             result.Findings.Add(Finding(
-                MonitorNoiseSeverity,
+                InfoSeverity,
                 "local-rtmp-clock-resync",
                 "ネット配信の時計を合わせ直しました",
                 $"送信の時計が 200ms を超えて遅れ、合わせ直した回数 {resync:N0} 回 " +
@@ -321,7 +321,7 @@ public static partial class LocalDiagnosticsAnalyzer
             return;
         }
         result.Findings.Add(Finding(
-            BroadcastNoiseSeverity,
+            WarningSeverity,
             "local-heap-growth",
             HeapGrowthPolicy.Title(heap.GrowthMBPerSec),
             HeapGrowthPolicy.Detail(heap),
@@ -340,7 +340,7 @@ public static partial class LocalDiagnosticsAnalyzer
             return;
         }
         result.Findings.Add(Finding(
-            BroadcastNoiseSeverity,
+            WarningSeverity,
             "local-process-elevated",
             "管理者権限で起動しています",
             $"IsElevated={runtime.IsElevated}, IntegrityLevel=" +
@@ -364,7 +364,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (string.IsNullOrWhiteSpace(runtime.UrlSchemeCommand))
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-url-scheme-missing",
                 "招待リンクの行き先が登録されていません",
                 "syncuesong:// の登録 (HKCU\\Software\\Classes\\syncuesong) がありません。" +
@@ -383,7 +383,7 @@ public static partial class LocalDiagnosticsAnalyzer
         // because of the check above.
         string other = runtime.UrlSchemeExePath ?? runtime.UrlSchemeCommand!;
         result.Findings.Add(Finding(
-            BroadcastNoiseSeverity,
+            WarningSeverity,
             "local-url-scheme-other-exe",
             runtime.UrlSchemeExeExists
                 ? "招待リンクを押すと、別の場所の SyncueSong が起動します"
@@ -412,7 +412,7 @@ public static partial class LocalDiagnosticsAnalyzer
             return;
         }
         result.Findings.Add(Finding(
-            BroadcastNoiseSeverity,
+            WarningSeverity,
             "local-recording-storage-low",
             warning,
             $"保存先の空き={rec.FreeBytes / 1073741824.0:F2}GB、" +
@@ -427,7 +427,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (audio.MicMuted)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-mic-muted",
                 "マイクがミュートになっています",
                 "ローカル snapshot で MicMuted=true です。",
@@ -436,7 +436,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (!audio.SendVoiceEnabled)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-send-voice-disabled",
                 "音声送信がオフになっています",
                 "ローカル snapshot で SendVoiceEnabled=false です。",
@@ -452,7 +452,7 @@ public static partial class LocalDiagnosticsAnalyzer
             if (nac.TxBlocksWritten == 0)
             {
                 result.Findings.Add(Finding(
-                    BroadcastNoiseSeverity,
+                    WarningSeverity,
                     "local-native-tx-not-updating",
                     "送信へマイクが入っていません",
                     "送信は ON ですが、ネイティブ送信リングへの書き込みが 0 ブロックです。",
@@ -462,7 +462,7 @@ public static partial class LocalDiagnosticsAnalyzer
         else if (audio.SendVoiceEnabled && !audio.MicMuted && micStream != null && micStream.ObservedPacketsReceived == 0)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-mic-stream-not-updating",
                 "送信マイクストリームがまだ更新されていません",
                 "送信は ON ですが、send/mic の packet count が 0 です。",
@@ -518,7 +518,7 @@ public static partial class LocalDiagnosticsAnalyzer
             {
                 string names = string.Join("・", silentMembers.Select(n => "「" + n + "」"));
                 result.Findings.Add(Finding(
-                    BroadcastNoiseSeverity,
+                    WarningSeverity,
                     "local-peer-audio-missing",
                     names + "から音声が届いていません (状態の通知は届いています)",
                     names + "の状態の通知は 5 秒以内に届いていて、相手は送信 ON・ミュートなしですが、" +
@@ -552,7 +552,7 @@ public static partial class LocalDiagnosticsAnalyzer
         }
 
         result.Findings.Add(Finding(
-            MonitorNoiseSeverity,
+            InfoSeverity,
             "local-voice-changer-config",
             "ボイスチェンジャーの設定",
             FormatVoiceChangerConfig(vc),
@@ -562,7 +562,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (vc.PitchObservedBlocks >= 500 && vc.PitchBelowRangeRatio >= 0.2)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-voice-changer-range-mismatch",
                 "『声の高さ範囲』が自分の声より高く設定されています",
                 $"追跡できた発声の {vc.PitchBelowRangeRatio * 100.0:F0}% が {VoiceRangeLabel(EffectiveRange(vc))} の下限を下回っています。" +
@@ -577,7 +577,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (vc.GateVoiceSeconds >= 5.0 && vc.GateSilencedRatio >= 0.01)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-voice-changer-gate-silence",
                 "ボイスチェンジャーが発声中の音を落としています (声の途切れ)",
                 $"発声中の {vc.GateSilencedRatio * 100.0:F2}% が無音になっています " +
@@ -591,7 +591,7 @@ public static partial class LocalDiagnosticsAnalyzer
         else if (vc.GateVoiceSeconds >= 5.0 && vc.GateSilencedEvents > 0)
         {
             result.Findings.Add(Finding(
-                MonitorNoiseSeverity,
+                InfoSeverity,
                 "local-voice-changer-gate-ok",
                 "ボイスチェンジャーの無声ゲートは正常範囲です",
                 $"発声中の {vc.GateSilencedRatio * 100.0:F2}% が無音 (途切れ {vc.GateSilencedEvents} 回 / 発声 {vc.GateVoiceSeconds:F0} 秒)。" +
@@ -607,7 +607,7 @@ public static partial class LocalDiagnosticsAnalyzer
             if (overRatio >= VoiceChangerOverBudgetWarnRatio)
             {
                 result.Findings.Add(Finding(
-                    BroadcastNoiseSeverity,
+                    WarningSeverity,
                     "local-voice-changer-over-budget",
                     "ボイスチェンジャーの処理が予算に間に合っていません",
                     $"予算超過 {vc.OverBudgetBlocks:N0} 回 / {vc.ProcessedBlocks:N0} ブロック ({overRatio * 100.0:F2}%)。" +
@@ -623,7 +623,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (vc.SilencedBlocks > 0 || vc.FailedBlocks > 0)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-voice-changer-silenced-blocks",
                 "ボイスチェンジャーが処理できずに無音を出したブロックがあります",
                 $"無音化 {VcCount(vc.SilencedBlocks)} / 失敗 {VcCount(vc.FailedBlocks)} (処理 {VcCount(vc.ProcessedBlocks)})。" +

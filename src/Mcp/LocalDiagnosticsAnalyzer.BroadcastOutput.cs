@@ -34,7 +34,7 @@ namespace PribeZa.Mcp
             {
                 if (audio.BroadcastNativeRender)
                 {
-                    result.Findings.Add(Finding(MonitorNoiseSeverity, "local-broadcast-render-native",
+                    result.Findings.Add(Finding(InfoSeverity, "local-broadcast-render-native",
                         $"配信・録音の {outputName} 出力はネイティブです",
                         $"render thread=native / ring {audio.NativeWasapiRingFillFrames:N0}/{audio.NativeWasapiRingCapacityFrames:N0} frames " +
                         $"(開始目標 {audio.NativeWasapiStartThresholdFrames:N0}) / 書込 {audio.NativeWasapiFramesWritten:N0} / " +
@@ -72,7 +72,7 @@ namespace PribeZa.Mcp
                                                  ? $" (hard drop {s.HardQueueDropCount:N0}回/{s.HardQueueDropSamples:N0} frames)"
                                                  : "")));
                             result.Findings.Add(Finding(
-                                BroadcastNoiseSeverity,
+                                WarningSeverity,
                                 "local-native-broadcast-managed-backlog",
                                 "使われていない managed 配信キューへ音声が流れています",
                                 $"native mixer active ですが managed BroadcastMixer に {queues} 残っています。 " +
@@ -126,7 +126,7 @@ namespace PribeZa.Mcp
                 }
                 else
                 {
-                    result.Findings.Add(Finding(MonitorNoiseSeverity, "local-broadcast-render-managed",
+                    result.Findings.Add(Finding(InfoSeverity, "local-broadcast-render-managed",
                         "配信・録音の WASAPI 出力は managed fallback です",
                         "WASAPI の render callback は C# で動いています。ネイティブ初期化に失敗したか、ネイティブ音声コアが無効/利用不能です。",
                         "設定画面の「配信・録音出力」でデバイスを選び直すか、配信を開き直すとネイティブで開けることがあります。何度やっても C# のままなら、アプリを入れ直してください。"));
@@ -139,7 +139,7 @@ namespace PribeZa.Mcp
             {
                 if (string.Equals(audio.BroadcastAsioRoute, "ManagedFallback", StringComparison.OrdinalIgnoreCase))
                 {
-                    result.Findings.Add(Finding(BroadcastNoiseSeverity,
+                    result.Findings.Add(Finding(WarningSeverity,
                         "local-native-asio-broadcast-fallback",
                         "配信 (ASIO) がネイティブで開始できず、C# 経路で動いています",
                         $"理由: {audio.BroadcastAsioManagedReason ?? "不明"}。 音は C# 経路で普通に出ますが、GC の停止で配信の音が途切れやすくなります。" +
@@ -152,7 +152,7 @@ namespace PribeZa.Mcp
                 }
                 else if (string.Equals(audio.BroadcastAsioRoute, "Managed", StringComparison.OrdinalIgnoreCase))
                 {
-                    result.Findings.Add(Finding(MonitorNoiseSeverity,
+                    result.Findings.Add(Finding(InfoSeverity,
                         "local-native-asio-broadcast-not-applicable", "配信 (ASIO) は C# 経路で動いています",
                         $"この構成ではネイティブ ASIO 配信を使いません: {audio.BroadcastAsioManagedReason ?? "不明"}。",
                         "useNativeAsioBroadcast / useNativeAudioCore を有効にするとネイティブで動きます。"));
@@ -200,7 +200,7 @@ namespace PribeZa.Mcp
             {
                 message.Append("今は配信をミュートしているので、2 回目は鳴っていません。");
             }
-            result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-broadcast-same-hardware",
+            result.Findings.Add(Finding(WarningSeverity, "local-broadcast-same-hardware",
                 "配信の出口がモニターと同じ機器のようです (自分の声が遅れて 2 回聞こえることがあります)",
                 message.ToString(),
                 "OBS などへ送るなら、配信・録音の出力に VB-CABLE などの仮想ケーブルを選んでください。機器の設定 (TotalMix のループバックなど) でヘッドホンと別の出力へ回しているなら、このままで構いません。"));
@@ -255,7 +255,7 @@ namespace PribeZa.Mcp
                 {
                     message.Append('\n').Append(FormatLowWaterEvent(e));
                 }
-                result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-wasapi-low-water-trip",
+                result.Findings.Add(Finding(WarningSeverity, "local-wasapi-low-water-trip",
                     $"{BroadcastRole(audio)}に音切れ (low-water リバッファ) の記録があります",
                     message.ToString(),
                     (audio.AsioStatsFromNativePump
@@ -273,7 +273,7 @@ namespace PribeZa.Mcp
                 {
                     message.Append('\n').Append(FormatLowWaterEvent(e));
                 }
-                result.Findings.Add(Finding(MonitorNoiseSeverity, "local-wasapi-low-water-startup",
+                result.Findings.Add(Finding(InfoSeverity, "local-wasapi-low-water-startup",
                     $"起動直後に{BroadcastRole(audio)}の音切れがありました (立ち上がりの過渡)",
                     message.ToString(),
                     "出力デバイスを開いてから ASIO の供給が追いつくまでの一度きりの音切れです。落ち着いてからも繰り返すようなら、そのときに自己診断を実行すると警告として出ます。"));
@@ -290,7 +290,7 @@ namespace PribeZa.Mcp
                 {
                     message.Append('\n').Append(FormatLowWaterEvent(e));
                 }
-                result.Findings.Add(Finding(MonitorNoiseSeverity,
+                result.Findings.Add(Finding(InfoSeverity,
                     "local-wasapi-low-water-idle-local",
                     $"{BroadcastRole(audio)}の音切れは「音を止めたこと」によるものだけです",
                     message.ToString(),
@@ -302,7 +302,7 @@ namespace PribeZa.Mcp
                 // listings. It relies on AfterReset keeping that order. The age is clamped to zero
                 // so clock skew between event and capture cannot print a negative age.
                 long ageSec = Math.Max(0, (snapshot.CapturedAtUnixMs - allLowWater[0].UnixMs) / 1000);
-                result.Findings.Add(Finding(MonitorNoiseSeverity, "local-wasapi-low-water-old",
+                result.Findings.Add(Finding(InfoSeverity, "local-wasapi-low-water-old",
                     $"直近5分に{BroadcastRole(audio)}の音切れはありません (過去の履歴あり)",
                     $"直近のイベント: {FormatLowWaterEvent(allLowWater[0])} ({ageSec}秒前)。履歴 {allLowWater.Count}件は自己診断結果コピー (Markdown) に全件含まれます。",
                     "音切れ発生の直後に自己診断を実行すると、過去5分間の全件が一覧表示されます。"));
@@ -331,7 +331,7 @@ namespace PribeZa.Mcp
                 // severity and switch its id and title.
                 bool frequent = stepEvents >= 6;
                 result.Findings.Add(Finding(
-                    frequent ? BroadcastNoiseSeverity : MonitorNoiseSeverity,
+                    frequent ? WarningSeverity : InfoSeverity,
                     frequent ? "local-sync-delay-step-frequent" : "local-sync-delay-step",
                     frequent
                         ? "SYNC 大変更の即時適用が頻発しています (操作していない場合は要調査)"
@@ -344,7 +344,7 @@ namespace PribeZa.Mcp
                 // The same newest-first assumption applies here as for the low-water history. The
                 // age is clamped at zero for the same reason.
                 long ageSec = Math.Max(0, (snapshot.CapturedAtUnixMs - allDelaySteps[0].UnixMs) / 1000);
-                result.Findings.Add(Finding(MonitorNoiseSeverity, "local-sync-delay-step-old",
+                result.Findings.Add(Finding(InfoSeverity, "local-sync-delay-step-old",
                     "直近5分に SYNC 大変更の即時適用はありません (過去の履歴あり)",
                     $"直近のイベント: {FormatDelayStepEvent(allDelaySteps[0])} ({ageSec}秒前)。履歴 {allDelaySteps.Count}件は自己診断結果コピー (Markdown) に全件含まれます。",
                     "SYNC 切替の反映を確認する場合は、操作直後に自己診断を実行すると対象ストリームと適用量が一覧表示されます。"));
@@ -417,7 +417,7 @@ namespace PribeZa.Mcp
                 : $"ただしこの値は相手「{abnormal.Name}」の列だけで測っています。" +
                   $"相手から届く音が回線で欠けても同じ形になるため、" +
                   $"デバイスのずれとは断定できません (受信の欠番 累積 {abnormal.SeqSkipCount:N0} パケット)。";
-            result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-wasapi-device-drift",
+            result.Findings.Add(Finding(WarningSeverity, "local-wasapi-device-drift",
                 $"{BroadcastRole(audio)}のデバイスが実時間からずれています (音の破棄/無音の原因)",
                 $"{BroadcastRole(audio)}の消費レートが実時間より {ratio:F1}% {direction} (drift {ppm:+0;-0}ppm、正常は ±200ppm 程度)。" +
                 (ppm > 0

@@ -85,7 +85,7 @@ public static partial class LocalDiagnosticsAnalyzer
                         : latePct >= 1d
                             ? "録音・波形取得・同期テストや他アプリの負荷を止めて改善するか確認してください。"
                             : "頻度は低めですが、HostMix への先出しは既定 0ms なので遅刻はそのまま途切れになりえます。HostMix の underrun 件数と併せて見てください。";
-                result.Findings.Add(Finding(warn ? BroadcastNoiseSeverity : MonitorNoiseSeverity, "local-native-pump-late", "C# 側の供給が遅れることがあります",
+                result.Findings.Add(Finding(warn ? WarningSeverity : InfoSeverity, "local-native-pump-late", "C# 側の供給が遅れることがあります",
                     $"ポンプの遅刻 {lateBlocks:N0}/{nac.PumpBlocks:N0} ({latePct:F3}%) / "
                     + (startupGap ? $"起動直後の 1 回 (最大 {nac.PumpMaxGapMs:F2}ms) は立ち上がりの跡として数えていません" : $"最大 {nac.PumpMaxGapMs:F2}ms")
                     + (nac.Xruns > 0 ? $" (うちドライバ側の callback 間隔超過で説明できるのは {nac.Xruns:N0} 回まで。残りは C# 側の遅れです)" : "")
@@ -107,7 +107,7 @@ public static partial class LocalDiagnosticsAnalyzer
         var hostMixUnderruns = Since("local-native-hostmix-underrun", nac.HostMixUnderruns);
         if (hostMixUnderruns > 0 && nac.HostMixBlocks > 0)
         {
-            result.Findings.Add(Finding(MonitorNoiseSeverity, "local-native-hostmix-underrun", MonitorRole(audio) + ": 相手の声の供給が枯れています",
+            result.Findings.Add(Finding(InfoSeverity, "local-native-hostmix-underrun", MonitorRole(audio) + ": 相手の声の供給が枯れています",
                 $"HostMix レーンの underrun が {hostMixUnderruns:N0} 回" + $" (HostMix で鳴らしたブロック {nac.HostMixBlocks:N0})。" + " C# 側の供給が間に合っていません。",
                 "他アプリの負荷、録音・波形取得・同期テストを止めて改善するか確認してください。"));
         }
@@ -115,7 +115,7 @@ public static partial class LocalDiagnosticsAnalyzer
         var hostMixFallbacks = Since("local-native-monitor-path-fallback", nac.HostMixFallbacks);
         if (hostMixFallbacks > 0)
         {
-            result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-native-monitor-path-fallback", "相手の声のミックスが C# 経路へ戻ったことがあります",
+            result.Findings.Add(Finding(WarningSeverity, "local-native-monitor-path-fallback", "相手の声のミックスが C# 経路へ戻ったことがあります",
                 $"ネイティブ経路から HostMix へ {hostMixFallbacks:N0} 回戻りました"
                 + $" (音声コアの開始以降。最後はブロック {nac.MonitorPathLastSwitchBlock:N0} / 現在は {(nac.MonitorPathActive ? "ネイティブ" : "C# (HostMix)")})。"
                 + $" 結べなかった内訳: 受信ホスト停止 {nac.BindNgNotRunning:N0} 回 /"
@@ -129,7 +129,7 @@ public static partial class LocalDiagnosticsAnalyzer
             var txDropped = Since("local-native-tx-stale-drop", nac.TxDroppedFrames);
             if (txDropped > 0)
             {
-                result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-native-tx-stale-drop", "古くなった送信音を捨てています",
+                result.Findings.Add(Finding(WarningSeverity, "local-native-tx-stale-drop", "古くなった送信音を捨てています",
                     $"{txDropped:N0} frames 破棄 " + $"(リング残 {nac.TxOldestAgeMs}ms / 粒度 {nac.TxCanonicalFrames})。"
                     + (nac.NativeTxUdpActive ? " ネイティブ送信スレッドの取り出しが間に合わず、40ms より古い音を捨てました。" : " C# 側の取り出しが間に合わず、40ms より古い音を捨てました。"),
                     nac.NativeTxUdpActive
@@ -140,7 +140,7 @@ public static partial class LocalDiagnosticsAnalyzer
             var txOverruns = Since("local-native-tx-overrun", nac.TxOverruns);
             if (txOverruns > 0)
             {
-                result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-native-tx-overrun", "送信リングが溢れています",
+                result.Findings.Add(Finding(WarningSeverity, "local-native-tx-overrun", "送信リングが溢れています",
                     $"{txOverruns:N0} 回。書き込めなかったぶんは失われます " + $"(残 {nac.TxRingFillFrames:N0}/{nac.TxRingCapacityFrames:N0} frames)。",
                     "送信の取り出しが長時間止まっています。開発者へ連絡してください。"));
             }
@@ -148,7 +148,7 @@ public static partial class LocalDiagnosticsAnalyzer
             // 30 ms is the early-warning level, below the 40 ms at which frames are dropped.
             if (nac.TxOldestAgeMs >= 30)
             {
-                result.Findings.Add(Finding(MonitorNoiseSeverity, "local-native-tx-backlog", "送信の取り出しが遅れ気味です",
+                result.Findings.Add(Finding(InfoSeverity, "local-native-tx-backlog", "送信の取り出しが遅れ気味です",
                     $"リングに {nac.TxOldestAgeMs}ms 分溜まっています " + "(捨てる閾値は 40ms)。",
                     "この値が下がらない場合、送信が実時間に追いついていません。"));
             }
@@ -163,7 +163,7 @@ public static partial class LocalDiagnosticsAnalyzer
                     // Sendto failures are shown only as context for undelivered route packets.
                     // Failures without any route failure produce no finding.
                     var sendFailures = primaryFailures + candidateFailures;
-                    result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-native-tx-send-failure", "ネイティブ音声UDP送信に失敗しています",
+                    result.Findings.Add(Finding(WarningSeverity, "local-native-tx-send-failure", "ネイティブ音声UDP送信に失敗しています",
                         $"主経路で未配達 {routeFailures:N0} route-packets / "
                         + $"主送信候補 sendto 失敗 {sendFailures:N0} 回 "
                         + $"(active {primaryFailures:N0} / 未確定候補 {candidateFailures:N0}) / "
@@ -178,7 +178,7 @@ public static partial class LocalDiagnosticsAnalyzer
                 // routes at all. With nobody else in the room, sending to no one is expected.
                 if (noDestination > 0 && hasPeers && nac.NativeTxRouteCount == 0)
                 {
-                    result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-native-tx-no-destination", "送信音声の有効な宛先がありません",
+                    result.Findings.Add(Finding(WarningSeverity, "local-native-tx-no-destination", "送信音声の有効な宛先がありません",
                         $"宛先なし {noDestination:N0} packets / route {nac.NativeTxRouteCount} /" + $" endpoint {nac.NativeTxEndpointCount}。",
                         "メンバーの LAN/公開IPv4/IPv6 情報と経路スナップショットを確認してください。"));
                 }
@@ -190,7 +190,7 @@ public static partial class LocalDiagnosticsAnalyzer
             // BGM underrun findings can appear for a given state.
             if (bgmProgramUnderruns > 0 && nac.BgmProgramState == "active")
             {
-                result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-native-bgm-program-underrun", "ネイティブBGM先読みを使い切っています",
+                result.Findings.Add(Finding(WarningSeverity, "local-native-bgm-program-underrun", "ネイティブBGM先読みを使い切っています",
                     $"underrun {bgmProgramUnderruns:N0} 回 / 残 {nac.BgmProgramRingFillFrames:N0}/{nac.BgmProgramRingCapacityFrames:N0} frames。" + " モニターと相手送信のBGMが一瞬途切れます。",
                     "約1秒を超えてBGM workerが停止しています。GC停止、ディスク、速度・キー処理の負荷を確認してください。"));
             }
@@ -198,7 +198,7 @@ public static partial class LocalDiagnosticsAnalyzer
             var bgmProgramFallbacks = Since("local-native-bgm-program-fallback", nac.BgmProgramFallbacks);
             if (bgmProgramFallbacks > 0)
             {
-                result.Findings.Add(Finding(MonitorNoiseSeverity, "local-native-bgm-program-fallback", "BGMを従来のC#供給経路へ戻しました",
+                result.Findings.Add(Finding(InfoSeverity, "local-native-bgm-program-fallback", "BGMを従来のC#供給経路へ戻しました",
                     $"fallback {bgmProgramFallbacks:N0} 回 / 現在 {nac.BgmProgramState}。",
                     "ネイティブリングの初期化・リセット・書き込み診断を確認してください。"));
             }
@@ -206,7 +206,7 @@ public static partial class LocalDiagnosticsAnalyzer
             var bgmSendUnderruns = Since("local-native-bgmsend-underrun", nac.BgmSendUnderruns);
             if (bgmSendUnderruns > 0 && nac.BgmProgramState != "active")
             {
-                result.Findings.Add(Finding(MonitorNoiseSeverity, "local-native-bgmsend-underrun", "送信音声レーンのバッファ不足の記録があります",
+                result.Findings.Add(Finding(InfoSeverity, "local-native-bgmsend-underrun", "送信音声レーンのバッファ不足の記録があります",
                     $"不足した処理ブロックの累積 {bgmSendUnderruns:N0} 回。" + " このレーンは伴奏・効果音などで共有し、無音を供給している間も数えます。発生時の発音状態を記録していないため、聞こえる音切れの回数は判定できません。",
                     "相手に届く伴奏・効果音が途切れた場合は、その時刻と供給処理の遅刻を照合してください。現在の音量が0でも、過去の不足が無音中だったとは限りません。"));
             }
@@ -214,7 +214,7 @@ public static partial class LocalDiagnosticsAnalyzer
             var bgmSendDoubleWrites = Since("local-native-bgmsend-double-write", nac.BgmSendDoubleWriteBlocks);
             if (bgmSendDoubleWrites > 0)
             {
-                result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-native-bgmsend-double-write", "送信レーンへ 1 ブロックに 2 回書いています",
+                result.Findings.Add(Finding(WarningSeverity, "local-native-bgmsend-double-write", "送信レーンへ 1 ブロックに 2 回書いています",
                     $"{bgmSendDoubleWrites:N0} ブロック。1 消費に 2 供給になるため送信レーンが" + "膨らみ、相手のところで伴奏だけが遅れます (不変条件違反)。",
                     "開発者へ連絡してください。エコー返しと BGM・効果音の排他が効いていない可能性があります。"));
             }
@@ -222,7 +222,7 @@ public static partial class LocalDiagnosticsAnalyzer
             var echoSuppressed = Since("local-native-bgmsend-echo-exclusive", nac.BgmSendEchoSuppressedBlocks);
             if (echoSuppressed > 0)
             {
-                result.Findings.Add(Finding(MonitorNoiseSeverity, "local-native-bgmsend-echo-exclusive", "エコー返し中は BGM・効果音を相手へ送っていません",
+                result.Findings.Add(Finding(InfoSeverity, "local-native-bgmsend-echo-exclusive", "エコー返し中は BGM・効果音を相手へ送っていません",
                     $"{echoSuppressed:N0} ブロック見送りました。" + " 送信レーンはエコー返しが占有しています (1 ブロック 1 ライターの不変条件)。 自分の耳と録音・配信には入るので、鳴らしている側からは気づけません。",
                     "SYNC 検証のための仕様です。検証が終わったら Sync Monitor の「エコー返し」を外してください。"));
             }
@@ -232,7 +232,7 @@ public static partial class LocalDiagnosticsAnalyzer
             // 4800 frames at 48000 Hz is 100 ms.
             if (bgmSendTrimmed > 0 && audio.SampleRate > 0)
             {
-                result.Findings.Add(Finding(MonitorNoiseSeverity, "local-native-bgmsend-trim", "送信音声レーンの滞留を調整した記録があります",
+                result.Findings.Add(Finding(InfoSeverity, "local-native-bgmsend-trim", "送信音声レーンの滞留を調整した記録があります",
                     $"{bgmSendTrimmed:N0} frames " + $"({bgmSendTrimmed * 1000d / audio.SampleRate:F0}ms) 破棄。" + " 上限を超えた滞留を減らすため、供給を見送った量です。無音も含むため、この時間分の伴奏が欠けたことを意味しません。",
                     "伴奏・効果音への影響はこの累積値だけでは判定できません。音切れや遅れがある場合は、発生時刻とレーン残量・供給処理の遅刻を照合してください。"));
             }
@@ -256,7 +256,7 @@ public static partial class LocalDiagnosticsAnalyzer
                 var limitMs = Math.Max(30d, blockMs * 4d);
                 if (backlogMs > limitMs)
                 {
-                    result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-native-bgmsend-backlog", "相手に届く伴奏が遅れています",
+                    result.Findings.Add(Finding(WarningSeverity, "local-native-bgmsend-backlog", "相手に届く伴奏が遅れています",
                         $"送信用 BGM レーンに {nac.BgmSendRingFillFrames:N0} frames " + $"({backlogMs:F0}ms) 溜まっています (想定は {limitMs:F0}ms 未満)。"
                         + " このぶんだけ相手のところで伴奏だけが遅れるので、相手には声が伴奏より先行して聞こえます。 自分のモニターは別レーンなので正常に聞こえます。",
                         "通常は毎秒の間引きで下がります。下がらない場合は曲を再生し直す (レーンを積み直す) か、SyncueSong を再起動してください。"));
@@ -278,14 +278,14 @@ public static partial class LocalDiagnosticsAnalyzer
             // Empty consumer or impact strings fall back to generic wording, so the message never
             // reads with a blank subject.
             var overrunImpact = string.IsNullOrEmpty(nac.CaptureOverrunImpact) ? "録音や計測に使うマイクの音が欠けている可能性があります" : nac.CaptureOverrunImpact;
-            result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-native-capture-overrun", consumers + "中にマイクの取り出しが溢れました",
+            result.Findings.Add(Finding(WarningSeverity, "local-native-capture-overrun", consumers + "中にマイクの取り出しが溢れました",
                 $"{consumers}中にマイクの取り出しが溢れました ({consumingOverruns:N0} 回)。{overrunImpact}。" + " ネイティブ経路の送信・モニター・配信はこの取り出し口を通らないので影響しません。",
                 "C# 側の処理が GC や他のアプリの負荷で止まると溢れます" + pumpGapText + "。録音や計測をやり直す前に、重いアプリを閉じてください。"
                 + (nac.SendPathActive && nac.NativeTxUdpActive ? " 相手への送信障害は native Tx stale / primary failure で判断します。" : "")));
         }
         else if (idleOverruns >= CaptureOverrunIdleInfoMin)
         {
-            result.Findings.Add(Finding(MonitorNoiseSeverity, "local-native-capture-overrun-idle", "C# 側のマイクの取り出しが溢れました (影響なし)",
+            result.Findings.Add(Finding(InfoSeverity, "local-native-capture-overrun-idle", "C# 側のマイクの取り出しが溢れました (影響なし)",
                 $"C# 側のマイクの取り出しが {idleOverruns:N0} 回溢れました" + " (録音や計測はしていなかったので影響はありません)。 ネイティブ経路の送信・モニター・配信はこの取り出し口を通りません。",
                 "C# 側の処理が GC などで止まった跡です" + pumpGapText + "。録音・マイク遅延の計測・同期テストの最中に溢れたときだけ警告します。"));
         }
@@ -303,7 +303,7 @@ public static partial class LocalDiagnosticsAnalyzer
             var windowText = hasWindow
                 ? $"直近{nac.DeadlineWindowSpanSec}秒: 超過 {nac.OverDeadlineRecent60Sec:N0}/{nac.CallbacksRecent60Sec:N0} ブロック ({recentRatio * 100d:F4}%)"
                 : "直近の窓はまだ取れていません";
-            result.Findings.Add(Finding(recentWarn ? BroadcastNoiseSeverity : MonitorNoiseSeverity, "local-native-over-deadline",
+            result.Findings.Add(Finding(recentWarn ? WarningSeverity : InfoSeverity, "local-native-over-deadline",
                 recentWarn ? "ネイティブ callback が今も締切を超えています" : "ネイティブ callback が締切を超えた記録があります (直近は落ち着いています)",
                 $"{windowText}。累積 {overDeadline:N0} ブロック / 最大 {nac.ProcessingMaxMs:F3}ms。",
                 recentWarn
@@ -320,7 +320,7 @@ public static partial class LocalDiagnosticsAnalyzer
             var hasWindow = nac.BgmUnderrunWindowSpanSec > 0;
             var recent = nac.BgmUnderrunsRecent60Sec > 0;
             var windowText = hasWindow ? $"直近{nac.BgmUnderrunWindowSpanSec}秒: {nac.BgmUnderrunsRecent60Sec:N0} 回" : "直近の窓はまだ取れていません";
-            result.Findings.Add(Finding(MonitorNoiseSeverity, "local-native-bgm-underrun",
+            result.Findings.Add(Finding(InfoSeverity, "local-native-bgm-underrun",
                 recent ? MonitorRole(audio) + ": 伴奏の供給が枯れています" : MonitorRole(audio) + ": 伴奏の供給が枯れた記録があります (直近は落ち着いています)",
                 $"{windowText}。累積 {bgmUnderruns:N0} 回。" + " 先読みで積んだぶんを使い切っています。"
                 + $" (供給側: 素材切れ {nac.BgmFeedZeroFills:N0} 回 / " + $"最大 {nac.BgmMaxFeedMs:F2}ms / 立ち上がり待ち {warmupSkips:N0} ブロックは枯れに数えていません)",
@@ -340,7 +340,7 @@ public static partial class LocalDiagnosticsAnalyzer
         var callbackAllocations = Since("local-native-callback-alloc", nac.CallbackAllocations);
         if (callbackAllocations > 0)
         {
-            result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-native-callback-alloc", "ネイティブ callback の中で確保が起きています",
+            result.Findings.Add(Finding(WarningSeverity, "local-native-callback-alloc", "ネイティブ callback の中で確保が起きています",
                 $"{callbackAllocations:N0} 回。native の確保は GC を起こしませんが、" + " allocator の lock や page fault で読めない遅延になります。",
                 "アプリの不具合です。開発者へ連絡してください。"));
         }
@@ -348,7 +348,7 @@ public static partial class LocalDiagnosticsAnalyzer
         var tornReads = Since("local-native-torn-reads", nac.StripTornReads);
         if (tornReads > 0)
         {
-            result.Findings.Add(Finding(MonitorNoiseSeverity, "local-native-torn-reads", "ネイティブ側で設定の読み直しが起きています",
+            result.Findings.Add(Finding(InfoSeverity, "local-native-torn-reads", "ネイティブ側で設定の読み直しが起きています",
                 $"stripTornReads={tornReads:N0} / backoffs={nac.StripSlotBackoffs:N0}。" + " 設定は次のブロックで取り直されるため、音は前の設定のまま続きます。",
                 "連続して増えていなければ問題ありません。"));
         }
@@ -358,7 +358,7 @@ public static partial class LocalDiagnosticsAnalyzer
     {
         if (!string.IsNullOrEmpty(nac.StartFailure))
         {
-            result.Findings.Add(Finding(BroadcastNoiseSeverity, "local-native-start-failed", "ネイティブ音声コアの開始に失敗して従来経路で動いています",
+            result.Findings.Add(Finding(WarningSeverity, "local-native-start-failed", "ネイティブ音声コアの開始に失敗して従来経路で動いています",
                 nac.StartFailure,
                 "startup.log の [NativeAudioCore] 行を確認してください。 ASIO デバイスを他のアプリが掴んでいないかも確認します。"));
         }
@@ -417,7 +417,7 @@ public static partial class LocalDiagnosticsAnalyzer
         var advice = delivered
             ? "音切れが無ければ対処は不要です。Voicemeeter などの仮想 ASIO は元のミキサーの処理周期でまとめて配るため、ASIO バッファを小さくするほどこの形になります。数字を落ち着かせたい場合はバッファを大きく (例: 256) してください。仮想 ASIO では遅延はミキサー側のバッファで決まるので、小さくしても遅延はほとんど縮みません。上の HostMix / BGM の枯れが 0 なら、まとめ配信は吸収できています。"
             : "ドライバ側でブロックが欠けています。ドライバのバッファ・サンプルレート設定と、同じドライバを使う他アプリの負荷を確認してください。";
-        return Finding(delivered ? MonitorNoiseSeverity : BroadcastNoiseSeverity, "local-native-driver-burst",
+        return Finding(delivered ? InfoSeverity : WarningSeverity, "local-native-driver-burst",
             delivered ? "ASIO ドライバがまとめて配信しています" : "ASIO ドライバの配信が遅れています",
             sb.ToString(), advice);
     }

@@ -12,7 +12,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (IsRecent(network.LastRecvUnknownPeerDropAgeMs, RecentNetworkDropAgeMs))
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-unknown-peer-drop",
                 "最近 unknown peer drop が発生しています",
                 $"RecvUnknownPeerDropCount={network.RecvUnknownPeerDropCount}, LastRecvUnknownPeerDropAgeMs={network.LastRecvUnknownPeerDropAgeMs} です。",
@@ -26,7 +26,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (sendDrop || recvDrop)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-queue-drop",
                 "最近 送受信キュー drop が発生しています",
                 $"SendDropCount={network.SendDropCount}, LastSendDropAgeMs={network.LastSendDropAgeMs}, RecvDropCount={network.RecvDropCount}, LastRecvDropAgeMs={network.LastRecvDropAgeMs} です。",
@@ -47,7 +47,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (room.RemotePeerCount > 16)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-room-over-capacity",
                 UpstreamWarningPolicy.OverCapacityTitle(room.RemotePeerCount),
                 $"このアプリが同時に音を繋げられる相手は {16} 人 (自分を含めて {17} 人) までです。"
@@ -58,7 +58,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (room.UpstreamWarning)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-upstream-high",
                 UpstreamWarningPolicy.Title(room.UpstreamEstimateKbps),
                 UpstreamWarningPolicy.Detail(
@@ -126,7 +126,7 @@ public static partial class LocalDiagnosticsAnalyzer
                 $"相手は今、声を送っていません ({why})。"
                     + $" 制御の通信は {controlAgeMs:N0}ms 前にも届いています。",
                 "相手が声を送り始めれば届きます。",
-                MonitorNoiseSeverity);
+                InfoSeverity);
         }
 
         return (
@@ -138,7 +138,7 @@ public static partial class LocalDiagnosticsAnalyzer
                 + " 相手が IPv6 を使えるようにすると、この組は IPv4 を通らなくなります。"
                 + "こちらのルーターのファイアウォール・攻撃防御の設定やセキュリティソフトで止められていないかも確認してください。"
                 + "相手の自己診断に「こちらの音が届いていないようです」が出ていれば確定です。",
-            BroadcastNoiseSeverity);
+            WarningSeverity);
     }
 
     private static bool Ipv6ReceiveMissing(DiagnosticsSnapshot snapshot, out int v6Peers)
@@ -224,7 +224,7 @@ public static partial class LocalDiagnosticsAnalyzer
             // missing IPv6 receive is likely costing a connection and not just a fallback.
             var multiplePeersSilentOnV4 = snapshot.Members.Any(m => !m.IsMe && NothingReceivedFrom(m.Route));
             result.Findings.Add(Finding(
-                multiplePeersSilentOnV4 ? BroadcastNoiseSeverity : MonitorNoiseSeverity,
+                multiplePeersSilentOnV4 ? WarningSeverity : InfoSeverity,
                 "local-ipv6-receive-missing",
                 "IPv6 では相手から 1 通も届いていません",
                 $"IPv6 の送り先がある相手 {ipv6NoInbound} 人から、IPv6 では 1 通も届いていません (IPv4 では届いています)。"
@@ -261,7 +261,7 @@ public static partial class LocalDiagnosticsAnalyzer
 
                 var (detail, action) = DescribeNothingReceived(snapshot, unroutedRecent);
                 result.Findings.Add(Finding(
-                    BroadcastNoiseSeverity,
+                    WarningSeverity,
                     $"local-peer-nothing-received-{m.Name}",
                     $"メンバー「{m.Name}」から何も届いていません",
                     detail,
@@ -313,7 +313,7 @@ public static partial class LocalDiagnosticsAnalyzer
             };
 
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 $"local-peer-not-receiving-us-{m.Name}",
                 $"メンバー「{m.Name}」にこちらの音が届いていないようです",
                 "相手からは届いていますが、相手からの「受け取った」の報告 (Probe) が"
@@ -346,7 +346,7 @@ public static partial class LocalDiagnosticsAnalyzer
                 ? $"直近{nac.Recv.RecvWindowSpanSec}秒: {nac.Recv.AudioUnroutedSrcRecent60Sec:N0} 件"
                 : "直近の窓はまだ取れていません";
             result.Findings.Add(Finding(
-                high ? BroadcastNoiseSeverity : MonitorNoiseSeverity,
+                high ? WarningSeverity : InfoSeverity,
                 "local-native-recv-unrouted",
                 high ? "対応表に無い送信元から音声が届き続けています" : "対応表に無い送信元から音声が届いた記録があります (直近は落ち着いています)",
                 $"{inWindow}。累積 {unrouted:N0} 件。届いてはいるが、どの相手のものか"
@@ -371,7 +371,7 @@ public static partial class LocalDiagnosticsAnalyzer
             // shown side by side are comparable.
             var transferInWindow = windowKnown ? nac.Recv.TransferPacketsRecent60Sec : transfer;
             result.Findings.Add(Finding(
-                MonitorNoiseSeverity,
+                InfoSeverity,
                 "local-native-recv-declined",
                 "ネイティブ側で解釈しなかった音声パケットがあります",
                 $"{inWindow}。C# の完全なデシリアライザへ回して"
@@ -390,7 +390,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (ringDropBinary > 0 || ringDropControl > 0)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-native-recv-ring-drop",
                 "ネイティブ受信リングが溢れています",
                 $"受信のリング (音声・曲の転送) {ringDropBinary:N0} 件"
@@ -405,7 +405,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (nac.Recv.BuffersOutstanding > 256)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-native-recv-buffer-leak",
                 "受信バッファが返っていません",
                 $"借りたまま {nac.Recv.BuffersOutstanding:N0} 個。"
@@ -417,7 +417,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (recvErr > 0)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-native-recv-error",
                 "ネイティブ受信でエラーが出ています",
                 $"{recvErr:N0} 件。",
@@ -471,7 +471,7 @@ public static partial class LocalDiagnosticsAnalyzer
             if (BroadcastPeerDriftPolicy.ShouldWarn(pd.DriftAtLimitSeconds))
             {
                 result.Findings.Add(Finding(
-                    BroadcastNoiseSeverity,
+                    WarningSeverity,
                     $"broadcast-peer-drift-limit-{pd.Index}",
                     $"配信でメンバー「{pd.Name}」の音声の速さのずれを吸収しきれていません",
                     $"補正速度 {pd.DriftRatePpm:+0;-0;0}ppm (上限 ±{1000}ppm) のまま {pd.DriftAtLimitSeconds:N0} 秒続いています。"
@@ -506,7 +506,7 @@ public static partial class LocalDiagnosticsAnalyzer
                     var (detail, action) = DescribeNothingReceived(snapshot, unroutedRecent60);
 
                     result.Findings.Add(Finding(
-                        BroadcastNoiseSeverity,
+                        WarningSeverity,
                         $"local-native-peer-silent-{pd.Index}",
                         $"メンバー「{name}」から音が届いていません",
                         detail,
@@ -529,7 +529,7 @@ public static partial class LocalDiagnosticsAnalyzer
                 }
 
                 result.Findings.Add(Finding(
-                    BroadcastNoiseSeverity,
+                    WarningSeverity,
                     $"local-native-peer-silent-{pd.Index}",
                     $"メンバー「{name}」から音が届いていません",
                     "番号は配られていますが、受信リングへ 1 フレームも入っていません。",
@@ -568,7 +568,7 @@ public static partial class LocalDiagnosticsAnalyzer
                 {
                     plcFiredThisWindow = true;
                     result.Findings.Add(Finding(
-                        MonitorNoiseSeverity,
+                        InfoSeverity,
                         $"local-native-peer-plc-{pd.Index}",
                         $"{MonitorRole(audio)}: メンバー「{name}」からの音声にとぎれがあります",
                         $"相手からの音声がとぎれがちです ({ratio:F1}%)。"
@@ -588,7 +588,7 @@ public static partial class LocalDiagnosticsAnalyzer
             if (pd.Rebuffers > 0)
             {
                 result.Findings.Add(Finding(
-                    MonitorNoiseSeverity,
+                    InfoSeverity,
                     $"local-native-peer-outage-{pd.Index}",
                     $"メンバー「{name}」の音が途絶えたことがあります",
                     $"100ms を超えて届かず貯め直した回数 {pd.Rebuffers:N0} 回。",
@@ -610,7 +610,7 @@ public static partial class LocalDiagnosticsAnalyzer
             if (pd.DrainedFrames > 0)
             {
                 result.Findings.Add(Finding(
-                    MonitorNoiseSeverity,
+                    InfoSeverity,
                     $"local-native-peer-drift-{pd.Index}",
                     $"メンバー「{name}」のキュー長を調整しています",
                     $"削り {pd.DrainedFrames:N0} frames / 貯め直し {pd.Rebuffers:N0} 回 /"
@@ -647,7 +647,7 @@ public static partial class LocalDiagnosticsAnalyzer
         var maxMs = t.MaxHeldFrames / perMs;
         var releasedMs = t.ReleasedFrames / perMs;
         result.Findings.Add(Finding(
-            MonitorNoiseSeverity,
+            InfoSeverity,
             "local-native-burst-hold-total",
             "止まりの後に相手の音を少し遅らせて持った累計 (全員ぶん)",
             $"今回の起動で、届かない時間が続いた後に遅れを持った回数 {t.Enters:N0} 回、持っていた時間 {heldSec:F1} 秒"

@@ -37,7 +37,7 @@ public static partial class LocalDiagnosticsAnalyzer
         // 7.5 ms → "最短 + 2.5ms".
         var heading = atCeiling ? "上限" : a.EffectiveTargetFrames <= a.FloorFrames ? "最短" : $"最短 + {targetMs - floorMs:F1}ms";
         result.Findings.Add(Finding(
-            MonitorNoiseSeverity,
+            InfoSeverity,
             $"local-native-peer-buffer-auto-{pd.Index}",
             $"メンバー「{who}」の受信バッファ (オート): {targetMs:F1}ms ({heading})",
             $"相手ごとの最短 {floorMs:F1}ms (＋{a.ExtraMs}ms を含む)、" +
@@ -73,7 +73,7 @@ public static partial class LocalDiagnosticsAnalyzer
         var maxHeldMs = pd.BurstHoldMaxHeldFrames / ms;
         var releasedMs = pd.BurstHoldReleasedFrames / ms;
         result.Findings.Add(Finding(
-            MonitorNoiseSeverity,
+            InfoSeverity,
             $"local-native-peer-burst-hold-{pd.Index}",
             $"メンバー「{who}」の音を、止まりの後に少し遅らせて持ちました",
             $"届かない時間が続いた後に遅れを持った回数 {pd.BurstHoldEnters:N0} 回、" +
@@ -173,7 +173,7 @@ public static partial class LocalDiagnosticsAnalyzer
         }
 
         result.Findings.Add(Finding(
-            BroadcastNoiseSeverity,
+            WarningSeverity,
             $"local-native-peer-underrun-{pd.Index}",
             $"メンバー「{who}」の声が間に合わずに途切れています" +
                 ReceiveLossAdvice.TitleSuffix(new ReceiveLossAdvice.Amount(perSec, fraction)),
@@ -444,7 +444,7 @@ public static partial class LocalDiagnosticsAnalyzer
 
         causes.Add($"{who}さんの ⋯ →「遅延・音質の調整...」で、この相手だけ通信バッファを増やすこともできます。");
         result.Findings.Add(Finding(
-            BroadcastNoiseSeverity,
+            WarningSeverity,
             $"local-native-peer-jb-too-small-{pd.Index}",
             $"通信バッファサイズがメンバー「{who}」の {sourceLabel}より小さいので毎回一部捨てられています" +
                 ReceiveLossAdvice.TitleSuffix(amounts),

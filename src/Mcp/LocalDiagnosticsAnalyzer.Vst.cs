@@ -193,7 +193,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (vstMode && !snapshot.VstBridge.IsRunning)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-vst-bridge-not-running",
                 "VST Bridge が起動していないようです",
                 "InputMode=VST ですが VstBridge.IsRunning=false です。",
@@ -203,7 +203,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (vstMode && snapshot.VstBridge.SessionCount == 0)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-vst-session-missing",
                 "VST セッションが見つかりません",
                 "InputMode=VST ですが、アプリが接続中の VST/DAW セッションを検出していません。",
@@ -236,7 +236,7 @@ public static partial class LocalDiagnosticsAnalyzer
             if (!session.IsConnected)
             {
                 result.Findings.Add(Finding(
-                    BroadcastNoiseSeverity,
+                    WarningSeverity,
                     "local-vst-session-stale",
                     "VST セッションが切断されている可能性があります",
                     $"{label}, IsConnected={session.IsConnected}, LastSeenAgeMs={session.LastSeenAgeMs} です。",
@@ -257,7 +257,7 @@ public static partial class LocalDiagnosticsAnalyzer
                 if (inputQuiet && (ring.IsOpen) && ring.FillFrames == 0)
                 {
                     result.Findings.Add(Finding(
-                        MonitorNoiseSeverity,
+                        InfoSeverity,
                         "local-vst-input-quiet",
                         "VST 入力がまだ更新されていないようです",
                         $"{label}, LastReadFrames={session.LastReadFrames}, InputPeak={session.InputPeak:F4}, {FormatVstRing(ring)}",
@@ -283,7 +283,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (vst.DawLinkState == "Lost")
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-vst-daw-link-lost",
                 "DAW との接続が切れています",
                 $"DAW から音声が届いていません (理由: {Reason(vst.DawLinkReason)}、切れたのは {Age(vst.LastDawLinkLostAgeMs)}、" +
@@ -293,7 +293,7 @@ public static partial class LocalDiagnosticsAnalyzer
         else if (vst.DawLinkState == "Waiting" && vst.DawLinkReason == "DawStopped")
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-vst-daw-stopped",
                 "DAW から音声処理が届いていません",
                 $"MIX トラックの SyncueSong VST はつながっていますが、{vst.DawLinkStalledMs / 1000} 秒のあいだ DAW がプラグインの処理を呼んでいません。",
@@ -302,7 +302,7 @@ public static partial class LocalDiagnosticsAnalyzer
         else if (vst.DawLinkLostCount > 0)
         {
             result.Findings.Add(Finding(
-                MonitorNoiseSeverity,
+                InfoSeverity,
                 "local-vst-daw-link-lost-history",
                 $"この起動中に DAW との接続が {vst.DawLinkLostCount} 回切れました",
                 $"いまはつながっています。最後に切れたのは {Age(vst.LastDawLinkLostAgeMs)} (理由: {Reason(vst.LastDawLinkLostReason)})、" +
@@ -329,7 +329,7 @@ public static partial class LocalDiagnosticsAnalyzer
                 if (newFramesMissing)
                 {
                     result.Findings.Add(Finding(
-                        BroadcastNoiseSeverity,
+                        WarningSeverity,
                         "local-vst-test-input-not-moving",
                         "10 秒テスト中に VST→アプリ入力の更新が確認できません",
                         $"{label}, TotalReadFramesΔ={session.TotalReadFramesDelta}, VST→App writeΔ={session.VstToAppWriteFrameDelta}, readΔ={session.VstToAppReadFrameDelta} です。",
@@ -344,7 +344,7 @@ public static partial class LocalDiagnosticsAnalyzer
                 session.TotalReturnFramesDelta == 0)
             {
                 result.Findings.Add(Finding(
-                    BroadcastNoiseSeverity,
+                    WarningSeverity,
                     "local-vst-test-output-not-moving",
                     "10 秒テスト中に アプリ→VST 戻り出力の更新が確認できません",
                     $"{label}, TotalReturnFramesΔ={session.TotalReturnFramesDelta}, App→VST writeΔ={session.AppToVstWriteFrameDelta}, readΔ={session.AppToVstReadFrameDelta} です。",
@@ -354,7 +354,7 @@ public static partial class LocalDiagnosticsAnalyzer
             if (session.VstToAppXrunDelta > 0 || session.AppToVstXrunDelta > 0)
             {
                 result.Findings.Add(Finding(
-                    BroadcastNoiseSeverity,
+                    WarningSeverity,
                     "local-vst-test-xrun-increased",
                     "10 秒テスト中に VST ring の xrun が増えました",
                     $"{label}, VST→App xrunΔ={session.VstToAppXrunDelta}, App→VST xrunΔ={session.AppToVstXrunDelta} です。",
@@ -368,7 +368,7 @@ public static partial class LocalDiagnosticsAnalyzer
             test.RecvServerBinaryDropDelta > 0)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 "local-vst-test-network-drop-increased",
                 "10 秒テスト中に network drop が増えました",
                 $"sendDropΔ={test.SendDropDelta}, recvDropΔ={test.RecvDropDelta}, unknownPeerDropΔ={test.RecvUnknownPeerDropDelta}, serverBinaryDropΔ={test.RecvServerBinaryDropDelta} です。",
@@ -436,7 +436,7 @@ public static partial class LocalDiagnosticsAnalyzer
                     : ReceiveLossAdvice.NotArrivedAdvice(MemberSender(snapshot, memberName)) + " こちらの受信バッファを増やしても、届いていない音は戻りません。");
 
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 $"local-vst-test-quality-loss-{code}",
                 $"10 秒テスト: {label}の声の一部が届いていません{ReceiveLossAdvice.TitleSuffix(loss)}",
                 message,
@@ -454,7 +454,7 @@ public static partial class LocalDiagnosticsAnalyzer
             var sr = snapshot.Audio.SampleRate > 0 ? snapshot.Audio.SampleRate : 48_000;
             var jbMs = snapshot.Audio.ConfiguredBufferSettings.JitterBufferMs ?? (snapshot.Audio.ConfiguredBufferSettings.JitterBufferSamples * 1000.0 / sr);
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 $"local-vst-test-quality-underrun-{code}",
                 $"10 秒テスト: {label}の声が間に合わずに途切れています{ReceiveLossAdvice.TitleSuffix(late)}",
                 message,
@@ -485,7 +485,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (ring == null)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 $"local-{directionCode}-ring-missing",
                 $"{directionLabel} バッファが開けていません",
                 "VST Bridge セッションはありますが、共有メモリ ring の状態が取得できません。",
@@ -497,7 +497,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (!ring.IsOpen)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 $"local-{directionCode}-ring-closed",
                 $"{directionLabel} バッファが閉じています",
                 FormatVstRing(ring),
@@ -508,7 +508,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (ring.IsOverfilled)
         {
             result.Findings.Add(Finding(
-                BroadcastNoiseSeverity,
+                WarningSeverity,
                 $"local-{directionCode}-ring-overfilled",
                 $"{directionLabel} バッファが大きく溜まっています",
                 FormatVstRing(ring),

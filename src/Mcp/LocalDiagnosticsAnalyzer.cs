@@ -23,8 +23,8 @@ public static partial class LocalDiagnosticsAnalyzer
     private const long CaptureOverrunIdleInfoMin = 10;
     private const int StartupGraceSec = 30;
     public const long QuietDowngradeAfterMs = 600_000;
-    private const string MonitorNoiseSeverity = "info";
-    private const string BroadcastNoiseSeverity = "warning";
+    private const string InfoSeverity = "info";
+    private const string WarningSeverity = "warning";
     private const double PumpLateMinBlockSpanSec = 10;
     private const long RouteJudgeAfterMs = 15_000;
     private const long RouteAliveMs = 3_000;
@@ -46,7 +46,7 @@ public static partial class LocalDiagnosticsAnalyzer
             if (s.Unavailable.Length > 0)
             {
                 result.Findings.Add(Finding(
-                    BroadcastNoiseSeverity, "local-app-audio-unavailable",
+                    WarningSeverity, "local-app-audio-unavailable",
                     "他のアプリの音を取り込めていません",
                     s.Unavailable,
                     "アプリを再起動するか、設定のモニター音声で機器を開き直してください。直らないときは障害レポートで知らせてください。"));
@@ -60,7 +60,7 @@ public static partial class LocalDiagnosticsAnalyzer
             if (s.LoopStopped)
             {
                 result.Findings.Add(Finding(
-                    BroadcastNoiseSeverity, "local-app-audio-loop",
+                    WarningSeverity, "local-app-audio-loop",
                     "相手の声が取り込みに戻っていたので、アプリの音を相手へ送るのを止めました",
                     $"取り込んだ音が、自分が鳴らした相手の声を {s.LoopLagMs}ms 遅れてなぞっていました (相関 {s.LoopCorrelation:0.00})",
                     "OBS のモニタリングや Voicemeeter など、SyncueSong の音を鳴らし直しているアプリを取り込みから外し、ルームの「アプリの音」を入れ直してください。"));
@@ -70,7 +70,7 @@ public static partial class LocalDiagnosticsAnalyzer
             if (s.Sources > 0 && s.SourcesFailed == s.Sources)
             {
                 result.Findings.Add(Finding(
-                    BroadcastNoiseSeverity, "local-app-audio-open-failed",
+                    WarningSeverity, "local-app-audio-open-failed",
                     "他のアプリの音の取り込みを開けません",
                     $"開けなかった元 {s.SourcesFailed} 本 (結果 {s.FirstFailureHr})",
                     "Windows 10 2004 以降か Windows 11 が要ります。それでも開けないときは、障害レポートで知らせてください。"));
@@ -78,7 +78,7 @@ public static partial class LocalDiagnosticsAnalyzer
             else if (s.Mode == "apps" && s.SelectedApps > 0 && s.SourcesRunning == 0)
             {
                 result.Findings.Add(Finding(
-                    MonitorNoiseSeverity, "local-app-audio-no-app",
+                    InfoSeverity, "local-app-audio-no-app",
                     "選んだアプリが動いていないので、何も取り込んでいません",
                     $"選んだアプリ {s.SelectedApps} 個 / 開いた元 {s.Sources} 本 (動いているもの 0)",
                     "アプリを起動すれば自動で取り込みます (1〜2 秒)。"));
@@ -86,7 +86,7 @@ public static partial class LocalDiagnosticsAnalyzer
             if (s.PeersSuppressedForAll)
             {
                 result.Findings.Add(Finding(
-                    MonitorNoiseSeverity, "local-app-audio-all-unconfirmed",
+                    InfoSeverity, "local-app-audio-all-unconfirmed",
                     "「SyncueSong 以外のすべての音」は相手へまだ送っていません",
                     "相手へ送る設定ですが、すべての音が相手へ届くことを確かめる印が入っていません",
                     "設定のモニター音声の「他のアプリの音」で「確かめました」を入れると相手へ送ります。"));
@@ -96,7 +96,7 @@ public static partial class LocalDiagnosticsAnalyzer
             if (under >= CaptureOverrunIdleInfoMin)
             {
                 result.Findings.Add(Finding(
-                    MonitorNoiseSeverity, "local-app-audio-underruns",
+                    InfoSeverity, "local-app-audio-underruns",
                     "他のアプリの音が途切れています",
                     $"取り込みが止まり、時計合わせが枯れた回数 {under:N0} 回 (診断のリセットから)",
                     "PC が重いか、取り込んでいるアプリが音を止めたり出したりしています。続くなら取り込むアプリを減らしてください。"));
@@ -113,7 +113,7 @@ public static partial class LocalDiagnosticsAnalyzer
         if (!inputIsVst && audio.AsioRunning && audio.ObservedAsioBufferSamples <= 0)
         {
             result.Findings.Add(Finding(
-                severity: BroadcastNoiseSeverity,
+                severity: WarningSeverity,
                 code: "local-asio-buffer-not-observed",
                 title: "ASIO バッファサイズをまだ観測できていません",
                 detail: "ASIO は起動中ですが、ObservedAsioBufferSamples=0 です。",
@@ -209,7 +209,7 @@ public static partial class LocalDiagnosticsAnalyzer
                     : $"\n判定: 最大 {maxObservedMs:F2}ms で、受信バッファ {jitterMs:F2}ms を超えています。音に出うる規模です。")
                 : $"\n判定: 最大 {maxObservedMs:F2}ms。受信バッファ {jitterMs:F2}ms の範囲内で、{BroadcastRole(audio)}の音切れも出ていません。記録として残しています。");
             result.Findings.Add(Finding(
-                reportable ? BroadcastNoiseSeverity : MonitorNoiseSeverity,
+                reportable ? WarningSeverity : InfoSeverity,
                 "local-asio-callback-deadline-miss",
                 reportable ? "ASIO コールバック処理が周期を超えた記録があります" : "ASIO コールバックの飛びを記録しています (バッファ内で吸収)",
                 evidence.ToString(),
@@ -232,7 +232,7 @@ public static partial class LocalDiagnosticsAnalyzer
             // negative age. Integer division truncates, so 1999 ms shows as 1 second.
             long latestAgeSec = Math.Max(0, (snapshot.CapturedAtUnixMs - Math.Max(latest, latestInterval)) / 1000);
             result.Findings.Add(Finding(
-                MonitorNoiseSeverity,
+                InfoSeverity,
                 "local-asio-callback-deadline-miss-old",
                 "直近5分に ASIO 締切超過はありません (過去の超過履歴あり)",
                 $"直近の超過: {latestText} ({latestAgeSec}秒前)。履歴 (処理超過 {missEvents.Count}件 / 間隔超過 {intervalEvents.Count}件) は自己診断結果コピー (Markdown) に全件含まれます。",
@@ -266,7 +266,7 @@ public static partial class LocalDiagnosticsAnalyzer
 
             string fix = SuggestBufferForServicePeriod(servicePeriodMs.Value, bufferSamples, audio.SampleRate);
             result.Findings.Add(Finding(
-                MonitorNoiseSeverity,
+                InfoSeverity,
                 "local-asio-burst-delivery",
                 "ドライバがブロックをまとめて配っています (実効周期が設定より長い)",
                 burst.ToString(),
@@ -283,7 +283,7 @@ public static partial class LocalDiagnosticsAnalyzer
                 // unknown size (0 or less), 64 samples is suggested.
                 int raise = bufferSamples > 0 ? bufferSamples * 2 : 64;
                 result.Findings.Add(Finding(
-                    MonitorNoiseSeverity,
+                    InfoSeverity,
                     "local-asio-buffer-very-small",
                     "ASIO バッファが極小です (超過が続く場合はバッファ引き上げを推奨)",
                     $"現在 {bufferSamples} samples ({FormatMs(bufferMs)}) で動作中です。この周期では GC や DPC による一瞬の停止がそのまま音切れになります。上の超過一覧で「間隔」超過が主体なら、アプリ処理ではなく環境要因 (GC/DPC/スケジューリング) です。",
