@@ -410,7 +410,7 @@ public static class LinkDiagnosticsAnalyzer
 
         // 声の下限より低い区間でバツンと無音化する。実カウンタは増えないので
         // seq_skip/欠落には現れない。判定対象は「発声中」の時間にしている。
-        if (vc.GateVoiceSeconds >= 5 && vc.GateSilencedRatio >= HighLossRate)
+        if (vc.GateVoiceSeconds >= 5 && vc.GateSilencedRatio >= 0.01)
         {
             result.Findings.Add(Finding(
                 "warning",

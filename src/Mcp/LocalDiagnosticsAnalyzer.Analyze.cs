@@ -349,14 +349,14 @@ namespace PribeZa.Mcp
             return result;
         }
 
-        // プロセスの起動時刻から RecentNetworkDropAgeMs 後の unix msec を返す。起動時刻が無ければ null。
+        // プロセスの起動時刻から StartupGraceSec 秒後の unix msec を返す。起動時刻が無ければ null。
         private static long? StartupGraceUntilUnixMs(DiagnosticsSnapshot snapshot)
         {
             var started = snapshot.Runtime.ProcessStartedAt;
             if (!started.HasValue) return null;
-            // This adds RecentNetworkDropAgeMs to the process start time. For example, a start at
+            // This adds StartupGraceSec (in ms) to the process start time. For example, a start at
             // 1,000,000 ms with a 30,000 ms window gives 1,030,000.
-            return new DateTimeOffset(started.Value).ToUnixTimeMilliseconds() + RecentNetworkDropAgeMs;
+            return new DateTimeOffset(started.Value).ToUnixTimeMilliseconds() + StartupGraceSec * 1000L;
         }
 
         private static int SeverityRank(string severity)
@@ -397,7 +397,7 @@ namespace PribeZa.Mcp
             }
             return Finding(InfoSeverity, code,
                 $"{title} (最後は {quietMs.Value / 60_000:N0} 分前。直近は落ち着いています)", detail,
-                $"{CaptureOverrunIdleInfoMin} 分以上増えていないため警告から外しています (また増えると警告に戻ります)。 " + suggestion);
+                $"{QuietDowngradeAfterMs / 60_000} 分以上増えていないため警告から外しています (また増えると警告に戻ります)。 " + suggestion);
         }
 
         private static string MonitorRole(AudioDiagnostics a)

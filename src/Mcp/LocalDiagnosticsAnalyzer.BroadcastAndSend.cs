@@ -496,7 +496,7 @@ public static partial class LocalDiagnosticsAnalyzer
                 }
                 // Only peers whose status is fresh count, so stale status is not taken as proof
                 // that they are sending.
-                if (member.AudioStatusAgeMs is not long ageMs || ageMs > FreshQualitySampleAgeMs)
+                if (member.AudioStatusAgeMs is not long ageMs || ageMs > 5_000)
                 {
                     continue;
                 }

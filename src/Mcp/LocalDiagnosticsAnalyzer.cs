@@ -93,7 +93,7 @@ public static partial class LocalDiagnosticsAnalyzer
             }
             long under = Since("local-app-audio-underruns", s.FifoUnderruns);
             // Underruns counted since the reset are reported only from 10 upward.
-            if (under >= CaptureOverrunIdleInfoMin)
+            if (under >= 10)
             {
                 result.Findings.Add(Finding(
                     InfoSeverity, "local-app-audio-underruns",
@@ -158,11 +158,11 @@ public static partial class LocalDiagnosticsAnalyzer
             // 最大の飛びが受信バッファ長以上か、同じ期間に音切れがあるときだけ警告にする。
             // それ以外は「バッファ内で吸収」の記録として info に留める。
             double jitterMs = audio.ConfiguredBufferSettings?.JitterBufferMs ?? 0;
-            // With no configured jitter buffer, or a value of zero or below, the constant is used
+            // With no configured jitter buffer, or a value of zero or below, 10 is used
             // as the threshold in ms, so maxObservedMs is compared against 10.
             if (jitterMs <= 0)
             {
-                jitterMs = PumpLateMinBlockSpanSec;
+                jitterMs = 10;
             }
 
             double maxObservedMs = 0;
@@ -192,16 +192,16 @@ public static partial class LocalDiagnosticsAnalyzer
             evidence.Append($"\ncallback 間隔の分布 (周期比, 直近{callback.WindowSec}秒): {FormatAsioIntervalDistribution(callback)}");
             evidence.Append($"\nGC・ストール監視: {FormatWatchdogSummary(watchdog, snapshot.CapturedAtUnixMs)}");
             evidence.Append("\n超過一覧 (新しい順, 処理時間/周期(+超過分)。「間隔」は callback 到着間隔の超過 = 処理は軽いのに callback が呼ばれなかったストール):");
-            // At most NativeOverDeadlineWindowSec (60) lines are written. The rest are only
+            // At most 60 lines are written. The rest are only
             // counted on the line that follows.
-            foreach ((long _, string line) in lines.Take(NativeOverDeadlineWindowSec))
+            foreach ((long _, string line) in lines.Take(60))
             {
                 evidence.Append('\n').Append(line);
             }
 
-            if (lines.Count > NativeOverDeadlineWindowSec)
+            if (lines.Count > 60)
             {
-                evidence.Append($"\n… 他 {lines.Count - NativeOverDeadlineWindowSec}件 (詳細レポートに全件含まれます)");
+                evidence.Append($"\n… 他 {lines.Count - 60}件 (詳細レポートに全件含まれます)");
             }
             evidence.Append(reportable
                 ? (wasapiLowWaterTripPresent
