@@ -574,7 +574,7 @@ public static partial class LocalDiagnosticsAnalyzer
 
         // Both gate findings need at least 5 s of voice. At 1% or more it warns; below that, any
         // silenced event gives the informational note.
-        if (vc.GateVoiceSeconds >= 5.0 && vc.GateSilencedRatio >= 0.01)
+        if (vc.GateVoiceSeconds >= VoiceChangerGateMinSeconds && vc.GateSilencedRatio >= VoiceChangerGateWarnRatio)
         {
             result.Findings.Add(Finding(
                 WarningSeverity,
@@ -588,7 +588,7 @@ public static partial class LocalDiagnosticsAnalyzer
                 " で途切れるなら一段下げる)。検出感度は 100% が最も通しやすい設定です。" +
                 "それでも残るなら音程・声質を 0 にして (生声抑止が自動で外れます) 途切れが消えるか確かめてください。"));
         }
-        else if (vc.GateVoiceSeconds >= 5.0 && vc.GateSilencedEvents > 0)
+        else if (vc.GateVoiceSeconds >= VoiceChangerGateMinSeconds && vc.GateSilencedEvents > 0)
         {
             result.Findings.Add(Finding(
                 InfoSeverity,

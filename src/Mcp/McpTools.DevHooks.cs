@@ -113,12 +113,12 @@ public static partial class McpTools
         {
             // Each node is budgeted at 40 bytes, so the node count stands in for the MB target.
             // For example, 64 MB gives 64 * 1048576 / 40 = 1,677,721 nodes.
-            var targetNodes = targetMb * 1024 * 1024 / 40;
+            var targetNodes = targetMb * 1024 * 1024 / GcStressNodeBytes;
             while (retainedNodes < targetNodes)
             {
                 // Chunks hold at most 65536 nodes, so the graph grows in bounded allocations.
                 // Because of the Math.Min, the int cast cannot overflow.
-                var chunkSize = (int)Math.Min(65536, targetNodes - retainedNodes);
+                var chunkSize = (int)Math.Min(GcStressChunkNodes, targetNodes - retainedNodes);
                 var chunk = new GcStressNode[chunkSize];
                 for (var i = 0; i < chunkSize; i++)
                 {
@@ -192,7 +192,7 @@ public static partial class McpTools
             iterations.Add(new
             {
                 i,
-                retainedMB = retainedNodes * 40 / 1048576.0,
+                retainedMB = retainedNodes * GcStressNodeBytes / 1048576.0,
                 pauseMs = Math.Round(pauseMs, 2),
                 gcElapsedMs = Math.Round(gcElapsedMs, 2),
                 growPauseMs = Math.Round(growPauseMs, 2),

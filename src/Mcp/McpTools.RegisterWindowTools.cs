@@ -445,12 +445,12 @@ public static partial class McpTools
             var title = new StringBuilder(512);
             GetWindowTextW(hwnd, title, title.Capacity);
 
-            var owner = GetWindow(hwnd, 4 /* GW_OWNER */);
+            var owner = GetWindow(hwnd, GW_OWNER);
             var exStyle = GetWindowLongPtrW(hwnd, GWL_EXSTYLE).ToInt64();
             // Cloaked counts only when the DWM call succeeds (returns 0); a failed call reports
             // not cloaked.
             var cloaked = DwmGetWindowAttribute(hwnd, DWMWA_CLOAKED, out var cloakedValue, sizeof(int)) == 0 && cloakedValue != 0;
-            var topMost = (exStyle & 0x8 /* WS_EX_TOPMOST */) != 0;
+            var topMost = (exStyle & WS_EX_TOPMOST) != 0;
             // managed mirrors the shell rule for window lists: visible, not cloaked, not
             // no-activate, and either marked as an app window or unowned and not a tool window.
             var managed = visible
