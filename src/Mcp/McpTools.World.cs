@@ -62,7 +62,7 @@ public static partial class McpTools
 
     static object WorldTest(JsonElement args)
     {
-        // Doc/world_owner_absence_2026-10.md (Phase 4): like room_test, the
+        // Like room_test, the
         // world hooks only take effect on --test-instance environments.
         if (!StartupOptions.IsTestInstance)
         {
@@ -703,7 +703,7 @@ public static partial class McpTools
         {
             WorldVrmTrial.Penetration = penetration;
         }
-        // Doc/world_vrm_penetration_study_2026-11.md Phase 3: the diagnostic
+        // The diagnostic
         // panel's per-model controls, exercised through MCP.
         if (TryGetString(args, "penetrationLevel") is { } level)
         {
@@ -776,8 +776,7 @@ public static partial class McpTools
                         lookOutsideWindow = WorldVrmTrial.LookOutsideWindow,
                         lookMode = WorldVrmTrial.LookMode.ToString(),
                         framing = WorldVrmTrial.Framing.ToString(),
-                        // Doc/world_vrm_penetration_study_2026-11.md Phase 3:
-                        // what the diagnostic panel shows (/status mirror).
+                        // What the diagnostic panel shows (/status mirror).
                         springs = WorldVrmTrial.Springs,
                         penetration = WorldVrmTrial.Penetration,
                         penetrationByModel = WorldVrmTrial.PenetrationByModel()
@@ -914,7 +913,7 @@ public static partial class McpTools
             {
                 // Render the given .vrm and set it as the active figure via the
                 // same user-settings path as the settings dialog's figure tab
-                // (World_vrm_figure_spec_2026-09.md §6 Phase 1/2).
+                // (World_vrm_figure_spec_2026-09.md §6).
                 var path = TryGetString(args, "path") ?? throw new ArgumentException("path is required.");
                 var done = RunOnUi(() => ProfilePage.AddLocalVrmAsFigureForTest(path), 5000);
                 // 60 s, not 30: the VRM model has to load before it renders.
