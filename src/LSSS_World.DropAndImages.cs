@@ -97,20 +97,20 @@ public sealed partial class LSSS_World : Window {
         // The larger of width and height is floored at 1 so a zero-sized item cannot divide by
         // zero; e.g. a 64x32 item gives 128 / 64 = 2.
         var maximumSide = Math.Max(1d, Math.Max(item.Width, item.Height));
-        var scaleToFitTwoHundredFiftyTwoPixels =
+        var fittedScale =
             (float)(256d / 2d / maximumSide);
         // This first pass, capped at scale 2, only checks that the item draws any visible pixels;
         // an invisible item yields no drag image at all.
         using (var image = renderer.RenderItemImage(
             device, item, scene, assets, Math.Min(
-                scaleToFitTwoHundredFiftyTwoPixels, 2f),
+                fittedScale, 2f),
             renderStarted)) {
             if (image is null || !HasVisiblePixels(image)) return null;
         }
 
         // The exported image is drawn at the fitted scale computed above.
         using var image256x256 = renderer.RenderItemImage(
-            device, item, scene, assets, scaleToFitTwoHundredFiftyTwoPixels,
+            device, item, scene, assets, fittedScale,
             renderStarted);
         if (image256x256 is null) return null;
         var stream = new InMemoryRandomAccessStream();

@@ -109,14 +109,14 @@ public sealed partial class LSSS_World : Window
         double normalizedX = Math.Clamp((world.X - game.X) / Math.Max(1, game.Width), 0, 1);
         double normalizedY = Math.Clamp((world.Y - game.Y) / Math.Max(1, game.Height), 0, 1);
         long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        bool drank = game.UpdatePointer(userId, normalizedX, normalizedY, now);
+        bool clinked = game.UpdatePointer(userId, normalizedX, normalizedY, now);
         // Pour and cheers sounds and the pour consumption happen only on the local controller.
         // UpdatePointer still runs here, so other clients update their state but play no sound
         // from this path.
         if (WorldController.Instance.IsLocalController)
         {
             if (game.ConsumePour(userId)) WorldGameSounds.Play(WorldGameSound.Pour);
-            if (drank) WorldGameSounds.Play(WorldGameSound.Cheers);
+            if (clinked) WorldGameSounds.Play(WorldGameSound.Cheers);
         }
         activeCheersItemId = game.ItemId;
         long tick = Environment.TickCount64;

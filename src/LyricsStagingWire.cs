@@ -142,8 +142,8 @@ internal static class LyricsStagingWire
             string font = root.TryGetProperty("font", out var fontEl) && fontEl.ValueKind == JsonValueKind.String
                 && LyricsStagingNames.IsFontNameShape(fontEl.GetString())
                 ? fontEl.GetString().Trim() : null;
-            bool fontFromPattern = root.TryGetProperty("font_from", out var ofrom) && ofrom.ValueKind == JsonValueKind.String
-                && ofrom.GetString() == "pattern";
+            bool fontFromPattern = root.TryGetProperty("font_from", out var fontFromEl) && fontFromEl.ValueKind == JsonValueKind.String
+                && fontFromEl.GetString() == "pattern";
             var pool = new List<string>();
             if (root.TryGetProperty("pool", out var poolEl) && poolEl.ValueKind == JsonValueKind.Array)
                 foreach (var el in poolEl.EnumerateArray())
