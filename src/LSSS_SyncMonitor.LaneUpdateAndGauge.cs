@@ -237,7 +237,7 @@ namespace PribeZa
 			// it is 8 to 50 ms. For ASIO, the low edge has a 10 ms floor and the high edge is 1.5
 			// times the target.
 			if (isAsio)
-				return (Math.Max(targetMs * QueueViewFraction, 10.0), targetMs * 1.5);
+				return (Math.Max(targetMs * 0.30, 10.0), targetMs * 1.5);
 			return (Math.Max(targetMs * 0.2, 8.0), targetMs * 2.5);
 		}
 
@@ -277,7 +277,7 @@ namespace PribeZa
 			var (minSamples, maxSamples) = QueueStatsAndReset(model);
 			view.GaugeStatHistory.Enqueue((SamplesToMs(minSamples, sampleRate), SamplesToMs(maxSamples, sampleRate)));
 			// Thirty one-second entries make the 30 s window named in the tooltip.
-			while (view.GaugeStatHistory.Count > 30)
+			while (view.GaugeStatHistory.Count > GaugeStatHistoryCount)
 				view.GaugeStatHistory.Dequeue();
 
 			var recentMinMs = double.MaxValue;
