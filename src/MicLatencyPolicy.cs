@@ -341,7 +341,7 @@ public static class MicLatencyPolicy
         // = 10. So a noise level of 500 gives a threshold of 5000, and a noise level of 1000 gives
         // 10000. That exceeds MaxDetectionThreshold, so it is cut to 8192 and reported as too
         // loud. The tone stages' MarginDb of 12, 9 and 6 give ratios of about 3.98, 2.82 and 2.0.
-        double detectionBase = Math.Pow(10.0, marginDb / DetectionMarginDb);
+        double detectionBase = Math.Pow(10.0, marginDb / 20.0);
         double threshold = Math.Max(0, noiseLevel) * detectionBase;
         // This is set before the floor and cap are applied, so the caller learns the threshold was
         // capped even though 8192 is returned.
