@@ -40,11 +40,11 @@ public readonly record struct PeerBufferRequestPayload(
         dest[0] = Version;
         BinaryPrimitives.WriteUInt16LittleEndian(dest[1..3], RequestId);
         dest[3] = (byte)((AutoTune ? FlagAutoTune : 0) | (Withdraw ? FlagWithdraw : 0));
-        int bufferQ = (int)Math.Round(Math.Clamp(MaxBufferMs, 0, MaxBufferMsLimit) * MaxAllowedUnderrunPerSec);
+        int bufferQ = (int)Math.Round(Math.Clamp(MaxBufferMs, 0, MaxBufferMsLimit) * 10.0);
         BinaryPrimitives.WriteUInt16LittleEndian(dest[4..6], (ushort)Math.Clamp(bufferQ, 0, ushort.MaxValue));
         // The rate is clamped to 0..10 and scaled by 10, so 2.34 per second is sent as 23 and
         // decodes as 2.3.
-        int underrunQ = (int)Math.Round(Math.Clamp(AllowedUnderrunPerSec, 0, MaxAllowedUnderrunPerSec) * MaxAllowedUnderrunPerSec);
+        int underrunQ = (int)Math.Round(Math.Clamp(AllowedUnderrunPerSec, 0, MaxAllowedUnderrunPerSec) * 10.0);
         dest[6] = (byte)Math.Clamp(underrunQ, 0, 100);
     }
 
@@ -68,8 +68,8 @@ public readonly record struct PeerBufferRequestPayload(
             requestId,
             (flags & FlagAutoTune) != 0,
             (flags & FlagWithdraw) != 0,
-            Math.Min(bufferQ / MaxAllowedUnderrunPerSec, MaxBufferMsLimit),
-            underrunQ / MaxAllowedUnderrunPerSec);
+            Math.Min(bufferQ / 10.0, MaxBufferMsLimit),
+            underrunQ / 10.0);
         return true;
     }
 }
