@@ -444,8 +444,7 @@ internal sealed class QuickMemberStrip : Microsoft.UI.Xaml.Controls.Canvas
             if (item.LastMuted != muted)
             {
                 item.LastMuted = muted;
-                // The grey veil reuses IconFraction (0.62) as its opacity.
-                item.Gray.Opacity = muted ? IconFraction : 0;
+                item.Gray.Opacity = muted ? 0.62 : 0;
                 item.Icon.Opacity = muted ? 0.55 : 1.0;
                 item.Back.Opacity = muted ? 0.55 : 1.0;
             }
