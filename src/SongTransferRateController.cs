@@ -681,8 +681,8 @@ public sealed class SongTransferRateController : ISongTransferRateControl
 
     private void RecordCapacity(long now, string reason, long usage)
     {
-        // Events less than 250 ms apart (2 s >> 3) are recorded as one.
-        if (lastCapRecordUs != 0 && now - lastCapRecordUs < (PeerGuardHoldUs >> 3))
+        // Events less than 250 ms apart are recorded as one.
+        if (lastCapRecordUs != 0 && now - lastCapRecordUs < 250_000)
             return; // dedupe co-firing sources from a single event
         if (usage <= 0)
             return; // no usage confirmation: not budget evidence
@@ -968,7 +968,7 @@ public sealed class SongTransferRateController : ISongTransferRateControl
             // the baseline rather than evidence of transfer-induced degradation.
             for (int i = 0; i < MaxVoicePeers; i++)
                 voiceBaseline[i] = voicePeers[i] != null
-                    ? voiceTrends[i].RateBetween(nowMs - PlateauProbeMinBps, nowMs, LossBaselineMinPieces)
+                    ? voiceTrends[i].RateBetween(nowMs - 10_000, nowMs, LossBaselineMinPieces)
                     : double.NaN;
         }
         if (!active)
@@ -1060,7 +1060,7 @@ public sealed class SongTransferRateController : ISongTransferRateControl
         // The baseline is taken when reception starts, so loss that was already present does not
         // count as trouble.
         if (receiving && !wasReceiving)
-            recvBaseline = recvTrend.RateBetween(nowMs - PlateauProbeMinBps, nowMs, LossBaselineMinPieces);
+            recvBaseline = recvTrend.RateBetween(nowMs - 10_000, nowMs, LossBaselineMinPieces);
         wasReceiving = receiving;
         receiverTrouble = receiving && SongTransferAudioGuard.PeerVoiceWorse(
             recvBaseline, recvTrend.RecentRate(2000, LossBaselineMinPieces));
@@ -1321,8 +1321,7 @@ public sealed class SongTransferRateController : ISongTransferRateControl
         // 1% up to 5%. A plateau older than 10 s is forgotten.
         public double AddStepNear(long now)
         {
-            // Plateau expiry reuses PauseResetUs (10 s), which equals PlateauForgetUs.
-            if (PlateauBps > 0 && now - PlateauUs > PauseResetUs)
+            if (PlateauBps > 0 && now - PlateauUs > PlateauForgetUs)
                 PlateauBps = 0;
             if (PlateauBps <= 0 || RateBps < PlateauShare * PlateauBps)
                 return AddBps;
