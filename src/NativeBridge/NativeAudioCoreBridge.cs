@@ -235,8 +235,8 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
             WasapiBufferMs = bufferMs > 0 ? bufferMs : 0,
         };
         // Null device IDs are passed as empty strings.
-        WriteUtf8(cfg.CaptureDeviceId, 256, captureDeviceId ?? "");
-        WriteUtf8(cfg.RenderDeviceId, 256, renderDeviceId ?? "");
+        WriteUtf8(cfg.CaptureDeviceId, WasapiDuplexIdLen, captureDeviceId ?? "");
+        WriteUtf8(cfg.RenderDeviceId, WasapiDuplexIdLen, renderDeviceId ?? "");
         return PrepareAndQuery(&cfg, asio.playChannels, 1);
     }
 
@@ -311,7 +311,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
             SampleRate = (int)caps.ActualSampleRate;
             // A zero output count from native falls back to the requested play channel count.
             OutputChannels = caps.ResolvedOutputCount > 0 ? caps.ResolvedOutputCount : playChannels;
-            DeviceName = ReadUtf8(caps.DriverName, 64);
+            DeviceName = ReadUtf8(caps.DriverName, NameLen);
             DeviceInputLatencyFrames = caps.InputLatency;
             DeviceOutputLatencyFrames = caps.OutputLatency;
             DeviceMinBufferFrames = caps.MinBufferSize;
@@ -1090,7 +1090,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         catch (EntryPointNotFoundException) { return false; }
         // Slots are capped at 512 because SlotBytes is read as an 8192-byte block of 16-byte
         // records, and 512 × 16 = 8192.
-        int slots = Math.Clamp(track.Slots, 0, 512);
+        int slots = Math.Clamp(track.Slots, 0, VoiceChangerTrackSlots);
         int count = Math.Min(slots, dest.Length);
         // When dest is shorter than the reported slot count, the oldest slots are skipped so the
         // newest ones are kept; for 512 slots and a 100-element dest, skip = 412 and slots
@@ -2023,7 +2023,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
             return "";
         // The native message is read from a fixed 256-byte field, and an empty string is returned
         // when there is no handle or the read fails.
-        return ReadUtf8(e.Message, 256);
+        return ReadUtf8(e.Message, MsgLen);
     }
 
     // ------------------------------------------------------------------
@@ -2103,7 +2103,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
             s.GaveUp != 0, s.SlotCount, s.LatencySamples, s.Restarts, s.LastExitCode, s.EditorOpenMask,
             s.StateDirty, s.MxcsrRestored, s.FailedBlocks, s.Stalled != 0,
             s.ProcessedBlocks, s.Timeouts, s.Stalls, s.NotReadyBlocks,
-            s.MaxWaitNs, s.LastWaitNs, s.HostLastProcessNs, s.HostMaxProcessNs, NativeAudioCoreInterop.Utf8Z(s.LastError, 256));
+            s.MaxWaitNs, s.LastWaitNs, s.HostLastProcessNs, s.HostMaxProcessNs, NativeAudioCoreInterop.Utf8Z(s.LastError, NativeAudioCoreInterop.PluginText));
         return true;
     }
 
@@ -2118,7 +2118,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         try { if (ss_audio_plugin_get_slot(handle, point, slot, &s) != 0) return false; }
         catch (EntryPointNotFoundException) { return false; }
         info = new PluginSlotInfo(s.Loaded != 0, s.Bypass != 0, s.LatencySamples,
-            s.HasEditor != 0, s.EditorOpen != 0, NativeAudioCoreInterop.Utf8Z(s.Name, 256), NativeAudioCoreInterop.Utf8Z(s.Error, 256));
+            s.HasEditor != 0, s.EditorOpen != 0, NativeAudioCoreInterop.Utf8Z(s.Name, NativeAudioCoreInterop.PluginText), NativeAudioCoreInterop.Utf8Z(s.Error, NativeAudioCoreInterop.PluginText));
         return true;
     }
 }

@@ -101,11 +101,7 @@ internal static class NativeAudioCoreInterop
     {
         public uint Size;
         public uint Version;
-        /// <summary>
-        /// Size is written as the literal 64, which equals NameLen. Keep the two in step if either
-        /// changes.
-        /// </summary>
-        public fixed byte DriverName[64];
+        public fixed byte DriverName[NameLen];
         public double SampleRate;
         public int RequestedBufferSize;
         public int MonitorInputChannel;
@@ -123,12 +119,8 @@ internal static class NativeAudioCoreInterop
         public int TxRingMs;
         public int InputChannels;
         public int DeviceKind;
-        /// <summary>
-        /// The literal 256 equals WasapiDuplexIdLen. Use that constant as the capacity when writing
-        /// with WriteUtf8.
-        /// </summary>
-        public fixed byte CaptureDeviceId[256];
-        public fixed byte RenderDeviceId[256];
+        public fixed byte CaptureDeviceId[WasapiDuplexIdLen];
+        public fixed byte RenderDeviceId[WasapiDuplexIdLen];
         public int WasapiExclusive;
         public int WasapiBufferMs;
         public int AllowDeviceRateConversion;
@@ -1170,7 +1162,7 @@ internal static class NativeAudioCoreInterop
     {
         public uint Size;
         public uint Version;
-        public fixed byte DeviceId[512];
+        public fixed byte DeviceId[DeviceIdLen];
         public int SampleRate;
         public int Channels;
         public int LatencyMs;
@@ -1193,7 +1185,7 @@ internal static class NativeAudioCoreInterop
         /// <summary>
         /// 32 bytes, the same as ObsChannelLen. Write it with WriteUtf8 using that capacity.
         /// </summary>
-        public fixed byte ObsChannel[32];
+        public fixed byte ObsChannel[ObsChannelLen];
     }
 
     [StructLayout(LayoutKind.Sequential)]

@@ -45,7 +45,7 @@ internal sealed partial class NativeWasapiRenderBridge
                     AsioOutputChannelOffset = asioOutputChannelOffset,
                     AsioAllowDeviceRateConversion = AllowAsioDeviceRateConversion ? 1 : 0,
                 };
-                NativeAudioCoreInterop.WriteUtf8(cfg.DeviceId, 512, deviceId ?? "");
+                NativeAudioCoreInterop.WriteUtf8(cfg.DeviceId, NativeAudioCoreInterop.DeviceIdLen, deviceId ?? "");
                 NativeAudioCoreInterop.WriteUtf8(cfg.AsioDriverName, 512, asioDriverName ?? "");
                 if (rtmp != null)
                 {
@@ -54,7 +54,7 @@ internal sealed partial class NativeWasapiRenderBridge
                     cfg.RtmpAacBitrate = rtmp.AacBitrate;
                     cfg.RtmpVideoMode = rtmp.BlackVideo ? 1 : 0;
                 }
-                NativeAudioCoreInterop.WriteUtf8(cfg.ObsChannel, 32, obsChannel ?? "");
+                NativeAudioCoreInterop.WriteUtf8(cfg.ObsChannel, NativeAudioCoreInterop.ObsChannelLen, obsChannel ?? "");
                 int rc = NativeAudioCoreInterop.ss_wasapi_render_prepare(handle, &cfg);
                 // The key copy on the stack is cleared as soon as the core has taken it.
                 new Span<byte>(cfg.RtmpStreamKey, RtmpStreamKeyLen).Clear();

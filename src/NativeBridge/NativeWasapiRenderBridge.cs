@@ -103,7 +103,7 @@ internal sealed partial class NativeWasapiRenderBridge : IDisposable
             };
             if (NativeAudioCoreInterop.ss_wasapi_render_get_last_error(handle, &err) != 0)
                 return "";
-            return NativeAudioCoreInterop.ReadUtf8(err.Message, 256);
+            return NativeAudioCoreInterop.ReadUtf8(err.Message, NativeAudioCoreInterop.MsgLen);
         }
         catch (EntryPointNotFoundException) { return ""; }  // 旧ネイティブ DLL では空文字を返す
     }
