@@ -8,7 +8,7 @@ internal static partial class NativeAppAudio
         var mix = new NativeAudioCoreInterop.SsAudioAppCaptureMix
         {
             Size = (uint)sizeof(NativeAudioCoreInterop.SsAudioAppCaptureMix),
-            Version = 115u,
+            Version = NativeAudioCoreInterop.AbiVersion,
         };
         for (var i = 0; i < 8; ++i)
         {
@@ -24,7 +24,7 @@ internal static partial class NativeAppAudio
         var config = new NativeAudioCoreInterop.SsAudioAppCaptureConfig
         {
             Size = (uint)sizeof(NativeAudioCoreInterop.SsAudioAppCaptureConfig),
-            Version = 115u,
+            Version = NativeAudioCoreInterop.AbiVersion,
         };
         for (var i = 0; i < 8; ++i)
         {

@@ -129,7 +129,7 @@ internal static partial class NativeAppAudio
         status = default;
         if (c.Handle == IntPtr.Zero) return false;
         status.Size = (uint)sizeof(NativeAudioCoreInterop.SsAudioAppCaptureStatus);
-        status.Version = 115u;
+        status.Version = NativeAudioCoreInterop.AbiVersion;
         fixed (NativeAudioCoreInterop.SsAudioAppCaptureStatus* p = &status)
         {
             try { return NativeAudioCoreInterop.ss_audio_app_capture_status(c.Handle, p) == 0; }

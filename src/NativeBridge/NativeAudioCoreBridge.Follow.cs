@@ -13,7 +13,7 @@ internal sealed partial class NativeAudioCoreBridge
         var config = new SsAudioFollowConfig
         {
             Size = (uint)sizeof(SsAudioFollowConfig),
-            Version = 115u,
+            Version = AbiVersion,
             PeerIndex = peerIndex,
             Flags = flags,
             PcmId = pcmId,
@@ -82,7 +82,7 @@ internal sealed partial class NativeAudioCoreBridge
     {
         status = default;
         status.Size = (uint)sizeof(SsAudioFollowStatus);
-        status.Version = 115u;
+        status.Version = AbiVersion;
         lock (recordingGate)
         {
             if (handle == IntPtr.Zero || peerIndex < 0) return false;
@@ -98,7 +98,7 @@ internal sealed partial class NativeAudioCoreBridge
     {
         status = default;
         status.Size = (uint)sizeof(SsAudioFollowOutputStatus);
-        status.Version = 115u;
+        status.Version = AbiVersion;
         lock (recordingGate)
         {
             if (handle == IntPtr.Zero || peerIndex < 0) return false;
@@ -114,7 +114,7 @@ internal sealed partial class NativeAudioCoreBridge
     {
         status = default;
         status.Size = (uint)sizeof(SsAudioFollowSegmentStatus);
-        status.Version = 115u;
+        status.Version = AbiVersion;
         lock (recordingGate)
         {
             if (handle == IntPtr.Zero || peerIndex < 0) return false;
@@ -130,7 +130,7 @@ internal sealed partial class NativeAudioCoreBridge
     {
         status = default;
         status.Size = (uint)sizeof(SsAudioFollowPcmStatus);
-        status.Version = 115u;
+        status.Version = AbiVersion;
         lock (recordingGate)
         {
             if (handle == IntPtr.Zero) return false;
@@ -147,7 +147,7 @@ internal sealed partial class NativeAudioCoreBridge
         counts = default;
         if (handle == IntPtr.Zero) return false;
         counts.Size = (uint)sizeof(SsAudioPlcRepairCounts);
-        counts.Version = 115u;
+        counts.Version = AbiVersion;
         fixed (SsAudioPlcRepairCounts* c = &counts)
         {
             try { return ss_audio_get_plc_repair_counts(handle, c) == 0; }
@@ -160,7 +160,7 @@ internal sealed partial class NativeAudioCoreBridge
         details = default;
         if (handle == IntPtr.Zero || plcRepairDetailsUnavailable) return false;
         details.Size = (uint)sizeof(SsAudioPlcRepairDetails);
-        details.Version = 115u;
+        details.Version = AbiVersion;
         fixed (SsAudioPlcRepairDetails* d = &details)
         {
             try { return ss_audio_get_plc_repair_details(handle, d) == 0; }
@@ -179,7 +179,7 @@ internal sealed partial class NativeAudioCoreBridge
         info = default;
         if (handle == IntPtr.Zero) return false;
         info.Size = (uint)sizeof(SsAudioPlcWaveformInfo);
-        info.Version = 115u;
+        info.Version = AbiVersion;
         fixed (SsAudioPlcWaveformPoint* d = dest)
         fixed (SsAudioPlcWaveformInfo* i = &info)
         {

@@ -20,7 +20,7 @@ internal sealed partial class NativeAudioCoreBridge
         if (handle == IntPtr.Zero) return false;
         var s = default(SsAudioNoiseSuppressorSpectrum);
         s.Size = (uint)sizeof(SsAudioNoiseSuppressorSpectrum);
-        s.Version = 115u;
+        s.Version = AbiVersion;
         try
         {
             if (ss_audio_read_noise_suppressor_spectrum(handle, &s) != 0) return false;
@@ -43,7 +43,7 @@ internal sealed partial class NativeAudioCoreBridge
         if (handle == IntPtr.Zero) return false;
         var s = default(SsAudioMicEqSpectrum);
         s.Size = (uint)sizeof(SsAudioMicEqSpectrum);
-        s.Version = 115u;
+        s.Version = AbiVersion;
         try
         {
             if (ss_audio_read_mic_eq_spectrum(handle, &s) != 0) return false;
@@ -71,7 +71,7 @@ internal sealed partial class NativeAudioCoreBridge
         if (handle == IntPtr.Zero) return false;
         var s = default(SsAudioVoiceChangerScope);
         s.Size = (uint)sizeof(SsAudioVoiceChangerScope);
-        s.Version = 115u;
+        s.Version = AbiVersion;
         try
         {
             if (ss_audio_read_voice_changer_scope(handle, &s) != 0) return false;

@@ -10,7 +10,7 @@ internal sealed partial class NativeAudioCoreBridge
         var cfg = new SsAudioBgmClickConfig
         {
             Size = (uint)sizeof(SsAudioBgmClickConfig),
-            Version = 115u,
+            Version = AbiVersion,
             Enabled = s.Enabled ? 1 : 0,
             BeatsPerBar = s.BeatsPerBar,
             StartFrame = s.StartFrame,
@@ -59,7 +59,7 @@ internal sealed partial class NativeAudioCoreBridge
                 descs[i] = new SsPluginSlotDesc
                 {
                     Size = (uint)sizeof(SsPluginSlotDesc),
-                    Version = 115u,
+                    Version = AbiVersion,
                     ModulePath = Pin(Z(r.ModulePath)),
                     ClassId = Pin(Z(r.ClassId)),
                     Bypass = r.Bypass ? 1 : 0,

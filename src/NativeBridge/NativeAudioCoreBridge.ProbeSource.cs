@@ -10,7 +10,7 @@ internal sealed partial class NativeAudioCoreBridge
         probe = default;
         if (handle == IntPtr.Zero || peerIndex < 0) return false;
         probe.Size = (uint)sizeof(SsAudioPeerProbeSource);
-        probe.Version = 115u;
+        probe.Version = AbiVersion;
         fixed (SsAudioPeerProbeSource* p = &probe)
         {
             try { return ss_audio_get_peer_probe_source(handle, peerIndex, p) == 0; }

@@ -97,7 +97,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
                 // The core is usable only when the DLL reports ABI version 115, the same value
                 // every struct below stamps into its Version field; a mismatch records the DLL's
                 // number in UnavailableAbi so the reason can name both sides.
-                if (v != 115u)
+                if (v != AbiVersion)
                 {
                     UnavailableReason = $"ABI 版が違う (DLL {v} / アプリ 115)";
                     UnavailableCode = "abi_mismatch";
@@ -174,7 +174,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         var cfg = new SsAudioPrepareConfig
         {
             Size = (uint)sizeof(SsAudioPrepareConfig),
-            Version = 115u,
+            Version = AbiVersion,
             SampleRate = asio.sampleRate,
             RequestedBufferSize = 0,
             MonitorInputChannel = 0,
@@ -217,7 +217,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         var cfg = new SsAudioPrepareConfig
         {
             Size = (uint)sizeof(SsAudioPrepareConfig),
-            Version = 115u,
+            Version = AbiVersion,
             SampleRate = asio.sampleRate,
             RequestedBufferSize = 0,                 // WASAPI は WasapiBufferMs を使う
             MonitorInputChannel = 0,
@@ -267,7 +267,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         var cfg = new SsAudioPrepareConfig
         {
             Size = (uint)sizeof(SsAudioPrepareConfig),
-            Version = 115u,
+            Version = AbiVersion,
             SampleRate = asio.sampleRate,
             RequestedBufferSize = framesPerBlock > 0 ? framesPerBlock : 0,  // 要求周期 = DAW のブロック長
             MonitorInputChannel = 0,
@@ -302,7 +302,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         }
         DeviceKind = deviceKind;
 
-        var caps = new SsAsioDeviceCaps { Size = (uint)sizeof(SsAsioDeviceCaps), Version = 115u };
+        var caps = new SsAsioDeviceCaps { Size = (uint)sizeof(SsAsioDeviceCaps), Version = AbiVersion };
         // If capabilities cannot be read, the buffer, rate and latency properties stay zero from
         // the previous Close, and the open is still reported as successful.
         if (ss_audio_query_caps(handle, &caps) == 0)
@@ -401,7 +401,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         var cfg = new SsAudioRuntimeConfig
         {
             Size = (uint)sizeof(SsAudioRuntimeConfig),
-            Version = 115u,
+            Version = AbiVersion,
             Gain = gain,
             Muted = muted ? 1 : 0,
             MonitorInputChannel = 0,
@@ -427,7 +427,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         var cfg = new SsAudioPeerConfig
         {
             Size = (uint)sizeof(SsAudioPeerConfig),
-            Version = 115u,
+            Version = AbiVersion,
             Enabled = enabled ? 1 : 0,
             Channels = channels,
             Gain = gain,
@@ -540,7 +540,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
             // Each element is stamped with Size and Version before the call because native checks
             // every entry's header.
             dest[i].Size = (uint)sizeof(SsAudioPeerDiagnostics);
-            dest[i].Version = 115u;
+            dest[i].Version = AbiVersion;
         }
         fixed (SsAudioPeerDiagnostics* d = dest)
         {
@@ -553,7 +553,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         meters = default;
         if (handle == IntPtr.Zero || peerIndex < 0) return false;
         meters.Size = (uint)sizeof(SsAudioPeerStripMeters);
-        meters.Version = 115u;
+        meters.Version = AbiVersion;
         fixed (SsAudioPeerStripMeters* m = &meters)
         {
             try { return ss_audio_get_peer_strip_meters(handle, peerIndex, m) == 0; }
@@ -573,7 +573,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         info = default;
         if (handle == IntPtr.Zero || peerIndex < 0) return false;
         info.Size = (uint)sizeof(SsAudioPeerArrivalInfo);
-        info.Version = 115u;
+        info.Version = AbiVersion;
         fixed (SsAudioPeerArrival* d = dest)
         fixed (SsAudioPeerArrivalInfo* i = &info)
         {
@@ -644,7 +644,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         info = default;
         if (handle == IntPtr.Zero) return false;
         info.Size = (uint)sizeof(SsAudioWaveformInfo);
-        info.Version = 115u;
+        info.Version = AbiVersion;
         // The capacity passed to native never exceeds the array length, and a negative request
         // becomes 0.
         int capacity = Math.Clamp(destCapacity, 0, dest.Length);
@@ -662,7 +662,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         info = default;
         if (handle == IntPtr.Zero || peerIndex < 0) return false;
         info.Size = (uint)sizeof(SsAudioPlcSnapshotInfo);
-        info.Version = 115u;
+        info.Version = AbiVersion;
         fixed (float* d = dest)
         fixed (SsAudioPlcSnapshotInfo* i = &info)
         {
@@ -677,7 +677,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         for (int i = 0; i < dest.Length; i++)
         {
             dest[i].Size = (uint)sizeof(SsAudioPeerDiagnostics);
-            dest[i].Version = 115u;
+            dest[i].Version = AbiVersion;
         }
         try
         {
@@ -699,7 +699,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         var cfg = new SsAudioPeerReverb
         {
             Size = (uint)sizeof(SsAudioPeerReverb),
-            Version = 115u,
+            Version = AbiVersion,
             Enabled = enabled ? 1 : 0,
             Send = send,
             ReturnGain = returnGain,
@@ -772,7 +772,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         if (handle == IntPtr.Zero) return;
         var bus = new SsAudioReverbBus
         {
-            Size = (uint)sizeof(SsAudioReverbBus), Version = 115u,
+            Size = (uint)sizeof(SsAudioReverbBus), Version = AbiVersion,
             Enabled = enabled ? 1 : 0, Send = send, ReturnGain = returnGain,
             DecaySeconds = decaySec, Damping = damping, Bandwidth = bandwidth, PreDelayMs = preDelayMs,
         };
@@ -829,7 +829,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         // Only the first info element is stamped with Size and Version; native is expected to read
         // the layout from that header.
         infos[0].Size = (uint)sizeof(SsAudioTxBlockInfo2);
-        infos[0].Version = 115u;
+        infos[0].Version = AbiVersion;
         int n;
         int blocks = 0;
         fixed (float* d = dest)
@@ -848,7 +848,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         stamp = default;
         if (handle == IntPtr.Zero || peerIndex < 0) return false;
         stamp.Size = (uint)sizeof(SsAudioPeerBgmStamp);
-        stamp.Version = 115u;
+        stamp.Version = AbiVersion;
         fixed (SsAudioPeerBgmStamp* s = &stamp)
         {
             try { return ss_audio_get_peer_bgm_stamp(handle, peerIndex, s) == 0; }
@@ -868,7 +868,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         var cfg = new SsAudioTestSignalConfig
         {
             Size = (uint)sizeof(SsAudioTestSignalConfig),
-            Version = 115u,
+            Version = AbiVersion,
             Mode = mode,
             PeriodFrames = periodFrames,
             TotalPulses = totalPulses,
@@ -892,7 +892,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         status = default;
         if (handle == IntPtr.Zero) return false;
         status.Size = (uint)sizeof(SsAudioTestSignalStatus);
-        status.Version = 115u;
+        status.Version = AbiVersion;
         fixed (SsAudioTestSignalStatus* s = &status)
         {
             try { return ss_audio_test_signal_status(handle, s) == 0; }
@@ -930,7 +930,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         var cmd = new SsAudioAuxCommand
         {
             Size = (uint)sizeof(SsAudioAuxCommand),
-            Version = 115u,
+            Version = AbiVersion,
             Type = type,
             Index = index,
             Flags = flags,
@@ -950,7 +950,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         var cfg = new SsAudioAuxConfig
         {
             Size = (uint)sizeof(SsAudioAuxConfig),
-            Version = 115u,
+            Version = AbiVersion,
             MonitorOn = monitorOn ? 1 : 0,
             SendOn = sendOn ? 1 : 0,
             SfxSend = sfxSend ? 1 : 0,
@@ -990,7 +990,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         status = default;
         if (handle == IntPtr.Zero) return false;
         status.Size = (uint)sizeof(SsAudioFollowClickStatus);
-        status.Version = 115u;
+        status.Version = AbiVersion;
         fixed (SsAudioFollowClickStatus* s = &status)
         {
             try { return ss_audio_follow_click_status(handle, peerIndex, s) == 0; }
@@ -1003,7 +1003,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         status = default;
         if (handle == IntPtr.Zero) return false;
         status.Size = (uint)sizeof(SsAudioBgmClickStatus);
-        status.Version = 115u;
+        status.Version = AbiVersion;
         fixed (SsAudioBgmClickStatus* s = &status)
         {
             try { return ss_audio_bgm_click_status(handle, s) == 0; }
@@ -1016,7 +1016,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         status = default;
         if (handle == IntPtr.Zero) return false;
         status.Size = (uint)sizeof(SsAudioAuxStatus);
-        status.Version = 115u;
+        status.Version = AbiVersion;
         fixed (SsAudioAuxStatus* s = &status)
         {
             try { return ss_audio_aux_status(handle, s) == 0; }
@@ -1045,7 +1045,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         d = default;
         if (handle == IntPtr.Zero) return false;
         d.Size = (uint)sizeof(SsAudioVoiceChangerDiagnostics);
-        d.Version = 115u;
+        d.Version = AbiVersion;
         fixed (SsAudioVoiceChangerDiagnostics* p = &d)
         {
             try { return ss_audio_get_voice_changer_diagnostics(handle, p) == 0; }
@@ -1082,7 +1082,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         if (handle == IntPtr.Zero) return false;
         var track = default(SsAudioVoiceChangerPitchTrack);
         track.Size = (uint)sizeof(SsAudioVoiceChangerPitchTrack);
-        track.Version = 115u;
+        track.Version = AbiVersion;
         try
         {
             if (ss_audio_read_voice_changer_pitch_track(handle, &track) != 0) return false;
@@ -1109,7 +1109,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         if (handle == IntPtr.Zero) return false;
         var clip = default(SsAudioVoiceChangerClip);
         clip.Size = (uint)sizeof(SsAudioVoiceChangerClip);
-        clip.Version = 115u;
+        clip.Version = AbiVersion;
         int capacity = Math.Min(pre.Length, post.Length);
         try
         {
@@ -1129,7 +1129,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         s = default;
         if (handle == IntPtr.Zero) return false;
         s.Size = (uint)sizeof(SsAudioNoiseSuppressorStatus);
-        s.Version = 115u;
+        s.Version = AbiVersion;
         fixed (SsAudioNoiseSuppressorStatus* p = &s)
         {
             try { return ss_audio_get_noise_suppressor_status(handle, p) == 0; }
@@ -1154,7 +1154,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         var cfg = new SsAudioTxUdpConfig
         {
             Size = (uint)sizeof(SsAudioTxUdpConfig),
-            Version = 115u,
+            Version = AbiVersion,
             SocketHandle = (ulong)socketHandle.ToInt64(),
             SocketIsIpv6 = socketIsIpv6 ? 1 : 0,
             LateThresholdUs = lateThresholdUs,
@@ -1174,7 +1174,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         var cfg = new SsAudioBgmProgramConfig
         {
             Size = (uint)sizeof(SsAudioBgmProgramConfig),
-            Version = 115u,
+            Version = AbiVersion,
             MonitorGain = monitorGain,
             SendGain = sendGain,
             Playing = playing ? 1 : 0,
@@ -1224,7 +1224,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
             buf[i] = new SsAudioBgmProgramMark
             {
                 Size = (uint)sizeof(SsAudioBgmProgramMark),
-                Version = 115u,
+                Version = AbiVersion,
                 FrameInWrite = marks[i].FrameInWrite,
                 Kind = marks[i].Kind,
                 Flags = 1u,
@@ -1245,7 +1245,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         var state = new SsAudioBgmStampState
         {
             Size = (uint)sizeof(SsAudioBgmStampState),
-            Version = 115u,
+            Version = AbiVersion,
             Flags = flags,
             Rev = rev,
             SongTag = songTag,
@@ -1259,7 +1259,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         status = default;
         if (handle == IntPtr.Zero) return false;
         status.Size = (uint)sizeof(SsAudioBgmStampStatus);
-        status.Version = 115u;
+        status.Version = AbiVersion;
         fixed (SsAudioBgmStampStatus* s = &status)
         {
             try { return ss_audio_bgm_stamp_status(handle, s) == 0; }
@@ -1276,7 +1276,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
     public unsafe ushort StopTxUdp()
     {
         if (handle == IntPtr.Zero) return 0;
-        var info = new SsAudioTxUdpStopInfo { Size = (uint)sizeof(SsAudioTxUdpStopInfo), Version = 115u };
+        var info = new SsAudioTxUdpStopInfo { Size = (uint)sizeof(SsAudioTxUdpStopInfo), Version = AbiVersion };
         ss_audio_tx_udp_stop(handle, &info);
         // The returned counter is the value to hand back as initialCounter when sending starts
         // again, so the sequence continues.
@@ -1291,7 +1291,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         var opt = new SsAudioTxUdpOptions
         {
             Size = (uint)sizeof(SsAudioTxUdpOptions),
-            Version = 115u,
+            Version = AbiVersion,
             FecEnabled = fecEnabled ? 1 : 0,
             AllSendPacingUs = Math.Max(0, allSendPacingUs),
         };
@@ -1312,7 +1312,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
     {
         // Size and Version are stamped before the handle check, so the out value keeps a valid
         // header even on failure.
-        stats = new SsAudioTxUdpStats { Size = (uint)sizeof(SsAudioTxUdpStats), Version = 115u };
+        stats = new SsAudioTxUdpStats { Size = (uint)sizeof(SsAudioTxUdpStats), Version = AbiVersion };
         if (handle == IntPtr.Zero) return false;
         fixed (SsAudioTxUdpStats* s = &stats)
         {
@@ -1332,7 +1332,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         status = default;
         if (handle == IntPtr.Zero) return false;
         status.Size = (uint)sizeof(SsAudioTxVoiceOnlyStatus);
-        status.Version = 115u;
+        status.Version = AbiVersion;
         fixed (SsAudioTxVoiceOnlyStatus* s = &status)
         {
             try { return ss_audio_tx_voice_only_status(handle, s) == 0; }
@@ -1535,7 +1535,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
     /// <summary>入力の L/R ピークと処理ブロック数。</summary>
     public unsafe bool TryReadInputMeter(out float peakL, out float peakR, out long blocks)
     {
-        var m = new SsAudioInputMeter { Size = (uint)sizeof(SsAudioInputMeter), Version = 115u };
+        var m = new SsAudioInputMeter { Size = (uint)sizeof(SsAudioInputMeter), Version = AbiVersion };
         peakL = peakR = 0;
         blocks = 0;
         if (handle == IntPtr.Zero)
@@ -1563,7 +1563,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         var cfg = new SsAudioVcParams
         {
             Size = (uint)sizeof(SsAudioVcParams),
-            Version = 115u,
+            Version = AbiVersion,
             Enabled = p.Enabled ? 1 : 0,
             PitchSemitones = p.PitchSemitones,
             FormantSemitones = p.FormantSemitones,
@@ -1832,7 +1832,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
             var cfg = new SsVstStemAttach
             {
                 Size = (uint)sizeof(SsVstStemAttach),
-                Version = 115u,
+                Version = AbiVersion,
                 Lane = lane,
                 Source = source,
                 PeerIndex = peerIndex,
@@ -1886,7 +1886,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
             return;
         var bus = new SsAudioReverbBus
         {
-            Size = (uint)sizeof(SsAudioReverbBus), Version = 115u,
+            Size = (uint)sizeof(SsAudioReverbBus), Version = AbiVersion,
             Enabled = enabled ? 1 : 0, Send = send, ReturnGain = 1f,
             DecaySeconds = decaySec, Damping = damping, Bandwidth = bandwidth, PreDelayMs = preDelayMs,
         };
@@ -1895,7 +1895,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
 
     public unsafe bool TryGetVstStemDiagnostics(int lane, out SsVstStemDiagnostics diag)
     {
-        diag = new SsVstStemDiagnostics { Size = (uint)sizeof(SsVstStemDiagnostics), Version = 115u };
+        diag = new SsVstStemDiagnostics { Size = (uint)sizeof(SsVstStemDiagnostics), Version = AbiVersion };
         if (handle == IntPtr.Zero || !IsVstBridge)
             return false;
         fixed (SsVstStemDiagnostics* d = &diag)
@@ -1917,7 +1917,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
             var cfg = new SsVstBridgeAttach
             {
                 Size = (uint)sizeof(SsVstBridgeAttach),
-                Version = 115u,
+                Version = AbiVersion,
                 DawSampleRate = dawSampleRate,
                 DawChannels = dawChannels,
                 ReturnBufferMs = returnBufferMs,
@@ -1958,7 +1958,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
 
     public unsafe bool TryGetVstBridgeDiagnostics(out SsVstBridgeDiagnostics diag)
     {
-        diag = new SsVstBridgeDiagnostics { Size = (uint)sizeof(SsVstBridgeDiagnostics), Version = 115u };
+        diag = new SsVstBridgeDiagnostics { Size = (uint)sizeof(SsVstBridgeDiagnostics), Version = AbiVersion };
         // Bridge diagnostics can be read both for a VST bridge and for a clock device.
         if (handle == IntPtr.Zero || (!IsVstBridge && !IsClock))
             return false;
@@ -1970,7 +1970,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
 
     public unsafe bool TryGetWasapiDuplexDiagnostics(out SsWasapiDuplexDiagnostics diag)
     {
-        diag = new SsWasapiDuplexDiagnostics { Size = (uint)sizeof(SsWasapiDuplexDiagnostics), Version = 115u };
+        diag = new SsWasapiDuplexDiagnostics { Size = (uint)sizeof(SsWasapiDuplexDiagnostics), Version = AbiVersion };
         if (handle == IntPtr.Zero || DeviceKind != 1)
             return false;
         fixed (SsWasapiDuplexDiagnostics* d = &diag)
@@ -1982,7 +1982,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
     /// <summary>デバイスのレート情報。旧 DLL なら false。</summary>
     public unsafe bool TryGetDeviceRate(out SsAudioDeviceRateInfo info)
     {
-        info = new SsAudioDeviceRateInfo { Size = (uint)sizeof(SsAudioDeviceRateInfo), Version = 115u };
+        info = new SsAudioDeviceRateInfo { Size = (uint)sizeof(SsAudioDeviceRateInfo), Version = AbiVersion };
         if (handle == IntPtr.Zero)
             return false;
         try
@@ -1997,7 +1997,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
 
     public unsafe bool TryGetDiagnostics(out SsAudioDiagnostics diag)
     {
-        diag = new SsAudioDiagnostics { Size = (uint)sizeof(SsAudioDiagnostics), Version = 115u };
+        diag = new SsAudioDiagnostics { Size = (uint)sizeof(SsAudioDiagnostics), Version = AbiVersion };
         if (handle == IntPtr.Zero)
             return false;
         fixed (SsAudioDiagnostics* d = &diag)
@@ -2018,7 +2018,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
     {
         if (handle == IntPtr.Zero)
             return "";
-        var e = new SsAudioErrorInfo { Size = (uint)sizeof(SsAudioErrorInfo), Version = 115u };
+        var e = new SsAudioErrorInfo { Size = (uint)sizeof(SsAudioErrorInfo), Version = AbiVersion };
         if (ss_audio_get_last_error(handle, &e) != 0)
             return "";
         // The native message is read from a fixed 256-byte field, and an empty string is returned
@@ -2096,7 +2096,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
     {
         status = null;
         if (handle == IntPtr.Zero) return false;
-        var s = new SsPluginInsertStatus { Size = (uint)sizeof(SsPluginInsertStatus), Version = 115u };
+        var s = new SsPluginInsertStatus { Size = (uint)sizeof(SsPluginInsertStatus), Version = AbiVersion };
         try { if (ss_audio_plugin_get_status(handle, point, &s) != 0) return false; }
         catch (EntryPointNotFoundException) { return false; }
         status = new PluginInsertStatus(s.Enabled != 0, s.FailPolicy, s.HostRunning != 0, s.ChainReady != 0,
@@ -2114,7 +2114,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
     {
         info = null;
         if (handle == IntPtr.Zero) return false;
-        var s = new SsPluginSlotInfo { Size = (uint)sizeof(SsPluginSlotInfo), Version = 115u };
+        var s = new SsPluginSlotInfo { Size = (uint)sizeof(SsPluginSlotInfo), Version = AbiVersion };
         try { if (ss_audio_plugin_get_slot(handle, point, slot, &s) != 0) return false; }
         catch (EntryPointNotFoundException) { return false; }
         info = new PluginSlotInfo(s.Loaded != 0, s.Bypass != 0, s.LatencySamples,

@@ -260,7 +260,7 @@ internal sealed class NativeRecvHost : IDisposable
         var config = new SsNetTestDrop
         {
             Size = (uint)sizeof(SsNetTestDrop),
-            Version = 115u,
+            Version = NativeAudioCoreInterop.AbiVersion,
             Enabled = 1,
             SourceCount = sources.Length,
             LossRate = lossRate,
@@ -284,7 +284,7 @@ internal sealed class NativeRecvHost : IDisposable
         var config = new SsNetTestDrop
         {
             Size = (uint)sizeof(SsNetTestDrop),
-            Version = 115u,
+            Version = NativeAudioCoreInterop.AbiVersion,
         };
         return CallSetTestDrop(&config);
     }
@@ -343,7 +343,7 @@ internal sealed class NativeRecvHost : IDisposable
             var dest = new SsUdpTraffic
             {
                 Size = (uint)sizeof(SsUdpTraffic),
-                Version = 115u,
+                Version = NativeAudioCoreInterop.AbiVersion,
             };
             // A nonzero native result leaves traffic at default and returns false, but does not
             // set the unavailable flag, so a later call can still succeed.
@@ -363,7 +363,7 @@ internal sealed class NativeRecvHost : IDisposable
     {
         // With no handle, the caller gets a zeroed struct that still has Size and Version filled
         // in. The return code of the native stats call is ignored.
-        var s = new SsNetStats { Size = (uint)sizeof(SsNetStats), Version = 115u };
+        var s = new SsNetStats { Size = (uint)sizeof(SsNetStats), Version = NativeAudioCoreInterop.AbiVersion };
         if (handle == IntPtr.Zero) return s;
         ss_net_get_stats(handle, &s);
         return s;

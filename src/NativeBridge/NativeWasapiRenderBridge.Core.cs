@@ -35,7 +35,7 @@ internal sealed partial class NativeWasapiRenderBridge
                 var cfg = new NativeAudioCoreInterop.SsWasapiRenderConfig
                 {
                     Size = (uint)sizeof(NativeAudioCoreInterop.SsWasapiRenderConfig),
-                    Version = 115u,
+                    Version = NativeAudioCoreInterop.AbiVersion,
                     SampleRate = sampleRate,
                     Channels = channels,
                     LatencyMs = latencyMs,
@@ -83,7 +83,7 @@ internal sealed partial class NativeWasapiRenderBridge
         {
             if (handle == IntPtr.Zero) return false;
             diagnostics.Size = (uint)sizeof(NativeAudioCoreInterop.SsWasapiRenderDiagnostics);
-            diagnostics.Version = 115u;
+            diagnostics.Version = NativeAudioCoreInterop.AbiVersion;
             fixed (NativeAudioCoreInterop.SsWasapiRenderDiagnostics* d = &diagnostics)
                 return NativeAudioCoreInterop.ss_wasapi_render_get_diagnostics(handle, d) == 0;
         }
@@ -97,7 +97,7 @@ internal sealed partial class NativeWasapiRenderBridge
         {
             if (handle == IntPtr.Zero) return false;
             info.Size = (uint)sizeof(NativeAudioCoreInterop.SsAudioWaveformInfo);
-            info.Version = 115u;
+            info.Version = NativeAudioCoreInterop.AbiVersion;
             int capacity = Math.Clamp(destCapacity, 0, dest.Length);
             fixed (short* d = dest)
             fixed (NativeAudioCoreInterop.SsAudioWaveformEvent* e = events)

@@ -99,7 +99,7 @@ internal sealed partial class NativeWasapiRenderBridge : IDisposable
             var err = new NativeAudioCoreInterop.SsAudioErrorInfo
             {
                 Size = (uint)sizeof(NativeAudioCoreInterop.SsAudioErrorInfo),
-                Version = 115u,
+                Version = NativeAudioCoreInterop.AbiVersion,
             };
             if (NativeAudioCoreInterop.ss_wasapi_render_get_last_error(handle, &err) != 0)
                 return "";
@@ -308,7 +308,7 @@ internal sealed partial class NativeWasapiRenderBridge : IDisposable
             var config = new NativeAudioCoreInterop.SsWasapiBroadcastMasterConfig
             {
                 Size = (uint)sizeof(NativeAudioCoreInterop.SsWasapiBroadcastMasterConfig),
-                Version = 115u,
+                Version = NativeAudioCoreInterop.AbiVersion,
                 HasStrip = 1,
                 Strip = NativeAudioCoreInterop.SsAudioStripParams.From(strip),
                 BgmDelayFrames = Math.Max(0, bgmDelayFrames),
@@ -338,7 +338,7 @@ internal sealed partial class NativeWasapiRenderBridge : IDisposable
         return new NativeAudioCoreInterop.SsWasapiBroadcastStreamConfig
         {
             Size = (uint)sizeof(NativeAudioCoreInterop.SsWasapiBroadcastStreamConfig),
-            Version = 115u,
+            Version = NativeAudioCoreInterop.AbiVersion,
             Enabled = enabled ? 1 : 0,
             Gain = gain,
             DelayFrames = Math.Max(0, delayFrames),
@@ -384,7 +384,7 @@ internal sealed partial class NativeWasapiRenderBridge : IDisposable
             diagnostics = new NativeAudioCoreInterop.SsRtmpSinkDiagnostics
             {
                 Size = (uint)sizeof(NativeAudioCoreInterop.SsRtmpSinkDiagnostics),
-                Version = 115u,
+                Version = NativeAudioCoreInterop.AbiVersion,
             };
             if (handle == IntPtr.Zero || SinkKind != 2)
                 return false;
@@ -408,7 +408,7 @@ internal sealed partial class NativeWasapiRenderBridge : IDisposable
             diagnostics = new NativeAudioCoreInterop.SsObsSinkDiagnostics
             {
                 Size = (uint)sizeof(NativeAudioCoreInterop.SsObsSinkDiagnostics),
-                Version = 115u,
+                Version = NativeAudioCoreInterop.AbiVersion,
             };
             if (handle == IntPtr.Zero || SinkKind != 3)
                 return false;
