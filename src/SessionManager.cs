@@ -37,7 +37,7 @@ public class SessionManager
     public RabbitHoleClient Client { get; private set; }
 
     /// <summary>
-    /// v6 session: login + Github 認証 + 認可 session の auth store / REST client (Slice 5d-2)。
+    /// v6 session: login + Github 認証 + 認可 session の auth store / REST client。
     /// 進行中 session の token を鮮度監視付きで頒布し、UI は <see cref="CloudRoom"/> の
     /// 状態を描く board。1 party の認可 state machine は SyncueSong 本文の文脈の単位で作る。
     /// </summary>
@@ -46,7 +46,7 @@ public class SessionManager
     public CloudApiClient CloudApi { get; }
 
     /// <summary>
-    /// v6 cloud branch の room session 1 セット (Slice 6ab)。入室した部屋が決める transport
+    /// v6 cloud branch の room session 1 セット。入室した部屋が決める transport
     /// context のハーネス (lifecycle / 容量) と、認可済み party の再結線を所有する。v6G
     /// 経由の context に残る唯一の board（Iris へ差し替わるまで State Board 通信協議 ADR を参照）。
     /// </summary>
@@ -143,7 +143,7 @@ public class SessionManager
 
     /// <summary>自分の今の到達が安定した音へ変わるまでの待ち時間 (ms。二重経路ブートストラップの窓
     /// = このブラウザの号砲記録窓)。入力が読めないときは -1。OnMonitorAudioArrived の供給源
-    /// (Slice 5x-2 で Session 窓の値維持 = probe 押下で測る。AudioTimingSnapshot 単板廃止前)。</summary>
+    /// (Session 窓の値維持 = probe 押下で測る。AudioTimingSnapshot 単板廃止前)。</summary>
     public double MonitorSelfDelayMs { get; set; }
 
     /// <summary>送信 mixer 上で相対送出(byteOff)が発生したか (遅延測定用)。</summary>
@@ -317,7 +317,7 @@ public class SessionManager
     }
 
     /// <summary>
-    /// ClientMode の成功内側状態を受けて Client を作り直す (Slice 6ab 前段)。戻り: 作り直したか。
+    /// ClientMode の成功内側状態を受けて Client を作り直す。戻り: 作り直したか。
     /// </summary>
     public bool EnsureClientMode()
     {
