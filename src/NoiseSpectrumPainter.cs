@@ -170,7 +170,7 @@ internal sealed class NoiseSpectrumPainter
         }
 
         // 曲線 - 隣り合う帯を直線で補間する
-        float inkyThickness = Math.Max(1f, 1f * scale);
+        float thinThickness = Math.Max(1f, 1f * scale);
         // The output line never gets thinner than 1.5 px, so it stays distinct from the 1 px input
         // and noise lines at scale 1.
         float lineThickness = Math.Max(1.5f, 1.6f * scale);
@@ -186,10 +186,10 @@ internal sealed class NoiseSpectrumPainter
             // The low band is capped at 62 so bandLo + 1 stays inside the 64-entry arrays; at band
             // 63 the fraction becomes 1.
             int bandLo = Math.Min(62, (int)band);
-            float until = band - bandLo;
-            float inputDb = input[bandLo] + (input[bandLo + 1] - input[bandLo]) * until;
-            float outputDb = output[bandLo] + (output[bandLo + 1] - output[bandLo]) * until;
-            float noiseDb = noise[bandLo] + (noise[bandLo + 1] - noise[bandLo]) * until;
+            float fraction = band - bandLo;
+            float inputDb = input[bandLo] + (input[bandLo + 1] - input[bandLo]) * fraction;
+            float outputDb = output[bandLo] + (output[bandLo + 1] - output[bandLo]) * fraction;
+            float noiseDb = noise[bandLo] + (noise[bandLo + 1] - noise[bandLo]) * fraction;
             // 出力を入力より上に塗らない
             if (outputDb > inputDb) outputDb = inputDb;
 
@@ -207,10 +207,10 @@ internal sealed class NoiseSpectrumPainter
             {
                 // Each column joins the previous column's height to this one, so steep slopes stay
                 // connected instead of leaving isolated dots.
-                DrawLineColumn(pixels, width, height, px, prevY0, inY, inkyThickness, colors.Input, 230);
+                DrawLineColumn(pixels, width, height, px, prevY0, inY, thinThickness, colors.Input, 230);
                 // 雑音推定は点線にして入力と区別する
                 if (px / noiseDash % 2 == 0)
-                    DrawLineColumn(pixels, width, height, px, prevN, noiseY, inkyThickness, colors.Noise, 255);
+                    DrawLineColumn(pixels, width, height, px, prevN, noiseY, thinThickness, colors.Noise, 255);
                 DrawLineColumn(pixels, width, height, px, prevY1, outY, lineThickness, colors.Output, 255);
             }
             prevY0 = inY; prevY1 = outY; prevN = noiseY;
