@@ -77,7 +77,7 @@ internal sealed class NativeMenuBar : IDisposable
     [DllImport("user32.dll")] private static extern uint GetSysColor(int index);
     [DllImport("gdi32.dll")] private static extern int SetDIBitsToDevice(
         nint dc, int destX, int destY, uint width, uint height, int srcX, int srcY, uint startScan,
-        uint scanLines, byte[] bits, ref BITMAPINFOHEADER info, uint coloUse);
+        uint scanLines, byte[] bits, ref BITMAPINFOHEADER info, uint colorUse);
     [DllImport("gdi32.dll")] private static extern nint CreateDIBSection(
         nint dc, ref BITMAPINFOHEADER info, uint usage, out nint bits, nint section, uint offset);
 
