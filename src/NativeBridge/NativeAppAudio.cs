@@ -81,7 +81,7 @@ internal static partial class NativeAppAudio
             for (var i = 0; i < 8; ++i)
             {
                 var kind = i < sources.Length ? sources[i].kind : 0;
-                var processId = (uint)(i < sources.Length ? sources[i].processId : 0);
+                var processId = i < sources.Length ? sources[i].processId : 0;
                 // Changing sources restarts capture, while the mix is only restaged, because
                 // sources decide which processes are captured.
                 if (kinds[i] != kind || pids[i] != processId) changed = true;
@@ -102,7 +102,7 @@ internal static partial class NativeAppAudio
             for (var i = 0; i < 8; ++i)
             {
                 var value = i < volume.Length ? volume[i] : 0f;
-                var dest = (uint)(i < destinations.Length ? destinations[i] : 0);
+                var dest = i < destinations.Length ? destinations[i] : 0;
                 if (volumes[i] != value || flags[i] != dest) changed = true;
                 volumes[i] = value;
                 flags[i] = dest;

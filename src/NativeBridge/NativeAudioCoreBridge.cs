@@ -307,7 +307,7 @@ internal sealed partial class NativeAudioCoreBridge : IDisposable
         // the previous Close, and the open is still reported as successful.
         if (ss_audio_query_caps(handle, &caps) == 0)
         {
-            FramesPerBuffer = (int)caps.ActualBufferSize;
+            FramesPerBuffer = caps.ActualBufferSize;
             SampleRate = (int)caps.ActualSampleRate;
             // A zero output count from native falls back to the requested play channel count.
             OutputChannels = caps.ResolvedOutputCount > 0 ? caps.ResolvedOutputCount : playChannels;
