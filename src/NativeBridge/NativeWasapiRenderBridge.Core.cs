@@ -35,7 +35,7 @@ internal sealed partial class NativeWasapiRenderBridge
                 var cfg = new NativeAudioCoreInterop.SsWasapiRenderConfig
                 {
                     Size = (uint)sizeof(NativeAudioCoreInterop.SsWasapiRenderConfig),
-                    Version = 115u,
+                    Version = NativeAudioCoreInterop.AbiVersion,
                     SampleRate = sampleRate,
                     Channels = channels,
                     LatencyMs = latencyMs,
@@ -45,7 +45,7 @@ internal sealed partial class NativeWasapiRenderBridge
                     AsioOutputChannelOffset = asioOutputChannelOffset,
                     AsioAllowDeviceRateConversion = AllowAsioDeviceRateConversion ? 1 : 0,
                 };
-                NativeAudioCoreInterop.WriteUtf8(cfg.DeviceId, 512, deviceId ?? "");
+                NativeAudioCoreInterop.WriteUtf8(cfg.DeviceId, NativeAudioCoreInterop.DeviceIdLen, deviceId ?? "");
                 NativeAudioCoreInterop.WriteUtf8(cfg.AsioDriverName, 512, asioDriverName ?? "");
                 if (rtmp != null)
                 {
@@ -54,7 +54,7 @@ internal sealed partial class NativeWasapiRenderBridge
                     cfg.RtmpAacBitrate = rtmp.AacBitrate;
                     cfg.RtmpVideoMode = rtmp.BlackVideo ? 1 : 0;
                 }
-                NativeAudioCoreInterop.WriteUtf8(cfg.ObsChannel, 32, obsChannel ?? "");
+                NativeAudioCoreInterop.WriteUtf8(cfg.ObsChannel, NativeAudioCoreInterop.ObsChannelLen, obsChannel ?? "");
                 int rc = NativeAudioCoreInterop.ss_wasapi_render_prepare(handle, &cfg);
                 // The key copy on the stack is cleared as soon as the core has taken it.
                 new Span<byte>(cfg.RtmpStreamKey, RtmpStreamKeyLen).Clear();
@@ -83,7 +83,7 @@ internal sealed partial class NativeWasapiRenderBridge
         {
             if (handle == IntPtr.Zero) return false;
             diagnostics.Size = (uint)sizeof(NativeAudioCoreInterop.SsWasapiRenderDiagnostics);
-            diagnostics.Version = 115u;
+            diagnostics.Version = NativeAudioCoreInterop.AbiVersion;
             fixed (NativeAudioCoreInterop.SsWasapiRenderDiagnostics* d = &diagnostics)
                 return NativeAudioCoreInterop.ss_wasapi_render_get_diagnostics(handle, d) == 0;
         }
@@ -97,7 +97,7 @@ internal sealed partial class NativeWasapiRenderBridge
         {
             if (handle == IntPtr.Zero) return false;
             info.Size = (uint)sizeof(NativeAudioCoreInterop.SsAudioWaveformInfo);
-            info.Version = 115u;
+            info.Version = NativeAudioCoreInterop.AbiVersion;
             int capacity = Math.Clamp(destCapacity, 0, dest.Length);
             fixed (short* d = dest)
             fixed (NativeAudioCoreInterop.SsAudioWaveformEvent* e = events)
