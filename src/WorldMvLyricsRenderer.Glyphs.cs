@@ -171,7 +171,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
             {
                 // Layers are drawn from the farthest to the nearest. Their alpha runs 0.25, 0.5,
                 // 0.75, 1 of 0.16, and everything fades out as p reaches 1.
-                d.FillGeometry(g.Geometry, s.OriginX + g.X - trail * l * VerticalCornerShiftX, s.OriginY + g.Y, Alpha(s.Accent, s.Fade * 0.16f * (5 - l) / 4f * (1f - p)));
+                d.FillGeometry(g.Geometry, s.OriginX + g.X - trail * l * 0.55f, s.OriginY + g.Y, Alpha(s.Accent, s.Fade * 0.16f * (5 - l) / 4f * (1f - p)));
             }
             DrawGlyph(d, g, s, BlockPivot(s), -trail * 0.2f, 0f, 1f, 0f, s.Fade * p, s.Text);
         }

@@ -307,7 +307,7 @@ internal sealed partial class WorldMvLyricsRenderer
         // The width scale is the smaller of 82% of the stretch and a fit to 80% of the area's
         // width.
         float squeeze = MathF.Min(stretch * 0.82f, aw * 0.8f / bw);
-        float quiet = VerticalCornerShiftX;
+        float quiet = 0.55f;
         // Width goes from the resting scale to squeeze as open rises. Height in the next line
         // springs to stretch over 0.3 s.
         float held = quiet + (squeeze - quiet) * open;
@@ -505,7 +505,7 @@ internal sealed partial class WorldMvLyricsRenderer
                     float q = (age - 0.5f) / 0.8f - j * 0.2f;
                     if (q <= 0f || q >= 1f) continue;
                     var r = Alpha(s.Accent, (1f - q) * 0.8f * s.Fade);
-                    if (r.A > 0) d.DrawEllipse(x, yBottom, fs * VerticalCornerShiftX * EaseOut(q), fs * 0.12f * EaseOut(q), r, 2f);
+                    if (r.A > 0) d.DrawEllipse(x, yBottom, fs * 0.55f * EaseOut(q), fs * 0.12f * EaseOut(q), r, 2f);
                 }
                 continue;
             }

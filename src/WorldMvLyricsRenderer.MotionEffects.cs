@@ -183,12 +183,12 @@ sealed partial class WorldMvLyricsRenderer : IDisposable
             // advance y by theirs, so the path goes right, down, right, down.
             if ((k & 1) == 1)
             {
-                speedX += rowHeight * VerticalCornerShiftX;
+                speedX += rowHeight * 0.55f;
                 speedY += bounds.width - rowHeight * 0.5f;
             }
             else
             {
-                speedX += bounds.width + rowHeight * VerticalCornerShiftX;
+                speedX += bounds.width + rowHeight * 0.55f;
                 speedY -= rowHeight * 0.5f;
             }
             // With timing, each phrase is pulled earlier if needed so the last starts at least
@@ -211,7 +211,7 @@ sealed partial class WorldMvLyricsRenderer : IDisposable
             view = view2 + (view - view2) * ease;
         }
         else
-            view *= 1f + TextFormatSizeStep * (1f - EaseExpo(s.Elapsed / 0.3f));
+            view *= 1f + 0.25f * (1f - EaseExpo(s.Elapsed / 0.3f));
         float last0 = phraseStart[phrases - 1];
         // After the last phrase starts, the view slowly pushes in by up to 5% over the rest of the
         // hold.

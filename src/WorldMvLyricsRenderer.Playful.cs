@@ -18,7 +18,7 @@ namespace PribeZa {
             // switches to beat-driven brightness and thickness instead of the fixed drawing look.
             bool finished = head > count + 1;
             float pulse = BeatPulseOf(in s, 3f);
-            Windows.UI.Color lineColor = Alpha(s.Accent, (finished ? 0.75f + TextFormatSizeStep * pulse : 0.95f) * s.Fade);
+            Windows.UI.Color lineColor = Alpha(s.Accent, (finished ? 0.75f + 0.25f * pulse : 0.95f) * s.Fade);
             float lineWidth = Math.Max(2f, size * 0.04f) * (finished ? 1f + 0.5f * pulse : 1f);
 
             // 行ごとに線を引く。
@@ -100,7 +100,7 @@ namespace PribeZa {
 
             // 引き途中なら先端に光点を置く。
             if (reach < right) {
-                d.FillCircle(penX, penY, size * 0.13f, Alpha(s.Accent, TextFormatSizeStep * s.Fade));
+                d.FillCircle(penX, penY, size * 0.13f, Alpha(s.Accent, 0.25f * s.Fade));
                 d.FillCircle(penX, penY, size * 0.055f, Alpha(White, s.Fade));
             }
         }
@@ -138,10 +138,10 @@ namespace PribeZa {
                 float cy = CenterY(in s, in glyph);
                 // The beam starts 0.1 s before the glyph's own start. It grows down over 0.14 s,
                 // so it reaches just below the glyph 0.04 s after the glyph appears.
-                if (since > -0.1f && since < VerticalCornerShiftX) {
+                if (since > -0.1f && since < 0.55f) {
                     float bottom = top + (cy + size * 0.45f - top) * EaseOut(Clamp01((since + 0.1f) / 0.14f));
-                    float strength = (since < 0f ? 1f : 1f - Clamp01(since / VerticalCornerShiftX)) * s.Fade;
-                    float beamWidth = glyph.Width * 0.8f * (1f - 0.45f * Clamp01(since / VerticalCornerShiftX));
+                    float strength = (since < 0f ? 1f : 1f - Clamp01(since / 0.55f)) * s.Fade;
+                    float beamWidth = glyph.Width * 0.8f * (1f - 0.45f * Clamp01(since / 0.55f));
                     float band = (bottom - top) / 12f;
                     // Twelve bands fade in strength toward the top on a 1.6 power curve, giving a
                     // beam that is brightest near the glyph. The extra 0.5 px height hides seams
@@ -175,7 +175,7 @@ namespace PribeZa {
             var (_, top, _, _) = AreaOf(in s);
             WorldMvLyricsTiming timing = WorldMvLyricsCatalog.Timing(WorldMvLyricsEffect.Hanging);
             float size = s.FontSize;
-            Windows.UI.Color cordColor = Alpha(s.Text, VerticalCornerShiftX * s.Fade);
+            Windows.UI.Color cordColor = Alpha(s.Text, 0.55f * s.Fade);
             Windows.UI.Color pinColor = Alpha(s.Accent, s.Fade);
             // 1 周目で糸、2 周目で文字を描く。
             for (int pass = 0; pass < 2; pass++) {
@@ -192,7 +192,7 @@ namespace PribeZa {
                     float length = Math.Max(size * 0.2f, glyphTop - top + size * 0.05f) * EaseOutBack(progress);
                     // The swing is a random per-glyph kick that dies away with a 0.9 s time
                     // constant, plus a small steady sway so settled letters keep moving gently.
-                    float swing = (Rand(s.Seed, i * 9) - 0.5f) * VerticalCornerShiftX * MathF.Exp(-since / 0.9f) * MathF.Cos(since * 5.2f) + 0.03f * MathF.Sin(s.Elapsed * 1.6f + i * 1.3f);
+                    float swing = (Rand(s.Seed, i * 9) - 0.5f) * 0.55f * MathF.Exp(-since / 0.9f) * MathF.Cos(since * 5.2f) + 0.03f * MathF.Sin(s.Elapsed * 1.6f + i * 1.3f);
                     float anchorX = CenterX(in s, in glyph);
                     float anchorY = top - size * 0.05f;
                     float sin = MathF.Sin(swing);
@@ -239,7 +239,7 @@ namespace PribeZa {
                     continue;
                 }
                 float eased = EaseOut(progress);
-                float dx = (1f - eased) * (width * VerticalCornerShiftX + Rand(s.Seed, i * 3) * width * 0.35f);
+                float dx = (1f - eased) * (width * 0.55f + Rand(s.Seed, i * 3) * width * 0.35f);
                 float dy = (1f - eased) * (Rand(s.Seed, i * 3 + 1) - 0.5f) * height * 0.7f + MathF.Sin(progress * 9f + i) * size * 0.22f * (1f - eased);
                 // The horizontal flip squash goes to 1 as the glyph settles. The 0.15 floor keeps
                 // an edge-on glyph from vanishing.
@@ -268,7 +268,7 @@ namespace PribeZa {
                 // After that it wobbles with a 0.18 s period that decays over 0.17 s.
                 if (since < 0.12f) {
                     float fall = since / 0.12f;
-                    drop = -size * VerticalCornerShiftX * (1f - fall * fall);
+                    drop = -size * 0.55f * (1f - fall * fall);
                     scaleY = 1.18f;
                     scaleX = 0.86f;
                 } else {
@@ -277,7 +277,7 @@ namespace PribeZa {
                     scaleY = 1f - 0.3f * wobble;
                     // The width is the inverse of the height, so the area stays about the same.
                     // The floor on the divisor limits how wide a deep squash can get.
-                    scaleX = 1f / Math.Max(VerticalCornerShiftX, scaleY);
+                    scaleX = 1f / Math.Max(0.55f, scaleY);
                 }
                 if (since > 0.6f) {
                     scaleY *= 1f - squash;
@@ -293,7 +293,7 @@ namespace PribeZa {
         private void Domino(CanvasDrawingSession d, MvText t, in MvScene s) {
             WorldMvLyricsTiming timing = WorldMvLyricsCatalog.Timing(WorldMvLyricsEffect.Domino);
             float size = s.FontSize;
-            float markAlpha = VerticalCornerShiftX * s.Fade * Clamp01(s.Elapsed / 0.15f);
+            float markAlpha = 0.55f * s.Fade * Clamp01(s.Elapsed / 0.15f);
             for (int i = 0; i < t.Glyphs.Length; i++) {
                 ref MvGlyph glyph = ref t.Glyphs[i];
                 float since = SinceStart(in s, i, in timing);
@@ -366,8 +366,8 @@ namespace PribeZa {
                         // While the reel is still fast (more than 0.12 s before its stop), faint
                         // copies above and below the glyph act as motion blur.
                         if (blurred) {
-                            DrawGlyphAt(d, in glyphs[shown], in s, cx, y - h * 0.14f, 0.84f, 0.84f, 0f, TextFormatSizeStep * s.Fade, reelColor, 0f);
-                            DrawGlyphAt(d, in glyphs[shown], in s, cx, y + h * 0.14f, 0.84f, 0.84f, 0f, TextFormatSizeStep * s.Fade, reelColor, 0f);
+                            DrawGlyphAt(d, in glyphs[shown], in s, cx, y - h * 0.14f, 0.84f, 0.84f, 0f, 0.25f * s.Fade, reelColor, 0f);
+                            DrawGlyphAt(d, in glyphs[shown], in s, cx, y + h * 0.14f, 0.84f, 0.84f, 0f, 0.25f * s.Fade, reelColor, 0f);
                         }
                         DrawGlyphAt(d, in glyphs[shown], in s, cx, y, 0.84f, 0.84f, 0f, s.Fade, reelColor, s.OutlineWidth * 0.6f);
                     }
@@ -466,7 +466,7 @@ namespace PribeZa {
                     // Each glyph has three one-shot sparkles, each with a random delay, and each
                     // lives 0.6 s. The sine term makes a sparkle grow and then shrink over its
                     // life.
-                    float life = (since - Rand(s.Seed, key) * TextFormatSizeStep) / 0.6f;
+                    float life = (since - Rand(s.Seed, key) * 0.25f) / 0.6f;
                     if (life <= 0f || life >= 1f) {
                         continue;
                     }
@@ -489,7 +489,7 @@ namespace PribeZa {
 
         private void SparkleAt(CanvasDrawingSession d, float x, float y, float size, float rotation, in MvScene s) {
             FillStar(d, x, y, size, rotation, Alpha(s.Accent, 0.8f * s.Fade));
-            FillStar(d, x, y, size * VerticalCornerShiftX, rotation, Alpha(White, s.Fade));
+            FillStar(d, x, y, size * 0.55f, rotation, Alpha(White, s.Fade));
         }
 
         // 文字の輪郭が波紋のように広がり、拍ごとにもう一度響く。
@@ -510,7 +510,7 @@ namespace PribeZa {
                 for (int k = 0; k < 3; k++) {
                     // The three rings start 0.08 s apart. Each grows to 1.75 times the glyph size
                     // while fading.
-                    float ring = Clamp01((since - k * 0.08f) / VerticalCornerShiftX);
+                    float ring = Clamp01((since - k * 0.08f) / 0.55f);
                     if (ring > 0f && ring < 1f) {
                         StrokeGlyphAt(d, in glyph, in s, cx, cy, 1f + 0.75f * EaseOut(ring), Alpha(s.Accent, (1f - ring) * 0.85f * s.Fade), strokeWidth, RoundStroke);
                     }
@@ -555,7 +555,7 @@ namespace PribeZa {
                     break;
                 }
                 // Ink is dark on light paper and white on dark paper, for contrast.
-                Windows.UI.Color ink = Luminance(paper) > VerticalCornerShiftX ? DarkInk : White;
+                Windows.UI.Color ink = Luminance(paper) > 0.55f ? DarkInk : White;
                 float cut = 0.88f + Rand(s.Seed, i * 11 + 6) * 0.24f;
                 float tilt = (Rand(s.Seed, i * 11 + 7) - 0.5f) * 0.24f;
                 float eased = EaseOut(progress);
@@ -635,7 +635,7 @@ namespace PribeZa {
                 float scale = 1.35f - 0.35f * EaseOut(Clamp01(since / 0.12f));
                 // Earlier phrases dim briefly for 0.15 s after each new phrase lands, so the
                 // newest stands out.
-                float dim = p < current && s.Elapsed - currentStart < 0.15f ? VerticalCornerShiftX : 1f;
+                float dim = p < current && s.Elapsed - currentStart < 0.15f ? 0.55f : 1f;
                 float flash = 1f - Clamp01(since / 0.14f);
                 if (flash > 0f) {
                     float pad = size * (0.08f + 0.22f * (1f - flash));

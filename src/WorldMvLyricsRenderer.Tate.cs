@@ -485,7 +485,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
             Line(d, left + width * 0.04f, row, left + width * 0.96f, row, faint, 1.5f);
         }
         float rail = x0 - u * size * 0.35f;
-        Line(d, rail, top, rail, top + height, Alpha(s.Accent, VerticalCornerShiftX * paperExit * s.Fade), 2f);
+        Line(d, rail, top, rail, top + height, Alpha(s.Accent, 0.55f * paperExit * s.Fade), 2f);
         using var clip = clipper.Begin(d, new Rect(left, top, width, height));
         if (handoff)
         {

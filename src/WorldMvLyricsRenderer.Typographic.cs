@@ -109,7 +109,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
     float wipe = EaseExpo((s.Elapsed - 0.08f) / 0.5f);
     // The outlined copies start 0.08 s in and slide in from 60% of the area width to each side,
     // ending one singing band apart from centre.
-    var mono = Alpha(s.Accent, VerticalCornerShiftX * s.Fade * wipe);
+    var mono = Alpha(s.Accent, 0.55f * s.Fade * wipe);
     if (mono.A > 0)
       for (int side = -1; side <= 1; side += 2)
       {
@@ -418,7 +418,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
     Line(d, sweepX, bottomY, sweepX, bottomY - corner, marks, 2, false);
     Line(d, sweepX + sweepRange, bottomY, sweepX + sweepRange - corner, bottomY, marks, 2, false);
     Line(d, sweepX + sweepRange, bottomY, sweepX + sweepRange, bottomY - corner, marks, 2, false);
-    FillRect(d, s.OriginX, bottomY + fontSize * 0.07f, s.BlockWidth, 2, Alpha(s.Text, TextFormatSizeStep * s.Fade));
+    FillRect(d, s.OriginX, bottomY + fontSize * 0.07f, s.BlockWidth, 2, Alpha(s.Text, 0.25f * s.Fade));
     // The progress bar sits one pixel above the 2 px track and is 4 px tall, so it covers it.
     FillRect(d, s.OriginX, bottomY + fontSize * 0.07f - 1, s.BlockWidth * s.Sing, 4, Alpha(s.Accent, 0.9f * s.Fade));
   }
@@ -454,9 +454,9 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
       DrawGlyphAt(d, g, s, dx, dy, 1, 1, 0, a, s.Text, stroke: s.OutlineWidth * 0.6f);
     }
     // Thin rules grow outward from both sides of the block.
-    float barLength = EaseExpo((s.Elapsed - TextFormatSizeStep) / 1.4f) * fontSize * 1.1f;
+    float barLength = EaseExpo((s.Elapsed - 0.25f) / 1.4f) * fontSize * 1.1f;
     float gap = fontSize * 0.4f;
-    var tape = Alpha(s.Text, VerticalCornerShiftX * s.Fade);
+    var tape = Alpha(s.Text, 0.55f * s.Fade);
     Line(d, s.OriginX - gap - barLength, focusY, s.OriginX - gap, focusY, tape, 1.5f, false);
     Line(d, s.OriginX + s.BlockWidth + gap, focusY, s.OriginX + s.BlockWidth + gap + barLength, focusY, tape, 1.5f, false);
     d.Transform = originalTransform;
@@ -511,7 +511,7 @@ internal sealed partial class WorldMvLyricsRenderer : IDisposable
     var starts = PhrasesOf(t, 4);
     int phraseCount = starts.Length;
     float preview = EaseOut(Clamp01(s.Elapsed / 0.2f));
-    var cold = Blend(s.Text, s.Outline, VerticalCornerShiftX);
+    var cold = Blend(s.Text, s.Outline, 0.55f);
     float hold = HoldOf(s);
     bool timed = IsTimed(s, count);
     int current = -1;
