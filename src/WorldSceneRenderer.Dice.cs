@@ -67,7 +67,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable {
         // The inner text box has 14-pixel side and 8-pixel top and bottom padding, and never
         // shrinks below 1 pixel.
         var inner = new Windows.Foundation.Rect(outer.X + 14, outer.Y + 8, Math.Max(1, outer.Width - 28), Math.Max(1, outer.Height - 16));
-        var layout = GetFittedSingleLineTextLayout(drawing, new TextLayoutKey("counter", counter.ItemId, 0), counter.Count.ToString(System.Globalization.CultureInfo.CurrentCulture), inner, counter.FontFamily, (float)Math.Clamp(outer.Height * 0.54, MeterTopOffset, TurnLabelFadeMs), counter.FontWeight, counter.FontStyle);
+        var layout = GetFittedSingleLineTextLayout(drawing, new TextLayoutKey("counter", counter.ItemId, 0), counter.Count.ToString(System.Globalization.CultureInfo.CurrentCulture), inner, counter.FontFamily, (float)Math.Clamp(outer.Height * 0.54, 24.0, 150.0), counter.FontWeight, counter.FontStyle);
         DrawFontTextLayout(drawing, layout, (float)inner.X, (float)inner.Y, ToColor(counter.TextColor), counter);
     }
     private static void DrawItemBorder(CanvasDrawingSession drawing, WorldItemState item) {
@@ -185,7 +185,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable {
     }
     private readonly record struct DiceMotion(int FaceFrames, int Bounces, float BounceHeight, float WobbleDegrees, int WobbleCycles, int SpinTurns);
     private static DiceMotion DiceMotionOf(int sides) => sides switch {
-        4 => new DiceMotion(FaceFrames: 12, Bounces: 3, BounceHeight: BuzzerLockedOpacity, WobbleDegrees: 20, WobbleCycles: 4, SpinTurns: 0),
+        4 => new DiceMotion(FaceFrames: 12, Bounces: 3, BounceHeight: 0.7f, WobbleDegrees: 20, WobbleCycles: 4, SpinTurns: 0),
         8 => new DiceMotion(FaceFrames: 20, Bounces: 5, BounceHeight: 0.6f, WobbleDegrees: 30, WobbleCycles: 7, SpinTurns: 0),
         10 or 12 => new DiceMotion(FaceFrames: 24, Bounces: 6, BounceHeight: 0.48f, WobbleDegrees: 0, WobbleCycles: 0, SpinTurns: 1),
         20 => new DiceMotion(FaceFrames: 28, Bounces: 6, BounceHeight: 0.4f, WobbleDegrees: 0, WobbleCycles: 0, SpinTurns: 2),

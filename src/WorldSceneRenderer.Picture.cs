@@ -198,7 +198,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
         {
             interval = 0.5;
             // The fallback cursor advances 2 per second, which matches its 0.5 s interval.
-            cursor = (unixNowMs / 1000.0) * lifetimeSeconds;
+            cursor = (unixNowMs / 1000.0) * JukeboxNotesPerSecondFallback;
         }
         if (!double.IsFinite(cursor) || interval <= 0) return;
         long newestIndex = (long)Math.Floor(cursor);
@@ -259,7 +259,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
             - imageHeight * (buoyancy * age - fallCurvature * age * age);
 
         float fadeIn = age / lifetime;
-        float opacity = fadeIn < BuzzerLockedOpacity
+        float opacity = fadeIn < 0.7f
             ? Math.Min(1f, age / fadeInFraction)
             : (1f - fadeIn) / fadeOutFraction;
         float baseSize = imageWidth * baseWidthRatio;

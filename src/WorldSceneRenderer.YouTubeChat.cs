@@ -283,7 +283,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
 		string author = item.ShowNames ? item.Author : "";
 		string body = item.Content;
 		if (body.Length == 0 && author.Length == 0) return;
-		Rect box = new(rect.X + 18, rect.Y + 12, Math.Max(1, rect.Width - 36), Math.Max(1, rect.Height - MeterTopOffset));
+		Rect box = new(rect.X + 18, rect.Y + 12, Math.Max(1, rect.Width - 36), Math.Max(1, rect.Height - 24.0));
 		float fontSize = Math.Clamp(item.FontSize, 8, 512);
 		bool above = item.Layout == YouTubeChatLayout.NameAbove && author.Length > 0;
 		float nameSize = YouTubeNameStyle.NameSize(item, fontSize);

@@ -284,7 +284,7 @@ internal sealed partial class WorldSceneRenderer : IDisposable
         // back one instance.
         var score = SharedItemTextFormat("Segoe UI", (float)System.Math.Clamp(rect.Height * 0.035, 14.0, 28.0), WorldItemFontWeight.Bold, WorldItemFontStyle.Normal);
         score.HorizontalAlignment = CanvasHorizontalAlignment.Left;
-        drawing.DrawText($"● {game.BlackCount}   ○ {game.WhiteCount}", new Rect(rect.X + 10.0, rect.Y + 5.0, rect.Width - 20.0, NameplateHeight), Windows.UI.Color.FromArgb(232, 255, 255, 255), score);
+        drawing.DrawText($"● {game.BlackCount}   ○ {game.WhiteCount}", new Rect(rect.X + 10.0, rect.Y + 5.0, rect.Width - 20.0, 34.0), Windows.UI.Color.FromArgb(232, 255, 255, 255), score);
 
         var format = SharedItemTextFormat("Segoe UI", (float)System.Math.Clamp(rect.Height * 0.035, 14.0, 28.0), WorldItemFontWeight.Bold, WorldItemFontStyle.Normal);
         format.HorizontalAlignment = CanvasHorizontalAlignment.Right;
