@@ -70,10 +70,10 @@ internal static class WorldRouletteMotion
         var t = elapsedMs / 1000.0;
         if (t <= 0) return 0;
         // Dividing by 0.8 makes the speed reach exactly `speed` at 0.4 s, with distance 0.2 ×
-        // speed. The constants are used here only as numbers.
-        if (t < 0.4) return speed * t * t / MaxOffset;
+        // speed.
+        if (t < 0.4) return speed * t * t / 0.8;
         // Continues from 0.2 × speed at 0.4 s and reaches 2.8 × speed at 3.0 s.
-        if (t < 3.0) return speed * (MinOffset + (t - 0.4));
+        if (t < 3.0) return speed * (0.2 + (t - 0.4));
         if (t < 11.0)
         {
             var u = t - 0.4 - 2.6;
