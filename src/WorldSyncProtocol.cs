@@ -165,9 +165,9 @@ internal static class WorldSyncProtocol
         if (message == null || message.ProtocolVersion != Version) return false;
         if (!Enum.IsDefined(message.MessageType)) return false;
         if (message.SenderId.Length is < 1 or > 180 ||
-            message.SessionId.Length > MaxParticipants ||
-            message.OperationId.Length > MaxParticipants ||
-            message.WorldId.Length > MaxParticipants ||
+            message.SessionId.Length > 64 ||
+            message.OperationId.Length > 64 ||
+            message.WorldId.Length > 64 ||
             message.ActivationProof.Length > 512 ||
             message.ControllerUserId.Length > 180) return false;
         if (message.MessageType == WorldSyncMessageType.WorldActivationRequest &&
@@ -185,7 +185,7 @@ internal static class WorldSyncProtocol
                 (message.SceneSwitch.StartUnixMilliseconds <= 0 || string.IsNullOrWhiteSpace(message.SceneSwitch.ActivationProof))) return false;
         }
         if (message.MessageType == WorldSyncMessageType.SceneSwitchReady &&
-            (string.IsNullOrWhiteSpace(message.OperationId) || message.OperationId.Length > MaxParticipants)) return false;
+            (string.IsNullOrWhiteSpace(message.OperationId) || message.OperationId.Length > 64)) return false;
         if (message.MessageType == WorldSyncMessageType.OpenWindowRequest && string.IsNullOrWhiteSpace(message.OperationId)) return false;
         // A missing participant list is normalized to empty, so code after validation can rely on
         // it being non-null.
@@ -213,8 +213,8 @@ internal static class WorldSyncProtocol
 
     public static bool ValidateSceneSwitchPlan(WorldSceneSwitchPlan plan) =>
         plan != null &&
-        plan.RequestId.Length is > 0 and <= MaxParticipants &&
-        plan.TargetWorldId.Length is > 0 and <= MaxParticipants &&
+        plan.RequestId.Length is > 0 and <= 64 &&
+        plan.TargetWorldId.Length is > 0 and <= 64 &&
         plan.TargetRevision >= 0 &&
         WorldVisualTransitions.IsConcrete(plan.Transition) &&
         plan.DurationMilliseconds is >= 0 and <= 5000 &&
@@ -226,13 +226,13 @@ internal static class WorldSyncProtocol
     {
         if (operation == null || !Enum.IsDefined(operation.Kind)) return false;
         if (!Finite(operation.X) || !Finite(operation.Y) || !Finite(operation.Width) || !Finite(operation.Height)) return false;
-        if (operation.ObjectId.Length > MaxParticipants ||
+        if (operation.ObjectId.Length > 64 ||
             operation.TargetUserId.Length > 180 ||
             operation.AuthorUserId.Length > 180 ||
-            operation.GroupId.Length > MaxParticipants ||
-            operation.BackgroundId.Length > MaxParticipants ||
-            operation.AssetId.Length > MaxParticipants ||
-            operation.AssetSha256.Length > MaxParticipants ||
+            operation.GroupId.Length > 64 ||
+            operation.BackgroundId.Length > 64 ||
+            operation.AssetId.Length > 64 ||
+            operation.AssetSha256.Length > 64 ||
             operation.AssetReference.Length > 300 ||
             operation.DisplayName.Length > 128 ||
             operation.OriginalFileName.Length > 260 ||
@@ -368,7 +368,7 @@ internal static class WorldSyncProtocol
              operation.Kind == WorldSyncOperationKind.GroupVisibility))
         {
             if (string.IsNullOrWhiteSpace(operation.GroupId)) return false;
-            if (operation.Kind == WorldSyncOperationKind.GroupConfigure && (string.IsNullOrWhiteSpace(operation.DisplayName) || operation.DisplayName.Length > MaxParticipants)) return false;
+            if (operation.Kind == WorldSyncOperationKind.GroupConfigure && (string.IsNullOrWhiteSpace(operation.DisplayName) || operation.DisplayName.Length > 64)) return false;
         }
         if ((operation.Kind == WorldSyncOperationKind.BackgroundMove || operation.Kind == WorldSyncOperationKind.BackgroundVisibility) &&
             string.IsNullOrWhiteSpace(operation.ObjectId)) return false;
