@@ -410,14 +410,14 @@ internal sealed class WorldSyncSession
         {
             if (message.SenderId != localUserId)
             {
-                // MaxHeldCommits (256) is reused as a peer-count cap; members beyond it rely
+                // The peer count is capped at 256; members beyond it rely
                 // on EffectiveKindLevel's missing-entry fallback.
-                if (peerItemKindLevels.Count < MaxHeldCommits || peerItemKindLevels.ContainsKey(message.SenderId))
+                if (peerItemKindLevels.Count < 256 || peerItemKindLevels.ContainsKey(message.SenderId))
                     peerItemKindLevels[message.SenderId] = message.ItemKindLevel;
             }
             if (message.SenderId != localUserId)
             {
-                if (peerCanvasLevels.Count < MaxHeldCommits || peerCanvasLevels.ContainsKey(message.SenderId))
+                if (peerCanvasLevels.Count < 256 || peerCanvasLevels.ContainsKey(message.SenderId))
                     peerCanvasLevels[message.SenderId] = message.CanvasLevel;
             }
         }
