@@ -527,14 +527,14 @@ static class WorldVrmMotionHub
         {
             if (!grabs.TryGetValue(SelfGrabber, out var grab) || grab.TargetBytes.Length == 0)
                 return false;
-            // Grab packets share the look packet's 45 ms rate limit.
-            if (nowMs - lastGrabSentMs < LookIntervalMs) return false;
+            // Grab packets are sent at most every 45 ms.
+            if (nowMs - lastGrabSentMs < GrabIntervalMs) return false;
             if (grab.On)
             {
                 // resent on movement, otherwise only as a keepalive
                 if (Vector3.DistanceSquared(grab.Position, lastGrabSentPosition) <= 1e-6f &&
                     grab.LockHead == lastGrabSentLock &&
-                    nowMs - lastGrabSentMs < IdleNowResyncMs) return false;
+                    nowMs - lastGrabSentMs < 250) return false;
             }
             else
             {
@@ -614,7 +614,7 @@ static class WorldVrmMotionHub
             if (refused && grabber != SelfGrabber) continue;
             var weightDt = grab.LastFillMs == 0
                 ? 0f
-                : Math.Clamp((nowMs - grab.LastFillMs) / 1000f, 0f, ClipFadeIn);
+                : Math.Clamp((nowMs - grab.LastFillMs) / 1000f, 0f, 0.25f);
             grab.LastFillMs = nowMs;
             var live = grab.On && (grabber == SelfGrabber ||
                 nowMs - grab.LastHeardMs <= GrabTimeoutMs);
@@ -742,7 +742,7 @@ static class WorldVrmMotionHub
             // Frames are taken at the send rate, 45 ms apart, so the local ring matches what peers
             // receive.
             if (mode == 1 &&
-                (hand.Count == 0 || nowMs - hand.LastFrameMs >= LookIntervalMs))
+                (hand.Count == 0 || nowMs - hand.LastFrameMs >= SelfHandFrameMs))
             {
                 hand.Push(nowMs, target);
                 hand.LastFrameMs = nowMs;
@@ -881,9 +881,9 @@ static class WorldVrmMotionHub
         {
             var to = WrapDegrees(degrees);
             var current = TurnAt(self, nowMs);
-            // The threshold reuses GrabFollowTau as a tiny angle in degrees. A new turn is taken
+            // The threshold is a tiny angle, 0.05 degrees. A new turn is taken
             // only when the target moves or the turn switches between eased and instant.
-            if (MathF.Abs(WrapDegrees(to - self.TurnTo)) < GrabFollowTau &&
+            if (MathF.Abs(WrapDegrees(to - self.TurnTo)) < 0.05f &&
                 easeMs > 0 == self.TurnEaseMs > 0) return;
             self.TurnFrom = current;
             self.TurnTo = to;
@@ -1019,12 +1019,12 @@ static class WorldVrmMotionHub
                     // 120 ms of the start it already has and is refused.
                     var sent = nowMs - state.TalkBeatMs;
                     if (t.TalkBeatSentStartMs == long.MinValue ||
-                        Math.Abs(sent - t.TalkBeatSentStartMs) > BlinkSameMs)
+                        Math.Abs(sent - t.TalkBeatSentStartMs) > 120)
                     {
                         t.TalkBeatSentStartMs = sent;
                         // A pulse heard late (over 150 ms) keeps its age and is not restarted, so
                         // a duplicate arriving after the beat has ended cannot play it again.
-                        t.TalkBeatStartMs = state.TalkBeatMs <= BlinkLateMs ? nowMs : sent;
+                        t.TalkBeatStartMs = state.TalkBeatMs <= 150 ? nowMs : sent;
                     }
                 }
                 t.TalkKnown = true;
@@ -1038,7 +1038,7 @@ static class WorldVrmMotionHub
                 var turn = WrapDegrees(state.TurnTenths / 10f);
                 // A change below 0.05 degrees is ignored so restated state packets do not restart
                 // the ease.
-                if (MathF.Abs(WrapDegrees(turn - t.TurnTo)) >= GrabFollowTau)
+                if (MathF.Abs(WrapDegrees(turn - t.TurnTo)) >= 0.05f)
                 {
                     t.TurnFrom = TurnAt(t, nowMs);
                     t.TurnTo = turn;
@@ -1279,9 +1279,9 @@ static class WorldVrmMotionHub
                 tracks.GetValueOrDefault(userId);
             if (t == null) return overlay.Any;
             var remote = !ReferenceEquals(t, self);
-            // The step is capped at the fade-in time, so after a long gap between fills the fades
+            // The step is capped, so after a long gap between fills the fades
             // advance by no more than 0.25 s at once rather than jumping.
-            var dt = t.LastFillMs == 0 ? 0f : Math.Clamp((nowMs - t.LastFillMs) / 1000f, 0, ClipFadeIn);
+            var dt = t.LastFillMs == 0 ? 0f : Math.Clamp((nowMs - t.LastFillMs) / 1000f, 0, 0.25f);
             t.LastFillMs = nowMs;
             // a silent remote's last captured state would otherwise hold the body in the air
             var stale = remote && nowMs - t.LastHeardMs > StreamTimeoutMs * 3;
@@ -1707,14 +1707,14 @@ static class WorldVrmMotionHub
             // Only mode 1, the streamed hand, uses hand packets; other modes ride the state
             // packet.
             if (left.Mode != 1 && right.Mode != 1) return false;
-            if (nowMs - lastHandSentMs < LookIntervalMs) return false;
+            if (nowMs - lastHandSentMs < SelfHandFrameMs) return false;
 
             var wrist = new Vector4(left.WristTwist, left.WristBend, right.WristTwist, right.WristBend);
             var swing = new Vector2(left.WristSwing, right.WristSwing);
             // An unchanged hand is resent every 250 ms, so a late joiner still learns it.
             if (Vector3.DistanceSquared(left.Target, lastSentLeft) <= 1e-6f &&
                 Vector3.DistanceSquared(right.Target, lastSentRight) <= 1e-6f &&
-                wrist == lastSentWrist && swing == lastSentSwing && nowMs - lastHandSentMs < IdleNowResyncMs) return false;
+                wrist == lastSentWrist && swing == lastSentSwing && nowMs - lastHandSentMs < 250) return false;
 
             lastHandSentMs = nowMs;
             lastSentLeft = left.Target;
@@ -1756,7 +1756,7 @@ static class WorldVrmMotionHub
     /// <summary>
     /// How often to send a captured frame for this many peers: the more peers, the less often.
     /// </summary>
-    public static int CaptureIntervalMs(int peers) => peers <= 4 ? 50 : peers <= 8 ? 66 : DefaultRemoteDelayMs;
+    public static int CaptureIntervalMs(int peers) => peers <= 4 ? 50 : peers <= 8 ? 66 : 100;
 
     /// <summary>A one-line rendering of the hub's state, for diagnostics only.</summary>
     public static string Describe(long nowMs)
