@@ -107,7 +107,7 @@ internal static partial class WorldVrmClips
             Expressions = new[]
             {
                 Expr(WorldVrmExpression.Happy, (0f, 1f)),
-                Expr(WorldVrmExpression.Aa, (0f, 0.5f), (BodyCenter, 0f), (0.5f, 0.35f), (0.7f, 0f))
+                Expr(WorldVrmExpression.Aa, (0f, 0.5f), (0.2f, 0f), (0.5f, 0.35f), (0.7f, 0f))
             }
         });
         // shoulder: 肩を交互に上げ、こぶしを上下させる

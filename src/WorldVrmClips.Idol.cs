@@ -43,9 +43,9 @@ internal static partial class WorldVrmClips
             Body =
             [
                 BodyTrack(WorldVrmBone.Hips,
-                    (BodyCenter, E(0f, 8f, -6f)), (0.8f, E(0f, 8f, -6f)), (1.2f, E(0f, -8f, 6f)), (1.8f, E(0f, -8f, 6f))),
+                    (0.2f, E(0f, 8f, -6f)), (0.8f, E(0f, 8f, -6f)), (1.2f, E(0f, -8f, 6f)), (1.8f, E(0f, -8f, 6f))),
                 BodyTrack(WorldVrmBone.UpperChest,
-                    (BodyCenter, E(0f, -7f, 4f)), (0.8f, E(0f, -7f, 4f)), (1.2f, E(0f, 7f, -4f)), (1.8f, E(0f, 7f, -4f))),
+                    (0.2f, E(0f, -7f, 4f)), (0.8f, E(0f, -7f, 4f)), (1.2f, E(0f, 7f, -4f)), (1.8f, E(0f, 7f, -4f))),
                 BodyTrack(WorldVrmBone.Head,
                     (0.15f, E(0f, -3f, 9f)), (0.50f, E(4f, -3f, 10f)), (0.85f, E(0f, -3f, 9f)),
                     (1.15f, E(0f, 3f, -9f)), (1.50f, E(4f, 3f, -10f)), (1.85f, E(0f, 3f, -9f))),
@@ -97,7 +97,7 @@ internal static partial class WorldVrmClips
 
         // ---- ぴょこぴょこ（かかとキック） --------------------------
         Vector3 kRight = new(0.03f, 0.25f, -0.27f), kLeft = new(0.015f, 0.11f, -0.12f);
-        Vector3 kickHome = V(BodyCenter, -0.22f, 0.34f);
+        Vector3 kickHome = V(0.2f, -0.22f, 0.34f);
         Vector3 kickHandL = kickHome + V(0.03f, 0.07f, 0f);
         Vector3 kickHandR = kickHome + V(0f, -0.05f, 0.02f);
         list.Add(new WorldVrmClip
@@ -137,7 +137,7 @@ internal static partial class WorldVrmClips
         // ---- ほっぺつん --------------------------------------------
         Vector3 pokeKey = V(0.06f, -0.20f, 0.36f);        // 頬へ来る側
         Vector3 pokeAway = pokeKey + V(0.02f, -0.01f, 0.03f);
-        Vector3 pokeLow = V(0.24f, -0.70f, BodyCenter);  // 腕を下げる
+        Vector3 pokeLow = V(0.24f, -0.70f, 0.2f);  // 腕を下げる
         WorldVrmArmTrack Poke(float at)
         {
             // Shifts each key by this arm's start time and wraps it into the 2 s cycle, so one key
@@ -330,7 +330,7 @@ internal static partial class WorldVrmClips
             [
                 Hold(WorldVrmExpression.HappyMouth, 0.80f, 0.4f, 2.7f, 3.4f),
                 Expr(WorldVrmExpression.BlinkRight, (0f, 0f), (1.6f, 0f), (1.75f, 1f), (2.4f, 1f), (2.6f, 0f), (3.4f, 0f)),
-                Expr(WorldVrmExpression.Aa, (0f, 0f), (1.65f, 0f), (1.78f, 0.5f), (2.1f, BodyCenter), (2.6f, 0f), (3.4f, 0f)),
+                Expr(WorldVrmExpression.Aa, (0f, 0f), (1.65f, 0f), (1.78f, 0.5f), (2.1f, 0.2f), (2.6f, 0f), (3.4f, 0f)),
             ],
         });
 
@@ -352,7 +352,7 @@ internal static partial class WorldVrmClips
                     // 片手だけ背中へ。
                     Keys = [(0f, Rest), (0.35f, turnOpen), (1.30f, turnOpen),
                             (1.70f, turnBack), (3.10f, turnBack), (3.80f, Rest)],
-                    Shapes = [(0f, WorldVrmHandShape.Open), (BodyCenter, WorldVrmHandShape.Fist), (1.4f, WorldVrmHandShape.Open)],
+                    Shapes = [(0f, WorldVrmHandShape.Open), (0.2f, WorldVrmHandShape.Fist), (1.4f, WorldVrmHandShape.Open)],
                     // 掌の向きは背中でズラす: -X = フレームの後ろ。
                     Anchor = WorldVrmHandAnchor.Waist, AnchorBase = turnBack,
                     AnchorOffset = new Vector3(0.03f, 0f, 0f), AnchorTouch = WorldVrmHandTouch.Palm,
@@ -365,7 +365,7 @@ internal static partial class WorldVrmClips
                     // 畳む: 頬へ残る (cheek)
                     Keys = [(0f, Rest), (0.35f, turnOpen), (1.30f, turnOpen),
                             (1.70f, turnShy), (3.10f, turnShy), (3.80f, Rest)],
-                    Shapes = [(0f, WorldVrmHandShape.Open), (BodyCenter, WorldVrmHandShape.Fist), (1.4f, WorldVrmHandShape.Air), (3.3f, WorldVrmHandShape.Open)],
+                    Shapes = [(0f, WorldVrmHandShape.Open), (0.2f, WorldVrmHandShape.Fist), (1.4f, WorldVrmHandShape.Air), (3.3f, WorldVrmHandShape.Open)],
                     PalmToCamera = true,
                     Anchor = WorldVrmHandAnchor.Cheek,
                     AnchorKeys = [(0f, 0f), (1.3f, 0f), (1.7f, 1f), (3.1f, 1f), (3.80f, 0f)],

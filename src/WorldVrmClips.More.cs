@@ -43,7 +43,7 @@ internal static partial class WorldVrmClips
                     {
                         (0f, WorldVrmHandShape.Open), (0.25f, WorldVrmHandShape.Relaxed), (2.75f, WorldVrmHandShape.Open),
                     },
-                    FingerAim = new Vector3(BodyCenter, -0.45f, 0.85f),
+                    FingerAim = new Vector3(0.2f, -0.45f, 0.85f),
                     PalmAim = new Vector3(0, -1, 0.1f),
                     AimKeys = new[]
                     {
@@ -81,7 +81,7 @@ internal static partial class WorldVrmClips
             },
             FootRight = new[]
             {
-                (0f, Vector3.Zero), (BodyCenter, Vector3.Zero), (0.4f, new Vector3(0.01f, 0.07f, 0.08f)),
+                (0f, Vector3.Zero), (0.2f, Vector3.Zero), (0.4f, new Vector3(0.01f, 0.07f, 0.08f)),
                 (0.6f, new Vector3(0.01f, 0.12f, 0.18f)), (2.6f, new Vector3(0.01f, 0.12f, 0.18f)), (2.85f, new Vector3(0.01f, 0.06f, 0.08f)),
                 (3.1f, Vector3.Zero), (3.2f, Vector3.Zero),
             },
@@ -162,7 +162,7 @@ internal static partial class WorldVrmClips
             Shapes = new[]
             {
                 (0f, WorldVrmHandShape.Open),
-                (BodyCenter, WorldVrmHandShape.Fist),
+                (0.2f, WorldVrmHandShape.Fist),
                 (12f, WorldVrmHandShape.Open),
             },
             FingerAim = new Vector3(-0.1f, 1f, -0.1f),
@@ -289,7 +289,7 @@ internal static partial class WorldVrmClips
         list.Add(new WorldVrmClip
         {
             Id = "dogeza", Number = 36, Label = "土下座", Duration = 6.4f,
-            Kneel = new[] { (0f, 0f), (BodyCenter, 0f), (1.4f, 1f), (5f, 1f), (6.4f, 0f) },
+            Kneel = new[] { (0f, 0f), (0.2f, 0f), (1.4f, 1f), (5f, 1f), (6.4f, 0f) },
             Arms = new[] { Dogeza(), Dogeza() },
             Body = new[]
             {
@@ -333,7 +333,7 @@ internal static partial class WorldVrmClips
         });
         // The same droop key is used by both arms from 0.45 to 2.8. The shoulder tracks use
         // opposite signs (-7 and 7) so the slump is symmetric.
-        var droop = V(0.17f, -0.92f, BodyCenter);
+        var droop = V(0.17f, -0.92f, 0.2f);
         list.Add(new WorldVrmClip
         {
             Id = "gakkari", Number = 38, Label = "がっかり", Duration = 3.4f,

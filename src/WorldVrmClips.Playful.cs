@@ -49,7 +49,7 @@ internal static partial class WorldVrmClips
         // keys.
         WorldVrmArmTrack Victory() => new()
         {
-            Keys = [(0, Rest), (BodyCenter, V(0.44f, 0.02f, 0.22f)), (0.45f, fistUp), (2.3f, fistUp), (2.9f, Rest)],
+            Keys = [(0, Rest), (0.2f, V(0.44f, 0.02f, 0.22f)), (0.45f, fistUp), (2.3f, fistUp), (2.9f, Rest)],
             Shapes = [(0, WorldVrmHandShape.Relaxed), (0.15f, WorldVrmHandShape.Peace), (2.5f, WorldVrmHandShape.Relaxed)],
             FingerAim = new Vector3(0.05f, 1, 0.05f), PalmAim = new Vector3(-0.35f, 0, 1),
             AimKeys = [(0, 0f), (0.35f, 1), (2.3f, 1), (2.8f, 0f)],
@@ -94,7 +94,7 @@ internal static partial class WorldVrmClips
                         (0, Rest), (0.35f, V(0.16f, -0.22f, 0.46f)), (0.55f, V(0.16f, -0.04f, 0.44f)), (0.75f, V(0.16f, -0.32f, 0.48f)),
                         (0.95f, V(0.16f, -0.04f, 0.44f)), (1.15f, V(0.16f, -0.32f, 0.48f)), (1.35f, V(0.24f, 0.06f, 0.42f)), (3.6f, V(0.24f, 0.06f, 0.42f)), (4.2f, Rest),
                     ],
-                    Shapes = [(0, WorldVrmHandShape.Relaxed), (BodyCenter, WorldVrmHandShape.Peace), (1.28f, shape), (3.8f, WorldVrmHandShape.Relaxed)],
+                    Shapes = [(0, WorldVrmHandShape.Relaxed), (0.2f, WorldVrmHandShape.Peace), (1.28f, shape), (3.8f, WorldVrmHandShape.Relaxed)],
                     PalmToCamera = true, FingerAim = new Vector3(0.05f, 1, 0.1f), PalmAim = Vector3.UnitZ, AimAtCamera = true,
                     AimKeys = [(0, 0f), (1.2f, 0f), (1.35f, 1), (3.6f, 1), (4.2f, 0f)],
                 },

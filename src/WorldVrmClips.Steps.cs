@@ -36,13 +36,13 @@ internal static partial class WorldVrmClips
         return keys;
     }
 
-    /// <summary>Levels alternating between the base and a small lift, one step per <see cref="BodyCenter"/> interval.</summary>
+    /// <summary>Levels alternating between the base and a small lift, one step per 0.2 s interval.</summary>
     internal static IEnumerable<(float Time, float Amount)> RibbonChaseSteps(float from, float to, float level)
     {
         bool up = false;
         // The 0.001 slack keeps the last step when float sums drift just past the end. The level
         // flips after every step, starting at the base.
-        for (float t = from; t <= to + 0.001f; t += BodyCenter, up = !up)
+        for (float t = from; t <= to + 0.001f; t += 0.2f, up = !up)
             yield return (t, up ? level + 0.025f : level);
     }
 
