@@ -130,8 +130,8 @@ internal sealed partial class WorldVrmInstance : IDisposable
         if (HasBone(shoulderBone) && target.Y > 0.3f)
         {
             // Starts 0.3 above the target's origin height and grows 18 degrees per unit of height,
-            // never past ArmTwistMaxSpeed; for example y = 0.5 gives 3.6.
-            float lift = Math.Min(ArmTwistMaxSpeed, (target.Y - 0.3f) * 18f);
+            // never past 12; for example y = 0.5 gives 3.6.
+            float lift = Math.Min(12f, (target.Y - 0.3f) * 18f);
             BlendBone(shoulderBone, Roll(right ? -lift : lift) * (bonePosed[(int)shoulderBone] ? bonePose[(int)shoulderBone] : Quaternion.Identity), weight);
         }
 
@@ -409,14 +409,14 @@ internal sealed partial class WorldVrmInstance : IDisposable
     internal static bool NoReachRangeForTest { get; set; }
 
     // Keep a point with x below -0.05 out in front, up to RangeFront in z, fading
-    // out above ReachBeyondStart and below -0.75.
+    // out above 0.9 and below -0.75.
     internal static Vector3 InReachRange(Vector3 target)
     {
         if (NoReachRangeForTest) return target;
         // Starts at x = -0.05 and is fully on by x = -0.4.
         float below = Ramp((-target.X - 0.05f) / 0.35f);
         if (below <= 0f) return target;
-        float front = 1f - Ramp((target.Y - ReachBeyondStart) / 0.4f);
+        float front = 1f - Ramp((target.Y - 0.9f) / 0.4f);
         float down = 1f - Ramp((-0.75f - target.Y) / 0.3f);
         float zone = RangeFront * below * front * down;
         if (target.Z < zone) target.Z = zone;
@@ -527,7 +527,7 @@ internal sealed partial class WorldVrmInstance : IDisposable
             // The thumb's first joint takes half the curl and its others 0.8; a
             // finger's last joint takes 0.7.
             float factor = finger == 0
-                ? (joint == 0 ? 0.5f : StyleBlendSeconds)
+                ? (joint == 0 ? 0.5f : 0.8f)
                 : (joint == 2 ? 0.7f : 1f);
             var rotation = Quaternion.CreateFromAxisAngle(axis, curl * factor * MathF.PI / 180f);
             if (joint == 0 && spread != 0) // spread at the root joint
@@ -566,7 +566,7 @@ internal sealed partial class WorldVrmInstance : IDisposable
 
                     // Joints before any direction was found get no axis.
                     if (knuckle == Vector3.Zero) continue;
-                    var rest = finger == 0 ? Vector3.Normalize(palmUp * 0.6f + fingerUp * StyleBlendSeconds) : palmUp;
+                    var rest = finger == 0 ? Vector3.Normalize(palmUp * 0.6f + fingerUp * 0.8f) : palmUp;
                     var cross = Vector3.Cross(knuckle, rest);
                     axes[(int)bone] = cross.LengthSquared() > 1e-8f ? Vector3.Normalize(cross) : Vector3.Zero;
                 }

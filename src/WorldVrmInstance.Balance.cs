@@ -221,7 +221,7 @@ sealed partial class WorldVrmInstance : IDisposable
     void KneelFeet(float kneel, Vector3 forward, Vector3 across, float height, WorldVrmStyleShape shape, out float down, out float flip)
     {
         down = Smooth01(kneel / 0.55f);
-        flip = Smooth01((kneel - 0.55f) / HeadHeavyGain);
+        flip = Smooth01((kneel - 0.55f) / 0.45f);
         var weight = Smooth01(kneel * 4f);
         for (var side = 0; side < 2; side++)
         {
@@ -249,7 +249,7 @@ sealed partial class WorldVrmInstance : IDisposable
             // Once flipping, the ankle is kept softly above the height that holds the toe clear of
             // the floor.
             if (flip > 0f)
-                target.Y = SmoothMax(target.Y, length * MathF.Sin(restPitch + pitch) + KneelToeClear * height, LowerFrontGap * height);
+                target.Y = SmoothMax(target.Y, length * MathF.Sin(restPitch + pitch) + KneelToeClear * height, 0.01f * height);
             plantAnkle[side] = Vector3.Lerp(plantAnkle[side], target, weight);
             plantFoot[side] = Quaternion.Slerp(plantFoot[side], Quaternion.CreateFromAxisAngle(footAcross, pitch) * toeOut, weight);
         }

@@ -21,7 +21,7 @@ internal sealed partial class WorldVrmInstance : IDisposable
         return grip switch
         {
             WorldVrmGrip.Palm => 0.6f * Rest(middleProximal, 0.175f),
-            WorldVrmGrip.Fingertip => shapeCurls[(int)shape][1] < KneelTuckDegrees
+            WorldVrmGrip.Fingertip => shapeCurls[(int)shape][1] < 60f
                 ? 1.1f * Rest(indexDistal, 0.35f) : 1.1f * Rest(indexProximal, 0.175f),
             _ => 0,
         };
@@ -508,7 +508,7 @@ internal sealed partial class WorldVrmInstance : IDisposable
         float lockTarget = grab.LockHead ? 1 : 0;
         if (continues)
         {
-            headLockNow = SmoothDamp(headLockNow, lockTarget, ref headLockVelocity, 0.12f, ReachClavicleMax, (float)elapsed);
+            headLockNow = SmoothDamp(headLockNow, lockTarget, ref headLockVelocity, 0.12f, 20f, (float)elapsed);
         }
         else
         {
@@ -530,7 +530,7 @@ internal sealed partial class WorldVrmInstance : IDisposable
                 && MathF.Abs(headTurnNow) < 0.0001f
                 && MathF.Abs(headBowVelocity) < 0.001f && MathF.Abs(headTiltVelocity) < 0.001f
                 && MathF.Abs(headTurnVelocity) < 0.001f
-                && headSquatNow < 0.001f && MathF.Abs(headSquatVelocity) < LowerFrontGap)
+                && headSquatNow < 0.001f && MathF.Abs(headSquatVelocity) < 0.01f)
         {
             // Back at rest: the return is over.
             headBowNow = headTiltNow = headTurnNow = 0;

@@ -312,7 +312,7 @@ internal sealed partial class WorldVrmInstance : IDisposable
         {
             // No vertex was seen: fall back to a default standing height.
             feetY = 0f;
-            topY = HandPullLimit;
+            topY = 1.6f;
         }
         var head = headNode >= 0 ? RestPosition(Head) : new Vector3(0f, topY * 0.88f, 0f);
         bool faceKnown = mouth.Known && (gaze.Known || (blinkLeft.Known && blinkRight.Known));
@@ -366,7 +366,7 @@ internal sealed partial class WorldVrmInstance : IDisposable
                 // mouth and below it, count when searching for the chin.
                 if (MathF.Abs(Vector3.Dot(q, sideAxis) - mouthSide) > span * .12f) continue;
                 if (Vector3.Dot(q, frontAxis) < mouthFront - span * .5f || q.Y >= mouthAt.Y
-                    || q.Y < mouthAt.Y - span * HeadTiltSearch) continue;
+                    || q.Y < mouthAt.Y - span * 1.4f) continue;
                 nape = MathF.Min(nape, q.Y);
             }
             // Surface points are only kept if every sample succeeds; one failure leaves the whole
@@ -374,10 +374,10 @@ internal sealed partial class WorldVrmInstance : IDisposable
             faceSurface = nape < float.MaxValue
                 && MouthMoment(mouthSide, mouthAt.Y, span * .12f, out mouthSurface)
                 && MouthMoment(mouthSide, nape + span * .12f, span * .1f, out chinSurface)
-                && MouthMoment(mouthSide + eyeHalfSpan, mouthAt.Y + span * HeadHeavyGain, span * .12f, out cheekLeft)
-                && MouthMoment(mouthSide - eyeHalfSpan, mouthAt.Y + span * HeadHeavyGain, span * .12f, out cheekRight)
-                && MouthMoment(mouthSide + eyeHalfSpan * StyleBlendSeconds, mouthAt.Y + span * .15f, span * .12f, out cheekLowLeft)
-                && MouthMoment(mouthSide - eyeHalfSpan * StyleBlendSeconds, mouthAt.Y + span * .15f, span * .12f, out cheekLowRight);
+                && MouthMoment(mouthSide + eyeHalfSpan, mouthAt.Y + span * 0.45f, span * .12f, out cheekLeft)
+                && MouthMoment(mouthSide - eyeHalfSpan, mouthAt.Y + span * 0.45f, span * .12f, out cheekRight)
+                && MouthMoment(mouthSide + eyeHalfSpan * 0.8f, mouthAt.Y + span * .15f, span * .12f, out cheekLowLeft)
+                && MouthMoment(mouthSide - eyeHalfSpan * 0.8f, mouthAt.Y + span * .15f, span * .12f, out cheekLowRight);
             earLeft = EarPoint(1f);
             earRight = EarPoint(-1f);
             // Ear points are checked on X only; a non-finite X marks the face surface unknown.
@@ -386,8 +386,8 @@ internal sealed partial class WorldVrmInstance : IDisposable
             // Top of the head: a high percentile of the head vertices above
             // the eye line within a disc set back from the eyes.
             var crown = new List<float>();
-            float floor = Vector3.Dot(eyesAt, frontAxis) - span * ReachBeyondStart;
-            float headRadius = MathF.Max(eyeHalfSpan, span * .3f) * StyleBlendSeconds;
+            float floor = Vector3.Dot(eyesAt, frontAxis) - span * 0.9f;
+            float headRadius = MathF.Max(eyeHalfSpan, span * .3f) * 0.8f;
             foreach (var v in headVertices)
             {
                 var q = v - head;

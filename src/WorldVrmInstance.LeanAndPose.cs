@@ -39,7 +39,7 @@ sealed partial class WorldVrmInstance : IDisposable
             // The swing angle is asin(stand / length); the ratio is clamped so a rise taller than
             // the foot still gives a finite angle. With length 0.1 and stand 0.05 the foot turns
             // by 30 degrees.
-            float swing = length > 1e-4f ? MathF.Asin(Math.Clamp(stand / length, 0, ReachBeyondStart)) : 0f;
+            float swing = length > 1e-4f ? MathF.Asin(Math.Clamp(stand / length, 0, 0.9f)) : 0f;
             Quaternion turn = Quaternion.CreateFromAxisAngle(side, swing);
             plantAnkle[side2] = stanceToe[side2] + Vector3.Transform(offset, turn);
             plantFoot[side2] = turn * stanceFoot[side2];
@@ -105,10 +105,10 @@ sealed partial class WorldVrmInstance : IDisposable
             if (pass == 0) leanDebugCom = new Vector2(Vector3.Dot(stance, side), Vector3.Dot(stance, forward));
             float wantedSide = side2D - Vector3.Dot(stance, side);
             float wantedFront = front - Vector3.Dot(stance, forward);
-            // The horizontal correction is divided by StyleBlendSeconds each pass, so over four
+            // The horizontal correction is divided by 0.8 each pass, so over four
             // passes the hips close only part of the gap rather than jumping to the wanted centre
             // of mass.
-            Vector3 corrected = (side * wantedSide + forward * wantedFront) / StyleBlendSeconds;
+            Vector3 corrected = (side * wantedSide + forward * wantedFront) / 0.8f;
             float drop = 0f;
             for (int side3 = 0; side3 < 2; side3++)
             {
@@ -116,7 +116,7 @@ sealed partial class WorldVrmInstance : IDisposable
                 // The leg is judged from where the hip will be after this pass's correction, not
                 // where it is now.
                 Vector3 leftover = plantAnkle[side3] - (hip + corrected);
-                float yield_ = LowerFrontGap * leg;
+                float yield_ = 0.01f * leg;
                 float standingLeg = stanceLeg[side3] + yield_;
                 // The reach is the rest leg's two segments at 98.5% of their sum, but never less
                 // than the standing leg plus its yield.
@@ -174,7 +174,7 @@ sealed partial class WorldVrmInstance : IDisposable
             Chain(UpperLeg(side3), out _, out Vector3 hip);
             Vector3 leftover = plantAnkle[side3] - hip;
             float straight = MathF.Max((Vector3.Distance(RestPosition(LowerLeg(side3)), RestPosition(UpperLeg(side3)))
-                    + Vector3.Distance(RestPosition(FootBone(side3)), RestPosition(LowerLeg(side3)))) * 0.985f, stanceLeg[side3] + LowerFrontGap * leg);
+                    + Vector3.Distance(RestPosition(FootBone(side3)), RestPosition(LowerLeg(side3)))) * 0.985f, stanceLeg[side3] + 0.01f * leg);
             float along = new Vector2(leftover.X, leftover.Z).Length();
             drop = MathF.Max(drop, MathF.Abs(leftover.Y) - MathF.Sqrt(straight * straight - MathF.Min(along, straight * 0.98f) * MathF.Min(along, straight * 0.98f)));
         }
@@ -200,9 +200,9 @@ sealed partial class WorldVrmInstance : IDisposable
         if (!stanceKnown) return 0f;
         // The height above the stance's ground.
         float above = point.Y - stanceGround;
-        // Zero at or above stanceKnee·HandPullLimit, reaching 1 when the point sits 1.2 knee
+        // Zero at or above stanceKnee·1.6, reaching 1 when the point sits 1.2 knee
         // heights below that.
-        return Ramp((stanceKnee * HandPullLimit - above) / (stanceKnee * 1.2f));
+        return Ramp((stanceKnee * 1.6f - above) / (stanceKnee * 1.2f));
     }
     /// <summary>The head's squat: none at or above the standing leg's height, ramping in
     /// down to the knee.</summary>
@@ -308,7 +308,7 @@ sealed partial class WorldVrmInstance : IDisposable
             BaseColor = m.BaseColor,
             ShadeColor = mt ? new Vector4(m.ShadeColor, m.MToon0 ? 1 : 0) : new Vector4(m.BaseColor.X * .7f, m.BaseColor.Y * .7f, m.BaseColor.Z * .75f, 0),
             Shading = mt ? new Vector4(m.ShadingShift, m.ShadingToony, m.MToon0 ? m.ShadingGradeRate : m.ShadingShiftScale, m.GiEqualization)
-                : new Vector4(0, .5f, 0, ReachBeyondStart),
+                : new Vector4(0, .5f, 0, 0.9f),
             Flags = new Vector4((int)m.AlphaMode, m.AlphaCutoff, ms.Unlit ? 1 : 0, mt ? m.LightColorAttenuation : 0),
             Rim = new Vector4(mt ? m.RimColor : Vector3.Zero, m.RimFresnelPower),
             Rim2 = new Vector4(m.RimLift, m.RimLightingMix, mt && m.MatcapImage >= 0 ? 1 : 0, m.NormalImage >= 0 ? 1 : 0),
@@ -456,7 +456,7 @@ sealed partial class WorldVrmInstance : IDisposable
             frame = motion.Update(input.TimeSeconds, lookYaw, lookPitch, mic > 0.12f, input.Busy, input.Amount, input.LookYawScale, input.LookPitchScale, input.BodyFollow);
         }
         float tuck = simulate ? styleShape.ArmTuck : 0f;
-        float elbow = simulate ? styleShape.ElbowBend : ArmTwistMaxSpeed;
+        float elbow = simulate ? styleShape.ElbowBend : 12f;
         SetBone(WorldVrmBone.LeftUpperArm, tuck != 0f ? Roll(-tuck) * leftArmDown : leftArmDown);
         SetBone(WorldVrmBone.RightUpperArm, tuck != 0f ? Roll(tuck) * rightArmDown : rightArmDown);
         SetBone(WorldVrmBone.LeftLowerArm, Pitch(-elbow));
@@ -499,7 +499,7 @@ sealed partial class WorldVrmInstance : IDisposable
         SetBone(WorldVrmBone.Head, Yaw(frame.HeadYaw) * Pitch(-frame.HeadPitch + (input.Grooving ? bounce * 6f : 0f)) * Roll(frame.HeadRoll + headSway * 3f));
         ApplyBodyFollow(in frame, input.Motion?.CaptureWeight ?? 0f);
         expressions[(int)WorldVrmExpression.Blink] = simulate ? frame.Blink : 0f;
-        expressions[5] = MathF.Min(1f, mic * HandPullLimit);
+        expressions[5] = MathF.Min(1f, mic * 1.6f);
         float eyeYaw = frame.EyeYaw, eyePitch = frame.EyePitch;
         if (simulate)
         {
@@ -569,7 +569,7 @@ sealed partial class WorldVrmInstance : IDisposable
         float across = (input.LookTarget.X - headOnScreen.X) * aspect * frameHeight * BodyToFrame;
         float up = -(input.LookTarget.Y - headOnScreen.Y) * frameHeight * BodyToFrame;
         // The look target is assumed this far ahead of the head.
-        float distance = 1.5f * bodyHeight / HandPullLimit;
+        float distance = 1.5f * bodyHeight / 1.6f;
         float yaw = MathF.Atan2(across, distance) * 180f / MathF.PI;
         float pitch = MathF.Atan2(up, MathF.Sqrt(across * across + distance * distance)) * 180f / MathF.PI;
         return (yaw, pitch);

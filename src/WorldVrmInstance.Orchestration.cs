@@ -449,7 +449,7 @@ internal sealed partial class WorldVrmInstance
             // How far the hips must come down for this leg to reach its ankle.
             required = MathF.Max(required, -toAnkle.Y - MathF.Sqrt(MathF.Max(0f, reach * reach - flat * flat)));
         }
-        float lower = SmoothWalkHipLower(MathF.Min(SmoothPositive(required, LowerFrontGap * height), WalkMaxLower));
+        float lower = SmoothWalkHipLower(MathF.Min(SmoothPositive(required, 0.01f * height), WalkMaxLower));
         if (lower > 0f) MoveHips(-Vector3.UnitY * lower);
         PlantLegs(forward, across, 0f);
     }

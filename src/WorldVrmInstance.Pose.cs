@@ -43,15 +43,15 @@ namespace PribeZa
                     (reach * 0.15f),
                 WorldVrmHandAnchor.Chin => mouthOf - Vector3.UnitY * (reach * 0.6f),
                 WorldVrmHandAnchor.Ear => new Vector3(mouthOf.X, profile.Eyes.Y, mouthOf.Z)
-                    + across * (profile.EyeHalfSpan * ArmTwistMax)
-                    - forward * (reach * ReachBeyondStart),
+                    + across * (profile.EyeHalfSpan * 2.6f)
+                    - forward * (reach * 0.9f),
                 WorldVrmHandAnchor.CheekLow => new Vector3(mouthOf.X, mouthOf.Y + reach * 0.15f, mouthOf.Z)
-                    + across * (profile.EyeHalfSpan * ReachBeyondStart)
+                    + across * (profile.EyeHalfSpan * 0.9f)
                     - forward * (reach * 0.15f),
                 WorldVrmHandAnchor.HeadTop => new Vector3(mouthOf.X, profile.Eyes.Y + profile.EyeHalfSpan * 2.9f, mouthOf.Z)
-                    - forward * (reach * ReachBeyondStart),
+                    - forward * (reach * 0.9f),
                 _ => new Vector3(mouthOf.X, mouthOf.Y + reach * 0.4f, mouthOf.Z)
-                    + across * (profile.EyeHalfSpan * RunStepLengthPerLeg)
+                    + across * (profile.EyeHalfSpan * 1.15f)
                     - forward * (reach * 0.25f),
             };
         }
@@ -452,7 +452,7 @@ namespace PribeZa
             // Hidden by default, so every early return below leaves the prop undrawn this frame.
             propShown = false;
             var scale = PropScaleOf(overlay);
-            if (scale < LowerFrontGap) return;
+            if (scale < 0.01f) return;
             if (overlay?.Clip is not { } clip || clip.PropAxis.Length == 0) return;
             Vector3 right = default, left = default;
             var rightGripped = clip.Arms[1] is { GripsProp: true } && TryGripNow(right: true, out right);
@@ -476,7 +476,7 @@ namespace PribeZa
                 var center = (right + left) * 0.5f;
                 // For two hands the butt sits below the grips' midpoint by half their spread along
                 // the axis, clamped to 0..2 grips, so the hands never slide off the handle.
-                var butt = KneelHipAbove * length
+                var butt = 0.085f * length
                     + 0.5f * Math.Clamp(WinVector3.Dot(right - left, axis), 0f, 2f * grip);
                 anchor = center - axis * butt;
             }
@@ -485,7 +485,7 @@ namespace PribeZa
                 var reach = (rightGripped ? right : left);
                 // A single right grip adds one grip span scaled by strength below the hand; a
                 // single left grip does not.
-                var below = KneelHipAbove * length
+                var below = 0.085f * length
                     + (rightGripped ? grip * scale : 0f);
                 anchor = reach - axis * below;
             }
@@ -508,7 +508,7 @@ namespace PribeZa
             // For opposite vectors any axis perpendicular to the start works; X is used unless the
             // start lies near X.
             if (dot < -0.99999f) return Quaternion.CreateFromAxisAngle(
-                MathF.Abs(from.X) < ReachBeyondStart ? WinVector3.UnitX : WinVector3.UnitZ, MathF.PI);
+                MathF.Abs(from.X) < 0.9f ? WinVector3.UnitX : WinVector3.UnitZ, MathF.PI);
             return Quaternion.CreateFromAxisAngle(WinVector3.Normalize(WinVector3.Cross(from, to)),
                 MathF.Acos(Math.Clamp(dot, -1f, 1f)));
         }
@@ -576,7 +576,7 @@ namespace PribeZa
             ShadeColor = new Vector4(0.62f, 0.52f, 0.5f, 0f),
             Shading = new Vector4(-0.05f, 0.85f, 0f, 0f),
             Flags = Vector4.Zero,
-            Rim = new Vector4(0.22f, 0.2f, BonePickRadius, 4f),
+            Rim = new Vector4(0.22f, 0.2f, 0.18f, 4f),
             Rim2 = new Vector4(0f, 1f, 0f, 0f),
             Matcap = Vector4.Zero,
             Emission = Vector4.Zero,

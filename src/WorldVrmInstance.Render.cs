@@ -260,7 +260,7 @@ internal sealed partial class WorldVrmInstance : IDisposable
         {
             WorldVrmFraming.KneeUp => BoneY("leftLowerLeg", min.Y + bodyHeight * 0.28f) - bodyHeight * 0.03f,
             WorldVrmFraming.BustUp => BoneY(Model.HumanBones.ContainsKey("upperChest") ? "upperChest" : "chest", min.Y + bodyHeight * 0.7f) - bodyHeight * 0.06f,
-            _ => min.Y - bodyHeight * LowerFrontGap,
+            _ => min.Y - bodyHeight * 0.01f,
         };
         float height = top - bottom;
         float width = height * aspect;
@@ -281,7 +281,7 @@ internal sealed partial class WorldVrmInstance : IDisposable
         float depth = Math.Max(max.Z - min.Z, 1f) * 4f;
         Matrix4x4 look = Matrix4x4.CreateLookAt(
             new Vector3(centerX, centerY, max.Z + depth / 2f), new Vector3(centerX, centerY, 0f), Vector3.UnitY);
-        Matrix4x4 proj = Matrix4x4.CreateOrthographic(width, height, LowerFrontGap, depth * 2f);
+        Matrix4x4 proj = Matrix4x4.CreateOrthographic(width, height, 0.01f, depth * 2f);
 
         frameLookAt = look;
         turnPivot = Model.HumanBones.TryGetValue("hips", out int hips)
@@ -512,7 +512,7 @@ internal sealed partial class WorldVrmInstance : IDisposable
 
         // Roughly one pixel of the padded layout height, in normalized units.
         float forcedWidth = 1f / (layoutHeight * (1f + PadTop + PadBottom));
-        float cameraDistance = frameHeight / (2f * MathF.Tan(WristSwingMax));
+        float cameraDistance = frameHeight / (2f * MathF.Tan(0.5235988f));
 
         // Opaque first, then their outlines, then blended materials with
         // their outlines on top.

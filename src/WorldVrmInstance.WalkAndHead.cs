@@ -14,10 +14,10 @@ namespace PribeZa
             SetBone(WorldVrmBone.RightUpperArm, Pitch(-walkArmRight * b));
             if (walkArmInLeft > 0) SetBone(WorldVrmBone.LeftUpperArm, Yaw(-walkArmInLeft * b));
             if (walkArmInRight > 0) SetBone(WorldVrmBone.RightUpperArm, Yaw(walkArmInRight * b));
-            // Arms open for running, or once the elbow bends past ReachClavicleMax, plus any jump
+            // Arms open for running, or once the elbow bends past 20, plus any jump
             // opening. Whichever drive is larger wins.
-            float openL = RunArmOpen * MathF.Max(walkRun, Smoother((walkElbowLeft - ReachClavicleMax) / FirmTwistMaxSpeed)) + walkJumpOpen;
-            float openR = RunArmOpen * MathF.Max(walkRun, Smoother((walkElbowRight - ReachClavicleMax) / FirmTwistMaxSpeed)) + walkJumpOpen;
+            float openL = RunArmOpen * MathF.Max(walkRun, Smoother((walkElbowLeft - 20f) / 40f)) + walkJumpOpen;
+            float openR = RunArmOpen * MathF.Max(walkRun, Smoother((walkElbowRight - 20f) / 40f)) + walkJumpOpen;
             if (openL > 0) SetBone(WorldVrmBone.LeftUpperArm, Roll(openL * b));
             if (openR > 0) SetBone(WorldVrmBone.RightUpperArm, Roll(-openR * b));
             if (walkElbowLeft > 0 || walkElbowRight > 0)
@@ -124,14 +124,14 @@ namespace PribeZa
             if (required >= walkHipLower)
             {
                 float x = walkHipLower - required, v = walkHipLowerVelocity;
-                float decay = MathF.Exp(-ReachClavicleMax * 1.75f * walkDt);
-                float nextX = (x + (v + ReachBodyMax * x) * walkDt) * decay;
-                float nextV = (v - (v + ReachBodyMax * x) * ReachBodyMax * walkDt) * decay;
+                float decay = MathF.Exp(-20f * 1.75f * walkDt);
+                float nextX = (x + (v + 35f * x) * walkDt) * decay;
+                float nextV = (v - (v + 35f * x) * 35f * walkDt) * decay;
                 float clearance = profile.Height > 0 ? profile.Height : bodyHeight;
                 // Two clamps keep the hip in a band. It never goes above the required value, and
-                // it never lags more than ReachCatchUpDone times the body height below it. Height
+                // it never lags more than 0.004 times the body height below it. Height
                 // falls back to bodyHeight when the profile gives none.
-                walkHipLower = MathF.Max(required - ReachCatchUpDone * clearance,
+                walkHipLower = MathF.Max(required - 0.004f * clearance,
                     MathF.Min(required, required + nextX));
                 // Velocity resets once the hip catches up, so the next rise starts from rest
                 // instead of overshooting.
