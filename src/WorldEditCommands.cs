@@ -1,8 +1,8 @@
 namespace PribeZa;
 
 /// <summary>
-/// WorldScene スタック上のオブジェクトに対する編集コマンドの純粋な計算層
-/// （Doc/plans.md P1-18 Phase C）。配置・重なり順・表示・ロック状態を、WinUI に
+/// WorldScene スタック上のオブジェクトに対する編集コマンドの純粋な計算層。
+/// 配置・重なり順・表示・ロック状態を、WinUI に
 /// 依存しない値の更新として表し、変化ごとの同期操作を返す。
 /// サイズ指定は現在の配置・物体種類から結果を決める。サイズを伴わない Z 順・表示・
 /// ロック編集の更新も同じ層で扱い、対象リストの順序と参照一致で並び順を決める。
@@ -325,7 +325,7 @@ internal static class WorldEditCommands
     }
 
     /// <summary>配置型の参照に対応する変形の同期操作。画像・物体以外の参照や
-    /// 見つからない参照なら null（Doc/plans.md P1-17）。</summary>
+    /// 見つからない参照なら null。</summary>
     public static WorldSyncOperation? TransformOperation(WorldSceneModel scene, WorldObjectRef reference)
     {
         // Any other kind returns null before FindStacked, so only images and items ever produce
@@ -349,7 +349,7 @@ internal static class WorldEditCommands
         return WorldSyncOrientation.Write(operation, value);
     }
 
-    #region 向き指定（回転・反転・数値確定・Doc/plans.md P1-24・P1-26）
+    #region 向き指定（回転・反転・数値確定）
 
     /// <summary>回転できる対象か。<see cref="WorldImageState"/> はフリースタンドだけ、
     /// <see cref="WorldItemState"/> は物体種類ごとの可否（<see cref="CanRotate(WorldItemKind)"/>）に従う。</summary>
@@ -361,7 +361,7 @@ internal static class WorldEditCommands
             _ => false
         };
 
-    /// <summary>物体種類ごとの回転可否（Doc/plans.md P1-26）。種類値 10〜14・声グラフ・
+    /// <summary>物体種類ごとの回転可否。種類値 10〜14・声グラフ・
     /// エフェクトは回転できない。</summary>
     public static bool CanRotate(WorldItemKind kind) =>
         !((byte)kind is >= 10 and <= 14
@@ -481,7 +481,7 @@ internal static class WorldEditCommands
         return operations;
     }
 
-    /// <summary>数値欄からの矩形・回転・反転の組での適用（Doc/plans.md P1-26）。
+    /// <summary>数値欄からの矩形・回転・反転の組での適用。
     /// 矩形は配置範囲に収め、回転できる対象だけ回転を、反転できる対象だけ反転を適用する。
     /// 戻り値は配置型の同期操作（変化なしは null）。</summary>
     public static WorldSyncOperation? ApplyNumericTransform(
@@ -546,7 +546,7 @@ internal static class WorldEditCommands
 
     #endregion
 
-    #region 表示・ロック状態（Doc/plans.md P1-18 Phase C・P1-22）
+    #region 表示・ロック状態
 
     /// <summary>表示状態の操作（ロックされていても可能。変化がないものは
     /// 操作を作らない。画像は視覚オブジェクト型の操作・物体は物体型の操作）。</summary>
@@ -617,7 +617,7 @@ internal static class WorldEditCommands
 
     #endregion
 
-    #region 重なり順（Doc/plans.md P1-18 Phase B）
+    #region 重なり順
 
     /// <summary>重なり順の操作。delta が正なら 1 段前へ、負なら 1 段後ろへ、
     /// int.MaxValue / int.MinValue なら最前面・最背面へ移し、段ごとの移動を

@@ -45,7 +45,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
     private TextBlock? mvFontComboNote;
     private StackPanel? mvSongFontPanel;
     private string? mvSongFontShown;
-    // 曲情報アイテムの「もっと見る」(#2665。最初はタイトルとアーティストの 2 行だけ)
+    // 曲情報アイテムの「もっと見る」(最初はタイトルとアーティストの 2 行だけ)
     private Expander? liveExpander;
     // 人が開いている間は、更新のたびに閉じに戻さない
     private bool liveKeepExpanded;
@@ -57,7 +57,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
     private StackPanel? diceShapePanel;
     internal Action? OpenPictureList;
     internal Func<bool>? PreviewPictureTransition;
-    // データ保存の遅延適用 (#2790): 入力ごとの送信を抑える。
+    // データ保存の遅延適用: 入力ごとの送信を抑える。
     private const int ApplyDebounceMs = 200;
     private bool applyPending;
     private WorldEffectThumbnailGrid? effectGrid;
