@@ -185,25 +185,25 @@ sealed unsafe partial class WorldEffectRenderer
                 if (i > 20 && (i - 20) % 4 < 1 + (i - 20) / 8) continue;
                 float dy = y - cyS, hw = MathF.Sqrt(MathF.Max(0, r * r - dy * dy));
                 d.FillRectangle(s.CX - hw, y - slot / 2, hw * 2, slot + .3f,
-                    A(s, Mix(Pick(s, 2), blue, i / 40f), FadeOutSeconds));
+                    A(s, Mix(Pick(s, 2), blue, i / 40f), 0.9f));
             }
         }
 
         for (int i = -verticals; i <= verticals; i++)
         {
-            float bx = s.CX + i / (float)verticals * s.W * AuroraGain;
+            float bx = s.CX + i / (float)verticals * s.W * 1.4f;
             Line(d, s.CX + (bx - s.CX) * .02f, horizon, bx, s.Bottom, A(s, mint, .5f), 1.5f * s.U, false);
         }
 
         float speed = Ph(s, .25);
-        for (int i = 0; i < BlastPuffs; i++)
+        for (int i = 0; i < 14; i++)
         {
-            float z = Frac(i / 14f + speed / 14 * 4), y = horizon + (s.Bottom - horizon) * MathF.Pow(z, FogGain);
+            float z = Frac(i / 14f + speed / 14 * 4), y = horizon + (s.Bottom - horizon) * MathF.Pow(z, 2.4f);
             float a = (.15f + .65f * z) * (1 + s.Pulse * .6f);
             Line(d, s.X, y, s.Right, y, A(s, mint, a), (1 + 2.5f * z) * s.U);
         }
-        Line(d, s.X, horizon, s.Right, horizon, A(s, blue, BloomScale), 10 * s.U);
-        Line(d, s.X, horizon, s.Right, horizon, A(s, blue, FadeOutSeconds), 2.5f * s.U);
+        Line(d, s.X, horizon, s.Right, horizon, A(s, blue, 0.25f), 10 * s.U);
+        Line(d, s.X, horizon, s.Right, horizon, A(s, blue, 0.9f), 2.5f * s.U);
     }
 
     static bool SynthSun(CanvasDrawingSession d, in WorldEffectScene s,
@@ -219,9 +219,9 @@ sealed unsafe partial class WorldEffectRenderer
         // The first layer's frame index depends on the blend mode, 1 under additive blending and 0
         // otherwise. If that layer cannot be drawn, nothing is drawn and false sends the caller to
         // the fallback.
-        if (!SpritePanel(d, s, Key, additive ? 1 : 0, 3, dest, top, FadeOutSeconds)) return false;
+        if (!SpritePanel(d, s, Key, additive ? 1 : 0, 3, dest, top, 0.9f)) return false;
 
-        SpritePanel(d, s, Key, 2, 3, dest, bottom, FadeOutSeconds);
+        SpritePanel(d, s, Key, 2, 3, dest, bottom, 0.9f);
         return true;
     }
 

@@ -33,7 +33,7 @@ internal sealed unsafe partial class WorldEffectRenderer : IDisposable
         var faceLightDir = Vector3.Normalize(Vector3.Normalize(new Vector3(.7f, .35f, .62f)) + Vector3.UnitZ);
         Color lightColor = Pick(s, 1);
         int glintCount = 0;
-        for (int la = 0; la < BlastPuffs; la++)
+        for (int la = 0; la < 14; la++)
         {
             // Row centre latitude, from -π/2 at the top to +π/2 at the bottom. Each facet covers
             // 84% of a cell, which leaves a dark seam between neighbouring facets.
@@ -213,7 +213,7 @@ internal sealed unsafe partial class WorldEffectRenderer : IDisposable
         // smaller for higher bands (.20, .17, .14, .11 before the wobble).
         if (level >= 0) return level;
         return (.2f - band * .03f)
-             * (CloudThicknessGain + .3f * Sn(s, .11 + band * .07, band * .3));
+             * (0.7f + .3f * Sn(s, .11 + band * .07, band * .3));
     }
 
     /// <summary>楽曲が分析済みなら実測を、未分析なら生成値を 4 帯から連続補間する。</summary>
@@ -264,8 +264,8 @@ internal sealed unsafe partial class WorldEffectRenderer : IDisposable
             switch (shape)
             {
                 case 1: // fringes rising off the line
-                    float over = MathF.Max(s.U, MathF.Abs(span * y) * AuroraGain);
-                    d.FillRectangle(x2 - step * .35f, baseline - over, step * CloudThicknessGain, over * 2,
+                    float over = MathF.Max(s.U, MathF.Abs(span * y) * 1.4f);
+                    d.FillRectangle(x2 - step * .35f, baseline - over, step * 0.7f, over * 2,
                         A(s, c, .85f));
                     break;
                 case 2: // mirrored either side
@@ -322,27 +322,27 @@ internal sealed unsafe partial class WorldEffectRenderer : IDisposable
             // waveform's.
             float noise = Lerp(Hash(s.Seed, Key(key, bin), 2), Hash(s.Seed, Key(key, bin + 1), 2), mix);
             float v = ShownBandAt(s, u) * (.65f + .35f * noise) * (1 + s.Pulse * .3f);
-            float len = maxLen * (.05f + PrismGain * Clamp01(v));
+            float len = maxLen * (.05f + 0.95f * Clamp01(v));
             float ang = spin + k * MathF.Tau / count - MathF.PI / 2;
             float cosA = MathF.Cos(ang), sinA = MathF.Sin(ang);
             float ix = s.CX + cosA * radius, iy = s.CY + sinA * radius;
             float ox = s.CX + cosA * (radius + len), oy = s.CY + sinA * (radius + len);
-            var c = Blend3(s, u * NebulaGain);
+            var c = Blend3(s, u * 0.8f);
             switch (shape)
             {
                 case 1: // sparks at the bar tips
-                    Spark(d, s, ox, oy, w * CloudThicknessGain, c, PrismGain);
+                    Spark(d, s, ox, oy, w * 0.7f, c, 0.95f);
                     break;
                 case 2: // connected thin line
                     // The connected line remembers the first tip and closes back to it from the
                     // last bar.
                     if (k == 0) { firstX = ox; firstY = oy; }
-                    else Line(d, lastX, lastY, ox, oy, A(s, c, PrismGain), w * .5f, true);
-                    if (k == count - 1) Line(d, ox, oy, firstX, firstY, A(s, c, PrismGain), w * .5f, true);
+                    else Line(d, lastX, lastY, ox, oy, A(s, c, 0.95f), w * .5f, true);
+                    if (k == count - 1) Line(d, ox, oy, firstX, firstY, A(s, c, 0.95f), w * .5f, true);
                     break;
                 default: // block column with a halo
-                    Line(d, ix, iy, ox, oy, A(s, c, .16f), w * FogGain, false);
-                    Line(d, ix, iy, ox, oy, A(s, c, PrismGain), w, false);
+                    Line(d, ix, iy, ox, oy, A(s, c, .16f), w * 2.4f, false);
+                    Line(d, ix, iy, ox, oy, A(s, c, 0.95f), w, false);
                     break;
             }
             lastX = ox;

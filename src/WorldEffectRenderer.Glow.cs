@@ -33,7 +33,7 @@ internal sealed partial class WorldEffectRenderer
                 // Fainter layers sit higher up the screen when swing is non-zero, so they read as
                 // further back; the front layer stays near the bottom edge.
                 float oy = s.Bottom - s.H * (0.02f + 0.36f * swing * (1f - opacity)) - s.H * 0.02f * Hash(s.Seed, index, 3);
-                float length = s.Sz * 150f * beam * (FadeOutSeconds + 0.2f * Hash(s.Seed, index, 4));
+                float length = s.Sz * 150f * beam * (0.9f + 0.2f * Hash(s.Seed, index, 4));
                 float width = s.Sz * 19.5f * beam;
                 // Per-light time offset so the lights sway out of step; a radius of 100 puts every
                 // light on the same beat.

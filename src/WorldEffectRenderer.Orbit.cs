@@ -53,8 +53,8 @@ internal sealed partial class WorldEffectRenderer
         int count = Count(s, s.P0, 160);
         int shapeSetting = (int)s.P1;
         float outline = s.P2 / 100f;
-        // The frequency has a floor of BloomScale, so the duration stays finite when P3 is 0.
-        float frequency = MathF.Max(BloomScale, s.P3 / 100f);
+        // The frequency has a floor of 0.25, so the duration stays finite when P3 is 0.
+        float frequency = MathF.Max(0.25f, s.P3 / 100f);
         for (int index = 0; index < count; index++)
         {
             float parallax = 0.35f + 0.65f * Hash(s.Seed, index, 1);

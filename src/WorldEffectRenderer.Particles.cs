@@ -27,26 +27,26 @@ internal sealed partial class WorldEffectRenderer : IDisposable
         float turn = s.P2 >= 0.5f ? Ph(s, 1.0 / 64.0, 0f) * MathF.PI * 2f : 0f;
         float growth = s.Sz / s.U;
 
-        Sprite(d, s, "fx.rays", cx, cy, s.Sz * 400f * (1f + BloomScale * 1.2f * s.Pulse), s.Sz * 400f * (1f + BloomScale * 1.2f * s.Pulse), turn, Pick(s, 2), 0.3f + 0.6f * BloomScale * s.Pulse);
+        Sprite(d, s, "fx.rays", cx, cy, s.Sz * 400f * (1f + 0.25f * 1.2f * s.Pulse), s.Sz * 400f * (1f + 0.25f * 1.2f * s.Pulse), turn, Pick(s, 2), 0.3f + 0.6f * 0.25f * s.Pulse);
         for (int k = 0; k < rays; k++)
         {
             float angle = turn + k * MathF.PI * 2f / rays;
-            float len = length * (0.75f + BloomScale * Sn(s, 0.06, k * 0.37f));
-            float half = length * (0.035f + 0.02f * Hash(s.Seed, k, 1)) * (1f + BloomScale * s.Pulse) * growth;
+            float len = length * (0.75f + 0.25f * Sn(s, 0.06, k * 0.37f));
+            float half = length * (0.035f + 0.02f * Hash(s.Seed, k, 1)) * (1f + 0.25f * s.Pulse) * growth;
             float strength = 0.08f + 0.05f * Sn(s, 0.1, k * 0.21f) + 0.05f * s.Pulse;
             var rayColor = Pick(s, k % 2);
             // When the shaft sprite draws, the core is drawn as a sprite too, so sprite and vector
             // rays are never mixed within a single ray.
             if (Shaft(d, s, cx, cy, angle, len, half, rayColor, strength))
             {
-                Shaft(d, s, cx, cy, angle, len * NebulaGain, half * 0.35f, Whiten(rayColor, 0.4f), strength * 1.2f);
+                Shaft(d, s, cx, cy, angle, len * 0.8f, half * 0.35f, Whiten(rayColor, 0.4f), strength * 1.2f);
                 continue;
             }
             Ray(d, cx, cy, angle, len, half, A(s, rayColor, strength));
-            Ray(d, cx, cy, angle, len * NebulaGain, half * 0.35f, A(s, Whiten(rayColor, 0.4f), strength * 1.2f));
+            Ray(d, cx, cy, angle, len * 0.8f, half * 0.35f, A(s, Whiten(rayColor, 0.4f), strength * 1.2f));
         }
 
-        Glow(d, s, cx, cy, s.Sz * 170f * (1f + BloomScale * 1.2f * s.Pulse), Pick(s, 2), 0.4f, 6);
+        Glow(d, s, cx, cy, s.Sz * 170f * (1f + 0.25f * 1.2f * s.Pulse), Pick(s, 2), 0.4f, 6);
     }
 
     private static bool Shaft(CanvasDrawingSession d, in WorldEffectScene s, float ox, float oy, float angle, float length, float halfWidth, Color c, float alpha)
@@ -63,7 +63,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
         // starts at the origin.
         return Sprite(d, s, "fx.shaft",
             ox + cos * length / 2f, oy + sin * length / 2f, length / 2f,
-            halfWidth * AuroraGain, angle, c, alpha * 2.82f);
+            halfWidth * 1.4f, angle, c, alpha * 2.82f);
     }
 
     private static void LensFlare(CanvasDrawingSession d, in WorldEffectScene s)
@@ -85,15 +85,15 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                 fy = s.Y + s.H * 0.3f;
                 break;
             default:
-                fx = s.X + s.W * BloomScale;
-                fy = s.Y + s.H * BloomScale;
+                fx = s.X + s.W * 0.25f;
+                fy = s.Y + s.H * 0.25f;
                 break;
         }
 
         float grow = 1f + 0.5f * s.Pulse;
         var warm = Whiten(Pick(s, 0), 0.4f);
-        Glow(d, s, fx, fy, s.Sz * 150f * grow, warm, FadeOutSeconds, 7);
-        Spark(d, s, fx, fy, s.Sz * 12f, Color.FromArgb(255, 255, 255, 255), PrismGain);
+        Glow(d, s, fx, fy, s.Sz * 150f * grow, warm, 0.9f, 7);
+        Spark(d, s, fx, fy, s.Sz * 12f, Color.FromArgb(255, 255, 255, 255), 0.95f);
 
         if (s.P1 >= 0.5f)
         {
@@ -107,7 +107,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             {
                 d.FillEllipse(fx, fy, s.W * 0.42f, s.Sz * 4f * grow, A(s, warm, 0.35f));
                 d.FillEllipse(fx, fy, s.W * 0.22f, s.Sz * 1.6f, A(s, warm, 0.6f));
-                d.FillEllipse(fx, fy, s.Sz * 2f, s.Sz * 70f, A(s, warm, BloomScale));
+                d.FillEllipse(fx, fy, s.Sz * 2f, s.Sz * 70f, A(s, warm, 0.25f));
             }
         }
 
@@ -131,7 +131,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                     d.FillCircle(gx, gy, radius * 0.85f, A(s, c, 0.05f));
                 }
             }
-            else if (!Sprite(d, s, "fx.flare.ring", gx, gy, radius / NebulaGain, radius / NebulaGain, 0f, c, 0.165f))
+            else if (!Sprite(d, s, "fx.flare.ring", gx, gy, radius / 0.8f, radius / 0.8f, 0f, c, 0.165f))
             {
                 d.FillCircle(gx, gy, radius, A(s, c, 0.07f));
                 d.DrawCircle(gx, gy, radius, A(s, c, 0.14f), 2f * s.U);
@@ -170,7 +170,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                 if (k == 0)
                 {
                     float head = s.Sz * 18f * (1f + s.Pulse * 0.6f);
-                    Glow(d, s, herX, herY, head * FogGain, c, 0.6f, 5);
+                    Glow(d, s, herX, herY, head * 2.4f, c, 0.6f, 5);
                     Glint(d, s, herX, herY, head * 1.5f, Ph(s, 1.0 / 4.0, 0f) * MathF.PI * 2f, c, 1f, "fx.glint.4");
                     continue;
                 }
@@ -181,7 +181,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                 float rise = Signed(s.Seed, n * 977 + k, 6) * 10f * s.U * age;
                 float twinkle = 0.5f + 0.5f * Sn(s, 2.5, Hash(s.Seed, n * 977 + k, 7));
                 var tail = MathF.Pow(1f - age, 1.5f) * (0.4f + 0.6f * twinkle);
-                Spark(d, s, herX + scatter, herY + rise, s.Sz * (1.5f + MoonCloudGain * (1f - age)), Blend3(s, n / 3f + age * 0.3f), tail);
+                Spark(d, s, herX + scatter, herY + rise, s.Sz * (1.5f + 3.5f * (1f - age)), Blend3(s, n / 3f + age * 0.3f), tail);
                 if (k % 3 == 0)
                 {
                     Glint(d, s, herX + scatter, herY + rise, s.Sz * 10f * (1f - age) * twinkle, 0f, c, tail, "fx.glint.4");
@@ -207,7 +207,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                 continue;
             }
             int key = Key(i, Generation(s, i, period, 9));
-            float size = s.Sz * (16f + 22f * Hash(s.Seed, key, 2)) * (1f + BloomScale * s.Pulse);
+            float size = s.Sz * (16f + 22f * Hash(s.Seed, key, 2)) * (1f + 0.25f * s.Pulse);
             float baseX = s.X + Hash(s.Seed, key, 3) * s.W + Sn(s, 0.18 + 0.1 * Hash(s.Seed, i, 4), Hash(s.Seed, i, 5)) * 40f * s.U * sway;
             // The heart starts two sizes below the bottom and ends two sizes above the top, so it
             // enters and leaves fully out of view.
@@ -215,7 +215,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             // Fade-in covers the first sixth of the life and fade-out the last third, capped at
             // 0.85.
             float fade = Smooth(t * 6f) * Smooth((1f - t) * 3f) * 0.85f;
-            var tilt = Sn(s, 0.2, Hash(s.Seed, i, 6)) * BloomScale * sway;
+            var tilt = Sn(s, 0.2, Hash(s.Seed, i, 6)) * 0.25f * sway;
             var c = Pick(s, i);
             Glow(d, s, baseX, herY, size * 1.9f, c, fade * 0.3f, 4);
             if (!SpriteOver(d, s, "fx.heart", baseX, herY, size * 1.08f, size * 1.08f, tilt, c, fade))
@@ -224,7 +224,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             }
             if (proud && Hash(s.Seed, i, 7) < 0.5f)
             {
-                Glint(d, s, baseX + size * 1.2f, herY - size, size * CloudThicknessGain * (0.5f + 0.5f * Sn(s, 1.3, Hash(s.Seed, i, 8))), 0f, Whiten(c, 0.6f), fade, "fx.glint.4");
+                Glint(d, s, baseX + size * 1.2f, herY - size, size * 0.7f * (0.5f + 0.5f * Sn(s, 1.3, Hash(s.Seed, i, 8))), 0f, Whiten(c, 0.6f), fade, "fx.glint.4");
             }
         }
     }
@@ -255,7 +255,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             // As step runs from 0 to 1, the band slides from fully off one side to fully off the
             // other. For example, with span 1000 and width 100, offset runs from -600 to 500.
             float offset = -span / 2f + step * (span + width) - width;
-            float alpha = CloudThicknessGain * (0.75f + BloomScale * Sn(s, 0.08, band * 0.3f)) * (1f + s.Pulse * 0.6f);
+            float alpha = 0.7f * (0.75f + 0.25f * Sn(s, 0.08, band * 0.3f)) * (1f + s.Pulse * 0.6f);
             if (rainbowImage != null)
             {
                 var outer = d.Transform;
@@ -317,7 +317,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             int kind = shape == 2
                 ? (Hash(s.Seed, i, 9) < 0.5f ? 0 : 1)
                 : shape;
-            float durability = flutter * MathF.PI * 0.6f + Hash(s.Seed, i, MirrorGlintMax) * 6f;
+            float durability = flutter * MathF.PI * 0.6f + Hash(s.Seed, i, 10) * 6f;
             // Shape 2 chooses from all six sprites, shape 1 always uses sprite 3, and otherwise
             // the choice comes from ConfettiSquares.
             int pick = shape == 2
@@ -328,7 +328,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             float pickScale = ConfettiScale[pick];
             // Scaling the width by |cos(flutter)| imitates a flipping piece; the floor of 0.15
             // keeps it from vanishing edge-on.
-            if (!Sprite(d, s, WorldEffectSpriteIds.Confettis[pick], baseX, drop, size * 0.5f * pickScale * MathF.Max(0.15f, MathF.Abs(spread)), size * 0.5f * pickScale, durability, c, PrismGain))
+            if (!Sprite(d, s, WorldEffectSpriteIds.Confettis[pick], baseX, drop, size * 0.5f * pickScale * MathF.Max(0.15f, MathF.Abs(spread)), size * 0.5f * pickScale, durability, c, 0.95f))
             {
                 // The back face, where spread is negative, is darkened by 30% toward black,
                 // keeping the piece's alpha.
@@ -338,11 +338,11 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                 }
                 if (kind == 0)
                 {
-                    RotRect(d, baseX, drop, size * MathF.Max(0.12f, MathF.Abs(spread)), size * 0.6f, durability, A(s, c, FadeOutSeconds));
+                    RotRect(d, baseX, drop, size * MathF.Max(0.12f, MathF.Abs(spread)), size * 0.6f, durability, A(s, c, 0.9f));
                 }
                 else
                 {
-                    RotEllipse(d, baseX, drop, size * 0.5f * MathF.Max(0.15f, MathF.Abs(spread)), size * 0.5f, durability, A(s, c, FadeOutSeconds));
+                    RotEllipse(d, baseX, drop, size * 0.5f * MathF.Max(0.15f, MathF.Abs(spread)), size * 0.5f, durability, A(s, c, 0.9f));
                 }
             }
         }
@@ -379,9 +379,9 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                 Glow(d, s, emberX, emberY, size * 4f, c, alpha * 0.35f, 3);
                 Dot(d, emberX, emberY, size, A(s, Whiten(c, 0.3f), alpha));
             }
-            if (Hash(s.Seed, key, 9) < BloomScale)
+            if (Hash(s.Seed, key, 9) < 0.25f)
             {
-                Line(d, emberX, emberY, emberX - sway * size * 2f, emberY + size * 6f, A(s, c, alpha * 0.5f), size * NebulaGain, true);
+                Line(d, emberX, emberY, emberX - sway * size * 2f, emberY + size * 6f, A(s, c, alpha * 0.5f), size * 0.8f, true);
             }
         }
     }
@@ -426,10 +426,10 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             {
                 float rise = EaseOut(age / 1.2f);
                 float apex = s.Bottom - rise * (s.Bottom - targetY);
-                if (!Streak(d, s, targetX, apex + 40f * s.U * (1f - rise), targetX, apex, s.Sz * 6f, Whiten(hot, 0.3f), FadeOutSeconds))
+                if (!Streak(d, s, targetX, apex + 40f * s.U * (1f - rise), targetX, apex, s.Sz * 6f, Whiten(hot, 0.3f), 0.9f))
                 {
                     Line(d, targetX, apex, targetX, apex + 40f * s.U * (1f - rise), A(s, hot, 0.5f), 2f * s.U, true);
-                    Dot(d, targetX, apex, s.Sz * 3f, A(s, Whiten(hot, 0.6f), FadeOutSeconds));
+                    Dot(d, targetX, apex, s.Sz * 3f, A(s, Whiten(hot, 0.6f), 0.9f));
                 }
                 continue;
             }
@@ -438,22 +438,22 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             // ease reaches 1 when age is 4.7, which is the same cutoff as the visibility check, so
             // fade drops to 0 exactly as the shot is culled.
             float ease = burst / 3.5f;
-            if (burst < BloomScale)
+            if (burst < 0.25f)
             {
-                Glow(d, s, targetX, targetY, s.Sz * 120f * (1f - burst / BloomScale), Whiten(hot, CloudThicknessGain), FadeOutSeconds, 5);
+                Glow(d, s, targetX, targetY, s.Sz * 120f * (1f - burst / 0.25f), Whiten(hot, 0.7f), 0.9f, 5);
             }
             float baseSpeed = s.Sz * (170f + 110f * Hash(s.Seed, key, 3));
             float fade = MathF.Pow(1f - ease, 1.5f);
             for (int k = 0; k < sparks; k++)
             {
                 float angle = k * MathF.PI * 2f / sparks + Hash(s.Seed, key, k) * 0.15f;
-                float speed = 0.75f + BloomScale * Hash(s.Seed, key, k + 500);
-                float pathA = baseSpeed * speed * EaseOut(burst / AuroraGain);
-                // The streak tail follows the same path delayed by BloomScale and is floored at 0,
+                float speed = 0.75f + 0.25f * Hash(s.Seed, key, k + 500);
+                float pathA = baseSpeed * speed * EaseOut(burst / 1.4f);
+                // The streak tail follows the same path delayed by 0.25 and is floored at 0,
                 // so it starts at the centre.
-                float pathB = baseSpeed * speed * EaseOut(MathF.Max(0f, burst - BloomScale) / AuroraGain);
+                float pathB = baseSpeed * speed * EaseOut(MathF.Max(0f, burst - 0.25f) / 1.4f);
                 float gravity = blast * burst * burst * s.U * 9f;
-                float gravityB = blast * MathF.Max(0f, burst - BloomScale) * MathF.Max(0f, burst - BloomScale) * s.U * 9f;
+                float gravityB = blast * MathF.Max(0f, burst - 0.25f) * MathF.Max(0f, burst - 0.25f) * s.U * 9f;
                 float cos = MathF.Cos(angle);
                 float sin = MathF.Sin(angle);
                 float x1 = targetX + cos * pathA;
@@ -519,8 +519,8 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             {
                 d.FillEllipse(baseX, herY, radius * sheen, radius / sheen, A(s, rim, 0.06f * fade));
                 d.DrawEllipse(baseX, herY, radius * sheen, radius / sheen, A(s, rim, 0.45f * fade), 1.6f * s.U);
-                Arc(d, baseX, herY, radius * NebulaGain * sheen, radius * NebulaGain / sheen, 3.6f, 4.9f, A(s, Whiten(rim, 0.5f), 0.6f * fade), FogGain * s.U, 8);
-                Dot(d, baseX - radius * 0.38f, herY - radius * 0.42f, radius * 0.13f, A(s, white, NebulaGain * fade));
+                Arc(d, baseX, herY, radius * 0.8f * sheen, radius * 0.8f / sheen, 3.6f, 4.9f, A(s, Whiten(rim, 0.5f), 0.6f * fade), 2.4f * s.U, 8);
+                Dot(d, baseX - radius * 0.38f, herY - radius * 0.42f, radius * 0.13f, A(s, white, 0.8f * fade));
             }
         }
     }
@@ -574,7 +574,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             for (int k = 0; k < sparks; k++)
             {
                 int salt = j * 1000 + k;
-                float life = 2.6f + NebulaGain * Hash(s.Seed, salt, 1);
+                float life = 2.6f + 0.8f * Hash(s.Seed, salt, 1);
                 float t = Life(s, salt, life, 2);
                 if (!Emitted(s, salt, life, 2))
                 {
@@ -590,7 +590,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                 float progress = t * 1.15f;
                 float x = sx + speed * MathF.Sin(start) * 1.6f * progress;
                 float y = baseY - speed * MathF.Cos(start) * 4f * progress * (1f - progress);
-                float fade = MathF.Pow(1f - t, CloudThicknessGain) * (CloudThicknessGain + 0.3f * s.Pulse);
+                float fade = MathF.Pow(1f - t, 0.7f) * (0.7f + 0.3f * s.Pulse);
                 var c = Pick(s, salt);
                 Spark(d, s, x, y, s.Sz * (3.2f + 2.2f * Hash(s.Seed, key, 5)), c, fade);
                 if (k % 7 == 0)
@@ -629,8 +629,8 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             // Vertical distance is scaled by 0.85, flattening the spiral into an ellipse.
             float y = s.CY + MathF.Sin(armAngle) * distance * 0.85f;
             float fade = Smooth(ride * 4f) * Smooth((1f - ride) * 6f) * (0.4f + 0.6f * (1f - ride));
-            float head = s.Sz * (AuroraGain + 2.6f * (1f - ride)) * (1f + s.Pulse * 0.4f);
-            var c = Blend3(s, ride * NebulaGain + (float)arm / arms);
+            float head = s.Sz * (1.4f + 2.6f * (1f - ride)) * (1f + s.Pulse * 0.4f);
+            var c = Blend3(s, ride * 0.8f + (float)arm / arms);
 
             // 尾: 同じ弧を少しだけ遅れた位置から引く
             float backAngle = armAngle - 0.12f;
@@ -641,7 +641,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             float backY = s.CY + MathF.Sin(backAngle) * backDistance * 0.85f;
             if (!Streak(d, s, backX, backY, x, y, head * 2f, c, fade))
             {
-                Line(d, backX, backY, x, y, A(s, c, fade * CloudThicknessGain), head * 1.1f, true);
+                Line(d, backX, backY, x, y, A(s, c, fade * 0.7f), head * 1.1f, true);
                 Dot(d, x, y, head, A(s, c, fade));
             }
         }

@@ -22,7 +22,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
         // The vertical beam uses a slower rate (0.125 / 1.375) and an offset, so the two beams
         // never lock into step.
         float lineY = s.Y + (0.5f + 0.5f * Sn(s, 0.125)) * s.H;
-        float lineX = s.X + (0.5f + 0.5f * Sn(s, 0.125 / 1.375, BloomScale)) * s.W;
+        float lineX = s.X + (0.5f + 0.5f * Sn(s, 0.125 / 1.375, 0.25f)) * s.W;
 
         bool horizontalBeam = mode is 0 or 2;
         bool verticalBeam = mode is 1 or 2;
@@ -67,9 +67,9 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             UiColor coreV = Pick(s, 1);
             for (int echo = 6; echo >= 1; echo--)
             {
-                // The echo offset subtracts from BloomScale because the current vertical beam
-                // already uses BloomScale as its phase offset.
-                float x = s.X + (0.5f + 0.5f * Sn(s, 0.125 / 1.375, BloomScale - echo * 0.008f)) * s.W;
+                // The echo offset subtracts from 0.25 because the current vertical beam
+                // already uses 0.25 as its phase offset.
+                float x = s.X + (0.5f + 0.5f * Sn(s, 0.125 / 1.375, 0.25f - echo * 0.008f)) * s.W;
                 Line(d, x, s.Y, x, s.Bottom, A(s, coreV, 0.12f * (1f - echo / 7f)), 2f * s.U);
             }
             Line(d, lineX, s.Y, lineX, s.Bottom, A(s, coreV, 0.08f), 40f * s.U);
@@ -87,17 +87,17 @@ internal sealed partial class WorldEffectRenderer : IDisposable
         int sides = Math.Clamp((int)s.P0, 3, 16);
         float turnsTarget = s.P1 / 100f;
         float r0 = MathF.Max(s.W, s.H) * 0.6f;
-        // Phase advances by one puff spacing per 4 / (0.125 * BlastPuffs) time units, so puffs
+        // Phase advances by one puff spacing per 4 / (0.125 * 14) time units, so puffs
         // slide outward and the ring at k = 1 wraps back to the centre.
-        float phase = Frac(s.T * 0.125 * BlastPuffs / 4);
+        float phase = Frac(s.T * 0.125 * 14 / 4);
         float rotation = Ph(s, 0.125 / 8, 0) * MathF.PI * 2f;
 
         float prevR = 0f;
         float prevAng = 0f;
         float prevAlpha = 0f;
-        for (int i = 0; i < BlastPuffs; i++)
+        for (int i = 0; i < 14; i++)
         {
-            float k = (i + phase) / BlastPuffs;          // 0 = fresh puff at the centre, 1 = last ring of the arc
+            float k = (i + phase) / 14;          // 0 = fresh puff at the centre, 1 = last ring of the arc
             // Radius grows with k^2.3, so rings crowd near the centre and spread out toward the
             // edge, giving the depth.
             float r = r0 * (0.04f + MathF.Pow(k, 2.3f) * 1.3f);
@@ -345,7 +345,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
         // Time since the current flash is turned into seconds so the decay does not depend on
         // tempo.
         float sincePeak = (float)(s.T - flashIndex * interval) * s.SecondsPerT;
-        float envelope = MathF.Exp(-sincePeak / (0.03f + brightness * BloomScale));
+        float envelope = MathF.Exp(-sincePeak / (0.03f + brightness * 0.25f));
         // Below 0.004 the flash cannot be seen, so it returns before the event check and the fill.
         if (envelope < 0.004f) return;
         if (!EventEmitted(s, flashIndex * interval)) return;
@@ -670,7 +670,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
         float amplitudeY = s.H * 0.42f * MathF.Min(1.2f, s.Sz / s.U);
         float rotation = Ph(s, 1.0 / 32) * MathF.PI * 2f;
         float ripple = Ph(s, 0.125);
-        float lineWidth = MathF.Min(s.W, s.H) * 0.032f * (s.P2 > 0 ? s.P2 / 100f : 1f) * (1f + s.Pulse * BloomScale);
+        float lineWidth = MathF.Min(s.W, s.H) * 0.032f * (s.P2 > 0 ? s.P2 / 100f : 1f) * (1f + s.Pulse * 0.25f);
 
         // About one segment per degree of the loop shown, at least 12.
         int segments = Math.Clamp((int)(visible * 360), 12, 360);
@@ -687,7 +687,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                 // per-segment taper
                 float taper = (j / (float)segments);
                 // Width tapers from tail to head, so the trail is thin at its old end.
-                float wTri = BloomScale + 0.75f * Smooth(taper / BloomScale);
+                float wTri = 0.25f + 0.75f * Smooth(taper / 0.25f);
                 Line(d, prevX, prevY, tx, ty, A(s, Blend3(s, Frac(u)), 1f), lineWidth * wTri, true);
             }
             prevX = tx;
@@ -709,16 +709,16 @@ internal sealed partial class WorldEffectRenderer : IDisposable
         float screenW = s.W;
         for (int i = 0; i < patchCount; i++)
         {
-            float px = s.CX + (Hash(s.Seed, i, 1) - 0.5f) * screenW * 0.8f + drift * BloomScale * screenW * Noise(s, 0.02 + 0.02 * Hash(s.Seed, i, 2), Hash(s.Seed, i, 3));
-            float py = s.CY + (Hash(s.Seed, i, 4) - 0.5f) * s.H * 0.8f + drift * BloomScale * s.H * Noise(s, 0.02 + 0.02 * Hash(s.Seed, i, 5), Hash(s.Seed, i, 6));
-            float size = MathF.Max(screenW, s.H) * (BloomScale + 0.2f * Hash(s.Seed, i, 7)) * MathF.Min(2f, s.Sz / s.U);
+            float px = s.CX + (Hash(s.Seed, i, 1) - 0.5f) * screenW * 0.8f + drift * 0.25f * screenW * Noise(s, 0.02 + 0.02 * Hash(s.Seed, i, 2), Hash(s.Seed, i, 3));
+            float py = s.CY + (Hash(s.Seed, i, 4) - 0.5f) * s.H * 0.8f + drift * 0.25f * s.H * Noise(s, 0.02 + 0.02 * Hash(s.Seed, i, 5), Hash(s.Seed, i, 6));
+            float size = MathF.Max(screenW, s.H) * (0.25f + 0.2f * Hash(s.Seed, i, 7)) * MathF.Min(2f, s.Sz / s.U);
             UiColor color = Pick(s, i);
             float hue = Hash(s.Seed, i, 8) * MathF.PI * 2f + 0.4f * Sn(s, 1.0 / 96, Hash(s.Seed, i, 9));
             // falls back to a soft ellipse when the light-leak sprite can't be drawn
             if (!Sprite(d, s, "fx.lightleak", px, py, size * 1.1f, size * 1.1f, hue,
                 Whiten(color, 0.3f), (0.32f + 0.2f * s.Pulse) * 3))
             {
-                SoftEllipse(d, s, px, py, size, size, color, 0.32f + 0.2f * s.Pulse, MirrorGlintMax);
+                SoftEllipse(d, s, px, py, size, size, color, 0.32f + 0.2f * s.Pulse, 10);
             }
         }
     }

@@ -206,7 +206,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
 
             if (Hash(s.Seed, i, 4) < twinkle * 0.3f)
             {
-                Glow(d, s, x, y, core * 7f, col, BloomScale * a, 3);
+                Glow(d, s, x, y, core * 7f, col, 0.25f * a, 3);
                 Glint(d, s, x, y, core * 7f * a * (1f + s.Pulse * 0.4f), 0f, col, a,
                       "fx.glint.8");
             }
@@ -443,10 +443,10 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             float height = s.H * band * (0.7f + 0.3f * (0.5f + 0.5f * Sn(s, 0.05, u * 2.3f)));
             float phase = MathF.Pow(0.5f + 0.5f * Sn(s, 0.07, u * 2.9f + 0.3f), 1.5f);
             float top = phase * (1f + s.Pulse * 0.4f);
-            var hue = Blend3(s, u * NebulaGain + Ph(s, 1.0 / 0x80, 0f));
+            var hue = Blend3(s, u * 0.8f + Ph(s, 1.0 / 0x80, 0f));
             float x = s.X + i * step;
 
-            if (s.Sprites != null && s.Sprites.TryGetTinted("fx.aurora", hue, s.W / AuroraGain * PixelScale(d),
+            if (s.Sprites != null && s.Sprites.TryGetTinted("fx.aurora", hue, s.W / 1.4f * PixelScale(d),
                     height * 1.2f * PixelScale(d), out var img, out var src))
             {
                 // Each column takes a narrow slice of the tinted sprite, at least one pixel wide,

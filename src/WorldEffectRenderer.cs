@@ -79,17 +79,17 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             float size = s.Sz * (34f + 26f * Hash(s.Seed, key, 5)) * depth;
             float x = s.X + Frac(Hash(s.Seed, key, 6) + speed * progress * 0.4f) * s.W + phase * 50f * s.U * sway * depth;
             float y = s.Y - margin + progress * (s.H + margin * 2f) - System.MathF.Abs(phase) * 14f * s.U * sway;
-            float rot = phase * NebulaGain * sway + (Hash(s.Seed, key, 7) - 0.5f) * AuroraGain;
+            float rot = phase * 0.8f * sway + (Hash(s.Seed, key, 7) - 0.5f) * 1.4f;
             float stretch = System.MathF.Max(0.3f, System.MathF.Abs(Cs(s, 0.07 + 0.06 * Hash(s.Seed, i, 8), Hash(s.Seed, i, 9))));
-            float alpha = (NebulaGain + 0.2f * depth) * Smooth(progress * 12f) * Smooth((1f - progress) * 12f);
+            float alpha = (0.8f + 0.2f * depth) * Smooth(progress * 12f) * Smooth((1f - progress) * 12f);
             Color main = Pick(s, i);
             // Three authored look variants; per-emitter pick so the mix stays even.
-            string sprite = WorldEffectSpriteIds.Feathers[(int)(Hash(s.Seed, i, MirrorGlintMax) * 3f) % 3];
+            string sprite = WorldEffectSpriteIds.Feathers[(int)(Hash(s.Seed, i, 10) * 3f) % 3];
             if (!Sprite(d, s, sprite, x, y, size * stretch, size, rot, main, alpha))
             {
                 RotEllipse(d, x, y, size * 0.3f * stretch, size, rot, A(s, main, alpha * 0.85f));
                 float yawX = -System.MathF.Sin(rot), yawY = System.MathF.Cos(rot);
-                Line(d, x - yawX * size * 1.1f, y - yawY * size * 1.1f, x + yawX * size * 0.9f, y + yawY * size * 0.9f, A(s, shaft, alpha * CloudThicknessGain), 1.2f * s.U, false);
+                Line(d, x - yawX * size * 1.1f, y - yawY * size * 1.1f, x + yawX * size * 0.9f, y + yawY * size * 0.9f, A(s, shaft, alpha * 0.7f), 1.2f * s.U, false);
             }
         }
     }
@@ -137,10 +137,10 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                 // The tail grows from half its length to full length over the fall.
                 float width = s.Sz * (10f + 6f * Hash(s.Seed, key, 3)), span2 = s.Sz * (150f + 110f * Hash(s.Seed, key, 2)) * (0.5f + 0.5f * u);
                 if (!Streak(d, s, hx - sinA * span2, hy - cosA * span2, hx, hy, width * 3.2f, hot, 1f))
-                    Line(d, hx - sinA * span2, hy - cosA * span2, hx, hy, A(s, hot, NebulaGain), width * 1.2f, true);
-                Glow(d, s, hx, hy, width * 6f, hot, NebulaGain, 5);
+                    Line(d, hx - sinA * span2, hy - cosA * span2, hx, hy, A(s, hot, 0.8f), width * 1.2f, true);
+                Glow(d, s, hx, hy, width * 6f, hot, 0.8f, 5);
                 if (!Sprite(d, s, WorldEffectSpriteIds.Fires[key & 1], hx, hy, width * 3f, width * 3f, Hash(s.Seed, key, 5) * 2f * System.MathF.PI + age * 2f, Whiten(hot, 0.6f), 1f))
-                    Spark(d, s, hx, hy, width * NebulaGain, core, 1f);
+                    Spark(d, s, hx, hy, width * 0.8f, core, 1f);
                 for (int g = 0; g < 10; g++)
                 {
                     // Trailing sparks are scattered back along the tail and sideways,
@@ -150,7 +150,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                     float burn = 0.5f + 0.5f * Sn(s, 4f + 3f * Hash(s.Seed, key, 50 + g), Hash(s.Seed, key, 60 + g));
                     Spark(d, s, hx - sinA * back2 - cosA * side, hy - cosA * back2 + sinA * side,
                         s.Sz * (1.2f + 1.6f * Hash(s.Seed, key, 70 + g)), hot,
-                        (1f - back2 / (span2 * 1.2f)) * burn * NebulaGain);
+                        (1f - back2 / (span2 * 1.2f)) * burn * 0.8f);
                 }
             }
             else Blast(d, s, key, ax, impactY, s.Sz * 150f * sizeMul, age - 1.6f, 2.6f, hot, core, true, true, true);
@@ -168,8 +168,8 @@ internal sealed partial class WorldEffectRenderer : IDisposable
         float sizeMul = s.P2 / 100f;
         bool smokeOn = s.P3 >= 0.5f, halo = s.P4 >= 0.5f;
         long current = (long)System.Math.Floor(s.T / interval);
-        // This covers the 3.2 s blast life, capped at MirrorGlintMax (10) slots.
-        int span = System.Math.Min(MirrorGlintMax, (int)System.Math.Ceiling(3.2f / interval) + 1);
+        // This covers the 3.2 s blast life, capped at 10 slots.
+        int span = System.Math.Min(10, (int)System.Math.Ceiling(3.2f / interval) + 1);
         for (int back = 0; back < span; back++)
         {
             long k = current - back;
@@ -182,9 +182,9 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                 // same slot land in different places.
                 int key = Key(53 + b * 7, k);
                 float ax = s.X + (0.12f + 0.76f * Hash(s.Seed, key, 1)) * s.W;
-                float ay = s.Y + (0.15f + CloudThicknessGain * Hash(s.Seed, key, 2)) * s.H;
-                float r = s.Sz * 130f * sizeMul * (CloudThicknessGain + 0.6f * Hash(s.Seed, key, 3));
-                Blast(d, s, key, ax, ay, r, age, 3.2f, Pick(s, key), Whiten(s.C0, CloudThicknessGain), smokeOn, false, halo);
+                float ay = s.Y + (0.15f + 0.7f * Hash(s.Seed, key, 2)) * s.H;
+                float r = s.Sz * 130f * sizeMul * (0.7f + 0.6f * Hash(s.Seed, key, 3));
+                Blast(d, s, key, ax, ay, r, age, 3.2f, Pick(s, key), Whiten(s.C0, 0.7f), smokeOn, false, halo);
             }
         }
     }
@@ -196,7 +196,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
     private static void Blast(CanvasDrawingSession d, in WorldEffectScene s, int key, float x, float y,
         float r, float age, float life, Color hot, Color core, bool smoke, bool upward, bool ring)
     {
-        Color hot1 = Whiten(hot, 0.75f), hot2 = Whiten(hot, BloomScale), hot3 = Mix(hot, Color.FromArgb(255, 90, 24, 12), 0.55f);
+        Color hot1 = Whiten(hot, 0.75f), hot2 = Whiten(hot, 0.25f), hot3 = Mix(hot, Color.FromArgb(255, 90, 24, 12), 0.55f);
         Color fume = Color.FromArgb(255, 72, 66, 62), fumeLight = Color.FromArgb(255, 150, 146, 142);
         // Fireball + smoke + ember puffs.
         for (int pass = smoke ? 0 : 1; pass < 2; pass++)
@@ -212,15 +212,15 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                 // is not drawn, and this also covers embers that have not launched yet.
                 float prog = age2 / life2;
                 if (prog <= 0f || prog >= 1f) continue;
-                float dir = upward ? -System.MathF.PI * (0.1f + NebulaGain * Hash(s.Seed, key, 150 + i)) : Hash(s.Seed, key, 150 + i) * 2f * System.MathF.PI;
+                float dir = upward ? -System.MathF.PI * (0.1f + 0.8f * Hash(s.Seed, key, 150 + i)) : Hash(s.Seed, key, 150 + i) * 2f * System.MathF.PI;
                 // Puff 0 stays near the centre. The spread eases out through 1 − e^(−6·age),
                 // reaching about 95% after 0.5 s.
                 float spread = (i == 0 ? 0.05f : 0.25f + 0.6f * Hash(s.Seed, key, 155 + i)) * r * (1f - System.MathF.Exp(-age2 * 6f));
                 // The drop term is subtracted from y, so smoke rises over time. The (1 + 0.3·age)
                 // divisor slows the climb.
                 float drop = r * (upward ? 0.35f : 0.2f) * age2 * age2 / (1f + 0.3f * age2);
-                float pxx = x + System.MathF.Cos(dir) * spread, pyy = y + System.MathF.Sin(dir) * spread * (upward ? CloudThicknessGain : 0.85f) - drop;
-                float size = r * (i == 0 ? 0.6f : 0.35f + 0.3f * Hash(s.Seed, key, 160 + i)) * (0.3f + CloudThicknessGain * (1f - System.MathF.Exp(-age2 * 8f)) + 0.9f * prog);
+                float pxx = x + System.MathF.Cos(dir) * spread, pyy = y + System.MathF.Sin(dir) * spread * (upward ? 0.7f : 0.85f) - drop;
+                float size = r * (i == 0 ? 0.6f : 0.35f + 0.3f * Hash(s.Seed, key, 160 + i)) * (0.3f + 0.7f * (1f - System.MathF.Exp(-age2 * 8f)) + 0.9f * prog);
                 float rot = Hash(s.Seed, key, 165 + i) * 2f * System.MathF.PI + Signed(s.Seed, key, 170 + i) * prog * 1.2f;
                 if (pass == 0)
                 {
@@ -248,27 +248,27 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                 // If the sprite is missing, a glow stands in. The two-tone overlay is only drawn
                 // when the base sprite was drawn.
                 if (!Sprite(d, s, sprite, pxx, pyy, size, size, rot, first, alpha))
-                    Glow(d, s, pxx, pyy, size, hot, alpha * NebulaGain, 5);
+                    Glow(d, s, pxx, pyy, size, hot, alpha * 0.8f, 5);
                 else if (aMix > 0.002f) Sprite(d, s, sprite, pxx, pyy, size, size, rot, second, alpha * aMix);
             }
         // Core flash bloom that fades fast at the burst point.
         float flash = life * 0.22f;
         // The flash lasts 22% of the life. Its radius eases over the first 0.4 s and its alpha
         // fades out across the flash window.
-        if (age < flash) Glow(d, s, x, y - (upward ? r * 0.3f : 0), r * (0.35f + 0.25f * EaseOut(age / 0.4f)), hot1, CloudThicknessGain * (1f - Smooth(age / flash)), 5);
+        if (age < flash) Glow(d, s, x, y - (upward ? r * 0.3f : 0), r * (0.35f + 0.25f * EaseOut(age / 0.4f)), hot1, 0.7f * (1f - Smooth(age / flash)), 5);
         // A brief core glow ramps in over 0.06 s and has gone linearly by 0.3 s.
-        if (age < 0.3f) Glow(d, s, x, y, r * 1.2f * (0.5f + age / 0.6f), core, NebulaGain * Smooth(age / 0.06f) * (1f - age / 0.3f), 5);
+        if (age < 0.3f) Glow(d, s, x, y, r * 1.2f * (0.5f + age / 0.6f), core, 0.8f * Smooth(age / 0.06f) * (1f - age / 0.3f), 5);
         // Core white-hot fragments shooting out over 0.2–(life*0.7), fading toward burnout.
-        if (age > 0.2f && age < life * CloudThicknessGain)
+        if (age > 0.2f && age < life * 0.7f)
         {
             // Fragment alpha holds at full for the first half of the age/(life·0.7) window, then
             // eases to zero.
-            float fade = 1f - Smooth((age / (life * CloudThicknessGain) - 0.5f) / 0.5f);
-            for (int i = 0; i < MirrorGlintMax; i++)
+            float fade = 1f - Smooth((age / (life * 0.7f) - 0.5f) / 0.5f);
+            for (int i = 0; i < 10; i++)
             {
-                float dir = upward ? -System.MathF.PI * (0.1f + NebulaGain * Hash(s.Seed, key, 180 + i)) : Hash(s.Seed, key, 180 + i) * 2f * System.MathF.PI;
+                float dir = upward ? -System.MathF.PI * (0.1f + 0.8f * Hash(s.Seed, key, 180 + i)) : Hash(s.Seed, key, 180 + i) * 2f * System.MathF.PI;
                 float age2 = age - 0.2f;
-                float spd = r * (0.5f + CloudThicknessGain * Hash(s.Seed, key, 185 + i)) * (1f - System.MathF.Exp(-age2 * 3f));
+                float spd = r * (0.5f + 0.7f * Hash(s.Seed, key, 185 + i)) * (1f - System.MathF.Exp(-age2 * 3f));
                 // The y term adds gravity, pulling the fragments downward over time.
                 float pxx = x + System.MathF.Cos(dir) * spd, pyy = y + System.MathF.Sin(dir) * spd + r * 0.25f * age2 * age2;
                 float burn = 0.55f + 0.45f * Sn(s, 5f + 3f * Hash(s.Seed, key, 190 + i), Hash(s.Seed, key, 195 + i));
@@ -373,8 +373,8 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             // The tilt wobble rises in frequency as it decays, like a settling basin.
             angle = 0.22f * System.MathF.Exp(-t * 1.6f) * System.MathF.Sin(t * (10f + t * 6f));
         }
-        // Alpha fades linearly over the last NebulaGain (0.8) s before 3.4 s.
-        float hold = age > 3.4f - NebulaGain ? (3.4f - age) / NebulaGain : 1f;
+        // Alpha fades linearly over the last 0.8 s before 3.4 s.
+        float hold = age > 3.4f - 0.8f ? (3.4f - age) / 0.8f : 1f;
         // The impact is drawn before the object, so the object sits on top of it.
         if (age >= 0.55f) TaraiImpact(d, s, key, x, restY + boot * 0.3f, boot, age - 0.55f, trail, hold);
         Color ink = Whiten(s.C0, 0.5f);
@@ -409,8 +409,8 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                 // Twelve rays fan across the upper half-circle, from −0.05π to −0.95π, each with a
                 // small hashed jitter.
                 float dir = -System.MathF.PI * (0.05f + 0.9f * i / 11f) + Signed(s.Seed, key, 10 + i) * 0.05f;
-                float dist = size * (FadeOutSeconds + 0.3f * p), len = size * (0.4f + 0.5f * Hash(s.Seed, key, 30 + i)) * (1f - p * 0.5f);
-                Ray(d, x + System.MathF.Cos(dir) * dist, y + System.MathF.Sin(dir) * dist * CloudThicknessGain, dir, len, s.Sz * FogGain * (1f - p), A(s, s.C2, (1f - p) * FadeOutSeconds * alpha));
+                float dist = size * (0.9f + 0.3f * p), len = size * (0.4f + 0.5f * Hash(s.Seed, key, 30 + i)) * (1f - p * 0.5f);
+                Ray(d, x + System.MathF.Cos(dir) * dist, y + System.MathF.Sin(dir) * dist * 0.7f, dir, len, s.Sz * 2.4f * (1f - p), A(s, s.C2, (1f - p) * 0.9f * alpha));
             }
         }
         if (e < 1f)
@@ -419,7 +419,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             {
                 // Puffs 0–1 go left and puffs 2–3 go right.
                 float side = i < 2 ? -1f : 1f;
-                float dist = size * (NebulaGain + FadeOutSeconds * EaseOut(e / 1f)) * (0.6f + 0.4f * Hash(s.Seed, key, 50 + i));
+                float dist = size * (0.8f + 0.9f * EaseOut(e / 1f)) * (0.6f + 0.4f * Hash(s.Seed, key, 50 + i));
                 SmokePuff(d, s, x + side * dist, y + size * 0.05f - e * size * 0.2f,
                     size * (0.25f + 0.25f * e), Hash(s.Seed, key, 60 + i) * 2f * System.MathF.PI,
                     Color.FromArgb(255, 200, 192, 180), (1f - e) * 0.5f * alpha, i);
@@ -428,7 +428,7 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             {
                 // The three glints are spaced 120° apart and orbit above the strike point.
                 float phase = (float)(e * 5f + k * 2f * System.MathF.PI / 3f);
-                Glint(d, s, x + System.MathF.Cos(phase) * size * CloudThicknessGain, y - size * 1.25f + System.MathF.Sin(phase) * size * 0.18f,
+                Glint(d, s, x + System.MathF.Cos(phase) * size * 0.7f, y - size * 1.25f + System.MathF.Sin(phase) * size * 0.18f,
                     s.Sz * 14f * (1f - e), phase, Whiten(s.C0, 0.6f), (1f - e) * alpha, "fx.glint.4");
             }
         }
@@ -457,10 +457,10 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             // P2 (release) scales the spin rate. Each emitter spins in a fixed direction, and each
             // generation gets a random starting angle.
             float rot = Ph(s, (0.2 + 0.5 * Hash(s.Seed, i, 6)) * release, Hash(s.Seed, i, 7)) * 2f * System.MathF.PI * (Hash(s.Seed, i, 8) < 0.5f ? 1f : -1f) + Hash(s.Seed, key, 9) * 6f;
-            int variant = (int)(Hash(s.Seed, i, MirrorGlintMax) * 4f) % 4;
-            float gain = 0.95f * (CloudThicknessGain + 0.3f * depth);
+            int variant = (int)(Hash(s.Seed, i, 10) * 4f) % 4;
+            float gain = 0.95f * (0.7f + 0.3f * depth);
             Color c = Pick(s, i);
-            if (!Sprite(d, s, WorldEffectSpriteIds.Candies[variant], x, y, size, size, rot, Whiten(c, CloudThicknessGain), gain))
+            if (!Sprite(d, s, WorldEffectSpriteIds.Candies[variant], x, y, size, size, rot, Whiten(c, 0.7f), gain))
                 CandyShape(d, s, variant, x, y, size, rot, c, gain);
         }
     }
@@ -517,17 +517,17 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                 float vx = x - lastX, vy = y - lastY;
                 // Paths built with Frac jump back when they wrap. Any segment longer than half the
                 // width is treated as that jump and skipped, though the point is still recorded.
-                if (vx * vx + vy * vy < s.W * s.W * BloomScale) // drop the seam-wrap jump segment
+                if (vx * vx + vy * vy < s.W * s.W * 0.25f) // drop the seam-wrap jump segment
                 {
                     float along = (i + 0.5f) / 40f;
                     float wave = System.MathF.Cos((float)(u * 9 + phase * 6));
                     // Tapers toward the tail and pulses with the twist, floored at 20% so the
                     // ribbon never snaps apart.
-                    float width = thickness * (1f - along * NebulaGain) * (0.2f + NebulaGain * System.MathF.Abs(wave));
+                    float width = thickness * (1f - along * 0.8f) * (0.2f + 0.8f * System.MathF.Abs(wave));
                     Color ribbon = Blend3(s, r / (float)count + along * 0.35f);
                     if (wave < 0f) ribbon = Mix(ribbon, Ink, 0.3f);
                     // Fade out over the last stretch of the tail.
-                    float line = along < 0.55f ? PrismGain : PrismGain * System.MathF.Pow((1f - along) / 0.45f, NebulaGain);
+                    float line = along < 0.55f ? 0.95f : 0.95f * System.MathF.Pow((1f - along) / 0.45f, 0.8f);
                     Line(d, lastX, lastY, x, y, A(s, ribbon, line), width, true);
                 }
                 lastX = x; lastY = y;
@@ -548,13 +548,13 @@ internal sealed partial class WorldEffectRenderer : IDisposable
                 break;
             case 1: // loop around the center, direction per ribbon
                 float rad = System.MathF.Min(s.W, s.H) * (0.18f + 0.22f * a);
-                float angle = Frac(u * (CloudThicknessGain + 0.4f * b) + c) * 2f * System.MathF.PI * (d < 0.5f ? 1f : -1f);
+                float angle = Frac(u * (0.7f + 0.4f * b) + c) * 2f * System.MathF.PI * (d < 0.5f ? 1f : -1f);
                 // The 1.3 factor stretches the loop sideways into an ellipse.
                 x = s.CX + System.MathF.Cos(angle) * rad * 1.3f;
                 y = s.CY + System.MathF.Sin(angle) * rad;
                 break;
             case 2: // sash drifting across with a sine sway
-                x = s.X - s.W * 0.1f + Frac(u * (BloomScale + 0.15f * a) + b) * s.W * 1.2f;
+                x = s.X - s.W * 0.1f + Frac(u * (0.25f + 0.15f * a) + b) * s.W * 1.2f;
                 y = s.Y + s.H * (0.2f + 0.6f * c) + System.MathF.Sin(Frac(u * 1.7f + d) * 2f * System.MathF.PI) * s.H * 0.12f;
                 break;
             default: // Lissajous loop filling the frame
