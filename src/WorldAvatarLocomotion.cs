@@ -115,9 +115,9 @@ internal sealed class WorldAvatarLocomotion
 
         double walk = body.Speed(false);
         double run = body.Speed(true);
-        // The angle is 0 for Down and ±180 for Up; the constant is 180, so this converts radians
+        // The angle is 0 for Down and ±180 for Up; 180 / π converts the radians
         // to degrees.
-        double desired = moving ? Math.Atan2(dx, dz) * TurnDegreesPerSecond / Math.PI : facing;
+        double desired = moving ? Math.Atan2(dx, dz) * 180.0 / Math.PI : facing;
         if (moving && !airborne)
         {
             // The turn rate falls from 180°/s at rest to 120°/s at walking speed, and to 90°/s at
@@ -145,7 +145,7 @@ internal sealed class WorldAvatarLocomotion
             {
                 // The cos² factor cuts speed while the avatar is still turning: 45° off gives half
                 // speed, and 90° or more gives none.
-                double deviation = Math.Abs(Wrap(desired - facing)) * Math.PI / TurnDegreesPerSecond;
+                double deviation = Math.Abs(Wrap(desired - facing)) * Math.PI / 180.0;
                 double align = Math.Max(0.0, Math.Cos(deviation));
                 target = body.Speed(fast) * align * align;
             }
@@ -158,7 +158,7 @@ internal sealed class WorldAvatarLocomotion
             {
                 speed = 0;
             }
-            double header = facing * Math.PI / TurnDegreesPerSecond;
+            double header = facing * Math.PI / 180.0;
             ux = Math.Sin(header) * speed;
             uz = Math.Cos(header) * speed;
         }
@@ -258,7 +258,7 @@ internal sealed class WorldAvatarLocomotion
         // The shortest turn would cross the back (±180). The longer turn through the front is used
         // instead when it is at most 200°. For example, turning from 90 to -100 goes -190° through
         // 0 rather than 170° through the back.
-        if (near > TurnDegreesPerSecond || near < -180.0)
+        if (near > 180.0 || near < -180.0)
         {
             double through = delta - Math.Sign(delta) * 360.0;
             if (Math.Abs(through) <= ThroughFrontMaxDegrees)
