@@ -301,7 +301,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         AddChoice("文字が枠に収まらない場合", ["はみ出して表示", "枠でカット", "縮小して収める"], (byte)item.Overflow,
             value => item.Overflow = (WorldItemTextOverflow)(byte)value);
         AddToggle("横方向へループスクロール", item.ScrollEnabled, value => item.ScrollEnabled = value);
-        AddNumber("スクロール速度（px/秒）", item.ScrollSpeed, 10, FontSizeSliderSteps, value => item.ScrollSpeed = (float)value);
+        AddNumber("スクロール速度（px/秒）", item.ScrollSpeed, 10, 1000.0, value => item.ScrollSpeed = (float)value);
     }
 
     private ComboBox AddFontAppearance(WorldFontItemState item)

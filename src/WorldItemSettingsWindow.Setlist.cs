@@ -113,7 +113,7 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin {
         AddToggle("再生中に BGM に合わせて枠を明滅させる", setlist.BorderBeatFlash, value => setlist.BorderBeatFlash = value, lines);
         AddColor("再生中の曲の色", setlist.HighlightColor, value => setlist.HighlightColor = value, allowTransparent: true, lines);
         AddNumber("スクロール速度（px/秒。長い曲名と、枠に入らない一覧の流れ）", setlist.ScrollSpeed,
-            10d, FontSizeSliderSteps, value => setlist.ScrollSpeed = (float)value, lines,
+            10d, 1000.0, value => setlist.ScrollSpeed = (float)value, lines,
             1d);
         AddChoice("左右の配置", ["左寄せ", "中央", "右寄せ"], (byte)setlist.HorizontalAlignment,
             value => setlist.HorizontalAlignment = (WorldItemTextHorizontalAlignment)(byte)value, lines);
