@@ -1036,7 +1036,7 @@ namespace PribeZa
             int sampleRate = Math.Max(8000, wave.WaveFormat.SampleRate);
             // One slice is the sample rate divided by 100, so at 48000 Hz that is 480 frames,
             // about 10 ms. The floor of 32 frames applies only to very low rates.
-            int sliceFrames = Math.Max(32, sampleRate / ManagedFeederRenderThresholdMs);
+            int sliceFrames = Math.Max(32, sampleRate / 100);
             byte[] bytes = new byte[sliceFrames * channels * sizeof(short)];
             try
             {
@@ -1240,7 +1240,7 @@ namespace PribeZa
                 status.EstimatedCaptureLatencyFrames = 0;
                 // The default quantum is 10 ms of audio. The branches below override it for each
                 // kind of sink.
-                status.RenderQuantumFrames = sampleRate / ManagedFeederRenderThresholdMs;
+                status.RenderQuantumFrames = sampleRate / 100;
                 status.EstimatedRenderLatencyFrames = sampleRate > 0 ? (wasapiSettings.bufferMs * sampleRate / 1000) : 0;
                 NativeAudioCoreInterop.SsWasapiRenderDiagnostics d = default;
                 if (asioSink)
@@ -1266,7 +1266,7 @@ namespace PribeZa
                     var ok = bridge?.TryGetDiagnostics(out d) == true;
                     // Before the sink reports diagnostics, a nominal 10 ms quantum (sample rate /
                     // 100) is shown.
-                    status.RenderQuantumFrames = ok ? d.EndpointBufferFrames : (sampleRate / ManagedFeederRenderThresholdMs);
+                    status.RenderQuantumFrames = ok ? d.EndpointBufferFrames : (sampleRate / 100);
                     status.EstimatedRenderLatencyFrames = status.RenderQuantumFrames;
                 }
                 // Any native bridge overrides the queue and xrun fields with its own counters.
