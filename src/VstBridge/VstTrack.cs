@@ -12,8 +12,8 @@ public static class VstTrack
     public const int MemberSlotCount = 64;
     public const int TrackCount = 67;
 
-    public static bool IsValid(int track) => track >= 0 && track < 67;
-    public static bool IsMember(int track) => track >= MemberBase && track < 67;
+    public static bool IsValid(int track) => track >= 0 && track < TrackCount;
+    public static bool IsMember(int track) => track >= MemberBase && track < TrackCount;
     /// <summary>
     /// Member slots are 1-based. For example, track 3 is slot 1 and track 66 is slot 64.
     /// </summary>
