@@ -140,7 +140,7 @@ internal sealed class ToastWindow : Window
         var border = new Border
         {
             Child = grid,
-            Padding = new Thickness(LogicalFontSize, 12, LogicalFontSize, 12),
+            Padding = new Thickness(14, 12, 14, 12),
             CornerRadius = new CornerRadius(8),
             BorderThickness = new Thickness(1),
             BorderBrush = AccentBrush(level),
