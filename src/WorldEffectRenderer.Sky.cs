@@ -186,8 +186,8 @@ internal sealed partial class WorldEffectRenderer : IDisposable
 
     private static void StarrySky(CanvasDrawingSession d, in WorldEffectScene s)
     {
-        float bright = s.P0 / 100f;
-        float twinkle = s.P1 / 100f;
+        float twinkle = s.P0 / 100f;
+        float bright = s.P1 / 100f;
         int n = Count(s, 420f, 900);
 
         for (int i = 0; i < n; i++)
@@ -199,12 +199,12 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             // Each dot's drift is wrapped with % 10000 before the float cast, so a large time
             // value keeps its fraction instead of losing it to float precision; 10000 whole cycles
             // leave the sine unchanged.
-            float a = 1f - bright * tw * tw;
+            float a = 1f - twinkle * tw * tw;
             float core = s.Sz * (1f + 2.4f * size * size);
             var col = Mix(PureWhite, Pick(s, i), 0.35f);
             Spark(d, s, x, y, core, col, (0.4f + 0.6f * size) * a);
 
-            if (Hash(s.Seed, i, 4) < twinkle * 0.3f)
+            if (Hash(s.Seed, i, 4) < bright * 0.3f)
             {
                 Glow(d, s, x, y, core * 7f, col, 0.25f * a, 3);
                 Glint(d, s, x, y, core * 7f * a * (1f + s.Pulse * 0.4f), 0f, col, a,
