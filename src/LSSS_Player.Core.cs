@@ -507,8 +507,8 @@ public sealed partial class LSSS_Player : Window
             // source that no longer belongs to this fade. A fade only counts as completed when it
             // ran to the end uncancelled, so a cancelled fade never advances the cursor.
             var completed = !token.IsCancellationRequested;
-            // By this point fadeOutCts can only be this fade's own source, because line 525
-            // refuses to start a second fade while one is running.
+            // By this point fadeOutCts can only be this fade's own source, because the start of
+            // StartFadeOut refuses to start a second fade while one is running.
             fadeOutCts?.Dispose();
             fadeOutCts = null;
             SetFadeOutButtonActive(false);
