@@ -75,6 +75,9 @@ internal sealed partial class WorldEffectRenderer : IDisposable
         for (int i = 0; i < n; i++)
         {
             float fx = 0.03f + 0.04f * Hash(s.Seed, i, 1), fy = 0.03f + 0.04f * Hash(s.Seed, i, 2);
+            // Each dot's drift is wrapped with % 10000 before the float cast, so a large time
+            // value keeps its fraction instead of losing it to float precision; 10000 whole cycles
+            // leave the sine unchanged.
             float qx = 0.04f + 0.92f * Hash(s.Seed, i, 3) + 0.05f * MathF.Sin((float)(s.T * fx * drift % 10000) * MathF.PI * 2f + Hash(s.Seed, i, 4) * MathF.PI * 2f);
             float qy = 0.04f + 0.92f * Hash(s.Seed, i, 5) + 0.06f * MathF.Sin((float)(s.T * fy * drift % 10000) * MathF.PI * 2f + Hash(s.Seed, i, 6) * MathF.PI * 2f);
             p[i] = new Vector2(s.X + Clamp01(qx) * s.W, s.Y + Clamp01(qy) * s.H);
@@ -196,9 +199,6 @@ internal sealed partial class WorldEffectRenderer : IDisposable
             float y = s.Y + Hash(s.Seed, i, 2) * s.H;
             float size = Hash(s.Seed, i, 3);
             float tw = 0.5f + 0.5f * Sn(s, 0.15 + Hash(s.Seed, i, 5) * 0.5, Hash(s.Seed, i, 6));
-            // Each dot's drift is wrapped with % 10000 before the float cast, so a large time
-            // value keeps its fraction instead of losing it to float precision; 10000 whole cycles
-            // leave the sine unchanged.
             float a = 1f - twinkle * tw * tw;
             float core = s.Sz * (1f + 2.4f * size * size);
             var col = Mix(PureWhite, Pick(s, i), 0.35f);
