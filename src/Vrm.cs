@@ -49,6 +49,19 @@ internal sealed class VrmPrimitive
     /// </summary>
     public ushort[]? Joints;
     public float[]? Weights;
+
+    /// <summary>
+    /// The vertex's skinning matrix: its four joint matrices blended by weight, leaving out joint
+    /// slots past the palette (the skin's joint list).
+    /// </summary>
+    public Matrix4x4 SkinningAt(int vertex, Matrix4x4[] palette)
+    {
+        var m = default(Matrix4x4);
+        for (int k = vertex * 4; k < vertex * 4 + 4; k++)
+            if (Joints![k] < palette.Length)
+                m += palette[Joints[k]] * Weights![k];
+        return m;
+    }
 }
 
 internal sealed class VrmSkin

@@ -120,10 +120,7 @@ internal sealed class WorldVrmBodyShape
                     if (softWeight > 0.02f || bestJoint < 0 || !humanSet.Contains(bestJoint)) continue;
                     // Blends the joint matrices inside the skin's joint list by weight, so the
                     // vertex lands where the rest pose skins it.
-                    var m = default(Matrix4x4);
-                    for (int k = 0; k < 4; k++)
-                        if ((int)prim.Joints[b + k] < palette!.Length)
-                            m += palette[(int)prim.Joints[b + k]] * prim.Weights[b + k];
+                    var m = prim.SkinningAt(v, palette!);
                     var world = new Vector3(prim.Positions[v*3], prim.Positions[v*3+1], prim.Positions[v*3+2]);
                     samples[bestJoint].Add(Vector3.Transform(world, m));
                 }

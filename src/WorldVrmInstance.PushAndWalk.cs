@@ -116,12 +116,7 @@ namespace PribeZa {
                     // Full linear blend skinning over the influences inside the skin's joint list,
                     // fixed ones included, so the measured position matches what the GPU draws at
                     // this pose.
-                    Matrix4x4 skinning = default;
-                    for (int k = 0; k < 4; k++) {
-                        if (primitive.Joints[first + k] < jointMatrices.Length) {
-                            skinning += jointMatrices[primitive.Joints[first + k]] * primitive.Weights[first + k];
-                        }
-                    }
+                    Matrix4x4 skinning = primitive.SkinningAt(v, jointMatrices);
                     Vector3 position = Vector3.Transform(new Vector3(primitive.Positions[v * 3], primitive.Positions[v * 3 + 1], primitive.Positions[v * 3 + 2]), skinning);
                     float gap = float.MaxValue;
                     uint mask = groupMasks[group];

@@ -185,15 +185,11 @@ internal sealed partial class WorldVrmInstance : IDisposable
                 if (draw.Skin >= 0)
                 {
                     Matrix4x4[] palette = jointMatrices[draw.Skin];
-                    int offset = i * 4;
                     // Skinned draws are assumed to carry joints and weights. The blend adds the
                     // matrices themselves, not the transformed points, and that gives the same
                     // result for an affine transform.
                     // Joint slots past the skin's joint list are left out.
-                    pose = default;
-                    for (int k = 0; k < 4; k++)
-                        if (primitive.Joints![offset + k] < palette.Length)
-                            pose += palette[primitive.Joints[offset + k]] * primitive.Weights![offset + k];
+                    pose = primitive.SkinningAt(i, palette);
                 }
                 else
                 {
