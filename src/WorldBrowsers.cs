@@ -114,8 +114,6 @@ internal sealed class WorldBrowsers : IWorldBrowserFrames, IDisposable
                 continue;
             }
 
-            // Becoming visible again restarts the suspend delay for a later hide.
-            hiddenSinceMs.Remove(browser.ItemId);
             // Only the first four visible browsers, in model order, get a host; the fifth and
             // later show TooMany and have their hosts suspended after the delay.
             if (++count > 4)
@@ -128,6 +126,9 @@ internal sealed class WorldBrowsers : IWorldBrowserFrames, IDisposable
 
                 continue;
             }
+
+            // Getting one of the four slots again restarts the suspend delay for a later hide.
+            hiddenSinceMs.Remove(browser.ItemId);
 
             switch (consent)
             {
