@@ -314,8 +314,8 @@ internal sealed class WorldBrowserHost : IDisposable
     if (!fire(el, 'keydown', k)) { fire(el, 'keyup', k); return; }
     if (k === 'Enter') {
       if (el.tagName === 'TEXTAREA' || el.isContentEditable) insert('\n');
-      else if (el.form) { if (el.form.requestSubmit) el.form.requestSubmit(); else el.form.submit(); }
       else if (el.tagName === 'A' || el.tagName === 'BUTTON') el.click();
+      else if (el.form) { if (el.form.requestSubmit) el.form.requestSubmit(); else el.form.submit(); }
     }
     else if (k === 'Backspace') erase(false);
     else if (k === 'Delete') erase(true);
