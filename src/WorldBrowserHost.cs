@@ -580,15 +580,18 @@ internal sealed class WorldBrowserHost : IDisposable
 
     /// <summary>
     /// Runs without awaiting from Follow; disposed and core are checked again after the DNS wait
-    /// because the host may have closed in between.
+    /// because the host may have closed in between, and the target because a newer follow may
+    /// have replaced it.
     /// </summary>
     private async Task NavigateCheckedAsync(string url)
     {
+        var asked = appliedTarget;
         // Literal local addresses are caught by the resource filters, so they do not
         // need a lookup; names do.
         var local = Uri.TryCreate(url, UriKind.Absolute, out var uri)
                     && uri!.HostNameType == UriHostNameType.Dns
                     && await IsLocalNameAsync(uri.IdnHost.ToLowerInvariant());
+        if (!string.Equals(asked, appliedTarget, StringComparison.Ordinal)) return;
         if (local)
         {
             Refuse(url, "宅内の機器を指す名前は開けません");
