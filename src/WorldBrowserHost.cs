@@ -603,7 +603,7 @@ internal sealed class WorldBrowserHost : IDisposable
 
     /// <summary>
     /// Every resolved address is checked; one local address among public ones blocks the name.
-    /// Failed lookups are not cached and are retried on the next navigation.
+    /// A failed lookup blocks the name too, but is not cached and is retried on the next navigation.
     /// </summary>
     private async Task<bool> IsLocalNameAsync(string host)
     {
@@ -613,8 +613,8 @@ internal sealed class WorldBrowserHost : IDisposable
         var blocked = false;
         try
         {
-            // The lookup is limited to three seconds; a timeout counts as a failure and leaves the
-            // name unblocked.
+            // The lookup is limited to three seconds; a timeout counts as a failure and blocks the
+            // name.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(3));
             var addresses = await System.Net.Dns.GetHostAddressesAsync(host, timeout.Token);
             foreach (var address in addresses)
@@ -622,8 +622,9 @@ internal sealed class WorldBrowserHost : IDisposable
         }
         catch (Exception)
         {
-            // A lookup failure is left to WebView2 to report as a page error rather than guessed at here.
-            return false;
+            // A name not checked here is not let through: WebView2 resolves it again itself, and
+            // the resource filters catch only literal addresses and local suffixes.
+            return true;
         }
         dnsVerdicts[host] = (blocked, Environment.TickCount64);
         return blocked;
@@ -824,7 +825,7 @@ internal sealed class WorldBrowserHost : IDisposable
             return;
         var host = uri.IdnHost.ToLowerInvariant();
         // Only a cached verdict can cancel synchronously; an uncached name is looked up in the
-        // background and the page is left afterwards if it proves local.
+        // background and the page is left afterwards if it proves local or cannot be looked up.
         if (dnsVerdicts.TryGetValue(host, out var known) && Environment.TickCount64 - known.At < DnsTtlMs)
         {
             if (known.Blocked)
