@@ -28,6 +28,8 @@ internal sealed class WorldBrowserHost : IDisposable
     private CanvasDevice? bitmapDevice;
     private bool disposed;
     private bool suspended;
+    // The status a capture failure replaced with Unavailable; shown again once a grab succeeds.
+    private WorldBrowserStatus? statusBeforeCapture;
     private int viewWidth;
     private int viewHeight;
     private double scale = 1;
@@ -490,7 +492,10 @@ internal sealed class WorldBrowserHost : IDisposable
         // size changes.
         captureItem = GraphicsCaptureItem.CreateFromVisual(root!);
         if (!BrowserCapture.TryCreate(captureItem, out capture, out var error))
+        {
+            if (Status.State != WorldBrowserState.Unavailable) statusBeforeCapture = Status;
             SetStatus(new(WorldBrowserState.Unavailable, CurrentUrl, error));
+        }
     }
 
     public void Refresh(CanvasDevice device)
@@ -505,6 +510,7 @@ internal sealed class WorldBrowserHost : IDisposable
         catch (Exception e) when (e is not OutOfMemoryException)
         {
             DropBitmap();
+            if (Status.State != WorldBrowserState.Unavailable) statusBeforeCapture = Status;
             SetStatus(new(WorldBrowserState.Unavailable, CurrentUrl, e.Message));
             return;
         }
@@ -513,7 +519,10 @@ internal sealed class WorldBrowserHost : IDisposable
         {
             DropBitmap();
             if (Status.State != WorldBrowserState.Unavailable)
+            {
+                statusBeforeCapture = Status;
                 SetStatus(new(WorldBrowserState.Unavailable, CurrentUrl, capture.LastError));
+            }
             return;
         }
         // A new bitmap is needed when the grab size changed, none exists yet, or drawing moved to
@@ -528,8 +537,16 @@ internal sealed class WorldBrowserHost : IDisposable
             }
             catch (Exception e) when (e is not OutOfMemoryException)
             {
+                if (Status.State != WorldBrowserState.Unavailable) statusBeforeCapture = Status;
                 SetStatus(new(WorldBrowserState.Unavailable, CurrentUrl, e.Message));
             }
+        }
+        // A clean grab with a bitmap ends the capture failure; a navigation since then has already
+        // set its own status.
+        if (bitmap is not null && Status.State == WorldBrowserState.Unavailable && statusBeforeCapture is { } before)
+        {
+            statusBeforeCapture = null;
+            SetStatus(before);
         }
     }
 
