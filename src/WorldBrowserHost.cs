@@ -28,6 +28,8 @@ internal sealed class WorldBrowserHost : IDisposable
     private CanvasDevice? bitmapDevice;
     private bool disposed;
     private bool suspended;
+    // The status a capture failure replaced with Unavailable; shown again once a grab succeeds.
+    private WorldBrowserStatus? statusBeforeCapture;
     private int viewWidth;
     private int viewHeight;
     private double scale = 1;
@@ -314,8 +316,8 @@ internal sealed class WorldBrowserHost : IDisposable
     if (!fire(el, 'keydown', k)) { fire(el, 'keyup', k); return; }
     if (k === 'Enter') {
       if (el.tagName === 'TEXTAREA' || el.isContentEditable) insert('\n');
-      else if (el.form) { if (el.form.requestSubmit) el.form.requestSubmit(); else el.form.submit(); }
       else if (el.tagName === 'A' || el.tagName === 'BUTTON') el.click();
+      else if (el.form) { if (el.form.requestSubmit) el.form.requestSubmit(); else el.form.submit(); }
     }
     else if (k === 'Backspace') erase(false);
     else if (k === 'Delete') erase(true);
@@ -490,7 +492,10 @@ internal sealed class WorldBrowserHost : IDisposable
         // size changes.
         captureItem = GraphicsCaptureItem.CreateFromVisual(root!);
         if (!BrowserCapture.TryCreate(captureItem, out capture, out var error))
+        {
+            if (Status.State != WorldBrowserState.Unavailable) statusBeforeCapture = Status;
             SetStatus(new(WorldBrowserState.Unavailable, CurrentUrl, error));
+        }
     }
 
     public void Refresh(CanvasDevice device)
@@ -505,6 +510,7 @@ internal sealed class WorldBrowserHost : IDisposable
         catch (Exception e) when (e is not OutOfMemoryException)
         {
             DropBitmap();
+            if (Status.State != WorldBrowserState.Unavailable) statusBeforeCapture = Status;
             SetStatus(new(WorldBrowserState.Unavailable, CurrentUrl, e.Message));
             return;
         }
@@ -513,7 +519,10 @@ internal sealed class WorldBrowserHost : IDisposable
         {
             DropBitmap();
             if (Status.State != WorldBrowserState.Unavailable)
+            {
+                statusBeforeCapture = Status;
                 SetStatus(new(WorldBrowserState.Unavailable, CurrentUrl, capture.LastError));
+            }
             return;
         }
         // A new bitmap is needed when the grab size changed, none exists yet, or drawing moved to
@@ -528,8 +537,16 @@ internal sealed class WorldBrowserHost : IDisposable
             }
             catch (Exception e) when (e is not OutOfMemoryException)
             {
+                if (Status.State != WorldBrowserState.Unavailable) statusBeforeCapture = Status;
                 SetStatus(new(WorldBrowserState.Unavailable, CurrentUrl, e.Message));
             }
+        }
+        // A clean grab with a bitmap ends the capture failure; a navigation since then has already
+        // set its own status.
+        if (bitmap is not null && Status.State == WorldBrowserState.Unavailable && statusBeforeCapture is { } before)
+        {
+            statusBeforeCapture = null;
+            SetStatus(before);
         }
     }
 
@@ -580,15 +597,18 @@ internal sealed class WorldBrowserHost : IDisposable
 
     /// <summary>
     /// Runs without awaiting from Follow; disposed and core are checked again after the DNS wait
-    /// because the host may have closed in between.
+    /// because the host may have closed in between, and the target because a newer follow may
+    /// have replaced it.
     /// </summary>
     private async Task NavigateCheckedAsync(string url)
     {
+        var asked = appliedTarget;
         // Literal local addresses are caught by the resource filters, so they do not
         // need a lookup; names do.
         var local = Uri.TryCreate(url, UriKind.Absolute, out var uri)
                     && uri!.HostNameType == UriHostNameType.Dns
                     && await IsLocalNameAsync(uri.IdnHost.ToLowerInvariant());
+        if (!string.Equals(asked, appliedTarget, StringComparison.Ordinal)) return;
         if (local)
         {
             Refuse(url, "宅内の機器を指す名前は開けません");
@@ -600,7 +620,7 @@ internal sealed class WorldBrowserHost : IDisposable
 
     /// <summary>
     /// Every resolved address is checked; one local address among public ones blocks the name.
-    /// Failed lookups are not cached and are retried on the next navigation.
+    /// A failed lookup blocks the name too, but is not cached and is retried on the next navigation.
     /// </summary>
     private async Task<bool> IsLocalNameAsync(string host)
     {
@@ -610,8 +630,8 @@ internal sealed class WorldBrowserHost : IDisposable
         var blocked = false;
         try
         {
-            // The lookup is limited to three seconds; a timeout counts as a failure and leaves the
-            // name unblocked.
+            // The lookup is limited to three seconds; a timeout counts as a failure and blocks the
+            // name.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(3));
             var addresses = await System.Net.Dns.GetHostAddressesAsync(host, timeout.Token);
             foreach (var address in addresses)
@@ -619,8 +639,9 @@ internal sealed class WorldBrowserHost : IDisposable
         }
         catch (Exception)
         {
-            // A lookup failure is left to WebView2 to report as a page error rather than guessed at here.
-            return false;
+            // A name not checked here is not let through: WebView2 resolves it again itself, and
+            // the resource filters catch only literal addresses and local suffixes.
+            return true;
         }
         dnsVerdicts[host] = (blocked, Environment.TickCount64);
         return blocked;
@@ -821,7 +842,7 @@ internal sealed class WorldBrowserHost : IDisposable
             return;
         var host = uri.IdnHost.ToLowerInvariant();
         // Only a cached verdict can cancel synchronously; an uncached name is looked up in the
-        // background and the page is left afterwards if it proves local.
+        // background and the page is left afterwards if it proves local or cannot be looked up.
         if (dnsVerdicts.TryGetValue(host, out var known) && Environment.TickCount64 - known.At < DnsTtlMs)
         {
             if (known.Blocked)
