@@ -23,11 +23,11 @@ internal static class InviteLinkDiagnostics
     internal static void Record(string stage, string detail = "")
     {
         string line = string.IsNullOrEmpty(detail) ? stage : stage + ": " + detail;
-        // The main log receives the raw line, and only the per-feature file is filtered.
+        // The main log and the per-feature file both receive the filtered line.
+        line = DiagnosticsPrivacy.Sanitize(line);
         AppLog.Info("Invite", line);   // 本体の記録にも残す
         try
         {
-            line = DiagnosticsPrivacy.Sanitize(line);
             // The length is capped after filtering, so the 2000 characters are measured on the
             // text that is written.
             if (line.Length > 2000) line = line[..2000];

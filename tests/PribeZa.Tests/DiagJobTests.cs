@@ -262,4 +262,27 @@ public class DiagJobTests : IDisposable
         Assert.Throws<InvalidDataException>(() =>
             PribeZa.Mcp.RemoteDiagnosticsAgent.DecodePayloadBounded<Dictionary<string, string>>(Pack(bomb), options));
     }
+
+    // InviteLinkDiagnostics.Record also writes to the app's log (the lines the MCP server hands out): a
+    // detail with an address reaches it masked, as it does the invite-link.log.
+    [Fact]
+    public void InviteLinkRecordReachesTheAppLogMasked()
+    {
+        var log = new PribeZa.Mcp.LogRingBuffer(1000);
+        var listener = new PribeZa.Mcp.DebugTraceListener(log);
+        System.Diagnostics.Trace.Listeners.Add(listener);
+        try
+        {
+            InviteLinkDiagnostics.Record("lookup", "login failed for ren@example.com");
+        }
+        finally
+        {
+            System.Diagnostics.Trace.Listeners.Remove(listener);
+        }
+
+        var line = Assert.Single(log.Snapshot(int.MaxValue, null), e => e.Message.Contains("[Invite] lookup"));
+        Assert.Contains("<email>", line.Message);
+        Assert.DoesNotContain("ren@example.com", line.Message);
+        Assert.DoesNotContain("ren@example.com", InviteLinkDiagnostics.ReadRecent());
+    }
 }
