@@ -104,7 +104,7 @@ public static class RecordingLocator
 
     /// <summary>
     /// 同じフォルダにあり、ファイル名が選択ファイルのベース名に "." か "_" が続く形のファイルを、
-    /// まとめて <paramref name="newBaseName"/> に差し替える。
+    /// まとめて <paramref name="newBaseName"/> に差し替える（"_2" など番号で分けた別の録音は除く）。
     /// </summary>
     /// <returns>選択していたファイルの新しいパス</returns>
     private static string RenameFileGroup(string filePath, string newBaseName)
@@ -122,6 +122,9 @@ public static class RecordingLocator
             // "rec_meta.json" become "new.wav" and "new_meta.json".
             string suffix = fileName[baseName.Length..];
             if (suffix.Length == 0 || (suffix[0] != '.' && suffix[0] != '_'))
+                continue;
+            // "_2", "_3" … is another take numbered apart by MakeUniquePath, not a sidecar of this one.
+            if (System.Text.RegularExpressions.Regex.IsMatch(suffix, @"^_\d+(?:[._]|$)"))
                 continue;
             string dest = Path.Combine(dir, newBaseName + suffix);
             // A rename that only changes case, or changes nothing, is skipped.

@@ -108,6 +108,29 @@ public class AudioJobTests
     }
 
     [Fact]
+    public void Recording_RenameTakesItsSidecarAndLeavesTheNumberedTakeBesideIt()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "pribeza-rec-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            // Two takes with the same base name: the second was numbered apart by MakeUniquePath.
+            foreach (var name in new[] { "20240101_120000.wav", "20240101_120000_diag.csv", "20240101_120000_2.wav", "20240101_120000_2_diag.csv" })
+                File.WriteAllText(Path.Combine(dir, name), name);
+
+            var renamed = RecordingLocator.Rename(new RecordingEntry(Path.Combine(dir, "20240101_120000.wav"), null), "take");
+
+            Assert.Equal(Path.Combine(dir, "take.wav"), renamed.FilePath);
+            Assert.Equal(new[] { "20240101_120000_2.wav", "20240101_120000_2_diag.csv", "take.wav", "take_diag.csv" },
+                Directory.GetFiles(dir).Select(Path.GetFileName).Order(StringComparer.Ordinal).ToArray());
+        }
+        finally
+        {
+            try { Directory.Delete(dir, recursive: true); } catch { }
+        }
+    }
+
+    [Fact]
     public void Metronome_TicksAtItsTempoWithTheAccentOnTheDownbeat()
     {
         var click = new ClickTrack();
