@@ -38,8 +38,9 @@ internal sealed class TelemetryPendingStore
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         // FileShare.Read lets the pending file be read while the append is in progress; the whole
         // slice goes out in one Write so lines from one slice are not split across calls.
-        using var stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.Read);
-        stream.Write(sw.WrittenSpan);
+        using (var stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.Read))
+            stream.Write(sw.WrittenSpan);
+        // The stream is closed first, so the trim measures, reads and replaces the whole file.
         // Returns how many lines the trim dropped, zero when the file is still within the cap.
         return TrimToLimit();
     }

@@ -58,6 +58,22 @@ public class TelemetryPendingTests : IDisposable
         Assert.Equal(0, sent);
         Assert.False(store.HasPending());
     }
+
+    [Fact]
+    public void AnAppendOverTheCapTrimsTheFileToWithinIt()
+    {
+        var buffer = new TelemetryBuffer(16);
+        for (int i = 0; i < 10; i++)
+            buffer.Add(new TelemetryEntry { Event = TelemetryEvent.PageView, T = i * 10, S0 = "room" });
+        var slice = new List<TelemetryEntry>();
+        buffer.DrainTo(slice);
+        var store = new TelemetryPendingStore(PendingPath, maxBytes: 600);
+
+        int dropped = store.Append(slice, new TelemetrySessionHeader("s1", 1700000000, "1.0.0"));
+
+        Assert.True(dropped > 0);
+        Assert.InRange(new FileInfo(PendingPath).Length, 1, 600);
+    }
 }
 
 public class RtmpKeyFileTests : IDisposable
