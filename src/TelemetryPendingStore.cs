@@ -164,6 +164,7 @@ internal sealed class TelemetryPendingStore
             var keep = new bool[lines.Length];
             int sent = 0;
             bool stop = false;
+            Exception? failure = null;
             foreach (var sid in order)
             {
                 var idxs = groups[sid];
@@ -175,7 +176,11 @@ internal sealed class TelemetryPendingStore
                     // for the next upload.
                     if (stop) { for (int j = 0; j < n; j++) keep[idxs[pos + j]] = true; continue; }
                     var body = BuildBatch(installId, parsed, idxs, pos, n, dropped);
-                    var result = await send(body, anon, ct).ConfigureAwait(false);
+                    TelemetryUploadResult result;
+                    // A send that throws (the caller cancelled) is kept like a Retry; the rewrite below
+                    // still runs, and the exception is rethrown after it.
+                    try { result = await send(body, anon, ct).ConfigureAwait(false); }
+                    catch (Exception ex) { failure = ex; result = TelemetryUploadResult.Retry; }
                     if (result == TelemetryUploadResult.Retry) { for (int j = 0; j < n; j++) keep[idxs[pos + j]] = true; stop = true; continue; }
                     // Results other than Delivered and Retry still drop the lines, since they are
                     // not kept, but they are not counted as sent.
@@ -202,6 +207,7 @@ internal sealed class TelemetryPendingStore
                 WriteLinesAtomically(remaining.ToArray());
             }
             finally { FileLock.Release(); }
+            if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(failure);
             return sent;
         }
         finally { foreach (var d in parsed) d?.Dispose(); }

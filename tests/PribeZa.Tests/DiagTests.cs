@@ -74,6 +74,31 @@ public class TelemetryPendingTests : IDisposable
         Assert.True(dropped > 0);
         Assert.InRange(new FileInfo(PendingPath).Length, 1, 600);
     }
+
+    [Fact]
+    public async Task ACancelAfterADeliveredBatchStillTakesThatBatchOutOfTheStore()
+    {
+        var store = StoreWith(2);
+        var buffer = new TelemetryBuffer(16);
+        buffer.Add(new TelemetryEntry { Event = TelemetryEvent.PageView, T = 5, S0 = "login" });
+        var slice = new List<TelemetryEntry>();
+        buffer.DrainTo(slice);
+        store.Append(slice, new TelemetrySessionHeader("s2", 1700000100, "1.0.0"));
+
+        // The first session's batch is delivered, then the caller cancels during the second send.
+        int calls = 0;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => store.UploadAsync("i", false, 0, (_, _, _) =>
+            ++calls == 1 ? Task.FromResult(TelemetryUploadResult.Ok) : throw new OperationCanceledException(), CancellationToken.None));
+
+        var bodies = new List<string>();
+        await store.UploadAsync("i", false, 0, (body, _, _) =>
+        {
+            bodies.Add(Encoding.UTF8.GetString(body));
+            return Task.FromResult(TelemetryUploadResult.Ok);
+        }, CancellationToken.None);
+        Assert.Contains("\"s2\"", Assert.Single(bodies));
+        Assert.False(store.HasPending());
+    }
 }
 
 public class RtmpKeyFileTests : IDisposable
