@@ -38,8 +38,9 @@ internal sealed class TelemetryPendingStore
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         // FileShare.Read lets the pending file be read while the append is in progress; the whole
         // slice goes out in one Write so lines from one slice are not split across calls.
-        using var stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.Read);
-        stream.Write(sw.WrittenSpan);
+        using (var stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.Read))
+            stream.Write(sw.WrittenSpan);
+        // The stream is closed first, so the trim measures, reads and replaces the whole file.
         // Returns how many lines the trim dropped, zero when the file is still within the cap.
         return TrimToLimit();
     }
@@ -163,6 +164,7 @@ internal sealed class TelemetryPendingStore
             var keep = new bool[lines.Length];
             int sent = 0;
             bool stop = false;
+            Exception? failure = null;
             foreach (var sid in order)
             {
                 var idxs = groups[sid];
@@ -174,7 +176,11 @@ internal sealed class TelemetryPendingStore
                     // for the next upload.
                     if (stop) { for (int j = 0; j < n; j++) keep[idxs[pos + j]] = true; continue; }
                     var body = BuildBatch(installId, parsed, idxs, pos, n, dropped);
-                    var result = await send(body, anon, ct).ConfigureAwait(false);
+                    TelemetryUploadResult result;
+                    // A send that throws (the caller cancelled) is kept like a Retry; the rewrite below
+                    // still runs, and the exception is rethrown after it.
+                    try { result = await send(body, anon, ct).ConfigureAwait(false); }
+                    catch (Exception ex) { failure = ex; result = TelemetryUploadResult.Retry; }
                     if (result == TelemetryUploadResult.Retry) { for (int j = 0; j < n; j++) keep[idxs[pos + j]] = true; stop = true; continue; }
                     // Results other than Delivered and Retry still drop the lines, since they are
                     // not kept, but they are not counted as sent.
@@ -201,6 +207,7 @@ internal sealed class TelemetryPendingStore
                 WriteLinesAtomically(remaining.ToArray());
             }
             finally { FileLock.Release(); }
+            if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(failure);
             return sent;
         }
         finally { foreach (var d in parsed) d?.Dispose(); }
