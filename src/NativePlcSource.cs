@@ -60,12 +60,12 @@ internal static class NativePlcSource
     // Core 単位の冪等化は native 再起動後に新 Core が点灯要求を黙って捨てる (Bug-A) ため @doc で禁止。
     public static void ApplyCapture()
     {
-        // The state is read outside the lock, so a later call that saw a newer state can still be
-        // applied after this one; each change calls ApplyCapture again.
-        bool state = CaptureWanted;
         var core = AsioManager.InstanceOrNull?.NativeCore;
         lock (captureGate)
         {
+            // The state is read inside the lock, so the last call to write sees the newest count
+            // and an older state is never written after a newer one.
+            bool state = CaptureWanted;
             if (core == null)
             {
                 // Forgetting the core means a reinstalled core, even the same object, gets the
