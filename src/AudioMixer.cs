@@ -582,7 +582,7 @@ namespace PribeZa
 
 		public bool VstStemTapEnabled { get; set; }
 		
-		public static ushort SampleRate { get; set; } = 48000;
+		public static int SampleRate { get; set; } = 48000;
 		public static byte BitsPerSample { get; set; } = 16;
 
 		public AudioStream AddStream(string userName, int channels = 1)

@@ -34,7 +34,7 @@ namespace PribeZa
         private static int pooledPacketCount;
 
         // Defaults
-        public static ushort SampleRate { get; set; } = 48000;
+        public static int SampleRate { get; set; } = 48000;
         /// <summary>
         /// GetSampleCount divides by BitsPerSample / 8, so this must be a multiple of 8 and at
         /// least 8.

@@ -8,7 +8,7 @@ namespace PribeZa
     {
         static readonly Stopwatch sw = Stopwatch.StartNew();
 
-        public static ushort SampleRate { get; set; } = 48000;
+        public static int SampleRate { get; set; } = 48000;
         public static byte BitsPerSample { get; set; } = 16;
         public byte Channels { get; set; } = 1;
         public string Name { get; set; } = "";

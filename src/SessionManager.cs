@@ -348,9 +348,9 @@ public class SessionManager
         int sr = AppSetting.Instance.asioSetting.sampleRate;     // UI:48000
         // A zero or negative setting leaves the three static rates at whatever they already hold.
         if (sr <= 0) return;                                 // 未設定なら 44100 のまま
-        AudioMixer.SampleRate     = (ushort)sr;
-        AudioPacket.SampleRate    = (ushort)sr;
-        AudioStream.SampleRate    = (ushort)sr;
+        AudioMixer.SampleRate     = sr;
+        AudioPacket.SampleRate    = sr;
+        AudioStream.SampleRate    = sr;
     }
 
     public void InitAudioMixers(int sendChannels, int playChannels)

@@ -297,6 +297,26 @@ public class AudioMicJobTests : IDisposable
         Assert.InRange(Db(Through(mixer, 300, -200, 14400).AsSpan(2400)), -50, -6);
     }
 
+    // A 96 kHz ASIO setting reaches the mixers and streams as 96000, not wrapped to 16 bits: the
+    // mixers are built for it and their hard queue limit is five seconds at that rate.
+    [Fact]
+    public void InitAudioMixers_At96kHzRunsTheMixersAndStreamsAt96k()
+    {
+        AppSetting.Instance.asioSetting.sampleRate = 96000;
+        try
+        {
+            SessionManager.Instance.InitAudioMixers(1, 2);
+            Assert.Equal(96000, AudioMixer.SampleRate);
+            Assert.Equal(96000, AudioStream.SampleRate);
+            Assert.Equal(96000 * 5, SessionManager.Instance.SendAudioMixer!.HardQueueLimitSamples);
+        }
+        finally
+        {
+            AppSetting.Instance.asioSetting.sampleRate = 48000;
+            SessionManager.ApplySampleRate();
+        }
+    }
+
     // A mono tone through the mixer's mic stream, a 10 ms block at a time; returns channel 0.
     static float[] Through(AudioMixer mixer, double hz, double dbfs, int frames)
     {
