@@ -59,6 +59,8 @@ namespace PribeZa
 		private int cachedWetBufferReplaceIndex;
 		private readonly float[][] cachedAccumBuffers = new float[CachedMixBufferSlotCount][];
 		private int cachedAccumBufferReplaceIndex;
+		/// <summary>The plugin tap's dry-plus-wet copy of a stream that had no strip output.</summary>
+		private short[] vstTapBuffer = Array.Empty<short>();
 
 		private readonly MasterLimiter limiter = new();
 		public MasterLimiter Limiter => limiter;
@@ -993,6 +995,7 @@ namespace PribeZa
 						mtr.WriteTrack(entry.Key, samples, Channels);
 					if (vstTick && samples.Length > 0)
 					{
+						short[] tapSamples = samples;
 						if (streamWet != null)
 						{
 							int copyLen = Math.Min(samples.Length, streamWet.Length);
@@ -1003,11 +1006,16 @@ namespace PribeZa
 							}
 							else
 							{
+								// Without strip output the master mix below reads samples as the
+								// dry signal, so the tap's dry-plus-wet goes to its own buffer.
+								if (vstTapBuffer.Length != samples.Length) vstTapBuffer = new short[samples.Length];
+								Array.Copy(samples, vstTapBuffer, samples.Length);
 								for (int i = 0; i < copyLen; i++)
-									samples[i] = ToClampedShort(samples[i] + streamWet[i]);
+									vstTapBuffer[i] = ToClampedShort(samples[i] + streamWet[i]);
+								tapSamples = vstTapBuffer;
 							}
 						}
-						vstTap.WriteStream(entry.Key, samples, Channels, stream.Volume);
+						vstTap.WriteStream(entry.Key, tapSamples, Channels, stream.Volume);
 					}
 
 					// The recorder's reverb track sums every stream's wet signal, clamped to 16
