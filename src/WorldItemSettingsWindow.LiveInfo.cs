@@ -202,8 +202,8 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
                 // 曲に従うモードでは、曲の歌詞データ側の書体も外す
                 FontLibrary.DeleteSongFont(song);
                 SongFontEdits.ClearFile(song);
-                EchoFollowSongToStaging(it);
                 it.FollowSong = false;
+                EchoFollowSongToStaging(it);
             }
             else
             {
