@@ -74,10 +74,15 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
         UpdateEffectCaption(item);
         UpdateEffectControls(item);
 
-        categoryBox.SelectionChanged += (_, _) => grid.Sheet.SetEntries((
-            categoryBox.SelectedIndex == 0
-                ? PinnedEffects()
-                : WorldEffectCatalog.InCategory(categories[categoryBox.SelectedIndex - 1])).ToList());
+        categoryBox.SelectionChanged += (_, _) =>
+        {
+            // Replacing the pinned label can clear the selection (-1); the pin handler restores it.
+            if (categoryBox.SelectedIndex < 0) return;
+            grid.Sheet.SetEntries((
+                categoryBox.SelectedIndex == 0
+                    ? PinnedEffects()
+                    : WorldEffectCatalog.InCategory(categories[categoryBox.SelectedIndex - 1])).ToList());
+        };
         grid.PinInvoked += index =>
         {
             var setting = EffectItemSetting();
@@ -87,8 +92,10 @@ internal sealed partial class WorldItemSettingsWindow : Window, IPerWindowPin
             AppSetting.RequestSave();
             grid.Sheet.SetPinned(PinnedEffects());
             // The pinned label carries a count, so it is replaced in place to stay in step with
-            // the pins.
+            // the pins. Replacing it can clear the selection, so the index is saved and restored.
+            int selected = categoryBox.SelectedIndex;
             categoryBox.Items[0] = PinnedCategoryLabel();
+            categoryBox.SelectedIndex = selected;
         };
         // Blend, bloom and parameters are kept per effect, so every per-effect panel is refilled
         // from the newly chosen effect's memory.
