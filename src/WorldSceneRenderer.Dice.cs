@@ -416,8 +416,8 @@ internal sealed partial class WorldSceneRenderer : IDisposable {
         // The plate extends 20 pixels past each side so short avatars still get room for longer
         // names.
         var destination = new Windows.Foundation.Rect(avatar.X - 20, labelY, avatar.Width + 40, NameplateHeight);
-        // Outline mode keeps the glyphs clean — the plate is what gives the name
-        // its background, so it only exists there.
+        // Plate mode gives the name its background with the plate, so the plate only exists
+        // there; Plain mode gets the halo below instead.
         if (mode == WorldNameplateMode.Plate) {
             drawing.FillRoundedRectangle(destination, 12, 12, Windows.UI.Color.FromArgb(184, 0, 0, 0));
         }
