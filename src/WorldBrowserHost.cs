@@ -883,6 +883,8 @@ internal sealed class WorldBrowserHost : IDisposable
     private async Task LeaveIfLocalNameAsync(string host, string target)
     {
         if (!await IsLocalNameAsync(host) || core is null || disposed) return;
+        // A verdict that ends after the view has moved on to another name leaves that page alone.
+        if (Uri.TryCreate(Status.Url, UriKind.Absolute, out var shown) && shown!.IdnHost.ToLowerInvariant() != host) return;
         core.Navigate("about:blank");
         Refuse(target, "宅内の機器を指す名前は開けません");
     }
