@@ -492,10 +492,7 @@ internal sealed class WorldBrowserHost : IDisposable
         // size changes.
         captureItem = GraphicsCaptureItem.CreateFromVisual(root!);
         if (!BrowserCapture.TryCreate(captureItem, out capture, out var error))
-        {
-            if (Status.State != WorldBrowserState.Unavailable) statusBeforeCapture = Status;
-            SetStatus(new(WorldBrowserState.Unavailable, CurrentUrl, error));
-        }
+            SetCaptureUnavailable(error);
     }
 
     public void Refresh(CanvasDevice device)
@@ -510,8 +507,7 @@ internal sealed class WorldBrowserHost : IDisposable
         catch (Exception e) when (e is not OutOfMemoryException)
         {
             DropBitmap();
-            if (Status.State != WorldBrowserState.Unavailable) statusBeforeCapture = Status;
-            SetStatus(new(WorldBrowserState.Unavailable, CurrentUrl, e.Message));
+            SetCaptureUnavailable(e.Message);
             return;
         }
         // Drop the texture and stop advertising frames until a grab finishes cleanly again.
@@ -519,10 +515,7 @@ internal sealed class WorldBrowserHost : IDisposable
         {
             DropBitmap();
             if (Status.State != WorldBrowserState.Unavailable)
-            {
-                statusBeforeCapture = Status;
-                SetStatus(new(WorldBrowserState.Unavailable, CurrentUrl, capture.LastError));
-            }
+                SetCaptureUnavailable(capture.LastError);
             return;
         }
         // A new bitmap is needed when the grab size changed, none exists yet, or drawing moved to
@@ -537,8 +530,7 @@ internal sealed class WorldBrowserHost : IDisposable
             }
             catch (Exception e) when (e is not OutOfMemoryException)
             {
-                if (Status.State != WorldBrowserState.Unavailable) statusBeforeCapture = Status;
-                SetStatus(new(WorldBrowserState.Unavailable, CurrentUrl, e.Message));
+                SetCaptureUnavailable(e.Message);
             }
         }
         // A clean grab with a bitmap ends the capture failure; a navigation since then has already
@@ -548,6 +540,13 @@ internal sealed class WorldBrowserHost : IDisposable
             statusBeforeCapture = null;
             SetStatus(before);
         }
+    }
+
+    /// <summary>Keeps the status a capture failure replaces, so a later clean grab shows it again.</summary>
+    private void SetCaptureUnavailable(string detail)
+    {
+        if (Status.State != WorldBrowserState.Unavailable) statusBeforeCapture = Status;
+        SetStatus(new(WorldBrowserState.Unavailable, CurrentUrl, detail));
     }
 
     /// <summary>The page composited for this device, when there is one to show.</summary>
